@@ -1,0 +1,12 @@
+namespace Garvora.Delivery.Tracking;
+
+/// <summary>
+/// Each Skip value names the precondition that blocked tracking.
+/// </summary>
+public enum TrackingStartDecision
+{
+    Start,
+    SkipBackgroundDisabled,
+    SkipNoLocationPermission,
+    SkipNoFgsLocationPermission,
+}

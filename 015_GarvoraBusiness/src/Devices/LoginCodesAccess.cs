@@ -1,0 +1,4 @@
+namespace Garvora.Business.Devices;
+
+/// <summary>Who may see the login codes screen.</summary>
+public enum LoginCodesAccess { Allowed, OwnerOnly, CodeSession }

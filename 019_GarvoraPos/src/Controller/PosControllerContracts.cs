@@ -1,0 +1,78 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Garvora.Orders.Hall;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Data;
+
+namespace Garvora.Pos.Controller;
+
+public enum CompOutcome { Done, Queued, Nothing, NoAccess, Offline, Gone, Unsent, Blocked, Failed }
+
+/// <summary>
+/// The stored state goes in and out as a single JSON string.
+/// </summary>
+public interface IPosChoiceMemoryStore
+{
+    string Load();
+    void Save(string json);
+}
+
+public interface IPosMenuSource
+{
+    CachedMenu PeekMenu(string domainPrefix, string locale);
+    Task<CdnMenu> FetchMenuOrNullAsync(string domainPrefix, string locale, CancellationToken ct = default);
+}
+
+public interface IPosProductsSource
+{
+    Task<InventoryIndex> InventoryIndexAsync(CancellationToken ct = default);
+    Task<InventoryIndex> RefreshIfOlderThanAsync(TimeSpan maxAge, CancellationToken ct = default);
+}
+
+public interface IPosViewSettingsSource
+{
+    Task<PosViewSettings> PeekAsync(string locationId, CancellationToken ct = default);
+    Task<PosViewSettings> FetchAsync(string locationId, CancellationToken ct = default);
+}
+
+public interface ITicketSyncChannel
+{
+    /// <summary>
+    /// Start takes a location and one order id of interest.
+    /// </summary>
+    void Start(string locationId, string interestedOrderId);
+    void Stop();
+    void Send(TicketSyncDelta delta);
+    /// <summary>
+    /// The channel keeps a reference to every attached handler until it is detached.
+    /// </summary>
+    event Action<TicketSyncDelta> Delta;
+}
+
+public enum KdsDraftMode { Off, Immediate, Next }
+
+public enum LayawayBlock { None, Offline, BillMissing }
+
+/// <summary>
+/// Member names repeat most of CompOutcome, but the numbering differs: Blocked is 5 here and 7
+/// there.
+/// </summary>
+public enum LifecycleOutcome { Done, Queued, Nothing, NoAccess, Offline, Blocked, Failed }
+
+public enum LineEditOutcome { Done, Queued, Nothing, Gone, Offline, NoAccess, Refused, Failed }
+
+public enum LineStaffApplyResult { Done, Nothing, PartlyPaid, Failed }
+
+public enum PosOrderTypeSelect { Refused, Noop, Applied }
+
+public enum PrecheckEntry { Pay, Split, SplitBill, Debt, Qr }
+
+public enum PrecheckEntryRefusal { LinePaid, Mixed }
+
+public enum SalePhase { Intent, Paid }
+
+/// <summary>
+/// Opened is zero, so an unset outcome reads as Opened.
+/// </summary>
+public enum VisitOpenOutcome { Opened, NotBillable, NoLocation, AlreadyPaid, DepositOnSite, Failed }

@@ -1,0 +1,13 @@
+namespace Garvora.Pos.Controller;
+
+/// <summary>
+/// Émission d'avoir refusée (SRS §7.1, T-161) : <see cref="Reason"/> porte la raison
+/// (formulaire invalide, TTL hors bornes).
+/// </summary>
+public sealed class StoreCreditIssueException : System.Exception
+{
+    /// <summary>
+    /// Get-only, so it can be assigned only inside this class's constructors.
+    /// </summary>
+    public string Reason { get; }
+}

@@ -1,0 +1,1 @@
+namespace Garvora.Pos.Design.Session;

@@ -1,0 +1,15 @@
+namespace Garvora.Pos.Scan;
+
+/// <summary>Why a scanned product cannot be sold, or why the attempt is suspect.</summary>
+public enum RefuseReason {
+    /// <summary>Marked unavailable, pinned off the menu, or rotated out.</summary>
+    Unavailable,
+    /// <summary>Alcohol outside the permitted hours.</summary>
+    AlcoholCurfew,
+    /// <summary>An alcohol SKU rule, Russia.</summary>
+    AlcoholSkuRu,
+    /// <summary>An ЕГАИС fixation rule, Russia.</summary>
+    EgaisFixationRu,
+    /// <summary>A regulated marked good (ЧЗ), Russia.</summary>
+    MarkingRu,
+}

@@ -1,0 +1,27 @@
+namespace Garvora.Pos.Service.Appointments;
+
+/// <summary>
+/// Flat (id, name, price) projection of one tenant service the POS
+/// can tick onto a consultation sheet.
+/// </summary>
+public sealed record VisitCatalogHit(
+    string Id,
+    string Name,
+    double? PriceMajor);
+
+/// <summary>
+/// One (service, optional price override, allowed location ids) tuple.
+/// </summary>
+public sealed record ProviderOffering(
+    string ServiceItemId,
+    long?  PriceMinor,
+    IReadOnlyList<string> LocationIds);
+
+/// <summary>
+/// Snapshot of the tenant's deposit ledger.
+/// </summary>
+public sealed record VisitDepositState(
+    long   AvailableMinor,
+    long   CapturedMinor,
+    string Currency,
+    string? Blocked);

@@ -1,0 +1,4 @@
+namespace Garvora.Orders.Logic;
+
+/// <summary> Order kind selector on the <b>New Bill</b> page. </summary>
+public enum OpenBillKind { DineIn, Takeout, Delivery, Online }

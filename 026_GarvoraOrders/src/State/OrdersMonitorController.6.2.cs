@@ -1,0 +1,264 @@
+using System.Text.Json;
+using Garvora.Auth;
+using Garvora.Core;
+using Garvora.Core.Localization;
+using Garvora.Core.Models;
+using Garvora.Orders.Actions;
+using Garvora.Orders.Confirm;
+using Garvora.Orders.Logic;
+using Garvora.Orders.Realtime;
+
+namespace Garvora.Orders.State;
+
+public sealed partial class OrdersMonitorController : IAsyncDisposable
+{
+    /// <summary>Follow-up to a realtime frame: re-reads the order list under the write-socket
+    /// mutex, announces the order, refreshes an open detail for it, then either retries the
+    /// frame later or schedules the trailing list read, and finally clears the highlight.</summary>
+    async Task FetchOrderDetailsAfterWs(
+        MessageEvent msg,
+        string? orderId,
+        bool retry,
+        WaiterCallRow? wsCall,
+        long? waiterCallTs,
+        IReadOnlyList<WaiterItemChange> wsItems,
+        long? arrivedAt,
+        CancellationToken ct)
+    {
+        var retryLater = false;
+        // The mutex is held across the list read and the detail refresh, so a second frame cannot
+        // interleave its list snapshot or detail merge with this one; it is released before any
+        // delay so a retry never waits on itself.
+        await _wsMutex.WaitAsync(ct);
+        try
+        {
+            // Captured before the list read, so an order that first appears in this fetch counts
+            // as new and gets the baseline alert treatment.
+            var knownIds = Orders.Orders.Select(o => o.OrderId).ToHashSet();
+            var (fresh, error) = await _wsListFetch.FetchForAsync(arrivedAt, ct);
+            if (error is null && fresh is not null)
+            {
+                var locs = Orders.Locations;
+                var row = fresh.FirstOrDefault(o => o.OrderId == orderId);
+                var listMiss = WsList.Miss(orderId, row is not null, retry);
+                retryLater = listMiss == WsListMiss.RetryLater;
+                if (listMiss == WsListMiss.None)
+                {
+                    // Orders hidden while awaiting acceptance still update the list but raise no
+                    // alert and no item transitions.
+                    var hide = row is not null && IsHiddenAwaitingAcceptance(row, locs);
+                    var announce = hide ? null : row;
+                    var baseline = !hide && orderId is not null && !knownIds.Contains(orderId);
+                    if (orderId is not null && wsCall is not null)
+                        SetWaiterCall(orderId, wsCall.Active && (announce?.WaiterCallActive ?? true), wsCall.Info);
+                    var wsDecision = WaiterCalls.ClassicWsAlerts(_deduper, announce, baseline, waiterCallTs);
+                    if (wsDecision.Vibrate) Alert?.Invoke();
+                    if (announce is not null)
+                        EmitOrderAlerts(announce, wsDecision, wsCall?.Info.Reason);
+                    if (!hide && orderId is not null && wsItems.Count > 0)
+                        EmitItemTransitions(orderId, wsItems, announce);
+                }
+                // The list is replaced even when the order was missing, so the fresh snapshot
+                // always wins and the pushed order is highlighted.
+                SetOrders(u => u with
+                {
+                    Orders = Present(fresh, locs),
+                    HighlightedOrders = orderId is null ? u.HighlightedOrders : Plus(u.HighlightedOrders, orderId),
+                    Loading = false, Error = null,
+                });
+                OnListSynced();
+            }
+
+            // Only a first pass refreshes the open detail; a retried frame skips it. The id match
+            // ignores case.
+            if (!retry && Detail.Order is { } open && open.OrderId is { } openId
+                && string.Equals(openId, orderId, StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    var patient = await _orders.FetchOrderDetailsAsync(OrderFolder(open.LocationId ?? ""), openId, ct);
+                    // A detail older than the one on screen is dropped, so a slow response cannot
+                    // roll back newer state.
+                    if (!CanonIsOlder(patient, Detail.Order))
+                    {
+                        var overrides = OrdersStateLogic.PrunedOverrides(patient, Detail.ItemOverrides, NowMs);
+                        string? pushed;
+                        // A pushed status still within its expiry outranks the fetched status
+                        // until the server catches up.
+                        lock (_lock) pushed = _statusOverrides.TryGetValue(openId, out var o) && o.Expires >= NowMs ? o.Status : null;
+                        var merged = OrdersStateLogic.WithItemOverrides(patient, overrides);
+                        if (pushed is not null)
+                            merged = merged with { Status = pushed };
+                        SetDetail(d => d with { Order = merged, ItemOverrides = overrides });
+                    }
+                }
+                catch (Exception e) when (e is not OperationCanceledException) { }
+            }
+        }
+        finally { _wsMutex.Release(); }
+
+        if (retryLater)
+        {
+            // The pending trailing read is cancelled because the retry will re-read the list
+            // itself after 3.5 seconds.
+            _trailing?.Cancel();
+            await _delay(3500, ct);
+            // The retry runs unawaited with retry set, so it cannot schedule another retry,
+            // refresh the detail or re-clear the highlight.
+            _ = HandleWs(msg, true);
+        }
+        else if (!retry && orderId is not null)
+        {
+            ScheduleTrailingListRead();
+        }
+
+        // Only the first pass owns the highlight and clears it after five seconds.
+        if (retry || orderId is null) return;
+        await _delay(5000, ct);
+        SetOrders(u => u with { HighlightedOrders = Minus(u.HighlightedOrders, orderId) });
+    }
+
+    /// <summary>Marks the order as awaiting pickup through the shared order-action flow.</summary>
+    public Task MarkAwaitingPickupAsync(OrderSummary o)
+    {
+        return Run();
+
+        Task Run() => RunOrderActionAsync(o, "awaiting_pickup", true,
+            async () => (await Actions.MarkAwaitingPickupAsync(OrderFolder(o.LocationId), o.OrderId),
+                Strings["FlashAwaitingPickup"]),
+            null, null);
+    }
+
+    /// <summary>Changes one item's workflow status optimistically, then writes it and either
+    /// confirms against the canonical order or reports the rejection.</summary>
+    public async Task ChangeItemStatusAsync(OrderSummary o, string lineId, string workflowStatus)
+    {
+        var open = Detail.Order;
+        // With no open detail, a blank list status counts as "new".
+        var current = open?.Status ?? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status);
+        var advancing = workflowStatus is not ("new" or "cancelled" or "rejected");
+        // The order itself moves to in progress only when it is still new or pending and the item
+        // moves forward; "new", "cancelled" and "rejected" never advance it.
+        var shouldTransitionOrder = (current is "new" or "pending" || string.IsNullOrWhiteSpace(current)) & advancing;
+        var locked = workflowStatus is not ("new" or "rejected" or "cancelled");
+        var completed = workflowStatus is "served" or "paid";
+        // The override expires after ItemOverrideTtlMs, so a lost confirmation cannot pin the item
+        // forever.
+        var ov = new ItemStatusOverride(workflowStatus, locked, completed, NowMs + ItemOverrideTtlMs);
+        // Taken before the override is applied, so revert and confirm compare against the real
+        // prior status.
+        var previousItem = open?.Items.FirstOrDefault(i => i.LineId == lineId);
+        SetDetail(d => d with
+        {
+            ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId)
+                .Append(KeyValuePair.Create<string, ItemOverride>(lineId, ov)).ToDictionary(),
+        });
+
+        var trusted = await EnsureWriterTrustAsync();
+        SignalResult res;
+        if (trusted)
+        {
+            res = await Actions.UpdateItemStatusAsync(
+                OrderFolder(o.LocationId), o.OrderId, lineId, workflowStatus, shouldTransitionOrder);
+        }
+        else
+        {
+            // Without writer trust the change is queued for retry once access is granted and is
+            // treated as a failed write, which drops the optimistic override.
+            NoteNoStaffAccess(o, () => _ = ChangeItemStatusAsync(o, lineId, workflowStatus));
+            res = new SignalResult(false, "failed", null, Strings["StaffAccessWarning"], null);
+        }
+
+        var label = Strings["FlashItemPrefix"] + ": " + workflowStatus;
+        if (res.Success & shouldTransitionOrder)
+            OverrideStatus(o.OrderId, "in_progress");
+        if (res.Success)
+        {
+            SetDetail(d => d with { Flash = label });
+            if (workflowStatus == "served" && previousItem is not null)
+                NoteServed(o.OrderId, [previousItem]);
+            var target = new ConfirmTarget.ItemStatus(o.OrderId, lineId, previousItem?.WorkflowStatus, workflowStatus);
+            // On confirmation the override is dropped; if the canonical order is returned it
+            // replaces the detail in the same update.
+            ConfirmByCanon(o, target,
+                () => SetDetail(d => d with { ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary() }),
+                canon => SetDetail(d => d with
+                {
+                    Order = canon,
+                    ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary(),
+                }),
+                previousItem?.ItemName, null);
+        }
+        else
+        {
+            var detail = string.Join(" · ",
+                new[] { previousItem?.ItemName, HandleResult(res, label) }.Where(x => !string.IsNullOrEmpty(x)));
+            var rejected = ActionConfirm.RejectedActionNotice(
+                Options.PersistRejectedActions, trusted, res,
+                new ConfirmTarget.ItemStatus(o.OrderId, lineId, previousItem?.WorkflowStatus, workflowStatus).Key,
+                o, detail, () => _ = ChangeItemStatusAsync(o, lineId, workflowStatus));
+            if (rejected is not null) AddNotice(rejected);
+            SetDetail(d => d with
+            {
+                ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary(),
+                Notice = rejected,
+            });
+        }
+    }
+
+    /// <summary>Changes the workflow status of several items at once; a single item goes
+    /// through <see cref="ChangeItemStatusAsync"/>, a failed write reverts the items.</summary>
+    public async Task ChangeItemsStatusAsync(OrderSummary o, IReadOnlyList<string> lineIds, string workflowStatus)
+    {
+        // Duplicates are removed first so the count in the flash and the single-item shortcut use
+        // distinct lines.
+        var ids = lineIds.Distinct().ToList();
+        if (ids.Count == 0) return;
+        if (ids.Count == 1)
+        {
+            await ChangeItemStatusAsync(o, ids[0], workflowStatus);
+            return;
+        }
+
+        var open = Detail.Order;
+        var locked = workflowStatus is not ("new" or "rejected" or "cancelled");
+        var completed = workflowStatus is "served" or "paid";
+        var expires = NowMs + ItemOverrideTtlMs;
+        var set = ids.ToHashSet();
+        // Duplicate line ids in the order keep their first item, since ToDictionary would throw on
+        // repeated keys.
+        var previous = open?.Items
+            .Where(i => set.Contains(i.LineId))
+            .GroupBy(i => i.LineId)
+            .ToDictionary(g => g.Key, g => g.First())
+            ?? new Dictionary<string, OrderItem>();
+        SetDetail(d => d with
+        {
+            ItemOverrides = d.ItemOverrides.Where(p => !set.Contains(p.Key))
+                .Concat(ids.Select(id => KeyValuePair.Create<string, ItemOverride>(
+                    id, new ItemStatusOverride(workflowStatus, locked, completed, expires))))
+                .ToDictionary(),
+        });
+
+        if (!await EnsureWriterTrustAsync())
+        {
+            NoteNoStaffAccess(o, () => _ = ChangeItemsStatusAsync(o, ids, workflowStatus));
+            RevertItems(ids, previous, Strings["StaffAccessWarning"]);
+            return;
+        }
+
+        var res = await Actions.UpdateItemsStatusAsync(
+            OrderFolder(o.LocationId), o.OrderId, ids, workflowStatus, false);
+        var flash = HandleResult(res, $"{Strings["FlashItemPrefix"]}: {workflowStatus} × {ids.Count}");
+        if (res.Success)
+        {
+            SetDetail(d => d with { Flash = flash });
+            if (workflowStatus == "served")
+                NoteServed(o.OrderId, [.. previous.Values]);
+        }
+        else
+        {
+            RevertItems(ids, previous, flash);
+        }
+    }
+}
