@@ -70,7 +70,7 @@ public sealed class InputRequestFormView : StackPanel
     private void Cancel()
     {
         // While the host decides, both Escape and the cancel button do nothing.
-        if (_flow.Phase == InputFormPhase.Deciding) return;
+        if (_flow.Phase == InputFormPhase.Sending) return;
         _flow.Cancel();
         _onCancel();
     }
@@ -159,7 +159,7 @@ public sealed class InputRequestFormView : StackPanel
         // Before the first layout ActualWidth is 0, so NaN is passed instead of treating 0 as a
         // real width.
         var stacked = ControlContracts.LayoutFor(ActualWidth > 0 ? ActualWidth : double.NaN)
-                      == ActionLayout.OneColumn;
+                      == ActionLayout.Stacked;
         g.RowDefinitions.Clear();
         g.ColumnDefinitions.Clear();
         var index = 0;

@@ -15,5 +15,5 @@ public sealed record InputField(string Name, string LabelRef, InputControl Contr
     bool Sensitive, IReadOnlyList<string> EnumValues, string? Currency, int? Scale, string? Value)
 {
     /// <summary>True for controls not in the basic set.</summary>
-    public bool Complex => Control is not (InputControl.Text or InputControl.Number or InputControl.Checkbox);
+    public bool Complex => Control is not (InputControl.Text or InputControl.Number or InputControl.Enum);
 }

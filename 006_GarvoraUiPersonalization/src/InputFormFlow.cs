@@ -8,7 +8,15 @@ public sealed class InputFormFlow
 {
     private readonly Func<DateTimeOffset> _now = () => DateTimeOffset.UtcNow;
 
-    public Dictionary<string, string> Draft { get; } = new();
+    /// <summary>Starts editing a served form: the draft is its safe prefill and its issues show at once.</summary>
+    public InputFormFlow(InputForm form)
+    {
+        Form = form;
+        Draft = InputForms.InitialDraft(form);
+        Issues = form.Issues;
+    }
+
+    public Dictionary<string, string> Draft { get; }
 
     public InputForm? Form { get; private set; }
     public InputFormPhase Phase { get; private set; } = InputFormPhase.Editing;

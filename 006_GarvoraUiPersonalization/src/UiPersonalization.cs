@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using Garvora.MapRules;
 
 namespace Garvora.UiPersonalization
 {
@@ -106,7 +105,7 @@ namespace Garvora.UiPersonalization
                 new(UipIds.Problem, "status",
                     $"{s.ProblemTitle[p.Code]}. {s.ProblemReason[p.Code]}", LiveRegion: true),
             };
-            if (p.Fix != UiResolution.None && s.Fix.TryGetValue(p.Fix, out var label))
+            if (p.Fix != ProblemFix.None && s.Fix.TryGetValue(p.Fix, out var label))
             {
                 tree.Add(new(UipIds.ProblemFix, "button", label,
                     MinHeight: ControlContracts.MinTarget, Focusable: true));
@@ -165,7 +164,7 @@ namespace Garvora.UiPersonalization
             {
                 tree.Add(new(UipIds.Stale, "status", s.Expired, LiveRegion: true));
             }
-            else if (form.Issues.Any(i => i.Field is not null) && flow.Phase == InputFormPhase.Idle)
+            else if (form.Issues.Any(i => i.Field is not null) && flow.Phase == InputFormPhase.Editing)
             {
                 tree.Add(new(UipIds.ServerIssues, "status", s.IssueText("invalid"),
                     LiveRegion: true));
@@ -176,9 +175,9 @@ namespace Garvora.UiPersonalization
             {
                 tree.Add(new(UipIds.Network, "status", s.NetworkFailed, LiveRegion: true));
             }
-            // The pattern binds as !expired && (Idle or NetworkFailed), so fields stay editable
+            // The pattern binds as !expired && (Editing or NetworkFailed), so fields stay editable
             // after a network failure but lock in every other phase and once expired.
-            var enabled = !expired && flow.Phase is InputFormPhase.Idle or InputFormPhase.NetworkFailed;
+            var enabled = !expired && flow.Phase is InputFormPhase.Editing or InputFormPhase.NetworkFailed;
             foreach (var field in form.Fields)
             {
                 var label = fieldLabel(field);

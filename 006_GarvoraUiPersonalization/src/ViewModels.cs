@@ -14,14 +14,3 @@ public enum InputControl
     /// </summary>
     Unsupported,
 }
-
-/// <summary>The phase an input form is in.</summary>
-public enum InputFormPhase
-{
-    Editing,
-    Sending,
-    AwaitingPreview,
-    NetworkFailed,
-    Cancelled,
-    Expired,
-}

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Garvora.MapRules;
 
 namespace Garvora.UiPersonalization
 {

@@ -67,6 +67,7 @@ public static class UiStrings
     public static string JournalWriteFailed => Table.Get(Keys.JournalWriteFailed);
     public static string StaffNoLocations => Table.Get(Keys.StaffNoLocations);
     public static string StaffLocationsFailed => Table.Get(Keys.StaffLocationsFailed);
+    public static string TouchKeyboard => Table.Get(Keys.TouchKeyboard);
 
     /// <summary>
     /// Hand-kept list that must name every constant in Keys. A new string needs its constant, its
@@ -84,7 +85,7 @@ public static class UiStrings
         Keys.SomethingWentWrong, Keys.Offline, Keys.NoConnection,
         Keys.OfflineDataAsOf, Keys.OfflineNoCopy, Keys.WaitingForConnection,
         Keys.NotSent, Keys.JournalWriteFailed, Keys.StaffNoLocations,
-        Keys.StaffLocationsFailed,
+        Keys.StaffLocationsFailed, Keys.TouchKeyboard,
     };
 
     /// <summary>Key names, one constant per string.</summary>
@@ -134,6 +135,7 @@ public static class UiStrings
         public const string JournalWriteFailed = "JournalWriteFailed";
         public const string StaffNoLocations = "StaffNoLocations";
         public const string StaffLocationsFailed = "StaffLocationsFailed";
+        public const string TouchKeyboard = "TouchKeyboard";
     }
 
     /// <summary>

@@ -260,6 +260,7 @@ public static class GarvoraTheme
         Set(app, Keys.ListItemMinHeight, m.ListItemMinHeight);
         Set(app, Keys.NavItemMinHeight, m.NavItemMinHeight);
         Set(app, Keys.Spacing, m.Spacing);
+        Set(app, Keys.TouchTarget, DensityMetrics.TouchTargetMin);
 
         // Fluent-ресурсы кегля контента тоже следуют плотности, чтобы контролы
         // без явного FontSize читали её.
@@ -311,6 +312,17 @@ public static class GarvoraTheme
         iconBtn.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
         iconBtn.Setters.Add(new Setter(Control.BorderBrushProperty, Brushes.Transparent));
         Set(app, Keys.IconButton, iconBtn);
+    }
+
+    /// <summary>
+    /// Keeps an element at least as tall as the size under <paramref name="key"/> (and as wide when
+    /// <paramref name="square"/>), following the resource when density changes.
+    /// </summary>
+    public static void TouchTarget(FrameworkElement element, string key, bool square)
+    {
+        element.SetResourceReference(FrameworkElement.MinHeightProperty, key);
+        if (square)
+            element.SetResourceReference(FrameworkElement.MinWidthProperty, key);
     }
 
     /// <summary>Стиль на основе базового с минимальной высотой и кеглем плотности; кнопкам ещё и отступы.</summary>
@@ -374,6 +386,7 @@ public static class GarvoraTheme
         public const string ListItemMinHeight = "Garvora.Density.ListItemMinHeight";
         public const string NavItemMinHeight = "Garvora.Density.NavItemMinHeight";
         public const string Spacing = "Garvora.Density.Spacing";
+        public const string TouchTarget = "Garvora.Density.TouchTarget";
         public const string PrimaryButton = "Garvora.Style.PrimaryButton";
         public const string DangerButton = "Garvora.Style.DangerButton";
         public const string IconButton = "Garvora.Style.IconButton";

@@ -88,9 +88,9 @@ public sealed class LocationCanonClient
             var status = (int)response.StatusCode;
             if (status >= 200 && status < 300) return new LocationCanonResult(LocationCanonOutcome.Applied, status, null, opId, obj);
             var code = obj?["error"] is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : null;
-            // Only 403 is reported as Rejected. Other non-success statuses are Failed, and the
+            // Only 403 is reported as Forbidden. Other non-success statuses are Failed, and the
             // server's "error" string is kept when present.
-            return new LocationCanonResult(status == 403 ? LocationCanonOutcome.Rejected : LocationCanonOutcome.Failed, status, code, opId);
+            return new LocationCanonResult(status == 403 ? LocationCanonOutcome.Forbidden : LocationCanonOutcome.Failed, status, code, opId);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {

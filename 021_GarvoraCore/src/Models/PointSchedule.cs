@@ -130,7 +130,7 @@ public static class PointSchedule
                 // evening part, from start to midnight, is checked here, the after-midnight tail
                 // is matched against the previous day below.
                 if (p.Overnight || end <= start) { if (now.Minutes >= start) return true; continue; }
-                if (now.Minutes is >= start and < end) return true;
+                if (now.Minutes >= start && now.Minutes < end) return true;
             }
         }
         // A window past midnight runs early into tomorrow: yesterday's overnight span reaches this slot, so a Friday 23:30 to 02:00 schedule stays bookable into Saturday 01:00.

@@ -2,19 +2,6 @@ using System.Collections.Generic;
 
 namespace Garvora.Core.Resources;
 
-/// <summary>RAM ceiling tier + its ratio-derived offer values (evredor Automation Protocol
-/// Section 30.18). MB values are binary (1024*1024) ceilings.</summary>
-public sealed record RamTier(
-    string Tier,
-    long MaxRamBytesInclusive,
-    long AvailableCeilingBytes,
-    long ProcessBudgetCeilingBytes,
-    int ParallelCeiling,
-    long PixelsCeiling);
-
-/// <summary>CPU-core tier + offered parallel count (evredor Automation Protocol Section 22).</summary>
-public sealed record CpuTier(int MaxCoresInclusive, int Tier, int ParallelOffer);
-
 /// <summary>Free-disk tier → cache target (evredor Automation Protocol Section 30.20).
 /// Tiers are upper-bound inclusive checks, first match wins (as RAM/CPU).</summary>
 public sealed record DiskTier(long MaxFreeBytesInclusive, long TargetBytes);

@@ -13,6 +13,10 @@ public sealed partial class S3WriteError : Exception
     public string? Code { get; }
     public string? S3Message { get; }
 
+    public S3WriteError(int status, string? code, string? s3Message)
+        : base($"S3 {status} {code}: {s3Message}")
+    { Status = status; Code = code; S3Message = s3Message; }
+
     /// <summary>
     /// The body is decoded as UTF-8 and scanned without an XML parser; a non-XML body gives null
     /// Code and Message.

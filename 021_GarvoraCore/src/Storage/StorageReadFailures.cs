@@ -25,7 +25,7 @@ public static class StorageReadFailures
                 return StorageReadFailure.NotFound;
             case GarvoraCoreException { Kind: CoreErrorKind.NotAuthenticated or CoreErrorKind.InvalidToken }:
                 return StorageReadFailure.Denied;
-            case GarvoraCoreException { Kind: CoreErrorKind.HttpStatus } http:
+            case GarvoraCoreException { Kind: CoreErrorKind.Http } http:
                 // 404 maps to NotFound, 401 or 403 to Denied, and any other status, such as 500,
                 // to Failed.
                 return http.StatusCode == 404 ? StorageReadFailure.NotFound

@@ -78,7 +78,7 @@ public static class UserFailures
             {
                 CoreErrorKind.NotAuthenticated or CoreErrorKind.InvalidToken => UserFailure.Session,
                 CoreErrorKind.NotFound => UserFailure.NotFound,
-                CoreErrorKind.HttpStatus => FromStatus(c.StatusCode, c.Api?.Code ?? c.Api?.Error),
+                CoreErrorKind.Http => FromStatus(c.StatusCode, c.Api?.Code ?? c.Api?.Error),
                 _ => UserFailure.Unknown,
             },
 

@@ -43,6 +43,10 @@ public sealed class DiagHttpException : Exception
     public string Code { get; }
     public int Status { get; }
     public int? RetryAfterSec { get; }
+
+    public DiagHttpException(string code, int status, int? retryAfterSec = null)
+        : base($"diag {status} {code}")
+    { Code = code; Status = status; RetryAfterSec = retryAfterSec; }
 }
 
 public sealed record DiagAuth(string ApiBase, string? Token, string? Origin = null);

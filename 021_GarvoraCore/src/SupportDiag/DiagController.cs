@@ -140,7 +140,7 @@ public sealed class DiagController : IDisposable
                     // Never stomp a prompt mid-send.
                     if (cur.Sending || candidates.Any(r => r.Id == cur.Request.Id)) return;
                     DiagJournal.Info("sys", "diag request closed elsewhere",
-                        new() { ["id"] = cur.Request.Id }); // handled elsewhere
+                        new Dictionary<string, object?> { ["id"] = cur.Request.Id }); // handled elsewhere
                     _current = null;
                 }
                 // Compares the raw text ordinally, so oldest-first holds only if the timestamps
@@ -149,7 +149,7 @@ public sealed class DiagController : IDisposable
                 if (oldest is not null)
                 {
                     DiagJournal.Info("sys", "diag request",
-                        new() { ["id"] = oldest.Id, ["parts"] = string.Join(",", oldest.Parts) });
+                        new Dictionary<string, object?> { ["id"] = oldest.Id, ["parts"] = string.Join(",", oldest.Parts) });
                     _current = new(oldest, false);
                 }
                 changed = true;
@@ -216,7 +216,7 @@ public sealed class DiagController : IDisposable
         { if (_current is not { Sending: false } c) return; cur = c; _handled.Add(c.Request.Id); _current = null; }
         Raise();
         var r = await Run(ct => new DiagSendFlow(_host.Api, _host.Kind).DeclineAsync(cur.Request.Id, ct)).ConfigureAwait(false);
-        DiagJournal.Info("sys", "diag declined", new() { ["id"] = cur.Request.Id, ["result"] = r.GetType().Name });
+        DiagJournal.Info("sys", "diag declined", new Dictionary<string, object?> { ["id"] = cur.Request.Id, ["result"] = r.GetType().Name });
     }
 
     /// <summary>Self-initiated send with an optional note, one at a time.

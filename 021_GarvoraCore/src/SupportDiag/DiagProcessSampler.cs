@@ -113,7 +113,7 @@ public abstract record DiagSendOutcome
     /// </summary>
     private DiagSendOutcome() { }
 
-    public sealed record Done(IReadOnlyDictionary<string, string> Parts, bool Completed, string? Ref = null)
+    public sealed record Done(IReadOnlyDictionary<string, string> Parts, bool Completed, string? Ref = null, int PosHttpStatus = 0)
         : DiagSendOutcome
     {
         /// <summary>
@@ -126,6 +126,6 @@ public abstract record DiagSendOutcome
 
     public sealed record AnsweredElsewhere : DiagSendOutcome;
     public sealed record Gone : DiagSendOutcome;
-    public sealed record Failed(string Code) : DiagSendOutcome;
+    public sealed record Failed(string Code, int Status = 0, int? RetryAfterSec = null) : DiagSendOutcome;
     public sealed record Declined : DiagSendOutcome;
 }

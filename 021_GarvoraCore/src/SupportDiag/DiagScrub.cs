@@ -9,12 +9,12 @@ namespace Garvora.Core.SupportDiag;
 public static class DiagScrub
 {
     private static readonly Regex SecretKey = new(@"(token|secret|password|passwd|authorization|cookie|apikey|api_key|pin|cvv|otp|session)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex Jwt = new(@"eyJ[A-Za-z0-9_-]{5,}\.[A-Za-z0-9_-]{5,}\.[A-Za-z0-9_-]{5,}", RegexOptions.CultureInvariant);
-    private static readonly Regex Bearer = new(@"(?<![A-Za-z0-9_])(Bearer|Basic)\s+[A-Za-z0-9._~+/=-]{8,}", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex Email = new(@"([A-Za-z0-9._%+-])[A-Za-z0-9._%+-]*@([A-Za-z0-9.-]+\.[A-Za-z]{2,})", RegexOptions.CultureInvariant);
+    internal static readonly Regex Jwt = new(@"eyJ[A-Za-z0-9_-]{5,}\.[A-Za-z0-9_-]{5,}\.[A-Za-z0-9_-]{5,}", RegexOptions.CultureInvariant);
+    internal static readonly Regex Bearer = new(@"(?<![A-Za-z0-9_])(Bearer|Basic)\s+[A-Za-z0-9._~+/=-]{8,}", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    internal static readonly Regex Email = new(@"([A-Za-z0-9._%+-])[A-Za-z0-9._%+-]*@([A-Za-z0-9.-]+\.[A-Za-z]{2,})", RegexOptions.CultureInvariant);
     private static readonly Regex Pan = new(@"(?<![A-Za-z0-9_])(?:[0-9][ -]?){12,18}[0-9](?![A-Za-z0-9_])", RegexOptions.CultureInvariant);
     private static readonly Regex Phone = new(@"(?:\+?[0-9][0-9 ()-]{7,}[0-9])", RegexOptions.CultureInvariant);
-    private static readonly Regex UrlQuery = new(@"(https?://[^\s?#""']+)\?[^\s#""']*", RegexOptions.CultureInvariant);
+    internal static readonly Regex UrlQuery = new(@"(https?://[^\s?#""']+)\?[^\s#""']*", RegexOptions.CultureInvariant);
 
     private static string Digits(string s) => new(s.Where(c => c >= '0' && c <= '9').ToArray());
 

@@ -84,7 +84,7 @@ namespace Garvora.Core.SupportDiag
                     return new DiagSelfReport
                     {
                         Status = posSent
-                            ? (partial ? DiagSelfStatus.Partial : DiagSelfStatus.Completed)
+                            ? (partial ? DiagSelfStatus.Partial : DiagSelfStatus.Sent)
                             : DiagSelfStatus.Failed,
                         Ref = string.IsNullOrEmpty(done.Ref) ? null : done.Ref,
                         PosStatus = done.Parts.TryGetValue("pos", out var pos) ? pos : null,

@@ -22,7 +22,7 @@ public sealed class DiagSendFlow
         DiagAnswerReply reply;
         try
         {
-            reply = await _api.AnswerAsync(req.Id, accepted: true, device, ct).ConfigureAwait(false);
+            reply = await _api.AnswerAsync(req.Id, accept: true, device, ct).ConfigureAwait(false);
         }
         catch (DiagHttpException ex)
         {
@@ -57,7 +57,7 @@ public sealed class DiagSendFlow
         {
             // Code and status go only to the journal. The caller gets just the cleaned Reason.
             DiagJournal.Warn("sys", "diag self refused", new Dictionary<string, object?> { ["code"] = ex.Code, ["status"] = ex.Status });
-            return new DiagSendOutcome.Failed(Reason(ex.Code));
+            return new DiagSendOutcome.Failed(Reason(ex.Code), ex.Status, ex.RetryAfterSec);
         }
         var ticket = reply.UploadTicket;
         if (ticket is null) return new DiagSendOutcome.Failed("no_ticket");
@@ -77,6 +77,7 @@ public sealed class DiagSendFlow
         CancellationToken ct)
     {
         var parts = new Dictionary<string, string>(StringComparer.Ordinal);
+        var posHttpStatus = 0;
         try
         {
             // buildPart runs inside the try, so a throwing builder is recorded as "failed:build"
@@ -85,7 +86,7 @@ public sealed class DiagSendFlow
             DiagJournal.Info("sys", "diag part sent", new Dictionary<string, object?> { ["part"] = "pos" });
             parts["pos"] = "sent";
         }
-        catch (DiagHttpException ex) { parts["pos"] = "failed:" + Reason(ex.Code); }
+        catch (DiagHttpException ex) { parts["pos"] = "failed:" + Reason(ex.Code); posHttpStatus = ex.Status; }
         catch (Exception ex) when (ex is not OperationCanceledException) { parts["pos"] = "failed:build"; }
         // A bridge status is always recorded when one was wanted, so complete reports why it is
         // missing.
@@ -125,7 +126,7 @@ public sealed class DiagSendFlow
         var fields = new Dictionary<string, object?>(StringComparer.Ordinal) { ["completed"] = completed };
         foreach (var (k, v) in parts) fields[k] = v;
         DiagJournal.Info("sys", "diag sent", fields);
-        return new DiagSendOutcome.Done(parts, completed, reference);
+        return new DiagSendOutcome.Done(parts, completed, reference, posHttpStatus);
     }
 
     public async Task<DiagSendOutcome> DeclineAsync(string id, CancellationToken ct = default)
@@ -133,7 +134,7 @@ public sealed class DiagSendFlow
         try
         {
             // A decline carries only the device kind, with null in the second slot.
-            await _api.AnswerAsync(id, accepted: false, new DiagDevice(_kind, null), ct).ConfigureAwait(false);
+            await _api.AnswerAsync(id, accept: false, new DiagDevice(_kind, null), ct).ConfigureAwait(false);
             return new DiagSendOutcome.Declined();
         }
         catch (DiagHttpException ex) { return AnswerFailure(ex); }

@@ -19,7 +19,7 @@ public interface IDiagProcessSource
     /// Accumulated pause since the last call; resets on read. Null where the event source does
     /// not exist (mobile generational builds) or did not start — absence means not measured.
     TimeSpan? GcPause();
-    /// Standard plus observed peak managed-memory counters (MB each). Retains no managed-memory
-    /// payload beyond these integers. Null on platforms where no signal is obtainable.
-    (long? currentMb, long? availableMb, int? peakMb) Memory();
+    /// Working set, private (anonymous) bytes and OS thread count. Null on platforms where no
+    /// signal is obtainable.
+    (long? Ws, long? Rss, int? Threads) Memory();
 }

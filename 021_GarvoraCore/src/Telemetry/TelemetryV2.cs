@@ -85,6 +85,9 @@ public static class TelemetryV2
 
     // ===== size + scrubbing ==================================================
 
+    /// <summary>The body encoding of every telemetry request: UTF-8 without a byte-order mark.</summary>
+    public static readonly System.Text.Encoding Utf8 = new System.Text.UTF8Encoding(false);
+
     /// <summary>UTF-8 byte length of s. Counts the bytes the transport sends,
     /// not .length or rune count.</summary>
     public static int Utf8Bytes(string s)

@@ -261,9 +261,9 @@ public sealed class UpdateController
 					break;
 
 				case UpdateInstallOutcome.Manual:
-					// The command text travels in Error. Reconcile leaves Manual and Failed
+					// The command text travels in Command. Reconcile leaves Manual and Failed
 					// untouched until Later or Dismiss.
-					Set(new(UpdateStage.Manual, found.Version, found.SizeBytes, Error: result.Command));
+					Set(new(UpdateStage.Manual, found.Version, found.SizeBytes, Command: result.Command));
 					break;
 
 				case UpdateInstallOutcome.Cancelled:
@@ -331,7 +331,7 @@ public sealed class UpdateController
 		}
 
 		// An answer that is not newer than the current version falls through and clears _found.
-		if (check.Outcome == UpdateCheckOutcome.Available && check.Found is { } found &&
+		if (check.Outcome == UpdateCheckOutcome.Newer && check.Found is { } found &&
 			AppVersion.IsNewer(found.Version, CurrentVersion))
 		{
 			var fresh = false;
@@ -361,10 +361,10 @@ public sealed class UpdateController
 		}
 
 		// The channel reported no newer version, so the pending one is forgotten. A manual check
-		// shows Latest.
+		// shows UpToDate.
 		lock (_lock) _found = null;
 		if (manual) _log.Info(LogCategory, $"check: последняя версия {CurrentVersion} channel={_channel.Tag}");
-		SetRow(new(manual ? UpdateRowStage.Latest : UpdateRowStage.Idle, CurrentVersion));
+		SetRow(new(manual ? UpdateRowStage.UpToDate : UpdateRowStage.Idle, CurrentVersion));
 	}
 
 	private sealed class Reporter(UpdateController owner, UpdateFound found) : IProgress<double>

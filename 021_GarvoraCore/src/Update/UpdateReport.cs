@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Garvora.Core.Abstractions;
 using Garvora.Core.Config;
 
 namespace Garvora.Core.Update;

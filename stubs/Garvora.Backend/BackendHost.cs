@@ -1,0 +1,29 @@
+// Stand-in for the product's own HTTP backend, which can't be had here: a minimal API on 127.0.0.1
+// that keeps its own state in memory. Each part adds the endpoints its jobs call, in a file of its own.
+namespace Garvora.Backend;
+
+public static class BackendHost
+{
+    /// <summary>Builds the stand-in; <paramref name="url"/> with port 0 takes a free loopback port.</summary>
+    public static WebApplication Build(string url = "http://127.0.0.1:0")
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(url);
+        var app = builder.Build();
+        app.UseWebSockets();
+        app.MapChatEndpoints();
+        app.MapMailEndpoints();
+        return app;
+    }
+
+    /// <summary>Starts the stand-in and returns it with the base URL it listens on.</summary>
+    public static async Task<(WebApplication App, Uri BaseUrl)> StartAsync()
+    {
+        var app = Build();
+        await app.StartAsync();
+        return (app, new Uri(app.Urls.First().TrimEnd('/') + "/"));
+    }
+
+    public static Task Main(string[] args) =>
+        Build(args.FirstOrDefault() ?? "http://127.0.0.1:5080").RunAsync();
+}
