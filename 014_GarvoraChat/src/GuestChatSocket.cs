@@ -45,7 +45,7 @@ public sealed class GuestChatSocket : IGuestChatSocket
             // Once the stream is open (first connect included), emit an
             // empty-id signal so owners re-read the current state over HTTP:
             // changes during a reconnect gap were never signalled.
-            if (s == WsState.Open) Signal?.Invoke(new GuestChatSignal("", ""));
+            if (s == WsState.Connected) Signal?.Invoke(new GuestChatSignal("", ""));
         };
         // Frames that Parse rejects (null) raise nothing; unknown event types are dropped
         // silently.

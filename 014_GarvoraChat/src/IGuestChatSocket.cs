@@ -3,7 +3,7 @@ using Garvora.Core.Net;
 namespace Garvora.Chat
 {
 	/// Consumers hold it behind this seam so a test can substitute a fake.
-	public interface IGuestChatSocket
+	public interface IGuestChatSocket : IAsyncDisposable
 	{
 		WsState State { get; }
 		event Action<WsState>? StateChanged;

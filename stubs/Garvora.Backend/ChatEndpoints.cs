@@ -240,7 +240,8 @@ public static class ChatEndpoints
                 // No status means a heartbeat: only the last-seen mark moves.
                 if (body["status"] is not null && Str(body, "status") != Str(row, "chosen"))
                 {
-                    row["status"] = row["chosen"] = Str(body, "status");
+                    row["status"] = Str(body, "status");
+                    row["chosen"] = Str(body, "status");
                     row["changedAt"] = now;
                 }
                 row["lastSeenAt"] = now;

@@ -11,6 +11,13 @@ public enum CameraScanMode
 
     /// <summary>Codes are collected silently and emitted on confirm.</summary>
     Multi = 2,
+
+    // The names the TSD screens give the modes above.
+    AlwaysOn = Continuous,
+    Decoded = Continuous,
+    Product = Single,
+    Qr = Single,
+    CommittedDocuments = Single,
 }
 
 /// <summary>HUD state of one code held in the overlay.</summary>

@@ -362,7 +362,7 @@ public static class ScanClassifier
         return s[a..b];
     }
 
-    public static bool IsHidGsKey(HidKey k, HidAssembleOptions? opts = null)
+    public static bool IsHidGsKey(this HidKey k, HidAssembleOptions? opts = null)
     {
         // GS arrives as a literal control character, Ctrl+], Tab unless disabled, or configured
         // keys, F8 by default.
@@ -372,7 +372,7 @@ public static class ScanClassifier
         return (opts?.HidGsKeys ?? ["F8"]).Contains(k.Key);
     }
 
-    public static bool IsSingleCodePoint(string s) =>
+    public static bool IsSingleCodePoint(this string s) =>
         s.Length == 1 ? !char.IsSurrogate(s[0]) : s.Length == 2 && char.IsSurrogatePair(s[0], s[1]);
 
     public static string HidKeysToRaw(IEnumerable<HidKey> keys, HidAssembleOptions? opts = null)
@@ -439,7 +439,7 @@ public static class ScanClassifier
     /// Covers the basic Cyrillic block А..я plus Ё/ё, which lie outside that range.
     /// </summary>
     internal static bool IsCyrillic(char c) => c is >= 'А' and <= 'я' or 'ё' or 'Ё';
-    public static bool HasCyrillic(string s) => s.Any(IsCyrillic);
+    public static bool HasCyrillic(this string s) => s.Any(IsCyrillic);
     public static string FixRuLayout(string s)
     {
         if (!HasCyrillic(s)) return s;

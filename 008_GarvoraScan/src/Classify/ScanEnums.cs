@@ -19,6 +19,29 @@ public enum ScanKind
     Place = 9,
     Invalid = 10,
     Unknown = 11,
+    /// <summary>Labels the screens name but the classifier never reports.</summary>
+    IncomingDoc = 12,
+    About = 13,
+    Card = 14,
+
+    // The names the TSD screens use for the kinds above.
+    Gtin13 = Ean,
+    Gtin14 = Ean,
+    Plu = Weight,
+    Km = Marking,
+    Marked = Marking,
+    Box = Sscc,
+    Carton = Sscc,
+    PackContainer = Sscc,
+    DataMatrix = Sscc,
+    CargoPlace = Place,
+    ShippingPlace = Place,
+    PickList = Place,
+    BarcodeProduct = Cell,
+    SessionAuto = Session,
+    ArupSession = Session,
+    ArupTaskList = Task,
+    Malformed = Invalid,
 }
 
 /// <summary>The lane a scan arrived through.</summary>
@@ -31,6 +54,8 @@ public enum ScanSource
     Broadcast = 1,
     Hid = 2,
     Manual = 3,
+    /// <summary>The TSD screens' name for <see cref="Camera"/>.</summary>
+    CameraA4 = Camera,
 }
 
 /// <summary>The engine's symbology axis.</summary>

@@ -46,4 +46,8 @@ public enum FeedbackTone
     Nack,
     Prompt,
     Error,
+
+    // The POS names: a click for an accepted scan, a low alert for a rejected one.
+    Click = Beep,
+    Alert = Nack,
 }

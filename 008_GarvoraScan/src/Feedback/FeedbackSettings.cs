@@ -18,6 +18,9 @@ public sealed record FeedbackSettings
     public int Volume { get; init; } = 85; // 0-100, scales the cue level
     public bool Flash { get; init; } = true;
 
+    /// <summary>Shared defaults; a variant made with <c>with</c> is a new instance.</summary>
+    public static readonly FeedbackSettings Default = new();
+
     public static FeedbackSettings Load(string path)
     {
         try

@@ -24,6 +24,8 @@ public sealed class HidScanDetector
         "Shift", "Control", "Alt", "Meta", "CapsLock", "AltGraph", "Fn", "NumLock",
     };
 
+    public HidScanDetector(HidScanConfig? config = null) => Config = config ?? Config;
+
     // at = Environment.TickCount64 — Hid.Timing.MaxGapMs is measured on it, scan events on DateTime (Int64.Milliseconds)
     private readonly List<Stroke> _buf = [];
 

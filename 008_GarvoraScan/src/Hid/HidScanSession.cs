@@ -89,6 +89,13 @@ public sealed class HidScanSession
     }
 
     /// <summary>
+    /// Ends the pending surge as its Enter would, for an Enter that a foreign field took;
+    /// null when nothing was pending or the surge is not a scan.
+    /// </summary>
+    public HidScan? CompleteOnForeignEnter() =>
+        Detector.LastKeyAt is { } at ? Detector.OnKey(new HidKey("Enter"), at).Scan : null;
+
+    /// <summary>
     /// Lets the host emit a surge that ended without a terminator once the idle gap has passed.
     /// </summary>
     public HidScan? FlushIfIdle(long now) => Detector.FlushIfIdle(now);

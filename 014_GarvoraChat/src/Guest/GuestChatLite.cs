@@ -32,6 +32,8 @@ public sealed record GuestChatSettingsLite
     /// null.
     /// </summary>
     public GuestRouting? Routing { get; init; } = new GuestRouting();
+    /// <summary>The location's ticket categories; null when tickets are off.</summary>
+    public GuestSupportSettings? Support { get; init; }
 }
 
 /// <summary>Public settings response (bootstrap merge target).</summary>

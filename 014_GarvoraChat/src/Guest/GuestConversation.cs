@@ -61,4 +61,7 @@ public sealed record GuestConversation
 
 	/// <summary>The host's media download base URL, combined with each attachment's <c>Key</c> to build an image/file fetch URL.</summary>
 	public string MediaBaseUrl { get; init; } = "";
+
+	/// <summary>The guest ticket on this conversation; null until one is issued.</summary>
+	public GuestChatTicket? Ticket { get; init; }
 }

@@ -216,7 +216,8 @@ public sealed class GuestInboxController : IAsyncDisposable
     public void ClearNotice() => Update(s => s with { Notice = "" });
 
     /// <summary>
-    /// Один запрос и атомарный своп; ответ для уже сменённой локали отбрасывается.
+    /// Список — один запрос и атомарный своп; ответ для уже сменённой локали отбрасывается.
+    /// Затем перечитывается открытый диалог, чтобы очередь сверилась с историей.
     /// </summary>
     public async Task RefreshAsync(bool silent = false)
     {
@@ -234,6 +235,7 @@ public sealed class GuestInboxController : IAsyncDisposable
                 Entries = HoldTicketEdit([.. inbox.Conversations.Values]),
                 MediaBaseUrl = inbox.MediaBaseUrl.Length > 0 ? inbox.MediaBaseUrl : s.MediaBaseUrl,
             });
+            await ReloadConversationAsync();
         }
         catch (Exception e) when (Alive(e))
         {
@@ -318,13 +320,14 @@ public sealed class GuestInboxController : IAsyncDisposable
         // without a notice.
         if (loc is null || cid is not { Length: > 0 } || t.Length is 0 or > 4000) return;
 
-        // The id goes with a reply as its client id. Notes are sent without it.
-        var pending = new PendingMessage(Guid.NewGuid().ToString(), t, _now());
+        // The id marks the queued copy until the server's copy replaces it.
+        var pending = new PendingMessage(Guid.NewGuid().ToString(), t, _now(),
+            asNote ? GuestMessageType.Note : GuestMessageType.Outgoing);
         Update(s => s with { Pending = [.. s.Pending, pending] });
         try
         {
-            if (asNote) await _api.NoteAsync(loc.Domain, cid, t, _life.Token);
-            else await _api.SendAsync(loc.Domain, cid, t, pending.Id, _life.Token);
+            if (asNote) await _api.NoteAsync(loc.Domain, loc.Id, cid, t, State.MyEmail, _life.Token);
+            else await _api.ReplyAsync(loc.Domain, loc.Id, cid, t, ct: _life.Token);
             // The reply is not removed on ack. It leaves the queue only through reconciliation
             // after the settle refreshes.
             Settle();
@@ -339,7 +342,7 @@ public sealed class GuestInboxController : IAsyncDisposable
         }
     }
 
-    /// <summary>Файл загружается по подготовленной ссылке, затем уходит сообщением.</summary>
+    /// <summary>Файл загружается, затем уходит ответом с вложением.</summary>
     public async Task SendAttachmentAsync(byte[] bytes, string mime, string name,
                                           int width = 0, int height = 0)
     {
@@ -347,23 +350,22 @@ public sealed class GuestInboxController : IAsyncDisposable
         var cid = State.ActiveId;
         if (loc is null || cid is not { Length: > 0 }) return;
         // These checks run before Uploading is set, so rejected files never show the upload state.
-        if (!GuestInboxLogic.IsImageMime(mime)) { Update(s => s with { Notice = "unsupported_mime" }); return; }
-        if (bytes.Length > GuestInboxLogic.MaxAttachmentBytes)
+        if (!GuestChatLimits.MediaMime.Contains(mime)) { Update(s => s with { Notice = "unsupported_mime" }); return; }
+        if (bytes.Length > GuestChatLimits.MediaMaxBytes)
         { Update(s => s with { Notice = "file_too_large" }); return; }
 
         Update(s => s with { Uploading = true });
         try
         {
-            // Domain and conversation id are escaped as path segments.
-            var url = await _api.PreparedAsync(
-                $"/chat/{Uri.EscapeDataString(loc.Domain)}/{Uri.EscapeDataString(cid)}/upload",
-                ("mime", mime), ("name", name), _life.Token);
-            await _api.UploadAsync(url, bytes, mime, _life.Token);
-            // SendAsync catches its own failures and sets Notice, so a failed send does not reach
-            // the catch below. Uploading is cleared either way.
-            await SendAsync(GuestInboxLogic.MediaBody(loc.Domain, cid, name, mime, width, height),
-                            asNote: false);
+            var key = await _api.UploadAsync(loc.Domain, loc.Id, cid, name, mime,
+                Convert.ToBase64String(bytes), _life.Token);
+            await _api.ReplyAsync(loc.Domain, loc.Id, cid, "", new GuestAttachment
+            {
+                Key = key, Kind = mime.StartsWith("image/", StringComparison.Ordinal) ? "image" : "file",
+                Name = name, Mime = mime, Size = bytes.Length, W = width, H = height,
+            }, _life.Token);
             Update(s => s with { Uploading = false });
+            Settle();
         }
         catch (Exception e) when (Alive(e))
         {
@@ -592,7 +594,7 @@ public sealed class GuestInboxController : IAsyncDisposable
     internal static GuestInboxView ViewAfterPush(GuestInboxView current, GuestInboxEntry entry) =>
         entry.Ticket is not null
             ? GuestInboxView.Tickets
-            : current is GuestInboxView.Acked or GuestInboxView.Submitted ? GuestInboxView.Open : current;
+            : current is GuestInboxView.Resolved ? GuestInboxView.Open : current;
 
     // ───────────────────────────── присутствие ─────────────────────────────
 
@@ -728,7 +730,7 @@ public sealed class GuestInboxController : IAsyncDisposable
 
     // ──────────────────────────────── внутреннее ────────────────────────────────
 
-    private void OnSocketState(WsState st) => Update(s => s with { Connected = st == WsState.Open });
+    private void OnSocketState(WsState st) => Update(s => s with { Connected = st == WsState.Connected });
 
     private void OnSignal(GuestChatSignal sig)
     {

@@ -6,7 +6,12 @@ using System.Linq;
 namespace Garvora.Chat.Guest;
 
 /// <summary>Pending-send bookkeeping.</summary>
-public sealed record PendingMessage(GuestMessage Message, long SentAtMs);
+public sealed record PendingMessage(GuestMessage Message, long SentAtMs)
+{
+    /// <summary>A queued copy of a message of <paramref name="type"/>, its id under <see cref="GuestMessage.PendingPrefix"/>.</summary>
+    public PendingMessage(string id, string text, long sentAtMs, string type)
+        : this(new GuestMessage { MessageId = GuestMessage.PendingPrefix + id, Type = type, Content = text }, sentAtMs) { }
+}
 
 /// <summary>Pure inbox-triage helpers: queue views, filtering, assignee candidates, pending reconciliation, activity text, snooze math.</summary>
 public static class GuestInboxLogic
@@ -246,6 +251,14 @@ public static class GuestInboxLogic
         if (mediaBaseUrl.Length == 0 || key.Length == 0) return "";
         return $"{mediaBaseUrl.TrimEnd('/')}/{key.TrimStart('/')}";
     }
+
+    // -- own presence -------------------------------------------------------
+
+    /// <summary>The status the operator's own online/offline switch sends.</summary>
+    public static string SelfOverride(bool online) => online ? "online" : "offline";
+
+    /// <summary>The status shown at once, before the server answers.</summary>
+    public static string SelfOverrideToUse(bool online) => SelfOverride(online);
 
     // -- assignee candidates ------------------------------------------------
 

@@ -1,5 +1,3 @@
-using Garvora.Core.Results;
-
 namespace Garvora.Chat.Guest;
 
 /// <summary>
@@ -13,6 +11,15 @@ public sealed class GuestChatApiException : Exception
     /// </summary>
     public string Code { get; }
     public int Status { get; }
+    /// <summary>The request field the server named as the cause ("" when none).</summary>
+    public string Field { get; }
+
+    public GuestChatApiException(string code, int status = 0, string field = "") : base(code)
+    {
+        Code = code;
+        Status = status;
+        Field = field;
+    }
 }
 
 /// <summary>

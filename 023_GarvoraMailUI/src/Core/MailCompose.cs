@@ -111,7 +111,7 @@ namespace Garvora.Mail.UI.Core
                 SignatureOn = false,
                 SignatureText = mailbox == null ? "" : SignatureTextOf(mailbox),
             };
-            s.SignatureHtml = mailbox?.Signature is { Enabled: true } sig ? sig.Html : "";
+            s = s with { SignatureHtml = mailbox?.Signature is { Enabled: true } sig ? sig.Html : "" };
             return s;
         }
 
@@ -132,8 +132,7 @@ namespace Garvora.Mail.UI.Core
             }, mailbox) with { };
             // FromServerDraft turned a missing server id into an empty one. This restores null, so
             // a draft the server never saw stays unsaved there.
-            s.ServerDraftId = d.ServerDraftId;
-            s.LocalDraftId = d.LocalId;
+            s = s with { ServerDraftId = d.ServerDraftId!, LocalDraftId = d.LocalId };
             return s;
         }
 

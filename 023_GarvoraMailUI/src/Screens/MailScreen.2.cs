@@ -20,7 +20,7 @@ public sealed partial class MailScreen : UserControl
     {
         _cFrom.Items.Clear();
         // New messages offer only active mailboxes. Replies and forwards offer every enabled one.
-        var boxes = (c.Mode == MailComposeMode.NewMessage
+        var boxes = (c.Mode == MailComposeMode.New
             ? _s.Mailboxes.Where(b => b.IsActive)
             : _s.Mailboxes.Where(b => b.IsEnabled)).ToList();
         foreach (var b in boxes)
@@ -92,7 +92,7 @@ public sealed partial class MailScreen : UserControl
             : c.Saving ? MailStrings.ComposeDraftSaving
             : c.SavedAt is { } && !c.Dirty ? MailStrings.ComposeDraftSaved : "";
         // A new message can be sent only from a mailbox that is still in the list.
-        _cSend.IsEnabled = !c.Sending && (c.ReplyOnly || c.Mode != MailComposeMode.NewMessage
+        _cSend.IsEnabled = !c.Sending && (c.ReplyOnly || c.Mode != MailComposeMode.New
             || _s.Mailboxes.Any(b => b.MailboxId == c.MailboxId));
         if (c.Error.Length > 0)
         {

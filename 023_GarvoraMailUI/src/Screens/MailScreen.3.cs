@@ -11,12 +11,6 @@ using Garvora.Mail.Store;
 using Garvora.Mail.UI.Strings;
 using Garvora.Mail.UI.Core;
 using Garvora.UI.Controls;
-using Garvora.UI.Icons;
-using Garvora.UI.Icons.Brands;
-using Garvora.UI.Icons.Light;
-using Garvora.UI.Icons.Regular;
-using Garvora.UI.Icons.Solid;
-using Garvora.UI.Icons.Thin;
 using Garvora.UI.Localization;
 using Garvora.UI.Theme;
 
@@ -30,16 +24,6 @@ namespace Garvora.Mail.UI.Screens;
 /// </summary>
 public sealed partial class MailScreen : UserControl
 {
-    private readonly MailStore _store;
-    private readonly MailScreenOptions _opt;
-    private readonly string _prefsPath;
-    private MailState _s;
-    private MailPanePrefs _prefs;
-    private MailLayoutPlan _plan;
-    private string? _pendingMessage;
-    private bool _queued;
-    private bool _started;
-
     /// <summary>Creates the screen over a store and starts loading on first display.</summary>
     public MailScreen(MailStore store, MailScreenOptions options)
     {

@@ -98,7 +98,7 @@ public sealed partial class MailScreen : UserControl
             // own, so a mixed selection flips each message independently.
             menu.Items.Add(MailUx.MenuItem(
                 row.Starred ? MailStrings.MsgUnflag : MailStrings.MsgFlag, "mail-row-star", () => Each(ids, id => _store.ToggleTagAsync(id, "important"))));
-            if (s.View.Kind is MailViewKind.Inbox or MailViewKind.Folder or MailViewKind.Archive)
+            if (s.View.Kind is MailViewKind.Inbox or MailViewKind.Folder)
             {
                 if (s.Mailbox is { } box)
                 {
@@ -123,7 +123,7 @@ public sealed partial class MailScreen : UserControl
                             Header = MailStrings.MsgMove
                         };
                         move.TestId("mail-row-move");
-                        if (s.View.Kind == MailViewKind.Archive)
+                        if (s.View.Kind == MailViewKind.Folder)
                         {
                             move.Items.Add(MailUx.MenuItem(MailStrings.MsgMoveToInbox, "mail-row-move-inbox", () => MoveAsync(ids, string.Empty)));
                         }
@@ -218,7 +218,7 @@ public sealed partial class MailScreen : UserControl
     private void OpenMoveMenu(FrameworkElement anchor, IReadOnlyList<string> ids, Mailbox box)
     {
         var menu = new ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        if (_s.View.Kind == MailViewKind.Archive)
+        if (_s.View.Kind == MailViewKind.Folder)
         {
             menu.Items.Add(MailUx.MenuItem(MailStrings.MsgMoveToInbox, "mail-message-move-inbox", () => MoveAsync(ids, string.Empty)));
         }

@@ -161,8 +161,6 @@ public sealed partial class MailScreen : UserControl
     /// picker when the rail is folded.
     /// </summary>
     private readonly StackPanel _nav;
-    /// <summary>How dates are shown.</summary>
-    internal MailDateFormat Dates { get; }
     private readonly ScrollViewer _navScroll;
     /// <summary>The switcher and view pickers at the top of the lists pane.</summary>
     private readonly Button _boxPicker;

@@ -14,7 +14,6 @@ using Garvora.Scan.Camera;
 using Garvora.Scan.Windows.Strings;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
-using Garvora.UI.Structure;
 using Garvora.UI.Theme;
 
 namespace Garvora.Scan.Windows.Camera;
@@ -327,8 +326,8 @@ public sealed class CameraScannerView : UserControl
         {
             var tone = code.State switch
             {
-                OverlayState.Accepted => ToneBrush(StatusTone.Success),
-                OverlayState.Pending or OverlayState.Blocked => ToneBrush(StatusTone.Warning),
+                OverlayState.Emitted => ToneBrush(StatusTone.Success),
+                OverlayState.Collected or OverlayState.OutOfAim => ToneBrush(StatusTone.Warning),
                 _ => new SolidColorBrush(Color.FromArgb(0x80, 255, 255, 255))
             };
             Rect(code.Box, tone, 3, 0);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Media.Animation;
 using Garvora.Scan.Feedback;
 using Garvora.UI.Controls;
@@ -15,6 +16,12 @@ public sealed class ScanFeedbackPlayer
     /// <summary>Cached rendered tones per class+volume.</summary>
     private readonly Dictionary<(ScanEventClass, int), byte[]> _cache = new();
     private System.Media.SoundPlayer? _player;
+
+    public ScanFeedbackPlayer(FeedbackSettings? settings = null, ScanFlashOverlay? flash = null)
+    {
+        Settings = settings ?? FeedbackSettings.Default;
+        Flash = flash;
+    }
 
     /// <summary>What the player does per event.</summary>
     public FeedbackSettings Settings { get; set; } = FeedbackSettings.Default;
@@ -79,9 +86,9 @@ public sealed class ScanFlashOverlay : System.Windows.Controls.Border
     {
         var tone = severity switch
         {
-            FeedbackSeverity.Success => StatusTone.Success,
+            FeedbackSeverity.Ok => StatusTone.Success,
             FeedbackSeverity.Info => StatusTone.Info,
-            FeedbackSeverity.Attention => StatusTone.Warning,
+            FeedbackSeverity.Warn => StatusTone.Warning,
             _ => StatusTone.Danger,
         };
         // Resource references follow theme changes; the key is the tone's key with ".Brush" added.

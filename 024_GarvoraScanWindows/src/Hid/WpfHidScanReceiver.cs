@@ -175,7 +175,7 @@ public sealed class WpfHidScanReceiver : IScanSource
     private void Emit(HidScan scan, IHidDirectInput? target = null)
     {
         var ev = new ScanEvent(scan.Raw, null,
-            scan.Manual ? ScanSource.HidWedgeManual : ScanSource.HidWedge, _wallClock())
+            scan.Manual ? ScanSource.Manual : ScanSource.Hid, _wallClock())
         {
             DeviceId = DeviceId, Via = "hid", HidTiming = scan.Timing,
         };

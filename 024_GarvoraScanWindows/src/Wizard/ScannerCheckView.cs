@@ -104,7 +104,7 @@ public sealed class ScannerCheckView : UserControl
             // Enter on an empty or whitespace-only field is ignored. A non-empty entry is
             // evaluated with its untrimmed text.
             if (e.Key != Key.Enter || _test.Text.Trim().Length == 0) return;
-            Evaluate(new ScanEvent(_test.Text, default, ScanSource.Keyboard, ScanEvent.NowMs()) { Via = "manual" });
+            Evaluate(new ScanEvent(_test.Text, default, ScanSource.Manual, ScanEvent.NowMs()) { Via = "manual" });
             _test.Clear();
             // Marking the key as handled keeps Enter from reaching the wizard, for example a
             // default button.
@@ -243,17 +243,17 @@ public sealed class ScannerCheckView : UserControl
         _status.Visibility = Visibility.Collapsed;
         _verdict.Visibility = Visibility.Visible;
         _verdict.Label = r.Passed ? ScanStrings.CheckPassed : ScanStrings.CheckFailed;
-        _verdict.Tone = r.Passed ? StatusTone.Success : StatusTone.Error;
+        _verdict.Tone = r.Passed ? StatusTone.Success : StatusTone.Danger;
         foreach (CheckItem ci in r.Items)
         {
-            // Item levels map to tones. A Failed item shows as a warning, and any level not listed
+            // Item levels map to tones. A Warn item shows as a warning, and any level not listed
             // shows as an error.
             StatusTone tone = ci.Level switch
             {
                 CheckLevel.Ok => StatusTone.Success,
-                CheckLevel.Note => StatusTone.Info,
-                CheckLevel.Failed => StatusTone.Warning,
-                _ => StatusTone.Error,
+                CheckLevel.Info => StatusTone.Info,
+                CheckLevel.Warn => StatusTone.Warning,
+                _ => StatusTone.Danger,
             };
             TextBlock dot = new() { Text = "● ", VerticalAlignment = VerticalAlignment.Top };
             // A resource reference rather than a fixed brush, so the dot recolours when the theme

@@ -7,6 +7,13 @@ public sealed partial class MailApiException : Exception
     public int Status { get; }
     public MailErrorBody? Body { get; }
 
+    public MailApiException(string code, int status, MailErrorBody? body = null) : base(code)
+    {
+        Code = code;
+        Status = status;
+        Body = body;
+    }
+
     /// <summary>A 404 that means the endpoint does not exist on this server.</summary>
     public bool IsUnsupported => Status == 404 && (Code == "not_found" || Code == "http_404");
 

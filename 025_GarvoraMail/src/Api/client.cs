@@ -2,8 +2,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Garvora.Core.Errors;
-using Garvora.Core.Http;
 using Garvora.Core.Json;
 
 namespace Garvora.Mail.Api;

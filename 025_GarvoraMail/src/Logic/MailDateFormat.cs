@@ -74,7 +74,7 @@ public sealed class MailDateFormat
     {
         var nowUtc = _now();
         var now = Local(nowUtc);
-        var options = new List<(MailSnoozeOption, DateTimeOffset)>();
+        var options = new List<(MailSnoozeOption Option, DateTimeOffset At)>();
         var laterToday = now.Date.AddHours(now.Hour + 3 + (now.Minute > 0 ? 1 : 0));
         if (laterToday.Date == now.Date && laterToday.Hour <= 21)
             options.Add((MailSnoozeOption.LaterToday, ToUtc(laterToday)));

@@ -8,7 +8,7 @@ public enum MailComposeMode { New = 0, Reply = 1, ReplyAll = 2, Forward = 3 }
 /// <summary>
 /// A body link's dispatch kind.
 /// </summary>
-public enum MailLinkKind { Web = 0, Mailto = 1, Tel = 2, Blocked = 3 }
+public enum MailLinkKind { Web = 0, Compose = 1, Call = 2, Blocked = 3 }
 
 /// <summary>When a snoozed message comes back.</summary>
 public enum MailSnoozeOption { LaterToday = 0, Tomorrow = 1, NextWeek = 2 }

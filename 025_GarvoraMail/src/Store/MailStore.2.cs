@@ -896,7 +896,7 @@ public sealed class MailStore
             // На «Отправленных» новое письмо появляется. Прочие папки — дело свежести (TTL).
             if (State.View.Kind == MailViewKind.Sent && State.MailboxId == request.MailboxId)
                 await RefreshAsync(ct).ConfigureAwait(false);
-            return new MailSendOutcome(MailSendStatus.Sent, "", r.MessageId);
+            return new MailSendOutcome(MailSendStatus.Sent, "", null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
@@ -1289,4 +1289,3 @@ public sealed class MailSendOutcome
     public IReadOnlyList<string>? Recipients { get; }
 }
 
-public enum MailSendStatus { Sent, SavedLocally, Failed }

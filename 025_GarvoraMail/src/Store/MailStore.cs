@@ -59,6 +59,10 @@ public sealed record MailState
     public MailboxAbilities Abilities => MailboxAbilities.For(Mailbox, IsAccountOwner);
 
     public bool HasMailboxes => Mailboxes.Count > 0;
+    /// <summary>A further page exists and none is being fetched.</summary>
+    public bool CanLoadMore => !string.IsNullOrEmpty(NextCursor) && !LoadingMore && !ListLoading;
+    /// <summary>An opened body is on screen and no translation is running.</summary>
+    public bool CanTranslate => Open is { Message: not null, Translating: false };
     public int Badge => MailListOps.Badge(Mailboxes);
 
     /// <summary>
@@ -66,9 +70,3 @@ public sealed record MailState
     /// </summary>
     public bool SearchActive => SearchText.Trim().Length > 0 || Filter.Any;
 }
-
-public sealed record MailSendOutcome(
-    MailSendStatus Status,
-    string Code = "",
-    string? MessageId = null,
-    IReadOnlyList<string>? Recipients = null);
