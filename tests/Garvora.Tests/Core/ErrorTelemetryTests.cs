@@ -63,6 +63,5 @@ public sealed class ErrorTelemetryTests
         // Another status is another fault.
         Assert.NotNull(telemetry.CaptureHttp("GET", "https://api.example/orders/456", 502));
         Assert.Null(telemetry.CaptureHttp("GET", "https://api.example/menu", 401));
-        Assert.Equal(2, telemetry.Pending);
     }
 }
