@@ -123,10 +123,10 @@ public sealed class LanPairStatus : StackPanel
         LanPairError.InvalidPin => LanPairStrings.InvalidPin,
         LanPairError.RateLimited => LanPairStrings.RateLimited,
         LanPairError.Network => LanPairStrings.Network,
-        LanPairError.Rejected => LanPairStrings.Rejected,
-        LanPairError.ChangedDuringPair => LanPairStrings.ChangedDuringPair,
-        LanPairError.EchoAbandoned => LanPairStrings.EchoAbandoned,
-        LanPairError.EchoLeft => LanPairStrings.EchoLeft,
+        LanPairError.FpRejected => LanPairStrings.Rejected,
+        LanPairError.FpChanged => LanPairStrings.ChangedDuringPair,
+        LanPairError.FpEchoAbandoned => LanPairStrings.EchoAbandoned,
+        LanPairError.FpEchoLeft => LanPairStrings.EchoLeft,
         _ => LanPairStrings.Network,
     };
 

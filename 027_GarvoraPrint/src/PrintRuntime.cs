@@ -54,10 +54,10 @@ public sealed class PrintRuntime : IDisposable
         // that inject a clock control both timestamps.
         Queue = new PrintQueue(store, SendAsync, _clock);
         BridgePair = new LanPairFlow<BridgeLink>(
-            linkOf: () => Setup.State.Bridge,
+            current: () => Setup.State.Bridge,
             fingerprintOf: link => link.Fingerprint,
-            adopt: link => Setup.Update(s => s with { Bridge = link }),
-            offerAsync: (host, port, pin, fp) => Bridge.PairAsync(host, port, pin, fp, deviceId, deviceName ?? Environment.MachineName));
+            save: link => Setup.Update(s => s with { Bridge = link }),
+            pairer: (host, port, pin, fp) => Bridge.PairAsync(host, port, pin, fp, deviceId, deviceName ?? Environment.MachineName));
     }
 
     /// <summary>Dựng runtime mặc định: {dataDir}/print/{setup.json, queue.json}.</summary>

@@ -20,17 +20,17 @@ public sealed class LanPairFlow<T> where T : class
     public StateCell<LanPairState> State { get; } = new(new LanPairState(false, null, null, null));
 
     public LanPairFlow(
-        Func<T?> current,
-        Func<T, string?> fingerprintOf,
-        Action<T> save,
-        Func<string, int, string, string?, Task<LanPairOutcome<T>>> pairer,
+        Func<T?> get,
+        Func<T, string?> fpOf,
+        Action<T> store,
+        Func<string, int, string, string?, Task<LanPairOutcome<T>>> pair,
         Func<string, int, Task<LanProbe>>? probe = null,
         LanCertWatch? watch = null)
     {
-        _current = current;
-        _fingerprintOf = fingerprintOf;
-        _save = save;
-        _pairer = pairer;
+        _current = get;
+        _fingerprintOf = fpOf;
+        _save = store;
+        _pairer = pair;
         _probe = probe ?? ((h, p) => LanTls.ProbeAsync(h, p));
         _watch = watch ?? LanCertWatch.Default;
         // Subscribing and then replaying the current value makes a change reported before this
@@ -154,7 +154,7 @@ public sealed class LanPairFlow<T> where T : class
                 // a fresh code rather than ending the attempt — except when the bridge never
                 // burned the one in hand, where retrying that same code is right.
                 State.Update(s => s with { Busy = false, Confirm = null,
-                                           Error = em.TokenLeft ? LanPairError.BridgeUnexpected : LanPairError.BridgeChanged });
+                                           Error = em.TokenLeft ? LanPairError.FpEchoLeft : LanPairError.FpEchoAbandoned });
                 break;
 
             case LanPairOutcome<T>.InvalidPin:

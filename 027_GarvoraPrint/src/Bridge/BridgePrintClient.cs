@@ -74,6 +74,69 @@ public sealed class BridgePrintClient
         }
     }
 
+    /// Pairs over TLS pinned to the fingerprint the user confirmed: POST /pair with the PIN, this
+    /// device and its role. The bridge answers with a token and echoes its own fingerprint; an echo
+    /// of another one gives up the token it just handed out.
+    public async Task<LanPairOutcome<BridgeLink>> PairAsync(string host, int port, string pin, string fingerprint,
+        string? deviceId, string? deviceName, CancellationToken ct = default)
+    {
+        var fp = fingerprint.ToUpperInvariant();
+        var baseUrl = LanTls.BaseUrl(host, port, fp);
+        string? presented = null;
+        using var http = Client(fp, p => presented = p);
+        var body = new JsonObject { ["pin"] = pin.Trim(), ["role"] = Role };
+        if (!string.IsNullOrWhiteSpace(deviceId)) body["deviceId"] = deviceId;
+        if (!string.IsNullOrWhiteSpace(deviceName)) body["deviceName"] = deviceName;
+        try
+        {
+            using var r = await http.PostAsync(baseUrl + "/pair", Json(body), ct).ConfigureAwait(false);
+            var code = (int)r.StatusCode;
+            if (code == 401) return new LanPairOutcome<BridgeLink>.InvalidPin();
+            if (code == 429) return new LanPairOutcome<BridgeLink>.RateLimited();
+            if (!r.IsSuccessStatusCode) return new LanPairOutcome<BridgeLink>.Failed($"HTTP {code}");
+            var reply = ParseObject(await r.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
+            var token = Str(reply, "token");
+            var echoed = Str(reply, "fingerprint")?.ToUpperInvariant();
+            if (echoed is not null && echoed != fp)
+                return new LanPairOutcome<BridgeLink>.EchoMismatch(echoed,
+                    token is { Length: > 0 } && await AbandonAsync(http, baseUrl, token, ct).ConfigureAwait(false));
+            return string.IsNullOrWhiteSpace(token)
+                ? new LanPairOutcome<BridgeLink>.Failed("no token in response")
+                : new LanPairOutcome<BridgeLink>.Success(new BridgeLink(host, port, token, fp));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            ct.ThrowIfCancellationRequested();
+            return presented is not null
+                ? new LanPairOutcome<BridgeLink>.FingerprintChanged(presented)
+                : new LanPairOutcome<BridgeLink>.Failed(ex.Message);
+        }
+    }
+
+    /// Sends one encoded job to the bridge's printer. The job id lets the bridge answer a resend
+    /// of the same job as deduped rather than print it twice.
+    public async Task<BridgePrintOutcome> PrintAsync(BridgeLink link, string jobId, byte[] bytes, CancellationToken ct = default)
+    {
+        var body = new JsonObject { ["jobId"] = jobId, ["role"] = Role, ["bytes"] = Convert.ToBase64String(bytes) };
+        var reply = await PostPrintAsync(link, body, ct).ConfigureAwait(false);
+        if (reply is BridgeHttpReply.NotDelivered n)
+            return n.PresentedCert is { } cert ? new BridgePrintOutcome.CertChanged(cert) : new BridgePrintOutcome.Unreachable(n.Reason);
+        if (reply is not BridgeHttpReply.Answered a) return new BridgePrintOutcome.Failed(((BridgeHttpReply.Broken)reply).Reason);
+        var answer = ParseObject(a.Body);
+        return a.Status switch
+        {
+            >= 200 and < 300 => Str(answer, "outcome") switch
+            {
+                "deduped" => BridgePrintOutcome.Deduped.Instance,
+                "queued" => BridgePrintOutcome.QueuedOnPc.Instance,
+                _ => BridgePrintOutcome.Printed.Instance,
+            },
+            401 or 403 => new BridgePrintOutcome.Rejected(Str(answer, "error") ?? $"HTTP {a.Status}"),
+            404 => BridgePrintOutcome.NoPrinter.Instance,
+            _ => new BridgePrintOutcome.Failed(Str(answer, "error") ?? $"HTTP {a.Status}"),
+        };
+    }
+
     public Task<BridgeHttpReply> PostPrintAsync(BridgeLink link, JsonObject body, CancellationToken ct = default) =>
         PostJsonAsync(link, "/print", body, ct);
 

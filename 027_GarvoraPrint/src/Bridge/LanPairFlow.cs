@@ -168,7 +168,7 @@ public sealed class LanPairFlow<T> : IDisposable where T : class
                     {
                         Busy = false,
                         Confirm = null,
-                        Error = em.TokenLeft ? LanPairError.EchoMismatch : LanPairError.EchoFailed,
+                        Error = em.TokenLeft ? LanPairError.FpEchoLeft : LanPairError.FpEchoAbandoned,
                     });
                     break;
                 case LanPairOutcome<T>.InvalidPin:

@@ -31,7 +31,7 @@ public sealed class TsplDriver : ILabelDriver
         // The width is given in bytes per row, so 384 dots become 48.
         output.Write(Text($"BITMAP 0,0,{DriverText.I(bitmap.RowBytes)},{DriverText.I(bitmap.Height)},0,"));
         // TSPL expects set bits to mean black, which is the reverse of the ZPL packing.
-        output.Write(bitmap.PackRows(blackIs1: true));
+        output.Write(bitmap.PackRows(invert: false));
         output.Write(Text("\r\n"));
         if (!image.CodesDrawn)
         {

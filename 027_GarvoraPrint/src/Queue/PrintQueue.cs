@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Garvora.Print.Json;
 
 namespace Garvora.Print.Queue;
 

@@ -135,7 +135,7 @@ public sealed class LabelRenderer(LabelLayoutSpec spec, ITextRasterizer text)
 
         // Without native codes the bars and modules are already drawn into the bitmap, and the
         // placed positions are sent as an overlay.
-        return new LabelImage(bmp, codes, overlay: !nativeCodes, dpi,
+        return new LabelImage(bmp, codes, codesDrawn: !nativeCodes, dpi,
             settings.WidthMm, settings.HeightMm);
     }
 
