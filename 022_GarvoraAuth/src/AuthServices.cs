@@ -102,7 +102,7 @@ public sealed class AuthServices
         var sessions = new SessionManager(
             secrets,
             authHttp,
-            stickyProvider: () => contour.Sticky,
+            sticky: () => contour.Sticky,
             log: log);
 
         var cognito = new CognitoIdpClient(authHttp);

@@ -1,5 +1,4 @@
 using Garvora.Core.Config;
-using Garvora.Core.Lang;
 using Garvora.Core.Net;
 using Garvora.Core.Platform;
 

@@ -684,7 +684,7 @@ public sealed class OwnerSignupFlow : INotifyPropertyChanged
 
             case "bootstrap_input_conflict":
                 Step = OwnerSignupStep.Company;
-                Problem = new OwnerSignupProblem(OwnerSignupProblemKind.InputConflict, f.Code, f.Fields);
+                Problem = new OwnerSignupProblem(OwnerSignupProblemKind.InputConflict, f.Code, Fields: f.Fields);
                 break;
 
             // Ключ уже занят другими данными: новый ключ в черновик и форма заново.

@@ -38,6 +38,11 @@ public sealed class CognitoIdentityClient {
     private readonly string _homeEndpoint;
     private readonly Func<string, string> _regionEndpoint;
 
+    /// <summary>A client on <paramref name="endpoint"/>. Only the default endpoint moves to a
+    /// pool's regional endpoint; any other endpoint serves every region.</summary>
+    public CognitoIdentityClient(AuthHttp http, string endpoint = DefaultEndpoint)
+        : this(http, endpoint, endpoint, endpoint == DefaultEndpoint ? EndpointOf : _ => endpoint) { }
+
     private CognitoIdentityClient(AuthHttp http, string endpoint, string homeEndpoint,
         Func<string, string> regionEndpoint) {
         _http = http;

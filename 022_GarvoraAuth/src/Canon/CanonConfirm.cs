@@ -32,8 +32,8 @@ public static class CanonConfirm {
     /// <summary>Poll <paramref name="probe"/> at the canon delays until its verdict settles.
     /// The result is <see cref="CanonOutcome.Confirmed"/> on the first confirmation and
     /// <see cref="CanonOutcome.Superseded"/> the moment the key proves diverged. Otherwise it is
-    /// <see cref="CanonOutcome.Pending"/> when any probe read succeeded, or
-    /// <see cref="CanonOutcome.Unresolved"/> when none did. A probe that throws or answers
+    /// <see cref="CanonOutcome.Unconfirmed"/> when any probe read succeeded, or
+    /// <see cref="CanonOutcome.Unknown"/> when none did. A probe that throws or answers
     /// <see langword="null"/> counts as unanswered, and the schedule continues.
     /// Cancellation propagates.</summary>
     public static async Task<CanonOutcome> AwaitAsync(Func<Task<CanonVerdict?>> probe,
@@ -55,11 +55,11 @@ public static class CanonConfirm {
                 case CanonVerdict.Confirmed: return CanonOutcome.Confirmed;
                 case CanonVerdict.Superseded: return CanonOutcome.Superseded;
                 // Only a pending answer marks the key as read. A thrown or null probe leaves
-                // anyRead untouched, which separates Pending from Unresolved.
+                // anyRead untouched, which separates Unconfirmed from Unknown.
                 case CanonVerdict.Pending: anyRead = true; break;
             }
         }
-        return anyRead ? CanonOutcome.Pending : CanonOutcome.Unresolved;
+        return anyRead ? CanonOutcome.Unconfirmed : CanonOutcome.Unknown;
     }
 
     /// <summary>Canon-confirmation read delays (ms).</summary>

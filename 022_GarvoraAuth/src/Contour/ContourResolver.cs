@@ -79,7 +79,7 @@ public sealed class ContourResolver
         }
         if (m == ContourMode.ForceYc)
         {
-            return Make(BrandCircuit.Yandex);
+            return Make(BrandCircuit.Yc);
         }
         string geo = null;
         // Any geo failure counts as no signal. Only cancellation requested through this caller's
@@ -136,7 +136,7 @@ public sealed class ContourResolver
         }
         // Only RU maps to Yandex. Any other non-empty code, e.g. " de" read as "DE", picks AWS. So
         // a non-RU geo or region ends the chain before the later signals are read.
-        return (c == Ru) ? BrandCircuit.Yandex : BrandCircuit.Aws;
+        return (c == Ru) ? BrandCircuit.Yc : BrandCircuit.Aws;
     }
 
     /// Preferred circuit first, then the other (adopted-parent sticky wins within its circuit);

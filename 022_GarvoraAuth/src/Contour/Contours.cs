@@ -59,7 +59,7 @@ public static class Contours
             }
             else if (contour.StartsWith(YcPrefix, StringComparison.Ordinal))
             {
-                circuit = BrandCircuit.Yandex;
+                circuit = BrandCircuit.Yc;
             }
             else
             {
@@ -88,7 +88,7 @@ public static class Contours
 
     public static string OfTokens(Tokens.AuthTokens tokens)
     {
-        if (tokens.ResolvedCircuit() == BrandCircuit.Yandex)
+        if (tokens.ResolvedCircuit() == BrandCircuit.Yc)
         {
             return Of(tokens.ResolvedBrand());
         }
@@ -141,7 +141,7 @@ public static class Contours
             // rejected.
             return token == contour;
         }
-        return CircuitOf(contour).GetValueOrDefault() == BrandCircuit.Yandex;
+        return CircuitOf(contour).GetValueOrDefault() == BrandCircuit.Yc;
     }
 
     public static string SlotSecretName(string contour)

@@ -3,14 +3,6 @@ using Garvora.Core.Config;
 
 namespace Garvora.Auth.Login;
 
-public interface ICodeLoginApi
-{
-    /// <summary>
-    /// Signs in with a one-off code plus its PIN.
-    /// </summary>
-    Task<QrLoginResult> LoginWithCodeAsync(string code, string pin, CancellationToken ct = default);
-}
-
 public interface IDeviceCodeApi
 {
     /// <summary>

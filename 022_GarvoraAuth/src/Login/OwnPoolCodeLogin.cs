@@ -83,6 +83,6 @@ public sealed class OwnPoolCodeLogin
     {
         // Any circuit other than Yandex is written as "aws". The domain comes from the brand, not
         // from the session.
-        return new AuthTokens { IdToken = s.IdToken, AccessToken = s.AccessToken, RefreshToken = s.RefreshToken, ClientId = s.ClientId, UserPoolId = s.UserPoolId, Circuit = (b.Circuit == BrandCircuit.Yandex) ? "yc" : "aws", BrandDomain = b.Domain };
+        return new AuthTokens { IdToken = s.IdToken, AccessToken = s.AccessToken, RefreshToken = s.RefreshToken, ClientId = s.ClientId, UserPoolId = s.UserPoolId, Circuit = (b.Circuit == BrandCircuit.Yc) ? "yc" : "aws", BrandDomain = b.Domain };
     }
 }

@@ -109,7 +109,7 @@ public sealed class QrAuthRepository : ICodeLoginApi
                 AuthConfig.LoginCodeUrl,
                 "https://api.login.example/production/auth/login-code",
             }
-            : brand.Circuit == BrandCircuit.EuSp
+            : brand.Circuit == BrandCircuit.Yc
                 ? new[] { brand.LoginCodeUrl }
                 : new[]
                 {

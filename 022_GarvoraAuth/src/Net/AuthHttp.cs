@@ -13,27 +13,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 
-// Сырой ответ (без исключений по статусу: решает вызывающий).
-public sealed record AuthReply(int Status, byte[] Body, IReadOnlyDictionary<string, string> Headers)
-{
-    public bool IsSuccess => Status is >= 200 and < 300;
-    public string Text => Encoding.UTF8.GetString(Body);
-    public string? Header(string name) => Headers.TryGetValue(name, out var v) ? v : null;
-
-    // Парсер дерева (JsonNode); не объект или не JSON -> null.
-    public JsonObject? Json
-    {
-        get
-        {
-            if (Body.Length == 0) return null;
-            // A JSON array or scalar root also yields null, because only an object passes the
-            // cast.
-            try { return JsonNode.Parse(Body) as JsonObject; }
-            catch (JsonException) { return null; }
-        }
-    }
-}
-
 public sealed class AuthHttp
 {
     private readonly HttpClient _http;
@@ -63,29 +42,38 @@ public sealed class AuthHttp
                             clock ?? new SkewedClock());
     }
 
-    public Task<AuthReply> GetAsync(string url, string? bearer = null, CancellationToken ct = default,
-        TimeSpan? timeout = null)
-        => SendAsync(HttpMethod.Get, url, null, null, bearer, null, ct, timeout);
+    /// <summary>Raised on every response that arrives, whatever its status.</summary>
+    public event Action? Responded;
 
-    public Task<AuthReply> PostJsonAsync(string url, JsonNode payload, string? bearer = null,
+    public Task<AuthReply> GetAsync(string url, string? token = null, CancellationToken ct = default,
+        TimeSpan? timeout = null)
+        => SendAsync(HttpMethod.Get, url, null, null, token, null, ct, timeout);
+
+    public Task<AuthReply> PostJsonAsync(string url, JsonNode payload, string? token = null,
         CancellationToken ct = default, IReadOnlyDictionary<string, string>? headers = null)
         => SendAsync(HttpMethod.Post, url, Encoding.UTF8.GetBytes(payload.ToJsonString()),
-                     "application/json", bearer, headers, ct);
+                     "application/json", token, headers, ct);
 
     // timeout — свой бюджет на запрос; без него действует Timeout по умолчанию.
+    // preferHttp2 asks for HTTP/2 and accepts a lower version.
     public async Task<AuthReply> SendAsync(HttpMethod method, string url, byte[]? body, string? contentType,
-        string? bearer, IReadOnlyDictionary<string, string>? headers, CancellationToken ct,
-        TimeSpan? timeout = null)
+        string? accessToken = null, IReadOnlyDictionary<string, string>? headers = null, CancellationToken ct = default,
+        TimeSpan? timeout = null, bool preferHttp2 = false)
     {
         using var request = new HttpRequestMessage(method, url);
+        if (preferHttp2)
+        {
+            request.Version = HttpVersion.Version20;
+            request.VersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
+        }
         if (body != null)
         {
             request.Content = new ByteArrayContent(body);
             if (contentType != null)
                 request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
         }
-        if (!string.IsNullOrEmpty(bearer))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        if (!string.IsNullOrEmpty(accessToken))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         if (headers != null)
         {
             foreach (var (k, v) in headers)
@@ -131,8 +119,9 @@ public sealed class AuthHttp
             // Every response, including error statuses, can correct the clock skew, since Date is
             // read before the status is looked at.
             Clock.LearnFromDateHeader(hdrs.GetValueOrDefault("Date"));
+            Responded?.Invoke();
             // Non-2xx statuses are returned, not thrown; the caller checks IsSuccess.
-            return new AuthReply((int)response.StatusCode, bytes, hdrs);
+            return new AuthReply((int)response.StatusCode, bytes, hdrs) { HttpVersion = response.Version };
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Garvora.Auth.Json;
 using Garvora.Auth.Net;
 using Garvora.Auth.Sessions;
 using Garvora.Auth.Storage;
@@ -15,4 +14,4 @@ public interface IOrdersListAuth { Task<string> ApiBaseAsync(CancellationToken c
 /// <summary>
 /// Null means no entry. SavedAt comes with the JSON so callers can judge its age.
 /// </summary>
-public interface IOrdersListStore { Task PutAsync(string key, string text, CancellationToken ct = default); Task<(string Json, long SavedAt)?> PeekAgedAsync(string key, CancellationToken ct = default); }
+public interface IOrdersListStore { Task PutAsync(string key, string text, CancellationToken ct = default); Task<(string Envelope, long AgeMs)?> PeekAgedAsync(string key, CancellationToken ct = default); }

@@ -281,4 +281,11 @@ public sealed partial class OrderCanonRead
             return null;
         }
     }
+
+    /// <summary>Anonymous read of the public object when the canon path can't be used.</summary>
+    private async Task<string> AnonymousAsync(string url, string reason, CancellationToken ct)
+    {
+        _log.Info("orderCanon", $"anonymous read ({reason})");
+        return await _anonymousGet(url, ct).ConfigureAwait(false);
+    }
 }

@@ -155,7 +155,7 @@ public sealed class AuthServicesSignInBackend(
 
     /// <inheritdoc />
     public Task<AuthMethods> MethodsAsync(BrandInfo brand, CancellationToken ct = default) =>
-        AuthMethodsClient.FetchAsync(brand, _channel, _auth.Http, ct: ct, lifecycleApp: _auth.App.BrokerAppId);
+        AuthMethodsClient.FetchAsync(brand, _channel, _auth.Http, ct: ct, app: _auth.App.BrokerAppId);
 
     /// <inheritdoc />
     public Task<DeviceCodeStartResult> StartDeviceCodeAsync(BrandInfo brand, IReadOnlyList<string> @as,
@@ -166,7 +166,7 @@ public sealed class AuthServicesSignInBackend(
                 "windows", _auth.InstallId.Get(),
                 ClientIdentity.AppVersion
                     ?? System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3),
-                Language: lang), ct);
+                Lang: lang), ct);
 
     /// <inheritdoc />
     public Task<DeviceCodePoll> PollDeviceCodeAsync(DeviceCodePairing pairing, CancellationToken ct = default) =>
@@ -203,28 +203,6 @@ public sealed class AuthServicesSignInBackend(
     }
 }
 
-/// <summary>Which step of the sign-in screen a <see cref="SignInMessage"/> resolves.</summary>
-public enum SignInMessageKind
-{
-    /// <summary>No message.</summary>
-    None,
-
-    /// <summary>Where the flow should resume; the host's launcher runs the lifecycle.</summary>
-    Redirect,
-
-    /// <summary>The account has no password to prove.</summary>
-    SocialNoPassword,
-
-    /// <summary>The account has no email to show.</summary>
-    SocialNoEmail,
-
-    /// <summary>The account has every provider; linking could not change anything.</summary>
-    SocialFull,
-
-    /// <summary>The backend refused; <see cref="SignInMessage.Detail"/> is the reason.</summary>
-    SocialFailed,
-}
-
 /// <summary>
 /// What the sign-in screen shows once a sign-in completed - computed, never
 /// translated.
@@ -247,45 +225,6 @@ public sealed record SignInMessage(
 {
     /// <summary>No message.</summary>
     public static readonly SignInMessage None = new(SignInMessageKind.None);
-}
-
-/// <summary>
-/// How the signed-in session arrived.
-///
-/// A closed vocabulary rather than a bool: the finish screen explains the
-/// one case that surprises - a brand-new account, after a social consent and
-/// no registration ticket - and that distinction has to stay exact.
-/// </summary>
-public enum SignInVia
-{
-    /// <summary>Email and password.</summary>
-    Password,
-
-    /// <summary>A one-time password emailed and entered back.</summary>
-    EmailCode,
-
-    /// <summary>Scanned QR code.</summary>
-    ScannedCode,
-
-    /// <summary>Confirmed password reset - the password is new, so the account is signed in.</summary>
-    PasswordReset,
-
-    /// <summary>The post-TOTP completion.</summary>
-    Mfa,
-
-    /// <summary>A social provider, resolved against an existing account.</summary>
-    Social,
-
-    /// <summary>
-    /// A social provider that created the account - the signed consent was the
-    /// invitation, so there was no registration ticket and nothing to confirm.
-    /// </summary>
-    SocialCreate,
-
-    /// <summary>
-    /// A Device Code pairing approved under <see cref="SignedInEvent.Device"/>.
-    /// </summary>
-    DeviceCode,
 }
 
 /// <summary>

@@ -231,8 +231,7 @@ public sealed class SessionManager
             ct => CurrentIdTokenAsync(ct),
             ct => CurrentAccessTokenAsync(ct),
             _http,
-            delay: _delay,
-            log: line => _log.Info("storage", line)));
+            delay: _delay));
     }
 
     /// <summary>
@@ -637,10 +636,10 @@ public sealed class SessionManager
             key,
             canonicalSub: canonical,
             rawSub: rawSub,
-            displayName: displayName,
+            name: displayName,
             role: credsStaff ? (Jwt.Claim(token, "custom:role") ?? "") : "owner",
-            staffAvailable: credsStaff,
-            broker: creds.Broker);
+            isStaff: credsStaff,
+            brokerCredentials: creds.Broker);
     }
 
     /// <summary>
@@ -882,7 +881,12 @@ public sealed class SessionManager
         {
             // If the refresh response has no refresh token, the mirror keeps the one it already
             // had.
-            var mirrored = session with { IdToken = refreshed.IdToken, AccessToken = refreshed.AccessToken, RefreshToken = refreshed.RefreshToken ?? session.RefreshToken };
+            var mirrored = new QrSession
+            {
+                IdToken = refreshed.IdToken, AccessToken = refreshed.AccessToken, RefreshToken = refreshed.RefreshToken ?? session.RefreshToken,
+                UserPoolId = session.UserPoolId, ClientId = session.ClientId, Email = session.Email, Sub = session.Sub,
+                TargetPage = session.TargetPage, RestrictNavigation = session.RestrictNavigation, OrderStatusFilters = session.OrderStatusFilters,
+            };
             _secrets.Write(QrSecretName, GarvoraJson.Serialize(mirrored));
             _qr = mirrored;
         }

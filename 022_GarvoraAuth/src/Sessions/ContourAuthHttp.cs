@@ -30,9 +30,9 @@ namespace Garvora.Auth.Sessions
         /// <summary>The brand's circuit picks the client; Cognito uses the brand's pool and client id.</summary>
         public Task<AuthTokens> PasswordAsync(BrandInfo brand, string email, string password, CancellationToken ct = default)
         {
-            // Only BrandCircuit.Cognito uses the user pool; every other circuit value falls
+            // Only BrandCircuit.Aws uses the user pool; every other circuit value falls
             // through to the YC API.
-            return brand.Circuit == BrandCircuit.Cognito
+            return brand.Circuit == BrandCircuit.Aws
                 ? cognito.For(brand).InitiateUserPasswordAsync(brand.UserPoolClientId, email, password, ct)
                 : ycApi(brand).LoginAsync(email, password, null, ct);
         }
@@ -41,7 +41,7 @@ namespace Garvora.Auth.Sessions
         {
             // Routes by the circuit and brand resolved from the tokens themselves, not a caller's
             // brand. A missing refresh token is sent as an empty string rather than skipped.
-            return tokens.ResolvedCircuit() is not BrandCircuit.Cognito
+            return tokens.ResolvedCircuit() is not BrandCircuit.Aws
                 ? ycApi(tokens.ResolvedBrand()).RefreshAsync(tokens.RefreshToken ?? "", null, ct)
                 : cognito.For(tokens.UserPoolId).InitiateRefreshAsync(tokens.ClientId, tokens.RefreshToken ?? "", ct);
         }
@@ -55,7 +55,7 @@ namespace Garvora.Auth.Sessions
             // routing matches RefreshAsync.
             return string.IsNullOrEmpty(token)
                 ? Task.CompletedTask
-                : tokens.ResolvedCircuit() is not BrandCircuit.Cognito
+                : tokens.ResolvedCircuit() is not BrandCircuit.Aws
                 ? ycApi(tokens.ResolvedBrand()).LogoutAsync(token, ct)
                 : cognito.For(tokens.UserPoolId).RevokeTokenAsync(tokens.ClientId, token, ct);
         }

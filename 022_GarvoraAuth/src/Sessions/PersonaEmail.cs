@@ -21,7 +21,7 @@ namespace Garvora.Auth.Sessions
 
         /// <summary>The tokens stored as THIS Contour's session; a non-main session
         /// carries the Contour's representative brand when there is one.</summary>
-        public static ContourSession SessionOf(string contour, AuthTokens tokens, bool main) => new(contour, main ? tokens.ResolvedBrand() : Garvora.Auth.Contour.Contours.Representative(contour) ?? tokens.ResolvedBrand(), Jwt.Claim(tokens.IdToken, "sub"), Jwt.Claim(tokens.IdToken, "email"), IsVerified(tokens.IdToken), main);
+        public static ContourSession SessionOf(string contour, AuthTokens tokens, bool primary) => new(contour, primary ? tokens.ResolvedBrand() : Garvora.Auth.Contour.Contours.Representative(contour) ?? tokens.ResolvedBrand(), Jwt.Claim(tokens.IdToken, "sub"), Jwt.Claim(tokens.IdToken, "email"), IsVerified(tokens.IdToken), primary);
     }
 
 }

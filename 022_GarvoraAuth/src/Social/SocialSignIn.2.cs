@@ -79,9 +79,9 @@ public sealed class SocialSignIn
             // Unavailable rather than failing.
             return brand.Circuit switch
             {
-                BrandCircuit.AwsExternalIdp when provider is SocialProvider.Google or SocialProvider.Apple
+                BrandCircuit.Aws when provider is SocialProvider.Google or SocialProvider.Apple
                     => AwsBrowser(brand, provider, allowCreate, explicitBrand),
-                BrandCircuit.YcManaged when method.Mode is SocialMode.Web && provider != SocialProvider.Google
+                BrandCircuit.Yc when method.Mode is SocialMode.Web && provider != SocialProvider.Google
                     => await YcBrowserAsync(brand, provider, allowCreate, explicitBrand, ct).ConfigureAwait(false),
                 _ => new SocialStep.Unavailable(provider),
             };
@@ -111,6 +111,43 @@ public sealed class SocialSignIn
             // Cancellation still propagates; everything else is folded into the "network" code.
             return new LinkResult.Failed("network");
         }
+    }
+
+    /// <summary>Finishes the pending sign-in from the callback URL the browser ended on: AWS opens
+    /// the sealed hand-off (<c>r</c>) with the saved key pair, YC posts the provider's fields with the
+    /// saved PKCE verifier, nonce and redirect URI. A callback with no live pending sign-in or another
+    /// state is <see cref="SocialStep.Stale"/>.</summary>
+    public async Task<SocialStep> CompleteAsync(string url, CancellationToken ct = default)
+    {
+        var pending = _pending.Load();
+        if (!IsCallback(url) || pending is null || NowMs - pending.StartedAtMs > PendingSocial.TtlMs
+            || SocialProviders.Of(pending.Provider) is not { } provider || Brands.ByDomain(pending.Brand) is not { } brand)
+            return new SocialStep.Stale();
+        var fields = Query(new Uri(url).Query);
+        if (fields.GetValueOrDefault("state") != pending.State)
+            return new SocialStep.Stale();
+        _pending.Clear();
+        if (fields.ContainsKey("error"))
+            return new SocialStep.Cancelled(provider);
+        if (pending.Cloud == "aws")
+        {
+            BrowserHandoff.Token token;
+            try
+            {
+                token = BrowserHandoff.Open(new BrowserHandoff.KeyPair(pending.PrivateKey ?? "", pending.PublicKey ?? ""),
+                    pending.State, fields.GetValueOrDefault("r") ?? "", _now());
+            }
+            catch (Exception e) when (e is System.Security.Cryptography.CryptographicException or FormatException)
+            {
+                return new SocialStep.Failed(provider, "handoff");
+            }
+            return await FinishAwsAsync(brand, provider, token.IdToken, token.Email, token.Name ?? "",
+                pending.AllowCreate, pending.ExplicitBrand, ct).ConfigureAwait(false);
+        }
+        if (pending.CodeVerifier is { } verifier) fields["codeVerifier"] = verifier;
+        if (pending.Nonce is { } nonce) fields["nonce"] = nonce;
+        if (pending.RedirectUri is { } redirect) fields["redirectUri"] = redirect;
+        return await FinishYcAsync(brand, provider, fields, pending.ExplicitBrand, ct).ConfigureAwait(false);
     }
 
     // ------------------------------------------------------------------ gesture detection

@@ -50,7 +50,7 @@ public sealed class CloudStorage : IS3Storing, IS3ConditionalStoring
         _publicStore.WriteThrough(bucket, key, content);
     }
 
-    public async Task<(string Content, string? Etag)> DownloadTextWithEtagAsync(
+    public async Task<(string Text, string Etag)> DownloadTextWithEtagAsync(
         string bucket, string key, CancellationToken ct = default)
     {
         // ETag capture requires the underlying S3DirectStorage; with an
@@ -61,7 +61,7 @@ public sealed class CloudStorage : IS3Storing, IS3ConditionalStoring
             {
                 // ETags are available only on the direct path. Here the Client is called directly
                 // instead of through the gateway.
-                var obj = await direct.Client.GetAsync(bucket, key, ct).ConfigureAwait(false);
+                var obj = await direct.Client.GetTextWithEtagAsync(bucket, key, ct).ConfigureAwait(false);
                 _publicStore.WriteThrough(bucket, key, obj.Text);
                 return (obj.Text, obj.Etag);
             }
@@ -89,7 +89,7 @@ public sealed class CloudStorage : IS3Storing, IS3ConditionalStoring
             // With no etag the put asks for If-None-Match: *, so it only creates a key that does
             // not yet exist.
             await direct.Client.PutTextConditionalAsync(bucket, key, content,
-                "application/json", etag, ifNoneMatchStar: etag is null, ct: ct)
+                "application/json", etag, ifNoneMatch: etag is null, ct: ct)
                 .ConfigureAwait(false);
         }
         catch (S3WriteError ex) when (ex.Status == 412)

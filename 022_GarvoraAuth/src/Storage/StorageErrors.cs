@@ -6,6 +6,9 @@ namespace Garvora.Auth.Storage;
 
 public sealed class StorageNotFoundException : IOException
 {
+    public StorageNotFoundException(string bucket, string key) : base($"not found: {bucket}/{key}")
+        => (Bucket, Key) = (bucket, key);
+
     public string Bucket { get; }
     public string Key { get; }
 }

@@ -17,9 +17,9 @@ public sealed record AuthTokens
     /// <summary>Refresh-токен бренда; <c>null</c>, если сервер его не выдал.</summary>
     public string? RefreshToken { get; init; }
     /// <summary>App client пула; при обновлении токенов сохраняется из исходной сессии.</summary>
-    public string ClientId { get; init; } = BrandInfo.PoolClientId;
+    public string ClientId { get; init; } = Brands.Legacy.UserPoolClientId;
     /// <summary>Пул пользователей сессии; на AWS по нему определяется бренд в <see cref="ResolvedBrand"/>.</summary>
-    public string UserPoolId { get; init; } = BrandInfo.PoolId;
+    public string UserPoolId { get; init; } = Brands.Legacy.UserPoolId;
     /// <summary>
     /// Контур, в котором получены эти токены (ADR-052): wire <see cref="CircuitWire"/>; <c>null</c> у
     /// legacy-сессии (= AWS).

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Garvora.Auth.Json;
 using Garvora.Auth.Net;
 using Garvora.Auth.Tokens;
 using Garvora.Core.Config;

@@ -36,6 +36,9 @@ public static partial class OrdersIngestKeys
     /// <summary>
     /// true, если ключ корректен и <c>objectKey</c> оканчивается одним из <see cref="PutSuffixes"/>.
     /// </summary>
+    /// <summary>true, если ключ в формате <c>domain/objectKey</c>: приёмник читает только такие.</summary>
+    public static bool IsReadable(string key) => Split(key) is not null;
+
     public static bool IsSignal(string key)
     {
         var parts = Split(key);
