@@ -165,6 +165,19 @@ namespace Garvora.Mail.UI.Core
                 && s.ChangedAt is DateTimeOffset t && now - t >= AutosaveDelay;
         }
 
+        /// <summary>
+        /// Switches the sender to a mailbox, or to one of its verified send-as addresses, and
+        /// takes that mailbox's signature. An unknown mailbox leaves the state as it is.
+        /// </summary>
+        public static MailComposeState ChangeFromAddress(MailComposeState s, Mailbox? mailbox, string? sendAsId)
+            => mailbox is null ? s : s with
+            {
+                MailboxId = mailbox.MailboxId,
+                SendAsMailboxId = sendAsId ?? "",
+                SignatureText = SignatureTextOf(mailbox),
+                SignatureHtml = mailbox.Signature is { Enabled: true } sig ? sig.Html : "",
+            };
+
         // --- Validation and payload ---------------------------------------
 
         /// <summary>

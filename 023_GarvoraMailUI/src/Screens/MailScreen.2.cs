@@ -7,10 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using Garvora.Mail.Api;
 using Garvora.Mail.Logic;
+using Garvora.Mail.Store;
 using Garvora.Mail.UI.Core;
 using Garvora.Mail.UI.Strings;
 using Garvora.UI;
 using Garvora.UI.Controls;
+using Garvora.UI.Localization;
 
 namespace Garvora.Mail.UI.Screens;
 
@@ -266,4 +268,80 @@ public sealed partial class MailScreen : UserControl
         }
         RenderComposeChrome();
     }
+
+    /// <summary>Suggests once the keystroke has settled, and never for text filled in from code.</summary>
+    void QueueSuggest(TextBox box)
+    {
+        if (_composeSyncing) return;
+        Dispatcher.BeginInvoke(() => Suggest(box), System.Windows.Threading.DispatcherPriority.Background);
+    }
+
+    /// <summary>Saves the compose as a draft now: on the server, or kept locally while offline.
+    /// Edits made while it saves stay unsaved, and a failure keeps the draft dirty.</summary>
+    async Task SaveDraftNowAsync()
+    {
+        if (_compose is not { Saving: false, Sending: false } c) return;
+        _compose = c with { Saving = true };
+        RenderComposeState();
+        var (draft, local, error) = await _store.SaveDraftAsync(c.ServerDraftId is { Length: > 0 } sid ? sid : null,
+            MailCompose.ToDraftInput(c), c.LocalDraftId is { Length: > 0 } lid ? lid : null);
+        if (_compose is not { } now) return;
+        var saved = draft is not null || local is not null;
+        _compose = now with
+        {
+            Saving = false,
+            ServerDraftId = draft?.Id ?? now.ServerDraftId,
+            LocalDraftId = draft is not null ? "" : local?.LocalId ?? now.LocalDraftId,
+            SavedAt = saved ? DateTimeOffset.Now : now.SavedAt,
+            Dirty = now.Dirty && (!saved || now.ChangedAt != c.ChangedAt),
+            Error = saved ? now.Error : error,
+        };
+        RenderComposeState();
+    }
+
+    /// <summary>Validates, copies a forward's original files, and sends. A mail sent, or kept to
+    /// send once online, closes the compose; a refusal stays in it with its reason.</summary>
+    async Task SendAsync()
+    {
+        if (_compose is not { Sending: false } c) return;
+        var invalid = MailCompose.Validate(c, out var detail);
+        if (invalid.Length > 0)
+        {
+            _compose = c with { Error = invalid, ErrorDetails = detail.Length > 0 ? [detail] : [] };
+            RenderComposeState();
+            return;
+        }
+        _compose = c with { Sending = true, Error = "" };
+        RenderComposeState();
+        var originals = c.Files.Where(f => f.Status == MailComposeFileStatus.Forward && f.ForwardSource is not null)
+            .Select(f => f.ForwardSource!).ToList();
+        MailSendOutcome outcome;
+        try
+        {
+            var forwarded = originals.Count == 0 ? null
+                : await _store.ReuploadForForwardAsync(c.MailboxId, c.SourceFolder, c.SourceMessageId, originals);
+            outcome = await _store.SendAsync(MailCompose.ToSendRequest(c, forwarded),
+                c.ServerDraftId is { Length: > 0 } sid ? sid : null, c.LocalDraftId is { Length: > 0 } lid ? lid : null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            var code = MailErrors.CodeOf(ex);
+            outcome = new MailSendOutcome(MailSendStatus.Failed, code == "attachments_total_too_large" ? MailTexts.ForwardTooLarge : code, null);
+        }
+        if (_compose is null) return;
+        if (outcome.Status == MailSendStatus.Failed)
+        {
+            _compose = _compose with { Sending = false, Error = outcome.Error, ErrorDetails = outcome.Recipients ?? [] };
+            RenderComposeState();
+            return;
+        }
+        // The store has sent the mail or kept it to send later, and dropped its drafts: nothing is left to save.
+        _compose = _compose with { Sending = false, Dirty = false };
+        await CloseComposeAsync(save: true);
+    }
+
+    /// <summary>A file size in bytes, KB or MB, with one decimal above a kilobyte.</summary>
+    static string FormatSize(long bytes) => bytes < 1024 ? bytes + " B"
+        : bytes < 1024 * 1024 ? (bytes / 1024d).ToString("0.#", GarvoraLanguage.Culture) + " KB"
+        : (bytes / (1024d * 1024d)).ToString("0.#", GarvoraLanguage.Culture) + " MB";
 }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Garvora.Mail.Logic;
 using Garvora.Mail.Store;
 using Garvora.Mail.UI.Strings;
@@ -44,6 +45,43 @@ public sealed partial class MailScreen : UserControl
         FocusVisualStyle = null;
         SnapsToDevicePixels = true;
         UseLayoutRounding = true;
+        // The panes' parts; the Build methods below fill and wire them.
+        _autosave = new DispatcherTimer { Interval = MailCompose.AutosaveDelay };
+        _cFromRow = new Grid();
+        _cCcRow = new Grid();
+        _root = new Grid();
+        _nav = new StackPanel();
+        _navScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        _navHost = new Border();
+        _boxPicker = new Button { HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 4, 10, 4) };
+        _viewPicker = new Button { MinHeight = 32, Padding = new Thickness(12, 2, 12, 2), Margin = new Thickness(0, 0, 6, 6) };
+        _listPane = new DockPanel();
+        _splitter = new GridSplitter { HorizontalAlignment = HorizontalAlignment.Stretch, ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+        _detailHost = new Grid();
+        _placeholder = new Border();
+        _overlay = new Grid { Visibility = Visibility.Collapsed };
+        _toast = new ToastHost();
+        _dialogs = new DialogHost();
+        _dropHint = new Border { Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+        _listTop = new StackPanel();
+        _listTitle = MailUx.Text("", "Garvora.Text.Title");
+        _listSubtitle = MailUx.Caption("", muted: true);
+        _search = new TextBox { MinHeight = 36, Padding = new Thickness(28, 2, 34, 2), VerticalContentAlignment = VerticalAlignment.Center };
+        _searchHint = MailUx.Muted(MailStrings.ListSearchHint);
+        _filters = new WrapPanel { Margin = new Thickness(10, 6, 10, 0) };
+        _banners = new StackPanel();
+        _bulkBar = new Border { Visibility = Visibility.Collapsed, Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(8, 6, 8, 0) };
+        _list = new MailRowList { SelectionMode = SelectionMode.Extended };
+        _listBody = new ContentControl { Focusable = false };
+        _listFooter = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 4) };
+        _listGrid = new Grid();
+        _messagePane = new DockPanel();
+        _body = new MailBodyView();
+        _msgActions = new MailActionBar { Margin = new Thickness(6, 4, 6, 0) };
+        _msgHead = new StackPanel { Margin = new Thickness(16, 8, 16, 4) };
+        _msgBanners = new StackPanel();
+        _msgAttachments = new WrapPanel { Margin = new Thickness(16, 4, 16, 0) };
+        _msgBodyHost = new ContentControl { Focusable = false };
         BuildNav();
         BuildList();
         BuildMessage();
@@ -480,7 +518,7 @@ public sealed partial class MailScreen : UserControl
             case MailCommand.Compose:
                 if (CanComposeAnywhere())
                 {
-                    StartCompose();
+                    StartCompose(MailComposeMode.New);
                     return true;
                 }
 

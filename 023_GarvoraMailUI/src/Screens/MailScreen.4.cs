@@ -41,7 +41,7 @@ public sealed partial class MailScreen
         {
             // The close is not awaited, so a discard prompt can still be pending after this
             // returns true.
-            _ = CloseComposeAsync(prompt: true);
+            _ = CloseComposeAsync(save: false);
             return true;
         }
 
@@ -401,7 +401,7 @@ public sealed partial class MailScreen
         Mailbox? mailbox = s.Mailbox;
         _listTitle.Text = MailTexts.ViewName(s.View, mailbox);
         _listSubtitle.Text = mailbox?.Address ?? "";
-        _listSubtitle.Visibility = _plan.Nav == MailNavMode.Tabs || mailbox == null
+        _listSubtitle.Visibility = _plan.Nav == MailNavMode.Picker || mailbox == null
             ? Visibility.Collapsed
             : Visibility.Visible;
         // Text is not overwritten while the field has keyboard focus, so state updates don't
@@ -413,7 +413,7 @@ public sealed partial class MailScreen
         UpdateSearchChrome();
         // The floating compose button shows only in tab navigation, when some mailbox allows
         // composing and no draft is open.
-        _listCompose.Visibility = _plan.Nav == MailNavMode.Tabs && CanComposeAnywhere() && _compose == null
+        _listCompose.Visibility = _plan.Nav == MailNavMode.Picker && CanComposeAnywhere() && _compose == null
             ? Visibility.Visible
             : Visibility.Collapsed;
         RenderPickers(s);
@@ -565,7 +565,7 @@ public sealed partial class MailScreen
     {
         // Chips are rebuilt on every render, so each chip's toggle captures the current filter.
         _filters.Children.Clear();
-        if (_plan.Nav == MailNavMode.Tabs)
+        if (_plan.Nav == MailNavMode.Picker)
         {
             _filters.Children.Add(_viewPicker);
         }

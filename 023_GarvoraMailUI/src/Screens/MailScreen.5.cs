@@ -32,7 +32,7 @@ public sealed partial class MailScreen : UserControl
 
         // The capped-index warning is hidden during search, which has its own notices below.
         if (s.IndexCapped && !s.SearchActive)
-            _banners.Children.Add(new StateBanner { Kind = StateBannerKind.Warning, Text = MailStrings.ListIndexCapped, Margin = new Thickness(8, 6, 8, 0) }.TestId("mail-index-capped"));
+            _banners.Children.Add(new StateBanner { Kind = StateBannerKind.Info, Text = MailStrings.ListIndexCapped, Margin = new Thickness(8, 6, 8, 0) }.TestId("mail-index-capped"));
         if (s.SearchActive && s.SearchLocalOnly) _banners.Children.Add(Pad(MailUx.Caption(MailStrings.ListSearchLocal, muted: true)));
         if (s.SearchActive && !s.SearchComplete)
         {
@@ -218,7 +218,7 @@ public sealed partial class MailScreen : UserControl
         }
 
         // In two-pane layouts, opening a message replaces an open compose.
-        if (_compose is not null && !_plan.SinglePane) CloseComposeAsync(closeWindow: true);
+        if (_compose is not null && !_plan.SinglePane) CloseComposeAsync(save: true);
         _imagesAllowedFor = null;
         _ = _store.OpenMessageAsync(row.Id);
     }
@@ -309,6 +309,6 @@ public sealed partial class MailScreen : UserControl
         {
             foreach (var item in done) _ = _store.RestoreAsync(item.Id, item.Known);
             MailUx.Focus(_list);
-        }, automationId: "mail-undo");
+        }, actionId: "mail-undo");
     }
 }

@@ -4,6 +4,7 @@ using Garvora.Mail.Store;
 using Garvora.Mail.UI.Core;
 using Garvora.Mail.UI.Strings;
 using Garvora.UI.Controls;
+using Garvora.UI.Theme;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -271,7 +272,7 @@ public sealed partial class MailScreen : UserControl
         }
 
         // The density toggle is hidden on phones whose list is narrower than 420.
-        if (_plan.Class != MailWidthClass.Phone || _plan.ListWidth >= 420)
+        if (_plan.Class != MailWidthClass.Compact || _plan.ListWidth >= 420)
         {
             menu.Items.Add(MailUx.MenuItem(MailStrings.WinDenseRows, "mail-dense-rows", () => SetDense(!_prefs.Dense), _prefs.Dense));
         }
@@ -382,7 +383,7 @@ public sealed partial class MailScreen : UserControl
         var inTrash = s.View.Kind == MailViewKind.Trash || !string.IsNullOrEmpty(o.Meta?.TrashedAt);
         if (_plan.SinglePane)
         {
-            _msgActions.Add(MailUx.IconButton(MailUx.GlyphBack, MailStrings.CommonBack, "mail-message-back", () => _store.Reset()));
+            _msgActions.Add(MailUx.IconButton(MailUx.GlyphBack, MailStrings.CommonBack, "mail-message-back", () => _store.CloseMessage()));
         }
         if (hasOpen && abilities.CanReply && !inTrash)
         {
@@ -419,8 +420,8 @@ public sealed partial class MailScreen : UserControl
         var more = MailUx.IconButton(MailUx.GlyphMore, MailStrings.CommonMore, "mail-message-more", () => { });
         more.Click += (_, _) => OpenMoreMenu(more);
         _msgActions.Add(more, priority: 0);
-        var next = MailUx.IconButton(MailUx.GlyphDown, MailStrings.MsgNext, "mail-message-next", () => _store.Move(1));
-        var prev = MailUx.IconButton(MailUx.GlyphUp, MailStrings.MsgPrevious, "mail-message-prev", () => _store.Move(-1));
+        var next = MailUx.IconButton(MailUx.GlyphDown, MailStrings.MsgNext, "mail-message-next", () => Step(1));
+        var prev = MailUx.IconButton(MailUx.GlyphUp, MailStrings.MsgPrevious, "mail-message-prev", () => Step(-1));
         // Next and previous are disabled when there is no neighbouring message in that direction.
         next.IsEnabled = _store.Neighbour(1) != null;
         prev.IsEnabled = _store.Neighbour(-1) != null;
@@ -439,5 +440,169 @@ public sealed partial class MailScreen : UserControl
         {
             ShowToast(MailStrings.NoticeRestored);
         }
+    }
+
+    /// <summary>Subject, sender and date; the details toggle spells out every recipient.</summary>
+    private void RenderHeader(MailOpenMessage o)
+    {
+        _msgHead.Children.Clear();
+        if (o.Meta is not { } m) return;
+        var subject = MailUx.Text(m.Subject.Trim().Length > 0 ? m.Subject : MailStrings.ListNoSubject, "Garvora.Text.Title");
+        subject.TextWrapping = TextWrapping.Wrap;
+        _msgHead.Children.Add(subject.TestId("mail-message-subject"));
+        var from = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+        var date = MailUx.Caption(Dates.Full(m.Date), muted: true);
+        DockPanel.SetDock(date, Dock.Right);
+        from.Children.Add(date);
+        from.Children.Add(MailUx.Text(m.From ?? MailStrings.ListNoSender, bold: true));
+        _msgHead.Children.Add(from);
+        var lines = new List<string>
+        {
+            _detailsOpen ? MailStrings.MsgTo + ": " + string.Join(", ", m.To)
+                : MailStrings.MsgToShort(string.Join(", ", m.To.Select(t => MailAddresses.DisplayNameOf(t) is { Length: > 0 } n ? n : MailAddresses.AddressOf(t)))),
+        };
+        if (_detailsOpen && m.Cc is { Count: > 0 } cc) lines.Add(MailStrings.MsgCc + ": " + string.Join(", ", cc));
+        if (_detailsOpen && m.DeliveredTo is { Length: > 0 } to) lines.Add(MailStrings.MsgDeliveredTo + ": " + to);
+        if ((m.Tags ?? []).Select(MailTexts.TagName).OfType<string>().ToList() is { Count: > 0 } tags) lines.Add(string.Join(" · ", tags));
+        var details = MailUx.IconButton(_detailsOpen ? MailUx.GlyphUp : MailUx.GlyphDown, MailStrings.MsgDetails, "mail-message-details", () =>
+        {
+            _detailsOpen = !_detailsOpen;
+            RenderHeader(o);
+        });
+        var recipients = new DockPanel();
+        DockPanel.SetDock(details, Dock.Right);
+        recipients.Children.Add(details);
+        var text = MailUx.Caption(string.Join("\n", lines), muted: true);
+        text.TextWrapping = TextWrapping.Wrap;
+        recipients.Children.Add(text);
+        _msgHead.Children.Add(recipients);
+    }
+
+    /// <summary>The reader's notices: loading, a load error with retry, and remote images held back
+    /// until the reader allows them for this message.</summary>
+    private void RenderMessageBanners(MailState s, MailOpenMessage o)
+    {
+        _msgBanners.Children.Clear();
+        if (o.Loading && o.Message is null)
+            _msgBanners.Children.Add(new Spinner { Width = 20, Height = 20, Margin = new Thickness(16, 8, 16, 0), HorizontalAlignment = HorizontalAlignment.Left });
+        if (o.Error.Length > 0)
+            _msgBanners.Children.Add(new StateBanner { Kind = StateBannerKind.Error, Text = MailTexts.Text(o.Error), Margin = new Thickness(16, 6, 16, 0), Command = new RelayCommand(() => _ = _store.OpenMessageAsync(o.MessageId, o.Folder)) }.TestId("mail-message-error"));
+        if (o.Message is { } message && _imagesAllowedFor != o.MessageId && MailBodyDocument.HasRemoteContent(message.Html))
+        {
+            var row = new DockPanel { Margin = new Thickness(16, 6, 16, 0) };
+            var show = MailUx.Button(MailStrings.MsgShowImages, "mail-message-show-images", () =>
+            {
+                _imagesAllowedFor = o.MessageId;
+                RenderMessage(_s, force: true);
+            });
+            DockPanel.SetDock(show, Dock.Right);
+            row.Children.Add(show);
+            row.Children.Add(MailUx.Caption(MailStrings.MsgImagesBlocked, muted: true));
+            _msgBanners.Children.Add(row);
+        }
+    }
+
+    /// <summary>The message's files as chips: a click downloads one, once per message, and opens it.</summary>
+    private void RenderAttachments(MailState s, MailOpenMessage o)
+    {
+        _msgAttachments.Children.Clear();
+        // Downloads belong to the message they came from.
+        if (_downloaded.Keys.Any(k => !k.StartsWith(o.MessageId + "/", StringComparison.Ordinal))) _downloaded.Clear();
+        if (o.Message is not { } m) return;
+        foreach (var a in m.Attachments.Where(a => a.Inline != true))
+        {
+            var chip = MailUx.IconButton(MailUx.GlyphAttach, MailStrings.AttOpen + " " + a.Name, "mail-attachment-" + a.Index,
+                () => _ = OpenAttachmentAsync(o, a), a.Name + " · " + FormatSize(a.Size));
+            chip.IsEnabled = s.Abilities.CanAttachments;
+            chip.Margin = new Thickness(0, 0, 8, 6);
+            _msgAttachments.Children.Add(chip);
+        }
+    }
+
+    private async Task OpenAttachmentAsync(MailOpenMessage o, MailAttachment a)
+    {
+        var key = o.MessageId + "/" + a.Index;
+        try
+        {
+            if (!_downloaded.TryGetValue(key, out var path))
+                _downloaded[key] = path = await _store.DownloadAttachmentAsync(o.MailboxId, o.Folder, o.MessageId, a);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (System.ComponentModel.Win32Exception) { ShowToast(MailStrings.AttNoApp); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            ShowToast(MailTexts.Text(ex is System.IO.IOException ? "download_failed" : MailErrors.CodeOf(ex)));
+        }
+    }
+
+    /// <summary>Shows the body in the viewer. The same message with the same image choice is not
+    /// loaded again.</summary>
+    private void RenderBody(MailOpenMessage o)
+    {
+        var images = _imagesAllowedFor == o.MessageId;
+        var key = o.Message is null ? "" : o.MessageId + "|" + images;
+        if (key == _shownKey) return;
+        _shownKey = key;
+        if (o.Message is not { } m)
+        {
+            _body.Clear();
+            return;
+        }
+        _ = ShowBodyAsync(o, m, images, key);
+    }
+
+    /// <summary>A body with cid: parts first gets the message's inline-image set, which maps them
+    /// and types them; the parts themselves are fetched as the document asks for them.</summary>
+    private async Task ShowBodyAsync(MailOpenMessage o, MailMessage m, bool images, string key)
+    {
+        MailInlineImages? inline = null;
+        if (m.Html?.Contains("cid:", StringComparison.OrdinalIgnoreCase) == true)
+        {
+            // Offline, the message's own attachments still answer the cid: references.
+            try { inline = await _store.InlineImagesAsync(o.MailboxId, o.Folder, o.MessageId); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { }
+            // Another message was opened meanwhile.
+            if (key != _shownKey) return;
+        }
+        string TypeOf(int index) => inline?.Items.FirstOrDefault(i => i.Index == index)?.Mime
+            ?? m.Attachments.FirstOrDefault(a => a.Index == index)?.Mime ?? "";
+        await _body.ShowAsync(m, inline ?? new(), images, async index =>
+            await _store.InlineImageAsync(o.MailboxId, o.Folder, o.MessageId, index) is { } file ? (file, TypeOf(index)) : null);
+    }
+
+    /// <summary>A link chosen in the body: an address starts a message, a web link or a number
+    /// goes out (a call, or a link whose text names another place, after asking), the rest is refused.</summary>
+    private async void OnLink(MailLink link)
+    {
+        if (link.Kind == MailLinkKind.Compose)
+        {
+            if (CanComposeAnywhere()) StartCompose(MailComposeMode.New, link.Target);
+            return;
+        }
+        if (link.Kind == MailLinkKind.Blocked)
+        {
+            ShowToast(MailStrings.MsgLinkBlocked);
+            return;
+        }
+        var call = link.Kind == MailLinkKind.Call;
+        if ((call || link.TextMismatch) && !await ConfirmAsync(MailStrings.MsgLinkConfirmTitle,
+                (call ? MailStrings.MsgPhoneConfirm : MailStrings.MsgLinkTextDiffers) + "\n" + (call ? link.Target : link.Host),
+                call ? MailStrings.MsgCall : MailStrings.MsgLinkOpen, "mail-link-confirm"))
+            return;
+        OpenExternal(link.Href);
+    }
+
+    /// <summary>Flips unread on the selection, else on the open or highlighted message; the first
+    /// message decides the direction.</summary>
+    private async Task ToggleUnreadSelectedAsync()
+    {
+        var s = _s;
+        var ids = _sel.IsMulti ? _sel.Ids.ToList()
+            : s.Open?.MessageId is { } openId ? [openId]
+            : _list.SelectedItem is MailRowModel hl ? [hl.Id]
+            : new List<string>();
+        if (ids.Count == 0 || s.View.IsDrafts) return;
+        var unread = s.Messages.FirstOrDefault(m => m.MessageId == ids[0]) is { } first ? MailListOps.IsUnread(first) : s.Open?.Meta?.Unread == true;
+        await Each(ids, id => _store.SetUnreadAsync(id, !unread));
     }
 }

@@ -11,6 +11,7 @@ using Garvora.Mail.Store;
 using Garvora.Mail.UI.Core;
 using Garvora.Mail.UI.Strings;
 using Garvora.UI.Controls;
+using Garvora.UI.Theme;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace Garvora.Mail.UI.Screens;
@@ -18,7 +19,7 @@ namespace Garvora.Mail.UI.Screens;
 public sealed partial class MailScreen : UserControl
 {
     /// <summary>Sender-picker row: a mailbox, optionally with a delegated send-as address.</summary>
-    private sealed record FromOption(string? MailboxId, string? SendAs, string Label)
+    private sealed record FromOption(string? MailboxId, string? SendAsId, string Label)
     {
         public override string ToString() => Label;
     }
@@ -276,4 +277,98 @@ public sealed partial class MailScreen : UserControl
     {
         _ = Dispatcher.BeginInvoke(() => Render(force: true));
     }
+
+    /// <summary>Puts the nav list in its scrolling host and wires the list pane's two pickers.</summary>
+    private void BuildNav()
+    {
+        _navScroll.Content = _nav;
+        _navHost.Child = _navScroll;
+        _navHost.TestId("mail-nav").A11yName(MailStrings.ViewMailboxes);
+        _boxPicker.TestId("mail-box-picker").A11yName(MailStrings.ViewChooseMailbox);
+        _boxPicker.Click += (_, _) => OpenMailboxMenu(_boxPicker);
+        _viewPicker.TestId("mail-view-picker");
+        _viewPicker.Click += (_, _) => OpenViewMenu(_viewPicker);
+    }
+
+    /// <summary>
+    /// Redraws the nav when forced: the mailbox switcher, compose, the system views, the
+    /// mailbox's folders and labels, the web-only queues, and the fold toggle. Rail mode shows
+    /// icons, column mode labels and counts; picker mode leaves it to the list pane's pickers.
+    /// </summary>
+    private void RenderNav(MailState s, bool force)
+    {
+        if (!force) return;
+        _boxPicker.Content = s.Mailbox is { } current ? BoxTitle(current) : MailStrings.ViewChooseMailbox;
+        _viewPicker.Content = MailTexts.ViewName(s.View, s.Mailbox);
+        _viewPicker.A11yName(MailTexts.ViewName(s.View, s.Mailbox));
+        _nav.Children.Clear();
+        if (_plan.Nav == MailNavMode.Picker) return;
+        var column = _plan.Nav == MailNavMode.Column;
+        if (s.Mailboxes.Count > 1)
+        {
+            UIElement switcher = null!;
+            switcher = NavLink(MailUx.GlyphMail, s.Mailbox is { } box ? BoxTitle(box) : MailStrings.ViewChooseMailbox,
+                "mail-box-switcher", 0, () => OpenMailboxMenu((FrameworkElement)switcher), column);
+            _nav.Children.Add(switcher);
+        }
+        if (CanComposeAnywhere())
+            _nav.Children.Add(NavLink(MailUx.GlyphCompose, MailStrings.ListCompose, "mail-nav-compose", 0, () => StartCompose(MailComposeMode.New), column));
+        foreach (var v in SystemViews(s)) _nav.Children.Add(NavItem(s, v, column));
+        if (s.Mailbox is { } mailbox && mailbox.Folders.Count + mailbox.Labels.Count > 0)
+        {
+            _nav.Children.Add(NavDivider());
+            foreach (var f in mailbox.Folders) _nav.Children.Add(NavItem(s, MailView.Folder(f.Id), column));
+            foreach (var l in mailbox.Labels) _nav.Children.Add(NavItem(s, MailView.Label(l.Id), column));
+        }
+        // The unrouted queue (account owners) and mail shared to me live in the web client.
+        if (s.Unrouted != null && s.IsAccountOwner && WebUrl(null, "unrouted") is { } unUrl)
+            _nav.Children.Add(NavLink(MailUx.GlyphWeb, MailStrings.ViewUnrouted, "mail-unrouted-web", s.Unrouted.Total, () => OpenExternal(unUrl), column));
+        if (s.SharedToMe is { Total: > 0 } shared && WebUrl(null, "shared") is { } shUrl)
+            _nav.Children.Add(NavLink(MailUx.GlyphWeb, MailStrings.ViewSharedToMe, "mail-shared-to-me-web", shared.Total, () => OpenExternal(shUrl), column));
+        // Folding the column to a rail is offered where the column fits.
+        if (_plan.Class == MailWidthClass.Wide)
+        {
+            _nav.Children.Add(NavDivider());
+            _nav.Children.Add(NavLink(MailUx.GlyphMenu, column ? MailStrings.WinCollapseFolders : MailStrings.WinExpandFolders,
+                "mail-nav-fold", 0, () => SetNavExpanded(!column), column));
+        }
+    }
+
+    private void ApplyNavMode() => RenderNav(_s, force: true);
+
+    /// <summary>The fixed views the open mailbox offers: snoozing needs organize, drafts a mailbox
+    /// that can send, the trash the trash right.</summary>
+    private static IEnumerable<MailView> SystemViews(MailState s) =>
+        new[] { MailView.Inbox, MailView.Snoozed, MailView.Sent, MailView.Scheduled, MailView.Drafts, MailView.Trash }
+            .Where(v => v.Kind switch
+            {
+                MailViewKind.Snoozed => s.Abilities.CanOrganize,
+                MailViewKind.Scheduled or MailViewKind.Drafts => s.Abilities.CanSend,
+                MailViewKind.Trash => s.Abilities.CanTrash,
+                _ => true,
+            });
+
+    /// <summary>The count beside a view: the mailbox's unread for the inbox, the draft counts for drafts.</summary>
+    private static int ViewCount(MailState s, MailView v) => v.Kind switch
+    {
+        MailViewKind.Inbox => s.Mailbox?.UnreadCount ?? 0,
+        MailViewKind.Drafts => s.DraftCounts.Draft,
+        MailViewKind.Scheduled => s.DraftCounts.Scheduled,
+        _ => 0,
+    };
+
+    private static string ViewGlyph(MailView v) => v.Kind switch
+    {
+        MailViewKind.Snoozed => GarvoraIcons.Snooze,
+        MailViewKind.Sent => GarvoraIcons.Send,
+        MailViewKind.Scheduled => GarvoraIcons.ScheduleSend,
+        MailViewKind.Drafts => GarvoraIcons.Drafts,
+        MailViewKind.Trash => GarvoraIcons.Trash,
+        MailViewKind.Folder => GarvoraIcons.Folder,
+        MailViewKind.Label => GarvoraIcons.Labels,
+        _ => GarvoraIcons.Inbox,
+    };
+
+    /// <summary>A mailbox's name: its display name, else its address.</summary>
+    private static string BoxTitle(Mailbox box) => box.DisplayName.Trim().Length > 0 ? box.DisplayName : box.Address;
 }

@@ -31,6 +31,13 @@ internal sealed class MailActionBar : Panel
 
     private readonly Dictionary<UIElement, double> _natural = [];
 
+    /// Appends an action; priority 0 never overflows.
+    public void Add(UIElement action, int priority = 0)
+    {
+        SetPriority(action, priority);
+        Children.Add(action);
+    }
+
     /// Removes every action and forgets the widths measured so far.
     public void Reset()
     {

@@ -71,7 +71,6 @@ public sealed partial class MailScreen : UserControl
 
     private readonly ListBox _suggestList = new()
     {
-        DisplayMemberPath = nameof(MailContact.Email),
         MaxHeight = 220, MinWidth = 260
     };
 
@@ -371,7 +370,7 @@ public sealed partial class MailScreen : UserControl
         // The timer starts only once the fields hold the state, so the first tick never sees
         // half-filled boxes.
         _autosave.Start();
-        Render(menuChanged: false);
+        Render(force: false);
         Relayout();
         // Focus goes to To for a new message with no recipient. It goes to the body when the reply
         // is reply-only or recipients are already filled. Otherwise it goes to To.
