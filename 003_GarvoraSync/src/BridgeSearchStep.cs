@@ -1,5 +1,3 @@
-using Garvora.Core.Data;
-using Garvora.Data;
 
 namespace Garvora.Sync;
 

@@ -22,6 +22,9 @@ public sealed record CacheIdentity(
     public string StationKey(string locationId) =>
         $"{Cloud}:{Brand}:{OwnerId}:station:{locationId}";
 
+    /// <summary>The station scope shared by every person at the account's stations; <see cref="StationKey"/> extends it by a location.</summary>
+    public string StationIdentity => $"{Cloud}:{Brand}:{OwnerId}:station";
+
     /// <summary>Same partition ignoring the sub.</summary>
     public bool SameAccount(CacheIdentity other) =>
         Cloud == other.Cloud && Brand == other.Brand && OwnerId == other.OwnerId;

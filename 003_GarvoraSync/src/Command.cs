@@ -69,7 +69,7 @@ public sealed record CommandActor(string Cloud, string Brand, string OwnerId, st
 	/// optional.
 	/// </summary>
 	public static CommandActor? Of(string? cloud, string? brand, string? ownerId, string? sub,
-		string? roleId, string? grant)
+		string? roleId = null, string? grant = null)
 	{
 		if (string.IsNullOrEmpty(cloud) || string.IsNullOrEmpty(brand) ||
 			string.IsNullOrEmpty(ownerId) || string.IsNullOrEmpty(sub)) return null;

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Garvora.Core.Data;
-using Garvora.Data;
 
 namespace Garvora.Sync;
 

@@ -14,4 +14,8 @@ public sealed record CopyScope(
     /// <summary>The scope for a resolved identity, optionally at a station.</summary>
     public static CopyScope Of(CacheIdentity id, string? locationId = null) =>
         new(id.Key(), locationId);
+
+    /// <summary>The account's shared station scope, optionally at a location.</summary>
+    public static CopyScope Station(CacheIdentity id, string? locationId = null) =>
+        new(id.StationIdentity, locationId);
 }

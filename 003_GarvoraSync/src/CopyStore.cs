@@ -53,7 +53,7 @@ public sealed class CopyingStorage : Garvora.Core.Storage.IS3Storing, Garvora.Co
         {
             text = await Inner.DownloadTextAsync(bucket, key, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (Garvora.Core.Storage.StorageReadFailures.Classify(ex) == Garvora.Core.Storage.StorageReadFailure.Missing)
+        catch (Exception ex) when (Garvora.Core.Storage.StorageReadFailures.Classify(ex) == Garvora.Core.Storage.StorageReadFailure.NotFound)
         {
             // MISSING: the key is gone — mark it, then rethrow.
             await Copy.OnMissingAsync(fullKey, ct).ConfigureAwait(false);
@@ -113,7 +113,7 @@ public sealed class CopyingStorage : Garvora.Core.Storage.IS3Storing, Garvora.Co
         {
             text = await Inner.GetPublicAsync(url, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (Garvora.Core.Storage.StorageReadFailures.Classify(ex) == Garvora.Core.Storage.StorageReadFailure.Missing)
+        catch (Exception ex) when (Garvora.Core.Storage.StorageReadFailures.Classify(ex) == Garvora.Core.Storage.StorageReadFailure.NotFound)
         {
             // Only an explicit miss marks the copy; other failures just rethrow.
             await Copy.OnMissingAsync(url, ct).ConfigureAwait(false);

@@ -17,6 +17,7 @@ namespace Garvora.Sync
 	{
 		public required string Name { get; init; }
 		public required ushort Type { get; init; }
+		public const ushort TypeA = DnsWire.TypeA, TypePtr = DnsWire.TypePtr, TypeTxt = DnsWire.TypeTxt, TypeAaaa = DnsWire.TypeAaaa, TypeSrv = DnsWire.TypeSrv;
 		public ushort Class { get; init; } = DnsWire.ClassIn;
 		public bool CacheFlush { get; init; }
 		public uint Ttl { get; init; }

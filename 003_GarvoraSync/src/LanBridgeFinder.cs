@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 
-using Garvora.Core.AppInfo;
 
 namespace Garvora.Sync;
 

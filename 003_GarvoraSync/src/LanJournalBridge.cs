@@ -261,7 +261,7 @@ public sealed class LanJournalBridge(CommandJournal journal, LanNode node,
     private static LanEntryState EntryState(CommandState state) => state switch
     {
         CommandState.Applied => LanEntryState.Applied,
-        CommandState.Rejected or CommandState.Quarantined => LanEntryState.Rejected,
+        CommandState.Rejected => LanEntryState.Rejected,
         _ => LanEntryState.Open,
     };
 

@@ -71,7 +71,7 @@ public sealed class LanLog : IDisposable
     /// <summary>
     /// Returns null on failure, unlike Page, so a caller can tell a failed read from an empty one.
     /// </summary>
-    public IReadOnlyList<(long, LanEntry)>? TryPage(long afterOrd, int limit, string? exceptBridge = null) =>
+    public IReadOnlyList<(long ord, LanEntry entry)>? TryPage(long afterOrd, int limit, string? exceptBridge = null) =>
         Attempt<IReadOnlyList<(long, LanEntry)>?>(null, "read", () => _store.Page(afterOrd, limit, exceptBridge));
 
     public void MarkBridge(IReadOnlyList<string> ops, string bridgeNode) =>
@@ -80,7 +80,7 @@ public sealed class LanLog : IDisposable
     public LanEntry? Get(string op) => Attempt<LanEntry?>(null, "read", () => _store.Get(op));
 
     public LanEntryState? StateOf(string op) =>
-        Attempt<(LanEntryState, string?, bool)?>(null, "read", () => _store.StateOf(op))?.Item1;
+        Attempt<(LanEntryState State, string? Relay)?>(null, "read", () => _store.StateOf(op))?.State;
 
     public IReadOnlyList<string> OpenOwnIds(string origin) =>
         Attempt<IReadOnlyList<string>>(Array.Empty<string>(), "read", () => _store.Ids(origin, LanEntryState.Open));
@@ -146,12 +146,13 @@ public sealed class LanLog : IDisposable
                 }
                 else if (_store.StateOf(incoming.OperationId) is { } stored)
                 {
-                    var (storedState, storedRelay, storedRedacted) = stored;
+                    var (storedState, storedRelay) = stored;
                     // Fast skip without loading the stored entry when the incoming copy adds no
-                    // higher state, new relay or new redaction.
+                    // higher state, new relay or redaction (the store keeps no redaction flag, so
+                    // a redacted copy is always merged).
                     if (LanEntryStates.Rank(incoming.State) <= LanEntryStates.Rank(storedState)
                         && (storedRelay != null || incoming.Relay == null)
-                        && (storedRedacted || !incoming.Redacted))
+                        && !incoming.Redacted)
                         continue;
                     current = _store.Get(incoming.OperationId);
                 }
@@ -210,7 +211,7 @@ public sealed class LanLog : IDisposable
     public IReadOnlyList<(long, LanEntry)> Since(long after, int limit) =>
         TrySince(after, limit) ?? Array.Empty<(long, LanEntry)>();
 
-    public IReadOnlyList<(long, LanEntry)>? TrySince(long after, int limit)
+    public IReadOnlyList<(long lseq, LanEntry entry)>? TrySince(long after, int limit)
     {
         // While following, this returns an empty list rather than null, so it is not counted as a
         // failure.

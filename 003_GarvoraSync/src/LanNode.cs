@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Garvora.Kernel;
 
 namespace Garvora.Sync;
 

@@ -60,11 +60,15 @@ namespace Garvora.Sync
 
         public LanPeer(string nodeId, LanSecureLink link, int tier, LanIdent? ident = null,
                        bool isBridge = false, ILanAuth? auth = null, LanAdmission? level = null,
-                       LanOutboxLimits? limits = null)
+                       LanOutboxLimits? limits = null, OfflineGrant.Claims? claims = null)
         {
             NodeId = nodeId; Link = link; Tier = tier; Ident = ident; IsBridge = isBridge; Auth = auth;
-            Level = level ?? LanAdmission.Full; Limits = limits ?? LanOutboxLimits.Default;
+            Level = level ?? LanAdmission.Full; Limits = limits ?? LanOutboxLimits.Default; Claims = claims;
         }
+        /// <summary>The grant claims the peer presented at admission.</summary>
+        public OfflineGrant.Claims? Claims { get; set; }
+        /// <summary>Last completed push or pull with this peer (ms since epoch).</summary>
+        public long LastExchangeAtMs { get; set; }
         public string NodeId { get; }
         public LanSecureLink Link { get; }
         public int Tier { get; }

@@ -19,6 +19,8 @@ public interface ILanDiscovery
     void Advertise(LanAdvert ad);
     IReadOnlyList<LanAdvert> Adverts { get; }
     void Close();
+    /// <summary>Why discovery is not running, or null while it is.</summary>
+    string? Error => null;
 }
 
 public interface ILanGossip
@@ -44,20 +46,20 @@ public interface ILanLogStore
     string? Failure { get; }
     int Count();
     int OpenCount();
-    (LanEntryState, string)? StateOf(string op);
+    (LanEntryState State, string? Relay)? StateOf(string op);
     LanEntry? Get(string op);
     long? LseqOf(string op);
     /// <summary>
     /// The long in each pair is an ordering cursor; pass the last one as afterOrd. exceptBridge
     /// filters out entries tied to that bridge node.
     /// </summary>
-    IReadOnlyList<(long, LanEntry)> Page(long afterOrd, int limit, string? exceptBridge = null);
+    IReadOnlyList<(long Ord, LanEntry Entry)> Page(long afterOrd, int limit, string? exceptBridge = null);
     int MarkBridge(IReadOnlyList<string> ops, string bridgeNode);
-    IReadOnlyList<(long, LanEntry)> Since(long after, int limit);
+    IReadOnlyList<(long Ord, LanEntry Entry)> Since(long after, int limit);
     /// <summary>
     /// afterCreated and afterOrd together form the cursor.
     /// </summary>
-    IReadOnlyList<(long, LanEntry)> OpenOthersPage(string origin, long afterCreated, long afterOrd, int limit);
+    IReadOnlyList<(long Ord, LanEntry Entry)> OpenOthersPage(string origin, long afterCreated, long afterOrd, int limit);
     IReadOnlyList<LanEntry> OpenWindow(string origin, long sinceMs, int limit);
     IReadOnlyList<string> Ids(string origin, LanEntryState state);
     void Put(IReadOnlyList<LanLogChange> changes);

@@ -149,6 +149,12 @@ public interface ILanIdentity
     /// <summary>True iff the peer's proof is a bridge authority. Unproven ⇒ false.</summary>
     bool IsBridge(LanIdent peer) => false;
 
+    /// <summary>The verified grant claims a peer presented; null when it presented none.</summary>
+    OfflineGrant.Claims? ClaimsOf(LanIdent peer) => null;
+
+    /// <summary>This node's own grant claims; null when it holds none.</summary>
+    OfflineGrant.Claims? MyClaims() => null;
+
     /// <summary>This node's presented delegation chain; null ⇒ flat grant proof.</summary>
     LanChain? Chain() => null;
 
@@ -160,33 +166,4 @@ public interface ILanIdentity
         // the rejection reason.
         return why is null ? LanAdmission.Full : new LanAdmission.Rejected(why);
     }
-}
-
-public sealed record LanStatus
-{
-    /// <summary>
-    /// A follower always counts as linked. A leader counts as linked only while it has at least one
-    /// peer.
-    /// </summary>
-    public bool HasKitchenLink => Role == LanRole.Follower || (Role == LanRole.Leader && Peers.Count > 0);
-public LanRole Role { get; init; }
-public string NodeId { get; init; } = "";
-public string? LeaderId { get; init; }
-public IReadOnlyList<string> Peers { get; init; } = Array.Empty<string>();
-public string? LogId { get; init; }
-public int Entries { get; init; }
-public int OpenEntries { get; init; }
-public string? FeedNode { get; init; }
-public string? StorageError { get; init; } // last storage failure reason; null = healthy
-public int Oversized { get; init; }
-
-/// <summary>
-/// The entries are shown as Entries/OpenEntries followed by "open", for example "entries 12/3
-/// open". The storage and oversized parts appear only when they are non-healthy or non-zero.
-/// </summary>
-public override string ToString()
-        => $"LanStatus {{ {NodeId}: {Role}, leader {LeaderId ?? "-"}, peers [{string.Join(",", Peers)}], " +
-        $"log {LogId ?? "-"}, entries {Entries}/{OpenEntries} open, feed {FeedNode ?? "-"}" +
-        (StorageError is null ? "" : ", storage " + StorageError) +
-        (Oversized == 0 ? "" : $", oversized {Oversized}") + " }";
 }

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 namespace Garvora.Sync;
 
 /// <summary>A LAN transport failure with a machine-readable code.</summary>
-public sealed class LanException(string code, string message) : IOException(message)
+public sealed class LanException(string code, string? message, Exception? inner = null) : IOException(message, inner)
 {
     /// <summary>
     /// Stable codes that callers match on; the message text is for people.

@@ -509,6 +509,48 @@ public sealed partial class MdnsLanDiscovery : ILanDiscovery, IDisposable
         }
     }
 
+    async Task SendAsync(DnsMessage msg, IPEndPoint? to = null, int? version = null)
+    {
+        await _sendLock.WaitAsync(_cts.Token).ConfigureAwait(false);
+        try
+        {
+            Socket? s = _socket;
+            if (s is null) return;
+            byte[] bytes;
+            IPAddress[] ifaces;
+            lock (_lock)
+            {
+                // A response only goes out from the advert generation that built it.
+                if (version is not null && version != _adVersion) return;
+                bytes = msg.Encode();
+                ifaces = _ifaces.ToArray();
+            }
+            if (to is not null)
+            {
+                try { await s.SendToAsync(bytes, SocketFlags.None, to).ConfigureAwait(false); }
+                catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { return; }
+                catch (SocketException e) { _opt.Log?.Invoke($"lan mdns: to {to}: {e.SocketErrorCode}"); }
+                return;
+            }
+            var group = new IPEndPoint(_opt.Group, _opt.Port);
+            // Multicast goes out once per interface that joined the group. The array is a copy
+            // taken under _lock.
+            foreach (var via in ifaces)
+            {
+                try
+                {
+                    // The outgoing interface is a socket-wide setting. It is changed per send,
+                    // which is one more reason sends must not interleave.
+                    s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, via.GetAddressBytes());
+                    await s.SendToAsync(bytes, SocketFlags.None, group).ConfigureAwait(false);
+                }
+                catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { return; }
+                catch (SocketException e) { _opt.Log?.Invoke($"lan mdns: via {via}: {e.SocketErrorCode}"); }
+            }
+        }
+        finally { _sendLock.Release(); }
+    }
+
     Task QueryAsync(IReadOnlyList<DnsQuestion> questions) =>
         SendAsync(new DnsMessage { Questions = questions });
 

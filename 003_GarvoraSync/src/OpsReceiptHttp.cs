@@ -18,7 +18,7 @@ public sealed class OpsReceiptHttp : IReceiptReading, IReceiptSource
         _clock = clock ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 
-    Task<(int status, string body)> IReceiptSource.ReadAsync(string operationId, CancellationToken ct) =>
+    Task<(int, string)> IReceiptSource.ReadAsync(string operationId, CancellationToken ct) =>
         GetAsync(operationId, ct);
 
     public async Task<(int status, string body)> GetAsync(string operationId, CancellationToken ct)

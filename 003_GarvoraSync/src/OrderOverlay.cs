@@ -152,7 +152,7 @@ public static class OrderOverlay
 
     internal static string? Norm(string? s) => s?.Trim().ToLowerInvariant();
     internal static bool Allowed(string? cur, string next)
-        => Transition(cur, next, fromSeq: 0L, rights: Rights.All) is null;
+        => Transition(cur, next, paidMinor: 0L, rights: SyncMerge.Rights.All) is null;
 
     public static string? RebaseLine(string? canon, string? mine)
     {

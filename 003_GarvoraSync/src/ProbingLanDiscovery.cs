@@ -1,4 +1,3 @@
-using Garvora.Extensibility;
 
 namespace Garvora.Sync;
 

@@ -51,7 +51,7 @@ public static class RpcCommands
         Route = RouteOf(endpoint, action),
         Entity = entity,
         Financial = financial,
-        Scope = string.IsNullOrEmpty(locationId) ? [] : new() { ["locationId"] = locationId },
+        Scope = string.IsNullOrEmpty(locationId) ? new Dictionary<string, string>() : new Dictionary<string, string> { ["locationId"] = locationId },
         PayloadJson = payload.ToJsonString(),
         Deps = deps ?? [],
         OperationId = operationId,

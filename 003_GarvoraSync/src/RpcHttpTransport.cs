@@ -260,6 +260,13 @@ public sealed partial class RpcHttpTransport : ICommandTransport
         return new SendResult.Answered(new ServerOutcome.Applied(null, ids, null, text));
     }
 
+    /// <summary>The outcome the server's journal already holds for this operation, carried under "journal".</summary>
+    private static ServerOutcome? JournalOutcome(string operationId, string text) =>
+        JsonText.ParseObject(text)?["journal"] is System.Text.Json.Nodes.JsonObject j
+        && (JsonText.Str(j, "operationId") ?? operationId) == operationId
+        && OpsReceipt.Parse(j.ToJsonString(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) is { } o
+            ? WithRaw(o, text) : null;
+
     private static ServerOutcome WithRaw(ServerOutcome o, string raw) => o switch
     {
         ServerOutcome.Applied a => a with { Raw = raw },

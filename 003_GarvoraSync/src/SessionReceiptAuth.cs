@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Garvora.Core.Session;
-using Garvora.Core.Updates;
 
 namespace Garvora.Sync;
 

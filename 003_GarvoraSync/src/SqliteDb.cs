@@ -33,7 +33,7 @@ public static class SqliteDb
     /// Positional binds are named $p0, $p1, … in array order, so the SQL must use those names; a
     /// null bind becomes DBNull so SQLite stores NULL.
     /// </summary>
-    public static SqliteCommand Command(SqliteConnection db, SqliteTransaction? tx, string sql, object?[] binds)
+    public static SqliteCommand Command(SqliteConnection db, SqliteTransaction? tx, string sql, params object?[] binds)
     {
         var cmd = db.CreateCommand();
         cmd.Transaction = tx;

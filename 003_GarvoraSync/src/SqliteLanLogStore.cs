@@ -332,7 +332,7 @@ public sealed class SqliteLanLogStore : ILanLogStore
         Numbered("SELECT lseq, op, origin, state, created, seq, type, route, entity, fin, loc, deps, a_cloud, a_brand, a_owner, a_sub, a_role, a_grant, relay, env, body FROM lan_entries WHERE lseq > $p0 ORDER BY lseq LIMIT $p1", after, (long)limit));
 
     /// <summary>Open entries of other origins, paged by creation time and order.</summary>
-    public IReadOnlyList<(long Lseq, LanEntry Entry)> OpenOthersPage(string origin, long afterCreated, long afterOrd, int limit) => Locked(() =>
+    public IReadOnlyList<(long Ord, LanEntry Entry)> OpenOthersPage(string origin, long afterCreated, long afterOrd, int limit) => Locked(() =>
         Numbered("SELECT ord, op, origin, state, created, seq, type, route, entity, fin, loc, deps, a_cloud, a_brand, a_owner, a_sub, a_role, a_grant, relay, env, body FROM lan_entries INDEXED BY lan_entries_state_created" +
                  " WHERE state = 'open' AND origin != $p0 AND (created > $p1 OR (created = $p1 AND ord > $p2)) ORDER BY created, ord LIMIT $p3",
             origin, afterCreated, afterOrd, (long)limit));

@@ -108,9 +108,9 @@ public sealed class StationLanGossip : ILanGossip
 }
 
 /// <summary>I/O failure of a bridge probe, carrying the classified probe result.</summary>
-public sealed partial class BridgeProbeException : System.IO.IOException
+public sealed partial class BridgeProbeException(BridgeProbeResult result) : System.IO.IOException("bridge probe: " + result)
 {
-    public BridgeProbeResult Result { get; }
+    public BridgeProbeResult Result { get; } = result;
 }
 
 public sealed class TcpBridgeProbeConnector : IBridgeProbeConnector
@@ -142,7 +142,7 @@ public sealed class BridgeRegistryClient
 
     public async Task<IReadOnlyList<string>> AddressesAsync(string locationId, CancellationToken ct = default)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, await _apiBase().ConfigureAwait(false) + "/v1/staff-kit/bridges?" + Query.S("id", locationId));
+        using var req = new HttpRequestMessage(HttpMethod.Get, await _apiBase().ConfigureAwait(false) + "/v1/staff-kit/bridges?" + "id=" + Uri.EscapeDataString(locationId));
         req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + await _idToken().ConfigureAwait(false));
         using var res = await _http.SendAsync(req, ct).ConfigureAwait(false);
         // The HTTP status is not checked; an error body simply parses to an empty or partial list.

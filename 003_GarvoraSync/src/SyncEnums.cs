@@ -10,7 +10,8 @@ public enum BridgeProbeResult
     NotGarvora,
     NotBridge,
     Refused,
-    Timeout
+    Timeout,
+    Unreachable
 }
 
 public enum CommandState

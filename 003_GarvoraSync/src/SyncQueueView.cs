@@ -24,7 +24,7 @@ public static class SyncQueueView {
 				r.State == CommandState.Conflict                                     ? SyncQueueKind.Conflict     :
 				r.Financial && (r.State == CommandState.Submitted || r.State == CommandState.Uncertain)
 				                                                                     ? SyncQueueKind.CheckingPayment :
-				r.State == CommandState.Queued                                       ? SyncQueueKind.Waiting      :
+				r.State == CommandState.Pending                                      ? SyncQueueKind.Waiting      :
 				                                  SyncQueueKind.Confirming;
 			return new SyncQueueItem(r.OperationId, kind, Label(r), r.Type,
 				r.Quarantine ?? r.Code ?? r.LastError, r.CreatedAtMs,

@@ -216,7 +216,7 @@ public sealed class SyncRuntime : IDisposable
 
     public static string CloudOf(Garvora.Core.Config.BrandInfo brand) => brand.Circuit switch
     {
-        Garvora.Core.Config.BrandCircuit.Yandex => "yc",
+        Garvora.Core.Config.BrandCircuit.Yc => "yc",
         _ => "aws",
     };
 

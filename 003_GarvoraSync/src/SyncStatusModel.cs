@@ -76,7 +76,7 @@ public sealed class SyncStatusModel : INotifyPropertyChanged, IDisposable
 
     public string StateText(SyncQueueItem item) => item.Kind switch
     {
-        SyncQueueKind.PendingEdit or SyncQueueKind.AckedEdit => Strings.EditPending,
+        SyncQueueKind.Waiting or SyncQueueKind.Confirming => Strings.EditPending,
         SyncQueueKind.CheckingPayment => Strings.Count(Strings.CheckingPayment, 1),
         _ => Strings.NotSentLabel,
     };

@@ -13,6 +13,8 @@ public static class BackendHost
         app.UseWebSockets();
         app.MapChatEndpoints();
         app.MapMailEndpoints();
+        app.MapSyncEndpoints();
+        app.MapVoiceEndpoints();
         return app;
     }
 

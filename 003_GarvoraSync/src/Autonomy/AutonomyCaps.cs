@@ -93,7 +93,7 @@ public sealed record StationDocs(string Certificate, string Trust, IReadOnlyList
 public sealed record StationKitchenDocs(string Roster, IReadOnlyDictionary<string, string> Pins);
 
 /// <summary>A Cloud error response surfaced to the caller (status + the body's error code).</summary>
-public sealed class StationCloudException(int status, string code, string message)
+public sealed class StationCloudException(int status, string code, string message = "station cloud error")
     : Exception($"{message} (HTTP {status} {code})")
 {
     /// <summary>

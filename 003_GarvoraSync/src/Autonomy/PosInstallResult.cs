@@ -1,4 +1,3 @@
-using Garvora.Core.Domain;
 namespace Garvora.Sync.Autonomy
 {
     /// <summary>

@@ -55,9 +55,9 @@ namespace Garvora.Sync.Autonomy
             // field at all.
             return new V2Intent("receipt", opId,
                 new V2Body(payloadJson,
-                    minor: ToMinor(Num(o["total"]),
+                    AmountMinor: ToMinor(Num(o["total"]),
                         Text(o, "currency")),
-                    discountBp: discountBp > 0 ? discountBp : null),
+                    DiscountBp: discountBp > 0 ? discountBp : null),
                 null, TypeReceiptRecord, true, false, true);
         }
 
@@ -105,7 +105,7 @@ namespace Garvora.Sync.Autonomy
                     // normalizeCheckout already rounds) — kept as-is for
                     // the owner port's lower-bound gate; movement amounts
                     // are signed decimal-major (negative = cash out).
-                    minor: movement
+                    AmountMinor: movement
                         ? (long)Math.Round(Num(o["amount"]) * 100,
                             MidpointRounding.AwayFromZero)
                         : null),

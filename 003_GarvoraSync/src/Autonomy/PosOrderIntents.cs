@@ -146,8 +146,12 @@ namespace Garvora.Sync.Autonomy
                 && Refunds(body).Any(r =>
                     r["noReceipt"] is JsonValue jv && jv.TryGetValue<bool>(out var b) && b)
                 ? true : null;
-            return new V2Body(doc, minor, noReceipt: noRec, discountBp: discountBp);
+            return new V2Body(doc, minor, NoReceipt: noRec, DiscountBp: discountBp);
         }
+
+        /// <summary>A POS logRefund reply: the last posLog row is a refund.</summary>
+        private static bool IsPosLogRefund(JsonObject body) =>
+            JsonText.Str((body["posLog"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().LastOrDefault(), "action") == "refund";
 
         private static IEnumerable<JsonObject> Refunds(JsonObject body) =>
             (body["refunds"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();

@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Garvora.Core.Data;
-using Garvora.Core.Domain;
 namespace Garvora.Sync.Autonomy
 {
     public abstract record PosUnlockResult

@@ -1,4 +1,3 @@
-using Garvora.Core.Validation;
 
 namespace Garvora.Sync.Autonomy;
 

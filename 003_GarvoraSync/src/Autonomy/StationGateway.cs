@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using Garvora.Core.Cashier;
-using Garvora.Core.Sync;
 
 namespace Garvora.Sync.Autonomy;
 

@@ -79,7 +79,7 @@ public static class Brands
     /// <summary>
     /// Keys must equal BrandInfo.Domain exactly, since entries are looked up by that string.
     /// </summary>
-    public static readonly IReadOnlyDictionary<string, BrandPoolFacts> PoolFacts = new Dictionary<string, BrandPoolFacts>
+    public static IReadOnlyDictionary<string, BrandPoolFacts> PoolFacts { get; set; } = new Dictionary<string, BrandPoolFacts>
     {
         ["pritero.example"] = new("us-east-1", "us-east-1_USERPOOLA", "YOUR_CLIENT_ID_A", "us-east-1:YOUR_IDENTITY_POOL_ID_A", "us-east-1"),
         ["garvora-com.example"] = new("us-east-1", "us-east-1_USERPOOLA", "YOUR_CLIENT_ID_A", "us-east-1:YOUR_IDENTITY_POOL_ID_A", "us-east-1"),

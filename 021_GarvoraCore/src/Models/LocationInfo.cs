@@ -26,5 +26,7 @@ public sealed record LocationInfo(
     string? PosServiceMode = null,
     DeliveryQuoteConfig? DeliveryConfig = null,
     GeoPoint? Venue = null,
-    string? LogoUrl = null
+    string? LogoUrl = null,
+    string? Language = null,
+    IReadOnlyList<string>? EnabledLanguages = null
 );

@@ -45,4 +45,6 @@ public sealed record OrderSummary(
     string? CourierName = null,
     string? CreatedAt = null,
     string? LastItemAt = null,
-    string? LastServedAt = null);
+    string? LastServedAt = null,
+    string? LayawayUntil = null,
+    OrderAcceptanceFacts? AcceptanceFacts = null);

@@ -133,6 +133,10 @@ public sealed record OrderItem : WireModel
     [JsonPropertyName("note")]
     public string? Note { get; set; }
 
+    /// <summary>The service provider (master, trainer …) a service line is booked with.</summary>
+    [JsonPropertyName("providerSub")]
+    public string? ProviderSub { get; set; }
+
     [JsonPropertyName("readyAt")]
     public string? ReadyAt { get; set; }
 

@@ -18,7 +18,11 @@ public enum CoreErrorKind
     Unauthorized,
     KeyNotFound,
     InvalidKey,
-    Io
+    Io,
+    Credentials,
+    Cancelled,
+    HttpIO,
+    Transport
 }
 
 /// <summary>

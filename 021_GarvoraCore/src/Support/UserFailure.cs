@@ -46,6 +46,9 @@ public enum UserFailure
     /// <summary>The user's world: full disk, locked or missing file, lost device, gone volume.</summary>
     File,
 
+    /// <summary>The local journal could not take the write: it failed or is full.</summary>
+    Journal,
+
     /// <summary>The one we did not name.</summary>
     Unknown,
 }
