@@ -35,22 +35,6 @@ public static class AssistantUiIds
 }
 
 /// <summary>
-/// Implicit values follow declaration order (Page 0, Integration 2), so inserting or reordering
-/// members shifts them.
-/// </summary>
-public enum AppLinkKind
-{
-    Page,
-    LocationSettings,
-    Integration
-}
-
-public interface IVoiceExternalLinkOpener
-{
-    bool OpenUrl(string url);
-}
-
-/// <summary>
 /// These are also const. A renamed string needs every consumer rebuilt.
 /// </summary>
 public static class AssistantFeatures

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace Garvora.Voice;
 
@@ -118,6 +119,11 @@ public sealed record VoiceCommand
 
     // ── v1.1.1 account lifecycle ──
     public string? AccountStatus { get; init; }
+
+    // ── input forms: what the model asks the page to ask of the user ──
+    public JsonElement? InputRequest { get; init; }
+    public JsonElement? InputIssues { get; init; }
+    public JsonElement? InputKeep { get; init; }
 
     /// <summary>
     /// Whether this action is non-destructive — safe to auto-run without

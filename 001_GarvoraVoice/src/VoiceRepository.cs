@@ -76,7 +76,7 @@ public sealed class VoiceRepository(IVoiceAuth auth, HttpClient http, ICoreLog? 
         // "//voice-assistant".
         var url = (await _auth.ApiBaseAsync(ct).ConfigureAwait(false)).TrimEnd('/') + "/voice-assistant";
 
-        HttpResult result = await _http.PostJsonAsync(url, request, bearerToken: token, ct: ct).ConfigureAwait(false);
+        HttpResult result = await _http.PostJsonAsync(url, request, bearer: token, ct: ct).ConfigureAwait(false);
         if (!result.IsSuccess)
         {
             // Only the first 200 characters of the body are logged, so a large error page doesn't

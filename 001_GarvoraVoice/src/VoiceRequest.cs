@@ -1,16 +1,7 @@
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace Garvora.Voice;
-
-/// <summary>
-/// A single prior conversation turn. Used to let the server-side LLM tool
-/// prompt resolve pronouns and short follow-ups ("estranho", "the second one",
-/// "quero esse") against the items named in the previous exchange, instead of
-/// requiring every query to be self-contained.
-/// </summary>
-/// <param name="Role">"user" or "assistant". Mirrors OpenAI-style chat roles.</param>
-/// <param name="Content">The turn's text — transcript for user turns, reply for assistant turns.</param>
-public sealed record ConversationTurn(string Role, string Content);
 
 /// <summary>
 /// Slim shape of a menu item sent with the request. Cuts payload size
@@ -164,4 +155,9 @@ public sealed record VoiceRequest
     /// APP CONTEXT block — no behaviors depend on its exact format, so it is free-form.
     /// </summary>
     public string? AppContext { get; init; }
+
+    /// <summary>The input-forms setting (1 = the page can show the forms the model asks for); null leaves it unset.</summary>
+    public int? InputForms { get; init; }
+    /// <summary>The filled-in form sent back as the answer the model is waiting for.</summary>
+    public JsonElement? InputReply { get; init; }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using Garvora.UI.Services;
 
 namespace Garvora.Voice.Windows;
 

@@ -2,6 +2,8 @@ using System;
 using System.Net.Http;
 using Garvora.Auth.Session;
 using Garvora.Core.Support;
+using Garvora.Voice.Windows.Speech;
+using Garvora.Voice.Windows.Tts;
 
 namespace Garvora.Voice.Windows;
 
@@ -21,6 +23,22 @@ public static partial class WindowsVoice
         ICoreLog? log = null,
         bool speakerEnabled = true)
         => Create(context, handler, new SessionVoiceAuth(sessions), http, log, speakerEnabled);
+
+    /// <summary>Create voice session nad libovolnou autentizací: backend, rozpoznávání Windows,
+    /// hlas Windows, tóny a oprávnění mikrofonu.</summary>
+    public static VoiceSession Create(
+        IVoiceContextProvider context,
+        IVoiceActionHandler handler,
+        IVoiceAuth auth,
+        HttpClient http,
+        ICoreLog? log = null,
+        bool speakerEnabled = true)
+    {
+        var speaker = new WindowsTts();
+        speaker.SetEnabled(speakerEnabled);
+        return new VoiceSession(context, handler, new VoiceRepository(auth, http, log), new WindowsSpeechEngine(log), speaker,
+            new ToneVoiceFeedback(), mic: new WindowsMicAuthorizer(), texts: Texts, log: log);
+    }
 
     /// <summary>Vrací true, pokud je env proměnná <see cref="InputFormsEnv"/>
     /// nastavena na `1`.</summary>

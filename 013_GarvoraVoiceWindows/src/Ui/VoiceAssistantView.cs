@@ -161,7 +161,6 @@ public sealed class VoiceAssistantView : Grid
                 _session.StopListeningAsync();
                 break;
             case VoicePhase.Confirming:
-            case VoicePhase.Error:
                 _session.CancelAsync();
                 break;
             case VoicePhase.Idle:
@@ -272,7 +271,7 @@ public sealed class VoiceAssistantView : Grid
                 break;
         }
 
-        if (s.Phase is VoicePhase.Idle or VoicePhase.Error)
+        if (s.Phase is VoicePhase.Idle)
         {
             if (_typing)
             {
@@ -354,7 +353,7 @@ public sealed class VoiceAssistantView : Grid
 
     /// <summary>
     /// Any exception is caught and shown as a network failure so nothing escapes this async void
-    /// handler. A Replaced result without Again leaves the form unchanged.
+    /// handler. A Rejected result without Again leaves the form unchanged.
     /// </summary>
     private async void OnFormSubmit(InputReply reply)
     {
@@ -369,10 +368,10 @@ public sealed class VoiceAssistantView : Grid
                 case InputSubmitKind.Accepted:
                     form?.Accepted();
                     break;
-                case InputSubmitKind.Replaced:
+                case InputSubmitKind.Rejected:
                     if (result.Again is not null) form?.Rejected(result.Again);
                     break;
-                case InputSubmitKind.Retryable:
+                case InputSubmitKind.NetworkFailed:
                     form?.NetworkFailed();
                     break;
             }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Garvora.Core.Preferences;
 
 namespace Garvora.Voice.Windows.Ui
 {
@@ -163,14 +162,14 @@ namespace Garvora.Voice.Windows.Ui
         {
             switch (action)
             {
-                case VoiceKeyAction.WalkieTalkie:
+                case VoiceKeyAction.PushToTalk:
                     // A press while listening stops it, which is how a tapped session ends.
                     if (_session.State.Phase == VoicePhase.Listening) _ = _session.StopListeningAsync();
                     else
                     {
                         _pttKey = key;
                         _held.Restart();
-                        _ = _session.StartListeningAsync(autoConfirm: false);
+                        _ = _session.StartListeningAsync();
                     }
                     return true;
                 case VoiceKeyAction.Confirm:

@@ -120,9 +120,16 @@ internal sealed record KbErrorBody
 public sealed class KbAskException : Exception
 {
     /// <summary>
-    /// Status and Error have no setters and the class declares no constructor, so they stay at
-    /// their defaults.
+    /// Status and Error have no setters; the constructor sets them.
     /// </summary>
     public int Status { get; }
     public string Error { get; }
+
+    /// <summary>The server's own message, when it sent one, is the exception's message.</summary>
+    public KbAskException(int status, string error, string? message = null, Exception? inner = null)
+        : base(message ?? error, inner)
+    {
+        Status = status;
+        Error = error;
+    }
 }

@@ -36,7 +36,7 @@ public sealed class KbAskRepository
         _log = log ?? NullCoreLog.Instance;
         // Retries are handled here rather than by the HTTP client, so the client's own policy is
         // off.
-        _http = new GarvoraHttpClient(http, HttpRetryPolicy.None, log: _log, callTimeout: CallTimeout);
+        _http = new GarvoraHttpClient(http, HttpRetryPolicy.None, log: _log, timeout: CallTimeout);
         _retryDelay = retryDelay ?? TimeSpan.FromSeconds(2);
         _delay = delay ?? ((d, ct) => Task.Delay(d, ct));
     }
@@ -94,7 +94,7 @@ public sealed class KbAskRepository
         var url = (await _auth.ApiBaseAsync(ct).ConfigureAwait(false)).TrimEnd('/') + path;
         try
         {
-            var r = await _http.PostJsonAsync(url, body, token: token, ct: ct).ConfigureAwait(false);
+            var r = await _http.PostJsonAsync(url, body, bearer: token, ct: ct).ConfigureAwait(false);
             return (r.StatusCode, r.Text);
         }
         catch (OperationCanceledException e) when (!ct.IsCancellationRequested)

@@ -199,8 +199,8 @@ public sealed class ConsultantSession : ITalkSession
 
         SpeechEvent.Final? final = null;
         SpeechEvent.Error? error = null;
-        var request = new SpeechRequest(Lang, SpeechInput.OwnMic, interim: true, endSilenceMs: 700, maxUtteranceMs: 30000,
-            followUpMs: followUp ? _followUpMs : StartTimeoutMs);
+        var request = new SpeechRequest(Lang, SpeechInput.OwnMic, Partials: true, EndpointSilenceMs: 700, MaxUtteranceMs: 30000,
+            StartTimeoutMs: followUp ? _followUpMs : StartTimeoutMs);
         await foreach (var ev in engine.ListenAsync(request, ct).WithCancellation(ct))
         {
             switch (ev)
@@ -253,7 +253,7 @@ public sealed class ConsultantSession : ITalkSession
             CollectionId = CollectionId == "main" ? null : CollectionId,
             AnswerStyle = "voice",
             // Синтез на сервере нужен, только если отвечать не голосом ОС.
-            Tts = speakEngine.Kind != TtsEngineKind.OsSpeech,
+            Tts = speakEngine.Kind != EngineKind.Local,
             Lang = Lang,
         };
         KbAskResponse resp;
@@ -306,7 +306,7 @@ public sealed class ConsultantSession : ITalkSession
             engine = _mp3Tts;
             item = new SpeakItem(phrase, resp.Lang ?? Lang, $"consult-{_clock()}", mp3);
         }
-        else if (chosen.Kind == TtsEngineKind.OsSpeech)
+        else if (chosen.Kind == EngineKind.Local)
         {
             // Речь ОС — только когда сервер не прислал mp3.
             engine = chosen;

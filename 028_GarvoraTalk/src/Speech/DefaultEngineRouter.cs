@@ -23,5 +23,5 @@ public sealed class DefaultEngineRouter : IEngineRouter
         => await _system.CanSpeakAsync(lang).ConfigureAwait(false) ? _system : _serverMp3;
     // 路由结果直接取自 SttAsync 的决策，不另写一份优先级
     public async Task<SttRoute> SttRouteAsync(string lang)
-        => (await SttAsync(lang).ConfigureAwait(false)).Kind == EngineKind.OnDevice ? SttRoute.OnDevice : SttRoute.Cloud;
+        => (await SttAsync(lang).ConfigureAwait(false)).Kind == EngineKind.Local ? SttRoute.Local : SttRoute.Cloud;
 }

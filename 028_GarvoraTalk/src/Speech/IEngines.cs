@@ -25,7 +25,7 @@ public interface ITtsEngine
     string Id { get; }
     EngineKind Kind { get; }
     Task<bool> CanSpeakAsync(string lang);
-    Task<TalkAudio> SynthesizeAsync(SpeakItem item, CancellationToken ct = default);
+    Task<TalkAudio?> SynthesizeAsync(SpeakItem item, CancellationToken ct = default);
 }
 
 /// <summary>

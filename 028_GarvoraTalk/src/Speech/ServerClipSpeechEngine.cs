@@ -61,10 +61,10 @@ public sealed class ServerClipSpeechEngine : ISpeechEngine
         {
             var pcm = Concat(buf);
             // Two bytes per sample; clips under 300 ms count as no match.
-            if (pcm.Length / 2 < MinSamples) { yield return new SpeechEvent.Error("no_match", Retryable: true); yield break; }
+            if (pcm.Length / 2 < MinSamples) { yield return new SpeechEvent.Error("no_match", Recoverable: true); yield break; }
             yield return new SpeechEvent.Final(null, WavClip.Wrap(pcm, Rate), req.Lang, Id);
         }
-        else yield return new SpeechEvent.Error("no_match", Retryable: true);
+        else yield return new SpeechEvent.Error("no_match", Recoverable: true);
     }
 
     internal static byte[] Concat(IReadOnlyList<short[]> frames)

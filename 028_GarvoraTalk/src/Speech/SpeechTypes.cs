@@ -53,7 +53,7 @@ public abstract record SpeechEvent
     /// <summary>
     /// Recoverable tells the caller whether the session can go on after this error.
     /// </summary>
-    public sealed record Error(string Code, bool Recoverable) : SpeechEvent;
+    public sealed record Error(string Code, bool Recoverable = false) : SpeechEvent;
 }
 
 /// <summary>One item on a <see cref="AudioService.SpeakQueueAsync"/> stream — play each

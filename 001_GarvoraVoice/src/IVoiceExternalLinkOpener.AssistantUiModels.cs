@@ -1,0 +1,6 @@
+namespace Garvora.Voice;
+
+public interface IVoiceExternalLinkOpener
+{
+    bool OpenUrl(string url);
+}
