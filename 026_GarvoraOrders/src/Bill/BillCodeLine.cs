@@ -1,5 +1,4 @@
 using Garvora.Orders.Logic;
-using Garvora.Orders.Today;
 
 namespace Garvora.Orders.Bill;
 

@@ -1,8 +1,10 @@
-using Garvora.Auth.Http;
-using Garvora.Auth.Payments;
 using Garvora.Core.Models;
 
 namespace Garvora.Orders.Bill;
 
 /// <summary>One batch line of a bill.</summary>
-public sealed record BillLine(string LineId, string Name, string Options, string Note, double Quantity, bool SoldByWeight, double LineTotal);
+public sealed record BillLine(string LineId, string Name, string? Options, string? Note, double Quantity, bool SoldByWeight, double LineTotal)
+{
+    /// <summary>The line again in the guest's second receipt language; null when there is none.</summary>
+    public string? Second { get; init; }
+}

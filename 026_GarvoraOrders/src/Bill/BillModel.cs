@@ -4,39 +4,6 @@ using Garvora.Orders.Logic;
 
 namespace Garvora.Orders.Bill;
 
-/// One check line.
-public sealed record BillLine(
-    string  Id,
-    string  Name,
-    string? Detail,
-    string? Note,
-    int     Quantity,
-    bool    SoldByWeight,
-    double  Total);
-
-/// Print + cloud fiscal read-body shared by cashier settle and the table-page host.
-public sealed record BillData(
-    BillHeader                        Header,
-    string?                           Currency,
-    IReadOnlyList<BillLine>           Lines,
-    double                            Subtotal,
-    double                            Discount,
-    double                            ServiceFee,
-    double                            Tip,
-    double?                           Total,
-    double                            Paid,
-    double?                           Due,
-    bool                              PaymentComplete,
-    string?                           PrecheckAt,
-    double                            DeliveryFee             = 0,
-    IReadOnlyList<GuestBillDiff>?     GuestBillDiffs          = null,
-    double                            Tax                     = 0,
-    string?                           TaxCaption              = null,
-    double                            Packaging               = 0,
-    int                               PackagingQty            = 0,
-    /// <summary>Fiscal line name (Web locations list, falls back to Ambalaj).</summary>
-    string?                           PackagingName           = null);
-
 /// Guest bill math = Web Shared calculateOrderTotals + PaymentMath (one kernel).
 public static class BillBuilder
 {

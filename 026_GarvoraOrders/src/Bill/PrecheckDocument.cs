@@ -1,6 +1,5 @@
 using System.Globalization;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Today;
 
 namespace Garvora.Orders.Bill;
 
@@ -168,8 +167,8 @@ public static class GuestPaper
         }
         var c = ReceiptFooterCodes.Expand(branding.FooterCode, "precheck", new ReceiptFooterCodeVars(
             bill.Header.OrderNumber?.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            null, bill.Total, ord: bill.Header.TableName, loc: locationId,
-            locName: bill.Header.LocationName, table: null));
+            null, bill.Total, bill.Header.TableName, locationId,
+            bill.Header.LocationName, null));
         var channelBrand = branding.LinesFor(channel);
         var doc = PrecheckDocument.Build(bill, paper, dateText, ap?.Brand(channelBrand) ?? channelBrand,
             billCode, branding.MergeLines, branding.BigTotal, c, tips, tipsAllowed ? payQr : null);
@@ -177,8 +176,8 @@ public static class GuestPaper
         // is.
         return ap is null ? doc : PrintDocPaper.Decorate(doc, ap, false, new PrintCodeVars(
             bill.Header.OrderNumber?.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            null, bill.Total, ord: bill.Header.TableName, loc: locationId,
-            locName: bill.Header.LocationName, table: null));
+            null, bill.Total, bill.Header.TableName, locationId,
+            bill.Header.LocationName, null));
     }
 
     /// <summary>The pay-now QR caption, stacked in both receipt languages when a second one is set.</summary>

@@ -25,10 +25,10 @@ public static class PrecheckOutcomes
         LanPrintOutcome.Printed p => p.Via == "fiscal" ? PrecheckOutcome.Fiscal.Instance : PrecheckOutcome.Printed.Instance,
         LanPrintOutcome.Deduped => PrecheckOutcome.Printed.Instance,
         LanPrintOutcome.Queued => PrecheckOutcome.Queued.Instance,
-        LanPrintOutcome.NoPrinter => new PrecheckOutcome.Failed(s.ReasonNoPrinter, NoBridge: true),
-        LanPrintOutcome.RouteUnsupported u => new PrecheckOutcome.Failed(u.Detail, NoBridge: true),
-        LanPrintOutcome.Failed f => new PrecheckOutcome.Failed(Reason(f.Error, s), NoBridge: false),
-        _ => new PrecheckOutcome.Failed(s.ReasonNoBridge, NoBridge: true),
+        LanPrintOutcome.NoPrinter => new PrecheckOutcome.Failed(s.ReasonNoPrinter, RetrySafe: true),
+        LanPrintOutcome.RouteUnsupported u => new PrecheckOutcome.Failed(u.Detail, RetrySafe: true),
+        LanPrintOutcome.Failed f => new PrecheckOutcome.Failed(Reason(f.Error, s), RetrySafe: false),
+        _ => new PrecheckOutcome.Failed(s.ReasonNoBridge, RetrySafe: true),
     };
 
     public static PrecheckOutcome FromRelay(JsonNode? data, string? error, PrecheckText s)
@@ -37,7 +37,7 @@ public static class PrecheckOutcomes
         // timed-out bridge may still be there.
         if (error is not null)
             return new PrecheckOutcome.Failed(Reason(error, s),
-                NoBridge: !error.Contains("timeout", StringComparison.OrdinalIgnoreCase));
+                RetrySafe: !error.Contains("timeout", StringComparison.OrdinalIgnoreCase));
 
         var o = data as JsonObject;
         var okNode = data is not null ? o?["ok"] : null;
@@ -49,7 +49,7 @@ public static class PrecheckOutcomes
 
         // Queued is checked before ok, so a queued reply with ok false still reports queued.
         if (queued) return PrecheckOutcome.Queued.Instance;
-        if (ok == false) return new PrecheckOutcome.Failed(s.ReasonNoPrinter, NoBridge: true);
+        if (ok == false) return new PrecheckOutcome.Failed(s.ReasonNoPrinter, RetrySafe: true);
         return via == "fiscal" ? PrecheckOutcome.Fiscal.Instance : PrecheckOutcome.Printed.Instance;
     }
 }

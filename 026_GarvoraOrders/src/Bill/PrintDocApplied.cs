@@ -1,4 +1,3 @@
-using Garvora.Orders.Json;
 
 namespace Garvora.Orders.Bill;
 

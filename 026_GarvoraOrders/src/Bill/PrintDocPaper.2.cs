@@ -51,14 +51,14 @@ public static partial class PrintDocPaper
                 // Only a leading image is replaced; LogoTopSet with an empty LogoTop just removes
                 // it.
                 if (lines.Count > 0 && lines[0].Type == "image") lines.RemoveAt(0);
-                if (ap.LogoTop is { Length: > 0 } lt) lines.Insert(0, new PrintLine(Type: "image", Align: "center", Key: lt));
+                if (ap.LogoTop is { Length: > 0 } lt) lines.Insert(0, new PrintLine(Type: "image", Align: "center", Image: lt));
                 dirty = true;
             }
         }
         if (ap.LogoBottom is { Length: > 0 } lb)
         {
             var at = FooterIndex(lines);
-            lines.Insert(at >= 0 ? at + 1 : CoreEnd(lines), new PrintLine(Type: "image", Align: "center", Key: lb));
+            lines.Insert(at >= 0 ? at + 1 : CoreEnd(lines), new PrintLine(Type: "image", Align: "center", Image: lb));
             dirty = true;
         }
         var width = ap.Width ?? doc.Width ?? 42;
@@ -96,7 +96,7 @@ public static partial class PrintDocPaper
         var docV2 = DocV2(doc, ap);
         if (!ReferenceEquals(docV2, doc)) dirty = true;
         // Bottom feed is added only if the document still cuts after DocV2, capped at 255.
-        if (ap.FeedBottom is { } fd && fd > 0 && docV2.Cut) { lines.Add(new PrintLine(Type: "feed", Feed: Math.Min(255, fd))); dirty = true; }
+        if (ap.FeedBottom is { } fd && fd > 0 && docV2.Cut) { lines.Add(new PrintLine(Type: "feed", Count: Math.Min(255, fd))); dirty = true; }
         // Merged copies live in the document; otherwise it keeps its count and Jobs sends separate
         // jobs.
         var copies = ap.CopiesInOneJob && ap.Copies > 1 ? ap.Copies : doc.Copies;
@@ -137,7 +137,7 @@ public static partial class PrintDocPaper
         // No top feed when the print is rotated 90.
         if (ap.FeedTop is { } ft && ft > 0 && ap.Rotate != 90)
         {
-            lines.Insert(0, new PrintLine(Type: "feed", Feed: Math.Min(255, ft)));
+            lines.Insert(0, new PrintLine(Type: "feed", Count: Math.Min(255, ft)));
             dirty = true;
         }
         return dirty;

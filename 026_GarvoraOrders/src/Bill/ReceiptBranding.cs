@@ -3,7 +3,6 @@ namespace Garvora.Orders.Bill;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Garvora.Orders.Internal;
 
 public sealed record ReceiptBranding(string? LogoPng = null, string? Header = null, string? Footer = null,
     IReadOnlyDictionary<string, ReceiptTextBlock>? ByChannel = null,

@@ -247,7 +247,7 @@ public static partial class ReceiptLang
         foreach (var it in items) byLine.TryAdd(it.LineId, it);
         return bill with
         {
-            Lines = new z<BillLine>([.. bill.Lines.Select(l => LineIn(l, byLine.GetValueOrDefault(l.LineId), names, langs, baseLang, menuLang))]),
+            Lines = new List<BillLine>([.. bill.Lines.Select(l => LineIn(l, byLine.GetValueOrDefault(l.LineId), names, langs, baseLang, menuLang))]),
         };
     }
 

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth.Canon;
-using Garvora.Auth.Http;
 using Garvora.Core.Models;
 
 namespace Garvora.Orders.Confirm;
@@ -18,11 +17,11 @@ public static class ActionConfirm
         ConfirmTarget.OrderStatus s => CanonConfirm.Verdict(Garvora.Orders.Logic.OrderStatuses.Normalize(s.Before), Garvora.Orders.Logic.OrderStatuses.Normalize(s.Target), Garvora.Orders.Logic.OrderStatuses.Normalize(canon.Status)),
         ConfirmTarget.ItemStatus i => canon.Items.FirstOrDefault(x => x.LineId == i.LineId) is { } it
             ? CanonConfirm.Verdict(NormalizeItemStatus(i.Before), NormalizeItemStatus(i.Target), NormalizeItemStatus(it.WorkflowStatus))
-            : CanonVerdict.Older,
-        ConfirmTarget.WaiterCallDismiss d => canon.WaiterCall is not { Active: true } ? CanonVerdict.Applied
-            : d.BeforeTimestamp is { } was && canon.WaiterCall.Timestamp is { } now && now != was ? CanonVerdict.Older : CanonVerdict.Neutral,
+            : CanonVerdict.Superseded,
+        ConfirmTarget.WaiterCallDismiss d => canon.WaiterCall is not { Active: true } ? CanonVerdict.Confirmed
+            : d.BeforeTimestamp is { } was && canon.WaiterCall.Timestamp is { } now && now != was ? CanonVerdict.Superseded : CanonVerdict.Pending,
         ConfirmTarget.TableTransfer t => CanonConfirm.Verdict(t.BeforeQrCode?.ToUpperInvariant(), t.TargetQrCode.ToUpperInvariant(), canon.QrCode?.ToUpperInvariant()),
-        _ => CanonVerdict.Neutral,
+        _ => CanonVerdict.Pending,
     };
 
     /// <summary>An item whose workflow_status is absent reads as 'new'. Both sides of the comparison go through this.</summary>

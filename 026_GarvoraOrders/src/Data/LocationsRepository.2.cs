@@ -204,10 +204,11 @@ public sealed class LocationsRepository
             percent,
             CommerceAddsTaxOnTop(s?.Commerce),
             AddOnTaxRuleOf(s),
-            Rules: PointSchedule.RulesOf(s, lp.Timezone, Garvora.Core.Config.SessionBrand.Shared.Current.Domain),
-            CorporateFiscalMode: CorporateFiscalModeOf(s?.CorporateFiscal),
+            PointRules: PointSchedule.RulesOf(s, lp.Timezone, Garvora.Core.Config.SessionBrand.Shared.Current.Domain),
+            CorporateFiscal: CorporateFiscalModeOf(s?.CorporateFiscal),
             OrderTypes: PosOrderTypes.ReadOrderTypes(s?.PosOrderTypes),
-            Display: MenuDisplayOf(s?.MenuDisplay));
+            MenuDisplay: MenuDisplayOf(s?.MenuDisplay),
+            Language: s?.DefaultLanguage);
     }
 
     /// Fetch through IS3Storing — holds no cached connection and uses no

@@ -33,8 +33,8 @@ public static class OrdersAggregate
             LocationId: e.LocationId ?? "",
             // A missing status reads as the portal's default "new".
             Status: e.Status ?? "new",
-            TotalPrice: e.TotalPrice,
-            UnconfirmedPrice: e.UnconfirmedPrice ?? 0,
+            TotalAmount: e.TotalPrice,
+            UnconfirmedAmount: e.UnconfirmedPrice ?? 0,
             // updatedAt is never re-synthesized from sessionStart; the sort
             // key names the pair explicitly.
             SessionStart: e.SessionStart,
@@ -60,7 +60,7 @@ public static class OrdersAggregate
             Source: e.Source,
             HandedOver: e.HandedOver ?? false,
             // Only a positive party size is kept.
-            DetailDisplayGuests: e.Guests is > 0 ? e.Guests : null,
+            Guests: e.Guests is > 0 ? e.Guests : null,
             // The courier custody rides this row's own serialized fields.
             Custody: Courier.OwnerLifecycle.ValidCustody(
                 e.Status,
@@ -73,7 +73,7 @@ public static class OrdersAggregate
             HeldSince: string.IsNullOrWhiteSpace(e.HeldSince)
                 ? null : e.HeldSince.Trim(),
             // The guest allergy block from the unknown root fields.
-            DietaryAccommodation: e.UnknownFields is not null
+            GuestAllergy: e.UnknownFields is not null
                 && e.UnknownFields.TryGetValue("guestAllergy", out var allergy)
                     ? Garvora.Core.Orders.GuestAllergies.FromJson(allergy)
                     : null,

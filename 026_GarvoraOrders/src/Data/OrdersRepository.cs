@@ -36,10 +36,10 @@ public sealed class OrdersRepository(
         // Exceptions that fail the filter are not caught at all, so retryable failures and
         // cancellation leave unchanged.
         try { text = await fetchAggregateText(ct).ConfigureAwait(false); }
-        // A NonRetryable failure fails empty; retryable failures still
+        // A missing aggregate (NotFound) fails empty; other failures still
         // propagate to the host. Cancellation passes through.
         catch (Exception ex) when (ex is not OperationCanceledException
-            && StorageReadFailures.Classify(ex) == StorageReadFailure.NonRetryable)
+            && StorageReadFailures.Classify(ex) == StorageReadFailure.NotFound)
         { return Array.Empty<OrderSummary>(); }
         // A null document parses to an empty list here, not to null.
         return OrdersAggregate.Parse(text);

@@ -1,5 +1,7 @@
 using System;
 
+using Garvora.Pos.Hall;
+
 namespace Garvora.Orders.Hall;
 
 /// <summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 
+using Garvora.Pos.Hall;
+
 namespace Garvora.Orders.Hall;
 
 public sealed record TableFloorView(TableFloorStatus Status, IReadOnlyList<TableFloorBadge> Badges);

@@ -158,9 +158,9 @@ public static class HallLogic
             int n = Math.Max(today.GetValueOrDefault(el.Id), code is not null ? today.GetValueOrDefault(code) : 0);
             var status = code is not null && waiterCalls.Contains(code)
                          || open?.WaiterCallActive == true
-                ? TableStatus.WaiterCalled
-                : open is not null ? TableStatus.Served
-                : act is not null ? TableStatus.ReservedNow
+                ? TableStatus.WaiterCall
+                : open is not null ? TableStatus.Occupied
+                : act is not null ? TableStatus.Reserved
                 : TableStatus.Free;
             list.Add(new TableStatusInfo(el.Id, code, el.Label, status,
                 open?.OrderId, act?.Id, up?.Id, n));

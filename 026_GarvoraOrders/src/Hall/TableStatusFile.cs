@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
+using Garvora.Pos.Hall;
+
 namespace Garvora.Orders.Hall;
 
 /// <summary>

@@ -118,24 +118,24 @@ public static class KitchenMove
         // Header lines are scaled from their own size, taken as 1 when unset.
         void Head(KitchenPrintLine l) => lines.Add(KitchenPaperSettings.WithSize(l, p.HeadSize(l.Size ?? 1)));
 
-        Head(new KitchenPrintLine(Head: null, T: !string.IsNullOrEmpty(stationName) ? stationName : labels.Kitchen,
-            A: "center", B: true, S: 2));
-        Head(new KitchenPrintLine(Head: null, T: ">>> " + labels.Title + " <<<",
-            A: "center", B: true, S: 2));
-        Head(new KitchenPrintLine(Head: null, T: Fill(labels.From, OrderLabel(from, table)),
-            A: "center", B: true));
-        Head(new KitchenPrintLine(Head: null, T: Fill(labels.To, OrderLabel(to, table)),
-            A: "center", B: true, S: 2));
+        Head(new KitchenPrintLine(Type: null, Text: !string.IsNullOrEmpty(stationName) ? stationName : labels.Kitchen,
+            Align: "center", Bold: true, Size: 2));
+        Head(new KitchenPrintLine(Type: null, Text: ">>> " + labels.Title + " <<<",
+            Align: "center", Bold: true, Size: 2));
+        Head(new KitchenPrintLine(Type: null, Text: Fill(labels.From, OrderLabel(from, table)),
+            Align: "center", Bold: true));
+        Head(new KitchenPrintLine(Type: null, Text: Fill(labels.To, OrderLabel(to, table)),
+            Align: "center", Bold: true, Size: 2));
         // The time line is left out when the block is off or the time text comes back empty.
         var timeText = p.BlockOn("time", true) ? KitchenClock.HhMm(printedAt) : "";
         if (timeText.Length > 0)
         {
-            Head(new KitchenPrintLine(Head: null, T: timeText, A: "center"));
+            Head(new KitchenPrintLine(Type: null, Text: timeText, Align: "center"));
         }
 
         foreach (var h in p.Header)
         {
-            lines.Add(new KitchenPrintLine(Head: null, T: h, A: "center"));
+            lines.Add(new KitchenPrintLine(Type: null, Text: h, Align: "center"));
         }
 
         lines.Add(KitchenPrintLine.Rule());
@@ -147,7 +147,7 @@ public static class KitchenMove
                 lines.Add(KitchenPrintLine.Feed());
             }
             lines.Add(KitchenPaperSettings.WithSize(
-                new KitchenPrintLine(Head: null, T: KitchenJs.Num(moved[i].Qty) + "x " + moved[i].Name, B: true),
+                new KitchenPrintLine(Type: null, Text: KitchenJs.Num(moved[i].Qty) + "x " + moved[i].Name, Bold: true),
                 itemSize));
             foreach (var o in moved[i].Options ?? [])
             {
@@ -155,7 +155,7 @@ public static class KitchenMove
                 if (!string.IsNullOrEmpty(o))
                 {
                     lines.Add(KitchenPaperSettings.WithSize(
-                        new KitchenPrintLine(Head: null, T: "  + " + o),
+                        new KitchenPrintLine(Type: null, Text: "  + " + o),
                         modSize));
                 }
             }
@@ -163,7 +163,7 @@ public static class KitchenMove
         lines.Add(KitchenPrintLine.Rule());
         foreach (var f in p.Footer)
         {
-            lines.Add(new KitchenPrintLine(Head: null, T: f, A: "center"));
+            lines.Add(new KitchenPrintLine(Type: null, Text: f, Align: "center"));
         }
 
         // Any width other than 32, null included, prints at 42.

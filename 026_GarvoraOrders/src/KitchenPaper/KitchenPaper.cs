@@ -95,7 +95,7 @@ public sealed record KitchenLedgerLine(double Q, string Nm, bool U = false)
 {
     public JsonObject ToJson()
     {
-        var n = new JsonObject { ["q"] = Num(Q), ["nm"] = Nm };
+        var n = new JsonObject { ["q"] = KitchenJson.Num(Q), ["nm"] = Nm };
         // A false undo flag is left off the wire, not written as 0.
         if (U) n["u"] = 1;
         return n;
@@ -119,7 +119,7 @@ public sealed record KitchenCanonLine(string Id, double Q, string? Nm = null, bo
 {
     public JsonObject ToJson()
     {
-        var n = new JsonObject { ["id"] = Id, ["q"] = Num(Q) };
+        var n = new JsonObject { ["id"] = Id, ["q"] = KitchenJson.Num(Q) };
         // An empty name is dropped the same as null.
         if (!string.IsNullOrEmpty(Nm)) n["nm"] = Nm;
         if (U) n["u"] = 1;
@@ -157,7 +157,7 @@ public sealed record KitchenCanonEntry(
         // Cloning leaves Raw unchanged, so repeated calls give identical output. Any "n", "ops" or
         // "l" in Raw is overwritten below.
         var n = (JsonObject)Raw.DeepClone();
-        n["n"] = Num(N);
+        n["n"] = KitchenJson.Num(N);
         n["ops"] = new JsonArray(OpsRaw.Select(x => (JsonNode?)x.DeepClone()).ToArray());
         n["l"] = new JsonArray(L.Select(x => (JsonNode?)x.DeepClone()).ToArray());
         return n;

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Garvora.Orders.Guests;
 
 namespace Garvora.Orders.KitchenPaper;
 

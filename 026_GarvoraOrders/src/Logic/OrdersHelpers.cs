@@ -93,9 +93,9 @@ public static class WaiterCalls
         var callAlert = entry is not null
             && deduper.ShouldAnnounce(entry.OrderId, entry.WaiterCallActive, waiterCallTs);
         return new WsAlertDecision(
-            ShouldRing: isNewOrder || callAlert,
-            ShouldChime: isNewOrder && entry is not null,
-            ShouldLight: callAlert);
+            Vibrate: isNewOrder || callAlert,
+            NewOrder: isNewOrder && entry is not null,
+            Call: callAlert);
     }
 
     /// <summary>

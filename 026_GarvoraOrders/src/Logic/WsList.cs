@@ -83,7 +83,7 @@ public sealed class WriterTrustRecheck
     public bool ShouldRecheck(Garvora.Auth.Aws.WriterTrust? trust, long nowMs)
     {
         using var _ = _lock.EnterScope();
-        if (trust != Garvora.Auth.Aws.WriterTrust.Unproven) return false;
+        if (trust != Garvora.Auth.Aws.WriterTrust.StaffUntrusted) return false;
         // The window is measured from the last granted recheck, not from the last request.
         if (_lastAt is { } last && nowMs - last < minIntervalMs) return false;
         _lastAt = nowMs;

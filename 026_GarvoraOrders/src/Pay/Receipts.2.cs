@@ -8,7 +8,6 @@ using Garvora.Core.Models;
 using Garvora.Core.Orders;
 using Garvora.Orders;
 using Garvora.Orders.Bill;
-using Garvora.Orders.Fiscalization;
 
 namespace Garvora.Orders.Pay;
 

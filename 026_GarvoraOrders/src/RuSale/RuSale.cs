@@ -1,8 +1,5 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth;
-using Garvora.Orders.Commerce.Orders;
-using Garvora.Orders.Commerce.Ports;
-using Garvora.Orders.Core;
 using Garvora.Orders.Data;
 
 namespace Garvora.Orders.RuSale

@@ -1,4 +1,3 @@
-using Garvora.Core.Enums;
 
 namespace Garvora.Orders.Shift;
 

@@ -195,7 +195,7 @@ public sealed class ShiftController(
                 Busy = null, Error = err,
                 Gate = err switch
                 {
-                    ClockError.OutsideLocation => cur.Gate == ClockGate.Terminal ? cur.Gate : ClockGate.Gps,
+                    ClockError.OutsideLocation => cur.Gate == ClockGate.Terminal ? cur.Gate : ClockGate.Strict,
                     ClockError.TerminalRequired => ClockGate.Terminal,
                     _ => cur.Gate,
                 },

@@ -82,7 +82,7 @@ public static class ShiftText
                 ClockFix.Retry),
             ClockError.OpenChecks oc => new ClockMessage(
                 OpenChecks(s, oc),
-                oc.CanConfirm ? ClockFix.OpenChecksConfirm : ClockFix.None),
+                oc.CanConfirm ? ClockFix.ConfirmOpenChecks : ClockFix.None),
             _ => new ClockMessage(s("errNetwork"), ClockFix.Retry),
         };
     }

@@ -74,4 +74,4 @@ public static class ShiftTotalsLogic
 }
 
 /// <summary>A displayable clock-action outcome.</summary>
-public sealed record ClockMessage(string Text, ClockFix? Fix);
+public sealed record ClockMessage(string Text, ClockFix? Fix = null);

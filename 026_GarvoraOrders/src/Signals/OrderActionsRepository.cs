@@ -197,8 +197,7 @@ public sealed class OrderActionsRepository
             return Task.FromResult(new SignalResult(false, "failed", null, UnassignAfterPickup));
         }
 
-        // The assignment id comes from the same snapshot and is null when it has no courier.
-        return UpdateAsync(d, id, CourierClaim.Unassign(current?.Courier?.AssignmentId), ct);
+        return UpdateAsync(d, id, CourierClaim.Unassign(), ct);
     }
 
     public async Task<SignalResult> LifecycleCommandAsync(

@@ -1,11 +1,8 @@
-using Garvora.Admin;
 using Garvora.Auth;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
-using Garvora.Locations.State;
 using Garvora.Orders.Courier;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Services;
 using Garvora.Orders.Signals;
 using System.Threading.Channels;
 

@@ -1,13 +1,9 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Canon;
-using Garvora.Core.Env;
-using Garvora.Core.Help;
-using Garvora.Core.Locations;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.Orders;
-using Garvora.Notifications;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;

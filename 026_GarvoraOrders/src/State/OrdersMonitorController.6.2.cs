@@ -1,12 +1,9 @@
 using System.Text.Json;
 using Garvora.Auth;
 using Garvora.Core;
-using Garvora.Core.Localization;
 using Garvora.Core.Models;
-using Garvora.Orders.Actions;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Realtime;
 
 namespace Garvora.Orders.State;
 

@@ -1,9 +1,7 @@
 using Garvora.Core.Platform;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
-using Garvora.Orders.Config;
 using Garvora.Orders.Logic;
-using Garvora.Core.Services;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Signals;
 using System;

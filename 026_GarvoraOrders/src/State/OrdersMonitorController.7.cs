@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Garvora.Auth;
-using Garvora.Core.App;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.Support;

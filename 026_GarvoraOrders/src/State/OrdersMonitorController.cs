@@ -1,10 +1,8 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth.Aws;
-using Garvora.Core.Language;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.Support;
-using Garvora.Core.Time;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Logic;
 

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Garvora.Core.Json;
 using Garvora.Core.Orders;
 using Garvora.Orders.Hall;
-using Garvora.Pos.Catalog;
 
 namespace Garvora.Orders.Taking;
 

@@ -10,7 +10,6 @@ using Garvora.Core.Models;
 using Garvora.Core.Signal;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Interfaces;
 using Garvora.Orders.Signals;
 
 /// <summary>
