@@ -162,7 +162,7 @@ public sealed class CameraAppModel : IDisposable
             AppMode.Camera => CameraScreenKind.Camera,
             _ when bridge is null => CameraScreenKind.Pair,
             _ when repairing => CameraScreenKind.Repair,
-            _ => selected is null ? CameraScreenKind.CameraList : CameraScreenKind.CameraDetail,
+            _ => selected is null ? CameraScreenKind.ViewerList : CameraScreenKind.ViewerDetail,
         };
 
     /// <summary>Whether the recorder service should run.</summary>

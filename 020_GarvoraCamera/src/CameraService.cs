@@ -185,8 +185,8 @@ public sealed class CameraService : IAsyncDisposable {
       var reg = new BridgeRegistrar(_prefs, _rt, _cameraId, () => _server?.Port, () => _tls?.Fingerprint,
                                    null, _watch, null, _env.Now, _env.Log);
       children.Add(Task.Run(() => reg.RunAsync(ct)));
-    } else _rt.Bridge.Value = new CameraRuntime.Registration(Bridged: false, Connected: false,
-                                                            Generation: 0, Code: null, RelayPath: null);
+    } else _rt.Bridge.Value = new CameraRuntime.Registration(Paired: false, Online: false,
+                                                            LastRegisterMs: 0, Error: null, Video: null);
 
     children.Add(SuperviseRecording(recorder, ct));
     children.Add(MotionTicker(device, ct));

@@ -29,6 +29,7 @@ public sealed class LanBridgeStub : IAsyncDisposable
         _app.MapPost("/pair/abandon", (HttpRequest req) =>
             TokenOf(req) is { } t && _tokens.TryRemove(t, out _) ? Results.NoContent() : Results.Unauthorized());
         _app.MapPost("/print", Print);
+        _app.MapCameraEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
     }
 
     /// <summary>Starts a bridge on a free loopback port that pairs with <paramref name="pin"/>.</summary>

@@ -6,8 +6,9 @@ namespace Garvora.Camera.Clips;
 
 // Drains the clip queue: for each due event, cuts the window out of the
 // archived segments, uploads it to the viewer, drops the archive protection,
-// and moves the event on (done after a confirmed upload, otherwise handed
-// back to the queue, which decides between retry and failed).
+// and moves the event on (done after a confirmed upload, failed when the
+// uploader says retrying can't help, otherwise handed back to the queue,
+// which decides between retry and failed).
 //
 // One tick runs per poll.
 public sealed class ClipWorker
@@ -118,6 +119,13 @@ public sealed class ClipWorker
                 _queue.MarkDone(job.EventId, now);
                 Finish(job.EventId, clipFile);
                 _log?.Invoke("clip " + job.EventId + " uploaded");
+            }
+            else if (!r.Retryable)
+            {
+                // The uploader's word that trying again can't help (a refused or bad URL, an empty
+                // clip) ends the job at once.
+                _queue.FailTerminal(job.EventId, r.Error ?? "upload refused", now);
+                Finish(job.EventId, clipFile);
             }
             else if (_queue.Fail(job.EventId, r.Error ?? "upload failed", now) == ClipQueue.State.Failed)
             {

@@ -1,5 +1,3 @@
-using Garvora.Core.Platform.Sync;
-
 namespace Garvora.Camera.Data;
 
 /// <summary>

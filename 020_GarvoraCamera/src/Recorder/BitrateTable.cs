@@ -14,9 +14,9 @@ public static class BitrateTable
     /// </summary>
     private static int Base15(VideoQuality q, BitrateMode m) => (q, m) switch
     {
-        (VideoQuality.VGA, BitrateMode.Eco) => 400_000,
-        (VideoQuality.VGA, BitrateMode.High) => 1_200_000,
-        (VideoQuality.VGA, _) => 800_000,
+        (VideoQuality.SD, BitrateMode.Eco) => 400_000,
+        (VideoQuality.SD, BitrateMode.High) => 1_200_000,
+        (VideoQuality.SD, _) => 800_000,
         (VideoQuality.FHD, BitrateMode.Eco) => 1_500_000,
         (VideoQuality.FHD, BitrateMode.High) => 4_500_000,
         (VideoQuality.FHD, _) => 2_500_000,
