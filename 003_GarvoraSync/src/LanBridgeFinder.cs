@@ -101,6 +101,35 @@ public sealed partial class LanBridgeFinder : IDisposable {
 
     public void Dispose() => Stop();
 
+    /// <summary>Starts the search loop; a network address change kicks a run at once.</summary>
+    public void Start() {
+        CancellationToken ct;
+        lock (_lock) {
+            if (_cts != null || _stopped) return;
+            _cts = new CancellationTokenSource();
+            ct = _cts.Token;
+            _netHandler = (_, _) => Kick();
+        }
+        try { NetworkChange.NetworkAddressChanged += _netHandler; }
+        catch (Exception ex) when (ex is PlatformNotSupportedException or NetworkInformationException) { }
+        _ = Task.Run(() => LoopAsync(ct));
+    }
+
+    /// <summary>Stops the loop for good; nothing is saved afterwards.</summary>
+    public void Stop() {
+        CancellationTokenSource? cts;
+        NetworkAddressChangedEventHandler? handler;
+        lock (_lock) {
+            _stopped = true;
+            (cts, _cts, handler, _netHandler) = (_cts, null, _netHandler, null);
+        }
+        if (handler != null) {
+            try { NetworkChange.NetworkAddressChanged -= handler; }
+            catch (Exception ex) when (ex is PlatformNotSupportedException or NetworkInformationException) { }
+        }
+        cts?.Cancel();
+    }
+
     private async Task LoopAsync(CancellationToken ct) {
         while (!ct.IsCancellationRequested) {
             try { await CycleAsync(ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; }
@@ -312,6 +341,24 @@ public sealed partial class LanBridgeFinder : IDisposable {
     private static IEnumerable<string> Strings(JsonNode? n)
         => (n as JsonArray ?? new JsonArray()).OfType<JsonValue>()
             .Where(v => v.GetValueKind() == System.Text.Json.JsonValueKind.String).Select(v => v.GetValue<string>());
+
+    /// <summary>The cache as <see cref="SaveCache"/> wrote it; a missing or unreadable file is an empty cache.</summary>
+    private Cache LoadCache() {
+        if (_cacheFile == null) return _memCache;
+        var c = new Cache();
+        try {
+            if (!File.Exists(_cacheFile) || JsonNode.Parse(File.ReadAllText(_cacheFile)) is not JsonObject o) return c;
+            c.Confirmed = Strings(o["confirmed"]).ToList();
+            if (o["scans"] is JsonObject scans)
+                foreach (var (net, at) in scans)
+                    if (at is JsonValue v && v.TryGetValue<long>(out var t)) c.Scans[net] = t;
+            if (o["registry"] is JsonObject r) {
+                if (r["at"] is JsonValue v && v.TryGetValue<long>(out var at)) c.RegistryAt = at;
+                c.Registry = Strings(r["addrs"]).ToList();
+            }
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { }
+        return c;
+    }
 
     private void SaveCache(Cache c) {
         // After stopping, nothing is written to memory or disk.

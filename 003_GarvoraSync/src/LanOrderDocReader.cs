@@ -57,7 +57,7 @@ public sealed class LanOrderDocReader {
         // This is reached only when no exception in the chain matched above. The storage
         // classifier then runs on the outermost exception.
         var kind = StorageReadFailures.Classify(e);
-        return kind is StorageReadFailure.Refused or StorageReadFailure.CloudTimeout;
+        return kind is StorageReadFailure.Offline;
     }
 
     /// <summary>Docs strictly newer than the order's last cloud-confirmed read, for exactly the

@@ -214,8 +214,9 @@ public sealed class LanRuntime : IDisposable
         _log = log;
         // The default platform network reports warnings through LogLan and forwards its changes to
         // the change stream.
-        _makeNetwork = makeNetwork ?? (() => LanTransportPair.Platform(
-            m => LogLan(CoreLogLevel.Warning, m), _changes.Fire));
+        _makeNetwork = makeNetwork ?? (() => new LanTransportPair(new TcpLanNetwork(),
+            new MdnsLanDiscovery(new MdnsLanDiscovery.Options { Log = m => LogLan(CoreLogLevel.Warning, m), OnStateChanged = _changes.Fire }),
+            new TcpBridgeProbeConnector()));
         _charging = charging ?? LanPower.OnMains;
         _networkSignals = networkSignals;
         _timing = timing;
@@ -312,17 +313,17 @@ public sealed class LanRuntime : IDisposable
         // The classifier returns the next no-peers start time, which is written back below so the
         // isolation grace timer persists across calls.
         var iso = LanDiagnostics.DetectIsolated(new LanDiagnostics.IsolatedInput(
-            IncludeLan: node is not null && !disabled,
-            ScopeDisabled: disabled,
-            Joined: joined,
-            Offline: false,
+            LanEnabled: node is not null && !disabled,
+            DisabledByOwner: disabled,
+            GrantValid: joined,
+            LocalNetworkDenied: false,
             CloudOnline: cloudOnline,
-            OnlineOtherPeers: onlinePeers,
-            LocalPeerCount: s.Peers.Count,
+            CloudOnlinePeers: onlinePeers,
+            LanPeerCount: s.Peers.Count,
             NetworkTransport: transport,
             NoPeersSinceMs: noPeersSinceMs,
             NowMs: now,
-            DiscoveryOpSucceeded: s.DiscoveryError is null));
+            DiscoveryUnavailable: s.DiscoveryError is not null));
         // feed the grace timer back
         lock (_state) if (_noPeersSinceMs != iso.NextNoPeersSinceMs) _noPeersSinceMs = iso.NextNoPeersSinceMs;
         return s with { CloudOnline = cloudOnline, NetworkTransport = transport, Isolated = iso.Isolated, Reason = iso.Reason, GrantExpSec = grantExp, HasPiiRight = hasPii };
@@ -368,8 +369,8 @@ public sealed class LanRuntime : IDisposable
         bool owner, sus;
         lock (_state) { owner = _disabledByOwner; sus = _suspended; }
         var decision = LanDiagnostics.ClassifyStatusReply(
-            owner, returnedStatus: reply.Revoked ? 403 : 200, scopeInvalidReason: reply.Revoked ? "revoked" : null,
-            replyEnabled: reply.Revoked ? null : reply.Enabled);
+            owner, httpStatus: reply.Revoked ? 403 : 200, errorCode: reply.Revoked ? "revoked" : null,
+            enabled: reply.Revoked ? null : reply.Enabled);
         if (decision.Action == "revoke_and_wipe")
         {
             LogLan(CoreLogLevel.Warning, "lan status: server returned 403 revoked — stopping node and wiping keys/PII/replica");
@@ -397,7 +398,7 @@ public sealed class LanRuntime : IDisposable
         }
         if (rebind)
         {
-            LogLan(CoreLogLevel.Information, "lan status: re-enabled by owner (enabled=true) — re-fetching grant and starting node");
+            LogLan(CoreLogLevel.Info, "lan status: re-enabled by owner (enabled=true) — re-fetching grant and starting node");
             // BindAsync takes _gate. SemaphoreSlim is not reentrant, so ReportStatusAsync must
             // never be called while holding the gate. The same applies to RevokedAsync, which goes
             // through StopCoreAsync.
@@ -518,8 +519,8 @@ public sealed class LanRuntime : IDisposable
         bool online;
         lock (_state) online = _cloudOnline;
         return LanOverlay.FastChannelPatches(
-            own, node.Entries(), _installationId, cloudOnline: online, now: _clock(),
-            canonByOrder: canonByOrder, arrivedByKey: node.ArrivedAtSnapshot(), included: included);
+            own, node.Entries(), _installationId, cloudOnline: online, nowMs: _clock(),
+            canonByOrder: canonByOrder, arrivedAtByOp: node.ArrivedAtSnapshot(), included: included);
     }
 
     /// <summary>Current-scope verified LAN entries (includes self).</summary>
@@ -662,7 +663,7 @@ public sealed class LanRuntime : IDisposable
                 auths.Add(new LanAuthV1(ring, new GrantLanIdentity(
                     ownerId, locationId, issuer,
                     () => _grants.TokenFor(ownerId, sub), () => _grants.Keys(),
-                    PresenceClock: () => _clock() / 1000)));
+                    nowSeconds: () => _clock() / 1000)));
             }
         }
         // These cached grant fields let Status() answer synchronously without touching the grant
@@ -700,7 +701,7 @@ public sealed class LanRuntime : IDisposable
             ? new LanBridgeFinder(_installationId, _surface, auths, net.Discovery, probe,
                 cacheFile: BridgeCacheFile(key),
                 registry: registry is null ? null : me => registry.AddressesAsync(locationId!, me),
-                ifaces: net.Interfaces)
+                interfaces: net.Interfaces)
             : null;
         ILanDiscovery discovery = finder is null ? net.Discovery
             : new ProbingLanDiscovery(net.Discovery, finder);

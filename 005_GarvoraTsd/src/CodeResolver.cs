@@ -80,7 +80,6 @@ public static class CodeResolver
             case ScanKind.Invalid:
                 return new CodeMatch.Invalid(scan);
             case ScanKind.Gs1:
-            case ScanKind.Marking:
             case ScanKind.Box:
             case ScanKind.CargoPlace:
                 return new CodeMatch.Label(scan);

@@ -9,7 +9,7 @@ namespace Garvora.Tsd;
 /// <summary>ТСД-хранилище — ОТДЕЛЬНЫЙ файл <c>tsd/garvora_tsd.db</c> в корне данных приложения.
 /// Одно соединение под одним замком; транзакция ВСЕГДА вокруг целой страницы снимка.
 /// Поиск по наименованию — <c>LIKE</c> по колонке <i>nameLower</i>.</summary>
-public sealed class SqliteTsdStore : ISnapshotStore, ILocalSessions
+public sealed class SqliteTsdStore : ISnapshotStore, ILocalSessions, IDisposable
 {
     /// <summary>Текущая версия схемы (PRAGMA user_version).</summary>
     public const long SchemaVersion = 1;

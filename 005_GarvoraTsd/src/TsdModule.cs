@@ -63,21 +63,3 @@ public enum TsdOperationKind
     PurchaseOrder,
     Cutting,
 }
-
-public enum TsdScanEventClass
-{
-    Ok,
-    Duplicate,
-    NotFound,
-    Extra,
-    OverPlan,
-    MarkingWrong,
-    MarkingTaken,
-    MarkingIncomplete,
-    CellWrong,
-    CellRequired,
-    BatchRequired,
-    Expired,
-    Fefo,
-    Blocked,
-}

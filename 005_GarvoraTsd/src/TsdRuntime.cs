@@ -27,7 +27,7 @@ public sealed class TsdRuntime : IDisposable
     public SyncEngine? Engine { get => _engine; set => _engine = value; }
 
     public Task<CommandRecord> SubmitAsync(CommandRequest request)
-      => (_engine ?? throw new JournalWriteException("journal unavailable"))
+      => (_engine ?? throw new JournalWriteException("journal unavailable", new InvalidOperationException("no engine")))
         .SubmitAsync(request);
 
     public CommandRecord? Record(string operationId)
@@ -345,9 +345,9 @@ public sealed class TsdRuntime : IDisposable
       // false.
       return item.Kind switch
       {
-        SyncQueueKind.AwaitingVerification => await j.AcknowledgeAsync(item.OperationId).ConfigureAwait(false),
+        SyncQueueKind.Rejected => await j.AcknowledgeAsync(item.OperationId).ConfigureAwait(false),
         SyncQueueKind.Conflict => await j.ResolveConflictAsync(item.OperationId).ConfigureAwait(false),
-        SyncQueueKind.Rejected => await j.DiscardQuarantinedAsync(item.OperationId).ConfigureAwait(false),
+        SyncQueueKind.Quarantined => await j.DiscardQuarantinedAsync(item.OperationId).ConfigureAwait(false),
         _ => false,
       };
     }

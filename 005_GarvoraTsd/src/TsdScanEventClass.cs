@@ -8,7 +8,7 @@ namespace Garvora.Tsd
     {
         Ok, Duplicate, NotFound, Extra, OverPlan,
         MarkingWrong, MarkingTaken, MarkingIncomplete,
-        CellWrong, CellRequired, BatchRequired, Expired, Fefo, Blocked,
+        CellWrong, CellRequired, BatchRequired, Expired, Fefo, Blocked, Warning,
     }
 
     public static class TsdScanEventClasses
@@ -33,6 +33,7 @@ namespace Garvora.Tsd
             (TsdScanEventClass.Expired, "expired"),
             (TsdScanEventClass.Fefo, "fefo"),
             (TsdScanEventClass.Blocked, "blocked"),
+            (TsdScanEventClass.Warning, "warning"),
         };
 
         /// <summary>

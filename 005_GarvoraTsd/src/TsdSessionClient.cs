@@ -165,7 +165,7 @@ public sealed class TsdSessionClient
         var pending = await _journal.PendingAsync(TsdCommands.Entity(sessionId)).ConfigureAwait(false);
         // Finished, failed and quarantined records are filtered out, so only commands still able
         // to be sent are returned.
-        return pending.Where(r => r.State is not (CommandState.Done or CommandState.Failed) && !r.IsQuarantined).ToList();
+        return pending.Where(r => r.State is not (CommandState.Rejected or CommandState.Conflict) && !r.IsQuarantined).ToList();
     }
 
     public async Task<CommandRecord> SubmitAsync(Who who, string sessionId)
@@ -298,7 +298,7 @@ public sealed class TsdSessionClient
             // The journal drops a record once it has been fully handled, so a line whose command
             // is gone is taken as applied.
             if (record == null) { _local.SettleLine(line.LineOpId, LineApplied, null, Array.Empty<string>()); }
-            else if (record.State is CommandState.Done or CommandState.Failed) { _local.SettleLine(line.LineOpId, LineRejected, record.Code, Array.Empty<string>()); }
+            else if (record.State is CommandState.Rejected or CommandState.Conflict) { _local.SettleLine(line.LineOpId, LineRejected, record.Code, Array.Empty<string>()); }
             else if (record.IsQuarantined) { _local.SettleLine(line.LineOpId, LineRejected, "quarantine", Array.Empty<string>()); }
             else continue;
             touched.Add(line.SessionId);

@@ -30,7 +30,7 @@ public static class SignInTexts
     /// </summary>
     public static string BrandCircuitOf(BrandInfo b) => b.Circuit switch
     {
-        BrandCircuit.Russia => SignInStrings.BrandCircuitRussia,
+        BrandCircuit.Yc => SignInStrings.BrandCircuitRussia,
         _ when b.StorageRegion == "eu-central-1" => SignInStrings.BrandCircuitRegional,
         _ => SignInStrings.BrandCircuitInternational,
     };

@@ -29,7 +29,7 @@ public static class UserErrorText
         UserFailure.Busy => RecoveryStrings.Busy,
         UserFailure.Service => RecoveryStrings.Service,
         UserFailure.Journal => RecoveryStrings.Journal,
-        UserFailure.FileSave => RecoveryStrings.FileSave,
+        UserFailure.File => RecoveryStrings.FileSave,
         _ => RecoveryStrings.Unknown,
     };
 

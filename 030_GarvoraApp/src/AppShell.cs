@@ -1,36 +1,87 @@
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Garvora.Auth;
+using Garvora.Auth.Account;
+using Garvora.Auth.Screens;
+using Garvora.Auth.UI;
+using Garvora.Auth.UI.Account;
 using Garvora.Core.Platform;
+using Garvora.Mail.Api;
+using Garvora.Mail.Store;
+using Garvora.Mail.UI.Core;
+using Garvora.Mail.UI.Screens;
 using Garvora.UI.Controls;
 
 namespace Garvora.App;
 
 /// <summary>
-/// The main window: the mode picker with one card per mode whose part is in the build; picking a
-/// card creates that mode's real classes and shows its view in a <see cref="ScreenScaffold"/>,
-/// whose Back returns to the picker.
+/// The main window. Without a session it shows the owner's sign-in; with one, the mode picker with
+/// one card per mode whose part is in the build and the account card under them. Picking a card
+/// creates that mode's real classes and shows its view in a <see cref="ScreenScaffold"/>, whose Back
+/// returns to the picker.
 /// </summary>
 public sealed class AppShell
 {
+    private const string AppName = "Garvora";
     private static readonly RoutedCommand Back = new();
     private readonly AppDataLayout _layout;
+    private readonly AuthServices _auth;
+    private readonly AccountLifecycle _lifecycle;
+    private readonly HttpClient _http = new();
+    private SignInFlow? _signIn;
     private IDisposable? _running;
 
-    public Window Window { get; } = new() { Title = "Garvora", Width = 1100, Height = 760 };
+    public Window Window { get; } = new() { Title = AppName, Width = 1100, Height = 760 };
 
-    public AppShell(AppDataLayout layout)
+    public AppShell(AppDataLayout layout, AuthServices auth)
     {
         _layout = layout;
+        _auth = auth;
+        _lifecycle = new AccountLifecycle(auth, auth.Secrets, () => auth.Gateway.SignOutAsync());
         Window.CommandBindings.Add(new CommandBinding(Back, (_, _) => ShowPicker()));
         Window.Closed += (_, _) => _running?.Dispose();
-        ShowPicker();
+        Window.Loaded += async (_, _) =>
+        {
+            if (await auth.Sessions.IsSignedInAsync()) ShowPicker();
+            else ShowSignIn();
+        };
+    }
+
+    /// <summary>Arguments from the command line or a second start: a social sign-in callback.</summary>
+    public void Activated(IEnumerable<string> args)
+    {
+        foreach (var url in args.Where(_auth.Social.IsCallback))
+            _ = _signIn?.CompleteSocialAsync(url);
+    }
+
+    private void ShowSignIn()
+    {
+        _signIn = new SignInFlow(new AuthServicesSignInBackend(_auth), SignInOptions.Owner);
+        var view = new OwnerSignInView(_signIn, _lifecycle.CreateOwnerSignup(OwnerProducts.Business, "windows"), AppName);
+        view.Ready += (_, _) => ShowPicker();
+        Window.Content = view;
     }
 
     /// <summary>The modes: title, description and what the card creates and shows.</summary>
-    private IEnumerable<(string Id, string Title, string Description, Func<FrameworkElement> Open)> Modes()
+    private IEnumerable<(string Id, string Title, string Description, Func<Task<FrameworkElement>> Open)> Modes()
     {
-        yield break;
+        yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
+    }
+
+    private async Task<FrameworkElement> OpenMailAsync()
+    {
+        var store = new MailStore(new MailApi(new HttpMailTransport(_auth.Sessions, _http)),
+            new MailCache(MailCache.DirectoryFor(_layout), _auth.Secrets),
+            new MailTempFiles(MailTempFiles.DefaultRoot(AppName)), new HttpMailBlobTransport(_http));
+        var owner = await _auth.Sessions.CurrentOwnerIdAsync() == await _auth.Sessions.CurrentUserSubAsync();
+        return new MailScreen(store, new MailScreenOptions
+        {
+            DataDirectory = _layout.Root,
+            IsAccountOwner = owner,
+            Close = ShowPicker,
+        });
     }
 
     private void ShowPicker()
@@ -43,10 +94,16 @@ public sealed class AppShell
             var card = new ModeCard { Title = mode.Title, Description = mode.Description, Margin = new Thickness(8) }
                 .TestId("mode-" + mode.Id);
             var open = mode.Open;
-            card.Click += (_, _) => Show(mode.Title, open());
+            card.Click += async (_, _) => Show(mode.Title, await open());
             cards.Children.Add(card);
         }
-        Window.Content = new ModePickerScaffold { Brand = "Garvora", Content = cards };
+        var account = new AccountDeletionSection(_lifecycle, "app", () => _auth.Gateway.SignOutAsync())
+            { Margin = new Thickness(32, 0, 32, 24) };
+        Window.Content = new ModePickerScaffold
+        {
+            Brand = AppName,
+            Content = new StackPanel { Children = { cards, account } },
+        };
     }
 
     private void Show(string title, FrameworkElement view) =>

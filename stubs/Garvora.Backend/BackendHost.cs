@@ -13,6 +13,7 @@ public static class BackendHost
         app.UseWebSockets();
         app.MapChatEndpoints();
         app.MapMailEndpoints();
+        app.MapTsdEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
         return app;

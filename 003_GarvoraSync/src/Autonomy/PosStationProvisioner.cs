@@ -48,7 +48,7 @@ public sealed class PosStationProvisioner
         // chosen value is used for both the binding and the proof.
         string brandv = ch.Brand.Length > 0 ? ch.Brand : brand;
         StationBinding bind = _station.Bind(iss, brandv, ch.OwnerId, locationId, installationId);
-        string pop = StationCommands.CloudPop(bind, ch.Challenge, ch.OwnerId, brandv, locationId, installationId,
+        string pop = StationCommands.CloudPop(_station.DeviceKey() ?? throw new PosStationException("key_lost"), ch.Challenge, ch.OwnerId, brandv, locationId, installationId,
             _nowSec());
         StationDocs reg = await _cloud.RegisterAsync(pop, label, ct).ConfigureAwait(false);
         _station.AcceptCertificate(reg.Certificate, reg.Trust, reg.Revocations);

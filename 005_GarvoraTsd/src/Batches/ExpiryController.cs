@@ -1,6 +1,5 @@
 using Garvora.Scan;
 using Garvora.Scan.Classify;
-using Garvora.Tsd.Scopes;
 using Garvora.Tsd.Shell;
 
 namespace Garvora.Tsd.Batches;
@@ -25,7 +24,7 @@ public static class ExpiryList
         {
             if (lot.State == "closing") continue;                              // закрывающиеся — не в списке
             var urgency = LotClock.Urgency(lot, nowMs, tz, soonDays);
-            if (urgency is LotUrgency.Ok or LotUrgency.Eternal) continue;     // не срочные — не в списке
+            if (urgency is LotUrgency.Ok or LotUrgency.Undated) continue;     // не срочные — не в списке
             var productName = name(lot.ProductId);
             // A lot with no computable DaysLeft gets 0 here, which places it with same-day rows in
             // the DaysLeft tie-break.
@@ -229,7 +228,7 @@ public sealed class ExpiryController
             // Matches are only added, never removed, so earlier selections outside the current
             // product filter stay in place and still reach Picks.
             if (matched.Count > 0 && WriteoffAllowed) foreach (var r in matched) _selected.Add(r.Lot.Id);
-            _feedback(rows.Any(r => r.Lot.ProductId == p.Item.Id) ? TsdScanEventClass.Success : TsdScanEventClass.Warning);
+            _feedback(rows.Any(r => r.Lot.ProductId == p.Item.Id) ? TsdScanEventClass.Ok : TsdScanEventClass.Warning);
         }
         else _feedback(TsdScanEventClass.NotFound);
         Changed?.Invoke();

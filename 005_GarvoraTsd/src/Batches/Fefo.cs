@@ -62,8 +62,8 @@ public abstract record FefoVerdict
   /// <summary>The audit class this verdict journals as, if any.</summary>
   public TsdScanEventClass? Event => this switch
   {
-    Earlier e => e.Strict ? TsdScanEventClass.Blocked : TsdScanEventClass.LotOverride,
-    Expired e => e.Strict ? TsdScanEventClass.Blocked : TsdScanEventClass.ExpiredOverride,
+    Earlier e => e.Strict ? TsdScanEventClass.Blocked : TsdScanEventClass.Fefo,
+    Expired e => e.Strict ? TsdScanEventClass.Blocked : TsdScanEventClass.Expired,
     _ => null,
   };
 }

@@ -1,4 +1,3 @@
-using Garvora.Tsd.Scopes;
 
 namespace Garvora.Tsd.Batches;
 
@@ -19,11 +18,11 @@ public static class FefoGuard
     /// предупреждение; прочие вердикты — без подсказки (null).</summary>
     public static FefoHint? Hint(FefoVerdict v, TimeZoneInfo? zone = null) => v switch
     {
-        FefoVerdict.Next next => new FefoHint(next.Writeoff ? FefoHintKind.NextWriteoff : FefoHintKind.NextMove,
-            next.Lot.LotCode, LotClock.LastDay(next.Lot, zone)),
-        FefoVerdict.Earlier earlier => new FefoHint(earlier.Strict ? FefoHintKind.EarlierBlock : FefoHintKind.EarlierConfirm,
-            earlier.First.LotCode, LotClock.LastDay(earlier.First, zone), Qty: true),
-        FefoVerdict.Expired expired => new FefoHint(expired.Strict ? FefoHintKind.ExpiredBlock : FefoHintKind.ExpiredInfo, null, null, Qty: true),
+        FefoVerdict.Next next => new FefoHint(next.Writeoff ? FefoHintKind.WriteoffNext : FefoHintKind.FefoNext,
+            next.Lot.LotCode, LotClock.LastDay(next.Lot, zone), false),
+        FefoVerdict.Earlier earlier => new FefoHint(earlier.Strict ? FefoHintKind.FefoStrict : FefoHintKind.FefoEarlier,
+            earlier.First.LotCode, LotClock.LastDay(earlier.First, zone), Warning: true),
+        FefoVerdict.Expired expired => new FefoHint(expired.Strict ? FefoHintKind.ExpiredShipStrict : FefoHintKind.ExpiredShip, null, null, Warning: true),
         _ => null,
     };
 }

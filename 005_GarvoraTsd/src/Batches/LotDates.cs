@@ -22,6 +22,9 @@ public static class LotDates
            && DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture,
                                      DateTimeStyles.None, out var d) ? d : null;
 
+    /// <summary>Whether <paramref name="s"/> is a real calendar day in the yyyy-MM-dd form.</summary>
+    public static bool IsIsoDate(string? s) => ParseDate(s) is not null;
+
     /// <summary>An ISO instant (Z / offset) → unix ms; null = not an instant. A string without an offset is read
     /// as UTC.</summary>
     public static long? ParseInstant(string? s)

@@ -91,7 +91,7 @@ public sealed class CellCountController
         Recompute(Stocktake.State);
         // Runs after Recompute so the current cell is picked from fresh rows: the next open cell,
         // otherwise the first in scope.
-        Update(st => st with { Current = CellCount.Next(st.Rows) ?? ordered.FirstOrDefault() });
+        Update(st => st with { Current = CellCount.Next(st.Rows, null) ?? ordered.FirstOrDefault() });
     }
 
     /// <summary>Re-order/refine the scope against a fresher layout without rebinding: the current

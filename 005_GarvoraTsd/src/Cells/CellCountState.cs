@@ -9,7 +9,7 @@ public sealed record CellCountState
     /// </summary>
     public IReadOnlyList<string> Cells { get; init; } = Array.Empty<string>();   // зоны сессии в порядке обхода (плановая очередь)
     public IReadOnlyList<CellCountRow> Rows { get; init; } = Array.Empty<CellCountRow>();
-    public string? Current { get; init; }                                        // активная зона
+    public string? Current { get; set; }                                        // активная зона
     public CellsView Start { get; init; } = new CellsView();                     // снапшот на момент входа (источник «Ожидалось»)
     public long StartAtMs { get; init; }                                         // момент входа в каунт
 

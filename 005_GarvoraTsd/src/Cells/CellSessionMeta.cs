@@ -56,7 +56,7 @@ public sealed record CellSessionMeta(
         var lines = new List<CellLine>();
         if (TsdJson.Arr(o, "lines") is { } arr)
             foreach (var n in arr)
-                if (CellLine.Parse(n as JsonObject, lenient: true) is { } l) lines.Add(l);
+                if (n is JsonObject lo && CellLine.Parse(lo) is { } l) lines.Add(l);
         return new CellSessionMeta(
             id, kind,
             lines,

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json.Nodes;
-using Garvora.Tsd.Sync;
 using Garvora.Sync;
 
 namespace Garvora.Tsd.Cells;
@@ -430,14 +429,14 @@ public sealed class CellsController
             n++;
         }
         // Only a source with nothing in it counts as empty. If every item was marked, the result
-        // is ManualCodeRequired with n = 0.
+        // is MarkingIncomplete with n = 0.
         if (n == 0 && skipped == 0)
             return new CellsOutcome(
                 TsdScanEventClass.Blocked,
                 CellsMsg.NothingInCell,
                 Args(("cell", from)));
         return new CellsOutcome(
-            skipped > 0 ? TsdScanEventClass.ManualCodeRequired : TsdScanEventClass.Ok,
+            skipped > 0 ? TsdScanEventClass.MarkingIncomplete : TsdScanEventClass.Ok,
             CellsMsg.MovedAll,
             Args(
                 ("n", n.ToString(System.Globalization.CultureInfo.InvariantCulture)),
@@ -659,13 +658,13 @@ public sealed class CellsController
         return stored.Select(l => local.GetValueOrDefault(l.LineOpId) switch
         {
             null => l,
-            { State: TsdLocalLine.Rejected } ls => l with
+            { State: TsdSessionClient.LineRejected } ls => l with
             {
                 Pending = false,
                 Rejected = true,
                 RejectCode = ls.Code
             },
-            { State: TsdLocalLine.Pending } => l with { Pending = true },
+            { State: TsdSessionClient.LinePending } => l with { Pending = true },
             _ => l with { Pending = false }
         }).ToList();
     }

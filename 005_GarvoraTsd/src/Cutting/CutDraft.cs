@@ -1,5 +1,4 @@
 using Garvora.Sync;
-using Garvora.Tsd.Transfers;
 
 namespace Garvora.Tsd.Cutting;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using Garvora.Tsd.Scan;
 
 namespace Garvora.Tsd.Egais;
 
@@ -267,7 +266,7 @@ public sealed class EgaisController
                 Update(s => s with { Pair = s.Pair with
                 {
                     Pairing = false, Pin = "", Fingerprint = null, FingerprintConfirmed = false,
-                    Error = em.TokenLeft ? PairError.TokenNotConsumed : PairError.AlienDevice,
+                    Error = em.TokenLeft ? PairError.FpEchoLeft : PairError.FpEchoAbandoned,
                 } });
                 break;
             case EgaisPairResult.InvalidPin:

@@ -13,7 +13,7 @@ public sealed record CatalogError(CatalogErrorKind Kind, string? Arg = null)
     {
         CatalogOutcome.Taken t => new(CatalogErrorKind.BarcodeTaken, t.Name),
         CatalogOutcome.Denied d => new(d.Code == "operation_disabled" ?
-            CatalogErrorKind.PolicyDisabled : CatalogErrorKind.Denied),
+            CatalogErrorKind.Disabled : CatalogErrorKind.NoRight),
         CatalogOutcome.Offline => new(CatalogErrorKind.NeedsNetwork),
         CatalogOutcome.Failed f => new(CatalogErrorKind.SaveFailed, f.Reason),
         _ => null,

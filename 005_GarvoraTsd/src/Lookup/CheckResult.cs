@@ -1,4 +1,3 @@
-using Garvora.Tsd.Interop;
 
 namespace Garvora.Tsd.Lookup;
 

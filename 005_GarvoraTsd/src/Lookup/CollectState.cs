@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
-using Garvora.Core.Records;
 using Garvora.Sync;
 
 namespace Garvora.Tsd.Lookup;
@@ -61,7 +60,7 @@ public sealed record CollectState
     public CollectState Clear() => this with { Entries = Array.Empty<CollectEntry>() };
 
     /// <summary>백그라운드 조회 완료 → 행에 상품을 채우고 대기 코드에서 뺀다.</summary>
-    public CollectState Resolved(string code, string? productId, string? name, string? unit) => this with
+    public CollectState Resolved(string code, string? productId, string? name, string? unit = null) => this with
     {
         Entries = Entries.Select(e => e.Code != code ? e
             : e with { ProductId = productId, Name = name, Unit = unit ?? e.Unit }).ToList(),

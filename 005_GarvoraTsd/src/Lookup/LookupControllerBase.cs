@@ -75,7 +75,7 @@ public abstract class LookupControllerBase
         Sub = null;
         // Only the exact marker "unsupported_cloud" yields the recorded-later notice; any other
         // MenuItem, including null, counts as created.
-        Notice = new LookupNotice(done.MenuItem == "unsupported_cloud" ? LookupNoticeKind.CreateRecordedLater : LookupNoticeKind.ProductCreated);
+        Notice = new LookupNotice(done.MenuItem == "unsupported_cloud" ? LookupNoticeKind.CreatedNoMenu : LookupNoticeKind.Created);
         Raise();
         return Task.CompletedTask;
     }

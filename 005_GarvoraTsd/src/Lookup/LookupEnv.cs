@@ -59,7 +59,7 @@ public sealed class LookupEnv
         if (op is null || op.Enabled) return null;
         // Any reason other than Forbidden, including an unknown one, is shown as an admin block.
         return op.Reason == TsdBlockReason.Forbidden
-            ? LookupCreateBlock.PolicyForbidden : LookupCreateBlock.AdminDisabled;
+            ? LookupCreateBlock.NoRight : LookupCreateBlock.Disabled;
     }
 
     /// <summary>Звуковой/вибро-отклик на исход.</summary>

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
-using Garvora.Core.Records;
 using Garvora.Print;
 using Garvora.Scan;
 using Garvora.Sync;

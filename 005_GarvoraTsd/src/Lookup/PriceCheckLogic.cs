@@ -1,5 +1,4 @@
 using Garvora.Scan.Classify;
-using Garvora.Tsd.Interop;
 
 namespace Garvora.Tsd.Lookup;
 

@@ -1,5 +1,4 @@
 using Garvora.Scan.Classify;
-using Garvora.Scan.Validate;
 using Garvora.Tsd.Receiving;
 using Garvora.Tsd.Shell;
 

@@ -48,7 +48,7 @@ public sealed class MarkingSession
 
     public static MarkingSession For(TsdOperationContext ctx, IMarkingTexts texts = null)
         => new(MarkingRuntime.Controller(ctx, texts), ctx.Client, ctx.Who, ctx.Snapshot, ctx.Scope, ctx.Online,
-            ctx.Feedback, s => ctx.PostAsync(s, final: true), ctx.SessionId);
+            ctx.Feedback, s => ctx.PostAsync(s, withBase: true), ctx.SessionId);
 
     public event Action Changed;
 
@@ -260,11 +260,11 @@ public sealed class MarkingSession
         var msg = outcome switch
         {
             AwaitOutcome.Applied => (await _c.PostedMarkingAsync(sess.Id).ConfigureAwait(false)) is { } pm
-                ? new MarkingMessage(pm.AwaitingSubmission ? MarkingMessageKind.PostedAwaiting : MarkingMessageKind.PostedRejected, null, pm.Rejected.Count, pm.Rejected.Count > 0)
+                ? new MarkingMessage(pm.AwaitingSubmission ? MarkingMessageKind.PostedAwaiting : MarkingMessageKind.PostedRecorded, null, pm.Rejected.Count, pm.Rejected.Count > 0)
                 : new MarkingMessage(MarkingMessageKind.Posted),
             AwaitOutcome.Rejected r => new MarkingMessage(MarkingMessageKind.PostFailed, r.Code, 0, true),
             AwaitOutcome.Pending => new MarkingMessage(MarkingMessageKind.PostNeedsNetwork, null, 0, true),
-            _ => new MarkingMessage(MarkingMessageKind.PostUnavailable, outcome?.ToString() ?? "?", 0, true),
+            _ => new MarkingMessage(MarkingMessageKind.PostFailed, outcome?.ToString() ?? "?", 0, true),
         };
         Posting = false;
         Set(msg);

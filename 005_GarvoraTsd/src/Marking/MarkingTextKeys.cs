@@ -5,7 +5,7 @@ public sealed class MarkingTextKeys : IMarkingTexts
 {
     public static readonly MarkingTextKeys Instance = new();
     /// <summary>Not a failure to display. Any OTHER verdict shows its word plus the detail.</summary>
-    public string Verdict(MarkingVerdictKind kind) => kind == MarkingVerdictKind.Good ? "" : "v:" + kind;
+    public string Verdict(MarkingVerdictKind kind) => kind == MarkingVerdictKind.Ok ? "" : "v:" + kind;
     public string NeedNetwork => "needNetwork";
     public string BoxUnknown(string sscc) => "boxUnknown:" + sscc;
     public string BoxDisaggregated(string sscc) => "boxDisaggregated:" + sscc;

@@ -3,12 +3,9 @@ namespace Garvora.Tsd.Marking;
 public static class MarkingVerdictKinds
 {
     /// <summary>
-    /// Ok and Incomplete are not in this set, so they never block; every other kind listed here
-    /// does.
+    /// Ok and Incomplete never block; every other kind does.
     /// </summary>
-    public static bool Block(this MarkingVerdictKind k) => k is
-        MarkingVerdictKind.Duplicate or MarkingVerdictKind.NotInUpd or
-        MarkingVerdictKind.NotFound or MarkingVerdictKind.Blocked;
+    public static bool Block(this MarkingVerdictKind k) => k is not (MarkingVerdictKind.Ok or MarkingVerdictKind.Incomplete);
 
     /// <summary>Класс события журнала по виду вердикта.</summary>
     public static TsdScanEventClass Event(this MarkingVerdictKind k) => k switch

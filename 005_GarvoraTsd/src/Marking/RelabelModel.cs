@@ -37,7 +37,7 @@ public sealed class RelabelModel
                 Code = sc.Code;
                 BoxCodes = [];
                 Incomplete = sc.Incomplete ?? false;
-                _feedback(Incomplete ? TsdScanEventClass.ErrorCorrection : TsdScanEventClass.Ok);
+                _feedback(Incomplete ? TsdScanEventClass.MarkingIncomplete : TsdScanEventClass.Ok);
                 if (!Incomplete) { Message = null; MessageKind = null; }
                 else { Message = _controller.Text(MarkingVerdictKind.Incomplete); MessageKind = MarkingMessageKind.Text; }
                 break;

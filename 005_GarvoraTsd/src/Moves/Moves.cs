@@ -17,4 +17,4 @@ public sealed record PendingPhoto(TsdProduct Product, IReadOnlyList<PhotoLine> L
 /// <param name="Arg">Optional argument for the message text.</param>
 
 /// <param name="Fefo">Optional FEFO hint, or null.</param>
-public sealed record MovesNote(MovesNoteKind Kind, bool Error, string? Arg = null, FefoHint? Fefo = null);
+public sealed record MovesNote(MovesNoteKind Kind, bool Error = false, string? Arg = null, FefoHint? Fefo = null);

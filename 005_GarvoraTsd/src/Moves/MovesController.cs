@@ -7,9 +7,7 @@ using Garvora.Scan;
 using Garvora.Scan.Classify;
 using Garvora.Sync;
 using Garvora.Tsd.Batches;
-using Garvora.Tsd.Catalog;
 using Garvora.Tsd.Lookup;
-using Garvora.Tsd.Settings;
 
 namespace Garvora.Tsd.Moves;
 
@@ -362,7 +360,7 @@ public sealed class MovesController : System.IDisposable
                     if (verdict.Blocks)
                     {
                         _d.Feedback(verdict.Event ?? TsdScanEventClass.Blocked);
-                        _message = new MovesNote(MovesNoteKind.Fefo, Block: true, Fefo: hint);
+                        _message = new MovesNote(MovesNoteKind.Fefo, Error: true, Fefo: hint);
                         break;
                     }
                     _products[m.Item.Id] = m.Item;
@@ -370,7 +368,7 @@ public sealed class MovesController : System.IDisposable
                     if (hint != null)
                     {
                         if (verdict.Event is { } sev) _d.Feedback(sev);
-                        _message = new MovesNote(MovesNoteKind.Fefo, Block: hint.Warning, Fefo: hint);
+                        _message = new MovesNote(MovesNoteKind.Fefo, Error: hint.Warning, Fefo: hint);
                     }
                     break;
                 case CodeMatch.Unknown u:
@@ -382,24 +380,24 @@ public sealed class MovesController : System.IDisposable
                         await _d.Client.AddLineAsync(_d.Who, sid, null, u.Code, TakeQty(), u.Code, null, null,
                             MovesModel.LineExtra(LineReason(), null, null, LineReasonId())).ConfigureAwait(false);
                         _d.Feedback(TsdScanEventClass.NotFound);
-                        _message = new MovesNote(MovesNoteKind.UnknownCode, Block: true, Name: u.Code);
+                        _message = new MovesNote(MovesNoteKind.UnknownCode, Error: true, Arg: u.Code);
                         break;
                     }
                 case CodeMatch.Ambiguous a:
                     _d.Feedback(TsdScanEventClass.Blocked);
-                    _message = new MovesNote(MovesNoteKind.SeveralProducts, Block: true, Name: string.Join(", ", a.Products.Select(p => p.Name)));
+                    _message = new MovesNote(MovesNoteKind.SeveralProducts, Error: true, Arg: string.Join(", ", a.Products.Select(p => p.Name)));
                     break;
                 case CodeMatch.Label:
                     _d.Feedback(TsdScanEventClass.Blocked);
-                    _message = new MovesNote(MovesNoteKind.NotProductCode, Block: true);
+                    _message = new MovesNote(MovesNoteKind.NotProductCode, Error: true);
                     break;
                 default:
                     _d.Feedback(TsdScanEventClass.Blocked);
-                    _message = new MovesNote(MovesNoteKind.BadScan, Block: true);
+                    _message = new MovesNote(MovesNoteKind.BadScan, Error: true);
                     break;
             }
         }
-        catch (JournalWriteException ex) { _d.Feedback(TsdScanEventClass.Blocked); _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _d.Feedback(TsdScanEventClass.Blocked); _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         finally { Raise(); }
     }
 
@@ -412,7 +410,7 @@ public sealed class MovesController : System.IDisposable
             await AddProductAsync(p, hint.Qty is > 0 ? hint.Qty.Value : 1, System.Array.Empty<string>(),
                 MovesModel.BatchJson(hint.LotCode, hint.Expiry), WriteoffReason.Expired).ConfigureAwait(false);
         }
-        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         Raise();
     }
 
@@ -420,7 +418,7 @@ public sealed class MovesController : System.IDisposable
     {
         if (_sessionId == null) return;
         try { await _d.Client.UndoLastAsync(_d.Who, _sessionId).ConfigureAwait(false); }
-        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         Raise();
     }
 
@@ -444,7 +442,7 @@ public sealed class MovesController : System.IDisposable
         var context = Kind == TsdOperationKind.Return && _setup.Supplier is { } s
             ? new JsonObject { ["type"] = "supplier", ["supplierId"] = s.Id, ["purchaseOrderId"] = _setup.Receipt?.PurchaseOrderId }
             : null;
-        var id = await _d.Client.OpenAsync(_d.Who, Kind, context, counterpartId: _setup.Counterpart?.Id).ConfigureAwait(false);
+        var id = await _d.Client.OpenAsync(_d.Who, Kind, context, counterpartWarehouseId: _setup.Counterpart?.Id).ConfigureAwait(false);
         // The session meta records the setup and reasons when the session opens, so the plan and
         // reason survive a restart. A blank custom reason is stored as null.
         _d.Store.PutMeta(new MoveSessionMeta(id, _setup.Receipt?.Lines ?? System.Array.Empty<PlanLine>(), _setup.Counterpart?.Id, null,
@@ -495,7 +493,7 @@ public sealed class MovesController : System.IDisposable
         // sets the not-in-plan note on a transfer-in even when the feedback sound was OK; every
         // other outcome clears the note.
         _message = PlanEvent(p.Id, 0, Rows) == TsdScanEventClass.Extra && Kind == TsdOperationKind.TransferIn
-            ? new MovesNote(MovesNoteKind.NotInPlan, Block: true) : null;
+            ? new MovesNote(MovesNoteKind.NotInPlan, Error: true) : null;
     }
 
     double? PriceOf(string id) => ProductOf(id)?.Price;
@@ -528,7 +526,7 @@ public sealed class MovesController : System.IDisposable
             _d.Feedback(TsdScanEventClass.Ok);
             if (Online) await FlushPhotosQuietAsync().ConfigureAwait(false);
         }
-        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         Raise();
     }
 
@@ -549,7 +547,7 @@ public sealed class MovesController : System.IDisposable
                     MovesModel.LineExtra(l.Reason, TsdJson.ParseObject(l.BatchJson), null, l.WriteoffReasonId)).ConfigureAwait(false);
                 _d.Feedback(TsdScanEventClass.Ok);
             }
-            catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+            catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         }
         Raise();
     }
@@ -626,12 +624,12 @@ public sealed class MovesController : System.IDisposable
             {
                 AwaitOutcome.Applied => PostedNote(),
                 AwaitOutcome.Rejected { Code: "forbidden" } => new MovesNote(MovesNoteKind.SubmittedForPost),
-                AwaitOutcome.Rejected r => new MovesNote(MovesNoteKind.PostFailed, Block: true, Name: r.Code),
+                AwaitOutcome.Rejected r => new MovesNote(MovesNoteKind.PostFailed, Error: true, Arg: r.Code),
                 AwaitOutcome.Pending => new MovesNote(MovesNoteKind.PostNeedsNetwork, true, null),
-                _ => new MovesNote(MovesNoteKind.Raw, Block: true, Name: outcome?.ToString() ?? "?")
+                _ => new MovesNote(MovesNoteKind.Raw, Error: true, Arg: outcome?.ToString() ?? "?")
             };
         }
-        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         finally { _busy = false; Raise(); }
     }
 
@@ -645,7 +643,7 @@ public sealed class MovesController : System.IDisposable
             // never sent.
             foreach (var it in _d.Store.Load().OutboxList.Where(i => i.SessionId == id).ToList()) Outbox.Drop(it.Id);
         }
-        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Block: true, Name: ex.Message); }
+        catch (JournalWriteException ex) { _message = new MovesNote(MovesNoteKind.Raw, Error: true, Arg: ex.Message); }
         Raise();
     }
 

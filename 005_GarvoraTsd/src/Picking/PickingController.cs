@@ -153,7 +153,7 @@ public sealed class PickingController
     // мої → незайняті → чужі
     public IReadOnlyList<PickList> Ordered(IReadOnlyList<PickList> lists) =>
         lists
-            .OrderBy(l => l.Pickers.Contains(_who.Sub) ? 0 : l.Status == PickStatus.Open ? 1 : 2)
+            .OrderBy(l => l.Pickers.Contains(_who.Sub) ? 0 : l.Status == PickStatus.New ? 1 : 2)
             .ToList();
 
     /// <summary>
@@ -391,7 +391,7 @@ public sealed class PickingController
         var soOneStickerQty = handlingUnitSscc != null
             ? 1.0
             : qty;
-        var ev2 = new PickEvent(_newId(), PickEventKind.Collect, line.LineId, soOneStickerQty,
+        var ev2 = new PickEvent(_newId(), PickEventKind.Pick, line.LineId, soOneStickerQty,
             markings, null, null, cur.PlaceNo,
             line.Cell != null ? cur.Cell : null, _who.Sub, NowIso());
         var outcome = await SubmitAsync(v, ev2, () => new PickMsg.Collected(scan.Name, soOneStickerQty))

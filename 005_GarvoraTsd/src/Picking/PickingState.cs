@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Garvora.Tsd.Picking
 {
     /// <summary>Résultat d'un scan de pique : le retour de scan + le <see cref="PickMsg"/> (ou null).</summary>
-    public sealed record PickScanOutcome(TsdScanEventClass Feedback, PickMsg Msg);
+    public sealed record PickScanOutcome(TsdScanEventClass Feedback, PickMsg? Msg = null);
 
     /// <summary>
     /// État de la pique : les listes disponibles, la liste ouverte, le curseur et les indicateurs d'activité.

@@ -5,26 +5,6 @@ using Garvora.Tsd.Cells;
 
 namespace Garvora.Tsd.Picking;
 
-/// The per-device state of the offline picking — cached lists keyed by scheme document id, the cached receipt documents,
-/// and the outbox. One JSON object, so a save is a single write.
-public sealed class PickingStoreState
-{
-  /// scheme document id -> cached list response (the copy the picker works).
-  public Dictionary<string, PickCached> Lists { get; set; } = new(StringComparer.Ordinal);
-
-  /// docId -> the cached receipt document body.
-  public Dictionary<string, PickCached> Docs { get; set; } = new(StringComparer.Ordinal);
-
-  /// <summary>
-  /// Pending results and rejections waiting for a successful drain; every entry is written, none
-  /// are trimmed.
-  /// </summary>
-  public List<PickOutItem> Outbox { get; set; } = [];
-
-  /// Rejection details; only the most recent ones are persisted.
-  public List<PickRejection> Rejections { get; set; } = [];
-}
-
 /// Loads, mutates and atomically persists the picking state. Mutations are serialised — one file, one device. `null` file ⇒ memory only.
 public sealed class PickingStore
 {

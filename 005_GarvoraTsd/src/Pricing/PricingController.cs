@@ -39,7 +39,7 @@ public sealed class PricingController
     public static PricingController For(Shell.TsdOperationContext ctx, IPricingPrinter printer,
         PricingStore? store = null) =>
         new(new PricingFlow(ctx.Client, ctx.Who, ctx.Kind, store ?? PricingStore.Shared(ctx.Runtime.Layout, ctx.Who.Identity), printer,
-                s => ctx.PostAsync(s, pin: false), ctx.Runtime.Kick),
+                s => ctx.PostAsync(s, withBase: false), ctx.Runtime.Kick),
             ctx.Snapshot, ctx.Scope, ctx.SessionId, ctx.Online, ctx.Meta, () => ctx.ClassifyOptions, ctx.Feedback);
 
     public PricingFlow Flow => _flow;
@@ -101,15 +101,15 @@ public sealed class PricingController
                 break;
             case CodeMatch.Ambiguous a:
                 _feedback(TsdScanEventClass.Blocked);
-                Message = new(new(PricingNoteKind.SeveralProducts, string.Join(", ", a.Products.Select(q => q.Name))), true);
+                Message = new(new PricingNote(PricingNoteKind.SeveralProducts, string.Join(", ", a.Products.Select(q => q.Name))), true);
                 break;
             case CodeMatch.Unknown u:
                 _feedback(TsdScanEventClass.NotFound);
-                Message = new(new(PricingNoteKind.NotInCatalog, u.Code), true);
+                Message = new(new PricingNote(PricingNoteKind.NotInCatalog, u.Code), true);
                 break;
             default:
                 _feedback(TsdScanEventClass.Blocked);
-                Message = new(new(PricingNoteKind.NotProduct, null), true);
+                Message = new(new PricingNote(PricingNoteKind.NotProduct, null), true);
                 break;
         }
         Raise();
@@ -121,8 +121,8 @@ public sealed class PricingController
         // to the caller.
         try { await action(); }
         // Ошибка записи журнала показывается сообщением, а не роняет экран.
-        catch (JournalWriteException e) { Message = new(new(PricingNoteKind.Journal, e.Message), true); }
-        catch (ArgumentException e) { Message = new(new(PricingNoteKind.Journal, e.Message), true); }
+        catch (JournalWriteException e) { Message = new(new PricingNote(PricingNoteKind.Journal, e.Message), true); }
+        catch (ArgumentException e) { Message = new(new PricingNote(PricingNoteKind.Journal, e.Message), true); }
         // The screen is redrawn after both success and a caught failure.
         Raise();
     }
@@ -133,7 +133,7 @@ public sealed class PricingController
         var minor = PriceMath.ParseMinor(PriceText);
         // Text that cannot be parsed shows an error and leaves the product and the typed text in
         // place for correction.
-        if (minor == null) { Message = new(new(PricingNoteKind.PriceInvalid, null), true); Raise(); return Task.CompletedTask; }
+        if (minor == null) { Message = new(new PricingNote(PricingNoteKind.PriceInvalid, null), true); Raise(); return Task.CompletedTask; }
         return Guard(async () =>
         {
             // The flow may open a new session when SessionId is null, so the returned id replaces
@@ -169,7 +169,7 @@ public sealed class PricingController
     public Task CheckTypedAsync()
     {
         var shelf = PriceMath.ParseMinor(PriceText);
-        if (shelf == null) { Message = new(new(PricingNoteKind.PriceInvalid, null), true); Raise(); return Task.CompletedTask; }
+        if (shelf == null) { Message = new(new PricingNote(PricingNoteKind.PriceInvalid, null), true); Raise(); return Task.CompletedTask; }
         return CheckAsync(shelf.Value);
     }
 

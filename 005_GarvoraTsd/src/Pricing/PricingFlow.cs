@@ -78,16 +78,16 @@ public sealed class PricingFlow
             ? new JsonObject { ["priceMinor"] = m }
             : null;
         var line = new TsdCommands.LineDraft(
-            ClientOpId: lineOpId,
-            EntityId: productId,
-            ActionId: null,
-            Quantity: minor is not null ? 1.0 : -1.0,
-            MeasuredAt: Envelope.IsoUtc(now),
-            MeasuredBy: Who.Sub,
-            MeasuredStationId: Who.StationId,
+            LineOpId: lineOpId,
+            ProductId: productId,
+            UnknownCode: null,
+            QtyDelta: minor is not null ? 1.0 : -1.0,
+            AtIso: Envelope.IsoUtc(now),
+            BySub: Who.Sub,
+            StationId: Who.StationId,
             Unit: unit,
-            Photos: null,
-            Hints: hints);
+            Codes: null,
+            Extra: hints);
         // The name is passed in a separate map keyed by the line's op id, not inside the line
         // draft.
         await Client.AddLinesAsync(Who, id, new[] { line }, new Dictionary<string, string> { [lineOpId] = name });
@@ -111,16 +111,16 @@ public sealed class PricingFlow
         long now = _clock!();
         string lineOpId = Uuid7.Generate(now);
         var line = new TsdCommands.LineDraft(
-            ClientOpId: lineOpId,
-            EntityId: product.Id,
-            ActionId: null,
-            Quantity: 1.0,
-            MeasuredAt: Envelope.IsoUtc(now),
-            MeasuredBy: Who.Sub,
-            MeasuredStationId: Who.StationId,
+            LineOpId: lineOpId,
+            ProductId: product.Id,
+            UnknownCode: null,
+            QtyDelta: 1.0,
+            AtIso: Envelope.IsoUtc(now),
+            BySub: Who.Sub,
+            StationId: Who.StationId,
             Unit: product.Unit,
-            Photos: null,
-            Hints: new JsonObject { ["shelfPriceMinor"] = shelfMinor });
+            Codes: null,
+            Extra: new JsonObject { ["shelfPriceMinor"] = shelfMinor });
         await Client.AddLinesAsync(Who, id, new[] { line }, new Dictionary<string, string> { [lineOpId] = product.Name });
         // Wpis (cena na półce) trafia do lokalnego magazynu audytu.
         var entry = new AuditEntry(lineOpId, product.Id, product.Name, product.Unit,
@@ -140,7 +140,7 @@ public sealed class PricingFlow
         if (session is null) return null;
         // Submit runs only for a draft, so calling this again on an already submitted session goes
         // straight to the kick and the post.
-        if (session.StatusValue == TsdSessionStatus.Draft)
+        if (session.StatusValue == TsdSessionStatus.Open)
             await Client.SubmitAsync(Who, sessionId);
         // The kick runs both online and offline, before any post is attempted.
         _kick?.Invoke();

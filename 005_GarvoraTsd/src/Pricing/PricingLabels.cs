@@ -18,9 +18,7 @@ public static class PricingLabels
         // symbology.
         var bc = l.Barcode ?? l.ProductId;
         string? price = l.PriceMinor is { } m ? Money(PriceMath.FromMinor(m), currency) : null;
-        return new LabelData(Name: l.Name, Price: price, PricePreformed: false,
-            Unit: unitLabel(l.Unit), CheckLabel: null, UpdatedAt: null, ValidFrom: null,
-            ValidTo: null, Weight: null, SecondaryText: bc, BarcodeText: bc);
+        return new LabelData(Name: l.Name, Price: price, Unit: unitLabel(l.Unit), BarcodeValue: bc);
     }
     public static string Money(double value, string? currency)
     {
@@ -88,8 +86,7 @@ public sealed class RuntimePricingPrinter(PrintRuntime rt, Func<string?, string>
         // With no ready target nothing is printed, and the result is 0 labels.
         if (Target(settings) is not { } cur) return 0;
         var setup = rt.Setup.State;
-        // An unknown template falls back to Code, so the field set and layout are always defined.
-        var template = setup.Template == LabelTemplate.Unknown ? LabelTemplate.Code : setup.Template;
+        var template = setup.Template;
         var ls = new LabelSettings(template, setup.WidthMm, setup.HeightMm,
             rt.Spec.Fields(template), Symbology.Code128, setup.FontScale);
         // The count includes only labels that the runtime accepted, meaning it returned a non-null

@@ -10,8 +10,8 @@ public sealed record PricingState
     /// <summary>
     /// Defaults are empty so an unset state answers every lookup with an empty list.
     /// </summary>
-    public IReadOnlyDictionary<string, IReadOnlyList<RepricingEntry>> Repricing { get; init; } = new Dictionary<string, IReadOnlyList<RepricingEntry>>();
-    public IReadOnlyDictionary<string, IReadOnlyList<AuditEntry>> Audit { get; init; } = new Dictionary<string, IReadOnlyList<AuditEntry>>();
+    public IReadOnlyDictionary<string, IReadOnlyList<RepricingEntry>> Repricing { get; set; } = new Dictionary<string, IReadOnlyList<RepricingEntry>>();
+    public IReadOnlyDictionary<string, IReadOnlyList<AuditEntry>> Audit { get; set; } = new Dictionary<string, IReadOnlyList<AuditEntry>>();
     public IReadOnlyDictionary<string, IReadOnlyList<LaterLabel>> Later { get; init; } = new Dictionary<string, IReadOnlyList<LaterLabel>>();
 
     /// <summary>

@@ -72,7 +72,7 @@ public static class PrintPanelLogic
         JobStatus.Queued => "StatusQueued",
         JobStatus.Sending => "StatusSending",
         JobStatus.Done => "StatusDone",
-        JobStatus.DonePc => "StatusPcQueued",
+        JobStatus.QueuedOnPc => "StatusPcQueued",
         JobStatus.Failed => "StatusFailed",
         _ => "StatusUncertain",
     };
@@ -82,7 +82,7 @@ public static class PrintPanelLogic
     public static JobTone Tone(JobStatus s) => s switch
     {
         JobStatus.Queued or JobStatus.Sending => JobTone.Info,
-        JobStatus.Done or JobStatus.DonePc => JobTone.Success,
+        JobStatus.Done or JobStatus.QueuedOnPc => JobTone.Success,
         JobStatus.Failed => JobTone.Danger,
         _ => JobTone.Warning,
     };
@@ -136,9 +136,7 @@ public static class PrintPanelLogic
         var p = int.TryParse(port.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) && n is > 0 and < 65536
             ? n : 9100;
 
-        // The printer is marked as not read-write, so it is never asked for status replies over
-        // the channel.
-        return new FoundPrinter(h, TransportKind.TcpRaw, $"{h}:{p}", ChannelReadWrite: false);
+        return new FoundPrinter(h, TransportKind.Tcp, $"{h}:{p}");
     }
 
     /// <summary>Разбор "host" или "host:port"; порт отсутствует или некорректен →

@@ -18,7 +18,7 @@ public static class InvoicePlan
 	/// </summary>
 	public static Dictionary<int, InvoiceChoice> InitialChoices(InvoiceResult result, Func<string, bool> known) =>
 		result.Lines.ToDictionary(l => l.Index, l => new InvoiceChoice(
-			l.Match == LineMatch.Matched && l.ProductId is { } p && known(p) ? p : null,
+			l.Match == InvoiceMatch.Matched && l.ProductId is { } p && known(p) ? p : null,
 			Math.Max(0, l.QtyInProductUnit ?? l.Qty ?? 0)));
 
 	/// <summary>

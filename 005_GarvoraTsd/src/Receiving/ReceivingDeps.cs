@@ -1,5 +1,4 @@
 using Garvora.Scan.Classify;
-using Garvora.Scan.Device;
 using Garvora.Tsd.Shell;
 
 using Garvora.Sync;
@@ -32,6 +31,6 @@ public sealed record ReceivingDeps(
         new(ctx.Client, ctx.Who, ctx.Snapshot, ctx.Scope, () => ctx.Settings,
             BackendFactory(ctx), ReceivingMarking.ExtensionFor(ctx),
             ctx.Online, ctx.Feedback,
-            s => ctx.PostAsync(s, countParsed: true), id => ctx.OpenSession(TsdOperationKind.Receipt, id),
+            s => ctx.PostAsync(s, withBase: true), id => ctx.OpenSession(TsdOperationKind.Receipt, id),
             Warehouses: () => ctx.Api.WarehousesAsync(default));
 }

@@ -1,5 +1,4 @@
 using Garvora.Tsd;
-using Garvora.Tsd.Workflow;
 
 namespace Garvora.Tsd.Receiving;
 
@@ -26,7 +25,7 @@ public static class ReceivingLines
 
     /// <summary>Открытая сессия, иначе новая сессия приёмки. Возвращает её Id.</summary>
     public static async Task<string> EnsureSessionAsync(
-        TsdSessionClient client, TsdSessionClient.Who who, string? sessionId)
+        TsdSessionClient client, TsdSessionClient.Who who, string? sessionId = null)
     {
         // A given session Id is reused as is; its state is not checked here.
         return sessionId

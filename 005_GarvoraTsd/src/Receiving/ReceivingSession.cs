@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Garvora.Scan;
 using Garvora.Scan.Classify;
 using Garvora.Sync;
-using Garvora.Tsd.Operations;
 
 namespace Garvora.Tsd.Receiving;
 
@@ -263,13 +262,12 @@ public sealed class ReceivingSession
             Plan: Plan,
             Fact: Fact,
             Blind: Blind,
-            OperationLines: Lines,
+            Lines: Lines,
             Batches: _batches,
             Po: Po,
             TypedQty: ReceivingScan.TypedQty(typedQty, AllowManualQty),
             PacksMode: PacksMode,
             SessionId: SessionId,
-            CanOpen: false,
             Extras: Extras);
 
         try
@@ -393,7 +391,7 @@ public sealed class ReceivingSession
             // and a swap was chosen.
             if (await AddLineAsync(p.Draft with { SubstituteFor = planned }, decided: true).ConfigureAwait(false)
                 && planned is not null)
-                SetMessage(new ReceivingMessage(ReceivingMessageKind.SubstituteDone, product.Name, Detail: NameOf(planned)));
+                SetMessage(new ReceivingMessage(ReceivingMessageKind.SubstituteDone, product.Name, Planned: NameOf(planned)));
         }
         catch (JournalWriteException ex) { SetMessage(new ReceivingMessage(ReceivingMessageKind.Journal, ex.Message, true)); }
     }
@@ -559,7 +557,7 @@ public sealed class ReceivingSession
         // ids known only from the server.
         var orders = (Po is not null ? Extras.Prepend(Po) : Extras).ToList();
         return new ReceivingMessage(ReceivingMessageKind.PoOrders,
-            Outcomes: ReceivingMath.OrderOutcomes(orderIds, orders, bases.Value.PurchaseOrders));
+            Orders: ReceivingMath.OrderOutcomes(orderIds, orders, bases.Value.PurchaseOrders));
     }
     // ---- Discrepancy act ----
 
@@ -567,7 +565,7 @@ public sealed class ReceivingSession
     /// on the server and a network client is there to carry it.
     public bool CanAct
         => Plan is not null && SessionId is not null && _d.Online()
-            && Status is not (TsdSessionStatus.Draft or TsdSessionStatus.Cancelled);
+            && Status is not (TsdSessionStatus.Open or TsdSessionStatus.Cancelled);
 
     /// The operation's act as a PDF; null when it can't be made (no plan /
     /// server error) -- the reason goes to the Message.
@@ -589,8 +587,8 @@ public sealed class ReceivingSession
         // A missing plan on the server gets its own message kind; every other failure carries the
         // reason text.
         SetMessage(result is TsdApiResult<DiscrepancyActPdf>.Failed { Code: "act_no_plan" }
-            ? new ReceivingMessage(ReceivingMessageKind.ActNoPlan, IsPersonal: true)
-            : new ReceivingMessage(ReceivingMessageKind.ActFailed, TsdApiReason.Of(result), IsPersonal: true));
+            ? new ReceivingMessage(ReceivingMessageKind.ActNoPlan)
+            : new ReceivingMessage(ReceivingMessageKind.ActFailed, TsdApiReason.Of(result)));
 
         return null;
     }

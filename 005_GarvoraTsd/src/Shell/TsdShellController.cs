@@ -474,14 +474,14 @@ public sealed class TsdShellController : INotifyPropertyChanged, IDisposable
 
 		// Only rejected, conflicting and blocked items count as failed for the UI.
 		Failed = items
-			.Where(i => i.Kind is SyncQueueKind.Rejected or SyncQueueKind.Conflict or SyncQueueKind.Blocked)
+			.Where(i => i.Kind is SyncQueueKind.Rejected or SyncQueueKind.Conflict or SyncQueueKind.Quarantined)
 			.ToList();
 	}
 
 	public async Task AcknowledgeAsync(SyncQueueItem item)
 	{
 		// Blocked items cannot be acknowledged here and stay in the failed list.
-		if (item.Kind == SyncQueueKind.Blocked) { return; }
+		if (item.Kind == SyncQueueKind.Quarantined) { return; }
 
 		await Runtime.AcknowledgeAsync(item);
 		await OnQueueAsync(Runtime.Status);

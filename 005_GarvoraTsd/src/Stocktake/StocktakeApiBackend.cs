@@ -45,7 +45,7 @@ public sealed class StocktakeApiBackend(TsdApi api) : IStocktakeBackend
                     .ToList())
             .ConfigureAwait(false);
 
-    public async Task<TsdApiResult<(IReadOnlyList<JsonObject> Tasks, bool CanAssign)>> TasksAsync(
+    public async Task<TsdApiResult<(IReadOnlyList<JsonObject> Tasks, bool Observed)>> TasksAsync(
         string warehouseId
     ) =>
         await api.PostJsonAsync<(IReadOnlyList<JsonObject>, bool)>(

@@ -108,7 +108,7 @@ public sealed class StocktakeController
     public async Task<string> CreateAsync(StScope scope, bool? blind, string? rule)
     {
         var id = await _sessions.OpenAsync(_who, TsdOperationKind.Stocktake, scope.BasisJson(),
-            blind, packBehavior: null, countRule: rule, notes: null).ConfigureAwait(false);
+            blind, countRule: rule).ConfigureAwait(false);
         Update(s => s with
         {
             SessionId = id, Scope = scope,
@@ -159,7 +159,7 @@ public sealed class StocktakeController
             NewId(), product.Id, null, qty, Iso(now), _who.Sub, _who.StationId,
             product.Unit, codes ?? Array.Empty<string>(), extra);
         await _sessions.AddLinesAsync(_who, sid, [draft],
-            new() { [draft.LineOpId] = product.Name }).ConfigureAwait(false);
+            new Dictionary<string, string> { [draft.LineOpId] = product.Name }).ConfigureAwait(false);
         // The local event is added only after the server call returns. When the call throws,
         // nothing is recorded locally.
         AddLocal([new StEvent(draft.LineOpId, product.Id, null, cell, zone, draft.AtIso, null, qty, null, _who.Sub, true)]);
@@ -173,7 +173,7 @@ public sealed class StocktakeController
         var draft = new TsdCommands.LineDraft(
             NewId(), null, code, qty, Iso(_clock()), _who.Sub, _who.StationId,
             null, null, TsdJson.Obj(("zone", zone)));
-        await _sessions.AddLinesAsync(_who, sid, [draft], new() { [draft.LineOpId] = code }).ConfigureAwait(false);
+        await _sessions.AddLinesAsync(_who, sid, [draft], new Dictionary<string, string> { [draft.LineOpId] = code }).ConfigureAwait(false);
         AddLocal([new StEvent(draft.LineOpId, null, code, null, zone, draft.AtIso, null, qty, null, _who.Sub, true)]);
     }
 

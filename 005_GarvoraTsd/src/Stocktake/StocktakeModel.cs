@@ -17,7 +17,7 @@ public sealed record StProduct(string Id, string Name, string Unit, double? Pack
 
 /// <summary>The basket's product selection.  `full` is it all; categories/suppliers/cells/products
 /// select by the listed ids.</summary>
-public sealed record StScope(string Scope = Full, IReadOnlyList<string>? Ids = null)
+public sealed record StScope(string Scope = StScope.Full, IReadOnlyList<string>? Ids = null)
 {
     public const string Full = "full", Categories = "categories", Suppliers = "suppliers", Cells = "cells", Products = "products";
     public static IReadOnlyList<string> All { get; } = [Full, Categories, Suppliers, Cells, Products];
@@ -33,6 +33,18 @@ public sealed record StScope(string Scope = Full, IReadOnlyList<string>? Ids = n
     /// counts.
     /// </summary>
     public override int GetHashCode() => HashCode.Combine(Scope, IdList.Count);
+
+    /// <summary>Whether the product falls in this selection; <paramref name="cellsOf"/> gives the
+    /// cells a product lies in. A non-full scope with no ids selects nothing.</summary>
+    public bool Includes(StProduct p, Func<string, IReadOnlySet<string>> cellsOf) => Scope switch
+    {
+        Full => true,
+        Categories => p.Category is { } c && IdList.Contains(c),
+        Suppliers => p.SupplierId is { } s && IdList.Contains(s),
+        Cells => cellsOf(p.Id).Overlaps(IdList),
+        Products => IdList.Contains(p.Id),
+        _ => false,
+    };
 
     /// <summary>The basis object — type stocktake-scope, always scope;
     /// ids only for the non-full scopes with a non-empty selection.</summary>

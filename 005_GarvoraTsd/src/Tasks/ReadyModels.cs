@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Garvora.Sync.Protocol;
 
 namespace Garvora.Tsd.Tasks;
 

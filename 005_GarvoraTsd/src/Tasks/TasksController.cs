@@ -94,7 +94,7 @@ public sealed class TasksController
                 var cached = hit is null ? null : TsdJson.ParseObject(hit.Value.Json);
                 // Cached data keeps its SavedAtMs so the view can show it is offline; fresh data
                 // passes null instead.
-                if (cached is not null) Apply(cached, hit!.Value.SavedAtMs);
+                if (cached is not null) Apply(cached, hit!.Value.AtMs);
                 else Update(s => s with { Loading = false, SavedAtMs = null, Error = OfflineEmpty });
                 break;
             case TsdApiResult<JsonObject>.Failed f:

@@ -52,8 +52,8 @@ public static class TsdReports
         all.Where(r => r.Entity == "tsd-session:" + sessionId
                        && !r.IsQuarantined
                        && r.State is Garvora.Sync.CommandState.Pending
-                               or Garvora.Sync.CommandState.Failed
-                               or Garvora.Sync.CommandState.AwaitingRemote)
+                               or Garvora.Sync.CommandState.Submitted
+                               or Garvora.Sync.CommandState.Uncertain)
             .ToList();
 
     /// <summary>Відкриті інвентаризації: лічильники з totals та позиції з черги команд.</summary>

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using static Garvora.Tsd.TsdJson;
 
 namespace Garvora.Tsd.Tasks;
 
@@ -34,33 +33,33 @@ public sealed record TsdTaskItem(
 	public static TsdTaskItem? Parse(JsonObject? o)
 	{
 		// A null object or a record without an id is dropped, not given an empty id.
-		var id = o is null ? null : Str(o, "id");
+		var id = o is null ? null : TsdJson.Str(o, "id");
 		if (id is null) return null;
 		// Unknown kind or status codes drop the whole record, so ParseList silently skips records
 		// with codes this client does not know.
-		if (TsdTaskWire.KindFromWire(Str(o!, "kind")) is not { } kind) return null;
-		if (TsdTaskWire.StatusFromWire(Str(o!, "status")) is not { } status) return null;
+		if (TsdTaskWire.KindFromWire(TsdJson.Str(o!, "kind")) is not { } kind) return null;
+		if (TsdTaskWire.StatusFromWire(TsdJson.Str(o!, "status")) is not { } status) return null;
 		// Title falls back to the id so the row is never blank. A missing due date stays null,
 		// while a missing createdAt or rev becomes 0.
 		return new TsdTaskItem(
 			Id: id,
-			WarehouseId: Str(o!, "warehouseId") ?? "",
+			WarehouseId: TsdJson.Str(o!, "warehouseId") ?? "",
 			Kind: kind,
-			Title: Str(o!, "title") ?? id,
-			Note: Str(o!, "note"),
+			Title: TsdJson.Str(o!, "title") ?? id,
+			Note: TsdJson.Str(o!, "note"),
 			Status: status,
-			Priority: Str(o!, "priority") ?? "normal",
-			DueAtMs: TsdTaskWire.ParseIso(Str(o!, "dueAt")),
-			TakenBySub: Str(Obj(o!, "takenBy"), "sub"),
-			SessionId: Str(o!, "sessionId"),
-			ItemsCount: Arr(o!, "items")?.Count ?? 0,
-			ForMe: Bool(o!, "forMe") == true,
-			CreatedAtMs: TsdTaskWire.ParseIso(Str(o!, "createdAt")) ?? 0,
-			Rev: Long(o!, "rev") ?? 0,
+			Priority: TsdJson.Str(o!, "priority") ?? "normal",
+			DueAtMs: TsdTaskWire.ParseIso(TsdJson.Str(o!, "dueAt")),
+			TakenBySub: TsdJson.Str(TsdJson.Obj(o!, "takenBy"), "sub"),
+			SessionId: TsdJson.Str(o!, "sessionId"),
+			ItemsCount: TsdJson.Arr(o!, "items")?.Count ?? 0,
+			ForMe: TsdJson.Bool(o!, "forMe") == true,
+			CreatedAtMs: TsdTaskWire.ParseIso(TsdJson.Str(o!, "createdAt")) ?? 0,
+			Rev: TsdJson.Long(o!, "rev") ?? 0,
 			RawJson: o!.ToJsonString());
 	}
 
 	/// <summary>Ответ /task-list: массив <c>tasks</c>; записи, не разобранные как задача, пропускаются.</summary>
 	public static IReadOnlyList<TsdTaskItem> ParseList(JsonObject o) =>
-		Arr(o, "tasks")?.Select(n => Parse(n as JsonObject)).OfType<TsdTaskItem>().ToList() ?? [];
+		TsdJson.Arr(o, "tasks")?.Select(n => Parse(n as JsonObject)).OfType<TsdTaskItem>().ToList() ?? [];
 }

@@ -86,12 +86,12 @@ public static class WindowsResourceRules
             source = "load";
             // Multiplying instead of dividing keeps the comparison exact in whole numbers. With
             // 8000 MiB total, 400 MiB free gives 40000, which is not below 40000, so exactly five
-            // percent free is Conserve, not Critical.
+            // percent free is Warning, not Critical.
             var percent = availBytes.Value * 100L;
             if (percent < totalBytes.Value * CriticalFreePercent)
                 return MemoryPressure.Critical;
             if (percent < totalBytes.Value * WarningFreePercent)
-                return MemoryPressure.Conserve;
+                return MemoryPressure.Warning;
             return MemoryPressure.Normal;
         }
 
@@ -129,7 +129,7 @@ public static class WindowsResourceRules
         // storage facts exist.
         if (driveType == WindowsDriveType.Remote)
             return DiskKind.Network;
-        if (driveType is WindowsDriveType.NoRootDir or WindowsDriveType.Ramdisk or WindowsDriveType.Cdrom)
+        if (driveType is WindowsDriveType.NoRootDir or WindowsDriveType.RamDisk or WindowsDriveType.CdRom)
             return DiskKind.Unknown;
         if (storage is null)
             return DiskKind.Unknown;
@@ -137,7 +137,7 @@ public static class WindowsResourceRules
         // Bus checks run before the seek penalty. SD and MMC count as removable, and virtual or
         // iSCSI buses hide the physical medium.
         if (storage.BusType is BusSd or BusMmc)
-            return DiskKind.Removable;
+            return DiskKind.Emmc;
         if (storage.BusType is BusVirtual or BusFileBackedVirtual or BusIscsi)
             return DiskKind.Unknown;
         if (storage.BusType is BusNvme)
@@ -187,7 +187,7 @@ public static class WindowsResourceRules
             (true, _) => (RenderAcceleration.Software, "software-only"),
             (_, 0) => (RenderAcceleration.Software, "warp"),
             (_, 1) => (RenderAcceleration.Unknown, "dx-partial"),
-            (_, >= 2) => (RenderAcceleration.DirectX, "dx"),
+            (_, >= 2) => (RenderAcceleration.Hardware, "dx"),
             _ => (RenderAcceleration.Unknown, "unknown"),
         };
         return new WindowsRenderFacts(

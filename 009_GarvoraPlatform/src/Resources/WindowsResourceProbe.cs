@@ -114,7 +114,7 @@ public sealed class WindowsResourceProbe
 	{
 		// Removable, network and RAM disks are classified from the drive type alone. They never
 		// reach Storage or the cache.
-		if (volume.DriveType is WindowsDriveType.Removable or WindowsDriveType.Network
+		if (volume.DriveType is WindowsDriveType.Removable or WindowsDriveType.Remote
 			or WindowsDriveType.RamDisk)
 			return (WindowsResourceRules.ClassifyDisk(volume.DriveType, null), null);
 

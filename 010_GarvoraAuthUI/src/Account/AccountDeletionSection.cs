@@ -120,8 +120,8 @@ public sealed class AccountDeletionSection : UserControl
         {
             _hint.Text = kind switch
             {
-                AccountKind.Company => Str.CompanyWarn,
-                AccountKind.Login => Str.LoginWarn,
+                AccountKind.Owner => Str.CompanyWarn,
+                AccountKind.Staff => Str.LoginWarn,
                 _ => Str.DeviceWarn(Str.Employer),
             };
             SetEntry(AccountTexts.EntryTitle(kind), AccountTexts.EntryId(kind));
@@ -150,9 +150,9 @@ public sealed class AccountDeletionSection : UserControl
         try
         {
             await _flow.BeginAsync().ConfigureAwait(true);
-            // If the stage is still Idle after BeginAsync, nothing was started, so no window is
+            // If the stage is still None after BeginAsync, nothing was started, so no window is
             // shown.
-            if (_flow.Stage != DeletionStage.Idle)
+            if (_flow.Stage != DeletionStage.None)
             {
                 await ShowWindowAsync().ConfigureAwait(true);
             }

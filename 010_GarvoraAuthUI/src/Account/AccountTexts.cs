@@ -6,8 +6,8 @@ namespace Garvora.Auth.UI.Account
     public static class AccountTexts
     {
         /// <summary>
-        /// Wizard counter total. StepOf puts Country and CloudMismatch at 1, Grant at 2 (3 while
-        /// confirming a code), and Done at 4.
+        /// Wizard counter total. StepOf puts Company at 1, Account at 2 (3 while confirming a
+        /// code), and Done at 4.
         /// </summary>
         public const int TotalSteps = 4;
 
@@ -107,9 +107,9 @@ namespace Garvora.Auth.UI.Account
         /// </summary>
         public static string? StepOf(OwnerSignupStep step, bool confirmingCode = false) => step switch
         {
-            OwnerSignupStep.Country or OwnerSignupStep.CloudMismatch =>
+            OwnerSignupStep.Company =>
                 OwnerSignupStrings.StepOf(1, TotalSteps),
-            OwnerSignupStep.Grant => OwnerSignupStrings.StepOf(confirmingCode ? 3 : 2, TotalSteps),
+            OwnerSignupStep.Account => OwnerSignupStrings.StepOf(confirmingCode ? 3 : 2, TotalSteps),
             OwnerSignupStep.Done => OwnerSignupStrings.StepOf(TotalSteps, TotalSteps),
             _ => null,
         };
@@ -130,7 +130,7 @@ namespace Garvora.Auth.UI.Account
         }
 
         /// <summary>
-        /// CompanyNameInvalid always reports a limit of 120. A missing Brand is passed to the
+        /// NameTooLong always reports a limit of 120. A missing Brand is passed to the
         /// cloud-mismatch text as an empty string.
         /// </summary>
         public static string? Problem(OwnerSignupProblem? p)
@@ -138,22 +138,22 @@ namespace Garvora.Auth.UI.Account
             if (p is null) return null;
             return p.Kind switch
             {
-                OwnerSignupProblemKind.ClosedInEu => OwnerSignupStrings.ErrRegistrationClosed,
+                OwnerSignupProblemKind.RegistrationClosed => OwnerSignupStrings.ErrRegistrationClosed,
                 OwnerSignupProblemKind.Offline => OwnerSignupStrings.Offline,
-                OwnerSignupProblemKind.CountryIntersection => OwnerSignupStrings.CountryHint,
-                OwnerSignupProblemKind.CompanyNameRequired => OwnerSignupStrings.CompanyNameRequired,
-                OwnerSignupProblemKind.CompanyNameInvalid => OwnerSignupStrings.CompanyNameTooLong(120),
+                OwnerSignupProblemKind.CountryRequired => OwnerSignupStrings.CountryHint,
+                OwnerSignupProblemKind.NameRequired => OwnerSignupStrings.CompanyNameRequired,
+                OwnerSignupProblemKind.NameTooLong => OwnerSignupStrings.CompanyNameTooLong(120),
                 OwnerSignupProblemKind.BusinessTypeRequired => OwnerSignupStrings.BusinessType,
                 OwnerSignupProblemKind.CloudMismatch => OwnerSignupStrings.ErrCloudMismatch(p.Brand ?? ""),
                 OwnerSignupProblemKind.ManagedIdentity => OwnerSignupStrings.ErrManagedIdentity,
                 OwnerSignupProblemKind.InputConflict => OwnerSignupStrings.ErrInputConflict,
                 OwnerSignupProblemKind.IdempotencyConflict => OwnerSignupStrings.ErrIdempotencyConflict,
-                OwnerSignupProblemKind.ServerRejected =>
+                OwnerSignupProblemKind.Validation =>
                     p.Reason == "business_type_unknown" || p.Fields?.Contains("businessType") == true
                         ? OwnerSignupStrings.ErrBusinessTypeUnknown
                         : OwnerSignupStrings.ErrUnknown,
-                OwnerSignupProblemKind.ReauthRequired => AccountDeletionStrings.ErrReauthRequired,
-                OwnerSignupProblemKind.StatusUnavailable => OwnerSignupStrings.Offline,
+                OwnerSignupProblemKind.SignInRequired => AccountDeletionStrings.ErrReauthRequired,
+                OwnerSignupProblemKind.OptionsUnavailable => OwnerSignupStrings.Offline,
                 OwnerSignupProblemKind.Server => p.Code switch
                 {
                     "rate_limited" => OwnerSignupStrings.ErrRateLimited,
@@ -167,26 +167,26 @@ namespace Garvora.Auth.UI.Account
         }
 
         /// <summary>
-        /// Offline and StatusUnavailable count as retryable even when the problem's own Retryable
+        /// Offline and OptionsUnavailable count as retryable even when the problem's own Retryable
         /// flag is false.
         /// </summary>
         public static bool ProblemRetryable(OwnerSignupProblem? p) =>
             p is not null && (p.Retryable || p.Kind == OwnerSignupProblemKind.Offline ||
-                              p.Kind == OwnerSignupProblemKind.StatusUnavailable);
+                              p.Kind == OwnerSignupProblemKind.OptionsUnavailable);
 
         /// <summary>
-        /// Only ClosedInEu sends the user to the website (see WebsiteRegisterUrl).
+        /// Only RegistrationClosed sends the user to the website (see WebsiteRegisterUrl).
         /// </summary>
         public static bool ProblemOpensWebsite(OwnerSignupProblem? p) =>
-            p is not null && p.Kind == OwnerSignupProblemKind.ClosedInEu;
+            p is not null && p.Kind == OwnerSignupProblemKind.RegistrationClosed;
 
         /// <summary>
-        /// Every kind other than Company and Login is treated as a device.
+        /// Every kind other than Owner and Staff is treated as a device.
         /// </summary>
         public static string EntryTitle(AccountKind kind) => kind switch
         {
-            AccountKind.Company => AccountDeletionStrings.DeleteCompany,
-            AccountKind.Login => AccountDeletionStrings.DeleteLogin,
+            AccountKind.Owner => AccountDeletionStrings.DeleteCompany,
+            AccountKind.Staff => AccountDeletionStrings.DeleteLogin,
             _ => AccountDeletionStrings.DeviceTitle,
         };
 
@@ -195,8 +195,8 @@ namespace Garvora.Auth.UI.Account
         /// </summary>
         public static string EntryId(AccountKind kind) => kind switch
         {
-            AccountKind.Company => "account.deleteCompany",
-            AccountKind.Login => "account.deleteLogin",
+            AccountKind.Owner => "account.deleteCompany",
+            AccountKind.Staff => "account.deleteLogin",
             _ => "account.disconnectDevice",
         };
 
@@ -206,7 +206,7 @@ namespace Garvora.Auth.UI.Account
         /// </summary>
         public static IReadOnlyList<string> Consequences(DeletionScope scope) => scope switch
         {
-            DeletionScope.Company => new[]
+            DeletionScope.OwnedAccount => new[]
             {
                 AccountDeletionStrings.CompanyWarn, AccountDeletionStrings.MoneyAny,
                 AccountDeletionStrings.Retention, AccountDeletionStrings.Irreversible,
@@ -216,7 +216,7 @@ namespace Garvora.Auth.UI.Account
 
         public static string ConfirmTitle(DeletionScope scope) => scope switch
         {
-            DeletionScope.Company => AccountDeletionStrings.ConfirmCompany,
+            DeletionScope.OwnedAccount => AccountDeletionStrings.ConfirmCompany,
             _ => AccountDeletionStrings.DeleteLogin,
         };
 
@@ -245,12 +245,12 @@ namespace Garvora.Auth.UI.Account
             null => null,
             DeletionProblem.Reauth r => r.Problem switch
             {
-                ReauthProblem.Offline => AccountDeletionStrings.BadCredentials,
-                ReauthProblem.WrongCredentials => AccountDeletionStrings.BadCredentials,
+                ReauthProblem.BadCode => AccountDeletionStrings.BadCredentials,
+                ReauthProblem.BadCredentials => AccountDeletionStrings.BadCredentials,
                 ReauthProblem.WrongAccount => AccountDeletionStrings.WrongAccount,
-                ReauthProblem.RateLimited => AccountDeletionStrings.ErrRateLimited,
-                ReauthProblem.Unavailable => AccountDeletionStrings.ErrOffline,
-                ReauthProblem.Unsupported => AccountDeletionStrings.OtherWay,
+                ReauthProblem.TooManyAttempts => AccountDeletionStrings.ErrRateLimited,
+                ReauthProblem.Network => AccountDeletionStrings.ErrOffline,
+                ReauthProblem.OtherMethod => AccountDeletionStrings.OtherWay,
                 _ => AccountDeletionStrings.ErrUnknown,
             },
             DeletionProblem.StatusUnavailable => AccountDeletionStrings.StatusUnavailable,

@@ -154,8 +154,8 @@ public sealed class OwnerSignInView:UserControl
     {
         _signedIn=e;
         // && binds tighter than ||: an Account-step sign-in, or a sign-in while the wizard is open
-        // past Start, continues the owner setup instead of handing off.
-        if(_signup.Step==OwnerSignupStep.Account||_wizardActive&&_signup.Step!=OwnerSignupStep.Start)
+        // past None, continues the owner setup instead of handing off.
+        if(_signup.Step==OwnerSignupStep.Account||_wizardActive&&_signup.Step!=OwnerSignupStep.None)
         {
             _wizardActive=true;
             await _signup.OnSignedInAsync();
@@ -173,9 +173,9 @@ public sealed class OwnerSignInView:UserControl
         {
             await _signup.CheckAfterSignInAsync();
             // Only these steps keep the wizard open; any other step hands off.
-            if(_signup.Step==OwnerSignupStep.AddCompany||
-                _signup.Step==OwnerSignupStep.ApplyOps||
-                _signup.Step==OwnerSignupStep.Error)
+            if(_signup.Step==OwnerSignupStep.Continue||
+                _signup.Step==OwnerSignupStep.Creating||
+                _signup.Step==OwnerSignupStep.Unavailable)
             {
                 _wizardActive=true;
                 Show();
@@ -191,9 +191,9 @@ public sealed class OwnerSignInView:UserControl
     /// <param name="c">The c.</param>
     private void OnCompanyCompleted(BootstrapReply.Completed c)
     {
-        // Only a sign-in still waiting with signup back at Start continues to Ready; queued so the
+        // Only a sign-in still waiting with signup back at None continues to Ready; queued so the
         // completion handler finishes first.
-        if(_signedIn!=null&&_signup.Step==OwnerSignupStep.Start)
+        if(_signedIn!=null&&_signup.Step==OwnerSignupStep.None)
             Dispatcher.BeginInvoke(()=>RaiseReady());
     }
 
@@ -224,9 +224,9 @@ public sealed class OwnerSignInView:UserControl
         }
         if(e.PropertyName is nameof(_signup.Step)&&_signup.Step==OwnerSignupStep.Account)
             _signup.PrepareAccountStepAsync(_signIn);
-        // Start with no pending sign-in means the wizard ended or was abandoned, so Show returns
+        // None with no pending sign-in means the wizard ended or was abandoned, so Show returns
         // to the sign-in form.
-        if(_signup.Step==OwnerSignupStep.Start&&_signedIn is null)
+        if(_signup.Step==OwnerSignupStep.None&&_signedIn is null)
             _wizardActive=false;
         Show();
     }
@@ -246,11 +246,11 @@ public sealed class OwnerSignInView:UserControl
     private void Show()
     {
         var step=_signup.Step;
-        // While a sign-in is waiting for handoff and signup is back at Start, keep the current
+        // While a sign-in is waiting for handoff and signup is back at None, keep the current
         // content instead of flashing the sign-in form before the queued RaiseReady runs.
-        if(step==OwnerSignupStep.Start&&_wizardActive&&_signedIn!=null)
+        if(step==OwnerSignupStep.None&&_wizardActive&&_signedIn!=null)
             return;
-        if(!_wizardActive||step==OwnerSignupStep.Start)
+        if(!_wizardActive||step==OwnerSignupStep.None)
         {
             Content=AccountUi.Detach(_signInView);
             return;

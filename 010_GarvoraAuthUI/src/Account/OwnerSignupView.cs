@@ -167,11 +167,10 @@ public sealed class OwnerSignupView : UserControl
             return;
         }
         var step = _flow.Step;
-        // Captured before Back() because Back() changes Step. The range test assumes Country
-        // through Company are consecutive enum values.
-        var fromFirstPage = (step >= OwnerSignupStep.Country && step <= OwnerSignupStep.Company) || step == OwnerSignupStep.ContinuePending;
+        // Captured before Back() because Back() changes Step.
+        var fromFirstPage = step == OwnerSignupStep.Company || step == OwnerSignupStep.Continue;
         _flow.Back();
-        if (fromFirstPage || _flow.Step == OwnerSignupStep.Country)
+        if (fromFirstPage || _flow.Step == OwnerSignupStep.None)
         {
             Closed?.Invoke();
         }
@@ -181,23 +180,23 @@ public sealed class OwnerSignupView : UserControl
     {
         _back.Content = OwnerSignupStrings.Back;
         AutomationProperties.SetName(_back, OwnerSignupStrings.Back);
-        // The Pending step has no way back; only Start is offered there.
-        _back.Visibility = _flow.Step == OwnerSignupStep.Pending ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        // The Done step has no way back; only Start is offered there.
+        _back.Visibility = _flow.Step == OwnerSignupStep.Done ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         _back.IsEnabled = !_flow.Busy;
         var stepText = AccountTexts.StepOf(_flow.Step, false);
         _step.Text = stepText ?? "";
         // A null StepOf result means the step has no number, so the label is hidden instead of
         // left blank.
         _step.Visibility = stepText == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        _title.Text = _flow.Step == OwnerSignupStep.ContinuePending ? OwnerSignupStrings.ContinueSetup : OwnerSignupStrings.Title;
+        _title.Text = _flow.Step == OwnerSignupStep.Continue ? OwnerSignupStrings.ContinueSetup : OwnerSignupStrings.Title;
         RenderProblem();
         // Any step not listed here leaves the body empty.
         _body.Content = _flow.Step switch
         {
             OwnerSignupStep.Company => CompanyPage(),
             OwnerSignupStep.Creating => CreatingPage(),
-            OwnerSignupStep.Pending => DonePage(),
-            OwnerSignupStep.ContinuePending => ContinuePage(),
+            OwnerSignupStep.Done => DonePage(),
+            OwnerSignupStep.Continue => ContinuePage(),
             _ => null,
         };
     }

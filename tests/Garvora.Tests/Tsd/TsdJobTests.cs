@@ -1,0 +1,87 @@
+using Garvora.Sync;
+using Garvora.Tsd;
+using Garvora.Tsd.Batches;
+using Garvora.Tsd.Moves;
+using Garvora.Tsd.Shell;
+
+namespace Garvora.Tests.Tsd;
+
+public sealed class TsdJobTests
+{
+    [Fact]
+    public async Task A_transfer_out_is_scanned_sent_and_moves_the_stock()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        Assert.IsType<TsdPhase.Ready>(shell.Phase);
+
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.TransferOut)!));
+        await moves.StartAsync();
+        await moves.LoadWarehousesAsync();
+        moves.PickDestination(Assert.Single(moves.Destinations));
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await moves.FinishAsync();
+
+        Assert.Equal(MovesNoteKind.Sent, moves.Message?.Kind);
+        Assert.Equal(TsdSessionStatus.Posted, moves.Status);
+        Assert.Equal(-2, await rig.StockAsync("main", milk));
+    }
+
+    [Fact]
+    public async Task A_line_session_with_an_unknown_code_is_refused_at_posting()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        await rig.CreateProductAsync("Bread", "4600000000024");
+        var shell = await rig.ShellAsync();
+        var model = new SessionLinesModel(shell.Context(TsdOperationKind.Receipt)!);
+
+        await model.HandleScanAsync(TsdRig.Scan("4600000000024"));
+        await model.HandleScanAsync(TsdRig.Scan("4600000000039"));
+        Assert.Equal(SessionLinesMessageKind.UnknownCode, model.Message?.Kind);
+        await model.SubmitAsync();
+        await model.PostAsync();
+
+        Assert.Equal(new SessionLinesMessage(SessionLinesMessageKind.PostFailed, "unknown_codes_unresolved", true), model.Message);
+        Assert.NotEqual(TsdSessionStatus.Posted, model.Status);
+    }
+
+    [Fact]
+    public async Task An_operation_queued_offline_is_sent_when_the_network_returns()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var shell = await rig.ShellAsync();
+        var who = shell.Who!;
+        // Offline: the network is down and the API cannot be reached.
+        rig.Network.Set(false);
+        rig.Session.Brand = rig.Session.Brand with { ApiBase = "http://127.0.0.1:9" };
+
+        var sid = await rig.Runtime.Client.OpenAsync(who, TsdOperationKind.Writeoff);
+        Assert.NotEmpty(await rig.Runtime.Client.QueuedAsync(sid));
+
+        rig.Session.Brand = rig.Session.Brand with { ApiBase = rig.ApiBase };
+        rig.Network.Set(true);
+
+        TsdApiResult<TsdSessionSummary>? seen = null;
+        for (var i = 0; i < 100 && seen is not TsdApiResult<TsdSessionSummary>.Ok; i++)
+        {
+            await Task.Delay(100);
+            seen = await rig.Runtime.Api.SessionAsync("main", sid);
+        }
+        Assert.Equal(TsdOperationKind.Writeoff, Assert.IsType<TsdApiResult<TsdSessionSummary>.Ok>(seen).Value.Kind);
+        Assert.Empty(await rig.Runtime.Client.QueuedAsync(sid));
+    }
+
+    [Fact]
+    public void The_fefo_guard_hints_the_earlier_lot_and_warns_only_when_a_lot_is_out_of_order()
+    {
+        var first = new SnapLot("l-1", "p-1", LotCode: "A1", ExpiryDate: "2030-01-10");
+
+        var earlier = FefoGuard.Hint(new FefoVerdict.Earlier(first, Strict: false))!;
+        Assert.Equal(new FefoHint(FefoHintKind.FefoEarlier, "A1", "2030-01-10", true), earlier);
+        Assert.Equal(FefoHintKind.FefoStrict, FefoGuard.Hint(new FefoVerdict.Earlier(first, Strict: true))!.Kind);
+        Assert.False(FefoGuard.Hint(new FefoVerdict.Next(first, Writeoff: true))!.Warning);
+        Assert.Equal(FefoHintKind.ExpiredShipStrict, FefoGuard.Hint(new FefoVerdict.Expired(Strict: true))!.Kind);
+    }
+}
