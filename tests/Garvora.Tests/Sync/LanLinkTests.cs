@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Garvora.Sync;
 
 namespace Garvora.Tests.Sync;
@@ -15,30 +14,6 @@ public sealed class LanLinkTests
         var server = new TaskCompletionSource<LanHandshakeResult>();
         var at = await net.ListenAsync(async link => server.TrySetResult(await LanHandshake.ServerAsync(link, serverRing)));
         return (net, at, server.Task);
-    }
-
-    [Fact]
-    public async Task TwoNodesPairAgreeKeysAndExchangeAnOrderDocument()
-    {
-        var ring = Ring(7);
-        var (serverNet, at, serverSide) = await ListenAsync(ring);
-        var clientNet = new TcpLanNetwork(() => "127.0.0.1");
-        try
-        {
-            var client = await LanHandshake.ClientAsync(await clientNet.ConnectAsync("127.0.0.1", at.Port), ring);
-            var c = Assert.IsType<LanHandshakeResult.Ok>(client).Link;
-            var s = Assert.IsType<LanHandshakeResult.Ok>(await serverSide).Link;
-
-            await c.SendAsync(new JsonObject { ["t"] = "order-doc", ["orderId"] = "A1", ["total"] = 12.5 });
-            var doc = await s.ReceiveAsync();
-            Assert.Equal("A1", doc!["orderId"]!.GetValue<string>());
-
-            // A frame sealed under another session key is refused and closes the link.
-            var foreign = new LanFrameCipher(Enumerable.Repeat((byte)9, 32).ToArray(), LanCrypto.Utf8("garvora-lan/v1 c2s"));
-            await c.Link.SendAsync(foreign.Seal(LanCrypto.Utf8("{\"t\":\"order-doc\"}"))!);
-            Assert.Null(await s.ReceiveAsync());
-        }
-        finally { clientNet.Close(); serverNet.Close(); }
     }
 
     [Fact]

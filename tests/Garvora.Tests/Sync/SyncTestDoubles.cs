@@ -1,18 +1,24 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using Garvora.Core.Config;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
+using Garvora.Sync;
+using Garvora.Sync.Autonomy;
 
 namespace Garvora.Tests.Sync;
 
 /// <summary>A signed-in staff session whose brand's API base is the backend stand-in.</summary>
-internal sealed class TestSessions(Uri apiBase) : ISessionProviding
+internal sealed class TestSessions(Uri apiBase, string sub = "sub-1") : ISessionProviding
 {
     public BrandInfo Brand { get; } = Brands.Default with { ApiBase = apiBase.ToString().TrimEnd('/') };
     public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(true);
-    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>("sub-1");
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>("id-token");
+    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>(sub);
+    /// <summary>An unsigned id token naming the account, as the sign-in stand-in issues them.</summary>
+    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>(
+        "eyJhbGciOiJub25lIn0." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+            "{\"sub\":\"" + sub + "\",\"custom:ownerId\":\"owner-1\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".");
     public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult<string?>("owner-1");
     public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("cashier");
     public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult<string?>("Test");
@@ -30,7 +36,8 @@ internal sealed class HttpOrdersBucket(Uri baseUrl) : IS3Storing
         resp.EnsureSuccessStatusCode();
     }
 
-    public Task<string?> DownloadTextAsync(string bucket, string key, CancellationToken ct = default) => throw new NotSupportedException();
+    public async Task<string?> DownloadTextAsync(string bucket, string key, CancellationToken ct = default) =>
+        await Http.GetStringAsync(new Uri(baseUrl, $"sync/storage/{bucket}/{key}"), ct);
     public Task<string?> GetPublicAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
     public string? PeekText(string bucket, string key) => null;
     public string? PeekPublic(string url) => null;
@@ -52,5 +59,51 @@ internal static class SyncTestNet
         var dir = Path.Combine(Path.GetTempPath(), "garvora-sync-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+}
+
+/// <summary>The venue's mDNS as one shared list: what a node advertises, every node sees.</summary>
+internal sealed class SharedLanDiscovery
+{
+    private readonly List<LanAdvert> _adverts = [];
+
+    /// <summary>One node's discovery on the venue network; a null advert withdraws its own.</summary>
+    public ILanDiscovery Join() => new Member(this);
+
+    private sealed class Member(SharedLanDiscovery venue) : ILanDiscovery
+    {
+        private LanAdvert? _mine;
+
+        public void Advertise(LanAdvert? ad)
+        {
+            lock (venue._adverts)
+            {
+                if (_mine is not null) venue._adverts.Remove(_mine);
+                _mine = ad;
+                if (ad is not null) venue._adverts.Add(ad);
+            }
+        }
+
+        public IReadOnlyList<LanAdvert> Adverts { get { lock (venue._adverts) return [.. venue._adverts]; } }
+
+        public void Close() => Advertise(null);
+    }
+}
+
+/// <summary>Software P-256 keys in memory, in place of the OS key provider (CNG/TPM).</summary>
+internal sealed class MemoryStationKeys : IStationKeyStore
+{
+    private readonly Dictionary<string, IStationKey> _keys = new(StringComparer.Ordinal);
+
+    public IStationKey Open(string name) => _keys.GetValueOrDefault(name)!;
+    public IStationKey Create(string name) => _keys[name] = new Key(ECDsa.Create(ECCurve.NamedCurves.nistP256));
+    public void Delete(string name) => _keys.Remove(name);
+
+    private sealed class Key(ECDsa ec) : IStationKey
+    {
+        public EcJwk Jwk { get; } = EcJwk.Of(ec.ExportParameters(false).Q);
+        public string Level => "software";
+        public byte[] SignEs256(byte[] data) =>
+            ec.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

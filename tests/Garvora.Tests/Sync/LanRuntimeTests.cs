@@ -1,0 +1,124 @@
+using System.Text.Json.Nodes;
+using Garvora.Backend;
+using Garvora.Core.Platform;
+using Garvora.Core.Signal;
+using Garvora.Sync;
+
+namespace Garvora.Tests.Sync;
+
+public sealed class LanRuntimeTests
+{
+    [Fact]
+    public async Task TwoDevicesPairOnTheVenueKeyAndShareAnOrderWhileTheCloudIsAway()
+    {
+        var (app, baseUrl) = await BackendHost.StartAsync();
+        await using var _ = app;
+        var sessions = new TestSessions(baseUrl);
+        var discovery = new SharedLanDiscovery();
+        // Orders go to a cloud bucket that does not answer; the grants come from the backend.
+        var noCloud = new HttpOrdersBucket(new Uri($"http://127.0.0.1:{SyncTestNet.FreePort()}/"));
+
+        (SyncRuntime Sync, LanRuntime Lan) Device(string surface, string installationId)
+        {
+            var sync = new SyncRuntime(surface, new AppDataLayout(SyncTestNet.TempDir()), noCloud, sessions, "1.0", installationId);
+            var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => installationId);
+            var lan = new LanRuntime(surface, installationId, sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
+                makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),
+                timing: LanNode.Timing.Scaled(0.2));
+            return (sync, lan);
+        }
+
+        var (posSync, pos) = Device("pos", "inst-pos");
+        var (_, kds) = Device("kds", "inst-kds");
+        try
+        {
+            await pos.BindAsync("L1");
+            await kds.BindAsync("L1");
+            await Until(() => pos.Status().Role is LanRole.Leader or LanRole.Follower && pos.Status().Peers.Count == 1
+                && kds.Status().Peers.Count == 1);
+            Assert.NotEqual(pos.Status().Role, kds.Status().Role);
+
+            var sent = await posSync.Signals.SubmitAsync(new SignalCommand(new SignalTarget.Order("orders", "A1", "create"),
+                "order", new JsonObject { ["items"] = new JsonArray(new JsonObject { ["name"] = "Tea", ["qty"] = 1 }) },
+                LocationId: "L1"));
+
+            await Until(() => kds.Entries().Any(e => e.OperationId == sent.OperationId));
+            var shared = kds.Entries().Single(e => e.OperationId == sent.OperationId);
+            Assert.Equal("inst-pos", shared.Origin);
+            Assert.Contains("Tea", shared.PayloadJson);
+        }
+        finally { pos.Dispose(); kds.Dispose(); }
+    }
+
+    [Fact]
+    public async Task TheBridgesOrderDocumentReachesThePosAndAFrameUnderAnotherKeyIsRefused()
+    {
+        var (app, baseUrl) = await BackendHost.StartAsync();
+        await using var _ = app;
+        var discovery = new SharedLanDiscovery();
+        // The LAN bridge is a device: the test plays it, with a service grant from the backend.
+        var bridgeGrants = OfflineGrantClient.ForSession(new TestSessions(baseUrl, "bridge:1"), new InMemoryOfflineGrantStore(), () => "br-1");
+        await bridgeGrants.FetchAsync("bridge", "L1");
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        var ring = LanKeyRing.Of("L1", bridgeGrants.LanKeys("owner-1", "bridge:1", "L1")!.Keys.Select(k => new LanKey(k.Id, k.Day, k.Bytes)), today)!;
+        var subscribed = new TaskCompletionSource<LanSecureLink>();
+        var closed = new TaskCompletionSource();
+        var bridgeNet = new TcpLanNetwork(() => "127.0.0.1");
+        var at = await bridgeNet.ListenAsync(async link =>
+        {
+            if (await LanHandshake.ServerAsync(link, ring) is not LanHandshakeResult.Ok ok) return;
+            var secure = ok.Link;
+            await secure.ReceiveAsync(); // the POS's ident
+            await secure.SendAsync(new LanIdent("br-1", "bridge", LanRank.Tier("bridge", true), 1, true, "log-br",
+                bridgeGrants.CurrentToken(), LanCaps.Default).ToJson());
+            while (await secure.ReceiveAsync() is { } frame)
+                if (JsonText.Str(frame, "t") == "doc.sub") subscribed.TrySetResult(secure);
+            closed.TrySetResult();
+        });
+        discovery.Join().Advertise(new LanAdvert("br-1", ring.Primary.Tag, "127.0.0.1", at.Port,
+            LanRank.Tier("bridge", true), 1, Leader: true, LogId: "log-br", Bridge: true, Feed: true));
+
+        var sessions = new TestSessions(baseUrl);
+        var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), new HttpOrdersBucket(baseUrl), sessions, "1.0", "inst-pos");
+        var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => "inst-pos");
+        using var pos = new LanRuntime("pos", "inst-pos", sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
+            makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),
+            timing: LanNode.Timing.Scaled(0.2));
+        try
+        {
+            await pos.BindAsync("L1");
+            var link = await subscribed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal("br-1", pos.Status().LeaderId);
+
+            static JsonObject Doc(string orderId, string tag) => new()
+            {
+                ["t"] = "doc", ["orderId"] = orderId, ["tag"] = tag,
+                ["meta"] = new JsonObject { ["source"] = "bridge", ["bridgeId"] = "br-1", ["rev"] = 1, ["current"] = true },
+                ["data"] = new JsonObject { ["orderId"] = orderId, ["status"] = "new", ["items"] = new JsonArray("Tea") },
+            };
+            await link.SendAsync(Doc("A1", "tag-1"));
+            var reader = new LanOrderDocReader(pos.OrderDocs);
+            await Until(() => pos.OrderDocs().ContainsKey("A1"));
+            var (orderId, doc) = Assert.Single(reader.Fresh(["a1"], onBridge: true));
+            Assert.Equal(("a1", "tag-1"), (orderId, doc.Tag));
+            Assert.Contains("Tea", doc.Data.ToJsonString());
+
+            // A frame sealed under another session key is refused: the POS drops the link.
+            var foreign = new LanFrameCipher(Enumerable.Repeat((byte)9, 32).ToArray(), LanCrypto.Utf8("garvora-lan/v1 s2c"));
+            await link.Link.SendAsync(foreign.Seal(LanCrypto.Utf8(Doc("B2", "tag-2").ToJsonString()))!);
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.False(pos.OrderDocs().ContainsKey("B2"));
+        }
+        finally { bridgeNet.Close(); }
+    }
+
+    private static async Task Until(Func<bool> done, int timeoutMs = 20_000)
+    {
+        var end = Environment.TickCount64 + timeoutMs;
+        while (!done())
+        {
+            Assert.True(Environment.TickCount64 < end, "timed out");
+            await Task.Delay(50);
+        }
+    }
+}
