@@ -16,6 +16,7 @@ public static class BackendHost
         app.MapTsdEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
+        app.MapOrdersEndpoints();
         return app;
     }
 

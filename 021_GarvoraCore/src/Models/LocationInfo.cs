@@ -28,5 +28,6 @@ public sealed record LocationInfo(
     GeoPoint? Venue = null,
     string? LogoUrl = null,
     string? Language = null,
-    IReadOnlyList<string>? EnabledLanguages = null
+    IReadOnlyList<string>? EnabledLanguages = null,
+    string? GuestOrderAcceptance = null
 );

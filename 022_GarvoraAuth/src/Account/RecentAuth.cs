@@ -19,7 +19,8 @@ public static class RecentAuth
     /// absent or unreadable.</summary>
     public static long? AuthTime(string idToken)
     {
-        string? sec = Jwt.Claim(idToken, "auth_time");
+        // Cognito writes auth_time as a number, which Jwt.Claim (strings only) does not read.
+        string? sec = Jwt.Claims(idToken)?["auth_time"] is System.Text.Json.Nodes.JsonValue v ? v.ToString() : null;
         if (sec is null)
         {
             return null;

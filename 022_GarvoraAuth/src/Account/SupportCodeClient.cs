@@ -44,7 +44,7 @@ public sealed partial class SupportCodeClient(
     /// <summary>
     /// Read and written only under _lock.
     /// </summary>
-    private (string Sc, long At, string? Acct)? _mem;
+    private (string Sc, long At, string? Acct)? _mem = ReadFile(cacheFile);
 
     public async Task<string?> LoadAsync(CancellationToken ct = default)
     {

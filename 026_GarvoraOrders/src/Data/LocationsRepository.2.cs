@@ -208,7 +208,8 @@ public sealed class LocationsRepository
             CorporateFiscal: CorporateFiscalModeOf(s?.CorporateFiscal),
             OrderTypes: PosOrderTypes.ReadOrderTypes(s?.PosOrderTypes),
             MenuDisplay: MenuDisplayOf(s?.MenuDisplay),
-            Language: s?.DefaultLanguage);
+            Language: s?.DefaultLanguage,
+            GuestOrderAcceptance: s?.UnknownFields?.TryGetValue("guestOrderAcceptance", out var g) == true && g.ValueKind == JsonValueKind.Object ? g.GetRawText() : null);
     }
 
     /// Fetch through IS3Storing — holds no cached connection and uses no

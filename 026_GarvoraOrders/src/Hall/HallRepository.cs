@@ -269,9 +269,9 @@ public sealed class HallRepository(
         return list.Distinct().ToList();
     }
 
-    /// "ru" for the RU circuit, otherwise null.
+    /// "ru" for the RU (Yc) circuit, otherwise null.
     public static string? BrandMenuLang(BrandInfo brand)
-        => brand.Circuit == BrandCircuit.Ru ? "ru" : null;
+        => brand.Circuit == BrandCircuit.Yc ? "ru" : null;
 
     /// Winner-first candidate order. `winner` leads when it is in the
     /// list; an unknown winner keeps the plan.

@@ -104,6 +104,30 @@ internal static partial class KioskJson
         return d.Millisecond == 0 ? head + "Z" : head + "." + d.Millisecond.ToString("000", CultureInfo.InvariantCulture) + "Z";
     }
 
+    /// <summary>
+    /// Reads an ISO instant with a Z or numeric offset into Unix milliseconds; digits past the
+    /// millisecond are dropped. Other text and impossible dates give null.
+    /// </summary>
+    public static long? ParseMs(string s)
+    {
+        var m = s == null ? null : IsoRe().Match(s);
+        if (m is not { Success: true }) return null;
+        int G(int i) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture) : 0;
+        string zone = m.Groups[8].Value;
+        long offsetSec = 0;
+        if (zone.Length > 1)
+        {
+            var p = zone[1..].Split(':');
+            offsetSec = (zone[0] == '-' ? -1 : 1) * (int.Parse(p[0], CultureInfo.InvariantCulture) * 3600L
+                + int.Parse(p[1], CultureInfo.InvariantCulture) * 60L + (p.Length > 2 ? int.Parse(p[2], CultureInfo.InvariantCulture) : 0));
+        }
+        int ms = m.Groups[7].Success ? int.Parse((m.Groups[7].Value + "00")[..3], CultureInfo.InvariantCulture) : 0;
+        if (G(1) < 1 || G(2) is < 1 or > 12 || G(3) < 1 || G(3) > DateTime.DaysInMonth(G(1), G(2))
+            || G(4) > 23 || G(5) > 59 || G(6) > 59) return null;
+        var local = new DateTime(G(1), G(2), G(3), G(4), G(5), G(6), ms, DateTimeKind.Utc);
+        return new DateTimeOffset(local).ToUnixTimeMilliseconds() - offsetSec * 1000;
+    }
+
     [GeneratedRegex(@"^([0-9]{4})-([0-9]{2})-([0-9]{2})[Tt]([0-9]{2}):([0-9]{2})(?::([0-9]{2})(?:\.([0-9]{1,9}))?)?([Zz]|[+-][0-9]{2}:[0-9]{2}(?::[0-9]{2})?)$")]
     private static partial Regex IsoRe();
 }

@@ -344,8 +344,8 @@ public static class OrderAcceptanceRule
     var canReject = !waiterApp.RejectRequiresCancelRight || st.Owner || st.CanCancel;
     var v = new AcceptanceVerdict(
       Applies: true, Channel: ch, Stage: stage,
-      CanAccept: true, ByAdmin: false,
-      RingAt: "", AccessOk: true, CanReject: canReject,
+      CanAccept: true, Rings: false,
+      RingAt: "", Sees: true, CanReject: canReject,
       Reason: "", RejectReason: canReject ? "" : RejectNoCancelRight);
 
     // Inside a stage-1 table order's window the table's own waiter is alone

@@ -27,19 +27,17 @@ public sealed record OrderAcceptancePolicy(
     /// <summary>This waiter with <b>both</b> time-of-day truths resolved at <paramref name="locationId"/>.</summary>
     public AcceptanceStaff MeAt(string? locationId)
     {
-        // Copying with "with { }" keeps the per-location flags set below out of Me, which MeAt
-        // reuses for every location.
-        var me = Me with { };
         var breakAt = OnBreakAt;
         // The break check is opt-in. No lookup, no location or a throwing lookup all mean not on
         // break.
-        me.OnBreak = breakAt is not null && !string.IsNullOrEmpty(locationId) && SafeBool(() => breakAt(locationId));
+        var onBreak = breakAt is not null && !string.IsNullOrEmpty(locationId) && SafeBool(() => breakAt(locationId));
         var accAt = AcceptingAt;
         // Accepting works differently. With no lookup, the session's own flag stands. With a
         // lookup, a missing location or a failing lookup means not accepting.
-        me.AcceptingNow = accAt is null ? Me.AcceptingNow
+        var acceptingNow = accAt is null ? Me.AcceptingNow
             : !string.IsNullOrEmpty(locationId) && SafeBool(() => accAt(locationId));
-        return me;
+        // The flags go on a copy, so Me, which MeAt reuses for every location, keeps its own.
+        return Me with { OnBreak = onBreak, AcceptingNow = acceptingNow };
     }
 
     // A failing lookup must not take the gate down &mdash; it reads as false.

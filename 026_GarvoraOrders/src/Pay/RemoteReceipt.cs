@@ -44,13 +44,13 @@ public sealed class RemoteReceipt
         // The ledger update runs first and must succeed before anything else happens, so a failed
         // update can never leave a stored receipt or a fiscal sale for an unpaid order.
         var result = await _actions.PayWithPosPaymentAsync(
-            domain: input.Domain,
-            orderCipher: input.OrderId,
-            paymentMethod: input.PaymentMethod,
-            totalMinor: Receipts.Round2Away(input.Total),
-            tipMinor: Receipts.Round2Away(input.Tip),
-            receivedMinor: input.Received is { } r ? Receipts.Round2Away(r) : null,
-            changeMinor: input.Change is { } c ? Receipts.Round2Away(c) : null,
+            d: input.Domain,
+            id: input.OrderId,
+            method: input.PaymentMethod,
+            total: Receipts.Round2Away(input.Total),
+            tip: Receipts.Round2Away(input.Tip),
+            received: input.Received is { } r ? Receipts.Round2Away(r) : null,
+            change: input.Change is { } c ? Receipts.Round2Away(c) : null,
             shiftId: input.ShiftId,
             cashierSub: input.CashierSub,
             operatorSub: operatorSub,
@@ -69,7 +69,7 @@ public sealed class RemoteReceipt
         onStep?.Invoke(RemoteReceiptStep.Paid);
 
         JsonObject? receipt = null;
-        // A failure to record the receipt is swallowed and shows up as RecordSkipped. Only a
+        // A failure to record the receipt is swallowed and shows up as ReceiptFailed. Only a
         // cancellation of this call's own token is rethrown.
         try
         {
@@ -81,7 +81,7 @@ public sealed class RemoteReceipt
             receipt = null;
         }
 
-        onStep?.Invoke(receipt != null ? RemoteReceiptStep.Recorded : RemoteReceiptStep.RecordSkipped);
+        onStep?.Invoke(receipt != null ? RemoteReceiptStep.ReceiptRecorded : RemoteReceiptStep.ReceiptFailed);
 
         // The fiscal sale runs even when the receipt was not recorded.
         var fiscal = await FiscalSaleAsync(input, ct).ConfigureAwait(false);
@@ -99,7 +99,7 @@ public sealed class RemoteReceipt
         {
             // Skipped with no error and no provider, so the caller treats it as a soft no-op and
             // not as a failure.
-            return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Receipt: null, Provider: null);
+            return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Result: null, Via: null);
         }
 
         try
@@ -140,14 +140,14 @@ public sealed class RemoteReceipt
                     // is a soft skip credited to "lan".
                     if (_hardware == null)
                     {
-                        return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Receipt: null, Provider: "lan");
+                        return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Result: null, Via: "lan");
                     }
                 }
             }
 
             if (_hardware == null)
             {
-                return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Receipt: null, Provider: "cloud");
+                return new FiscalOutcome(Ok: false, Skipped: true, Error: null, Result: null, Via: "cloud");
             }
 
             try
@@ -155,7 +155,7 @@ public sealed class RemoteReceipt
                 var receipt = await _hardware
                     .SendAsync(input.LocationId, "fiscal.sale", payload, TimeSpan.FromMilliseconds(input.TimeoutMs), ct)
                     .ConfigureAwait(false);
-                return new FiscalOutcome(Ok: true, Skipped: false, Error: null, Receipt: receipt, Provider: "cloud");
+                return new FiscalOutcome(Ok: true, Skipped: false, Error: null, Result: receipt, Via: "cloud");
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -164,15 +164,15 @@ public sealed class RemoteReceipt
                 // error is passed back with its message as a hard fiscal failure, but the order
                 // stays paid.
                 return Receipts.Skippable.IsMatch(message)
-                    ? new FiscalOutcome(Ok: false, Skipped: true, Error: null, Receipt: null, Provider: "cloud")
-                    : new FiscalOutcome(Ok: false, Skipped: false, Error: message, Receipt: null, Provider: "cloud");
+                    ? new FiscalOutcome(Ok: false, Skipped: true, Error: null, Result: null, Via: "cloud")
+                    : new FiscalOutcome(Ok: false, Skipped: false, Error: message, Result: null, Via: "cloud");
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             // The outer catch covers building the items and payload, so a bad input still comes
             // back as a fiscal error and not as an exception.
-            return new FiscalOutcome(Ok: false, Skipped: false, Error: ex.Message, Receipt: null, Provider: null);
+            return new FiscalOutcome(Ok: false, Skipped: false, Error: ex.Message, Result: null, Via: null);
         }
     }
 }

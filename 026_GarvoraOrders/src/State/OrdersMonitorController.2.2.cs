@@ -127,21 +127,6 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     // Позиции
     // ==================================================================
 
-    private void RevertItems(IReadOnlyList<string> ids, IReadOnlyDictionary<string, OrderItem> previous, string flash)
-    {
-        // Each line goes back to its earlier workflow status, or loses its override if it had
-        // none.
-        SetDetail(d => d with
-        {
-            PendingItemActions = d.PendingItemActions.Except(ids).ToHashSet(),
-            Flash = flash,
-            ItemOverrides = ids.Aggregate(d.ItemOverrides,
-                (acc, id) => previous.TryGetValue(id, out var prev) && prev.WorkflowStatus is { } ws && !string.IsNullOrWhiteSpace(ws)
-                    ? With(acc, id, ItemOverride.Of(ws))
-                    : (IReadOnlyDictionary<string, ItemOverride>)Without(acc, id)),
-        });
-    }
-
     /// <summary>Снять удержание с позиций и отправить их на кухню с готовкой вперёд.</summary>
     public async Task PrepAheadAsync(OrderSummary o, IReadOnlyList<string> lineIds)
     {

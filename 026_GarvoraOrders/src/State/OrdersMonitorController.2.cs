@@ -1,3 +1,4 @@
+using Garvora.Auth.Canon;
 using Garvora.Core.Storage;
 using Garvora.Core.Models;
 using Garvora.Core.Json;
@@ -16,7 +17,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     private string ErrorText(Exception e)
     {
         var failure = StorageReadFailures.Classify(e);
-        return failure == StorageReadFailure.AuthLost ? Strings!["AuthFailed"]
+        return failure == StorageReadFailure.Denied ? Strings!["AuthFailed"]
             : failure == StorageReadFailure.Offline ? Strings!["Offline"]
             : Strings!["RefreshFailed"];
     }
@@ -99,7 +100,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                     // Called for every visible order, including during the baseline poll, so the
                     // deduper learns which calls are already active and does not announce them on
                     // the next poll.
-                    var newWaiterCall = _deduper.ShouldAnnounce(o.OrderId, o.WaiterCallActive);
+                    var newWaiterCall = _deduper.ShouldAnnounce(o.OrderId, o.WaiterCallActive, null);
                     if (firstSync)
                     {
                         // Still drive item-ready detection silently during baseline so the
@@ -356,7 +357,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 {
                     // The error text appears only while the list is still loading and does not
                     // contain this order; otherwise the detail resets empty with no message.
-                    SetDetail(d => d.Loading ? new DetailUi((Orders.Orders.Any(o => o.OrderId == order.OrderId) || !Orders.Loading) ? null : Strings!["DetailLoadFailed"]) : d);
+                    SetDetail(d => d.Loading ? new DetailUi { Error = (Orders.Orders.Any(o => o.OrderId == order.OrderId) || !Orders.Loading) ? null : Strings!["DetailLoadFailed"] } : d);
                 }
             }
         });
@@ -411,16 +412,16 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         {
             // Parsed failures other than offline and auth-lost map to "", which yields the plain
             // failure text.
-            return failure switch { UserFailure.Offline => Strings!["Offline"], UserFailure.AuthLost => Strings!["AuthFailed"], _ => "" };
+            return failure switch { UserFailure.Network => Strings!["Offline"], UserFailure.Session => Strings!["AuthFailed"], _ => "" };
         }
         return error ?? "";
     }
 
-    public Task SendToKitchenAsync(OrderSummary o) => RunOrderActionAsync(o, "in_progress", false, () => Actions.UpdateOrderStatusAsync(OrderFolder(o.LocationId), o.OrderId, "in_progress"));
+    public Task SendToKitchenAsync(OrderSummary o) => RunOrderActionAsync(o, "in_progress", false, () => SendToKitchenActionAsync(o));
 
-    public Task MarkCompletedAsync(OrderSummary o) => RunOrderActionAsync(o, "completed", false, () => Actions.UpdateOrderStatusAsync(OrderFolder(o.LocationId), o.OrderId, "completed"));
+    public Task MarkCompletedAsync(OrderSummary o) => RunOrderActionAsync(o, "completed", false, () => MarkCompletedActionAsync(o));
 
-    public Task MarkPaidAsync(OrderSummary o) => RunOrderActionAsync(o, "paid", true, () => Actions.UpdateOrderStatusAsync(OrderFolder(o.LocationId), o.OrderId, "paid"));
+    public Task MarkPaidAsync(OrderSummary o) => RunOrderActionAsync(o, "paid", true, () => MarkPaidActionAsync(o));
 
     public Task CancelOrderAsync(OrderSummary o, string? reason = null, CancelledBy? cancelledBy = null) =>
             CancelOrderAsync(o, reason, cancelledBy, expectStatus: null);
@@ -431,7 +432,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     {
         var by = cancelledBy ?? ActingStaff;
         return RunOrderActionAsync(o, "cancelled", false, () =>
-            Actions.CancelOrderAsync(OrderFolder(o.LocationId), o.OrderId, reason, by, expectStatus ?? OrderQueries.ItemWorkflowStatus(Orders.Orders, o.OrderId)));
+            CancelOrderActionAsync(o, reason, by, expectStatus ?? OrderQueries.ItemWorkflowStatus(Orders.Orders, o.OrderId)));
     }
 
     public Task RejectOrderAsync(OrderSummary o, string? reason = null)
@@ -455,10 +456,9 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         {
             // Exactly the envelope's lines.
             var lineIds = OrderAcceptance.LineIdsToAccept(open.Items).ToHashSet();
-            SetDetail(d => d with { AcceptingLineIds = lineIds });
+            ApplyAcceptedLines(open, lineIds);
         }
-        return RunOrderActionAsync(o, "in_progress", false, () =>
-            Actions.AcceptOrderAsync(OrderFolder(o.LocationId), o.OrderId, AcceptancePolicy?.AcceptedBy));
+        return RunOrderActionAsync(o, "in_progress", false, () => AcceptOrderActionAsync(o, open));
     }
 
     /// <summary>Whole-order dismissal of a pending waiter call — verified
@@ -468,10 +468,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         // The acknowledgement is set optimistically, and every failure path below releases it so
         // the dismiss button comes back.
         if (Orders.AcknowledgedWaiterCalls.Contains(o.OrderId)) { return; }
-        SetOrders(u => u with { AcknowledgedWaiterCalls = OrdersStateLogic.WithCallAcknowledged(u.AcknowledgedWaiterCalls, o.OrderId) });
+        SetOrders(u => WithWaiterAcknowledged(u, o.OrderId));
         // Without writer trust the acknowledgement is released first; the no-access note carries a
         // retry of the whole dismissal.
-        if (!await EnsureWriterTrustAsync()) { SetOrders(u => u with { AcknowledgedWaiterCalls = OrdersStateLogic.WithCallAcknowledged(u.AcknowledgedWaiterCalls, o.OrderId, release: true) }); NoteNoStaffAccess(o, () => _ = DismissWaiterAsync(o)); return; }
+        if (!await EnsureWriterTrustAsync()) { SetOrders(u => WithoutWaiterAcknowledged(u, o.OrderId)); NoteNoStaffAccess(o, () => _ = DismissWaiterAsync(o)); return; }
         var callInfo = Orders.WaiterCalls.GetValueOrDefault(o.OrderId);
         // Falls back to the open detail's call timestamp when the list has no entry, so the
         // confirmation knows which call was dismissed.
@@ -480,11 +480,13 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         if (result.Success)
         {
             ConfirmByCanon(o, new ConfirmTarget.WaiterCallDismiss(o.OrderId, beforeTs),
-                onTransientlyUnconfirmed: () => SetOrders(u => u with { AcknowledgedWaiterCalls = OrdersStateLogic.WithCallAcknowledged(u.AcknowledgedWaiterCalls, o.OrderId, release: true) }),
-                onChanged: f =>
+                retry: () => _ = DismissWaiterAsync(o),
+                rollback: _ => SetOrders(u => WithoutWaiterAcknowledged(u, o.OrderId)),
+                onOutcome: outcome =>
                 {
+                    if (outcome != CanonOutcome.Confirmed) { return; }
                     SetWaiterCall(o.OrderId, false, null);
-                    SetDetail(d => d with { Order = OrdersStateLogic.WithWaiterCall(f, null) });
+                    SetDetail(d => d.Order is { } f && f.OrderId == o.OrderId ? d with { Order = f with { WaiterCall = null } } : d);
                 });
             Launch(async ct =>
             {
@@ -492,15 +494,15 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 var (visible, _) = Present(fresh, Orders.Locations);
                 // Replaces the list directly and releases the acknowledgement, whether or not the
                 // confirmation has already finished.
-                SetOrders(u => u with { Orders = visible, SyncedAtMs = NowMs, AcknowledgedWaiterCalls = OrdersStateLogic.WithCallAcknowledged(u.AcknowledgedWaiterCalls, o.OrderId, release: true) });
+                SetOrders(u => WithoutWaiterAcknowledged(u, o.OrderId) with { Orders = visible, SyncedAtMs = NowMs });
                 if (Detail.Order?.OrderId == o.OrderId)
                 {
-                    SetDetail(d => d with { Order = OrdersStateLogic.WithWaiterCall(d.Order, null) });
+                    SetDetail(d => d with { Order = d.Order! with { WaiterCall = null } });
                 }
             });
             return;
         }
-        SetOrders(u => u with { AcknowledgedWaiterCalls = OrdersStateLogic.WithCallAcknowledged(u.AcknowledgedWaiterCalls, o.OrderId, release: true) });
+        SetOrders(u => WithoutWaiterAcknowledged(u, o.OrderId));
         var msg = HandleResult(result, "");
         SetDetail(d => d with { Flash = msg });
         // The notice key is per order, so repeated failures share one notice; its action retries
@@ -511,7 +513,4 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     // Immutable set ops: only the changing line re-renders
     private static IReadOnlySet<string> Plus(IReadOnlySet<string> s, string v) { var n = new HashSet<string>(s); n.Add(v); return n; }
     private static IReadOnlySet<string> Minus(IReadOnlySet<string> s, string v) { var n = new HashSet<string>(s); n.Remove(v); return n; }
-
-    public async Task ChangeItemStatusAsync(OrderSummary o, string lineId, string workflowStatus)
-        => await ChangeItemsStatusAsync(o, [lineId], workflowStatus);
 }

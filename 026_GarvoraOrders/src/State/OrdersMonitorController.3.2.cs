@@ -8,37 +8,6 @@ namespace Garvora.Orders.State;
 
 public sealed partial class OrdersMonitorController : IAsyncDisposable
 {
-    /// <summary>
-    /// Returning early when the id is absent skips SetNotices, so no change is published for an
-    /// unknown id.
-    /// </summary>
-    private void RemoveNotice(string id)
-    {
-        if (!Notices.Any(x => x.Id == id))
-        {
-            return;
-        }
-        SetNotices(l => l.Where(x => x.Id != id).ToList());
-    }
-
-    public void DismissNotice(string id) => RemoveNotice(id);
-
-    /// <summary>Remove this notice, then re-run its recorded retry.</summary>
-    public void RetryNotice(string id)
-    {
-        // The notice is captured before removal because its Retry is still needed after it leaves
-        // the list.
-        UnconfirmedNotice? n = Notices.FirstOrDefault(x => x.Id == id);
-        if (n is null)
-        {
-            return;
-        }
-        // Removal happens before the retry, so a notice that the retry raises again is not removed
-        // straight away.
-        RemoveNotice(id);
-        n.Retry?.Invoke();
-    }
-
     /// <summary>Overlay a served mark on the roster entry for every line that was ready.</summary>
     private void NoteServed(string orderId, IReadOnlyList<OrderItem> previous)
     {
@@ -209,7 +178,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 try
                 {
                     fresh = await _orders.FetchOrdersAsync(cts.Token);
-                    SetOrders(u => u with { Orders = Present(fresh, u.Locations) });
+                    SetOrders(u => WithFeed(u, Present(fresh, u.Locations)));
                     OnListSynced();
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
@@ -344,7 +313,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         // canon shows the change as applied, the override is no longer needed.
         ConfirmByCanon(o, new Garvora.Orders.Confirm.ConfirmTarget.TableTransfer(o.OrderId, beforeCode, toCode, unconfirmedText), () => TransferOrderToTableAsync(o, toCode, toName, unconfirmedText, flashText), fresh => RevertTable(o.OrderId, fresh?.QrCode ?? beforeCode, fresh?.QrCodeName ?? beforeName), null, outcome =>
         {
-            if (outcome == CanonOutcome.Applied)
+            if (outcome == CanonOutcome.Confirmed)
             {
                 using (_lock.EnterScope())
                 {

@@ -159,7 +159,7 @@ public sealed partial class OrdersMonitorController
         return RunOrderActionAsync(o, null, false,
             async () =>
             {
-                var res = await Actions.TakeOrderAsync(OrderFolder(o.LocationId), o.OrderId, new WaiterActionBody { Sub = sub, Name = name });
+                var res = await Actions.TakeOrderAsync(OrderFolder(o.LocationId), o.OrderId, sub, name);
                 return (res, $"{o.OrderNumber} · {name}");
             });
     }
@@ -190,8 +190,8 @@ public sealed partial class OrdersMonitorController
         // A rejected notice is kept only when the option is on and the caller gave no onNotSent
         // handler to report it.
         var rejected = ActionConfirm.RejectedActionNotice(Options.PersistRejectedActions && onNotSent is null,
-            status: true, res,
-            targetKey: newStatus is not null ? new ConfirmTarget.OrderStatus(o.OrderId, before, newStatus).Key : o.OrderId + ":action",
+            sent: true, res,
+            id: newStatus is not null ? new ConfirmTarget.OrderStatus(o.OrderId, before, newStatus).Key : o.OrderId + ":action",
             o, HandleResult(res, message),
             retry: () => _ = RunOrderActionAsync(o, newStatus, closeOnSuccess, block, onCanon, onNotSent));
         if (rejected is not null) AddNotice(rejected);
@@ -214,7 +214,7 @@ public sealed partial class OrdersMonitorController
         catch (Exception e) when (e is not OperationCanceledException)
         {
             _log.Warn("orders", "writerTrust: проверка не удалась — действие не блокируем", e);
-            trust = Garvora.Auth.Aws.WriterTrust.Unknown;
+            trust = default;
         }
         SetTrust(trust);
         return WriterTrustResolver.AllowsPrivilegedWrite(trust);
@@ -243,7 +243,7 @@ public sealed partial class OrdersMonitorController
     {
         _log.Warn("orders", $"writerTrust: нет брокерских кредов — действие по {o.OrderId} не отправлено");
         AddNotice(new UnconfirmedNotice($"trust:{o.OrderId}", o.OrderId,
-            o.OrderNumber, Strings["NoStaffAccess"], retry, () => Strings["NoStaffAccess"]));
+            o.OrderNumber, Strings["NoStaffAccess"], retry!));
     }
 
     // Re-read after a write and compare against the target. A newer check for
@@ -286,23 +286,14 @@ public sealed partial class OrdersMonitorController
                     onOutcome?.Invoke(outcome);
                     if (outcome == CanonOutcome.Confirmed)
                     {
-                        // Canon already matches but the operation log still says "applying":
-                        // counted as a miss and reported as Unknown, and the loop re-reads instead
-                        // of approving.
-                        if (OrderOperationLog.Get(file!, target.OperationId) is { State: "applying" })
-                        {
-                            misses++;
-                            onOutcome?.Invoke(CanonOutcome.Unknown);
-                            continue;
-                        }
                         ApprovePending(o, target);
                         return;
                     }
-                    if (outcome == CanonOutcome.Conflict) misses++;
+                    if (outcome == CanonOutcome.Unconfirmed) misses++;
                 }
                 // Only Conflict outcomes and still-applying confirmations count as misses; Unknown
                 // reads do not, so three of the four reads must miss.
-                if (misses >= 3 && !ct.IsCancellationRequested) ConflictFor(itemName, retry, rollback, file: null);
+                if (misses >= 3 && !ct.IsCancellationRequested) ConflictFor(o, target, itemName, retry, rollback, file: null);
             }
             // An in-flight check that outlives the source (path switch, controller
             // shutdown) ends inside its own catch — no orphan canon read writing
@@ -311,7 +302,7 @@ public sealed partial class OrdersMonitorController
             catch (Exception e) when (!ct.IsCancellationRequested)
             {
                 onOutcome?.Invoke(CanonOutcome.Unknown);
-                _log.Warn("orders", $"canon: проверка не удалась — {o.OrderId} {target.Label()}", e);
+                _log.Warn("orders", $"canon: проверка не удалась — {o.OrderId} {target.Key}", e);
             }
         });
     }
@@ -373,5 +364,20 @@ public sealed partial class OrdersMonitorController
         // under the same id.
         RemoveNotice(id);
         n.Retry?.Invoke();
+    }
+
+    private void RevertItems(IReadOnlyList<string> ids, IReadOnlyDictionary<string, OrderItem> previous, string flash)
+    {
+        // Each line goes back to its earlier workflow status, or loses its override if it had
+        // none.
+        SetDetail(d => d with
+        {
+            PendingItemActions = d.PendingItemActions.Except(ids).ToHashSet(),
+            Flash = flash,
+            ItemOverrides = ids.Aggregate(d.ItemOverrides,
+                (acc, id) => previous.TryGetValue(id, out var prev) && prev.WorkflowStatus is { } ws && !string.IsNullOrWhiteSpace(ws)
+                    ? With(acc, id, new ItemStatusOverride(ws, ws is not ("new" or "rejected" or "cancelled"), ws is "served" or "paid", NowMs + ItemOverrideTtlMs))
+                    : Without(acc, [id])),
+        });
     }
 }

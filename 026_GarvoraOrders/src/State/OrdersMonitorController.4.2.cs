@@ -21,7 +21,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     {
         // Optimistic: stamp locally so the courier card appears immediately.
         PatchOpenCourier(o.OrderId, sub, name, "delivering");
-        return RunOrderActionAsync(o, "delivering", optimistic: false, async () =>
+        return RunOrderActionAsync(o, "delivering", closeOnSuccess: false, async () =>
             (await Actions.AssignCourierAsync(OrderFolder(o.LocationId), o.OrderId, sub, name, @override), Strings["FlashCourierAssigned"]));
     }
 
@@ -37,7 +37,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         // An empty sub makes PatchOpenCourier store an empty OrderCourier, which clears the
         // courier card.
         PatchOpenCourier(o.OrderId, "", "", "awaiting_pickup");
-        await RunOrderActionAsync(o, "awaiting_pickup", optimistic: false, async () =>
+        await RunOrderActionAsync(o, "awaiting_pickup", closeOnSuccess: false, async () =>
             (await Actions.UnassignCourierAsync(OrderFolder(o.LocationId), o.OrderId, fresh), Strings["FlashCourierUnassigned"]));
     }
 
@@ -92,44 +92,4 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         }
     }
 
-    /// <summary>Sends the order to the kitchen and flashes the result.</summary>
-    public Task SendToKitchenAsync(OrderSummary o) =>
-        RunOrderActionAsync(o, "active", optimistic: false, async () =>
-            (await Actions.SendToKitchenAsync(OrderFolder(o.LocationId), o.OrderId), Strings["FlashSentToKitchen"]));
-
-    /// <summary>Marks the order completed / paid and flashes the result.</summary>
-    public Task MarkCompletedAsync(OrderSummary o) =>
-        RunOrderActionAsync(o, "completed", optimistic: false, async () =>
-            (await Actions.MarkCompletedAsync(OrderFolder(o.LocationId), o.OrderId), Strings["FlashMarkedCompleted"]));
-
-    /// <summary>
-    /// Marks the order paid and flashes the result.
-    /// </summary>
-    public Task MarkPaidAsync(OrderSummary o) =>
-        RunOrderActionAsync(o, "paid", optimistic: false, async () =>
-            (await Actions.MarkPaidAsync(OrderFolder(o.LocationId), o.OrderId), Strings["FlashMarkedPaid"]));
-
-    /// <summary>Cancels the order with the given reason and canceller, and flashes the result.</summary>
-    public Task CancelOrderAsync(OrderSummary o, string reason, CancelledBy by) =>
-        RunOrderActionAsync(o, "cancelled", optimistic: false, async () =>
-            (await Actions.CancelOrderAsync(OrderFolder(o.LocationId), o.OrderId, reason, by), Strings["FlashOrderCancelled"]));
-
-    /// <summary>Sets status and courier on the open detail when it shows the given order.</summary>
-    private void PatchOpenCourier(string orderId, string sub, string name, string status) =>
-        SetDetail(d =>
-        {
-            var held = d.Order;
-            // When the open detail shows a different order, or none, the state is returned
-            // unchanged.
-            if (held is null || !string.Equals(held.OrderId, orderId, StringComparison.OrdinalIgnoreCase))
-                return d;
-            return d with
-            {
-                Order = held with
-                {
-                    Status = status,
-                    Courier = sub.Length != 0 ? new OrderCourier { Sub = sub, Name = name } : new OrderCourier()
-                }
-            };
-        });
 }

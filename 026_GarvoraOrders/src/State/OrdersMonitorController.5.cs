@@ -68,7 +68,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
 
     /// <summary>Rewrites every loaded location through <paramref name="fix"/>.</summary>
     private void MapLocations(Func<LocationInfo, LocationInfo> fix) =>
-        SetUi(u => u with { Locations = [.. u.Locations!.Select(fix)] });
+        SetOrders(u => u with { Locations = [.. u.Locations!.Select(fix)] });
 
     /// <summary>Whether every verdict in <paramref name="next"/> is already present, unchanged,
     /// in the previous snapshot.</summary>
@@ -110,11 +110,11 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         (IReadOnlyList<OrderSummary> Orders, long SyncedAtMs)? snapshot)
     {
         if (cachedLocs is not null)
-            SetUi(u => u with { Locations = cachedLocs });
+            SetOrders(u => u with { Locations = cachedLocs });
         // An existing SyncedAtMs wins over the cached one, and a cached value of zero or less
         // counts as never synced.
         if (snapshot is { } cached)
-            SetUi(u => WithFeed(u, Present(cached.Orders, cachedLocs ?? u.Locations)) with
+            SetOrders(u => WithFeed(u, Present(cached.Orders, cachedLocs ?? u.Locations)) with
             {
                 Locations = cachedLocs ?? u.Locations,
                 SyncedAtMs = u.SyncedAtMs ?? (cached.SyncedAtMs > 0 ? cached.SyncedAtMs : (long?)null),

@@ -9,112 +9,6 @@ namespace Garvora.Orders.State;
 
 public sealed partial class OrdersMonitorController : IAsyncDisposable
 {
-    /// <summary>Follow-up to a realtime frame: re-reads the order list under the write-socket
-    /// mutex, announces the order, refreshes an open detail for it, then either retries the
-    /// frame later or schedules the trailing list read, and finally clears the highlight.</summary>
-    async Task FetchOrderDetailsAfterWs(
-        MessageEvent msg,
-        string? orderId,
-        bool retry,
-        WaiterCallRow? wsCall,
-        long? waiterCallTs,
-        IReadOnlyList<WaiterItemChange> wsItems,
-        long? arrivedAt,
-        CancellationToken ct)
-    {
-        var retryLater = false;
-        // The mutex is held across the list read and the detail refresh, so a second frame cannot
-        // interleave its list snapshot or detail merge with this one; it is released before any
-        // delay so a retry never waits on itself.
-        await _wsMutex.WaitAsync(ct);
-        try
-        {
-            // Captured before the list read, so an order that first appears in this fetch counts
-            // as new and gets the baseline alert treatment.
-            var knownIds = Orders.Orders.Select(o => o.OrderId).ToHashSet();
-            var (fresh, error) = await _wsListFetch.FetchForAsync(arrivedAt, ct);
-            if (error is null && fresh is not null)
-            {
-                var locs = Orders.Locations;
-                var row = fresh.FirstOrDefault(o => o.OrderId == orderId);
-                var listMiss = WsList.Miss(orderId, row is not null, retry);
-                retryLater = listMiss == WsListMiss.RetryLater;
-                if (listMiss == WsListMiss.None)
-                {
-                    // Orders hidden while awaiting acceptance still update the list but raise no
-                    // alert and no item transitions.
-                    var hide = row is not null && IsHiddenAwaitingAcceptance(row, locs);
-                    var announce = hide ? null : row;
-                    var baseline = !hide && orderId is not null && !knownIds.Contains(orderId);
-                    if (orderId is not null && wsCall is not null)
-                        SetWaiterCall(orderId, wsCall.Active && (announce?.WaiterCallActive ?? true), wsCall.Info);
-                    var wsDecision = WaiterCalls.ClassicWsAlerts(_deduper, announce, baseline, waiterCallTs);
-                    if (wsDecision.Vibrate) Alert?.Invoke();
-                    if (announce is not null)
-                        EmitOrderAlerts(announce, wsDecision, wsCall?.Info.Reason);
-                    if (!hide && orderId is not null && wsItems.Count > 0)
-                        EmitItemTransitions(orderId, wsItems, announce);
-                }
-                // The list is replaced even when the order was missing, so the fresh snapshot
-                // always wins and the pushed order is highlighted.
-                SetOrders(u => u with
-                {
-                    Orders = Present(fresh, locs),
-                    HighlightedOrders = orderId is null ? u.HighlightedOrders : Plus(u.HighlightedOrders, orderId),
-                    Loading = false, Error = null,
-                });
-                OnListSynced();
-            }
-
-            // Only a first pass refreshes the open detail; a retried frame skips it. The id match
-            // ignores case.
-            if (!retry && Detail.Order is { } open && open.OrderId is { } openId
-                && string.Equals(openId, orderId, StringComparison.OrdinalIgnoreCase))
-            {
-                try
-                {
-                    var patient = await _orders.FetchOrderDetailsAsync(OrderFolder(open.LocationId ?? ""), openId, ct);
-                    // A detail older than the one on screen is dropped, so a slow response cannot
-                    // roll back newer state.
-                    if (!CanonIsOlder(patient, Detail.Order))
-                    {
-                        var overrides = OrdersStateLogic.PrunedOverrides(patient, Detail.ItemOverrides, NowMs);
-                        string? pushed;
-                        // A pushed status still within its expiry outranks the fetched status
-                        // until the server catches up.
-                        lock (_lock) pushed = _statusOverrides.TryGetValue(openId, out var o) && o.Expires >= NowMs ? o.Status : null;
-                        var merged = OrdersStateLogic.WithItemOverrides(patient, overrides);
-                        if (pushed is not null)
-                            merged = merged with { Status = pushed };
-                        SetDetail(d => d with { Order = merged, ItemOverrides = overrides });
-                    }
-                }
-                catch (Exception e) when (e is not OperationCanceledException) { }
-            }
-        }
-        finally { _wsMutex.Release(); }
-
-        if (retryLater)
-        {
-            // The pending trailing read is cancelled because the retry will re-read the list
-            // itself after 3.5 seconds.
-            _trailing?.Cancel();
-            await _delay(3500, ct);
-            // The retry runs unawaited with retry set, so it cannot schedule another retry,
-            // refresh the detail or re-clear the highlight.
-            _ = HandleWs(msg, true);
-        }
-        else if (!retry && orderId is not null)
-        {
-            ScheduleTrailingListRead();
-        }
-
-        // Only the first pass owns the highlight and clears it after five seconds.
-        if (retry || orderId is null) return;
-        await _delay(5000, ct);
-        SetOrders(u => u with { HighlightedOrders = Minus(u.HighlightedOrders, orderId) });
-    }
-
     /// <summary>Marks the order as awaiting pickup through the shared order-action flow.</summary>
     public Task MarkAwaitingPickupAsync(OrderSummary o)
     {
@@ -198,7 +92,6 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             SetDetail(d => d with
             {
                 ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary(),
-                Notice = rejected,
             });
         }
     }

@@ -31,7 +31,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         var held = new ItemHeldOverride(false, NowMs + ItemOverrideTtlMs);
         // Items show as held only on the sheet of this same order, and only until the override
         // deadline.
-        SetDetail(d => open is null ? d : d.WithItemOverrides(ids, held));
+        SetDetail(d => open is null ? d : d with { ItemOverrides = ids.Aggregate(d.ItemOverrides, (acc, id) => With(acc, id, held)) });
 
         SignalResult result;
         if (await EnsureWriterTrustAsync())

@@ -1,4 +1,5 @@
 using Garvora.Core.Models;
+using Garvora.Core.Net;
 using Garvora.Orders.Logic;
 
 namespace Garvora.Orders.State;
@@ -13,7 +14,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     /// names the open order, it also refreshes the detail. A list miss that should be retried re-handles the
     /// message after 3.5s. Otherwise the trailing list read is scheduled. The highlight is dropped again after 5s.
     /// </summary>
-    private async Task ReadAfterWsAsync(WsMessage msg, bool retry, string? orderId, WsWaiterCall? wsCall, long? waiterCallTs, IReadOnlyList<WsItemChange> wsItems, long arrivedAt, CancellationToken ct)
+    private async Task ReadAfterWsAsync(WsMessage msg, bool retry, string? orderId, WsWaiterCall? wsCall, string? waiterCallTs, IReadOnlyList<WsItem> wsItems, long arrivedAt, CancellationToken ct)
     {
         bool retryLater = false;
         await _wsMutex.WaitAsync(ct);
@@ -29,7 +30,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 OrderSummary? hit = fresh.FirstOrDefault(o => o.OrderId == orderId);
                 WsListMiss miss = WsList.Miss(orderId, hit != null, retry);
                 retryLater = miss == WsListMiss.RetryLater;
-                if (miss == WsListMiss.None)
+                if (miss == WsListMiss.Present)
                 {
                     bool hidden = hit != null && IsHiddenAwaitingAcceptance(hit, locs);
                     OrderSummary? shown = hidden ? null : hit;

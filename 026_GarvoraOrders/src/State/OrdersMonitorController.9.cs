@@ -39,43 +39,4 @@ public sealed record OrdersMonitorOptions(
 /// </summary>
 public sealed partial class OrdersMonitorController : IAsyncDisposable
 {
-    public async Task FireCourseAsync(OrderSummary o, IReadOnlyList<string> lineIds)
-    {
-        // Duplicate ids collapse; an empty selection returns before anything is marked or sent.
-        var ids = lineIds.Distinct().ToList();
-        if (ids.Count == 0) return;
-
-        var set = ids.ToHashSet();
-        var open = Detail.Order is { } held
-            && string.Equals(held.OrderId, o.OrderId, StringComparison.OrdinalIgnoreCase)
-            ? held : null;
-        // Captured before the held mark is applied, keyed by line id with the first item kept on
-        // duplicates; empty when another order is open, leaving the revert nothing to restore
-        // from.
-        var before = open?.Items.Where(i => set.Contains(i.LineId))
-            .GroupBy(i => i.LineId).ToDictionary(g => g.Key, g => g.First())
-            ?? new Dictionary<string, OrderItem>();
-        // The held mark carries an expiry of now plus the override TTL, so a request that never
-        // settles cannot leave lines held indefinitely.
-        var held0 = new ItemHeldOverride(false, NowMs + ItemOverrideTtlMs);
-        SetDetail(c => c with { Held = c.Held with { Items = c.Held.Items with { Items = c.Held.Items.SetMany(set, held0) } } });
-
-        SignalResult res;
-        if (!await EnsureWriterTrustAsync())
-        {
-            // Without staff sign-in the request is never sent; the callback strips the held marks
-            // and a failed result carries the warning.
-            NoteNoStaffAccess(o, () => SetDetail(c => c with { Held = c.Held with { Items = c.Held.Items with { Items = c.Held.Items.RemoveMany(set) } } }));
-            res = new SignalResult(false, "failed", null, Strings["StaffAccessWarning"], null);
-        }
-        else
-        {
-            res = await Actions.FireCourseAsync(OrderFolder(o.LocationId), o.OrderId, ids);
-        }
-
-        var flash = HandleResult(res, Strings["FlashCourseFired"]);
-        // On success the expiring mark is swapped for one built without the TTL argument.
-        if (res.Success) SetDetail(c => UntilLifted(c with { Held = c.Held with { Items = c.Held.Items with { Items = c.Held.Items.SetMany(set, static () => new ItemHeldOverride(false)) } } }, o, false));
-        else RevertItems(ids, before, flash);
-    }
 }

@@ -197,7 +197,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         if (!_feedWired)
         {
             _feedWired = true;
-            _feed.MessageReceived += m => HandleWs(m, live: false);
+            _feed.MessageReceived += m => HandleWs(m, retry: false);
             _feed.StateChanged += s => FeedStateChanged?.Invoke(s);
         }
         _feed.Connect();
@@ -479,12 +479,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         {
             if (await _orders.PeekOrdersAgedAsync() is var (cached, aged))   // device cache
             {
-                SetOrders(u =>
-                {
-                    var awaiting = u.AwaitingAcceptance;
-                    var u2 = u.AfterCache(cached, aged, cachedLocs, locs => { var f = Present(locs, cachedLocs); awaiting = f.AwaitingAcceptance; return f.Orders; });
-                    return u2 with { AwaitingAcceptance = awaiting };
-                });
+                ApplyCachedSnapshot(cachedLocs, (cached, aged));
             }
             else if (cachedLocs is not null && cachedLocs.Count > 0 && Orders.Locations.Count == 0)
                 SetOrders(u => u with { Locations = cachedLocs });

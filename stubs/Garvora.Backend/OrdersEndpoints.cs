@@ -1,0 +1,117 @@
+// Stand-in for the staff API routes the orders library calls, which can't be had here: the receipt
+// ledger (POST /receipts records one sale receipt per opId and numbers it) and staff clocking
+// (GET /staff/clock-policy, GET /staff/shifts?month=, POST /staff/clock opening and closing the
+// caller's shift and its breaks, refusing what the caller's state does not allow). State is kept in
+// memory per owner; the caller is named by its bearer JWT's claims (read, not verified).
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Garvora.Backend;
+
+public static class OrdersEndpoints
+{
+    public static WebApplication MapOrdersEndpoints(this WebApplication app)
+    {
+        var gate = new object();
+        var receipts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var shifts = new List<JsonObject>();
+        var clockRequests = new HashSet<string>(StringComparer.Ordinal);
+
+        app.MapPost("/receipts", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || body["opId"]?.GetValue<string>() is not { Length: > 0 } opId
+                || body["items"] is not JsonArray { Count: > 0 })
+                return Results.Json(new JsonObject { ["error"] = "invalid_receipt" }, statusCode: 400);
+            lock (gate)
+            {
+                // A receipt is recorded once per opId; a repeat gets the first one back.
+                var key = who.Owner + "/" + opId;
+                if (!receipts.TryGetValue(key, out var receipt))
+                {
+                    receipt = (JsonObject)body.DeepClone();
+                    receipt.Remove("action");
+                    receipt["id"] = "rcp-" + (receipts.Count + 1);
+                    receipt["number"] = receipts.Keys.Count(k => k.StartsWith(who.Owner + "/", StringComparison.Ordinal)) + 1;
+                    receipt["recordedBy"] = who.Sub;
+                    receipts[key] = receipt;
+                }
+                return Results.Json(new JsonObject { ["receipt"] = receipt.DeepClone() });
+            }
+        });
+
+        app.MapGet("/staff/clock-policy", (HttpRequest req) =>
+            Caller(req) is null ? Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401)
+                : Results.Json(new JsonObject { ["clockGate"] = "off" }));
+
+        app.MapGet("/staff/shifts", (HttpRequest req, string month) =>
+        {
+            if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["shifts"] = new JsonArray(shifts.Where(s => (string)s["employeeSub"]! == who.Sub
+                        && ((string)s["date"]!).StartsWith(month + "-", StringComparison.Ordinal)).Select(s => s.DeepClone()).ToArray()),
+                });
+        });
+
+        app.MapPost("/staff/clock", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body) return Results.BadRequest();
+            var action = body["action"]?.GetValue<string>();
+            var now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            lock (gate)
+            {
+                // A repeated request id is one event.
+                if (body["requestId"]?.GetValue<string>() is { } rid && !clockRequests.Add(who.Sub + "/" + rid)) return Results.Ok(new JsonObject());
+                var open = shifts.LastOrDefault(s => (string)s["employeeSub"]! == who.Sub && s["actualEnd"] is null);
+                var openBreak = (open?["breaks"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(b => b["end"] is null);
+                IResult Refuse(string code) => Results.Json(new JsonObject { ["error"] = code, ["shift"] = open?.DeepClone() }, statusCode: 409);
+                switch (action)
+                {
+                    case "in" when open is not null: return Refuse("already_clocked_in");
+                    case "in":
+                        shifts.Add(new JsonObject
+                        {
+                            ["id"] = "sh-" + (shifts.Count + 1), ["employeeSub"] = who.Sub,
+                            ["date"] = body["date"]?.GetValue<string>() ?? now[..10], ["actualStart"] = now, ["breaks"] = new JsonArray(),
+                        });
+                        break;
+                    case "out" or "break-start" or "break-end" when open is null: return Refuse("not_clocked_in");
+                    case "out":
+                        if (openBreak is not null) openBreak["end"] = now;
+                        open!["actualEnd"] = now;
+                        break;
+                    case "break-start" when openBreak is not null: return Refuse("already_on_break");
+                    case "break-start": ((JsonArray)open!["breaks"]!).Add(new JsonObject { ["start"] = now }); break;
+                    case "break-end" when openBreak is null: return Refuse("not_on_break");
+                    case "break-end": openBreak["end"] = now; break;
+                    default: return Results.Json(new JsonObject { ["error"] = "invalid_action" }, statusCode: 400);
+                }
+                return Results.Ok(new JsonObject());
+            }
+        });
+        return app;
+    }
+
+    private sealed record Account(string Sub, string Owner);
+
+    /// <summary>The account a bearer JWT names: sub, and custom:ownerId (the sub when absent).</summary>
+    private static Account? Caller(HttpRequest req)
+    {
+        var auth = req.Headers.Authorization.ToString();
+        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
+        var parts = auth["Bearer ".Length..].Split('.');
+        if (parts.Length < 2) return null;
+        try
+        {
+            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
+        }
+        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+    }
+}

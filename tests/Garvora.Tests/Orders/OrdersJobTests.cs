@@ -1,0 +1,207 @@
+using System.Text.Json.Nodes;
+using Garvora.Auth.Canon;
+using Garvora.Core.Models;
+using Garvora.Orders.Bill;
+using Garvora.Orders.Confirm;
+using Garvora.Orders.Data;
+using Garvora.Orders.Hall;
+using Garvora.Orders.Kiosk;
+using Garvora.Orders.KitchenPaper;
+using Garvora.Orders.Logic;
+using Garvora.Orders.Pay;
+using Garvora.Orders.Shift;
+using Garvora.Orders.Signals;
+using Garvora.Orders.State;
+using Garvora.Tests.Auth;
+
+namespace Garvora.Tests.Orders;
+
+/// <summary>The orders jobs against moto's S3, the backend stand-in, the order pipeline and the hardware bridge stand-ins.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class OrdersJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    private const string Domain = OrdersRig.Domain, LocationId = OrdersRig.LocationId;
+
+    private async Task<CanonVerdict> CanonAsync(ConfirmTarget target)
+    {
+        await rig.Pipeline.DrainAsync();
+        return ActionConfirm.Verdict(target, await rig.Orders.FetchOrderDetailsAsync(Domain, target.OrderId));
+    }
+
+    [Fact]
+    public async Task EachActionIsWrittenAsItsSignalAndConfirmedAgainstTheCanon()
+    {
+        var actions = rig.Actions;
+        var guest = await rig.PlaceAsync("placed", ("g1", "Soup", 6, false));
+        Assert.True((await actions.AcceptOrderAsync(Domain, guest, ["g1"],
+            acceptedBy: new AcceptedBy("waiter-1", "Ann", "waiter"), expectStatus: "placed")).Success);
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.OrderStatus(guest, "placed", "in_progress")));
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.ItemStatus(guest, "g1", "new", "accepted")));
+
+        var order = await rig.PlaceAsync("new", ("l1", "Steak", 20, false), ("l2", "Cake", 5, true));
+        await actions.SendToKitchenAsync(Domain, order);
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.OrderStatus(order, "new", "in_progress")));
+
+        await actions.UpdateItemStatusAsync(Domain, order, "l1", "ready");
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.ItemStatus(order, "l1", "new", "ready")));
+
+        await actions.FireCourseAsync(Domain, order, ["l2"]);
+        await rig.Pipeline.DrainAsync();
+        Assert.False((bool)(await rig.Orders.FetchOrderCanonAsync(Domain, order))["items"]![1]!["held"]!);
+
+        await actions.TransferToTableAsync(Domain, order, "T7", "Table 7");
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.TableTransfer(order, "T1", "T7", "moved")));
+
+        await actions.CancelOrderAsync(Domain, order, "guest left", new CancelledBy("waiter-1", "Ann", "waiter"),
+            expectStatus: "in_progress");
+        Assert.Equal(CanonVerdict.Confirmed, await CanonAsync(new ConfirmTarget.OrderStatus(order, "in_progress", "cancelled")));
+    }
+
+    [Fact]
+    public async Task AWriteMadeOnAStaleStatusIsSupersededNotConfirmed()
+    {
+        var order = await rig.PlaceAsync("new", ("l1", "Tea", 3, false));
+        await rig.Actions.SendToKitchenAsync(Domain, order);
+        // A cancel still expecting "new" reaches the cloud after the kitchen moved the order on.
+        await rig.Actions.CancelOrderAsync(Domain, order, expectStatus: "new");
+        Assert.Equal(CanonVerdict.Superseded, await CanonAsync(new ConfirmTarget.OrderStatus(order, "new", "cancelled")));
+    }
+
+    [Fact]
+    public async Task APrecheckAndAKitchenTicketArePrintedThroughTheBridge()
+    {
+        var order = await rig.PlaceAsync("in_progress", ("k1", "Steak", 20, false), ("k2", "Fries", 4, false));
+        var canon = await rig.Orders.FetchOrderDetailsAsync(Domain, order);
+        var bill = BillBuilder.Build(canon, new BillHeader("Nord", "Table 1", 12, "Ann"), "USD", MenuNames.Empty);
+        var paper = PrecheckDocument.Build(bill, Texts, "14.12.2026 19:00");
+        // No LAN bridge answers on this machine, so the precheck goes through the relay.
+        var printer = new PrecheckPrinter((_, _) => Task.FromResult<LanPrintOutcome>(new LanPrintOutcome.Unreachable("no bridge")),
+            rig.Relay, () => true);
+        Assert.IsType<PrecheckOutcome.Printed>(await printer.PrintAsync(LocationId, paper, "pre-" + order, Texts));
+
+        var lines = canon.Items.Select(i => new KitchenTicketLine { LineId = i.LineId, Name = i.ItemName ?? "", Qty = i.Quantity }).ToList();
+        var run = new KitchenPrintRun(order, "grill", lines, new KitchenTicketData { StationName = "Grill", OrderNumber = "12" },
+            new KitchenPrintLedger(), new KitchenPrintTarget(DeviceId: "kitchen-1"), screenId: "pos-1", pollMs: [300, 500, 1000, 2000]);
+        using var stop = new CancellationTokenSource();
+        var pipeline = DrainUntilAsync(stop.Token);
+        var outcome = await KitchenPrintFlow.RunAsync(run,
+            new SignalKitchenPrintIo(rig.Actions, rig.Orders, rig.Relay, Domain, order, LocationId));
+        stop.Cancel();
+        await pipeline;
+
+        Assert.Equal("printed", outcome);
+        Assert.Contains(rig.Bridge.Printed, p => p.Printer == "receipt_printer" && p.OpId == "pre-" + order
+            && p.Document.ToJsonString().Contains("Steak") && p.Document.ToJsonString().Contains("24.00"));
+        var ticket = Assert.Single(rig.Bridge.Printed, p => p.Printer == "kitchen-1");
+        Assert.Contains("Fries", ticket.Document.ToJsonString());
+        // The claim this screen won stands in the canon, so another screen will not print the ticket again.
+        Assert.Equal("mine", KitchenLedger.ClaimVerdict(run.KitchenPrints, "grill", ticket.OpId, 0, "pos-1"));
+        var otherScreen = new KitchenPrintRun(order, "grill", lines, new KitchenTicketData { StationName = "Grill", OrderNumber = "12" },
+            new KitchenPrintLedger(), new KitchenPrintTarget(DeviceId: "kitchen-1"), screenId: "pos-2",
+            kitchenPrints: (await rig.Orders.FetchOrderCanonAsync(Domain, order))["kitchenPrints"]);
+        Assert.Equal("skipped", await KitchenPrintFlow.RunAsync(otherScreen,
+            new SignalKitchenPrintIo(rig.Actions, rig.Orders, rig.Relay, Domain, order, LocationId)));
+        Assert.Single(rig.Bridge.Printed, p => p.Printer == "kitchen-1");
+    }
+
+    private async Task DrainUntilAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            await rig.Pipeline.DrainAsync();
+            try { await Task.Delay(50, ct); } catch (OperationCanceledException) { }
+        }
+    }
+
+    [Fact]
+    public async Task AnOrderIsPaidWithItsReceiptRecordedAndItsFiscalSaleSent()
+    {
+        var order = await rig.PlaceAsync("in_progress", ("p1", "Steak", 20, false), ("p2", "Wine", 8, false));
+        var steps = new List<RemoteReceiptStep>();
+        var result = await new RemoteReceipt(rig.Actions, rig.Staff, rig.Relay).IssueAsync(new IssueRemoteReceiptInput(
+            Domain, order, LocationId,
+            [new ReceiptItemInput("item-p1", "Steak", "", 1, 20, 20, "p1"), new ReceiptItemInput("item-p2", "Wine", "", 1, 8, 8, "p2")],
+            Subtotal: 28, ServiceFee: 0, Tip: 2, Total: 30, PaymentMethod: "card", CashierSub: "cashier-1"), "cashier-1", steps.Add);
+
+        Assert.Equal([RemoteReceiptStep.Paid, RemoteReceiptStep.ReceiptRecorded], steps);
+        Assert.Equal(order, (string?)result.Receipt!["orderId"]);
+        Assert.True(result.Fiscal.Ok);
+        var sale = Assert.Single(rig.Bridge.Sales);
+        Assert.Equal(result.Fiscal.ReceiptNo, (string?)sale["fiscalReceiptNo"]?.ToString());
+        Assert.Equal(2800, (double)sale["payments"]![0]!["amount"]!);
+        await rig.Pipeline.DrainAsync();
+        var paid = await rig.Orders.FetchOrderCanonAsync(Domain, order);
+        Assert.Equal("paid", (string?)paid["status"]);
+        Assert.Equal(30, (double)paid["posPayment"]!["total"]!);
+    }
+
+    [Fact]
+    public async Task APaymentWhoseLedgerSignalFailsIsRefusedBeforeAnyReceiptOrSale()
+    {
+        var sales = rig.Bridge.Sales.Count;
+        var broken = new OrderActionsRepository(rig.Owner.Storage, () => "no-such-bucket");
+        var refused = await Assert.ThrowsAsync<IssueReceiptException>(() => new RemoteReceipt(broken, rig.Staff, rig.Relay).IssueAsync(
+            new IssueRemoteReceiptInput(Domain, "ord-x", LocationId, [new ReceiptItemInput("tea", "Tea", "", 1, 3, 3)], 3, 0, 0, 3, "cash")));
+        Assert.False(refused.Result!.Success);
+        Assert.Equal(sales, rig.Bridge.Sales.Count);
+    }
+
+    [Fact]
+    public async Task AReservationIsWrittenAndReadBack()
+    {
+        var hall = new HallRepository(rig.Owner.Storage, rig.Owner.Sessions);
+        var (reservation, signal) = await hall.CreateReservationAsync(Domain, LocationId,
+            new NewReservationInput("2026-12-20T19:00:00Z", 90, 4, "  Petrov ", Phone: "+100", TableId: "t4"));
+        Assert.True(signal.Success, signal.Error);
+        await hall.UpdateReservationStatusAsync(Domain, reservation.Id, "seated", LocationId);
+        await rig.Pipeline.DrainAsync();
+
+        var stored = Assert.Single(await hall.FetchReservationsAsync(LocationId), r => r.Id == reservation.Id);
+        Assert.Equal(("Petrov", 4, "t4", "seated", "admin"), (stored.Name, stored.PartySize, stored.TableId, stored.Status, stored.Source));
+    }
+
+    [Fact]
+    public async Task TheKioskStopListIsWrittenForTheSignedInOwner()
+    {
+        var storage = rig.Owner.Sessions.Storage();
+        var store = new StorageKioskAvailabilityStore(storage, new SessionKioskAvailabilityAccount(rig.Owner.Sessions));
+        var written = Assert.IsType<KioskAvailabilityWriteResult.Accepted>(await store.SetStopAsync(
+            new KioskAvailabilityItem("pizza", "mains", "Pizza"), LocationId, true, "2026-12-15T06:00:00Z"));
+
+        var owner = await rig.Owner.Sessions.CurrentOwnerIdAsync();
+        Assert.StartsWith($"users/{owner}/menu-items/", written.SignalPath);
+        var body = JsonNode.Parse((await storage.GetTextAsync(rig.Brand.DataBucket, written.SignalPath))!)!;
+        Assert.Equal("pizza", (string?)body["itemId"]);
+        Assert.Equal(KioskAvailability.UpdatesFor(LocationId, true, "2026-12-15T06:00:00Z").ToJsonString(), body["updates"]!.ToJsonString());
+
+        // A waiter may edit the stop-list once the owner's permissions grant it, and not before.
+        Assert.False(await store.CanEditAsync("waiter"));
+        await storage.PutTextAsync(rig.Brand.DataBucket, $"users/{owner}/staff/pos-permissions.json",
+            """{"roles":{"waiter":{"canHallAdmin":true}}}""");
+        Assert.True(await store.CanEditAsync("waiter"));
+    }
+
+    [Fact]
+    public async Task AShiftIsClockedInAndOut()
+    {
+        var sub = (await rig.Owner.Sessions.CurrentUserSubAsync())!;
+        var prefs = Path.Combine(rig.Auth.Root, "shift-prefs");
+        var shift = new ShiftController(new ShiftApi(rig.Staff), () => new StaffIdentity(sub, "Ann", "waiter"), () => new OrdersUi(),
+            (_, _) => Task.FromResult("UTC"), new FileShiftPrefs(prefs));
+        await shift.OnStaffChangedAsync();
+        Assert.IsType<ShiftStatus.NotStarted>(shift.Ui.Status);
+
+        await shift.RequestClockAsync(ClockAction.In);
+        Assert.IsType<ShiftStatus.OnShift>(shift.Ui.Status);
+        await shift.RequestClockAsync(ClockAction.Out);
+        Assert.IsType<ShiftStatus.NotStarted>(shift.Ui.Status);
+        Assert.Equal(ClockAction.Out, shift.Ui.Done);
+
+        // A second clock-out is refused by the server and shown as such.
+        await shift.RequestClockAsync(ClockAction.Out);
+        Assert.IsType<ClockError.NotIn>(shift.Ui.Error);
+    }
+
+    private static readonly PrecheckText Texts = new("PRE-CHECK", "Order", "Table", "Date", "Subtotal", "Discount",
+        "Service", "Delivery", "Tip", "Total", "Not a fiscal receipt", "No printer", "No text", "No bridge", "Offline");
+}
