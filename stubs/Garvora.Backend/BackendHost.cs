@@ -16,6 +16,7 @@ public static class BackendHost
         app.MapTsdEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
+        app.MapAuthEndpoints();
         app.MapOrdersEndpoints();
         return app;
     }
