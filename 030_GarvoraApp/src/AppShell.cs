@@ -12,6 +12,12 @@ using Garvora.Mail.Api;
 using Garvora.Mail.Store;
 using Garvora.Mail.UI.Core;
 using Garvora.Mail.UI.Screens;
+using Garvora.Scan.Windows.Hid;
+using Garvora.Tsd;
+using Garvora.Tsd.Shell;
+using Garvora.Tsd.UI.Common;
+using Garvora.Tsd.UI.Shell;
+using Garvora.UI.Localization;
 using Garvora.UI.Controls;
 
 namespace Garvora.App;
@@ -41,7 +47,11 @@ public sealed class AppShell
         _auth = auth;
         _lifecycle = new AccountLifecycle(auth, auth.Secrets, () => auth.Gateway.SignOutAsync());
         Window.CommandBindings.Add(new CommandBinding(Back, (_, _) => ShowPicker()));
-        Window.Closed += (_, _) => _running?.Dispose();
+        Window.Closed += (_, _) =>
+        {
+            _running?.Dispose();
+            TsdRuntime.Current?.Dispose();
+        };
         Window.Loaded += async (_, _) =>
         {
             if (await auth.Sessions.IsSignedInAsync()) ShowPicker();
@@ -67,7 +77,25 @@ public sealed class AppShell
     /// <summary>The modes: title, description and what the card creates and shows.</summary>
     private IEnumerable<(string Id, string Title, string Description, Func<Task<FrameworkElement>> Open)> Modes()
     {
+        yield return ("tsd", "Warehouse terminal", "Receiving, moves, picking, stocktake and labels", OpenTsdAsync);
         yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
+    }
+
+    /// <summary>
+    /// The warehouse terminal: the process-wide runtime over the signed-in session, the operations
+    /// with their screen modules, the shell controller with the hardware scanner on this window.
+    /// </summary>
+    private Task<FrameworkElement> OpenTsdAsync()
+    {
+        var version = typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0";
+        var runtime = TsdRuntime.Shared(() =>
+            new TsdRuntime("tsd", _layout, _auth.Sessions, () => GarvoraLanguage.Current, version));
+        var registry = new OperationRegistry();
+        TsdUiModules.RegisterAll(registry);
+        var controller = new TsdShellController(runtime, new TsdHost(AppName), GarvoraLanguage.Current, registry);
+        controller.Hub.AttachHid(Window);
+        _running = controller;
+        return Task.FromResult<FrameworkElement>(new TsdShellView(controller, new TsdShellViewOptions(ShowPicker)));
     }
 
     private async Task<FrameworkElement> OpenMailAsync()

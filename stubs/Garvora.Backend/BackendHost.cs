@@ -18,6 +18,7 @@ public static class BackendHost
         app.MapVoiceEndpoints();
         app.MapAuthEndpoints();
         app.MapOrdersEndpoints();
+        app.MapOrdersMonitorEndpoints();
         return app;
     }
 

@@ -1,8 +1,10 @@
 // Stand-in for the product's warehouse-terminal API (the Admin gateway under /admin/tsd), which can't
 // be had here. It keeps, per owner, warehouses (each owner starts with "main" and "store"), a catalog, the
-// stock by warehouse and product, and the TSD sessions in memory. Products come in through
-// catalog/create; session commands (open, line, submit, post, cancel) are idempotent by their
-// Idempotency-Key; a posted session moves the stock the next snapshot reads.
+// stock by warehouse and product (and by cell), the TSD sessions, tasks, pick lists, purchase orders,
+// cuttings and the marking-code registry in memory. Products come in through catalog/create; every
+// command is idempotent by its Idempotency-Key; a posted session moves the stock the next snapshot
+// reads (a stocktake sets it, a repricing sets prices, an aggregation packs codes into a box). The
+// caller's sub is read from the bearer ID token's claims (not verified: a stand-in).
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -16,6 +18,14 @@ public static class TsdEndpoints
         public readonly Dictionary<string, JsonObject> Products = new(StringComparer.Ordinal);
         public readonly Dictionary<(string Wh, string Product), double> Stock = new();
         public readonly Dictionary<string, Session> Sessions = new(StringComparer.Ordinal);
+        public readonly Dictionary<(string Wh, string Product, string Cell), double> Placed = new();
+        public readonly List<JsonObject> Cells = [];
+        public readonly List<JsonObject> Suppliers = [];
+        public readonly List<JsonObject> Orders = [];
+        public readonly Dictionary<string, JsonObject> Tasks = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, JsonObject> PickLists = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, JsonObject> Codes = new(StringComparer.Ordinal);
+        public int Cuttings;
         public long Rev;
     }
 
@@ -25,6 +35,10 @@ public static class TsdEndpoints
         public string Status = "open";
         public long Rev = 1;
         public readonly List<JsonObject> Lines = [];
+        public readonly List<JsonObject> Counts = [];
+        public readonly Dictionary<string, string?> Resolutions = new(StringComparer.Ordinal);
+        public JsonObject Open = new();
+        public JsonObject? Posted;
     }
 
     /// <summary>The stock sign a posted line of each kind carries; a stocktake sets the count instead.</summary>
@@ -38,6 +52,7 @@ public static class TsdEndpoints
         var gate = new object();
         var owners = new Dictionary<string, Owner>(StringComparer.Ordinal);
         var replies = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var keyed = new Dictionary<string, (int Status, JsonObject Body)>(StringComparer.Ordinal);
         var tsd = app.MapGroup("/admin/tsd");
 
         Owner OwnerOf(string id)
@@ -47,12 +62,49 @@ public static class TsdEndpoints
                 owners[id] = o = new Owner();
                 o.Warehouses.Add(new JsonObject { ["id"] = "main", ["locationId"] = "loc-main", ["name"] = "Main", ["primary"] = true });
                 o.Warehouses.Add(new JsonObject { ["id"] = "store", ["locationId"] = "loc-store", ["name"] = "Store" });
+                foreach (var (code, route) in new[] { ("A-01", 1), ("A-02", 2), ("B-01", 3) })
+                    o.Cells.Add(new JsonObject { ["warehouseId"] = "main", ["code"] = code, ["type"] = "storage", ["routeOrder"] = route });
+                o.Suppliers.Add(new JsonObject { ["id"] = "sup-1", ["name"] = "Dairy Farm", ["channel"] = "email", ["auto"] = false });
             }
             return o;
         }
 
         static bool Authorized(HttpRequest req) => req.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.Ordinal);
         static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
+        static string CallerSub(HttpRequest req)
+        {
+            var parts = req.Headers.Authorization.ToString()["Bearer ".Length..].Split('.');
+            try
+            {
+                var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+                var claims = JsonNode.Parse(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+                return (string?)claims?["sub"] ?? "";
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or InvalidOperationException or System.Text.Json.JsonException) { return ""; }
+        }
+        // One reply per Idempotency-Key: a retried command that went through gets the first answer and
+        // does nothing again; a refused one did nothing, so its retry is judged afresh.
+        async Task<IResult> KeyedAsync(HttpRequest req, Func<Owner, JsonObject, string, (int Status, JsonObject Body)> run)
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            if (await BodyAsync(req) is not { } b) return Error(400, "invalid_json");
+            var key = req.Headers["Idempotency-Key"].ToString();
+            lock (gate)
+            {
+                if (key.Length == 0 || !keyed.TryGetValue(key, out var reply))
+                    reply = run(OwnerOf((string?)b["userId"] ?? ""), b, CallerSub(req));
+                if (key.Length > 0 && reply.Status == 200) keyed[key] = reply;
+                return Results.Json(reply.Body.DeepClone(), statusCode: reply.Status);
+            }
+        }
+        static (int, JsonObject) Fail(int status, string code, params (string Key, JsonNode? Value)[] extra)
+        {
+            var o = new JsonObject { ["error"] = code };
+            foreach (var (k, v) in extra) o[k] = v;
+            return (status, o);
+        }
+        static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+        static JsonArray Array(IEnumerable<JsonNode> items) => new(items.Select(i => (JsonNode?)i.DeepClone()).ToArray());
         static async Task<JsonObject?> BodyAsync(HttpRequest req)
         {
             try { return await JsonNode.ParseAsync(req.Body) as JsonObject; } catch (System.Text.Json.JsonException) { return null; }
@@ -62,6 +114,7 @@ public static class TsdEndpoints
         {
             ["id"] = s.Id, ["warehouseId"] = s.WarehouseId, ["kind"] = s.Kind, ["status"] = s.Status, ["rev"] = s.Rev,
             ["createdBy"] = new JsonObject { ["sub"] = s.CreatedBy }, ["linesCount"] = s.Lines.Count,
+            ["basis"] = s.Open["basis"]?.DeepClone(), ["blind"] = s.Open["blind"]?.DeepClone(), ["countRule"] = s.Open["countRule"]?.DeepClone(),
             ["totals"] = new JsonArray(s.Lines.GroupBy(l => (string?)l["productId"] ?? "?" + (string?)l["unknownCode"])
                 .Select(g => (JsonNode)new JsonObject
                 {
@@ -105,7 +158,10 @@ public static class TsdEndpoints
                 var o = OwnerOf((string?)b["userId"] ?? "");
                 var code = (string?)b["code"];
                 if (code is not null && o.Products.Values.FirstOrDefault(p => p["barcodes"]!.AsArray().Any(c => (string?)c == code)) is { } taken)
-                    return Results.Json(new JsonObject { ["error"] = "barcode_taken", ["name"] = (string?)taken["name"] }, statusCode: 409);
+                    return Results.Json(new JsonObject
+                    {
+                        ["error"] = "barcode_taken", ["product"] = new JsonObject { ["id"] = (string?)taken["id"], ["name"] = (string?)taken["name"] },
+                    }, statusCode: 409);
                 var id = "p-" + (o.Products.Count + 1).ToString(CultureInfo.InvariantCulture);
                 var product = new JsonObject
                 {
@@ -124,7 +180,11 @@ public static class TsdEndpoints
             var b = await BodyAsync(req);
             lock (gate)
                 return OwnerOf((string?)b?["userId"] ?? "").Sessions.TryGetValue((string?)b?["sessionId"] ?? "", out var s)
-                    ? Results.Json(new JsonObject { ["session"] = Summary(s) })
+                    ? Results.Json(new JsonObject { ["session"] = Full(s), ["can"] = new JsonObject
+                        {
+                            ["post"] = s.Status is "open" or "submitted", ["reopen"] = s.Status == "submitted",
+                            ["cancel"] = s.Status is "open" or "submitted",
+                        } })
                     : Error(404, "session_not_found");
         });
 
@@ -152,14 +212,26 @@ public static class TsdEndpoints
             {
                 if (key.Length > 0 && replies.TryGetValue(key, out var earlier))
                     return Results.Json(new JsonObject { ["replayed"] = true, ["state"] = "replayed", ["session"] = earlier["session"]?.DeepClone() });
-                var reply = Command(OwnerOf((string?)b["userId"] ?? ""), action, b);
+                var reply = Command(OwnerOf((string?)b["userId"] ?? ""), action, b, CallerSub(req));
                 if (reply is null) return Error(404, "tsd_route_unknown");
                 if (key.Length > 0) replies[key] = reply;
                 return Results.Json(reply);
             }
         });
 
-        JsonObject? Command(Owner o, string action, JsonObject b)
+        JsonObject Full(Session s)
+        {
+            var o = Summary(s);
+            o["lines"] = Array(s.Lines);
+            o["counts"] = Array(s.Counts);
+            o["resolutions"] = new JsonArray(s.Resolutions.Select(r => (JsonNode?)(r.Value is null
+                ? new JsonObject { ["unknownCode"] = r.Key, ["discarded"] = true }
+                : new JsonObject { ["unknownCode"] = r.Key, ["productId"] = r.Value })).ToArray());
+            if (s.Posted is not null) o["posted"] = s.Posted.DeepClone();
+            return o;
+        }
+
+        JsonObject? Command(Owner o, string action, JsonObject b, string caller)
         {
             var sid = (string?)b["sessionId"] ?? "";
             if (action == "open")
@@ -168,7 +240,7 @@ public static class TsdEndpoints
                     o.Sessions[sid] = new Session
                     {
                         Id = sid, WarehouseId = (string?)b["warehouseId"] ?? "", Kind = (string?)b["kind"] ?? "",
-                        CreatedBy = (string?)b["userId"] ?? "",
+                        CreatedBy = caller.Length > 0 ? caller : (string?)b["userId"] ?? "", Open = (JsonObject)b.DeepClone(),
                     };
                 return new JsonObject { ["state"] = "applied", ["session"] = Summary(o.Sessions[sid]) };
             }
@@ -189,6 +261,21 @@ public static class TsdEndpoints
                     }
                     s.Rev++;
                     return new JsonObject { ["state"] = "applied", ["items"] = results, ["session"] = Summary(s) };
+                case "count":
+                    if (closed) return Rejected(s, "closed");
+                    foreach (var c in (b["counts"] as JsonArray ?? []).OfType<JsonObject>())
+                        if (!s.Counts.Any(x => (string?)x["countOpId"] == (string?)c["countOpId"])) s.Counts.Add((JsonObject)c.DeepClone());
+                    break;
+                case "resolve":
+                    if (closed) return Rejected(s, "closed");
+                    foreach (var r in (b["resolutions"] as JsonArray ?? []).OfType<JsonObject>())
+                        if ((string?)r["unknownCode"] is { } uc)
+                            s.Resolutions[uc] = (bool?)r["discarded"] == true ? null : (string?)r["productId"];
+                    break;
+                case "reopen":
+                    if (s.Status != "submitted") return Rejected(s, "invalid_transition");
+                    s.Status = "open";
+                    break;
                 case "submit":
                     if (s.Status != "open") return Rejected(s, "invalid_transition");
                     s.Status = "submitted";
@@ -199,19 +286,25 @@ public static class TsdEndpoints
                     break;
                 case "post":
                     if (closed) return Rejected(s, "closed");
-                    if (s.Lines.Any(l => l["unknownCode"] is not null)) return Rejected(s, "unknown_codes_unresolved");
+                    if (s.Lines.Any(l => (string?)l["unknownCode"] is { } uc && !s.Resolutions.ContainsKey(uc)))
+                        return Rejected(s, "unknown_codes_unresolved");
                     if ((string?)b["baseVersion"] is { } bv && bv != s.Rev.ToString(CultureInfo.InvariantCulture)) return Conflict(s, "stale_base");
-                    foreach (var g in s.Lines.GroupBy(l => (string)l["productId"]!))
-                    {
-                        var qty = g.Sum(l => (double?)l["qtyDelta"] ?? 0);
-                        var at = (s.WarehouseId, g.Key);
-                        if (s.Kind == "stocktake") o.Stock[at] = qty;
-                        else
+                    if (s.Kind == "stocktake") PostCount(o, s);
+                    else if (s.Kind == "repricing") PostPrices(o, s);
+                    else if (s.Kind.StartsWith("marking-", StringComparison.Ordinal)) PostMarking(o, s);
+                    else
+                        foreach (var l in s.Lines.Where(l => l["productId"] is not null))
                         {
-                            var sign = Sign.GetValueOrDefault(s.Kind);
-                            o.Stock[at] = o.Stock.GetValueOrDefault(at) + sign * qty;
+                            var qty = Sign.GetValueOrDefault(s.Kind) * ((double?)l["qtyDelta"] ?? 0);
+                            var pid = (string)l["productId"]!;
+                            o.Stock[(s.WarehouseId, pid)] = o.Stock.GetValueOrDefault((s.WarehouseId, pid)) + qty;
+                            if ((string?)l["cell"] is { } cell)
+                                o.Placed[(s.WarehouseId, pid, cell)] = o.Placed.GetValueOrDefault((s.WarehouseId, pid, cell)) + qty;
+                            // Received marking codes enter circulation at this owner.
+                            if (s.Kind == "receipt")
+                                foreach (var code in (l["codes"] as JsonArray ?? []).Select(c => (string?)c).OfType<string>())
+                                    o.Codes[code] = new JsonObject { ["cis"] = code, ["status"] = "in_stock", ["productId"] = pid };
                         }
-                    }
                     s.Status = "posted";
                     o.Rev++;
                     break;
@@ -222,9 +315,428 @@ public static class TsdEndpoints
             return new JsonObject { ["state"] = "applied", ["session"] = Summary(s) };
         }
 
+        // ---- price check and catalog ----------------------------------------------------------
+
+        tsd.MapPost("/lookup", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            if (await BodyAsync(req) is not { } b) return Error(400, "invalid_json");
+            var code = (string?)b["code"] ?? "";
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b["userId"] ?? "");
+                var matches = o.Products.Values.Where(p => p["barcodes"]!.AsArray().Any(c => (string?)c == code))
+                    .Select(p => (JsonNode)new JsonObject
+                    {
+                        ["product"] = p.DeepClone(),
+                        ["stock"] = new JsonArray(o.Warehouses.Select(w => (JsonNode)new JsonObject
+                        {
+                            ["whId"] = (string?)w["id"], ["name"] = (string?)w["name"], ["current"] = (string?)w["id"] == (string?)b["wh"],
+                            ["qty"] = o.Stock.GetValueOrDefault(((string?)w["id"] ?? "", (string)p["id"]!)), ["price"] = (double?)p["price"],
+                        }).ToArray()),
+                    }).ToArray();
+                return Results.Json(new JsonObject
+                {
+                    ["found"] = matches.Length > 0, ["parsed"] = new JsonObject { ["class"] = "product" }, ["matches"] = new JsonArray(matches),
+                });
+            }
+        });
+
+        tsd.MapPost("/catalog/attach", (HttpRequest req) => KeyedAsync(req, (o, b, _) =>
+        {
+            if (!o.Products.TryGetValue((string?)b["productId"] ?? "", out var product)) return Fail(404, "not_found");
+            if ((string?)b["code"] is not { Length: > 0 } code) return Fail(400, "validation");
+            if (o.Products.Values.FirstOrDefault(p => p["barcodes"]!.AsArray().Any(c => (string?)c == code)) is { } taken && taken != product)
+                return Fail(409, "barcode_taken", ("product", new JsonObject { ["id"] = (string?)taken["id"], ["name"] = (string?)taken["name"] }));
+            if (!product["barcodes"]!.AsArray().Any(c => (string?)c == code)) product["barcodes"]!.AsArray().Add(code);
+            o.Rev++;
+            return (200, new JsonObject { ["product"] = product.DeepClone() });
+        }));
+
+        // ---- purchase orders ------------------------------------------------------------------
+
+        tsd.MapPost("/po/bases", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate) return Results.Json(new JsonObject { ["suppliers"] = Array(OwnerOf((string?)b?["userId"] ?? "").Suppliers) });
+        });
+
+        tsd.MapPost("/po/send", (HttpRequest req) => KeyedAsync(req, (o, b, _) =>
+        {
+            if (o.Suppliers.FirstOrDefault(x => (string?)x["id"] == (string?)b["supplierId"]) is not { } supplier) return Fail(404, "not_found", ("field", "supplierId"));
+            var lines = (b["lines"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+            if (lines.Count == 0 || lines.Any(l => !o.Products.ContainsKey((string?)l["productId"] ?? "") || !((double?)l["qty"] > 0)))
+                return Fail(400, "validation", ("field", "lines"));
+            var send = (bool?)b["send"] == true;
+            var order = new JsonObject
+            {
+                ["id"] = "po-" + (o.Orders.Count + 1).ToString(CultureInfo.InvariantCulture),
+                ["orderNo"] = "PO-" + (o.Orders.Count + 1).ToString("D4", CultureInfo.InvariantCulture),
+                ["status"] = send ? "sent" : "draft", ["warehouseId"] = (string?)b["warehouseId"], ["supplierId"] = (string?)supplier["id"],
+                ["lines"] = Array(lines), ["note"] = (string?)b["note"],
+            };
+            o.Orders.Add(order);
+            var emailed = send && (string?)supplier["channel"] == "email";
+            return (200, new JsonObject { ["order"] = order.DeepClone(), ["emailed"] = emailed, ["reason"] = send && !emailed ? "no_channel" : null });
+        }));
+
+        // ---- cutting --------------------------------------------------------------------------
+
+        tsd.MapPost("/cut/bases", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                var products = new JsonObject();
+                foreach (var p in o.Products.Values) products[(string)p["id"]!] = new JsonObject { ["name"] = (string?)p["name"], ["unit"] = (string?)p["unit"] };
+                return Results.Json(new JsonObject { ["warehouseId"] = (string?)b?["warehouseId"], ["templates"] = new JsonArray(), ["products"] = products });
+            }
+        });
+
+        tsd.MapPost("/cut/post", (HttpRequest req) => KeyedAsync(req, (o, b, _) =>
+        {
+            var wh = (string?)b["warehouseId"] ?? "";
+            var input = (string?)b["inputProductId"] ?? "";
+            var inputQty = (double?)b["inputQty"] ?? 0;
+            var outputs = (b["outputs"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+            foreach (var pid in outputs.Select(x => (string?)x["productId"] ?? "").Prepend(input))
+                if (!o.Products.ContainsKey(pid)) return Fail(404, "not_found", ("productId", pid));
+            if (!(inputQty > 0) || outputs.Count == 0 || outputs.Any(x => !((double?)x["qty"] > 0))) return Fail(400, "validation", ("reason", "bad_qty"));
+            // Shares by the priced value when any output carries one, else by the output weight.
+            var priced = outputs.Any(x => x["costSharePct"] is not null);
+            var basis = outputs.Sum(x => (double?)x["qty"] ?? 0);
+            var shares = new JsonObject();
+            foreach (var x in outputs)
+                shares[(string)x["productId"]!] = Math.Round(priced ? (double?)x["costSharePct"] ?? 0 : ((double?)x["qty"] ?? 0) / basis * 100, 2);
+            if (Math.Abs(shares.Sum(x => (double)x.Value!) - 100) > 0.01) return Fail(400, "validation", ("reason", "shares_not_100"));
+            o.Stock[(wh, input)] = o.Stock.GetValueOrDefault((wh, input)) - inputQty;
+            foreach (var x in outputs)
+                o.Stock[(wh, (string)x["productId"]!)] = o.Stock.GetValueOrDefault((wh, (string)x["productId"]!)) + ((double?)x["qty"] ?? 0);
+            o.Rev++;
+            var id = "cut-" + (++o.Cuttings).ToString(CultureInfo.InvariantCulture);
+            return (200, new JsonObject
+            {
+                ["cuttingId"] = id, ["docIds"] = new JsonArray(id + "-writeoff", id + "-receipt"), ["shares"] = shares,
+                ["consumed"] = new JsonObject { [input] = inputQty },
+            });
+        }));
+
+        // ---- tasks ----------------------------------------------------------------------------
+
+        JsonObject TaskView(JsonObject t, string caller)
+        {
+            var v = (JsonObject)t.DeepClone();
+            var to = t["assignee"] as JsonObject;
+            v["forMe"] = (string?)to?["type"] == "warehouse-all" || (string?)to?["sub"] == caller;
+            return v;
+        }
+
+        tsd.MapPost("/tasks/list", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            var caller = CallerSub(req);
+            lock (gate)
+            {
+                var tasks = OwnerOf((string?)b?["userId"] ?? "").Tasks.Values
+                    .Where(t => (string?)t["warehouseId"] == (string?)b?["warehouseId"] && (string?)t["status"] is not ("done" or "cancelled"))
+                    .Select(t => TaskView(t, caller))
+                    .Where(t => (bool?)b?["mine"] != true || (bool?)t["forMe"] == true || (string?)t["takenBy"]?["sub"] == caller);
+                return Results.Json(new JsonObject { ["ok"] = true, ["tasks"] = Array(tasks), ["canAssign"] = false });
+            }
+        });
+
+        tsd.MapPost("/tasks/{action}", (string action, HttpRequest req) => KeyedAsync(req, (o, b, caller) =>
+        {
+            var id = (string?)b["taskId"] ?? "";
+            if (action == "create")
+            {
+                if (!o.Tasks.ContainsKey(id))
+                {
+                    var t = (JsonObject)b.DeepClone();
+                    t.Remove("userId");
+                    t.Remove("taskId");
+                    t["id"] = id;
+                    t["status"] = "new";
+                    t["createdBy"] = new JsonObject { ["sub"] = caller };
+                    t["createdAt"] = Now();
+                    t["rev"] = 1L;
+                    o.Tasks[id] = t;
+                }
+                return (200, new JsonObject { ["task"] = TaskView(o.Tasks[id], caller) });
+            }
+            if (!o.Tasks.TryGetValue(id, out var task)) return Fail(404, "not_found");
+            var status = (string?)task["status"];
+            var mine = (string?)task["takenBy"]?["sub"] == caller;
+            string? sessionId = null;
+            switch (action)
+            {
+                case "take":
+                    if (status != "new") return Fail(409, mine ? "invalid_transition" : "task_taken");
+                    task["status"] = "taken";
+                    task["takenBy"] = new JsonObject { ["sub"] = caller };
+                    // Taking with a session id opens the task's own working session of its kind.
+                    if ((string?)b["sessionId"] is { Length: > 0 } sid)
+                    {
+                        if (!o.Sessions.ContainsKey(sid))
+                            o.Sessions[sid] = new Session
+                            {
+                                Id = sid, WarehouseId = (string?)task["warehouseId"] ?? "", CreatedBy = caller,
+                                Kind = (string?)task["kind"] is "recount" ? "stocktake" : (string?)task["kind"] ?? "",
+                                Open = new JsonObject { ["basis"] = new JsonObject { ["type"] = "task", ["taskId"] = id } },
+                            };
+                        task["sessionId"] = sessionId = sid;
+                    }
+                    break;
+                case "release":
+                    if (status != "taken" || !mine) return Fail(409, "invalid_transition");
+                    task["status"] = "new";
+                    task.Remove("takenBy");
+                    break;
+                case "done":
+                    if (status != "taken" || !mine) return Fail(409, "invalid_transition");
+                    task["status"] = "done";
+                    break;
+                default:
+                    return Fail(404, "tsd_route_unknown");
+            }
+            task["rev"] = ((long?)task["rev"] ?? 0) + 1;
+            return (200, new JsonObject { ["task"] = TaskView(task, caller), ["sessionId"] = sessionId });
+        }));
+
+        // ---- cells ----------------------------------------------------------------------------
+
+        tsd.MapPost("/cells/get", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            var wh = (string?)b?["warehouseId"] ?? "";
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                var products = new JsonObject();
+                foreach (var g in o.Placed.Where(x => x.Key.Wh == wh && Math.Abs(x.Value) > 1e-9).GroupBy(x => x.Key.Product))
+                    products[g.Key] = new JsonArray(g.Select(x => (JsonNode)new JsonObject { ["code"] = x.Key.Cell, ["qty"] = x.Value }).ToArray());
+                var unplaced = new JsonObject();
+                foreach (var (key, qty) in o.Stock.Where(x => x.Key.Wh == wh))
+                {
+                    var free = qty - o.Placed.Where(x => x.Key.Wh == wh && x.Key.Product == key.Product).Sum(x => x.Value);
+                    if (free > 1e-9) unplaced[key.Product] = free;
+                }
+                return Results.Json(new JsonObject
+                {
+                    ["doc"] = new JsonObject { ["cells"] = Array(o.Cells.Where(c => (string?)c["warehouseId"] == wh)), ["zones"] = new JsonArray() },
+                    ["products"] = products, ["unplaced"] = unplaced,
+                });
+            }
+        });
+
+        // ---- picking --------------------------------------------------------------------------
+
+        tsd.MapPost("/pick/list", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["pickLists"] = Array(OwnerOf((string?)b?["userId"] ?? "").PickLists.Values
+                        .Where(l => (string?)l["warehouseId"] == (string?)b?["warehouseId"] && (string?)l["status"] is not ("handed_over" or "cancelled"))),
+                });
+        });
+
+        tsd.MapPost("/pick/get", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+                return OwnerOf((string?)b?["userId"] ?? "").PickLists.TryGetValue((string?)b?["pickListId"] ?? "", out var l)
+                    ? Results.Json(new JsonObject { ["pickList"] = l.DeepClone(), ["canManage"] = false })
+                    : Error(404, "not_found");
+        });
+
+        tsd.MapPost("/pick/{action}", (string action, HttpRequest req) => KeyedAsync(req, (o, b, caller) =>
+        {
+            var id = (string?)b["pickListId"] ?? "";
+            if (action == "create")
+            {
+                if (!o.PickLists.ContainsKey(id))
+                    o.PickLists[id] = new JsonObject
+                    {
+                        ["id"] = id, ["warehouseId"] = (string?)b["warehouseId"], ["status"] = "new", ["orders"] = b["orders"]?.DeepClone() ?? new JsonArray(),
+                        ["lines"] = b["lines"]?.DeepClone() ?? new JsonArray(), ["pickers"] = new JsonArray(), ["events"] = new JsonArray(),
+                        ["places"] = new JsonArray(), ["rev"] = 1L, ["createdAt"] = Now(),
+                    };
+                return (200, new JsonObject { ["pickList"] = o.PickLists[id].DeepClone() });
+            }
+            if (!o.PickLists.TryGetValue(id, out var list)) return Fail(404, "not_found");
+            var final = (string?)list["status"] is "handed_over" or "cancelled";
+            var lines = list["lines"]!.AsArray().OfType<JsonObject>().ToDictionary(l => (string)l["lineId"]!);
+            var events = list["events"]!.AsArray();
+            var results = new JsonArray();
+            void Add(JsonObject e)
+            {
+                var code = final ? "closed" : !lines.ContainsKey((string?)e["lineId"] ?? "") ? "not_found" : null;
+                if (code is null && !events.OfType<JsonObject>().Any(x => (string?)x["eventOpId"] == (string?)e["eventOpId"]))
+                {
+                    var ev = (JsonObject)e.DeepClone();
+                    ev["by"] = new JsonObject { ["sub"] = caller };
+                    events.Add(ev);
+                }
+                results.Add(new JsonObject { ["eventOpId"] = (string?)e["eventOpId"], ["state"] = code is null ? "applied" : "rejected", ["code"] = code });
+            }
+            switch (action)
+            {
+                case "take":
+                    if (final) return Fail(409, "invalid_transition");
+                    if (!list["pickers"]!.AsArray().Any(p => (string?)p == caller)) list["pickers"]!.AsArray().Add(caller);
+                    if ((string?)list["status"] == "new") list["status"] = "picking";
+                    break;
+                case "event":
+                    foreach (var e in (b["events"] as JsonArray ?? []).OfType<JsonObject>()) Add(e);
+                    break;
+                case "resolve":
+                    foreach (var d in (b["decisions"] as JsonArray ?? []).OfType<JsonObject>())
+                        Add(new JsonObject
+                        {
+                            ["eventOpId"] = (string?)d["eventOpId"], ["kind"] = "resolve", ["lineId"] = (string?)d["lineId"], ["qtyDelta"] = 0d,
+                            ["decision"] = (string?)d["decision"], ["substituteProductId"] = (string?)d["substituteProductId"], ["at"] = Now(),
+                        });
+                    break;
+                case "handover":
+                    if (final) return Fail(409, "invalid_transition");
+                    // Every line is covered, or its short was decided on.
+                    var evs = events.OfType<JsonObject>().ToList();
+                    double Sum(string line, params string[] kinds) => evs.Where(e => (string?)e["lineId"] == line && kinds.Contains((string?)e["kind"])).Sum(e => (double?)e["qtyDelta"] ?? 0);
+                    foreach (var (lineId, line) in lines)
+                    {
+                        var covered = Sum(lineId, "pick", "substitute") - Sum(lineId, "unpick");
+                        var decided = evs.Any(e => (string?)e["lineId"] == lineId && (string?)e["decision"] is "accept-short" or "cancel-line");
+                        if (covered < ((double?)line["qty"] ?? 0) - 1e-9 && !decided) return Fail(409, "not_picked", ("lineId", lineId));
+                    }
+                    var wh = (string?)list["warehouseId"] ?? "";
+                    foreach (var e in evs.Where(e => (string?)e["kind"] is "pick" or "unpick" or "substitute"))
+                    {
+                        var pid = (string?)e["substituteProductId"] ?? (string)lines[(string)e["lineId"]!]["productId"]!;
+                        var qty = ((string?)e["kind"] == "unpick" ? -1 : 1) * ((double?)e["qtyDelta"] ?? 0);
+                        o.Stock[(wh, pid)] = o.Stock.GetValueOrDefault((wh, pid)) - qty;
+                    }
+                    list["status"] = "handed_over";
+                    o.Rev++;
+                    break;
+                default:
+                    return Fail(404, "tsd_route_unknown");
+            }
+            list["rev"] = ((long?)list["rev"] ?? 0) + 1;
+            list["updatedAt"] = Now();
+            return (200, new JsonObject { ["results"] = results, ["pickList"] = list.DeepClone() });
+        }));
+
+        // ---- marking --------------------------------------------------------------------------
+
+        tsd.MapPost("/marking/codes", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                return Results.Json(new JsonObject
+                {
+                    ["codes"] = Array((b?["codes"] as JsonArray ?? []).Select(c => (string?)c).OfType<string>().Distinct()
+                        .Select(c => o.Codes.GetValueOrDefault(c)).OfType<JsonObject>()),
+                });
+            }
+        });
+
+        tsd.MapPost("/marking/expand", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            var sscc = (string?)b?["sscc"] ?? "";
+            lock (gate)
+            {
+                var codes = OwnerOf((string?)b?["userId"] ?? "").Codes.Values.Where(c => (string?)c["parent"] == sscc).ToList();
+                return codes.Count == 0 ? Error(404, "aggregate_unknown")
+                    : Results.Json(new JsonObject { ["sscc"] = sscc, ["status"] = "packed", ["codes"] = Array(codes) });
+            }
+        });
+
+        // No UPD documents reach this stand-in: the list is empty and none can be read.
+        tsd.MapPost("/marking/upds", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            return (string?)b?["mode"] == "get" ? Error(404, "not_found") : Results.Json(new JsonObject { ["upds"] = new JsonArray() });
+        });
+
         JsonObject Rejected(Session s, string code) => new() { ["state"] = "rejected", ["code"] = code, ["session"] = Summary(s) };
         JsonObject Conflict(Session s, string code) => new() { ["state"] = "conflict", ["code"] = code, ["session"] = Summary(s) };
 
         return app;
+    }
+
+    /// <summary>A stocktake sets each counted slot (product, cell, zone) to the fold of its counts and
+    /// lines in time order; a count over cells replaces what stood in those cells, a full count the stock.</summary>
+    private static void PostCount(Owner o, Session s)
+    {
+        var lastRecount = (string?)s.Open["countRule"] == "last-recount";
+        var byCells = (string?)s.Open["basis"]?["scope"] == "cells";
+        var effects = s.Lines.Select(l => (Pid: (string?)l["productId"] ?? s.Resolutions.GetValueOrDefault((string?)l["unknownCode"] ?? ""),
+                Cell: (string?)l["cell"] ?? "", Zone: (string?)l["zone"] ?? "", At: (string?)l["at"] ?? "", Set: (double?)null, Add: (double?)l["qtyDelta"]))
+            .Concat(s.Counts.Select(c => (Pid: (string?)c["productId"], Cell: (string?)c["cell"] ?? "", Zone: (string?)c["zone"] ?? "",
+                At: (string?)c["at"] ?? "", Set: (double?)c["countedQty"], Add: (double?)null)))
+            .Where(e => e.Pid is not null)
+            .OrderBy(e => e.At, StringComparer.Ordinal);
+        var slots = new Dictionary<(string Pid, string Cell, string Zone), double>();
+        foreach (var e in effects)
+        {
+            var key = (e.Pid!, e.Cell, lastRecount ? "" : e.Zone);
+            slots[key] = e.Set ?? slots.GetValueOrDefault(key) + (e.Add ?? 0);
+        }
+        foreach (var g in slots.GroupBy(x => x.Key.Pid))
+        {
+            var at = (s.WarehouseId, g.Key);
+            var cells = g.Where(x => x.Key.Cell.Length > 0).GroupBy(x => x.Key.Cell).ToDictionary(c => c.Key, c => c.Sum(x => x.Value));
+            var before = byCells ? cells.Keys.Sum(c => o.Placed.GetValueOrDefault((s.WarehouseId, g.Key, c))) : o.Stock.GetValueOrDefault(at);
+            o.Stock[at] = o.Stock.GetValueOrDefault(at) - before + g.Sum(x => x.Value);
+            foreach (var (cell, qty) in cells) o.Placed[(s.WarehouseId, g.Key, cell)] = qty;
+        }
+    }
+
+    /// <summary>A repricing sets each product's price to the last line's new price; a line that takes
+    /// the repricing back (no price) leaves the price as it was.</summary>
+    private static void PostPrices(Owner o, Session s)
+    {
+        foreach (var g in s.Lines.Where(l => l["productId"] is not null).GroupBy(l => (string)l["productId"]!))
+            if ((double?)g.OrderBy(l => (string?)l["at"], StringComparer.Ordinal).Last()["priceMinor"] is { } minor
+                && o.Products.TryGetValue(g.Key, out var product))
+                product["price"] = minor / 100;
+    }
+
+    /// <summary>Marking: an aggregation packs codes in circulation into the line's box, a
+    /// disaggregation unpacks them, an introduction puts new codes in circulation; codes out of
+    /// circulation are rejected and listed in the posted result.</summary>
+    private static void PostMarking(Owner o, Session s)
+    {
+        var rejected = new JsonArray();
+        foreach (var l in s.Lines)
+            foreach (var code in (l["codes"] as JsonArray ?? []).Select(c => (string?)c).OfType<string>())
+            {
+                var row = o.Codes.GetValueOrDefault(code);
+                if (s.Kind == "marking-introduce")
+                    o.Codes[code] = row ?? new JsonObject { ["cis"] = code, ["status"] = "in_stock", ["productId"] = (string?)l["productId"] };
+                else if ((string?)row?["status"] != "in_stock")
+                    rejected.Add(new JsonObject { ["cis"] = code, ["reason"] = "not_in_stock" });
+                else if (s.Kind == "marking-aggregate") row!["parent"] = (string?)l["sscc"];
+                else row!.Remove("parent");
+            }
+        s.Posted = new JsonObject
+        {
+            ["marking"] = new JsonObject { ["docIds"] = new JsonArray("mk-" + s.Id), ["status"] = "recorded", ["rejected"] = rejected },
+        };
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the LAN hardware bridge (the PC agent in front of the label printers), which can't
 // be had here: a minimal HTTPS host on 127.0.0.1 with a self-signed certificate. It pairs a device
 // by PIN and hands it a bearer token (POST /pair, /pair/abandon), and takes print jobs under that
-// token (POST /print), keeping what it "printed" in memory. It prints nothing.
+// token (POST /print), keeping what it "printed" in memory. It prints nothing. Its camera and EGAIS
+// sides are in CameraEndpoints.cs and EgaisEndpoints.cs.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -30,6 +31,7 @@ public sealed class LanBridgeStub : IAsyncDisposable
             TokenOf(req) is { } t && _tokens.TryRemove(t, out _) ? Results.NoContent() : Results.Unauthorized());
         _app.MapPost("/print", Print);
         _app.MapCameraEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
+        Egais = _app.MapEgaisEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
     }
 
     /// <summary>Starts a bridge on a free loopback port that pairs with <paramref name="pin"/>.</summary>
@@ -45,6 +47,9 @@ public sealed class LanBridgeStub : IAsyncDisposable
 
     /// <summary>SHA-256 of the certificate the bridge presents now, uppercase hex.</summary>
     public string Fingerprint => Convert.ToHexString(SHA256.HashData(_cert.RawData));
+
+    /// <summary>The EGAIS transport module behind the bridge.</summary>
+    public EgaisUtm Egais { get; }
 
     /// <summary>Jobs taken, by job id.</summary>
     public IReadOnlyDictionary<string, byte[]> Printed => _printed;

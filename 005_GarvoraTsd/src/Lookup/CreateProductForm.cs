@@ -19,6 +19,18 @@ public sealed class CreateProductForm
     /// <summary>Код, под который заводится карточка.</summary>
     public string? Code { get; }
 
+    /// <summary>The scanned code prefills the barcode; a public classifier card, if found, the name, unit and category.</summary>
+    public CreateProductForm(LookupEnv env, string code, GlobalHint? hint)
+    {
+        this.env = env;
+        Code = code;
+        Name = hint?.Title ?? "";
+        Unit = hint?.Unit is { } unit && Units.Contains(unit) ? unit : Units[0];
+        Price = "";
+        Category = hint?.Category ?? "";
+        Barcode = code;
+    }
+
     /// <summary>Обрезается до 200 символов.</summary>
     public string? Name
     {

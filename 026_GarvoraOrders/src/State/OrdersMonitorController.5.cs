@@ -67,7 +67,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     }
 
     /// <summary>Rewrites every loaded location through <paramref name="fix"/>.</summary>
-    private void MapLocations(Func<LocationInfo, LocationInfo> fix) =>
+    public void PatchLocations(Func<LocationInfo, LocationInfo> fix) =>
         SetOrders(u => u with { Locations = [.. u.Locations!.Select(fix)] });
 
     /// <summary>Whether every verdict in <paramref name="next"/> is already present, unchanged,

@@ -75,7 +75,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 () => SetDetail(d => d with { ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary() }),
                 canon => SetDetail(d => d with
                 {
-                    Order = canon,
+                    Order = canon ?? d.Order,
                     ItemOverrides = d.ItemOverrides.Where(p => p.Key != lineId).ToDictionary(),
                 }),
                 previousItem?.ItemName, null);

@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Garvora.Auth.Aws;
 using Garvora.Auth.Canon;
@@ -164,7 +164,7 @@ public sealed partial class OrdersMonitorController
             if (!OrderAcceptanceInputs.MayAwaitAcceptance(o)) continue;
             var v = OrderAcceptanceInputs.VerdictFor(policy, o, u.Locations, now);
             verdicts[o.OrderId] = v;
-            if (v.RingAt is { } ring && DateTimeOffset.TryParse(ring, out var at) && at > now && (next is null || at < next)) next = at;
+            if (v.RingAt is { } ring && DateTimeOffset.TryParse(ring, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at) && at > now && (next is null || at < next)) next = at;
         }
         var kept = verdicts.Count == u.Acceptance.Count && AcceptanceKept(u, verdicts);
         return (kept ? u : u with { Acceptance = verdicts }, next);
@@ -252,10 +252,8 @@ internal sealed class CanonCheck(OrdersRepository orders, Func<string, string> f
 /// <summary>Lookups over the order list.</summary>
 internal static class OrderQueries
 {
-    /// <summary>The workflow status the list shows for the order now (blank reads as new);
-    /// null when the order isn't listed.</summary>
+    /// <summary>The workflow status the list shows for the order now; null when the order isn't
+    /// listed or shows none (the write then carries no status guard).</summary>
     public static string? ItemWorkflowStatus(IReadOnlyList<OrderSummary> orders, string orderId) =>
-        orders.FirstOrDefault(o => o.OrderId == orderId) is { } o
-            ? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status)
-            : null;
+        orders.FirstOrDefault(o => o.OrderId == orderId) is { Status: { Length: > 0 } status } ? status : null;
 }

@@ -12,13 +12,17 @@ using Microsoft.AspNetCore.Builder;
 
 namespace Garvora.Tests.Tsd;
 
-/// <summary>A signed-in staff session; its brand's API base is where the terminal's calls go.</summary>
+/// <summary>A signed-in staff session; its brand's API base is where the terminal's calls go. Its ID
+/// token is an unsigned JWT naming the user's sub, which the backend stand-in reads.</summary>
 internal sealed class TsdTestSession(string apiBase) : ISessionProviding
 {
+    private static readonly string IdToken = string.Join('.', new[] { """{"alg":"none"}""", """{"sub":"sub-1","custom:ownerId":"owner-1"}""" }
+        .Select(s => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_'))) + ".";
+
     public BrandInfo Brand { get; set; } = Brands.Default with { ApiBase = apiBase };
     public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(true);
     public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>("sub-1");
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>("id-token");
+    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>(IdToken);
     public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult<string?>("owner-1");
     public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("storekeeper");
     public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult<string?>("Test");
@@ -68,10 +72,10 @@ internal sealed class TsdRig : IAsyncDisposable
     }
 
     /// <summary>A product created through the catalog endpoint, as the terminal creates one.</summary>
-    public async Task<string> CreateProductAsync(string name, string barcode)
+    public async Task<string> CreateProductAsync(string name, string barcode, double? price = null)
     {
         var r = await Runtime.Api.PostJsonAsync("catalog/create",
-            new JsonObject { ["userId"] = "owner-1", ["wh"] = "main", ["name"] = name, ["code"] = barcode, ["unit"] = "pcs" },
+            new JsonObject { ["userId"] = "owner-1", ["wh"] = "main", ["name"] = name, ["code"] = barcode, ["unit"] = "pcs", ["price"] = price },
             o => (string)o["product"]!["id"]!);
         return ((TsdApiResult<string>.Ok)r).Value;
     }
@@ -81,6 +85,12 @@ internal sealed class TsdRig : IAsyncDisposable
     {
         var page = await Runtime.Api.PageAsync(warehouseId, null);
         return ((TsdApiResult<TsdSnapshotPage>.Ok)page).Value.StockList.FirstOrDefault(r => r.ProductId == productId)?.Qty ?? 0;
+    }
+
+    /// <summary>Waits until the session's queued commands have gone out, as a user pressing «post» later would.</summary>
+    public static async Task DrainedAsync(TsdSessionClient client, string sessionId)
+    {
+        for (var i = 0; i < 100 && (await client.QueuedAsync(sessionId)).Count > 0; i++) await Task.Delay(50);
     }
 
     public static ScanEvent Scan(string code) => new(code, null, ScanSource.Broadcast, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());

@@ -32,11 +32,11 @@ public static class BatchesScreens
         // expired wording.
         return h.Kind switch
         {
-            FefoHintKind.Fefo => BatchesStrings.FefoNext(lot, date),
-            FefoHintKind.Writeoff => BatchesStrings.WriteoffNext(lot, date),
+            FefoHintKind.FefoNext => BatchesStrings.FefoNext(lot, date),
+            FefoHintKind.WriteoffNext => BatchesStrings.WriteoffNext(lot, date),
             FefoHintKind.FefoEarlier => BatchesStrings.FefoEarlier(lot, date),
             FefoHintKind.FefoStrict => BatchesStrings.FefoStrict(lot, date),
-            FefoHintKind.Expired => BatchesStrings.ExpiredShip,
+            FefoHintKind.ExpiredShip => BatchesStrings.ExpiredShip,
             _ => BatchesStrings.ExpiredShipStrict,
         };
     }

@@ -118,7 +118,7 @@ public sealed class ExpiryScreen : UserControl
         if (_c.ProductFilter is { } pid)
             _head.Children.Add(TsdUx.Split(
                 TsdUx.Caption(BatchesStrings.ScanFilter(_c.NameOf(pid) ?? pid)),
-                LookupUi.TextButton(BatchesStrings.ShowAll, "tsd-expiry-show-all", _c.ShowAll, allowIcon: true)));
+                LookupUi.TextButton(BatchesStrings.ShowAll, "tsd-expiry-show-all", _c.ShowAll)));
         if (!_c.WriteoffAllowed)
         {
             var noWriteoff = TsdUx.Caption(BatchesStrings.WriteOffUnavailable);

@@ -187,7 +187,7 @@ public sealed class CellCountScreen : UserControl {
             true
         );
         _add.Margin = new Thickness(8, 0, 0, 0);
-        _message = TsdUx.Text("", "Garvora.Text.Body", semantic: true);
+        _message = TsdUx.Text("", "Garvora.Text.Body");
         _message.Margin = new Thickness(16, 0, 16, 4);
         _cameraButton = TsdUx.IconButton("\uE722", TsdShellStrings.Camera, "tsd-camera-toggle",
             () => _camera.Child = _camera.Child == null
@@ -395,7 +395,7 @@ public sealed class CellCountScreen : UserControl {
         if (_cc.State.SessionId == null) {
             // Стартовий екран: скан комірки додає її до переліку.
             if (cls.Kind != ScanKind.Cell) {
-                _ctx.Feedback(TsdScanEventClass.Warn);
+                _ctx.Feedback(TsdScanEventClass.Warning);
                 Say(CellsStrings.ScanCellLabel, true);
                 return;
             }
@@ -413,11 +413,11 @@ public sealed class CellCountScreen : UserControl {
                     Say(CellsStrings.CellAdded(code), false);
                     break;
                 case CellCheck.OtherWarehouse:
-                    _ctx.Feedback(TsdScanEventClass.Reject);
+                    _ctx.Feedback(TsdScanEventClass.CellWrong);
                     Say(CellsStrings.OtherWarehouse, true);
                     break;
                 case CellCheck.Unknown unknown:
-                    _ctx.Feedback(TsdScanEventClass.Reject);
+                    _ctx.Feedback(TsdScanEventClass.CellWrong);
                     Say(CellsStrings.UnknownCell(unknown.Code), true);
                     break;
             }
@@ -426,7 +426,7 @@ public sealed class CellCountScreen : UserControl {
         }
 
         if (_sk.State.Closed) {
-            _ctx.Feedback(TsdScanEventClass.Warn);
+            _ctx.Feedback(TsdScanEventClass.Warning);
             Say(CellsStrings.SessionClosed, true);
             return;
         }
@@ -437,10 +437,10 @@ public sealed class CellCountScreen : UserControl {
             // A cell label carrying a different warehouse is rejected before the scope check; a
             // label with no warehouse skips this test.
             if (cls.WhId is { } wh && wh != _ctx.Who.WarehouseId) {
-                _ctx.Feedback(TsdScanEventClass.Reject);
+                _ctx.Feedback(TsdScanEventClass.CellWrong);
                 Say(CellsStrings.OtherWarehouse, true);
             } else if (!_cc.InScope(code)) {
-                _ctx.Feedback(TsdScanEventClass.Reject);
+                _ctx.Feedback(TsdScanEventClass.CellWrong);
                 Say(CellsStrings.NotInScope(code), true);
             } else {
                 _cc.SetCurrent(code);
@@ -461,7 +461,7 @@ public sealed class CellCountScreen : UserControl {
         // current cell must also match the last cell confirmed by a scan, so a cell chosen from
         // the list is not enough on its own.
         if (cur == null || (RequireScan && _confirmed != cur)) {
-            _ctx.Feedback(TsdScanEventClass.Fail);
+            _ctx.Feedback(TsdScanEventClass.CellRequired);
             Say(CellsStrings.ScanCellFirst(cur ?? ""), true);
             return;
         }
@@ -497,24 +497,24 @@ public sealed class CellCountScreen : UserControl {
                     // An unknown code is still recorded with a quantity, and that quantity is
                     // taken from the field even though no product matched.
                     await _sk.ScanUnknownAsync(unknown.Code, TakeQty());
-                    _ctx.Feedback(TsdScanEventClass.RejectUnknown);
+                    _ctx.Feedback(TsdScanEventClass.NotFound);
                     Say(TsdShellStrings.UnknownCode(unknown.Code), true);
                     break;
                 case StScan.Ambiguous amb:
-                    _ctx.Feedback(TsdScanEventClass.Warn);
+                    _ctx.Feedback(TsdScanEventClass.Warning);
                     Say(TsdShellStrings.SeveralProducts(string.Join(", ", amb.Names)), true);
                     break;
                 case StScan.SsccNeedsProduct or StScan.Label:
-                    _ctx.Feedback(TsdScanEventClass.Warn);
+                    _ctx.Feedback(TsdScanEventClass.Warning);
                     Say(TsdShellStrings.NotProductCode, true);
                     break;
                 default:
-                    _ctx.Feedback(TsdScanEventClass.Warn);
+                    _ctx.Feedback(TsdScanEventClass.Warning);
                     Say(TsdShellStrings.BadScan, true);
                     break;
             }
         } catch (JournalWriteException ex) {
-            _ctx.Feedback(TsdScanEventClass.Warn);
+            _ctx.Feedback(TsdScanEventClass.Warning);
             Say(ex.Message, true);
         }
     }
@@ -609,7 +609,7 @@ public sealed class CellCountScreen : UserControl {
         // be continued; sessions of other kinds, and those not in the store, are hidden.
         var open = _ctx.Client
             .Sessions(_ctx.Who)
-            .Where(s => s.Kind == TsdOperationKinds.Wire(TsdOperationKind.CellCount)
+            .Where(s => s.Kind == TsdOperationKinds.Wire(TsdOperationKind.Stocktake)
                 && mine.ContainsKey(s.Id)
                 && s.StatusValue is TsdSessionStatus.Open or TsdSessionStatus.Submitted)
             .ToList();
@@ -622,8 +622,7 @@ public sealed class CellCountScreen : UserControl {
                     TsdUx.Text(
                         DateTimeOffset.FromUnixTimeMilliseconds(s.CreatedAtMs)
                             .LocalDateTime.ToString("g", CultureInfo.CurrentCulture),
-                        "Garvora.Text.Body",
-                        semantic: true
+                        "Garvora.Text.Body"
                     )
                 );
                 row.Children.Add(
@@ -702,7 +701,7 @@ public sealed class CellCountScreen : UserControl {
             stack.Children.Add(row);
         }
 
-        var msg = TsdUx.Text("", "Garvora.Text.Body", semantic: true);
+        var msg = TsdUx.Text("", "Garvora.Text.Body");
         msg.Margin = new Thickness(16, 0, 16, 0);
         SetMessage(msg);
         stack.Children.Add(msg);
@@ -831,7 +830,7 @@ public sealed class CellCountScreen : UserControl {
             chips.Children.Add(
                 Chip(
                     TsdShellStrings.SessionErrorText(serverError),
-                    StatusTone.Critical
+                    StatusTone.Danger
                 )
             );
         }
@@ -859,7 +858,6 @@ public sealed class CellCountScreen : UserControl {
         var gotRow = TsdUx.Text(
             cur != null ? CellsStrings.CellTitle(cur) : CellsStrings.NoCell,
             "Garvora.Text.Title",
-            semantic: true,
             bold: true
         );
         AutomationProperties.SetAutomationId(gotRow, "tsd-cells-count-current");
@@ -1053,8 +1051,7 @@ public sealed class CellCountScreen : UserControl {
                     )
                     : CellsMath.FmtQty(counted ?? 0.0),
                 "Garvora.Text.Body",
-                bold: true,
-                semantic: false
+                bold: true
             );
             // The colour shows only for products counted in this cell, or for every product once
             // the cell is closed, so uncounted lines in an open cell stay neutral.
@@ -1069,7 +1066,7 @@ public sealed class CellCountScreen : UserControl {
 
             value.Margin = new Thickness(8, 0, 0, 0);
             var split = TsdUx.Split(
-                TsdUx.Text(NameOf(pid), "Garvora.Text.Body", semantic: true),
+                TsdUx.Text(NameOf(pid), "Garvora.Text.Body"),
                 value
             );
             split.Margin = new Thickness(16, 8, 16, 8);
@@ -1117,7 +1114,7 @@ public sealed class CellCountScreen : UserControl {
             }
 
             var split = TsdUx.Split(
-                TsdUx.Text(row.Code, "Garvora.Text.Body", semantic: true, bold: row.Code == cur),
+                TsdUx.Text(row.Code, "Garvora.Text.Body", bold: row.Code == cur),
                 tag
             );
             var idTag = "tsd-cells-count-cell-" + row.Code;
@@ -1189,7 +1186,7 @@ public sealed class CellCountScreen : UserControl {
                 );
                 value.Margin = new Thickness(8, 0, 0, 0);
                 var split = TsdUx.Split(
-                    TsdUx.Text(NameOf(pid), "Garvora.Text.Body", semantic: true),
+                    TsdUx.Text(NameOf(pid), "Garvora.Text.Body"),
                     value
                 );
                 split.Margin = new Thickness(16, 6, 16, 6);
@@ -1217,7 +1214,7 @@ public sealed class CellCountScreen : UserControl {
             : CellsStrings.CloseConfirm(row.Code);
         var dialog = new GarvoraDialog {
             Title = CellsStrings.CellCounted,
-            Content = TsdUx.Text(text, "Garvora.Text.Body", semantic: true),
+            Content = TsdUx.Text(text, "Garvora.Text.Body"),
             PrimaryText = TsdShellStrings.Yes,
             SecondaryText = TsdShellStrings.No,
         };

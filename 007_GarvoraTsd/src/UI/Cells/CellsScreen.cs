@@ -14,9 +14,7 @@ using System.Windows.Threading;
 using Garvora.Scan;
 using Garvora.Scan.Classify;
 using Garvora.Sync;
-using Garvora.Tsd.Api;
 using Garvora.Tsd.Cells;
-using Garvora.Tsd.Local;
 using Garvora.Tsd.Shell;
 using Garvora.Tsd.Strings;
 using Garvora.Tsd.UI.Common;
@@ -37,8 +35,8 @@ public sealed class CellsScreen : UserControl
     /// </summary>
     private static readonly HashSet<TsdScanEventClass> ErrorFeedback =
     [
-        TsdScanEventClass.Error, TsdScanEventClass.CellRequired, TsdScanEventClass.CellUnknown,
-        TsdScanEventClass.CodeUnknown, TsdScanEventClass.NoProduct, TsdScanEventClass.AlreadyClosed,
+        TsdScanEventClass.Blocked, TsdScanEventClass.CellRequired, TsdScanEventClass.CellWrong,
+        TsdScanEventClass.NotFound,
     ];
 
     private readonly TsdOperationContext _ctx;
@@ -110,7 +108,7 @@ public sealed class CellsScreen : UserControl
         _backend = backend;
         // Put-away mode skips the source-cell step: goods come from the unplaced stock, not from a
         // cell.
-        _putaway = ctx.Kind == TsdOperationKind.PutAway;
+        _putaway = ctx.Kind == TsdOperationKind.Putaway;
         _handoff = _putaway ? CellsHandoff.Receipt : null;
         _c = new CellsController(ctx.Kind, ctx.Who, ctx.Client,
             CellsScreens.StoreFor(ctx), backend, () => CellsScreens.SnapshotView(ctx));
@@ -360,7 +358,7 @@ public sealed class CellsScreen : UserControl
 
             if (sc.Kind is ScanKind.IncomingDoc or ScanKind.About or ScanKind.Card)
             {
-                Error(TsdScanEventClass.NoProduct, TsdShellStrings.NotProductCode);
+                Error(TsdScanEventClass.Blocked, TsdShellStrings.NotProductCode);
                 return;
             }
 
@@ -375,21 +373,21 @@ public sealed class CellsScreen : UserControl
             switch (CodeResolver.Resolve(_ctx.Snapshot, _ctx.Scope, sc))
             {
                 case CodeMatch.Product m:
-                    if (m.ScanClass.Incomplete == true) _ctx.Feedback(TsdScanEventClass.Truncated);
+                    if (m.ScanClass.Incomplete == true) _ctx.Feedback(TsdScanEventClass.Warning);
                     // Количество поля действует, если сам код не несёт количества и не является маркировкой.
                     ProductChosen(m.Item, m.MarkingCode == null ? m.Qty ?? TakeQty() : 1, m.MarkingCode);
                     break;
                 case CodeMatch.Unknown u:
-                    Error(TsdScanEventClass.CodeUnknown, TsdShellStrings.UnknownCode(u.Code));
+                    Error(TsdScanEventClass.NotFound, TsdShellStrings.UnknownCode(u.Code));
                     break;
                 case CodeMatch.Ambiguous a:
-                    Error(TsdScanEventClass.NoProduct, TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(p => p.Name))));
+                    Error(TsdScanEventClass.Blocked, TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(p => p.Name))));
                     break;
                 case CodeMatch.Label:
-                    Error(TsdScanEventClass.NoProduct, TsdShellStrings.NotProductCode);
+                    Error(TsdScanEventClass.Blocked, TsdShellStrings.NotProductCode);
                     break;
                 default:
-                    Error(TsdScanEventClass.NoProduct, TsdShellStrings.BadScan);
+                    Error(TsdScanEventClass.Blocked, TsdShellStrings.BadScan);
                     break;
             }
         }
@@ -397,7 +395,7 @@ public sealed class CellsScreen : UserControl
         {
             // A failed local journal write is reported as a scan error instead of throwing out of
             // the async scan handler.
-            Error(TsdScanEventClass.NoProduct, x.Message);
+            Error(TsdScanEventClass.Blocked, x.Message);
         }
     }
 
@@ -412,7 +410,7 @@ public sealed class CellsScreen : UserControl
                 ProductOf);
             // Move-all stays armed after an error so the user can retry the target, except when
             // the error is that a scanned cell is required; then it disarms.
-            if (!ErrorFeedback.Contains(o.Feedback) || o.Msg == CellsMsg.CellRequired) _moveAllArmed = false;
+            if (!ErrorFeedback.Contains(o.Feedback) || o.Msg == CellsMsg.ScanRequired) _moveAllArmed = false;
         }
         else
         {
@@ -443,14 +441,14 @@ public sealed class CellsScreen : UserControl
             // Чужой склад здесь не показывается.
             if (sc.WhId is not null && sc.WhId != _ctx.Who.WarehouseId)
             {
-                Error(TsdScanEventClass.CellUnknown, CellsStrings.OtherWarehouse);
+                Error(TsdScanEventClass.CellWrong, CellsStrings.OtherWarehouse);
                 return;
             }
 
             // The local copy is shown first with Fresh=false, then replaced by the server answer
             // if one arrives.
             _find = new FindResult.Cell(cell, St.View.ItemsIn(cell), Fresh: false);
-            _ctx.Feedback(TsdScanEventClass.Success);
+            _ctx.Feedback(TsdScanEventClass.Ok);
             _msg = null;
             Render();
             // Any non-Ok result or offline state leaves the local copy on screen with its "from
@@ -477,7 +475,7 @@ public sealed class CellsScreen : UserControl
                 var p = m.Item;
                 _products[p.Id] = p;
                 _find = new FindResult.Product(p, St.View.CellsOf(p.Id), St.View.UnplacedOf(p.Id), _ctx.Snapshot.Stock(_ctx.Scope, p.Id), Fresh: false);
-                _ctx.Feedback(TsdScanEventClass.Success);
+                _ctx.Feedback(TsdScanEventClass.Ok);
                 _msg = null;
                 Render();
                 if (Online && await _backend.WhereAsync(_ctx.Who.WarehouseId,
@@ -497,16 +495,16 @@ public sealed class CellsScreen : UserControl
                 break;
             }
             case CodeMatch.Unknown u:
-                Error(TsdScanEventClass.CodeUnknown, TsdShellStrings.UnknownCode(u.Code));
+                Error(TsdScanEventClass.NotFound, TsdShellStrings.UnknownCode(u.Code));
                 break;
             case CodeMatch.Ambiguous a:
-                Error(TsdScanEventClass.NoProduct, TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(x => x.Name))));
+                Error(TsdScanEventClass.Blocked, TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(x => x.Name))));
                 break;
             case CodeMatch.Label:
-                Error(TsdScanEventClass.NoProduct, TsdShellStrings.NotProductCode);
+                Error(TsdScanEventClass.Blocked, TsdShellStrings.NotProductCode);
                 break;
             default:
-                Error(TsdScanEventClass.NoProduct, TsdShellStrings.BadScan);
+                Error(TsdScanEventClass.Blocked, TsdShellStrings.BadScan);
                 break;
         }
     }
@@ -525,7 +523,7 @@ public sealed class CellsScreen : UserControl
         try
         {
             // A draft is submitted first; an already submitted session goes straight to posting.
-            if (St.Status == TsdSessionStatus.Draft) await _c.SubmitAsync();
+            if (St.Status == TsdSessionStatus.Open) await _c.SubmitAsync();
 
             var session = _ctx.Client.Session(_ctx.Who, sid);
             // Returning here still runs finally, clearing the busy flag and rendering.
@@ -616,7 +614,7 @@ public sealed class CellsScreen : UserControl
 
         _banners.Children.Clear();
         if (session?.Error is { } localError)
-            _banners.Children.Add(Chip(TsdShellStrings.SessionErrorText(localError), StatusTone.Error));
+            _banners.Children.Add(Chip(TsdShellStrings.SessionErrorText(localError), StatusTone.Danger));
         if (!Online) _banners.Children.Add(Chip(TsdShellStrings.Offline, StatusTone.Warning));
         if (st.Status == TsdSessionStatus.Submitted)
         {
@@ -694,7 +692,7 @@ public sealed class CellsScreen : UserControl
     private void RenderBottom(CellsState st)
     {
         _bottom.Children.Clear();
-        if (st.Status == TsdSessionStatus.Draft)
+        if (st.Status == TsdSessionStatus.Open)
         {
             var cancelBtn = TsdUx.Button(TsdShellStrings.CancelSession,
                 "tsd-session-cancel", () => _ = ConfirmCancelAsync(), enabled: st.SessionId != null);
@@ -718,7 +716,7 @@ public sealed class CellsScreen : UserControl
                     ? TsdShellStrings.Post : CellsStrings.Finish,
                 "tsd-cells-finish", () => _ = FinishAsync(),
                 ButtonKind.Primary,
-                enabled: !_busy && st.SessionId != null && st.Moves.Count > 0 && (st.Status == TsdSessionStatus.Draft || Online));
+                enabled: !_busy && st.SessionId != null && st.Moves.Count > 0 && (st.Status == TsdSessionStatus.Open || Online));
             DockPanel.SetDock(finishBtn, Dock.Right);
             _bottom.Children.Add(finishBtn);
         }
@@ -859,7 +857,7 @@ public sealed class CellsScreen : UserControl
                 Add(Section(CellsStrings.Suggestions));
             foreach (var s in sugg)
             {
-                var meta = (s.Kind == SuggestKind.Already ? CellsStrings.AlreadyHere(CellsMath.FmtQty(s.Here))
+                var meta = (s.Kind == SuggestKind.HasProduct ? CellsStrings.AlreadyHere(CellsMath.FmtQty(s.Here))
                                : CellsStrings.EmptyCell)
                     + (s.OverCapacity ? " · " + CellsStrings.OverCapacity : "");
                 var code = TsdUx.Text(s.Code, "Garvora.Text.Body", null, true, false);

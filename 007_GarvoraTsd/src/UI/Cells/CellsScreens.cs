@@ -27,10 +27,10 @@ public static class CellsScreens
     /// </summary>
     public static void Register(OperationRegistry registry)
     {
-        registry.Register(TsdOperationKind.CellsView, Owner,
+        registry.Register(TsdOperationKind.Relocation, Owner,
             ctx => new CellsScreen(ctx));
         // The putaway operation opens the same cells screen.
-        registry.Register(TsdOperationKind.CellsPutaway, Owner,
+        registry.Register(TsdOperationKind.Putaway, Owner,
             ctx => new CellsScreen(ctx));
         // The panel key must match the one looked up and opened by the stocktake slot.
         registry.RegisterPanel("cells-count", Owner, ctx => new CellCountScreen(ctx));
@@ -96,17 +96,17 @@ public static class CellsScreens
             Cells.CellsMsg.Placed => Strings.CellsStrings.Placed(A("name"), A("qty"), A("cell")),
             Cells.CellsMsg.Moved => Strings.CellsStrings.Moved(A("name"), A("qty"), A("from"), A("cell")),
             Cells.CellsMsg.CellInfo => Strings.CellsStrings.CellInfo(A("cell")),
-            Cells.CellsMsg.ScanFromFirst => Strings.CellsStrings.ScanFromFirst,
+            Cells.CellsMsg.ScanFrom => Strings.CellsStrings.ScanFromFirst,
             Cells.CellsMsg.PickProduct => Strings.CellsStrings.PickProduct(A("cell")),
             Cells.CellsMsg.NeedMarking => Strings.CellsStrings.NeedMarking(A("name")),
-            Cells.CellsMsg.DuplicateCode => Strings.CellsStrings.DuplicateCode,
+            Cells.CellsMsg.Duplicate => Strings.CellsStrings.DuplicateCode,
             Cells.CellsMsg.OtherWarehouse => Strings.CellsStrings.OtherWarehouse,
             Cells.CellsMsg.UnknownCell => Strings.CellsStrings.UnknownCell(A("cell")),
             Cells.CellsMsg.SameCell => Strings.CellsStrings.SameCell,
             Cells.CellsMsg.OverSource => Strings.CellsStrings.OverSource(A("cell"), A("qty")),
             Cells.CellsMsg.OverUnplaced => Strings.CellsStrings.OverUnplaced(A("qty")),
             Cells.CellsMsg.ScanRequired => Strings.CellsStrings.ScanRequired,
-            Cells.CellsMsg.SessionClosed => Strings.CellsStrings.SessionClosed,
+            Cells.CellsMsg.Closed => Strings.CellsStrings.SessionClosed,
             Cells.CellsMsg.NothingInCell => Strings.CellsStrings.NothingInCell(A("cell")),
             _ => Strings.CellsStrings.MovedAll(A("from"), A("cell"), A("n"))
                  + (int.TryParse(A("skipped"), out var sk) && sk > 0
@@ -131,7 +131,7 @@ public static class CellsScreens
             return new ContentControl();
         // A missing meta or missing availability entry leaves the link shown; only an explicit
         // Enabled of false hides it.
-        var availability = ctx.Meta()?.Operations.GetValueOrDefault(TsdOperationKind.CellsView);
+        var availability = ctx.Meta()?.Operations.GetValueOrDefault(TsdOperationKind.Putaway);
         if (availability is { Enabled: false })
             return new ContentControl();   // disabled by the terminal
         var button = TsdUx.Button(Strings.CellsStrings.PutawayReceived, "tsd-receipt-putaway", () =>
@@ -158,7 +158,7 @@ public static class CellsScreens
             // be set before the operation opens.
             Cells.CellsHandoff.Receipt = new Cells.CellsHandoff.ReceiptItems(
                 receiptSessionId, items);
-            open(TsdOperationKind.CellsView);
+            open(TsdOperationKind.Putaway);
         }, ButtonKind.Primary);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.Margin = new Thickness(16, 4, 16, 4);

@@ -182,9 +182,9 @@ public sealed class CuttingScreen : UserControl
         inputBody.Children.Add(TsdUx.Caption(TsdShellStrings.CutInput));
         inputBody.Children.Add(d.InputProductId == null
             ? TsdUx.Muted(TsdShellStrings.CutPickInput)
-            : TsdUx.Text(d.InputName + (d.InputUnit.Length > 0 ? " · " + LookupUi.UnitLabel(d.InputUnit) : ""), highlight: true, wrap: true));
+            : TsdUx.Text(d.InputName + (d.InputUnit.Length > 0 ? " · " + LookupUi.UnitLabel(d.InputUnit) : ""), bold: true, wrap: true));
         _inputHost.Child = TsdUx.CardButton(inputBody, "tsd-cut-input", TsdShellStrings.CutInput,
-            () => { _pickInput = true; Render(); _code.Focus(); }, active: _pickInput);
+            () => { _pickInput = true; Render(); _code.Focus(); }, borderWidth: _pickInput ? 2 : 1);
         _inputQtyCol.Visibility = d.InputProductId == null ? Visibility.Collapsed : Visibility.Visible;
         _inputQtyCaption.Text = TsdShellStrings.CutInputQty + (d.InputUnit.Length > 0 ? ", " + LookupUi.UnitLabel(d.InputUnit) : "");
 
@@ -227,7 +227,7 @@ public sealed class CuttingScreen : UserControl
             string? Q(double v) => MovesModel.FmtQty(v) + (unit.Length > 0 ? " " + unit : "");
             // Loss and loss percent are clamped at zero for display. When outputs exceed the
             // input, the Exceeds warning shows that instead of a negative loss.
-            _totals.Children.Add(TsdUx.Text(TsdShellStrings.CutTotals(Q(t.Input), Q(t.Outputs), Q(Math.Max(0, t.Loss)), MovesModel.FmtQty(Math.Max(0, t.LossPct))), highlight: true, wrap: true));
+            _totals.Children.Add(TsdUx.Text(TsdShellStrings.CutTotals(Q(t.Input), Q(t.Outputs), Q(Math.Max(0, t.Loss)), MovesModel.FmtQty(Math.Max(0, t.LossPct))), bold: true, wrap: true));
             AutomationProperties.SetAutomationId(_totals, "tsd-cut-totals");
             if (t.Exceeds) _totals.Children.Add(LookupUi.Colored(TsdShellStrings.CutExceeds, Danger));
             // The by-weight caption appears only when there is at least one output.
@@ -238,7 +238,7 @@ public sealed class CuttingScreen : UserControl
         _footer.Children.Clear();
         // Clear only resets the draft in the controller, so the input quantity and note boxes are
         // emptied here as well. It is hidden while a post is in progress.
-        Button clear = LookupUi.TextButton(TsdShellStrings.PoClear, "tsd-cut-clear", () => { _c.Reset(); _inputQty.Text = ""; _note.Text = ""; }, onVisual: (d.InputProductId != null || d.Outputs.Count > 0) && !_c.Posting);
+        Button clear = LookupUi.TextButton(TsdShellStrings.PoClear, "tsd-cut-clear", () => { _c.Reset(); _inputQty.Text = ""; _note.Text = ""; }, enabled: (d.InputProductId != null || d.Outputs.Count > 0) && !_c.Posting);
         // Posting needs the network, a postable draft and no post already running.
         Button post = TsdUx.Button(TsdShellStrings.Post, "tsd-cut-post", () => _ = PostAsync(), ButtonKind.Primary, enabled: online && d.CanPost && !_c.Posting);
         post.Margin = new(8, 0, 0, 0);
@@ -257,7 +257,7 @@ public sealed class CuttingScreen : UserControl
             _rowKey = key;
             _rowViews.Clear();
             _rows.Children.Clear();
-            TextBlock head = TsdUx.Text("", highlight: true, wrap: true);
+            TextBlock head = TsdUx.Text("", bold: true, wrap: true);
             head.Margin = new(0, 8, 0, 4);
             _rows.Children.Add(head);
             _rows.Children.Add(_list);
@@ -357,7 +357,7 @@ public sealed class CuttingScreen : UserControl
     /// <summary>Что делать с найденным по коду/поиску товаром: на вход — запомнить вход; на выход — добавить с весом из кода или количеством из поля.</summary>
     private void Take(TsdProduct p, double? weighed)
     {
-        _ctx.Feedback(TsdScanEventClass.EventCodeScanSuccess);
+        _ctx.Feedback(TsdScanEventClass.Ok);
         if (_pickInput)
         {
             _c.SetInput(p.Id, p.Name, p.Unit);
@@ -398,19 +398,19 @@ public sealed class CuttingScreen : UserControl
                 Take(p.Item, p.Qty);
                 break;
             case CodeMatch.Ambiguous a:
-                _ctx.Feedback(TsdScanEventClass.EventCodeError);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 Note(TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(x => x.Name))));
                 break;
             case CodeMatch.Unknown u:
-                _ctx.Feedback(TsdScanEventClass.EventCodeErrorUnknown);
+                _ctx.Feedback(TsdScanEventClass.NotFound);
                 Note(TsdShellStrings.UnknownCode(u.Code));
                 break;
             case CodeMatch.Label:
-                _ctx.Feedback(TsdScanEventClass.EventCodeError);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 Note(TsdShellStrings.NotProductCode);
                 break;
             default:
-                _ctx.Feedback(TsdScanEventClass.EventCodeError);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 Note(TsdShellStrings.BadScan);
                 break;
         }
@@ -432,13 +432,13 @@ public sealed class CuttingScreen : UserControl
         // fields for another attempt.
         if (_c.Message is { Kind: CutMessageKind.Posted })
         {
-            _ctx.Feedback(TsdScanEventClass.EventCodeScanSuccess);
+            _ctx.Feedback(TsdScanEventClass.Ok);
             // После проводки карточка готова к следующему документу.
             _inputQty.Text = "";
             _note.Text = "";
             _pickInput = true;
         }
-        else _ctx.Feedback(TsdScanEventClass.EventCodeError);
+        else _ctx.Feedback(TsdScanEventClass.Blocked);
         Render();
     }
 
@@ -452,7 +452,7 @@ public sealed class CuttingScreen : UserControl
         CutMessageKind.Forbidden => TsdShellStrings.CutForbidden,
         CutMessageKind.NotFound => TsdShellStrings.CutNotFound(m.Arg),
         CutMessageKind.NeedsNetwork => TsdShellStrings.PostNeedsNetwork,
-        CutMessageKind.ServerError => m.Arg switch
+        CutMessageKind.Failed => m.Arg switch
         {
             "no_input" => TsdShellStrings.CutErrNoInput,
             "no_outputs" => TsdShellStrings.CutErrNoOutputs,
@@ -495,8 +495,8 @@ public sealed class CuttingScreen : UserControl
             string pid = o.ProductId;
             StackPanel head = new();
             Button remove = LookupUi.TextButton(TsdShellStrings.CutRemove, "tsd-cut-line-remove-" + pid,
-                () => s._c.Edit(d => d.RemoveOutput(pid)), onVisual: true);
-            head.Children.Add(TsdUx.Split(TsdUx.Text(o.Name, highlight: true, wrap: true), remove));
+                () => s._c.Edit(d => d.RemoveOutput(pid)), enabled: true);
+            head.Children.Add(TsdUx.Split(TsdUx.Text(o.Name, bold: true, wrap: true), remove));
             // A cleared quantity box commits 0.
             _qty = s.NumberBox("tsd-cut-line-qty-" + pid, TsdShellStrings.Quantity, v => s._c.Edit(d => d.SetOutputQty(pid, v ?? 0)));
             // A cleared share box commits null, which removes the cost share instead of setting it

@@ -367,7 +367,7 @@ public sealed class EgaisScreen : UserControl
             else
             {
                 // Selectable so the fingerprint text can be read out or copied while checking.
-                var fpLine = TsdUx.Text(EgaisStrings.FingerprintCheck(shown), TextStyle.Body, bold: true, selectable: true);
+                var fpLine = TsdUx.Text(EgaisStrings.FingerprintCheck(shown), TextStyle.Body, bold: true);
                 AutomationProperties.SetAutomationId(fpLine, "tsd-egais-fp");
                 box.Children.Add(Spaced(fpLine));
                 box.Children.Add(TsdUx.Wrap(
@@ -408,7 +408,7 @@ public sealed class EgaisScreen : UserControl
             Margin = new Thickness(0, 8, 0, 0),
         }.Also(x =>
         {
-            x.SetResourceReference(StyleProperty, TokenKeys.PrimaryButtonStyle);
+            x.SetResourceReference(StyleProperty, GarvoraTheme.Keys.PrimaryButton);
             x.TestId("tsd-egais-pair-go");
             x.Click += (_, _) => _ = _c.PairAsync();
         });
@@ -517,8 +517,8 @@ public sealed class EgaisScreen : UserControl
         // amounts in one step, rather than the user typing each count.
         if (wb.Positions.Any(x => !x.Marked))
         {
-            col.Children.Add(Spaced(TsdUx.Button(EgaisStrings.AcceptAllUnmarked,
-                click: () => _ = _c.AcceptUnmarkedAsListedAsync())));
+            col.Children.Add(Spaced(TsdUx.Button(EgaisStrings.AcceptAllUnmarked, null,
+                 () => _ = _c.AcceptUnmarkedAsListedAsync())));
         }
 
         // Marks scanned beyond the waybill, each with its remove button.
@@ -530,7 +530,7 @@ public sealed class EgaisScreen : UserControl
             foreach (var m in rec.ExtraMarks)
             {
                 extra.Children.Add(TsdUx.Split(TsdUx.Caption(Short(m)),
-                    TsdUx.Button(EgaisStrings.Remove, click: () => _ = _c.UnscanAsync(m))));
+                    TsdUx.Button(EgaisStrings.Remove, null, () => _ = _c.UnscanAsync(m))));
             }
             col.Children.Add(Spaced(TsdUx.Group("tsd-egais-extra", extra,
                 EgaisStrings.ExtraTitle(rec.ExtraMarks.Count))));
@@ -553,7 +553,7 @@ public sealed class EgaisScreen : UserControl
             Margin = new Thickness(0, 8, 0, 0),
         }.Also(b =>
         {
-            b.SetResourceReference(StyleProperty, TokenKeys.PrimaryButtonStyle);
+            b.SetResourceReference(StyleProperty, GarvoraTheme.Keys.PrimaryButton);
             b.TestId("tsd-egais-make-act");
             b.Click += (_, _) => _ = ConfirmActAsync(rec, false);
         });
@@ -572,7 +572,7 @@ public sealed class EgaisScreen : UserControl
         var (text, color) = pp.State switch
         {
             PositionState.Waiting => (EgaisStrings.PosWaiting, 0xFF757575),
-            PositionState.Short => (EgaisStrings.PosShort(EgaisRules.FormatQty(pp.Expected - pp.Accepted)),
+            PositionState.Partial => (EgaisStrings.PosShort(EgaisRules.FormatQty(pp.Expected - pp.Accepted)),
                 0xFFE65100),
             PositionState.Over => (EgaisStrings.PosOver, 0xFFC62828),
             _ => (EgaisStrings.PosComplete, 0xFF2E7D32),
@@ -641,7 +641,7 @@ public sealed class EgaisScreen : UserControl
         };
         var body = TsdUx.Column(8,
             TsdUx.Group("tsd-egais-act-summary",
-                TsdUx.Text(summary, TextStyle.Body, selectable: true), summary),
+                TsdUx.Text(summary, TextStyle.Body), summary),
             TsdUx.Muted(EgaisStrings.ActIrreversible));
         var go = await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
         {
@@ -742,7 +742,7 @@ public sealed class EgaisScreen : UserControl
         {
             var text = note switch
             {
-                WriteoffRefusal.NotChestny => EgaisStrings.MarkNotMark,
+                WriteoffRefusal.NotAMark => EgaisStrings.MarkNotMark,
                 WriteoffRefusal.AlreadyListed => EgaisStrings.AlreadyListed,
                 _ => EgaisStrings.MarkUnknown,
             };
@@ -766,7 +766,7 @@ public sealed class EgaisScreen : UserControl
             });
             col.Children.Add(TsdUx.Wrap(
                 load,
-                Spaced(TsdUx.Button(EgaisStrings.Cancel, click: _c.DismissPending))));
+                Spaced(TsdUx.Button(EgaisStrings.Cancel, null, _c.DismissPending))));
             if (s.RestsProblem is { } rp)
             {
                 col.Children.Add(Banner(ReasonText(rp), StatusTone.Danger));
@@ -804,7 +804,7 @@ public sealed class EgaisScreen : UserControl
             var row = TsdUx.Split(
                 TsdUx.Column(2, TsdUx.Text(item.Name, TextStyle.Body, bold: true),
                     TsdUx.Caption(Short(item.Mark)), tail),
-                TsdUx.Button(EgaisStrings.Remove, click: () => _ = _c.RemoveWriteoffAsync(item.Mark)));
+                TsdUx.Button(EgaisStrings.Remove, null, () => _ = _c.RemoveWriteoffAsync(item.Mark)));
             row.Margin = new Thickness(0, 6, 0, 6);
             list.Children.Add(TsdUx.Group("tsd-egais-writeoff-item", row, item.Name));
         }
@@ -815,7 +815,7 @@ public sealed class EgaisScreen : UserControl
         var reasons = TsdUx.Wrap();
         foreach (var reason in EgaisRules.WriteoffReasons)
         {
-            reasons.Children.Add(TsdUx.Chip(reason, reason == s.Reason, click: () => _c.SetReason(reason)));
+            reasons.Children.Add(TsdUx.Chip(reason, reason == s.Reason, null, () => _c.SetReason(reason)));
         }
         col.Children.Add(TsdUx.Group("tsd-egais-reason-pick", reasons, EgaisStrings.ReasonLabel));
 
@@ -827,7 +827,7 @@ public sealed class EgaisScreen : UserControl
             MinHeight = 48,
         }.Also(b =>
         {
-            b.SetResourceReference(StyleProperty, TokenKeys.PrimaryButtonStyle);
+            b.SetResourceReference(StyleProperty, GarvoraTheme.Keys.PrimaryButton);
             b.TestId("tsd-egais-writeoff-send");
             b.Click += (_, _) => _ = ConfirmWriteoffAsync(s);
         });
@@ -862,7 +862,7 @@ public sealed class EgaisScreen : UserControl
         EgaisProblemKind.UtmDown => EgaisStrings.StatusUtmDown(p.Detail),
         EgaisProblemKind.GrantMissing => EgaisStrings.ReasonGrantMissing,
         EgaisProblemKind.GrantStale => EgaisStrings.ReasonGrantStale,
-        EgaisProblemKind.NoDepartment => EgaisStrings.ReasonNoSection,
+        EgaisProblemKind.NoSection => EgaisStrings.ReasonNoSection,
         EgaisProblemKind.ReadOnly => EgaisStrings.ReasonReadOnly,
         EgaisProblemKind.WrongOwner => EgaisStrings.ReasonWrongOwner,
         EgaisProblemKind.OutOfScope => EgaisStrings.ReasonOutOfScope,
@@ -882,11 +882,11 @@ public sealed class EgaisScreen : UserControl
         PairError.BadPin => EgaisStrings.PairBadPin,
         PairError.RateLimited => EgaisStrings.PairRateLimited,
         PairError.NoTls => EgaisStrings.PairNoTls,
-        PairError.NeedsConfirmation => EgaisStrings.FpNeedConfirm,
-        PairError.FingerprintMismatch => EgaisStrings.FpMismatch,
-        PairError.FingerprintChanged => EgaisStrings.PairFpChanged,
-        PairError.FingerprintAbandoned => EgaisStrings.PairFpEchoAbandoned,
-        PairError.FingerprintLeft => EgaisStrings.PairFpEchoLeft,
+        PairError.FpUnconfirmed => EgaisStrings.FpNeedConfirm,
+        PairError.FpMismatch => EgaisStrings.FpMismatch,
+        PairError.FpChanged => EgaisStrings.PairFpChanged,
+        PairError.FpEchoAbandoned => EgaisStrings.PairFpEchoAbandoned,
+        PairError.FpEchoLeft => EgaisStrings.PairFpEchoLeft,
         _ => EgaisStrings.PairFailed(detail),
     };
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System;
 using System.Net.Http;
 using Garvora.Sync;

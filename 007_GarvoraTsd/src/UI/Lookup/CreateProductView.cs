@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -121,12 +122,12 @@ internal sealed class CreateProductView : UserControl
                 AutomationProperties.SetName(preview, LookupStrings.Photo);
                 _photo.Children.Add(preview);
                 _photo.Children.Add(TsdUx.Row(
-                    TsdUx.Button(LookupStrings.RetakePhoto, null, Shoot, ButtonKind.Normal, big: true),
+                    TsdUx.Button(LookupStrings.RetakePhoto, null, Shoot, ButtonKind.Normal),
                     LookupUi.TextButton(LookupStrings.RemovePhoto, null, () => { _form.Photo = null; RenderPhoto(); }, true)));
                 return;
             }
         }
-        _photo.Children.Add(TsdUx.Button(LookupStrings.TakePhoto, "tsd-new-photo", Shoot, ButtonKind.Normal, big: true));
+        _photo.Children.Add(TsdUx.Button(LookupStrings.TakePhoto, "tsd-new-photo", Shoot, ButtonKind.Normal));
     }
 
     /// <summary>
@@ -256,7 +257,7 @@ internal sealed class PhotoCaptureView : UserControl
         _error.Visibility = Visibility.Collapsed;
         viewport.Children.Add(_error);
 
-        var shoot = TsdUx.Button(LookupStrings.Shoot, "tsd-photo-shoot", Shoot, ButtonKind.Primary, big: true);
+        var shoot = TsdUx.Button(LookupStrings.Shoot, "tsd-photo-shoot", Shoot, ButtonKind.Primary);
         var file = TsdUx.IconButton("\uE8E5", LookupStrings.Photo, "tsd-photo-file", PickFile);
         file.Margin = new Thickness(8, 0, 0, 0);
         var actions = TsdUx.Row(shoot, file);
@@ -273,9 +274,9 @@ internal sealed class PhotoCaptureView : UserControl
         _camera.FrameArrived += f => { _last = f; Dispatcher.BeginInvoke(() => Draw(f)); };
         Loaded += async (_, _) =>
         {
-            // Starts as Failed so an exception thrown by StartAsync is reported like any other
+            // Starts as Unavailable so an exception thrown by StartAsync is reported like any other
             // start failure instead of leaving the screen blank.
-            var result = CameraError.Failed;
+            var result = CameraError.Unavailable;
             try { result = await _camera.StartAsync(); }
             catch (Exception) { }
             if (result != CameraError.None)

@@ -19,7 +19,7 @@ public static class LookupScreens
     public static void Register(OperationRegistry registry)
     {
         registry.Register(TsdOperationKind.PriceCheck, "TSD-11", ctx => new PriceCheckScreen(ctx));
-        registry.Register(TsdOperationKind.Collect, "TSD-11", ctx => new CollectScreen(ctx));
+        registry.Register(TsdOperationKind.BarcodeCollect, "TSD-11", ctx => new CollectScreen(ctx));
     }
 }
 

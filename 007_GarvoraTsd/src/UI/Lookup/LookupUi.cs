@@ -100,14 +100,14 @@ internal static class LookupUi
     /// </summary>
     public static string NoticeText(LookupNotice n) => n.Kind switch
     {
-        LookupNoticeKind.Queued => Strings.LookupStrings.QueuedForLater,
-        LookupNoticeKind.QueuedFailed => Strings.LookupStrings.LookupFailed(n.Arg),
+        LookupNoticeKind.QueuedForLater => Strings.LookupStrings.QueuedForLater,
+        LookupNoticeKind.LookupFailed => Strings.LookupStrings.LookupFailed(n.Arg),
         LookupNoticeKind.Created => Strings.LookupStrings.Created,
         LookupNoticeKind.CreatedNoMenu => Strings.LookupStrings.CreatedNoMenu,
         LookupNoticeKind.Attached => Strings.LookupStrings.Attached(n.Arg),
-        LookupNoticeKind.UnknownTitle => Strings.LookupStrings.UnknownTitle(n.Arg),
-        LookupNoticeKind.MultipleProducts => Strings.TsdShellStrings.SeveralProducts(n.Arg),
-        LookupNoticeKind.NotProduct => Strings.TsdShellStrings.NotProductCode,
+        LookupNoticeKind.UnknownCode => Strings.LookupStrings.UnknownTitle(n.Arg),
+        LookupNoticeKind.SeveralProducts => Strings.TsdShellStrings.SeveralProducts(n.Arg),
+        LookupNoticeKind.NotProductCode => Strings.TsdShellStrings.NotProductCode,
         LookupNoticeKind.BadScan => Strings.TsdShellStrings.BadScan,
         _ => Strings.LookupStrings.SessionCreated(n.Arg),
     };
@@ -118,10 +118,10 @@ internal static class LookupUi
     public static string CatalogErrorText(CatalogError e) => e.Kind switch
     {
         CatalogErrorKind.BarcodeTaken => Strings.LookupStrings.BarcodeTaken(e.Arg),
-        CatalogErrorKind.Forbidden => Strings.LookupStrings.NoRightCreate,
+        CatalogErrorKind.NoRight => Strings.LookupStrings.NoRightCreate,
         CatalogErrorKind.Disabled => Strings.LookupStrings.CreateDisabled,
-        CatalogErrorKind.NetworkOnly => Strings.LookupStrings.NeedsNetwork,
-        CatalogErrorKind.Photo => Strings.LookupStrings.PhotoFailed(e.Arg),
+        CatalogErrorKind.NeedsNetwork => Strings.LookupStrings.NeedsNetwork,
+        CatalogErrorKind.PhotoFailed => Strings.LookupStrings.PhotoFailed(e.Arg),
         _ => Strings.LookupStrings.SaveFailed(e.Arg),
     };
 
@@ -145,7 +145,7 @@ internal static class LookupUi
     public static System.Windows.UIElement OfflineChip(string text) => new StatusChip
     {
         Label = text,
-        Tone = StatusTone.Critical,
+        Tone = StatusTone.Danger,
         Margin = new System.Windows.Thickness(0, 0, 0, 4),
         HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
     };

@@ -176,7 +176,7 @@ public sealed class CollectScreen : LookupScreenBase
         area.Children.Add(_count);
         area.Children.Add(TsdUx.Divider());
 
-        _clear = LookupUi.TextButton(LookupStrings.ClearList, null, async () => await ClearAsync(), danger: true);
+        _clear = LookupUi.TextButton(LookupStrings.ClearList, null, async () => await ClearAsync());
         _csv = TsdUx.Button(LookupStrings.ExportCsv, "tsd-collect-csv", ExportCsv);
         _toSession = TsdUx.Button(LookupStrings.ToSession, "tsd-collect-to-session", async () => await PickKindAsync(), ButtonKind.Primary);
         _csv.Margin = new Thickness(8, 0, 8, 0);

@@ -31,7 +31,7 @@ internal static class ProductCardView
             col.Children.Add(new StatusChip
             {
                 Label = Strings.LookupStrings.OfflineCard(LookupUi.DateTimeShort(at)),
-                Tone = StatusTone.Critical,
+                Tone = StatusTone.Danger,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new System.Windows.Thickness(0, 4, 0, 0),
             });

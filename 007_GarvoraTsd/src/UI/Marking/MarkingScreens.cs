@@ -39,14 +39,14 @@ public static class MarkingScreens
     /// </summary>
     internal static string MessageText(MarkingMessage m) => m.Kind switch
     {
-        MarkingMessageKind.Accepted => m.Arg ?? "",
+        MarkingMessageKind.Text => m.Arg ?? "",
         MarkingMessageKind.NeedNetwork => MarkingStrings.NeedNetwork,
-        MarkingMessageKind.BoxOpened => MarkingStrings.CurrentBox(m.Arg!, m.Count),
+        MarkingMessageKind.CurrentBox => MarkingStrings.CurrentBox(m.Arg!, m.Count),
         MarkingMessageKind.NotProductCode => TsdShellStrings.NotProductCode,
         MarkingMessageKind.UnknownCode => TsdShellStrings.UnknownCode(m.Arg!),
         MarkingMessageKind.DisHint => MarkingStrings.DisHint,
         MarkingMessageKind.ScanBoxFirst => MarkingStrings.ScanBoxFirst,
-        MarkingMessageKind.Error => m.Arg ?? "",
+        MarkingMessageKind.Journal => m.Arg ?? "",
         MarkingMessageKind.Posted => TsdShellStrings.Posted,
         MarkingMessageKind.PostedRecorded =>
             m.Count > 0
@@ -123,7 +123,7 @@ public sealed class MarkingStringsTexts : IMarkingTexts
 
     public string Verdict(MarkingVerdictKind kind) => kind switch
     {
-        MarkingVerdictKind.None => "",
+        MarkingVerdictKind.Ok => "",
         MarkingVerdictKind.Incomplete => MarkingStrings.VIncomplete,
         MarkingVerdictKind.NotInUpd => MarkingStrings.VNotInUpd,
         MarkingVerdictKind.Taken => MarkingStrings.VTaken,

@@ -127,16 +127,16 @@ public sealed class MarkingSessionScreen : UserControl
 
         var hint = _m.Kind switch
         {
-            TsdOperationKind.MarkingPlacement
+            TsdOperationKind.MarkingAggregate
                 => _m.Box is { } b ? MarkingStrings.CurrentBox(b, _m.BoxCount) : MarkingStrings.ScanBoxFirst,
-            TsdOperationKind.MarkingDis => MarkingStrings.DisHint,
+            TsdOperationKind.MarkingDisaggregate => MarkingStrings.DisHint,
             _ => MarkingStrings.IntroHint,
         };
         _body.Children.Add(TsdUx.Group("tsd-marking-hint",
             TsdUx.Text(hint, "Garvora.Text.Body", bold: true, wrap: true), hint));
 
         // короб и «следующий» — в «размещении»
-        if (_m.Kind == TsdOperationKind.MarkingPlacement && _m.Box is not null)
+        if (_m.Kind == TsdOperationKind.MarkingAggregate && _m.Box is not null)
         {
             _body.Children.Add(TsdUx.Wrap(TsdUx.Button(
                 MarkingStrings.NextBox, "tsd-marking-next-box",
@@ -150,10 +150,10 @@ public sealed class MarkingSessionScreen : UserControl
             TsdUx.Caption(TsdShellStrings.CodeField), _code));
 
         if (_m.Session?.Error is { } sessErr)
-            _body.Children.Add(Banner(TsdShellStrings.SessionErrorText(sessErr), StatusTone.Error));
+            _body.Children.Add(Banner(TsdShellStrings.SessionErrorText(sessErr), StatusTone.Danger));
         if (_m.Message is { } msg)
             _body.Children.Add(Banner(
-                MessageText(msg), msg.Error ? StatusTone.Error : StatusTone.Info, "tsd-marking-message"));
+                MessageText(msg), msg.Error ? StatusTone.Danger : StatusTone.Info, "tsd-marking-message"));
         if (_m.Status == TsdSessionStatus.Submitted)
             _body.Children.Add(Banner(TsdShellStrings.SubmittedNote, StatusTone.Neutral, "tsd-session-submitted"));
 

@@ -57,7 +57,7 @@ public sealed class RelabelScreen : UserControl
             var kind = _m.MessageKind == MarkingMessageKind.NotProductCode
                 ? TsdShellStrings.NotProductCode
                 : (_m.Message ?? "");
-            _body.Children.Add(MarkingScreens.Banner(kind, StatusTone.Error, "tsd-marking-message"));
+            _body.Children.Add(MarkingScreens.Banner(kind, StatusTone.Danger, "tsd-marking-message"));
         }
         foreach (var box in _m.BoxCodes)
         {

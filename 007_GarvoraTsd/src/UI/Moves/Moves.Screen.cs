@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -69,8 +70,8 @@ public sealed class MovesScreen : UserControl
                 // stay empty and the step screen shows its empty-state text.
                 try
                 {
-                    if (_ctx.Kind == TsdOperationKind.Transfer) await _c.LoadWarehousesAsync();
-                    if (_ctx.Kind == TsdOperationKind.ReplenishmentPick) await _c.LoadIncomingAsync();
+                    if (_ctx.Kind == TsdOperationKind.TransferOut) await _c.LoadWarehousesAsync();
+                    if (_ctx.Kind == TsdOperationKind.TransferIn) await _c.LoadIncomingAsync();
                     if (_ctx.Kind == TsdOperationKind.Return) await _c.LoadReturnBasesAsync();
                     await _c.FlushPhotosQuietAsync();
                 }
@@ -134,7 +135,7 @@ public sealed class MovesScreen : UserControl
     {
         switch (_ctx.Kind)
         {
-            case TsdOperationKind.Transfer:
+            case TsdOperationKind.TransferOut:
                 _body.Children.Add(TsdUx.Section(MovesStrings.PickDestination));
                 if (_c.Destinations.Count == 0)
                     _body.Children.Add(TsdUx.Muted(MovesStrings.NoOtherWarehouses));
@@ -143,7 +144,7 @@ public sealed class MovesScreen : UserControl
                         $"tsd-dest-{w.Id}", w.Name ?? w.Id, () => _c.PickDestination(w)));
                 break;
 
-            case TsdOperationKind.ReplenishmentPick:
+            case TsdOperationKind.TransferIn:
                 _body.Children.Add(TsdUx.Section(MovesStrings.IncomingTitle));
                 if (_c.Incoming.Count == 0)
                 {
@@ -204,9 +205,9 @@ public sealed class MovesScreen : UserControl
     {
         string? to = _ctx.Kind switch
         {
-            TsdOperationKind.Transfer => MovesStrings.ToWarehouse(
+            TsdOperationKind.TransferOut => MovesStrings.ToWarehouse(
                 _c.WarehouseName(_c.Setup.Counterpart?.Id ?? _c.Meta?.CounterpartWarehouseId)),
-            TsdOperationKind.ReplenishmentPick =>
+            TsdOperationKind.TransferIn =>
                 MovesStrings.FromWarehouse(_c.WarehouseName(_c.Meta?.CounterpartWarehouseId)),
             TsdOperationKind.Return =>
                 MovesStrings.ReturnTo(_c.Setup.Supplier?.Name ?? _c.Meta?.SupplierName),
@@ -226,7 +227,7 @@ public sealed class MovesScreen : UserControl
         if (_c.AllowManualQty)
             _top.Children.Add(TsdUx.Row(TsdUx.Caption(Strings.TsdShellStrings.Quantity), _qty));
 
-        if (_ctx.Kind == TsdOperationKind.WriteOff)
+        if (_ctx.Kind == TsdOperationKind.Writeoff)
         {
             _top.Children.Add(TsdUx.Caption(MovesStrings.Reason));
             var account = _c.AccountReason;
@@ -239,7 +240,7 @@ public sealed class MovesScreen : UserControl
             ]));
             // The free-text field appears only for the preset "Other" reason with no account
             // reason chosen.
-            if (account is null && _c.Reason == WriteoffReason.Other)
+            if (account is null && _c.Reason == WriteoffReason.Custom)
                 _top.Children.Add(LookupUi.Field(_ctx, MovesStrings.CustomReason, "tsd-reason-custom",
                     _c.CustomReason, _c.SetCustomReason).Item1);
 
@@ -465,7 +466,7 @@ public sealed class MovesScreen : UserControl
             var err = await cam.StartAsync(null);
             // The camera is kept only when start succeeded; otherwise it is disposed at once and
             // the dialog falls back to the file picker and the "without photo" button.
-            if (err == CameraError.Ok) _webcam = cam;
+            if (err == CameraError.None) _webcam = cam;
             else await cam.DisposeAsync();
         }
         catch (Exception) { } // без камеры — только файл / «без фото»

@@ -50,8 +50,8 @@ public static class MovesScreens
         MovesNoteKind.PostFailed => TsdShellStrings.PostFailed(n.Arg),
         MovesNoteKind.SubmittedOffline => MovesStrings.SubmittedOffline,
         MovesNoteKind.SubmittedForPost => MovesStrings.SubmittedForPost,
-        MovesNoteKind.HandedOffForPost => BatchesStrings.HandedOff(n.Arg),
-        MovesNoteKind.HintText when n.Fefo is { } hint => BatchesScreens.HintText(hint),
+        MovesNoteKind.HandedOff => BatchesStrings.HandedOff(n.Arg),
+        MovesNoteKind.Fefo when n.Fefo is { } hint => BatchesScreens.HintText(hint),
         _ => n.Arg ?? "",
     };
 }

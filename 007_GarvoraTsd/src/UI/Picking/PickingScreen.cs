@@ -172,7 +172,7 @@ public sealed class PickingScreen : UserControl
         // отказ сервера подтверждается, иначе он показывался бы снова
         if (_c.State.ServerRejection is { } rej)
         {
-            _ctx.Feedback(TsdScanEventClass.Business);
+            _ctx.Feedback(TsdScanEventClass.Blocked);
             _msg = (PickingStrings.LineRejected(PickingScreens.Reason(rej.Code)), true);
             _c.AckRejection();
         }
@@ -266,7 +266,7 @@ public sealed class PickingScreen : UserControl
             // tells the picker the scan was not taken.
             if (st.OpenId != null)          // грузится: не глотаем молча
             {
-                _ctx.Feedback(TsdScanEventClass.Business);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 return;
             }
             // чужой скан — ответ, не беззвучие
@@ -277,7 +277,7 @@ public sealed class PickingScreen : UserControl
                 // код задания с номером места сразу выбирает место
                 if (cls.PlaceNo is { } pn) _c.SetPlace(pn);
             }
-            else _ctx.Feedback(TsdScanEventClass.Business);
+            else _ctx.Feedback(TsdScanEventClass.Blocked);
             return;
         }
 
@@ -298,10 +298,10 @@ public sealed class PickingScreen : UserControl
         };
 
         // ручное количество — только для товара без количества и маркировки при сборке
-        var mode = _tab == Tab.Check ? PickMode.Check : PickMode.Pick;
+        var mode = _tab == Tab.Check ? PickMode.Check : PickMode.Route;
         // Manual quantity applies only to a product scan in pick mode whose code carries neither a
         // quantity nor a marking code. Everything else counts as one.
-        var qty = pscan is PickScan.Product pp && pp.Qty == null && pp.Marking == null && mode == PickMode.Pick ? ManualQty() : 1;
+        var qty = pscan is PickScan.Product pp && pp.Qty == null && pp.Marking == null && mode == PickMode.Route ? ManualQty() : 1;
         var outcome = await _c.OnScanAsync(pscan, mode, qty);
         _ctx.Feedback(outcome.Feedback);
         Say(outcome.Msg);
@@ -430,7 +430,7 @@ public sealed class PickingScreen : UserControl
         if (l.Pickers.Count > 0)
             body.Children.Add(TsdUx.Caption(PickingStrings.Pickers(l.Pickers.Count) + (mine ? " · " + PickingStrings.Mine : "")));
         // черновик сразу берётся в работу
-        var act = l.Status == PickStatus.Draft
+        var act = l.Status == PickStatus.New
             ? TsdUx.Button(PickingStrings.Take, "tsd-pick-take-" + id, async () => { await _c.OpenAsync(id); await _c.TakeAsync(); }, ButtonKind.Primary)
             : TsdUx.Button(PickStatuses.IsCheckable(l.Status) ? PickingStrings.TabCheck : mine ? PickingStrings.ContinueWork : PickingStrings.Open,
                 "tsd-pick-open-" + id, () => _ = _c.OpenAsync(id));
@@ -500,7 +500,7 @@ public sealed class PickingScreen : UserControl
             var place = Tagged(TsdUx.Text(PickingStrings.CurrentPlace(placeText), bold: true), "tsd-pick-current-place");
             place.Margin = new Thickness(16, 4, 16, 0);
             Add(place);
-            var newPlace = LookupUi.TextButton(PickingStrings.NewPlace, "tsd-pick-new-place", () => _c.NewPlace(), bold: true);
+            var newPlace = LookupUi.TextButton(PickingStrings.NewPlace, "tsd-pick-new-place", () => _c.NewPlace());
             var undo = LookupUi.TextButton(PickingStrings.Undo, "tsd-pick-undo", async () => Say((await _c.UndoAsync()).Msg));
             var pnRow = TsdUx.Row(newPlace, undo);
             pnRow.Margin = new Thickness(4, 0, 4, 0);
@@ -648,13 +648,13 @@ public sealed class PickingScreen : UserControl
             var pid = l.LineId;
             var acts = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
             if (st.ShortOpen > 1e-9)
-                acts.Children.Add(LookupUi.TextButton(PickingStrings.AcceptShort, "tsd-pick-accept-short-" + pid, async () => Say(await _c.ResolveAsync(pid, PickDecision.ShortAccept))));
+                acts.Children.Add(LookupUi.TextButton(PickingStrings.AcceptShort, "tsd-pick-accept-short-" + pid, async () => Say(await _c.ResolveAsync(pid, PickDecision.AcceptShort))));
             if (st.SubstitutePending.Count > 0)
             {
-                acts.Children.Add(LookupUi.TextButton(PickingStrings.AcceptSubstitute, "tsd-pick-accept-sub-" + pid, async () => Say(await _c.ResolveAsync(pid, PickDecision.SubstituteAccept))));
-                acts.Children.Add(LookupUi.TextButton(PickingStrings.RejectSubstitute, null, async () => Say(await _c.ResolveAsync(pid, PickDecision.SubstituteReject))));
+                acts.Children.Add(LookupUi.TextButton(PickingStrings.AcceptSubstitute, "tsd-pick-accept-sub-" + pid, async () => Say(await _c.ResolveAsync(pid, PickDecision.AcceptSubstitute))));
+                acts.Children.Add(LookupUi.TextButton(PickingStrings.RejectSubstitute, null, async () => Say(await _c.ResolveAsync(pid, PickDecision.RejectSubstitute))));
             }
-            acts.Children.Add(LookupUi.TextButton(PickingStrings.CancelLine, null, async () => Say(await _c.ResolveAsync(pid, PickDecision.LineCancel))));
+            acts.Children.Add(LookupUi.TextButton(PickingStrings.CancelLine, null, async () => Say(await _c.ResolveAsync(pid, PickDecision.CancelLine))));
             body.Children.Add(acts);
         }
 
@@ -714,8 +714,8 @@ public sealed class PickingScreen : UserControl
         var fields = new LabelFields { Name = true, Barcode = false, BarcodeText = false, Unit = false,
             Category = true, Storage = true, Qr = true };
         PrintJob? job;
-        try { job = await rt.PrintAsync(code, data, new LabelSettings(LabelTemplate.Qr, setup.WidthMm, setup.HeightMm, fields,
-            Symbology.Auto, setup.FontScale), target: target); } catch { job = null; }
+        try { job = await rt.PrintAsync(code, data, new LabelSettings(LabelTemplate.Warehouse, setup.WidthMm, setup.HeightMm, fields,
+            Symbology.Auto, setup.FontScale), copies: 1, target: target); } catch { job = null; }
         _printNote = job != null ? (PickingStrings.Printed, false) : (PickingStrings.PrintFailed, true);
         Render();
     }
@@ -730,7 +730,7 @@ public sealed class PickingScreen : UserControl
         var cur = TsdUx.Text(st.Cursor.PlaceNo is { } np ? PickingStrings.CurrentPlace(PickingStrings.Place(np)) : PickingStrings.NoPlace);
         FrameworkElement head = final ? cur
             : TsdUx.Split(cur, LookupUi.TextButton(PickingStrings.NewPlace, "tsd-pick-places-new",
-                () => _c.NewPlace(), bold: true));
+                () => _c.NewPlace()));
         head.Margin = new Thickness(16, 4, 16, 4);
         Add(head);
         var rt = Print();
@@ -785,7 +785,7 @@ public sealed class PickingScreen : UserControl
                     if (int.TryParse(_weights.GetValueOrDefault(no) ?? weight.Text,
                         System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var grams))
                     { _weights.Remove(no); await _c.SetPlaceWeightAsync(no, grams); }
-                }, bold: true);
+                });
             var editRow = TsdUx.Split(weight, save);
             editRow.Margin = new Thickness(0, 4, 0, 0);
             box.Children.Add(editRow);
@@ -869,8 +869,8 @@ public sealed class PickingScreen : UserControl
             handover.HorizontalAlignment = HorizontalAlignment.Stretch;   // крупная кнопка — на всю ширину
             var rowPanel = new StackPanel { Margin = new Thickness(16, 8, 16, 8) };
             rowPanel.Children.Add(handover);
-            // Skipping the check is offered only to a manager, and only in the Created status.
-            if (v.List.CanManage && v.Status == PickStatus.Created)
+            // Skipping the check is offered only to a manager, and only in the Picked status.
+            if (v.List.CanManage && v.Status == PickStatus.Picked)
             {
                 var skipBtn = TsdUx.Button(PickingStrings.HandoverSkip, "tsd-pick-handover-skip",
                     async () => Say(await _c.HandoverAsync(true)), enabled: !st.Busy);

@@ -115,7 +115,7 @@ public static class PickingScreens
     {
         PickStatus.New => Garvora.UI.Theme.StatusTone.Info,
         PickStatus.Picking or PickStatus.Checking => Garvora.UI.Theme.StatusTone.Warning,
-        PickStatus.Cancelled => Garvora.UI.Theme.StatusTone.Pending,
+        PickStatus.Cancelled => Garvora.UI.Theme.StatusTone.Danger,
         _ => Garvora.UI.Theme.StatusTone.Neutral, // Picked, Checked, HandedOver
     };
 

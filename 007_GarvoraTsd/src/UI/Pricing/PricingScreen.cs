@@ -75,7 +75,7 @@ public sealed partial class PricingScreen : UserControl
         _c = controller;
         // The mode is fixed when the view is built and picks which controls exist, so one instance
         // never switches between repricing and audit.
-        _audit = ctx.Kind == Tsd.TsdOperationKind.Audit;
+        _audit = ctx.Kind == Tsd.TsdOperationKind.LabelAudit;
         // Scans reach the page through the hub — never a tab stop of the page.
         IsTabStop = false;
         Content = Build();
@@ -227,13 +227,13 @@ public sealed partial class PricingScreen : UserControl
     /// <summary>What a note says, in the operator's words.</summary>
     private static string NoteText(PricingNote n) => n.Kind switch
     {
-        PricingNoteKind.QueuedOffline => PricingStrings.SavedOffline,
+        PricingNoteKind.SavedOffline => PricingStrings.SavedOffline,
         PricingNoteKind.PostFailed => PricingStrings.PostFailed(n.Arg),
-        PricingNoteKind.NoPriceRight => PricingStrings.NoRight,
-        PricingNoteKind.Repriced => PricingStrings.Applied(n.Arg),
+        PricingNoteKind.NoRight => PricingStrings.NoRight,
+        PricingNoteKind.Applied => PricingStrings.Applied(n.Arg),
         PricingNoteKind.LabelsSent => PricingStrings.LabelsSent(n.Arg),
-        PricingNoteKind.LabelsQueued => PricingStrings.LabelsLater(n.Arg),
-        PricingNoteKind.AuditClosed => PricingStrings.AuditFinished(n.Arg),
+        PricingNoteKind.LabelsLater => PricingStrings.LabelsLater(n.Arg),
+        PricingNoteKind.AuditFinished => PricingStrings.AuditFinished(n.Arg),
         PricingNoteKind.PriceInvalid => PricingStrings.PriceInvalid,
         PricingNoteKind.SeveralProducts => PricingStrings.SeveralProducts(n.Arg),
         PricingNoteKind.NotInCatalog => PricingStrings.NotInCatalog(n.Arg),
@@ -312,11 +312,11 @@ public sealed partial class PricingScreen : UserControl
         }
         RenderLater();
 
-        // A failed operation offers only a fresh start.
+        // A cancelled operation offers only a fresh start.
         _footer.Children.Clear();
-        // A failed session returns early. The main button leaves the footer, so its loading and
+        // A cancelled session returns early. The main button leaves the footer, so its loading and
         // enabled state are not refreshed here.
-        if (_c.Status == TsdSessionStatus.Failed)
+        if (_c.Status == TsdSessionStatus.Cancelled)
         {
             _footer.Children.Add(TsdUx.Button(PricingStrings.StartOver,
                 _audit ? "tsd-audit-new" : "tsd-repricing-new", _c.StartOver, enabled: true));
@@ -423,7 +423,7 @@ public sealed partial class PricingScreen : UserControl
             text.Children.Add(!e.Mismatch
                 ? LookupUi.Colored(PricingStrings.LabelOk + " · " + MoneyMinor(e.ShelfMinor), OkGreen)
                 : LookupUi.Colored(PricingStrings.LabelWrong(MoneyMinor(e.ShelfMinor),
-                    e.SystemPrice is double sys ? Money(sys) : PricingStrings.NoPrice), ErrorRed, muted: true));
+                    e.SystemPrice is double sys ? Money(sys) : PricingStrings.NoPrice), ErrorRed));
             _rows.Children.Add(TsdUx.Group("tsd-audit-row-" + e.ProductId, text, e.Name));
             _rows.Children.Add(TsdUx.Divider());
         }

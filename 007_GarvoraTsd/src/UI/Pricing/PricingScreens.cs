@@ -6,25 +6,25 @@ using Garvora.Tsd.UI.Print;
 namespace Garvora.Tsd.UI.Pricing;
 
 /// <summary>
-/// Pricing & markdown operations wiring (TSD-36). Provides both the operation
+/// Repricing & label audit operations wiring (TSD-36). Provides both the operation
 /// registration and the printer factory.
 /// </summary>
 [TsdUiModule(0)]
 public static class PricingScreens
 {
-    /// <summary>Register the pricing & markdown operations.</summary>
+    /// <summary>Register the repricing & label audit operations.</summary>
     public static void Register(Garvora.Tsd.Shell.OperationRegistry registry)
     {
-        // Item price and markdown share one screen type; each registration builds a fresh
+        // Repricing and label audit share one screen type; each registration builds a fresh
         // PricingScreen from the operation context, so nothing is shared between runs.
         registry.Register(
-            Garvora.Tsd.Shell.TsdOperationKind.ItemPrice,
+            Garvora.Tsd.TsdOperationKind.Repricing,
             "TSD-36",
             ctx => new PricingScreen(ctx));
 
-        // Same "TSD-36" tag and factory as item price; only the operation kind differs.
+        // Same "TSD-36" tag and factory as repricing; only the operation kind differs.
         registry.Register(
-            Garvora.Tsd.Shell.TsdOperationKind.Markdown,
+            Garvora.Tsd.TsdOperationKind.LabelAudit,
             "TSD-36",
             ctx => new PricingScreen(ctx));
     }

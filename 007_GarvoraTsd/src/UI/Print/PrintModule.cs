@@ -27,7 +27,7 @@ public static class PrintModule
         registry.RegisterPanel(
             id: "printer",
             owner: Owner,
-            factory: ctx =>
+            create: ctx =>
             {
                 // Every panel built from this registration shares the process-wide runtime.
                 var runtime = TsdPrint.For(ctx.Runtime);

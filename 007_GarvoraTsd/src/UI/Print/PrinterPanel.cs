@@ -94,7 +94,7 @@ public sealed class PrinterPanel : UserControl
         // "retry in" countdown advances; an idle queue causes no rebuilds.
         _tick.Tick += (_, _) =>
         {
-            if (_rt.Queue.Jobs.Any(j => j.Status == JobStatus.Retrying && j.NextAttemptAt > Now()))
+            if (_rt.Queue.Jobs.Any(j => j.Status == JobStatus.Queued && j.NextAttemptAt > Now()))
                 QueueRender();
         };
         Loaded += (_, _) =>
@@ -170,12 +170,12 @@ public sealed class PrinterPanel : UserControl
     {
         switch (_ctx.Resolve(e))
         {
-            case CodeMatch.Product p: _product = p.Item; _unknown = null; _ctx.Feedback(TsdScanEventClass.Success); break;
+            case CodeMatch.Product p: _product = p.Item; _unknown = null; _ctx.Feedback(TsdScanEventClass.Ok); break;
             // With an ambiguous code, the first listed product is taken as the label subject.
-            case CodeMatch.Ambiguous a: _product = a.Products[0]; _unknown = null; _ctx.Feedback(TsdScanEventClass.Success); break;
+            case CodeMatch.Ambiguous a: _product = a.Products[0]; _unknown = null; _ctx.Feedback(TsdScanEventClass.Ok); break;
             // An unknown code leaves the previous _product in place, so Print stays usable for it
             // while the unknown code is still shown.
-            case CodeMatch.Unknown u: _unknown = u.Code; _ctx.Feedback(TsdScanEventClass.Failure); break;
+            case CodeMatch.Unknown u: _unknown = u.Code; _ctx.Feedback(TsdScanEventClass.NotFound); break;
         }
         Render();
     });
@@ -185,7 +185,7 @@ public sealed class PrinterPanel : UserControl
     // ---- state handed to PrintRuntime ------------------------------------
 
     LabelSettings Settings(PrintSetup s) =>
-        new(s.Template, s.WidthMm, s.HeightMm, _rt.Spec.Fields(s.Template), Symbology.Default, s.FontScale);
+        new(s.Template, s.WidthMm, s.HeightMm, _rt.Spec.Fields(s.Template), Symbology.Auto, s.FontScale);
 
     /// <summary>
     /// Sample data for the preview and for test prints when no product is scanned; the same code
@@ -226,8 +226,8 @@ public sealed class PrinterPanel : UserControl
         var tiles = Wrap(
             TsdUx.Chip(PrintStrings.DestPhone, dest is PrintDestination.Device, "tsd-print-dest-device",
                 () => _rt.Setup.Update(s => s with { Destination = PrintDestination.Device })),
-            TsdUx.Chip(PrintStrings.DestPc, dest is PrintDestination.Pc, "tsd-print-dest-pc",
-                () => _rt.Setup.Update(s => s with { Destination = PrintDestination.Pc })));
+            TsdUx.Chip(PrintStrings.DestPc, dest is PrintDestination.PcQueue, "tsd-print-dest-pc",
+                () => _rt.Setup.Update(s => s with { Destination = PrintDestination.PcQueue })));
         ((ToggleButtonHost)tiles).Disable("tsd-print-dest-device", !deviceAllowed);
         var destCard = new List<UIElement> { tiles };
         if (!deviceAllowed)
@@ -342,7 +342,7 @@ public sealed class PrinterPanel : UserControl
         rows.Add(Wrap(new[] { 203, 300 }.Select(d => (UIElement)TsdUx.Chip(
             $"{d} dpi", printer.Options.Dpi == d, "tsd-print-dpi-" + d,
             () => Update(o => o with { Dpi = d }))).ToArray()));
-        if (printer.Options.Language == PrinterLanguage.Escpos)
+        if (printer.Options.Language == PrinterLanguage.EscPos)
         {
             rows.Add(Label(PrintStrings.PaperWidth));
             // ESC/POS width is stored as a dot count: a 58 mm roll is 384 dots and an 80 mm roll
@@ -366,7 +366,7 @@ public sealed class PrinterPanel : UserControl
 
     static string LanguageName(PrinterLanguage l) => l switch
     {
-        PrinterLanguage.Escpos => "ESC/POS",
+        PrinterLanguage.EscPos => "ESC/POS",
         PrinterLanguage.Tspl => "TSPL",
         PrinterLanguage.Zpl => "ZPL",
         _ => "CPCL",

@@ -12,7 +12,6 @@ using Garvora.Scan;
 using Garvora.Tsd.Moves;
 using Garvora.Tsd.Purchase;
 using Garvora.Tsd.Shell;
-using Garvora.Tsd.Start;
 using Garvora.Tsd.Strings;
 using Garvora.Tsd.Stocktake;
 using Garvora.Tsd.UI.Common;
@@ -62,7 +61,7 @@ public sealed class PurchaseScreen : UserControl
 		{
 			// The ??= keeps a repeated Loaded from claiming the scan hub twice. Unloaded disposes
 			// the claim and nulls it, so the next Loaded claims again.
-			_claim ??= ctx.Hub.Claim(e => Ui(this, () => OnScan(e)));
+			_claim ??= ctx.Hub.Claim(e => LookupUi.Ui(this, () => OnScan(e)));
 			ctx.Runtime.Network.Changed += OnNetwork;
 			Render();
 			await LoadSuppliersAsync();
@@ -78,7 +77,7 @@ public sealed class PurchaseScreen : UserControl
 	}
 
 	/// <summary>Back online: refresh the supplier list.</summary>
-	private void OnNetwork() => Ui(this, async () => { Render(); await LoadSuppliersAsync(); });
+	private void OnNetwork() => LookupUi.Ui(this, async () => { Render(); await LoadSuppliersAsync(); });
 
 	private UIElement Build()
 	{
@@ -132,7 +131,7 @@ public sealed class PurchaseScreen : UserControl
 
 		var camera = TsdUx.IconButton("", TsdShellStrings.Camera, "tsd-camera-toggle",
 			() => _camera.Child = _camera.Child is null ? InlineCamera(_ctx) : null);
-		return Scaffold(OpTitle(TsdOperationKind.Purchase), _ctx.Close, dock, camera);
+		return Scaffold(OpTitle(TsdOperationKind.PurchaseOrder), _ctx.Close, dock, camera);
 	}
 
 	private void Render()
@@ -249,7 +248,7 @@ public sealed class PurchaseScreen : UserControl
 	private void Add(TsdProduct p, double qty)
 	{
 		Save(_draft.Add(p.Id, p.Name, p.Unit, qty));
-		_ctx.Feedback(TsdScanEventClass.BadgeScan);
+		_ctx.Feedback(TsdScanEventClass.Ok);
 		_msg = null;
 		Render();
 	}
@@ -274,19 +273,19 @@ public sealed class PurchaseScreen : UserControl
 				Add(m.Item, m.Qty ?? TakeQty());
 				return;
 			case CodeMatch.Ambiguous a:
-				_ctx.Feedback(TsdScanEventClass.WarningNotification);
+				_ctx.Feedback(TsdScanEventClass.Warning);
 				_msg = (TsdShellStrings.SeveralProducts(string.Join(", ", a.Products.Select(x => x.Name))), true);
 				break;
 			case CodeMatch.Unknown u:
-				_ctx.Feedback(TsdScanEventClass.ErrorNotification);
+				_ctx.Feedback(TsdScanEventClass.NotFound);
 				_msg = (TsdShellStrings.UnknownCode(u.Code), true);
 				break;
 			case CodeMatch.Label:
-				_ctx.Feedback(TsdScanEventClass.WarningNotification);
+				_ctx.Feedback(TsdScanEventClass.Warning);
 				_msg = (TsdShellStrings.NotProductCode, true);
 				break;
 			default:
-				_ctx.Feedback(TsdScanEventClass.WarningNotification);
+				_ctx.Feedback(TsdScanEventClass.Warning);
 				_msg = (TsdShellStrings.BadScan, true);
 				break;
 		}
@@ -378,11 +377,11 @@ public sealed class PurchaseScreen : UserControl
 			_store.Clear(_ctx.Scope);
 			_draft = _draft.Cleared();
 			_note.Text = "";
-			_ctx.Feedback(TsdScanEventClass.BadgeScan);
+			_ctx.Feedback(TsdScanEventClass.Ok);
 		}
 		else
 		{
-			_ctx.Feedback(TsdScanEventClass.WarningNotification);
+			_ctx.Feedback(TsdScanEventClass.Warning);
 		}
 		_msg = (message, bad);
 		Render();

@@ -1,4 +1,3 @@
-using Garvora.Core.Rules.Purchase;
 using Garvora.Tsd;
 
 namespace Garvora.Tsd.UI.Purchase;
@@ -13,7 +12,7 @@ public static class PurchaseScreens
         // Each purchase-receipt start builds a fresh PurchaseScreen from that operation's context;
         // the owner string tags the registration.
         registry.Register(
-            TsdOperationKind.PURCHASE_RECEIPT,
+            TsdOperationKind.PurchaseOrder,
             Owner,
             ctx => new PurchaseScreen(ctx));
     }

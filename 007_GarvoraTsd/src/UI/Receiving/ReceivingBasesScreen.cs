@@ -105,17 +105,17 @@ public sealed class ReceivingBasesScreen : UserControl
                 ReceivingScreens.Banner(ReceivingStrings.BasesOffline, StatusTone.Warning, "tsd-receiving-offline"));
         if (_error is not null)
             _body.Children.Add(
-                ReceivingScreens.Banner(ReceivingStrings.BasesFailed(_error), StatusTone.Error, null));
+                ReceivingScreens.Banner(ReceivingStrings.BasesFailed(_error), StatusTone.Danger, null));
         if (_journalError is not null)
             _body.Children.Add(
-                ReceivingScreens.Banner(TsdShellStrings.SessionErrorText(_journalError), StatusTone.Error, null));
+                ReceivingScreens.Banner(TsdShellStrings.SessionErrorText(_journalError), StatusTone.Danger, null));
 
         // «По накладной документа нет» — всегда доступно (§3.2).
         var none = TsdUx.CardButton(
             TsdUx.Column(2,
-                TsdUx.Text(ReceivingStrings.BasisNone, "Garvora.Text.Body", fluentColor: null, semiBold: true),
+                TsdUx.Text(ReceivingStrings.BasisNone, "Garvora.Text.Body", color: null, bold: true),
                 TsdUx.Caption(ReceivingStrings.BasisNoneHint)),
-            "tsd-receiving-basis-none", ReceivingStrings.BasisNone, OpenNone, textGrow: 1);
+            "tsd-receiving-basis-none", ReceivingStrings.BasisNone, OpenNone);
         none.Margin = new Thickness(0, 8, 0, 4);
         _body.Children.Add(none);
 
@@ -125,13 +125,13 @@ public sealed class ReceivingBasesScreen : UserControl
         var registry = online && _bases?.InvoicePhotoAvailable == true;
         var photo = TsdUx.CardButton(
             TsdUx.Column(2,
-                TsdUx.Text(ReceivingStrings.BasisInvoice, "Garvora.Text.Body", fluentColor: null, semiBold: true),
+                TsdUx.Text(ReceivingStrings.BasisInvoice, "Garvora.Text.Body", color: null, bold: true),
                 TsdUx.Caption(!online ? ReceivingStrings.BasesOffline
                     : _bases is { InvoicePhotoAvailable: false }
                         ? ReceivingStrings.InvoiceUnavailableCloud
                         : ReceivingStrings.BasisInvoiceHint)),
             "tsd-receiving-basis-invoice", ReceivingStrings.BasisInvoice,
-            StartInvoice, textGrow: 1);
+            StartInvoice);
         photo.IsEnabled = registry;
         photo.Margin = new Thickness(0, 4, 0, 8);
         _body.Children.Add(photo);
@@ -152,14 +152,14 @@ public sealed class ReceivingBasesScreen : UserControl
         foreach (var po in bases.PurchaseOrders)
         {
             var content = TsdUx.Column(2,
-                TsdUx.Text(po.SupplierName ?? ReceivingStrings.PoNoSupplier, "Garvora.Text.Body", fluentColor: null, semiBold: true),
+                TsdUx.Text(po.SupplierName ?? ReceivingStrings.PoNoSupplier, "Garvora.Text.Body", color: null, bold: true),
                 TsdUx.Caption(ReceivingStrings.PoLines(po.LinesLeft, po.LinesTotal)));
             if (po.ExpectedAt is { } exp)
                 content.Children.Add(TsdUx.Caption(ReceivingStrings.PoExpected(exp)));
             if (po.Overdue)
                 content.Children.Add(TsdUx.Row(TsdUx.Pill(ReceivingStrings.PoOverdue, 0xFFC02A28u, null)));
             var button = TsdUx.CardButton(content, $"tsd-receiving-po-{po.Id}", po.SupplierName ?? po.Id,
-                () => PickPoAsync(po, bases), textGrow: 1);
+                () => PickPoAsync(po, bases));
             button.Margin = new Thickness(0, 4, 0, 4);
             _body.Children.Add(button);
         }
@@ -171,7 +171,7 @@ public sealed class ReceivingBasesScreen : UserControl
         // reads `holder` only when it is invoked, after the assignment below.
         ReceivingSession? holder = null;
         var deps = ReceivingScreens.Deps(_ctx, () => holder!);
-        holder = new ReceivingSession(deps);
+        holder = new ReceivingSession(deps, null!); // no session yet: the first scan opens one
         // This replaces this control's content in place instead of going through the shell.
         Content = new ReceivingSessionScreen(_ctx, holder);
     }
@@ -222,7 +222,7 @@ public sealed class ReceivingBasesScreen : UserControl
         foreach (var s in siblings)
         {
             var content = TsdUx.Column(2, TsdUx.Text(ReceivingStrings.PoLines(s.LinesLeft, s.LinesTotal),
-                semiBold: false));
+                bold: false));
             if ((s.ExpectedAt ?? s.CreatedAt) is { } when)
                 content.Children.Add(TsdUx.Caption(ReceivingStrings.PoExpected(when)));
             var box = new CheckBox { Content = content, MinHeight = 48, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) };
@@ -303,7 +303,7 @@ public sealed class ReceivingBasesScreen : UserControl
                 if (inv.Step is InvoiceStep.Failed f)
                     panel.Children.Add(ReceivingScreens.Banner(
                         f.Timeout ? ReceivingStrings.InvoiceTimeout : ReceivingStrings.InvoiceFailed(f.Reason),
-                        StatusTone.Error, "tsd-invoice-error"));
+                        StatusTone.Danger, "tsd-invoice-error"));
                 break;
             case InvoiceStep.Working w:
                 var message = w.Recognizing
@@ -362,8 +362,8 @@ public sealed class ReceivingBasesScreen : UserControl
             // 0 if none was recognized.
             var choice = choices.GetValueOrDefault(line.Index) ?? new InvoiceChoice(null, line.Qty ?? 0);
             var row = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
-            row.Children.Add(TsdUx.Text(line.RawName, semiBold: true));
-            if (line.Match == InvoiceMatch.Exact && choice.ProductId is { } matched)
+            row.Children.Add(TsdUx.Text(line.RawName, bold: true));
+            if (line.Match == InvoiceMatch.Matched && choice.ProductId is { } matched)
             {
                 row.Children.Add(TsdUx.Caption(ReceivingStrings.InvoiceMatched + " · " + (_ctx.Snapshot.Product(_ctx.Scope, matched)?.Name ?? matched)));
             }

@@ -6,8 +6,6 @@ using Garvora.Print;
 using Garvora.Print.Windows;
 using Garvora.Scan;
 using Garvora.Scan.Windows.Camera;
-using Garvora.Tsd.Common;
-using Garvora.Tsd.Protocol;
 using Garvora.Tsd.Receiving;
 using Garvora.Tsd.Shell;
 using Garvora.Tsd.Strings;
@@ -25,7 +23,7 @@ public static class ReceivingScreens
 
     public static void Register(OperationRegistry registry)
     {
-        registry.Register(TsdOperationKind.Receiving, Owner, ctx =>
+        registry.Register(TsdOperationKind.Receipt, Owner, ctx =>
         {
             var id = ctx.SessionId;
             // Without a session id, the receiving operation opens base selection instead of a
@@ -47,7 +45,7 @@ public static class ReceivingScreens
                 // Stored under the id before the screen is opened, because the registered factory
                 // reads Started when the new screen is built.
                 if (s != null) Started[id] = s;
-                ctx.OpenSession(TsdOperationKind.Receiving, id);
+                ctx.OpenSession(TsdOperationKind.Receipt, id);
             },
         };
 
@@ -56,7 +54,7 @@ public static class ReceivingScreens
         if (s.SessionId is not { } id) return;
         // The entry must be in place before OpenSession, since the factory removes it from there.
         Started[id] = s;
-        ctx.OpenSession(TsdOperationKind.Receiving, id);
+        ctx.OpenSession(TsdOperationKind.Receipt, id);
     }
 
     internal static StatusChip Banner(string label, StatusTone tone, string? id)

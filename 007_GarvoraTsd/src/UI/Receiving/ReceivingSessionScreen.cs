@@ -230,7 +230,7 @@ public sealed class ReceivingSessionScreen : UserControl
             basis.Children.Add(ReceivingScreens.Pad(TsdUx.Pill(ReceivingStrings.Participants(people.Count), 0xFF6A1B9A, "tsd-receiving-participants"), 8));
         _body.Children.Add(basis);
         if (_s.Session?.Error is { } sessionErr)
-            _body.Children.Add(ReceivingScreens.Banner(TsdShellStrings.SessionErrorText(sessionErr), StatusTone.Error, null));
+            _body.Children.Add(ReceivingScreens.Banner(TsdShellStrings.SessionErrorText(sessionErr), StatusTone.Danger, null));
         if (!_ctx.Online())
             _body.Children.Add(ReceivingScreens.Banner(TsdShellStrings.Offline, StatusTone.Warning, null));
         if (_s.Blind)
@@ -328,7 +328,7 @@ public sealed class ReceivingSessionScreen : UserControl
             _body.Children.Add(TsdUx.Wrap(packs));
         }
         if (_s.Message is { } msg)
-            _body.Children.Add(ReceivingScreens.Banner(MessageText(msg), msg.Error ? StatusTone.Error : StatusTone.Success,
+            _body.Children.Add(ReceivingScreens.Banner(MessageText(msg), msg.Error ? StatusTone.Danger : StatusTone.Success,
                 "tsd-receiving-message"));
         if (_s.PendingBatch is { } pb)
             _body.Children.Add(BatchSheet(pb));
@@ -458,7 +458,7 @@ public sealed class ReceivingSessionScreen : UserControl
             TsdUx.Column(2, TsdUx.Caption(ReceivingStrings.BatchLot), _lot),
             TsdUx.Column(2, TsdUx.Caption(ReceivingStrings.BatchExpiry), _expiry));
         if (_batchError is { } err)
-            card.Children.Add(ReceivingScreens.Banner(err, StatusTone.Error, null));
+            card.Children.Add(ReceivingScreens.Banner(err, StatusTone.Danger, null));
         card.Children.Add(TsdUx.Wrap(
             TsdUx.Button(ReceivingStrings.BatchSave, "tsd-batch-save", () => _ = SaveBatchAsync(pb), ButtonKind.Primary, true),
             ReceivingScreens.Pad(TsdUx.Button(TsdShellStrings.No, null, _s.DismissBatch, ButtonKind.Normal, true), 8)));
@@ -611,11 +611,11 @@ public sealed class ReceivingSessionScreen : UserControl
             : r.Key;
         (string label, uint color) = r.Status switch
         {
-            RowStatus.Miss => (ReceivingStrings.StatusShort(ReceivingMath.FmtQty(-r.Diff)), 0xFFE65100),
+            RowStatus.Short => (ReceivingStrings.StatusShort(ReceivingMath.FmtQty(-r.Diff)), 0xFFE65100),
             RowStatus.Over => (ReceivingStrings.StatusOver(ReceivingMath.FmtQty(r.Diff)), 0xFFC62828),
             RowStatus.Extra => (ReceivingStrings.StatusExtra, 0xFFC62828),
             RowStatus.Unknown => (ReceivingStrings.StatusUnknown, 0xFF757575),
-            RowStatus.Done => (ReceivingStrings.StatusMatch, 0xFF2E7D32),
+            RowStatus.Match => (ReceivingStrings.StatusMatch, 0xFF2E7D32),
             _ => (ReceivingStrings.StatusWaiting, 0xFF757575),
         };
         var info = TsdUx.Column(2, TsdUx.Text(name, "Garvora.Text.Body", null, false, true),
@@ -629,26 +629,26 @@ public sealed class ReceivingSessionScreen : UserControl
     // the notice shown for each outcome of the session
     private static string MessageText(ReceivingMessage m) => m.Kind switch
     {
-        ReceivingMessageKind.Added or ReceivingMessageKind.Recounted => m.Arg ?? "",
-        ReceivingMessageKind.OverPlan => ReceivingStrings.OverPlanScan(m.Arg),
-        ReceivingMessageKind.Extra => ReceivingStrings.ExtraScan(m.Arg),
-        ReceivingMessageKind.Expired => ReceivingStrings.BatchExpired,
+        ReceivingMessageKind.Text or ReceivingMessageKind.Journal => m.Arg ?? "",
+        ReceivingMessageKind.OverPlanScan => ReceivingStrings.OverPlanScan(m.Arg),
+        ReceivingMessageKind.ExtraScan => ReceivingStrings.ExtraScan(m.Arg),
+        ReceivingMessageKind.BatchExpired => ReceivingStrings.BatchExpired,
         ReceivingMessageKind.BoxLater => ReceivingStrings.BoxLater,
-        ReceivingMessageKind.Unknown => TsdShellStrings.UnknownCode(m.Arg),
-        ReceivingMessageKind.Ambiguous => TsdShellStrings.SeveralProducts(m.Arg),
-        ReceivingMessageKind.NotProduct => TsdShellStrings.NotProductCode,
+        ReceivingMessageKind.UnknownCode => TsdShellStrings.UnknownCode(m.Arg),
+        ReceivingMessageKind.SeveralProducts => TsdShellStrings.SeveralProducts(m.Arg),
+        ReceivingMessageKind.NotProductCode => TsdShellStrings.NotProductCode,
         ReceivingMessageKind.BadScan => TsdShellStrings.BadScan,
         ReceivingMessageKind.Posted => m.Arg is { } docs ? ReceivingStrings.PostedDocs(docs) : TsdShellStrings.Posted,
-        ReceivingMessageKind.PostError => TsdShellStrings.PostFailed(m.Arg),
-        ReceivingMessageKind.OfflineHold => TsdShellStrings.PostNeedsNetwork,
+        ReceivingMessageKind.PostFailed => TsdShellStrings.PostFailed(m.Arg),
+        ReceivingMessageKind.PostNeedsNetwork => TsdShellStrings.PostNeedsNetwork,
         ReceivingMessageKind.PoReceivedFull => ReceivingStrings.PoReceivedFull,
         ReceivingMessageKind.PoReceivedPartial => ReceivingStrings.PoReceivedPartial(m.Arg),
-        ReceivingMessageKind.PoReceived => ReceivingStrings.PoOrdersTitle + "\n" + string.Join("\n",
+        ReceivingMessageKind.PoOrders => ReceivingStrings.PoOrdersTitle + "\n" + string.Join("\n",
             (m.Orders ?? Array.Empty<PoOrderOutcome>()).Select(o =>
                 o.Status == "received" ? ReceivingStrings.PoOrderReceived(o.No)
                 : o.Status == "unchanged" ? ReceivingStrings.PoOrderUnchanged(o.No)
                 : ReceivingStrings.PoOrderPartial(o.No))),
-        ReceivingMessageKind.Substituted => ReceivingStrings.SubstituteDone(m.Arg, m.Planned),
+        ReceivingMessageKind.SubstituteDone => ReceivingStrings.SubstituteDone(m.Arg, m.Planned),
         ReceivingMessageKind.ActSaved => ReceivingStrings.ActSaved(m.Arg),
         ReceivingMessageKind.ActNoPlan => ReceivingStrings.ActNoPlan,
         ReceivingMessageKind.ActFailed => ReceivingStrings.ActFailed(m.Arg),

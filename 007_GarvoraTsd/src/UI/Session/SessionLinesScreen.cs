@@ -260,7 +260,7 @@ public sealed class SessionLinesScreen : UserControl
         var session = _m.Session;
 
         _chips.Children.Clear();
-        if (session?.Error != null) _chips.Children.Add(Chip(TsdShellStrings.SessionErrorText(session.Error), StatusTone.Error, "tsd-session-error"));
+        if (session?.Error != null) _chips.Children.Add(Chip(TsdShellStrings.SessionErrorText(session.Error), StatusTone.Danger, "tsd-session-error"));
         if (!_ctx.Online()) _chips.Children.Add(Chip(TsdShellStrings.Offline, StatusTone.Warning, null));
         if (_m.Status == TsdSessionStatus.Submitted) _chips.Children.Add(Chip(TsdShellStrings.SubmittedNote, StatusTone.Info, "tsd-session-submitted"));
 
@@ -324,9 +324,9 @@ public sealed class SessionLinesScreen : UserControl
 
     private static string MessageText(SessionLinesMessage m)
     {
-        // A rejected post shows its argument text as is, falling back to a fixed word when it is
+        // A journal write error shows its argument text as is, falling back to a fixed word when it is
         // null.
-        if (m.Kind == SessionLinesMessageKind.PostRejected) return m.Arg ?? "journal";
+        if (m.Kind == SessionLinesMessageKind.Journal) return m.Arg ?? "journal";
         var key = TsdShellText.MessageKey(m.Kind);
         var argName = TsdShellText.MessageArgName(m.Kind);
         if (argName is null) return TsdShellStrings.Table[key];

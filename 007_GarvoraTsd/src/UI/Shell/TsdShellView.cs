@@ -226,16 +226,16 @@ public sealed class TsdShellView : UserControl
     private void OnScreen(TsdScreen screen)
     {
         if (_shell.Phase is not TsdPhase.Ready) return;
-        // The stack decides whether the screen is new (Push) or returns to an existing level
-        // (ReplaceTop). Other results need no layer changes.
+        // The stack decides whether the screen is new (Push) or returns home
+        // (Home). Other results need no layer changes.
         switch (_stack.OnScreen(screen))
         {
             case TsdStackChange.Push:
                 _layers.Children.Add(CreateScreen(screen));
                 ShowTopOnly();
                 break;
-            case TsdStackChange.ReplaceTop:
-                // ReplaceTop drops every layer above home. Focus returns to the view so terminal
+            case TsdStackChange.Home:
+                // Home drops every layer above home. Focus returns to the view so terminal
                 // keys keep working after the focused element is removed.
                 ClearLayers(keepHome: true);
                 ShowTopOnly();
@@ -297,7 +297,7 @@ public sealed class TsdShellView : UserControl
                     }
                 case TsdScreen.Panel panel when _shell.Registry.Panel(panel.Id) is { } entry:
                     {
-                        var ctx = _shell.Context();
+                        var ctx = _shell.Context(TsdOperationKind.PriceCheck); // panels carry the placeholder kind, as OperationRegistry.RegisterPanel does
                         if (ctx is not null) return AsElement(entry.Create(ctx), panel.Id);
                         break;
                     }
@@ -390,7 +390,7 @@ public sealed class TsdShellView : UserControl
         var label = TsdUx.Text(text, "Garvora.Text.Body", null, false, true);
         label.TextAlignment = TextAlignment.Center;
         panel.Children.Add(label);
-        var btn = TsdUx.Button(button, onClick: onClick, kind: ButtonKind.Primary);
+        var btn = TsdUx.Button(button, testId: null, onClick: onClick, kind: ButtonKind.Primary);
         btn.Margin = new Thickness(0, 16, 0, 0);
         btn.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(btn);
@@ -422,8 +422,8 @@ public sealed class TsdShellView : UserControl
         hint.TextAlignment = TextAlignment.Center;
         hint.Margin = new Thickness(0, 8, 0, 0);
         panel.Children.Add(hint);
-        var back = TsdUx.Button(TsdShellStrings.Back, id: "tsd-no-access-back", onClick: _options.OnExit);
-        var retry = TsdUx.Button(TsdShellStrings.Retry, id: "tsd-no-access-retry", onClick: () => _shell.LoadAsync(),
+        var back = TsdUx.Button(TsdShellStrings.Back, testId: "tsd-no-access-back", onClick: _options.OnExit);
+        var retry = TsdUx.Button(TsdShellStrings.Retry, testId: "tsd-no-access-retry", onClick: () => _shell.LoadAsync(),
             kind: ButtonKind.Primary);
         retry.Margin = new Thickness(12, 0, 0, 0);
         var buttons = TsdUx.Row(back, retry);
@@ -494,7 +494,7 @@ public sealed class TsdShellView : UserControl
         if (_shell.Notice is { } notice) host.Children.Add(NoticeLine(notice));
 
         var scan = TsdUx.Button(
-            $"📷  {TsdShellStrings.ScanJoin}", id: "tsd-scan-join",
+            $"📷  {TsdShellStrings.ScanJoin}", testId: "tsd-scan-join",
             onClick: OpenJoinCamera);
         // Нейтральная, не Primary: скан ссылки сессии — редкий случай, он не должен спорить
         // за главное действие с экранами задач.
@@ -504,7 +504,7 @@ public sealed class TsdShellView : UserControl
         actionsRow.Children.Add(scan);
         if (_shell.HasPanel("tasks"))
         {
-            var tasks = TsdUx.Button(TsdShellStrings.Tasks, id: "tsd-open-tasks", onClick: () => _shell.OpenPanel("tasks"));
+            var tasks = TsdUx.Button(TsdShellStrings.Tasks, testId: "tsd-open-tasks", onClick: () => _shell.OpenPanel("tasks"));
             tasks.Margin = new Thickness(0, 0, 8, 8);
             actionsRow.Children.Add(tasks);
         }
@@ -579,7 +579,7 @@ public sealed class TsdShellView : UserControl
             {
                 Label = TsdShellStrings.QueueFailed(_shell.Failed.Count), Tone = StatusTone.Danger,
             }, "tsd-queue-failed", TsdShellStrings.QueueFailed(_shell.Failed.Count),
-                ShowFailed, padding: 0);
+                ShowFailed);
             failed.Margin = new Thickness(0, 0, 6, 4);
             chips.Children.Add(failed);
         }
@@ -614,7 +614,7 @@ public sealed class TsdShellView : UserControl
     private FrameworkElement? ExpiryBanner()
     {
         if (!_shell.HasPanel("expiry")) return null;
-        var ctx = _shell.Context();
+        var ctx = _shell.Context(TsdOperationKind.PriceCheck); // panels carry the placeholder kind, as OperationRegistry.RegisterPanel does
         if (ctx is null) return null;
         foreach (var entry in _shell.Registry.Slot("home.expiry"))
         {
@@ -747,9 +747,9 @@ public sealed class TsdShellView : UserControl
                     TsdUx.Text(item.Label.Length > 0 ? item.Label : item.Type, "Garvora.Text.Body", null, false, true),
                     TsdUx.Text(TsdShellStrings.CodeText(item.Reason ?? ""), "Garvora.Text.Caption",
                         DangerBrush(), false, true)),
-                    item.Kind == SyncQueueKind.Local
+                    item.Kind == SyncQueueKind.Quarantined
                         ? (UIElement)new Border()
-                        : TsdUx.Button(TsdShellStrings.QueueAck, id: $"tsd-queue-ack-{item.OperationId}", onClick: async () =>
+                        : TsdUx.Button(TsdShellStrings.QueueAck, testId: $"tsd-queue-ack-{item.OperationId}", onClick: async () =>
                         {
                             // After an acknowledge the list is rebuilt from the controller. The
                             // dialog closes itself once nothing has failed.

@@ -239,7 +239,7 @@ public sealed class StocktakeScreen : UserControl
         try { await run(); }
         catch (JournalWriteException ex)
         {
-            _ctx.Feedback(TsdScanEventClass.Failed);
+            _ctx.Feedback(TsdScanEventClass.Blocked);
             _msg = (ex.Message, true);
         }
         Render();
@@ -319,7 +319,7 @@ public sealed class StocktakeScreen : UserControl
     private IReadOnlyList<TsdLocalSession> OpenSessions() =>
         _ctx.Client.Sessions(_ctx.Who).Where(s =>
             s.KindValue == TsdOperationKind.Stocktake &&
-            s.StatusValue is TsdSessionStatus.Draft or TsdSessionStatus.Submitted).ToList();
+            s.StatusValue is TsdSessionStatus.Open or TsdSessionStatus.Submitted).ToList();
 
     private void Render()
     {
@@ -954,7 +954,7 @@ public sealed class StocktakeScreen : UserControl
         {
             final.Children.Add(TsdUx.Button(TsdShellStrings.Submit, "tsd-session-submit",
                 () => _ = Guarded(() => _c.SubmitAsync()),
-                ButtonKind.Primary, st.Status == TsdSessionStatus.Draft && st.Events.Count > 0));
+                ButtonKind.Primary, st.Status == TsdSessionStatus.Open && st.Events.Count > 0));
         }
         _bottom.Children.Add(final);
     }
@@ -978,7 +978,7 @@ public sealed class StocktakeScreen : UserControl
         // or the multiscan dialog is open, because that dialog consumes camera codes itself.
         if (St.SessionId is null || Closed || _multi)
         {
-            _ctx.Feedback(TsdScanEventClass.Failed);
+            _ctx.Feedback(TsdScanEventClass.Blocked);
             return;
         }
         var cls = e.Classify(_ctx.ClassifyOptions);
@@ -1012,13 +1012,13 @@ public sealed class StocktakeScreen : UserControl
                     _current = item.Product;
                     _lastUnknown = null;
                     // A product outside a narrowed scope is still recorded, but it gives the
-                    // AlreadyPosted signal instead of Accepted.
+                    // Extra signal instead of Ok.
                     _ctx.Feedback(St.Scope.IsFull || St.ScopeProducts.Any(p => p.Id == item.Product.Id)
-                        ? TsdScanEventClass.Accepted : TsdScanEventClass.AlreadyPosted);
-                    // An incomplete classification adds a Guard signal after the Accepted one,
+                        ? TsdScanEventClass.Ok : TsdScanEventClass.Extra);
+                    // An incomplete classification adds a Warning signal after the Ok one,
                     // except for marking codes.
                     if (item.MarkingCode is null && cls.Incomplete == true)
-                        _ctx.Feedback(TsdScanEventClass.Guard);
+                        _ctx.Feedback(TsdScanEventClass.Warning);
                     _msg = null;
                 });
                 break;
@@ -1032,24 +1032,24 @@ public sealed class StocktakeScreen : UserControl
                         await _c.ScanAsync(bound, TakeQty(), _cell);
                         _current = bound;
                         _lastUnknown = null;
-                        _ctx.Feedback(TsdScanEventClass.Accepted);
+                        _ctx.Feedback(TsdScanEventClass.Ok);
                         _msg = null;
                         return;
                     }
                     // Неизвестный код тоже учитывается; рядом с сообщением
                     // появляется кнопка привязки.
                     await _c.ScanUnknownAsync(u.Code, TakeQty());
-                    _ctx.Feedback(TsdScanEventClass.Unknown);
+                    _ctx.Feedback(TsdScanEventClass.NotFound);
                     _msg = (TsdShellStrings.UnknownCode(u.Code), true);
                     _lastUnknown = u.Code;
                 });
                 break;
             case StScan.Ambiguous a:
-                _ctx.Feedback(TsdScanEventClass.Failed);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 _msg = (TsdShellStrings.SeveralProducts(string.Join(", ", a.Names)), true);
                 break;
             case StScan.SsccNeedsProduct:
-                _ctx.Feedback(TsdScanEventClass.Failed);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 _msg = (StocktakeStrings.SsccNeedsProduct(1), true);
                 break;
             case StScan.Label lab:
@@ -1059,16 +1059,16 @@ public sealed class StocktakeScreen : UserControl
                     // The cell code is taken when present, otherwise the raw code. It stays in
                     // effect for all following scans until another cell label is scanned.
                     _cell = lab.Scan.CellCode ?? lab.Scan.Code;
-                    _ctx.Feedback(TsdScanEventClass.Accepted);
+                    _ctx.Feedback(TsdScanEventClass.Ok);
                 }
                 else
                 {
-                    _ctx.Feedback(TsdScanEventClass.Failed);
+                    _ctx.Feedback(TsdScanEventClass.Blocked);
                     _msg = (TsdShellStrings.NotProductCode, true);
                 }
                 break;
             default:
-                _ctx.Feedback(TsdScanEventClass.Failed);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
                 _msg = (TsdShellStrings.BadScan, true);
                 break;
         }
@@ -1173,7 +1173,7 @@ public sealed class StocktakeScreen : UserControl
         {
             await _c.SetCountAsync(p.Id, v, _cell);
             _current = p;
-            _ctx.Feedback(TsdScanEventClass.Accepted);
+            _ctx.Feedback(TsdScanEventClass.Ok);
         });
     }
 
@@ -1193,12 +1193,12 @@ public sealed class StocktakeScreen : UserControl
             if (await _c.RecountAsync(p.Id, v, _cell))
             {
                 _msg = (StocktakeStrings.RecountSaved, false);
-                _ctx.Feedback(TsdScanEventClass.Accepted);
+                _ctx.Feedback(TsdScanEventClass.Ok);
             }
             else
             {
                 _msg = (StocktakeStrings.RecountNotYours, true);
-                _ctx.Feedback(TsdScanEventClass.Failed);
+                _ctx.Feedback(TsdScanEventClass.Blocked);
             }
         });
     }
@@ -1326,7 +1326,7 @@ public sealed class StocktakeScreen : UserControl
                 await _c.BindCodeAsync(code, p0);
                 _current = p0;
                 _lastUnknown = null;
-                _ctx.Feedback(TsdScanEventClass.Accepted);
+                _ctx.Feedback(TsdScanEventClass.Ok);
                 _msg = (await BindMessageAsync(code, p0), false);
             });
     }
@@ -1336,13 +1336,13 @@ public sealed class StocktakeScreen : UserControl
     private async Task<string> BindMessageAsync(string code, StProduct p)
     {
         var look = _ctx.Meta() is { } meta
-            && meta.Operations.TryGetValue(TsdOperationKind.Lookup, out var found)
+            && meta.Operations.TryGetValue(TsdOperationKind.BarcodeCollect, out var found)
             ? found : null;
         // A missing lookup operation counts as enabled; an enabled one is blocked only when
         // offline; a disabled one reports whether the reason is a missing permission.
         var blocked = look is null || look.Enabled
             ? (_ctx.Online() ? null : LookupStrings.NeedsNetwork)
-            : look.Reason == TsdBlockReason.NoPermission
+            : look.Reason == TsdBlockReason.Forbidden
                 ? LookupStrings.NoRightCreate : LookupStrings.CreateDisabled;
         if (blocked is not null)
             return StocktakeStrings.BindSessionOnly(p.Name, blocked);
@@ -1406,11 +1406,11 @@ public sealed class StocktakeScreen : UserControl
             CloseOnBackdrop = false
         };
         // Значение читается при закрытии: и Enter, и кнопка дают одинаковый результат.
-        dialog.Closing += (_, _) =>
+        dialog.CloseRequested += (_, ok) =>
         {
             // Closing with the primary result parses the field again. Pressing Enter has already
             // set result, so both paths end with the same value.
-            if (dialog.DialogResult)
+            if (ok)
                 result = ParseQty(box.Text) is > 0 and var q ? q : null;
         };
         _ = await GarvoraDialogs.ShowAsync(_body, dialog);
@@ -1617,7 +1617,7 @@ public sealed class StocktakeScreen : UserControl
                     await _c.ScanAsync(p, qty, _cell, null, t.Boxes,
                         t.Ssccs is { Count: 1 } ssccs ? ssccs[0] : null);
             }
-            _ctx.Feedback(TsdScanEventClass.Accepted);
+            _ctx.Feedback(TsdScanEventClass.Ok);
         });
     }
 

@@ -1,9 +1,8 @@
+using System.IO;
 using System.Text.Json.Nodes;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Garvora.Events;
-using Garvora.Http;
-using Garvora.Json;
+using System.Windows;
 using Garvora.Sync;
 using Garvora.Tsd;
 using Garvora.Tsd.Shell;
@@ -246,7 +245,7 @@ public sealed class TasksPanel : UserControl
         var status = t.Status switch
         {
             TsdTaskStatus.New => TasksStrings.TaskNew,
-            TsdTaskStatus.Claimed => t.TakenBy(me) ? TasksStrings.TakenByMe : TasksStrings.TakenByOther,
+            TsdTaskStatus.Taken => t.TakenBy(me) ? TasksStrings.TakenByMe : TasksStrings.TakenByOther,
             _ => t.TakenBy(me) ? TasksStrings.TakenByMe + " · " + TasksStrings.TaskInProgress
                 : TasksStrings.TaskInProgress,
         };
@@ -316,7 +315,7 @@ public sealed class TasksPanel : UserControl
             switch (outcome)
             {
                 case TakeOutcome.Open open:
-                    _ctx.Feedback(TsdScanEventClass.Item);
+                    _ctx.Feedback(TsdScanEventClass.Ok);
                     // An outcome with a session opens that session directly; without one, the
                     // operation picker is used if the host has one, and otherwise only a
                     // confirmation is shown.
@@ -331,7 +330,7 @@ public sealed class TasksPanel : UserControl
                     _message = (TasksStrings.SessionOpenFailed, true);
                     break;
                 case TakeOutcome.Refused r:
-                    _ctx.Feedback(TsdScanEventClass.Error);
+                    _ctx.Feedback(TsdScanEventClass.Blocked);
                     _message = (r.Code switch
                     {
                         "task_taken" => TasksStrings.TakenByAnother,

@@ -26,7 +26,7 @@ public static class TasksScreens
 
     /// <summary>Türe göre insan etiketi.</summary>
     public static string KindLabel(TsdTaskKind kind) =>
-        kind == TsdTaskKind.RecountDifferences
+        kind == TsdTaskKind.Recount
             ? TasksStrings.KindRecount
             : LookupUi.OpTitle(TaskRouting.OperationOf(kind));
 

@@ -1,0 +1,76 @@
+// Stand-in for the cloud's live orders feed, which can't be had here: the WebSocket the orders
+// monitor follows (GET /ws/orders?token=, the caller named by its JWT's claims, read not verified)
+// and the order-event fan-out behind it (POST /orders/events {type, data}, as the order pipeline
+// posts when it has applied a change): each event goes, as one {type, data} frame, to every socket
+// held open under the same owner, and to no other owner's.
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Garvora.Backend;
+
+public static class OrdersMonitorEndpoints
+{
+    public static WebApplication MapOrdersMonitorEndpoints(this WebApplication app)
+    {
+        var sockets = new ConcurrentDictionary<WebSocket, (string Owner, SemaphoreSlim Send)>();
+
+        app.Map("/ws/orders", async (HttpContext ctx) =>
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest || OwnerOf(ctx.Request.Query["token"].ToString()) is not { } owner)
+            {
+                ctx.Response.StatusCode = 401;
+                return;
+            }
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            sockets[ws] = (owner, new SemaphoreSlim(1, 1));
+            var buffer = new byte[4096];
+            try
+            {
+                // Client frames (pings) are read and dropped; the feed only pushes.
+                while (ws.State == WebSocketState.Open)
+                    if ((await ws.ReceiveAsync(buffer, ctx.RequestAborted)).MessageType == WebSocketMessageType.Close) break;
+            }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
+            sockets.TryRemove(ws, out _);
+        });
+
+        app.MapPost("/orders/events", async (HttpRequest req) =>
+        {
+            var auth = req.Headers.Authorization.ToString();
+            if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || OwnerOf(auth["Bearer ".Length..]) is not { } owner)
+                return Results.Json(new JsonObject { ["error"] = "auth_required" }, statusCode: 401);
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || body["type"]?.GetValue<string>() is not { Length: > 0 } type)
+                return Results.Json(new JsonObject { ["error"] = "invalid_event" }, statusCode: 400);
+            var frame = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = type, ["data"] = body["data"]?.DeepClone() }.ToJsonString());
+            var sent = 0;
+            foreach (var (ws, (to, send)) in sockets)
+            {
+                if (to != owner || ws.State != WebSocketState.Open) continue;
+                await send.WaitAsync();
+                try { await ws.SendAsync(frame, WebSocketMessageType.Text, true, CancellationToken.None); sent++; }
+                catch (WebSocketException) { }
+                finally { send.Release(); }
+            }
+            return Results.Json(new JsonObject { ["delivered"] = sent });
+        });
+        return app;
+    }
+
+    /// <summary>The owner a JWT's claims name (custom:ownerId, else its sub).</summary>
+    private static string? OwnerOf(string token)
+    {
+        var parts = token.Split('.');
+        if (parts.Length < 2) return null;
+        try
+        {
+            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            return c["custom:ownerId"]?.GetValue<string>() ?? sub;
+        }
+        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+    }
+}

@@ -1,0 +1,201 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using Garvora.Auth.Canon;
+using Garvora.Core.Models;
+using Garvora.Core.Net;
+using Garvora.Orders.Confirm;
+using Garvora.Orders.Data;
+using Garvora.Orders.Logic;
+using Garvora.Orders.Pay;
+using Garvora.Orders.State;
+using Garvora.Tests.Auth;
+
+namespace Garvora.Tests.Orders.Monitor;
+
+/// <summary>The live orders monitor as a host builds it: the owner's order aggregate and canons on moto's
+/// S3, its writes as signals the order pipeline stand-in applies, and the backend stand-in's orders feed.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    private async Task<string> OwnerAsync() => (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+
+    /// <summary>The owner's order aggregate as the cloud keeps it (shorthand rows keyed by the canon's order id).</summary>
+    private async Task WriteAggregateAsync(string orderId, string status) =>
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{await OwnerAsync()}/orders.user.json",
+            new JsonObject
+            {
+                [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = status, ["q"] = "T1", ["qn"] = "Table 1", ["t"] = 6 },
+            }.ToJsonString());
+
+    private async Task<OrdersMonitorController> MonitorAsync(IOrdersLiveFeed? feed = null)
+    {
+        var storage = rig.Owner.Storage;
+        var sessions = rig.Owner.Sessions;
+        var owner = await OwnerAsync();
+        await storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{owner}/userprofile.json",
+            """{"name":"Nord","email":"owner@example.com","locations":{"loc-1":{"name":"Nord","domainName":"cafe-nord","active":true,"status":"active"}}}""");
+        var orders = new OrdersRepository(storage, sessions,
+            async ct => await storage.DownloadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", ct) ?? "{}",
+            _ => Task.FromResult<(string, long)?>(null));
+        return new OrdersMonitorController(orders, new LocationsRepository(storage, sessions), new MenuNamesRepository(storage, sessions),
+            rig.Actions, new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), feed);
+    }
+
+    private GarvoraWebSocketClient Socket() => new(rig.Owner.Sessions,
+        () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
+
+    /// <summary>An order event as the pipeline posts it to the owner's open feeds.</summary>
+    private async Task PushAsync(string type, JsonObject data)
+    {
+        using var http = new HttpClient { BaseAddress = rig.Auth.BackendUrl };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await rig.Owner.Sessions.CurrentIdTokenAsync());
+        for (var tries = 0; ; tries++)
+        {
+            var reply = await http.PostAsync("/orders/events", new StringContent(
+                new JsonObject { ["type"] = type, ["data"] = data.DeepClone() }.ToJsonString(), Encoding.UTF8, "application/json"));
+            if ((int)JsonNode.Parse(await reply.Content.ReadAsStringAsync())!["delivered"]! > 0) return;
+            Assert.True(tries < 100, "the feed never registered");
+            await Task.Delay(50);
+        }
+    }
+
+    private static async Task UntilAsync(Func<bool> done, int ms = 10_000)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < ms, "timed out");
+            await Task.Delay(50);
+        }
+    }
+
+    [Fact]
+    public async Task TheMonitorListsTheStoredOrdersAndAppliesAChangePushedOnItsFeed()
+    {
+        var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "new");
+        var socket = Socket();
+        await using var monitor = await MonitorAsync(new WebSocketLiveFeed(socket));
+
+        await monitor.StartAsync();
+        Assert.Equal("new", Assert.Single(monitor.Orders.Orders, o => o.OrderId == orderId).Status);
+        Assert.Equal(OrdersRig.Domain, monitor.OrderFolder(OrdersRig.LocationId));
+
+        // The kitchen marks the order ready; the pipeline's event reaches the open feed.
+        await WriteAggregateAsync(orderId, "ready");
+        await UntilAsync(() => socket.State == WsState.Connected);
+        await PushAsync("order:updated", new JsonObject { ["orderId"] = orderId });
+
+        await UntilAsync(() => monitor.Orders.Orders.Any(o => o.OrderId == orderId && o.Status == "ready"));
+        Assert.Contains(orderId, monitor.Orders.HighlightedOrders);
+    }
+
+    [Fact]
+    public async Task AnOrderAcceptedItsItemChangedAndItCancelledAreWrittenAsSignalsAndConfirmedByTheCanon()
+    {
+        var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "new");
+        await using var monitor = await MonitorAsync();
+        await monitor.StartAsync();
+        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
+        monitor.OpenOrder(order);
+        await UntilAsync(() => monitor.Detail.Order?.OrderId == orderId);
+
+        await monitor.AcceptOrderAsync(order);
+        Assert.Equal("in_progress", monitor.Orders.Orders.Single(o => o.OrderId == orderId).Status);
+        await rig.Pipeline.DrainAsync();
+        var canon = await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId);
+        Assert.Equal(CanonVerdict.Confirmed, ActionConfirm.Verdict(new ConfirmTarget.OrderStatus(orderId, "new", "in_progress"), canon));
+        Assert.Equal("accepted", canon.Items.Single().WorkflowStatus);
+
+        await monitor.ChangeItemStatusAsync(order, "l1", "ready");
+        await rig.Pipeline.DrainAsync();
+        canon = await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId);
+        Assert.Equal("ready", canon.Items.Single().WorkflowStatus);
+
+        // The cancel is guarded by the status the list shows, which the canon holds by now.
+        await monitor.CancelOrderAsync(order, "guest left");
+        await rig.Pipeline.DrainAsync();
+        Assert.Equal("cancelled", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
+
+        // The read-backs agree with what was written: no unconfirmed notice is left once they are done.
+        await Task.Delay(4_500);
+        Assert.Empty(monitor.Notices);
+    }
+
+    [Fact]
+    public async Task AStatusTheCanonNeverShowsIsRolledBackAndLeftAsANoticeWithItsRetry()
+    {
+        var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "new");
+        await using var monitor = await MonitorAsync();
+        await monitor.StartAsync();
+        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
+
+        // The signal is written, but no pipeline applies it: every read-back still shows "new".
+        await monitor.SendToKitchenAsync(order);
+        Assert.Equal("in_progress", monitor.Orders.Orders.Single(o => o.OrderId == orderId).Status);
+
+        await UntilAsync(() => monitor.Notices.Count > 0);
+        var notice = Assert.Single(monitor.Notices);
+        Assert.Equal(orderId + ":status", notice.Id);
+        Assert.Equal("new", monitor.Orders.Orders.Single(o => o.OrderId == orderId).Status);
+
+        // The retry writes again; once the pipeline has applied it, the read-back confirms.
+        monitor.RetryNotice(notice.Id);
+        await UntilAsync(() => monitor.Orders.Orders.Single(o => o.OrderId == orderId).Status == "in_progress");
+        await rig.Pipeline.DrainAsync();
+        await Task.Delay(4_500);
+        Assert.Empty(monitor.Notices);
+        Assert.Equal("in_progress", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
+    }
+
+    [Fact]
+    public async Task AnAcceptConflictIsRaisedOnlyForAnAcceptThisMonitorSent()
+    {
+        var ours = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        await WriteAggregateAsync(ours, "new");
+        var socket = Socket();
+        await using var monitor = await MonitorAsync(new WebSocketLiveFeed(socket));
+        monitor.AcceptancePolicy = new OrderAcceptancePolicy(new AcceptanceStaff { Sub = "waiter-1", Name = "Ann", App = "waiter" });
+        var conflicts = new List<AcceptConflict>();
+        monitor.AcceptConflictRaised += conflicts.Add;
+        await monitor.StartAsync();
+        await UntilAsync(() => socket.State == WsState.Connected);
+        var order = monitor.Orders.Orders.Concat(monitor.Orders.AwaitingAcceptance).Single(o => o.OrderId == ours);
+
+        // Another device lost a race over an order this one never accepted: silence.
+        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = "ORD-ELSEWHERE", ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2" } });
+        await monitor.AcceptOrderAsync(order);
+        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = ours, ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2", ["name"] = "Bo" } });
+
+        await UntilAsync(() => conflicts.Count > 0);
+        var conflict = Assert.Single(conflicts);
+        Assert.Equal((ours, 12, "waiter-2"), (conflict.OrderId, conflict.OrderNumber, conflict.AcceptedBy.Sub));
+        Assert.Equal(conflict, monitor.Orders.LastAcceptConflict);
+    }
+
+    [Fact]
+    public async Task AnOpenOrderIsPaidThroughTheMonitorWithItsReceiptRecordedAndItsFiscalSaleSent()
+    {
+        var orderId = (await rig.PlaceAsync("in_progress", ("p1", "Steak", 20, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "in_progress");
+        await using var monitor = await MonitorAsync();
+        await monitor.StartAsync();
+        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
+        monitor.OpenOrder(order);
+        await UntilAsync(() => monitor.Detail.Order?.OrderId == orderId);
+        var sales = rig.Bridge.Sales.Count;
+        var stages = new List<PayStage>();
+
+        await new OrderPayment(monitor, new RemoteReceipt(rig.Actions, rig.Staff, rig.Relay), () => new PaymentTexts())
+            .PayAsync(new PayRequest(order, 0, "card", CashierSub: "cashier-1"), stages.Add);
+
+        Assert.Contains(stages, s => s is PayStage.Paid { Total: 20 });
+        Assert.Contains(new PayStage.Receipt(true), stages);
+        Assert.True(Assert.Single(stages.OfType<PayStage.Fiscal>()).Outcome.Ok);
+        Assert.Equal(sales + 1, rig.Bridge.Sales.Count);
+        await rig.Pipeline.DrainAsync();
+        Assert.Equal("paid", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
+    }
+}

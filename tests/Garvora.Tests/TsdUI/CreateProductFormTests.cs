@@ -1,0 +1,27 @@
+using Garvora.Tests.Tsd;
+using Garvora.Tsd;
+using Garvora.Tsd.Lookup;
+
+namespace Garvora.Tests.TsdUI;
+
+/// <summary>The new-product form as the TSD's CreateProductView builds it for an unknown code.</summary>
+public sealed class CreateProductFormTests
+{
+    [Fact]
+    public async Task A_product_created_for_an_unknown_code_carries_that_code_and_needs_a_price()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var shell = await rig.ShellAsync();
+        var env = LookupEnv.For(shell.Context(TsdOperationKind.PriceCheck)!);
+        var form = new CreateProductForm(env, "4600000000091", new GlobalHint("Kefir", "Dairy Co", "Dairy", "l"));
+        Assert.Equal(("Dairy Co Kefir", "l", "Dairy", "4600000000091"), (form.Name, form.Unit, form.Category, form.Barcode));
+
+        Assert.Null(await form.SaveAsync());
+        Assert.True(form.PriceMissing);
+
+        form.Price = "59,90";
+        var done = await form.SaveAsync();
+        Assert.Equal("Dairy Co Kefir", done!.Name);
+        Assert.Equal(["4600000000091"], done.Barcodes);
+    }
+}
