@@ -1,13 +1,12 @@
 using System.Collections.Immutable;
 using Garvora.Core.Net;
-using Garvora.Courier.Converters;
 using Garvora.Delivery.Models;
 using Garvora.Delivery.Tracking;
 
 namespace Garvora.Courier.Core;
 public sealed record CourierUiState
 {
-    public CourierAuthState Auth { get; init; } = CourierAuthState.Unknown;
+    public CourierAuthState Auth { get; init; } = CourierAuthState.Loading;
     public bool Loading { get; init; }
     public CourierError? Error { get; init; }
     public IReadOnlyList<CourierOrder> Orders { get; init; } = Array.Empty<CourierOrder>();
@@ -36,7 +35,7 @@ public sealed record CourierUiState
     /// <summary>
     /// Publishing starts in the off state with zero counters.
     /// </summary>
-    public TrackPublishState PublishState { get; init; } = new TrackPublishState(TrackPublishStatus.Off, 0, 0, null);
+    public TrackPublishState PublishState { get; init; } = new TrackPublishState(TrackPublishStatus.Idle, 0, 0, null);
     public IReadOnlyDictionary<string, string> QueuedActions { get; init; }
         = ImmutableDictionary<string, string>.Empty;
     /// <summary>

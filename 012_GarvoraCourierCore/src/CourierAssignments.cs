@@ -32,8 +32,7 @@ public static class CourierAssignments
         // holder that is orphaned or changed sets the stale flag.
         if (target is null) return new PodTarget(null, false);
         var view = CourierLifecycle.HolderViewOf(target, mySub, nowMs);
-        if (view.Mode is CourierLifecycle.HolderMode.Orphaned
-            or CourierLifecycle.HolderMode.Changed)
+        if (view.Mode is CourierLifecycle.HolderMode.NotMine)
             return new PodTarget(null, true);
         return new PodTarget(target, false);
     }

@@ -40,36 +40,36 @@ public static class CourierCanon
     public static CanonVerdict TakeVerdict(OrderFile det, string mySub)
     {
         var holder = Holder(det);
-        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Refuted;
+        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Superseded;
         // Any non-empty holder other than me refutes; an empty holder leaves the take open.
-        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Refuted;
-        if (holder == mySub && OnTheWayOrDone.Contains(StatusLc(det))) return CanonVerdict.Settled;
-        return CanonVerdict.Undecided;
+        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Superseded;
+        if (holder == mySub && OnTheWayOrDone.Contains(StatusLc(det))) return CanonVerdict.Confirmed;
+        return CanonVerdict.Pending;
     }
 
     /// <summary>
-    /// `pickedUpAt` set on my order. Undecided while unknown; a dropped order or another
+    /// `pickedUpAt` set on my order. Pending while unknown; a dropped order or another
     /// courier's hold refutes it.
     /// </summary>
     public static CanonVerdict PickedUpVerdict(OrderFile det, string mySub)
     {
         var holder = Holder(det);
-        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Refuted;
-        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Refuted;
+        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Superseded;
+        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Superseded;
         // Whitespace-only pickedUpAt counts as unset.
         return string.IsNullOrWhiteSpace(det.Courier?.PickedUpAt)
-            ? CanonVerdict.Undecided
-            : CanonVerdict.Settled;
+            ? CanonVerdict.Pending
+            : CanonVerdict.Confirmed;
     }
 
-    /// <summary>Settled once the order has no holder and is neither on the way nor done.</summary>
+    /// <summary>Confirmed once the order has no holder and is neither on the way nor done.</summary>
     public static CanonVerdict ReturnedVerdict(OrderFile det, string mySub)
     {
         var holder = Holder(det);
-        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Refuted;
-        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Refuted;
-        if (holder.Length == 0 && !OnTheWayOrDone.Contains(StatusLc(det))) return CanonVerdict.Settled;
-        return CanonVerdict.Undecided;
+        if (Dropped.Contains(StatusLc(det))) return CanonVerdict.Superseded;
+        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Superseded;
+        if (holder.Length == 0 && !OnTheWayOrDone.Contains(StatusLc(det))) return CanonVerdict.Confirmed;
+        return CanonVerdict.Pending;
     }
 
     /// <summary>
@@ -82,13 +82,13 @@ public static class CourierCanon
         var paidNow = det.PaymentStatus?.Trim().ToLowerInvariant() == "paid";
         var wantMethod = expectedMethod?.Trim().ToLowerInvariant();
         // No expected method: any paid order settles.
-        if (paidNow && wantMethod == null) return CanonVerdict.Settled;
-        if (paidNow && det.PaymentMethod?.Trim().ToLowerInvariant() == wantMethod) return CanonVerdict.Settled;
+        if (paidNow && wantMethod == null) return CanonVerdict.Confirmed;
+        if (paidNow && det.PaymentMethod?.Trim().ToLowerInvariant() == wantMethod) return CanonVerdict.Confirmed;
         // Paid with a different method, or with no method on the order, refutes instead of staying
         // open.
-        if (paidNow) return CanonVerdict.Refuted;
+        if (paidNow) return CanonVerdict.Superseded;
         // An unpaid order refutes only once dropped; otherwise payment may still arrive.
-        return Dropped.Contains(StatusLc(det)) ? CanonVerdict.Refuted : CanonVerdict.Undecided;
+        return Dropped.Contains(StatusLc(det)) ? CanonVerdict.Superseded : CanonVerdict.Pending;
     }
 
     /// <summary>
@@ -102,16 +102,16 @@ public static class CourierCanon
         var taken = det.Courier?.TakenAt?.Trim() ?? "";
         var status = StatusLc(det);
         // The holder check runs first, so another courier's hold refutes whatever the status.
-        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Refuted;
+        if (holder.Length > 0 && holder != mySub) return CanonVerdict.Superseded;
         // Only applies when both an expected and a live takenAt exist; an empty live value does
         // not refute.
         if (!string.IsNullOrWhiteSpace(expectedTakenAt) && taken.Length > 0 && taken != expectedTakenAt)
-            return CanonVerdict.Refuted;
-        if (Dropped.Contains(status)) return CanonVerdict.Refuted;
+            return CanonVerdict.Superseded;
+        if (Dropped.Contains(status)) return CanonVerdict.Superseded;
         // Done but with no holder means it was not delivered as mine, e.g. "delivered" with an
         // empty Sub refutes.
-        if (Done.Contains(status) && holder.Length == 0) return CanonVerdict.Refuted;
-        if (Done.Contains(status)) return CanonVerdict.Settled;
-        return CanonVerdict.Undecided;
+        if (Done.Contains(status) && holder.Length == 0) return CanonVerdict.Superseded;
+        if (Done.Contains(status)) return CanonVerdict.Confirmed;
+        return CanonVerdict.Pending;
     }
 }

@@ -63,9 +63,9 @@ public static class CourierCodConfirm
     /// <returns>The arm the caller should fire.</returns>
     public static CanonDecision DecideOutcome(CanonOutcome outcome) => outcome switch
     {
-        CanonOutcome.Real => CanonDecision.ConfirmedOk,
-        CanonOutcome.NotSaved => CanonDecision.NotSaved,
-        CanonOutcome.VerifyUnknown => CanonDecision.VerifyUnknownRecheck,
+        CanonOutcome.Confirmed => CanonDecision.ConfirmedOk,
+        CanonOutcome.Unconfirmed => CanonDecision.NotSaved,
+        CanonOutcome.Unknown => CanonDecision.VerifyUnknownRecheck,
         _ => CanonDecision.SupersededRefresh,
     };
 
@@ -263,25 +263,25 @@ public static class CourierCodConfirm
                 // returns Success.
                 CanonVerdict paid = expectedPaidMethod is null
                     // No expectation to compare against.
-                    ? CanonVerdict.Match
+                    ? CanonVerdict.Confirmed
                     : CourierCanon.CodPaidVerdict(read, expectedPaidMethod);
                 // Checked first: a dead claim ends the run at once, whatever the payment verdict
                 // says.
-                if (delivered == CanonVerdict.ProvenDeadClaim)
+                if (delivered == CanonVerdict.Superseded)
                 {
                     // The order was reassigned or released
                     // while this device awaited its own confirm.
                     return Completion.Superseded.Instance;
                 }
 
-                if (delivered == CanonVerdict.Match && paid == CanonVerdict.Match)
+                if (delivered == CanonVerdict.Confirmed && paid == CanonVerdict.Confirmed)
                 {
                     return Completion.Success.Instance;
                 }
 
                 // A proven unpaid read is decisive on any tick; a method change is only decisive
                 // on the last tick.
-                if (delivered == CanonVerdict.Match && paid == CanonVerdict.ProvenDeadClaim)
+                if (delivered == CanonVerdict.Confirmed && paid == CanonVerdict.Superseded)
                 {
                     // The server read the cash order delivered
                     // and NOT paid.
@@ -311,7 +311,7 @@ public static class CourierCodConfirm
 
         // The oracle resolved evidence but the order isn't
         // delivered.
-        if (lastDelivered != CanonVerdict.Match)
+        if (lastDelivered != CanonVerdict.Confirmed)
         {
             // The latest resolved read, not any earlier one, decides: delivered on an early tick
             // but not on a later one still ends here.
@@ -323,7 +323,7 @@ public static class CourierCodConfirm
         CanonVerdict? k = lastPaid;
         // A method change seen on an earlier tick, with the final read failing, falls through to
         // PaymentUnchecked.
-        if (k == CanonVerdict.MethodChanged
+        if (k == CanonVerdict.Superseded
             && lastReadTick == delays.Count - 1)
         {
             // lastDet was checked for null above, so the forgiving operator cannot hide a null

@@ -1273,7 +1273,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
 
             // Lifecycle commands are rechecked only while they are still verifying or unknown;
             // settled ones need no further check.
-            if (_lifecycle.EntryFor(orderId)?.State.Phase is CourierLifecycle.ActionPhase.Verifying or CourierLifecycle.ActionPhase.Unknown)
+            if (_lifecycle.EntryFor(orderId)?.State.Phase is CourierLifecycle.ActionPhase.Unconfirmed or CourierLifecycle.ActionPhase.Unknown)
                 await RecheckLifecycleCoreAsync(orderId, _lifecycleDelays);
         }
     }
@@ -1322,7 +1322,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
         CourierOrder? live = ui.OrderById(snapshot.OrderId);
         // A lifecycle decision made on an old view of the order is refused: it must come from an
         // active holder, and the live order must still match its snapshot.
-        if (snapshot.Mode != CourierLifecycle.HolderMode.Active || live == null
+        if (snapshot.Mode == CourierLifecycle.HolderMode.NotMine || live == null
             || !CourierLifecycle.StillApplies(snapshot, live, sub, _now()))
         {
             Notice(CourierNotice.LifecycleChanged);
@@ -1332,7 +1332,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
 
         // The command carries the holder and taken time from the snapshot, not the live order, so
         // the server can reject it if the assignment changed.
-        CourierLifecycle.Command cmd = new CourierLifecycle.Command(type, CourierLifecycle.NewCommandId(_now()),
+        CourierLifecycle.Command cmd = new CourierLifecycle.Command(type, Garvora.Orders.Courier.OwnerLifecycle.NewCommandId(_now()),
             snapshot.HolderSub, snapshot.TakenAt, null, null, reason, note, null);
         if (!_lifecycle.TryBegin(live.Domain, live.OrderId, cmd))
         {
@@ -1343,7 +1343,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
         Launch(async () =>
         {
             CourierLifecycleController.Outcome outcome = await _lifecycle.RunAsync(live.OrderId, _lifecycleDelays, _life.Token);
-            if (outcome is CourierLifecycleController.Outcome.Confirmed or CourierLifecycleController.Outcome.Refused)
+            if (outcome is CourierLifecycleController.Outcome.Confirmed or CourierLifecycleController.Outcome.Rejected)
                 Refresh();
         });
     }
@@ -1375,7 +1375,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
     async Task RecheckLifecycleCoreAsync(string orderId, IReadOnlyList<long>? delays)
     {
         CourierLifecycleController.Outcome outcome = await _lifecycle.RecheckAsync(orderId, delays, _life.Token);
-        if (outcome is CourierLifecycleController.Outcome.Confirmed or CourierLifecycleController.Outcome.Refused)
+        if (outcome is CourierLifecycleController.Outcome.Confirmed or CourierLifecycleController.Outcome.Rejected)
             Refresh();
     }
 

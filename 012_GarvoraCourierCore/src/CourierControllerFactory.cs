@@ -141,7 +141,7 @@ public static class CourierControllerFactory
         // DATA side on the PLAIN session storage; its presence writes the shared bus.
         var tracking = new TrackingRepository(
             new SessionStorage(sessions), () => sessions.Brand.OrdersBucket,
-            bus, presenceLog: log is null ? null
+            bus, log: log is null ? null
                 : m => CoreLogExtensions.Warn(log, "courier", m));
 
         // GPS tracking exists only when the platform supplies a location source; with none, the
@@ -165,8 +165,8 @@ public static class CourierControllerFactory
         // Signal commands are journaled through the shared sync engine.
         var actions = new OrderActionsRepository(
             sync.Signals,
-            new JournaledLifecycleSink(() => sync.Engine, lifecycleExpiryMs: 6000),
-            locationIdForDomain: domain => controller?.LocationIdForDomain(domain));
+            new JournaledLifecycleSink(() => sync.Engine, timeoutMs: 6000),
+            locationOf: domain => controller?.LocationIdForDomain(domain));
 
         controller = new CourierController(new CourierControllerDeps
         {

@@ -152,10 +152,10 @@ public static class CourierFeed {
 
     /// <summary>
     /// Storage not-found: either the storage error says so, or the shared
-    /// read-failure classifier calls the fault <see cref="StorageReadFailure.Missing"/>.
+    /// read-failure classifier calls the fault <see cref="StorageReadFailure.NotFound"/>.
     /// </summary>
     public static bool IsStorageNotFound(Exception e) =>
-        StorageErrors.IsNotFound(e) || StorageReadFailures.Classify(e) == StorageReadFailure.Missing;
+        StorageErrors.IsNotFound(e) || StorageReadFailures.Classify(e) == StorageReadFailure.NotFound;
 
     /// <summary>
     /// An order whose status is a cancel class and whose custody is no longer
@@ -489,6 +489,9 @@ public static class CourierFeed {
                 : null;
         return order.Lat is { } lt && order.Lng is { } ln ? new LatLng(lt, ln) : null;
     }
+
+    /// <summary>An order can join the route when it has a point to route to.</summary>
+    public static bool CanAddToRoute(CourierOrder order, LocationInfo? venue) => RoutePoint(order, venue) is not null;
 
     /// <summary>
     /// The venue's address, trimmed; null when the venue or its address is

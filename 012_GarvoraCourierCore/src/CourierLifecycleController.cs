@@ -10,7 +10,7 @@ namespace Garvora.Courier.Core;
 /// The live courier's in-flight lifecycle actions, keyed by order (the v1
 /// delivery ``OwnerActionsController`` shape: at most one in-flight action
 /// per order; an action is busy until it is
-/// <see cref="CourierLifecycle.ActionPhase.Settled"/>). Snapshot-immutable for
+/// <see cref="CourierLifecycle.ActionPhase.Rejected"/> or, once confirmed, dropped). Snapshot-immutable for
 /// the listening shell. Processing concern ONLY (ESPEC-COURIER-001 §§5/13).
 /// </summary>
 public sealed class CourierLifecycleController
@@ -69,7 +69,7 @@ public sealed class CourierLifecycleController
     public event Action? Changed;
 
     private static bool Busy(Entry? e) => e is not null
-                                          && e.State.Phase != CourierLifecycle.ActionPhase.Settled;
+                                          && e.State.Phase != CourierLifecycle.ActionPhase.Rejected;
 
     private void Publish(ImmutableDictionary<string, Entry> next)
     {
@@ -85,11 +85,11 @@ public sealed class CourierLifecycleController
     {
         lock (_lock)
         {
-            // At most one unsettled action per order; a Settled entry may be replaced by a new
+            // At most one unsettled action per order; a Rejected entry may be replaced by a new
             // command.
             if (Busy(_entries.GetValueOrDefault(orderId))) return false;
             Publish(_entries.SetItem(orderId, new Entry(orderId, domain, cmd,
-                StateOf(cmd, CourierLifecycle.ActionPhase.InFlight))));
+                StateOf(cmd, CourierLifecycle.ActionPhase.Sending))));
             return true;
         }
     }
@@ -98,9 +98,9 @@ public sealed class CourierLifecycleController
         IReadOnlyList<long>? delaysMs = null, CancellationToken ct = default)
     {
         var e = EntryFor(orderId);
-        // Only an entry still InFlight may send, so a second RunAsync for the same begin returns
+        // Only an entry still Sending may send, so a second RunAsync for the same begin returns
         // Stale instead of sending again.
-        if (e is null || e.State.Phase != CourierLifecycle.ActionPhase.InFlight) return Outcome.Stale;
+        if (e is null || e.State.Phase != CourierLifecycle.ActionPhase.Sending) return Outcome.Stale;
 
         string? refusal;
         try
@@ -114,7 +114,7 @@ public sealed class CourierLifecycleController
         if (refusal != null) return Settle(e, Outcome.Rejected, refusal);
         // The entry may have been dropped or settled while the send ran; then the outcome comes
         // from LostOwnership instead of polling.
-        if (!Update(e, CourierLifecycle.ActionPhase.CheckingCanon)) return LostOwnership(e);
+        if (!Update(e, CourierLifecycle.ActionPhase.Waiting)) return LostOwnership(e);
         return await ConfirmAsync(e, delaysMs ?? CanonConfirm.VerifyDelaysMs, ct).ConfigureAwait(false);
     }
 
@@ -127,11 +127,11 @@ public sealed class CourierLifecycleController
         IReadOnlyList<long>? delaysMs = null, CancellationToken ct = default)
     {
         var e = EntryFor(orderId);
-        // Only unresolved entries may be rechecked; InFlight, CheckingCanon and Settled ones
+        // Only unresolved entries may be rechecked; Sending, Waiting and Rejected ones
         // return Stale.
         if (e is null || e.State.Phase is not (CourierLifecycle.ActionPhase.Unconfirmed
             or CourierLifecycle.ActionPhase.Unknown)) return Outcome.Stale;
-        if (!Update(e, CourierLifecycle.ActionPhase.CheckingCanon)) return LostOwnership(e);
+        if (!Update(e, CourierLifecycle.ActionPhase.Waiting)) return LostOwnership(e);
         return await ConfirmAsync(e, delaysMs ?? RecheckDelaysMs, ct).ConfigureAwait(false);
     }
 
@@ -145,7 +145,7 @@ public sealed class CourierLifecycleController
                     // confirmation keeps its entry.
                     State.Phase: CourierLifecycle.ActionPhase.Unconfirmed
                         or CourierLifecycle.ActionPhase.Unknown
-                        or CourierLifecycle.ActionPhase.Settled
+                        or CourierLifecycle.ActionPhase.Rejected
                 })
                 Publish(_entries.Remove(orderId));
         }
@@ -204,7 +204,7 @@ public sealed class CourierLifecycleController
                     case CourierLifecycle.Resolution.Rejected(var code):
                         next = next.SetItem(orderId, entry with
                         {
-                            State = StateOf(entry.Cmd, CourierLifecycle.ActionPhase.Settled, code),
+                            State = StateOf(entry.Cmd, CourierLifecycle.ActionPhase.Rejected, code),
                         });
                         break;
                     default:
@@ -212,7 +212,7 @@ public sealed class CourierLifecycleController
                         // no longer busy and a new one may begin.
                         next = next.SetItem(orderId, entry with
                         {
-                            State = StateOf(entry.Cmd, CourierLifecycle.ActionPhase.Settled, "stale_assignment"),
+                            State = StateOf(entry.Cmd, CourierLifecycle.ActionPhase.Rejected, "stale_assignment"),
                         });
                         break;
                 }
@@ -237,7 +237,7 @@ public sealed class CourierLifecycleController
             // Rejected only if the same command's entry is still present and settled; a replaced
             // or removed entry gives Stale.
             return current?.Cmd.Id == e.Cmd.Id
-                   && current.State.Phase == CourierLifecycle.ActionPhase.Settled
+                   && current.State.Phase == CourierLifecycle.ActionPhase.Rejected
                 ? Outcome.Rejected : Outcome.Stale;
         }
     }
@@ -257,7 +257,7 @@ public sealed class CourierLifecycleController
             // Checked before every read so a drop, dismissal or newer command ends polling without
             // a late write.
             if (current?.Cmd.Id != e.Cmd.Id
-                || current.State.Phase == CourierLifecycle.ActionPhase.Settled)
+                || current.State.Phase == CourierLifecycle.ActionPhase.Rejected)
                 return LostOwnership(e);
 
             OrderFile? file;
@@ -289,7 +289,7 @@ public sealed class CourierLifecycleController
         {
             var current = _entries.GetValueOrDefault(e.OrderId);
             if (current?.Cmd.Id != e.Cmd.Id) return false;
-            if (current.State.Phase == CourierLifecycle.ActionPhase.Settled) return false;
+            if (current.State.Phase == CourierLifecycle.ActionPhase.Rejected) return false;
             Publish(_entries.SetItem(e.OrderId, current with { State = StateOf(e.Cmd, phase) }));
             return true;
         }
@@ -308,7 +308,7 @@ public sealed class CourierLifecycleController
                 Outcome.Confirmed => _entries.Remove(e.OrderId),
                 Outcome.Rejected => _entries.SetItem(e.OrderId, current with
                 {
-                    State = StateOf(e.Cmd, CourierLifecycle.ActionPhase.Settled, code),
+                    State = StateOf(e.Cmd, CourierLifecycle.ActionPhase.Rejected, code),
                 }),
                 Outcome.Unconfirmed => _entries.SetItem(e.OrderId, current with
                 {

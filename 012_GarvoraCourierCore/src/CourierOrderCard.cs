@@ -60,7 +60,7 @@ public sealed record CourierOrderCard
     /// The default lifecycle line carries no phase and an empty local event, so a card built
     /// without one still renders without null checks on its parts.
     /// </summary>
-    public CourierLifecycleLine Lifecycle { get; init; } = new(null, new LocalEvent(false, "", ""), null);
+    public CourierLifecycleLine Lifecycle { get; init; } = CourierLifecycleLine.None;
     public string? WaitUntil { get; init; }
     public CourierLifecycle.ActionState LifecycleAction { get; init; }
     public bool Returning { get; init; }
@@ -81,7 +81,7 @@ public sealed record CourierOrderCard
     /// <summary>
     /// Defaults to the no-badge value, so a card without payment data shows no payment chip.
     /// </summary>
-    public CourierPaymentBadge Payment { get; init; } = CourierPaymentBadge.None;
+    public CourierPaymentBadge Payment { get; init; } = CourierPaymentBadge.Cash;
     /// <summary>
     /// Defaults to an empty string, so an unset total renders as blank text rather than null.
     /// </summary>

@@ -362,14 +362,14 @@ public sealed class CourierPendingController
     }
 
     /// <summary>
-    /// Any outcome other than Success, Superseded or NotDelivered becomes Unknown, which keeps the
+    /// Any outcome other than Confirmed, Superseded or Unconfirmed becomes Unknown, which keeps the
     /// entry pending.
     /// </summary>
     private static CourierCodConfirm.Completion ToCompletion(CanonOutcome outcome) => outcome switch
     {
-        CanonOutcome.Success => CourierCodConfirm.Completion.Success.Instance,
+        CanonOutcome.Confirmed => CourierCodConfirm.Completion.Success.Instance,
         CanonOutcome.Superseded => CourierCodConfirm.Completion.Superseded.Instance,
-        CanonOutcome.NotDelivered => CourierCodConfirm.Completion.NotDelivered.Instance,
+        CanonOutcome.Unconfirmed => CourierCodConfirm.Completion.NotDelivered.Instance,
         _ => CourierCodConfirm.Completion.Unknown.Instance,
     };
 }

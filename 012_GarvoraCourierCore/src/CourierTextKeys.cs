@@ -40,7 +40,7 @@ public static class CourierTextKeys
 
     public static string RouteError(CourierRouteError e) => e switch
     {
-        CourierRouteError.NeedsStops => "RouteNeedsStops",
+        CourierRouteError.NeedStops => "RouteNeedsStops",
         _ => "RouteError"
     };
 
@@ -93,7 +93,7 @@ public static class CourierTextKeys
     public static string Payment(CourierPaymentBadge p) => p switch
     {
         CourierPaymentBadge.CardOnDelivery => "PayCardOnDelivery",
-        CourierPaymentBadge.Prepaid or CourierPaymentBadge.Other => "PayOnline",
+        CourierPaymentBadge.OnlinePending or CourierPaymentBadge.OnlinePaid => "PayOnline",
         _ => "PayCash"
     };
 
@@ -113,8 +113,8 @@ public static class CourierTextKeys
     public static string LifecycleState(CourierLifecycle.ActionState s) => s.Phase switch
     {
         CourierLifecycle.ActionPhase.Rejected => LifecycleReject(s.RejectCode),
-        CourierLifecycle.ActionPhase.RecoveredByRead => "LcStateUnconfirmed",
-        CourierLifecycle.ActionPhase.Verifying => "LcStateUnknown",
+        CourierLifecycle.ActionPhase.Unconfirmed => "LcStateUnconfirmed",
+        CourierLifecycle.ActionPhase.Unknown => "LcStateUnknown",
         _ => "LcStatePending"
     };
 
@@ -206,9 +206,9 @@ public static class CourierTextKeys
         }) yield return LifecycleReject(code);
         foreach (CourierLifecycle.ActionPhase p in new[]
         {
-            CourierLifecycle.ActionPhase.Pending,
-            CourierLifecycle.ActionPhase.RecoveredByRead,
-            CourierLifecycle.ActionPhase.Verifying
+            CourierLifecycle.ActionPhase.Sending,
+            CourierLifecycle.ActionPhase.Unconfirmed,
+            CourierLifecycle.ActionPhase.Unknown
         }) yield return LifecycleState(new CourierLifecycle.ActionState("x", p));
         foreach (string r in CourierLifecycle.AttemptReasons.Concat(CourierReasons.Return)) yield return Reason(r);
         foreach (TrackPublishStatus s in new[] { TrackPublishStatus.Unsupported, TrackPublishStatus.Failed })

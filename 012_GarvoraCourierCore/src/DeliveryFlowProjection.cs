@@ -31,7 +31,7 @@ public sealed record CourierDeliveryFlowView
     public bool ReturningCancelled { get; init; }
 
     // ---- Navigation ----
-    public CourierLifecycle.VenueNav VenueNav { get; init; } = new(false, null);
+    public CourierLifecycle.VenueNav VenueNav { get; init; } = new(false, null, false);
     public bool ShowAddress { get; init; }
     public IReadOnlyList<string> Notes { get; init; } = Array.Empty<string>();
     public bool CustomerContact { get; init; }
@@ -94,22 +94,22 @@ public static class DeliveryFlowProjection
         var pickedUp = o.PickedUpAt is not null;
         var holder = CourierLifecycle.HolderViewOf(o, me, nowMs);
         // A Return counts as the courier's own delivery.
-        var isReturn = holder.Mode == CourierLifecycle.HolderMode.Return;
-        // A Return holder counts as owning the delivery even when the assignment check says
+        var isReturn = holder.Mode == CourierLifecycle.HolderMode.Returning;
+        // A Returning holder counts as owning the delivery even when the assignment check says
         // otherwise, so the flow never shows Take for it.
         var ownDelivery = mine || isReturn;
         var venue = ui.Locations.GetValueOrDefault(o.LocationId);
         var nav = CourierLifecycle.VenueNavOf(venue?.Lat, venue?.Lng, CourierFeed.VenueAddress(venue));
         var ls = ui.LifecycleActions.GetValueOrDefault(o.OrderId)?.State;
-        // Busy covers only the two in-flight phases. Uncertain and Abandoned offer a recheck, and
-        // Completed and ConflictResolved offer a dismiss, so the same phase never enables two of
+        // Busy covers only the two in-flight phases. Unconfirmed and Unknown offer a recheck, and
+        // Rejected offers a dismiss, so the same phase never enables two of
         // these.
-        var busy = ls?.Phase is CourierLifecycle.ActionPhase.Acquiring or CourierLifecycle.ActionPhase.Sending;
+        var busy = ls?.Phase is CourierLifecycle.ActionPhase.Sending or CourierLifecycle.ActionPhase.Waiting;
         // Step precedence runs from not own, to Take, to Return, and only then to the pickup
         // state. A Return is always Returning, whatever PickedUpAt says.
         var step = !ownDelivery ? CourierFlowStep.Take
             : isReturn ? CourierFlowStep.Returning
-            : !pickedUp ? CourierFlowStep.OnTheWay
+            : !pickedUp ? CourierFlowStep.PickUp
             : CourierFlowStep.Deliver;
         var stops = new List<CourierMapStop>();
         // Stop IDs "rest" and "me" are fixed keys, so a renderer can tell these stops apart from
@@ -119,7 +119,7 @@ public static class DeliveryFlowProjection
         // A Return goes back to the venue, so the customer pin is left off the map. Order: venue,
         // then customer, then courier, and only the stops with coordinates appear.
         if (o is { Lat: { } cLat, Lng: { } cLng } && !isReturn)
-            stops.Add(new CourierMapStop(o.OrderId, cLat, cLng, CourierMapStopKind.Customer,
+            stops.Add(new CourierMapStop(o.OrderId, cLat, cLng, CourierMapStopKind.Order,
                 o.OrderNumber?.ToString(CultureInfo.InvariantCulture), o.Status));
         if (ui.LastLocation is { } me2) stops.Add(new CourierMapStop("me", me2.Lat, me2.Lng, CourierMapStopKind.Courier));
         // A Return carries no cash to collect, so the CoD plan is skipped. A null Cod then leaves
@@ -137,10 +137,9 @@ public static class DeliveryFlowProjection
             Stops = stops,
             LifecycleAction = ls,
             LifecycleBusy = busy,
-            CanRecheckLifecycle = ls?.Phase is CourierLifecycle.ActionPhase.Uncertain
-                or CourierLifecycle.ActionPhase.Abandoned,
-            CanDismissLifecycle = ls?.Phase is CourierLifecycle.ActionPhase.Completed
-                or CourierLifecycle.ActionPhase.ConflictResolved,
+            CanRecheckLifecycle = ls?.Phase is CourierLifecycle.ActionPhase.Unconfirmed
+                or CourierLifecycle.ActionPhase.Unknown,
+            CanDismissLifecycle = ls?.Phase is CourierLifecycle.ActionPhase.Rejected,
             Unavailable = holder.Mode == CourierLifecycle.HolderMode.Unavailable,
             WaitUntil = holder.WaitUntil,
             Overdue = holder.Overdue,
@@ -160,14 +159,14 @@ public static class DeliveryFlowProjection
                 _ => null,
             },
             ShowComplete = step == CourierFlowStep.Deliver && holder.Mode != CourierLifecycle.HolderMode.Unavailable,
-            ShowLifecycleButtons = step == CourierFlowStep.Deliver && holder.Mode == CourierLifecycle.HolderMode.My,
+            ShowLifecycleButtons = step == CourierFlowStep.Deliver && holder.Mode == CourierLifecycle.HolderMode.InTransit,
             ShowLegacyReturn = mine && holder.CanLegacyReturn,
             Nav = step switch
             {
                 CourierFlowStep.Returning => nav.CanNavigate
                     ? new CourierNavTarget(venue?.Lat, venue?.Lng, nav.AddressText)
                     : null,
-                CourierFlowStep.OnTheWay or CourierFlowStep.Deliver
+                CourierFlowStep.PickUp or CourierFlowStep.Deliver
                     => new CourierNavTarget(o.Lat, o.Lng, o.Address),
                 _ => null,
             },

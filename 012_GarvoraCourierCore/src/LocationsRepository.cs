@@ -94,8 +94,8 @@ public sealed class LocationsRepository
         if (lp is null)
             return new LocationInfo(
                 Id: id,
-                Name: meta?.Name ?? meta?.DomainName ?? id,
-                DomainName: (meta?.DomainName ?? id).ToUpperInvariant(),
+                DisplayName: meta?.Name ?? meta?.DomainName ?? id,
+                S3Prefix: (meta?.DomainName ?? id).ToUpperInvariant(),
                 Currency: "GEL",
                 null,
                 null,
@@ -113,8 +113,8 @@ public sealed class LocationsRepository
         // is never null.
         return new LocationInfo(
             Id: id,
-            Name: lp.Name ?? lp.DomainName ?? meta?.Name ?? meta?.DomainName ?? id,
-            DomainName: (lp.DomainName ?? meta?.DomainName ?? id).ToUpperInvariant(),
+            DisplayName: lp.Name ?? lp.DomainName ?? meta?.Name ?? meta?.DomainName ?? id,
+            S3Prefix: (lp.DomainName ?? meta?.DomainName ?? id).ToUpperInvariant(),
             Currency: lp.Settings?.Currency ?? "GEL",
             latitude,
             longitude,

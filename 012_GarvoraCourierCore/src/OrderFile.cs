@@ -115,12 +115,3 @@ public sealed record OrderFile
             Courier?.DeliveredAt,
             global::Garvora.Delivery.Lifecycle.CourierLifecycle.Parse(CourierLifecycle));
 }
-
-/// <summary>
-/// A small subset of the user-profile location envelope.
-/// </summary>
-public sealed record UserProfileLocation(
-    bool? Active,
-    string? DomainName,
-    string? Name,
-    string? Status);

@@ -70,10 +70,10 @@ public static class OrdersProjection
     public static CourierLifecycleLine LifecycleLineOf(CourierLifecycle.HolderView h) =>
         h.Mode switch
         {
-            CourierLifecycle.HolderMode.AtVenue => h.Overdue ? CourierLifecycleLine.VenueWaitOverdue
-                : CourierLifecycleLine.VenueWait,
-            CourierLifecycle.HolderMode.Facility => h.Cancelled ? CourierLifecycleLine.Cancelled
-                : CourierLifecycleLine.FacilityRefund,
+            CourierLifecycle.HolderMode.Unavailable => h.Overdue ? CourierLifecycleLine.WaitOver
+                : CourierLifecycleLine.WaitUntil,
+            CourierLifecycle.HolderMode.Returning => h.Cancelled ? CourierLifecycleLine.ReturningCancelled
+                : CourierLifecycleLine.Returning,
             _ => CourierLifecycleLine.None,
         };
 
@@ -83,18 +83,18 @@ public static class OrdersProjection
         // The holder view drives returning state, lifecycle line, wait time, primary action and
         // whether the customer phone is exposed, so it is computed once up front.
         var h = CourierLifecycle.HolderViewOf(order, ui.MySub, nowMs);
-        // Facility mode means the order is headed back, so the card shows the venue instead of the
+        // Returning mode means the order is headed back, so the card shows the venue instead of the
         // customer address and navigates there.
-        var returning = h.Mode == CourierLifecycle.HolderMode.Facility;
+        var returning = h.Mode == CourierLifecycle.HolderMode.Returning;
         // Missing location leaves loc null; venue name, coordinates and address then fall back to
         // null through the null-conditional reads.
         ui.Locations.TryGetValue(order.LocationId, out var loc);
         var venue = CourierLifecycle.VenueNavOf(loc?.Lat, loc?.Lng, loc?.Address);
         var claimable = CourierFeed.Claimable(order.Status);
-        // Urgency is shown only for active orders not being returned to a facility; a Normal
+        // Urgency is shown only for active orders not being returned to a facility; an OnTime
         // result becomes null, so the card carries urgency only when it differs from the default.
         var urgency = order.IsActive && !returning
-            ? DeliveryUrgencies.Of(order, nowMs) is var u && u != DeliveryUrgency.Normal ? (DeliveryUrgency?)u : null
+            ? DeliveryUrgencies.Of(order, nowMs) is var u && u != DeliveryUrgency.OnTime ? (DeliveryUrgency?)u : null
             : null;
         // Preview joins item names with " · " and appends " …+N" for items beyond the preview,
         // e.g. 5 items with 3 previewed gives "a · b · c …+2". An empty preview yields null rather
@@ -129,10 +129,10 @@ public static class OrdersProjection
             ItemsPreview = items,
             Stale = stale,
             Active = order.IsActive,
-            Primary = order.Status != "delivering" && h.Mode == CourierLifecycle.HolderMode.Mine
-                ? CourierPrimaryAction.Deliver : CourierPrimaryAction.TakeToday,
-            TakeState = !claimable ? CourierTakeState.Hidden
-                : stale ? CourierTakeState.Stale : CourierTakeState.Normal,
+            Primary = order.Status != "delivering" && h.Mode == CourierLifecycle.HolderMode.NotMine
+                ? CourierPrimaryAction.Take : CourierPrimaryAction.Open,
+            TakeState = !claimable ? CourierTakeState.Preparing
+                : stale ? CourierTakeState.NeedsFreshData : CourierTakeState.Enabled,
             Nav = !returning ? new CourierNavTarget(order.Lat, order.Lng, order.Address)
                 : venue.CanNavigate ? new CourierNavTarget(loc?.Lat, loc?.Lng, venue.AddressText) : null,
             Phone = h.CustomerContact && !string.IsNullOrWhiteSpace(order.Phone) ? order.Phone : null,

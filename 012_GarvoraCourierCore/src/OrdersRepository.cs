@@ -69,7 +69,7 @@ public sealed class OrdersRepository
             // The ref keeps the raw key; the order number is parsed separately and 0 marks an
             // unparseable one.
             list.Add(new CachedOrderRef(
-                Key: key,
+                OrderId: key,
                 LocationId: o.LocationId ?? "",
                 OrderNumber: int.TryParse(o.OrderNumber, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var n) ? n : 0,
                 Status: o.Status ?? "new",
@@ -77,7 +77,7 @@ public sealed class OrdersRepository
                 TotalPrice: o.TotalPrice,
                 UpdatedAt: o.UpdatedAt ?? o.SessionStart,
                 OrderType: o.OrderType?.Trim() is { Length: > 0 } t ? t : null,
-                CourierCustody: CourierLifecycle.ValidCustody(o.Status, o.CourierCustody)));
+                Custody: CourierLifecycle.ValidCustody(o.Status, o.CourierCustody)));
         }
         // Ordinal string order matches time order only for timestamps of one fixed-width format;
         // refs with no timestamp sort last.

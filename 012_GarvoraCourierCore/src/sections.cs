@@ -17,7 +17,7 @@ public sealed record CourierSections(
 {
     /// <summary>
     /// Shared instance with every list empty and no stale or missing flags, so its Notice reports
-    /// empty with a normal kind and no alert.
+    /// empty with the NoOrders kind and no alert.
     /// </summary>
     public static readonly CourierSections Empty =
         new([], [], [], [], false, null, 0, 0);
@@ -51,10 +51,10 @@ public sealed record CourierSections(
         {
             var empty = ActiveCount == 0 && DeliveredToday.Count == 0;
             // Unlike the alert, the empty kind ignores per-order stale ids, so a feed with only
-            // stale ids stays Normal here.
-            var kind = FeedStale ? EmptyKind.Stale
-                : MissingOrderCount > 0 ? EmptyKind.Incomplete
-                : EmptyKind.Normal;
+            // stale ids stays NoOrders here.
+            var kind = FeedStale ? EmptyKind.FeedStale
+                : MissingOrderCount > 0 ? EmptyKind.FeedUnavailable
+                : EmptyKind.NoOrders;
             // Alert precedence is whole-feed stale, then per-order stale ids, then missing orders;
             // a stale feed hides the other two, e.g. FeedStale with 3 missing still gives Stale.
             var alert = FeedStale

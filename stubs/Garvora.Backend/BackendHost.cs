@@ -12,11 +12,13 @@ public static class BackendHost
         var app = builder.Build();
         app.UseWebSockets();
         app.MapChatEndpoints();
+        app.MapCourierEndpoints();
         app.MapMailEndpoints();
         app.MapTsdEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
         app.MapAuthEndpoints();
+        app.MapBusinessEndpoints();
         app.MapOrdersEndpoints();
         app.MapOrdersMonitorEndpoints();
         return app;

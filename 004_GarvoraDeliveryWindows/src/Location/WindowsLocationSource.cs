@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using Windows.Security.Authorization.AppCapabilityAccess;
 using Garvora.Delivery.Models;
+using Garvora.Delivery.Tracking;
 using Windows.Devices.Geolocation;
+using TrackingFix = Garvora.Delivery.Tracking.LocationFix;
 
 namespace Garvora.Delivery.Windows.Location;
 
@@ -38,7 +40,7 @@ public sealed record LocationFix(
 /// source until the user has opted in; access is asked for here, on opt-in,
 /// never at launch.
 /// </summary>
-public sealed class WindowsLocationSource : IDisposable
+public sealed class WindowsLocationSource : IDisposable, ILocationSource
 {
     public event Action<LocationFix>? PositionReceived;
     public event Action<LocationAvailability>? StatusChanged;
@@ -159,6 +161,24 @@ public sealed class WindowsLocationSource : IDisposable
         return Publish(status == LocationAvailability.NotDetermined ? LocationAvailability.Available : status);
     }
 
+    /// <summary>The courier tracker's port over this source: each fix also goes out as the
+    /// tracker's <see cref="TrackingFix"/>.</summary>
+    public event Action<TrackingFix>? PositionChanged;
+
+    async Task<LocationStartResult> ILocationSource.StartAsync(LocationRequest request, CancellationToken ct)
+        => await StartAsync(request.Interval, request.MinDistanceM, ct).ConfigureAwait(false) switch
+        {
+            LocationAvailability.Available => LocationStartResult.Started,
+            LocationAvailability.Denied or LocationAvailability.Disabled => LocationStartResult.Denied,
+            _ => LocationStartResult.Unavailable,
+        };
+
+    Task ILocationSource.StopAsync()
+    {
+        Stop();
+        return Task.CompletedTask;
+    }
+
     public void Stop()
     {
         Geolocator? geo;
@@ -261,6 +281,8 @@ public sealed class WindowsLocationSource : IDisposable
             Publish(LocationAvailability.Available);
 
         PositionReceived?.Invoke(fix);
+        PositionChanged?.Invoke(new TrackingFix(new LatLng(fix.Lat, fix.Lng), fix.AccuracyM,
+            (float?)fix.Heading, (float?)fix.SpeedMps, fix.At));
     }
 
     private void OnStatusChanged(Geolocator sender, StatusChangedEventArgs args)

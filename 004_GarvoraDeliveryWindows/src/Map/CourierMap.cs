@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Garvora.Delivery.Models;
+using Garvora.UI.Theme;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 
@@ -28,7 +29,9 @@ public sealed class CourierMap : Grid
   private const string IconFont = "Segoe Fluent Icons, Segoe MDL2 Assets";
   private const double FitPadding = 48;
 
-  private readonly OsmTileCache _tileCache = new();
+  private readonly OsmTileCache _tileCache = new(
+    System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garvora", "tiles"),
+    "Garvora-Courier/1.0");
   private readonly Canvas _tiles = new();
   private readonly Canvas _routeLayer = new();
   private readonly Canvas _markers = new();
@@ -82,10 +85,10 @@ public sealed class CourierMap : Grid
     _meLayer.Children.Add(_me);
     Children.Add(canvas);
 
-    _zoomIn = MapButton(Glyphs.ZoomIn, () => { _userMoved = true; ZoomBy(1); });
-    _zoomOut = MapButton(Glyphs.ZoomOut, () => { _userMoved = true; ZoomBy(-1); });
-    _toMe = MapButton(Glyphs.CrosshairGps, CenterOnMe);
-    _fitAll = MapButton(Glyphs.FitPage, () => FitAll());
+    _zoomIn = MapButton(GarvoraIcons.ZoomIn, () => { _userMoved = true; ZoomBy(1); });
+    _zoomOut = MapButton(GarvoraIcons.ZoomOut, () => { _userMoved = true; ZoomBy(-1); });
+    _toMe = MapButton(GarvoraIcons.CrosshairGps, CenterOnMe);
+    _fitAll = MapButton(GarvoraIcons.FitPage, () => FitAll());
     Children.Add(Controls());
     Children.Add(Attribution());
 
@@ -415,10 +418,10 @@ public sealed class CourierMap : Grid
     BitmapSource? bmp;
     try
     {
-      // stillWanted compares the slot instance, not just the key. A slot dropped and then
+      // wanted compares the slot instance, not just the key. A slot dropped and then
       // recreated under the same key no longer counts as wanted. _slots is read on the dispatcher
       // thread.
-      bmp = await _tileCache.GetAsync(z, x, y, stillWanted: () => Dispatcher.Invoke(() => _slots.TryGetValue(key, out var s) && s == slot));
+      bmp = await _tileCache.GetAsync(z, x, y, wanted: () => Dispatcher.Invoke(() => _slots.TryGetValue(key, out var s) && s == slot));
     }
     catch (Exception ex) when (ex is OperationCanceledException or InvalidOperationException)
     {

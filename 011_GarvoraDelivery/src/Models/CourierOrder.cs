@@ -20,6 +20,7 @@ public sealed record CourierOrder
     public string? Address { get; init; }
     public double? Lat { get; init; }
     public double? Lng { get; init; }
+    public bool HasCoords => Lat is not null && Lng is not null;
     public string? DeliveryNotes { get; init; }
     public string? OrderNotes { get; init; }
     public double Fee { get; init; }

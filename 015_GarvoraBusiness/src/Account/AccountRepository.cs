@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Garvora.Business.Common;
 using Garvora.Business.Data;
-using Garvora.Core.Logging;
 
 namespace Garvora.Business.Account;
 

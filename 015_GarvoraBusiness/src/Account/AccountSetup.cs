@@ -93,17 +93,16 @@ public static class AccountSetup
                 continue;
             }
 
-            // The name falls back to the id, code and city are both the upper-cased id, and every
-            // parsed location is marked main.
+            // The name falls back to the id, the code is the upper-cased id, and every parsed location
+            // is marked active.
             list.Add(new LocationInfo(
-                id: id,
-                name: Str(o, "name") ?? id,
-                code: id.ToUpperInvariant(),
-                currency: Str(o, "currency") ?? "",
-                timezone: Str(o, "timezone"),
-                isMain: true,
-                city: id.ToUpperInvariant(),
-                businessType: Str(o, "businessType") ?? fallbackType));
+                Id: id,
+                DisplayName: Str(o, "name") ?? id,
+                S3Prefix: id.ToUpperInvariant(),
+                Currency: Str(o, "currency") ?? "",
+                Timezone: Str(o, "timezone"),
+                Active: true,
+                BusinessType: Str(o, "businessType") ?? fallbackType));
         }
 
         return list;

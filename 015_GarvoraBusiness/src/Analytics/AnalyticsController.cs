@@ -2,7 +2,6 @@ using Garvora.Business.Data;
 using Garvora.Core.Models;
 using Garvora.Core.Storage;
 using Garvora.Core.Staff;
-using Garvora.Core.Utils;
 
 namespace Garvora.Business.Analytics;
 /// <summary>⚠️ Анализ финансов.</summary>

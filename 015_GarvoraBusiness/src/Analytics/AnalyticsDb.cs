@@ -26,7 +26,7 @@ public static class AnalyticsDb {
     public static string FinanceBucket(BrandInfo brand) {
         // Only private-circuit brands keep their own bucket; every other circuit shares the common
         // one.
-        if (brand.Circuit != BrandCircuit.Private) return AwsBucket;
+        if (brand.Circuit != BrandCircuit.Yc) return AwsBucket;
         return brand.DataBucket;
     }
 

@@ -3,7 +3,7 @@ namespace Garvora.Business.Analytics;
 /// <summary>Atomic order fact.</summary>
 public sealed record OrderFact(string Id, string LocationId, string Date, int Hour, int Dow, bool Cancelled,
     string Type, string Source, string Payment, double Total, double GrossTotal, double DeliveryFee,
-    double Tip, double Tax, double ServiceCharge = 0, double Discount = 0,
+    double Tip, double Tax = 0, double ServiceCharge = 0, double Discount = 0,
     string WaiterSub = "", string WaiterName = "");
 /// <summary>
 /// OrderId links an item to OrderFact.Id; Qty is a double, so fractional quantities are allowed.

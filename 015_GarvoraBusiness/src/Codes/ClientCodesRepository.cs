@@ -42,7 +42,7 @@ public sealed class ClientCodesRepository
         StaffLocationAccess access;
         try { access = Scope is null ? StaffLocationAccess.Owner : await Scope.ResolveAsync(ct).ConfigureAwait(false); }
         catch (StaffScopeUnavailableException)
-        { _notice = StaffLocationsEmpty.ScopeUnavailable; emit(new Snapshot<IReadOnlyList<ClientCode>>([], ReadSource.Cache)); return; }
+        { _notice = StaffLocationsEmpty.Unavailable; emit(new Snapshot<IReadOnlyList<ClientCode>>([], ReadSource.Cache)); return; }
         _notice = NoticeOf(access);
 
         try
@@ -72,7 +72,7 @@ public sealed class ClientCodesRepository
     /// </summary>
     internal static StaffLocationsEmpty NoticeOf(StaffLocationAccess access)
         => access is { IsStaff: true, Allowed: { Count: 0 } }
-            ? StaffLocationsEmpty.LocationsNotShared : StaffLocationsEmpty.None;
+            ? StaffLocationsEmpty.NotAssigned : StaffLocationsEmpty.None;
 
     /// <summary>Создать код (→signal codes.update поэнтри). id проверяется против логической вьюшки
     /// codes.json и глобально (check-code). Поля БЕЗ customMenu/deliveryOverride;

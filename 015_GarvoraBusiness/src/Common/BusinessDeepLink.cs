@@ -48,7 +48,7 @@ public static partial class BusinessDeepLink
         return target.Kind switch
         {
             Kind.Counterparty => new Route.Web("/" + lang + "/counterparties?cp=" + cp),
-            Kind.Order => mode is null or AdminMode.Retail ? new Route.InApp(target) : new Route.Web("/" + lang + "/orders"),
+            Kind.Order => mode is null or AdminMode.Shop ? new Route.InApp(target) : new Route.Web("/" + lang + "/orders"),
             _ => mode == AdminMode.Salon ? new Route.InApp(target) : new Route.Web("/" + lang + "/appointments"),
         };
     }

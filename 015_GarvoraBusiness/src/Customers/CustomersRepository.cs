@@ -11,11 +11,11 @@ public sealed class CustomersRepository(BusinessEnv env, Garvora.Business.Analyt
     public string WorkDir { get; } = Path.Combine(cacheDir, "analytics", "customers");
 
     /// <summary>Customers exist on one circuit only; elsewhere the load answers null.</summary>
-    public static bool IsAvailable(BrandInfo brand) => brand.Circuit == BrandCircuit.String;
+    public static bool IsAvailable(BrandInfo brand) => brand.Circuit == BrandCircuit.Aws;
 
     public async Task<IReadOnlyList<CustomerEntry>?> LoadAsync(CancellationToken ct = default)
     {
-        // Only the String circuit carries customers; any other brand answers null before any sync
+        // Only the Aws circuit carries customers; any other brand answers null before any sync
         // or download is attempted.
         if (!IsAvailable(env.Brand)) return null;
         string? owner = await env.OwnerIdAsync(ct).ConfigureAwait(false);

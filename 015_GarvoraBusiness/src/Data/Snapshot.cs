@@ -8,5 +8,5 @@ public sealed record Snapshot<T>(T Value, ReadSource Source, StorageReadFailure?
 {
     /// <summary>True when the network read failed because the device could not reach it — callers show the value
     /// as stale.</summary>
-    public bool IsStale => Failure == StorageReadFailure.Unreachable || Failure == StorageReadFailure.Transport;
+    public bool IsStale => Failure == StorageReadFailure.Offline || Failure == StorageReadFailure.Failed;
 }

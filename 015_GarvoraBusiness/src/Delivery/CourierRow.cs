@@ -22,4 +22,7 @@ public sealed partial record CourierRow(
 
     /// <summary>Wartet auf Abholung (delivering ohne pickedUpAt).</summary>
     public IReadOnlyList<CourierOrderRef> WaitingPickup => Orders.Where(o => !o.InTransit).ToList();
+
+    /// <summary>Hat eine bekannte Position.</summary>
+    public bool HasPosition => Lat.HasValue && Lng.HasValue;
 }

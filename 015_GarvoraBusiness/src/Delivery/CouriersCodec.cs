@@ -279,7 +279,7 @@ public static class CouriersCodec
                 pins.Add(new CourierMapPoint("courier:" + r.Sub, CourierMapPoint.Kinds.Courier, la, ln, string.IsNullOrWhiteSpace(r.Name) ? "🛵" : r.Name, r.State, r.Sub));
             foreach (var o in r.Orders)
                 if (destinations.TryGetValue(o.OrderId, out var dst) && dst is { HasPoint: true })
-                    pins.Add(new CourierMapPoint("order:" + o.OrderId, CourierMapPoint.Kinds.Order, dst.Lat!.Value, dst.Lng!.Value, OrderLabel(o.OrderId, feed, dst), OwnerSub: r.Sub));
+                    pins.Add(new CourierMapPoint("order:" + o.OrderId, CourierMapPoint.Kinds.Destination, dst.Lat!.Value, dst.Lng!.Value, OrderLabel(o.OrderId, feed, dst), CourierSub: r.Sub));
         }
         // DistinctBy keeps the first pin per id, so an order listed under two riders gets one pin,
         // owned by the rider who comes first in the snapshot's order.

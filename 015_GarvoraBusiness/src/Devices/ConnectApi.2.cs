@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Business.Data;
-using Garvora.Business.Platform;
 using Garvora.Core.Config;
 
 namespace Garvora.Business.Devices;

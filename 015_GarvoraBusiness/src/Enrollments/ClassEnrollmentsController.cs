@@ -178,7 +178,7 @@ public sealed class ClassEnrollmentsController
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // One unreadable file blanks one day, not the board.
-                return new SessionSeats(s, Array.Empty<ClassSeat>(), DayFailed: true);
+                return new SessionSeats(s, Array.Empty<ClassSeat>(), SeatsFailed: true);
             }
             finally
             {

@@ -50,7 +50,7 @@ public sealed class ImageRepository
 	/// <summary>The bucket photos are uploaded to: the images bucket of the brand's images
 	/// base on the default circuit, the shared data bucket otherwise.</summary>
 	public string PhotoBucket =>
-		_env.Brand.Circuit != BrandCircuit.Images
+		_env.Brand.Circuit != BrandCircuit.Aws
 			? _env.DataBucket
 			: AiImageContract.ImagesBucketOf(_env.Brand.ImagesBase);
 

@@ -18,13 +18,13 @@ public sealed record PhotoEnhanceUi(PhotoEnhancePhotoRef Photo)
     /// A fresh window starts with an empty draft, and Intent is an empty string rather than null.
     /// </summary>
     public PhotoEnhanceDraft Draft { get; init; } = new(
-        Selection: null,
-        RecipeApplies: null,
-        Options: null,
+        PhotoKind: null,
+        Operations: null,
+        Params: null,
         Geometry: null,
-        Intent: "",
-        HintChipId: null,
-        GeometryTouched: false);
+        Wish: "",
+        ParentVersionId: null,
+        PeopleConsent: false);
 
     public PhotoEnhanceQuote? Quote { get; init; }
     public bool Quoting { get; init; }

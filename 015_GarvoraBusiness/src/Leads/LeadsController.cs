@@ -222,7 +222,7 @@ public sealed class LeadsController
                         },
                     }
                     : null,
-                Notice = status == "done" ? LeadNotice.Done : LeadNotice.DoneDenied,
+                Notice = status == "done" ? LeadNotice.Done : LeadNotice.Dismissed,
             }
             : result == LeadWrite.Denied
                 ? cur with { BusyRowKey = null, Notice = LeadNotice.DeniedMark }

@@ -133,7 +133,7 @@ public sealed class LeadsRepository(BusinessEnv env)
             return StorageReadFailures.Classify(ex) switch
             {
                 StorageReadFailure.NotFound => new([], NoMarks, NoIds, ChannelRead.Ok),
-                StorageReadFailure.Forbidden => new([], NoMarks, NoIds, ChannelRead.Denied),
+                StorageReadFailure.Denied => new([], NoMarks, NoIds, ChannelRead.Denied),
                 _ => new([], NoMarks, NoIds, ChannelRead.Failed),
             };
         }
@@ -206,7 +206,7 @@ public sealed class LeadsRepository(BusinessEnv env)
                 // NotFound leaves current and etag null, so WithMark starts from an empty map and
                 // the upload carries no ETag.
                 if (read is StorageReadFailure.NotFound) { /* empty map */ }
-                else return read == StorageReadFailure.Forbidden ? LeadWrite.Denied : LeadWrite.Failed;
+                else return read == StorageReadFailure.Denied ? LeadWrite.Denied : LeadWrite.Failed;
             }
 
             // The mark map is rebuilt from the object just read on every attempt, so a change
@@ -230,7 +230,7 @@ public sealed class LeadsRepository(BusinessEnv env)
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A write error other than a failed precondition ends the loop at once.
-                return StorageReadFailures.Classify(ex) == StorageReadFailure.Forbidden
+                return StorageReadFailures.Classify(ex) == StorageReadFailure.Denied
                     ? LeadWrite.Denied : LeadWrite.Failed;
             }
         }

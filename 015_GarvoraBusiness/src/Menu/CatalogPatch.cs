@@ -17,11 +17,11 @@ public static class CatalogPatch
     public const string PathItemPatch = "/admin/tsd/catalog/item-patch";
 
     /// <summary>
-    /// Only the Tsd circuit writes through the dedicated item patch; every other circuit takes the
+    /// Only the Yc circuit writes through the dedicated item patch; every other circuit takes the
     /// Signal path.
     /// </summary>
     public static MenuWritePath PathFor(BrandCircuit circuit) =>
-        circuit == BrandCircuit.Tsd ? MenuWritePath.ItemPatch : MenuWritePath.Signal;
+        circuit == BrandCircuit.Yc ? MenuWritePath.ItemPatch : MenuWritePath.Signal;
 
     /// <summary>
     /// "userId" and "itemId" are always present, and a null owner is written as JSON null.

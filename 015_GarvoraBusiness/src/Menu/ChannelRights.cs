@@ -16,8 +16,8 @@ public static class ChannelRights
 }
 
 /// <summary>Typed failure of a channel API call.</summary>
-public sealed class ChannelApiException : Exception
+public sealed class ChannelApiException(int status, string? code) : Exception(code ?? "http_" + status)
 {
-    public int Status { get; }
-    public string? Code { get; }
+    public int Status { get; } = status;
+    public string? Code { get; } = code;
 }

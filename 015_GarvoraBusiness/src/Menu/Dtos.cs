@@ -48,5 +48,14 @@ namespace Garvora.Business.Menu
         // The dish's full browser JSON — operator settings the placeable core
         // doesn't model (weight limit, min-cost visibility, allergens…). The
         // watcher reads the same keys off it at call time.
-        JsonObject? Raw = null);
+        JsonObject? Raw = null,
+        // Per-location stops (location id → until, null = indefinite) and per-location prices.
+        IReadOnlyDictionary<string, string?>? StoplistByLocation = null,
+        IReadOnlyDictionary<string, double>? LocationPrices = null)
+    {
+        public IReadOnlyDictionary<string, string?> StoplistByLocation { get; init; } =
+            StoplistByLocation ?? new Dictionary<string, string?>();
+        public IReadOnlyDictionary<string, double> LocationPrices { get; init; } =
+            LocationPrices ?? new Dictionary<string, double>();
+    }
 }

@@ -30,9 +30,9 @@ public static class OptionStopOutbox
 			Locs = edit.Locs.ToDictionary(
 				kv => kv.Key,
 				kv => new QueuedStop(
-					kv.Value.Stop,
+					kv.Value.On,
 					kv.Value.Until,
-					inverse.Locs.TryGetValue(kv.Key, out var w) && w.Stop
+					inverse.Locs.TryGetValue(kv.Key, out var w) && w.On
 				)
 			),
 			QueuedAtMs = nowMs,

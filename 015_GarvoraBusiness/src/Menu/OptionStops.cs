@@ -28,6 +28,13 @@ public static partial class OptionStops
     /// <summary><c>m:groupId:optionId</c> — опция модификатора.</summary>
     public static string ModifierKey(string groupId, string optionId) => $"m:{groupId}:{optionId}";
 
+    /// <summary>Ключ одной из трёх форм выше, без пустых частей.</summary>
+    public static bool IsValidKey(string key)
+    {
+        var parts = key.Split(':');
+        return parts.All(p => p.Length > 0) && (parts[0], parts.Length) is ("v", 3) or ("a", 2) or ("m", 3);
+    }
+
     /// <summary>Вид опции по ключу. null — ключ не из словаря.</summary>
     public static OptionKind? KindOf(string key)
     {

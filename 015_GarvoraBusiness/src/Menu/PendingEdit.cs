@@ -60,8 +60,7 @@ public sealed record PendingEdit
     /// ou cobrir uma só. Provavelmente vazio quando só o stop global é
     /// tocado.
     /// </summary>
-    public IReadOnlyDictionary<string, (bool, string)> LocalStops { get; init; }
-        = new Dictionary<string, (bool, string)>();
+    public Dictionary<string, (bool Stop, string? Until)> LocalStops { get; init; } = new();
 
     /// <summary>
     /// Timestamp de expiração em ms (Unix epoch). Corresponde a

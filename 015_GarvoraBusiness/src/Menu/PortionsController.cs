@@ -183,13 +183,13 @@ public sealed class PortionsController
     {
         PortionsConflictException => PortionsFailure.Conflict,
         PortionsUnavailableException => PortionsFailure.Unavailable,
-        Garvora.Core.Support.GarvoraCoreException { Kind: Garvora.Core.Support.CoreErrorKind.Session or Garvora.Core.Support.CoreErrorKind.Auth } => PortionsFailure.Session,
+        Garvora.Core.Support.GarvoraCoreException { Kind: Garvora.Core.Support.CoreErrorKind.NotAuthenticated or Garvora.Core.Support.CoreErrorKind.Unauthorized } => PortionsFailure.Session,
         Garvora.Core.Support.GarvoraCoreException { Kind: Garvora.Core.Support.CoreErrorKind.Http, StatusCode: 401 } => PortionsFailure.Session,
         Garvora.Core.Storage.S3WriteError { Status: 401 } => PortionsFailure.Session,
         _ when MenuOutbox.IsOfflineError(e) => PortionsFailure.Offline,
         _ => Garvora.Core.Storage.StorageReadFailures.Classify(e) switch
         {
-            Garvora.Core.Storage.StorageReadFailure.Forbidden => PortionsFailure.Forbidden,
+            Garvora.Core.Storage.StorageReadFailure.Denied => PortionsFailure.Forbidden,
             Garvora.Core.Storage.StorageReadFailure.Offline => PortionsFailure.Offline,
             _ => PortionsFailure.Server,
         },

@@ -32,7 +32,7 @@ public sealed class SessionPortionsStore(BusinessEnv env) : IPortionsStore
     /// writes always throw.
     /// </summary>
     IS3ConditionalStoring? Cas
-        => env.Brand.Circuit == BrandCircuit.Sandbox ? null : env.Storage as IS3ConditionalStoring;
+        => env.Brand.Circuit == BrandCircuit.Yc ? null : env.Storage as IS3ConditionalStoring;
 
     public async Task<PortionsSnapshot> ReadAsync(string locationId, CancellationToken ct = default)
     {
@@ -56,7 +56,7 @@ public sealed class SessionPortionsStore(BusinessEnv env) : IPortionsStore
             return new PortionsSnapshot(raw, etag, true);
         }
         catch (Exception ex) when (ex is not OperationCanceledException
-            && StorageReadFailures.Classify(ex) == StorageReadFailure.RemoteMissing)
+            && StorageReadFailures.Classify(ex) == StorageReadFailure.NotFound)
         {
             // Absent file == empty counters.
             return new PortionsSnapshot(null, null, false);

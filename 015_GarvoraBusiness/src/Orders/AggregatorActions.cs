@@ -54,9 +54,9 @@ public static class AggregatorActions
     /// Every channel except Yandex.
     public static bool AwsOnly(this AggregatorChannel c) => c != AggregatorChannel.YandexEda;
 
-    /// A Freedom brand never gets those buttons for such a channel. Yandex answers on both circuits.
+    /// A Yc brand never gets those buttons for such a channel. Yandex answers on both circuits.
     public static bool AvailableOn(this AggregatorChannel c, BrandCircuit circuit)
-        => !c.AwsOnly() || circuit != BrandCircuit.Freedom;
+        => !c.AwsOnly() || circuit != BrandCircuit.Yc;
 
     /// <summary>
     /// Any action other than the four named falls through to "confirm-preorder".
@@ -194,11 +194,11 @@ public static class AggregatorActions
         var isPickup = orderType == "pickup" || string.Equals(meta.Type, "takeaway", StringComparison.OrdinalIgnoreCase);
         // Delivered and Handoff never both hold. Accept does not depend on status.
         return new AggregatorPlan(
-            Accept: preOrderOpen,
-            Reject: s == "new",
-            MarkReady: s == "in_progress",
+            ConfirmPreorder: preOrderOpen,
+            Decide: s == "new",
+            Ready: s == "in_progress",
             Delivered: s == "awaiting_pickup" && isPickup,
-            Handoff: s == "awaiting_pickup" && !isPickup);
+            AwaitingCourier: s == "awaiting_pickup" && !isPickup);
     }
 
     // ---- wire mapping ----

@@ -17,9 +17,9 @@ public sealed class StorePauseRepository(BusinessEnv env) : IStorePauseApi
 
 	private async Task<StorePauseState> CallAsync(HttpMethod method, string path, JsonObject? body, CancellationToken ct)
 	{
-		ApiResponse r = await env.Call(method, path, body, ct: ct).ConfigureAwait(false);
+		ApiResponse r = await env.ApiAsync(method, path, body, ct).ConfigureAwait(false);
 		// An unsuccessful response or a non-object payload reads as Open instead of throwing.
-		return (r.Success && r.Data is JsonObject o) ? StorePauseCodec.Parse(o) : StorePauseState.OpenState;
+		return (r.Ok && BusinessEnv.ParseObject(r.Body) is JsonObject o) ? StorePauseCodec.Parse(o) : StorePauseState.OpenState;
 	}
 }
 

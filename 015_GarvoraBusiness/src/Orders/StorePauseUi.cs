@@ -25,7 +25,7 @@ public sealed record PauseRequest(
 /// <summary>Length of a temporary pause, with its wire value.</summary>
 public abstract partial record PauseTerm(string Wire)
 {
-    public sealed partial record MinutesTerm : PauseTerm
+    public sealed partial record MinutesTerm() : PauseTerm("minutes")
     {
         /// <summary>
         /// Init-only with no initializer, so it stays 0 unless set.

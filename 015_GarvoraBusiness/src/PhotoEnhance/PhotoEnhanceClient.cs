@@ -12,16 +12,6 @@ public interface IPhotoEnhanceTransport
     Task<PhotoEnhanceHttpResponse> SendAsync(PhotoEnhanceHttpRequest request, CancellationToken ct = default);
 }
 
-/// <summary>Where the device stores the service's base URL.</summary>
-public interface IPhotoEnhanceKeyValue
-{
-    /// <summary>
-    /// Read and Write take no key: the store holds the one base URL.
-    /// </summary>
-    string Read();
-    void Write(string value);
-}
-
 /// <summary>Which stage of photo enhancement a problem came from.</summary>
 public enum PhotoEnhanceProblemScope { Request, Job, Apply, Network }
 

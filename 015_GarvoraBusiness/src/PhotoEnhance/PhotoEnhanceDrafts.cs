@@ -154,6 +154,23 @@ namespace Garvora.Business.PhotoEnhance
             return d with { Geometry = g };
         }
 
+        /// <summary>
+        /// The draft for the photo's capabilities: the earlier draft's choices that are still usable, or
+        /// with none given the primary operation preselected when it is usable.
+        /// </summary>
+        public static PhotoEnhanceDraft ForCapabilities(PhotoEnhanceCapabilities caps, PhotoEnhanceDraft? prev)
+        {
+            var kind = prev?.PhotoKind ?? caps.PhotoKind;
+            var usable = UsableOperations(caps, kind);
+            var ops = prev is not null ? prev.Ops.Where(usable.Contains).ToList()
+                : caps.Primary is { } p && usable.Contains(p) ? new List<string> { p } : new List<string>();
+            return (prev ?? new PhotoEnhanceDraft()) with { PhotoKind = kind, Operations = ops };
+        }
+
+        /// <summary>Another photo kind: the operations that kind does not list are dropped.</summary>
+        public static PhotoEnhanceDraft SetPhotoKind(PhotoEnhanceDraft d, string kind) =>
+            d with { PhotoKind = kind, Operations = d.Ops.Where(id => PhotoEnhanceContractData.Kind(kind)?.Operations.Contains(id) == true).ToList() };
+
         public static PhotoEnhanceDraft ResetGeometry(PhotoEnhanceDraft d) => d with { Geometry = Identity() };
 
         public static PhotoEnhanceDraft SetWish(PhotoEnhanceDraft d, string wish) => d with { Wish = wish.Length > WishMax ? wish[..WishMax] : wish };

@@ -1,4 +1,3 @@
-using Garvora.Auth.Contracts;
 
 namespace Garvora.Business.PhotoEnhance;
 

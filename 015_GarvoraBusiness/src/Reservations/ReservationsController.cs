@@ -102,7 +102,7 @@ public sealed class ReservationsController
             LocationId = locationId,
             Canon = null,
             Overrides = new Dictionary<string, RsvOverride>(),
-            Busy = [],
+            Busy = new HashSet<string>(),
             Tables = [],
             FocusId = null,
             Notice = null,
@@ -340,7 +340,7 @@ public sealed class ReservationsController
         };
         Set(Ui with
         {
-            Busy = [..Ui.Busy, r.Id],
+            Busy = new HashSet<string>(Ui.Busy) { r.Id },
             Overrides = overrides,
             Notice = null,
             NoticeReason = null

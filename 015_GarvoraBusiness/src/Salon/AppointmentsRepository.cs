@@ -81,19 +81,19 @@ public sealed class AppointmentsRepository
         var modeKey = "salon-journal-mode/" + owner + "/" + me;
         var canonKey = ReservationsKey(owner);
         var loader = new SalonJournalLoader(
-            isSelf: _ => Task.FromResult(me.Length > 0 && me == owner),
+            isOwner: _ => Task.FromResult(me.Length > 0 && me == owner),
             readCanon: async ct2 => await env.ReadOrNullAsync(canonKey, ct2),
-            readCanonPeek: () => env.Storage.PeekText(env.DataBucket, canonKey),
-            fetchLive: (loc, ct2) => FetchDoctorScheduleAsync(loc, DayKey(loc), ct2),
-            cachedLive: loc =>
+            peekCanon: () => env.Storage.PeekText(env.DataBucket, canonKey),
+            fetchSchedule: (loc, ct2) => FetchDoctorScheduleAsync(loc, DayKey(loc), ct2),
+            peekSchedule: loc =>
             {
                 var raw = cache.Peek(DayKey(loc));
                 // The cache only ever holds Ok bodies, so they are re-parsed as status 200. Any
                 // parse result other than Ok becomes null.
                 return raw is null ? null : DoctorSchedule.Parse(200, raw) as DoctorScheduleResult.Ok;
             },
-            getSavedMode: () => Enum.TryParse<JournalMode>(cache.Peek(modeKey), out var m) ? m : null,
-            saveMode: m => cache.Put(modeKey, m.ToString()));
+            rememberedMode: () => Enum.TryParse<JournalMode>(cache.Peek(modeKey), out var m) ? m : null,
+            rememberMode: m => cache.Put(modeKey, m.ToString()));
 
         await loader.LoadAsync(locationId, emit, ct).ConfigureAwait(false);
     }

@@ -10,5 +10,5 @@ public sealed record ServiceItem(string Id, string Name, double? Price = null)
     internal static ServiceItem Parse(JsonObject s) => new(
         Wire.Str(s, "id") ?? "",
         Wire.Str(s, "name") ?? "",
-        Wire.Num(s, "price"));
+        Wire.Dbl(s, "price"));
 }

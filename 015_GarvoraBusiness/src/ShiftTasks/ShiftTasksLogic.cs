@@ -148,6 +148,6 @@ public static class ShiftTasksLogic
         if (info.Paused.Length == 0) return TrWait.Translating;
 
         // Any non-empty pause reason other than the consent code shows as Paused.
-        return info.Paused == ShiftTr.PausedConsent ? TrWait.NeedsConsent : TrWait.Paused;
+        return info.Paused == ShiftTr.PausedConsent ? TrWait.ConsentOff : TrWait.Paused;
     }
 }

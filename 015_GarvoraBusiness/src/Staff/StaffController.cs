@@ -3,9 +3,6 @@ using System.Linq;
 
 namespace Garvora.Business.Staff
 {
-    /// <summary>Фильтр списка сотрудников.</summary>
-    public enum StaffFilter { All, OnShift, Blocked }
-
     /// <summary>Контроллер раздела staff: фильтры и проверки живут здесь, вью только рисуют.</summary>
     public sealed class StaffController
     {

@@ -80,7 +80,7 @@ namespace Garvora.Business.Staff
         {
             // An absent, null or non-string "password" yields null, which takes the plain path.
             string? password = body["password"] is JsonValue v && v.TryGetValue<string>(out string? s) ? s : null;
-            if (env.Brand.Circuit != BrandCircuit.IosSrp || string.IsNullOrEmpty(password))
+            if (env.Brand.Circuit != BrandCircuit.Yc || string.IsNullOrEmpty(password))
                 return await this.CallAsync(method, path, body, parse, ct).ConfigureAwait(false);
 
             // A sealed password is checked locally. A failing one returns a 400 "weak_password"

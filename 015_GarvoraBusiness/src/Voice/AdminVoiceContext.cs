@@ -188,7 +188,6 @@ public sealed class AdminVoiceContext(IAdminVoiceHost host) : Garvora.Voice.IVoi
     /// </summary>
     public IReadOnlyList<Garvora.Voice.LocationCompact> Locations() => host.Locations.Select(l => new Garvora.Voice.LocationCompact
     {
-        Id = l.Id, Name = l.DisplayName, Currency = l.Currency, BusinessType = l.BusinessType,
-        Timezone = l.Timezone,
+        Id = l.Id, Name = l.DisplayName, Currency = l.Currency,
     }).ToList();
 }

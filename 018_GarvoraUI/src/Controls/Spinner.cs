@@ -22,6 +22,7 @@ public class Spinner : Shape
     {
         SetResourceReference(StrokeProperty, "Garvora.Brand.Brand.Brush");
         StrokeThickness = 2;
+        Stretch = Stretch.Uniform;
         StrokeStartLineCap = PenLineCap.Round;
         StrokeEndLineCap = PenLineCap.Round;
         RenderTransformOrigin = new Point(0.5, 0.5);
@@ -30,21 +31,22 @@ public class Spinner : Shape
         IsVisibleChanged += (_, _) => _turn.BeginAnimation(RotateTransform.AngleProperty, IsVisible ? _spin : null);
     }
 
-    protected override Geometry DefiningGeometry
+    /// <summary>
+    /// A 270° arc from the top clockwise round to the left; it touches all four sides of its square, so
+    /// <see cref="Stretch.Uniform"/> fits it to the element.
+    /// </summary>
+    private static readonly Geometry Arc = CreateArc();
+
+    /// <summary>Frozen, so the one shared geometry may be used from any UI thread.</summary>
+    private static Geometry CreateArc()
     {
-        get
-        {
-            var inset = StrokeThickness / 2;
-            var radius = Math.Max(0, Math.Min(RenderSize.Width, RenderSize.Height) / 2 - inset);
-            var center = new Point(RenderSize.Width / 2, RenderSize.Height / 2);
-            var figure = new PathFigure { StartPoint = new Point(center.X, center.Y - radius) };
-            figure.Segments.Add(new ArcSegment(new Point(center.X - radius, center.Y), new Size(radius, radius),
-                0, isLargeArc: true, SweepDirection.Clockwise, isStroked: true));
-            var geometry = new PathGeometry { Figures = { figure } };
-            geometry.Freeze();
-            return geometry;
-        }
+        var arc = Geometry.Parse("M 10,0 A 10,10 0 1 1 0,10");
+        if (!arc.IsFrozen)
+            arc.Freeze();
+        return arc;
     }
+
+    protected override Geometry DefiningGeometry => Arc;
 
     /// <summary>Decorative: the surrounding control names the busy state.</summary>
     protected override AutomationPeer? OnCreateAutomationPeer() => null;

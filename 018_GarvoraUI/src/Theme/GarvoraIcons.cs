@@ -72,6 +72,11 @@ public static class GarvoraIcons
     public const string MarkUnread = "\uE715";
     public const string Translate = "\uE8C1";
     public const string OpenWeb = "\uE774";
+    public const string Language = "\uF2B7";
+    public const string ZoomIn = "\uE8A3";
+    public const string ZoomOut = "\uE71F";
+    public const string CrosshairGps = "\uE81D";
+    public const string FitPage = "\uE9A6";
 
     /// <summary>
     /// Maps a concept key to its glyph. Matching is exact and case-sensitive, so "micOff" works and
@@ -139,6 +144,11 @@ public static class GarvoraIcons
         "markUnread" => MarkUnread,
         "translate" => Translate,
         "openWeb" => OpenWeb,
+        "language" => Language,
+        "zoomIn" => ZoomIn,
+        "zoomOut" => ZoomOut,
+        "crosshairGps" => CrosshairGps,
+        "fitPage" => FitPage,
         _ => null
     };
 }

@@ -1,0 +1,4 @@
+namespace Garvora.Business.Orders;
+
+/// <summary>Setting of the arrival sound.</summary>
+public enum ArrivalSoundMode { Off, Once, Repeat }

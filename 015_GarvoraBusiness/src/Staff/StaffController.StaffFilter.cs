@@ -1,0 +1,4 @@
+namespace Garvora.Business.Staff;
+
+/// <summary>Фильтр списка сотрудников.</summary>
+public enum StaffFilter { All, OnShift, Blocked }

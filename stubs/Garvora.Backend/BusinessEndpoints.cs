@@ -1,0 +1,317 @@
+// Stand-in for the back-office admin API the owner's Business part calls, which can't be had here:
+// the store pause switch, refunds, staff, the cash-shift task board and the photo-enhance service,
+// each kept per owner in memory and doing the work the calls ask for. A caller is named by its id
+// token's claims (read, not verified), sent raw or as a bearer.
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Garvora.Backend;
+
+public static class BusinessEndpoints
+{
+    public static WebApplication MapBusinessEndpoints(this WebApplication app)
+    {
+        var gate = new object();
+        var pauses = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+
+        // ---- store pause: one state per owner and location
+        app.MapGet("/admin/integrations/pause", (HttpRequest req, string locationId) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            lock (gate)
+                return Results.Json(pauses.TryGetValue(owner + "/" + locationId, out var s) ? s : new JsonObject { ["paused"] = false });
+        });
+        app.MapPost("/admin/integrations/pause", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            var mode = Str(body, "mode") ?? "open";
+            var paused = mode != "open";
+            var until = Str(body, "until") ?? (body["minutes"] is JsonValue m
+                ? DateTimeOffset.UtcNow.AddMinutes(m.GetValue<double>()).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") : null);
+            var state = new JsonObject
+            {
+                ["paused"] = paused, ["mode"] = mode, ["until"] = paused ? until : null,
+                ["extraPrepMinutes"] = body["extraPrepMinutes"]?.DeepClone() ?? 0,
+                ["scope"] = body["scope"] is JsonArray a ? a.DeepClone() : new JsonArray("all"),
+                ["reason"] = body["reason"]?.DeepClone(), ["setBy"] = owner, ["setAt"] = DateTimeOffset.UtcNow.ToString("O"),
+            };
+            lock (gate) pauses[owner + "/" + Str(body, "locationId")] = state;
+            return Results.Json(state);
+        });
+
+        // ---- refunds: one ledger per order; an operation id sent again is answered as a duplicate
+        var refunds = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
+        app.MapPost("/admin/payments/refund", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            var amount = body["amountMinor"] is JsonValue a ? a.GetValue<long>() : 0;
+            if (amount <= 0) return Error(400, "nothing_to_refund");
+            var key = owner + "/" + Str(body, "domain") + "/" + Str(body, "orderId");
+            lock (gate)
+            {
+                var ledger = refunds.TryGetValue(key, out var l) ? l : refunds[key] = [];
+                var same = ledger.FirstOrDefault(r => Str(r, "opId") == Str(body, "opId"));
+                if (same is not null) return Results.Json(new JsonObject { ["refund"] = same.DeepClone(), ["duplicate"] = true });
+                var refund = new JsonObject
+                {
+                    ["opId"] = Str(body, "opId"), ["amountMinor"] = amount, ["status"] = "completed",
+                    ["reason"] = body["reason"]?.DeepClone(), ["refundedMinor"] = ledger.Sum(r => r["amountMinor"]!.GetValue<long>()) + amount,
+                };
+                ledger.Add(refund);
+                return Results.Json(new JsonObject { ["refund"] = refund.DeepClone() });
+            }
+        });
+
+        // ---- staff: the owner's employees; an invite hands out a one-time login
+        var staff = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
+        app.MapGet("/admin/staff", (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            lock (gate) return Results.Json(new JsonObject { ["employees"] = new JsonArray([.. StaffOf(staff, owner).Select(e => e.DeepClone())]) });
+        });
+        app.MapPost("/admin/staff", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            var email = Str(body, "email");
+            lock (gate)
+            {
+                var list = StaffOf(staff, owner);
+                if (email is not null && list.Any(e => Str(e, "email") == email)) return Error(409, "email_already_employee");
+                var now = DateTimeOffset.UtcNow.ToString("O");
+                var employee = new JsonObject
+                {
+                    ["sub"] = Guid.NewGuid().ToString(), ["email"] = email, ["name"] = Str(body, "name"), ["role"] = Str(body, "role"),
+                    ["hasLogin"] = body["hasLogin"]?.GetValue<bool>() ?? true, ["active"] = true, ["createdAt"] = now, ["updatedAt"] = now,
+                };
+                list.Add(employee);
+                return Results.Json(new JsonObject { ["employee"] = employee.DeepClone() });
+            }
+        });
+        app.MapPost("/admin/staff/{sub}/invite", (HttpRequest req, string sub) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            lock (gate)
+            {
+                if (StaffOf(staff, owner).FirstOrDefault(e => Str(e, "sub") == sub) is not { } employee) return Error(404, "not_found");
+                if (Str(employee, "email") is not { } email) return Error(400, "no_login");
+                var password = Convert.ToBase64String(Guid.NewGuid().ToByteArray())[..12];
+                employee["invitedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                return Results.Json(new JsonObject
+                {
+                    ["sentTo"] = email, ["delivery"] = "manual",
+                    ["invite"] = new JsonObject { ["url"] = $"https://{req.Host}/invite/{sub}", ["login"] = email, ["tempPassword"] = password },
+                });
+            }
+        });
+
+        // ---- cash-shift task board: one board per owner and location
+        var boards = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        app.MapPost("/cash-shift", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            var location = Str(body, "locationId") ?? "";
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+            lock (gate)
+            {
+                var board = boards.TryGetValue(owner + "/" + location, out var b) ? b : boards[owner + "/" + location] = new JsonObject
+                {
+                    ["schemaVersion"] = 1, ["locationId"] = location, ["updatedAt"] = now, ["tags"] = new JsonArray(), ["tasks"] = new JsonArray(),
+                };
+                var tasks = board["tasks"]!.AsArray();
+                JsonObject? Task(string? id) => tasks.OfType<JsonObject>().FirstOrDefault(t => Str(t, "id") == id);
+                switch (Str(body, "action"))
+                {
+                    case "tasks_get": break;
+                    case "task_add":
+                        if (body["task"] is not JsonObject add || string.IsNullOrWhiteSpace(Str(add, "title"))) return Error(400, "title_required");
+                        var task = (JsonObject)add.DeepClone();
+                        task["id"] = "t" + Guid.NewGuid().ToString("N")[..10];
+                        task["sortOrder"] = tasks.Count;
+                        task["createdBy"] = new JsonObject { ["sub"] = owner, ["name"] = "" };
+                        task["createdAt"] = now;
+                        task["updatedAt"] = now;
+                        tasks.Add(task);
+                        break;
+                    case "task_update":
+                        if (Task(Str(body, "taskId")) is not { } cur) return Error(404, "task_not_found");
+                        foreach (var (k, v) in body["patch"] as JsonObject ?? []) cur[k] = v?.DeepClone();
+                        if (Str(cur, "status") == "done" && cur["doneBy"] is null)
+                        {
+                            cur["doneBy"] = new JsonObject { ["sub"] = owner, ["name"] = "" };
+                            cur["doneAt"] = now;
+                        }
+                        cur["updatedAt"] = now;
+                        break;
+                    case "task_delete":
+                        if (Task(Str(body, "taskId")) is not { } gone) return Error(404, "task_not_found");
+                        tasks.Remove(gone);
+                        break;
+                    case "tags_save":
+                        board["tags"] = body["tags"]?.DeepClone() ?? new JsonArray();
+                        break;
+                    default: return Error(400, "unknown_action");
+                }
+                board["updatedAt"] = now;
+                return Results.Json(new JsonObject { ["board"] = board.DeepClone() });
+            }
+        });
+
+        // ---- photo enhance: the quote fixes the plan and its price, a job renders at once into one new
+        // version, and applying a version puts it in the card under a new photo revision
+        var quotes = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var jobs = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var revisions = new Dictionary<string, string>(StringComparer.Ordinal);
+        string PhotoKey(string owner, JsonNode? p) =>
+            $"{owner}/{p?["subjectKind"]}:{p?["subjectId"]}:{p?["photoId"]}:{p?["locationId"]}";
+        IResult PeError(int status, string code) =>
+            Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = code } }, statusCode: status);
+        app.MapGet("/photo-enhance/capabilities", (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var q = req.Query;
+            var photo = new JsonObject { ["subjectKind"] = q["subjectKind"].ToString(), ["subjectId"] = q["subjectId"].ToString(),
+                ["photoId"] = q["photoId"].ToString(), ["locationId"] = q["locationId"].Count > 0 ? q["locationId"].ToString() : null };
+            var ops = new JsonArray();
+            foreach (var id in new[] { "auto", "light", "detail", "appeal", "tidy", "bg_white", "bg_transparent", "bg_blur", "upscale" })
+                ops.Add(new JsonObject { ["id"] = id, ["available"] = true, ["billing"] = "paid" });
+            foreach (var id in new[] { "frame", "rotate", "logo_prepare" })
+                ops.Add(new JsonObject { ["id"] = id, ["available"] = true, ["billing"] = "free" });
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["photoKind"] = q["photoKind"].Count > 0 ? q["photoKind"].ToString() : "food", ["primary"] = "auto", ["operations"] = ops,
+                    ["photoRevision"] = revisions.GetValueOrDefault(PhotoKey(owner, photo), "r0"), ["feature"] = "on", ["canSpend"] = true,
+                    ["storageMode"] = "standard",
+                });
+        });
+        app.MapPost("/photo-enhance/quotes", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var body = await BodyAsync(req);
+            if (body["operations"] is not JsonArray { Count: > 0 } ops) return PeError(400, "invalid_request");
+            var quote = new JsonObject
+            {
+                ["quoteId"] = "q" + Guid.NewGuid().ToString("N")[..12],
+                ["bodyHash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(body.ToJsonString())))[..32],
+                ["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes(10).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+                ["price"] = new JsonObject { ["charged"] = new JsonObject { ["usdMicros"] = 40_000L * ops.Count } },
+            };
+            lock (gate) quotes[owner + "/" + quote["quoteId"]] = new JsonObject { ["quote"] = quote.DeepClone(), ["request"] = body };
+            return Results.Json(quote);
+        });
+        app.MapPost("/photo-enhance/jobs", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                if (jobs.Values.FirstOrDefault(j => Str(j, "owner") == owner && Str(j, "requestId") == Str(body, "requestId")) is { } same)
+                    return Results.Json(Public(same));
+                if (!quotes.TryGetValue(owner + "/" + Str(body, "quoteId"), out var held)) return PeError(404, "quote_expired");
+                var quote = held["quote"]!;
+                if (Str(quote.AsObject(), "bodyHash") != Str(body, "bodyHash")) return PeError(409, "idempotency_conflict");
+                if (DateTimeOffset.Parse(quote["expiresAt"]!.GetValue<string>()) < DateTimeOffset.UtcNow) return PeError(410, "quote_expired");
+                var request = held["request"]!;
+                var now = DateTimeOffset.UtcNow.ToString("O");
+                var jobId = "j" + Guid.NewGuid().ToString("N")[..12];
+                var job = new JsonObject
+                {
+                    ["owner"] = owner, ["jobId"] = jobId, ["requestId"] = Str(body, "requestId"), ["kind"] = "enhance", ["state"] = "ready",
+                    ["stage"] = "done", ["photo"] = request["photo"]?.DeepClone(), ["photoKind"] = request["photoKind"]?.DeepClone(),
+                    ["operations"] = request["operations"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now, ["completedAt"] = now,
+                    ["price"] = quote["price"]!.DeepClone(), ["results"] = new JsonArray(new JsonObject { ["versionId"] = "v-" + jobId, ["quality"] = "ok" }),
+                };
+                jobs[jobId] = job;
+                quotes.Remove(owner + "/" + Str(body, "quoteId"));
+                return Results.Json(Public(job));
+            }
+        });
+        app.MapGet("/photo-enhance/jobs/{jobId}", (HttpRequest req, string jobId) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            lock (gate)
+                return jobs.TryGetValue(jobId, out var job) && Str(job, "owner") == owner ? Results.Json(Public(job)) : PeError(404, "photo_not_found");
+        });
+        app.MapGet("/photo-enhance/jobs", (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var subject = req.Query["subjectId"].ToString();
+            lock (gate)
+                return Results.Json(new JsonObject { ["jobs"] = new JsonArray([.. jobs.Values
+                    .Where(j => Str(j, "owner") == owner && (subject.Length == 0 || j["photo"]?["subjectId"]?.GetValue<string>() == subject))
+                    .Select(Public)]) });
+        });
+        app.MapGet("/photo-enhance/history", (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var subject = req.Query["subjectId"].ToString();
+            lock (gate)
+            {
+                var versions = jobs.Values.Where(j => Str(j, "owner") == owner && j["photo"]?["subjectId"]?.GetValue<string>() == subject)
+                    .SelectMany(j => j["results"]!.AsArray()).Select(v => v!.DeepClone());
+                return Results.Json(new JsonObject { ["versions"] = new JsonArray([.. versions]) });
+            }
+        });
+        app.MapPost("/photo-enhance/apply", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var body = await BodyAsync(req);
+            var key = PhotoKey(owner, body["photo"]);
+            lock (gate)
+            {
+                var current = revisions.GetValueOrDefault(key, "r0");
+                if (Str(body, "expectedPhotoRevision") != current) return PeError(409, "photo_changed_elsewhere");
+                var versionId = Str(body, "versionId");
+                if (versionId != "original" && !jobs.Values.Any(j => Str(j, "owner") == owner
+                        && j["results"]!.AsArray().Any(v => v?["versionId"]?.GetValue<string>() == versionId)))
+                    return PeError(404, "photo_not_found");
+                var next = "r" + (int.Parse(current[1..]) + 1);
+                revisions[key] = next;
+                return Results.Json(new JsonObject
+                {
+                    ["applyId"] = Str(body, "applyId"), ["photo"] = body["photo"]?.DeepClone(), ["versionId"] = versionId,
+                    ["photoRevision"] = next, ["appliedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                });
+            }
+        });
+        return app;
+    }
+
+    /// <summary>A stored job as the service shows it (without the owner it is kept under).</summary>
+    private static JsonObject Public(JsonObject job)
+    {
+        var copy = (JsonObject)job.DeepClone();
+        copy.Remove("owner");
+        return copy;
+    }
+
+    private static List<JsonObject> StaffOf(Dictionary<string, List<JsonObject>> staff, string owner) =>
+        staff.TryGetValue(owner, out var l) ? l : staff[owner] = [];
+
+    private static string? Str(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue(out string? s) ? s : null;
+
+    private static async Task<JsonObject> BodyAsync(HttpRequest req) =>
+        await JsonNode.ParseAsync(req.Body) as JsonObject ?? new JsonObject();
+
+    private static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
+
+    /// <summary>The owner the caller acts for: its ownerId claim, else its own sub.</summary>
+    private static string? Owner(HttpRequest req)
+    {
+        var header = req.Headers.Authorization.ToString();
+        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : header.Trim();
+        var parts = token.Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+            var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
+            return claims?["custom:ownerId"]?.GetValue<string>() ?? claims?["sub"]?.GetValue<string>();
+        }
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException) { return null; }
+    }
+}

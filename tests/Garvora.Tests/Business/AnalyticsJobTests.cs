@@ -1,0 +1,87 @@
+using Garvora.Business.Analytics;
+using Garvora.Business.Customers;
+using Garvora.Tests.Auth;
+using Microsoft.Data.Sqlite;
+
+namespace Garvora.Tests.Business;
+
+/// <summary>The owner's snapshots (finance.db, customers.db) read back from the bucket as the program reads them:
+/// its <see cref="DbObjectReader"/> is the transport's object download.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class AnalyticsJobTests : IAsyncLifetime
+{
+    private readonly BusinessRig _rig = new();
+    public Task InitializeAsync() => _rig.InitializeAsync();
+    public Task DisposeAsync() => _rig.DisposeAsync();
+
+    private DbObjectReader Reader => (bucket, key, ct) => _rig.Env.Transport.GetBytesAsync(bucket, key, ct);
+
+    /// <summary>Writes a SQLite file from <paramref name="sql"/> and puts it at <paramref name="key"/>.</summary>
+    private async Task PutDbAsync(string bucket, string key, string sql)
+    {
+        var file = Path.Combine(_rig.Root, Guid.NewGuid().ToString("N") + ".db");
+        using (var db = new SqliteConnection($"Data Source={file};Pooling=False"))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+        await _rig.Auth.CreateBucketAsync(bucket);
+        await _rig.Env.Transport.PutBytesAsync(bucket, key, await File.ReadAllBytesAsync(file), "application/octet-stream");
+    }
+
+    [Fact]
+    public async Task The_finance_figures_come_from_the_owners_database()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        await PutDbAsync(AnalyticsDb.FinanceBucket(_rig.Brand), $"users/{owner}/finance/finance.db", """
+            CREATE TABLE orders (order_id TEXT, location_id TEXT, date TEXT, hour INT, dow INT, cancelled INT, order_type TEXT,
+              source TEXT, payment TEXT, total REAL, gross_total REAL, delivery_fee REAL, tip REAL);
+            INSERT INTO orders VALUES ('o1','loc-1','2030-03-10',12,0,0,'dine_in','pos','cash',40,40,0,4),
+                                      ('o2','loc-1','2030-03-10',13,0,0,'delivery','web','card',60,60,5,0),
+                                      ('o3','loc-1','2030-03-11',19,1,1,'dine_in','pos','cash',25,25,0,0),
+                                      ('o4','loc-2','2030-03-11',19,1,0,'dine_in','pos','cash',99,99,0,0);
+            CREATE TABLE order_items (order_id TEXT, item_id TEXT, name TEXT, qty REAL, total REAL);
+            INSERT INTO order_items VALUES ('o1','i1','Soup',2,40);
+            CREATE TABLE purchases (doc_id TEXT, location_id TEXT, date TEXT, total REAL);
+            CREATE TABLE refunds (location_id TEXT, date TEXT, amount REAL);
+            INSERT INTO refunds VALUES ('loc-1','2030-03-11',-10), ('loc-2','2030-03-11',-5);
+            """);
+
+        var facts = await new FinanceRepository(_rig.Env, Reader, _rig.Root).LoadAsync(["loc-1"]);
+        Assert.NotNull(facts);
+        Assert.Equal(4, facts.Orders.Count);
+        Assert.Equal(10, Assert.Single(facts.Refunds).Amount);
+
+        var summary = FinanceMath.Summarize(facts, FinanceMath.PeriodRange(FinanceMath.Period.D7, new DateOnly(2030, 3, 12)),
+            _ => "GEL", "loc-1");
+        Assert.Equal(2, summary.Orders);
+        Assert.Equal(1, summary.CancelledCount);
+        Assert.Equal(4, summary.TipsByCurrency["GEL"]);
+    }
+
+    [Fact]
+    public async Task A_customer_is_found_by_name_or_phone()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        await PutDbAsync("db.storage.example", $"users/{owner}/customers/customers.db", """
+            CREATE TABLE customer (customer_id TEXT, display_name TEXT, completed_count INT, total_count INT, cancelled_count INT,
+              lifetime_spent REAL, last_order_at TEXT);
+            CREATE TABLE alias (customer_id TEXT, kind TEXT, alias_key TEXT);
+            INSERT INTO customer VALUES ('c1','Nino Beridze',5,6,1,310.5,'2030-03-10'), ('c2','Giorgi',1,1,0,20,'2030-03-01');
+            INSERT INTO alias VALUES ('c1','phone','phone:+995555123456'), ('c2','phone','phone:+995599000111');
+            """);
+        var repo = new CustomersRepository(_rig.Env, Reader, _rig.Root);
+        var customers = new CustomersController(repo.LoadAsync);
+        await customers.RefreshAsync();
+        Assert.Equal(2, customers.All!.Count);
+
+        customers.SetQuery("beridze");
+        Assert.Equal("c1", Assert.Single(customers.Shown!).CustomerId);
+        customers.SetQuery("599 000");
+        Assert.Equal("Giorgi", Assert.Single(customers.Shown!).DisplayName);
+        customers.SetQuery("nobody");
+        Assert.Empty(customers.Shown!);
+    }
+}

@@ -1,0 +1,35 @@
+using Garvora.Business.Salon;
+using Garvora.OrderPipeline.Stub;
+using Garvora.Tests.Auth;
+
+namespace Garvora.Tests.Business;
+
+[Collection(AuthCollection.Name)]
+public sealed class SalonJobTests : IAsyncLifetime
+{
+    private readonly BusinessRig _rig = new();
+    public Task InitializeAsync() => _rig.InitializeAsync();
+    public Task DisposeAsync() => _rig.DisposeAsync();
+
+    [Fact]
+    public async Task An_appointment_is_booked_and_shows_on_the_board()
+    {
+        var repo = new AppointmentsRepository(_rig.Env, new FileSalonLocalCache(Path.Combine(_rig.Root, "salon.json")));
+        await using var salon = new SalonController(repo, (_, _) => Task.CompletedTask, null);
+        await salon.StartAsync("loc-1", "spa");
+
+        var booked = await salon.BookAsync(new NewReservationInput("2030-05-01T10:00:00Z", 60, 1, " Ana ", "+995555"));
+        Assert.NotNull(booked);
+        Assert.True(booked.Success, booked.Error);
+
+        // The cloud's pipeline files the signal into the owner's reservations; a fresh board reads it.
+        await new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync()).DrainAsync();
+        await using var board = new SalonController(repo, (_, _) => Task.CompletedTask, null);
+        await board.StartAsync("loc-1", "spa");
+        var visit = Assert.Single(board.Ui.Reservations.Values);
+        Assert.Equal("Ana", visit.Name);
+        Assert.Equal("confirmed", visit.Status);
+        Assert.Equal(60, visit.DurationMinutes);
+    }
+}

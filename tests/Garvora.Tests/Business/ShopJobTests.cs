@@ -1,0 +1,56 @@
+using System.Text.Json.Nodes;
+using Garvora.Business.Menu;
+using Garvora.Business.Shop;
+using Garvora.OrderPipeline.Stub;
+using Garvora.Orders.Signals;
+using Garvora.Tests.Auth;
+
+namespace Garvora.Tests.Business;
+
+[Collection(AuthCollection.Name)]
+public sealed class ShopJobTests : IAsyncLifetime
+{
+    private readonly BusinessRig _rig = new();
+    public Task InitializeAsync() => _rig.InitializeAsync();
+    public Task DisposeAsync() => _rig.DisposeAsync();
+
+    [Fact]
+    public async Task A_sale_is_rung_up_from_tiles_and_scans()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        var data = _rig.Brand.DataBucket;
+        await _rig.Owner.Storage.UploadTextAsync(data, MenuRepository.ProfileKey(owner), new JsonObject
+        {
+            ["menu-items"] = new JsonObject
+            {
+                ["g1"] = new JsonObject { ["type"] = "group", ["id"] = "g1", ["name"] = "Drinks" },
+                ["d1"] = new JsonObject { ["type"] = "item", ["id"] = "d1", ["categoryId"] = "g1", ["name"] = "Water", ["price"] = 2.5 },
+                ["d2"] = new JsonObject { ["type"] = "item", ["id"] = "d2", ["categoryId"] = "g1", ["name"] = "Juice", ["price"] = 4, ["status"] = "archived" },
+            },
+        }.ToJsonString());
+        await _rig.Owner.Storage.UploadTextAsync(data, MenuRepository.ProductsKey(owner), new JsonObject
+        {
+            ["products"] = new JsonObject { ["d1"] = new JsonObject { ["id"] = "d1", ["kind"] = "dish", ["barcode"] = "4860001234567" } },
+        }.ToJsonString());
+
+        var menu = new MenuRepository(_rig.Env);
+        var shop = new ShopController(new OrderActionsRepository(_rig.Owner.Storage, () => _rig.Brand.OrdersBucket, _rig.Sync.Signals),
+            (emit, ct) => ShopCatalog.LoadBarcodeIndexAsync(_rig.Env, emit, ct),
+            (emit, ct) => ShopCatalog.LoadItemsAsync(menu, emit, ct), () => "en");
+        await shop.StartAsync("loc-1", "cafe");
+        var water = Assert.Single(shop.Ui.Tiles);   // the archived dish is no tile
+
+        shop.AddTile(water);
+        Assert.IsType<ScanOutcome.Added>(shop.OnScan(" 4860001234567 "));
+        Assert.IsType<ScanOutcome.NotFound>(shop.OnScan("123"));
+        Assert.Equal(2, Assert.Single(shop.Ui.Lines).Qty);
+
+        var sold = await shop.CheckoutAsync("cash");
+        Assert.True(sold!.Success, sold.Error);
+        Assert.Empty(shop.Ui.Lines);
+
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket, data, owner);
+        await pipeline.DrainAsync();
+        Assert.Empty(pipeline.Refused);
+    }
+}

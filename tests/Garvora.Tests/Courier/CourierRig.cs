@@ -1,0 +1,188 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Garvora.Auth;
+using Garvora.Auth.Social;
+using Garvora.Core.Config;
+using Garvora.Core.Platform;
+using Garvora.Courier.Core;
+using Garvora.Delivery.Tracking;
+using Garvora.Osrm.Stub;
+using Garvora.Sync;
+using Garvora.Tests.Auth;
+using Garvora.Tests.Sync;
+using Microsoft.AspNetCore.Builder;
+
+namespace Garvora.Tests.Courier;
+
+/// <summary>
+/// A signed-in courier as the program composes one: the auth rig (moto's Cognito and S3, the
+/// backend stand-in), the shared sync runtime, and <see cref="CourierControllerFactory.Create"/>
+/// with a GPS source the test moves and the OSRM stand-in. The brand's API host is pointed at the
+/// stand-in's courier backend (/courier), the OSRM host at the OSRM stand-in.
+/// </summary>
+public sealed class CourierRig : IAsyncDisposable
+{
+    public const string Domain = "LOC1";
+    private readonly AuthRig _auth;
+    private readonly WebApplication _osrm;
+    private readonly HttpClient _backend;
+
+    public AuthServices Services { get; }
+    public SyncRuntime Sync { get; }
+    public CourierComposition Composition { get; }
+    public TestGps Gps { get; }
+    public Uri BackendUrl => _auth.BackendUrl;
+    public CourierController Controller => Composition.Controller;
+
+    private CourierRig(AuthRig auth, WebApplication osrm, AuthServices services, SyncRuntime sync,
+        CourierComposition composition, TestGps gps)
+    {
+        (_auth, _osrm, Services, Sync, Composition, Gps) = (auth, osrm, services, sync, composition, gps);
+        // The venue's side of the backend (placing orders, reading one back) with its own session.
+        _backend = new HttpClient { BaseAddress = new Uri(auth.BackendUrl, "courier/") };
+        _backend.DefaultRequestHeaders.Authorization = new("Bearer", "venue");
+    }
+
+    public static async Task<CourierRig> StartAsync()
+    {
+        var auth = await AuthRig.StartAsync();
+        try
+        {
+            await auth.CreateBucketAsync(Brands.Default.OrdersBucket);
+            var http = new HttpClient(new CourierApi(auth.Http()));
+            var layout = new AppDataLayout(Path.Combine(auth.Root, "courier"));
+            var services = AuthServices.Create(auth.Secrets, layout, new SocialAppConfig("owner", "garvora"), _ => true, http: http);
+            await services.Gateway.SignInAsync(AuthRig.Email, AuthRig.Password);
+            var sync = new SyncRuntime("courier", layout, new HttpOrdersBucket(new Uri(auth.BackendUrl, "courier/")),
+                services.Sessions, "1.0", receipts: new OpsReceiptHttp(new SessionReceiptAuth(services.Sessions), http));
+            var (osrm, osrmUrl) = await OsrmStub.StartAsync();
+            var gps = new TestGps();
+            var composition = CourierControllerFactory.Create(services, sync, new CourierPlatform
+            {
+                Location = gps,
+                Bus = new CourierLocationBus(),
+                RouteHttp = new HttpClient(new Redirect(osrmUrl)),
+            });
+            var rig = new CourierRig(auth, osrm, services, sync, composition, gps);
+            await rig.Controller.OnSignedInAsync();
+            return rig;
+        }
+        catch
+        {
+            // A rig that did not come up leaves no moto or stand-in behind.
+            await auth.DisposeAsync();
+            throw;
+        }
+    }
+
+    /// <summary>The venue places (or changes) a delivery order of location loc1.</summary>
+    public async Task PlaceOrderAsync(string orderId, double lat, double lng, string status = "ready", JsonObject? courier = null)
+    {
+        var order = new JsonObject
+        {
+            ["orderNumber"] = 7, ["locationId"] = "loc1", ["status"] = status, ["orderType"] = "delivery",
+            ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"), ["currency"] = "GEL",
+            ["paymentMethod"] = "online", ["paymentStatus"] = "paid",
+            ["customer"] = new JsonObject { ["name"] = "Nino", ["phone"] = "+995 555 12-34-56" },
+            ["delivery"] = new JsonObject { ["address"] = "Rustaveli Ave 12", ["lat"] = lat, ["lng"] = lng, ["fee"] = 3 },
+        };
+        if (courier is not null) order["courier"] = courier;
+        (await _backend.PutAsJsonAsync($"orders/{Domain}/{orderId}", order)).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>The order as the backend holds it now.</summary>
+    public async Task<JsonObject> CanonAsync(string orderId)
+    {
+        var reply = await _backend.PostAsJsonAsync("admin/orders/list",
+            new JsonObject { ["mode"] = "canon", ["domain"] = Domain, ["orderId"] = orderId }, CancellationToken.None);
+        var text = await reply.Content.ReadAsStringAsync();
+        return (JsonNode.Parse(text) as JsonObject)?["order"] as JsonObject ?? throw new InvalidOperationException(text);
+    }
+
+    /// <summary>Refreshes the controller until it lists every one of <paramref name="orderIds"/>.</summary>
+    public Task<CourierUiState> ListedAsync(params string[] orderIds)
+    {
+        Controller.Refresh();
+        return UntilAsync(s => orderIds.All(id => s.OrderById(id) is not null));
+    }
+
+    /// <summary>The courier takes the listed order and, when asked, picks it up; each write confirmed.</summary>
+    public async Task<CourierUiState> InHandAsync(string orderId, bool pickedUp)
+    {
+        Controller.TakeOrder(Controller.Ui.OrderById(orderId)!);
+        var ui = await UntilAsync(s => s.OrderById(orderId) is { CourierSub: not null } && s.PendingActions.Count == 0);
+        if (!pickedUp) return ui;
+        Controller.MarkPickedUp(ui.OrderById(orderId)!);
+        return await UntilAsync(s => s.OrderById(orderId) is { PickedUpAt: not null } && s.PendingActions.Count == 0);
+    }
+
+    /// <summary>Waits until the controller's state passes <paramref name="done"/>, refreshing it now and then.</summary>
+    public async Task<CourierUiState> UntilAsync(Func<CourierUiState, bool> done, int timeoutMs = 20_000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (true)
+        {
+            var ui = Controller.Ui;
+            if (done(ui)) return ui;
+            if (DateTime.UtcNow > until) throw new TimeoutException("courier state never matched");
+            await Task.Delay(100);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Composition.DisposeAsync();
+        Sync.Dispose();
+        _backend.Dispose();
+        await _osrm.DisposeAsync();
+        await _auth.DisposeAsync();
+    }
+
+    /// <summary>The auth rig's transport, with the brand's API host pointed at the stand-in's courier backend (/courier).</summary>
+    private sealed class CourierApi(HttpClient next) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var named = request.RequestUri!;
+            // A new message for the rig's client, which sends each message once.
+            var onward = new HttpRequestMessage(request.Method, named.Host.StartsWith("api.", StringComparison.Ordinal)
+                ? new UriBuilder(named) { Path = "/courier" + named.AbsolutePath }.Uri : named) { Content = request.Content };
+            foreach (var (name, values) in request.Headers) onward.Headers.TryAddWithoutValidation(name, values);
+            return next.SendAsync(onward, ct);
+        }
+    }
+
+    /// <summary>Sends the OSRM host's requests to the OSRM stand-in.</summary>
+    private sealed class Redirect(Uri osrm) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var named = request.RequestUri!;
+            if (named.Host != "router.project-osrm.org") throw new HttpRequestException("no loopback for " + named.Host);
+            request.RequestUri = new UriBuilder(named) { Scheme = osrm.Scheme, Host = osrm.Host, Port = osrm.Port }.Uri;
+            return base.SendAsync(request, ct);
+        }
+    }
+}
+
+/// <summary>The platform's GPS as the tracker sees it: started on request, fixes pushed by the test.</summary>
+public sealed class TestGps : ILocationSource
+{
+    public event Action<LocationFix>? PositionChanged;
+    public bool Started { get; private set; }
+
+    public Task<LocationStartResult> StartAsync(LocationRequest request, CancellationToken ct = default)
+    {
+        Started = true;
+        return Task.FromResult(LocationStartResult.Started);
+    }
+
+    public Task StopAsync()
+    {
+        Started = false;
+        return Task.CompletedTask;
+    }
+
+    public void Move(double lat, double lng) =>
+        PositionChanged?.Invoke(new LocationFix(new(lat, lng), 8, 90, 5, DateTimeOffset.UtcNow));
+}
