@@ -7,6 +7,10 @@ using Garvora.Auth.Account;
 using Garvora.Auth.Screens;
 using Garvora.Auth.UI;
 using Garvora.Auth.UI.Account;
+using Garvora.Business.Data;
+using Garvora.Business.Locations;
+using Garvora.Business.Menu;
+using Garvora.Business.Voice;
 using Garvora.Core.Platform;
 using Garvora.Mail.Api;
 using Garvora.Mail.Store;
@@ -17,7 +21,11 @@ using Garvora.Tsd;
 using Garvora.Tsd.Shell;
 using Garvora.Tsd.UI.Common;
 using Garvora.Tsd.UI.Shell;
+using Garvora.Sync;
 using Garvora.UI.Localization;
+using Garvora.Voice;
+using Garvora.Voice.Windows;
+using Garvora.Voice.Windows.Ui;
 using Garvora.UI.Controls;
 
 namespace Garvora.App;
@@ -26,7 +34,8 @@ namespace Garvora.App;
 /// The main window. Without a session it shows the owner's sign-in; with one, the mode picker with
 /// one card per mode whose part is in the build and the account card under them. Picking a card
 /// creates that mode's real classes and shows its view in a <see cref="ScreenScaffold"/>, whose Back
-/// returns to the picker.
+/// returns to the picker. Once signed in, the voice assistant's microphone overlays every page and its
+/// hotkeys work on the window.
 /// </summary>
 public sealed class AppShell
 {
@@ -36,8 +45,11 @@ public sealed class AppShell
     private readonly AuthServices _auth;
     private readonly AccountLifecycle _lifecycle;
     private readonly HttpClient _http = new();
+    private readonly ContentControl _page = new();
     private SignInFlow? _signIn;
     private IDisposable? _running;
+    private SyncRuntime? _sync;
+    private VoiceSession? _voice;
 
     public Window Window { get; } = new() { Title = AppName, Width = 1100, Height = 760 };
 
@@ -46,15 +58,18 @@ public sealed class AppShell
         _layout = layout;
         _auth = auth;
         _lifecycle = new AccountLifecycle(auth, auth.Secrets, () => auth.Gateway.SignOutAsync());
+        Window.Content = _page;
         Window.CommandBindings.Add(new CommandBinding(Back, (_, _) => ShowPicker()));
-        Window.Closed += (_, _) =>
+        Window.Closed += async (_, _) =>
         {
             _running?.Dispose();
             TsdRuntime.Current?.Dispose();
+            if (_voice is not null) await _voice.DisposeAsync();
+            _sync?.Dispose();
         };
         Window.Loaded += async (_, _) =>
         {
-            if (await auth.Sessions.IsSignedInAsync()) ShowPicker();
+            if (await auth.Sessions.IsSignedInAsync()) await SignedInAsync();
             else ShowSignIn();
         };
     }
@@ -70,8 +85,37 @@ public sealed class AppShell
     {
         _signIn = new SignInFlow(new AuthServicesSignInBackend(_auth), SignInOptions.Owner);
         var view = new OwnerSignInView(_signIn, _lifecycle.CreateOwnerSignup(OwnerProducts.Business, "windows"), AppName);
-        view.Ready += (_, _) => ShowPicker();
-        Window.Content = view;
+        view.Ready += async (_, _) => await SignedInAsync();
+        _page.Content = view;
+    }
+
+    private async Task SignedInAsync()
+    {
+        ShowPicker();
+        await StartAssistantAsync();
+    }
+
+    /// <summary>
+    /// The voice and text assistant over the back office's menu and venues: its journal, the
+    /// back-office environment, the admin voice adapter, and the overlay with its hotkeys.
+    /// </summary>
+    private async Task StartAssistantAsync()
+    {
+        if (_voice is not null) return;
+        _sync = new SyncRuntime("business", _layout, _auth.Storage, _auth.Sessions);
+        await _sync.StartAsync();
+        var env = new BusinessEnv(_auth.Sessions, _auth.Storage, _sync.Signals,
+            new SessionBusinessTransport(_auth.Http, _auth.Sessions.Storage));
+        var host = new RepositoryVoiceHost(new MenuRepository(env), new LocationsRepository(env), GarvoraLanguage.Current);
+        host.RefreshMenu();
+        host.RefreshLocations();
+        _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
+        _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
+        Window.Content = null;
+        Window.Content = new VoiceAssistantView(_voice, _page);
+        var hotkeys = new VoiceHotkeys(Window, _voice, () => VoiceKeyBindings.Defaults, () => true,
+            priority: MediaButtonArbiter.PriorityConversation);
+        Window.Closed += (_, _) => hotkeys.Dispose();
     }
 
     /// <summary>The modes: title, description and what the card creates and shows.</summary>
@@ -127,7 +171,7 @@ public sealed class AppShell
         }
         var account = new AccountDeletionSection(_lifecycle, "app", () => _auth.Gateway.SignOutAsync())
             { Margin = new Thickness(32, 0, 32, 24) };
-        Window.Content = new ModePickerScaffold
+        _page.Content = new ModePickerScaffold
         {
             Brand = AppName,
             Content = new StackPanel { Children = { cards, account } },
@@ -135,5 +179,5 @@ public sealed class AppShell
     }
 
     private void Show(string title, FrameworkElement view) =>
-        Window.Content = new ScreenScaffold { Title = title, BackCommand = Back, Content = view };
+        _page.Content = new ScreenScaffold { Title = title, BackCommand = Back, Content = view };
 }
