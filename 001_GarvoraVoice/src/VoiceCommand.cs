@@ -116,6 +116,8 @@ public sealed record VoiceCommand
     // ── v1.1.0 preview + receipt ──
     public VoiceFieldPreview? Preview { get; init; }
     public VoiceMutationReceipt? MutationReceipt { get; init; }
+    /// <summary>The server's multi-change plan or its result; null when the turn made none.</summary>
+    public MultiChangeView? MultiChange { get; init; }
 
     // ── v1.1.1 account lifecycle ──
     public string? AccountStatus { get; init; }

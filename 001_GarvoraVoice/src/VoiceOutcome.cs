@@ -14,6 +14,9 @@ public abstract record VoiceOutcome
 
     public sealed record Failed(string Message) : VoiceOutcome;
 
+    /// <summary>The handler could not tell which item or location is meant: the question and the choices it offers.</summary>
+    public sealed record Clarify(string Message, List<CandidateItem>? Candidates = null, List<LocationCandidate>? Locations = null) : VoiceOutcome;
+
     public sealed record NotSupported : VoiceOutcome;
 
     /// <summary>

@@ -102,6 +102,12 @@ public sealed record LocationCompact
     /// Lets the LLM say "15 percent" or "5 euros flat" appropriately.
     /// </summary>
     public string ServiceChargeType { get; init; }
+
+    /// <summary>The venue's business type (cafe, shop, salon …); null when unknown.</summary>
+    public string? BusinessType { get; init; }
+
+    /// <summary>The venue's time zone; null when unknown.</summary>
+    public string? Timezone { get; init; }
 }
 
 /// <summary>

@@ -454,6 +454,10 @@ public sealed class VoiceSession
                 _feedback.Error();
                 await SpeakThenIdleAsync(string.IsNullOrWhiteSpace(f.Message) ? _texts().ErrorGeneric : f.Message, true);
                 break;
+            case VoiceOutcome.Clarify q:
+                // The handler's question goes on screen with its choices, as a pick the cloud asked for would.
+                EnterConfirming(cmd with { Confirmation = q.Message, Candidates = q.Candidates, LocationCandidates = q.Locations });
+                break;
             // Covers outcome types not handled above.
             default:
                 _feedback.Error();

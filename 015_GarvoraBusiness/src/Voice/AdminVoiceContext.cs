@@ -188,6 +188,7 @@ public sealed class AdminVoiceContext(IAdminVoiceHost host) : Garvora.Voice.IVoi
     /// </summary>
     public IReadOnlyList<Garvora.Voice.LocationCompact> Locations() => host.Locations.Select(l => new Garvora.Voice.LocationCompact
     {
-        Id = l.Id, Name = l.DisplayName, Currency = l.Currency,
+        Id = l.Id, Name = l.DisplayName, Currency = l.Currency, BusinessType = l.BusinessType,
+        Timezone = l.Timezone,
     }).ToList();
 }

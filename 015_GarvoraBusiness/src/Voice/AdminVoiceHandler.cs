@@ -66,7 +66,7 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
             // Only the most recent refresh task is kept. An earlier one is replaced, not awaited.
             this.LastRefresh = this.RefreshAfterAsync(receipt);
         }
-        if (MultiChangeOf(command) is { } multiChange)
+        if (command.MultiChange is { } multiChange)
         {
             if (multiChange.State is "applied" or "submitted" or "partial")
             {
@@ -338,7 +338,7 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
     {
         var labels = ForLocale(this.adminHost.Locale);
         // Only the first eight categories are offered as candidates.
-        return Clarify(labels.ChooseCategory, Candidates: categories.Take(8)
+        return new VoiceOutcome.Clarify(labels.ChooseCategory, Candidates: categories.Take(8)
             .Select(c => new CandidateItem { ItemId = CategoryPickPrefix + c.Id, ItemName = c.Name })
             .ToList());
     }
@@ -365,7 +365,7 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
         {
             if (this.adminHost.Locations.Count == 1) locId = this.adminHost.Locations[0].Id;
             else if (this.adminHost.Locations.Count > 1)
-                return Clarify(
+                return new VoiceOutcome.Clarify(
                     ForLocale(adminHost.Locale).ChooseLocation,
                     Locations: this.adminHost.Locations.Take(8)
                         .Select(l => new LocationCandidate { LocationId = l.Id, LocationName = l.DisplayName })
@@ -396,14 +396,6 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
 
     // A non-ok write speaks the failure instead of a success.
     private static VoiceOutcome Fail() => new VoiceOutcome.Failed("");
-
-    // 001's VoiceOutcome has no Clarify case: the question is spoken as the outcome's message and
-    // the candidates stay with the caller until it does.
-    private static VoiceOutcome Clarify(string message, List<CandidateItem>? Candidates = null,
-        List<LocationCandidate>? Locations = null) => new VoiceOutcome.Failed(message);
-
-    // 001's VoiceCommand does not carry the multi-change view the server sends, so no command has one.
-    private static MultiChangeView? MultiChangeOf(VoiceCommand command) => null;
 
     // The category owning the resolved item (its card is what we refresh).
     private string? CategoryIdOf(string itemId)
