@@ -11,6 +11,7 @@ using Garvora.Business.Data;
 using Garvora.Business.Locations;
 using Garvora.Business.Menu;
 using Garvora.Business.Voice;
+using Garvora.Core.Update;
 using Garvora.Core.Platform;
 using Garvora.Mail.Api;
 using Garvora.Mail.Store;
@@ -27,6 +28,7 @@ using Garvora.Voice;
 using Garvora.Voice.Windows;
 using Garvora.Voice.Windows.Ui;
 using Garvora.UI.Controls;
+using System.Windows.Threading;
 
 namespace Garvora.App;
 
@@ -35,7 +37,9 @@ namespace Garvora.App;
 /// one card per mode whose part is in the build and the account card under them. Picking a card
 /// creates that mode's real classes and shows its view in a <see cref="ScreenScaffold"/>, whose Back
 /// returns to the picker. Once signed in, the voice assistant's microphone overlays every page and its
-/// hotkeys work on the window.
+/// hotkeys work on the window. Signing out, a deleted, revoked or dormant session or a switched
+/// account closes the mode and the assistant and starts the window over (the sign-in without a session). An update found by the
+/// update channel is offered above the pages while no mode is open.
 /// </summary>
 public sealed class AppShell
 {
@@ -46,27 +50,33 @@ public sealed class AppShell
     private readonly AccountLifecycle _lifecycle;
     private readonly HttpClient _http = new();
     private readonly ContentControl _page = new();
+    private readonly DockPanel _frame = new();
+    private readonly UpdateController _update;
+    private readonly TextBlock _updateText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
+    private readonly Border _updateBar = new() { Padding = new Thickness(12, 6, 12, 6), Visibility = Visibility.Collapsed };
     private SignInFlow? _signIn;
     private IDisposable? _running;
     private SyncRuntime? _sync;
     private VoiceSession? _voice;
+    private VoiceHotkeys? _hotkeys;
 
     public Window Window { get; } = new() { Title = AppName, Width = 1100, Height = 760 };
 
-    public AppShell(AppDataLayout layout, AuthServices auth)
+    public AppShell(AppDataLayout layout, AuthServices auth, UpdateController update)
     {
         _layout = layout;
         _auth = auth;
+        _update = update;
         _lifecycle = new AccountLifecycle(auth, auth.Secrets, () => auth.Gateway.SignOutAsync());
-        Window.Content = _page;
+        _frame.Children.Add(UpdateBar());
+        _frame.Children.Add(_page);
+        Window.Content = _frame;
         Window.CommandBindings.Add(new CommandBinding(Back, (_, _) => ShowPicker()));
-        Window.Closed += async (_, _) =>
-        {
-            _running?.Dispose();
-            TsdRuntime.Current?.Dispose();
-            if (_voice is not null) await _voice.DisposeAsync();
-            _sync?.Dispose();
-        };
+        Window.Closed += async (_, _) => await CloseSessionAsync();
+        auth.Sessions.SessionCleared += SessionChanged;
+        auth.Sessions.SessionDormant += SessionChanged;
+        auth.Sessions.AccountSwitched += SessionChanged;
+        auth.Sessions.SessionRevoked += _ => SessionChanged();
         Window.Loaded += async (_, _) =>
         {
             if (await auth.Sessions.IsSignedInAsync()) await SignedInAsync();
@@ -112,10 +122,63 @@ public sealed class AppShell
         _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
         _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
         Window.Content = null;
-        Window.Content = new VoiceAssistantView(_voice, _page);
-        var hotkeys = new VoiceHotkeys(Window, _voice, () => VoiceKeyBindings.Defaults, () => true,
+        Window.Content = new VoiceAssistantView(_voice, _frame);
+        _hotkeys = new VoiceHotkeys(Window, _voice, () => VoiceKeyBindings.Defaults, () => true,
             priority: MediaButtonArbiter.PriorityConversation);
-        Window.Closed += (_, _) => hotkeys.Dispose();
+    }
+
+    /// <summary>The session ended or changed hands: the mode and the assistant close, and the window
+    /// starts over as on a cold start (the sign-in without a session).</summary>
+    private void SessionChanged() => Window.Dispatcher.BeginInvoke(async () =>
+    {
+        await CloseSessionAsync();
+        Window.Content = null;
+        Window.Content = _frame;
+        if (await _auth.Sessions.IsSignedInAsync()) await SignedInAsync();
+        else ShowSignIn();
+    });
+
+    private async Task CloseSessionAsync()
+    {
+        _running?.Dispose();
+        _running = null;
+        TsdRuntime.Current?.Dispose();
+        _hotkeys?.Dispose();
+        _hotkeys = null;
+        if (_voice is not null) await _voice.DisposeAsync();
+        _voice = null;
+        _sync?.Dispose();
+        _sync = null;
+    }
+
+    /// <summary>
+    /// The update offer above the pages, as the update controller's state says: checked every
+    /// minute, offered while no mode is open (the app is free), installed or put off from here.
+    /// </summary>
+    private Border UpdateBar()
+    {
+        var install = new Button { Content = "Install", Margin = new Thickness(4, 0, 4, 0) };
+        install.Click += async (_, _) => await _update.InstallAsync(() => _running is null);
+        var later = new Button { Content = "Later" };
+        later.Click += (_, _) => _update.Later();
+        _updateBar.Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { _updateText, install, later } };
+        DockPanel.SetDock(_updateBar, Dock.Top);
+        _update.Changed += () => Window.Dispatcher.BeginInvoke(() =>
+        {
+            var state = _update.State;
+            _updateBar.Visibility = state.Visible ? Visibility.Visible : Visibility.Collapsed;
+            _updateText.Text = state.Stage switch
+            {
+                UpdateStage.Downloading => $"Downloading {state.Version}: {state.Progress:P0}",
+                UpdateStage.Failed => $"Update {state.Version} failed ({state.Failure})",
+                _ => $"Garvora {state.Version} is available ({state.Stage})",
+            };
+            install.IsEnabled = later.IsEnabled = state.Stage is UpdateStage.Offered or UpdateStage.Failed;
+        });
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        timer.Tick += async (_, _) => await _update.TickAsync(free: _running is null);
+        timer.Start();
+        return _updateBar;
     }
 
     /// <summary>The modes: title, description and what the card creates and shows.</summary>

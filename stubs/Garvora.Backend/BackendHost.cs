@@ -4,8 +4,9 @@ namespace Garvora.Backend;
 
 public static class BackendHost
 {
-    /// <summary>Builds the stand-in; <paramref name="url"/> with port 0 takes a free loopback port.</summary>
-    public static WebApplication Build(string url = "http://127.0.0.1:0")
+    /// <summary>Builds the stand-in; <paramref name="url"/> with port 0 takes a free loopback port;
+    /// <paramref name="cdnFolder"/> holds the update CDN's files.</summary>
+    public static WebApplication Build(string url = "http://127.0.0.1:0", string? cdnFolder = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
@@ -21,17 +22,23 @@ public static class BackendHost
         app.MapBusinessEndpoints();
         app.MapOrdersEndpoints();
         app.MapOrdersMonitorEndpoints();
+        app.MapPosBaseEndpoints();
+        app.MapPosMoneyEndpoints();
+        app.MapPosCatalogEndpoints();
+        app.MapPosServiceEndpoints();
+        app.MapPosControllerEndpoints();
+        app.MapTelemetryEndpoints(cdnFolder);
         return app;
     }
 
     /// <summary>Starts the stand-in and returns it with the base URL it listens on.</summary>
-    public static async Task<(WebApplication App, Uri BaseUrl)> StartAsync()
+    public static async Task<(WebApplication App, Uri BaseUrl)> StartAsync(string? cdnFolder = null)
     {
-        var app = Build();
+        var app = Build(cdnFolder: cdnFolder);
         await app.StartAsync();
         return (app, new Uri(app.Urls.First().TrimEnd('/') + "/"));
     }
 
     public static Task Main(string[] args) =>
-        Build(args.FirstOrDefault() ?? "http://127.0.0.1:5080").RunAsync();
+        Build(args.FirstOrDefault() ?? "http://127.0.0.1:5080", args.ElementAtOrDefault(1)).RunAsync();
 }

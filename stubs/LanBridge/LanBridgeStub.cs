@@ -32,6 +32,8 @@ public sealed class LanBridgeStub : IAsyncDisposable
         _app.MapPost("/print", Print);
         _app.MapCameraEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
         Egais = _app.MapEgaisEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
+        _app.MapPosDeviceEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
+        _app.MapPrintQueueEndpoints(req => TokenOf(req) is { } t && _tokens.ContainsKey(t));
     }
 
     /// <summary>Starts a bridge on a free loopback port that pairs with <paramref name="pin"/>.</summary>
