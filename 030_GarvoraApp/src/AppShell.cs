@@ -186,6 +186,16 @@ public sealed class AppShell
     {
         yield return ("tsd", "Warehouse terminal", "Receiving, moves, picking, stocktake and labels", OpenTsdAsync);
         yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
+        yield return ("camera", "Camera", "Record this PC's camera or watch the venue's cameras", OpenCameraAsync);
+    }
+
+    /// <summary>The camera, recording or viewing, over the signed-in session; stopped by Back.</summary>
+    private async Task<FrameworkElement> OpenCameraAsync()
+    {
+        var camera = new CameraMode(_layout, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0",
+            await _auth.Sessions.IsSignedInAsync());
+        _running = camera;
+        return camera;
     }
 
     /// <summary>
