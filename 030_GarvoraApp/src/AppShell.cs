@@ -13,6 +13,7 @@ using Garvora.Business.Menu;
 using Garvora.Business.Voice;
 using Garvora.Core.Update;
 using Garvora.Core.Platform;
+using Garvora.Delivery.Windows.Shell;
 using Garvora.Mail.Api;
 using Garvora.Mail.Store;
 using Garvora.Mail.UI.Core;
@@ -59,6 +60,8 @@ public sealed class AppShell
     private SyncRuntime? _sync;
     private VoiceSession? _voice;
     private VoiceHotkeys? _hotkeys;
+    private CourierConsoleView? _courier;
+    private List<string>? _courierLink;
 
     public Window Window { get; } = new() { Title = AppName, Width = 1100, Height = 760 };
 
@@ -84,11 +87,21 @@ public sealed class AppShell
         };
     }
 
-    /// <summary>Arguments from the command line or a second start: a social sign-in callback.</summary>
+    /// <summary>Arguments from the command line or a second start: a social sign-in callback, or a
+    /// courier deep link (<c>garvora-courier://…</c>), which opens the courier mode at its order.</summary>
     public void Activated(IEnumerable<string> args)
     {
-        foreach (var url in args.Where(_auth.Social.IsCallback))
+        var list = args.ToList();
+        if (_courier is not null)
+        {
+            _courier.OnLaunchArgs(list);
+            return;
+        }
+        foreach (var url in list.Where(_auth.Social.IsCallback))
             _ = _signIn?.CompleteSocialAsync(url);
+        if (!CourierConsoleView.IsLaunchLink(list)) return;
+        _courierLink = list;
+        if (_sync is not null) _ = OpenCourierLinkAsync();
     }
 
     private void ShowSignIn()
@@ -103,6 +116,7 @@ public sealed class AppShell
     {
         ShowPicker();
         await StartAssistantAsync();
+        if (_courierLink is not null) await OpenCourierLinkAsync();
     }
 
     /// <summary>
@@ -142,6 +156,7 @@ public sealed class AppShell
     {
         _running?.Dispose();
         _running = null;
+        _courier = null;
         TsdRuntime.Current?.Dispose();
         _hotkeys?.Dispose();
         _hotkeys = null;
@@ -187,6 +202,30 @@ public sealed class AppShell
         yield return ("tsd", "Warehouse terminal", "Receiving, moves, picking, stocktake and labels", OpenTsdAsync);
         yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
         yield return ("camera", "Camera", "Record this PC's camera or watch the venue's cameras", OpenCameraAsync);
+        yield return ("courier", "Courier", "Orders, the delivery flow, the route map and proof of delivery", OpenCourierAsync);
+    }
+
+    /// <summary>
+    /// The courier console over the signed-in session and the app's sync runtime, with this PC's
+    /// GPS; a session that is not a staff login signs in as staff first. A pending courier link
+    /// goes to it; Back takes the courier offline and stops it.
+    /// </summary>
+    private Task<FrameworkElement> OpenCourierAsync()
+    {
+        var courier = new CourierConsoleView(_auth, _sync ?? throw new InvalidOperationException("no sync runtime yet"), _layout,
+            typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0");
+        if (_courierLink is { } link) courier.OnLaunchArgs(link);
+        _courierLink = null;
+        _running = _courier = courier;
+        return Task.FromResult<FrameworkElement>(courier);
+    }
+
+    /// <summary>A courier link opens the courier mode in place of the page shown.</summary>
+    private async Task OpenCourierLinkAsync()
+    {
+        _running?.Dispose();
+        _running = null;
+        Show("Courier", await OpenCourierAsync());
     }
 
     /// <summary>The camera, recording or viewing, over the signed-in session; stopped by Back.</summary>
@@ -233,6 +272,7 @@ public sealed class AppShell
     {
         _running?.Dispose();
         _running = null;
+        _courier = null;
         var cards = new WrapPanel { Margin = new Thickness(24) };
         foreach (var mode in Modes())
         {

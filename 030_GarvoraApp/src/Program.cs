@@ -4,6 +4,7 @@ using System.Windows;
 using Garvora.Auth.Social;
 using Garvora.Auth.UI;
 using Garvora.Core.Config;
+using Garvora.Courier.Core;
 using Garvora.Core.Telemetry;
 using Garvora.Core.Update;
 using Garvora.Platform;
@@ -34,6 +35,7 @@ public static class Program
             return;
         }
         ProtocolRegistration.EnsureForCurrentUser(Surface, "Garvora");
+        ProtocolRegistration.EnsureForCurrentUser(CourierLaunchLink.Surface, "Garvora");
 
         var layout = WindowsAppPaths.For("App");
         var http = new HttpClient();

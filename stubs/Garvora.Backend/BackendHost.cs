@@ -16,6 +16,7 @@ public static class BackendHost
         app.MapCourierEndpoints();
         app.MapMailEndpoints();
         app.MapTsdEndpoints();
+        app.MapBridgeEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
         app.MapAuthEndpoints();
@@ -28,6 +29,8 @@ public static class BackendHost
         app.MapPosServiceEndpoints();
         app.MapPosControllerEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
+        app.MapBusinessTabsEndpoints();
+        app.MapBusinessRoutesEndpoints();
         return app;
     }
 

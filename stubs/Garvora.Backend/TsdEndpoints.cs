@@ -1,10 +1,13 @@
 // Stand-in for the product's warehouse-terminal API (the Admin gateway under /admin/tsd), which can't
-// be had here. It keeps, per owner, warehouses (each owner starts with "main" and "store"), a catalog, the
-// stock by warehouse and product (and by cell), the TSD sessions, tasks, pick lists, purchase orders,
-// cuttings and the marking-code registry in memory. Products come in through catalog/create; every
-// command is idempotent by its Idempotency-Key; a posted session moves the stock the next snapshot
-// reads (a stocktake sets it, a repricing sets prices, an aggregation packs codes into a box). The
-// caller's sub is read from the bearer ID token's claims (not verified: a stand-in).
+// be had here. It keeps, per owner, warehouses (each owner starts with "main" and "store", both in RU), a
+// catalog, the stock by warehouse and product (and by cell and lot), the TSD sessions, tasks, pick lists,
+// purchase orders, cuttings, the marking-code registry, the UPDs of posted transfers, invoice
+// recognitions and uploaded photos in memory. Products come in through catalog/create; every command
+// is idempotent by its Idempotency-Key; a posted session moves the stock the next snapshot reads (a
+// stocktake sets it, a repricing sets prices, an aggregation packs codes into a box). A session's rev
+// is its content's (lines, counts, resolutions), which a post names as its base. The snapshot offers
+// the operations the warehouse allows, its settings, lots and cells. The caller's sub is read from the
+// bearer ID token's claims (not verified: a stand-in).
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -25,6 +28,9 @@ public static class TsdEndpoints
         public readonly Dictionary<string, JsonObject> Tasks = new(StringComparer.Ordinal);
         public readonly Dictionary<string, JsonObject> PickLists = new(StringComparer.Ordinal);
         public readonly Dictionary<string, JsonObject> Codes = new(StringComparer.Ordinal);
+        public readonly Dictionary<(string Wh, string Product, string? Lot, string? Expiry), double> Lots = new();
+        public readonly Dictionary<string, JsonObject> Recognitions = new(StringComparer.Ordinal);
+        public readonly List<JsonObject> Upds = [];
         public int Cuttings;
         public long Rev;
     }
@@ -39,7 +45,16 @@ public static class TsdEndpoints
         public readonly Dictionary<string, string?> Resolutions = new(StringComparer.Ordinal);
         public JsonObject Open = new();
         public JsonObject? Posted;
+        public string CreatedAt = "", PostedAt = "";
     }
+
+    private static readonly string[] Operations =
+    [
+        "price-check", "barcode-collect", "receipt", "putaway", "transfer-out", "transfer-in", "relocation", "picking", "stocktake",
+        "writeoff", "return", "repricing", "label-audit", "marking-aggregate", "marking-disaggregate", "marking-introduce", "egais", "vetis",
+        "purchase-order", "cutting",
+    ];
+    private static readonly HashSet<string> RuOnly = ["marking-aggregate", "marking-disaggregate", "marking-introduce", "egais", "vetis"];
 
     /// <summary>The stock sign a posted line of each kind carries; a stocktake sets the count instead.</summary>
     private static readonly Dictionary<string, int> Sign = new(StringComparer.Ordinal)
@@ -53,6 +68,9 @@ public static class TsdEndpoints
         var owners = new Dictionary<string, Owner>(StringComparer.Ordinal);
         var replies = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var keyed = new Dictionary<string, (int Status, JsonObject Body)>(StringComparer.Ordinal);
+        // Photos by the key a signed upload URL names: null until the bytes are PUT there.
+        var uploads = new Dictionary<string, byte[]?>(StringComparer.Ordinal);
+        var photoOps = new Dictionary<string, string>(StringComparer.Ordinal);
         var tsd = app.MapGroup("/admin/tsd");
 
         Owner OwnerOf(string id)
@@ -60,8 +78,11 @@ public static class TsdEndpoints
             if (!owners.TryGetValue(id, out var o))
             {
                 owners[id] = o = new Owner();
-                o.Warehouses.Add(new JsonObject { ["id"] = "main", ["locationId"] = "loc-main", ["name"] = "Main", ["primary"] = true });
-                o.Warehouses.Add(new JsonObject { ["id"] = "store", ["locationId"] = "loc-store", ["name"] = "Store" });
+                o.Warehouses.Add(new JsonObject
+                {
+                    ["id"] = "main", ["locationId"] = "loc-main", ["name"] = "Main", ["primary"] = true, ["country"] = "RU", ["currency"] = "RUB",
+                });
+                o.Warehouses.Add(new JsonObject { ["id"] = "store", ["locationId"] = "loc-store", ["name"] = "Store", ["country"] = "RU", ["currency"] = "RUB" });
                 foreach (var (code, route) in new[] { ("A-01", 1), ("A-02", 2), ("B-01", 3) })
                     o.Cells.Add(new JsonObject { ["warehouseId"] = "main", ["code"] = code, ["type"] = "storage", ["routeOrder"] = route });
                 o.Suppliers.Add(new JsonObject { ["id"] = "sup-1", ["name"] = "Dairy Farm", ["channel"] = "email", ["auto"] = false });
@@ -110,6 +131,29 @@ public static class TsdEndpoints
             try { return await JsonNode.ParseAsync(req.Body) as JsonObject; } catch (System.Text.Json.JsonException) { return null; }
         }
 
+        // The terminal's settings for a warehouse: storage cells are in use where the warehouse has any.
+        JsonObject SettingsOf(Owner o, string wh) => new()
+        {
+            ["cells"] = new JsonObject { ["enabled"] = o.Cells.Any(c => (string?)c["warehouseId"] == wh) },
+        };
+
+        // Every operation the stand-in serves, by the warehouse: Russian-only ones in an RU warehouse,
+        // the cell operations where cells are in use; VETIS has no link here.
+        JsonObject OperationsOf(Owner o, JsonObject warehouse)
+        {
+            var ru = string.Equals((string?)warehouse["country"], "RU", StringComparison.OrdinalIgnoreCase);
+            var cells = (bool)SettingsOf(o, (string?)warehouse["id"] ?? "")["cells"]!["enabled"]!;
+            var ops = new JsonObject();
+            foreach (var op in Operations)
+            {
+                string? reason = op == "vetis" ? "operation_disabled"
+                    : RuOnly.Contains(op) && !ru ? "ru_only"
+                    : op is "putaway" or "relocation" && !cells ? "cells_disabled" : null;
+                ops[op] = reason is null ? new JsonObject { ["enabled"] = true } : new JsonObject { ["enabled"] = false, ["reason"] = reason };
+            }
+            return ops;
+        }
+
         JsonObject Summary(Session s) => new()
         {
             ["id"] = s.Id, ["warehouseId"] = s.WarehouseId, ["kind"] = s.Kind, ["status"] = s.Status, ["rev"] = s.Rev,
@@ -145,6 +189,19 @@ public static class TsdEndpoints
                         ["rows"] = new JsonArray(o.Stock.Where(s => s.Key.Wh == wh)
                             .Select(s => (JsonNode)new JsonObject { ["id"] = s.Key.Product, ["qty"] = s.Value }).ToArray()),
                     },
+                    ["operations"] = OperationsOf(o, warehouse),
+                    ["settings"] = SettingsOf(o, wh),
+                    ["lots"] = new JsonArray(o.Lots.Where(l => l.Key.Wh == wh && l.Value > 1e-9).Select(l => (JsonNode)new JsonObject
+                    {
+                        ["id"] = $"{l.Key.Product}:{l.Key.Lot}:{l.Key.Expiry}", ["productId"] = l.Key.Product, ["lotCode"] = l.Key.Lot,
+                        ["expiryDate"] = l.Key.Expiry, ["qty"] = l.Value, ["unit"] = (string?)o.Products.GetValueOrDefault(l.Key.Product)?["unit"], ["state"] = "active",
+                    }).ToArray()),
+                    ["cells"] = new JsonObject
+                    {
+                        ["cells"] = Array(o.Cells.Where(c => (string?)c["warehouseId"] == wh)), ["zones"] = new JsonArray(),
+                        ["stock"] = new JsonArray(o.Placed.Where(x => x.Key.Wh == wh && Math.Abs(x.Value) > 1e-9)
+                            .Select(x => (JsonNode)new JsonObject { ["productId"] = x.Key.Product, ["code"] = x.Key.Cell, ["qty"] = x.Value }).ToArray()),
+                    },
                 });
             }
         });
@@ -168,6 +225,8 @@ public static class TsdEndpoints
                     ["id"] = id, ["b"] = 0, ["name"] = name, ["unit"] = (string?)b["unit"] ?? "pcs",
                     ["barcodes"] = code is null ? new JsonArray() : new JsonArray(code), ["price"] = (double?)b["price"],
                 };
+                if ((bool?)b["photo"] == true && photoOps.GetValueOrDefault((string?)b["opId"] ?? "") is { } photo && uploads.GetValueOrDefault(photo) is not null)
+                    product["photoKey"] = photo;
                 o.Products[id] = product;
                 o.Rev++;
                 return Results.Json(new JsonObject { ["product"] = product.DeepClone() });
@@ -227,6 +286,7 @@ public static class TsdEndpoints
             o["resolutions"] = new JsonArray(s.Resolutions.Select(r => (JsonNode?)(r.Value is null
                 ? new JsonObject { ["unknownCode"] = r.Key, ["discarded"] = true }
                 : new JsonObject { ["unknownCode"] = r.Key, ["productId"] = r.Value })).ToArray());
+            if (s.Open["plan"] is JsonArray plan) o["plan"] = plan.DeepClone();
             if (s.Posted is not null) o["posted"] = s.Posted.DeepClone();
             return o;
         }
@@ -240,7 +300,7 @@ public static class TsdEndpoints
                     o.Sessions[sid] = new Session
                     {
                         Id = sid, WarehouseId = (string?)b["warehouseId"] ?? "", Kind = (string?)b["kind"] ?? "",
-                        CreatedBy = caller.Length > 0 ? caller : (string?)b["userId"] ?? "", Open = (JsonObject)b.DeepClone(),
+                        CreatedBy = caller.Length > 0 ? caller : (string?)b["userId"] ?? "", Open = (JsonObject)b.DeepClone(), CreatedAt = Now(),
                     };
                 return new JsonObject { ["state"] = "applied", ["session"] = Summary(o.Sessions[sid]) };
             }
@@ -286,32 +346,44 @@ public static class TsdEndpoints
                     break;
                 case "post":
                     if (closed) return Rejected(s, "closed");
-                    if (s.Lines.Any(l => (string?)l["unknownCode"] is { } uc && !s.Resolutions.ContainsKey(uc)))
+                    // An unknown code counts until it is resolved or its lines net out (an undone scan).
+                    if (s.Lines.Where(l => (string?)l["unknownCode"] is { } uc && !s.Resolutions.ContainsKey(uc))
+                            .GroupBy(l => (string?)l["unknownCode"]).Any(g => Math.Abs(g.Sum(l => (double?)l["qtyDelta"] ?? 0)) > 1e-9))
                         return Rejected(s, "unknown_codes_unresolved");
                     if ((string?)b["baseVersion"] is { } bv && bv != s.Rev.ToString(CultureInfo.InvariantCulture)) return Conflict(s, "stale_base");
                     if (s.Kind == "stocktake") PostCount(o, s);
                     else if (s.Kind == "repricing") PostPrices(o, s);
                     else if (s.Kind.StartsWith("marking-", StringComparison.Ordinal)) PostMarking(o, s);
                     else
-                        foreach (var l in s.Lines.Where(l => l["productId"] is not null))
+                        // A line of an unknown code counts under the product it was resolved to; a discarded one counts nothing.
+                        foreach (var (l, pid) in s.Lines.Select(l => (l, Pid: (string?)l["productId"] ?? s.Resolutions.GetValueOrDefault((string?)l["unknownCode"] ?? "")))
+                                     .Where(x => x.Pid is not null).Select(x => (x.l, x.Pid!)))
                         {
                             var qty = Sign.GetValueOrDefault(s.Kind) * ((double?)l["qtyDelta"] ?? 0);
-                            var pid = (string)l["productId"]!;
                             o.Stock[(s.WarehouseId, pid)] = o.Stock.GetValueOrDefault((s.WarehouseId, pid)) + qty;
                             if ((string?)l["cell"] is { } cell)
                                 o.Placed[(s.WarehouseId, pid, cell)] = o.Placed.GetValueOrDefault((s.WarehouseId, pid, cell)) + qty;
+                            if (l["batch"] is JsonObject batch)
+                            {
+                                var lot = (s.WarehouseId, pid, (string?)batch["lot"], (string?)batch["expiry"]);
+                                o.Lots[lot] = o.Lots.GetValueOrDefault(lot) + qty;
+                            }
                             // Received marking codes enter circulation at this owner.
                             if (s.Kind == "receipt")
                                 foreach (var code in (l["codes"] as JsonArray ?? []).Select(c => (string?)c).OfType<string>())
                                     o.Codes[code] = new JsonObject { ["cis"] = code, ["status"] = "in_stock", ["productId"] = pid };
                         }
+                    if (s.Kind == "transfer-out") PostUpd(o, s);
                     s.Status = "posted";
+                    s.PostedAt = Now();
                     o.Rev++;
                     break;
                 default:
                     return null;
             }
-            s.Rev++;
+            // The revision is the content's (lines, counts, resolutions) that a post is based on; a
+            // change of status leaves it.
+            if (action is "count" or "resolve") s.Rev++;
             return new JsonObject { ["state"] = "applied", ["session"] = Summary(s) };
         }
 
@@ -353,6 +425,224 @@ public static class TsdEndpoints
             return (200, new JsonObject { ["product"] = product.DeepClone() });
         }));
 
+        // ---- photos ---------------------------------------------------------------------------
+
+        // A signed upload URL on this stand-in: the photo's key, for one PUT without a bearer.
+        (string Url, string Key) Lease(HttpRequest req)
+        {
+            var key = "photo-" + Guid.NewGuid().ToString("N");
+            uploads[key] = null;
+            return ($"{req.Scheme}://{req.Host}/admin/tsd/upload/{key}", key);
+        }
+
+        tsd.MapPut("/upload/{key}", async (string key, HttpRequest req) =>
+        {
+            using var bytes = new MemoryStream();
+            await req.Body.CopyToAsync(bytes);
+            lock (gate)
+            {
+                if (!uploads.ContainsKey(key)) return Error(404, "not_found");
+                uploads[key] = bytes.ToArray();
+                return Results.Ok();
+            }
+        });
+
+        tsd.MapPost("/catalog/photo", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            if (await BodyAsync(req) is not { } b || (string?)b["opId"] is not { Length: > 0 } opId) return Error(400, "validation");
+            lock (gate)
+            {
+                var (url, key) = Lease(req);
+                photoOps[opId] = key;
+                return Results.Json(new JsonObject { ["url"] = url });
+            }
+        });
+
+        tsd.MapPost("/sessions/photo", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                if (!OwnerOf((string?)b?["userId"] ?? "").Sessions.TryGetValue((string?)b?["sessionId"] ?? "", out var s)) return Error(404, "session_not_found");
+                if (s.Status is "posted" or "cancelled") return Error(409, "closed");
+                var (url, key) = Lease(req);
+                return Results.Json(new JsonObject { ["url"] = url, ["photoKey"] = key });
+            }
+        });
+
+        // ---- receiving ------------------------------------------------------------------------
+
+        // What the posted receipts on an order's basis brought in, by product: a receipt on several
+        // orders fills them in the basis's order, the rest going to the first.
+        Dictionary<(string Po, string Product), double> Received(Owner o)
+        {
+            var got = new Dictionary<(string, string), double>();
+            foreach (var s in o.Sessions.Values.Where(s => s.Kind == "receipt" && s.Status == "posted" && (string?)s.Open["basis"]?["type"] == "purchase-order"))
+            {
+                var ids = (s.Open["basis"]!["extraPurchaseOrderIds"] as JsonArray ?? []).Select(x => (string?)x).Prepend((string?)s.Open["basis"]!["purchaseOrderId"])
+                    .OfType<string>().ToList();
+                foreach (var g in s.Lines.GroupBy(l => (string?)l["productId"] ?? s.Resolutions.GetValueOrDefault((string?)l["unknownCode"] ?? "")).Where(g => g.Key is not null))
+                {
+                    var left = g.Sum(l => (double?)l["qtyDelta"] ?? 0);
+                    foreach (var id in ids)
+                    {
+                        var ordered = o.Orders.FirstOrDefault(x => (string?)x["id"] == id)?["lines"]?.AsArray().OfType<JsonObject>()
+                            .Where(l => (string?)l["productId"] == g.Key).Sum(l => (double?)l["qty"] ?? 0) ?? 0;
+                        var take = id == ids[^1] ? left : Math.Min(left, Math.Max(0, ordered - got.GetValueOrDefault((id, g.Key!))));
+                        got[(id, g.Key!)] = got.GetValueOrDefault((id, g.Key!)) + take;
+                        left -= take;
+                    }
+                }
+            }
+            return got;
+        }
+
+        tsd.MapPost("/receiving/bases", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                var received = Received(o);
+                var orders = new JsonArray();
+                foreach (var po in o.Orders.Where(x => (string?)x["status"] == "sent" && (string?)x["warehouseId"] == (string?)b?["warehouseId"]))
+                {
+                    var id = (string)po["id"]!;
+                    var lines = po["lines"]!.AsArray().OfType<JsonObject>().Select(l =>
+                    {
+                        var pid = (string?)l["productId"] ?? "";
+                        var ordered = (double?)l["qty"] ?? 0;
+                        var got = received.GetValueOrDefault((id, pid));
+                        return new JsonObject
+                        {
+                            ["productId"] = pid, ["name"] = (string?)o.Products.GetValueOrDefault(pid)?["name"] ?? pid,
+                            ["ordered"] = ordered, ["received"] = got, ["left"] = Math.Max(0, ordered - got),
+                        };
+                    }).ToList();
+                    // A fully received order is no longer a basis.
+                    if (lines.All(l => (double)l["left"]! <= 1e-9)) continue;
+                    orders.Add(new JsonObject
+                    {
+                        ["id"] = id, ["supplierId"] = (string?)po["supplierId"], ["status"] = "sent", ["createdAt"] = (string?)po["createdAt"],
+                        ["supplierName"] = (string?)o.Suppliers.FirstOrDefault(x => (string?)x["id"] == (string?)po["supplierId"])?["name"] ?? "",
+                        ["lines"] = new JsonArray(lines.ToArray<JsonNode>()), ["linesTotal"] = lines.Count, ["linesLeft"] = lines.Count(l => (double)l["left"]! > 1e-9),
+                    });
+                }
+                return Results.Json(new JsonObject { ["purchaseOrders"] = orders, ["invoicePhoto"] = new JsonObject { ["available"] = true } });
+            }
+        });
+
+        // Invoice photos: a lease per photo, then the recognition over all of them. No OCR here: a
+        // photo is read as the text it carries, one "name qty [unit]" a line, matched by name
+        // against the catalog.
+        tsd.MapPost("/receiving/invoice", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            if (await BodyAsync(req) is not { } b || (string?)b["recognitionId"] is not { Length: > 0 } rid) return Error(400, "validation");
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b["userId"] ?? "");
+                switch ((string?)b["mode"])
+                {
+                    case "upload":
+                        var (url, key) = Lease(req);
+                        return Results.Json(new JsonObject { ["url"] = url, ["photoKey"] = key });
+                    case "start":
+                        var photos = (b["photoKeys"] as JsonArray ?? []).Select(k => uploads.GetValueOrDefault((string?)k ?? "")).ToList();
+                        o.Recognitions[rid] = photos.Count == 0 || photos.Any(p => p is null)
+                            ? new JsonObject { ["state"] = "failed", ["error"] = "photo_missing" }
+                            : new JsonObject { ["state"] = "done", ["result"] = Recognize(o, photos.SelectMany(p => System.Text.Encoding.UTF8.GetString(p!).Split('\n'))) };
+                        return Results.Json(new JsonObject { ["ok"] = true });
+                    case "get":
+                        return o.Recognitions.TryGetValue(rid, out var r) ? Results.Json(r.DeepClone()) : Error(404, "not_found");
+                    default:
+                        return Error(400, "validation");
+                }
+            }
+        });
+
+        // The discrepancy act of a receipt: what its plan or orders expected against what came in, as a PDF.
+        tsd.MapPost("/sessions/act", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                if (!o.Sessions.TryGetValue((string?)b?["sessionId"] ?? "", out var s)) return Error(404, "session_not_found");
+                var basis = s.Open["basis"];
+                var plan = (s.Open["plan"] as JsonArray ?? [])
+                    .Concat(o.Orders.Where(x => (string?)x["id"] == (string?)basis?["purchaseOrderId"]
+                        || (basis?["extraPurchaseOrderIds"] as JsonArray ?? []).Any(e => (string?)e == (string?)x["id"])).SelectMany(x => x["lines"]!.AsArray()))
+                    .OfType<JsonObject>().GroupBy(l => (string?)l["productId"] ?? "").ToDictionary(g => g.Key, g => g.Sum(l => (double?)l["qty"] ?? 0));
+                if (plan.Count == 0) return Error(409, "act_no_plan");
+                var got = s.Lines.GroupBy(l => (string?)l["productId"] ?? s.Resolutions.GetValueOrDefault((string?)l["unknownCode"] ?? "") ?? "?" + (string?)l["unknownCode"])
+                    .ToDictionary(g => g.Key, g => g.Sum(l => (double?)l["qtyDelta"] ?? 0));
+                var rows = plan.Keys.Union(got.Keys).Select(pid => (pid, Plan: plan.GetValueOrDefault(pid), Got: got.GetValueOrDefault(pid)))
+                    .Where(r => Math.Abs(r.Plan - r.Got) > 1e-9)
+                    .Select(r => $"{(string?)o.Products.GetValueOrDefault(r.pid)?["name"] ?? r.pid}: {r.Plan.ToString(CultureInfo.InvariantCulture)} / {r.Got.ToString(CultureInfo.InvariantCulture)}");
+                return Results.Json(new JsonObject
+                {
+                    ["fileName"] = "act-" + s.Id + ".pdf",
+                    ["pdfBase64"] = Convert.ToBase64String(Pdf(rows.Prepend("Act " + s.Id).ToList())),
+                });
+            }
+        });
+
+        // ---- moves ----------------------------------------------------------------------------
+
+        // Transfers posted out to this warehouse, each with the transfer-in session receiving it.
+        tsd.MapPost("/moves/incoming", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            var wh = (string?)b?["warehouseId"];
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                return Results.Json(new JsonObject
+                {
+                    ["transfers"] = new JsonArray(o.Sessions.Values
+                        .Where(s => s.Kind == "transfer-out" && s.Status == "posted" && (string?)s.Open["counterpartWarehouseId"] == wh)
+                        .Select(s =>
+                        {
+                            var rcv = o.Sessions.Values.Where(r => r.Kind == "transfer-in" && r.Status != "cancelled" && (string?)r.Open["basis"]?["transferId"] == s.Id)
+                                .OrderBy(r => r.Status == "posted").LastOrDefault();
+                            return (JsonNode)new JsonObject
+                            {
+                                ["sessionId"] = s.Id, ["transferId"] = s.Id, ["fromWarehouseId"] = s.WarehouseId, ["toWarehouseId"] = wh,
+                                ["createdAt"] = s.CreatedAt, ["postedAt"] = s.PostedAt, ["lines"] = NetLines(s),
+                                ["received"] = rcv is null ? null : new JsonObject { ["sessionId"] = rcv.Id, ["status"] = rcv.Status },
+                            };
+                        }).ToArray()),
+                });
+            }
+        });
+
+        // What may go back to a supplier: the suppliers, and the posted receipts on their orders.
+        tsd.MapPost("/moves/return-bases", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                var receipts = o.Sessions.Values
+                    .Where(s => s.Kind == "receipt" && s.Status == "posted" && s.WarehouseId == (string?)b?["warehouseId"])
+                    .Select(s => (s, Po: o.Orders.FirstOrDefault(x => (string?)x["id"] == (string?)s.Open["basis"]?["purchaseOrderId"])))
+                    .Where(x => x.Po is not null)
+                    .Select(x => (JsonNode)new JsonObject
+                    {
+                        ["purchaseOrderId"] = (string?)x.Po!["id"], ["number"] = (string?)x.Po["orderNo"], ["supplierId"] = (string?)x.Po["supplierId"],
+                        ["receivedAt"] = x.s.PostedAt, ["lines"] = NetLines(x.s),
+                    });
+                return Results.Json(new JsonObject { ["suppliers"] = Array(o.Suppliers), ["receipts"] = new JsonArray(receipts.ToArray()) });
+            }
+        });
+
         // ---- purchase orders ------------------------------------------------------------------
 
         tsd.MapPost("/po/bases", async (HttpRequest req) =>
@@ -374,7 +664,7 @@ public static class TsdEndpoints
                 ["id"] = "po-" + (o.Orders.Count + 1).ToString(CultureInfo.InvariantCulture),
                 ["orderNo"] = "PO-" + (o.Orders.Count + 1).ToString("D4", CultureInfo.InvariantCulture),
                 ["status"] = send ? "sent" : "draft", ["warehouseId"] = (string?)b["warehouseId"], ["supplierId"] = (string?)supplier["id"],
-                ["lines"] = Array(lines), ["note"] = (string?)b["note"],
+                ["lines"] = Array(lines), ["note"] = (string?)b["note"], ["createdAt"] = Now(),
             };
             o.Orders.Add(order);
             var emailed = send && (string?)supplier["channel"] == "email";
@@ -534,6 +824,39 @@ public static class TsdEndpoints
             }
         });
 
+        // Where goods lie: what one cell holds, or the cells of one product with what is not placed.
+        tsd.MapPost("/cells/where", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            var b = await BodyAsync(req);
+            var wh = (string?)b?["warehouseId"] ?? "";
+            lock (gate)
+            {
+                var o = OwnerOf((string?)b?["userId"] ?? "");
+                var placed = o.Placed.Where(x => x.Key.Wh == wh && Math.Abs(x.Value) > 1e-9).ToList();
+                if ((string?)b?["cell"] is { } cell)
+                    return Results.Json(new JsonObject
+                    {
+                        ["items"] = new JsonArray(placed.Where(x => x.Key.Cell == cell)
+                            .Select(x => (JsonNode)new JsonObject { ["productId"] = x.Key.Product, ["qty"] = x.Value }).ToArray()),
+                    });
+                var pid = (string?)b?["productId"] ?? "";
+                var stock = o.Stock.GetValueOrDefault((wh, pid));
+                var cells = placed.Where(x => x.Key.Product == pid).ToList();
+                return Results.Json(new JsonObject
+                {
+                    ["products"] = new JsonObject
+                    {
+                        [pid] = new JsonObject
+                        {
+                            ["cells"] = new JsonArray(cells.Select(x => (JsonNode)new JsonObject { ["code"] = x.Key.Cell, ["qty"] = x.Value }).ToArray()),
+                            ["unplaced"] = Math.Max(0, stock - cells.Sum(x => x.Value)), ["stock"] = stock,
+                        },
+                    },
+                });
+            }
+        });
+
         // ---- picking --------------------------------------------------------------------------
 
         tsd.MapPost("/pick/list", async (HttpRequest req) =>
@@ -665,12 +988,27 @@ public static class TsdEndpoints
             }
         });
 
-        // No UPD documents reach this stand-in: the list is empty and none can be read.
+        // The UPDs addressed to a warehouse (kept when a transfer out with codes is posted): listed, or one read whole.
         tsd.MapPost("/marking/upds", async (HttpRequest req) =>
         {
             if (!Authorized(req)) return Error(401, "unauthorized");
             var b = await BodyAsync(req);
-            return (string?)b?["mode"] == "get" ? Error(404, "not_found") : Results.Json(new JsonObject { ["upds"] = new JsonArray() });
+            lock (gate)
+            {
+                var upds = OwnerOf((string?)b?["userId"] ?? "").Upds.Where(u => (string?)u["warehouseId"] == (string?)b?["warehouseId"]).ToList();
+                if ((string?)b?["mode"] != "get")
+                    return Results.Json(new JsonObject
+                    {
+                        ["upds"] = new JsonArray(upds.Select(u => (JsonNode)new JsonObject
+                        {
+                            ["updId"] = (string?)u["updId"], ["title"] = (string?)u["title"], ["createdAt"] = (string?)u["createdAt"],
+                            ["codes"] = u["codes"]!.AsArray().Count,
+                            ["boxes"] = u["codes"]!.AsArray().Select(c => (string?)c?["parent"]).OfType<string>().Distinct().Count(),
+                        }).ToArray()),
+                    });
+                return upds.FirstOrDefault(u => (string?)u["updId"] == (string?)b?["updId"]) is { } upd
+                    ? Results.Json(upd.DeepClone()) : Error(404, "not_found");
+            }
         });
 
         JsonObject Rejected(Session s, string code) => new() { ["state"] = "rejected", ["code"] = code, ["session"] = Summary(s) };
@@ -705,6 +1043,90 @@ public static class TsdEndpoints
             o.Stock[at] = o.Stock.GetValueOrDefault(at) - before + g.Sum(x => x.Value);
             foreach (var (cell, qty) in cells) o.Placed[(s.WarehouseId, g.Key, cell)] = qty;
         }
+    }
+
+    /// <summary>A session's lines netted by product, as a plan of what it moved.</summary>
+    private static JsonArray NetLines(Session s) => new(s.Lines.Where(l => l["productId"] is not null)
+        .GroupBy(l => (string)l["productId"]!).Select(g => (productId: g.Key, qty: g.Sum(l => (double?)l["qtyDelta"] ?? 0)))
+        .Where(x => x.qty > 1e-9).Select(x => (JsonNode)new JsonObject { ["productId"] = x.productId, ["qty"] = x.qty }).ToArray());
+
+    /// <summary>Invoice lines read from text: "name qty [unit]", each matched by name against the
+    /// catalog (one equal name: matched; several containing it: ambiguous; none: a new product).</summary>
+    private static JsonObject Recognize(Owner o, IEnumerable<string> text)
+    {
+        var lines = new JsonArray();
+        foreach (var raw in text)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(raw.Trim(), @"^(?<name>.+?)\s+(?<qty>\d+(?:[.,]\d+)?)\s*(?<unit>\p{L}+)?$");
+            if (!m.Success) continue;
+            var name = m.Groups["name"].Value;
+            var qty = double.Parse(m.Groups["qty"].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
+            var equal = o.Products.Values.Where(p => string.Equals((string?)p["name"], name, StringComparison.OrdinalIgnoreCase)).ToList();
+            var near = equal.Count > 0 ? equal
+                : o.Products.Values.Where(p => ((string?)p["name"] ?? "").Contains(name, StringComparison.OrdinalIgnoreCase)
+                    || name.Contains((string?)p["name"] ?? "\0", StringComparison.OrdinalIgnoreCase)).ToList();
+            var status = near.Count == 0 ? "new" : near.Count == 1 ? "matched" : "ambiguous";
+            lines.Add(new JsonObject
+            {
+                ["rawName"] = name, ["qty"] = qty, ["qtyRaw"] = m.Groups["qty"].Value, ["unit"] = m.Groups["unit"].Success ? m.Groups["unit"].Value : null,
+                ["confidence"] = equal.Count == 1 ? "high" : "low",
+                ["match"] = new JsonObject
+                {
+                    ["status"] = status, ["productId"] = status == "matched" ? (string?)near[0]["id"] : null, ["qtyInProductUnit"] = status == "matched" ? qty : null,
+                    ["candidates"] = new JsonArray(near.Select(p => (JsonNode)new JsonObject
+                    {
+                        ["productId"] = (string?)p["id"], ["score"] = equal.Contains(p) ? 1 : 0.5, ["qtyInProductUnit"] = qty,
+                    }).ToArray()),
+                    ["newProduct"] = status == "new" ? new JsonObject { ["name"] = name } : null,
+                },
+            });
+        }
+        return new JsonObject { ["lines"] = lines };
+    }
+
+    /// <summary>A one-page PDF of plain text lines (Helvetica, ASCII; others shown as '?').</summary>
+    private static byte[] Pdf(IReadOnlyList<string> lines)
+    {
+        static string Esc(string t) => string.Concat(t.Select(c => c is < ' ' or > '~' ? "?" : c is '(' or ')' or '\\' ? "\\" + c : c.ToString()));
+        var text = "BT /F1 11 Tf 50 800 Td 14 TL " + string.Concat(lines.Select(l => "(" + Esc(l) + ") ' ")) + "ET";
+        var objects = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            $"<< /Length {text.Length} >>\nstream\n{text}\nendstream", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+        };
+        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append(CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append(CultureInfo.InvariantCulture, $"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var off in offsets) pdf.Append(CultureInfo.InvariantCulture, $"{off:D10} 00000 n \n");
+        pdf.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return System.Text.Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>A transfer out that carries marking codes sends its UPD to the receiving warehouse: the
+    /// codes still on it (an undone scan takes its code back) with the boxes they are packed in.</summary>
+    private static void PostUpd(Owner o, Session s)
+    {
+        var codes = s.Lines.SelectMany(l => (l["codes"] as JsonArray ?? []).Select(c => (Code: (string?)c, Qty: (double?)l["qtyDelta"] ?? 0)))
+            .Where(c => c.Code is not null).GroupBy(c => c.Code!).Where(g => g.Sum(c => c.Qty) > 1e-9).Select(g => g.Key).ToList();
+        if (codes.Count == 0) return;
+        var n = (o.Upds.Count + 1).ToString(CultureInfo.InvariantCulture);
+        o.Upds.Add(new JsonObject
+        {
+            ["updId"] = "upd-" + n, ["title"] = "UPD " + n + " · " + s.WarehouseId, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
+            ["warehouseId"] = (string?)s.Open["counterpartWarehouseId"], ["truncated"] = false,
+            ["codes"] = new JsonArray(codes.Select(c => (JsonNode)new JsonObject
+            {
+                ["cis"] = c, ["status"] = (string?)o.Codes.GetValueOrDefault(c)?["status"], ["parent"] = (string?)o.Codes.GetValueOrDefault(c)?["parent"],
+                ["productId"] = (string?)o.Codes.GetValueOrDefault(c)?["productId"],
+            }).ToArray()),
+        });
     }
 
     /// <summary>A repricing sets each product's price to the last line's new price; a line that takes

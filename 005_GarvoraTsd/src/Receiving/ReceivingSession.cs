@@ -502,9 +502,9 @@ public sealed class ReceivingSession
         AwaitOutcome? outcome;
         try
         {
-            // Post with the server's latest rev when it is known, the local one
-            // otherwise.
-            var rev = Info?.Summary.Rev ?? session.Rev;
+            // Post with the server's latest rev: the last read's, or the local one when the
+            // server's answers since then carried a later one.
+            var rev = Math.Max(Info?.Summary.Rev ?? 0, session.Rev);
             outcome = await _d.Post(session with { Rev = rev }).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

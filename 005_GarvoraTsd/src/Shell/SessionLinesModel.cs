@@ -12,9 +12,10 @@ namespace Garvora.Tsd.Shell;
 /// </summary>
 public sealed class SessionLinesModel
 {
-    /// <summary>Every kind that works as a line session; the dedicated screens register over these.</summary>
+    /// <summary>Every kind that works as a line session (one with a server session); the dedicated
+    /// screens register over these.</summary>
     public static IReadOnlyList<TsdOperationKind> Kinds { get; } =
-        Enum.GetValues<TsdOperationKind>().Where(k => k is not (TsdOperationKind.PriceCheck or TsdOperationKind.BarcodeCollect)).ToList();
+        Enum.GetValues<TsdOperationKind>().Where(k => k.Session()).ToList();
 
     private readonly TsdOperationContext _ctx;
 

@@ -14,4 +14,9 @@ public sealed record LabelData(
     string? PackedDate = null,
     string? Supplier = null,
     string? BarcodeValue = null,
-    string? QrValue = null);
+    string? QrValue = null,
+    string? OldPrice = null,
+    string? PromoText = null,
+    string? PricePer = null,
+    string? UnitPrice = null,
+    string? Store = null);

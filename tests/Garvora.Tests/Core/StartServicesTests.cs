@@ -30,8 +30,8 @@ public sealed class StartServicesTests
         telemetry.CaptureFatal(new InvalidOperationException("drawer jammed"), "dotnet.unhandled");
 
         Assert.Equal(0, telemetry.Pending);
-        Assert.Empty(Directory.EnumerateFiles(Path.Combine(_root, "telemetry"), "*", SearchOption.AllDirectories)
-            .Where(f => !f.EndsWith("state.json", StringComparison.Ordinal)));
+        Assert.DoesNotContain(Directory.EnumerateFiles(Path.Combine(_root, "telemetry"), "*", SearchOption.AllDirectories),
+            f => !f.EndsWith("state.json", StringComparison.Ordinal));
     }
 
     [Theory]

@@ -30,10 +30,27 @@ public sealed class TsdJobTests
     }
 
     [Fact]
-    public async Task A_line_session_with_an_unknown_code_is_refused_at_posting()
+    public async Task The_menu_of_an_RU_warehouse_opens_every_operation_but_VETIS_which_has_no_screen()
     {
         await using var rig = await TsdRig.StartAsync();
-        await rig.CreateProductAsync("Bread", "4600000000024");
+        // As the screen modules register: the line sessions, then the screens of the kinds without one.
+        var registry = new OperationRegistry();
+        foreach (var kind in SessionLinesModel.Kinds.Concat([TsdOperationKind.PriceCheck, TsdOperationKind.BarcodeCollect,
+                     TsdOperationKind.Picking, TsdOperationKind.Egais, TsdOperationKind.PurchaseOrder, TsdOperationKind.Cutting]))
+            registry.Register(kind, "test", ctx => ctx);
+        var shell = await rig.ShellAsync(registry);
+
+        Assert.Equal(TsdOperationKinds.All, shell.Menu.Select(i => i.Kind));
+        Assert.Equal([new TsdMenu.Item(TsdOperationKind.Vetis, TsdBlockReason.OperationDisabled)], shell.Menu.Where(i => !i.Enabled));
+        shell.OpenOperation(TsdOperationKind.MarkingIntroduce);
+        Assert.Equal(new TsdScreen.Operation(TsdOperationKind.MarkingIntroduce, null!), shell.Screen);
+    }
+
+    [Fact]
+    public async Task A_line_session_with_an_unknown_code_is_refused_at_posting_until_the_code_is_undone()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var bread = await rig.CreateProductAsync("Bread", "4600000000024");
         var shell = await rig.ShellAsync();
         var model = new SessionLinesModel(shell.Context(TsdOperationKind.Receipt)!);
 
@@ -45,6 +62,12 @@ public sealed class TsdJobTests
 
         Assert.Equal(new SessionLinesMessage(SessionLinesMessageKind.PostFailed, "unknown_codes_unresolved", true), model.Message);
         Assert.NotEqual(TsdSessionStatus.Posted, model.Status);
+
+        await model.UndoAsync();
+        await TsdRig.DrainedAsync(rig.Runtime.Client, model.SessionId!);
+        await model.PostAsync();
+        Assert.Equal(new SessionLinesMessage(SessionLinesMessageKind.Posted), model.Message);
+        Assert.Equal(1, await rig.StockAsync("main", bread));
     }
 
     [Fact]

@@ -14,9 +14,11 @@ using Garvora.Tsd.Cutting;
 using Garvora.Tsd.Egais;
 using Garvora.Tsd.Lookup;
 using Garvora.Tsd.Marking;
+using Garvora.Tsd.Moves;
 using Garvora.Tsd.Picking;
 using Garvora.Tsd.Pricing;
 using Garvora.Tsd.Purchase;
+using Garvora.Tsd.Receiving;
 using Garvora.Tsd.Shell;
 using Garvora.Tsd.Stocktake;
 using Garvora.Tsd.Tasks;
@@ -37,6 +39,39 @@ public sealed class TsdOperationTests
         await st.RefreshAsync();
         return await ctx.PostAsync(ctx.Client.Session(ctx.Who, st.State.SessionId!)!, true);
     }
+
+    /// <summary>A label printer on a free loopback port, and the bytes it receives from one job.</summary>
+    private static (TcpListener Printer, Task<byte[]> Received) Printer()
+    {
+        var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        return (printer, Task.Run(async () =>
+        {
+            using var client = await printer.AcceptTcpClientAsync();
+            using var bytes = new MemoryStream();
+            await client.GetStream().CopyToAsync(bytes);
+            return bytes.ToArray();
+        }));
+    }
+
+    /// <summary>The terminal's print runtime with that printer selected as a ZPL device.</summary>
+    private static PrintRuntime PrintOn(TsdOperationContext ctx, TcpListener printer)
+    {
+        var print = PrintRuntime.CreateDefault(Path.Combine(ctx.Runtime.Layout.Root, "print-rt"), new GridTextRasterizer(), null);
+        print.Setup.Update(s => s with
+        {
+            Printers = [new PrinterProfile("p1", "Shelf", TransportKind.Tcp, $"127.0.0.1:{((IPEndPoint)printer.LocalEndpoint).Port}",
+                new PrinterOptions { Language = PrinterLanguage.Zpl })],
+            Destination = PrintDestination.Device,
+        });
+        print.Start();
+        return print;
+    }
+
+    /// <summary>A purchase order for the product sent to the stand-in's supplier.</summary>
+    private static async Task<PoSendResult> SendPoAsync(TsdOperationContext ctx, string productId, double qty) =>
+        Assert.IsType<TsdApiResult<PoSendResult>.Ok>(await new PurchaseApiBackend(ctx.Api, ctx.Who.WarehouseId)
+            .SendAsync(PoDraft.Empty("sup-1").Add(productId, "Milk", "pcs", qty), true)).Value;
 
     [Fact]
     public async Task A_price_check_shows_the_card_and_an_unknown_code_is_attached_to_the_product()
@@ -231,27 +266,12 @@ public sealed class TsdOperationTests
     [Fact]
     public async Task A_repricing_applied_sets_the_price_and_sends_its_label_to_the_printer()
     {
-        var printer = new TcpListener(IPAddress.Loopback, 0);
-        printer.Start();
-        var received = Task.Run(async () =>
-        {
-            using var client = await printer.AcceptTcpClientAsync();
-            using var bytes = new MemoryStream();
-            await client.GetStream().CopyToAsync(bytes);
-            return bytes.ToArray();
-        });
+        var (printer, received) = Printer();
         await using var rig = await TsdRig.StartAsync();
         var milk = await rig.CreateProductAsync("Milk", "4600000000017", 89.9);
         var shell = await rig.ShellAsync();
         var ctx = shell.Context(TsdOperationKind.Repricing)!;
-        using var print = PrintRuntime.CreateDefault(Path.Combine(ctx.Runtime.Layout.Root, "print-rt"), new GridTextRasterizer(), null);
-        print.Setup.Update(s => s with
-        {
-            Printers = [new PrinterProfile("p1", "Shelf", TransportKind.Tcp, $"127.0.0.1:{((IPEndPoint)printer.LocalEndpoint).Port}",
-                new PrinterOptions { Language = PrinterLanguage.Zpl })],
-            Destination = PrintDestination.Device,
-        });
-        print.Start();
+        using var print = PrintOn(ctx, printer);
         var pricing = PricingController.For(ctx, new RuntimePricingPrinter(print, u => u ?? ""));
 
         pricing.OnScan(TsdRig.Scan("4600000000017"));
@@ -304,7 +324,7 @@ public sealed class TsdOperationTests
     }
 
     [Fact]
-    public async Task An_egais_waybill_is_reconciled_by_its_marks_and_accepted_through_the_bridge()
+    public async Task An_egais_waybill_is_reconciled_by_its_marks_accepted_through_the_bridge_and_written_off()
     {
         string Mark(char c) => new string(c, 20) + new string('7', 48);
         await using var bridge = await LanBridgeStub.StartAsync("123456");
@@ -348,5 +368,197 @@ public sealed class TsdOperationTests
         Assert.True(egais.State.DocStatus!.Accepted);
         await egais.LoadWaybillsAsync();
         Assert.Empty(egais.State.Waybills);
+
+        // What was accepted is on balance and written off by its marks, the batch picked from the
+        // balances; the act waits in the module while it is offline.
+        egais.CloseWaybill();
+        egais.SetTab(EgaisTab.Writeoff);
+        await egais.OnScanAsync(Mark('A'));
+        await egais.LoadRestsAsync();
+        await egais.PickRestAsync(Assert.Single(egais.State.Rests!));
+        Assert.Single(egais.State.Writeoff);
+        bridge.Egais.Connected = false;
+        await egais.SendWriteoffAsync();
+        Assert.IsType<SendOutcome.Sent>(egais.State.SendResult);
+        await egais.CheckDocStatusAsync();
+        Assert.False(egais.State.DocStatus!.Accepted);
+        await egais.LoadRestsAsync();
+        Assert.Equal(("FB-1", 1d), (Assert.Single(egais.State.Rests!).F2RegId, egais.State.Rests![0].Quantity));
+    }
+
+    [Fact]
+    public async Task A_receipt_on_a_purchase_order_received_in_full_closes_the_order()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        var ctx = shell.Context(TsdOperationKind.Receipt)!;
+        await SendPoAsync(ctx, milk, 2);
+        var d = ReceivingDeps.For(ctx);
+        var po = Assert.Single(Assert.IsType<TsdApiResult<ReceivingBases>.Ok>(await d.Backend.BasesAsync()).Value.PurchaseOrders);
+        var session = (await ReceivingSession.OpenPurchaseOrderAsync(d, po))!;
+
+        await session.ScanAsync(TsdRig.Scan("4600000000017"));
+        await session.ScanAsync(TsdRig.Scan("4600000000017"));
+        await session.SubmitAsync();
+        await TsdRig.DrainedAsync(ctx.Client, session.SessionId!);
+        await session.PostAsync();
+
+        Assert.Equal(ReceivingMessageKind.PoReceivedFull, session.Message?.Kind);
+        Assert.Equal(2, await rig.StockAsync("main", milk));
+    }
+
+    [Fact]
+    public async Task An_invoice_photo_is_recognised_into_the_plan_of_a_receipt_whose_act_names_the_shortfall()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        var ctx = shell.Context(TsdOperationKind.Receipt)!;
+        var d = ReceivingDeps.For(ctx);
+        Assert.True(Assert.IsType<TsdApiResult<ReceivingBases>.Ok>(await d.Backend.BasesAsync()).Value.InvoicePhotoAvailable);
+        var recognition = new InvoiceRecognition(d.Backend, "rec-1");
+        recognition.AddPage(new InvoicePhoto("Milk 3 pcs\nKefir 2 l"u8.ToArray()));
+        await recognition.RecognizeAsync();
+        var result = Assert.IsType<InvoiceStep.Review>(recognition.Step).Result;
+        Assert.Equal([InvoiceMatch.Matched, InvoiceMatch.New], result.Lines.Select(l => l.Match));
+        var plan = InvoicePlan.Plan(InvoicePlan.InitialChoices(result, pid => ctx.Snapshot.Product(ctx.Scope, pid) is not null));
+        var session = (await ReceivingSession.OpenInvoiceAsync(d, result, plan, recognition.FirstKey, recognition.RecognitionId))!;
+
+        await session.ScanAsync(TsdRig.Scan("4600000000017"));
+        await session.SubmitAsync();
+        await TsdRig.DrainedAsync(ctx.Client, session.SessionId!);
+        await session.PostAsync();
+        Assert.Equal(ReceivingMessageKind.Posted, session.Message?.Kind);
+
+        var act = System.Text.Encoding.ASCII.GetString((await session.ActAsync())!.Pdf);
+        Assert.StartsWith("%PDF", act);
+        Assert.Contains("Milk: 3 / 1", act);
+    }
+
+    [Fact]
+    public async Task A_transfer_from_another_warehouse_is_received_against_what_was_sent()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        using var sent = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.TransferOut)!));
+        await sent.StartAsync();
+        await sent.LoadWarehousesAsync();
+        var store = Assert.Single(sent.Destinations);
+        sent.PickDestination(store);
+        await sent.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await sent.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await sent.FinishAsync();
+
+        await shell.PickWarehouseAsync(store);
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.TransferIn)!));
+        await moves.StartAsync();
+        Assert.True(await moves.LoadIncomingAsync());
+        var transfer = Assert.Single(moves.Incoming);
+        Assert.Equal([new PlanLine(milk, 2)], transfer.Lines);
+        await moves.PickIncomingAsync(transfer);
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await moves.FinishAsync();
+
+        Assert.Equal(MovesNoteKind.Accepted, moves.Message?.Kind);
+        Assert.Equal(2, await rig.StockAsync("store", milk));
+        await moves.LoadIncomingAsync();
+        Assert.Equal(IncomingState.Received, Assert.Single(moves.Incoming).State);
+    }
+
+    [Fact]
+    public async Task A_return_sends_goods_of_a_posted_receipt_back_to_its_supplier()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        var (who, client) = (shell.Who!, rig.Runtime.Client);
+        var order = await SendPoAsync(shell.Context(TsdOperationKind.Receipt)!, milk, 5);
+        var receipt = await client.OpenAsync(who, TsdOperationKind.Receipt, new JsonObject { ["type"] = "purchase-order", ["purchaseOrderId"] = order.OrderId });
+        await client.AddLineAsync(who, receipt, milk, null, 5, "Milk", "pcs", null);
+        await client.SubmitAsync(who, receipt);
+        await TsdRig.DrainedAsync(client, receipt);
+        Assert.IsType<AwaitOutcome.Applied>(await rig.Runtime.PostAsync(who, client.Session(who, receipt)!));
+
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.Return)!));
+        await moves.StartAsync();
+        await moves.LoadReturnBasesAsync();
+        var supplier = Assert.Single(moves.ReturnBases.Suppliers);
+        var from = Assert.Single(moves.ReturnBases.ReceiptsOf(supplier.Id));
+        Assert.Equal(order.OrderNo, from.Number);
+        Assert.Equal([new PlanLine(milk, 5)], from.Lines);
+        moves.PickSupplier(supplier, from);
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+        await moves.FinishAsync();
+
+        Assert.Equal(MovesNoteKind.Posted, moves.Message?.Kind);
+        Assert.Equal(4, await rig.StockAsync("main", milk));
+    }
+
+    [Fact]
+    public async Task A_write_off_photo_is_uploaded_before_its_lines_go_out_and_the_write_off_posts()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017", 89.9);
+        var shell = await rig.ShellAsync();
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.Writeoff)!));
+        await moves.StartAsync();
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+
+        moves.RequestPhotoFor(Assert.Single(moves.Rows));
+        await moves.PhotoCapturedAsync([0xFF, 0xD8, 0xFF, 0xD9]);
+        Assert.Empty(moves.MyOutbox);
+        Assert.Contains(milk, moves.WithPhoto);
+        await moves.FinishAsync();
+
+        Assert.Equal(MovesNoteKind.Posted, moves.Message?.Kind);
+        Assert.Equal(-1, await rig.StockAsync("main", milk));
+    }
+
+    [Fact]
+    public async Task A_relabelled_marking_code_is_printed_on_the_terminals_printer()
+    {
+        const string km = "0104600000000077215abcDEF123xyz\u001d93dGVz";
+        var (printer, received) = Printer();
+        await using var rig = await TsdRig.StartAsync();
+        var shell = await rig.ShellAsync();
+        var ctx = shell.Context(TsdOperationKind.MarkingIntroduce)!;
+        using var print = PrintOn(ctx, printer);
+        // As the marking module joins the relabel panel to the terminal's printer.
+        MarkingLabelPrinter.Printer = new RuntimeMarkingLabelPrinter(print, () => ctx.Settings);
+        try
+        {
+            var relabel = new RelabelModel(MarkingRuntime.Controller(ctx), ctx.Feedback);
+            relabel.Pick(km);
+            Assert.Null(await relabel.PrintAsync());
+            Assert.StartsWith("^XA", System.Text.Encoding.ASCII.GetString(await received.WaitAsync(TimeSpan.FromSeconds(15))));
+        }
+        finally { MarkingLabelPrinter.Printer = null!; }
+        printer.Stop();
+    }
+
+    [Fact]
+    public async Task A_transfer_of_marked_goods_reaches_the_receiving_warehouse_as_a_UPD_of_its_codes()
+    {
+        const string km = "0104600000000077215abcDEF123xyz\u001d93dGVz";
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000077");
+        var shell = await rig.ShellAsync();
+        var (who, client) = (shell.Who!, rig.Runtime.Client);
+        var sid = await client.OpenAsync(who, TsdOperationKind.TransferOut, counterpartWarehouseId: "store");
+        await client.AddLineAsync(who, sid, milk, null, 1, "Milk", "pcs", [km]);
+        await client.SubmitAsync(who, sid);
+        await TsdRig.DrainedAsync(client, sid);
+        Assert.IsType<AwaitOutcome.Applied>(await rig.Runtime.PostAsync(who, client.Session(who, sid)!));
+
+        var warehouses = Assert.IsType<TsdApiResult<IReadOnlyList<TsdWarehouse>>.Ok>(await rig.Runtime.Api.WarehousesAsync()).Value;
+        await shell.PickWarehouseAsync(warehouses.Single(w => w.Id == "store"));
+        var marking = MarkingRuntime.Controller(shell.Context(TsdOperationKind.Receipt)!);
+        var upd = Assert.Single(Assert.IsType<TsdApiResult<IReadOnlyList<UpdHeader>>.Ok>(await marking.LoadUpdsAsync()).Value);
+        Assert.Equal(1, upd.Codes);
+        var doc = Assert.IsType<TsdApiResult<UpdDoc>.Ok>(await marking.ChooseAsync(upd.UpdId)).Value;
+        Assert.Equal([km], doc.Codes.Select(c => c.Cis));
     }
 }

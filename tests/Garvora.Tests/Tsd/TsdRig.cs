@@ -63,9 +63,9 @@ internal sealed class TsdRig : IAsyncDisposable
     }
 
     /// <summary>Starts the shell and enters the warehouse "main" (the snapshot is read on entry).</summary>
-    public async Task<TsdShellController> ShellAsync()
+    public async Task<TsdShellController> ShellAsync(OperationRegistry? registry = null)
     {
-        var shell = new TsdShellController(Runtime, new TsdHost("tsd"), "en", new OperationRegistry(), new MemoryTsdShellPrefs());
+        var shell = new TsdShellController(Runtime, new TsdHost("tsd"), "en", registry ?? new OperationRegistry(), new MemoryTsdShellPrefs());
         await shell.StartAsync();
         if (shell.Phase is TsdPhase.PickWarehouse pick) await shell.PickWarehouseAsync(pick.Warehouses.First(w => w.Id == "main"));
         return Shell = shell;

@@ -8,7 +8,7 @@ namespace Garvora.Tests.TsdUI;
 public sealed class CreateProductFormTests
 {
     [Fact]
-    public async Task A_product_created_for_an_unknown_code_carries_that_code_and_needs_a_price()
+    public async Task A_product_created_for_an_unknown_code_carries_that_code_and_its_photo_and_needs_a_price()
     {
         await using var rig = await TsdRig.StartAsync();
         var shell = await rig.ShellAsync();
@@ -20,7 +20,9 @@ public sealed class CreateProductFormTests
         Assert.True(form.PriceMissing);
 
         form.Price = "59,90";
+        form.Photo = [0xFF, 0xD8, 0xFF, 0xD9];
         var done = await form.SaveAsync();
+        Assert.Null(form.Error);
         Assert.Equal("Dairy Co Kefir", done!.Name);
         Assert.Equal(["4600000000091"], done.Barcodes);
     }

@@ -2,7 +2,7 @@ using System.IO;
 using System;
 using System.Net.Http;
 using Garvora.Sync;
-using Garvora.Core.Platform;
+using Garvora.Platform;
 using Garvora.Tsd.Egais;
 using Garvora.Tsd.Shell;
 using Garvora.Tsd.UI.Common;
@@ -57,10 +57,12 @@ public static class EgaisScreens
             feedback: ctx.Feedback);
     }
 
+    /// <summary>The signed-in user's offline grant, kept in the app's secret store (DPAPI files in
+    /// the layout's secrets folder) so it outlives the screen and a restart offline.</summary>
     static IEgaisGrantSource DefaultGrants(TsdOperationContext ctx) => new OfflineGrantEgaisSource(
         OfflineGrantClient.ForSession(
             ctx.Runtime.Sessions,
-            new SecretOfflineGrantStore(new MemorySecretStore(), "offline-grant"),
+            new SecretOfflineGrantStore(DpapiSecretStore.For(ctx.Runtime.Layout, "tsd"), "offline-grant"),
             () => ctx.Runtime.StationId),
         ctx.Who.OwnerId, ctx.Who.Sub, "work", () => ctx.Warehouse.LocationId);
 }

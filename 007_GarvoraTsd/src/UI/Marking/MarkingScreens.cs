@@ -24,8 +24,12 @@ public static class MarkingScreens
         // kind itself.
         foreach (var kind in MarkingOperation.Kinds)
             registry.Register(kind, Owner, ctx => new MarkingSessionScreen(ctx));
-        // перемаркировка: панель сессии.
-        registry.RegisterPanel("marking.relabel", Owner, ctx => new RelabelScreen(ctx));
+        // перемаркировка: панель сессии; печатает на принтер терминала.
+        registry.RegisterPanel("marking.relabel", Owner, ctx =>
+        {
+            MarkingLabelPrinter.Printer ??= new RuntimeMarkingLabelPrinter(Garvora.Tsd.UI.Print.TsdPrint.For(ctx.Runtime), () => ctx.Settings);
+            return new RelabelScreen(ctx);
+        });
         // сводная УПД — в слоте receipt.marking.
         registry.RegisterSlot("receipt.marking", Owner, (ctx, sid) =>
             MarkingOperation.IsRu(ctx) ? (object)new UpdPanel(ctx, sid)

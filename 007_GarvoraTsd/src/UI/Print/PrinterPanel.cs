@@ -48,6 +48,8 @@ public sealed class PrinterPanel : UserControl
     readonly TextBox _netHost, _netPort, _bridgeHost, _bridgePin;
     readonly ContentControl _camera;
     readonly LanPairStatus _pairStatus;
+    readonly LanBridgeSuggestions _bridges;
+    static readonly Lazy<System.Net.Http.HttpClient> BridgeHttp = new(() => new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) });
     readonly List<FoundPrinter> _found = new();
     readonly System.Windows.Threading.DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
     TsdProduct? _product;
@@ -82,6 +84,8 @@ public sealed class PrinterPanel : UserControl
         _pairStatus = new LanPairStatus(PrintBridgeIds,
             ok => _rt.BridgePair.Confirm(ok),
             () => { _repairing = true; QueueRender(); });
+        // The bridges paired to the signed-in user, offered for the bridge-host field.
+        _bridges = new LanBridgeSuggestions("tsd-print", b => _bridgeHost.Text = b.Host);
         _camera = new ContentControl { Focusable = false };
         var head = TsdUx.IconButton("\uE72B", TsdShellStrings.Back, "tsd-print-back", ctx.Close);
         Content = TsdUx.Group("tsd-print-panel", new ScreenScaffold
@@ -110,6 +114,7 @@ public sealed class PrinterPanel : UserControl
             // are tried again.
             _rt.Queue.Kick();
             _tick.Start();
+            _ = SuggestBridgesAsync();
             Render();
         };
         Unloaded += (_, _) =>
@@ -468,6 +473,10 @@ public sealed class PrinterPanel : UserControl
             if (pair.Confirm is null)
             {
                 rows.Add(TsdUx.Column(2, TsdUx.Caption(PrintStrings.BridgeHost), _bridgeHost));
+                // Reused across renders like _pairStatus: taken out of the previous card first.
+                if (_bridges.Parent is Panel bp) bp.Children.Remove(_bridges);
+                _bridges.SetEnabled(!pair.Busy);
+                rows.Add(_bridges);
                 rows.Add(TsdUx.Column(2, TsdUx.Caption(PrintStrings.Pin), _bridgePin));
                 var go = _pairGo = TsdUx.Button(PrintStrings.PairBridge, "tsd-print-bridge-pair", () =>
                 {
@@ -485,6 +494,15 @@ public sealed class PrinterPanel : UserControl
             LanguageName(l), setup.PcLanguage == l, "tsd-print-pc-lang-" + PrinterLanguageWire.Wire(l),
             () => _rt.Setup.Update(s => s with { PcLanguage = l }))).ToArray()));
         return SectionCard(PrintStrings.Bridge, rows);
+    }
+
+    /// <summary>Asks the server for the user's bridges (by the warehouse's location) and lists them; a
+    /// failed call lists none.</summary>
+    async Task SuggestBridgesAsync()
+    {
+        var list = await Garvora.Device.Bridge.LanBridgeSuggest.FetchAsync(_ctx.Runtime.Http ?? BridgeHttp.Value,
+            await _ctx.Runtime.Auth.ApiBaseAsync(), await _ctx.Runtime.Auth.IdTokenAsync() ?? "", _ctx.Warehouse.LocationId);
+        _bridges.Render(list ?? []);
     }
 
     /// <summary>Projection of the print runtime's pair state onto the device
