@@ -26,7 +26,7 @@ public sealed class SyncRuntime : IDisposable
         IReadOnlyList<(string Prefix, ICommandTransport Transport)>? extraTransports = null,
         INetworkSignals? networkSignals = null, long timeoutMs = 6000,
         Func<ICommandTransport, ICommandTransport>? wrapOrderTransport = null,
-        PreparedStore? prepared = null)
+        PreparedStore? prepared = null, HttpClient? http = null)
     {
         _sessions = sessions;
         _networkSignals = networkSignals;
@@ -52,7 +52,8 @@ public sealed class SyncRuntime : IDisposable
             // journal.
             var journal = new CommandJournal(opened, device, () => ActorAsync(_sessions, grant));
             SessionReceiptAuth auth = new(_sessions);
-            var receiptHttp = receipts ?? new OpsReceiptHttp(auth);
+            // The receipts go through the session's transport when one is given, like every other call.
+            var receiptHttp = receipts ?? new OpsReceiptHttp(auth, http);
             // The bucket is read from the current brand on each use rather than fixed at
             // construction.
             var orders = new SignalTransport(s3, receiptHttp, () => _sessions.Brand.OrdersBucket,

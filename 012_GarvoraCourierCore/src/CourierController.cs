@@ -1333,7 +1333,7 @@ public sealed class CourierController : ICourierVoiceActions, IAsyncDisposable
         // The command carries the holder and taken time from the snapshot, not the live order, so
         // the server can reject it if the assignment changed.
         CourierLifecycle.Command cmd = new CourierLifecycle.Command(type, Garvora.Orders.Courier.OwnerLifecycle.NewCommandId(_now()),
-            snapshot.HolderSub, snapshot.TakenAt, null, null, reason, note, null);
+            snapshot.HolderSub, snapshot.TakenAt, snapshot.AttemptId, null, reason, note, null);
         if (!_lifecycle.TryBegin(live.Domain, live.OrderId, cmd))
         {
             Notice(CourierNotice.PendingRecheck);

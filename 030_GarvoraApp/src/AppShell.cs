@@ -126,7 +126,7 @@ public sealed class AppShell
     private async Task StartAssistantAsync()
     {
         if (_voice is not null) return;
-        _sync = new SyncRuntime("business", _layout, _auth.Storage, _auth.Sessions);
+        _sync = new SyncRuntime("business", _layout, _auth.Storage, _auth.Sessions, http: _http);
         await _sync.StartAsync();
         var env = new BusinessEnv(_auth.Sessions, _auth.Storage, _sync.Signals,
             new SessionBusinessTransport(_auth.Http, _auth.Sessions.Storage));

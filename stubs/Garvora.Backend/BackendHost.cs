@@ -13,7 +13,6 @@ public static class BackendHost
         var app = builder.Build();
         app.UseWebSockets();
         app.MapChatEndpoints();
-        app.MapCourierEndpoints();
         app.MapMailEndpoints();
         app.MapTsdEndpoints();
         app.MapBridgeEndpoints();

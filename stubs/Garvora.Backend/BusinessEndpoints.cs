@@ -1,7 +1,10 @@
 // Stand-in for the back-office admin API the owner's Business part calls, which can't be had here:
-// the store pause switch, refunds, staff, the cash-shift task board and the photo-enhance service,
-// each kept per owner in memory and doing the work the calls ask for. A caller is named by its id
-// token's claims (read, not verified), sent raw or as a bearer.
+// the store pause switch, refunds, staff (and the caller's own staff record, /admin/staff/me), cash
+// shifts (open, close, current, list, open_shifts) beside the shift task board on /cash-shift, the
+// leads the storefront leaves (site forms, popups, contact messages, posted as the guest's page posts
+// them at /commerce/{forms|engagement|contact}) and their in-work claims, and the photo-enhance
+// service, each kept per owner in memory and doing the work the calls ask for. A caller is named by
+// its id token's claims (read, not verified), sent raw or as a bearer.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -85,10 +88,24 @@ public static class BusinessEndpoints
                 {
                     ["sub"] = Guid.NewGuid().ToString(), ["email"] = email, ["name"] = Str(body, "name"), ["role"] = Str(body, "role"),
                     ["hasLogin"] = body["hasLogin"]?.GetValue<bool>() ?? true, ["active"] = true, ["createdAt"] = now, ["updatedAt"] = now,
+                    ["roleId"] = body["roleId"]?.DeepClone(), ["locationIds"] = body["locationIds"]?.DeepClone(),
                 };
                 list.Add(employee);
                 return Results.Json(new JsonObject { ["employee"] = employee.DeepClone() });
             }
+        });
+        // The caller as the staff API sees it: an employee of some owner, with its role and locations, or an owner.
+        app.MapGet("/admin/staff/me", (HttpRequest req) =>
+        {
+            if (Claim(req, "sub") is not { } sub) return Error(401, "auth_required");
+            lock (gate)
+                return Results.Json(staff.Values.SelectMany(l => l).FirstOrDefault(e => Str(e, "sub") == sub) is { } me
+                    ? new JsonObject
+                    {
+                        ["isEmployee"] = true, ["role"] = Str(me, "role"), ["roleId"] = me["roleId"]?.DeepClone(),
+                        ["locationIds"] = me["locationIds"]?.DeepClone(),
+                    }
+                    : new JsonObject { ["isEmployee"] = false, ["role"] = "owner" });
         });
         app.MapPost("/admin/staff/{sub}/invite", (HttpRequest req, string sub) =>
         {
@@ -107,8 +124,10 @@ public static class BusinessEndpoints
             }
         });
 
-        // ---- cash-shift task board: one board per owner and location
+        // ---- /cash-shift: the cash shifts a cashier opens and closes at a location, and beside them the
+        // shift task board, one board per owner and location
         var boards = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var cashShifts = new List<JsonObject>();
         app.MapPost("/cash-shift", async (HttpRequest req) =>
         {
             if (Owner(req) is not { } owner) return Error(401, "auth_required");
@@ -117,6 +136,41 @@ public static class BusinessEndpoints
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
             lock (gate)
             {
+                var atLocation = cashShifts.Where(c => Str(c, "ownerUid") == owner && Str(c, "locationId") == location).ToList();
+                var sub = Claim(req, "sub");
+                var mine = atLocation.LastOrDefault(c => Str(c, "status") == "open" && Str((JsonObject)c["cashier"]!, "sub") == sub);
+                JsonArray Rows(IEnumerable<JsonObject> rows) => new([.. rows.Select(r => r.DeepClone())]);
+                switch (Str(body, "action"))
+                {
+                    case "open_shifts":
+                        return Results.Json(new JsonObject { ["shifts"] = Rows(atLocation.Where(c => Str(c, "status") == "open")) });
+                    case "list":
+                        return Results.Json(new JsonObject { ["shifts"] = Rows(atLocation.AsEnumerable().Reverse()
+                            .Where(c => Str(body, "cashierSub") is not { } who || Str((JsonObject)c["cashier"]!, "sub") == who)
+                            .Take(body["limit"]?.GetValue<int>() ?? int.MaxValue)) });
+                    case "current":
+                        return Results.Json(new JsonObject { ["shift"] = mine?.DeepClone() });
+                    case "open":
+                        if (mine is not null) return Error(409, "shift_already_open");
+                        var opened = new JsonObject
+                        {
+                            ["id"] = "cs" + Guid.NewGuid().ToString("N")[..10], ["locationId"] = location, ["ownerUid"] = owner,
+                            ["cashier"] = new JsonObject { ["sub"] = sub, ["name"] = Claim(req, "name") ?? Claim(req, "email") },
+                            ["status"] = "open", ["openedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                            ["openingFloat"] = body["openingFloat"]?.DeepClone() ?? 0, ["openNote"] = body["note"]?.DeepClone(),
+                            ["movements"] = new JsonArray(),
+                        };
+                        cashShifts.Add(opened);
+                        return Results.Json(new JsonObject { ["shift"] = opened.DeepClone() });
+                    case "close":
+                        if (atLocation.FirstOrDefault(c => Str(c, "id") == Str(body, "shiftId")) is not { } closing) return Error(404, "shift_not_found");
+                        if (Str(closing, "status") != "open") return Error(409, "shift_closed");
+                        closing["status"] = "closed";
+                        closing["closedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                        closing["countedCash"] = body["countedCash"]?.DeepClone();
+                        closing["closeNote"] = body["note"]?.DeepClone();
+                        return Results.Json(new JsonObject { ["shift"] = closing.DeepClone() });
+                }
                 var board = boards.TryGetValue(owner + "/" + location, out var b) ? b : boards[owner + "/" + location] = new JsonObject
                 {
                     ["schemaVersion"] = 1, ["locationId"] = location, ["updatedAt"] = now, ["tags"] = new JsonArray(), ["tasks"] = new JsonArray(),
@@ -157,6 +211,74 @@ public static class BusinessEndpoints
                 }
                 board["updatedAt"] = now;
                 return Results.Json(new JsonObject { ["board"] = board.DeepClone() });
+            }
+        });
+
+        // ---- leads: what the storefront's site forms, popups and contact page leave for a location
+        // (POST /commerce/{forms|engagement|contact} {ownerId, locationId, …}, as the guest's page posts it),
+        // listed to the owner; the in-work claims on them, one holder per key
+        var leads = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
+        var claims = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        List<JsonObject> LeadsOf(string owner, string kind, string? location) =>
+            leads.TryGetValue($"{owner}/{location}/{kind}", out var l) ? l : leads[$"{owner}/{location}/{kind}"] = [];
+        JsonArray Listed(IEnumerable<JsonObject> rows) => new([.. rows.Select(r => r.DeepClone())]);
+        app.MapPost("/commerce/{kind}", async (string kind, HttpRequest req) =>
+        {
+            if (kind is not ("forms" or "engagement" or "contact")) return Error(404, "not_found");
+            var body = await BodyAsync(req);
+            if (Str(body, "ownerId") is not { } owner || Str(body, "locationId") is not { } location) return Error(400, "location_required");
+            body["id"] = "l" + Guid.NewGuid().ToString("N")[..12];
+            body["createdAt"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            lock (gate) LeadsOf(owner, kind, location).Add(body);
+            return Results.Json(new JsonObject { ["id"] = body["id"]!.DeepClone() });
+        });
+        app.MapPost("/admin/commerce/forms/list", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            var sources = (body["sources"] as JsonArray)?.Select(n => n?.GetValue<string>()).ToHashSet();
+            lock (gate)
+                return Results.Json(new JsonObject { ["submissions"] = Listed(LeadsOf(owner, "forms", Str(body, "locationId"))
+                    .Where(f => sources is null || sources.Contains(Str(f, "source") ?? "storefront"))) });
+        });
+        app.MapGet("/admin/commerce/engagement/leads", (HttpRequest req, string locationId, int days, int limit) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var since = DateTimeOffset.UtcNow.AddDays(-days).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            lock (gate)
+                return Results.Json(new JsonObject { ["leads"] = Listed(LeadsOf(owner, "engagement", locationId)
+                    .Where(l => string.CompareOrdinal(Str(l, "createdAt"), since) >= 0).TakeLast(limit)) });
+        });
+        app.MapPost("/admin/commerce/contact/list", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            lock (gate) return Results.Json(new JsonObject { ["messages"] = Listed(LeadsOf(owner, "contact", Str(body, "locationId"))) });
+        });
+        JsonObject ClaimsOf(string owner, string location) =>
+            claims.TryGetValue(owner + "/" + location, out var c) ? c : claims[owner + "/" + location] = [];
+        app.MapGet("/admin/work-chat/ops-claims/{locationId}", (HttpRequest req, string locationId) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            lock (gate) return Results.Json(new JsonObject { ["claims"] = ClaimsOf(owner, locationId).DeepClone() });
+        });
+        app.MapPost("/admin/work-chat/ops-claims/{locationId}", async (HttpRequest req, string locationId) =>
+        {
+            if (Owner(req) is not { } owner || Claim(req, "sub") is not { } sub) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            if (Str(body, "key") is not { Length: > 0 } key) return Error(400, "key_required");
+            var force = body["force"]?.GetValue<bool>() == true;
+            lock (gate)
+            {
+                var held = ClaimsOf(owner, locationId);
+                if (held[key] is JsonObject other && Str(other, "sub") != sub && !force) return Error(409, "claimed_by_other");
+                if (Str(body, "action") == "release") held.Remove(key);
+                else held[key] = new JsonObject
+                {
+                    ["sub"] = sub, ["name"] = Claim(req, "name") ?? Claim(req, "email") ?? "",
+                    ["at"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"), ["note"] = body["note"]?.DeepClone(),
+                };
+                return Results.Json(new JsonObject { ["claims"] = held.DeepClone() });
             }
         });
 
@@ -300,7 +422,10 @@ public static class BusinessEndpoints
     private static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
 
     /// <summary>The owner the caller acts for: its ownerId claim, else its own sub.</summary>
-    private static string? Owner(HttpRequest req)
+    private static string? Owner(HttpRequest req) => Claim(req, "custom:ownerId") ?? Claim(req, "sub");
+
+    /// <summary>One claim of the caller's id token, sent raw or as a bearer.</summary>
+    private static string? Claim(HttpRequest req, string name)
     {
         var header = req.Headers.Authorization.ToString();
         var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : header.Trim();
@@ -310,7 +435,7 @@ public static class BusinessEndpoints
         {
             var b64 = parts[1].Replace('-', '+').Replace('_', '/');
             var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
-            return claims?["custom:ownerId"]?.GetValue<string>() ?? claims?["sub"]?.GetValue<string>();
+            return claims?[name] is JsonValue v && v.TryGetValue(out string? value) ? value : null;
         }
         catch (Exception e) when (e is FormatException or System.Text.Json.JsonException) { return null; }
     }

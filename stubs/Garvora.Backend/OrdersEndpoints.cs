@@ -1,7 +1,8 @@
 // Stand-in for the staff API routes the orders library calls, which can't be had here: the receipt
 // ledger (POST /receipts records one sale receipt per opId and numbers it) and staff clocking
-// (GET /staff/clock-policy, GET /staff/shifts?month=, POST /staff/clock opening and closing the
-// caller's shift and its breaks, refusing what the caller's state does not allow). State is kept in
+// (the owner's clock policy, set by the owner at POST /staff/clock-policy and read at GET,
+// GET /staff/shifts?month=, POST /staff/clock opening and closing the caller's shift and its breaks,
+// refusing what the caller's state does not allow). State is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified).
 using System.Text;
 using System.Text.Json;
@@ -41,9 +42,27 @@ public static class OrdersEndpoints
             }
         });
 
+        // The clock policy is the owner's: set by the owner, read by every session of that owner.
+        var policies = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         app.MapGet("/staff/clock-policy", (HttpRequest req) =>
-            Caller(req) is null ? Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401)
-                : Results.Json(new JsonObject { ["clockGate"] = "off" }));
+        {
+            if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
+            lock (gate)
+                return Results.Json(policies.TryGetValue(who.Owner, out var p) ? p.DeepClone() : new JsonObject { ["clockGate"] = "off" });
+        });
+        app.MapPost("/staff/clock-policy", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
+            if (who.Sub != who.Owner) return Results.Json(new JsonObject { ["error"] = "owner_only" }, statusCode: 403);
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || body["clockGate"]?.GetValue<string>() is not { Length: > 0 } gateMode)
+                return Results.Json(new JsonObject { ["error"] = "invalid_policy" }, statusCode: 400);
+            var policy = new JsonObject
+            {
+                ["clockGate"] = gateMode, ["clockGateRadiusM"] = body["clockGateRadiusM"]?.DeepClone(), ["locationId"] = body["locationId"]?.DeepClone(),
+            };
+            lock (gate) policies[who.Owner] = policy;
+            return Results.Json(policy.DeepClone());
+        });
 
         app.MapGet("/staff/shifts", (HttpRequest req, string month) =>
         {

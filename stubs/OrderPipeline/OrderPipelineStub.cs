@@ -1,12 +1,18 @@
 // Stand-in for the cloud's order pipeline, which can't be had here: the service that turns the signal
 // files clients put into the orders bucket into the documents they read back. On S3 (here moto, over
 // plain HTTP through the client it is given) DrainAsync applies every waiting signal in the order it
-// was written, then deletes it.
-// An order create stores the canon {DOMAIN}/{ID}.order.json; an order update sets the order's fields,
-// changes lines by lineId (itemChanges; removed drops the line), appends lines (appendItems), settles a
-// kitchen print claim (kitchenPrintOp) into kitchenPrints, and is refused when expectStatus differs from
-// the canon's status. A reservation create or update lands in the owner's users/{owner}/reservations.json
-// in the data bucket.
+// was written, then deletes it; Start runs it on its own.
+// An order create stores the canon {DOMAIN}/{ID}.order.json; an order update sets the order's fields (an
+// object key by key), changes lines by lineId (itemChanges; removed drops the line), appends lines
+// (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, and is refused when
+// expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
+// judged against the order's courier and its courierLifecycle block and applied there or refused. A
+// reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket.
+// For every order signal it keeps the owner's order list (users/{owner}/orders.user.json in the data
+// bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
+// there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
+// order list (PUT /admin/orders/aggregate/{owner}, served by /admin/orders/list) and posts each order
+// change to the owner's live sockets (POST /orders/events).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -14,13 +20,51 @@ using System.Xml.Linq;
 
 namespace Garvora.OrderPipeline.Stub;
 
-public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string ordersBucket, string dataBucket, string ownerId)
+public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string ordersBucket, string dataBucket, string ownerId,
+    Uri? api = null)
 {
+
+    private const string LifecycleKey = "courierLifecycleCmd";
+    private readonly SemaphoreSlim _draining = new(1, 1);
 
     /// <summary>Signals refused, as "key: reason".</summary>
     public List<string> Refused { get; } = [];
 
+    /// <summary>Runs the pipeline on its own, as the cloud does: what lands in the bucket is applied within a
+    /// moment. Disposing stops it.</summary>
+    public IAsyncDisposable Start(int everyMs = 100)
+    {
+        var stop = new CancellationTokenSource();
+        var loop = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                try { await DrainAsync(); }
+                catch (Exception e) when (e is HttpRequestException or IOException) { }
+                try { await Task.Delay(everyMs, stop.Token); } catch (OperationCanceledException) { }
+            }
+        });
+        return new Running(stop, loop);
+    }
+
+    private sealed class Running(CancellationTokenSource stop, Task loop) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await stop.CancelAsync();
+            await loop;
+            stop.Dispose();
+        }
+    }
+
     public async Task DrainAsync()
+    {
+        await _draining.WaitAsync();
+        try { await DrainOnceAsync(); }
+        finally { _draining.Release(); }
+    }
+
+    private async Task DrainOnceAsync()
     {
         var list = XDocument.Parse(await TextAsync(Url(ordersBucket, "") + "?list-type=2"));
         var signals = list.Descendants().Where(e => e.Name.LocalName == "Key").Select(e => SignalName().Match(e.Value))
@@ -29,17 +73,31 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         {
             var body = JsonNode.Parse(await TextAsync(Url(ordersBucket, m.Value)))!.AsObject();
             body.Remove("chainId");
+            var operationId = (body["_cmd"] as JsonObject)?["operationId"]?.GetValue<string>();
+            body.Remove("_cmd");
             var id = m.Groups["id"].Value;
             var create = m.Groups["action"].Value == "create";
-            if (m.Groups["kind"].Value == "rsv") await ReservationAsync(id, body, create);
+            string? refusal;
+            if (m.Groups["kind"].Value == "rsv") refusal = await ReservationAsync(id, body, create);
             else
             {
                 var canonKey = $"{m.Groups["dir"].Value}/{id}.order.json";
                 var canon = create ? new JsonObject { ["orderId"] = id } : await ReadAsync(ordersBucket, canonKey);
-                var refusal = canon is null ? "order_not_found" : Apply(canon, body);
-                if (refusal is null) await PutAsync(ordersBucket, canonKey, canon!, publicRead: true);
-                else Refused.Add(m.Value + ": " + refusal);
+                refusal = canon is null ? "order_not_found" : Apply(canon, body);
+                if (refusal is null)
+                {
+                    canon!["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+                    await PutAsync(ordersBucket, canonKey, canon, publicRead: true);
+                    await ListAsync(id, canon);
+                }
             }
+            if (refusal is not null) Refused.Add(m.Value + ": " + refusal);
+            if (operationId is not null)
+                await ApiAsync(HttpMethod.Put, "admin/storage/ops/" + Uri.EscapeDataString(operationId), new JsonObject
+                {
+                    ["state"] = refusal is null ? "applied" : "rejected",
+                    ["result"] = refusal is null ? new JsonObject() : new JsonObject { ["code"] = refusal },
+                });
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
     }
@@ -48,6 +106,12 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
     {
         if (signal["expectStatus"]?.GetValue<string>() is { } expect && expect != canon["status"]?.GetValue<string>())
             return "status_changed";
+        if (signal[LifecycleKey] is JsonObject lifecycle)
+        {
+            if (CourierLifecycle(canon, lifecycle) is { } code) return "courier_lifecycle_" + code;
+            canon["orderRevision"] = (canon["orderRevision"]?.GetValue<int>() ?? 0) + 1;
+            return null;
+        }
         var items = canon["items"] as JsonArray ?? [];
         canon["items"] = items;
         foreach (var (key, value) in signal)
@@ -68,11 +132,96 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                     foreach (var item in value!.AsArray()) items.Add(item?.DeepClone());
                     break;
                 case "kitchenPrintOp": ClaimKitchenPrint(canon, value!.AsObject()); break;
-                default: canon[key] = value?.DeepClone(); break;
+                // The courier's action token tells take from give-back; it is not an order field.
+                case "courierAction": break;
+                default: Merge(canon, key, value); break;
             }
         }
         canon["orderRevision"] = (canon["orderRevision"]?.GetValue<int>() ?? 0) + 1;
         return null;
+    }
+
+    /// <summary>An object is merged key by key (a pickup stamps courier.pickedUpAt and keeps the courier); anything
+    /// else replaces the field.</summary>
+    private static void Merge(JsonObject into, string key, JsonNode? value)
+    {
+        if (value is JsonObject patch && into[key] is JsonObject target)
+            foreach (var (k, v) in patch) Merge(target, k, v);
+        else into[key] = value?.DeepClone();
+    }
+
+    private static string Str(JsonNode? n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : "";
+
+    private static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+
+    /// <summary>Judges a courier lifecycle command against the order and applies it to its courierLifecycle
+    /// block; returns the refusal code, or null once applied.</summary>
+    private static string? CourierLifecycle(JsonObject order, JsonObject cmd)
+    {
+        var courier = order["courier"] as JsonObject ?? [];
+        var status = Str(order["status"]).ToLowerInvariant();
+        if (Str(courier["sub"]) != Str(cmd["holderSub"]) || Str(courier["takenAt"]) != Str(cmd["takenAt"]))
+            return "stale_assignment";
+        if (status is "delivered" or "cancelled" or "rejected" or "refunded" || Str(courier["deliveredAt"]).Length > 0)
+            return "order_closed";
+        if (Str(courier["pickedUpAt"]).Length == 0) return "not_picked_up";
+
+        var block = order["courierLifecycle"] is JsonObject b && Str(b["holderSub"]) == Str(cmd["holderSub"])
+            && Str(b["takenAt"]) == Str(cmd["takenAt"])
+            ? b
+            : new JsonObject { ["v"] = 1, ["holderSub"] = Str(cmd["holderSub"]), ["takenAt"] = Str(cmd["takenAt"]), ["phase"] = "", ["attempts"] = new JsonArray() };
+        var phase = Str(block["phase"]);
+        if (block["attempts"] is not JsonArray attempts) block["attempts"] = attempts = [];
+        var open = phase == "unavailable"
+            ? attempts.OfType<JsonObject>().LastOrDefault(a => Str(a["decision"]).Length == 0)
+            : null;
+        var now = Now();
+        switch (Str(cmd["type"]))
+        {
+            case "customer_unavailable":
+                if (phase == "returning") return "return_open";
+                if (open is not null) return "attempt_open";
+                attempts.Add(new JsonObject
+                {
+                    ["id"] = Str(cmd["id"]), ["reason"] = Str(cmd["reason"]) is { Length: > 0 } r ? r : "other",
+                    ["note"] = cmd["note"]?.DeepClone(), ["at"] = now, ["bySub"] = Str(cmd["holderSub"]), ["waitMin"] = 5,
+                    ["waitUntil"] = DateTimeOffset.UtcNow.AddMinutes(5).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+                });
+                block["phase"] = "unavailable";
+                break;
+            case "retry_delivery":
+                if (open is null || Str(open["id"]) != Str(cmd["attemptId"])) return "no_open_attempt";
+                Decide(open, "retry");
+                block["phase"] = "";
+                break;
+            case "return_to_venue":
+                if (phase == "returning") return "return_open";
+                if (open is not null && Str(open["id"]) != Str(cmd["attemptId"])) return "attempt_open";
+                if (open is not null) Decide(open, "return");
+                block["phase"] = "returning";
+                block["return"] = new JsonObject
+                {
+                    ["id"] = Str(cmd["id"]), ["reason"] = Str(cmd["reason"]) is { Length: > 0 } rr ? rr : "other",
+                    ["note"] = cmd["note"]?.DeepClone(), ["at"] = now, ["bySub"] = Str(cmd["holderSub"]),
+                    ["fromStatus"] = status, ["attemptId"] = cmd["attemptId"]?.DeepClone(),
+                    ["holderSub"] = Str(cmd["holderSub"]), ["holderName"] = courier["name"]?.DeepClone(),
+                    ["takenAt"] = Str(cmd["takenAt"]), ["pickedUpAt"] = courier["pickedUpAt"]?.DeepClone(),
+                };
+                order["status"] = "returning";
+                break;
+            default:
+                return "invalid_command";
+        }
+        if (block.Parent is null) order["courierLifecycle"] = block;
+        return null;
+
+        void Decide(JsonObject attempt, string decision)
+        {
+            attempt["decision"] = decision;
+            attempt["decisionId"] = Str(cmd["id"]);
+            attempt["decidedAt"] = now;
+            attempt["decidedBySub"] = Str(cmd["holderSub"]);
+        }
     }
 
     /// <summary>The claim made against the station's current fence wins and advances it; a claim on an
@@ -95,7 +244,47 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         };
     }
 
-    private async Task ReservationAsync(string id, JsonObject body, bool create)
+    /// <summary>The order's shorthand row in the owner's order list, the list handed to the backend, and the
+    /// change posted to the owner's live sockets.</summary>
+    private async Task ListAsync(string id, JsonObject canon)
+    {
+        var key = $"users/{ownerId}/orders.user.json";
+        var list = await ReadAsync(dataBucket, key) ?? [];
+        list[id] = new JsonObject
+        {
+            ["o"] = canon["orderNumber"]?.ToString(), ["lo"] = canon["locationId"]?.DeepClone(), ["st"] = canon["status"]?.DeepClone(),
+            ["t"] = canon["totalAmount"]?.DeepClone() ?? (canon["items"] as JsonArray)?.Sum(i => i?["totalPrice"] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0),
+            ["v"] = canon["updatedAt"]?.DeepClone(), ["ot"] = canon["orderType"]?.DeepClone(), ["q"] = canon["qrCode"]?.DeepClone(),
+            ["qn"] = canon["qrCodeName"]?.DeepClone(), ["pm"] = canon["paymentMethod"]?.DeepClone(), ["ps"] = canon["paymentStatus"]?.DeepClone(),
+            ["ic"] = (canon["items"] as JsonArray)?.Count,
+        };
+        // The courier's list reads the same row under its long names.
+        var row = list[id]!.AsObject();
+        foreach (var (compact, name) in new[] { ("o", "orderNumber"), ("lo", "locationId"), ("st", "status"), ("t", "totalPrice"), ("v", "updatedAt"), ("ot", "orderType") })
+            row[name] = row[compact]?.DeepClone();
+        await PutAsync(dataBucket, key, list);
+        await ApiAsync(HttpMethod.Put, "admin/orders/aggregate/" + Uri.EscapeDataString(ownerId), list);
+        await ApiAsync(HttpMethod.Post, "orders/events", new JsonObject
+        {
+            ["type"] = "order:updated", ["data"] = new JsonObject { ["orderId"] = id, ["status"] = canon["status"]?.DeepClone() },
+        });
+    }
+
+    /// <summary>A call to the backend as the pipeline makes it, on the owner's behalf; nothing without an API base.</summary>
+    private async Task ApiAsync(HttpMethod method, string path, JsonObject body)
+    {
+        if (api is null) return;
+        using var request = new HttpRequestMessage(method, new Uri(new Uri(api.ToString().TrimEnd('/') + "/"), path))
+        {
+            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
+        };
+        // The owner named by an unsigned token, as the backend stand-in reads its callers.
+        request.Headers.TryAddWithoutValidation("Authorization", "Bearer e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+            new JsonObject { ["sub"] = ownerId }.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".");
+        (await http.SendAsync(request)).EnsureSuccessStatusCode();
+    }
+
+    private async Task<string?> ReservationAsync(string id, JsonObject body, bool create)
     {
         var key = $"users/{ownerId}/reservations.json";
         var file = await ReadAsync(dataBucket, key) ?? new JsonObject { ["version"] = 1, ["locations"] = new JsonObject() };
@@ -107,10 +296,11 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             if (locations[location] is not JsonObject at) locations[location] = at = [];
             at[id] = body;
         }
-        else if (current is null) { Refused.Add(id + ": reservation_not_found"); return; }
+        else if (current is null) return "reservation_not_found";
         else foreach (var (k, v) in body) current[k] = v?.DeepClone();
         file["updatedAt"] = DateTime.UtcNow.ToString("O");
         await PutAsync(dataBucket, key, file);
+        return null;
     }
 
     private async Task<JsonObject?> ReadAsync(string bucket, string key)

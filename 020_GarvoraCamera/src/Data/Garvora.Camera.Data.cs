@@ -82,9 +82,9 @@ public sealed class BridgePairingClient
             using var content = new System.Net.Http.StringContent(body.ToJsonString(Json.Compact), System.Text.Encoding.UTF8, "application/json");
             using System.Net.Http.HttpResponseMessage resp = await http.PostAsync(baseUrl + "/pair", content, ct).ConfigureAwait(false);
             int code = (int)resp.StatusCode;
-            // 403 and 429 are told apart from other failures so the caller can report a wrong PIN
+            // 401 and 429 are told apart from other failures so the caller can report a wrong PIN
             // or rate limiting rather than a generic HTTP error.
-            if (code == 403) return new LanPairOutcome<BridgeConfig>.InvalidPin();
+            if (code == 401) return new LanPairOutcome<BridgeConfig>.InvalidPin();
             if (code == 429) return new LanPairOutcome<BridgeConfig>.RateLimited();
             if (!resp.IsSuccessStatusCode) return new LanPairOutcome<BridgeConfig>.Failed($"HTTP {code}");
             JsonObject? reply = Json.ParseObject(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));

@@ -20,6 +20,23 @@ public sealed class OrdersRepository(
     Func<CancellationToken, Task<(string Text, long ModifiedUnixMilliseconds)?>>
         peekAggregateTextAged)
 {
+    /// <summary>A host's repository over the signed-in session: the owner's order list through 022's
+    /// <see cref="Garvora.Auth.Orders.OrdersLiveList"/> (the cloud's live list, the owner's
+    /// <c>users/{owner}/orders.user.json</c> when the cloud is out of reach), its held copy for the peek.</summary>
+    public static OrdersRepository ForSession(Garvora.Auth.AuthServices auth)
+    {
+        var sessions = auth.Sessions;
+        var list = new Garvora.Auth.Orders.OrdersLiveList(new Garvora.Auth.Orders.SessionOrdersListAuth(sessions),
+            new Garvora.Auth.Orders.SwrOrdersStore(auth.Cache),
+            async ct => await auth.Storage.DownloadTextAsync(sessions.Brand.DataBucket,
+                $"users/{await sessions.CurrentOwnerIdAsync(ct).ConfigureAwait(false)}/orders.user.json", ct).ConfigureAwait(false) ?? "{}",
+            auth.Http);
+        return new OrdersRepository(auth.Storage, sessions, list.FetchAggregateTextAsync, async ct =>
+            await list.PeekAggregateTextAgedAsync(ct).ConfigureAwait(false) is { } held
+                ? (held.Text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - held.AgeMs)
+                : null);
+    }
+
     /// <summary>The canon public URL of one order document.</summary>
     private string CanonUrl(string domainFolder, string orderId) =>
         $"{sessions.Brand.OrdersPublicBase}/{OrdersAggregate.CanonKey(domainFolder, orderId)}";

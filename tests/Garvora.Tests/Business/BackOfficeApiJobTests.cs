@@ -1,7 +1,9 @@
 using Garvora.Business.Orders;
 using Garvora.Business.ShiftTasks;
 using Garvora.Business.Staff;
+using Garvora.Core.Staff;
 using Garvora.Tests.Auth;
+using Garvora.Tests.Sync;
 
 namespace Garvora.Tests.Business;
 
@@ -52,6 +54,25 @@ public sealed class BackOfficeApiJobTests : IAsyncLifetime
         Assert.Equal("email_already_employee", again.Code);
         var list = Assert.IsType<StaffResult<IReadOnlyList<StaffEmployee>>.Ok>(await staff.ListAsync());
         Assert.Single(list.Value);
+    }
+
+    [Fact]
+    public async Task A_staff_members_session_resolves_its_location_scope()
+    {
+        var employee = Assert.IsType<StaffResult<StaffEmployee>.Ok>(await new StaffRepository(_rig.Env)
+            .CreateAsync("Levan", "levan@example.com", "waiter", "Secret-pass-1", hasLogin: true)).Value;
+        // The employee's own session (not the owner's), reading its scope over the session's transport.
+        var scope = new StaffLocationScope(new TestSessions(new Uri(_rig.Brand.ApiBase), employee.Sub), async (url, bearer, ct) =>
+        {
+            var reply = await _rig.Owner.Http.GetAsync(url, bearer, ct);
+            return (reply.Status, reply.Text);
+        });
+
+        var access = await scope.ResolveAsync();
+
+        Assert.True(access.IsStaff);
+        Assert.False(access.Restricted);
+        Assert.False(scope.LastFailed);
     }
 
     [Fact]

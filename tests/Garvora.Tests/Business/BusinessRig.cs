@@ -31,7 +31,7 @@ public sealed class BusinessRig : IAsyncLifetime
         Owner = await Auth.OwnerAsync();
         await Auth.CreateBucketAsync(Brand.DataBucket);
         await Auth.CreateBucketAsync(Brand.OrdersBucket);
-        Sync = new SyncRuntime("business", new AppDataLayout(Root), Owner.Storage, Owner.Sessions);
+        Sync = new SyncRuntime("business", new AppDataLayout(Root), Owner.Storage, Owner.Sessions, http: Auth.Http());
         await Sync.StartAsync();
         Env = new BusinessEnv(Owner.Sessions, Owner.Storage, Sync.Signals,
             new SessionBusinessTransport(Owner.Http, Owner.Sessions.Storage));

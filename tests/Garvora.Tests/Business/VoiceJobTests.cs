@@ -16,10 +16,14 @@ public sealed class VoiceJobTests : IAsyncLifetime
     [Fact]
     public async Task A_spoken_price_change_is_written_through_the_admin_adapter()
     {
+        await _rig.Owner.Storage.UploadTextAsync(_rig.Brand.DataBucket, MenuRepository.ProfileKey(await _rig.OwnerIdAsync()),
+            """{"menu-items":{"cat-1":{"type":"group","id":"cat-1","name":"Soups"},"dish-1":{"type":"item","id":"dish-1","name":"Kharcho","categoryId":"cat-1","price":8}}}""");
         var host = new RepositoryVoiceHost(new MenuRepository(_rig.Env), new LocationsRepository(_rig.Env), "en");
+        host.RefreshMenu();
+        for (var i = 0; host.Categories.Count == 0 && i < 250; i++) await Task.Delay(20);
         var voice = new AdminVoiceHandler(host, _ => Task.CompletedTask);
 
-        var outcome = await voice.HandleAsync(new VoiceCommand { Action = "update_price", ItemId = "dish-1", CategoryId = "cat-1", NewPrice = 9.5 });
+        var outcome = await voice.HandleAsync(new VoiceCommand { Action = "update_price", ItemId = "dish-1", NewPrice = 9.5 });
         Assert.IsType<VoiceOutcome.Ok>(outcome);
         // Without a price nothing is written and the failure is spoken.
         Assert.IsType<VoiceOutcome.Failed>(await voice.HandleAsync(new VoiceCommand { Action = "update_price", ItemId = "dish-1" }));

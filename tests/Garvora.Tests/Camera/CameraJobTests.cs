@@ -84,6 +84,10 @@ public class CameraJobTests
         model.SkipSignIn();
         Assert.Equal(CameraScreenKind.Pair, model.Screen(cameraGranted: true));
 
+        // A wrong PIN is told as such, not as a network error.
+        await model.PairBridge(bridge.Host, bridge.Port, "000000");
+        await model.ConfirmBridgeFingerprint(true);
+        Assert.Equal(LanPairError.InvalidPin, model.Pair.Value.Error);
         await model.PairBridge(bridge.Host, bridge.Port, "123456");
         Assert.Equal(bridge.Fingerprint, model.Pair.Value.Confirm!.Fingerprint);
         await model.ConfirmBridgeFingerprint(true);

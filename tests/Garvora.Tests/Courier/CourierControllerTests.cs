@@ -87,6 +87,43 @@ public sealed class CourierControllerTests
     }
 
     [Fact]
+    public async Task ACashOnDeliveryOrderIsMarkedPaidInCash()
+    {
+        await using var rig = await CourierRig.StartAsync();
+        await rig.PlaceOrderAsync("K2", 41.7151, 44.8271, payment: ("cash", "unpaid"));
+        await rig.ListedAsync("K2");
+        var ui = await rig.InHandAsync("K2", pickedUp: true);
+
+        rig.Controller.MarkPaid(ui.OrderById("K2")!, "cash");
+        await rig.UntilAsync(s => s.PendingActions.Count == 0 && s.QueuedActions.Count == 0);
+
+        var canon = await rig.CanonAsync("K2");
+        Assert.Equal("paid", (string?)canon["paymentStatus"]);
+        Assert.Equal("cash", (string?)canon["paymentMethod"]);
+    }
+
+    [Fact]
+    public async Task AnOrderWhoseCustomerIsUnavailableGoesBackToTheVenue()
+    {
+        await using var rig = await CourierRig.StartAsync();
+        await rig.PlaceOrderAsync("A1", 41.7151, 44.8271);
+        await rig.ListedAsync("A1");
+        var me = (await rig.InHandAsync("A1", pickedUp: true)).MySub!;
+        long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        rig.Controller.ReportCustomerUnavailable(CourierLifecycle.SnapshotOf(rig.Controller.Ui.OrderById("A1")!, me, Now())!, "no_answer", "");
+        var ui = await rig.UntilAsync(s => s.LifecycleActions.Count == 0
+            && CourierLifecycle.HolderViewOf(s.OrderById("A1")!, me, Now()).Mode == CourierLifecycle.HolderMode.Unavailable);
+
+        rig.Controller.ReturnToVenue(CourierLifecycle.SnapshotOf(ui.OrderById("A1")!, me, Now())!, "no_answer", "");
+
+        ui = await rig.UntilAsync(s => s.LifecycleActions.Count == 0
+            && CourierLifecycle.HolderViewOf(s.OrderById("A1")!, me, Now()).Mode == CourierLifecycle.HolderMode.Returning);
+        var canon = await rig.CanonAsync("A1");
+        Assert.Equal("returning", (string?)canon["status"]);
+        Assert.Equal("return", (string?)canon["courierLifecycle"]!["attempts"]![0]!["decision"]);
+    }
+
+    [Fact]
     public async Task TheGpsTrackIsPublishedForTheCourierAndTheOrderInHand()
     {
         await using var rig = await CourierRig.StartAsync();
@@ -155,9 +192,9 @@ public sealed class CourierControllerTests
         await using var rig = await CourierRig.StartAsync();
         await rig.PlaceOrderAsync("A1", 41.7151, 44.8271);
         await rig.ListedAsync("A1");
-        // The live socket over the session, its URL pointed at the stand-in's feed; its order events
+        // The live socket over the session, its URL pointed at the owner's live orders feed; its order events
         // refresh the controller as the controller's own live refresh does.
-        var wsUrl = new UriBuilder(rig.BackendUrl) { Scheme = "ws", Path = "courier/ws" }.Uri.ToString();
+        var wsUrl = new UriBuilder(rig.BackendUrl) { Scheme = "ws", Path = "ws/orders" }.Uri.ToString();
         await using var socket = new CourierLiveSocket(rig.Services.Sessions, () => wsUrl);
         var live = new CourierLiveRefresh(() => rig.Controller.Refresh(), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), (ms, ct) => Task.Delay((int)ms, ct));
         socket.MessageReceived += m => live.OnMessage(m);

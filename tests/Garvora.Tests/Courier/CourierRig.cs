@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Social;
@@ -6,26 +5,30 @@ using Garvora.Core.Config;
 using Garvora.Core.Platform;
 using Garvora.Courier.Core;
 using Garvora.Delivery.Tracking;
+using Garvora.OrderPipeline.Stub;
+using Garvora.Orders.Signals;
 using Garvora.Osrm.Stub;
 using Garvora.Sync;
 using Garvora.Tests.Auth;
-using Garvora.Tests.Sync;
 using Microsoft.AspNetCore.Builder;
 
 namespace Garvora.Tests.Courier;
 
 /// <summary>
 /// A signed-in courier as the program composes one: the auth rig (moto's Cognito and S3, the
-/// backend stand-in), the shared sync runtime, and <see cref="CourierControllerFactory.Create"/>
-/// with a GPS source the test moves and the OSRM stand-in. The brand's API host is pointed at the
-/// stand-in's courier backend (/courier), the OSRM host at the OSRM stand-in.
+/// backend stand-in), the shared sync runtime over the session's storage and transport, the order
+/// pipeline stand-in running on the orders bucket, and <see cref="CourierControllerFactory.Create"/>
+/// with a GPS source the test moves and the OSRM stand-in. The venue places and changes orders as
+/// order signals through 026's <see cref="OrderActionsRepository"/>, as its own apps write them.
 /// </summary>
 public sealed class CourierRig : IAsyncDisposable
 {
     public const string Domain = "LOC1";
     private readonly AuthRig _auth;
     private readonly WebApplication _osrm;
-    private readonly HttpClient _backend;
+    private readonly IAsyncDisposable _pipeline;
+    private readonly OrderActionsRepository _venue;
+    private readonly HashSet<string> _placed = [];
 
     public AuthServices Services { get; }
     public SyncRuntime Sync { get; }
@@ -33,14 +36,14 @@ public sealed class CourierRig : IAsyncDisposable
     public TestGps Gps { get; }
     public Uri BackendUrl => _auth.BackendUrl;
     public CourierController Controller => Composition.Controller;
+    public OrderPipelineStub Pipeline { get; }
 
     private CourierRig(AuthRig auth, WebApplication osrm, AuthServices services, SyncRuntime sync,
-        CourierComposition composition, TestGps gps)
+        CourierComposition composition, TestGps gps, OrderPipelineStub pipeline)
     {
-        (_auth, _osrm, Services, Sync, Composition, Gps) = (auth, osrm, services, sync, composition, gps);
-        // The venue's side of the backend (placing orders, reading one back) with its own session.
-        _backend = new HttpClient { BaseAddress = new Uri(auth.BackendUrl, "courier/") };
-        _backend.DefaultRequestHeaders.Authorization = new("Bearer", "venue");
+        (_auth, _osrm, Services, Sync, Composition, Gps, Pipeline) = (auth, osrm, services, sync, composition, gps, pipeline);
+        _pipeline = pipeline.Start();
+        _venue = new OrderActionsRepository(services.Storage, () => services.Sessions.Brand.OrdersBucket);
     }
 
     public static async Task<CourierRig> StartAsync()
@@ -49,12 +52,15 @@ public sealed class CourierRig : IAsyncDisposable
         try
         {
             await auth.CreateBucketAsync(Brands.Default.OrdersBucket);
-            var http = new HttpClient(new CourierApi(auth.Http()));
+            await auth.CreateBucketAsync(Brands.Default.DataBucket);
             var layout = new AppDataLayout(Path.Combine(auth.Root, "courier"));
-            var services = AuthServices.Create(auth.Secrets, layout, new SocialAppConfig("owner", "garvora"), _ => true, http: http);
+            var services = AuthServices.Create(auth.Secrets, layout, new SocialAppConfig("owner", "garvora"), _ => true, http: auth.Http());
             await services.Gateway.SignInAsync(AuthRig.Email, AuthRig.Password);
-            var sync = new SyncRuntime("courier", layout, new HttpOrdersBucket(new Uri(auth.BackendUrl, "courier/")),
-                services.Sessions, "1.0", receipts: new OpsReceiptHttp(new SessionReceiptAuth(services.Sessions), http));
+            var sync = new SyncRuntime("courier", layout, services.Storage, services.Sessions, "1.0", http: auth.Http());
+            await sync.StartAsync();
+            var brand = services.Sessions.Brand;
+            var pipeline = new OrderPipelineStub(auth.Http(), new Uri("https://s3.amazonaws.com/"), brand.OrdersBucket, brand.DataBucket,
+                (await services.Sessions.CurrentOwnerIdAsync())!, new Uri(brand.ApiBase));
             var (osrm, osrmUrl) = await OsrmStub.StartAsync();
             var gps = new TestGps();
             var composition = CourierControllerFactory.Create(services, sync, new CourierPlatform
@@ -63,7 +69,7 @@ public sealed class CourierRig : IAsyncDisposable
                 Bus = new CourierLocationBus(),
                 RouteHttp = new HttpClient(new Redirect(osrmUrl)),
             });
-            var rig = new CourierRig(auth, osrm, services, sync, composition, gps);
+            var rig = new CourierRig(auth, osrm, services, sync, composition, gps, pipeline);
             await rig.Controller.OnSignedInAsync();
             return rig;
         }
@@ -75,29 +81,29 @@ public sealed class CourierRig : IAsyncDisposable
         }
     }
 
-    /// <summary>The venue places (or changes) a delivery order of location loc1.</summary>
-    public async Task PlaceOrderAsync(string orderId, double lat, double lng, string status = "ready", JsonObject? courier = null)
+    /// <summary>The venue places (or changes) a delivery order of location loc1, and the pipeline applies it.</summary>
+    public async Task PlaceOrderAsync(string orderId, double lat, double lng, string status = "ready", JsonObject? courier = null,
+        (string Method, string Status)? payment = null)
     {
         var order = new JsonObject
         {
             ["orderNumber"] = 7, ["locationId"] = "loc1", ["status"] = status, ["orderType"] = "delivery",
             ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"), ["currency"] = "GEL",
-            ["paymentMethod"] = "online", ["paymentStatus"] = "paid",
+            ["paymentMethod"] = payment?.Method ?? "online", ["paymentStatus"] = payment?.Status ?? "paid",
             ["customer"] = new JsonObject { ["name"] = "Nino", ["phone"] = "+995 555 12-34-56" },
             ["delivery"] = new JsonObject { ["address"] = "Rustaveli Ave 12", ["lat"] = lat, ["lng"] = lng, ["fee"] = 3 },
         };
         if (courier is not null) order["courier"] = courier;
-        (await _backend.PutAsJsonAsync($"orders/{Domain}/{orderId}", order)).EnsureSuccessStatusCode();
+        var written = _placed.Add(orderId)
+            ? await _venue.CreateOrderAsync(Domain, orderId, order, "loc1")
+            : await _venue.UpdateOrderFieldsAsync(Domain, orderId, order);
+        Assert.True(written.Success, written.Error);
+        await Pipeline.DrainAsync();
     }
 
-    /// <summary>The order as the backend holds it now.</summary>
-    public async Task<JsonObject> CanonAsync(string orderId)
-    {
-        var reply = await _backend.PostAsJsonAsync("admin/orders/list",
-            new JsonObject { ["mode"] = "canon", ["domain"] = Domain, ["orderId"] = orderId }, CancellationToken.None);
-        var text = await reply.Content.ReadAsStringAsync();
-        return (JsonNode.Parse(text) as JsonObject)?["order"] as JsonObject ?? throw new InvalidOperationException(text);
-    }
+    /// <summary>The order's canon as the pipeline keeps it now.</summary>
+    public async Task<JsonObject> CanonAsync(string orderId) => (JsonObject)JsonNode.Parse(await Services.Storage.DownloadTextAsync(
+        Services.Sessions.Brand.OrdersBucket, $"{Domain}/{orderId.ToUpperInvariant()}.order.json"))!;
 
     /// <summary>Refreshes the controller until it lists every one of <paramref name="orderIds"/>.</summary>
     public Task<CourierUiState> ListedAsync(params string[] orderIds)
@@ -132,24 +138,10 @@ public sealed class CourierRig : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Composition.DisposeAsync();
+        await _pipeline.DisposeAsync();
         Sync.Dispose();
-        _backend.Dispose();
         await _osrm.DisposeAsync();
         await _auth.DisposeAsync();
-    }
-
-    /// <summary>The auth rig's transport, with the brand's API host pointed at the stand-in's courier backend (/courier).</summary>
-    private sealed class CourierApi(HttpClient next) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var named = request.RequestUri!;
-            // A new message for the rig's client, which sends each message once.
-            var onward = new HttpRequestMessage(request.Method, named.Host.StartsWith("api.", StringComparison.Ordinal)
-                ? new UriBuilder(named) { Path = "/courier" + named.AbsolutePath }.Uri : named) { Content = request.Content };
-            foreach (var (name, values) in request.Headers) onward.Headers.TryAddWithoutValidation(name, values);
-            return next.SendAsync(onward, ct);
-        }
     }
 
     /// <summary>Sends the OSRM host's requests to the OSRM stand-in.</summary>

@@ -204,4 +204,20 @@ public sealed class OrdersJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
     private static readonly PrecheckText Texts = new("PRE-CHECK", "Order", "Table", "Date", "Subtotal", "Discount",
         "Service", "Delivery", "Tip", "Total", "Not a fiscal receipt", "No printer", "No text", "No bridge", "Offline");
+
+    [Fact]
+    public async Task TheLocationsOpenCashShiftsAreListedForTheSettlementPicker()
+    {
+        var opened = await rig.Staff.PostAsync("/cash-shift", new JsonObject
+        {
+            ["action"] = "open", ["locationId"] = LocationId, ["openingFloat"] = 100,
+        });
+
+        var shifts = await new CashShiftsClient(rig.Staff).OpenShiftsAsync(LocationId);
+
+        var shift = Assert.Single(shifts);
+        Assert.Equal((string?)opened["shift"]!["id"], shift.Id);
+        Assert.Equal(await rig.Owner.Sessions.CurrentUserSubAsync(), shift.CashierSub);
+        Assert.Equal(shift.Id, ShiftAttribution.InitialSelection(shifts, shift.CashierSub));
+    }
 }

@@ -47,7 +47,7 @@ public sealed class OrdersRig : IAsyncLifetime
         await Auth.CreateBucketAsync(Brand.OrdersBucket);
         await Auth.CreateBucketAsync(Brand.DataBucket);
         Pipeline = new OrderPipelineStub(Auth.Http(), new Uri("https://s3.amazonaws.com/"), Brand.OrdersBucket, Brand.DataBucket,
-            (await Owner.Sessions.CurrentOwnerIdAsync())!);
+            (await Owner.Sessions.CurrentOwnerIdAsync())!, new Uri(Brand.ApiBase));
     }
 
     public async Task DisposeAsync() => await Auth.DisposeAsync();

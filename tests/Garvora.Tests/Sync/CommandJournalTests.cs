@@ -1,45 +1,48 @@
 using System.Text.Json.Nodes;
-using Garvora.Backend;
 using Garvora.Core.Platform;
 using Garvora.Core.Signal;
+using Garvora.OrderPipeline.Stub;
 using Garvora.Sync;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Sync;
 
+[Collection(AuthCollection.Name)]
 public sealed class CommandJournalTests
 {
     [Fact]
-    public async Task OfflineCommandIsKeptAcrossRestartThenSentAndFollowedToDone()
+    public async Task AQueuedCommandIsKeptAcrossRestartThenConfirmedByItsReceipt()
     {
-        int port = SyncTestNet.FreePort();
-        var baseUrl = new Uri($"http://127.0.0.1:{port}/");
+        await using var auth = await AuthRig.StartAsync();
+        var owner = await auth.OwnerAsync();
+        var brand = owner.Sessions.Brand;
+        await auth.CreateBucketAsync(brand.OrdersBucket);
+        await auth.CreateBucketAsync(brand.DataBucket);
         var layout = new AppDataLayout(SyncTestNet.TempDir());
-        var sessions = new TestSessions(baseUrl);
-        var bucket = new HttpOrdersBucket(baseUrl);
+        SyncRuntime Runtime() => new("pos", layout, owner.Storage, owner.Sessions, "1.0", timeoutMs: 500, http: auth.Http());
         string created, orphan;
 
-        // Offline: nothing listens on the backend's port yet.
-        using (var offline = new SyncRuntime("pos", layout, bucket, sessions, "1.0"))
+        // The signals land in the bucket, but the pipeline has not run: no receipt yet, the commands stay queued.
+        using (var first = Runtime())
         {
-            var a = await offline.Signals.SubmitAsync(new SignalCommand(
+            var a = await first.Signals.SubmitAsync(new SignalCommand(
                 new SignalTarget.Order("orders", "A1", "create"), "order",
                 new JsonObject { ["items"] = new JsonArray(new JsonObject { ["name"] = "Tea", ["qty"] = 1 }) }, LocationId: "L1"));
-            var b = await offline.Signals.SubmitAsync(new SignalCommand(
+            var b = await first.Signals.SubmitAsync(new SignalCommand(
                 new SignalTarget.Order("orders", "B2", "update"), "order",
                 new JsonObject { ["note"] = "no such order" }, LocationId: "L1"));
             Assert.Equal("pending", a.DeliveryStatus);
             Assert.Equal("pending", b.DeliveryStatus);
             created = a.OperationId!;
             orphan = b.OperationId!;
-            Assert.Equal(2, offline.Status.Pending);
+            Assert.Equal(2, first.Status.Waiting);
         }
 
-        await using var app = BackendHost.Build($"http://127.0.0.1:{port}");
-        await app.StartAsync();
-        using var restarted = new SyncRuntime("pos", layout, bucket, sessions, "1.0");
+        using var restarted = Runtime();
         Assert.NotNull(restarted.Journal!.Get(created));
-        var statuses = new List<SyncStatus>();
-        restarted.Journal.StatusChanged += statuses.Add;
+        await restarted.StartAsync();
+        await using var pipeline = new OrderPipelineStub(auth.Http(), new Uri("https://s3.amazonaws.com/"), brand.OrdersBucket,
+            brand.DataBucket, (await owner.Sessions.CurrentOwnerIdAsync())!, new Uri(brand.ApiBase)).Start();
 
         var done = await restarted.Engine!.AwaitOutcomeAsync(created, 20_000);
         var refused = await restarted.Engine.AwaitOutcomeAsync(orphan, 20_000);
@@ -47,11 +50,8 @@ public sealed class CommandJournalTests
         Assert.IsType<AwaitOutcome.Applied>(done);
         Assert.Null(restarted.Journal.Get(created));
         Assert.Equal("order_not_found", Assert.IsType<AwaitOutcome.Rejected>(refused).Code);
-        Assert.Contains(statuses, s => s.Submitted > 0);
         Assert.Equal(1, restarted.Status.Rejected);
-        var item = Assert.Single(await restarted.QueueAsync());
-        Assert.Equal(SyncQueueKind.Rejected, item.Kind);
-        using var http = new HttpClient();
-        Assert.Contains("Tea", await http.GetStringAsync(new Uri(baseUrl, "sync/orders/A1")));
+        Assert.Equal(SyncQueueKind.Rejected, Assert.Single(await restarted.QueueAsync()).Kind);
+        Assert.Contains("Tea", await owner.Storage.DownloadTextAsync(brand.OrdersBucket, "ORDERS/A1.order.json"));
     }
 }

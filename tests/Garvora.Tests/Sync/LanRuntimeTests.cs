@@ -15,8 +15,8 @@ public sealed class LanRuntimeTests
         await using var _ = app;
         var sessions = new TestSessions(baseUrl);
         var discovery = new SharedLanDiscovery();
-        // Orders go to a cloud bucket that does not answer; the grants come from the backend.
-        var noCloud = new HttpOrdersBucket(new Uri($"http://127.0.0.1:{SyncTestNet.FreePort()}/"));
+        // Orders go to a cloud storage that is not reached; the grants come from the backend.
+        var noCloud = SyncTestNet.NoCloud();
 
         (SyncRuntime Sync, LanRuntime Lan) Device(string surface, string installationId)
         {
@@ -79,7 +79,7 @@ public sealed class LanRuntimeTests
             LanRank.Tier("bridge", true), 1, Leader: true, LogId: "log-br", Bridge: true, Feed: true));
 
         var sessions = new TestSessions(baseUrl);
-        var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), new HttpOrdersBucket(baseUrl), sessions, "1.0", "inst-pos");
+        var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions, "1.0", "inst-pos");
         var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => "inst-pos");
         using var pos = new LanRuntime("pos", "inst-pos", sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
             makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using Garvora.Auth;
+using Garvora.Auth.Social;
 using Garvora.Core.Config;
+using Garvora.Core.Platform;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
 using Garvora.Sync;
@@ -25,24 +28,6 @@ internal sealed class TestSessions(Uri apiBase, string sub = "sub-1") : ISession
     public Task<string?> CurrentEmailAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
 }
 
-/// <summary>Writes objects to the backend stand-in's orders bucket over HTTP.</summary>
-internal sealed class HttpOrdersBucket(Uri baseUrl) : IS3Storing
-{
-    private static readonly HttpClient Http = new();
-
-    public async Task UploadTextAsync(string bucket, string key, string content, CancellationToken ct = default)
-    {
-        using var resp = await Http.PutAsync(new Uri(baseUrl, $"sync/storage/{bucket}/{key}"), new StringContent(content), ct);
-        resp.EnsureSuccessStatusCode();
-    }
-
-    public async Task<string?> DownloadTextAsync(string bucket, string key, CancellationToken ct = default) =>
-        await Http.GetStringAsync(new Uri(baseUrl, $"sync/storage/{bucket}/{key}"), ct);
-    public Task<string?> GetPublicAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
-    public string? PeekText(string bucket, string key) => null;
-    public string? PeekPublic(string url) => null;
-}
-
 internal static class SyncTestNet
 {
     public static int FreePort()
@@ -53,6 +38,10 @@ internal static class SyncTestNet
         l.Stop();
         return port;
     }
+
+    /// <summary>The cloud storage of a device that never signed in: every bucket read and write fails.</summary>
+    public static IS3Storing NoCloud() => AuthServices.Create(new MemorySecretStore(), new AppDataLayout(TempDir()),
+        new SocialAppConfig("owner", "garvora"), _ => false).Storage;
 
     public static string TempDir()
     {

@@ -28,7 +28,7 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
                 [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = status, ["q"] = "T1", ["qn"] = "Table 1", ["t"] = 6 },
             }.ToJsonString());
 
-    private async Task<OrdersMonitorController> MonitorAsync(IOrdersLiveFeed? feed = null)
+    private async Task<OrdersMonitorController> MonitorAsync(IOrdersLiveFeed? feed = null, OrdersRepository? list = null)
     {
         var storage = rig.Owner.Storage;
         var sessions = rig.Owner.Sessions;
@@ -38,11 +38,11 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var orders = new OrdersRepository(storage, sessions,
             async ct => await storage.DownloadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", ct) ?? "{}",
             _ => Task.FromResult<(string, long)?>(null));
-        return new OrdersMonitorController(orders, new LocationsRepository(storage, sessions), new MenuNamesRepository(storage, sessions),
+        return new OrdersMonitorController(list ?? orders, new LocationsRepository(storage, sessions), new MenuNamesRepository(storage, sessions),
             rig.Actions, new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), feed);
     }
 
-    private GarvoraWebSocketClient Socket() => new(rig.Owner.Sessions,
+    private GarvoraWebSocketClient Socket(Garvora.Auth.Session.SessionManager? sessions = null) => new(sessions ?? rig.Owner.Sessions,
         () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
 
     /// <summary>An order event as the pipeline posts it to the owner's open feeds.</summary>
@@ -70,21 +70,23 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task TheMonitorListsTheStoredOrdersAndAppliesAChangePushedOnItsFeed()
+    public async Task AnOrderWrittenOnOneDeviceIsListedByAnothersMonitorAndItsChangeArrivesLive()
     {
+        // The other device: the owner signed in on a second installation, its monitor over the session's order list.
+        var other = rig.Auth.Create(device: "second");
+        await other.Gateway.SignInAsync(AuthRig.Email, AuthRig.Password);
         var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
-        await WriteAggregateAsync(orderId, "new");
-        var socket = Socket();
-        await using var monitor = await MonitorAsync(new WebSocketLiveFeed(socket));
+        var socket = Socket(other.Sessions);
+        await using var monitor = await MonitorAsync(new WebSocketLiveFeed(socket), OrdersRepository.ForSession(other));
 
         await monitor.StartAsync();
         Assert.Equal("new", Assert.Single(monitor.Orders.Orders, o => o.OrderId == orderId).Status);
         Assert.Equal(OrdersRig.Domain, monitor.OrderFolder(OrdersRig.LocationId));
 
         // The kitchen marks the order ready; the pipeline's event reaches the open feed.
-        await WriteAggregateAsync(orderId, "ready");
         await UntilAsync(() => socket.State == WsState.Connected);
-        await PushAsync("order:updated", new JsonObject { ["orderId"] = orderId });
+        Assert.True((await rig.Actions.SetOrderStatusAsync(OrdersRig.Domain, orderId, "ready")).Success);
+        await rig.Pipeline.DrainAsync();
 
         await UntilAsync(() => monitor.Orders.Orders.Any(o => o.OrderId == orderId && o.Status == "ready"));
         Assert.Contains(orderId, monitor.Orders.HighlightedOrders);
