@@ -7,6 +7,9 @@ using Garvora.Auth.Account;
 using Garvora.Auth.Screens;
 using Garvora.Auth.UI;
 using Garvora.Auth.UI.Account;
+using Garvora.App.Business;
+using Garvora.Business.Account;
+using Garvora.Business.Common;
 using Garvora.Business.Data;
 using Garvora.Business.Locations;
 using Garvora.Business.Menu;
@@ -60,6 +63,8 @@ public sealed class AppShell
     private SyncRuntime? _sync;
     private VoiceSession? _voice;
     private VoiceHotkeys? _hotkeys;
+    private BusinessEnv? _businessEnv;
+    private RepositoryVoiceHost? _voiceHost;
     private CourierConsoleView? _courier;
     private List<string>? _courierLink;
 
@@ -133,6 +138,8 @@ public sealed class AppShell
         var host = new RepositoryVoiceHost(new MenuRepository(env), new LocationsRepository(env), GarvoraLanguage.Current);
         host.RefreshMenu();
         host.RefreshLocations();
+        _businessEnv = env;
+        _voiceHost = host;
         _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
         _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
         Window.Content = null;
@@ -162,6 +169,8 @@ public sealed class AppShell
         _hotkeys = null;
         if (_voice is not null) await _voice.DisposeAsync();
         _voice = null;
+        _businessEnv = null;
+        _voiceHost = null;
         _sync?.Dispose();
         _sync = null;
     }
@@ -202,6 +211,7 @@ public sealed class AppShell
         yield return ("tsd", "Warehouse terminal", "Receiving, moves, picking, stocktake and labels", OpenTsdAsync);
         yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
         yield return ("camera", "Camera", "Record this PC's camera or watch the venue's cameras", OpenCameraAsync);
+        yield return ("business", "Back office", "Menu, labels, codes, venues, orders, calls and the account; customers, staff, analytics and more", OpenBusinessAsync);
         yield return ("courier", "Courier", "Orders, the delivery flow, the route map and proof of delivery", OpenCourierAsync);
     }
 
@@ -226,6 +236,26 @@ public sealed class AppShell
         _running?.Dispose();
         _running = null;
         Show("Courier", await OpenCourierAsync());
+    }
+
+    /// <summary>The back office over the assistant's BusinessEnv and voice host, its window routes opened by
+    /// BusinessRoutePages ("mail" and "tsd" open those modes); Back closes it.</summary>
+    private Task<FrameworkElement> OpenBusinessAsync()
+    {
+        var env = _businessEnv ?? throw new InvalidOperationException("no back office yet");
+        BusinessMode? business = null;
+        var routes = new BusinessRoutePages(env, _auth, _layout, async id =>
+        {
+            if (id != "tsd") return await OpenMailAsync();
+            // The terminal opened inside the back office stops with it.
+            var terminal = await OpenTsdAsync();
+            _running = new Both(business!, _running!);
+            return terminal;
+        });
+        business = new BusinessMode(env, _voiceHost!, AccountSetup.ModeFor(_voiceHost!.Selected?.BusinessType) ?? AdminMode.Restaurant,
+            routes.OpenAsync, _auth, _layout);
+        _running = business;
+        return Task.FromResult<FrameworkElement>(business);
     }
 
     /// <summary>The camera, recording or viewing, over the signed-in session; stopped by Back.</summary>
@@ -289,6 +319,16 @@ public sealed class AppShell
             Brand = AppName,
             Content = new StackPanel { Children = { cards, account } },
         };
+    }
+
+    /// <summary>Two running modes stopped together.</summary>
+    private sealed class Both(IDisposable outer, IDisposable inner) : IDisposable
+    {
+        public void Dispose()
+        {
+            inner.Dispose();
+            outer.Dispose();
+        }
     }
 
     private void Show(string title, FrameworkElement view) =>

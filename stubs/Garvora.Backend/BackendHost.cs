@@ -29,7 +29,6 @@ public static class BackendHost
         app.MapPosControllerEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
-        app.MapBusinessRoutesEndpoints();
         return app;
     }
 

@@ -107,6 +107,25 @@ public static class BusinessEndpoints
                     }
                     : new JsonObject { ["isEmployee"] = false, ["role"] = "owner" });
         });
+        app.MapPut("/admin/staff/{sub}", async (HttpRequest req, string sub) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                if (StaffOf(staff, owner).FirstOrDefault(e => Str(e, "sub") == sub) is not { } employee) return Error(404, "not_found");
+                foreach (var key in new[] { "name", "role", "active" })
+                    if (body[key] is { } v) employee[key] = v.DeepClone();
+                employee["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                return Results.Json(new JsonObject { ["employee"] = employee.DeepClone() });
+            }
+        });
+        app.MapDelete("/admin/staff/{sub}", (HttpRequest req, string sub) =>
+        {
+            if (Owner(req) is not { } owner) return Error(401, "auth_required");
+            lock (gate)
+                return StaffOf(staff, owner).RemoveAll(e => Str(e, "sub") == sub) > 0 ? Results.Json(new JsonObject()) : Error(404, "not_found");
+        });
         app.MapPost("/admin/staff/{sub}/invite", (HttpRequest req, string sub) =>
         {
             if (Owner(req) is not { } owner) return Error(401, "auth_required");

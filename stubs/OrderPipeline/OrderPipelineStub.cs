@@ -78,7 +78,15 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             var id = m.Groups["id"].Value;
             var create = m.Groups["action"].Value == "create";
             string? refusal;
-            if (m.Groups["kind"].Value == "rsv") refusal = await ReservationAsync(id, body, create);
+            if (m.Groups["kind"].Value == "rsv")
+            {
+                refusal = await ReservationAsync(id, body, create);
+                await PutAsync(ordersBucket, $"{m.Groups["dir"].Value.ToUpperInvariant()}/{id.ToUpperInvariant()}.rsv.result.json", new JsonObject
+                {
+                    ["status"] = refusal is null ? "applied" : "rejected", ["rsvId"] = id, ["action"] = m.Groups["action"].Value,
+                    ["processedAt"] = DateTime.UtcNow.ToString("O"), ["reason"] = refusal,
+                }, publicRead: true);
+            }
             else
             {
                 var canonKey = $"{m.Groups["dir"].Value}/{id}.order.json";

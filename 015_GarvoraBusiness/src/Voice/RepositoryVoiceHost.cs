@@ -22,6 +22,9 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
     /// <summary>Raised when the assistant switches the shell to another tab.</summary>
     public event Action<VoiceTab>? Navigated;
 
+    /// <summary>Set by the shell that shows the back office: opens a page (a window route) on it, false when it has none.</summary>
+    public Func<string, string?, bool>? SectionOpener { get; set; }
+
     public Task<bool> SetPriceAsync(string categoryId, string itemId, double price) =>
         Ok(menu.SetPriceAsync(categoryId, itemId, price));
     public Task<bool> UpdateDishDeltaAsync(string categoryId, string itemId, JsonObject delta) =>
@@ -60,6 +63,13 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
     {
         CurrentPage = AdminVoicePages.ForTab(tab.ToString().ToLowerInvariant()) ?? CurrentPage;
         Navigated?.Invoke(tab);
+    }
+
+    public bool OpenSection(string page, string? tab = null)
+    {
+        if (SectionOpener?.Invoke(page, tab) != true) return false;
+        CurrentPage = page;
+        return true;
     }
 
     private static async Task<bool> Ok(Task<Garvora.Core.Models.SignalResult> write) => (await write.ConfigureAwait(false)).Success;

@@ -11,6 +11,8 @@ public sealed class YcPreconditionFailedException : Exception
     /// exists.
     /// </summary>
     public string Key { get; }
+
+    public YcPreconditionFailedException(string key) : base($"yc: precondition failed for {key}") => Key = key;
 }
 
 /// <summary>Сервис подписи запросов не поддерживает условную запись по ключу.</summary>
