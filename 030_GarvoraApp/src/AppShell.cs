@@ -8,6 +8,7 @@ using Garvora.Auth.Screens;
 using Garvora.Auth.UI;
 using Garvora.Auth.UI.Account;
 using Garvora.App.Business;
+using Garvora.App.Pos;
 using Garvora.Business.Account;
 using Garvora.Business.Common;
 using Garvora.Business.Data;
@@ -213,6 +214,7 @@ public sealed class AppShell
         yield return ("camera", "Camera", "Record this PC's camera or watch the venue's cameras", OpenCameraAsync);
         yield return ("business", "Back office", "Menu, labels, codes, venues, orders, calls and the account; customers, staff, analytics and more", OpenBusinessAsync);
         yield return ("courier", "Courier", "Orders, the delivery flow, the route map and proof of delivery", OpenCourierAsync);
+        yield return ("pos", "Till", "Order taking, the pay page, the hall and waitlist, shifts with the Z report, the orders list and support", OpenPosAsync);
     }
 
     /// <summary>
@@ -236,6 +238,18 @@ public sealed class AppShell
         _running?.Dispose();
         _running = null;
         Show("Courier", await OpenCourierAsync());
+    }
+
+    /// <summary>
+    /// The till over the signed-in session and the app's sync runtime: its classes, its pages and what it runs in the
+    /// background (<see cref="PosMode"/>); Back stops them.
+    /// </summary>
+    private async Task<FrameworkElement> OpenPosAsync()
+    {
+        var pos = await PosMode.OpenAsync(_auth, _layout, _sync ?? throw new InvalidOperationException("no sync runtime yet"),
+            _http, _update);
+        _running = pos;
+        return pos;
     }
 
     /// <summary>The back office over the assistant's BusinessEnv and voice host, its window routes opened by

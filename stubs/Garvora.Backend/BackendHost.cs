@@ -22,11 +22,10 @@ public static class BackendHost
         app.MapBusinessEndpoints();
         app.MapOrdersEndpoints();
         app.MapOrdersMonitorEndpoints();
-        app.MapPosBaseEndpoints();
         app.MapPosMoneyEndpoints();
         app.MapPosCatalogEndpoints();
         app.MapPosServiceEndpoints();
-        app.MapPosControllerEndpoints();
+        app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
         return app;

@@ -1,10 +1,516 @@
-// Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money).
+// Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
+// can't be had here. Cash movements on POST /cash-shift (action movement; the other actions go on to the
+// endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
+// refunds (of a recorded sale, or without a receipt) and the tax-free form (action taxFree, issue / void),
+// with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
+// cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
+// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
+// layaway hold (hold, consume, release) and the pay link (create, cancel, status). Each ledger is kept in
+// memory per owner; the caller is named by its bearer JWT's claims (read, not verified). A refused call
+// answers an error status with {"error": code} (the pay link: {"refusal": code} or {"field": name}).
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
 namespace Garvora.Backend;
 
 public static class PosMoneyEndpoints
 {
     public static WebApplication MapPosMoneyEndpoints(this WebApplication app)
     {
+        var gate = new object();
+        var shifts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var movements = new Dictionary<string, JsonArray>(StringComparer.Ordinal);
+        var receipts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var refundOps = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var cards = new List<(string Owner, JsonObject Card)>();
+        var cardOps = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var accounts = new List<(string Owner, JsonObject Account)>();
+        var redeemed = new HashSet<string>(StringComparer.Ordinal);
+        var debts = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
+        var pins = new Dictionary<string, string>(StringComparer.Ordinal);
+        var holds = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+
+        // ---- /cash-shift and /receipts: this file's actions are answered here, the rest go on and their
+        // answers are read back (shifts get their movements, receipts their cashier and time).
+        app.Use(async (ctx, next) =>
+        {
+            var path = ctx.Request.Path.Value;
+            if (!HttpMethods.IsPost(ctx.Request.Method) || path is not ("/cash-shift" or "/receipts") || Caller(ctx.Request) is not { } who)
+            {
+                await next();
+                return;
+            }
+            ctx.Request.EnableBuffering();
+            JsonObject body;
+            try { body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject ?? []; }
+            catch (JsonException) { body = []; }
+            ctx.Request.Body.Position = 0;
+            IResult? answer;
+            lock (gate)
+                answer = path == "/cash-shift" ? CashShift(who, body) : Receipt(who, body);
+            if (answer is not null)
+            {
+                await answer.ExecuteAsync(ctx);
+                return;
+            }
+            var original = ctx.Response.Body;
+            using var buffer = new MemoryStream();
+            ctx.Response.Body = buffer;
+            try { await next(); }
+            finally { ctx.Response.Body = original; }
+            var text = Encoding.UTF8.GetString(buffer.ToArray());
+            if (ctx.Response.StatusCode == 200 && ParseObject(text) is { } reply)
+            {
+                lock (gate) Seen(who, reply);
+                text = reply.ToJsonString();
+                ctx.Response.ContentLength = null;
+            }
+            await ctx.Response.WriteAsync(text);
+        });
+
+        IResult? CashShift(Account who, JsonObject body)
+        {
+            if (Str(body, "action") != "movement") return null;
+            var key = who.Owner + "/" + Str(body, "shiftId");
+            if (!shifts.TryGetValue(key, out var shift)) return Error(404, "shift_not_found");
+            if (Str(shift, "status") != "open") return Error(409, "shift_closed");
+            var type = Str(body, "type");
+            var amount = Num(body["amount"]);
+            if (type is not ("pay_in" or "pay_out" or "drop")) return Error(400, "invalid_type");
+            if (amount is not > 0) return Error(400, "invalid_amount");
+            var moves = movements.TryGetValue(key, out var m) ? m : movements[key] = [];
+            // A repeated opId is the same movement.
+            if (Str(body, "opId") is not { } opId || moves.OfType<JsonObject>().All(x => Str(x, "opId") != opId))
+                moves.Add(new JsonObject
+                {
+                    ["id"] = "mv-" + (moves.Count + 1), ["type"] = type, ["amount"] = amount, ["reason"] = Str(body, "reason"),
+                    ["at"] = Now(), ["opId"] = Str(body, "opId"), ["by"] = new JsonObject { ["sub"] = who.Sub, ["name"] = who.Name },
+                });
+            shift["movements"] = moves.DeepClone();
+            return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });
+        }
+
+        void Seen(Account who, JsonObject reply)
+        {
+            var listed = (reply["shifts"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+            if (reply["shift"] is JsonObject one) listed.Add(one);
+            foreach (var shift in listed)
+            {
+                if (Str(shift, "id") is not { } id) continue;
+                var key = who.Owner + "/" + id;
+                if (movements.TryGetValue(key, out var moves)) shift["movements"] = moves.DeepClone();
+                shifts[key] = (JsonObject)shift.DeepClone();
+            }
+            if (reply["receipt"] is JsonObject receipt && Str(receipt, "id") is { } rid)
+            {
+                var key = who.Owner + "/" + rid;
+                if (!receipts.TryGetValue(key, out var known))
+                {
+                    known = (JsonObject)receipt.DeepClone();
+                    known["type"] ??= "sale";
+                    known["cashier"] ??= new JsonObject { ["sub"] = who.Sub, ["name"] = who.Name };
+                    known["issuedAt"] ??= Now();
+                    known["date"] ??= DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    receipts[key] = known;
+                }
+                reply["receipt"] = known.DeepClone();
+            }
+        }
+
+        IResult? Receipt(Account who, JsonObject body)
+        {
+            switch (Str(body, "action"))
+            {
+                case "refund":
+                    if (Str(body, "opId") is not { } opId || Str(body, "locationId") is not { } location) return Error(400, "invalid_request");
+                    if (refundOps.TryGetValue(who.Owner + "/" + opId, out var done)) return Results.Json(new JsonObject { ["receipt"] = done.DeepClone() });
+                    var lines = new JsonArray();
+                    JsonObject? sale = null;
+                    if (body["noReceipt"] is JsonValue nr && nr.GetValue<bool>())
+                    {
+                        foreach (var l in (body["items"] as JsonArray)?.OfType<JsonObject>() ?? [])
+                        {
+                            if (Num(l["qty"]) is not > 0 || Num(l["unitPrice"]) is not >= 0 || Str(l, "name") is not { } name) return Error(400, "invalid_line");
+                            lines.Add(new JsonObject
+                            {
+                                ["idx"] = lines.Count, ["itemId"] = Str(l, "itemId"), ["name"] = name, ["qty"] = Num(l["qty"]),
+                                ["unitPrice"] = Num(l["unitPrice"]), ["lineTotal"] = Math.Round(Num(l["qty"])!.Value * Num(l["unitPrice"])!.Value, 2),
+                            });
+                        }
+                        if (lines.Count == 0 || Str(body, "reason") is null) return Error(400, "invalid_request");
+                    }
+                    else
+                    {
+                        if (!receipts.TryGetValue(who.Owner + "/" + Str(body, "originalReceiptId"), out sale)) return Error(404, "receipt_not_found");
+                        if (Str(sale, "type") != "sale") return Error(409, "not_a_sale");
+                        var left = Remaining(who.Owner, sale);
+                        var wanted = body["full"] is JsonValue f && f.GetValue<bool>()
+                            ? left.Where(kv => kv.Value > 0).Select(kv => (kv.Key, kv.Value)).ToList()
+                            : ((body["items"] as JsonArray)?.OfType<JsonObject>() ?? []).Select(i => ((int)(Num(i["idx"]) ?? -1), Num(i["qty"]) ?? 0)).ToList();
+                        if (wanted.Count == 0 || wanted.Any(w => w.Item2 <= 0 || w.Item2 > left.GetValueOrDefault(w.Item1) + 1e-9))
+                            return Error(409, "refund_exceeds");
+                        foreach (var (idx, qty) in wanted)
+                        {
+                            var line = ((JsonArray)sale["items"]!).OfType<JsonObject>().ElementAt(idx);
+                            var unit = Num(line["unitPrice"]) ?? 0;
+                            lines.Add(new JsonObject
+                            {
+                                ["idx"] = lines.Count, ["refIdx"] = idx, ["itemId"] = Str(line, "itemId"), ["name"] = Str(line, "name") ?? "",
+                                ["qty"] = qty, ["unitPrice"] = unit, ["lineTotal"] = Math.Round(qty * unit, 2),
+                            });
+                        }
+                    }
+                    var refund = new JsonObject
+                    {
+                        ["id"] = "rfd-" + (refundOps.Count + 1), ["number"] = receipts.Count + refundOps.Count + 1, ["type"] = "refund",
+                        ["opId"] = opId, ["locationId"] = location, ["originalReceiptId"] = Str(sale, "id"), ["shiftId"] = Str(body, "shiftId"),
+                        ["cashier"] = new JsonObject { ["sub"] = who.Sub, ["name"] = who.Name }, ["issuedAt"] = Now(),
+                        ["date"] = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["currency"] = Str(body, "currency") ?? Str(sale, "currency"),
+                        ["payMethod"] = Str(body, "refundMethod") ?? "cash", ["reason"] = Str(body, "reason"), ["items"] = lines,
+                        ["total"] = Math.Round(lines.OfType<JsonObject>().Sum(l => Num(l["lineTotal"]) ?? 0), 2),
+                    };
+                    refundOps[who.Owner + "/" + opId] = refund;
+                    return Results.Json(new JsonObject { ["receipt"] = refund.DeepClone() });
+                case "taxFree":
+                    if (!receipts.TryGetValue(who.Owner + "/" + Str(body, "receiptId"), out var receipt)) return Error(404, "receipt_not_found");
+                    if (Str(receipt, "type") != "sale") return Error(409, "not_a_sale");
+                    var mark = receipt["taxFree"] as JsonObject;
+                    if (Str(body, "op") == "void")
+                    {
+                        if (Str(mark, "status") != "issued") return Error(409, "not_issued");
+                        mark!["status"] = "voided";
+                        mark["voidedAt"] = Now();
+                        mark["voidReason"] = Str(body, "reason");
+                        return Results.Json(new JsonObject { ["taxFree"] = mark.DeepClone() });
+                    }
+                    if (Str(mark, "status") == "issued") return Error(409, "already_issued");
+                    if ((Num(body["goodsTotal"]) ?? 0) > (Num(receipt["total"]) ?? 0) + 0.005) return Error(409, "goods_total_exceeds_receipt");
+                    mark = new JsonObject { ["status"] = "issued", ["issuedAt"] = Now() };
+                    foreach (var k in new[] { "kind", "operator", "formNumber", "passportCountry", "passportLast4", "residenceCountry", "goodsTotal", "vatTotal", "lines" })
+                        mark[k] = body[k]?.DeepClone();
+                    receipt["taxFree"] = mark;
+                    return Results.Json(new JsonObject { ["taxFree"] = mark.DeepClone() });
+            }
+            return null;
+        }
+
+        // What each line of a sale can still give back after its refunds.
+        Dictionary<int, double> Remaining(string owner, JsonObject sale)
+        {
+            var left = ((JsonArray)sale["items"]!).OfType<JsonObject>().Select((l, i) => (i, Num(l["qty"]) ?? 0)).ToDictionary(x => x.i, x => x.Item2);
+            foreach (var (key, r) in refundOps)
+                if (key.StartsWith(owner + "/", StringComparison.Ordinal) && Str(r, "originalReceiptId") == Str(sale, "id"))
+                    foreach (var l in ((JsonArray)r["items"]!).OfType<JsonObject>())
+                        left[(int)Num(l["refIdx"])!.Value] -= Num(l["qty"]) ?? 0;
+            return left;
+        }
+
+        // ---- gift cards: issued (and activated by code), looked up, paid with and loaded, per owner
+        app.MapPost("/admin/commerce/giftcards/{op}", async (HttpRequest req, string op) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                var mine = cards.Where(c => c.Owner == who.Owner).Select(c => c.Card).ToList();
+                var code = Digits(Str(body, "code"));
+                var card = op == "redeem" ? mine.FirstOrDefault(c => Str(c, "cardId") == Str(body, "cardId"))
+                    : mine.FirstOrDefault(c => code.Length > 0 && Str(c, "code") == code);
+                var amount = (long)(Num(body["amountMinor"]) ?? 0);
+                var opKey = who.Owner + "/" + op + "/" + (op == "redeem" ? Str(body, "cardId") + "/" + Str(body, "orderId") : Str(body, "operationId"));
+                if (cardOps.TryGetValue(opKey, out var replay))
+                {
+                    var again = (JsonObject)replay.DeepClone();
+                    again["duplicate"] = true;
+                    return Results.Json(again);
+                }
+                if (op == "lookup")
+                {
+                    if (card is null) return Results.Json(new JsonObject { ["valid"] = false, ["reason"] = "not_found" });
+                    if (Str(body, "currency") is { } cy && !string.Equals(cy, Str(card, "currency"), StringComparison.OrdinalIgnoreCase))
+                        return Results.Json(new JsonObject { ["valid"] = false, ["reason"] = "currency_mismatch" });
+                    return Results.Json(new JsonObject
+                    {
+                        ["valid"] = true, ["cardId"] = Str(card, "cardId"), ["last4"] = Str(card, "last4"), ["balanceMinor"] = card["balanceMinor"]!.DeepClone(),
+                        ["currency"] = Str(card, "currency"), ["loadable"] = true, ["activatable"] = false, ["physical"] = card["physical"]?.DeepClone(),
+                    });
+                }
+                if (op is not ("issue" or "redeem" or "load")) return Error(404, "not_found");
+                if (amount <= 0) return Error(400, "invalid_amount");
+                JsonObject answer;
+                switch (op)
+                {
+                    case "issue":
+                        if (card is not null) return Error(409, "already_active");
+                        code = code.Length > 0 ? code : string.Concat(Enumerable.Range(0, 16).Select(_ => (char)('0' + Random.Shared.Next(10))));
+                        card = new JsonObject
+                        {
+                            ["cardId"] = "gc-" + (cards.Count + 1), ["code"] = code, ["last4"] = code[^4..], ["balanceMinor"] = amount,
+                            ["currency"] = Str(body, "currency"), ["physical"] = body["physical"]?.DeepClone() ?? false,
+                        };
+                        cards.Add((who.Owner, card));
+                        answer = new JsonObject
+                        {
+                            ["cardId"] = Str(card, "cardId"), ["code"] = code, ["last4"] = Str(card, "last4"), ["balanceMinor"] = amount,
+                            ["emailed"] = Str(body, "recipientEmail") is not null,
+                        };
+                        break;
+                    case "redeem":
+                        if (card is null) return Error(404, "not_found");
+                        if (Str(body, "currency") is { } rc && !string.Equals(rc, Str(card, "currency"), StringComparison.OrdinalIgnoreCase)) return Error(409, "currency_mismatch");
+                        var balance = (long)Num(card["balanceMinor"])!.Value;
+                        if (amount > balance) return Error(409, "no_balance");
+                        card["balanceMinor"] = balance - amount;
+                        answer = new JsonObject { ["cardId"] = Str(card, "cardId"), ["last4"] = Str(card, "last4"), ["appliedMinor"] = amount, ["balanceMinor"] = balance - amount };
+                        break;
+                    default:
+                        if (card is null) return Error(404, "not_found");
+                        card["balanceMinor"] = (long)Num(card["balanceMinor"])!.Value + amount;
+                        answer = new JsonObject
+                        {
+                            ["cardId"] = Str(card, "cardId"), ["last4"] = Str(card, "last4"), ["balanceMinor"] = card["balanceMinor"]!.DeepClone(),
+                            ["loadId"] = "gl-" + (cardOps.Count + 1),
+                        };
+                        break;
+                }
+                answer["duplicate"] = false;
+                cardOps[opKey] = answer;
+                return Results.Json(answer);
+            }
+        });
+
+        // ---- corporate accounts: created by the back office, previewed and charged at the till
+        app.MapPost("/admin/commerce/corporate-accounts/{op}", async (HttpRequest req, string op) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                var mine = accounts.Where(a => a.Owner == who.Owner).Select(a => a.Account).ToList();
+                switch (op)
+                {
+                    case "create":
+                        if (Str(body, "code") is not { } code || Str(body, "employeeName") is not { } employee) return Error(400, "invalid_account");
+                        var created = new JsonObject
+                        {
+                            ["accountId"] = "ca-" + (accounts.Count + 1), ["code"] = code, ["employeeName"] = employee, ["clientName"] = Str(body, "clientName"),
+                            ["balanceMinor"] = (long)(Num(body["balanceMinor"]) ?? 0), ["billing"] = Str(body, "billing") ?? "prepaid",
+                        };
+                        accounts.Add((who.Owner, created));
+                        return Results.Json(new JsonObject { ["accountId"] = Str(created, "accountId") });
+                    case "lookup":
+                        if (mine.FirstOrDefault(a => Str(a, "code") == Str(body, "code")) is not { } found)
+                            return Results.Json(new JsonObject { ["valid"] = false, ["reason"] = "not_found" });
+                        var preview = (JsonObject)found.DeepClone();
+                        preview.Remove("code");
+                        preview["valid"] = true;
+                        preview["spendableMinor"] = found["balanceMinor"]!.DeepClone();
+                        preview["spentInPeriodMinor"] = 0;
+                        return Results.Json(preview);
+                    case "redeem":
+                        if (mine.FirstOrDefault(a => Str(a, "accountId") == Str(body, "accountId")) is not { } account) return Error(404, "account_not_found");
+                        var amount = (long)(Num(body["amountMinor"]) ?? 0);
+                        if (amount <= 0) return Error(400, "nothing_to_redeem");
+                        if (!redeemed.Add(who.Owner + "/" + Str(body, "orderId"))) return Error(409, "already_redeemed");
+                        var balance = (long)Num(account["balanceMinor"])!.Value;
+                        if (Str(account, "billing") != "postpaid" && amount > balance)
+                        {
+                            redeemed.Remove(who.Owner + "/" + Str(body, "orderId"));
+                            return Error(409, "insufficient_balance");
+                        }
+                        account["balanceMinor"] = Str(account, "billing") == "postpaid" ? balance : balance - amount;
+                        return Results.Json(new JsonObject { ["redeemedMinor"] = amount, ["billing"] = Str(account, "billing"), ["balanceMinor"] = account["balanceMinor"]!.DeepClone() });
+                }
+                return Error(404, "not_found");
+            }
+        });
+
+        // ---- the debt ledger of a location: debts and payments by phone, each record once by its id
+        app.MapPost("/admin/commerce/debts", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                var ledger = debts.TryGetValue(who.Owner + "/" + Str(body, "locationId"), out var l) ? l : debts[who.Owner + "/" + Str(body, "locationId")] = [];
+                JsonArray Records() => new([.. ledger.Select(r => r.DeepClone())]);
+                switch (Str(body, "op"))
+                {
+                    case "list":
+                        return Results.Json(new JsonObject { ["records"] = Records() });
+                    case "add":
+                        if (body["record"] is not JsonObject record || Str(record, "id") is not { } id || Digits(Str(record, "phone")).Length == 0
+                            || Str(record, "type") is null || Num(record["amount"]) is not > 0)
+                            return Error(400, "invalid_record");
+                        var applied = ledger.All(r => Str(r, "id") != id);
+                        if (applied)
+                        {
+                            var row = (JsonObject)record.DeepClone();
+                            row["phone"] = Digits(Str(record, "phone"));
+                            ledger.Add(row);
+                        }
+                        return Results.Json(new JsonObject { ["applied"] = applied, ["records"] = Records() });
+                    case "credit":
+                        var phone = Digits(Str(body, "phone"));
+                        var rows = ledger.Where(r => Str(r, "phone") == phone).ToList();
+                        var owed = rows.Sum(r => (Str(r, "type") == "debt" ? 1 : -1) * (Num(r["amount"]) ?? 0));
+                        return Results.Json(new JsonObject
+                        {
+                            ["credit"] = new JsonObject
+                            {
+                                ["phone"] = phone, ["balanceMinor"] = (long)Math.Round(owed * 100), ["state"] = rows.Count == 0 ? "none" : owed > 0.005 ? "owes" : "clear",
+                                ["source"] = "ledger", ["computedAt"] = Now(),
+                            },
+                        });
+                }
+                return Error(400, "unknown_op");
+            }
+        });
+
+        // ---- staff PINs: set for a staff member (PUT), checked at the till
+        app.MapPut("/admin/staff/pin", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            var pin = Str(body, "pin") ?? "";
+            if (Str(body, "targetSub") is not { } target || pin.Length is < 4 or > 8 || !pin.All(char.IsAsciiDigit)) return Error(400, "pin_invalid");
+            lock (gate)
+            {
+                if (pins.Any(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == pin && p.Key != who.Owner + "/" + target))
+                    return Error(409, "pin_taken");
+                pins[who.Owner + "/" + target] = pin;
+            }
+            return Results.Json(new JsonObject { ["ok"] = true });
+        });
+        app.MapPost("/admin/staff/pin/verify", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var pin = Str(await BodyAsync(req), "pin");
+            lock (gate)
+            {
+                var match = pins.FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == pin);
+                return Results.Json(match.Key is null ? new JsonObject { ["ok"] = false }
+                    : new JsonObject { ["ok"] = true, ["operator"] = new JsonObject { ["sub"] = match.Key[(who.Owner.Length + 1)..] } });
+            }
+        });
+
+        // ---- the layaway hold of an order's goods: held, then consumed when collected or released
+        app.MapPost("/admin/inventory/layaway-hold", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            var key = who.Owner + "/" + Str(body, "orderId");
+            lock (gate)
+            {
+                holds.TryGetValue(key, out var hold);
+                switch (Str(body, "action"))
+                {
+                    case "hold":
+                        if (body["items"] is not JsonArray { Count: > 0 } items) return Error(400, "no_items");
+                        if (Str(hold, "status") is "held") return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false });
+                        holds[key] = new JsonObject { ["items"] = items.DeepClone(), ["until"] = Str(body, "until"), ["status"] = "held" };
+                        // The stand-in keeps no stock counts, so a hold is untracked and always taken.
+                        return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false });
+                    case "consume" or "release":
+                        if (Str(hold, "status") != "held") return Error(404, "hold_not_found");
+                        hold!["status"] = Str(body, "action") == "consume" ? "consumed" : "released";
+                        return Results.Json(new JsonObject { ["ok"] = true });
+                }
+                return Error(400, "unknown_action");
+            }
+        });
+
+        // ---- the pay link of an order: created and sent, cancelled, read back
+        app.MapPost("/admin/payments/pos-pay-link", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            var key = who.Owner + "/" + Str(body, "orderId");
+            lock (gate)
+            {
+                links.TryGetValue(key, out var link);
+                IResult Answer(JsonObject l, bool replayed) => Results.Json(new JsonObject
+                {
+                    ["payLink"] = l.DeepClone(), ["paymentStatus"] = Str(l, "state") == "paid" ? "paid" : "unpaid", ["replayed"] = replayed,
+                });
+                switch (Str(body, "action"))
+                {
+                    case "create":
+                        if (link is not null && Str(link, "opId") == Str(body, "opId")) return Answer(link, true);
+                        if (Str(link, "state") == "active") return Refusal(409, "paylink.active");
+                        var channel = Str(body, "channel");
+                        if (channel is not ("email" or "sms" or "copy" or "qr")) return Refusal(400, "error");
+                        if (channel is "email" or "sms" && Str(body, "contact") is null) return Field("contact");
+                        if (!Uri.TryCreate(Str(body, "url"), UriKind.Absolute, out var url) || url.Scheme is not ("https" or "http")) return Field("url");
+                        links[key] = link = new JsonObject
+                        {
+                            ["id"] = "pl-" + (links.Count + 1), ["state"] = "active", ["channel"] = channel, ["url"] = url.ToString(),
+                            ["createdAt"] = Now(), ["sentAt"] = channel is "email" or "sms" ? Now() : null, ["opId"] = Str(body, "opId"),
+                            ["expiresAt"] = DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
+                        };
+                        return Answer(link, false);
+                    case "cancel":
+                        if (Str(link, "state") != "active") return Refusal(409, "paylink.state");
+                        link!["state"] = "cancelled";
+                        return Answer(link, false);
+                    case "status":
+                        return link is null ? Refusal(404, "paylink.none") : Answer(link, false);
+                }
+                return Refusal(400, "error");
+            }
+        });
         return app;
+    }
+
+    private static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
+
+    private static IResult Refusal(int status, string code) => Results.Json(new JsonObject { ["error"] = code, ["refusal"] = code }, statusCode: status);
+
+    private static IResult Field(string name) => Results.Json(new JsonObject { ["error"] = "invalid_" + name, ["field"] = name }, statusCode: 400);
+
+    private static async Task<JsonObject> BodyAsync(HttpRequest req)
+    {
+        try { return await JsonNode.ParseAsync(req.Body) as JsonObject ?? []; }
+        catch (JsonException) { return []; }
+    }
+
+    private static JsonObject? ParseObject(string text)
+    {
+        try { return JsonNode.Parse(text) as JsonObject; }
+        catch (JsonException) { return null; }
+    }
+
+    private static string? Str(JsonObject? o, string key) =>
+        o?[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length > 0 ? s : null;
+
+    // A number read back from the stand-in's own rows may hold a long or an int rather than a double.
+    private static double? Num(JsonNode? n) => n is not JsonValue v ? null
+        : v.TryGetValue<double>(out var d) ? (double.IsFinite(d) ? d : null)
+        : v.TryGetValue<long>(out var l) ? l : v.TryGetValue<int>(out var i) ? i : null;
+
+    private static string Digits(string? s) => new((s ?? "").Where(char.IsAsciiDigit).ToArray());
+
+    private sealed record Account(string Sub, string Owner, string? Name);
+
+    /// <summary>The account a bearer JWT names: sub, custom:ownerId (the sub when absent) and name.</summary>
+    private static Account? Caller(HttpRequest req)
+    {
+        var auth = req.Headers.Authorization.ToString();
+        var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : auth.Trim();
+        var parts = token.Split('.');
+        if (parts.Length < 2) return null;
+        try
+        {
+            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub,
+                c["name"]?.GetValue<string>() ?? c["email"]?.GetValue<string>());
+        }
+        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
     }
 }

@@ -1,10 +1,174 @@
-// Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Service).
+// Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Service),
+// which can't be had here. Stock reservations (POST /admin/inventory/pos-reserve: reserve, list,
+// release / fulfil / sent, check), the staff clock for a named employee (POST /admin/staff/shifts/clock,
+// GET /admin/staff/shifts?month=); the location's shift tasks are the back office's board in
+// BusinessEndpoints.cs. State is kept in memory per owner; the caller is named by its bearer JWT's
+// claims (read, not verified).
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
 namespace Garvora.Backend;
 
 public static class PosServiceEndpoints
 {
     public static WebApplication MapPosServiceEndpoints(this WebApplication app)
     {
+        var gate = new object();
+        var reservations = new List<(string Owner, JsonObject Row)>();
+        var shifts = new List<(string Owner, JsonObject Shift)>();
+        var clockRequests = new HashSet<string>(StringComparer.Ordinal);
+        string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
+
+        app.MapPost("/admin/inventory/pos-reserve", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || Str(body, "locationId") is not { } loc)
+                return Error(400, "invalid_request");
+            lock (gate)
+            {
+                var mine = reservations.Where(r => r.Owner == who.Owner).Select(r => r.Row).ToList();
+                switch (Str(body, "action"))
+                {
+                    case "reserve":
+                        if (body["item"] is not JsonObject item || Str(item, "itemId") is not { } itemId
+                            || item["quantity"]?.GetValue<double>() is not > 0 || Str(body["customer"] as JsonObject, "name") is not { } name)
+                            return Error(400, "invalid_reservation");
+                        var id = Str(body, "reservationId") ?? "rsv-" + (reservations.Count + 1);
+                        // A repeated reservation id is the same hold.
+                        var row = mine.FirstOrDefault(r => Str(r, "id") == id);
+                        if (row is null)
+                        {
+                            row = new JsonObject
+                            {
+                                ["id"] = id, ["atLocationId"] = Str(body, "atLocationId") ?? loc, ["fromLocationId"] = loc,
+                                ["itemId"] = itemId, ["variantId"] = Str(item, "variantId"), ["itemName"] = Str(item, "name") ?? "",
+                                ["qty"] = item["quantity"]!.GetValue<double>(), ["customerName"] = name,
+                                ["customerPhone"] = Str(body["customer"] as JsonObject, "phone"), ["note"] = Str(body, "note"),
+                                ["until"] = Str(body, "until") ?? "", ["byName"] = Str(body, "operatorName"), ["createdAt"] = Now(),
+                            };
+                            reservations.Add((who.Owner, row));
+                        }
+                        // The stand-in keeps no stock counts, so a hold is untracked and always taken.
+                        return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false, ["reservation"] = row.DeepClone() });
+                    case "list":
+                        var product = Str(body, "productId");
+                        return Results.Json(new JsonObject
+                        {
+                            ["reservations"] = new JsonArray(mine.Where(r => (Str(r, "atLocationId") == loc || Str(r, "fromLocationId") == loc)
+                                && (product is null || Str(r, "itemId") == product)).Select(r => r.DeepClone()).ToArray()),
+                        });
+                    case "release" or "fulfil" or "sent":
+                        var held = mine.FirstOrDefault(r => Str(r, "id") == Str(body, "reservationId"));
+                        if (held is null) return Error(404, "reservation_not_found");
+                        // Released and fulfilled holds end; a sent transfer stays held at its counter.
+                        if (Str(body, "action") == "sent")
+                            held["transfer"] = new JsonObject { ["status"] = "sent", ["sentAt"] = Now() };
+                        else
+                            reservations.RemoveAll(r => ReferenceEquals(r.Row, held));
+                        return Results.Json(new JsonObject { ["ok"] = true });
+                    case "check":
+                        var except = (body["exceptIds"] as JsonArray)?.Select(n => n?.GetValue<string>()).ToHashSet() ?? [];
+                        var blocked = new JsonArray();
+                        foreach (var line in (body["lines"] as JsonArray)?.OfType<JsonObject>() ?? [])
+                        {
+                            var holds = mine.Where(r => Str(r, "atLocationId") == loc && Str(r, "itemId") == Str(line, "itemId")
+                                && !except.Contains(Str(r, "id"))).ToList();
+                            if (holds.Count == 0) continue;
+                            blocked.Add(new JsonObject
+                            {
+                                ["itemId"] = Str(line, "itemId"), ["requested"] = line["quantity"]?.DeepClone(),
+                                ["reserved"] = holds.Sum(h => h["qty"]!.GetValue<double>()),
+                                ["holds"] = new JsonArray(holds.Select(h => (JsonNode)new JsonObject
+                                {
+                                    ["id"] = Str(h, "id"), ["kind"] = "pos", ["qty"] = h["qty"]!.DeepClone(),
+                                    ["customerName"] = Str(h, "customerName"), ["until"] = Str(h, "until"),
+                                }).ToArray()),
+                            });
+                        }
+                        return Results.Json(new JsonObject { ["blocked"] = blocked });
+                    default:
+                        return Error(400, "invalid_action");
+                }
+            }
+        });
+
+        app.MapGet("/admin/staff/shifts", (HttpRequest req, string month) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["shifts"] = new JsonArray(shifts.Where(s => s.Owner == who.Owner
+                        && Str(s.Shift, "date")!.StartsWith(month + "-", StringComparison.Ordinal)).Select(s => s.Shift.DeepClone()).ToArray()),
+                });
+        });
+
+        app.MapPost("/admin/staff/shifts/clock", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body) return Error(400, "invalid_request");
+            // A manager clocks a named employee; without one the caller clocks itself.
+            var sub = Str(body, "employeeSub") ?? who.Sub;
+            var now = Now();
+            lock (gate)
+            {
+                var open = shifts.Where(s => s.Owner == who.Owner && Str(s.Shift, "employeeSub") == sub && s.Shift["actualEnd"] is null)
+                    .Select(s => s.Shift).LastOrDefault();
+                // A repeated request id is one event: the shift as it stands is answered again.
+                if (Str(body, "requestId") is { } rid && !clockRequests.Add(who.Owner + "/" + rid))
+                    return Results.Json(new JsonObject { ["shift"] = open?.DeepClone() });
+                var openBreak = (open?["breaks"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(b => b["end"] is null);
+                IResult Refuse(string code) => Results.Json(new JsonObject { ["error"] = code, ["shift"] = open?.DeepClone() }, statusCode: 409);
+                switch (Str(body, "action"))
+                {
+                    case "in" when open is not null: return Refuse("already_clocked_in");
+                    case "in":
+                        open = new JsonObject
+                        {
+                            ["id"] = "sh-" + (shifts.Count + 1), ["employeeSub"] = sub, ["date"] = Str(body, "date") ?? now[..10],
+                            ["actualStart"] = now, ["breaks"] = new JsonArray(),
+                        };
+                        shifts.Add((who.Owner, open));
+                        break;
+                    case "out" or "break-start" or "break-end" when open is null: return Refuse("not_clocked_in");
+                    case "out":
+                        if (openBreak is not null) openBreak["end"] = now;
+                        open!["actualEnd"] = now;
+                        break;
+                    case "break-start" when openBreak is not null: return Refuse("already_on_break");
+                    case "break-start": ((JsonArray)open!["breaks"]!).Add(new JsonObject { ["start"] = now }); break;
+                    case "break-end" when openBreak is null: return Refuse("not_on_break");
+                    case "break-end": openBreak["end"] = now; break;
+                    default: return Error(400, "invalid_action");
+                }
+                return Results.Json(new JsonObject { ["shift"] = open.DeepClone(), ["employee"] = new JsonObject { ["sub"] = sub } });
+            }
+        });
+
         return app;
+    }
+
+    private static string? Str(JsonObject? o, string key) =>
+        o?[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length > 0 ? s : null;
+
+    private sealed record Account(string Sub, string Owner);
+
+    /// <summary>The account a bearer JWT names: sub, and custom:ownerId (the sub when absent).</summary>
+    private static Account? Caller(HttpRequest req)
+    {
+        var auth = req.Headers.Authorization.ToString();
+        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
+        var parts = auth["Bearer ".Length..].Split('.');
+        if (parts.Length < 2) return null;
+        try
+        {
+            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
+            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
+        }
+        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
     }
 }

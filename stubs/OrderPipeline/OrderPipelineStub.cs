@@ -142,6 +142,8 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 case "kitchenPrintOp": ClaimKitchenPrint(canon, value!.AsObject()); break;
                 // The courier's action token tells take from give-back; it is not an order field.
                 case "courierAction": break;
+                // A till's payment settles the order: the cloud marks its payment paid.
+                case "posPayment": Merge(canon, key, value); canon["paymentStatus"] = "paid"; break;
                 default: Merge(canon, key, value); break;
             }
         }

@@ -145,10 +145,10 @@ public sealed class CardChargeFlow
     /// The order matters: no storage is reported before any read status.
     /// </summary>
     private CardChargeState.JournalFault Fault(string terminalName, JournalRead read) => new(terminalName,
-        _storage is null ? JournalFaultKind.NotRemembered
+        _storage is null ? JournalFaultKind.NotConfigured
             : read.Status == JournalReadStatus.Corrupt ? JournalFaultKind.Corrupt
             : read.Error == ClearFailedError ? JournalFaultKind.WriteFailed
-            : JournalFaultKind.Unreadable,
+            : JournalFaultKind.ReadFailed,
         read.Error);
 
     /// <summary>
@@ -465,7 +465,7 @@ public sealed class CardChargeFlow
         // a crash from here on cannot make the journal believe no charge
         // was born while one may have left.
         if (!PosCardCharge.TryWriteJournal(_storage, c.Req.LocationId, JournalEntry(c, "sent"), out error))
-        { State.Value = new CardChargeState.JournalFault(c.Req.TerminalName, _storage is null ? JournalFaultKind.NotRemembered : JournalFaultKind.WriteFailed, error); return null; }
+        { State.Value = new CardChargeState.JournalFault(c.Req.TerminalName, _storage is null ? JournalFaultKind.NotConfigured : JournalFaultKind.WriteFailed, error); return null; }
         State.Value = new CardChargeState.Charging(c.Req.TerminalName, c.Req.AmountMinor, c.Req.Currency);
         return async () =>
         {

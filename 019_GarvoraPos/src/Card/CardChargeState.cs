@@ -73,4 +73,10 @@ public abstract record CardChargeState
     public sealed record Recovery(
         PosChargeJournalEntry Entry,
         RecoveryStage Stage) : CardChargeState;
+
+    /// <summary>The charge journal could not be written or read; no card charge starts until it is.</summary>
+    public sealed record JournalFault(
+        string TerminalName,
+        JournalFaultKind Kind,
+        string? Detail = null) : CardChargeState;
 }

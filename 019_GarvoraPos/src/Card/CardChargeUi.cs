@@ -391,9 +391,9 @@ public static class CardChargeSheetState
         // tells them apart only by the action behind each button.
         var buttons = new List<CardChargeButton>
         {
-            new CardChargeButton(recovery ? CardChargeAction.RecoveryResolvePaid : CardChargeAction.OperatorPaid,
+            new CardChargeButton(recovery ? CardChargeAction.RecoveryPaid : CardChargeAction.OperatorPaid,
                 CardChargeTexts.Paid(t), Primary: true, TestId: "card-operator-paid"),
-            new CardChargeButton(recovery ? CardChargeAction.RecoveryResolveNotPaid : CardChargeAction.OperatorNotPaid,
+            new CardChargeButton(recovery ? CardChargeAction.RecoveryNotPaid : CardChargeAction.OperatorNotPaid,
                 CardChargeTexts.NotPaid(t), Primary: false, TestId: "card-operator-not-paid"),
         };
         // Only the recovery variant can be put off with Later. A live unknown or manual result

@@ -74,6 +74,16 @@ public sealed class FileJournalStorage : IJournalStorage
                 System.IO.File.Delete(path);
     }
 
+    /// <inheritdoc />
+    public void SetAside(string key, string asideKey)
+    {
+        var path = PathOf(key);
+        var aside = PathOf(asideKey);
+        lock (_lock)
+            if (System.IO.File.Exists(path))
+                System.IO.File.Move(path, aside, overwrite: true);
+    }
+
     /// <summary>The on-disk path for <paramref name="key"/>: escaped charset + <c>.json</c>.</summary>
     internal string PathOf(string key)
     {

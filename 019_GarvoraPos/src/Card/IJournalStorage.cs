@@ -8,4 +8,6 @@ public interface IJournalStorage {
     string? GetItem(string key);
     void SetItem(string key, string value);
     void RemoveItem(string key);
+    /// <summary>Moves the value under <paramref name="key"/> to <paramref name="asideKey"/>, kept for review.</summary>
+    void SetAside(string key, string asideKey);
 }

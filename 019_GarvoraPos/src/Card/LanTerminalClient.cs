@@ -19,7 +19,7 @@ public sealed class LanTerminalClient : BridgeTerminalClient
         _pair = pair;
     }
 
-    protected override Task<(TerminalRoute? route, string error)> RouteAsync(CancellationToken ct)
+    protected override Task<(TerminalRoute? Route, string Reason)> RouteAsync(CancellationToken ct)
     {
         // This is read on every route and never cached, so a changed IP or rotated certificate
         // takes effect on the next request. Null means not paired.

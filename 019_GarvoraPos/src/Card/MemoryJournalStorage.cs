@@ -29,4 +29,12 @@ public sealed class MemoryJournalStorage : IJournalStorage
         // Removing an absent key is a silent no-op, like the file store.
         lock (_lock) _map.Remove(key);
     }
+
+    /// <inheritdoc />
+    public void SetAside(string key, string asideKey)
+    {
+        lock (_lock)
+            if (_map.Remove(key, out var value))
+                _map[asideKey] = value;
+    }
 }

@@ -77,7 +77,7 @@ public static partial class PosViewSettingsParser
         {
             AppearanceJson = appearance == null ? null : appearance.ToJsonString(),
             ScreenLayout = PosScreenLayouts.Sanitize(root?["screenLayout"]),
-            Workspaces = PosWorkspaces.Read(root),
+            Workspaces = PosWorkspaces.Read(root) ?? PosWorkspaceSet.None,
             CustomerScreen = Pos.Display.CustomerScreenSiteSource.Read(root),
             DefaultsRev = PosVerticalDefaults.RevOf(root?["defaultsRev"]),
             FirstRunState = firstRun != null && (Str(firstRun, "state") == "applied" || Str(firstRun, "state") == "closed" || Str(firstRun, "state") == "reverted") && Str(firstRun, "presetId") != null ? Str(firstRun, "state") : null,
@@ -94,6 +94,41 @@ public static partial class PosViewSettingsParser
             CategoryOrder = Service.Arrange.PosCategoryOrder.Read(root?["categoryOrder"]),
         });
     }
+    /// <summary>`appearance` 객체의 값들을 <paramref name="onto"/> 위에 얹는다. 없거나 잘못된 키는 기본값.
+    /// 없는 appearance는 <paramref name="onto"/> 그대로.</summary>
+    public static PosViewSettings FromAppearance(System.Text.Json.Nodes.JsonObject a, PosViewSettings onto)
+    {
+        if (a == null) return onto;
+        var d = new PosViewSettings();
+        return onto with
+        {
+            ScreenFlags = PosScreenFlags.Of(a),
+            ScreenTheme = PosScreenTheme.Of(a),
+            ThemeSource = PosThemeSource.Of(a),
+            ShowGuestCount = Bool(a, "showGuestCount") ?? d.ShowGuestCount,
+            ShowCodeNumpad = Bool(a, "showCodeNumpad") ?? d.ShowCodeNumpad,
+            ShowGuestAssign = Bool(a, "showGuestAssign") ?? d.ShowGuestAssign,
+            ShowLineNotes = Bool(a, "showLineNotes") ?? d.ShowLineNotes,
+            ShowOrderNote = Bool(a, "showOrderNote") ?? d.ShowOrderNote,
+            ShowOrderTypeToggle = Bool(a, "showOrderTypeToggle") ?? d.ShowOrderTypeToggle,
+            GuestCountSet = Bool(a, "showGuestCount") != null,
+            GuestAssignSet = Bool(a, "showGuestAssign") != null,
+            ReaderTip = new ReaderTipSettings(TerminalTipping.Of(a["terminalTipping"]),
+                Bool(a, "terminalTipCustom") ?? d.ReaderTip.CustomAmount),
+            StaleBillHours = Taking.PosStaleBills.HoursOf(a["staleBillHours"]),
+            PrecheckBillCode = Bool(a, "precheckBillCode") == true,
+            ReceiptSecondLanguage = Garvora.Orders.Bill.ReceiptLang.Sanitize(Str(a, "receiptSecondLanguage")) ?? "",
+            DeviceLogsMinutes = DeviceLogsMinutes(a["deviceLogsMinutes"]),
+            CatalogView = a["catalogView"] is { } cv ? PosCatalogChoice.ParseCatalogView(cv) : d.CatalogView,
+            CatalogListColumns = a["catalogListColumns"] is { } lc ? PosCatalogLook.ParseListColumns(lc) : d.CatalogListColumns,
+            CategoryNavMode = a["categoryNavMode"] is { } nm ? PosCatalogChoice.ParseCategoryNavMode(nm) : d.CategoryNavMode,
+            TileLook = PosTileLook.Of(a),
+            Geometry = PosTakingGeometry.Of(a),
+            Work = PosWorkPrefs.Of(a),
+            MenuExtras = PosMenuExtras.Of(a),
+        };
+    }
+
     /// <summary>문자열 하위값 — 비면 null(부분 Config 머지가 빈 칸으로 비우지 않게).</summary>
     private static string Str(System.Text.Json.Nodes.JsonObject o, string key)
     {

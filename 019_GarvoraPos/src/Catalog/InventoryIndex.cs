@@ -81,6 +81,14 @@ public sealed class InventoryIndex
             skusByItem.ToDictionary(kv => kv.Key, kv => (IReadOnlyList<ScanProduct>)kv.Value));
     }
 
+    /// <summary>A SKU's own row as the scan map admits it: its catalog reference (item, variant)
+    /// written out on the row.</summary>
+    public static ScanProduct SkuAdmissionView(ScanProduct p)
+    {
+        var catalog = BarcodeIndex.CatalogRefOf(p);
+        return p with { MenuItemId = catalog.ItemId, VariantId = catalog.VariantId };
+    }
+
     /// <summary>Builds from a parsed file.</summary>
     public static InventoryIndex Build(ScanProductsFile file) => Build(file.Products.Values);
 

@@ -18,6 +18,10 @@ public static class OmniOrders
             (o.ItemsCount > 0 || o.TotalAmount > 0d))
           .ToList();
 
+    /// <summary>The orders still under way: those whose status is not a closed one.</summary>
+    public static IReadOnlyList<OrderSummary> ActiveOrders(IEnumerable<OrderSummary> orders) =>
+        orders.Where(o => !Garvora.Orders.Logic.OrderStatuses.Closed.Contains(o.Status ?? "")).ToList();
+
     /// <summary>Orders waiting to be handed over, earliest due first.</summary>
     public static IReadOnlyList<OrderSummary> HandoffQueue(
         IEnumerable<OrderSummary> orders, string locationId) =>

@@ -129,7 +129,7 @@ public static class PosAdaptiveFit
         // There is one gap fewer than buttons, so the gap is added to the width. For 600 dip, md
         // and gap 8: 608 / 120 = 5 columns.
         var byWidth = Math.Max(1, (int)Math.Floor((width + gap) / (PadMinButton(pad) + gap)));
-        var cols = Math.Max(1, Math.Min(Math.Min(pad.Cols, byWidth), form == PosFormFactor.HandHeld ? 3 : 6));
+        var cols = Math.Max(1, Math.Min(Math.Min(pad.Cols, byWidth), form == PosFormFactor.Phone ? 3 : 6));
         var count = Math.Min(Math.Max(0, buttons), pad.Capacity);
         // Rows never shrink below the pad's own rows, grow to hold the buttons, and cap at 3.
         var rows = Math.Min(Math.Max(pad.Rows, (int)Math.Ceiling(count / (double)cols)), 3);
@@ -162,7 +162,7 @@ public static class PosAdaptiveFit
         if (spans.All(s => s != 2)) return FitPad(pad, spans.Count, width, form, gap);
         if (width <= 0 || double.IsInfinity(width) || double.IsNaN(width)) return pad;
         var byWidth = Math.Max(1, (int)Math.Floor((width + gap) / (PadMinButton(pad) + gap)));
-        var cols = Math.Max(1, Math.Min(Math.Min(pad.Cols, byWidth), form == PosFormFactor.HandHeld ? 3 : 6));
+        var cols = Math.Max(1, Math.Min(Math.Min(pad.Cols, byWidth), form == PosFormFactor.Phone ? 3 : 6));
         const int capRows = 3;
         // Only the keys the current layout holds are laid out again at the new column count.
         PadRowsFor(spans, pad.Cols, pad.Rows, out var placed);

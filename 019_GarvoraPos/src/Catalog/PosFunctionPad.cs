@@ -1,8 +1,5 @@
 namespace Garvora.Pos.Catalog;
 
-/// <summary>Per-sleutel uiterlijk uit de lay-out: wie drukt, welke kleur.</summary>
-public sealed record PosPadKeyLook(string Action, string? Tone = null);
-
 /// <summary>
 /// Function pad: vast raster van sleutels per id. Keys leveren
 /// uiterlijk + actie; id's en rasterformaat vast.

@@ -50,7 +50,7 @@ public static class PosAutoNext
     public static bool ShouldClosePc(bool enabled, Garvora.Orders.Pay.PaymentProgress progress, PosAutoNextSale? sale)
     {
         if (progress is not Garvora.Orders.Pay.PaymentProgress.Done d || sale is null) return false;
-        if (d.Canon != Garvora.Auth.Canon.CanonOutcome.Fulfilled) return false;
+        if (d.Canon != Garvora.Auth.Canon.CanonOutcome.Confirmed) return false;
         if (d.ReceiptRecorded == false) return false;
         if (d.FiscalText is null && d.FiscalOk is null) return false;
         // FiscalOk true maps to "done". False or null maps to "failed", which ShouldClose rejects,

@@ -99,6 +99,25 @@ public static partial class PosLookCodes
         return d; // unknown code -> fallback
     }
 
+    /// <summary>The wire code of any value that has a <c>Code</c> overload above; "" otherwise.</summary>
+    private static string CodeOf<T>(T v) where T : struct, Enum => v switch
+    {
+        PosTicketSide x => Code(x),
+        PosTicketWidth x => Code(x),
+        PosUiScale x => Code(x),
+        PosLayoutMode x => Code(x),
+        PosTileDensity x => Code(x),
+        PosTileSize x => Code(x),
+        PosImageAspect x => Code(x),
+        PosImageFit x => Code(x),
+        PosTileRadius x => Code(x),
+        PosTileTextAlign x => Code(x),
+        PosTilePlaceholder x => Code(x),
+        PosTileStyle x => Code(x),
+        PosTileColorMode x => Code(x),
+        _ => "",
+    };
+
     /// <summary>Tolerant: a whole number within [min,max]; else null.</summary>
     internal static int? Int(JsonObject a, string key, int min, int max)
     {

@@ -63,7 +63,7 @@ public sealed record PosScreenSizeClass(
         // Precedence is passport diagonal, then explicit class, then the estimate.
         var cls = fromPassport ?? manual ?? estimate;
         var src = fromPassport != null ? PosScreenSizeSource.Passport
-            : manual != null ? PosScreenSizeSource.AutoDetect
+            : manual != null ? PosScreenSizeSource.Manual
             : PosScreenSizeSource.Estimate;
         // A diagonal is carried only when it came from the passport.
         return new PosScreenSize(cls, src, fromPassport != null ? passportDiagIn : null);

@@ -279,7 +279,7 @@ public sealed class PosSettingsLive : IDisposable
                 if (d.Reason == "same-revision" && r.ETag is not null) s.AppliedEtag = r.ETag;
             }
             var handled = false;
-            if (d.Action is RereadAction.ApplyNow or RereadAction.Defer)
+            if (d.Action is RereadAction.Apply or RereadAction.Defer)
             {
                 // Without text nothing is composed, and the decision falls through to the logging
                 // below.
@@ -290,7 +290,7 @@ public sealed class PosSettingsLive : IDisposable
                         r.UpdatedAt, r.ETag, ctx) { ReadMs = readMs, ComposeMs = Now - composeStart };
                     // The payment is checked again after the compose await, so a payment opened
                     // meanwhile turns ApplyNow into a deferral.
-                    if (d.Action == RereadAction.ApplyNow && !PaymentOpen()) await ApplyNowAsync(loc, deferred, ctx.Via).ConfigureAwait(false);
+                    if (d.Action == RereadAction.Apply && !PaymentOpen()) await ApplyNowAsync(loc, deferred, ctx.Via).ConfigureAwait(false);
                     else
                     {
                         lock (_lock)

@@ -25,7 +25,7 @@ public sealed record PosSharedTerminal(
         // Accepts a JSON true or the exact string "true". Anything else leaves the terminal
         // unlocked.
         var locked = j is not null && (j.GetValueKind() == JsonValueKind.True || (j.GetValueKind() == JsonValueKind.String && j.GetValue<string>() == "true"));
-        var after = Str("afterSave", o) == "hall" ? PosSharedAfterSave.HallVoucher : PosSharedAfterSave.Stay;
+        var after = Str("afterSave", o) == "hall" ? PosSharedAfterSave.Hall : PosSharedAfterSave.Stay;
         // The value stays a string but must be one of the four known options. Otherwise it becomes
         // "stations".
         var print = Str("printOnSave", o) is "stations" or "changes" or "ask" or "off" ? Str("printOnSave", o)! : "stations";

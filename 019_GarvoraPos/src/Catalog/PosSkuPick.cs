@@ -268,6 +268,10 @@ public static class PosSkuPick
         return new PosSkuItem(axes, variants);
     }
 
+    /// 选择表一行的价：该变体镜像的线价，没有就取变体自己的价，都没有为 0。
+    public static double StockOf(PosSkuVariant variant, IReadOnlyList<ScanProduct>? mirrors = null)
+        => LinePrice(mirrors?.FirstOrDefault(m => m.VariantId == variant.Id), variant, 0);
+
     /// 一行选择表的线价：先取镜像的线价，没有就取变体自己的有效 Price，再兜底主价。
     public static double LinePrice(ScanProduct? mirror, PosSkuVariant? variant, double basePrice)
         => CatalogPrice.SkuLinePrice(mirror) ?? (variant?.Price is { } p && double.IsFinite(p) && p >= 0 ? p : basePrice);

@@ -30,8 +30,6 @@ public enum PosSettingsSource { Unknown, Own, Shared, None }
 
 public enum PosStockOnTileMode { Off, Low, All }
 
-public enum PosThemeMode { Site, Own }
-
 public enum PosTicketHeaderDensity { Rows, Sheet, Split }
 
 public enum PosTicketPlacement { Side, Bottom, Drawer }

@@ -1,10 +1,8 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Garvora.Pos.Catalog.Layout;
 using Garvora.Pos.Display;
 using Garvora.Pos.Service.Arrange;
-using Garvora.Pos.Undo;
 
 namespace Garvora.Pos.Catalog;
 
@@ -43,7 +41,7 @@ public sealed record PosViewSettings
     public CoursingSettings Coursing { get; init; } = new();
 
     /// <summary>The card-reader tip rule.</summary>
-    public ReaderTipSettings ReaderTip { get; init; } = new(TerminalTippingMode.Auto, ComputeTip: false);
+    public ReaderTipSettings ReaderTip { get; init; } = new(TerminalTippingMode.Auto, CustomAmount: false);
 
     /// <summary>The saved screen layout. Null ⇒ no layout; <see cref="ForDevice"/> then
     /// derives nothing.</summary>
@@ -72,7 +70,7 @@ public sealed record PosViewSettings
     public CustomerScreenSiteSource CustomerScreen { get; init; } = CustomerScreenSiteSource.Empty;
 
     /// <summary>Hours a bill may sit untouched before it is flagged as stale.</summary>
-    public int StaleBillHours { get; init; } = Garvora.Pos.Receipt.ReceiptPrecheckPayload.StaleBillHoursDefault;
+    public int StaleBillHours { get; init; }
 
     /// <summary>The quick-menu tabs, each a list of tile keys.</summary>
     public IReadOnlyList<IReadOnlyList<string>> QuickMenuTabs { get; init; } = [];
@@ -107,16 +105,16 @@ public sealed record PosViewSettings
     public PosTileLook TileLook { get; init; } = new();
 
     /// <summary>Where <see cref="TileLook"/> came from.</summary>
-    public PosValueOrigin TileLookOrigin { get; init; } = PosValueOrigin.Default;
+    public PosValueOrigin TileLookOrigin { get; init; } = PosValueOrigin.Point;
 
     /// <summary>The register's own work preferences.</summary>
     public PosWorkPrefs Work { get; init; } = new();
 
     /// <summary>Where <see cref="CatalogView"/> came from.</summary>
-    public PosValueOrigin CatalogViewOrigin { get; init; } = PosValueOrigin.Default;
+    public PosValueOrigin CatalogViewOrigin { get; init; } = PosValueOrigin.Point;
 
     /// <summary>Where <see cref="CategoryNavMode"/> came from.</summary>
-    public PosValueOrigin CategoryNavOrigin { get; init; } = PosValueOrigin.Default;
+    public PosValueOrigin CategoryNavOrigin { get; init; } = PosValueOrigin.Point;
 
     public bool PrecheckBillCode { get; init; }
 
@@ -129,7 +127,7 @@ public sealed record PosViewSettings
     public int DeviceLogsMinutes { get; init; }
 
     /// <summary>The settings layer these values came from.</summary>
-    public PosSettingsSource Source { get; init; } = PosSettingsSource.Default;
+    public PosSettingsSource Source { get; init; } = PosSettingsSource.Unknown;
 
     /// <summary>The vertical-defaults revision these settings were fitted at.</summary>
     public int DefaultsRev { get; init; } = PosVerticalDefaults.CurrentRev;
@@ -189,7 +187,7 @@ public sealed record PosViewSettings
         var spec = PosVerticalDefaults.Spec(businessType, rev);
         // With no stored appearance and the default source there is nothing to refit, so the
         // in-code defaults pass through unchanged.
-        var stored = AppearanceJson is not null || Source != PosSettingsSource.Default;
+        var stored = AppearanceJson is not null || Source != PosSettingsSource.Unknown;
         // An unrecognized business type or revision yields no spec. The settings are then kept as
         // they are and only the service mode is resolved.
         var subject = spec is not null && stored ? Rebuilt(spec, inherited, businessType) : this;

@@ -10,6 +10,10 @@ public sealed record PosWorkspaceSet(
     PosWorkspaceRouting Routing,
     bool Legacy)
 {
+    /// <summary>No workspaces declared: every context resolves to no workspace.</summary>
+    public static PosWorkspaceSet None { get; } = new([],
+        new PosWorkspaceRouting("", new Dictionary<string, string>(), new Dictionary<string, string>(), []), false);
+
     /// <summary>The declared workspace for <paramref name="id"/>, or null for an unknown id (treated as absent).</summary>
     public PosWorkspace? Find(string? id)
         => id is null ? null : Workspaces.FirstOrDefault(w => w.Id == id);

@@ -448,7 +448,7 @@ public static partial class PosWorkspaces
         PosActiveWorkspace Emit(PosWorkspace? ws, PosWorkspaceSource source, string? targetKey = null) => new(
             Workspace: ws,
             Source: set.Legacy && ws != null ? PosWorkspaceSource.Legacy : source,
-            AllowedTargets: switchable.Count > 1 ? switchable : [],
+            Switchable: switchable.Count > 1 ? switchable : [],
             LocalChoiceRejected: localRejected)
         { Rejected = rejected, TargetKey = targetKey };
     }

@@ -55,12 +55,15 @@ public sealed record ScanProduct
     /// the sale as false. Arguments are passed by position and must follow the RuProduct
     /// constructor order.
     /// </summary>
-    public RuSale.RuProduct ToRu() => new(
+    public Garvora.Orders.RuSale.RuProduct ToRu() => new(
         Id, IsAlcohol == true, AlcoholCategory, RequiresMarking == true, MarkingRequired == true,
         MarkingKind, Archived == true, MenuItemId, VariantId);
 
     public string? Name { get; init; }
     public double? Price { get; init; }
+
+    /// <summary>Единица остатка (<c>pcs</c>, <c>kg</c>, <c>l</c> …).</summary>
+    public string? Unit { get; init; }
 
     /// <summary>
     /// Переопределённая цена; <c>null</c> — без переопределения.

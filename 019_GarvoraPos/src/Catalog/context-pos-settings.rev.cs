@@ -98,8 +98,8 @@ public sealed class PosViewSettingsRepository(IS3Storing storage, ISessionProvid
             return null;
         }
 
-        var source = locText is not null ? PosSettingsSource.Location
-            : ownerText is not null ? PosSettingsSource.Owner
+        var source = locText is not null ? PosSettingsSource.Own
+            : ownerText is not null ? PosSettingsSource.Shared
             : PosSettingsSource.None;
         // The settings text is the location's if present, otherwise the owner's. The K.D.S text
         // only ever feeds Coursing.
@@ -161,8 +161,8 @@ public sealed class PosViewSettingsRepository(IS3Storing storage, ISessionProvid
             return null;
         }
 
-        var source = locationText is not null ? PosSettingsSource.Location
-            : ownerText is not null ? PosSettingsSource.Owner
+        var source = locationText is not null ? PosSettingsSource.Own
+            : ownerText is not null ? PosSettingsSource.Shared
             : PosSettingsSource.None;
         var view = Combine(posText, kdsText) with { Source = source };
 
@@ -271,7 +271,7 @@ public sealed class PosViewSettingsRepository(IS3Storing storage, ISessionProvid
             var status = StorageReadFailures.Classify(e) switch
             {
                 StorageReadFailure.NotFound => RereadStatus.NotFound,
-                StorageReadFailure.Forbidden => RereadStatus.Forbidden,
+                StorageReadFailure.Denied => RereadStatus.Forbidden,
                 _ => RereadStatus.Error,
             };
             if (status == RereadStatus.NotFound)

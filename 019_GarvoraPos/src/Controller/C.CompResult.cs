@@ -16,9 +16,9 @@ public sealed record CompResult(
 )
 {
     /// <summary>
-    /// Whether the comp went through — true only for the two outcomes that applied a comp.
+    /// Whether the comp went through — applied, or queued to apply.
     /// </summary>
-    public bool Ok => Outcome is CompOutcome.Comped or CompOutcome.StaffMeal;
+    public bool Ok => Outcome is CompOutcome.Done or CompOutcome.Queued;
 }
 
 /// <summary>

@@ -10,11 +10,11 @@ namespace Garvora.Pos.Controller;
 public interface IPosOrdersHost
 {
     OrdersUi Orders { get; }
-    void PatchLocations(Func<Core.Models.LocationInfo, Core.Models.LocationInfo> fix);
-    Core.Models.OrderFile? DetailOrder { get; }
+    void PatchLocations(Func<Garvora.Core.Models.LocationInfo, Garvora.Core.Models.LocationInfo> fix);
+    Garvora.Core.Models.OrderFile? DetailOrder { get; }
     OrderActionsRepository Actions { get; }
     string OrderFolder(string locationId);
-    Task<Core.Models.OrderFile?> FetchOrderDetailsAsync(string domainFolder, string orderId, CancellationToken ct = default);
+    Task<Garvora.Core.Models.OrderFile?> FetchOrderDetailsAsync(string domainFolder, string orderId, CancellationToken ct = default);
     /// Fetches the canon document of one order as a raw JSON object — not
     /// parsed into OrderFile (unlike FetchOrderDetailsAsync).
     Task<System.Text.Json.Nodes.JsonObject?> FetchOrderCanonAsync(string domainFolder, string orderId, CancellationToken ct = default);
@@ -23,10 +23,10 @@ public interface IPosOrdersHost
     /// <summary>
     /// The action's result is reported through the optional onCanon and onNotSent callbacks.
     /// </summary>
-    Task RunOrderActionAsync(Core.Models.OrderSummary o, string newStatus, bool closeOnSuccess, Func<Task<(Core.Models.SignalResult Canon, string? Guard)>> block,
+    Task RunOrderActionAsync(Garvora.Core.Models.OrderSummary o, string newStatus, bool closeOnSuccess, Func<Task<(Garvora.Core.Models.SignalResult Canon, string? Guard)>> block,
         Action<Garvora.Auth.Canon.CanonOutcome>? onCanon = null, Action<string>? onNotSent = null);
     void ShowFlash(string text);
-    void ApplyRemoteAppend(string orderId, Core.Models.OrderItem item);
+    void ApplyRemoteAppend(string orderId, Garvora.Core.Models.OrderItem item);
     void ApplyRemoteStatusChange(string orderId, string lineId, string workflowStatus);
     string NoStaffAccessText { get; }
     string FlashMarkedPaidText { get; }
@@ -34,5 +34,5 @@ public interface IPosOrdersHost
     /// <summary>
     /// A default interface member: hosts that do not override it always return null.
     /// </summary>
-    public Core.Models.OrderFile? PeekOrderDetails(string domainFolder, string orderId) => null;
+    public Garvora.Core.Models.OrderFile? PeekOrderDetails(string domainFolder, string orderId) => null;
 }

@@ -8,7 +8,7 @@ namespace Garvora.Pos.Controller;
 public sealed record LifecycleResult(LifecycleOutcome Outcome, string Detail = null)
 {
 	/// <summary>
-	/// Cancelled or held → the cashier proceeds.
+	/// Done or queued → the cashier proceeds.
 	/// </summary>
-	public bool Ok => this.Outcome is LifecycleOutcome.Cancelled or LifecycleOutcome.Held;
+	public bool Ok => this.Outcome is LifecycleOutcome.Done or LifecycleOutcome.Queued;
 }

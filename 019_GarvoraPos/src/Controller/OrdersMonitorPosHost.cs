@@ -59,7 +59,7 @@ public sealed class OrdersMonitorPosHost : IPosOrdersHost
      /// The callbacks are forwarded unchanged, and both optional ones may stay null.
      /// </summary>
      public Task RunOrderActionAsync(OrderSummary o, string newStatus, bool closeOnSuccess,
-        System.Func<Task<(SignalResult r, string Msg)>> block,
+        System.Func<Task<(SignalResult Canon, string? Guard)>> block,
         System.Action<CanonOutcome>? onCanon = null,
         System.Action<string>? onNotSent = null)
         => ctl.RunOrderActionAsync(o, newStatus, closeOnSuccess, block, onCanon, onNotSent);

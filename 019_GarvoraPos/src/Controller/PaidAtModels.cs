@@ -128,7 +128,7 @@ public sealed record LineEditResult(LineEditOutcome Outcome, string Detail = nul
                                     string RestLineId = null)
 {
     /// <summary>
-    /// Noop counts as success alongside Applied.
+    /// Nothing (no change needed) counts as success alongside Done and Queued.
     /// </summary>
-    public bool Ok => Outcome is LineEditOutcome.Applied or LineEditOutcome.Noop;
+    public bool Ok => Outcome is LineEditOutcome.Done or LineEditOutcome.Queued or LineEditOutcome.Nothing;
 }

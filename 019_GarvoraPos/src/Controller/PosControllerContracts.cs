@@ -18,39 +18,6 @@ public interface IPosChoiceMemoryStore
     void Save(string json);
 }
 
-public interface IPosMenuSource
-{
-    CachedMenu PeekMenu(string domainPrefix, string locale);
-    Task<CdnMenu> FetchMenuOrNullAsync(string domainPrefix, string locale, CancellationToken ct = default);
-}
-
-public interface IPosProductsSource
-{
-    Task<InventoryIndex> InventoryIndexAsync(CancellationToken ct = default);
-    Task<InventoryIndex> RefreshIfOlderThanAsync(TimeSpan maxAge, CancellationToken ct = default);
-}
-
-public interface IPosViewSettingsSource
-{
-    Task<PosViewSettings> PeekAsync(string locationId, CancellationToken ct = default);
-    Task<PosViewSettings> FetchAsync(string locationId, CancellationToken ct = default);
-}
-
-public interface ITicketSyncChannel
-{
-    /// <summary>
-    /// Start takes a location and one order id of interest.
-    /// </summary>
-    void Start(string locationId, string interestedOrderId);
-    void Stop();
-    void Send(TicketSyncDelta delta);
-    /// <summary>
-    /// The channel keeps a reference to every attached handler until it is detached.
-    /// </summary>
-    event Action<TicketSyncDelta> Delta;
-}
-
-public enum KdsDraftMode { Off, Immediate, Next }
 
 public enum LayawayBlock { None, Offline, BillMissing }
 
@@ -66,11 +33,9 @@ public enum LineStaffApplyResult { Done, Nothing, PartlyPaid, Failed }
 
 public enum PosOrderTypeSelect { Refused, Noop, Applied }
 
-public enum PrecheckEntry { Pay, Split, SplitBill, Debt, Qr }
+public enum PrecheckEntry { Pay, Split, SplitBill, Debt, Qr, AmendTable, AddVariant }
 
 public enum PrecheckEntryRefusal { LinePaid, Mixed }
-
-public enum SalePhase { Intent, Paid }
 
 /// <summary>
 /// Opened is zero, so an unset outcome reads as Opened.

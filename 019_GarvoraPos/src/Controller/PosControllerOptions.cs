@@ -27,7 +27,7 @@ public sealed record PosControllerOptions
 	/// <summary>
 	/// How modifications interact with the first kitchen fire.
 	/// </summary>
-	public AddItemsMode AddItemsMode { get; init; } = AddItemsMode.Replace;
+	public AddItemsMode AddItemsMode { get; init; } = AddItemsMode.Live;
 
 	/// <summary>
 	/// Punch-save policy: restaurant/hotel tables vs counter-service (counter punches `send`).

@@ -8,6 +8,7 @@ using Garvora.Pos.Money.PaymentAdjust;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
+using PosPermissionsConfig = Garvora.Pos.Permissions.PosPermissionsConfig;
 
 namespace Garvora.Pos.Controller;
 

@@ -56,4 +56,7 @@ public sealed record PosPayRequest(
     double? CashDiscountPercent = null,
     double? CashReceived = null,
     JsonObject? Terminal = null,
-    DebtorRef? Debtor = null);
+    DebtorRef? Debtor = null,
+    PosMixedTender? Mixed = null,
+    PosPayExtras? Extras = null,
+    CashRoundingRule? Rounding = null);

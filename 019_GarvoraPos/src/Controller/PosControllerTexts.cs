@@ -23,6 +23,11 @@ public sealed class PosControllerTexts
     public string PreorderNothingToRelease => _t["PreorderNothingToRelease", "Save the pre-order first — there is nothing to send yet"];
     public string PreorderReleaseFailed => _t["PreorderReleaseFailed", "Could not release the pre-order — check the connection and try again"];
     public string PreorderAlreadyPaid => _t["PreorderAlreadyPaid", "This booking’s bill is already paid"];
+    public string PreorderReleaseHoldsFailed => _t["PreorderReleaseHoldsFailed", "The pre-order was sent, but its held lines were not released — release them on the bill"];
+    public string PreorderOverQuota => _t["PreorderOverQuota", "Added beyond the pre-order — it goes to the kitchen now"];
+    public string ChooseLocation => _t["PosChooseLocation", "Choose a location to take the order"];
+    public string GuestAllergyNotSaved => _t["PosGuestAllergyNotSaved", "The guest's allergy note was not saved — try again"];
+    public string RuTapeRefused => _t["PosTakingRuTapeRefused", "Some lines can't be sold remotely — remove them to send the order"];
     public string PreorderOpenFailed => _t["PreorderOpenFailed", "Could not open the booking’s bill — check the connection and try again"];
     public string Uncategorized => _t["PosUncategorized", "Other"];
     public string FlashActionFailed => _t["PosFlashActionFailed", "Action failed"];

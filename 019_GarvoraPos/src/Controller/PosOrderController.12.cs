@@ -1,21 +1,20 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
-using Garvora.Core.Hall;
 using Garvora.Core.Models;
 using Garvora.Core.Orders;
 using Garvora.Device;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Offline;
 using Garvora.Orders.Pay;
 using Garvora.Orders.RuSale;
 using Garvora.Orders.Taking;
-using Garvora.Pos.Backend;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
+using ScanSku = Garvora.Pos.Catalog.ScanSku;
 
 namespace Garvora.Pos.Controller;
 
@@ -54,7 +53,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
 
         var d = T;
-        var guestNo = TicketService.GuestForNewLine(showGuestAssign: d.View.ShowGuestAssign, activeGuestNo: d.ActiveGuestNo, guestBarCount: d.GuestBarCount);
+        var guestNo = TicketService.GuestForNewLine(showGuestAssign: d.View.ShowGuestAssign, activeGuestNo: d.ActiveGuestNo, barCount: d.GuestBarCount);
         var course = d.View.Coursing.DefaultCourseFor(CategoryIdOf(item.Id));
 
         // Simple add-to-bill: a plain line (no variants/addons/modifiers/combo) merges with an
@@ -230,7 +229,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var beforeApply = T;
         var comboItem = ScanGatesBuilder.MenuItemOf(beforeApply.Categories, suggestion.ComboItemId);
         if (comboItem is null) return;
-        var picks = PosComboSuggest.Picks(comboItem.ComboSlots, suggestion.Draft, beforeApply.View.LineName);
+        var picks = PosComboSuggest.Picks(comboItem.ComboSlots, suggestion.Draft, id => MenuItem(id)?.Name);
         // Return before consuming anything, so an unfillable combo leaves the bill untouched.
         if (picks.Count == 0) return;
 
@@ -242,7 +241,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
         // Re-read after the consuming edits, since each one replaced the ticket.
         var t = T;
-        var guestNo = TicketService.GuestForNewLine(showGuestAssign: t.View.ShowGuestAssign, activeGuestNo: t.ActiveGuestNo, guestBarCount: t.GuestBarCount);
+        var guestNo = TicketService.GuestForNewLine(showGuestAssign: t.View.ShowGuestAssign, activeGuestNo: t.ActiveGuestNo, barCount: t.GuestBarCount);
         var course = t.View.Coursing.DefaultCourseFor(CategoryIdOf(comboItem.Id));
         var line = new TicketLine
         {
@@ -311,7 +310,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
         var policy = VoidPolicyOf(loc.Id);
         var needPin = Garvora.Pos.Taking.VoidAfterSend.NeedsPin(policy,
-            VoidPermissions());
+            VoidRights());
         var gate = VoidGate;
         // With no gate, or a policy that neither asks nor needs a PIN, an empty meta is cached so
         // later voids of this line skip the policy lookup.
@@ -323,7 +322,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             return;
         }
 
-        Launch(async _ =>
+        Launch(async ct =>
         {
             // Re-read at ask time: the line may have changed or gone since the caller looked.
             var cur = T.Lines.FirstOrDefault(l => l.LineId == line.LineId);
@@ -339,11 +338,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             VoidMeta? meta;
             try
             {
-                var ask = new VoidAsk(
-                    target.OrderId, target.OrderNumber, target.CreatedAt,
-                    cur.LineId, cur.GuestNo, cur.Name,
-                    cur.Quantity, cur.Quantity <= 1 ? null : 1,
-                    cur.Price, askLoc.Id, askLoc.Country ?? "", policy.MarkedChips);
+                var ask = new VoidAsk([cur.Name], policy, needPin);
                 var dialog = gate(ask);
                 // A gate that offers no dialog for this ask is cached as null, so the rest of the
                 // session voids this line without asking.
@@ -373,11 +368,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
             }
             if (meta is not null)
             {
-                // With a PIN required, the answer must come from someone allowed to void sent
-                // lines, with a non-empty reason and a Written disposition. Otherwise the cached
-                // decision is dropped before refusing.
-                if (needPin && (!FiscalRights.CanVoidSent || string.IsNullOrEmpty(meta.Reason)
-                    || meta.Disposition != VoidDisposition.Written))
+                // With a PIN required, the answer must carry the approval of someone allowed to
+                // void sent lines. Otherwise the cached decision is dropped before refusing.
+                if (needPin && meta.Approval is null)
                 {
                     _voidMetas.TryRemove(key, out _);
                     throw new InvalidOperationException(VoidRetainGateError);
@@ -386,7 +379,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 // the flagged path.
                 if (policy.Asks && !needPin && T.Location is { } changedLoc
                     && VoidPolicyOf(changedLoc.Id) != policy
-                    && !FiscalRights.CanConfirmVoid
+                    && meta.Approval is null
                     && _voidMetas.TryRemove(key, out _))
                 {
                     throw new InvalidOperationException(VoidAdminGateError);
@@ -408,7 +401,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         RecordRisk("item_void_after_send", loc.Id,
             amount: voidEvent.Amount, detail: voidEvent.Detail, orderId: target.OrderId,
             orderNumber: target.OrderNumber > 0 ? target.OrderNumber.ToString(CultureInfo.InvariantCulture) : null,
-            approval: voidEvent.Approval, reason: meta.Reason);
+            approval: MoneyApproval(voidEvent.Approval), reason: meta.Reason);
     }
 
     /// <summary>One risk fact, recorded in the background; a queued record
@@ -436,7 +429,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var input = new RiskEventInput(
             Type: type,
             LocationId: locationId,
-            Actor: actor is { } a ? new RiskEventCashier(a.Item1, a.Item2, a.Item3) : null,
+            Cashier: actor is { } a ? new RiskEventCashier(a.Item1, a.Item2, a.Item3) : null,
             Amount: amount,
             TipAmount: tipAmount,
             Currency: CurrencyFor(locationId),
@@ -444,9 +437,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
             OrderId: orderId,
             OrderNumber: orderNumber,
             ReceiptId: receiptId,
-            ApprovedById: approval?.BySub,
+            ApprovedBySub: approval?.BySub,
             ApprovedByName: approval?.ByName,
-            Station: PosRegister.Of(_s.StationId, _s.StationName),
+            Register: PosRegister.Of(_s.StationId, _s.StationName),
             Reason: rich.Length > 0 ? rich : null,
             ReasonCode: reasonCode.Length > 0 ? reasonCode : null);
         Launch(async ct =>
@@ -509,7 +502,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 var last = PosRepeatRound.LastRoundLines(sent);
                 foreach (var r in AlcoholRemoteSale.RefusedLines(
                     last.Select(l => new RuSaleLine(l.ItemId, l.VariantId, l.Name)),
-                    index, allLines: true, live: AlcoholRemoteSale.Of(target)))
+                    index, true, AlcoholRemoteSale.Of(target)))
                 {
                     alcohol.Add(r.ItemId);
                 }

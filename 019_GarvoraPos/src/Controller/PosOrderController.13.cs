@@ -141,7 +141,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // it would otherwise persist the empty TakingUi set below over the real draft.
         CancelJob(ref _draftSave);
         Taking.Value = new TakingUi();
-        if (_s.Drafts != null) Launch(ct => PersistDraftAsync(snapshot, ct));
+        if (_s.Drafts != null) Launch(ct => SaveTicketDraftAsync(snapshot, ct));
     }
 
     public void DiscardTicket()
@@ -158,7 +158,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var job = StartJob(ref _draftSave);
         // T is read after the delay, so the save stores the latest state, not the state at
         // scheduling time.
-        LaunchJob(job, async ct => { await Delay(DraftSaveDebounce, ct); await PersistDraftAsync(T, ct); });
+        LaunchJob(job, async ct => { await Delay(DraftSaveDebounce, ct); await SaveTicketDraftAsync(T, ct); });
     }
 
     public Task CheckPendingDraftAsync()
@@ -244,11 +244,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
     private bool Targets(TakingUi t, string orderId) => string.Equals(t.TargetOrder?.OrderId, orderId, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// An incoming item is skipped when this ticket is not the target, its id is already among
-    /// unsent or sent lines, or an unsent composed line's item is one of its components.
+    /// An incoming item is skipped when this ticket is not the target or its line id is already
+    /// among unsent or sent lines.
     /// </summary>
     private void UpsertTakingLine(string orderId, OrderItem item) =>
-        SetTaking(t => !Targets(t, orderId) || t.Lines.Concat(t.SentLines).Any(l => l.LineId == item.Id) || t.Lines.Any(l => l.Composition != null && item.Composition?.Any(c => c.ItemId == l.ItemId) == true)
+        SetTaking(t => !Targets(t, orderId) || t.Lines.Concat(t.SentLines).Any(l => l.LineId == item.LineId)
             ? t
             : t with { Lines = [.. t.Lines, RemoteLine(item)] });
 
@@ -265,7 +265,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// Quantity changes touch only unsent lines; an unknown line id changes nothing.
     /// </summary>
     private void UpsertTakingQuantity(string orderId, string lineId, double qty) =>
-        SetTaking(t => !Targets(t, orderId) ? t : t with { Lines = [.. t.Lines.Select(l => l.LineId == lineId ? l with { Qty = qty } : l)] });
+        SetTaking(t => !Targets(t, orderId) ? t : t with { Lines = [.. t.Lines.Select(l => l.LineId == lineId ? l with { Quantity = qty } : l)] });
 
     /// <summary>
     /// Workflow status changes touch only sent lines.
@@ -350,7 +350,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // The same id and timestamp go into the stored op and the returned message, so the local
         // copy matches what was saved.
         var actor = Actor(); var id = PosKitchenMsgs.NewId(); var at = NowIso();
-        var op = PosKitchenMsgs.SendOp(id, clean, at, actor?.Id, actor?.Name);
+        var op = PosKitchenMsgs.SendOp(id, clean, at, actor?.Sub, actor?.Name);
         var r = await _orders.Actions.UpdateOrderFieldsAsync(_orders.OrderFolder(target.LocationId), target.OrderId, PosKitchenMsgs.Signal(op), ct);
         // A blank actor name is returned as null.
         return r.Success ? new PosKitchenMsg(id, clean, at, string.IsNullOrWhiteSpace(actor?.Name) ? null : actor.Value.Name) : null;

@@ -18,6 +18,8 @@ using Garvora.Pos.Money.Comp;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.Appointments;
 using Garvora.Pos.Taking;
+using Garvora.Pos.Money.Staff;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Controller;
 
@@ -31,21 +33,21 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// Missing number and status default to 0 and "new". Tax, protection and items are not carried
     /// over; only the item count is.
     /// </summary>
-    private Core.Models.OrderSummary Summary(string id, OrderFile file, string locationId) => new(
+    private Garvora.Core.Models.OrderSummary Summary(string id, OrderFile file, string locationId) => new(
         OrderId: id,
         OrderNumber: file.OrderNumber ?? 0,
         LocationId: locationId,
         Status: file.Status ?? "new",
         TotalAmount: file.TotalAmount,
-        TotalTax: 0,
+        UnconfirmedAmount: 0,
         SessionStart: file.SessionStart,
         UpdatedAt: file.UpdatedAt,
         QrCode: file.QrCode,
         QrCodeName: file.QrCodeName,
-        ItemCount: file.Items.Count,
-        Protected: false,
-        Items: [],
-        JsonLocale: _o.Locale,
+        ItemsCount: file.Items.Count,
+        WaiterCallActive: false,
+        ItemIds: [],
+        InterfaceLanguage: _o.Locale,
         OrderType: file.OrderType);
 
     /// <summary>
@@ -116,7 +118,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// Checks whether an advance can be taken on the order: reads the order online, checks the
     /// fiscal payment capabilities and quotes the amount still due.
     /// </summary>
-    public async Task<AdvancePrepare> PrepareAdvanceAsync(Core.Models.OrderSummary o, CancellationToken ct = default)
+    public async Task<AdvancePrepare> PrepareAdvanceAsync(Garvora.Core.Models.OrderSummary o, CancellationToken ct = default)
     {
         if (!_s.IsOnline())
         {
@@ -152,7 +154,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var currency = CurrencyFor(o.LocationId);
         // The quote has no promo, tip or applied balance, so the amount due reflects only the bill
         // and the advances already taken.
-        PayQuote bill = PayCalc.Quote(file, currency, promoCode: null, tipAmount: 0, appliedBalance: 0);
+        PayQuote bill = PayCalc.Quote(file, currency);
         double due = PosAdvances.Remaining(bill);
         // Zero or a negative amount due means nothing is left to take as an advance.
         return due <= 0
@@ -216,7 +218,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // The rounded amount is the one that is checked, receipted and recorded, so all three
         // always agree.
         var amt = BillMoney.Round2(amount);
-        if (PosAdvances.Check(amt, q.Remaining) != AdvanceBlock.None)
+        if (PosAdvances.Check(amt, q.Remaining) != AdvanceAmountCheck.Ok)
         {
             // This throws instead of returning a block, so callers must keep the amount within the
             // quoted remainder.
@@ -250,11 +252,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
             ReceiptId: res.Receipt?.Id,
             Amount: amt,
             Method: cash,
-            Ts: NowIso(),
+            PaidAt: NowIso(),
             Sign: sign,
             OpId: opId,
             ShiftId: shiftId,
-            Issued: res.Fiscal.Ok);
+            Fiscalized: res.Fiscal.Ok);
         // The ledger is extended from the payment state read when the quote was prepared, not from
         // a fresh read, so the new entry is appended to that snapshot's advances.
         JsonObject fields = PosAdvances.Signal(
@@ -383,7 +385,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
 
             // A pending delivery means the update is queued, not yet applied.
             return new CompResult(outcome.DeliveryStatus == "pending"
-                ? CompOutcome.Accepted : CompOutcome.Saved);
+                ? CompOutcome.Queued : CompOutcome.Done);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -437,7 +439,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             return new CompResult(CompOutcome.Nothing);
         }
 
-        if (PosStaffMeal.Problem(draft) != PosStaffMeal.DraftProblem.None)
+        if (PosStaffMeal.Problem(draft) != StaffMealProblem.None)
         {
             return new CompResult(CompOutcome.Nothing);
         }
@@ -601,7 +603,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         LaunchRefresh(t.TargetOrder is null ? RefreshAfterCreate : RefreshAfterAppend);
         // A pending delivery means the write is queued, not yet applied.
         return new CompResult(outcome.DeliveryStatus == "pending"
-            ? CompOutcome.Accepted : CompOutcome.Saved);
+            ? CompOutcome.Queued : CompOutcome.Done);
     }
 
     /// <summary>
@@ -609,7 +611,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// parts and its payment plan, or why no part can be taken.
     /// </summary>
     public async Task<EqualPartQuote> EqualPartQuoteAsync(
-        Core.Models.OrderSummary o, int parts, string partLineName, CancellationToken ct = default)
+        Garvora.Core.Models.OrderSummary o, int parts, string partLineName, CancellationToken ct = default)
     {
         OrderFile? file = await GuestCanonAsync(o, ct);
         if (file is null)
@@ -624,7 +626,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
 
         var currency = CurrencyFor(o.LocationId);
-        PayQuote bill = PayCalc.Quote(file, currency, promoCode: null, tipAmount: 0, appliedBalance: 0);
+        PayQuote bill = PayCalc.Quote(file, currency);
         long target = GuestCheck.ToMinor(bill.BillTotal);
         IReadOnlyList<PartialView> prior = GuestCheck.Partials(file);
         EqualSplit.Share share = EqualSplit.Compute(
@@ -657,7 +659,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                     .Select(i => new Garvora.Orders.RuSale.RuSaleLine(i.ItemId, i.VariantId, i.ItemName ?? i.ItemId)), inv.Ru,
                 true, Texts.EgaisSaleRefused, MarkingSplitRefusedTemplate,
                 Garvora.Orders.RuSale.AlcoholRemoteSale.Of(file),
-                Texts.AlcoholRemoteRefused, false) is { } marking)
+                Texts.AlcoholRemoteRefused) is { } marking)
             {
                 return new EqualPartQuote.Refused(marking);
             }

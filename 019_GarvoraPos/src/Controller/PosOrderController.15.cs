@@ -11,13 +11,14 @@ using Garvora.Orders.Signals;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Advance;
-using Garvora.Pos.Money.EqualPartQuote;
+using static Garvora.Pos.Money.EqualPartQuote;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Money.Membership;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Taking;
 using static Garvora.Pos.Money.KotlinMath;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Controller;
 
@@ -131,7 +132,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // internal cancellation, is reported as Offline. A missing order is reported as
         // BillMissing.
         try { file = await _orders.FetchOrderDetailsAsync(_orders.OrderFolder(o.LocationId), o.OrderId, ct); }
-        catch (GarvoraCoreException x) when (x.Kind == CoreErrorKind.OrderNotFound)
+        catch (GarvoraCoreException x) when (x.Kind == CoreErrorKind.NotFound)
         { _o.OnError?.Invoke(x, "layaway: order canon not found"); return new LayawayPrepare(LayawayBlock.BillMissing, null); }
         catch (Exception x) when (x is not OperationCanceledException || !ct.IsCancellationRequested)
         { _o.OnError?.Invoke(x, "layaway: order canon read failed"); return new LayawayPrepare(LayawayBlock.Offline, null); }
@@ -139,7 +140,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var currency = CurrencyFor(o.LocationId);
         // Quoted with no tip and no extras, so BillTotal is the plain bill.
         var quote = PayCalc.Quote(file, currency, null, 0d, 0d);
-        return new LayawayPrepare(LayawayBlock.Ok, new LayawayState(
+        return new LayawayPrepare(LayawayBlock.None, new LayawayState(
             o, file, o.LocationId, currency, quote.BillTotal, PosLayaways.Of(file.PosPayment),
             PosAdvances.Of(file.PosPayment), file.PosPayment?.Partials is { Count: > 0 }, caps, ru));
     }
@@ -223,7 +224,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var authority = actor is { } who && !string.IsNullOrWhiteSpace(who.Item1)
             ? new CancelledBy(who.Item1, string.IsNullOrWhiteSpace(who.Item2) ? null : who.Item2, null)
             : null;
-        var fields = OrderPayloads.Cancel(now, why.Length > 0 ? why : refundReason, authority, approval, null);
+        var fields = OrderPayloads.Cancel(now, why.Length > 0 ? why : refundReason, authority, OrdersApproval(approval), null);
         var posPayment = new JsonObject { ["layaway"] = next.Json() };
         // Advances are rewritten only when there were deposits, leaving an empty list untouched.
         if (plan.Count > 0) posPayment["advances"] = refunds;

@@ -5,7 +5,7 @@ using Garvora.Orders.RuSale;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;
-using Garvora.Pos.Money.ShiftOps;
+using static Garvora.Pos.Money.ShiftOps;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
 
@@ -71,11 +71,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 if (decision == CloseLostAnswer.Decision.Recount)
                 {
                     _recountShown[shiftId] = 0x00;
-                    throw new CloseCountRefusedException(new CloseCountRefusal.RecountRequired(await CountToleranceOrNullAsync(locationId, ct)));
+                    throw new CloseCountRefusedException(new CloseCountRefusal.RecountRequired(await CountToleranceOrNullAsync(locationId, ct), null));
                 }
                 // At most two direct attempts: one retry, only when the re-read says to accept the
                 // closed shift. Any other outcome falls through to the journal.
-                if (decision != CloseLostAnswer.Decision.AcceptShiftClosed || recounted >= 1)
+                if (decision != CloseLostAnswer.Decision.RetryDirect || recounted >= 1)
                     break;
                 local2 = null;
                 recounted++;
@@ -102,24 +102,6 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
     }
 
-    private async Task<CashShiftRecord> ClosedOfflineAsync(
-        string locationId, string shiftId, double countedCash, string? note, CancellationToken ct)
-    {
-        // With no known shift, a provisional one starting at 0 stands in.
-        var closed = (await KnownShiftAsync(locationId, shiftId, ct) ?? ProvisionalShift(shiftId, locationId, 0d, null)) with
-        {
-            Status = "closed",
-            ClosedAt = NowIso(),
-            CountedCash = countedCash,
-            CloseNote = note,
-            Report = null,
-            Pending = true,
-        };
-        // The report is built from the record already marked closed, so it sees the counted cash
-        // and close time.
-        return closed with { Report = LocalReport(closed, countedCash) };
-    }
-
     public async Task<string?> TryRuAlcoholSaleAsync(
         string? locationId, OrderFile file, string orderId, RuSaleIndex ru,
         CancellationToken ct)
@@ -128,7 +110,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var lines = ActiveItems(file).ToList().Select(i => EgaisLineOf(i, locationId)).ToList();
         var key = orderId.ToLowerInvariant();
         var check = EgaisSale.Check(lines, ru.EgaisCardOf,
-            EgaisContextOf(loc, ignoreRecent: true, autoLookup: false));
+            EgaisContextOf(loc, ageConfirmed: true));
         if (!check.HasAlcohol)
         {
             // No alcohol in the order, so drop any cached check for it.
@@ -139,10 +121,10 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // Ask for age only when the first check has no refusals and a location is known.
         if (!ageOk && check.Refusals.Count == 0 && loc is not null)
             ageOk = await AskRuAlcoholAgeAsync(file, orderId, loc, ru, ct).ConfigureAwait(false);
-        // Without age confirmation, check again with ignoreRecent off, and cache that result
+        // Without age confirmation, check again with the age unconfirmed, and cache that result
         // instead.
         if (!ageOk)
-            check = EgaisSale.Check(lines, ru.EgaisCardOf, EgaisContextOf(loc, ignoreRecent: false, autoLookup: false));
+            check = EgaisSale.Check(lines, ru.EgaisCardOf, EgaisContextOf(loc, ageConfirmed: false));
         _egaisChecks[key] = check;
         return EgaisRefusalText(check, loc);
     }

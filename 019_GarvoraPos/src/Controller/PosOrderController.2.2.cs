@@ -1,15 +1,10 @@
 #pragma warning disable IDE0260
 using Garvora.Auth;
-using Garvora.Core.Immutable;
-using Garvora.Core.Threading;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Payment;
-using Garvora.Orders.Report;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Print;
-using Garvora.Pos.Payment;
 using Garvora.Scan;
 using Garvora.Sync;
 using System;
@@ -18,7 +13,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using BwReceipt = Garvora.Orders.Bill.Receipt;
 
 namespace Garvora.Pos.Controller;
 
@@ -53,7 +47,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         CashShiftRecord? shift = method == "cash" && !res.Refused
             ? await MovementBestEffortAsync(locationId, shiftId, amount,
                 lineName + " ••" + card.Last4, "mv_gcs_" + card.CardId, ct) : null;
-        return (card, new StandaloneSaleResult(res.Receipt, res.Fiscal, shift));
+        return (card, new StandaloneSaleResult(res.Receipt, res.Fiscal, shift, []));
     }
 
     /// <summary>The card rides a cash sale; a soft-failing movement must never strand
@@ -145,7 +139,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     }
 
     /// <summary>The local record for a shift opened through the journal, flagged pending.</summary>
-    private CashShiftRecord ProvisionalShift(string id, string locationId, double openingFloat, string? note)
+    private CashShiftRecord ProvisionalShift(string id, string locationId, double openingFloat = 0d, string? note = null)
     {
         string label = CashierLabel();
         return new CashShiftRecord
@@ -327,7 +321,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             if (local != null)
                 return new CopyRead<CashShiftRecord?>(CopyState.Cached,
                     ShiftLedger.ToRecord(local), local.UpdatedAtMs, e);
-            return new CopyRead<CashShiftRecord?>(CopyState.Unavailable, null, null, e);
+            return new CopyRead<CashShiftRecord?>(CopyState.Failed, null, null, e);
         }
     }
 
@@ -361,7 +355,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         SupplierPayout? payout = null)
     {
         // A supplier payout rides along only for its own movement type.
-        SupplierPayout? po = payout?.ForType(type);
+        SupplierPayout? po = payout is { Category: { } category } && CashMovementCategories.ForType(type).Contains(category)
+            ? payout : null;
         if (_s.ShiftJournal?.Invoke() is not { } sj)
         {
             CashShiftRecord direct = await _shifts.AddMovementAsync(locationId, shiftId, type, amount, reason, opId, ct, po);
@@ -427,65 +422,5 @@ public sealed partial class PosOrderController : IAsyncDisposable
             // If there is no open shift or no local report, the original exception is rethrown.
             throw;
         }
-    }
-
-    /// <summary>An exact local open shift, obtained without falling back on the appliance.</summary>
-    private async Task<CashShiftRecord?> CurrentShiftReadAsyncLocal(
-        string locationId, CancellationToken ct)
-    {
-        // This device's own ledger shift takes precedence over the cached copy; a closed cached
-        // shift yields null.
-        if (OwnOpenShiftFromLedger(locationId) is { } own) return ShiftLedger.ToRecord(own);
-        CashShiftRecord? cached = await CachedShiftAsync(locationId, ct);
-        return cached is { IsOpen: true } ? cached : null;
-    }
-
-    /// <summary>Shift history of a location (the X/Z screen list).</summary>
-    public Task<IReadOnlyList<CashShiftRecord>> ListShiftHistoryAsync(
-        string locationId, int limit = 30, CancellationToken ct = default)
-        => _shifts.ListShiftsAsync(locationId, limit, ct: ct);
-
-    /// <summary>The shift history narrowed by time window and/or cashier.</summary>
-    public Task<IReadOnlyList<CashShiftRecord>> ListShiftHistoryAsync(
-        string locationId, ShiftHistoryQuery q, CancellationToken ct = default)
-        => _shifts.ListShiftsAsync(locationId, q.Limit, q.From, q.To, ct, q.CashierSub);
-
-    /// <summary>The table label for a receipt: the known table code's name, else the
-    /// QR code's name, else the code itself.</summary>
-    public string? ReceiptTableLabel(string? qrCodeName, string? qrCode)
-    {
-        // The table code match ignores case. A blank name falls through to the QR name and then to
-        // the code.
-        string? name = _codeCache!
-            .FirstOrDefault(c => string.Equals(c.Id, qrCode, StringComparison.OrdinalIgnoreCase))?.Name;
-        if (!string.IsNullOrWhiteSpace(name)) return name;
-        if (!string.IsNullOrWhiteSpace(qrCodeName)) return qrCodeName;
-        if (!string.IsNullOrWhiteSpace(qrCode)) return qrCode;
-        return null;
-    }
-
-    /// <summary>Every receipt this location issued, from the receipts client.</summary>
-    public Task<IReadOnlyList<Garvora.Pos.Money.Receipt>> LoadReceiptsAsync(
-        string locationId, CancellationToken ct = default)
-        => _receipts.LoadReceiptsAsync(locationId, ct);
-
-    /// <summary>The orders folder of a location.</summary>
-    public string OrderFolderOf(string locationId)
-        => _orders.OrderFolder(locationId);
-
-    /// <summary>The loyalty-claim QR for a receipt, or null when no code is made. A claim
-    /// key is stored back into the order's `loyaltyClaimKey`.</summary>
-    public async Task<BillCodeLine?> LoyaltyClaimQrAsync(
-        Garvora.Pos.Money.Receipt rc, string locationId, LoyaltyClaimConfig cfg,
-        string brandDomain, string caption, CancellationToken ct = default)
-    {
-        string folder = _orders.OrderFolder(locationId);
-        (string, string)? code = await LoyaltyClaim.FooterQrAsync(cfg, rc.Type, rc.OrderId, rc.IssuedAt, folder, brandDomain, caption,
-            async (id, t) => await _orders.FetchOrderCanonAsync(folder, id, t).ConfigureAwait(false),
-            async (id, key, t) => (await _orders.Actions.UpdateOrderFieldsAsync(folder, id,
-                new JsonObject { ["loyaltyClaimKey"] = key }, t).ConfigureAwait(false)).Success,
-            ct: ct).ConfigureAwait(false);
-        // A null result means no claim code was made for this receipt.
-        return code is { } c ? new BillCodeLine(c.Item1, c.Item2) : null;
     }
 }

@@ -13,7 +13,10 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Scan;
+using ScanProduct = Garvora.Pos.Catalog.ScanProduct;
 using Garvora.Pos.Taking;
+using Garvora.Pos.Money.Staff;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Controller;
 
@@ -57,14 +60,14 @@ public sealed partial class PosOrderController : IAsyncDisposable
     private readonly ConcurrentDictionary<string, FiscalFirstPending> _fiscalFirstMem = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _foreignUnlocked = new(StringComparer.Ordinal);
     private readonly HashSet<string> _foreignRefused = new(StringComparer.Ordinal);
-    public Func<(string?, bool)> ForeignContext { get; set; } = () => (null, false);
+    public Func<(string? sub, bool level)> ForeignContext { get; set; } = () => (null, false);
     public PosGuestLangState GuestLang { get; } = new();
     private readonly ConcurrentDictionary<string, byte> _recountShown = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, string> _lineMarks = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (bool, DateTimeOffset)> _markingCaps = new(StringComparer.Ordinal);
     private readonly Dictionary<string, BoundCode> _boundCodes = new(StringComparer.Ordinal);
     private readonly Lock _boundLock = new();
-    private readonly Dictionary<string, (JsonObject, DateTime)> _itemCards = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (JsonObject? Card, DateTime At)> _itemCards = new(StringComparer.Ordinal);
     private readonly HashSet<string> _itemCardsLoading = new(StringComparer.Ordinal);
     public StateCell<int> ItemCardsRev { get; } = new(0);
     public StateCell<string> SerialAsk { get; } = new(null);
@@ -78,9 +81,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
     private readonly ConcurrentDictionary<string, Garvora.Pos.Taking.VoidMeta> _voidMetas = new(StringComparer.Ordinal);
     private volatile IReadOnlyDictionary<string, CdnMenuItem> _companionItems = new Dictionary<string, CdnMenuItem>();
     private readonly ConcurrentDictionary<string, byte> _sessionLineIds = new(StringComparer.Ordinal);
-    public Func<RolePermissions?> VoidPermissions { get; set; } = () => null;
+    public Func<Garvora.Pos.Permissions.RolePermissions?> VoidPermissions { get; set; } = () => null;
     private readonly Dictionary<string, PosOrderController.TileEdit> _tileEdits = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, Garvora.Orders.Taking.ReceiptApproval> _compApprovals = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Garvora.Pos.Money.ReceiptApproval> _compApprovals = new(StringComparer.Ordinal);
     private readonly List<StaffMealEntry> _recentMeals = [];
     private readonly ConcurrentDictionary<string, IReadOnlyList<OrderPartialPayment>> _freshOnlineParts = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (bool Inside, DateTime CachedAt)> _demoZone = new(StringComparer.Ordinal);

@@ -5,14 +5,11 @@ using Garvora.Core.Models;
 using Garvora.Device;
 using Garvora.Orders;
 using Garvora.Pos.Design.Session;
-using Garvora.Pos.Menu;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Advance;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Money.PaymentAdjust;
-using Garvora.Pos.Orders;
-using Garvora.Pos.Orders.Coalesce;
 using Garvora.Print;
 using Garvora.Scan;
 
@@ -159,7 +156,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Attempt = attempt,
             FiscalNo = outcome.ReceiptNo,
             At = NowIso(),
-            By = actor?.Key ?? r.CashierSub,
+            By = actor?.Sub ?? r.CashierSub,
             Sale = pay.Sale,
             Result = outcome.Result?.DeepClone(),
             Via = outcome.Via,

@@ -74,9 +74,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
 
         // 2. Durable tender facts: receipt number, sealed fiscal outcome, signed counterparty sign.
         var entry = new PosAdvanceEntry(
-            Receipt: paid.Receipt?.Id, Amount: major, Method: normalizedMethod, IssuedAt: NowIso(),
-            PaymentMethodSign: paymentSign, FinanceOpId: opId, ShiftId: shiftId,
-            FiscalOk: fiscalOk);
+            ReceiptId: paid.Receipt?.Id, Amount: major, Method: normalizedMethod, PaidAt: NowIso(),
+            Sign: paymentSign, OpId: opId, ShiftId: shiftId,
+            Fiscalized: fiscalOk);
         PosLayaway next = layaway;
         // The stock hold is placed only when this deposit creates the layaway. Later deposits keep
         // the existing hold.
@@ -104,11 +104,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
         if (r.Success) _orders.ShowFlash(FiscalFlashMessage(paid.Fiscal)!);
         return new LayawayDepositResult(
             Refused: false,
-            Success: r.Success,
+            Signalled: r.Success,
             Layaway: next,
             Advance: entry,
             Fiscal: paid.Fiscal,
-            ShiftSkipped: shiftSkipped,
+            MovementFailed: shiftSkipped,
             Error: r.Success ? null : SyncErrorText(r.Error) ?? r.Error);
     }
 

@@ -2,36 +2,12 @@ using System.Text.Json;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Service.Appointments;
-using Garvora.Pos.View.Forms;
 using Garvora.Pos.Taking;
-using Garvora.Core.Http;
 using Garvora.Core.Json;
 using Garvora.Core.Models;
-using Garvora.Core.Payment;
-using Garvora.Core.Runtime;
-using Garvora.Device.Scale;
-using Garvora.Device.Usb;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Http;
-using Garvora.Orders.Settlement;
-using Garvora.Orders.Airline;
-using Garvora.Orders.Baggage;
-using Garvora.Sync.Http;
-using Garvora.Pos.Check;
-using Garvora.Pos.Hook;
-using Garvora.Pos.Service.Sales;
 using System.Text.Json.Nodes;
-using Garvora.Pos.Service.Airline;
-using Garvora.Pos.Service.Hall;
-using Garvora.Pos.Service.Orders;
-using Garvora.Pos.View;
-using Garvora.Pos.View.Controls;
-using Garvora.Pos.View.Export;
-using Garvora.Pos.View.Forms.Airline;
-using Garvora.Pos.View.Forms.Hall;
-using Garvora.Pos.View.Lifecycle;
-using Aa = Garvora.Pos.Catalog.PosAddonText;
-using CoreLocationAttrKeys = Garvora.Core.Models.LocationAttrKeys;
+using Garvora.Pos.Sync;
 
 namespace Garvora.Pos.Controller;
 
@@ -87,12 +63,12 @@ public sealed partial class PosOrderController : IAsyncDisposable
             // Slots are walked in order and the first one without a file or summary is taken. For
             // example, with slot 0 void and slot 1 absent, the visit opens as slot 1.
             var pair = await VisitOrderAsync(folder, id, ct);
-            if (pair.File is null && pair.Summary is null)
+            if (pair.Full is null && pair.InList is null)
             {
                 visitId = id;
                 break;
             }
-            var st = pair.File?.Status ?? pair.Summary?.Status;
+            var st = pair.Full?.Status ?? pair.InList?.Status;
             if (ReservationPreorder.Void(st))
             {
                 continue;
@@ -100,13 +76,13 @@ public sealed partial class PosOrderController : IAsyncDisposable
             visitId = id;
             // A settled visit stops the walk, so later slots are never opened for a paid visit.
             // Extra work goes to a supplement order instead.
-            if (ReservationPreorder.Settled(st, pair.File?.PaymentStatus ?? pair.Summary?.PaymentStatus))
+            if (ReservationPreorder.Settled(st, pair.Full?.PaymentStatus ?? pair.InList?.PaymentStatus))
             {
                 settledSeen = true;
-                settledVisit = pair.File;
+                settledVisit = pair.Full;
                 break;
             }
-            liveOrder = pair.Summary ?? Summary(id, pair.File!, locationId);
+            liveOrder = pair.InList ?? Summary(id, pair.Full!, locationId);
             break;
         }
         // Reached only when every candidate id is void. Up to seven ids are tried: the recorded
@@ -133,28 +109,28 @@ public sealed partial class PosOrderController : IAsyncDisposable
             {
                 var id = PosAppointmentCheckout.SupplementOrderId(r.Id, slot);
                 var pair = await VisitOrderAsync(folder, id, ct);
-                if (pair.File is null && pair.Summary is null)
+                if (pair.Full is null && pair.InList is null)
                 {
                     supplementId = id;
                     break;
                 }
-                var st = pair.File?.Status ?? pair.Summary?.Status;
+                var st = pair.Full?.Status ?? pair.InList?.Status;
                 if (ReservationPreorder.Void(st))
                 {
                     continue;
                 }
-                if (ReservationPreorder.Settled(st, pair.File?.PaymentStatus ?? pair.Summary?.PaymentStatus))
+                if (ReservationPreorder.Settled(st, pair.Full?.PaymentStatus ?? pair.InList?.PaymentStatus))
                 {
-                    foreach (var line in pair.File?.Items ?? new())
+                    foreach (var line in pair.Full?.Items ?? new())
                     {
                         paid.Add(line.LineId);
                     }
                     continue;
                 }
                 supplementId = id;
-                deltaFile = pair.File;
-                deltaSummary = pair.Summary ?? (pair.File is null
-                    ? null : Summary(id, pair.File, locationId));
+                deltaFile = pair.Full;
+                deltaSummary = pair.InList ?? (pair.Full is null
+                    ? null : Summary(id, pair.Full, locationId));
                 break;
             }
             // Work already on an open supplement counts as covered too, so reopening it appends
@@ -242,67 +218,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Keeps a paint's draft current: the ticket, table, and guest count are saved the
-    /// moment they change so a crash or restart loses none of them. An empty ticket leaves
-    /// no pending draft. Pure storage — no catalog or custody reads here, so the record
-    /// exists even on a device that never came online.
-    /// </summary>
-    public async Task CaptureDraftAsync(TakingUi t, CancellationToken ct)
-    {
-        var store = _s.Drafts;
-        var location = t.Location;
-        // Without a store or location nothing is saved and PendingDraft is left as it was.
-        if (store is null || location is null)
-        {
-            return;
-        }
-        string? owner;
-        try
-        {
-            owner = await _s.OwnerId(ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            // No operator bound yet — there is nowhere safe to file the draft.
-            return;
-        }
-        if (owner is null)
-        {
-            return;
-        }
-        var draft = new TicketDraft
-        {
-            OwnerId = owner,
-            LocationId = location.Id,
-            TableId = t.Table?.Id,
-            TargetOrderId = t.TargetOrder?.OrderId,
-            Lines = t.Lines,
-            OrderNotes = t.NotesChanged ? t.OrderNotes : null,
-            Guests = t.GuestsChanged && (t.Lines.Count > 0 || t.TargetOrder is not null)
-                ? t.Guests : null,
-            SavedAtMs = _time.GetUtcNow().ToUnixTimeMilliseconds()
-        };
-        try
-        {
-            await store.SaveAsync(draft, ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            // A draft that cannot be filed must still show as held on the paint: resuming the
-            // same ticket again stacks another copy at release time, exactly the duplication
-            // the notice exists to prevent.
-            _o.OnError?.Invoke(ex, "ticket draft save failed");
-        }
-        // Set even when the save failed; see the note above.
-        PendingDraft.Value = draft.IsEmpty() ? null : draft;
-    }
-
-    /// <summary>
     /// Resolves what an earlier offline attempt at this sale left behind: a paid saga counts as
     /// landed, otherwise the payment queue decides whether it landed or is dropped; the result
     /// is unknown when the queue cannot tell.
     /// </summary>
-    public async Task<PriorAttempt> ConfirmPriorAttemptAsync(OfflineSaleContext sale, CancellationToken ct)
+    private async Task<PriorAttempt> ConfirmPriorAttemptAsync(OfflineSaleContext sale, CancellationToken ct)
     {
         SaleSagaStore? store = _issuer.Sagas;
         if (store is null)

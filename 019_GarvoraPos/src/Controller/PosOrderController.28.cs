@@ -10,6 +10,7 @@ using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Taking;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Controller;
 

@@ -9,6 +9,7 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Printing;
 using Garvora.Pos.Sync;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Controller;
 

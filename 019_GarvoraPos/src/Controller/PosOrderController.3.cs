@@ -16,13 +16,14 @@ using Garvora.Pos.Design.Session;
 using Garvora.Pos.Hotel;
 using Garvora.Pos.Money;
 using Garvora.Print;
-using Garvora.Pos.Receipt;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Taking;
 using Garvora.Scan;
 using Garvora.Pos.Scan;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Controller;
 
@@ -79,7 +80,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             SetTaking(x => x with { FolioId = folioId, TabName = label ?? x.TabName });
             // Resetting below is how the caller spots the write did not
             // go through.
-            var made = await SubmitTicketAsync(ct, closeOnSuccess: false, autoClear: true);
+            var made = await SubmitTicketAsync(ct);
             // Only the folio is rolled back; the tab label stays on the taking.
             if (made.OrderId is null) SetTaking(x => x with { FolioId = null });
             // The error is read after the submit, from the taking that submit left behind.
@@ -131,7 +132,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // taking closes and the order list refreshes.
         if (T.DraftMode && T.Lines.Count > 0)
         {
-            await SubmitTicketAsync(ct, closeOnSuccess: false, autoClear: false);
+            await SubmitTicketAsync(ct);
         }
         else
         {
@@ -227,7 +228,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
     }
 
-    public bool ForeignReadOnly => ForeignAccess != PosForeignAccess.Editable;
+    public bool ForeignReadOnly => ForeignAccess != PosForeignAccess.Edit;
 
     public bool ForeignBlocked()
     {

@@ -107,9 +107,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Texts.FiscalServiceLine,
             id => byLine.GetValueOrDefault(id)?.Options,
             id => byLine.GetValueOrDefault(id)?.ItemId,
-            id => byLine.GetValueOrDefault(id)?.MinUnitPrice,
-            LineMarkOf,
-            id => byLine.GetValueOrDefault(id));
+            id => byLine.GetValueOrDefault(id)?.MinUnitPrice);
         // When the part would clear the whole remainder, the caller is pointed at a full payment
         // instead of a part.
         if (plan.Covers) return new GuestPartQuote.WholeRemainder(check);
@@ -142,7 +140,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // A guest's part names order lines; each is matched back onto its order item.
         List<(OrderItem Line, double Qty)> mine = check.Refs
             .Where(r => byId.ContainsKey(r.LineId))
-            .Select(r => (byId[r.LineId], r.Quantity)).ToList();
+            .Select(r => (byId[r.LineId], r.Qty)).ToList();
         // A marked SKU must go on one receipt in full. Any part quantity other than the whole line
         // is refused, and each name is listed once.
         List<string> split = mine
@@ -154,11 +152,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 "{name}", string.Join(", ", split), StringComparison.Ordinal);
 
         string? local = RuSaleGate.SaleRefusalText(mine.Select(x => RuLineOf(x.Line)),
-            index.Ru, procureAvailable: true,
-            egaisRefused: Texts.EgaisSaleRefused,
-            markRequired: MarkScanRequiredTemplate,
-            remote: AlcoholRemoteSale.Of(file),
-            remoteRefused: Texts.AlcoholRemoteRefused, distanceSaleAllowed: true);
+            index.Ru, true, Texts.EgaisSaleRefused, MarkScanRequiredTemplate,
+            AlcoholRemoteSale.Of(file), Texts.AlcoholRemoteRefused);
         if (local != null) return local;
         // Marking caps are checked only after the local sale rules pass.
         return await MarkingCapsRefusalAsync(o.LocationId, MarkedNamesOf(mine.Select(x => x.Line)), false, ct);
@@ -187,9 +182,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // The bill quantity is what THIS guest owes, not what the stand sold —
         // one part's bill must never print the whole order's line.
         List<BillLine> lines = check.Refs.Where(r => items.ContainsKey(r.LineId))
-            .Select(r => new BillLine(items[r.LineId].ItemName, items[r.LineId].ItemName,
-                unit.TryGetValue(r.LineId, out GuestCheck.Line l) ? l.UnitMinor / 100.0 : 0d,
-                r.Quantity, (l.TotalMinor / 100.0)))
+            .Select(r => new BillLine(r.LineId, items[r.LineId].ItemName ?? items[r.LineId].ItemId, null, null,
+                (int)Math.Round(r.Qty), items[r.LineId].SoldByWeight == true,
+                unit.TryGetValue(r.LineId, out GuestCheck.Line l) ? BillMoney.Round2(l.UnitPrice * r.Qty) : 0d))
             .ToList();
         // The label joins the QR name, or else the tab name, with the guest label, e.g. "Table 4 ·
         // Guest 2". Blank parts are dropped, and the order number shows only when it is positive.
@@ -233,8 +228,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 method, CurrencyFor(o.LocationId),
                 cash ? plan.Total : null, cash ? 0 : null,
                 shiftId, cashierSub, null, null, Texts.FiscalServiceLine,
-                new RestSaleFiscal(plan.FiscalItems,
-                    ExternalId: o.OrderId + "_" + partId, ClientNonce: "rcp_" + o.OrderId + "_" + partId),
+                new RestSaleFiscal(plan.FiscalItems, o.OrderId + "_" + partId, "rcp_" + o.OrderId + "_" + partId),
                 20000, null, ReceiptTableLabel(o.QrCodeName, o.QrCode)),
             audit, terminal);
         PosReceiptResult issued;

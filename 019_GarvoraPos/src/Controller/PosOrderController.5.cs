@@ -7,6 +7,8 @@ using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
+using PosPermissionsConfig = Garvora.Pos.Permissions.PosPermissionsConfig;
 
 namespace Garvora.Pos.Controller;
 
@@ -195,7 +197,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     {
         var actor = Actor();
         // Without an active actor the row still carries a cashier, with an empty id.
-        var at = actor is { } a ? new CashierRef(a.by, a.byName) : new CashierRef("");
+        var at = actor is { } a ? new CashierRef(a.Sub, a.Name) : new CashierRef("");
         // Item indexes must be unique; ToDictionary throws on a duplicate.
         var qty = saga.Items.ToDictionary(l => l.Idx, l => l.Qty);
         if (saga.Sale is { } sale)
@@ -323,7 +325,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException) { canon = null; }
         // With no canon, nothing can be moved and the source is blocked as not found.
         if (canon is null) return new MoveSource(Array.Empty<MovableLine>(), MergeBlock.NotFound);
-        return new MoveSource(LineTransfer.MovableLines(canon, ShownItemName), LineTransfer.SourceBlock(canon));
+        return new MoveSource(LineTransfer.MovableLines(canon), LineTransfer.SourceBlock(canon));
     }
 
     public MoveTargets MoveTargetsFor(OrderSummary o) =>

@@ -26,6 +26,7 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Pos.Print;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Controller;
 
@@ -86,7 +87,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // Approval is only asked when the move voids at least one line and the location's void
         // policy requires a PIN for this user.
         if (plan.VoidLineIds.Count > 0
-            && VoidAfterSend.NeedsPin(VoidPolicyOf(loc.Id), VoidPermissions()))
+            && VoidAfterSend.NeedsPin(VoidPolicyOf(loc.Id), VoidRights()))
         {
             Func<string, Task<ReceiptApproval>>? gate = MoveApproval;
             // With no gate wired the move goes ahead, and the risk record gets a null approval.
@@ -360,7 +361,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 0,
                 0),
             method,
-            rounding);
+            rounding,
+            false);
     }
 
     /// <summary>The offline money figures for one cash charge: the quote, the donation, the stored total, the
@@ -480,7 +482,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // Marking-country gate.
         if (detail is not null
             && RuSaleGate.IsRuMarkingCountry(LocationFor(o.LocationId)?.Country)
-            && await RuOrderRefusalAsync(o, detail, ct) is { } ruRefusal) return ruRefusal;
+            && await RuOrderRefusalAsync(detail, ct) is { } ruRefusal) return ruRefusal;
         // Honest-or-refuse: never queue more money while another
         // card attempt of this order is still resolving.
         if (_s.PaymentUnreconciled is not null && await PaymentUnreconciledAsync(o.OrderId, ct))
@@ -546,14 +548,14 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // Re-read only when a file existed; the merged read may have refreshed the local copy. A
         // missing file stays null.
         if (file is not null) file = DetailOf(o) ?? file;
-        if (await AgeOrderRefusalAsync(o, file, ct) is { } ageRefusal)
+        if (await WriteAgeRuleForBill(file, o, ct) is { } ageRefusal)
         {
             onStage?.Invoke(new PayStage.Failed(ageRefusal));
             onRefused?.Invoke(ageRefusal);
             return;
         }
         if (file is not null && RuSaleGate.IsRuMarkingCountry(LocationFor(o.LocationId)?.Country)
-            && await RuOrderRefusalAsync(o, file, ct) is { } ruRefusal)
+            && await RuOrderRefusalAsync(file, ct) is { } ruRefusal)
         {
             onStage?.Invoke(new PayStage.Failed(ruRefusal));
             onRefused?.Invoke(ruRefusal);

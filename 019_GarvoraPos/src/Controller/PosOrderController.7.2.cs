@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garvora.Orders.Pay;
 using Garvora.Core.Models;
+using Garvora.Orders.Bill;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 
@@ -15,12 +16,20 @@ namespace Garvora.Pos.Controller;
 
 public sealed partial class PosOrderController : IAsyncDisposable
 {
-    public async Task PayAsync(
-        PosPayRequest r,
+    /// <summary>
+    /// Charges an order whose gates passed: stored value (gift cards, corporate, debt) is settled,
+    /// a rest-mode bill closes with what remains after its partial payments, and the receipt is
+    /// issued (signal, record, fiscal sale) under the order's "paid" action. A fiscal-first punch
+    /// only prints the sale; a fiscal-first confirm carries the punched outcome instead of printing
+    /// again.
+    /// </summary>
+    private async Task ChargeOrderCheckedAsync(
         OrderFile? file,
+        PosPayRequest r,
         Action<PayStage>? onStage,
         Action? onSuccess,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        PosFiscalFirstPay? ff = null)
     {
         var o = r.Order;
         var method = r.Method;
@@ -52,7 +61,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var optionNames = _orders.Orders.MenuNames.Options;
         var items = Garvora.Orders.Pay.Receipts.FromOrderItems(
             ActiveItems(file), id => optionNames.TryGetValue(id, out var n) ? n : id, _o.Locale);
-        var q = Garvora.Orders.Bill.PayCalc.Quote(file, CurrencyFor(o.LocationId), method, r.Tip, discount);
+        // Extras may price the bill at another method; the cash rounding rule applies to cash only.
+        var extras = r.Extras is { IsEmpty: false } ex ? ex : null;
+        var q = PosCashRounding.Apply(
+            Garvora.Orders.Bill.PayCalc.Quote(file, CurrencyFor(o.LocationId), PosPayExtras.PriceMethod(method, extras), r.Tip, discount),
+            method, r.Rounding, PosCashRounding.HasPartials(file));
         // Cash tender is resolved only for cash with an amount received; for every other method
         // the received amount stays null.
         var cashTender = method == "cash" && r.CashReceived is { } rc
@@ -61,26 +74,74 @@ public sealed partial class PosOrderController : IAsyncDisposable
 
         var sv = Money.StoredValueSettlement.Settle(
             file.PosPayment?.Partials, giftParts, q, method, r.Debtor,
-            NowIso(), corporate: file.Corporate, fiscalMode: CorporateFiscalModeFor(o.LocationId));
+            NowIso(), corporate: file.Corporate, corporateFiscalMode: CorporateFiscalModeFor(o.LocationId));
+        // A balanced cash + card split settles as two shares.
+        if (r.Mixed is { } mixed && PosMixed.Settle(sv, q, mixed) is { } split) sv = split;
+        // Custom tenders, foreign cash and a donation fold into the tender.
+        if (extras is not null)
+            sv = PayOptionsWire.Apply(sv, q.Due, extras, PosPayExtras.DonationOf(extras), CurrencyFor(o.LocationId));
+        // The rounding adjustment rides the tender.
+        if (q.CashRounding != 0)
+            sv = sv with { Tender = (sv.Tender ?? new StoredValueTender()) with { CashRounding = q.CashRounding } };
         var rest = RestSaleOf(file, o.OrderId, items, q, sv);
 
-        // The gross amount passed is due plus the discount taken, so a 100 bill with a 5 discount
-        // sends 95 as due and 100 as gross.
-        await _orders.RunOrderActionAsync(o, "paid", mark: true,
-            () => _orders.Local!.PayOrderAsync(o.OrderId, "pos",
-                    PayRoute.For(method), q.Due, items, q.Due + q.CashDiscountApplied,
-                    q.CashDiscountApplied,
-                    tip: q.Tip > 0 ? q.Tip : null,
-                    cashReceived: cashTender?.Received,
-                    cardTerminalRef: r.CardTerminalRef,
-                    slotName: _p.CurrentSlot?.StaffName,
-                    catName: _p.CurrentSlot?.CategoryName,
-                    paySplits: sv.Splits,
-                    paymentPartials: sv.PartialPayload,
-                    restaurantSale: rest,
-                    skipAutoPrint: true,
-                    ct: ct),
-            reported => onStage?.Invoke(new PayStage.Receipted(reported)),
+        var input = new PosIssueInput(new IssueRemoteReceiptInput(
+                _orders.OrderFolder(o.LocationId), o.OrderId, o.LocationId,
+                rest?.Items ?? items,
+                rest?.Subtotal ?? q.Subtotal,
+                rest?.ServiceFee ?? q.ServiceFee,
+                rest?.Tip ?? q.Tip,
+                rest?.ReceiptTotal ?? q.ChargedTotal,
+                sv.Method, CurrencyFor(o.LocationId),
+                cashTender?.Received, cashTender?.Change,
+                r.ShiftId, r.CashierSub,
+                // The cash discount is posted as a receipt reduction.
+                q.CashDiscount > 0d ? new ReceiptDiscountInfo(q.CashDiscount, null, "cash") : null,
+                null,
+                Texts.FiscalServiceLine,
+                rest?.Fiscal,
+                20000,
+                rest is null ? q.AddOnTax?.ReceiptBlock() : null,
+                ReceiptTableLabel(o.QrCodeName, o.QrCode),
+                q.FiscalCheckDiscountMinor(items),
+                rest is null ? q.PackagingLine(OrderPackagingFee.NameOf(file.PackagingFee, Texts.PackagingLine)) : null,
+                rest is null ? q.DeliveryLine(Texts.DeliveryLine) : null),
+            r.Audit, r.Terminal, rest?.StoredValue ?? sv.Tender)
+        {
+            FiscalOpId = ff?.OpId,
+            PreIssued = ff?.PreIssued,
+            FiscalFirstBlock = ff?.Block,
+        };
+        if (ff is { Punch: true })
+        {
+            await FiscalFirstPunchAsync(input, ff, q.Due, onStage, ct);
+            return;
+        }
+        await _orders.RunOrderActionAsync(o, "paid", closeOnSuccess: true,
+            async () =>
+            {
+                try
+                {
+                    var result = await _issuer.IssueAsync(input, step => onStage?.Invoke(step switch
+                    {
+                        RemoteReceiptStep.Paid => new PayStage.Paid(q.Due, q.Tip, sv.Method),
+                        RemoteReceiptStep.ReceiptRecorded => new PayStage.Receipt(true),
+                        _ => new PayStage.Receipt(false),
+                    }), ct);
+                    onSuccess?.Invoke();
+                    var text = Receipts.FiscalText(result.Fiscal, Texts.FiscalPrinted, Texts.FiscalViaLanSuffix,
+                        Texts.FiscalSkipped, Texts.FiscalFailed);
+                    onStage?.Invoke(new PayStage.Fiscal(result.Fiscal, text));
+                    // The fiscal text doubles as the flash, whether the print succeeded, was skipped or failed.
+                    return (new SignalResult(true, "success", null, null, null), text);
+                }
+                catch (IssueReceiptException ex)
+                {
+                    onStage?.Invoke(new PayStage.Failed(SyncErrorText(ex.Result?.Error) ?? ex.Message));
+                    return (ex.Result ?? new SignalResult(false, "failed", null, ex.Message, null), Texts.FlashActionFailed);
+                }
+            },
+            c => onStage?.Invoke(new PayStage.Paid(q.Due, q.Tip, sv.Method, c)),
             message => onStage?.Invoke(new PayStage.Failed(message)));
     }
 

@@ -50,7 +50,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 // Only when neither the server nor the list knows this visit id is a new draft
                 // bound to it.
                 if (order is null && inList is null)
-                { StartNewOrder(table, locationId, new PreorderContext(r, locationId, id, false)); return; }
+                { StartNewOrder(table, locationId, new PreorderContext(r, locationId, id)); return; }
                 // Status from the fetched details wins over the list entry.
                 string? status = order?.Status ?? inList?.Status;
                 if (ReservationPreorder.Void(status))
@@ -65,7 +65,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                     order?.TotalAmount ?? 0, 0, order?.SessionStart, order?.UpdatedAt,
                     order?.QrCode ?? table?.Id, order?.QrCodeName, order?.Items.Count ?? 0, false,
                     [], _o.Locale, order?.OrderType);
-                StartAddItems(inList, new PreorderContext(r, locationId, id, false));
+                StartAddItems(inList, new PreorderContext(r, locationId, id));
                 return;
             }
             _orders.ShowFlash(Texts.PreorderOpenFailed);
@@ -99,43 +99,25 @@ public sealed partial class PosOrderController : IAsyncDisposable
         };
         Launch(async ct =>
         {
-            // In draft mode this lists the other lines that stay held, comma-joined, skipping null
-            // ids. For example, lines a, b and c with b released give "a,c".
-            string tail = before.DraftMode
-                ? string.Join(",", before.Lines.Concat(before.SentLines).Select(l => l.LineId).Where(x => x is not null && !want.Contains(x)))
-                : "";
-            bool needPack = !arrival
-                && before.Lines.Concat(before.SentLines).Any(l => l.Destination == LineDestination.GuestFacing && ReservationPreorder.NeedsPack(l));
-            ServeAnchor honoredAnchor = await DeclareWithSpacingAsync(c => MarkCurrent(c.AnchorMetadata, course: course), needPack,
-                (c, a2) => MarkCurrent(c.AnchorMetadata, course: course),
-                (c, t2) => MarkCurrent(c.CabinetMetadata, course: course, tailDockets: tail, serveAt: t2.MetadataFragment));
             string folder = _orders.OrderFolder(before.Location!.Id);
-            OrderResult? placed = await _orders.Actions.TicketAsync(folder, ReservationPreorder.Payload(before.SentLines, t.TargetOrder!), ct);
+            bool released;
+            // The held lines are released on the server once writer trust holds; the schedule
+            // date is cleared with them when it was set.
             try
             {
-                // The ticket is retried once, only if the first attempt failed and writer trust
-                // could be re-established. Other exceptions keep the first result, while
-                // IOException and cancellation propagate.
-                if (!placed.Success && await _orders.EnsureWriterTrustAsync())
-                    placed = await _orders.Actions.TicketAsync(folder, ReservationPreorder.Payload(before.SentLines, t.TargetOrder!), ct);
+                released = await _orders.EnsureWriterTrustAsync()
+                    && (await _orders.Actions.UpdateOrderFieldsAsync(folder, before.TargetOrder!.OrderId,
+                        ReservationPreorder.ReleasePayload(ids, clear), ct)).Success;
             }
-            catch (Exception ex) when (ex is not (IOException or OperationCanceledException)) { }
-            if (placed.Success)
+            catch (Exception ex) when (ex is not OperationCanceledException) { released = false; }
+            if (!released)
             {
-                await ReservationPreorder.ReleaseOrderHoldsAsync(_orders.Actions, folder, t.TargetOrder!, ids, clear, ct);
-                await _orders.ResyncOrdersAsync();
-                _orders.PosOrdersChanged();
-                RememberCourseFilter(t.Location.OrdersDir);
+                _orders.ShowFlash(Texts.PreorderReleaseFailed);
+                return;
             }
-            else
-            {
-                // When the schedule date is being cleared, the holds call is skipped and the
-                // release counts as failed. Otherwise the server holds are still released, and the
-                // result picks the message: held lines released gives PreorderReleaseFailed, not
-                // released gives PreorderReleaseHoldsFailed.
-                bool holds = clear || await ReservationPreorder.ReleaseOrderHoldsAsync(_orders.Actions, folder, t.TargetOrder, ids, clear, ct);
-                _orders.ShowFlash(holds ? Texts.PreorderReleaseFailed : Texts.PreorderReleaseHoldsFailed);
-            }
+            // An arrival release names no course; a manual one names the first held course.
+            if (!arrival)
+                _orders.ShowFlash(Texts.PreorderReleased.Replace("{n}", course.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal));
         });
     }
 
@@ -196,7 +178,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     public Task<PosQuickTileTap> ApplyQuickTileAsync(string tileId, int times = 1)
     {
         // The tap isn't cancellable from here. Track registers the task with the controller.
-        Task<PosQuickTileTap> work = QuickTileCoreAsync(tileId, times, CancellationToken.None);
+        Task<PosQuickTileTap> work = HandleQuickTileAsync(tileId, times, CancellationToken.None);
         Track(work);
         return work;
     }
@@ -312,13 +294,12 @@ public sealed partial class PosOrderController : IAsyncDisposable
         => lines.Where(l => l.Quantity == 1 && (l.MarkingCode ?? LineMarkOf(l.LineId)) is not null).Select(l => l.Name).ToArray();
 
     /// <summary>Строка продажи с кодом маркировки строки.</summary>
-    internal RuSaleLine RuLineOf(OrderItem i) => new(i.ItemId, i.VariantId, i.ItemName ?? i.ItemId)
-        { MarkingCode = LineMarkOf(i.LineId), Qty = i.Quantity };
+    internal RuSaleLine RuLineOf(OrderItem i) => new(i.ItemId, i.VariantId, i.ItemName ?? i.ItemId);
 
     /// <summary>
     /// The line's own code is preferred over a remembered one.
     /// </summary>
-    internal RuSaleLine RuLineOf(TicketLine l) => new(l.ItemId, l.VariantId, l.Name) { MarkingCode = l.MarkingCode ?? LineMarkOf(l.LineId), Qty = l.Quantity };
+    internal RuSaleLine RuLineOf(TicketLine l) => new(l.ItemId, l.VariantId, l.Name);
 
     /// <summary>
     /// Обработать скан: перехват хоста → разбор кода по индексу скана → марка ЕГАИС, отказ алкоголя,
@@ -394,7 +375,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 break;
             case ScanOutcome.AddWeighedLine w when ScanGatesBuilder.MenuItemOf(T.Categories, w.Product.Id) is { } pick:
                 // The quantity is the scanned weight in kilograms.
-                AddLine(pick, EmptyVariants, [], w.QuantityKg, weighedMarking: true); break;
+                AddLine(pick, EmptyVariants, [], w.QuantityKg, soldByWeight: true); break;
         }
     }
 

@@ -13,55 +13,9 @@ namespace Garvora.Pos.Controller;
 // The POS order controller the terminal's handlers call. Partial because its paths are grouped by concern and share the instance's state.
 public sealed partial class PosOrderController : IAsyncDisposable
 {
-    // Repays a debt outside an order: the ledger record, its standalone receipt and, for cash, the shift movement. Keyed by `opId`, so a replay finds its record in the ledger and writes none.
-    public async Task<StandaloneSaleResult> RepayDebtAsync(string opId,
-       string locationId, DebtGuest guest, double amountMajor, string lineName,
-       string method, string? shiftId, ReceiptAudit? audit, JsonObject? terminal,
-       IReadOnlyList<DebtRecord>? ledger, CancellationToken ct)
-    {
-        // Rounds to whole minor units before any use, so the ledger, receipt and movement all
-        // carry the same amount. For example, 12.3449 becomes 1234.49, then 1234, then 12.34.
-        var amount = KotlinMath.RoundToLong(amountMajor * 100.0) / 100.0;
-        // The record id comes only from `opId`, so a retried operation maps to the same record and
-        // the replay check below can find it.
-        var id = Debts.RepaymentRecordId(opId);
-        // A replay whose record is already in the ledger writes nothing; else the ledger the write returns is kept.
-        IReadOnlyList<DebtRecord> agg;
-        if (ledger != null && ledger.Any(r => r.Id == id)) agg = ledger;
-        else
-        {
-            var now = _time.GetUtcNow();
-            var outcome = await _debts.AddAsync(await OwnerAsync(ct), locationId, new DebtRecord
-            {
-                Id = id,
-                Phone = Debts.NormalizePhone(guest.Phone),
-                Name = string.IsNullOrWhiteSpace(guest.Name) ? null : guest.Name.Trim(),
-                Type = "repayment",
-                Amount = amount,
-                Note = "POS",
-                Date = now.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                CreatedAt = NowIso(),
-                LocationId = locationId,
-            }, ct);
-            agg = outcome.Ledger;
-        }
-        // The receipt key is also derived from `opId`, so a replay reissues under the same key.
-        // The minor-unit amount is taken from the already rounded value, for example 12.34 becomes
-        // 1234.
-        var receipt = await _issuer.IssueStandaloneAsync(new StandaloneReceiptInput(
-            StandaloneReceiptKind.DebtRepayment, locationId, $"debtr_{opId}", lineName,
-            amount, (int)KotlinMath.RoundToLong(amount * 100.0), CurrencyFor(locationId),
-            method, shiftId, audit, terminal, 20000), ct);
-        // No cash movement for a refused receipt or a non-cash repayment; the ledger record stays either way.
-        var movement = receipt.Refused || method != "cash" ? null
-            : await MovementBestEffortAsync(locationId, shiftId, amount,
-                $"{lineName} {guest.Phone}", $"mv_debtr_{opId}", ct);
-        // `agg` is the caller's ledger on a replay and the ledger returned by the write otherwise.
-        return new StandaloneSaleResult(receipt.Receipt, receipt.Fiscal, movement, agg);
-    }
 
     // Drives a recorded refund's remaining legs — registry record, risk row, cash, fiscal receipt — as a resumable saga; a completed saga is removed.
-    private async Task<RefundOutcome> RefundFiscalAsync(RefundSaga saga, CancellationToken ct)
+    private async Task<RefundOutcome> RunRefundSagaAsync(RefundSaga saga, CancellationToken ct)
     {
         // A second drive of the same refund while one is in flight is refused.
         if (!_refundsInFlight.TryAdd(saga.Id, 0))
@@ -80,7 +34,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                     string.IsNullOrWhiteSpace(saga.Reason) ? $"#{saga.ShownNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)}" : saga.Reason,
                     refund.OrderId, refund.OrderNumber, refund.Id,
                     saga.Audit?.Approval is { } approval
-                        ? new Garvora.Orders.Taking.ReceiptApproval { BySub = approval.BySub, ByName = approval.ByName }
+                        ? new Garvora.Pos.Money.ReceiptApproval { BySub = approval.BySub, ByName = approval.ByName }
                         : null,
                     0, saga.Reason);
                 // Persisted before the cash leg, so a resumed saga skips the risk row instead of
@@ -113,7 +67,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // A send the cloud would discard is refused up front.
         if (!await _orders.EnsureWriterTrustAsync())
         {
-            SetTaking(x => x.WithMutationRefused(writer, locationId: loc.Id));
+            SetTaking(x => x with { Submitting = false, Error = _orders.NoStaffAccessText });
             return SubmitResult.None;
         }
         // Where alcohol marking applies, lines the remote sale cannot take are refused before sending.
@@ -178,7 +132,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // When lines remain but none count as new, the flash error is shown instead of a count.
         Taking.Value = updated with { UnsentCount = count, Error = count == 0 ? Texts.FlashActionFailed : null };
         // What is left is persisted so a later submit can retry it.
-        await PersistDraftAsync(T, ct);
+        await SaveTicketDraftAsync(T, ct);
         return SubmitResult.None;
     }
 }

@@ -103,7 +103,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 return school.PaymentAsync(locationId, accountId, body, ct);
             },
             Fiscal = (body, ct) => _issuer.SendFiscalBodyAsync(locationId, body, ct: ct),
-            Record = (body, ct) => _issuer.RecordBodyAsync(body, (string)body["orderId"]!, ct),
+            Record = async (body, ct) => (await _issuer.RecordBodyAsync(body, (string)body["orderId"]!, true, ct)).Receipt
+                ?? throw new InvalidOperationException("school receipt not recorded"),
             Refund = (input, opId, ct) =>
             {
                 PosWriteGate.Current.Ensure(PosWritePoint.Refund, "SchoolRunDeps");
@@ -472,10 +473,12 @@ public sealed partial class PosOrderController : IAsyncDisposable
     public static IReadOnlyList<Garvora.Pos.Taking.SerialReceipt> SerialReceipts(IEnumerable<Receipt> receipts)
     {
         var list = new List<Garvora.Pos.Taking.SerialReceipt>();
+        // A refund's lines point at the sale's lines through RefIdx.
         list.AddRange(receipts.Select(r => new Garvora.Pos.Taking.SerialReceipt(
-            r.Id, r.Number, r.Deleted, r.Refunds, r.Classification,
-            CreatedAt: r.CreatedAt == default ? null : r.CreatedAt,
-            OrderNumber: r.PosOrderNumber ?? 0, Lines: r.Lines.Select(p => new SerialLine(p.LineId, p.Qty, p.ItemId, p.Name, p.Serial)).ToArray())));
+            r.Id, r.Type, r.Number, r.IssuedAt,
+            [.. r.Items.Select(p => new Garvora.Pos.Taking.SerialReceiptItem(p.Idx, p.Name, p.Qty, p.SerialNumber, p.SerialKind, p.WarrantyUntil))],
+            r.OriginalReceiptId,
+            r.Items.Where(p => p.RefIdx is not null).ToDictionary(p => p.Idx, p => p.RefIdx!.Value))));
         return list;
     }
 

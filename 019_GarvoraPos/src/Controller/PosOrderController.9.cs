@@ -15,6 +15,9 @@ using Garvora.Pos.Design.Texts;
 using Garvora.Pos.Offline;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Scan;
+using ScanProduct = Garvora.Pos.Scan.ScanProduct;
+using BarcodeIndex = Garvora.Pos.Scan.BarcodeIndex;
+using ScannedCatalogRef = Garvora.Pos.Scan.ScannedCatalogRef;
 using Garvora.Pos.Service.Training;
 using Garvora.Pos.Taking;
 
@@ -131,7 +134,7 @@ namespace Garvora.Pos.Controller
             SetTaking(x => x.TargetOrder?.OrderId != target.OrderId ? x : x with { Lines = local(x.Lines) });
             LaunchRefresh(RefreshAfterAppend);
             // A "pending" delivery status means the patch was accepted but not yet delivered.
-            return new LineEditResult(sr.DeliveryStatus == "pending" ? LineEditOutcome.Pending : LineEditOutcome.Applied, null, null);
+            return new LineEditResult(sr.DeliveryStatus == "pending" ? LineEditOutcome.Queued : LineEditOutcome.Done, null, null);
         }
 
         /// <summary>The UI's way to arm a sticky set (the sticky module only ever reads).
@@ -212,7 +215,7 @@ namespace Garvora.Pos.Controller
             {
                 Editing = item,
                 EditingPreset = new PosItemOptionsPreset(variants, Array.Empty<string>(),
-                    OptionAvailability.DefaultModifiers(item.Modifiers, now))
+                    OptionAvailability.DefaultModifiers(item.Modifiers, now), 1)
             });
             return true;
         }
@@ -265,7 +268,7 @@ namespace Garvora.Pos.Controller
             if (t.Location is not { } loc || t.Submitting) return SubmitResult.None;
             // Editing open (draft create or open-order append).
             if (t.TargetOrder is { } tgt && t.DraftMode)
-                return await SubmitDraftAppendAsync(t, loc, tgt, ct);
+                return await SubmitAsync(loc, tgt, t, ct);
             // Open live order with changed fields (tab rename / type switch…): the fields
             // still land.
             if (t.TargetOrder is { } live && (t.TabNameChanged || t.OrderTypeChanged || t.GuestAllergyChanged || t.KitchenRushChanged))

@@ -22,7 +22,7 @@ public sealed partial class PosOrderController
 		if (target == null)
 		{
 			// Draft ticket: no order to patch yet, the rule rides in the draft.
-			SetTaking(x => x with { CheckDiscountBase = rule != null ? null : x.CheckDiscountBase, CheckDiscount = rule });
+			SetTaking(x => x with { ManualDiscount = rule });
 			ScheduleDraftSave();
 			return null;
 		}
@@ -42,10 +42,10 @@ public sealed partial class PosOrderController
 		}
 		catch (Exception ex) when (ex is not OperationCanceledException) { _o.OnError?.Invoke(ex, "check discount patch failed"); }
 		if (!ok) return Texts.FlashActionFailed + (error != null ? ": " + error : "");
-		// Same-order guard. Removal clears the base as well as the rule.
+		// Same-order guard: the rule is set, or cleared on removal.
 		SetTaking(x => x.TargetOrder?.OrderId != target.OrderId ? x : rule == null
-			? x with { CheckDiscountBase = null, CheckDiscount = null }
-			: x with { CheckDiscount = rule });
+			? x with { ManualDiscount = null }
+			: x with { ManualDiscount = rule });
 		// Orders are refreshed only after a successful patch.
 		LaunchRefresh(RefreshAfterAppend);
 		return null;

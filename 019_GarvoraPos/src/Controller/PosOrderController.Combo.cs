@@ -71,7 +71,7 @@ public sealed partial class PosOrderController
             PosComboSuggest.Picks(item.ComboSlots, draft, id => MenuItem(id)?.Name);
         // The first line of an empty ticket that is not aimed at an existing order clears the
         // order context first. This reads the current T, not the snapshot.
-        if (T is { Lines: { Count: 0 }, TargetOrder: null }) SetTaking(PosTicketFlow.ClearOrderContext);
+        if (T is { Lines: { Count: 0 }, TargetOrder: null }) SetTaking(x => x with { OpenedAtMs = _time.GetUtcNow().ToUnixTimeMilliseconds(), ScheduledDiscountDismissed = false, ManualDiscount = null, Coupon = null });
         var guest = TicketService.GuestForNewLine(
             t.View.ShowGuestAssign, t.ActiveGuestNo, t.GuestBarCount);
         var course = t.View.Coursing.DefaultCourseFor(CategoryIdOf(item.Id));
@@ -88,7 +88,7 @@ public sealed partial class PosOrderController
             GuestNo = guest,
         };
         _sessionLineIds[line.LineId] = 0;
-        SetTaking(t => PosTicketFlow.AppendLine(t, line, QuickId()));
+        SetTaking(t => t with { Lines = [.. t.Lines, line], Editing = null });
         SyncAppendIfTargeting(line);
         ApplyCompanions();
         ScheduleDraftSave();

@@ -91,9 +91,9 @@ public sealed partial class PosOrderController
 				Delivery = hit == null
 					// Адрес не найден — флаг промаха до правки адреса; авторасчёт не заменяется расстоянием.
 					? d with { GeocodeMissed = true, Geocoding = false }
-					: t.OrderType == OrderTypes.DELIVERY && d.ManualFee == null
-						? PricedDelivery(t, d with { Point = hit, QuotedAddress = address, GeocodeMissed = false, Geocoding = false })
-						: d with { Point = hit, QuotedAddress = address, GeocodeMissed = false, Geocoding = false },
+					// With a point the fee is priced from the distance (TakingUi.DeliveryFeeForCart)
+					// unless a manual fee is set.
+					: d with { Point = hit, QuotedAddress = address, GeocodeMissed = false, Geocoding = false },
 			}
 			: t);
 		return hit != null;

@@ -104,16 +104,16 @@ public sealed partial class PosOrderController
         foreach (var r in check.Refusals)
             parts.Add(r.Kind switch
             {
-                EgaisRefusalKind.ScanMark => EgaisText("PosEgaisScanMark", "{name} — scan the excise stamp (PDF417)", Names(r)),
+                EgaisRefusalKind.MarkMissing => EgaisText("PosEgaisScanMark", "{name} — scan the excise stamp (PDF417)", Names(r)),
                 EgaisRefusalKind.EanMissing => EgaisText("PosEgaisEanMissing", "{name}: the product card has no EAN barcode — EGAIS needs it together with the excise stamp", Names(r)),
-                EgaisRefusalKind.PortionUnsellable => EgaisText("PosEgaisPortion", "{name}: pours from an opened bottle can't be sold on this till yet — ring them up on the web POS", Names(r)),
-                EgaisRefusalKind.CaliberTare => EgaisText("PosEgaisTare", "{name}: a glass can't be told from a whole bottle — set the bottle volume in the product card and the portion volume of the variant", Names(r)),
+                EgaisRefusalKind.Portion => EgaisText("PosEgaisPortion", "{name}: pours from an opened bottle can't be sold on this till yet — ring them up on the web POS", Names(r)),
+                EgaisRefusalKind.Tare => EgaisText("PosEgaisTare", "{name}: a glass can't be told from a whole bottle — set the bottle volume in the product card and the portion volume of the variant", Names(r)),
                 EgaisRefusalKind.AlcCodeMissing => EgaisText("PosEgaisAlcCodeMissing", "{name}: the product card has no FSRAR alcohol code — the sale can't be recorded in EGAIS", Names(r)),
                 EgaisRefusalKind.LicenseExpired => EgaisText("PosEgaisLicenseExpired", "{name}: the retail alcohol licence has expired ({date}) — the sale is prohibited", Names(r))
                     .Replace("{date}", (loc is null ? null : SafeEgaisSettings(loc.Id))?.LicenseExpiresAt ?? "", StringComparison.Ordinal),
-                EgaisRefusalKind.SaleBan => SaleBanText(loc),
-                EgaisRefusalKind.AgeConfirmRequired => EgaisText("PosEgaisAgeRequired", "Confirm the buyer is 18 or older before selling alcohol", null),
-                EgaisRefusalKind.TabletFixationMissing => EgaisOfflineTemplate.Replace("{name}", Names(r), StringComparison.Ordinal),
+                EgaisRefusalKind.SaleBanned => SaleBanText(loc),
+                EgaisRefusalKind.AgeNotConfirmed => EgaisText("PosEgaisAgeRequired", "Confirm the buyer is 18 or older before selling alcohol", null),
+                EgaisRefusalKind.Offline => EgaisOfflineTemplate.Replace("{name}", Names(r), StringComparison.Ordinal),
                 EgaisRefusalKind.BelowMrc => EgaisText("PosEgaisBelowMrc", "{name}: the price is below the minimum retail price (MRP) — reduce the discount", Names(r)),
                 // Unmapped kind: the safe default is the strictest operator prompt.
                 _ => EgaisText("PosEgaisScanMark", "{name} — scan the excise stamp (PDF417)", Names(r)),
@@ -129,17 +129,6 @@ public sealed partial class PosOrderController
         var (a, b, _) = EgaisSale.SaleBanOf(loc?.BusinessType, settings ?? new EgaisLocationSettings(null, null, null, false, false));
         return EgaisText("PosEgaisSaleBanned", "Alcohol sales are prohibited from {from} to {to}", null)
             .Replace("{from}", a, StringComparison.Ordinal).Replace("{to}", b, StringComparison.Ordinal);
-    }
-
-    /// <summary>Operator text for a fiscal sale blocked by EGAIS: the register or bridge is
-    /// unavailable, or the receipt was refused with its error.</summary>
-    internal string EgaisFiscalBlockedText(EgaisFiscalBlockedException e)
-    {
-        // The match is an exact ordinal string. Every other block value gets the rejected text.
-        if (e.Block == "unavailable")
-            return EgaisText("PosEgaisFiscalUnavailable", "The sale was not recorded in EGAIS: the fiscal register or bridge is unavailable. The order is not paid — check the bridge and retry", null);
-        return EgaisText("PosEgaisFiscalRejected", "EGAIS or the fiscal register refused the receipt: {error}. The order is not paid", null)
-            .Replace("{error}", e.Fiscal.Error ?? "", StringComparison.Ordinal);
     }
 
     /// <summary>The till's one-time age screen (18+) for the order's alcohol lines. On accept it

@@ -7,6 +7,7 @@ using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderLifecycle;
 using Json = System.Text.Json.Nodes;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Controller;
 
@@ -56,7 +57,7 @@ public sealed partial class PosOrderController
                     target.OrderId, why,
                     who is { } w && !string.IsNullOrWhiteSpace(w.Item1)
                         ? new CancelledBy(w.Item1, string.IsNullOrWhiteSpace(w.Item2) ? null : w.Item2, null) : null,
-                    ct, approval);
+                    ct, OrdersApproval(approval));
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -70,7 +71,7 @@ public sealed partial class PosOrderController
                 ? target.OrderNumber.ToString(CultureInfo.InvariantCulture) : null;
             RecordRisk("order_cancel", loc.Id, amount,
                 PosOrderLifecycle.CancelRiskDetail(target.OrderNumber, why),
-                targetRef: target.OrderId, orderNumber: orderNumber, approval: approval,
+                orderId: target.OrderId, orderNumber: orderNumber, approval: approval,
                 reason: why);
             // Drop the cancelled order's lines locally too (OWL `OrderUi.cancelTicket`).
             SetTaking(x => x.TargetOrder?.OrderId != target.OrderId ? x
@@ -78,7 +79,7 @@ public sealed partial class PosOrderController
             CloseTaking();
             LaunchRefresh(RefreshAfterAppend);
             // A signal that is accepted but not yet delivered is reported as Pending, not Done.
-            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Pending : LifecycleOutcome.Done);
+            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Queued : LifecycleOutcome.Done);
         }
 
         /// <summary>
@@ -97,7 +98,7 @@ public sealed partial class PosOrderController
                 var created = await SubmitTicketAsync(ct, true, false);
                 return created.OrderId is null
                     ? new(LifecycleOutcome.Failed, T.Error)
-                    : new(created.Offline ? LifecycleOutcome.Pending : LifecycleOutcome.Done);
+                    : new(created.Offline ? LifecycleOutcome.Queued : LifecycleOutcome.Done);
             }
             var target = t.TargetOrder;
             if (PosOrderLifecycle.IsClosed(target.Status)) return new(LifecycleOutcome.Nothing);
@@ -144,7 +145,7 @@ public sealed partial class PosOrderController
                 CloseTaking();
             }
             LaunchRefresh(RefreshAfterAppend);
-            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Pending : LifecycleOutcome.Done);
+            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Queued : LifecycleOutcome.Done);
         }
 
         /// <summary>
@@ -206,7 +207,7 @@ public sealed partial class PosOrderController
             // add-items opens before the refresh catches up.
             StartAddItems(plan.Order with { Status = "in_progress" }, null);
             LaunchRefresh(RefreshAfterAppend);
-            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Pending : LifecycleOutcome.Done);
+            return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Queued : LifecycleOutcome.Done);
         }
 
         /// <summary>
@@ -270,7 +271,7 @@ public sealed partial class PosOrderController
             if (target is null || prev is null || !prev.Held) return false;
             SetTaking(x => x with
             {
-                Lines = x.Lines.Select(l => l.LineId == lineId ? l with { Held = false, PrepAhead = true } : l).ToList()
+                Lines = x.Lines.Select(l => l.LineId == lineId ? l with { Held = false } : l).ToList()
             });
             var changes = new Json.JsonObject
             {

@@ -12,6 +12,7 @@ using CoreOrders = Garvora.Core.Orders;
 using A = Garvora.Pos.Card;
 using S = Garvora.Pos.Service;
 using SA = Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Sync;
 
 namespace Garvora.Pos.Controller;
 
@@ -208,7 +209,7 @@ public sealed partial class PosOrderController
         // A prior attempt that landed clears the parked sale and reports it queued without
         // charging again. Unknown asks for reconciliation and Unreadable refuses. Any other result
         // falls through to a new attempt.
-        switch (await PriorOfflineAttemptAsync(sale, ct))
+        switch (await ConfirmPriorAttemptAsync(sale, ct))
         {
             case PriorAttempt.Landed:
                 SetOfflineSale(null);
@@ -308,12 +309,12 @@ public sealed partial class PosOrderController
         var location = Garvora.Orders.RuSale.RuSaleGate.IsRuMarkingCountry(LocationFor(sale.LocationId)?.Country);
         var flash = Garvora.Orders.RuSale.RuSaleGate.SaleRefusalText(
             sale.Lines.Select(RuLineOf), inventory.Ru,
-            location, EgaisOfflineTemplate, MarkScanRequiredTemplate, null, "", true);
+            location, EgaisOfflineTemplate, MarkScanRequiredTemplate, null, "");
         // The marking capability check runs only when no refusal text came back and the location
         // is in a marking country.
         return flash is not null || !location
             ? flash
-            : await MarkingCapsRefusalAsync(sale.LocationId, MarkedNamesOf(sale.Lines), requireReady: true, ct);
+            : await MarkingCapsRefusalAsync(sale.LocationId, MarkedNamesOf(sale.Lines), lanOnly: true, ct);
     }
 
     private OfflineSaleContext OfflineSaleOf(string orderId)
@@ -354,17 +355,17 @@ public sealed partial class PosOrderController
             ? new PosIssueInput(new IssueRemoteReceiptInput(sale.DomainFolder, sale.OrderId, sale.LocationId, items,
                 subtotal, serviceFeeAmount, money.Quote.Tip, money.Total,
                 money.Method, CurrencyFor(sale.LocationId), money.Received, money.Change,
-                shiftId, cashierSub, serviceLabel: Texts.FiscalServiceLine,
-                addOnTax: addOnTax?.ReceiptBlock(),
-                tableLabel: sale.TableLabel,
-                discountMinor: money.Quote.FiscalCheckDiscountMinor(items)), audit, terminal, money.Tender)
+                shiftId, cashierSub, ServiceFeeLineName: Texts.FiscalServiceLine,
+                Tax: addOnTax?.ReceiptBlock(),
+                TableLabel: sale.TableLabel,
+                CheckDiscountMinor: money.Quote.FiscalCheckDiscountMinor(items)), audit, terminal, money.Tender)
             : new PosIssueInput(new IssueRemoteReceiptInput(sale.DomainFolder, sale.OrderId, sale.LocationId, items,
                 subtotal, serviceFeeAmount, tipAmount, total,
-                paymentMethod, CurrencyFor(sale.LocationId), shiftId: shiftId, cashierSub: cashierSub,
-                serviceLabel: Texts.FiscalServiceLine,
-                addOnTax: addOnTax?.ReceiptBlock(),
-                tableLabel: sale.TableLabel,
-                discountMinor: BillMoney.ToMinor(sale.CheckDiscount, CurrencyFor(sale.LocationId))), audit, terminal);
+                paymentMethod, CurrencyFor(sale.LocationId), ShiftId: shiftId, CashierSub: cashierSub,
+                ServiceFeeLineName: Texts.FiscalServiceLine,
+                Tax: addOnTax?.ReceiptBlock(),
+                TableLabel: sale.TableLabel,
+                CheckDiscountMinor: BillMoney.ToMinor(sale.CheckDiscount, CurrencyFor(sale.LocationId))), audit, terminal);
 
     /// <summary>
     /// The parked offline sale; its context is also written to the sale saga store so it survives a restart.
@@ -418,7 +419,7 @@ public sealed partial class PosOrderController
     public Task<int> ResumeSalesAsync(CancellationToken ct = default) =>
         _issuer.ResumeSalesAsync(async (saga, token) =>
         {
-            var landed = await PaymentLandedAsync(saga, token);
+            var landed = await BillLandedAsync(saga, token);
             // The parked sale is cleared only for an offline saga whose payment landed and whose
             // order is the one still parked.
             if (landed is true && saga.Offline && OfflineSaleOf(saga.OrderId) is not null)

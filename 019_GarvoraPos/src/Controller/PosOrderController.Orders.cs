@@ -144,7 +144,7 @@ public sealed partial class PosOrderController
                 ? null
                 : new Garvora.Orders.Taking.ReceiptApproval { BySub = given.BySub, ByName = given.ByName };
             RecordRisk("refund", req.LocationId, amount, req.RiskDetail, refund.OrderId, refund.OrderNumber,
-                refund.Id, approval, 0d, form.Reason.Trim(), null);
+                refund.Id, MoneyApproval(approval), 0d, form.Reason.Trim(), null);
             progress = progress with { RiskRecorded = true };
         }
 
@@ -227,7 +227,8 @@ public sealed partial class PosOrderController
 
     private void ApplyKitchenFromOrder(OrderFile file)
     {
-        Taking.Value = PosKitchenRush.Loaded(T, file.KitchenRush);
+        // The rush flag rides the order's wire fields (kitchenRush), which the order model keeps untyped.
+        Taking.Value = PosKitchenRush.Loaded(T, file.UnknownFields?.GetValueOrDefault("kitchenRush") is { ValueKind: System.Text.Json.JsonValueKind.True });
         // The last reprint is remembered per order id, falling back to the target's id and then
         // "".
         _kitchenReprintSeen = (file.OrderId ?? T.TargetOrder?.OrderId ?? "",

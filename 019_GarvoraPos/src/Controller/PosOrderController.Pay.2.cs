@@ -1,11 +1,7 @@
 using Garvora.Core.Models;
-using Garvora.Orders.Api;
 using Garvora.Orders.Bill;
-using Garvora.Orders.Forge;
 using Garvora.Orders.Pay;
-using Garvora.Orders.Sync;
 using Garvora.Orders.Taking;
-using Garvora.Pos.Taking.Bill;
 
 namespace Garvora.Pos.Controller;
 

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.PaymentAdjust;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Controller;
 

@@ -1,50 +1,24 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Garvora.Core.Edge;
 using Garvora.Core.Models;
-using Garvora.Orders.Core.Caches;
-using Garvora.Orders.Core.Foundation;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Logic.Coursing;
-using Garvora.Orders.Logic.Split;
-using Garvora.Orders.Logic.TabChoice;
-using Garvora.Orders.Operations;
-using Garvora.Orders.Payments.Cash;
+using static Garvora.Orders.Logic.Coursing;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
 using Garvora.Pos.Money.GiftCardLoad;
-using Garvora.Pos.Money.Gratuity;
 using Garvora.Pos.Money.Membership;
-using Garvora.Pos.Money.Wallet;
-using Garvora.Print.Logic.Devices;
-using Garvora.Orders.Logic.Offline.Catalog;
-using Garvora.Orders.Logic.Offline.Sales;
-using CatalogMain = Garvora.Pos.Catalog.Main;
 using Garvora.Pos.Catalog;
-using LocalCatalog = Garvora.Cache.Sqlite.Catalog;
 using Garvora.Pos.Design;
 using Garvora.Pos.Design.Look;
-using Garvora.Pos.Design.Read;
 using Garvora.Pos.Design.Session;
-using Garvora.Pos.Main;
-using Garvora.Pos.Manager;
-using Garvora.Pos.Serial;
-using Garvora.Pos.Shell;
-using HallMain = Garvora.Pos.Hall.Main;
-using HallRowsCache = Garvora.Pos.Hall.Cache;
-using LocalOrders = Garvora.Cache.Sqlite.Orders;
-using Log = Garvora.Logging.Main;
-using NotifyMain = Garvora.Pos.Notification.Main;
 // Aliases keep the catalog index apart from Garvora.Pos.Scan.InventoryIndex,
 // which the scan index is built as.
 using CatalogInventoryIndex = Garvora.Pos.Catalog.InventoryIndex;
-using CatalogInventorySearch = Garvora.Pos.Catalog.InventorySearch;
 using ScanInventoryIndex = Garvora.Pos.Scan.InventoryIndex;
-using Garvora.Drawer;
 namespace Garvora.Pos.Controller;
 
 /// <summary>
@@ -87,8 +61,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
 
     // ---------------- per-request permission gating ----------------
 
-    // The last fetched permissions config.
-    private Garvora.Pos.Money.PosPermissionsConfig _permissions = Garvora.Pos.Money.PosPermissionsConfig.Empty;
+    // The last fetched permissions config; null until loaded.
+    private Garvora.Pos.Permissions.PosPermissionsConfig? _permissions;
 
     // ---------------- live-job stale-guard ----------------
 

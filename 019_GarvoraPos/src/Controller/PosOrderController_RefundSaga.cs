@@ -83,7 +83,7 @@ namespace Garvora.Pos.Controller
                 AmountMinor = sale is null ? 0L : PosMoneyIntents.ToMinor(amount, sale.Currency),
                 CreatedAt = NowIso(),
                 // Only a cash refund moves money out of the drawer.
-                Cash = method == ReceiptPayMethod.Cash ? RefundStep.Pending : RefundStep.Skipped
+                Cash = method == ReceiptPayMethod.Cash ? RefundStep.Todo : RefundStep.Skipped
             };
             // The saga is saved before either effect runs, so a crash mid-refund leaves it
             // resumable. When there is no saga store it is not persisted.
@@ -93,7 +93,7 @@ namespace Garvora.Pos.Controller
 
         /// <summary>The cash effect: a pay-out on the refund's shift. Journal first
         /// (applied, or queued offline), else the direct shift client.</summary>
-        async Task<RefundSaga> RunRefundCashAsync(RefundSaga saga, CancellationToken ct)
+        async Task<RefundSaga> RefundCashPhaseAsync(RefundSaga saga, CancellationToken ct)
         {
             if (saga.CashSettled) return saga;
             // A retry reuses the amount stored on the first attempt. Only the first run derives it
@@ -160,7 +160,7 @@ namespace Garvora.Pos.Controller
 
         /// <summary>The fiscal effect: fiscal lines are computed once and kept on the
         /// saga, then the issuer is asked for the fiscal refund.</summary>
-        async Task<(RefundSaga Saga, FiscalOutcome? Outcome)> RunRefundFiscalAsync(RefundSaga saga, CancellationToken ct)
+        async Task<(RefundSaga Saga, FiscalOutcome? Outcome)> RefundFiscalPhaseAsync(RefundSaga saga, CancellationToken ct)
         {
             if (saga.FiscalSettled) return (saga, null);
             // Fiscal lines are computed only on the first run and stored on the saga, so a retry

@@ -27,7 +27,7 @@ public sealed partial class PosReceiptIssuer
             {
                 // The record did not persist — halt before the fiscal receipt. With a payment
                 // terminal involved, its financial outcome governs and the flow continues.
-                return new PosReceiptResult(null, new FiscalOutcome(false, false, rec.Code, null, null), false, null, rec.Code, NotQueued: true);
+                return new PosReceiptResult(null, new FiscalOutcome(false, false, rec.Code, null, null), false, null, rec.Code, Refused: true);
             }
             var outcome = await StandaloneFiscalSafeAsync(input, ct).ConfigureAwait(false);
             return new PosReceiptResult(rec.Receipt, outcome, rec.Pending, rec.OpId, rec.Code);
@@ -63,7 +63,7 @@ public sealed partial class PosReceiptIssuer
             Received = isCash ? input.Amount : null, Change = isCash ? 0 : null,
             TerminalTransactionId = TransactionIdOf(input.Terminal),
             Type = input.Kind == StandaloneReceiptKind.GiftCardSale
-                ? ReceiptType.GiftCardIssued : ReceiptType.Normal,
+                ? ReceiptType.Prepayment : ReceiptType.Sale,
             // The staff who ran THIS load/redeem.
             Audit = input.Audit,
             ReceiptOpId = input.ReceiptOpId,
@@ -98,7 +98,8 @@ public sealed partial class PosReceiptIssuer
     /// the SAME receipt, sent over the local transport first, then the cloud.</summary>
     public async System.Threading.Tasks.Task<FiscalOutcome> FiscalRefundAsync(string locationId,
         string opId, System.Collections.Generic.IReadOnlyList<FiscalItemLine> items, string paymentMode,
-        int amountMinor, int timeoutMs = 20_000, System.Threading.CancellationToken ct = default)
+        int amountMinor, int timeoutMs = 20_000, System.Threading.CancellationToken ct = default,
+        string paymentMethodSign = null)
     {
         try
         {
@@ -107,6 +108,7 @@ public sealed partial class PosReceiptIssuer
             var payload = new JsonObject { ["opId"] = opId, ["kind"] = "refund", ["confirm"] = true };
             payload["items"] = new JsonArray(items.Select(l => l.ToJson()).ToArray());
             payload["payments"] = new JsonArray(new JsonObject { ["mode"] = paymentMode, ["amount"] = amountMinor });
+            if (!string.IsNullOrEmpty(paymentMethodSign)) payload["paymentMethodSign"] = paymentMethodSign;
             var localSend = _fiscal.LanSale;
             if (localSend != null)
             {

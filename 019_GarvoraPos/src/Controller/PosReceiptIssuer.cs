@@ -44,7 +44,7 @@ public sealed partial class PosReceiptIssuer
         _time = time ?? System.TimeProvider.System;
     }
 
-    private sealed record Recorded(Receipt Receipt, bool Pending = false, string OpId = null,
+    internal sealed record Recorded(Receipt Receipt, bool Pending = false, string OpId = null,
         string Code = null, bool NotQueued = false);
 
     /// <summary>One receipt record → its single decision. Durable-local when a journal is
@@ -156,15 +156,16 @@ public sealed partial class PosReceiptIssuer
             throw new IssueReceiptException($"update signal failed: {updated.Error}", updated);
         }
         SalePaid(saga);
-        onStep?.Invoke(RemoteReceiptStep.Recording);
+        onStep?.Invoke(RemoteReceiptStep.Paid);
         var rec = await RecordAsync(record, httpFallback: true, ct).ConfigureAwait(false);
         // Pending counts as accepted: the journal owns the record from here, so the saga can be
         // removed.
         SaleRecorded(saga, accepted: rec.Receipt != null || rec.Pending, rec.Code);
-        onStep?.Invoke(rec.Receipt != null || rec.Pending ? RemoteReceiptStep.Fiscal : RemoteReceiptStep.Record);
+        onStep?.Invoke(rec.Receipt != null || rec.Pending ? RemoteReceiptStep.ReceiptRecorded : RemoteReceiptStep.ReceiptFailed);
         // The fiscal sale runs even when the record failed; the saga keeps the unrecorded sale for
         // ResumeSalesAsync.
-        var fiscal = await FiscalSaleAsync(input, allowCloud: true, ct).ConfigureAwait(false);
+        // A fiscal-first sale was printed before it was paid: its outcome stands, nothing prints twice.
+        var fiscal = input.PreIssued ?? await FiscalSaleAsync(input, allowCloud: true, ct).ConfigureAwait(false);
         return new PosReceiptResult(rec.Receipt, fiscal, rec.Pending, rec.OpId, rec.Code);
     }
 
@@ -288,7 +289,7 @@ public sealed partial class PosReceiptIssuer
             var saga = item;
             // Only sagas whose payment is unconfirmed are probed; Paid ones go straight to the
             // record retry.
-            if (saga.Phase == SalePhase.NeedsWriteback)
+            if (saga.Phase == SalePhase.Intent)
             {
                 bool? landed;
                 try { landed = await paymentLanded(saga, ct).ConfigureAwait(false); }
@@ -312,7 +313,7 @@ public sealed partial class PosReceiptIssuer
     /// <summary>The receipt-record step over a prebuilt body (sale resumption): the journal
     /// when attached, else the direct HTTP client — same outcome contract as
     /// <see cref="RecordAsync"/>.</summary>
-    private async System.Threading.Tasks.Task<Recorded> RecordBodyAsync(
+    internal async System.Threading.Tasks.Task<Recorded> RecordBodyAsync(
         JsonObject body, string orderId, bool httpFallback, System.Threading.CancellationToken ct)
     {
         var opId = JsonText.Str(body, "opId");
@@ -450,7 +451,7 @@ public sealed partial class PosReceiptIssuer
         return StoredValueWire.CorporateReceiptSkipped(st.CorporateFiscalMode,
             System.Math.Min(st.CorporateFiscalMinor, fiscalMinor), fiscalMinor, reported,
             st.GiftCardFiscalMinor > 0 || st.CoveredMinor - st.CorporateMinor > 0,
-            allowReportingFallback: false);
+            input.Sale.Items.Any(i => i.Egais is not null || i.MarkingCode is not null));
     }
 
     /// <summary>The fiscal sale payload: items, payments and — for a corporate or debt leg —
@@ -619,4 +620,35 @@ public sealed partial class PosReceiptIssuer
                 : new FiscalOutcome(false, false, ex.Message, null, "cloud");
         }
     }
+
+    /// <summary>Whether any fiscal transport (local or cloud) is wired.</summary>
+    public bool HasFiscalChannel => _fiscal.LanSale != null || _fiscal.Cloud != null;
+
+    /// <summary>A finished fiscal body (its own items and payments) sent as it is: a decided local
+    /// outcome is final, else the cloud is asked.</summary>
+    public async System.Threading.Tasks.Task<FiscalOutcome> SendFiscalBodyAsync(
+        string locationId, JsonObject body, int timeoutMs = 20000, System.Threading.CancellationToken ct = default)
+    {
+        if (_fiscal.LanSale is { } lanSale
+            && await LanAsync(lanSale, locationId, body, ct).ConfigureAwait(false) is { } local
+            && LanFiscal.Decide(local) is { } decided)
+            return decided;
+        return await CloudAsync(locationId, body, timeoutMs, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>The local fiscal device's capabilities for school receipts; null when unknown.</summary>
+    public async System.Threading.Tasks.Task<Garvora.Pos.Service.School.SchoolFiscalCaps?> SchoolCapsAsync(
+        string locationId, System.Threading.CancellationToken ct = default) =>
+        Garvora.Pos.Service.School.SchoolFiscalCaps.Of(await StatusAsync(locationId, ct).ConfigureAwait(false));
+
+    /// <summary>The sale with each line's scanned marking code set, keyed by line id.</summary>
+    internal static IssueRemoteReceiptInput WithMarkingCodes(IssueRemoteReceiptInput sale,
+        System.Collections.Generic.IReadOnlyDictionary<string, string> codes) =>
+        codes is not { Count: > 0 } ? sale : sale with
+        {
+            Items = [.. sale.Items.Select(i => i.LineId is { } id && codes.TryGetValue(id, out var code) ? i with { MarkingCode = code } : i)],
+        };
+
+    /// <summary>Whether the sale carries an alcohol line that EGAIS fixes.</summary>
+    internal static bool HasEgaisFixation(PosIssueInput input) => input.Sale.Items.Any(i => i.Egais is not null);
 }

@@ -8,7 +8,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Garvora.Pos.Core;
+namespace Garvora.Pos.Catalog;
 
 /// <summary>
 /// A busy ticket counts as neither saved nor savable, so Ready is false while another action runs.

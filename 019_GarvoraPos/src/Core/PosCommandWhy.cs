@@ -7,6 +7,7 @@
 
 using System;
 using System.Collections.Generic;
+using Garvora.Pos.Catalog;
 
 namespace Garvora.Pos.Core;
 

@@ -55,10 +55,10 @@ public sealed class PosRegistersRepository : IPosRegistersStore
 
             return (PosRegisterControl.Parse(text), etag);
         }
-        catch (GarvoraCoreException e) when (e.Kind == CoreErrorKind.Cloud)
+        catch (GarvoraCoreException e) when (e.Kind == CoreErrorKind.NotFound)
         {
-            // Any cloud-kind error on read is treated as an empty record, not a failure. Callers
-            // then mutate from an empty control.
+            // A missing record is treated as an empty one, not a failure. Callers then mutate
+            // from an empty control.
             return (PosRegisterControl.Empty(), null);
         }
     }

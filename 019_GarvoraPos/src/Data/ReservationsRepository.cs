@@ -144,7 +144,7 @@ public sealed class ReservationsRepository
             locationId,
             input,
             id ?? NewReservationId(),
-            nowIso ?? OrderPayloads.NowIso());
+            nowIso ?? OrderPayloads.NowIso(null));
 
     /// <summary>
     /// Delegates to HallRepository so ids come from the same generator the hall runtime uses.

@@ -100,7 +100,7 @@ public sealed class TableStatusRepository(IS3Storing s3, ISessionProviding sessi
     }
 
     /// <summary>Сообщает слушателю, если изменилась отметка закрытия стола.</summary>
-    private Garvora.Orders.Hall.TableStatusFile Saved(string locationId, Garvora.Orders.Hall.TableStatusFile before, string codeId, Garvora.Orders.Hall.TableMarkStatus status, Garvora.Orders.Hall.TableStatusFile next)
+    private Garvora.Orders.Hall.TableStatusFile Saved(string locationId, Garvora.Orders.Hall.TableStatusFile before, string codeId, TableMarkStatus status, Garvora.Orders.Hall.TableStatusFile next)
     {
         if (Garvora.Pos.Hall.GuestPlanRepublish.ClosedMarkChanged(before, codeId, status))
         {

@@ -30,7 +30,7 @@ public sealed class TablesRepository(IS3Storing s3, ISessionProviding sessions, 
     /// </summary>
     public Task<CopyRead<IReadOnlyList<TableCode>>> ReadTableCodesAsync(string? locationId = null, CancellationToken ct = default)
         => PosCanonRead.ReadOwnerFileAsync(s3, sessions, "codes.json", Array.Empty<TableCode>(),
-            raw => ParseTableCodes(Core.Json.GarvoraJson.Deserialize<Dictionary<string, CodeEntry>>(raw), locationId), Now, ct);
+            raw => ParseTableCodes(Garvora.Core.Json.GarvoraJson.Deserialize<Dictionary<string, CodeEntry>>(raw), locationId), Now, ct);
 
     /// <summary>
     /// A missing value becomes an empty waiters file.
@@ -40,7 +40,7 @@ public sealed class TablesRepository(IS3Storing s3, ISessionProviding sessions, 
 
     public Task<CopyRead<TableWaitersFile>> ReadTableWaitersAsync(CancellationToken ct = default)
         => PosCanonRead.ReadOwnerFileAsync(s3, sessions, "table-waiters.json", new TableWaitersFile(),
-            raw => Core.Json.GarvoraJson.Deserialize<TableWaitersFile>(raw), Now, ct);
+            raw => Garvora.Core.Json.GarvoraJson.Deserialize<TableWaitersFile>(raw), Now, ct);
 
     // Чистый разбор словаря кодов; логика общая с TablesLogic.
     public static IReadOnlyList<TableCode> ParseTableCodes(IReadOnlyDictionary<string, CodeEntry> map, string? locationId) => TablesLogic.ParseTableCodes(map, locationId);
@@ -62,5 +62,5 @@ public sealed class FloorPlanRepository(IS3Storing s3, ISessionProviding session
 
     public Task<CopyRead<FloorPlanFile>> ReadFloorPlanAsync(CancellationToken ct = default)
         => PosCanonRead.ReadOwnerFileAsync(s3, sessions, "floorplan.json", null,
-            raw => Core.Json.GarvoraJson.Deserialize<FloorPlanFile>(raw), Now, ct);
+            raw => Garvora.Core.Json.GarvoraJson.Deserialize<FloorPlanFile>(raw), Now, ct);
 }

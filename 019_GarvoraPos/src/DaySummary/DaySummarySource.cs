@@ -1,5 +1,7 @@
 namespace Garvora.Pos.DaySummary;
 
+using Sync = Garvora.Sync;
+
 /// <summary>
 /// Feeds the Day Summary view with the location's receipts over a window —
 /// <c>GET /receipts/range</c> is a DWH read, so online the freshest copy wins
@@ -60,7 +62,7 @@ public sealed class DaySummarySource(
             {
                 IReadOnlyList<Money.Receipt> receipts =
                     await fresh(locationId, ct).ConfigureAwait(false);
-                return new DaySummaryLoad(receipts, FromCache: false, _time.GetUtcNow(), LoadMore: false);
+                return new DaySummaryLoad(receipts, Stale: false, _time.GetUtcNow(), Failed: false);
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
@@ -81,7 +83,7 @@ public sealed class DaySummarySource(
             // error and not as an empty list.
             return receipts is null
                 ? DaySummaryLoad.Error(_time.GetUtcNow())
-                : new DaySummaryLoad(receipts, FromCache: true, _time.GetUtcNow(), LoadMore: false);
+                : new DaySummaryLoad(receipts, Stale: true, _time.GetUtcNow(), Failed: false);
         }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {
@@ -107,10 +109,10 @@ public static class DaySummaryPending
         List<Money.Receipt> list = [];
         foreach (Sync.CommandRecord r in records)
         {
-            // Only a live (not accepted, not quarantined) record of the
+            // Only a live (not applied, not quarantined) record of the
             // receipt route.
             if (r.Route != RecordRoute ||
-                r.State is Sync.CommandState.Accepted ||
+                r.State is Sync.CommandState.Applied ||
                 r.IsQuarantined)
             {
                 continue;

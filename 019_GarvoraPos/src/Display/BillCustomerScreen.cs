@@ -82,8 +82,6 @@ public static class BillCustomerScreen
 	) => new(
 		Lines(bill, s),
 		Ticket(bill, s, url, hint),
-		RetailPos: true,
-		Menu: false,
 		Site: site,
 		WorkspaceId: workspaceId,
 		PlaceName: placeName,

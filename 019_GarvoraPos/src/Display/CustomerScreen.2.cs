@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Garvora.Core.Database;
 
 namespace Garvora.Pos.Display;
 
@@ -10,7 +9,7 @@ public sealed record CustomerScreenThanks(bool On, string Text, int Seconds);
 /// first, built-ins second. Drives a class on the customer terminal; the terminal falls
 /// back to its own default when the name matches nothing. Mode "custom" means
 /// someone edited vars away from a preset; <see cref="Base"/> names the preset they started from.</summary>
-public sealed record CustomerScreenTheme(string Mode, string Id, string? Base = null);
+public sealed record CustomerScreenTheme(string Mode, string? Id = null, string? Base = null);
 
 /// <summary>One screen's resolved content. Round is monotonic per location: the customer
 /// screen dedupes on a round NUMBER, not content, so every POS materialise path

@@ -78,7 +78,7 @@ public static class CustomerScreen
         var candidates = Candidates(monitors, posMonitorId);
         if (candidates.Count == 0)
             // a mirror is its own state, never "Off": the merchant's switch is on.
-            return (null, mirrored || HasMirror(monitors) ? CustomerScreenState.Mirrored : CustomerScreenState.Absent);
+            return (null, mirrored || HasMirror(monitors) ? CustomerScreenState.Mirrored : CustomerScreenState.NoSecondMonitor);
         // This is checked only after candidates exist, so a missing or mirrored screen is reported
         // as such even while the standalone app runs.
         if (standaloneAppRunning)

@@ -52,14 +52,14 @@ public static class CustomerScreenCatalog
     /// </summary>
     public static IReadOnlyList<CustomerScreenBlockDef> Blocks { get; } =
     [
-        new("header",      Ticket: false, Payment: true, Movable: true,  "start",        ["ticket", "payment"]),
-        new("ticketLines", Ticket: true,  Payment: true, Movable: true,  "start",        ["ticket", "payment"]),
-        new("savings",     Ticket: false, Payment: true, Movable: true,  "beforeTotal",  ["ticket", "payment"]),
-        new("fees",        Ticket: false, Payment: true, Movable: true,  "beforeTotal",  ["ticket", "payment"]),
-        new("tips",        Ticket: false, Payment: true, Movable: true,  "beforeTotal",  ["ticket", "payment"]),
-        new("total",       Ticket: true,  Payment: true, Movable: true,  "beforeTotal",  ["ticket", "payment"]),
-        new("payQr",       Ticket: false, Payment: true, Movable: true,  "end",          ["payment"]),
-        new("thanks",      Ticket: false, Payment: true, Movable: false, "",             ["thanks"]),
+        new("header",      Required: false, DefaultOn: true, Orderable: true,  "start",        ["ticket", "payment"]),
+        new("ticketLines", Required: true,  DefaultOn: true, Orderable: true,  "start",        ["ticket", "payment"]),
+        new("savings",     Required: false, DefaultOn: true, Orderable: true,  "beforeTotal",  ["ticket", "payment"]),
+        new("fees",        Required: false, DefaultOn: true, Orderable: true,  "beforeTotal",  ["ticket", "payment"]),
+        new("tips",        Required: false, DefaultOn: true, Orderable: true,  "beforeTotal",  ["ticket", "payment"]),
+        new("total",       Required: true,  DefaultOn: true, Orderable: true,  "beforeTotal",  ["ticket", "payment"]),
+        new("payQr",       Required: false, DefaultOn: true, Orderable: true,  "end",          ["payment"]),
+        new("thanks",      Required: false, DefaultOn: true, Orderable: false, "",             ["thanks"]),
     ];
 
     public static IReadOnlyList<string> Phases { get; } = ["idle", "ticket", "payment", "thanks"];

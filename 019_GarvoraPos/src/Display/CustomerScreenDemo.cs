@@ -46,7 +46,7 @@ public static class CustomerScreenDemo
     public static CustomerScreenInput Input(CustomerScreenSiteSource site, string phase) =>
         CustomerScreenInput.Of(phase is "ticket" or "payment" ? Ticket() : [],
             phase == "payment", phase == "thanks", site,
-            tillName: "Café Lumen", language: "en");
+            placeName: "Café Lumen", locale: "en");
 
     /// <summary>
     /// Кадр демо-экрана: демо-сайт с текстовой заставкой в выбранной фазе, тема кассы posTheme.

@@ -152,7 +152,7 @@ public static class HallPanelLogic
         foreach (OrderSummary o in openOrders)
             if (!string.IsNullOrEmpty(o.QrCode)) byCode[o.QrCode!] = o;
         return statuses
-            .Where(i => i.Status is TableStatus.Open or TableStatus.Closed)
+            .Where(i => i.Status is TableStatus.Occupied or TableStatus.WaiterCall)
             .Where(i => i.CodeId is { } c && byCode.TryGetValue(c, out OrderSummary? o)
                         && HallLogic.IsOrderFullyReady(o))
             .Select(i => i.ElementId)

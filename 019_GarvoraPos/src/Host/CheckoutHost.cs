@@ -22,6 +22,9 @@ using Garvora.Pos.Display;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Service.Training;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
+using ReaderTipSettings = Garvora.Pos.Card.ReaderTipSettings;
+using TerminalTippingMode = Garvora.Pos.Card.TerminalTippingMode;
 
 namespace Garvora.Pos.Host;
 
@@ -619,7 +622,7 @@ public sealed class CheckoutHost : IDisposable
             // Offline, a result card is shown only for a settled cash payment that gives change.
             // For example, 50.00 received against 46.00 gives 4.00 change and a card; an exact
             // payment shows no card.
-            if (r.Status == OfflinePayStatus.Settled && c.Method == "cash"
+            if (r.Status == OfflinePayStatus.Accepted && c.Method == "cash"
                 && c.CashReceived is { } got
                 && CashTender.Resolve(got, offTotal).Change > 0)
                 State.Update(s => s with
@@ -686,10 +689,10 @@ public sealed class CheckoutHost : IDisposable
         Task Confirm() =>
             ffConfirm is not null
                 ? _ctl.FiscalFirstConfirmAsync(
-                    request, ffConfirm, terminal is null && c.Method == "card",
-                    stage => OnStage(attempt, stage), OnSuccess,
+                    ffConfirm, request, OnSuccess,
+                    stage => OnStage(attempt, stage),
                     why => _ports.Flash(why),
-                    _o.Life)
+                    _o.Life, terminal is null && c.Method == "card")
                 : _ctl.PayOrderAsync(
                     request, stage => OnStage(attempt, stage), OnSuccess,
                     why => _ports.Flash(why), _o.Life);

@@ -8,6 +8,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Display;
 using Garvora.Pos.Money;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 /// <summary>
 /// The checkout's decisions as pure predicates — the ticket's display lines, the quote's money, the

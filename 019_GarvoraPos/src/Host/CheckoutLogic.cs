@@ -14,6 +14,7 @@ using Garvora.Orders.Taking;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Pos.Host;
 
@@ -59,11 +60,11 @@ public static IReadOnlyList<string> TicketDisplayLines(
             : "";
     return CustomerDisplay.Lines(
         t.Lines, t.Currency, labels,
-        serviceFee: TicketServiceFee(t), tripFare: 0, addOn: TicketAddOnTax(t),
+        serviceFee: TicketServiceFee(t), tax: TicketAddOnTax(t),
         discount: t.CheckDiscountAmount,
         discountLabel: discount,
-        photoUrl: imagesBase is null ? null : l => ItemPhotoUrl(t, l.ItemId, imagesBase),
-        secondDetail: second);
+        photo: imagesBase is null ? null : l => ItemPhotoUrl(t, l.ItemId, imagesBase),
+        second: second);
 }
 
 internal static string? ManualDiscountLabel(string template, PosCheckDiscountRule m)
@@ -161,7 +162,7 @@ public static PayRoute Route(PayingState paying, string method, bool hasTerminal
     method switch
     {
         "giftcard" or "debt" => PayRoute.Ignore,
-        "card" when hasTerminal => cardBusy ? PayRoute.Busy : PayRoute.TerminalCharge,
+        "card" when hasTerminal => cardBusy ? PayRoute.CardBusy : PayRoute.Terminal,
         // オフラインで端末に届かない場合はカード払いを不可として示す。
         "card" when paying.Offline && terminalUnreachable => PayRoute.TerminalUnavailable,
         _ => PayRoute.Proceed,
@@ -312,7 +313,7 @@ public static string InitialShift(IReadOnlyList<CashShiftRecord> shifts, string 
 /// <summary>シフト選択欄の表示種別。</summary>
 public static ShiftSectionKind ShiftSection(IReadOnlyList<CashShiftRecord>? shifts, bool requireOpenShift) =>
     shifts is null ? ShiftSectionKind.Loading :
-    shifts.Count == 0 ? (requireOpenShift ? ShiftSectionKind.Required : ShiftSectionKind.Optional) :
+    shifts.Count == 0 ? (requireOpenShift ? ShiftSectionKind.RequiredGate : ShiftSectionKind.WarningNone) :
     shifts.Count == 1 ? ShiftSectionKind.AutoSelected : ShiftSectionKind.Picker;
 
 /// <summary>シフト必須で選択シフトが一覧にない場合は会計不可。読込中（null）も不可。</summary>

@@ -76,7 +76,7 @@ public static class CheckoutPayOptions {
 	}
 
 	/// Whether a section is switched on in the register's settings; no settings, nothing shown.
-	public static Func<string, bool> ShownOf(PosViewSettings? v) => id => v != null && PosPcCommands.Shown(v, id);
+	public static Func<string, bool> ShownOf(PosViewSettings? v) => id => v != null && PosPcCommands.Shown(v, id, false);
 
 	static bool MoneyMethod(string m) => m is "cash" or "card";
 

@@ -85,7 +85,7 @@ public static class PosHotkeys
         // Exact, case-sensitive match on "F".
         if (k.Key is "F" && k.Ctrl && !k.Shift) return PosHotkey.Search;
         // Shift is still allowed for + - *; only Delete refuses it.
-        if (field != PosKeyField.Free || k.Ctrl) return null;
+        if (field != PosKeyField.None || k.Ctrl) return null;
         return k.Key switch
         {
             "+" => PosHotkey.StepUp,
@@ -159,7 +159,7 @@ public static class PosHotkeys
     public static PosHotkey? ResolveTypedTaking(string? text, PosKeyField field)
     {
         // Multi-character text, such as a pasted "++", is ignored.
-        if (field != PosKeyField.Free || text is not { Length: 1 }) return null;
+        if (field != PosKeyField.None || text is not { Length: 1 }) return null;
         return text[0] switch
         {
             '+' => PosHotkey.StepUp,
@@ -192,7 +192,7 @@ public static class PosHotkeys
     /// Frecce su/giù senza modificatori, solo nel campo libero: -1 / +1.
     public static int? ResolveLineMove(PosKeyStroke k, PosKeyField field)
     {
-        if (field != PosKeyField.Free || !k.NoMods) return null;
+        if (field != PosKeyField.None || !k.NoMods) return null;
         return k.Key switch
         {
             "ArrowUp" => -1,

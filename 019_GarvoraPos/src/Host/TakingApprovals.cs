@@ -22,7 +22,7 @@ public static class TakingApprovals
     /// Arguments are positional, so they must keep the constructor's order; swapping two of the
     /// bool flags would still compile.
     /// </summary>
-    public static Garvora.Orders.Taking.RolePermissions? ToTaking(Garvora.Pos.Money.RolePermissions? p)
+    public static Garvora.Orders.Taking.RolePermissions? ToTaking(Garvora.Pos.Permissions.RolePermissions? p)
         => p is null ? null : new Garvora.Orders.Taking.RolePermissions(
             p.MaxDiscountPercent, p.CanVoid, p.CanRefundWithoutReceipt, p.CanApprove);
 }

@@ -229,8 +229,8 @@ public sealed class TakingLocationSettings
             ? ageCheck
             : new Garvora.Pos.Taking.AgeCheckSettings(
                 Enabled: false,
-                MinimumAge: 18,
-                Countries: null,
+                MinAge: 18,
+                CategoryIds: null,
                 true);
 
     /// <summary>

@@ -2,6 +2,7 @@ using Garvora.Device;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Orders.Taking.ReceiptApproval;
 
 namespace Garvora.Pos.Host;
 

@@ -52,17 +52,17 @@ public static class TakingScreen
         // No strip while loading or with no categories. Tabs always get one; Strip gets one only
         // while the query is blank.
         if (!ui.Loading && ui.Categories.Count > 0 &&
-            (mode == PosCategoryNavMode.Tabs || (mode == PosCategoryNavMode.Strip && searching)))
+            (mode == PosCategoryNavMode.Flat || (mode == PosCategoryNavMode.Strip && searching)))
         {
             strip = mode == PosCategoryNavMode.Strip && nav.HasNesting
-                ? CategoryStripKind.StripNavigable
-                : CategoryStripKind.StripFlat;
+                ? CategoryStripKind.Level
+                : CategoryStripKind.Flat;
         }
         // Set only when the id is among ui.Categories, not merely a node in the nav.
         var navActive = activeId != "" && ui.Categories.Any(c => c.Id == activeId) ? activeId : null;
         // Tabs filter by the active tab only while the query is blank; a typed query searches
         // every category.
-        var menuCats = mode == PosCategoryNavMode.Tabs
+        var menuCats = mode == PosCategoryNavMode.Flat
             ? MenuFilter.FilterMenu(ui.Categories, searching ? navActive : null, query, searchIndex)
             : FilterMenuTree(ui.Categories, tree, activeId, subtreeActive, query);
         var items = NavItems(mode, nav, activeId, subtreeActive, query);
@@ -72,7 +72,7 @@ public static class TakingScreen
             : menuCats;
         // Several category sections show at the root, inside a drilled subtree, while a query is
         // typed, or under Tabs with no active tab.
-        var multi = mode == PosCategoryNavMode.Tabs
+        var multi = mode == PosCategoryNavMode.Flat
             ? navActive is null || !searching
             : activeId == "" || subtreeActive || !searching;
         return new TakingMenuArea(tree, nav, activeId, subtreeActive, onRoot, strip, navActive, menu, items, multi);

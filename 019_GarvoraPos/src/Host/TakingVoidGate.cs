@@ -1,6 +1,7 @@
 using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Orders.Taking.ReceiptApproval;
 
 namespace Garvora.Pos.Host;
 

@@ -11,6 +11,9 @@ public sealed partial record CategoryNavItems(bool RootLevel = false,
     /// Children list reads as empty.
     /// </summary>
     public IReadOnlyList<CdnCategory> Kids => Children ?? [];
+
+    /// <summary>A back tile or child tiles to show.</summary>
+    public bool HasAny => ShowBack || Kids.Count > 0;
 }
 /// <summary>
 /// Queued is carried separately from Offline, so a nonzero queue can be shown while online.
@@ -44,6 +47,7 @@ public sealed record TakingScreenOptions
     public bool Courses { get; init; }
     public bool DishCard { get; init; }
     public bool OrderType { get; init; }
+    public bool GuestAllergy { get; init; }
 }
 /// <summary>
 /// Everything the "browse the product menu" body of the taking

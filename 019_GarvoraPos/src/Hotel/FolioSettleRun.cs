@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Garvora.Core.Interfaces;
 using Garvora.Core.Models;
 
 namespace Garvora.Pos.Hotel;

@@ -16,7 +16,7 @@ public static class KioskLogic
         kioskType == "takeaway" ? "pickup" : "dine-in";
 
     public static bool IdleApplies(KioskStep step) =>
-        step is KioskStep.Menu or KioskStep.Cart or KioskStep.Pay;
+        step is KioskStep.Menu or KioskStep.Checkout or KioskStep.Paying;
 
     public static bool IdleExpired(KioskStep step, long lastTouchMs, long nowMs, int timeoutSec)
     {

@@ -35,6 +35,10 @@ public sealed record KioskManualEvidence(KioskEvidenceSource? Source = null, str
     /// reference (a stray letter cannot confirm a charge).
     public bool ValidForPaid() => Source is not null && Ref.Length >= 4;
 
+    /// True when NotPaid/DismissApproved is substantiated: the source the operator checked
+    /// (the terminal's history or the acquirer); a reference is not required.
+    public bool ValidForNotPaid() => Source is not null;
+
     /// The receipt note: typed fields in a fixed order so the audit line is uniform. The
     /// reference is normalized (alphanumeric only, capped) before it is logged — a
     /// 500-character paste must not reach the receipt.

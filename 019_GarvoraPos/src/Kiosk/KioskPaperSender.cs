@@ -62,7 +62,7 @@ public sealed class KioskPaperSender
             // so a stopped session never reaches the hardware. A
             // diagnosable trace, never a silent print.
             return new KioskPrintResult(
-                job.Kind, KioskOutputOutcome.Refused, job.DeviceId, at, false,
+                job.Kind, KioskOutputOutcome.Error, job.DeviceId, at, false,
                 "design_mode", job.OpId);
         }
 

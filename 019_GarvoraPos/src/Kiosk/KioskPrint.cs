@@ -62,7 +62,7 @@ public sealed record KioskPrintBindings(string? OrderNumberPrinterId = null, str
     public string? PrinterFor(KioskOutputKind kind)
     {
         // A kind other than the two outputs gets no printer, even when both ids are set.
-        string? raw = kind == KioskOutputKind.OrderNumberLabel
+        string? raw = kind == KioskOutputKind.OrderNumber
             ? OrderNumberPrinterId
             : kind == KioskOutputKind.GuestReceipt ? GuestReceiptPrinterId : null;
 

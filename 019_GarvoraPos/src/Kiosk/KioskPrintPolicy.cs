@@ -56,8 +56,8 @@ public static class KioskPrintPolicy
         var tag = orderId.Trim().ToUpperInvariant();
         return kind switch
         {
-            KioskOutputKind.OrderNumberPaper => "kiosk_ticket_" + tag,
-            KioskOutputKind.GuestReceiptPaper => "kiosk_receipt_" + tag,
+            KioskOutputKind.OrderNumber => "kiosk_ticket_" + tag,
+            KioskOutputKind.GuestReceipt => "kiosk_receipt_" + tag,
             _ => throw new ArgumentException("no kiosk paper for " + KioskOutputWire.Wire(kind), nameof(kind)),
         };
     }
@@ -77,7 +77,7 @@ public static class KioskPrintPolicy
     /// the previous copy's own request_id when that copy's delivery went unanswered, so
     /// retrying the SAME copy never makes a second document; otherwise the caller's fresh key.</summary>
     public static string CopyRequestId(KioskPrintResult? previous, string? previousRequestId, Func<string> fresh)
-        => previous is { Reprint: true, Outcome: KioskOutputOutcome.Ambiguous } && !string.IsNullOrWhiteSpace(previousRequestId)
+        => previous is { Reprint: true, Outcome: KioskOutputOutcome.Unknown } && !string.IsNullOrWhiteSpace(previousRequestId)
             ? previousRequestId!
             : fresh();
 
@@ -122,7 +122,7 @@ public static class KioskPrintPolicy
 
     /// <summary>The plan for one paid Kiosk order: the documents to print, each to the printer
     /// <see cref="PrinterTarget"/> resolves under a kind's fixed OpId, and the result every
-    /// output has BEFORE anything is printed: Pending for a planned document, Failed for one
+    /// output has BEFORE anything is printed: Pending for a planned document, Error for one
     /// with no printer, and the disabled, kitchen and fiscal lines.
     /// The plan is pure data: running it is the caller's job (RunAsync).</summary>
     public static KioskPrintPlan Plan(
@@ -152,7 +152,7 @@ public static class KioskPrintPolicy
             {
                 // The failed result still carries the OpId, so a later copy is keyed to this
                 // order's document.
-                results.Add(new KioskPrintResult(kind, KioskOutputOutcome.Failed, refused.DeviceId, at, false, refused.Code, opId));
+                results.Add(new KioskPrintResult(kind, KioskOutputOutcome.Error, refused.DeviceId, at, false, refused.Code, opId));
                 return;
             }
             var job = JobOf(kind, opId, doc, target, false);
@@ -161,27 +161,27 @@ public static class KioskPrintPolicy
             results.Add(new KioskPrintResult(kind, KioskOutputOutcome.Pending, job.DeviceId, at, false, null, opId));
         }
 
-        if (outputs.OrderNumberPaper) Paper(KioskOutputKind.OrderNumberPaper, TicketDocument(label, labels));
-        else results.Add(new KioskPrintResult(KioskOutputKind.OrderNumberPaper, KioskOutputOutcome.Disabled, null, at, false, null, null));
+        if (outputs.OrderNumberPaper) Paper(KioskOutputKind.OrderNumber, TicketDocument(label, labels));
+        else results.Add(new KioskPrintResult(KioskOutputKind.OrderNumber, KioskOutputOutcome.ScreenOnly, null, at, false, null, null));
 
         // The disabled check comes first, so a disabled receipt carries no code even when the
         // order was paid at the counter.
-        if (!outputs.GuestReceiptEnabled) results.Add(new KioskPrintResult(KioskOutputKind.GuestReceiptPaper, KioskOutputOutcome.NotConfigured, null, at, false, null, null));
-        else if (!order.PaidAtKiosk) results.Add(new KioskPrintResult(KioskOutputKind.GuestReceiptPaper, KioskOutputOutcome.NotConfigured, null, at, false, "pay_at_counter", null));
-        else Paper(KioskOutputKind.GuestReceiptPaper, ReceiptDocument(order, label, labels));
+        if (!outputs.GuestReceiptEnabled) results.Add(new KioskPrintResult(KioskOutputKind.GuestReceipt, KioskOutputOutcome.NotConfigured, null, at, false, null, null));
+        else if (!order.PaidAtKiosk) results.Add(new KioskPrintResult(KioskOutputKind.GuestReceipt, KioskOutputOutcome.NotConfigured, null, at, false, "pay_at_counter", null));
+        else Paper(KioskOutputKind.GuestReceipt, ReceiptDocument(order, label, labels));
 
-        // Kitchen output is never printed by this plan. It is NotVerified when a kitchen is
+        // Kitchen output is never printed by this plan. It is Routed when a kitchen is
         // expected, else NotConfigured.
-        results.Add(new KioskPrintResult(KioskOutputKind.KitchenStation, hasKitchen && outputs.KitchenMode != "none" ? KioskOutputOutcome.NotVerified : KioskOutputOutcome.NotConfigured, null, at, false, null, null));
+        results.Add(new KioskPrintResult(KioskOutputKind.Kitchen, hasKitchen && outputs.KitchenMode != "none" ? KioskOutputOutcome.Routed : KioskOutputOutcome.NotConfigured, null, at, false, null, null));
 
         // The fiscal line: one result, in ONE shared vocabulary.
         results.Add(KioskPrintOutcomes.FromFiscal(fiscal, outputs.FiscalEnabled, order.PaidAtKiosk, null, at, order.PaidAtKiosk ? order.OrderId : null));
 
         // Which outputs the shop required.
         var required = new HashSet<KioskOutputKind>();
-        if (outputs.OrderNumberRequired) required.Add(KioskOutputKind.OrderNumberPaper);
-        if (outputs.GuestReceiptRequired) required.Add(KioskOutputKind.GuestReceiptPaper);
-        if (outputs.FiscalRequired) required.Add(KioskOutputKind.FiscalReceipt);
+        if (outputs.OrderNumberRequired) required.Add(KioskOutputKind.OrderNumber);
+        if (outputs.GuestReceiptRequired) required.Add(KioskOutputKind.GuestReceipt);
+        if (outputs.FiscalRequired) required.Add(KioskOutputKind.Fiscal);
 
         // Results are sorted by the kind's enum value, so their order does not depend on the order
         // they were added above.
@@ -212,7 +212,7 @@ public static class KioskPrintPolicy
     public static KioskPrintPlan WithFiscal(KioskPrintPlan plan, KioskOutputs outputs, FiscalOutcome? fiscal, bool paidAtKiosk, string? at = null)
         => plan with
         {
-            Results = plan.Results.Select(r => r.Kind == KioskOutputKind.FiscalReceipt
+            Results = plan.Results.Select(r => r.Kind == KioskOutputKind.Fiscal
                 ? KioskPrintOutcomes.FromFiscal(fiscal, outputs.FiscalEnabled, paidAtKiosk, null, at, paidAtKiosk ? plan.OrderId : null)
                 : r).ToArray(),
         };
@@ -224,35 +224,35 @@ public static class KioskPrintPolicy
         KioskPrintBindings? bindings = null, IReadOnlyList<KioskBridgeDevice>? devices = null, string? at = null)
     {
         if (!KioskOutputWire.CanReprint(kind))
-            return new KioskReprint.Forbidden(new KioskPrintResult(kind, KioskOutputOutcome.Failed, null, at, true, "reprint_forbidden", null));
+            return new KioskReprint.Forbidden(new KioskPrintResult(kind, KioskOutputOutcome.Error, null, at, true, "reprint_forbidden", null));
         var label = OrderLabel(order.OrderNumber, order.OrderId);
         var labels = KioskPrintLabels.ForLanguage(order.Language);
         var opId = CopyOpId(kind, order.OrderId, requestId);
         // Every kind other than the ticket gets the receipt layout. Only kinds that pass
         // CanReprint reach this line.
-        var doc = kind == KioskOutputKind.OrderNumberPaper ? TicketDocument(label, labels, labels.TicketCopy) : ReceiptDocument(order, label, labels, labels.ReceiptCopy);
+        var doc = kind == KioskOutputKind.OrderNumber ? TicketDocument(label, labels, labels.TicketCopy) : ReceiptDocument(order, label, labels, labels.ReceiptCopy);
         if (PrinterTarget(kind, bindings ?? new KioskPrintBindings(null, null), devices) is KioskPrinterTarget.Refused refused)
-            return new KioskReprint.Forbidden(new KioskPrintResult(kind, KioskOutputOutcome.Failed, refused.DeviceId, at, true, refused.Code, opId));
+            return new KioskReprint.Forbidden(new KioskPrintResult(kind, KioskOutputOutcome.Error, refused.DeviceId, at, true, refused.Code, opId));
         // PrinterTarget is pure, so this second call resolves the same target the refusal check
         // just saw.
         return new KioskReprint.Allowed(JobOf(kind, opId, doc, PrinterTarget(kind, bindings ?? new KioskPrintBindings(null, null), devices), true));
     }
 
-    /// <summary>What one result wants next: nothing, a register action or a wait when the
-    /// print is held, a copy when its outcome was refused or could not be told, or a check
+    /// <summary>What one result wants next: nothing, a retry or a wait when the
+    /// print is offline, a copy when its outcome could not be told, or a check
     /// of the printer otherwise; a fiscal line that needs attention is reconciled on the
     /// register.</summary>
     public static KioskPrintNext Next(KioskPrintResult result)
     {
         // Kitchen results never ask for anything, whatever their outcome.
-        if (result.Kind == KioskOutputKind.KitchenStation) return KioskPrintNext.None; // paperless by design
-        if (result.Kind == KioskOutputKind.FiscalReceipt)
+        if (result.Kind == KioskOutputKind.Kitchen) return KioskPrintNext.None; // paperless by design
+        if (result.Kind == KioskOutputKind.Fiscal)
             return result.NeedsAttention ? KioskPrintNext.ReconcileOnRegister : KioskPrintNext.None;
         return result.Outcome switch
         {
-            KioskOutputOutcome.Printed or KioskOutputOutcome.Disabled or KioskOutputOutcome.NotVerified or KioskOutputOutcome.NotConfigured or KioskOutputOutcome.Pending => KioskPrintNext.None,
-            KioskOutputOutcome.Held => result.Code == "queued" ? KioskPrintNext.WaitingOnceDevices : KioskPrintNext.RegisterAction,
-            KioskOutputOutcome.Refused or KioskOutputOutcome.Ambiguous => KioskPrintNext.Copy,
+            KioskOutputOutcome.Done or KioskOutputOutcome.ScreenOnly or KioskOutputOutcome.Routed or KioskOutputOutcome.NotConfigured or KioskOutputOutcome.Pending => KioskPrintNext.None,
+            KioskOutputOutcome.Offline => result.Code == "queued" ? KioskPrintNext.WaitQueue : KioskPrintNext.RetrySame,
+            KioskOutputOutcome.Unknown => KioskPrintNext.Copy,
             _ => KioskPrintNext.CheckPrinter,
         };
     }
@@ -270,10 +270,10 @@ public static class KioskPrintPolicy
             try { outList.Add(await send(job).ConfigureAwait(false)); }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                // A send that throws becomes Ambiguous with "delivery_broken", keeping the job's
+                // A send that throws becomes Unknown with "delivery_broken", keeping the job's
                 // OpId and Reprint flag. Next maps it to Copy. For a reprint, CopyRequestId then
                 // reuses the previous request id, so the retry cannot become a second document.
-                outList.Add(new KioskPrintResult(job.Kind, KioskOutputOutcome.Ambiguous, job.DeviceId, at?.Invoke(), job.Reprint, "delivery_broken", job.OpId));
+                outList.Add(new KioskPrintResult(job.Kind, KioskOutputOutcome.Unknown, job.DeviceId, at?.Invoke(), job.Reprint, "delivery_broken", job.OpId));
             }
         }
         return outList;
@@ -287,21 +287,21 @@ public static class KioskPrintPolicy
         var lines = new List<PrintLine>();
         // The copy label always comes first, so a copy is marked before anything else on the
         // paper.
-        if (copyLabel is not null) lines.Add(new PrintLine(RecipeName: null, Text: Clean(copyLabel), Align: "center", Bold: true));
+        if (copyLabel is not null) lines.Add(new PrintLine(Type: null, Text: Clean(copyLabel), Align: "center", Bold: true));
         if (label is KioskOrderLabel.WithNumber)
         {
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.TicketTitle), Align: "center", Bold: true));
+            lines.Add(new PrintLine(Type: null, Text: Clean(labels.TicketTitle), Align: "center", Bold: true));
             // The number is size 3 on the ticket and size 2 on the receipt. Without a number, the
             // Code itself is the large line.
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(label.Primary), Align: "center", Bold: true, Size: 3));
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.OrderCode) + ": " + Clean(label.Code), Align: "center", Bold: false));
+            lines.Add(new PrintLine(Type: null, Text: Clean(label.Primary), Align: "center", Bold: true, Size: 3));
+            lines.Add(new PrintLine(Type: null, Text: Clean(labels.OrderCode) + ": " + Clean(label.Code), Align: "center", Bold: false));
         }
         else
         {
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.OrderCode), Align: "center", Bold: true));
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(label.Code), Align: "center", Bold: true, Size: 2));
+            lines.Add(new PrintLine(Type: null, Text: Clean(labels.OrderCode), Align: "center", Bold: true));
+            lines.Add(new PrintLine(Type: null, Text: Clean(label.Code), Align: "center", Bold: true, Size: 2));
         }
-        return new PrintDocument(Width, lines, Beep: true, Feed: false) { Codepage = Codepage };
+        return new PrintDocument(Width, lines) { Codepage = Codepage, Beep = PrintBeep.Default };
     }
 
     /// <summary>The guest's receipt: the copy label when it is a copy; the Location name; the
@@ -313,22 +313,22 @@ public static class KioskPrintPolicy
         var currency = order.Currency.Trim();
         string Amount(double n) => PaperAmount(n, currency);
         var lines = new List<PrintLine>();
-        if (copyLabel is not null) lines.Add(new PrintLine(RecipeName: null, Text: Clean(copyLabel), Align: "center", Bold: true));
+        if (copyLabel is not null) lines.Add(new PrintLine(Type: null, Text: Clean(copyLabel), Align: "center", Bold: true));
         var where = Clean(order.LocationName);
         // A location name that is empty after cleaning leaves no line.
-        if (where.Length > 0) lines.Add(new PrintLine(RecipeName: null, Text: where, Align: "center", Bold: true));
+        if (where.Length > 0) lines.Add(new PrintLine(Type: null, Text: where, Align: "center", Bold: true));
 
         if (label is KioskOrderLabel.WithNumber)
         {
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(label.Primary), Align: "center", Bold: true, Size: 2));
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.OrderCode) + ": " + Clean(label.Code), Align: "center", Bold: false));
+            lines.Add(new PrintLine(Type: null, Text: Clean(label.Primary), Align: "center", Bold: true, Size: 2));
+            lines.Add(new PrintLine(Type: null, Text: Clean(labels.OrderCode) + ": " + Clean(label.Code), Align: "center", Bold: false));
         }
         else
         {
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.OrderCode), Align: "center", Bold: false));
-            lines.Add(new PrintLine(RecipeName: null, Text: Clean(label.Code), Align: "center", Bold: true));
+            lines.Add(new PrintLine(Type: null, Text: Clean(labels.OrderCode), Align: "center", Bold: false));
+            lines.Add(new PrintLine(Type: null, Text: Clean(label.Code), Align: "center", Bold: true));
         }
-        lines.Add(new PrintLine(RecipeName: "rule", Text: null));
+        lines.Add(new PrintLine(Type: "rule", Text: null));
 
         foreach (var it in order.Lines)
         {
@@ -338,20 +338,20 @@ public static class KioskPrintPolicy
             // 2 gives "2× Burger" and 0.5 gives "0.5× Burger". Zero or negative quantities show
             // the name alone.
             var left = it.Qty != 1 && it.Qty > 0 ? QtyText(it.Qty) + "× " + nm : nm;
-            lines.Add(new PrintLine(RecipeName: "cols", Text: null, Align: null, Bold: false, Size: null, Left: left, Right: Amount(it.LineTotal)));
+            lines.Add(new PrintLine(Type: "cols", Text: null, Align: null, Bold: false, Size: null, Left: left, Right: Amount(it.LineTotal)));
         }
         // Charges of zero or less are left off the receipt, as are packaging and tip below.
-        if (order.ServiceFee > 0) lines.Add(new PrintLine(RecipeName: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.ServiceFee), Right: Amount(order.ServiceFee)));
+        if (order.ServiceFee > 0) lines.Add(new PrintLine(Type: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.ServiceFee), Right: Amount(order.ServiceFee)));
         if (order.Packaging > 0)
-            lines.Add(new PrintLine(RecipeName: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.Packaging), Right: Amount(order.Packaging)));
-        if (order.Tip > 0) lines.Add(new PrintLine(RecipeName: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.Tip), Right: Amount(order.Tip)));
-        lines.Add(new PrintLine(RecipeName: "rule", Text: null));
+            lines.Add(new PrintLine(Type: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.Packaging), Right: Amount(order.Packaging)));
+        if (order.Tip > 0) lines.Add(new PrintLine(Type: "cols", Text: null, Align: null, Bold: false, Size: null, Left: Clean(labels.Tip), Right: Amount(order.Tip)));
+        lines.Add(new PrintLine(Type: "rule", Text: null));
         // With a currency, the Total goes through CashSlips.Money. With none, it is the bare
         // figure like the lines above.
-        lines.Add(new PrintLine(RecipeName: "cols", Text: null, Align: null, Bold: true, Size: null, Left: Clean(labels.Total), Right: currency.Length == 0 ? Amount(order.Total) : CashSlips.Money(order.Total, currency)));
-        if (order.PaidAtKiosk) lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.PaidByCard), Align: "center", Bold: false));
-        lines.Add(new PrintLine(RecipeName: null, Text: Clean(labels.NotFiscal), Align: "center", Bold: false));
-        return new PrintDocument(Width, lines, Beep: true, Feed: false) { Codepage = Codepage };
+        lines.Add(new PrintLine(Type: "cols", Text: null, Align: null, Bold: true, Size: null, Left: Clean(labels.Total), Right: currency.Length == 0 ? Amount(order.Total) : CashSlips.Money(order.Total, currency)));
+        if (order.PaidAtKiosk) lines.Add(new PrintLine(Type: null, Text: Clean(labels.PaidByCard), Align: "center", Bold: false));
+        lines.Add(new PrintLine(Type: null, Text: Clean(labels.NotFiscal), Align: "center", Bold: false));
+        return new PrintDocument(Width, lines) { Codepage = Codepage, Beep = PrintBeep.Default };
     }
 
     private static KioskPrintJob JobOf(KioskOutputKind kind, string opId, PrintDocument doc, KioskPrinterTarget t, bool reprint)

@@ -9,10 +9,6 @@ namespace Garvora.Pos.Kiosk;
 
 public enum KioskCardBlock { DisabledInSettings, NoTerminal, NoShift, Offline }
 
-public enum KioskChargePhase { InFlight, Unknown, Manual, ApprovedUnrecorded }
-
-public enum KioskEvidenceSource { TerminalSlip, TerminalHistory, Acquirer }
-
 public enum KioskManualAction { Reconcile, Paid, NotPaid, ChargedSettledElsewhere, SettleApproved, DismissApproved }
 
 /// <summary>
@@ -27,12 +23,6 @@ public enum KioskPinInput { Numeric, LegacyText }
 public enum KioskPinKind { None, Canonical, Legacy, Untypeable }
 
 public enum KioskPrintNext { None, RetrySame, WaitQueue, Copy, CheckPrinter, ReconcileOnRegister }
-
-/// <summary>
-/// OpenUnpaid is zero, so an unset server state reads as open and unpaid.
-/// </summary>
-public enum KioskServerOrder { OpenUnpaid, Paid, Cancelled, Unreadable }
-
 public enum KioskShiftSource { Device, Auto }
 
 /// <summary>

@@ -193,7 +193,7 @@ public static class KioskCardTargets
         {
             KioskBinding<KioskShiftOption>.Auto a =>
                 new KioskShiftTarget.Ready(a.Item,
-                    pin is null ? KioskShiftSource.Auto : KioskShiftSource.Paired),
+                    pin is null ? KioskShiftSource.Auto : KioskShiftSource.Device),
             KioskBinding<KioskShiftOption>.Ambiguous a =>
                 new KioskShiftTarget.Ambiguous(a.Items),
             _ => pin is null ? KioskShiftTarget.None.Instance

@@ -91,8 +91,6 @@ public sealed class ManagerAssistClient
     };
 }
 
-public enum AssistOutcomeKind { Sent, Busy, Cooldown, Offline, Nobody, Failed }
-
 /// <summary>A result the caller can name. <see cref="Code"/> is only meaningful for
 /// <see cref="AssistOutcomeKind.Failed"/>.</summary>
 public sealed record AssistOutcome(AssistOutcomeKind Kind, int Called = 0, string? Code = null);

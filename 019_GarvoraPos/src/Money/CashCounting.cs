@@ -98,3 +98,16 @@ public sealed record CashCountErrors(IReadOnlyList<string> Counts, bool Rest)
     /// </summary>
     public bool Any => Counts.Count > 0 || Rest;
 }
+
+/// <summary>One counted denomination: its face value and how many.</summary>
+public sealed record CashCountItem(double Value, int Count);
+
+/// <summary>The cash-count helpers.</summary>
+public static class CashCounting
+{
+    /// <summary>The draft key of a denomination, invariant (0.5 → "0.5").</summary>
+    public static string Key(double value) => value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>A null count, or one with nothing counted and no rest, is empty.</summary>
+    public static bool IsEmpty(CashCount? count) => count is null || (count.Items.Count == 0 && count.Rest is not > 0);
+}

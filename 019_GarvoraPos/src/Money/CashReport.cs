@@ -1,4 +1,3 @@
-using Garvora.Orders.Entities;
 
 namespace Garvora.Pos.Money;
 
@@ -51,4 +50,6 @@ public sealed record CashReport
     /// </summary>
     public double? CountedCash { get; init; }
     public double? Discrepancy { get; init; }
+    public CashRoundingReportAgg? CashRounding { get; init; }
+    public DonationsReportAgg? Donations { get; init; }
 }

@@ -41,10 +41,10 @@ public static class CashShiftMath
     /// counted − expected, rounded; exact comparison against zero (no tolerance).
     public static ShiftDiscrepancy Discrepancy(double countedCash, double expectedCash)
     {
-        // Rounding before the compare turns float noise into Even: counted 100 against expected
+        // Rounding before the compare turns float noise into Exact: counted 100 against expected
         // 100.004 gives −0.004, which rounds to 0.
         double signed = Round2(countedCash - expectedCash);
-        DiscrepancyKind kind = signed == 0 ? DiscrepancyKind.Even : signed < 0 ? DiscrepancyKind.Short : DiscrepancyKind.Over;
+        DiscrepancyKind kind = signed == 0 ? DiscrepancyKind.Exact : signed < 0 ? DiscrepancyKind.Shortage : DiscrepancyKind.Overage;
         return new(kind, signed, Math.Abs(signed));
     }
 

@@ -152,9 +152,9 @@ public static class CashSlips
         if (rows.Count > 0)
         {
             lines.Add(new("rule"));
-            foreach (var r in rows) lines.Add(new("cols", Bold: r.Bold, Label: r.Label, Value: r.Value));
+            foreach (var r in rows) lines.Add(new("cols", Bold: r.Bold, Left: r.Label, Right: r.Value));
         }
-        return new PrintDocument(Width: width, Lines: lines, Cut: true, Open: false);
+        return new PrintDocument(Width: width, Lines: lines, Cut: true, OpenDrawer: false);
     }
 
     /// <summary>Fresh idempotency key for one cash movement (one per operator action).</summary>

@@ -21,4 +21,6 @@ public abstract record CloseCountRefusal
 public sealed class CloseCountRefusedException : InvalidOperationException
 {
     public CloseCountRefusal Refusal { get; }
+
+    public CloseCountRefusedException(CloseCountRefusal refusal) : base("shift close count refused: " + refusal.GetType().Name) => Refusal = refusal;
 }

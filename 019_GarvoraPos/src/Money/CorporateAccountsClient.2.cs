@@ -87,7 +87,7 @@ public sealed class CorporateAccountsClient {
             SpendableMinor: Math.Max(0, MoneyApi.Long(r, "spendableMinor") ?? (bal ?? 0)),
             AllowancePeriod: allowance != null ? MoneyApi.Str(allowance, "period") : null,
             AllowanceMinor: MoneyApi.Long(allowance ?? new JsonObject(), "amountMinor") ?? MoneyApi.Long(r, "dailyAllowanceMinor"),
-            SpentThisPeriodMinor: MoneyApi.Long(r, "spentInPeriodMinor") ?? MoneyApi.Long(r, "spentTodayMinor") ?? 0,
+            SpentInPeriodMinor: MoneyApi.Long(r, "spentInPeriodMinor") ?? MoneyApi.Long(r, "spentTodayMinor") ?? 0,
             Postpaid: MoneyApi.Str(r, "billing") == "postpaid",
             CreditRemainingMinor: MoneyApi.Long(r, "creditRemainingMinor"));
     }

@@ -30,4 +30,6 @@ public static class CorporateRejects
 public sealed class CorporateException : Exception
 {
     public CorporateReject Reason { get; }
+
+    public CorporateException(CorporateReject reason) : base(reason.ToString()) => Reason = reason;
 }

@@ -121,8 +121,8 @@ public static class EqualSplit
         // tip.
         IReadOnlyList<ReceiptItemInput> webItems = new[] { new ReceiptItemInput(null, partLineName, null, 1, flat, flat, null, null, null) };
         IReadOnlyList<FiscalItemLine> fiscal = RestSale.FiscalItems(webItems, 0, serviceFeeLineName, 0);
-        // The amount is the whole share, with the tip inside it. Equal parts never redeem loyalty.
-        return new GuestCheck.PartPlan(s.ShareMinor, s.Covers, tip, LoyaltyRedeemedMinor: 0, webItems, fiscal);
+        // The amount is the whole share, with the tip inside it. Equal parts carry no separate service fee.
+        return new GuestCheck.PartPlan(s.ShareMinor, s.Covers, tip, ServiceFeeMinor: 0, webItems, fiscal);
     }
 
     /// <summary>The command payload of one equal share: its own tip as <c>tipIncludedMinor</c> (the V2 order service adds it

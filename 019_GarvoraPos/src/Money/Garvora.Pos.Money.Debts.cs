@@ -226,6 +226,20 @@ public sealed class DebtLedgerClient
         return (MoneyApi.Bool(response, "applied") ?? false, Records(response));
     }
 
+    /// <summary>The credit standing of one guest phone; a missing or unreadable answer reads as no credit.</summary>
+    public async Task<CustomerCredit> CreditAsync(string userId, string locationId, string phone, CancellationToken ct = default)
+    {
+        var response = await CallAsync(new JsonObject
+        {
+            ["op"] = "credit",
+            ["userId"] = userId,
+            ["locationId"] = locationId,
+            ["phone"] = phone,
+        }, ct).ConfigureAwait(false);
+        return CustomerCredit.Parse(response["credit"] as JsonObject)
+            ?? new CustomerCredit(phone, 0, "none", "none", null, null, null);
+    }
+
     private static IReadOnlyList<DebtRecord> Records(JsonObject response)
     {
         // A response without a records array yields an empty list rather than an error.

@@ -102,6 +102,8 @@ public sealed record IssuedGiftCard(
 public sealed class GiftCardException : Exception
 {
     public GiftCardReject Reason { get; }
+
+    public GiftCardException(GiftCardReject reason) : base(reason.ToString()) => Reason = reason;
 }
 
 /// <summary>Client for the gift-card lookup, redeem and issue

@@ -51,8 +51,8 @@ public sealed class LoyaltyClaimClient
         // Missing or unreadable fields become not pending and zero counts; the cast truncates, so
         // 2.9 stamps becomes 2.
         return new LoyaltyClaimResult(
-            pending: MoneyApi.Bool(r, "pending") ?? false,
-            stamps: (int)(MoneyApi.Num(r["stamps"]) ?? 0),
-            points: (int)(MoneyApi.Num(r["points"]) ?? 0));
+            Pending: MoneyApi.Bool(r, "pending") ?? false,
+            Stamps: (int)(MoneyApi.Num(r["stamps"]) ?? 0),
+            Points: (int)(MoneyApi.Num(r["points"]) ?? 0));
     }
 }

@@ -64,7 +64,8 @@ public static class StoredValueWire
             var ct = storedValue.CustomTender;
             // An explicit OrderPayments list always wins. Otherwise a single plain payment writes
             // no payments array.
-            var orderPayments = storedValue.OrderPayments, payments = orderPayments ?? (
+            var orderPayments = storedValue.OrderPayments;
+            var payments = orderPayments ?? (
                 (storedValue.Payments.Count > 1 || storedValue.OnlineMinor > 0 || ct is not null || storedValue.Fx is not null)
                     ? storedValue.Payments : null);
             if (payments is not null)

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Garvora.Core.Device;
 using Garvora.Core.Models;
 
 namespace Garvora.Pos.Money;

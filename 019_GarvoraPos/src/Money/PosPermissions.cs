@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Garvora.Pos.Permissions;
 
 namespace Garvora.Pos.Money;
 

@@ -63,6 +63,16 @@ namespace Garvora.Pos.Money
         [JsonPropertyOrder(7)]
         public string? Ticket { get; init; }
 
+        /// <summary>How the approval arrived (<c>remote</c> from another device); null at this till.</summary>
+        [JsonPropertyName("via")]
+        [JsonPropertyOrder(8)]
+        public string? Via { get; init; }
+
+        /// <summary>The remote approval request it answers.</summary>
+        [JsonPropertyName("requestId")]
+        [JsonPropertyOrder(9)]
+        public string? RequestId { get; init; }
+
         /// <summary>
         /// Renders the approval for logs / receipt UI with the ticket
         /// masked via <c>PinOperator.MaskTicket</c>.

@@ -26,5 +26,10 @@ namespace Garvora.Pos.Money
         [JsonPropertyName("approval")]
         [JsonPropertyOrder(2)]
         public ReceiptApproval? Approval { get; init; }
+
+        /// <summary>Who the receipt's tip goes to.</summary>
+        [JsonPropertyName("tipBeneficiary")]
+        [JsonPropertyOrder(3)]
+        public ReceiptOperator? TipBeneficiary { get; init; }
     }
 }

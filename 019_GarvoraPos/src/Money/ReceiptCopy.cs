@@ -51,8 +51,8 @@ public static class ReceiptCopy
     public static Receipt WithSecondNames(Receipt rc, MenuNames names, string? second) =>
         second is null ? rc : rc with
         {
-            Items = new Bin<ReceiptItem>(rc.Items.Select(it =>
-                it with { Name = ReceiptLang.ItemNameIn(it.Name, it.ItemId, names, second) })),
+            Items = rc.Items.Select(it =>
+                it with { Name = ReceiptLang.ItemNameIn(it.Name, it.ItemId, names, second) }).ToList(),
         };
 
     /// <summary>Payment label.</summary>
@@ -129,42 +129,42 @@ public static class ReceiptCopy
             // example, 2 gives "2× Tea", 1.5 gives "1.5× Tea", and whole quantities of 1 or less
             // print the bare name.
             string qt = it.Qty > 1 || it.Qty % 1 != 0 ? QtyText(it.Qty) + "× " + nm : nm;
-            lines.Add(new PrintLine("cols", L: qt, R: Amount(it.LineTotal, cy)));
+            lines.Add(new PrintLine("cols", Left: qt, Right: Amount(it.LineTotal, cy)));
         }
         lines.Add(new PrintLine("rule"));
-        lines.Add(new PrintLine("cols", L: l.Subtotal, R: smi(rc.Subtotal)));
-        if (rc.ServiceFee != 0) lines.Add(new PrintLine("cols", L: l.ServiceFee, R: smi(rc.ServiceFee)));
-        if (rc.Tip != 0) lines.Add(new PrintLine("cols", L: l.Tip, R: smi(rc.Tip)));
+        lines.Add(new PrintLine("cols", Left: l.Subtotal, Right: smi(rc.Subtotal)));
+        if (rc.ServiceFee != 0) lines.Add(new PrintLine("cols", Left: l.ServiceFee, Right: smi(rc.ServiceFee)));
+        if (rc.Tip != 0) lines.Add(new PrintLine("cols", Left: l.Tip, Right: smi(rc.Tip)));
         if (rc.Discount is { Amount: > 0 } rd)
         {
             string? dt = string.IsNullOrWhiteSpace(rd.Label) ? l.Discount : rd.Label;
             string dl = rd.Percent is double dp ? dt + " (−" + QtyText(dp) + "%)" : dt;
-            lines.Add(new PrintLine("cols", L: dl, R: "−" + smi(rd.Amount)));
+            lines.Add(new PrintLine("cols", Left: dl, Right: "−" + smi(rd.Amount)));
         }
         // Donation and rounding lines never appear on refunds, and they are skipped when their
         // label is empty.
         if (!isRefund && rc.PaperDonation is { Amount: > 0 } dn && l.Donation.Length > 0)
             lines.Add(new PrintLine("cols",
-                L: l.Donation.Replace("{fund}", dn.FundName, StringComparison.Ordinal), R: smi(dn.Amount)));
+                Left: l.Donation.Replace("{fund}", dn.FundName, StringComparison.Ordinal), Right: smi(dn.Amount)));
         if (!isRefund && rc.PaperRounding != 0 && l.Rounding.Length > 0)
-            lines.Add(new PrintLine("cols", L: l.Rounding,
-                R: PosCashRounding.Signed(rc.PaperRounding, smi)));
+            lines.Add(new PrintLine("cols", Left: l.Rounding,
+                Right: PosCashRounding.Signed(rc.PaperRounding, smi)));
         {
             string totalLabel = isRefund ? l.RefundTotal : l.Total;
             lines.Add(bigTotal
                 ? new PrintLine(Text: totalLabel + " " + smi(rc.Total), Align: "center", Bold: true, Size: 2)
-                : new PrintLine("cols", L: totalLabel, R: smi(rc.Total), Bold: true));
+                : new PrintLine("cols", Left: totalLabel, Right: smi(rc.Total), Bold: true));
         }
-        lines.Add(new PrintLine("cols", L: l.Payment, R: PayLabel(rc.PayMethod, l)));
+        lines.Add(new PrintLine("cols", Left: l.Payment, Right: PayLabel(rc.PayMethod, l)));
         // Change prints only for non-refund cash payments with a positive change amount, and it
         // follows the big-total style.
         if (!isRefund && string.Equals(rc.PayMethod, "cash", StringComparison.OrdinalIgnoreCase)
             && rc.Change is double ch && ch > 0)
             lines.Add(bigTotal
                 ? new PrintLine(Text: l.Change + " " + smi(rc.Change ?? 0), Align: "center", Bold: true, Size: 2)
-                : new PrintLine("cols", L: l.Change, R: smi(rc.Change ?? 0)));
+                : new PrintLine("cols", Left: l.Change, Right: smi(rc.Change ?? 0)));
         if (isRefund && !string.IsNullOrWhiteSpace(rc.Reason))
-            lines.Add(new PrintLine("cols", L: l.RefundReason, R: rc.Reason!));
+            lines.Add(new PrintLine("cols", Left: l.RefundReason, Right: rc.Reason!));
         // The not-fiscal notice always closes the footer text, after any branding footer lines.
         lines.Add(new PrintLine(Text: string.Join("\n", brand.Footer.Append(l.NotFiscal)), Align: "center"));
         // The footer code prints only on sale receipts and only when there is no claim QR, so the
@@ -174,18 +174,18 @@ public static class ReceiptCopy
         {
             if (string.IsNullOrWhiteSpace(claimQr?.Data))
             {
-                lines.Add(new PrintLine("feed", Feed: 1));
+                lines.Add(new PrintLine("feed", Count: 1));
                 lines.Add(footerCode.Kind == "code128"
-                    ? new PrintLine("barcode", Align: "center", Data: goqd)
-                    : new PrintLine("qr", Align: "center", Data: goqd, ModuleSize: 5));
+                    ? new PrintLine("barcode", Align: "center", Code: goqd)
+                    : new PrintLine("qr", Align: "center", Code: goqd, Module: 5));
                 if (!string.IsNullOrWhiteSpace(footerCode.Caption))
                     lines.Add(new PrintLine(Text: footerCode.Caption, Align: "center"));
             }
         }
         if (claimQr is { Data: { } qd } && !string.IsNullOrWhiteSpace(qd))
         {
-            lines.Add(new PrintLine("feed", Feed: 1));
-            lines.Add(new PrintLine("qr", Align: "center", Data: qd, ModuleSize: 4));
+            lines.Add(new PrintLine("feed", Count: 1));
+            lines.Add(new PrintLine("qr", Align: "center", Code: qd, Module: 4));
             if (!string.IsNullOrWhiteSpace(claimQr.Caption))
                 lines.Add(new PrintLine(Text: claimQr.Caption, Align: "center"));
         }

@@ -10,4 +10,9 @@ public sealed record ReceiptCopyLabels(
     string Subtotal, string ServiceFee, string Tip, string Discount, string Total,
     string RefundTotal, string Refund, string RefundReason,
     string Payment, string PayCash, string PayCard, string PayOther, string Change,
-    string NotFiscal);
+    string NotFiscal)
+{
+    /// <summary>Cash-rounding and donation labels; empty skips the line.</summary>
+    public string Rounding { get; init; } = "";
+    public string Donation { get; init; } = "";
+}

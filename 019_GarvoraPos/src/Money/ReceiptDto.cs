@@ -71,6 +71,19 @@ public sealed record Receipt
     /// payments without a null check; PayMethod then holds the main method on its own.
     /// </summary>
     public IReadOnlyList<PaymentShare> Payments { get; init; } = Array.Empty<PaymentShare>(); // дерево оплат{kind|payerId}
+    public IReadOnlyList<ReceiptPaymentAdjustment> PaymentAdjustments { get; init; } = Array.Empty<ReceiptPaymentAdjustment>();
+    public ReceiptVoid? Void { get; init; }
+    public double PaperRounding { get; init; }
+    public DonationLine? PaperDonation { get; init; }
+}
+
+/// <summary>A later tender switch on a sale: Amount moved From one pay mode To another.</summary>
+public sealed record ReceiptPaymentAdjustment(string From, string To, double Amount, string? IssuedAt, string? Reason);
+
+/// <summary>The void stamp of a receipt (wire <c>void</c>).</summary>
+public sealed record ReceiptVoid
+{
+    public string? OpId { get; init; }
 }
 
 /// <summary>

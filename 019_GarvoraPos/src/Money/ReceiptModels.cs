@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using Garvora.Pos.Permissions;
 
 namespace Garvora.Pos.Money;
 
@@ -13,9 +14,9 @@ public sealed record ReceiptsUiState
     public IReadOnlyList<Receipt> Receipts { get; init; } = [];
     public Receipt? RefundTarget { get; init; }
     /// <summary>
-    /// New state starts in linked refund mode.
+    /// New state starts in refund mode.
     /// </summary>
-    public RefundMode RefundMode { get; init; } = RefundMode.Linked;
+    public RefundMode RefundMode { get; init; } = RefundMode.Refund;
     public string? Error { get; init; }
     public string? Message { get; init; }
     public string? Warning { get; init; }

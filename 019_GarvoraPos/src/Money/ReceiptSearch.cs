@@ -3,17 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace Garvora.Pos.Money;
 
-/// <summary>Quick date ranges for the receipt-history search screen. Lowercase = locale-free enum id.</summary>
-public enum ReceiptPeriod
-{
-    All = 0,
-    Today,
-    Yesterday,
-    Week,
-    Month,
-    Custom,
-}
-
 /// <summary>
 /// The POS receipt-history search model. Matches locally stored receipts against the
 /// "#N | name | total" query, receipt number, the period buckets, and the extra filters.

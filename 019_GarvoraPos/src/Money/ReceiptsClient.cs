@@ -78,7 +78,7 @@ public sealed class ReceiptsClient
         if (!string.IsNullOrWhiteSpace(input.Currency)) b["currency"] = input.Currency!;
         b["payMethod"] = ReceiptWire.Wire(input.PayMethod);
         // Received and change are written only for cash. A missing value is sent as 0.
-        if (input.PayMethod == PaymentMode.Cash)
+        if (input.PayMethod == ReceiptPayMethod.Cash)
         {
             b["received"] = CashShiftMath.Round2(input.Received ?? 0);
             b["change"] = CashShiftMath.Round2(input.Change ?? 0);

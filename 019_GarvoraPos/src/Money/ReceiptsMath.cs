@@ -1,6 +1,4 @@
 namespace Garvora.Pos.Money;
-/// <summary>A sale's refund standing: nothing refunded · some (but not everything) · all.</summary>
-public enum RefundState { None, Partial, Full }
 
 /// <summary>
 /// Pure refund arithmetic over a sale receipt + its refund receipts (no I/O): signed rounded

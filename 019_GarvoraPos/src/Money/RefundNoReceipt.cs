@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Permissions;
 
 namespace Garvora.Pos.Money;
 

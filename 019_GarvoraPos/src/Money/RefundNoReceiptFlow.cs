@@ -4,6 +4,7 @@ using Garvora.Orders.Hall;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Permissions;
 
 namespace Garvora.Pos.Money;
 

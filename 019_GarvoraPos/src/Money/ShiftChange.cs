@@ -154,6 +154,6 @@ public static partial class ShiftChange
         "not_your_shift" => ShiftChangeFailure.NotYours,
         "shift_not_found" => ShiftChangeFailure.NotFound,
         "invalid_time" => ShiftChangeFailure.InvalidTime,
-        _ => status == 403 ? ShiftChangeFailure.AuthNeeded : ShiftChangeFailure.Generic,
+        _ => status == 403 ? ShiftChangeFailure.Forbidden : ShiftChangeFailure.Generic,
     };
 }

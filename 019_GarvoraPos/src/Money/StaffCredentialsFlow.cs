@@ -123,8 +123,8 @@ public sealed class StaffCredentialsFlow
         {
             U = U with { Busy = false, AuthValue = "",
                 Error = entry.Kind == PinPadEntryKind.Badge
-                    ? StaffCredentialsMsg.UnknownBadge
-                    : StaffCredentialsMsg.UnknownPin };
+                    ? StaffCredentialsMsg.BadgeNotFound
+                    : StaffCredentialsMsg.PinNotFound };
             return;
         }
         // A valid operator without manage rights is rejected here and never becomes the actor.

@@ -124,8 +124,8 @@ public static class ShiftTips
     {
         "timesheet_locked" => TipDeclareFailure.Locked,
         "shift_not_worked" => TipDeclareFailure.NotWorked,
-        _ when status == 403 => TipDeclareFailure.NotYours,
-        _ => TipDeclareFailure.Unknown,
+        _ when status == 403 => TipDeclareFailure.Forbidden,
+        _ => TipDeclareFailure.Generic,
     };
 
     /// <summary>

@@ -166,12 +166,12 @@ public static class BundleRenewal
     }
 
     /// <summary>
-    /// Any outcome other than Renewed, Unchanged or NoSession counts as a failure and grows the
+    /// Any outcome other than Installed, Unchanged or NoSession counts as a failure and grows the
     /// backoff.
     /// </summary>
     public static RenewState After(RenewState s, RenewOutcome outcome, long nowMs, string? error = null) => outcome switch
     {
-        RenewOutcome.Renewed or RenewOutcome.Unchanged => new RenewState(LastOkMs: nowMs, LastAttemptMs: nowMs, Failures: 0, LastError: null, WaitingForSession: false),
+        RenewOutcome.Installed or RenewOutcome.Unchanged => new RenewState(LastOkMs: nowMs, LastAttemptMs: nowMs, Failures: 0, LastError: null, WaitingForSession: false),
 
         // Not a failure (BundleRenewal.kt): do not touch LastOkMs either -- the
         // device still holds its CURRENT, unexpired bundle, so restarting the

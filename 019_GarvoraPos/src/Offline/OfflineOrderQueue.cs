@@ -75,7 +75,7 @@ public sealed class OfflineOrderQueue
             var order = new PendingOrder(orderId, domainFolder, locationId,
                                          buildPayload(offlineRef), offlineRef,
                                          _now(), 0, null, null)
-            { OwnerActor = await _actorProvider().ConfigureAwait(false) };
+            { Actor = await _actorProvider().ConfigureAwait(false) };
             await _store.UpsertAsync(order).ConfigureAwait(false);
             await RecountAsync().ConfigureAwait(false);
             return order;
@@ -92,12 +92,12 @@ public sealed class OfflineOrderQueue
         try
         {
             var prior = await _store.GetAsync(orderId).ConfigureAwait(false);
-            // A payment with no prior record starts a placeholder with an empty payload and
-            // PaymentPending, owned by the current actor.
+            // A payment with no prior record starts a placeholder with an empty payload, owned by
+            // the current actor.
             var next = prior is null
                 ? new PendingOrder(orderId, domainFolder, locationId, "", offlineRef, _now(), 0, null,
-                                   paymentJson, PaymentPending: true, Revision: 1)
-                  { OwnerActor = await _actorProvider().ConfigureAwait(false) }
+                                   paymentJson, Revision: 1)
+                  { Actor = await _actorProvider().ConfigureAwait(false) }
                 : prior.CreateDelivered || prior.IsQuarantined
                     ? prior with { PaymentJson = paymentJson, Revision = prior.Revision + 1 }
                     : prior with { PayloadJson = foldIntoCreate(prior.PayloadJson), PaymentJson = paymentJson, Revision = prior.Revision + 1 };

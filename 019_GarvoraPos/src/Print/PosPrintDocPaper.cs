@@ -117,7 +117,7 @@ public static class PosPrintDocPaper
                 ? fontParts
                     .Where(p => ExplicitRel("font.parts." + p.Key))
                     .ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal)
-                : null,
+                : new Dictionary<string, string>(StringComparer.Ordinal),
             Blocks = bp,
             Width = width,
             BaseWidth = width,

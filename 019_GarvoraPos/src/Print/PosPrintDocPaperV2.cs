@@ -47,19 +47,19 @@ public static class PosPrintDocPaperV2
                 switch (ex.Kind)
                 {
                     case "qr":
-                        rowsL.Add(new PrintLine("qr", null, align, false, null, Data: ex.Data, Module: ex.Module));
+                        rowsL.Add(new PrintLine("qr", null, align, false, null, Code: ex.Data, Module: ex.Module));
                         break;
                     case "code128":
-                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Data: ex.Data, Module: module) { BarHeight = barHeight });
+                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Code: ex.Data, Module: module) { BarHeight = barHeight });
                         break;
                     case "datamatrix":
-                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Data: ex.Data, Module: ex.Module)
+                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Code: ex.Data, Module: ex.Module)
                         {
                             Symbology = "datamatrix",
                         });
                         break;
                     default:
-                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Data: ex.Data, Module: module)
+                        rowsL.Add(new PrintLine("barcode", null, align, false, null, Code: ex.Data, Module: module)
                         {
                             Symbology = ex.Kind,
                             BarHeight = barHeight,
@@ -132,7 +132,7 @@ public static class PosPrintDocPaperV2
             return null;
         }
 
-        return new PrintLine("image", null, align ?? "center", false, ImageData: png);
+        return new PrintLine("image", null, align ?? "center", false, Image: "data:image/png;base64," + png);
     }
 
     /// <summary>ZXing ile kodu 1-bit siyah-beyaz PNG'ye (base64) çizer; desteklenmeyen

@@ -216,7 +216,7 @@ public static partial class PosPrintDocResolver
             Images: new PrintDocImageRefs(e.Top, e.Bottom),
             Lang: new PrintDocLang(e.Primary, e.Second),
             Blocks: e.Blocks,
-            Auto: e.Auto,
+            AutoOn: e.Auto,
             Paper: e.Paper,
             FeedBottom: e.FeedBottom,
             // v2-области: только осмысленные — иначе у эффективной настройки их нет вообще

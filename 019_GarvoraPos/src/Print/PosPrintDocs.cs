@@ -201,16 +201,19 @@ public static partial class PosPrintDocs
         };
         // JsRound rounds half toward +∞ before the clamp, so 2.5 gives 3 and -2.5 gives -2;
         // IsFinite keeps infinities out of the int cast.
-        d.Copies = NumOf(o["copies"]) is { } copies && double.IsFinite(copies)
-            ? (int?)Math.Min((double)C.Limits.CopiesMax, Math.Max((double)C.Limits.CopiesMin, JsRound(copies)))
-            : null;
-        d.FeedBottom = NumOf(o["feedBottom"]) is { } fb && double.IsFinite(fb)
-            ? (int?)Math.Min((double)C.Limits.FeedBottomMax, Math.Max((double)C.Limits.FeedBottomMin, JsRound(fb)))
-            : null;
-        // Only exactly 0 or 90 is kept; 90.0 passes, but 89.6 is not rounded and is dropped.
-        d.Rotate = NumOf(o["rotate"]) is { } rot && rot is 0 or 90 ? (int?)rot : null;
-        d.Header = SanitizeText(o["header"]);
-        d.Footer = SanitizeText(o["footer"]);
+        d = d with
+        {
+            Copies = NumOf(o["copies"]) is { } copies && double.IsFinite(copies)
+                ? (int?)Math.Min((double)C.Limits.CopiesMax, Math.Max((double)C.Limits.CopiesMin, JsRound(copies)))
+                : null,
+            FeedBottom = NumOf(o["feedBottom"]) is { } fb && double.IsFinite(fb)
+                ? (int?)Math.Min((double)C.Limits.FeedBottomMax, Math.Max((double)C.Limits.FeedBottomMin, JsRound(fb)))
+                : null,
+            // Only exactly 0 or 90 is kept; 90.0 passes, but 89.6 is not rounded and is dropped.
+            Rotate = NumOf(o["rotate"]) is { } rot && rot is 0 or 90 ? (int?)rot : null,
+            Header = SanitizeText(o["header"]),
+            Footer = SanitizeText(o["footer"]),
+        };
 
         if (o["font"] is JsonObject fo)
         {

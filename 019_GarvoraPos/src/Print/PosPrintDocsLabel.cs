@@ -729,10 +729,6 @@ public static partial class PosPrintDocsLabel
         var d = data;
         // QR takes the barcode value when there is one, and the barcode is then cleared.
         if (code == "qr") d = d with { QrValue = d.BarcodeValue ?? d.QrValue, BarcodeValue = null };
-        // Switched-off fields also clear their data, so nothing from them reaches the renderer.
-        if (!F("promo")) d = d with { OldPrice = null, PromoText = null };
-        if (!F("unitPrice")) d = d with { UnitPrice = null };
-        if (!F("storeName")) d = d with { Store = null };
         return (settings, d, landscape);
     }
 

@@ -230,12 +230,12 @@ public sealed class PosPrintDocsPending
         }
 
         var last = Last(locationId);
-        // No stored result, or any kind but NoFile and Denied, reads as Waiting.
+        // No stored result, or any kind but NoFile and Denied, reads as still saving; those two
+        // are failures whose reason is the last kind.
         var state = last switch
         {
-            PrintDocsSaveKind.NoFile => PrintDocsCloudState.NoFile,
-            PrintDocsSaveKind.Denied => PrintDocsCloudState.Refused,
-            _ => PrintDocsCloudState.Waiting,
+            PrintDocsSaveKind.NoFile or PrintDocsSaveKind.Denied => PrintDocsCloudState.Failed,
+            _ => PrintDocsCloudState.Saving,
         };
 
         return new PrintDocsCloudStatus(state, edits.Count, last);

@@ -175,6 +175,20 @@ public static partial class PosPrintDocsSheet
         return !tape ? null : PosPrintDocs.StrOf(raw);
     }
 
+    /// <summary>
+    /// A level's `sheet` value reduced to what the variant allows: only the keys its `sheetCaps`
+    /// lists and that carry a value; anything else is not set at all.
+    /// </summary>
+    public static JsonObject SanitizeSheetField(JsonNode? raw, JsonObject variantDoc, Catalog? cat = null)
+    {
+        var o = new JsonObject();
+        if (raw is not JsonObject r) return o;
+        var caps = Strs(variantDoc["sheetCaps"]).ToHashSet(StringComparer.Ordinal);
+        foreach (var (k, v) in r)
+            if (v is not null && caps.Contains(k)) o[k] = v.DeepClone();
+        return o;
+    }
+
     public static IReadOnlySet<string> SheetImageIds(JsonNode? raw, Catalog? cat = null)
     {
         var c = cat ?? Cat;

@@ -287,6 +287,9 @@ public static partial class PosPrintDocsV2
         PrintDocAutoWhen? whenObj = null;
         if (o["autoWhen"] is JsonObject wo)
         {
+            // A filter keeps only the allowed values, once each; an absent or non-array key is no filter.
+            IReadOnlyList<string>? Subset(string key, IReadOnlyList<string> allowed) =>
+                wo[key] is JsonArray a ? [.. a.Select(PosPrintDocs.StrOf).OfType<string>().Where(allowed.Contains).Distinct()] : null;
             whenObj = new PrintDocAutoWhen(
                 Subset("channels", cc.Enums.Channels), Subset("payMethods", c.PayMethods),
                 PosPrintDocs.BoolOf(wo["skipIfDigital"]), PosPrintDocs.BoolOf(wo["ask"]));

@@ -72,7 +72,7 @@ public sealed class PosPrintDocsWriter
                 // cancellation, becomes a result kind.
                 var kind = StorageReadFailures.Classify(ex) switch
                 {
-                    StorageReadFailure.NoFile => PrintDocsSaveKind.NoFile,
+                    StorageReadFailure.NotFound => PrintDocsSaveKind.NoFile,
                     StorageReadFailure.Denied => PrintDocsSaveKind.Denied,
                     _ => PrintDocsSaveKind.Offline,
                 };

@@ -122,7 +122,7 @@ public static class PosStopListPaper {
 
         return new KitchenDocument(
             Width: d.Width == 32 ? 32 : 42,
-            Lines: lines, IsBill: true,
+            Lines: lines,
             Codepage: !string.IsNullOrEmpty(d.Codepage) && d.Codepage != "utf8" ? d.Codepage : null,
             Copies: paper.Copies, Rotate: paper.Rotate) { Kind = Doc };
     }

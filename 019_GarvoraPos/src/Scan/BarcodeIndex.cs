@@ -113,9 +113,9 @@ public static class BarcodeIndex
         // as a variant.
         var variantId = KotlinText.TrimToNull(@ref.VariantId);
         return new ScanProduct(Id: variantId ?? @ref.ItemId, Kind: "dish", Barcodes: [code],
-            Barcode: null, Plu: null, SoldByWeight: null, BarcodeWeight: null, RequiresMarking: null,
+            Barcode: null, Plu: null, SoldByWeight: null, RequiresMarking: null,
             MarkingKind: null, IsAlcohol: null, AlcoholCategory: null, MarkingRequired: null,
-            MenuItemId: @ref.ItemId, VariantId: variantId, Unit: null, Price: null, PriceOverride: null);
+            MenuItemId: @ref.ItemId, VariantId: variantId, Price: null, PriceOverride: null);
     }
 
     /// <summary>Trim (как в Kotlin) + непустые, без дубликатов, порядок сохраняется.</summary>

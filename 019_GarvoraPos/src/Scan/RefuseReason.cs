@@ -12,4 +12,12 @@ public enum RefuseReason {
     EgaisFixationRu,
     /// <summary>A regulated marked good (ЧЗ), Russia.</summary>
     MarkingRu,
+    /// <summary>A weighed good with a marking code, Russia: the code carries no weight.</summary>
+    MarkingWeighedRu,
+    /// <summary>An EGAIS bottle whose excise stamp cannot be read here.</summary>
+    EgaisNotReadable,
+    /// <summary>A Chestny ZNAK code where the excise stamp was required.</summary>
+    EgaisWrongMarkKind,
+    /// <summary>A weighed marked good while marking in the receipt is on: not wired yet.</summary>
+    YoungMarkingNotWired,
 }

@@ -22,7 +22,7 @@ public static class ScanDispatch
         // ЕГАИС-марка на РУ-локации, ЕГАИС в чеке включено
         if (gates.IsRuLocation && gates.RuEgaisInReceipt
             && !RuMarking.LooksLikeMarkingCode(code)
-            && Orders.RuSale.RuFsmMark.LooksLikeFsmMark(code))
+            && Orders.RuSale.RuFsmMark.Parse(code) is not null)
         {
             // Reached only when the code is not a marking code, so a code matching both shapes
             // goes to the marking branch. The trimmed code is carried.

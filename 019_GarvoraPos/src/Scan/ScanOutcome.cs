@@ -41,6 +41,12 @@ namespace Garvora.Pos.Scan
 		/// </summary>
 		public sealed record MarkingRequired(ScanProduct Product) : ScanOutcome;
 
+		/// <summary>An EGAIS-recorded bottle: the line is added and its excise stamp is asked for.</summary>
+		public sealed record AddEgaisLine(ScanProduct Product, ScannedCatalogRef Ref) : ScanOutcome;
+
+		/// <summary>An excise stamp (ФСМ) scanned on its own; it belongs to a bottle already on the ticket.</summary>
+		public sealed record EgaisMarkScanned(string Mark) : ScanOutcome;
+
 		public sealed record NotFound(string Code) : ScanOutcome;
 
 		public sealed record InvalidBarcode(string Code, InvalidReason Reason) : ScanOutcome;

@@ -34,3 +34,7 @@ public sealed record RereadResult(RereadStatus Status, string? ETag = null, stri
 
 /// <summary>Verdict of reread handling.</summary>
 public sealed record RereadDecision(RereadAction Action, string Reason, int? RetryAfterMs);
+
+/// <summary>Verdict of the fallback gate; <see cref="Force"/> is false for a reread that may be
+/// answered 304 (the new-order hint).</summary>
+public sealed record FallbackDecision(FallbackAction Action, string Reason, bool Force = true);

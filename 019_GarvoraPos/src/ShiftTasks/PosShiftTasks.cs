@@ -17,7 +17,7 @@ public static class PosShiftTasks
     public const string Path = "/cash-shift";
 
     /// <summary>Die Kachel läuft nur, wo der Endpunkt läuft.</summary>
-    public static bool ChipShown(PosViewSettings v) => PosPcCommands.Shown(v, "shiftTasks");
+    public static bool ChipShown(PosViewSettings v) => PosPcCommands.Shown(v, "shiftTasks", false);
 
     /// <summary>Der Lesezug für das Board eines Standorts.</summary>
     public static JsonObject TasksGetBody(string locationId) => new()
@@ -77,8 +77,8 @@ public static class PosShiftTasks
         };
         // Any one of the three required flags is enough. Values that are not booleans count as
         // false.
-        item.DoneNeedsMore = t["doneRequires"] is JsonObject dr
-            && (Flag(dr, "photo") || Flag(dr, "note") || Flag(dr, "subtasks"));
+        item = item with { DoneNeedsMore = t["doneRequires"] is JsonObject dr
+            && (Flag(dr, "photo") || Flag(dr, "note") || Flag(dr, "subtasks")) };
         return item;
     }
 

@@ -80,3 +80,6 @@ public sealed record ShiftTasksReply(ShiftTaskBoard? Board, ShiftTasksFailure Fa
     public static ShiftTasksReply Fail(ShiftTasksFailure f, int status = 0, string? error = null)
         => new(null, f, status, error);
 }
+
+/// Why the last fetch or mutation failed; None after a success.
+public enum ShiftTasksFailure { None, Offline, Auth, Rejected }

@@ -203,7 +203,7 @@ public sealed class OrderJournalSink : ISignalCommandSink
             // Wrapped so the submit maps it to journal_write_failed and fails closed.
             throw new JournalWriteException("command journal read failed: " + e.Message, e);
         }
-        return records.Where(r => r.Type == "order.create" && r.State != CommandState.Bootstrapped)
+        return records.Where(r => r.Type == "order.create" && r.State != CommandState.Rejected)
             .Select(r => r.OperationId).ToList();
     }
 

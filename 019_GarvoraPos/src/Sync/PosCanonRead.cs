@@ -42,7 +42,7 @@ public static class PosCanonRead
         try
         {
             var text = await download(ct).ConfigureAwait(false);
-            return new CopyRead<T>(CopyState.Connected, parse(text), clock(), null);
+            return new CopyRead<T>(CopyState.Fresh, parse(text), clock(), null);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -54,7 +54,7 @@ public static class PosCanonRead
         {
             // A confirmed absence is an authoritative empty answer, so the cached copy is not
             // consulted.
-            if (StorageReadFailures.Classify(e) == StorageReadFailure.ConfirmedAbsence)
+            if (StorageReadFailures.Classify(e) == StorageReadFailure.NotFound)
             {
                 return new CopyRead<T>(CopyState.Empty, empty, clock(), null);
             }
@@ -74,7 +74,7 @@ public static class PosCanonRead
         }
         if (entry is null)
         {
-            return new CopyRead<T>(CopyState.Faulted, default!, null, failure);
+            return new CopyRead<T>(CopyState.Failed, default!, null, failure);
         }
         // A non-positive fetch time means unknown, so the cached read carries no stamp instead of
         // the epoch.
@@ -93,11 +93,11 @@ public static class PosCanonRead
         {
             // An unreadable cached copy is a fault, not an empty list, so the view does not show
             // stale data as truly empty.
-            return new CopyRead<T>(CopyState.Faulted, default!, null, failure);
+            return new CopyRead<T>(CopyState.Failed, default!, null, failure);
         }
         if (value is null)
         {
-            return new CopyRead<T>(CopyState.Faulted, default!, null, failure);
+            return new CopyRead<T>(CopyState.Failed, default!, null, failure);
         }
         return new CopyRead<T>(CopyState.Cached, value, at, failure);
     }
@@ -115,10 +115,10 @@ public static class PosCanonRead
 
     /// <summary>The faulted read for a read-core throw: no cached data accompanies it.</summary>
     public static CopyRead<T> Failed<T>(Exception e) =>
-        new(CopyState.Faulted, default!, null, e);
+        new(CopyState.Failed, default!, null, e);
 
     /// <summary>
-    /// Oldest copy age across the connected reads only (<see cref="CopyState.Connected"/> or
+    /// Oldest copy age across the connected reads only (<see cref="CopyState.Fresh"/> or
     /// <see cref="CopyState.Empty"/>).
     /// </summary>
     public static long? OldestCopyAt<T>(params CopyRead<T>[] reads) =>
@@ -128,7 +128,7 @@ public static class PosCanonRead
     /// Stamp-shaped core of <see cref="OldestCopyAt{T}(CopyRead{T}[])"/> (the testable seam).
     /// </summary>
     public static long? OldestCopyAt(params (CopyState State, long? FetchedAtMs)[] reads) =>
-        reads.Where(static r => r.State is CopyState.Connected or CopyState.Empty)
+        reads.Where(static r => r.State is CopyState.Fresh or CopyState.Empty)
             .Select(static r => r.FetchedAtMs).Min();
 
     /// <summary>A read's (state, fetchedAtMs) stamp.</summary>

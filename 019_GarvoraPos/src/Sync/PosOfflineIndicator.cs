@@ -14,12 +14,12 @@ namespace Garvora.Pos.Sync;
 /// not broken. Pure and Avalonia-free: a caller asks "should it show" and
 /// "what does it say" without building a window.
 /// </summary>
-public sealed record PosOfflineIndicator(string Label, PosOfflineTone Tone, string TestId = Tag)
+public sealed record PosOfflineIndicator(string Label, PosOfflineTone Tone, string TestId = PosOfflineIndicator.Tag)
 {
     /// <summary>
     /// Null only when online with an empty queue. A negative count is treated as empty. The tone is
-    /// Info while offline and Warn while online with orders still queued. For example, (false, 0)
-    /// gives "Offline" with Info.
+    /// Offline while offline and Draining while online with orders still queued. For example,
+    /// (false, 0) gives "Offline" with the Offline tone.
     /// </summary>
     public static PosOfflineIndicator? From(bool online, int queueCount, PosText? text = null)
     {
@@ -29,7 +29,7 @@ public sealed record PosOfflineIndicator(string Label, PosOfflineTone Tone, stri
             queueCount > 0
                 ? PosText.Fill(SyncAttention.Strings.OfflineQueued(t), ("n", queueCount))
                 : SyncAttention.Strings.OfflineBadge(t),
-            online ? PosOfflineTone.Warn : PosOfflineTone.Info);
+            online ? PosOfflineTone.Draining : PosOfflineTone.Offline);
     }
 
     /// <summary>

@@ -350,7 +350,7 @@ public static class PosSyncHealth
     /// <summary>Whether a journal row belongs to the health counting at all — quarantined and abandoned rows never count.</summary>
     public static bool Counted(JournalRow h)
         => !h.IsQuarantined
-           && h.State is not (CommandState.Superseded or CommandState.Cancelled or CommandState.Quarantined);
+           && h.State is not CommandState.Rejected;
 
     /// <summary>
     /// Whether a journal row's body must be loaded: financial rows and receipt writes.
@@ -377,8 +377,8 @@ public static class PosSyncHealth
             : h.Route.StartsWith("rpc:receipts:", StringComparison.Ordinal) ? Str(body, "orderId") : null;
 
         var q = QueueOf(h.Route, h.Type);
-        // Acked with code "signal_stored" is Stored, any other acked state is Uncertain, and
-        // anything not acked is Local.
+        // Submitted with code "signal_stored" is Stored, any other submitted state is Uncertain,
+        // and anything not submitted is Local.
         return new Entry(
             Queue: q,
             // The order is the financial subject; a row without one stays its own group per operation.
@@ -387,7 +387,7 @@ public static class PosSyncHealth
             Money: h.Financial,
             AmountMinor: h.Financial && r != null ? AmountOf(r, body, currency) : null,
             Currency: h.Financial ? currency : null,
-            Phase: h.State == CommandState.Acked ? (h.Code == "signal_stored" ? Phase.Stored : Phase.Uncertain) : Phase.Local,
+            Phase: h.State == CommandState.Submitted ? (h.Code == "signal_stored" ? Phase.Stored : Phase.Uncertain) : Phase.Local,
             Bridge: bridgeHeld != null && bridgeHeld.Contains(h.OperationId));
     }
 

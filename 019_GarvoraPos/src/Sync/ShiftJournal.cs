@@ -1,7 +1,6 @@
 using Garvora.Pos.Money;
 using Garvora.Sync;
 using Garvora.Sync.Autonomy;
-using Garvora.Sync.Local;
 using System.Text.Json.Nodes;
 
 namespace Garvora.Pos.Sync;
@@ -48,7 +47,8 @@ public sealed class ShiftJournal
     }
 
     /// <summary>Journals an open; <c>Result</c> carries the operation id to pass to <see cref="LocalShiftId"/>.</summary>
-    public Task<Result> OpenAsync(string locationId, double openingFloat, string? note, CancellationToken ct = default)
+    public Task<Result> OpenAsync(string locationId, double openingFloat, string? note, CancellationToken ct = default,
+        CashCount? count = null)
     {
         // The open's operation id also becomes the local shift id, through LocalShiftId.
         var op = Uuid7.Generate(_clock());
@@ -59,6 +59,7 @@ public sealed class ShiftJournal
             ["openingFloat"] = openingFloat,
         };
         if (!string.IsNullOrWhiteSpace(note)) payload["note"] = note;
+        if (!CashCounting.IsEmpty(count)) payload["openingCount"] = count!.ToJson();
         payload["opId"] = op;
         return RunAsync(op, RequestOf(locationId, ActionOpen, TypeOpen, payload, [], op), ct);
     }
@@ -94,7 +95,8 @@ public sealed class ShiftJournal
     }
 
     /// <summary>Journals a close, dep-ordered after the shift's local open when it is not yet acknowledged.</summary>
-    public Task<Result> CloseAsync(string locationId, string shiftId, double countedCash, string? note, CancellationToken ct = default, JsonObject? local = null)
+    public Task<Result> CloseAsync(string locationId, string shiftId, double countedCash, string? note, CancellationToken ct = default, JsonObject? local = null,
+        CloseExtras? extras = null)
     {
         var op = Uuid7.Generate(_clock());
         var payload = new JsonObject
@@ -110,6 +112,9 @@ public sealed class ShiftJournal
         payload["opId"] = op;
         // Local details travel with the close as a copy.
         if (local is not null) payload["local"] = local.DeepClone();
+        // The counted drawer and the count policy travel with the close; the journal's op id stays.
+        extras?.WriteTo(payload);
+        payload["opId"] = op;
         return RunAsync(op, RequestOf(locationId, ActionClose, TypeClose, payload, DepsOf(shiftId), op), ct);
     }
 
@@ -227,5 +232,7 @@ public sealed class ShiftJournal
 
 public sealed class ShiftCommandException : InvalidOperationException
 {
+    public ShiftCommandException(string code) : base(code) => Code = code;
+
     public string Code { get; }
 }

@@ -133,9 +133,8 @@ public sealed record SyncAttention(
         // other kind yields a null offer.
         var offer = item.Kind switch
         {
-            SyncQueueKind.Failed => (SyncAttentionAction.Retry, Strings.Retry(t), "pos-sync-retry"),
-            SyncQueueKind.Conflict or SyncQueueKind.Diverged => (SyncAttentionAction.Acknowledge, Strings.Acknowledge(t), "pos-sync-ack"),
-            SyncQueueKind.Unreadable => (SyncAttentionAction.Discard, Strings.Discard(t), "pos-sync-discard"),
+            SyncQueueKind.Rejected or SyncQueueKind.Conflict => (SyncAttentionAction.Acknowledge, Strings.Acknowledge(t), "pos-sync-ack"),
+            SyncQueueKind.Quarantined => (SyncAttentionAction.Discard, Strings.Discard(t), "pos-sync-discard"),
             _ => ((SyncAttentionAction, string, string)?)null,
         };
         // The nullable tuple only deconstructs when an offer exists, so an unknown kind returns

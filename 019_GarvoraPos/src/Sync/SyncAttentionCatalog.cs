@@ -1,13 +1,9 @@
 using Garvora.Orders;
 using Garvora.Sync;
 using Garvora.Sync.Autonomy;
-using Garvora.Sync.Local;
 using System.Text.Json.Nodes;
 
 namespace Garvora.Pos.Sync;
-
-/// <summary>The app-owned action attached to one user-owned command.</summary>
-public enum SyncAttentionAction { None, Retry, Discard, ReviewMovement, SaleDishes, Refund, Mark402, Pickup, Face, Support }
 
 /// <summary>
 /// Pairs a queue item with its display text and one action; the label and action test id are

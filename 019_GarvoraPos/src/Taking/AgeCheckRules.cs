@@ -159,6 +159,9 @@ public static partial class AgeCheckRules
         return required;
     }
 
+    /// A line qualifies for the check when it needs an age at all.
+    public static bool Qualifies(int? age) => age is > 0;
+
     /// The tags of one cached item, read from its unknown wire fields.
     /// Only a well-formed array of strings counts; anything else is no tags.
     public static IReadOnlyList<string> TagsOf(CdnMenuItem item)

@@ -1,5 +1,4 @@
 using System.Linq;
-using Garvora.Pos.Orders;
 
 namespace Garvora.Pos.Taking;
 

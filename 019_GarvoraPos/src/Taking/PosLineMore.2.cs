@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Taking;
 

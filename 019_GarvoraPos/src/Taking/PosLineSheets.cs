@@ -1,9 +1,3 @@
-using Garvora.Core.Collections;
-using Garvora.Pos.Kitchen;
-using Visit = Garvora.Orders.ManageVisit.Core.ManageVisit;
-using VisitItem = Garvora.Orders.ManageVisit.Item.ManageVisitItem;
-
-
 namespace Garvora.Pos.Taking
 {
     #region PosLineMoreFacts

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Device;
 using Garvora.Pos.Money;
 using Garvora.Print.Bridge;
 

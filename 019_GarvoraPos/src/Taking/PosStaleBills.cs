@@ -111,9 +111,6 @@ public static class PosStaleBills
         }.Where(x => x is not null));
 }
 
-/// <summary>A count-line choice: a variant key plus the label its chip shows.</summary>
-public sealed record PosStickyChoice(string Key, string Label);
-
 /// <summary>Outcome of matching earlier orders: no match, an exact variant id, or per-group variant choices,
 /// each hit carrying the matched ids.</summary>
 public abstract record PosStickyMatch

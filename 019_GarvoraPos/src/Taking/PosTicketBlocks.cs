@@ -30,7 +30,7 @@ public static class PosTicketBlocks
     public static bool GuestAssignOn(TakingUi ui, bool guestsOption,
         PosServiceMode mode) =>
         guestsOption && ui.View.ShowGuestAssign &&
-        mode == PosServiceMode.Normal && ui.OrderType == "dine-in" &&
+        mode == PosServiceMode.Table && ui.OrderType == "dine-in" &&
         !(ui.View.Screen.HasLayout && !ui.View.Screen.Shows("guestAssign"));
 
     /// <summary>The number shown in the guest chip: the guest bar's next
@@ -136,7 +136,7 @@ public static class PosTicketBlocks
     /// <summary>The "tableTimer" switch (off by default), for a saved dine-in
     /// order in normal service mode.</summary>
     public static bool TableTimerOn(TakingUi ui, PosServiceMode mode) =>
-        PosPcCommands.Shown(ui.View, "tableTimer", false) && mode == PosServiceMode.Normal &&
+        PosPcCommands.Shown(ui.View, "tableTimer", false) && mode == PosServiceMode.Table &&
         ui.OrderType == "dine-in" && ui.TargetOrder != null;
 
     /// <summary>Parse the persisted appearance JSON and apply the defaulting

@@ -7,6 +7,7 @@ using Garvora.Orders.Bill;
 using Garvora.Orders.Data;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Money;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Taking;
 
@@ -160,7 +161,7 @@ public static class PosWriteoff
     {
         var o = new List<PrintLine>();
         if (!string.IsNullOrWhiteSpace(locationName))
-            o.Add(new PrintLine(Text: locationName, Align: "center", Bold: true, Double: 2));
+            o.Add(new PrintLine(Text: locationName, Align: "center", Bold: true, Size: 2));
         o.Add(new PrintLine(Text: labels.Title + "\n" + id, Align: "center"));
         o.Add(new PrintLine("rule"));
         foreach (var it in items)
@@ -168,15 +169,15 @@ public static class PosWriteoff
             // Options text is appended in parentheses only when it is non-blank, keeping plain
             // dishes undecorated.
             var name = string.IsNullOrWhiteSpace(it.OptionsText) ? it.ItemName : it.ItemName + " (" + it.OptionsText + ")";
-            o.Add(new PrintLine("cols", Cols: name, ColsR: "× " + Qty(it.Quantity)));
+            o.Add(new PrintLine("cols", Left: name, Right: "× " + Qty(it.Quantity)));
         }
         o.Add(new PrintLine("rule"));
-        o.Add(new PrintLine("cols", Bold: true, Cols: labels.Reason, ColsR: reasonLabel));
-        if (!string.IsNullOrWhiteSpace(employee)) o.Add(new PrintLine("cols", Cols: labels.Employee, ColsR: employee));
-        if (!string.IsNullOrWhiteSpace(approvedBy)) o.Add(new PrintLine("cols", Cols: labels.ApprovedBy, ColsR: approvedBy));
+        o.Add(new PrintLine("cols", Bold: true, Left: labels.Reason, Right: reasonLabel));
+        if (!string.IsNullOrWhiteSpace(employee)) o.Add(new PrintLine("cols", Left: labels.Employee, Right: employee));
+        if (!string.IsNullOrWhiteSpace(approvedBy)) o.Add(new PrintLine("cols", Left: labels.ApprovedBy, Right: approvedBy));
         var trimmedNote = note?.Trim();
         // The note is trimmed first, so a whitespace-only note prints no line.
-        if (trimmedNote is { Length: > 0 }) o.Add(new PrintLine("cols", Cols: labels.Note, ColsR: trimmedNote));
+        if (trimmedNote is { Length: > 0 }) o.Add(new PrintLine("cols", Left: labels.Note, Right: trimmedNote));
         o.Add(new PrintLine("rule"));
         // Blank date text or a blank not-fiscal label is skipped, so the caption never starts or
         // ends with an empty line.

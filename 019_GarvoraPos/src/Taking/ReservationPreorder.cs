@@ -137,4 +137,4 @@ public static class ReservationPreorder
     private static int CourseOf(TicketLine l) => l.Course is { } c && c > 0 ? c : 1;
 }
 
-public sealed record PreorderContext(Reservation Reservation, string LocationId, string OrderId);
+public sealed record PreorderContext(Reservation Reservation, string LocationId, string OrderId, bool Supplement = false);

@@ -190,7 +190,7 @@ public static class PosTimeClock
         ClockBucket.Active or ClockBucket.Unclosed =>
             self ? new[] { ClockAction.BreakStart, ClockAction.Out } : new[] { ClockAction.Out },
         ClockBucket.Break =>
-            self ? new[] { ClockAction.EndBreak, ClockAction.Out } : new[] { ClockAction.Out },
+            self ? new[] { ClockAction.BreakEnd, ClockAction.Out } : new[] { ClockAction.Out },
         _ => new[] { ClockAction.In },
     };
 

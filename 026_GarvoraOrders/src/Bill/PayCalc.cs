@@ -26,7 +26,9 @@ public sealed record PayQuote(
     /// <summary>Gross packaging amount (unit × quantity).</summary>
     double  Packaging = 0,
     int     PackagingQty = 0,
-    double  PackagingUnit = 0)
+    double  PackagingUnit = 0,
+    /// <summary>Cash rounding added to the charged total (a cash payment's adjustment).</summary>
+    double  CashRounding = 0)
 {
     public string? TaxCaption => AddOnTax?.Caption;
 

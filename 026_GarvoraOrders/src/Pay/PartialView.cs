@@ -22,6 +22,9 @@ public sealed record PartialView(
     // partial-ITEMS payment (pay the entrees now, the rest later). Absent/empty for a whole-order leg.
     IReadOnlyList<(string LineId, double Qty)> ItemRefs)
 {
+    /// <summary>An online leg that registered a receipt of its own at the till.</summary>
+    public bool OwnReceipt { get; init; }
+
     // `partial` is a `WireModel` (#120): its UNKNOWN fields live in `UnknownFields`, not as `UnknownProperties`.
     public static PartialView Of(OrderPartialPayment p)
     {

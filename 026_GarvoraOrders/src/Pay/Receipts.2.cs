@@ -67,7 +67,8 @@ public static class Receipts
                     item.ItemName ?? name(item.ItemId),
                     parts.Count > 0 ? string.Join(" · ", parts) : null,
                     item.Quantity,
-                    item.ItemPrice,
+                    // The unit price carries the line's modifiers and add-ons, so price × qty is the line total.
+                    item.Quantity > 0 ? item.TotalPrice / item.Quantity : item.ItemPrice,
                     item.TotalPrice,
                     string.IsNullOrWhiteSpace(item.LineId) ? null : item.LineId,
                     string.IsNullOrWhiteSpace(item.VariantId) ? null : item.VariantId,

@@ -17,6 +17,7 @@ public static class RestSale
         // A null partial or one without an id never counts as a receipt part.
         var id = p?.Id;
         if (id is null) return false;
+        if (p.OwnReceipt) return true;
         // Loyalty, account and advance partials are excluded by method before the id prefix is
         // checked, so a matching prefix alone is not enough.
         if (p.Method is not ("cash" or "card" or "other")) return false;

@@ -13,7 +13,11 @@ public sealed record RuProduct(
     string? MarkingKind = null,       // "keg" → кег
     bool Archived = false,            // архивные строки в индекс не входят
     string? MenuItemId = null,        // id позиции каталога
-    string? VariantId = null)         // id варианта позиции
+    string? VariantId = null,         // id варианта позиции
+    string? EgaisAlcCode = null,      // код продукции ЕГАИС
+    IReadOnlyList<string>? Barcodes = null,
+    double? VolumeMl = null,          // ёмкость, мл
+    double? Abv = null)               // крепость, %
 {
     /// <summary>Ссылка на каталог: (позиция, вариант) либо (позиция, сам Id) либо (Id, null).</summary>
     public (string ItemId, string? VariantId) CatalogRef()
@@ -109,7 +113,11 @@ public sealed class RuSaleIndex
                     MarkingKind: Str(row, "markingKind"),
                     Archived: Bool(row, "archived"),        // нет ключа → не архив
                     MenuItemId: Str(row, "menuItemId"),
-                    VariantId: Str(row, "variantId")));
+                    VariantId: Str(row, "variantId"),
+                    EgaisAlcCode: Str(row, "egaisAlcCode"),
+                    Barcodes: row["barcodes"] is JsonArray codes ? [.. codes.OfType<JsonValue>().Select(c => c.ToString())] : null,
+                    VolumeMl: Num(row, "volumeMl"),
+                    Abv: Num(row, "abv")));
             }
         }
 
@@ -121,6 +129,7 @@ public sealed class RuSaleIndex
     /// </summary>
     private static string? Str(JsonObject o, string k) => (o[k] as JsonValue)?.TryGetValue<string>(out var v) == true ? v : null;
     private static bool Bool(JsonObject o, string k) => (o[k] as JsonValue)?.TryGetValue<bool>(out var v) == true && v;
+    private static double? Num(JsonObject o, string k) => (o[k] as JsonValue)?.TryGetValue<double>(out var v) == true ? v : null;
 
     /// <summary>Пивные категории: beer, cider, poire, mead.</summary>
     public static bool IsBeerFamily(string? category) => category != null && BeerFamily.Contains(category);
@@ -129,6 +138,16 @@ public sealed class RuSaleIndex
     /// The default comparer is case-sensitive, so "Beer" is not in the beer family.
     /// </summary>
     private static readonly HashSet<string> BeerFamily = new() { "beer", "cider", "poire", "mead" };
+
+    /// <summary>ЕГАИС-карточка позиции: строка варианта, если он есть в индексе, иначе самой позиции;
+    /// <c>null</c> — позиции в индексе нет.</summary>
+    public EgaisCard? EgaisCardOf(string itemId, string? variantId = null)
+    {
+        string? sku = variantId?.Trim();
+        if (!(!string.IsNullOrEmpty(sku) && _byId.TryGetValue(sku, out RuProduct? p)) && !_byId.TryGetValue(itemId, out p)) return null;
+        return new EgaisCard(p.IsAlcohol, p.AlcoholCategory ?? "", p.RequiresMarking, p.MarkingRequired, p.MarkingKind ?? "",
+            p.EgaisAlcCode ?? "", p.Barcodes ?? [], p.VolumeMl, p.Abv);
+    }
 
     /// <summary>Флаги позиции с учётом её вариантов.</summary>
     /// <param name="variantId">Выбранный вариант; <c>null</c> = позиция целиком.</param>

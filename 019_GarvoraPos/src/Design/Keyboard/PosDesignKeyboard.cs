@@ -1,7 +1,5 @@
 namespace Garvora.Pos.Design.Keyboard;
 
-using Garvora.Pos.Support;
-
 /// <summary>
 /// Interaction state of the designer's own keyboard. It tracks three things:
 /// <list type="bullet">

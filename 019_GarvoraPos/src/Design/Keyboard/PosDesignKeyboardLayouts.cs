@@ -86,7 +86,7 @@ public static class PosDesignKeyboardLayouts
     private static PosKbLayout LettersLayout(string id, string name,
         string r1, string r2, string r3, string? u1 = null, string? u2 = null, string? u3 = null)
         => new(id, name, [Letters(r1, u1), Letters(r2, u2), Third(Letters(r3, u3), shift: true), Bottom(letters: true)],
-            Shiftable: true, HasLocaleSwitch: true);
+            HasShift: true, IsLetters: true);
 
     public static readonly IReadOnlyList<PosKbLayout> All =
     [
@@ -96,7 +96,7 @@ public static class PosDesignKeyboardLayouts
             "ქჭეღთყუიოპ", "აშდფგჰჟკლ", "ძხჩვბნმ"),
         new(Digits, "123",
             [Letters("1234567890"), Letters("-/:;()&@\"", "-/:;()&@\""), Third(Letters(".,?!'#%+*", ".,?!'#%+*"), shift: false), Bottom(letters: false)],
-            Shiftable: false, HasLocaleSwitch: false),
+            HasShift: false, IsLetters: false),
     ];
 
     /// <summary>

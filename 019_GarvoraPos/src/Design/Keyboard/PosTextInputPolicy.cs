@@ -26,7 +26,7 @@ public static class PosDesignTextInputPolicy
     };
 
     /// Первая буква заглавная.
-    public static bool CapitalStart(PosDesignFieldKind kind) => kind is PosDesignFieldKind.Name or PosDesignFieldKind.ProfileName;
+    public static bool CapitalStart(PosDesignFieldKind kind) => kind is PosDesignFieldKind.Label or PosDesignFieldKind.ProfileName;
 
     /// Какую клавиатуру поднять при фокусе на поле.
     public static PosTextInputDecision Decide(PosDesignFieldKind kind, PosFocusTrigger trigger, PosKbEnvironment env)

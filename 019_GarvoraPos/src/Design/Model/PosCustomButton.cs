@@ -32,6 +32,6 @@ public sealed class PosCustomButtonRefs(
         // Non-array values are skipped, which leaves that kind unchecked. Kind lookup is
         // case-sensitive.
         return new PosCustomButtonRefs(obj.Where(kv => kv.Value is System.Text.Json.Nodes.JsonArray)
-            .ToDictionary(kv => kv.Key, kv => PosDesignJson.Strings(kv.Value), StringComparer.Ordinal));
+            .ToDictionary(kv => kv.Key, kv => (IReadOnlyCollection<string>)PosDesignJson.Strings(kv.Value), StringComparer.Ordinal));
     }
 }

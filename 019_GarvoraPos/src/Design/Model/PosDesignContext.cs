@@ -6,11 +6,11 @@ namespace Garvora.Pos.Design.Model;
 /// <summary>Everything the editor needs that isn't the workspace itself.</summary>
 public sealed record PosDesignContext
 {
-    public required string Platform { get; init; }  // android | tauri | maui
+    public string Platform { get; init; } = "";  // android | tauri | maui
     /// <summary>This device's id (machine FINGERPRINT, Android ANDROID_ID).</summary>
-    public required string DeviceId { get; init; }
+    public string DeviceId { get; init; } = "";
     /// <summary>This device's kind (android | tauri | maui).</summary>
-    public required string DeviceKind { get; init; }
+    public string DeviceKind { get; init; } = "";
     /// <summary>This device's form factor (phone | tablet | desktop).</summary>
     public string? FormFactor { get; init; }
     /// <summary>Friendly per-device name (the device-choice "Name:" box). Null \u2192 formFactor-kind.</summary>

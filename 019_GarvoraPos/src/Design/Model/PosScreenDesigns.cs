@@ -192,7 +192,7 @@ public static class PosScreenDesigns
     System.Text.Json.Nodes.JsonObject resolve_part = published_part ?? PosDesignLayout.DerivePart(appearance, true);
     List<string> pad_zone = PosDesignLayout.ZoneIds(resolve_part, "functionPad");
     HashSet<string> elsewhere = PosDesignLayout.ZoneEntries(resolve_part)
-      .Where(e => e.zone != "functionPad").SelectMany(e => e.ids).ToHashSet(StringComparer.Ordinal);
+      .Where(e => e.Id != "functionPad").SelectMany(e => e.Ids).ToHashSet(StringComparer.Ordinal);
     // Customs qualify only if they passed the refs check; catalog ids qualify only if no other
     // zone holds them and the catalog allows them on the function pad.
     List<string> candidates = pad_zone.Where(InCatalog).ToList();
@@ -209,11 +209,11 @@ public static class PosScreenDesigns
       || pad_span.Any(kv => candidates.Contains(kv.Key));
     HashSet<string> placed =
       opts.FunctionPad && candidate_unready ? pad_cells.Select(c => c.Id).ToHashSet(StringComparer.Ordinal) : null;
-    PosPadMode pad_mode = opts.FunctionPad ? PosPadMode.FunctionPad : PosPadMode.HostRow;
-    PosDesignResolved resolved_now = PosDesignLayout.Resolve(resolve_part, common, pad_mode, placed, resolveLists: true);
+    PosPadMode pad_mode = opts.FunctionPad ? PosPadMode.Pad : PosPadMode.Fold;
+    PosDesignResolved resolved_now = PosDesignLayout.Resolve(resolve_part, common, pad_mode, placed, windows: true);
     PosDesignResolved resolved_published = published_part == null
       ? null
-      : PosDesignLayout.Resolve(published_part, common, pad_mode, null, resolveLists: false);
+      : PosDesignLayout.Resolve(published_part, common, pad_mode, null, windows: false);
     Dictionary<string, List<string>> zones = new Dictionary<string, List<string>>(StringComparer.Ordinal);
     foreach (var (k, v) in resolved_now.Zones) zones[k] = v.ToList();
     // Customs placed in a zone keep draft order; unknown ones are dropped, and

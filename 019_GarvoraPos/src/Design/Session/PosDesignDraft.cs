@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Garvora.Pos.Design.Model;
-using Garvora.Pos.Design.Persist;
 
 namespace Garvora.Pos.Design.Session;
 

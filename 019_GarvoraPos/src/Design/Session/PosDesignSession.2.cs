@@ -4,13 +4,4 @@ using Garvora.Sync;
 
 namespace Garvora.Pos.Design.Session;
 
-/// <summary>
-/// None is zero, so an unset block reads as no block.
-/// </summary>
-public enum PosDesignEntryBlock { None, PaymentOpen, DeviceBusy, NeedsApproval, UnsavedTicket }
-
-public enum PosDesignExitKind { Save, Defer, Cancel }
-
-public enum PosDesignTicketState { Empty, Saved, Unsaved }
-
 public enum PosSafeViewVia { Arg, Taps }

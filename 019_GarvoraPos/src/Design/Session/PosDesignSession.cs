@@ -211,7 +211,7 @@ public sealed class PosDesignSession : IDisposable
     /// What the operator left, for the offline draft
     public PosDesignDraft ToDraft(string? savedTarget = null) => new(
         Start.LocationId, Start.Context.DeviceId ?? "", Start.Workspace, Start.Part,
-        _file["updatedAt"].Str(), Start.BaseEtag, Original["rev"]!.Int(), Ops, StartedAt, savedTarget);
+        PosDesignJson.Str(_file["updatedAt"]), Start.BaseEtag, PosDesignJson.Int(Original["rev"]), Ops, StartedAt, savedTarget);
 
     /// Leave edit session mode. A save hands back the request to apply; cancel and defer
     /// apply nothing. Defer returns the draft the caller keeps
@@ -224,7 +224,7 @@ public sealed class PosDesignSession : IDisposable
         var r = kind switch
         {
             PosDesignExitKind.Save => new PosDesignExitResult(kind,
-                new PosDesignSaveRequest(Start.Workspace, Start.Part, Ops, target, Original["rev"]!.Int()), null),
+                new PosDesignSaveRequest(Start.Workspace, Start.Part, Ops, target, PosDesignJson.Int(Original["rev"])), null),
             PosDesignExitKind.Defer => new PosDesignExitResult(kind, null, ToDraft()),
             _ => new PosDesignExitResult(kind, null, null),
         };

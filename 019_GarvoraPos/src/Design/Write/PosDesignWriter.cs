@@ -71,18 +71,18 @@ public sealed class PosDesignWriter(IS3Storing storage, Func<string> bucket, Fun
             {
                 var dk = StorageReadFailures.Classify(ex) switch
                 {
-                    StorageReadFailure.Missing => PosDesignSaveKind.NoFile,
+                    StorageReadFailure.NotFound => PosDesignSaveKind.NoFile,
                     StorageReadFailure.Denied => PosDesignSaveKind.Denied,
                     _ => PosDesignSaveKind.Offline
                 };
                 return new PosDesignWrite(dk);
             }
             JsonObject? root;
-            // Input that parses to an array or to a scalar also ends as Malformed.
+            // Input that parses to an array or to a scalar also ends as Failed.
             try { root = JsonNode.Parse(read) as JsonObject; }
             catch (JsonException) { root = null; }
             if (root is null)
-                return new PosDesignWrite(PosDesignSaveKind.Malformed);
+                return new PosDesignWrite(PosDesignSaveKind.Failed);
 
             var res = apply(root);
             switch (res.Status)
@@ -92,11 +92,11 @@ public sealed class PosDesignWriter(IS3Storing storage, Func<string> bucket, Fun
                 case "conflict":
                     return new PosDesignWrite(PosDesignSaveKind.Conflict, Reason: res.Reason, CloudRev: res.CloudRev);
                 case "discard":
-                    return new PosDesignWrite(PosDesignSaveKind.Discard);
+                    return new PosDesignWrite(PosDesignSaveKind.Discarded);
                 case "ok":
                     break;
                 default:
-                    return new PosDesignWrite(PosDesignSaveKind.Invalid, Code: res.Code, Op: res.Op);
+                    return new PosDesignWrite(PosDesignSaveKind.Rejected, Code: res.Code, Op: res.Op);
             }
 
             var next = res.File!;
@@ -135,11 +135,11 @@ public sealed class PosDesignWriter(IS3Storing storage, Func<string> bucket, Fun
                 if (!historyOk)
                     historyOk = await history.AppendAsync(PosDesignHistoryWriter.KeyFor(key), entries, ct).ConfigureAwait(false);
             }
-            return new PosDesignWrite(PosDesignSaveKind.Ok, Rev: rev, WorkspaceId: res.WorkspaceId ?? ChangedWorkspace(root, next), Sections: sections, Text: nextText, HistoryOk: historyOk);
+            return new PosDesignWrite(PosDesignSaveKind.Saved, Rev: rev, WorkspaceId: res.WorkspaceId ?? ChangedWorkspace(root, next), Sections: sections, Text: nextText, History: historyOk);
         }
         // Reached only when every one of the CasAttempts puts lost the version check; the caller
-        // then gets Malformed.
-        return new PosDesignWrite(PosDesignSaveKind.Malformed);
+        // then gets Failed.
+        return new PosDesignWrite(PosDesignSaveKind.Failed);
     }
 
     async Task PutAsync(string b, string key, string text, string? etag, CancellationToken ct)

@@ -80,7 +80,7 @@ public static class TimelineBooking
 		Phone: Blank(d.Phone),
 		Comment: Blank(d.Comment),
 		TableId: string.IsNullOrEmpty(d.TableId) ? null : d.TableId,
-		TableName: string.IsNullOrEmpty(d.TableId) ? null : d.TableName
+		TableLabel: string.IsNullOrEmpty(d.TableId) ? null : d.TableName
 	);
 
 	/// <summary>

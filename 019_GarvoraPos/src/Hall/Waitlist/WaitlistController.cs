@@ -187,9 +187,9 @@ public sealed class WaitlistController
                 Loaded = true,
                 LoadFailed = false,
                 File = read.Value ?? WaitlistFile.Empty,
-                CopyAtMs = read.State == CopyState.FromCopy ? read.FetchedAtMs ?? now : null,
+                CopyAtMs = read.State == CopyState.Cached ? read.FetchedAtMs ?? now : null,
             };
-            next.ReadAtMs = now;
+            next = next with { ReadAtMs = now };
             return next;
         });
     }

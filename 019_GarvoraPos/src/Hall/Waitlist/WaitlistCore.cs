@@ -60,3 +60,17 @@ public sealed record WaitlistFile
     public JsonObject? RawSettings { get; init; }
     public JsonObject? Extra { get; init; }
 }
+
+/// <summary>
+/// The entry lifecycle: queued → invited → seated / cancelled / no_show. Queued and invited
+/// entries are active; the other three are closed.
+/// </summary>
+public static class WaitlistStatus
+{
+    public static IReadOnlySet<string> All { get; } = new HashSet<string>(StringComparer.Ordinal)
+        { "queued", "invited", "seated", "cancelled", "no_show" };
+
+    public static bool IsActive(string status) => status is "queued" or "invited";
+
+    public static bool IsClosed(string status) => status is "seated" or "cancelled" or "no_show";
+}

@@ -190,7 +190,7 @@ public static class WaitlistLogic
         var marked = new HashSet<string>(StringComparer.Ordinal);
         if (marks is not null)
             foreach (var (id, mark) in marks.Marks)
-                if (mark.Status == TableMarkStatus.Occupied) marked.Add(id);
+                if (mark.Status is TableMarkStatus.Cleaning or TableMarkStatus.Closed) marked.Add(id);
 
         var orders = openOrders.ToList();
         // Labels sort by the current culture, while ids are compared ordinally.
@@ -333,6 +333,5 @@ public static class WaitlistLogic
             TableId: string.IsNullOrEmpty(table.TableId) ? null : table.TableId,
             HallId: string.IsNullOrEmpty(table.HallId) ? null : table.HallId,
             CodeId: table.CodeId,
-            TableLabel: table.Label,
-            LocationId: null);
+            TableLabel: table.Label);
 }

@@ -36,9 +36,9 @@ public sealed class WaitlistRepository(IS3Storing s3, ISessionProviding sessions
             var t = await s3.DownloadTextAsync(bucket, key, ct).ConfigureAwait(false);
             return (WaitlistCodec.Parse(t), null);
         }
-        catch (GarvoraCoreException ex) when (ex.Kind == CoreErrorKind.Http)
+        catch (GarvoraCoreException ex) when (ex.Kind is CoreErrorKind.Http or CoreErrorKind.NotFound)
         {
-            // Any Http-kind error is treated as a missing file: empty list and null etag.
+            // A missing object (and any Http-kind error) is treated as a missing file: empty list and null etag.
             return (WaitlistFile.Empty, null); // первая запись очереди
         }
     }

@@ -3,6 +3,7 @@ using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Taking;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
 
 namespace Garvora.Pos.Money.Comp;
 

@@ -5,6 +5,8 @@ using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Taking;
+using RolePermissions = Garvora.Pos.Permissions.RolePermissions;
+using Garvora.Pos.Money.Staff;
 
 namespace Garvora.Pos.Money.Comp;
 
@@ -319,8 +321,8 @@ public static class PosStaffMeal
         if (!savedOrder || canon == null)
             return StaffMealBlock.None;
         var lock_ = LineTransfer.SourceBlock(canon);
-        return lock_ is MergeBlock.Settled or MergeBlock.PaymentOpen or MergeBlock.PaymentTaken
-            or MergeBlock.Seated or MergeBlock.OnlinePayment
+        return lock_ is MergeBlock.Terminal or MergeBlock.HasPartials or MergeBlock.HasAdvances
+            or MergeBlock.CorporateRedeem or MergeBlock.OnlinePayment
             ? StaffMealBlock.Paid
             : StaffMealBlock.None;
     }

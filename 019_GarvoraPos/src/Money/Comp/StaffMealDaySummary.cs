@@ -1,3 +1,5 @@
+using Garvora.Pos.Money.Staff;
+
 namespace Garvora.Pos.Money.Comp
 {
     /// <summary>Pomoc zaměstnance za den napříč celým obchodem.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Garvora.Core.Sync;
 using Garvora.Orders.Bill;
 using Garvora.Print.Label;
 using Garvora.Print.Render;
@@ -217,17 +216,17 @@ public static class PosGiftReceipt
         if (!string.IsNullOrWhiteSpace(d.LocationName))
             body.Add(new PrintLine(Text: d.LocationName, Align: "center", Bold: true, Size: 2));
         body.Add(new PrintLine(Text: string.Join("\n", parts), Align: "center"));
-        body.Add(new PrintLine(Kind: "rule"));
+        body.Add(new PrintLine(Type: "rule"));
         foreach (var l in d.Lines)
         {
             string name = string.IsNullOrEmpty(l.Options) ? l.Name : l.Name + " (" + l.Options + ")";
-            body.Add(new PrintLine(Kind: "cols", Left: l.Qty > 1 ? QtyText(l.Qty) + "× " + name : name, Right: ""));
+            body.Add(new PrintLine(Type: "cols", Left: l.Qty > 1 ? QtyText(l.Qty) + "× " + name : name, Right: ""));
         }
-        body.Add(new PrintLine(Kind: "feed", Lines: 1));
+        body.Add(new PrintLine(Type: "feed", Count: 1));
         body.Add(new PrintLine("qr", null, "center", false, null, null, null, null, code, 6, null));
         body.Add(new PrintLine(Text: string.Join("\n", FooterLines(d, code, zone)), Align: "center"));
 
-        return new PrintDocument(Width: d.Width, Blocks: body, Cut: true, OpenDrawer: false);
+        return new PrintDocument(Width: d.Width, Lines: body, Cut: true, OpenDrawer: false);
     }
 
     static string Esc(string s) => System.Net.WebUtility.HtmlEncode(s);

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Garvora.Orders.Data;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Cloud;
 
 namespace Garvora.Pos.Money.Membership;
 

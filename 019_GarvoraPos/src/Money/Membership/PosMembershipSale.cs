@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Cloud;
-using Garvora.Pos.Staff;
 
 namespace Garvora.Pos.Money.Membership;
 

@@ -8,7 +8,7 @@ public static class BillFillPaper
     public const string Blank = "____________";
 
     public static (bool Tip, bool Signature) Blocks(PrintDocApplied? ap)
-        => ap == null ? (false, false) : (ap.Block("tipLine"), ap.Block("signature"));
+        => ap == null ? (false, false) : (ap.Block("tipLine", false), ap.Block("signature", false));
 
     /// <summary>Brand footer line count for a channel — where the signature goes: after the rendered bill, before the footer.</summary>
     public static int FooterCount(ReceiptBranding branding, string? channel, PrintDocApplied? ap)
@@ -33,7 +33,7 @@ public static class BillFillPaper
 
         // At xl font each row is a two-line half-width block instead of left/right columns.
         PrintLine Row(string label, string? font) => !xl ? new PrintLine("cols", Left: label, Right: Blank) { Font = font }
-            : new PrintLine(Text: PrintDocPaper.HalfWidthRows(label, Blank, width), Lines: 2);
+            : new PrintLine(Text: PrintDocPaper.HalfWidthRows(label, Blank, width)) { Height = 2 };
 
         // The signature must run before the tip: the tip inserts lines ahead of the anchor and
         // would shift its index.

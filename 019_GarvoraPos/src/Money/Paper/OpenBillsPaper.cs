@@ -67,7 +67,7 @@ public static class OpenBillsPaper
                     PaperNum.Fill(t["billsCount"], ("n", rows.Count.ToString(
                         System.Globalization.CultureInfo.InvariantCulture))), ""),
                 new PaperTotal(t["billsTotal"], ShiftPaper.Money(Total(rows), currency),
-                    Emphasis: true),
+                    Bold: true),
             },
         };
     }

@@ -98,15 +98,15 @@ public sealed record PaperInput
 		var sized = new HashSet<PrintLine>(ReferenceEqualityComparer.Instance);
 
 		if (!string.IsNullOrEmpty(Logo))
-			lines.Add(new PrintLine(type: "image", align: "center", src: Logo));
+			lines.Add(new PrintLine(Type: "image", Align: "center", Image: Logo));
 		if (!string.IsNullOrEmpty(Title))
-			Own(new PrintLine(text: Title, align: "center", bold: true, height: 2), Xl, lines, sized);
+			Own(new PrintLine(Text: Title, Align: "center", Bold: true) { Height = 2 }, Xl, lines, sized);
 		if (!string.IsNullOrEmpty(Subtitle))
 			Own(Xl
 				? new PrintLine(
-					text: PrintDocPaper.WrapPrintText(Subtitle, half), align: "center", height: 2)
-				: new PrintLine(text: Subtitle, align: "center"), Xl, lines, sized);
-		lines.Add(new PrintLine(type: "rule"));
+					Text: PrintDocPaper.WrapPrintText(Subtitle, half), Align: "center") { Height = 2 }
+				: new PrintLine(Text: Subtitle, Align: "center"), Xl, lines, sized);
+		lines.Add(new PrintLine(Type: "rule"));
 
 		foreach (var item in Items)
 		{
@@ -114,51 +114,51 @@ public sealed record PaperInput
 			// gives "1.5× Name".
 			var name = (item.Qty is { } q && q > 1) ? $"{PaperNum.Js(q)}× {item.Name}" : item.Name;
 			if (Xl)
-				Own(new PrintLine(text: PrintDocPaper.HalfWidthRows(name, item.Price, w),
-					bold: true, height: 2), true, lines, sized);
+				Own(new PrintLine(Text: PrintDocPaper.HalfWidthRows(name, item.Price, w),
+					Bold: true) { Height = 2 }, true, lines, sized);
 			else
 				lines.Add(BigItems
-					? new PrintLine(text: PrintDocPaper.HalfWidthCols(name, item.Price, w), bold: true, height: 2)
+					? new PrintLine(Text: PrintDocPaper.HalfWidthCols(name, item.Price, w), Bold: true) { Height = 2 }
 					: new PrintLine("cols", null, null, false, null, name, item.Price));
 
 			if (!string.IsNullOrWhiteSpace(item.Second))
 			{
 				if (!Xl)
-					lines.Add(new PrintLine(text: $"  {item.Second}"));
+					lines.Add(new PrintLine(Text: $"  {item.Second}"));
 				else
-					Own(new PrintLine(text: $"  {item.Second}") { Height = 2 }, true, lines, sized);
+					Own(new PrintLine(Text: $"  {item.Second}") { Height = 2 }, true, lines, sized);
 			}
 		}
 
 		if (Totals is { Count: > 0 } totals)
 		{
-			lines.Add(new PrintLine(type: "rule"));
+			lines.Add(new PrintLine(Type: "rule"));
 			foreach (var t in totals)
 			{
 				if (Xl)
-					Own(new PrintLine(text: PrintDocPaper.HalfWidthRows(t.Label, t.Value, w),
-						bold: t.Bold, height: 2), true, lines, sized);
+					Own(new PrintLine(Text: PrintDocPaper.HalfWidthRows(t.Label, t.Value, w),
+						Bold: t.Bold) { Height = 2 }, true, lines, sized);
 				else
 					lines.Add(t.Big
-						? new PrintLine(text: $"{t.Label} {t.Value}", align: "center", bold: true, height: 2)
+						? new PrintLine(Text: $"{t.Label} {t.Value}", Align: "center", Bold: true) { Height = 2 }
 						: new PrintLine("cols", null, null, t.Bold, null, t.Label, t.Value));
 			}
 		}
 
 		if (!string.IsNullOrEmpty(Qr))
 		{
-			lines.Add(new PrintLine(type: "feed", feed: 1));
-			lines.Add(new PrintLine(type: "qr", align: "center", qr: Qr, size: 6));
+			lines.Add(new PrintLine(Type: "feed", Count: 1));
+			lines.Add(new PrintLine(Type: "qr", Align: "center", Code: Qr, Module: 6));
 		}
 		if (!string.IsNullOrEmpty(Footer))
 			Own(Xl
 				? new PrintLine(
-					text: PrintDocPaper.WrapPrintText(Footer, half), align: "center", height: 2)
-				: new PrintLine(text: Footer, align: "center"), Xl, lines, sized);
+					Text: PrintDocPaper.WrapPrintText(Footer, half), Align: "center") { Height = 2 }
+				: new PrintLine(Text: Footer, Align: "center"), Xl, lines, sized);
 
 		// Logo at the bottom (optional).
 		if (!string.IsNullOrEmpty(LogoBottom))
-			lines.Add(new PrintLine(type: "image", align: "center", src: LogoBottom));
+			lines.Add(new PrintLine(Type: "image", Align: "center", Image: LogoBottom));
 
 		if (FontB)
 			for (var i = 0; i < lines.Count; i++)
@@ -171,7 +171,7 @@ public sealed record PaperInput
 			}
 
 		if (FeedBottom is { } fb and > 0)
-			lines.Add(new PrintLine(type: "feed", feed: Math.Min(255, fb)));
+			lines.Add(new PrintLine(Type: "feed", Count: Math.Min(255, fb)));
 
 		return new PrintDocument(w, lines, true, false) { Copies = Copies };
 	}

@@ -65,9 +65,9 @@ public static class PosPaymentAdjustFiscal
 
         return new AdjustKktProbe(
             new AdjustKkt(ffd, sopen, corrKkt && ffd != null),
-            Ready: true,
-            FfdFail: corrKkt && ffd == null ? "ffd_unknown" : null,
-            Ff105Hint: Cap("subjectSign"));
+            Reachable: true,
+            Note: corrKkt && ffd == null ? "ffd_unknown" : null,
+            SubjectSign: Cap("subjectSign"));
     }
 
     /// <summary>Нормализованный режим оплаты: cash, card или other; неизвестный — null.</summary>

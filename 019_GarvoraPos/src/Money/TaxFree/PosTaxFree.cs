@@ -109,15 +109,17 @@ public static partial class PosTaxFree
         // rule.
         var minTotal = Num(r?["minTotal"]) is { } m && m > 0 ? R2(m) : (decimal?)null;
         var portal = Trim(r?["portalUrl"], 300);
-        return new TaxFreeSettings(
-            Enabled: r?["enabled"] is JsonValue ev && ev.TryGetValue<bool>(out var e) && e,
-            Operator: op,
-            OperatorName: Trim(r?["operatorName"], 60),
-            MerchantId: Trim(r?["merchantId"], 60),
-            PortalUrl: portal != null && HttpsUrl().IsMatch(portal) ? portal : null,
-            MinTotal: minTotal,
-            MinIncludesVat: r?["minIncludesVat"] is JsonValue bv && bv.TryGetValue<bool>(out var bb) ? bb : true,
-            UpdatedAt: r?["updatedAt"] is JsonValue uv && uv.TryGetValue<string>(out var us) ? us : null);
+        return new TaxFreeSettings
+        {
+            Enabled = r?["enabled"] is JsonValue ev && ev.TryGetValue<bool>(out var e) && e,
+            Operator = op,
+            OperatorName = Trim(r?["operatorName"], 60),
+            MerchantId = Trim(r?["merchantId"], 60),
+            PortalUrl = portal != null && HttpsUrl().IsMatch(portal) ? portal : null,
+            MinTotal = minTotal,
+            MinIncludesVat = r?["minIncludesVat"] is JsonValue bv && bv.TryGetValue<bool>(out var bb) ? bb : true,
+            UpdatedAt = r?["updatedAt"] is JsonValue uv && uv.TryGetValue<string>(out var us) ? us : null,
+        };
     }
 
     public static TaxFreeSettings Parse(string? text, string country)

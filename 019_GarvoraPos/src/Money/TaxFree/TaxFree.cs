@@ -53,7 +53,7 @@ public sealed record TaxFreeCountryRule(
     string DocKind,
     decimal? MinTotal,
     bool MinIncludesVat,
-    bool SameDay,
+    bool AcceptsRefundDoc,
     IReadOnlyList<string> PassportExcluded,
     bool ExcludeExcise,
     bool LatinName,

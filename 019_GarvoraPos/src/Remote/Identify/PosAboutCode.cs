@@ -1,5 +1,3 @@
-using Garvora.Pos.Support;
-
 namespace Garvora.Pos.Remote.Identify;
 
 // The sources the About display reads: the cached / resolve pair for the code,

@@ -121,3 +121,6 @@ public static class AdReasons
     public static readonly string[] Pause = ["inspection", "incident", "other"];
     public static readonly string[] Exclusion = ["sold_out", "inspection", "other"];
 }
+
+/// <summary>A pause duration choice: until switched back on by hand, one hour, or to the end of the day.</summary>
+public enum AdDuration { Manual, Hour, Day }

@@ -580,3 +580,6 @@ public static class PosAppointmentCheckout
 /// <summary>One provider offering: a service the provider offers at their own price, recorded on the provider's
 /// employee entry as the <c>offerings</c> unknown field (<c>{serviceItemId, priceMinor, locationIds[]}</c>).</summary>
 public sealed record ProviderOffering( string ServiceItemId, long? PriceMinor, IReadOnlyList<string> LocationIds );
+
+/// <summary>Which source priced a visit ticket (<see cref="PosAppointmentCheckout.ResolvePrice"/>); None when none had a price.</summary>
+public enum VisitPriceSource { Snapshot, Offering, Catalog, None }

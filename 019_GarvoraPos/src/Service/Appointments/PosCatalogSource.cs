@@ -10,14 +10,6 @@ public sealed record VisitCatalogHit(
     double? PriceMajor);
 
 /// <summary>
-/// One (service, optional price override, allowed location ids) tuple.
-/// </summary>
-public sealed record ProviderOffering(
-    string ServiceItemId,
-    long?  PriceMinor,
-    IReadOnlyList<string> LocationIds);
-
-/// <summary>
 /// Snapshot of the tenant's deposit ledger.
 /// </summary>
 public sealed record VisitDepositState(

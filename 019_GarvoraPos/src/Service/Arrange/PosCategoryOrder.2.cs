@@ -4,8 +4,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Persistence;
-using Garvora.Pos.Serialization;
 
 namespace Garvora.Pos.Service.Arrange;
 

@@ -94,3 +94,8 @@ public sealed record CategoryOrderPatch(
     string? Rev = null,
     /// <summary>타일 순서도 바뀌었나.</summary>
     bool TileOrderChanged = false);
+
+/// <summary>
+/// 카테고리 순서 패치의 결과 종류: 파일 없음, 변화 없음, 바뀜.
+/// </summary>
+public enum CategoryOrderPatchKind { NoFile, Unchanged, Changed }

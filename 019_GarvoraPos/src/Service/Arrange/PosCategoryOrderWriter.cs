@@ -143,7 +143,7 @@ public sealed class PosCategoryOrderWriter(IS3Storing storage, Func<string> buck
                 // failure.
                 return new(StorageReadFailures.Classify(exc) switch
                 {
-                    StorageReadFailure.NoFile => CategoryOrderSaveKind.NoFile,
+                    StorageReadFailure.NotFound => CategoryOrderSaveKind.NoFile,
                     StorageReadFailure.Denied => CategoryOrderSaveKind.Denied,
                     _ => CategoryOrderSaveKind.Offline
                 }, null, null);

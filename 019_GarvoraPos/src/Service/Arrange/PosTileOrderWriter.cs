@@ -30,7 +30,7 @@ public sealed record TileOrderSave(TileOrderSaveKind Kind, string? Rev = null)
 /// </summary>
 public sealed class PosTileOrderWriter
 {
-    private readonly Core.Storage.IS3Storing _storage;
+    private readonly Garvora.Core.Storage.IS3Storing _storage;
     private readonly Func<string> _bucket;
     /// <summary>
     /// When this is null, saves land but no frame is sent.
@@ -45,7 +45,7 @@ public sealed class PosTileOrderWriter
     public const int CasAttempts = 3;
 
     public PosTileOrderWriter(
-        Core.Storage.IS3Storing storage,
+        Garvora.Core.Storage.IS3Storing storage,
         Func<string> bucket,
         Func<string, CancellationToken, Task<bool>>? sendFrame = null,
         string? origin = null,
@@ -85,7 +85,7 @@ public sealed class PosTileOrderWriter
             {
                 // Storage without conditional support yields no ETag. The upload then falls back
                 // to an unconditional write, which can overwrite a concurrent editor.
-                if (_storage is Core.Storage.IS3ConditionalStoring storing)
+                if (_storage is Garvora.Core.Storage.IS3ConditionalStoring storing)
                 {
                     (text, etag) = await storing.DownloadTextWithEtagAsync(objectKey, key, ct).ConfigureAwait(false);
                 }
@@ -99,8 +99,8 @@ public sealed class PosTileOrderWriter
             {
                 var kind = Classify(ex) switch
                 {
-                    Core.Storage.StorageReadFailure.NotFound => TileOrderSaveKind.NoFile,
-                    Core.Storage.StorageReadFailure.AccessDenied => TileOrderSaveKind.Denied,
+                    Garvora.Core.Storage.StorageReadFailure.NotFound => TileOrderSaveKind.NoFile,
+                    Garvora.Core.Storage.StorageReadFailure.Denied => TileOrderSaveKind.Denied,
                     _ => TileOrderSaveKind.Offline,
                 };
                 return new TileOrderSave(kind);
@@ -117,7 +117,7 @@ public sealed class PosTileOrderWriter
             var (nextText, rev) = merged.Value;
             try
             {
-                if (_storage is Core.Storage.IS3ConditionalStoring conditional && !string.IsNullOrEmpty(etag))
+                if (_storage is Garvora.Core.Storage.IS3ConditionalStoring conditional && !string.IsNullOrEmpty(etag))
                 {
                     await conditional.UploadTextConditionalAsync(objectKey, key, nextText, etag, ct)
                         .ConfigureAwait(false);
@@ -127,13 +127,13 @@ public sealed class PosTileOrderWriter
                     await _storage.UploadTextAsync(objectKey, key, nextText, ct).ConfigureAwait(false);
                 }
             }
-            catch (Core.Storage.S3PreconditionFailedException)
+            catch (Garvora.Core.Storage.S3PreconditionFailedException)
             {
                 continue; // benign: another editor won this key's window — re-read and re-merge
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                return new TileOrderSave(Classify(ex) == Core.Storage.StorageReadFailure.AccessDenied
+                return new TileOrderSave(Classify(ex) == Garvora.Core.Storage.StorageReadFailure.Denied
                     ? TileOrderSaveKind.Denied
                     : TileOrderSaveKind.Offline);
             }
@@ -148,7 +148,7 @@ public sealed class PosTileOrderWriter
         return new TileOrderSave(TileOrderSaveKind.Failed);
     }
 
-    private static Core.Storage.StorageReadFailure Classify(Exception ex) => Core.Storage.StorageReadFailures.Classify(ex);
+    private static Garvora.Core.Storage.StorageReadFailure Classify(Exception ex) => Garvora.Core.Storage.StorageReadFailures.Classify(ex);
 
     /// <summary>
     /// The wire frame announcing the saved tile order (kind pos-settings, one section).

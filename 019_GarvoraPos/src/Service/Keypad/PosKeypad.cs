@@ -34,6 +34,9 @@ public sealed record KeypadMacro(string Text) : KeypadTrigger
 /// </summary>
 public sealed record KeypadAction(string Id, KeypadArg Arg, bool OnPc);
 
+/// <summary>The kind of argument an action's binding carries in `ActionArg`.</summary>
+public enum KeypadArg { None, Dish, Category, Percent }
+
 /// <summary>One row of the bindings file: a trigger bound to an action.</summary>
 public sealed record KeypadBinding(string Id, KeypadTrigger Trigger, string ActionId, string? ActionArg = null);
 

@@ -4,8 +4,8 @@ namespace Garvora.Pos.Service.LabelPrint;
 
 public sealed record PosLabelSettings
 {
-    public LabelTemplate Template { get; init; } = LabelTemplate.ProductData;
-    public LabelOutput Output { get; init; } = LabelOutput.ThermalRoll;
+    public LabelTemplate Template { get; init; } = LabelTemplate.Shelf;
+    public LabelOutput Output { get; init; } = LabelOutput.Thermal;
     /// <summary>
     /// WidthMm and HeightMm repeat the 58x40 preset size. Keep these three values in step.
     /// </summary>
@@ -18,10 +18,10 @@ public sealed record PosLabelSettings
     public double MarginMm { get; init; } = 8;
     public double GutterMm { get; init; } = 2;
     /// <summary>
-    /// This is filled from the ProductData template. Changing Template with `with` leaves Fields
+    /// This is filled from the Shelf template. Changing Template with `with` leaves Fields
     /// unchanged.
     /// </summary>
-    public LabelFields Fields { get; init; } = PosLabelPresets.TemplateFields(LabelTemplate.ProductData);
+    public LabelFields Fields { get; init; } = PosLabelPresets.TemplateFields(LabelTemplate.Shelf);
     public Symbology Symbology { get; init; } = Symbology.Code128;
     public bool AutoInternalBarcode { get; init; } = true;
     public double FontScale { get; init; } = 1.0;

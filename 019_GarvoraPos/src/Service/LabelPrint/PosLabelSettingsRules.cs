@@ -44,8 +44,8 @@ public static class PosLabelSettingsRules
         LabelSizePreset size = PosLabelPresets.PriceTag[0];
         return PosLabelSettings.Default with
         {
-            Template = LabelTemplate.PriceTag,
-            Fields = PosLabelPresets.TemplateFields(LabelTemplate.PriceTag),
+            Template = LabelTemplate.Price,
+            Fields = PosLabelPresets.TemplateFields(LabelTemplate.Price),
             SizePreset = size.Id,
             WidthMm = size.W,
             HeightMm = size.H,
@@ -394,8 +394,7 @@ public static class PosLabelSettingsRules
             };
             // A preset with no margin or gutter of its own keeps the current values instead of
             // resetting them.
-            native.MarginMm = pt.MarginMm ?? s.MarginMm;
-            native.GutterMm = pt.GutterMm ?? s.GutterMm;
+            native = native with { MarginMm = pt.MarginMm ?? s.MarginMm, GutterMm = pt.GutterMm ?? s.GutterMm };
             return native;
         }
         LabelSizePreset? p = PosLabelPresets.Find(id);

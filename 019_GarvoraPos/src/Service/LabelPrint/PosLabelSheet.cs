@@ -339,7 +339,7 @@ public static class PosLabelSheet
     public static PrintDocument ThermalDocument(LabelData d, PosLabelSettings settings)
     {
         var f = settings.Fields;
-        var doc = new List<PrintLine> { new PrintLine(Kind: "feed", N: 1) };
+        var doc = new List<PrintLine> { new PrintLine(Type: "feed", Count: 1) };
         // A name with any non-ASCII character is dropped whole rather than partly stripped.
         if (f.Name && AsciiOnly(d.Name) is { Length: > 0 } name)
             doc.Add(new PrintLine("text", name, Align: "center", Bold: true));
@@ -368,7 +368,7 @@ public static class PosLabelSheet
         }.Where(x => !string.IsNullOrEmpty(x))));
         if (tail.Length > 0)
             doc.Add(new PrintLine("text", tail, Align: "center"));
-        doc.Add(new PrintLine("feed", N: 2));
+        doc.Add(new PrintLine("feed", Count: 2));
         return new PrintDocument(32, doc, false, false);
     }
 

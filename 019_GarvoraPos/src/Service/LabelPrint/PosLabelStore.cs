@@ -38,13 +38,13 @@ public sealed class PosLabelStore
 
     private async Task<string?> ReadAsync(string key, CancellationToken ct)
     {
-        // Cancellation through ct propagates, and any other failure is classified. None reads as
+        // Cancellation through ct propagates, and any other failure is classified. NotFound reads as
         // no document; otherwise PeekText is tried, and only its null becomes an IOException,
         // which LoadAsync and ShelfLifeAsync turn into defaults.
         try { return await _storage.DownloadTextAsync(_bucket(), key, ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            if (StorageReadFailures.Classify(ex) is StorageReadFailure.None) return null;
+            if (StorageReadFailures.Classify(ex) is StorageReadFailure.NotFound) return null;
             return _storage.PeekText(_bucket(), key)
                 ?? throw new IOException("storage read failed: " + key, ex);
         }
@@ -131,9 +131,9 @@ public sealed class PosLabelStore
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                // A read failure other than None aborts the save, so a document that could not be
+                // A read failure other than NotFound aborts the save, so a document that could not be
                 // read is never replaced by a freshly composed one.
-                if (StorageReadFailures.Classify(ex) is not StorageReadFailure.None) return false;
+                if (StorageReadFailures.Classify(ex) is not StorageReadFailure.NotFound) return false;
                 current = null;
             }
             var body = Compose(current, settings, printed, _now());

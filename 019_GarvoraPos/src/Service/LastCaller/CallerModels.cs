@@ -34,3 +34,9 @@ public sealed record CallerIdentity(
 /// and OrderId match, and two null Domains count as equal.
 /// </summary>
 public sealed record CallerDeliveryRef(string? Domain, string OrderId);
+
+/// <summary>How a caller's ticket is opened: as a delivery, a pickup, or attached to the open ticket.</summary>
+public enum CallerTicketMode { Delivery, Pickup, Attach }
+
+/// <summary>What to do with a caller link when the active order changes.</summary>
+public enum CallerLinkStep { Keep, Outcome, Drop }

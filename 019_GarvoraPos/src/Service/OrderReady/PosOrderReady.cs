@@ -45,11 +45,11 @@ public static partial class PosOrderReady
     }
 
     /// <summary>The customer number a row carries; null when it has none.</summary>
-    public static string? NumberOf(Core.Models.OrderSummary o)
+    public static string? NumberOf(Garvora.Core.Models.OrderSummary o)
         => o.OrderNumber > 0 ? NormalizeNumber(o.OrderNumber.ToString(CultureInfo.InvariantCulture)) : null;
 
     /// <summary>Delivery/aggregator rows can be excluded from the board.</summary>
-    public static bool IsDeliveryLike(Core.Models.OrderSummary o)
+    public static bool IsDeliveryLike(Garvora.Core.Models.OrderSummary o)
         => o.OrderType == "delivery" || !string.IsNullOrWhiteSpace(o.Source);
 
     /// <summary>
@@ -76,7 +76,7 @@ public static partial class PosOrderReady
     /// otherwise preparing. A line without a state counts as new. Without lines the order status
     /// decides. Null when no line is active anymore (all served/paid/…).
     /// </summary>
-    public static PosCallState? StateOf(Core.Models.OrderSummary o)
+    public static PosCallState? StateOf(Garvora.Core.Models.OrderSummary o)
     {
         // Without lines this branch never returns null, so the order stays callable by status
         // alone.
@@ -93,7 +93,7 @@ public static partial class PosOrderReady
     }
 
     /// <summary>Creation time of the row (createdAt, then sessionStart, then updatedAt).</summary>
-    public static string? TimeOf(Core.Models.OrderSummary o) => o.CreatedAt ?? o.SessionStart ?? o.UpdatedAt;
+    public static string? TimeOf(Garvora.Core.Models.OrderSummary o) => o.CreatedAt ?? o.SessionStart ?? o.UpdatedAt;
 
     /// <summary>
     /// The POS's call list: orders of <paramref name="locationId"/> (every venue when null) within
@@ -104,7 +104,7 @@ public static partial class PosOrderReady
     /// of the ISO strings; a row without a time sorts first). At most <see cref="Limit"/> rows.
     /// </summary>
     public static IReadOnlyList<PosCallOrder> Callable(
-        IEnumerable<Core.Models.OrderSummary> orders, string? locationId, DateTimeOffset now, bool includeDelivery)
+        IEnumerable<Garvora.Core.Models.OrderSummary> orders, string? locationId, DateTimeOffset now, bool includeDelivery)
     {
         var list = new List<PosCallOrder>();
         foreach (var o in orders)
@@ -142,7 +142,7 @@ public static partial class PosOrderReady
 
     /// <summary>The "mark ready" patch: the order's open lines turned ready + locked + NOT completed,
     /// plus the resulting order status. Null when nothing changes. Pure — no client reload.</summary>
-    public static JsonObject? ReadySignal(string? status, IReadOnlyList<Core.Models.OrderItem> items)
+    public static JsonObject? ReadySignal(string? status, IReadOnlyList<Garvora.Core.Models.OrderItem> items)
     {
         var changes = new JsonArray();
         for (int i = 0; i < items.Count; i++)
@@ -189,7 +189,7 @@ public static partial class PosOrderReady
     /// An explicit WorkflowStatus wins. Otherwise Completed is checked before Locked, so a line
     /// that is both reads as served.
     /// </summary>
-    private static string ItemStatus(Core.Models.OrderItem it) => string.IsNullOrEmpty(it.WorkflowStatus)
+    private static string ItemStatus(Garvora.Core.Models.OrderItem it) => string.IsNullOrEmpty(it.WorkflowStatus)
         ? (it.Completed == true ? "served" : it.Locked == true ? "accepted" : "new")
         : it.WorkflowStatus!;
     private static bool Done(string? s) => s is "served" or "paid" or "cancelled" or "rejected";

@@ -28,7 +28,7 @@ public static class PosOrderReadyCommand
             // it.
             if (!ctx.Has(Facts.On) || !ctx.Taking) return null; // no button at all (not disabled)
             // Without a location, the button shows but cannot be used.
-            return new PosCommandState(Id, ctx.HasLocation, PosCommandState.Idle);
+            return new PosCommandState(Id, ctx.HasLocation);
         }),
     ];
 

@@ -223,3 +223,12 @@ public sealed class BridgeJobsClient
         return BridgePrintJobs.CancelOf(r?.Status);
     }
 }
+
+/// <summary>What a `DELETE /jobs/{opId}` committed to (<see cref="BridgePrintJobs.CancelOf"/>).</summary>
+public enum BridgeJobCancel { Cancelled, Printing, NotFound, Offline }
+
+/// <summary>One call to the Bridge: the status and body it answered, or null when it could not be reached.</summary>
+public interface IBridgeJobsTransport
+{
+    Task<(int Status, string Body)?> SendAsync(HttpMethod method, string path, CancellationToken ct = default);
+}

@@ -108,8 +108,8 @@ public sealed class PosQuickMenuWriter
                 // cancellation not caused by ct, is classified here.
                 return new QuickMenuSave(StorageReadFailures.Classify(ex) switch
                 {
-                    StorageReadFailure.NoFile => QuickMenuSaveKind.NoFile,
-                    StorageReadFailure.Forbidden => QuickMenuSaveKind.Denied,
+                    StorageReadFailure.NotFound => QuickMenuSaveKind.NoFile,
+                    StorageReadFailure.Denied => QuickMenuSaveKind.Denied,
                     _ => QuickMenuSaveKind.Offline,
                 });
             }
@@ -155,7 +155,7 @@ public sealed class PosQuickMenuWriter
             {
                 // An upload that is forbidden reports Unwritable, which keeps it apart from Denied
                 // on read. Everything else reports Offline.
-                return new QuickMenuSave(StorageReadFailures.Classify(ex) == StorageReadFailure.Forbidden
+                return new QuickMenuSave(StorageReadFailures.Classify(ex) == StorageReadFailure.Denied
                     ? QuickMenuSaveKind.Unwritable : QuickMenuSaveKind.Offline);
             }
 

@@ -15,3 +15,9 @@ public sealed record PosQuickTilePlaced(
     bool Replaced = false,
     /// Why nothing was placed when `Ok` is false; `Saved` when placed.
     PosQuickTileSaveResult Reason = PosQuickTileSaveResult.Saved);
+
+/// Why a tile was not placed (`Full`: the tab has no free cell; `Limit`: the menu holds its maximum of tiles).
+public enum PosQuickTileSaveResult { Saved, Full, Limit }
+
+/// Why the ticket line can't become a tile: `Empty` when there is no live line, `Weight` for a weighed line.
+public enum PosQuickTileLineBlock { None, Empty, Weight }

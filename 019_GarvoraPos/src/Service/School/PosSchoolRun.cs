@@ -21,7 +21,7 @@ public static class PosSchoolRun
         // The subject sign is added only when caps explicitly allow it. Null caps leave it out.
         if (caps?.SubjectSign == true) item["subjectSign"] = PosSchoolPay.Subject(sign);
         var payments = new JsonArray(PosSchoolPay.FiscalPayments(split)
-            .Select(p => (JsonNode)new JsonObject { ["mode"] = p.Mode, ["amount"] = p.Amount }).ToArray());
+            .Select(p => (JsonNode)new JsonObject { ["mode"] = p.Kind, ["amount"] = p.Minor }).ToArray());
         var b = new JsonObject { ["opId"] = opId, ["items"] = new JsonArray(item), ["payments"] = payments };
         if (caps?.PaymentMethodSign == true) b["paymentMethodSign"] = sign;
         return b;
@@ -56,7 +56,7 @@ public static class PosSchoolRun
             Items = [new ReceiptItemInput(null, lineName, null, 1, lineAmount, lineAmount)],
             Subtotal = lineAmount, ServiceFee = 0, Tip = 0, Total = lineAmount,
             Currency = deps.Currency,
-            PayMethod = cashOnly ? ReceiptPayMethod.Cash : cardOnly ? ReceiptPayMethod.Card : ReceiptPayMethod.Mixed,
+            PayMethod = cashOnly ? ReceiptPayMethod.Cash : cardOnly ? ReceiptPayMethod.Card : ReceiptPayMethod.Other,
             Received = cashOnly ? lineAmount : null,
             Change = cashOnly ? 0 : null,
             Payments = (cashOnly || cardOnly) ? [] :

@@ -11,3 +11,6 @@ public sealed record PosReserveInput(string OwnerId, string LocationId, string R
     string ItemId, string? VariantId, string Name,
     double Quantity, string CustomerName, string? CustomerPhone, string Until, string? Note, bool Transfer,
     string OperatorName);
+
+/// <summary>Why a reservation draft can't be sent (<see cref="PosStockReserve.Validate"/>).</summary>
+public enum PosReserveDraftError { LocationRequired, QtyInvalid, QtyTooMuch, NameRequired, UntilInvalid, UntilPast, UntilTooFar }

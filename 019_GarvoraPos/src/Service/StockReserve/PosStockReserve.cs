@@ -373,7 +373,7 @@ public sealed record PosReserveGroups(
     IReadOnlyList<PosReservation> ToSend,
     IReadOnlyList<PosReservation> Mine);
 
-public sealed class PosReserveUnavailableException : Exception
+public sealed class PosReserveUnavailableException(int status) : Exception("stock reserve unavailable: " + status)
 {
-    public int Status { get; }
+    public int Status { get; } = status;
 }

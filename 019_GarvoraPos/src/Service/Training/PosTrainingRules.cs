@@ -177,3 +177,6 @@ public static class PosTrainingRules
     private static string Str(JsonNode n) =>
         n is JsonValue v && v.TryGetValue(out string s) && s.Length > 0 ? s : null;
 }
+
+/// Why training mode cannot be switched on right now; None when it can.
+public enum PosTrainingBlocker { None, BusyTicket, BusyOrder, BusyPayment }

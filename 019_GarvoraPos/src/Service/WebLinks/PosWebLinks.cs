@@ -371,3 +371,6 @@ public static class PosWebLinks
 		return (good, bad);
 	}
 }
+
+/// <summary>Why a link is refused.</summary>
+public enum PosLinkReject { Invalid, NotHttps, Credentials, Domain }

@@ -1,0 +1,81 @@
+using System.Globalization;
+using Garvora.Core.Models;
+using Garvora.Device;
+using Garvora.Pos.Card;
+using Garvora.Pos.Display;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Print.Bridge;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The till's side of the pay page (<see cref="ICheckoutPorts"/>): the order detail and flashes through the orders
+/// monitor, an approval by a manager's PIN (<see cref="StaffPinClient"/>), the card terminal of this PC's bridge
+/// charged through <see cref="CardChargeFlow"/>, the tip after payment as a cell the pay page shows, and the
+/// customer display of the bridge (<see cref="CustomerDisplayClient"/>).
+/// </summary>
+internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient terminal, StaffPinClient pins) : ICheckoutPorts
+{
+    private readonly CustomerDisplayClient _display = new();
+
+    public CardChargeFlow? Card { get; set; }
+
+    /// <summary>The last flash, shown by the pages.</summary>
+    public StateCell<string?> Flashed { get; } = new(null);
+
+    /// <summary>The paid order whose tip may still be added, or null.</summary>
+    public StateCell<TipAfterTarget?> TipAfter { get; } = new(null);
+
+    /// <summary>The manager's PIN an approval is asked with (the pay page's PIN prompt).</summary>
+    public Func<string, Task<string?>> AskPin { get; set; } = _ => Task.FromResult<string?>(null);
+
+    public void OpenDetail(OrderSummary order) => till.Monitor.OpenOrder(order);
+    public void CloseDetail() => till.Monitor.CloseDetail();
+    public LocationInfo Location(string locationId) => till.Monitor.Orders.Locations.First(l => l.Id == locationId);
+    public void Flash(string text) => Flashed.Value = text;
+    public Task RefreshOrdersAsync() => till.Monitor.RefreshAsync();
+    public ReceiptAudit Audit(ReceiptApproval approval = null!) => new() { Approval = approval };
+
+    /// <summary>A manager approves with their PIN, checked by the staff backend; a wrong or no PIN is no approval.</summary>
+    public async Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail)
+    {
+        if (await AskPin(detail) is not { Length: > 0 } pin || await pins.VerifyPinAsync(pin) is not { } op) return null!;
+        return new ReceiptApproval
+        {
+            BySub = op.Sub, ByName = op.Name, ByRole = op.Role, Kind = kind.Wire(), Detail = detail, Ticket = op.Ticket,
+            At = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture),
+            Via = "pin",
+        };
+    }
+
+    /// <summary>Unknown: the pay page asks for a PIN whenever the rules need one.</summary>
+    public bool? CanApprove => null;
+
+    public CheckoutActor Actor => new(till.Me.Sub, till.Me.Name, till.Me.Role);
+
+    /// <summary>No debt limit is kept anywhere the till reads.</summary>
+    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Task.FromResult<long?>(null);
+
+    public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
+        await terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
+
+    public bool CardBusy => Card?.Busy ?? false;
+
+    public bool StartCardCharge(CardChargeRequest request)
+    {
+        if (Card is null) return false;
+        _ = Card.StartAsync(request);
+        return true;
+    }
+
+    public void OfferTipAfter(TipAfterTarget target) => TipAfter.Value = target;
+    public void ClearTipAfter() => TipAfter.Value = null;
+
+    /// <summary>The lines on the customer display of this PC's bridge, when one answers.</summary>
+    public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) => _ = Task.Run(async () =>
+    {
+        if (await BridgePrintClient.FindLocalBridgeAsync() is int port)
+            await _display.ShowAsync(new BridgeLink("127.0.0.1", port, ""), lines);
+    });
+}

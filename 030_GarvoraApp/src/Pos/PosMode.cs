@@ -1,0 +1,301 @@
+using System.IO;
+using System.Net.Http;
+using System.Windows;
+using System.Windows.Controls;
+using Garvora.Auth;
+using Garvora.Core.Models;
+using Garvora.Core.Net;
+using Garvora.Core.SupportDiag;
+using Garvora.Core.Update;
+using Garvora.Core.Platform;
+using Garvora.Device;
+using Garvora.Orders.Data;
+using Garvora.Orders.Logic;
+using Garvora.Orders.Pay;
+using Garvora.Orders.Signals;
+using Garvora.Orders.State;
+using Garvora.Pos.Card;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Hall;
+using Garvora.Pos.Hall.Waitlist;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.Offline;
+using Garvora.Pos.Sync;
+using Garvora.Sync;
+using Garvora.Sync.Autonomy;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The till: decides how it starts (<see cref="PosStationMode.Decide"/>), then builds its real classes over the
+/// signed-in session — the cloud socket (orders feed, the hardware relay to the bridge, the KDS live draft, settings
+/// pushes), the staff backend (<see cref="MoneyApi"/> over <see cref="StaffApi"/>), the orders monitor and its
+/// <see cref="OrdersMonitorPosHost"/>, the menu and products over S3, the 003 journals for shifts, receipts and the
+/// sagas, the shift ledger under the app's data folder, the LAN runtime of the <c>pos</c> surface (ticket sync),
+/// <see cref="PosOrderController"/>, <see cref="TakingHost"/> and <see cref="CheckoutHost"/> — and shows its pages.
+/// What runs in the background while the till is open (<see cref="PosSettingsLive"/>, <see cref="PosNetworkMonitor"/>,
+/// the LAN runtime, the socket) stops when Back leaves the mode.
+/// </summary>
+internal sealed class PosMode : ContentControl, IDisposable
+{
+    private readonly List<Action> _stop = [];
+    private readonly ContentControl _page = new();
+    private readonly CancellationTokenSource _life = new();
+
+    public OrdersMonitorController Monitor { get; private set; } = null!;
+    public PosOrderController Controller { get; private set; } = null!;
+    public TakingHost Taking { get; private set; } = null!;
+    public CheckoutHost Checkout { get; private set; } = null!;
+    public HallPanelController Hall { get; private set; } = null!;
+    public WaitlistController Waitlist { get; private set; } = null!;
+    public PosNetworkMonitor Network { get; } = new();
+    public OfflineOrderQueue Offline { get; private set; } = null!;
+    public ShiftLedger Ledger { get; private set; } = null!;
+    public StaffIdentity Me { get; private set; } = null!;
+    public PosCheckoutPorts Ports { get; private set; } = null!;
+    public TakingLocationSettings Settings { get; private set; } = null!;
+    public StateCell<CashShiftRecord?> OpenShift { get; } = new(null);
+    public DiagController Diag { get; private set; } = null!;
+    public PosRegisterController Register { get; private set; } = null!;
+    public string LocationId { get; set; } = "";
+
+    private PosMode() { }
+
+    /// <summary>The start decision and, for a cloud start, the till's classes; a station or sign-in start says so.</summary>
+    public static async Task<PosMode> OpenAsync(AuthServices auth, AppDataLayout layout, SyncRuntime sync, HttpClient http,
+        UpdateController update)
+    {
+        var mode = new PosMode();
+        var sessions = auth.Sessions;
+        var station = PosStationMode.HasProvisionedStation(auth.Secrets)
+            ? new PosStation(new SecretPosStationStore(auth.Secrets), new PosKeyring(new CngStationKeys(), sync.InstallationId))
+            : null;
+        var start = PosStationMode.Decide(await sessions.IsSignedInAsync(), await PosStationMode.DormantAccountAsync(sessions),
+            PosStationMode.Probe(station), DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        if (start != PosStart.Cloud)
+        {
+            mode.Content = PosViews.Text(start == PosStart.Station
+                ? "This till is a provisioned station: sign in with the venue's account to open it here."
+                : "Sign in with the venue's account to open the till.");
+            return mode;
+        }
+        await mode.ComposeAsync(auth, layout, sync, http, update);
+        return mode;
+    }
+
+    private async Task ComposeAsync(AuthServices auth, AppDataLayout layout, SyncRuntime sync, HttpClient http,
+        UpdateController update)
+    {
+        var sessions = auth.Sessions;
+        var storage = auth.Storage;
+        var brand = sessions.Brand;
+        var dir = Path.Combine(layout.Root, "pos");
+        Directory.CreateDirectory(dir);
+        Me = new StaffIdentity(await sessions.CurrentUserSubAsync() ?? "", await sessions.CurrentNameAsync() ?? "",
+            await sessions.CurrentRoleAsync() ?? "owner");
+
+        // The cloud socket: the orders feed, the hardware relay's send (its results come back as frames), the KDS
+        // live draft and the settings pushes.
+        var ws = new GarvoraWebSocketClient(sessions, () => sessions.WsUrl);
+        var relay = new WsHardwareRelay(ws.SendTextAsync);
+        ws.RawMessageReceived += relay.OnFrame;
+        _stop.Add(() => _ = ws.DisposeAsync());
+
+        var staff = new StaffApi(auth.Http, _ => Task.FromResult(brand.ApiBase),
+            async ct => await sessions.CurrentIdTokenAsync(ct) ?? "");
+        var post = MoneyApi.Of(staff);
+
+        Monitor = new OrdersMonitorController(OrdersRepository.ForSession(auth), new LocationsRepository(storage, sessions),
+            new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket),
+            new OrdersText(), new OrdersMonitorOptions(), new WebSocketLiveFeed(ws));
+        Monitor.SetMySub(Me.Sub);
+        await Monitor.StartAsync();
+        _stop.Add(() => _ = Monitor.DisposeAsync());
+        LocationId = Monitor.Orders.Locations.FirstOrDefault()?.Id ?? "";
+
+        // The LAN of the pos surface: peers on this venue's network, the ticket sync between tills.
+        var lan = LanRuntime.For("pos", sync, layout, sessions,
+            OfflineGrantClient.ForSession(sessions, new SecretOfflineGrantStore(auth.Secrets), () => sync.InstallationId, http),
+            LanRuntime.RegistryFor(sessions));
+        _stop.Add(lan.Dispose);
+        if (LocationId != "") await lan.BindAsync(LocationId);
+
+        var takeResponse = (string op) => (sync.Transport as RpcHttpTransport)?.TakeResponse(op) ?? "";
+        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => sync.Engine, takeResponse));
+        var receiptsJournal = new ReceiptsJournal(() => sync.Engine, takeResponse);
+        Ledger = ShiftLedger.CreateDefault(dir);
+        _stop.Add(Ledger.Dispose);
+        var viewSettings = new PosViewSettingsRepository(storage, sessions);
+        var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
+        var seq = new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt"));
+        Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix, seq);
+
+        // The location's till settings (void policy, return reasons, pay options) from its profile on S3.
+        Settings = new TakingLocationSettings(async ct => await sessions.CurrentOwnerIdAsync(ct),
+            async (key, ct) => await storage.DownloadTextAsync(brand.DataBucket, key, ct));
+        if (LocationId != "") await Settings.WarmAsync(LocationId);
+
+        Controller = new PosOrderController(new PosControllerServices
+        {
+            Orders = new OrdersMonitorPosHost(Monitor),
+            Post = post,
+            OwnerId = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "",
+            Staff = () => Me,
+            Menu = new MenuRepositorySource(new MenuRepository(storage, sessions)),
+            Products = new ProductsRepositorySource(new ProductsRepository(storage, sessions)),
+            ViewSettings = new ViewSettingsRepositorySource(viewSettings),
+            Fiscal = new PosFiscalChannel(Cloud: relay),
+            KdsDraft = new PosKdsDraftChannel
+            {
+                Send = (draft, ct) => ws.SendTextAsync(PosKdsLiveDraft.Frame(draft), ct),
+                Online = () => ws.State == WsState.Connected,
+                LoadConfig = async ct => await storage.DownloadTextAsync(brand.DataBucket,
+                    PosViewSettingsRepository.KdsPath(await sessions.CurrentOwnerIdAsync(ct) ?? ""), ct) is { } text
+                    ? PosKdsLiveDraft.ParseConfig(text) : null,
+            },
+            TicketSync = new PosTicketSync(lan),
+            OfflineRefs = new OfflineRefIssuer(prefix, seq),
+            IsOnline = Network.IsOnline,
+            ShiftJournal = () => shiftJournal,
+            ReceiptsJournal = () => receiptsJournal,
+            RefundSagas = new RefundSagaStore(Path.Combine(dir, "refund-sagas")),
+            SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
+            ShiftLedger = Ledger,
+            StationId = sync.InstallationId,
+            StationName = Environment.MachineName,
+            HomeLocationId = () => LocationId,
+            VoidPolicyOf = Settings.PolicyOf,
+            ReturnReasonsOf = Settings.ReasonsOf,
+        });
+        _stop.Add(() => _ = Controller.DisposeAsync());
+
+        // The card terminal of this PC's bridge, its charge journal, and the pay page over the shell's ports.
+        var terminal = new LoopbackTerminalClient();
+        Ports = new PosCheckoutPorts(this, terminal, new StaffPinClient(post));
+        Checkout = new CheckoutHost(Controller, Ports);
+        Ports.Card = new CardChargeFlow(terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
+            (req, opId, payment, tip) => _ = Checkout.CardApprovedAsync(req, opId, payment, tip));
+        Checkout.Start();
+        _stop.Add(Checkout.Dispose);
+        Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
+            Checkout.HandOverAfterPay);
+
+        Hall = HallPanelController.For(Monitor, new HallPanelData(new TablesRepository(storage, sessions),
+            new FloorPlanRepository(storage, sessions), new ReservationsRepository(storage, sessions),
+            new TableStatusRepository(storage, sessions)));
+        var reservations = new ReservationsRepository(storage, sessions);
+        Waitlist = WaitlistController.ForHall(new WaitlistRepository(storage, sessions), Hall,
+            reservations.FetchReservationsAsync, Network.IsOnline);
+
+        // What runs beside the pages while the till is open.
+        Network.Start();
+        _stop.Add(Network.Stop);
+        var settings = new PosSettingsLive(new PosSettingsLiveOptions
+        {
+            LocationId = () => LocationId,
+            Read = viewSettings.ReadLiveAsync,
+            Compose = viewSettings.ComposeLiveAsync,
+            Apply = (loc, view) =>
+            {
+                Controller.ApplyLiveViewSettings(loc, view);
+                return Task.CompletedTask;
+            },
+            PaymentOpen = () => Checkout.IsPaying,
+        });
+        ws.MessageReceived += m => settings.OnMessage(m.Type, m.Data);
+        settings.Start();
+        _stop.Add(settings.Dispose);
+        ws.Connect();
+
+        // Support diagnostics: the support's consent requests and a self-sent report, the till's part built here.
+        Diag = new DiagController(new DiagControllerHost
+        {
+            Api = new DiagHttpApi(async ct => new DiagAuth(brand.ApiBase, await sessions.CurrentIdTokenAsync(ct)), http),
+            Kind = DiagContract.NativePosKind,
+            ApiBase = _ => Task.FromResult(brand.ApiBase),
+            Busy = () => Checkout.IsPaying,
+            BuildPart = id => DiagBundles.Fit(DiagBundles.Build(DiagContract.NativePosKind, id,
+                new DiagAppInfo("pos", typeof(PosMode).Assembly.GetName().Version?.ToString(), Platform: "windows", Device: Environment.MachineName),
+                new DiagContextInfo(brand.Domain, LocationId, InstallId: sync.InstallationId),
+                new System.Text.Json.Nodes.JsonObject
+                {
+                    ["online"] = Network.IsOnline(), ["offlineOrders"] = Offline.Count.Value,
+                    ["shiftOpen"] = OpenShift.Value is not null, ["sync"] = sync.Status.LastError,
+                }, DiagJournal.Snapshot())),
+        });
+        Diag.SetForeground(true);
+        _stop.Add(Diag.Dispose);
+
+        // This till in the location's register list (its lock, its update report), refreshed while it is open.
+        Register = new PosRegisterController(new PosRegistersRepository(storage, sessions),
+            new FilePosRegisterCache(Path.Combine(dir, "registers")), sync.InstallationId);
+        if (LocationId != "")
+        {
+            Register.Bind(LocationId);
+            _ = RegisterLoopAsync(sync.InstallationId, update, _life.Token);
+        }
+        _stop.Add(_life.Cancel);
+        await Offline.RefreshAsync();
+
+        if (LocationId != "") OpenShift.Value = (await Checkout.LoadOpenShiftsAsync(LocationId)).FirstOrDefault();
+        Taking.NewTicket();
+        if (LocationId != "") _ = Hall.OpenAsync(LocationId);
+        Content = Pages();
+    }
+
+    private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            var state = update.State;
+            var stage = state.Stage.ToString();
+            var report = new UpdateReport(update.ChannelTag, true, update.CurrentVersion,
+                char.ToLowerInvariant(stage[0]) + stage[1..], Available: state.Version);
+            try
+            {
+                await Register.RefreshAsync(LocationId, new PosRegisterSelf(deviceId, Environment.MachineName, deviceId, Me.Name,
+                    Update: PosUpdateReport.Block(report, DateTimeOffset.UtcNow)), ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Ports.Flash(ex.Message); }
+            try { await Task.Delay(PosRegisterControl.PollEvery, ct); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    /// <summary>The till's pages: one button a page above the page shown.</summary>
+    private FrameworkElement Pages()
+    {
+        var pages = new (string Title, Func<FrameworkElement> Open)[]
+        {
+            ("Order", () => new PosTakingPage(this)),
+            ("Pay", () => new PosPayPage(this)),
+            ("Orders", () => new PosOrdersPage(this)),
+            ("Hall", () => new PosHallPage(this)),
+            ("Shift", () => new PosShiftPage(this)),
+            ("Support", () => new PosSupportPage(this)),
+        };
+        var bar = new WrapPanel { Margin = new Thickness(8) };
+        foreach (var (title, open) in pages)
+            bar.Children.Add(PosViews.Button(title, () => Show(open())));
+        DockPanel.SetDock(bar, Dock.Top);
+        Show(pages[0].Open());
+        return new DockPanel { Children = { bar, _page } };
+    }
+
+    /// <summary>Shows a page in place of the one shown; a page that listens to cells stops listening.</summary>
+    public void Show(FrameworkElement page)
+    {
+        (_page.Content as IDisposable)?.Dispose();
+        _page.Content = page;
+    }
+
+    public void Dispose()
+    {
+        (_page.Content as IDisposable)?.Dispose();
+        for (var i = _stop.Count - 1; i >= 0; i--) _stop[i]();
+        _stop.Clear();
+    }
+}

@@ -1,0 +1,58 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using Garvora.Pos.Money;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The shift page: opens the cashier's shift with its float, closes it with the counted cash through
+/// <see cref="Garvora.Pos.Controller.PosOrderController"/> (the shift journal when there is one), and shows the
+/// closed shift's Z report from the till's <see cref="ShiftLedger"/>.
+/// </summary>
+internal sealed class PosShiftPage : PosPage
+{
+    private readonly TextBox _amount = new() { MinWidth = 100, Margin = new Thickness(4) };
+    private CashReport? _z;
+
+    public PosShiftPage(PosMode till) : base(till)
+    {
+        Listen(till.OpenShift);
+        Draw();
+    }
+
+    protected override UIElement Render()
+    {
+        var page = PosViews.Column();
+        if (Till.OpenShift.Value is not { } shift)
+        {
+            page.Children.Add(PosViews.Row([PosViews.Text("Opening float"), _amount, PosViews.Button("Open shift", async () =>
+            {
+                _z = null;
+                Till.OpenShift.Value = await Till.Controller.OpenShiftAsync(Till.LocationId, Amount(), null, CancellationToken.None);
+            }, Till, Till.LocationId != "")]));
+        }
+        else
+        {
+            page.Children.Add(PosViews.Text($"Shift open since {shift.OpenedAt} ({shift.Cashier.Name})"));
+            page.Children.Add(PosViews.Row([PosViews.Text("Counted cash"), _amount, PosViews.Button("Close shift", async () =>
+            {
+                var counted = Amount();
+                var closed = await Till.Controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, null, CancellationToken.None, extras: null);
+                if (closed is null) return;
+                _z = ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                Till.OpenShift.Value = null;
+            }, Till)]));
+        }
+        if (_z is { } z)
+            page.Children.Add(PosViews.Text(string.Join(Environment.NewLine,
+                $"Z report, shift {z.ShiftId}: {z.OpenedAt} – {z.ClosedAt}",
+                $"Orders {z.OrdersCount}, gross sales {z.GrossSales:0.00}",
+                $"Cash {z.Cash.Total:0.00} ({z.Cash.Count}), card {z.Card.Total:0.00} ({z.Card.Count}), other {z.Other.Total:0.00}",
+                $"Float {z.OpeningFloat:0.00}, pay in {z.PayIn:0.00}, pay out {z.PayOut:0.00}, drops {z.Drops:0.00}",
+                $"Expected cash {z.ExpectedCash:0.00}, counted {z.CountedCash:0.00}")));
+        return page;
+    }
+
+    private double Amount() => double.TryParse(_amount.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var v) ? v : 0;
+}

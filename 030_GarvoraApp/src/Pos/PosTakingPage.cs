@@ -1,0 +1,124 @@
+using System.Windows;
+using System.Windows.Controls;
+using Garvora.Orders.Hall;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Host;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The order page over <see cref="PosOrderController.Taking"/>: the menu's categories and their items (a tap adds one),
+/// the ticket's lines with their quantity and void, the ticket's actions (new, send to the kitchen, park, pay), and
+/// the feature commands of the screen's layout that <see cref="PosScreenCommands"/> makes visible for the facts now.
+/// </summary>
+internal sealed class PosTakingPage : PosPage
+{
+    private string? _category;
+
+    public PosTakingPage(PosMode till) : base(till)
+    {
+        Listen(till.Controller.Taking);
+        Listen(till.Offline.Count);
+        Listen(till.Register.Screen);
+        Draw();
+    }
+
+    protected override UIElement Render()
+    {
+        var t = Till.Controller.Taking.Value;
+        var ctl = Till.Controller;
+        if (Till.Register.Screen.Value.State != Garvora.Pos.Data.PosRegisterState.Active)
+            return PosViews.Column(PosViews.Text($"This till is {Till.Register.Screen.Value.State} by the venue's manager."),
+                PosViews.Button("Acknowledge", () => Till.Register.AcknowledgeLockAsync(Till.LocationId), Till));
+        if (t.Loading) return PosViews.Text("Loading the menu…");
+        var category = t.Categories.FirstOrDefault(c => c.Id == _category) ?? t.Categories.FirstOrDefault();
+
+        var menu = PosViews.Column(
+            PosViews.Row(t.Categories.Select(c => (UIElement)PosViews.Button(c.Name, () => { _category = c.Id; Draw(); }))),
+            PosViews.Row((category?.Items ?? []).Select(i =>
+                (UIElement)PosViews.Button($"{i.Name}  {i.Price:0.00}", () => ctl.AddLine(i, new Dictionary<string, string>(), [], 1)))));
+        if (t.MenuLoadFailed) menu.Children.Insert(0, PosViews.Text("The menu could not be loaded."));
+
+        var ticket = PosViews.Column(PosViews.Text(t.TargetOrder is { } o ? $"Order {o.OrderNumber}" : "New ticket"));
+        foreach (var line in t.SentLines)
+            ticket.Children.Add(PosViews.Text($"{line.Quantity:0.##} × {line.Name}  {line.LineTotal:0.00}  (sent)"));
+        foreach (var line in t.Lines)
+            ticket.Children.Add(PosViews.Row([
+                PosViews.Text($"{line.Quantity:0.##} × {line.Name}  {line.LineTotal:0.00}"),
+                PosViews.Button("+", () => ctl.ChangeLineQty(line.LineId, 1)),
+                PosViews.Button("−", () => ctl.ChangeLineQty(line.LineId, -1)),
+                PosViews.Button("Void", () => ctl.RemoveLine(line.LineId)),
+            ]));
+        ticket.Children.Add(PosViews.Text($"Total {t.Subtotal:0.00}"));
+        if (t.Error is { } error) ticket.Children.Add(PosViews.Text(error));
+        if (Till.Offline.Count.Value > 0) ticket.Children.Add(PosViews.Text($"{Till.Offline.Count.Value} orders wait to be sent"));
+        ticket.Children.Add(PosViews.Row([
+            PosViews.Button("New", () => Till.Taking.NewTicket()),
+            PosViews.Button("Send to kitchen", () => ctl.SubmitTicketAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
+            PosViews.Button("Park", () => Till.Taking.ParkAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
+            PosViews.Button("Pay", async () =>
+            {
+                await Till.Checkout.CheckoutAsync();
+                Till.Show(new PosPayPage(Till));
+            }, Till, t.Lines.Count > 0 || t.TargetOrder is not null),
+        ]));
+        ticket.Children.Add(Commands(t));
+
+        var body = new Grid();
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+        var left = new ScrollViewer { Content = menu };
+        var right = new ScrollViewer { Content = ticket };
+        Grid.SetColumn(right, 1);
+        body.Children.Add(left);
+        body.Children.Add(right);
+        return body;
+    }
+
+    /// <summary>The layout's commands for the facts now, each a button running its command where the till has one.</summary>
+    private UIElement Commands(TakingUi t)
+    {
+        var mode = t.View.PointServiceMode ?? (t.Table is null ? PosServiceMode.Counter : PosServiceMode.Table);
+        var facts = PosScreenCommands.WithTicket(new PosCommandContext
+        {
+            Taking = true,
+            Checkout = true,
+            ShiftOpen = Till.OpenShift.Value is not null,
+            Online = Till.Network.IsOnline(),
+            CanSubmit = TakingScreen.CanSubmit(t),
+            OpenBillsCount = Till.Controller.OpenBills(Till.LocationId).Count,
+        }, t, mode);
+        var buttons = PosScreenCommands.Zones
+            .SelectMany(zone => PosScreenCommands.Zone(t.View.Screen, zone, facts))
+            .Select(c => Run(c.Id) is { } run
+                ? (UIElement)PosViews.Button(c.Badge > 0 ? $"{c.Id} ({c.Badge})" : c.Id, run, Till, c.Enabled)
+                : null)
+            .OfType<UIElement>();
+        return PosViews.Row(buttons);
+    }
+
+    /// <summary>What a command runs on this till; null for one whose page the till has not.</summary>
+    private Func<Task>? Run(string id) => id switch
+    {
+        "newOrder" => () => Task.FromResult(Till.Taking.NewTicket()),
+        "parkTicket" => () => Till.Taking.ParkAsync(),
+        "onlineOrdersOpen" or "openOrders" => () => Show(new PosOrdersPage(Till)),
+        "reservationsOpen" => () => Show(new PosHallPage(Till)),
+        "xReport" or "closeCashShift" => () => Show(new PosShiftPage(Till)),
+        "mixedTender" or "fastCheckout" => async () =>
+        {
+            await Till.Checkout.CheckoutAsync();
+            Till.Show(new PosPayPage(Till));
+        },
+        "refreshPosData" => () => Till.Monitor.RefreshAsync(),
+        "offlineQueueStatus" => () => Till.Offline.RefreshAsync(),
+        _ => null,
+    };
+
+    private Task Show(FrameworkElement page)
+    {
+        Till.Show(page);
+        return Task.CompletedTask;
+    }
+}
