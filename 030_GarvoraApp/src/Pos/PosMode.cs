@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Auth;
+using Garvora.Auth.Storage;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
 using Garvora.Core.SupportDiag;
@@ -60,6 +61,7 @@ internal sealed class PosMode : ContentControl, IDisposable
     public StateCell<CashShiftRecord?> OpenShift { get; } = new(null);
     public DiagController Diag { get; private set; } = null!;
     public PosRegisterController Register { get; private set; } = null!;
+    public BundleRenewer? Renewer { get; private set; }
     public string LocationId { get; set; } = "";
 
     private PosMode() { }
@@ -82,12 +84,12 @@ internal sealed class PosMode : ContentControl, IDisposable
                 : "Sign in with the venue's account to open the till.");
             return mode;
         }
-        await mode.ComposeAsync(auth, layout, sync, http, update);
+        await mode.ComposeAsync(auth, layout, sync, http, update, station);
         return mode;
     }
 
     private async Task ComposeAsync(AuthServices auth, AppDataLayout layout, SyncRuntime sync, HttpClient http,
-        UpdateController update)
+        UpdateController update, PosStation? station)
     {
         var sessions = auth.Sessions;
         var storage = auth.Storage;
@@ -169,6 +171,17 @@ internal sealed class PosMode : ContentControl, IDisposable
             HomeLocationId = () => LocationId,
             VoidPolicyOf = Settings.PolicyOf,
             ReturnReasonsOf = Settings.ReasonsOf,
+            // The location's receipts mirror (receipts.db on storage), cached under the till's folder; none yet is null.
+            ReceiptsDb = async (loc, ct) =>
+            {
+                try
+                {
+                    var bytes = await sessions.Storage().GetBytesAsync(SqliteReceiptsDb.DbBucket,
+                        SqliteReceiptsDb.KeyOf(await sessions.CurrentOwnerIdAsync(ct) ?? "", loc), ct);
+                    return SqliteReceiptsDb.FromBytes(bytes, Path.Combine(dir, "receipts"), loc)!;
+                }
+                catch (Exception ex) when (StorageErrors.IsNotFound(ex)) { return null!; }
+            },
         });
         _stop.Add(() => _ = Controller.DisposeAsync());
 
@@ -193,6 +206,24 @@ internal sealed class PosMode : ContentControl, IDisposable
         // What runs beside the pages while the till is open.
         Network.Start();
         _stop.Add(Network.Stop);
+        if (station is not null)
+        {
+            // A provisioned station's bundle is renewed while the till is online (its offline lease counts off it).
+            var provisioner = new PosStationProvisioner(new PosStationCloudClient(http,
+                () => ValueTask.FromResult<string?>(brand.ApiBase), () => brand.Domain,
+                () => sessions.CurrentIdTokenAsync()), station);
+            Renewer = new BundleRenewer(() => station.Readiness() is { Provisioned: true } r
+                    ? new BundleFacts(true, r.DeviceRevoked, r.KeyLost, r.BundleVersion, r.BundleExp, r.BundleSyncUntil, r.AutonomyDays)
+                    : null,
+                async ct =>
+                {
+                    var result = await provisioner.RefreshBundleAsync(ct);
+                    return (result.Installed ? RenewOutcome.Installed : RenewOutcome.Failed, result.Code);
+                },
+                Network.IsOnline, async () => await sessions.IsSignedInAsync());
+            Renewer.Start();
+            _stop.Add(() => _ = Renewer.DisposeAsync());
+        }
         var settings = new PosSettingsLive(new PosSettingsLiveOptions
         {
             LocationId = () => LocationId,
