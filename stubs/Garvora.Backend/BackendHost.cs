@@ -20,11 +20,12 @@ public static class BackendHost
         app.MapVoiceEndpoints();
         app.MapAuthEndpoints();
         app.MapBusinessEndpoints();
-        app.MapOrdersEndpoints();
+        var clock = new StaffClock();
+        app.MapOrdersEndpoints(clock);
         app.MapOrdersMonitorEndpoints();
         app.MapPosMoneyEndpoints();
         app.MapPosCatalogEndpoints();
-        app.MapPosServiceEndpoints();
+        app.MapPosServiceEndpoints(clock);
         app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();

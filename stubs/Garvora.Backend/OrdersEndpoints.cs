@@ -1,8 +1,7 @@
 // Stand-in for the staff API routes the orders library calls, which can't be had here: the receipt
 // ledger (POST /receipts records one sale receipt per opId and numbers it) and staff clocking
 // (the owner's clock policy, set by the owner at POST /staff/clock-policy and read at GET,
-// GET /staff/shifts?month=, POST /staff/clock opening and closing the caller's shift and its breaks,
-// refusing what the caller's state does not allow). State is kept in
+// GET /staff/shifts?month=, POST /staff/clock clocking the caller on the one StaffClock). State is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified).
 using System.Text;
 using System.Text.Json;
@@ -12,12 +11,10 @@ namespace Garvora.Backend;
 
 public static class OrdersEndpoints
 {
-    public static WebApplication MapOrdersEndpoints(this WebApplication app)
+    public static WebApplication MapOrdersEndpoints(this WebApplication app, StaffClock clock)
     {
         var gate = new object();
         var receipts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
-        var shifts = new List<JsonObject>();
-        var clockRequests = new HashSet<string>(StringComparer.Ordinal);
 
         app.MapPost("/receipts", async (HttpRequest req) =>
         {
@@ -67,50 +64,14 @@ public static class OrdersEndpoints
         app.MapGet("/staff/shifts", (HttpRequest req, string month) =>
         {
             if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
-            lock (gate)
-                return Results.Json(new JsonObject
-                {
-                    ["shifts"] = new JsonArray(shifts.Where(s => (string)s["employeeSub"]! == who.Sub
-                        && ((string)s["date"]!).StartsWith(month + "-", StringComparison.Ordinal)).Select(s => s.DeepClone()).ToArray()),
-                });
+            return Results.Json(clock.Shifts(who.Owner, month, who.Sub));
         });
 
         app.MapPost("/staff/clock", async (HttpRequest req) =>
         {
             if (Caller(req) is not { } who) return Results.Json(new JsonObject { ["error"] = "no_session" }, statusCode: 401);
             if (await JsonNode.ParseAsync(req.Body) is not JsonObject body) return Results.BadRequest();
-            var action = body["action"]?.GetValue<string>();
-            var now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
-            lock (gate)
-            {
-                // A repeated request id is one event.
-                if (body["requestId"]?.GetValue<string>() is { } rid && !clockRequests.Add(who.Sub + "/" + rid)) return Results.Ok(new JsonObject());
-                var open = shifts.LastOrDefault(s => (string)s["employeeSub"]! == who.Sub && s["actualEnd"] is null);
-                var openBreak = (open?["breaks"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(b => b["end"] is null);
-                IResult Refuse(string code) => Results.Json(new JsonObject { ["error"] = code, ["shift"] = open?.DeepClone() }, statusCode: 409);
-                switch (action)
-                {
-                    case "in" when open is not null: return Refuse("already_clocked_in");
-                    case "in":
-                        shifts.Add(new JsonObject
-                        {
-                            ["id"] = "sh-" + (shifts.Count + 1), ["employeeSub"] = who.Sub,
-                            ["date"] = body["date"]?.GetValue<string>() ?? now[..10], ["actualStart"] = now, ["breaks"] = new JsonArray(),
-                        });
-                        break;
-                    case "out" or "break-start" or "break-end" when open is null: return Refuse("not_clocked_in");
-                    case "out":
-                        if (openBreak is not null) openBreak["end"] = now;
-                        open!["actualEnd"] = now;
-                        break;
-                    case "break-start" when openBreak is not null: return Refuse("already_on_break");
-                    case "break-start": ((JsonArray)open!["breaks"]!).Add(new JsonObject { ["start"] = now }); break;
-                    case "break-end" when openBreak is null: return Refuse("not_on_break");
-                    case "break-end": openBreak["end"] = now; break;
-                    default: return Results.Json(new JsonObject { ["error"] = "invalid_action" }, statusCode: 400);
-                }
-                return Results.Ok(new JsonObject());
-            }
+            return clock.Clock(who.Owner, who.Sub, body);
         });
         return app;
     }

@@ -1,7 +1,7 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements on POST /cash-shift (action movement; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
-// refunds (of a recorded sale, or without a receipt) and the tax-free form (action taxFree, issue / void),
+// refunds (of a recorded sale, or without a receipt; their rows and total negative) and the tax-free form (action taxFree, issue / void),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
 // office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
@@ -137,8 +137,8 @@ public static class PosMoneyEndpoints
                             if (Num(l["qty"]) is not > 0 || Num(l["unitPrice"]) is not >= 0 || Str(l, "name") is not { } name) return Error(400, "invalid_line");
                             lines.Add(new JsonObject
                             {
-                                ["idx"] = lines.Count, ["itemId"] = Str(l, "itemId"), ["name"] = name, ["qty"] = Num(l["qty"]),
-                                ["unitPrice"] = Num(l["unitPrice"]), ["lineTotal"] = Math.Round(Num(l["qty"])!.Value * Num(l["unitPrice"])!.Value, 2),
+                                ["idx"] = lines.Count, ["itemId"] = Str(l, "itemId"), ["name"] = name, ["qty"] = -Num(l["qty"]),
+                                ["unitPrice"] = Num(l["unitPrice"]), ["lineTotal"] = -Math.Round(Num(l["qty"])!.Value * Num(l["unitPrice"])!.Value, 2),
                             });
                         }
                         if (lines.Count == 0 || Str(body, "reason") is null) return Error(400, "invalid_request");
@@ -160,7 +160,7 @@ public static class PosMoneyEndpoints
                             lines.Add(new JsonObject
                             {
                                 ["idx"] = lines.Count, ["refIdx"] = idx, ["itemId"] = Str(line, "itemId"), ["name"] = Str(line, "name") ?? "",
-                                ["qty"] = qty, ["unitPrice"] = unit, ["lineTotal"] = Math.Round(qty * unit, 2),
+                                ["qty"] = -qty, ["unitPrice"] = unit, ["lineTotal"] = -Math.Round(qty * unit, 2),
                             });
                         }
                     }
@@ -205,7 +205,7 @@ public static class PosMoneyEndpoints
             foreach (var (key, r) in refundOps)
                 if (key.StartsWith(owner + "/", StringComparison.Ordinal) && Str(r, "originalReceiptId") == Str(sale, "id"))
                     foreach (var l in ((JsonArray)r["items"]!).OfType<JsonObject>())
-                        left[(int)Num(l["refIdx"])!.Value] -= Num(l["qty"]) ?? 0;
+                        left[(int)Num(l["refIdx"])!.Value] += Num(l["qty"]) ?? 0;
             return left;
         }
 

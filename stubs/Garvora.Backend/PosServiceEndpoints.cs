@@ -1,9 +1,9 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Service),
 // which can't be had here. Stock reservations (POST /admin/inventory/pos-reserve: reserve, list,
-// release / fulfil / sent, check), the staff clock for a named employee (POST /admin/staff/shifts/clock,
-// GET /admin/staff/shifts?month=); the location's shift tasks are the back office's board in
-// BusinessEndpoints.cs. State is kept in memory per owner; the caller is named by its bearer JWT's
-// claims (read, not verified).
+// release / fulfil / sent, check), the staff clock for a named employee on the one StaffClock
+// (POST /admin/staff/shifts/clock, GET /admin/staff/shifts?month=); the location's shift tasks are
+// the back office's board in BusinessEndpoints.cs. State is kept in memory per owner; the caller is
+// named by its bearer JWT's claims (read, not verified).
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -12,12 +12,10 @@ namespace Garvora.Backend;
 
 public static class PosServiceEndpoints
 {
-    public static WebApplication MapPosServiceEndpoints(this WebApplication app)
+    public static WebApplication MapPosServiceEndpoints(this WebApplication app, StaffClock clock)
     {
         var gate = new object();
         var reservations = new List<(string Owner, JsonObject Row)>();
-        var shifts = new List<(string Owner, JsonObject Shift)>();
-        var clockRequests = new HashSet<string>(StringComparer.Ordinal);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
         IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
 
@@ -97,12 +95,7 @@ public static class PosServiceEndpoints
         app.MapGet("/admin/staff/shifts", (HttpRequest req, string month) =>
         {
             if (Caller(req) is not { } who) return Error(401, "no_session");
-            lock (gate)
-                return Results.Json(new JsonObject
-                {
-                    ["shifts"] = new JsonArray(shifts.Where(s => s.Owner == who.Owner
-                        && Str(s.Shift, "date")!.StartsWith(month + "-", StringComparison.Ordinal)).Select(s => s.Shift.DeepClone()).ToArray()),
-                });
+            return Results.Json(clock.Shifts(who.Owner, month));
         });
 
         app.MapPost("/admin/staff/shifts/clock", async (HttpRequest req) =>
@@ -111,40 +104,7 @@ public static class PosServiceEndpoints
             if (await JsonNode.ParseAsync(req.Body) is not JsonObject body) return Error(400, "invalid_request");
             // A manager clocks a named employee; without one the caller clocks itself.
             var sub = Str(body, "employeeSub") ?? who.Sub;
-            var now = Now();
-            lock (gate)
-            {
-                var open = shifts.Where(s => s.Owner == who.Owner && Str(s.Shift, "employeeSub") == sub && s.Shift["actualEnd"] is null)
-                    .Select(s => s.Shift).LastOrDefault();
-                // A repeated request id is one event: the shift as it stands is answered again.
-                if (Str(body, "requestId") is { } rid && !clockRequests.Add(who.Owner + "/" + rid))
-                    return Results.Json(new JsonObject { ["shift"] = open?.DeepClone() });
-                var openBreak = (open?["breaks"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(b => b["end"] is null);
-                IResult Refuse(string code) => Results.Json(new JsonObject { ["error"] = code, ["shift"] = open?.DeepClone() }, statusCode: 409);
-                switch (Str(body, "action"))
-                {
-                    case "in" when open is not null: return Refuse("already_clocked_in");
-                    case "in":
-                        open = new JsonObject
-                        {
-                            ["id"] = "sh-" + (shifts.Count + 1), ["employeeSub"] = sub, ["date"] = Str(body, "date") ?? now[..10],
-                            ["actualStart"] = now, ["breaks"] = new JsonArray(),
-                        };
-                        shifts.Add((who.Owner, open));
-                        break;
-                    case "out" or "break-start" or "break-end" when open is null: return Refuse("not_clocked_in");
-                    case "out":
-                        if (openBreak is not null) openBreak["end"] = now;
-                        open!["actualEnd"] = now;
-                        break;
-                    case "break-start" when openBreak is not null: return Refuse("already_on_break");
-                    case "break-start": ((JsonArray)open!["breaks"]!).Add(new JsonObject { ["start"] = now }); break;
-                    case "break-end" when openBreak is null: return Refuse("not_on_break");
-                    case "break-end": openBreak["end"] = now; break;
-                    default: return Error(400, "invalid_action");
-                }
-                return Results.Json(new JsonObject { ["shift"] = open.DeepClone(), ["employee"] = new JsonObject { ["sub"] = sub } });
-            }
+            return clock.Clock(who.Owner, sub, body);
         });
 
         return app;

@@ -2,7 +2,10 @@
 // here. All under the pairing token. The card terminal (GET /terminal/status, POST /terminal/charge,
 // POST /terminal/reconcile) takes every charge with a positive amount, one per opId (a resent opId
 // answers with the charge it already took), and can be told to lose its answers (it still takes the
-// charge, but the till's connection drops, as when it reboots mid-payment). The customer display
+// charge, but the till's connection drops, as when it reboots mid-payment). It holds amounts the same
+// way (POST /terminal/preauth); a hold is captured once, up to its amount (POST /terminal/capture; the
+// same capture op again answers the capture it made), or voided (POST /terminal/void) while not
+// captured; a hold it doesn't know is refused. The customer display
 // (POST /customer-display) keeps the frames it was sent. The scale (GET /scale/weight; 404 while no
 // scale is attached) reads what was placed on it, and GET /api/devices lists the three with their
 // state. In memory; nothing is charged, shown or weighed.
@@ -40,10 +43,11 @@ public sealed class PosDevices
     }
 }
 
-/// <summary>The card terminal: the charges it took, by opId.</summary>
+/// <summary>The card terminal: the charges it took and the amounts it holds, by opId.</summary>
 public sealed class CardTerminal
 {
     internal readonly ConcurrentDictionary<string, JsonObject> ByOpId = new(StringComparer.Ordinal);
+    internal readonly ConcurrentDictionary<string, JsonObject> HoldsByOpId = new(StringComparer.Ordinal);
     private int _seq;
 
     /// <summary>While set, the terminal still takes a charge but no answer reaches the till.</summary>
@@ -51,14 +55,61 @@ public sealed class CardTerminal
 
     public IReadOnlyCollection<JsonObject> Charges => [.. ByOpId.Values];
 
-    internal JsonObject Take(string opId, long amountMinor, string currency) => ByOpId.GetOrAdd(opId, _ => new JsonObject
+    /// <summary>The holds it placed: status "held", then "captured" (with capturedMinor) or "voided".</summary>
+    public IReadOnlyCollection<JsonObject> Holds => [.. HoldsByOpId.Values];
+
+    internal JsonObject Take(string opId, long amountMinor, string currency) => ByOpId.GetOrAdd(opId, _ => Approval(amountMinor, currency));
+
+    internal JsonObject Hold(string opId, long amountMinor, string currency) => HoldsByOpId.GetOrAdd(opId, _ =>
+    {
+        var hold = Approval(amountMinor, currency);
+        hold["status"] = "held";
+        return hold;
+    });
+
+    /// <summary>Captures <paramref name="amountMinor"/> of the hold <paramref name="transactionId"/>: the capture
+    /// result, refused when the hold is unknown, no longer held or smaller than the amount.</summary>
+    internal JsonObject Capture(string opId, string? transactionId, long amountMinor)
+    {
+        static JsonObject Refused(string error) => new() { ["captured"] = false, ["error"] = error };
+        if (HoldOf(transactionId) is not { } hold) return Refused("unknown hold");
+        lock (hold)
+        {
+            if ((string?)hold["status"] != "captured" || (string?)hold["captureOpId"] != opId)
+            {
+                if ((string?)hold["status"] != "held") return Refused("hold is " + (string?)hold["status"]);
+                if (amountMinor > (long)hold["amountMinor"]!) return Refused("amount exceeds hold");
+                hold["status"] = "captured";
+                hold["capturedMinor"] = amountMinor;
+                hold["captureOpId"] = opId;
+            }
+            return new JsonObject { ["captured"] = true, ["amountMinor"] = (long)hold["capturedMinor"]!, ["transactionId"] = (string?)hold["transactionId"] };
+        }
+    }
+
+    /// <summary>Voids the hold <paramref name="transactionId"/>: null when voided, else why it is refused.</summary>
+    internal string? Void(string? transactionId)
+    {
+        if (HoldOf(transactionId) is not { } hold) return "unknown hold";
+        lock (hold)
+        {
+            if ((string?)hold["status"] == "captured") return "hold is captured";
+            hold["status"] = "voided";
+            return null;
+        }
+    }
+
+    private JsonObject? HoldOf(string? transactionId) =>
+        HoldsByOpId.Values.FirstOrDefault(h => (string?)h["transactionId"] == transactionId);
+
+    private JsonObject Approval(long amountMinor, string currency) => new()
     {
         ["outcome"] = "approved",
         ["transactionId"] = "tx-" + Interlocked.Increment(ref _seq).ToString("D6", System.Globalization.CultureInfo.InvariantCulture),
         ["authCode"] = Random.Shared.Next(100000, 999999).ToString(System.Globalization.CultureInfo.InvariantCulture),
         ["cardBrand"] = "visa", ["last4"] = "4242", ["entryMode"] = "contactless",
         ["amountMinor"] = amountMinor, ["currency"] = currency,
-    });
+    };
 }
 
 /// <summary>The scale: what lies on it, or nothing attached.</summary>
@@ -86,7 +137,7 @@ public static class PosDeviceEndpoints
 
         app.MapGet("/terminal/status", (HttpRequest req) => !paired(req) ? NotPaired() : Results.Json(new JsonObject
         {
-            ["vendor"] = "garvora-stub", ["model"] = "T-1", ["terminalId"] = "term-1", ["connectivity"] = "lan",
+            ["vendor"] = "garvora-stub", ["model"] = "T-1", ["terminalId"] = "term-1", ["connectivity"] = "lan", ["preauth"] = true,
         }));
 
         app.MapPost("/terminal/charge", async (HttpContext ctx) =>
@@ -106,10 +157,39 @@ public static class PosDeviceEndpoints
             if (terminal.LosesAnswers) { ctx.Abort(); return Results.Empty; }
             var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
             if ((string?)body?["opId"] is not { Length: > 0 } opId) return Bad("opId required");
-            var result = terminal.ByOpId.TryGetValue(opId, out var charge)
+            var result = terminal.ByOpId.TryGetValue(opId, out var charge) || terminal.HoldsByOpId.TryGetValue(opId, out charge)
                 ? new JsonObject { ["found"] = true, ["outcome"] = (string?)charge["outcome"], ["transactionId"] = (string?)charge["transactionId"] }
                 : new JsonObject { ["found"] = false };
             return Results.Json(new JsonObject { ["ok"] = true, ["result"] = result });
+        });
+
+        app.MapPost("/terminal/preauth", async (HttpRequest req) =>
+        {
+            if (!paired(req)) return NotPaired();
+            var body = await JsonNode.ParseAsync(req.Body) as JsonObject;
+            if ((string?)body?["opId"] is not { Length: > 0 } opId) return Bad("opId required");
+            if (body["amountMinor"] is not JsonValue a || !a.TryGetValue(out long amount) || amount <= 0) return Bad("amountMinor must be positive");
+            var hold = terminal.Hold(opId, amount, (string?)body["currency"] ?? "");
+            lock (hold) return Results.Json(new JsonObject { ["ok"] = true, ["result"] = hold.DeepClone() });
+        });
+
+        app.MapPost("/terminal/capture", async (HttpRequest req) =>
+        {
+            if (!paired(req)) return NotPaired();
+            var body = await JsonNode.ParseAsync(req.Body) as JsonObject;
+            if ((string?)body?["opId"] is not { Length: > 0 } opId) return Bad("opId required");
+            if (body["amountMinor"] is not JsonValue a || !a.TryGetValue(out long amount)) return Bad("amountMinor required");
+            var result = terminal.Capture(opId, (string?)body["transactionId"], amount);
+            return Results.Json(new JsonObject { ["ok"] = (bool)result["captured"]!, ["result"] = result });
+        });
+
+        app.MapPost("/terminal/void", async (HttpRequest req) =>
+        {
+            if (!paired(req)) return NotPaired();
+            var body = await JsonNode.ParseAsync(req.Body) as JsonObject;
+            return terminal.Void((string?)body?["transactionId"]) is { } refused
+                ? Results.Json(new JsonObject { ["error"] = refused }, statusCode: 409)
+                : Results.Json(new JsonObject { ["ok"] = true });
         });
 
         app.MapPost("/customer-display", async (HttpRequest req) =>

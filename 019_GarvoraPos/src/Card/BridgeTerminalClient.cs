@@ -11,7 +11,7 @@ using Garvora.Pos.Kiosk;
 
 namespace Garvora.Pos.Card;
 
-public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalProbe
+public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalProbe, Garvora.Pos.Hotel.IHoldBridge
 {
 
     /// <summary>

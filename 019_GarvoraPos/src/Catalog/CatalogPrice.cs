@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Hall;
+using Garvora.Pos.Scan;
 using Garvora.Scan;
 
 namespace Garvora.Pos.Catalog;

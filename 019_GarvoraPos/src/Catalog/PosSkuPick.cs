@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Orders.Taking;
+using Garvora.Pos.Scan;
 
 namespace Garvora.Pos.Catalog;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Garvora.Pos.Scan;
 using Garvora.Sync;
 
 namespace Garvora.Pos.Catalog;

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
+using Garvora.Pos.Scan;
 
 namespace Garvora.Pos.Catalog;
 

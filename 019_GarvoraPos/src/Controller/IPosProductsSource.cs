@@ -1,4 +1,4 @@
-using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 
 namespace Garvora.Pos.Controller;
 

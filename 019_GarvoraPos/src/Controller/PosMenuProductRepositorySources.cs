@@ -1,5 +1,6 @@
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Data;
 using System;
 using System.Threading;

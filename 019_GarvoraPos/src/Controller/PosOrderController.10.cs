@@ -5,6 +5,7 @@ using Garvora.Orders.Hall;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Hotel;
 using Garvora.Pos.Taking;
 

@@ -11,8 +11,6 @@ using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
-using InventoryIndex = Garvora.Pos.Catalog.InventoryIndex;
-using ScanProduct = Garvora.Pos.Catalog.ScanProduct;
 
 namespace Garvora.Pos.Controller;
 

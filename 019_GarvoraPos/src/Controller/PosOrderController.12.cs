@@ -14,7 +14,6 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
 using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
-using ScanSku = Garvora.Pos.Catalog.ScanSku;
 
 namespace Garvora.Pos.Controller;
 

@@ -367,7 +367,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     }
 
     // ── service mode ──────
-    public Task<Garvora.Pos.Catalog.InventoryIndex> CatalogIndexAsync(CancellationToken ct = default)
+    public Task<InventoryIndex> CatalogIndexAsync(CancellationToken ct = default)
         => _s.Products.InventoryIndexAsync(ct);
 
     /// <summary>The open appointment visit, or null.</summary>

@@ -653,7 +653,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // index.
         if (Garvora.Orders.RuSale.RuSaleGate.IsRuMarkingCountry(LocationFor(o.LocationId)?.Country))
         {
-            Garvora.Pos.Catalog.InventoryIndex inv = await _s.Products.InventoryIndexAsync(ct);
+            Garvora.Pos.Scan.InventoryIndex inv = await _s.Products.InventoryIndexAsync(ct);
             if (Garvora.Orders.RuSale.RuSaleGate.SaleRefusalText(
                 Garvora.Orders.Bill.BillBuilder.ActiveItems(file)
                     .Select(i => new Garvora.Orders.RuSale.RuSaleLine(i.ItemId, i.VariantId, i.ItemName ?? i.ItemId)), inv.Ru,

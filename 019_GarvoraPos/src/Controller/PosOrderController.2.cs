@@ -13,7 +13,6 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Scan;
-using ScanProduct = Garvora.Pos.Catalog.ScanProduct;
 using Garvora.Pos.Taking;
 using Garvora.Pos.Money.Staff;
 using RolePermissions = Garvora.Pos.Permissions.RolePermissions;

@@ -1,5 +1,6 @@
 using Garvora.Orders.RuSale;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Membership;

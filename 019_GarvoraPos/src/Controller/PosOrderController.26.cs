@@ -8,6 +8,7 @@ using Garvora.Core.Models;
 using Garvora.Pos.Design.Session;
 using Garvora.Orders;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FreePrice;

@@ -10,6 +10,7 @@ using Garvora.Orders.Pay;
 using Garvora.Orders.RuSale;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
 using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;

@@ -6,6 +6,7 @@ using Garvora.Orders.RuSale;
 using Garvora.Orders.Signals;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Taking;

@@ -13,8 +13,6 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Money;
 using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
-using InventoryIndex = Garvora.Pos.Catalog.InventoryIndex;
-using ScanInventoryIndex = Garvora.Pos.Scan.InventoryIndex;
 
 namespace Garvora.Pos.Controller;
 
@@ -310,7 +308,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // A host intercept takes the scan first and skips all catalog handling.
         if (ScanIntercept?.Invoke(code) is { } mark) return mark;
         InventoryIndex cat = await _s.Products.InventoryIndexAsync(ct);
-        ScanInventoryIndex index = ScanIndexOf(cat);
+        InventoryIndex index = ScanIndexOf(cat);
         TakingUi t = T;
         ScanGates gates = ScanGatesBuilder.Build(t.Categories, t.Location, t.TargetOrder, null, _time) with { RuCzInReceipt = RuCzInReceipt(t.Location?.Country), RuEgaisInReceipt = RuEgaisInReceipt(t.Location?.Country) };
         ScanOutcome outcome = ScanDispatch.Dispatch(code, index, gates);

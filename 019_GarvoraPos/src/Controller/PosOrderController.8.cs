@@ -15,8 +15,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// <summary>
     /// A null SKU maps to null. Only variant, label and price are carried over.
     /// </summary>
-    private static Garvora.Pos.Catalog.ScanSku? SkuOf(Garvora.Pos.Scan.ScanSku? sku) => sku is null ? null
-        : new Garvora.Pos.Catalog.ScanSku(sku.VariantId, sku.Label, sku.Price);
+    private static Garvora.Pos.Scan.ScanSku? SkuOf(Garvora.Pos.Scan.ScanSku? sku) => sku is null ? null
+        : new Garvora.Pos.Scan.ScanSku(sku.VariantId, sku.Label, sku.Price);
 
 
     /// <summary>
@@ -24,7 +24,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     /// always rebuilds it even when its content is equal. The lock keeps the source and index
     /// fields paired, so a reader never gets an index built from another catalog.
     /// </summary>
-    private Garvora.Pos.Scan.InventoryIndex ScanIndexOf(Garvora.Pos.Catalog.InventoryIndex catalog)
+    private Garvora.Pos.Scan.InventoryIndex ScanIndexOf(Garvora.Pos.Scan.InventoryIndex catalog)
     {
         using (_boundLock.EnterScope())
         {
@@ -37,7 +37,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     }
 
 
-    internal static Garvora.Pos.Scan.InventoryIndex ToScanIndex(Garvora.Pos.Catalog.InventoryIndex catalog)
+    internal static Garvora.Pos.Scan.InventoryIndex ToScanIndex(Garvora.Pos.Scan.InventoryIndex catalog)
     {
         // Ordinal keys, so item ids that differ only in case stay separate entries.
         var products = new Dictionary<string, Garvora.Pos.Scan.ScanProduct>(StringComparer.Ordinal);
@@ -57,7 +57,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         {
             // Only a barcode row that is the very same instance as its item's row is used as it
             // is. Any other row, such as a SKU's own barcode, goes through SkuAdmissionView first.
-            var item = catalog.ByItemId.TryGetValue(p.Id, out var current) && ReferenceEquals(current, p) ? p : Garvora.Pos.Catalog.InventoryIndex.SkuAdmissionView(p);
+            var item = catalog.ByItemId.TryGetValue(p.Id, out var current) && ReferenceEquals(current, p) ? p : Garvora.Pos.Scan.InventoryIndex.SkuAdmissionView(p);
             // MenuItemId wins when present. Otherwise the product id is the scan reference.
             codeMap[barcode] = new Garvora.Pos.Scan.ScanIndexRef(item.MenuItemId ?? item.Id, item.VariantId);
         }
@@ -330,7 +330,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 try { _skuIndex = await _s.Products.InventoryIndexAsync(ct); ItemCardsRev.Update(n => n + 1); }
                 catch (Exception e) when (e is not OperationCanceledException) { _o.OnError?.Invoke(e, "sku index failed"); }
             });
-        IReadOnlyList<Garvora.Pos.Catalog.ScanProduct>? skus = null;
+        IReadOnlyList<Garvora.Pos.Scan.ScanProduct>? skus = null;
         // An item with an empty SKU list does not count as having a matrix here.
         if ((_skuIndex?.SkusByItem.TryGetValue(itemId, out skus) ?? false) && skus!.Count > 0)
             return true;

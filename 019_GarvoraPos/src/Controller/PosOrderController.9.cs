@@ -15,9 +15,6 @@ using Garvora.Pos.Design.Texts;
 using Garvora.Pos.Offline;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Scan;
-using ScanProduct = Garvora.Pos.Scan.ScanProduct;
-using BarcodeIndex = Garvora.Pos.Scan.BarcodeIndex;
-using ScannedCatalogRef = Garvora.Pos.Scan.ScannedCatalogRef;
 using Garvora.Pos.Service.Training;
 using Garvora.Pos.Taking;
 
@@ -229,7 +226,7 @@ namespace Garvora.Pos.Controller
             // Zero or negative quantities are rejected before any catalog lookup.
             if (quantity <= 0) return false;
             if (ScanGatesBuilder.MenuItemOf(T.Categories, itemId) is not { } item) return false;
-            Garvora.Pos.Catalog.ScanSku? sku = null;
+            ScanSku? sku = null;
             if (!string.IsNullOrEmpty(variantId))
             {
                 // Best effort off the copy already on disk — a cold mirror just

@@ -9,6 +9,7 @@ using Garvora.Core.Models;
 using Garvora.Orders.Logic;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.StoreCredit;

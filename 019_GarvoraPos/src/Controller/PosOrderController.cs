@@ -15,10 +15,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Design;
 using Garvora.Pos.Design.Look;
 using Garvora.Pos.Design.Session;
-// Aliases keep the catalog index apart from Garvora.Pos.Scan.InventoryIndex,
-// which the scan index is built as.
-using CatalogInventoryIndex = Garvora.Pos.Catalog.InventoryIndex;
-using ScanInventoryIndex = Garvora.Pos.Scan.InventoryIndex;
+using Garvora.Pos.Scan;
 namespace Garvora.Pos.Controller;
 
 /// <summary>
@@ -86,9 +83,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
 
     // Scan and SKU indexes built from the shown menu and the scan locale, so
     // the two never disagree about what a code means.
-    private CatalogInventoryIndex _scanSource;
-    private ScanInventoryIndex _scanIndex;
-    private CatalogInventoryIndex _skuIndex;
+    private InventoryIndex _scanSource;
+    private InventoryIndex _scanIndex;
+    private InventoryIndex _skuIndex;
     private (string Locale, HashSet<string> Accts)? _serialSeen;
     private bool _serialHost;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Orders.Hall;
-using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Permissions;
 
 namespace Garvora.Pos.Money;

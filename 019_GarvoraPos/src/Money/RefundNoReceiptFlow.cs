@@ -2,7 +2,7 @@ using Garvora.Device;
 using Garvora.Orders.Data;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Pay;
-using Garvora.Pos.Catalog;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Permissions;
 

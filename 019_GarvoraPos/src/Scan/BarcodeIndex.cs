@@ -236,6 +236,14 @@ public sealed class InventoryIndex
             ru);
     }
 
+    /// <summary>A SKU's own row as the scan map admits it: its catalog reference (item, variant)
+    /// written out on the row.</summary>
+    public static ScanProduct SkuAdmissionView(ScanProduct p)
+    {
+        var catalog = BarcodeIndex.CatalogRefOf(p);
+        return p with { MenuItemId = catalog.ItemId, VariantId = catalog.VariantId };
+    }
+
     /// <summary>Индексы по карточкам products.json.</summary>
     public static InventoryIndex Build(ScanProductsFile file)
         => Build(file.Products.Values);

@@ -30,7 +30,8 @@ public sealed record ScanProduct(
     string? VariantId = null,
     string? Name = null,
     double? Price = null,
-    JsonNode? PriceOverride = null)
+    JsonNode? PriceOverride = null,
+    string? Unit = null)
 {
     /// <summary>
     /// Swift <c>catalogRef</c>: каталожная ссылка товара для строки корзины.
@@ -60,7 +61,8 @@ public sealed record ScanProduct(
         && (Barcodes is null
             ? other.Barcodes is null
             : other.Barcodes is not null && Barcodes.SequenceEqual(other.Barcodes))
-        && JsonNode.DeepEquals(PriceOverride, other.PriceOverride);
+        && JsonNode.DeepEquals(PriceOverride, other.PriceOverride)
+        && Unit == other.Unit;
 
     /// <summary>
     /// Equals compares Barcodes, Price and PriceOverride, but the hash leaves them out and uses
@@ -158,5 +160,6 @@ public sealed record ScanProductsFile
         VariantId: JsonRead.Str(o, "variantId"),
         Name: JsonRead.Str(o, "name"),
         Price: JsonRead.Double(o, "price"),
-        PriceOverride: o["priceOverride"]?.DeepClone());
+        PriceOverride: o["priceOverride"]?.DeepClone(),
+        Unit: JsonRead.Str(o, "unit"));
 }

@@ -11,6 +11,7 @@ using Garvora.Pos.Design.Session;
 using Garvora.Pos.Design.Write;
 using Garvora.Pos.Kiosk;
 using Garvora.Pos.Money;
+using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
 using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;

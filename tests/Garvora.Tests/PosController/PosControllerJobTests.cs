@@ -52,7 +52,7 @@ public sealed class PosControllerJobTests(OrdersRig rig) : IClassFixture<OrdersR
         Assert.Equal("paid", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, sent.OrderId!))!.PaymentStatus);
     }
 
-    [Fact(Skip = "Open fault (issue 23): RefundSaleAsync returns no refund saga")]
+    [Fact]
     public async Task ARefundByReceiptRunsTheRefundSagaThroughTheRegistryAndTheFiscalRegister()
     {
         await using var till = await PosTill.OpenAsync(rig, "till-c2");

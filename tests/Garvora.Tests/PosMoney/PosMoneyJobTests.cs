@@ -73,7 +73,7 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
             LocationId = LocationId, OriginalReceiptId = sale.Id, Items = [new RefundLineInput(0, 1)], Reason = "cold",
             RefundMethod = ReceiptPayMethod.Cash,
         });
-        Assert.Equal(("refund", 3d, sale.Id), (refund.Type, refund.Total, refund.OriginalReceiptId));
+        Assert.Equal(("refund", -3d, sale.Id), (refund.Type, refund.Total, refund.OriginalReceiptId));
         await Assert.ThrowsAsync<RefundExceedsException>(() => receipts.RefundReceiptAsync(new RefundReceiptInput
         {
             LocationId = LocationId, OriginalReceiptId = sale.Id, Items = [new RefundLineInput(0, 2)], RefundMethod = ReceiptPayMethod.Cash,
@@ -85,7 +85,7 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         };
         Assert.Null(RefundNoReceipt.Problem(form.Lines, form.Reason));
         var noReceipt = await receipts.RecordReceiptBodyAsync(RefundNoReceipt.Body(LocationId, "rfn_" + Id(""), form, null, null!));
-        Assert.Equal(("refund", 15d), (noReceipt.Type, noReceipt.Total));
+        Assert.Equal(("refund", -15d), (noReceipt.Type, noReceipt.Total));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Garvora.LanBridge.Stub;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Shift;
+using Garvora.Pos.Card;
 using Garvora.Pos.DaySummary;
 using Garvora.Pos.Data;
 using Garvora.Pos.Hall;
@@ -108,6 +109,47 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var text = string.Join("\n", slip.Lines.Select(l => $"{l.Text} {l.Left} {l.Right}"));
         Assert.Contains("Soup", text);
         Assert.Contains("25.50 EUR", text);
+    }
+
+    [Fact]
+    public async Task ABarTabsCardIsPreauthorisedAndTheTabPaidOutOfTheHold()
+    {
+        await using var bridge = await LanBridgeStub.StartAsync("4321");
+        var link = Assert.IsType<LanPairOutcome<BridgeLink>.Success>(
+            await new BridgePrintClient().PairAsync(bridge.Host, bridge.Port, "4321", bridge.Fingerprint, "pos-1", "POS")).Pair;
+        // The till's card terminal on that pairing (a bridge naming no scopes grants every one).
+        var terminal = new LanTerminalClient(() => new LanTerminalPair(link.Host, link.Port, link.Token, link.Fingerprint,
+            new HashSet<string> { LanTerminalPair.TerminalScope }));
+        var device = PosDevices.For(bridge.Port).Terminal;
+        var folios = new FolioRepository(rig.Owner.Storage, rig.Owner.Sessions);
+        var journal = new MemoryJournalStorage();
+        var now = DateTimeOffset.Parse("2026-12-14T21:00:00Z");
+        FolioSettleDeps Deps(string tabId) => new(terminal, (plan, _) => Task.FromResult(new FolioReceiptOutcome(true, plan.ReceiptOpId)),
+            (signal, ct) => folios.WriteUpdateAsync(Domain, LocationId, tabId, signal, ct),
+            (hold, ct) => folios.WriteHoldAsync(Domain, LocationId, tabId, hold, "Ana", ct), () => now, "shift-1", "EUR");
+        async Task<PosFolio> HeldTabAsync(string tabId)
+        {
+            var pending = new PendingHold(BarPreauth.NewHoldOpId(tabId), tabId, BarPreauth.HoldAmountMinor("50"), "EUR", BarPreauth.IsoNow(now));
+            var held = Assert.IsType<PlaceHoldResult.Held>(await BarPreauth.PlaceHoldAsync(terminal, pending, journal, LocationId, "Ana")).Hold;
+            Assert.True((await folios.WriteHoldAsync(Domain, LocationId, tabId, held, "Ana")).Success);
+            BarPreauth.ClearPendingHold(journal, LocationId, pending.OpId);
+            return new PosFolio(tabId, LocationId, PosFolio.Open, "EUR", [new PosFolioLine("c1", 42)], [], Holds: [held]);
+        }
+
+        // 50.00 is held on the guest's card; the 42.00 tab closed by card is taken out of the hold.
+        var tab = await HeldTabAsync("T-bar-1");
+        var closed = await FolioSettleRun.RunAsync(tab, FolioSettle.Plan(tab, FolioStay.Free, FolioSettle.Card, "", false, ""), Deps(tab.Id));
+        Assert.Equal(FolioSettleStatus.Done, closed.Status);
+        Assert.Equal(4200, Assert.IsType<CaptureHoldResult.Captured>(closed.Capture).AmountMinor);
+        var onDevice = Assert.Single(device.Holds);
+        Assert.Equal(("captured", 5000L, 4200L), ((string?)onDevice["status"], (long)onDevice["amountMinor"]!, (long)onDevice["capturedMinor"]!));
+
+        // A hold released in the tab's hold window can't pay it any more: the terminal refuses the capture and the tab stays open.
+        var other = await HeldTabAsync("T-bar-2");
+        Assert.True((await BarPreauth.ReleaseHoldAsync(terminal, other.HoldList[0])).Released);
+        var refused = await FolioSettleRun.RunAsync(other, FolioSettle.Plan(other, FolioStay.Free, FolioSettle.Card, "", false, ""), Deps(other.Id));
+        Assert.Equal(FolioSettleStatus.CaptureFailed, refused.Status);
+        Assert.IsType<CaptureHoldResult.Refused>(refused.Capture);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ namespace Garvora.Pos.Service.LabelPrint;
 
 /// <summary>
 /// One catalog product as the label workspace sees it — the local projection of a <c>varys:product</c> VMAC, the POS peer of the terminal's
-/// <see cref="Garvora.Pos.Catalog.ScanProduct"/> (pulled by the same sweep). Read-only snapshot — nothing here owns the catalog.
+/// <see cref="Garvora.Pos.Scan.ScanProduct"/> (pulled by the same sweep). Read-only snapshot — nothing here owns the catalog.
 /// </summary>
 /// <param name="Id">The product slot key — the VMAC slot token (the product's durable id), not a number.</param>
 /// <param name="ShelfLife">The full shelfLife object when present ({ value, unit }); kept so a real save can write it back verbatim.</param>
@@ -136,8 +136,8 @@ public sealed record LabelProduct
     /// <summary>The renderer-view JSON for this product — the POS peer of the terminal web's <c>posScanProductJson</c>, which feeds the fragment, word and
     /// template renderers: the engine derives every number on the label (kg/L prices, compare-at, the Odoo barcode value) off this one payload, so the label print and the
     /// terminal scan print can never do arithmetic differently (ui.js header contract).</summary>
-    public Garvora.Pos.Catalog.ScanProduct AsScan() => new()
+    public Garvora.Pos.Scan.ScanProduct AsScan() => new(Id)
     {
-        Id = Id, Kind = Kind, Price = Price, PriceOverride = PriceOverride, MenuItemId = MenuItemId, VariantId = VariantId,
+        Kind = Kind, Price = Price, PriceOverride = PriceOverride, MenuItemId = MenuItemId, VariantId = VariantId,
     };
 }
