@@ -8,6 +8,7 @@
 // expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
 // reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket.
+// Items sent with changedLineIds are a line patch: those lines replaced or added, removedLineIds dropped.
 // For every order signal it keeps the owner's order list (users/{owner}/orders.user.json in the data
 // bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
@@ -134,6 +135,17 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                         if (line is null) continue;
                         if (change["removed"]?.GetValue<bool>() == true) { items.Remove(line); continue; }
                         foreach (var (k, v) in change) if (k != "lineId") line[k] = v?.DeepClone();
+                    }
+                    break;
+                // Items that come with changedLineIds are a line patch: the changed lines are taken from them by
+                // lineId (replaced or added), removedLineIds drop lines, the other lines stay.
+                case "items" when signal["changedLineIds"] is JsonArray changed:
+                    foreach (var id in (signal["removedLineIds"] as JsonArray ?? []).Select(Str))
+                        items.Remove(items.OfType<JsonObject>().FirstOrDefault(l => Str(l["lineId"]) == id));
+                    foreach (var line in value!.AsArray().OfType<JsonObject>().Where(l => changed.Select(Str).Contains(Str(l["lineId"]))))
+                    {
+                        var at = items.OfType<JsonObject>().FirstOrDefault(l => Str(l["lineId"]) == Str(line["lineId"]));
+                        if (at is null) items.Add(line.DeepClone()); else items[items.IndexOf(at)] = line.DeepClone();
                     }
                     break;
                 case "appendItems":

@@ -8,13 +8,16 @@ using Garvora.Pos.Host;
 namespace Garvora.App.Pos;
 
 /// <summary>
-/// The order page over <see cref="PosOrderController.Taking"/>: the menu's categories and their items (a tap adds one),
+/// The order page over <see cref="PosOrderController.Taking"/>: the menu's categories and their items (a tap adds one, or opens the item's options sheet),
 /// the ticket's lines with their quantity and void, the ticket's actions (new, send to the kitchen, park, pay), and
 /// the feature commands of the screen's layout that <see cref="PosScreenCommands"/> makes visible for the facts now.
 /// </summary>
 internal sealed class PosTakingPage : PosPage
 {
     private string? _category;
+    private readonly Dictionary<string, string> _variants = [];
+    private readonly List<string> _addons = [];
+    private readonly Dictionary<string, List<string>> _modifiers = [];
 
     public PosTakingPage(PosMode till) : base(till)
     {
@@ -37,8 +40,9 @@ internal sealed class PosTakingPage : PosPage
         var menu = PosViews.Column(
             PosViews.Row(t.Categories.Select(c => (UIElement)PosViews.Button(c.Name, () => { _category = c.Id; Draw(); }))),
             PosViews.Row((category?.Items ?? []).Select(i =>
-                (UIElement)PosViews.Button($"{i.Name}  {i.Price:0.00}", () => ctl.AddLine(i, new Dictionary<string, string>(), [], 1)))));
+                (UIElement)PosViews.Button($"{i.Name}  {i.Price:0.00}", () => ctl.OpenItemOptions(i)))));
         if (t.MenuLoadFailed) menu.Children.Insert(0, PosViews.Text("The menu could not be loaded."));
+        if (t.Editing is { } editing) menu = Options(editing);
 
         var ticket = PosViews.Column(PosViews.Text(t.TargetOrder is { } o ? $"Order {o.OrderNumber}" : "New ticket"));
         foreach (var line in t.SentLines)
@@ -74,6 +78,47 @@ internal sealed class PosTakingPage : PosPage
         body.Children.Add(left);
         body.Children.Add(right);
         return body;
+    }
+
+    /// <summary>The item's options sheet (the controller's <see cref="TakingUi"/> <c>Editing</c>): one variant a group,
+    /// addons and modifier options toggled, then Add puts the line on the ticket.</summary>
+    private StackPanel Options(CdnMenuItem item)
+    {
+        var ctl = Till.Controller;
+        UIElement Pick(string text, bool on, Action click) => PosViews.Button((on ? "✓ " : "") + text, () => { click(); Draw(); });
+        var sheet = PosViews.Column(PosViews.Text(item.Name));
+        foreach (var g in item.VariantGroups ?? [])
+            sheet.Children.Add(PosViews.Row(g.Variants.Select(v =>
+                Pick(v.Name, _variants.GetValueOrDefault(g.Id) == v.Id, () => _variants[g.Id] = v.Id))));
+        sheet.Children.Add(PosViews.Row((item.Addons ?? []).Select(a =>
+            Pick($"{a.Name}  {a.Price:0.00}", _addons.Contains(a.Id), () => { if (!_addons.Remove(a.Id)) _addons.Add(a.Id); }))));
+        foreach (var g in item.Modifiers ?? [])
+        {
+            var chosen = _modifiers.TryGetValue(g.Id, out var list) ? list : _modifiers[g.Id] = [];
+            sheet.Children.Add(PosViews.Row(g.Options.Select(o =>
+                Pick(o.Name, chosen.Contains(o.Id), () => { if (!chosen.Remove(o.Id)) chosen.Add(o.Id); }))));
+        }
+        sheet.Children.Add(PosViews.Row([
+            PosViews.Button("Add", () =>
+            {
+                ctl.AddLine(item, new Dictionary<string, string>(_variants), [.. _addons], 1,
+                    modifiers: _modifiers.ToDictionary(m => m.Key, m => (IReadOnlyList<string>)[.. m.Value]));
+                ClearOptions();
+            }),
+            PosViews.Button("Cancel", () =>
+            {
+                ctl.CloseItemOptions();
+                ClearOptions();
+            }),
+        ]));
+        return sheet;
+    }
+
+    private void ClearOptions()
+    {
+        _variants.Clear();
+        _addons.Clear();
+        _modifiers.Clear();
     }
 
     /// <summary>The layout's commands for the facts now, each a button running its command where the till has one.</summary>

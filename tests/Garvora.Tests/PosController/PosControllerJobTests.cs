@@ -84,7 +84,7 @@ public sealed class PosControllerJobTests(OrdersRig rig) : IClassFixture<OrdersR
             sale.Id, sale, new Dictionary<int, double> { [0] = 2 }, false, true, "cold", ReceiptPayMethod.Card, null, null, default));
     }
 
-    [Fact(Skip = "Open fault (issue 23): the merged bill holds only the scanned bill's line; the current bill's line is lost")]
+    [Fact]
     public async Task AScannedBillIsMergedIntoTheBillOnTheTicket()
     {
         var scannedId = await rig.PlaceAsync("new", ("a1", "Soup", 6, false));
