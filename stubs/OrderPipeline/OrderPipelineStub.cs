@@ -123,6 +123,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         }
         var items = canon["items"] as JsonArray ?? [];
         canon["items"] = items;
+        JsonObject? LineOf(string? lineId) => items.OfType<JsonObject>().FirstOrDefault(l => Str(l["lineId"]) == lineId);
         foreach (var (key, value) in signal)
         {
             switch (key)
@@ -131,7 +132,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 case "itemChanges":
                     foreach (var change in value!.AsArray().OfType<JsonObject>())
                     {
-                        var line = items.OfType<JsonObject>().FirstOrDefault(l => l["lineId"]?.GetValue<string>() == change["lineId"]?.GetValue<string>());
+                        var line = LineOf(Str(change["lineId"]));
                         if (line is null) continue;
                         if (change["removed"]?.GetValue<bool>() == true) { items.Remove(line); continue; }
                         foreach (var (k, v) in change) if (k != "lineId") line[k] = v?.DeepClone();
@@ -141,10 +142,10 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 // lineId (replaced or added), removedLineIds drop lines, the other lines stay.
                 case "items" when signal["changedLineIds"] is JsonArray changed:
                     foreach (var id in (signal["removedLineIds"] as JsonArray ?? []).Select(Str))
-                        items.Remove(items.OfType<JsonObject>().FirstOrDefault(l => Str(l["lineId"]) == id));
+                        items.Remove(LineOf(id));
                     foreach (var line in value!.AsArray().OfType<JsonObject>().Where(l => changed.Select(Str).Contains(Str(l["lineId"]))))
                     {
-                        var at = items.OfType<JsonObject>().FirstOrDefault(l => Str(l["lineId"]) == Str(line["lineId"]));
+                        var at = LineOf(Str(line["lineId"]));
                         if (at is null) items.Add(line.DeepClone()); else items[items.IndexOf(at)] = line.DeepClone();
                     }
                     break;

@@ -359,16 +359,16 @@ public sealed partial class PosOrderController : IAsyncDisposable
             // If the scanned item isn't in the current menu categories, no case matches and
             // nothing is added.
             case ScanOutcome.AddOrMergeLine add when ScanGatesBuilder.MenuItemOf(T.Categories, add.Ref.ItemId) is { } pick:
-                AddLine(pick, EmptyVariants, [], 1, false, null, false, SkuOf(Scan.BarcodeIndex.ScanSkuOf(add.Product, add.Ref, pick.Name))); // вариант — из SKU скана.
+                AddLine(pick, EmptyVariants, [], 1, false, null, false, Scan.BarcodeIndex.ScanSkuOf(add.Product, add.Ref, pick.Name)); // вариант — из SKU скана.
                 break;
             case ScanOutcome.AddMarkedLine am when ScanGatesBuilder.MenuItemOf(T.Categories, am.Ref.ItemId) is { } marked:
                 // строка несёт код маркировки.
-                AddLine(marked, EmptyVariants, [], 1, true, am.MarkingCode, false, SkuOf(Scan.BarcodeIndex.ScanSkuOf(am.Product, am.Ref, marked.Name))); break;
+                AddLine(marked, EmptyVariants, [], 1, true, am.MarkingCode, false, Scan.BarcodeIndex.ScanSkuOf(am.Product, am.Ref, marked.Name)); break;
             case ScanOutcome.AddEgaisLine eg when ScanGatesBuilder.MenuItemOf(T.Categories, eg.Ref.ItemId) is { } egm:
                 // The line ids are captured before adding, so the lines that AddLine creates can
                 // be found and noted as EGAIS lines.
                 HashSet<string> egmBefore = T.Lines.Select(l => l.LineId).ToHashSet(StringComparer.Ordinal);
-                AddLine(egm, EmptyVariants, [], 1, true, null, false, SkuOf(Scan.BarcodeIndex.ScanSkuOf(eg.Product, eg.Ref, egm.Name)));
+                AddLine(egm, EmptyVariants, [], 1, true, null, false, Scan.BarcodeIndex.ScanSkuOf(eg.Product, eg.Ref, egm.Name));
                 foreach (TicketLine l in T.Lines) if (!egmBefore.Contains(l.LineId)) NoteEgaisLine(l.LineId);
                 break;
             case ScanOutcome.AddWeighedLine w when ScanGatesBuilder.MenuItemOf(T.Categories, w.Product.Id) is { } pick:

@@ -13,13 +13,6 @@ namespace Garvora.Pos.Controller;
 public sealed partial class PosOrderController : IAsyncDisposable
 {
     /// <summary>
-    /// A null SKU maps to null. Only variant, label and price are carried over.
-    /// </summary>
-    private static Garvora.Pos.Scan.ScanSku? SkuOf(Garvora.Pos.Scan.ScanSku? sku) => sku is null ? null
-        : new Garvora.Pos.Scan.ScanSku(sku.VariantId, sku.Label, sku.Price);
-
-
-    /// <summary>
     /// Caches the scan index by reference identity of the catalog instance, so a new catalog object
     /// always rebuilds it even when its content is equal. The lock keeps the source and index
     /// fields paired, so a reader never gets an index built from another catalog.

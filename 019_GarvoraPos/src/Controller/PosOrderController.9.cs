@@ -236,7 +236,7 @@ namespace Garvora.Pos.Controller
                 // carries the id-only SKU.
                 try { ScanIndexOf(await _s.Products.InventoryIndexAsync(ct)).ByItemId.TryGetValue(variantId, out mirror); }
                 catch (Exception ex) when (ex is not OperationCanceledException) { _o.OnError?.Invoke(ex, "stock reserve: inventory index for SKU"); }
-                sku = SkuOf(mirror is null ? new Garvora.Pos.Scan.ScanSku(variantId) : BarcodeIndex.ScanSkuOf(mirror, new ScannedCatalogRef(itemId, variantId), item.Name));
+                sku = mirror is null ? new Garvora.Pos.Scan.ScanSku(variantId) : BarcodeIndex.ScanSkuOf(mirror, new ScannedCatalogRef(itemId, variantId), item.Name);
             }
             // No variants or modifiers are added, because the reserved unit is added exactly as it
             // sits on the shelf.
