@@ -40,7 +40,7 @@ namespace Garvora.App.Pos;
 /// What runs in the background while the till is open (<see cref="PosSettingsLive"/>, <see cref="PosNetworkMonitor"/>,
 /// the LAN runtime, the socket) stops when Back leaves the mode.
 /// </summary>
-internal sealed class PosMode : ContentControl, IDisposable
+internal sealed partial class PosMode : ContentControl, IDisposable
 {
     private readonly List<Action> _stop = [];
     private readonly ContentControl _page = new();

@@ -12,7 +12,7 @@ namespace Garvora.App.Pos;
 /// the ticket's lines with their quantity and void, the ticket's actions (new, send to the kitchen, park, pay), and
 /// the feature commands of the screen's layout that <see cref="PosScreenCommands"/> makes visible for the facts now.
 /// </summary>
-internal sealed class PosTakingPage : PosPage
+internal sealed partial class PosTakingPage : PosPage
 {
     private string? _category;
     private readonly Dictionary<string, string> _variants = [];
@@ -134,6 +134,7 @@ internal sealed class PosTakingPage : PosPage
             CanSubmit = TakingScreen.CanSubmit(t),
             OpenBillsCount = Till.Controller.OpenBills(Till.LocationId).Count,
         }, t, mode);
+        facts = HardwareFacts(ServiceFacts(PaymentsFacts(KitchenFacts(TicketFacts(ShiftFacts(facts, t), t), t), t), t), t);
         var buttons = PosScreenCommands.Zones
             .SelectMany(zone => PosScreenCommands.Zone(t.View.Screen, zone, facts))
             .Select(c => Run(c.Id) is { } run
@@ -158,7 +159,7 @@ internal sealed class PosTakingPage : PosPage
         },
         "refreshPosData" => () => Till.Monitor.RefreshAsync(),
         "offlineQueueStatus" => () => Till.Offline.RefreshAsync(),
-        _ => null,
+        _ => RunShift(id) ?? RunTicket(id) ?? RunKitchen(id) ?? RunPayments(id) ?? RunService(id) ?? RunHardware(id),
     };
 
     private Task Show(FrameworkElement page)
