@@ -7,6 +7,7 @@ using Garvora.Auth.Account;
 using Garvora.Auth.Screens;
 using Garvora.Auth.UI;
 using Garvora.Auth.UI.Account;
+using Garvora.Auth.UI.Strings;
 using Garvora.App.Business;
 using Garvora.App.Pos;
 using Garvora.Business.Account;
@@ -17,6 +18,8 @@ using Garvora.Business.Menu;
 using Garvora.Business.Voice;
 using Garvora.Core.Update;
 using Garvora.Core.Platform;
+using CourierVoiceContext = Garvora.Courier.Core.CourierVoiceContext;
+using CourierVoiceHandler = Garvora.Courier.Core.CourierVoiceHandler;
 using Garvora.Delivery.Windows.Shell;
 using Garvora.Mail.Api;
 using Garvora.Mail.Store;
@@ -63,6 +66,9 @@ public sealed class AppShell
     private IDisposable? _running;
     private SyncRuntime? _sync;
     private VoiceSession? _voice;
+    private VoiceSession? _courierVoice;
+    private Task? _assistant;
+    private MailStore? _mail;
     private VoiceHotkeys? _hotkeys;
     private BusinessEnv? _businessEnv;
     private RepositoryVoiceHost? _voiceHost;
@@ -81,7 +87,12 @@ public sealed class AppShell
         _frame.Children.Add(_page);
         Window.Content = _frame;
         Window.CommandBindings.Add(new CommandBinding(Back, (_, _) => ShowPicker()));
-        Window.Closed += async (_, _) => await CloseSessionAsync();
+        Window.Closed += async (_, _) =>
+        {
+            await CloseSessionAsync();
+            // The warehouse terminal's runtime is process-wide: it outlives a session and is released at exit.
+            TsdRuntime.Current?.Dispose();
+        };
         auth.Sessions.SessionCleared += SessionChanged;
         auth.Sessions.SessionDormant += SessionChanged;
         auth.Sessions.AccountSwitched += SessionChanged;
@@ -121,7 +132,10 @@ public sealed class AppShell
     private async Task SignedInAsync()
     {
         ShowPicker();
-        await StartAssistantAsync();
+        _assistant = StartAssistantAsync();
+        // A failed start leaves the modes open without the assistant (their cards wait for this start).
+        try { await _assistant; }
+        catch (Exception ex) { System.Diagnostics.Trace.WriteLine("assistant: " + ex.Message); }
         if (_courierLink is not null) await OpenCourierLinkAsync();
     }
 
@@ -139,14 +153,55 @@ public sealed class AppShell
         var host = new RepositoryVoiceHost(new MenuRepository(env), new LocationsRepository(env), GarvoraLanguage.Current);
         host.RefreshMenu();
         host.RefreshLocations();
+        host.Navigated += tab => Window.Dispatcher.BeginInvoke(async () => await NavigatedAsync(tab));
         _businessEnv = env;
         _voiceHost = host;
         _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
         _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
-        Window.Content = null;
-        Window.Content = new VoiceAssistantView(_voice, _frame);
-        _hotkeys = new VoiceHotkeys(Window, _voice, () => VoiceKeyBindings.Defaults, () => true,
+        ShowAssistant(_voice);
+    }
+
+    /// <summary>The assistant's overlay and hotkeys over <paramref name="voice"/>.</summary>
+    private void ShowAssistant(VoiceSession voice)
+    {
+        _hotkeys?.Dispose();
+        Window.Content = new VoiceAssistantView(voice, Detached());
+        _hotkeys = new VoiceHotkeys(Window, voice, () => VoiceKeyBindings.Defaults, () => true,
             priority: MediaButtonArbiter.PriorityConversation);
+    }
+
+    /// <summary>The pages' frame taken out of the window or of the assistant's overlay that holds it.</summary>
+    private DockPanel Detached()
+    {
+        if (Window.Content is Panel overlay) overlay.Children.Remove(_frame);
+        Window.Content = null;
+        return _frame;
+    }
+
+    /// <summary>The assistant switched to a back-office tab: where another page shows, the back office opens on it
+    /// (once open, the back office follows the assistant's tabs itself).</summary>
+    private async Task NavigatedAsync(VoiceTab tab)
+    {
+        if (_running is BusinessMode or Both || _voiceHost is null) return;
+        ShowPicker();
+        Show("Back office", await OpenBusinessAsync());
+        _voiceHost.Navigate(tab);
+    }
+
+    /// <summary>The courier's own voice (its context and handler over the open console's controller) answers while
+    /// the courier mode is open; the back office's answers again when it closes.</summary>
+    private void UseCourierVoice(CourierConsoleView? courier)
+    {
+        if (_courierVoice is { } old) _ = old.DisposeAsync();
+        _courierVoice = null;
+        if (_voice is null) return;
+        if (courier is not null)
+        {
+            _courierVoice = WindowsVoice.Create(new CourierVoiceContext(() => GarvoraLanguage.Current),
+                new CourierVoiceHandler(courier.Controller), _auth.Sessions, _http);
+            ShowAssistant(_courierVoice);
+        }
+        else ShowAssistant(_voice);
     }
 
     /// <summary>The session ended or changed hands: the mode and the assistant close, and the window
@@ -154,8 +209,10 @@ public sealed class AppShell
     private void SessionChanged() => Window.Dispatcher.BeginInvoke(async () =>
     {
         await CloseSessionAsync();
-        Window.Content = null;
-        Window.Content = _frame;
+        // The next account must not see this one's mail: the mail cache and temp files go with the session.
+        (_mail ?? NewMailStore()).SignOut();
+        _mail = null;
+        Window.Content = Detached();
         if (await _auth.Sessions.IsSignedInAsync()) await SignedInAsync();
         else ShowSignIn();
     });
@@ -165,11 +222,13 @@ public sealed class AppShell
         _running?.Dispose();
         _running = null;
         _courier = null;
-        TsdRuntime.Current?.Dispose();
         _hotkeys?.Dispose();
         _hotkeys = null;
+        if (_courierVoice is not null) await _courierVoice.DisposeAsync();
+        _courierVoice = null;
         if (_voice is not null) await _voice.DisposeAsync();
         _voice = null;
+        _assistant = null;
         _businessEnv = null;
         _voiceHost = null;
         _sync?.Dispose();
@@ -210,7 +269,7 @@ public sealed class AppShell
     private IEnumerable<(string Id, string Title, string Description, Func<Task<FrameworkElement>> Open)> Modes()
     {
         yield return ("tsd", "Warehouse terminal", "Receiving, moves, picking, stocktake and labels", OpenTsdAsync);
-        yield return ("mail", "Mail", "The venue's mailboxes", OpenMailAsync);
+        yield return ("mail", "Mail", "The venue's mailboxes", () => OpenMailAsync());
         yield return ("camera", "Camera", "Record this PC's camera or watch the venue's cameras", OpenCameraAsync);
         yield return ("business", "Back office", "Menu, labels, codes, venues, orders, calls and the account; customers, staff, analytics and more", OpenBusinessAsync);
         yield return ("courier", "Courier", "Orders, the delivery flow, the route map and proof of delivery", OpenCourierAsync);
@@ -229,6 +288,7 @@ public sealed class AppShell
         if (_courierLink is { } link) courier.OnLaunchArgs(link);
         _courierLink = null;
         _running = _courier = courier;
+        UseCourierVoice(courier);
         return Task.FromResult<FrameworkElement>(courier);
     }
 
@@ -237,6 +297,7 @@ public sealed class AppShell
     {
         _running?.Dispose();
         _running = null;
+        UseCourierVoice(null);
         Show("Courier", await OpenCourierAsync());
     }
 
@@ -258,12 +319,18 @@ public sealed class AppShell
     {
         var env = _businessEnv ?? throw new InvalidOperationException("no back office yet");
         BusinessMode? business = null;
+        IDisposable? terminalRun = null;
         var routes = new BusinessRoutePages(env, _auth, _layout, async id =>
         {
-            if (id != "tsd") return await OpenMailAsync();
+            // The terminal opened before (its scanner on this window) stops when a route opens again.
+            terminalRun?.Dispose();
+            terminalRun = null;
+            _running = business;
+            if (id != "tsd") return await OpenMailAsync(id == "mail-settings");
             // The terminal opened inside the back office stops with it.
             var terminal = await OpenTsdAsync();
-            _running = new Both(business!, _running!);
+            terminalRun = _running!;
+            _running = new Both(business!, terminalRun);
             return terminal;
         });
         business = new BusinessMode(env, _voiceHost!, AccountSetup.ModeFor(_voiceHost!.Selected?.BusinessType) ?? AdminMode.Restaurant,
@@ -298,24 +365,43 @@ public sealed class AppShell
         return Task.FromResult<FrameworkElement>(new TsdShellView(controller, new TsdShellViewOptions(ShowPicker)));
     }
 
-    private async Task<FrameworkElement> OpenMailAsync()
+    private MailStore NewMailStore() => new(new MailApi(new HttpMailTransport(_auth.Sessions, _http)),
+        new MailCache(MailCache.DirectoryFor(_layout), _auth.Secrets),
+        new MailTempFiles(MailTempFiles.DefaultRoot(AppName)), new HttpMailBlobTransport(_http));
+
+    /// <summary>Mail over the session's one store (its cache goes when the session ends): the inbox, or its
+    /// notification settings; the inbox's menu opens the settings, whose Back returns to the inbox.</summary>
+    private async Task<FrameworkElement> OpenMailAsync(bool settings = false)
     {
-        var store = new MailStore(new MailApi(new HttpMailTransport(_auth.Sessions, _http)),
-            new MailCache(MailCache.DirectoryFor(_layout), _auth.Secrets),
-            new MailTempFiles(MailTempFiles.DefaultRoot(AppName)), new HttpMailBlobTransport(_http));
+        var store = _mail ??= NewMailStore();
         var owner = await _auth.Sessions.CurrentOwnerIdAsync() == await _auth.Sessions.CurrentUserSubAsync();
-        return new MailScreen(store, new MailScreenOptions
+        var host = new ContentControl();
+        MailScreen? screen = null;
+        void Inbox() => host.Content = screen ??= new MailScreen(store, new MailScreenOptions
         {
             DataDirectory = _layout.Root,
             IsAccountOwner = owner,
             Close = ShowPicker,
+            OpenSettings = () => host.Content = new MailSettingsView(store, Inbox),
         });
+        if (settings) host.Content = new MailSettingsView(store, Inbox);
+        else Inbox();
+        // Mail marks the app busy like the other modes, so no update installs while a mail is written.
+        _running ??= new Busy();
+        return host;
+    }
+
+    /// <summary>A mode that runs nothing of its own in the background: it only marks the app busy.</summary>
+    private sealed class Busy : IDisposable
+    {
+        public void Dispose() { }
     }
 
     private void ShowPicker()
     {
         _running?.Dispose();
         _running = null;
+        if (_courier is not null) UseCourierVoice(null);
         _courier = null;
         var cards = new WrapPanel { Margin = new Thickness(24) };
         foreach (var mode in Modes())
@@ -323,15 +409,24 @@ public sealed class AppShell
             var card = new ModeCard { Title = mode.Title, Description = mode.Description, Margin = new Thickness(8) }
                 .TestId("mode-" + mode.Id);
             var open = mode.Open;
-            card.Click += async (_, _) => Show(mode.Title, await open());
+            card.Click += async (_, _) =>
+            {
+                // The modes that run over the assistant's sync runtime and back office wait for its start.
+                if (_assistant is { } starting) await Task.WhenAny(starting);
+                Show(mode.Title, await open());
+            };
             cards.Children.Add(card);
         }
         var account = new AccountDeletionSection(_lifecycle, "app", () => _auth.Gateway.SignOutAsync())
             { Margin = new Thickness(32, 0, 32, 24) };
+        // Signing out clears the session, which starts the window over (SessionChanged).
+        var signOut = new Button { Content = SignInStrings.SignOut, Margin = new Thickness(32, 0, 32, 24), HorizontalAlignment = HorizontalAlignment.Left }
+            .TestId("sign-out");
+        signOut.Click += async (_, _) => await _auth.Gateway.SignOutAsync();
         _page.Content = new ModePickerScaffold
         {
             Brand = AppName,
-            Content = new StackPanel { Children = { cards, account } },
+            Content = new StackPanel { Children = { cards, account, signOut } },
         };
     }
 

@@ -40,11 +40,14 @@ public static class Program
         var layout = WindowsAppPaths.For("App");
         var http = new HttpClient();
         var version = typeof(Program).Assembly.GetName().Version?.ToString() ?? "0";
-        new ErrorTelemetry(new ErrorTelemetryOptions
+        var telemetry = new ErrorTelemetry(new ErrorTelemetryOptions
         {
             Product = Surface, Version = version, Platform = "windows",
             PendingDirectory = Path.Combine(layout.Root, "telemetry"),
-        }, new HttpTelemetryTransport(http)).InstallGlobalHandlers();
+        }, new HttpTelemetryTransport(http));
+        telemetry.InstallGlobalHandlers();
+        // Reports a crash left on disk (it could not send them then) go once at start.
+        _ = telemetry.SendPendingAsync();
 
         var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         IUpdateChannel channel = InstallChannels.SelfUpdates(InstallChannels.Classify(WindowsAppPaths.Package().FamilyName))

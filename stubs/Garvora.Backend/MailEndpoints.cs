@@ -14,6 +14,8 @@ public static class MailEndpoints
         public required string Address;
         public readonly List<Msg> Messages = [];
         public readonly Dictionary<string, JsonObject> Drafts = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, string> NotifyModes = new(StringComparer.Ordinal);
+        public string NotifyPreview = "full";
     }
 
     private sealed class Msg
@@ -116,6 +118,37 @@ public static class MailEndpoints
                 },
             },
         })));
+
+        // The caller's notification settings: a mode per mailbox (own mailbox defaults to "inbox") and the preview.
+        static IResult Notify(Box box) => Results.Json(new
+        {
+            prefs = new { mailboxes = box.NotifyModes, preview = box.NotifyPreview },
+            defaults = new Dictionary<string, string> { [box.Id] = "inbox" },
+        });
+
+        mail.MapGet("/notify", (HttpRequest req) => WithBox(req, null, Notify));
+
+        mail.MapPut("/notify/{mailboxId}", async (HttpRequest req, string mailboxId) =>
+        {
+            var mode = (await Body(req))["mode"]?.GetValue<string>() ?? "";
+            return WithBox(req, mailboxId, box =>
+            {
+                if (mode is not ("all" or "inbox" or "off")) return Error(400, "bad_mode");
+                box.NotifyModes[mailboxId] = mode;
+                return Notify(box);
+            });
+        });
+
+        mail.MapPut("/notify", async (HttpRequest req) =>
+        {
+            var preview = (await Body(req))["preview"]?.GetValue<string>() ?? "";
+            return WithBox(req, null, box =>
+            {
+                if (preview is not ("none" or "mailbox" or "full")) return Error(400, "bad_preview");
+                box.NotifyPreview = preview;
+                return Notify(box);
+            });
+        });
 
         mail.MapGet("/messages", (HttpRequest req, string mailboxId, string? folder, string? folderId, string? view,
             string? label, string? cursor, int? limit) => WithBox(req, mailboxId, box =>

@@ -31,6 +31,9 @@ public sealed partial class CourierConsoleView : ContentControl, IAsyncDisposabl
     private readonly WindowsLocationSource _location = new();
     private readonly CourierComposition _composition;
     private readonly CourierController _controller;
+
+    /// <summary>The console's controller: the courier's voice acts on it while the console is open.</summary>
+    public CourierController Controller => _controller;
     private readonly CourierScreenNav _nav = new();
     private readonly CourierPrefs _prefs;
     private readonly string _version;

@@ -57,7 +57,7 @@ internal sealed class BusinessRoutePages(BusinessEnv env, AuthServices auth, App
             (emit, ct) => SalonCatalog.LoadServicesAsync(new MenuRepository(env), emit, ct), null, env.Clock)),
         "shop" => new ShopPage(env, Shop(), new ShopScannerPrefs(Path.Combine(Root, ShopScannerPrefs.FileName))),
         "consultant" => new ConsultantPage(auth, _http, Root),
-        "mail" or "mail-settings" => await openMode("mail"),
+        "mail" or "mail-settings" => await openMode(route),
         "tsd" => await openMode("tsd"),
         _ => null,
     };
