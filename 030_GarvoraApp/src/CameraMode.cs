@@ -3,6 +3,8 @@ using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Garvora.Camera;
 using Garvora.Camera.Clips;
 using Garvora.Camera.Data;
@@ -20,7 +22,8 @@ namespace Garvora.App;
 /// The camera mode: <see cref="CameraAppModel"/> over the camera's prefs (secrets in the DPAPI
 /// store) and its runtime, showing the view of its current <see cref="CameraScreenKind"/>. On the
 /// camera screen the recorder service runs (capture, clip server, bridge registration, clip
-/// upload), with the Wi-Fi signal read into its status; leaving the mode stops it.
+/// upload), with the Wi-Fi signal read into its status; leaving the mode stops it. A viewer's
+/// camera shows its live picture, read from the bridge while its screen is open.
 /// </summary>
 internal sealed class CameraMode : ContentControl, IDisposable
 {
@@ -30,6 +33,12 @@ internal sealed class CameraMode : ContentControl, IDisposable
     private readonly CameraAppModel _model;
     private readonly WifiSignalMonitor _wifi = new();
     private CameraService? _service;
+    private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
+    private long _retrySince;
+    private TextBlock? _retryText;
+    private string? _liveCamera;
+    private Image? _livePicture;
+    private CancellationTokenSource? _live;
 
     public CameraMode(AppDataLayout layout, string version, bool signedIn)
     {
@@ -48,9 +57,15 @@ internal sealed class CameraMode : ContentControl, IDisposable
             a => _model.Recordings.Changed += _ => a(), a => _model.SelectedCamera.Changed += _ => a(),
             a => _model.Settings.Changed += _ => a(), a => _runtime.Recording.Changed += _ => a(),
             a => _runtime.LastError.Changed += _ => a(), a => _runtime.Bridge.Changed += _ => a(),
-            a => _wifi.Weak.Changed += _ => a(),
+            a => _wifi.Weak.Changed += _ => a(), a => _runtime.BytesUsed.Changed += _ => a(),
+            a => _runtime.LimitBytes.Changed += _ => a(), a => _runtime.RetryingInMs.Changed += _ => a(),
+            a => _runtime.AvailableDevices.Changed += _ => a(),
         })
             changed(() => Dispatcher.BeginInvoke(Render));
+        // The retry delay is told once; the countdown runs from when it was told.
+        _runtime.RetryingInMs.Changed += _ => _retrySince = Environment.TickCount64;
+        _tick.Tick += (_, _) => { if (_retryText is not null) _retryText.Text = RetryText(); };
+        _tick.Start();
         Render();
     }
 
@@ -60,6 +75,7 @@ internal sealed class CameraMode : ContentControl, IDisposable
     private void Render()
     {
         var screen = _model.Screen(CameraGranted());
+        if (screen != CameraScreenKind.ViewerDetail) StopLive();
         if (screen == CameraScreenKind.Camera && _service is null)
         {
             _service = new CameraService(_prefs, _runtime, _env, bus => new CaptureProcess(bus, now: _env.Now),
@@ -109,23 +125,49 @@ internal sealed class CameraMode : ContentControl, IDisposable
         return panel;
     }
 
-    /// <summary>The recorder's status and the quick settings the model offers.</summary>
+    /// <summary>The recorder's status and the settings the model offers.</summary>
     private StackPanel CameraView()
     {
         var settings = _model.Settings.Value;
         var registration = _runtime.Bridge.Value;
+        var name = new TextBox { Text = settings.Name, MinWidth = 200 };
+        var audio = new CheckBox { Content = "Record sound", IsChecked = settings.AudioOn, Margin = new Thickness(0, 4, 0, 4) };
+        audio.Click += (_, _) => _model.SetAudioOn(audio.IsChecked == true);
+        _retryText = Text(RetryText());
         var panel = Column(
             Text(_runtime.Recording.Value ? "Recording" : "Not recording"),
-            Text(_runtime.LastError.Value is { } error ? "Error: " + error : ""),
+            Text(_runtime.LastError.Value is { } error ? "Error: " + error : ""), _retryText,
             Text(_model.Bridge.Value is null ? "No bridge paired" : registration.Online ? "Registered with the bridge" : "Bridge offline"),
+            Text(registration.Error is { } refused ? "Registration: " + refused : ""),
+            Text(CameraAppModel.VideoStatusOf(registration) is { } video ? "Video: " + video : ""),
+            Text($"Storage: {Formats.Bytes(_runtime.BytesUsed.Value)} of {Formats.Bytes(_runtime.LimitBytes.Value)}"),
+            Text("Cameras on this PC: " + string.Join(", ", _runtime.AvailableDevices.Value.Select(d => d.Name))),
             Button(_prefs.RecordingOn ? "Stop recording" : "Start recording", () => { _model.SetRecording(!_prefs.RecordingOn); Render(); }),
+            new StackPanel { Orientation = Orientation.Horizontal, Children = { Text("Name  "), name, Button("Save", () => _model.SetName(name.Text.Trim())) } },
+            LensChoice(settings),
             Choice("Segment", settings.Segment, _model.SetSegment), Choice("Quality", settings.Quality, _model.SetQuality),
             Choice("Archive", settings.Archive, _model.SetArchive), Choice("Frame rate", settings.Fps, _model.SetFps),
+            Choice("Bitrate", settings.BitrateMode, _model.SetBitrateMode), Choice("Motion", settings.MotionMode, _model.SetMotionMode),
+            audio, Text($"The archive holds about {Formats.EstimatedArchiveHours(settings)} h of video."),
             Button("Apply settings", _model.RequestRestart));
         if (_wifi.Weak.Value) panel.Children.Add(Text($"Weak Wi-Fi signal ({_wifi.Rssi} dBm): recording may stall."));
         if (_model.ShowCertChanged) panel.Children.Add(Button("The bridge's certificate changed: pair again", _model.RepairBridge));
         panel.Children.Add(_model.Bridge.Value is null ? Button("Pair with a bridge", _model.OpenPairing) : Button("Unpair", _model.UnpairBridge));
         return panel;
+    }
+
+    private string RetryText() => _runtime.RetryingInMs.Value is { } delay
+        ? $"Retrying in {Math.Max(0, delay - (Environment.TickCount64 - _retrySince)) / 1000} s" : "";
+
+    /// <summary>The lens: the cameras found on this PC by their ids, or the lens kinds while none is found.</summary>
+    private StackPanel LensChoice(CameraSettings settings)
+    {
+        var devices = _runtime.AvailableDevices.Value;
+        if (devices.Count == 0) return Choice("Lens", settings.Lens, lens => _model.SetLens(lens));
+        var box = new ComboBox { ItemsSource = devices, DisplayMemberPath = nameof(CameraDeviceInfo.Name), MinWidth = 120,
+            SelectedItem = devices.FirstOrDefault(d => d.Id == _prefs.DeviceId) };
+        box.SelectionChanged += (_, _) => { if (box.SelectedItem is CameraDeviceInfo device) _model.SetLens(device.Lens, device.Id); };
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { Text("Camera  "), box } };
     }
 
     /// <summary>The cameras the bridge lists; picking one opens its recordings.</summary>
@@ -151,12 +193,21 @@ internal sealed class CameraMode : ContentControl, IDisposable
         return panel;
     }
 
-    /// <summary>A camera's recordings; a recording is fetched over the pinned bridge and played.</summary>
+    /// <summary>A camera's live picture and recordings; a recording is fetched over the pinned bridge and played.</summary>
     private StackPanel ViewerDetail(CameraDto camera)
     {
+        if (_liveCamera != camera.CameraId)
+        {
+            StopLive();
+            _liveCamera = camera.CameraId;
+            _livePicture = new Image { Height = 360 };
+            _live = new CancellationTokenSource();
+            _ = ShowLive(camera.CameraId, _livePicture, _live.Token);
+        }
+        else (_livePicture!.Parent as Panel)?.Children.Remove(_livePicture);
         var player = new MediaElement { LoadedBehavior = MediaState.Manual, Height = 360 };
         var panel = Column(Button("Back to the cameras", () => _model.SelectedCamera.Value = null),
-            Text(camera.Name.Length > 0 ? camera.Name : camera.CameraId), player);
+            Text(camera.Name.Length > 0 ? camera.Name : camera.CameraId), _livePicture, Text("Recordings"), player);
         foreach (var segment in _model.Recordings.Value)
             panel.Children.Add(Button($"{DateTimeOffset.FromUnixTimeMilliseconds(segment.StartMs).LocalDateTime:g} · {segment.DurMs / 1000} s",
                 async () =>
@@ -173,6 +224,52 @@ internal sealed class CameraMode : ContentControl, IDisposable
                     player.Play();
                 }));
         return panel;
+    }
+
+    /// <summary>The camera's MJPEG stream from the bridge, each frame shown as it comes; a stream
+    /// that ends or fails is opened again until the screen closes.</summary>
+    private async Task ShowLive(string cameraId, Image picture, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested && _model.Bridge.Value is { } bridge && _model.LiveUrl(cameraId) is { } url)
+        {
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bridge.Token);
+                using var http = bridge.Client(TimeSpan.FromSeconds(10), _model.Watch);
+                using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+                if (response.IsSuccessStatusCode
+                    && MjpegStreamReader.BoundaryOf(response.Content.Headers.ContentType?.ToString()) is { } boundary)
+                {
+                    await using var stream = await response.Content.ReadAsStreamAsync(ct);
+                    using var closing = ct.Register(stream.Dispose);
+                    var reader = new MjpegStreamReader(stream, boundary);
+                    await Task.Run(() =>
+                    {
+                        while (reader.NextFrame() is { } jpeg)
+                        {
+                            var frame = new BitmapImage();
+                            frame.BeginInit();
+                            frame.CacheOption = BitmapCacheOption.OnLoad;
+                            frame.StreamSource = new MemoryStream(jpeg);
+                            frame.EndInit();
+                            frame.Freeze();
+                            Dispatcher.BeginInvoke(() => picture.Source = frame);
+                        }
+                    }, ct);
+                }
+            }
+            catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or ObjectDisposedException) { }
+            try { await Task.Delay(TimeSpan.FromSeconds(2), ct); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    private void StopLive()
+    {
+        _live?.Cancel();
+        _live = null;
+        _liveCamera = null;
     }
 
     private static StackPanel Column(params UIElement[] children)
@@ -200,6 +297,8 @@ internal sealed class CameraMode : ContentControl, IDisposable
 
     public void Dispose()
     {
+        _tick.Stop();
+        StopLive();
         _wifi.Dispose();
         _model.Dispose();
         _service?.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));

@@ -1,8 +1,8 @@
 // Camera part of the LAN bridge stand-in: the registry a paired camera heartbeats into
 // (POST /camera/register), the viewer's camera list (GET /cameras), and the relay of a camera's
-// recordings and segments (GET /camera/{id}/recordings, /camera/{id}/segment/{file}) to the address
-// the camera registered, over TLS pinned to the fingerprint it registered, carrying its proxy token.
-// In memory; it relays no live video.
+// recordings, segments and live stream (GET /camera/{id}/recordings, /camera/{id}/segment/{file},
+// /camera/{id}/live) to the address the camera registered, over TLS pinned to the fingerprint it
+// registered, carrying its proxy token. In memory.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -53,6 +53,7 @@ public static class CameraEndpoints
         app.MapGet("/camera/{id}/recordings", (HttpContext ctx, string id) => Relay(ctx, cameras, id, "/recordings"));
         app.MapGet("/camera/{id}/segment/{file}", (HttpContext ctx, string id, string file) =>
             Relay(ctx, cameras, id, "/segment/" + Uri.EscapeDataString(file)));
+        app.MapGet("/camera/{id}/live", (HttpContext ctx, string id) => Relay(ctx, cameras, id, "/live"));
         return app;
 
         async Task Relay(HttpContext ctx, ConcurrentDictionary<string, Camera> all, string id, string path)
@@ -74,9 +75,11 @@ public static class CameraEndpoints
                 ctx.Response.StatusCode = (int)resp.StatusCode;
                 ctx.Response.ContentType = resp.Content.Headers.ContentType?.ToString();
                 if (resp.Content.Headers.ContentRange is { } range) ctx.Response.Headers.ContentRange = range.ToString();
-                await resp.Content.CopyToAsync(ctx.Response.Body);
+                // The live stream runs until the viewer goes: its leaving ends the copy.
+                await resp.Content.CopyToAsync(ctx.Response.Body, ctx.RequestAborted);
             }
             catch (HttpRequestException) { ctx.Response.StatusCode = 502; }
+            catch (OperationCanceledException) { }
         }
     }
 }

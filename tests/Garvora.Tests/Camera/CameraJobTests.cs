@@ -7,6 +7,7 @@ using Garvora.Camera.Bridge;
 using Garvora.Camera.Data;
 using Garvora.Camera.Recorder;
 using Garvora.Camera.Server;
+using Garvora.Camera.Viewer;
 using Garvora.Core.Platform;
 using Garvora.Core.Storage;
 using Garvora.Device.Bridge;
@@ -130,12 +131,24 @@ public class CameraJobTests
 
         viewer.SelectedCamera.Value = cam;
         Assert.Equal(CameraScreenKind.ViewerDetail, viewer.Screen(cameraGranted: false));
-        Assert.Equal(viewer.Bridge.Value!.BaseUrl + "/camera/" + Uri.EscapeDataString(cameraId) + "/live", viewer.LiveUrl(cameraId));
+        using var http = viewer.Bridge.Value!.Client();
+
+        // The live picture: the camera's MJPEG stream through the bridge's relay, frame by frame.
+        using (var live = Request(HttpMethod.Get, viewer.LiveUrl(cameraId)!, null))
+        {
+            live.Headers.TryAddWithoutValidation("Authorization", "Bearer " + viewer.Bridge.Value.Token);
+            using var streamed = await http.SendAsync(live, HttpCompletionOption.ResponseHeadersRead);
+            var reader = new MjpegStreamReader(await streamed.Content.ReadAsStreamAsync(),
+                MjpegStreamReader.BoundaryOf(streamed.Content.Headers.ContentType?.ToString())!);
+            byte[][] frames = [reader.NextFrame()!, reader.NextFrame()!];
+            Assert.All(frames, jpeg => Assert.Equal([0xFF, 0xD8, 0xFF], jpeg[..3]));
+            Assert.NotEqual(frames[0], frames[1]);
+        }
+
         await viewer.LoadRecordingsAsync(cameraId);
         var segment = Assert.Single(viewer.Recordings.Value);
 
         // The recorded clip plays through the bridge's relay to the camera.
-        using var http = viewer.Bridge.Value.Client();
         using var get = Request(HttpMethod.Get, viewer.SegmentUrl(cameraId, segment.File)!, null);
         get.Headers.TryAddWithoutValidation("Authorization", "Bearer " + viewer.Bridge.Value.Token);
         get.Headers.TryAddWithoutValidation("Range", "bytes=0-7");
