@@ -138,6 +138,7 @@ public class CameraJobTests
         {
             live.Headers.TryAddWithoutValidation("Authorization", "Bearer " + viewer.Bridge.Value.Token);
             using var streamed = await http.SendAsync(live, HttpCompletionOption.ResponseHeadersRead);
+            Assert.Equal(HttpStatusCode.OK, streamed.StatusCode);
             var reader = new MjpegStreamReader(await streamed.Content.ReadAsStreamAsync(),
                 MjpegStreamReader.BoundaryOf(streamed.Content.Headers.ContentType?.ToString())!);
             byte[][] frames = [reader.NextFrame()!, reader.NextFrame()!];
