@@ -17,7 +17,8 @@ namespace Garvora.App.Business;
 /// The back office: 018's <see cref="NavigationShell"/> with one <see cref="NavItem"/> a tab of
 /// <see cref="AdminVoicePages.ForTab"/> (icons by <see cref="GarvoraIcons.ForConcept"/>), the layout's own
 /// window route after them (<see cref="AdminMode"/>: bookings, the salon board or the shop till) and the
-/// other window routes under the list, each opened through <c>openRoute</c> into the content area. Over the
+/// other window routes under the list, each opened through <c>openRoute</c> into the content area, with the one
+/// <see cref="BusinessHostApis"/> of the back office that the menu tab and the route pages share. Over the
 /// same <see cref="BusinessEnv"/> and <see cref="RepositoryVoiceHost"/> as the voice assistant: the shell
 /// follows <see cref="RepositoryVoiceHost.Navigated"/> and answers its <c>OpenSection</c>.
 /// </summary>
@@ -44,17 +45,19 @@ internal sealed class BusinessMode : ContentControl, IDisposable
     private readonly AuthServices _auth;
     private readonly string _root;
     private readonly HttpClient _http = new();
-    private readonly Func<string, Task<FrameworkElement?>> _openRoute;
+    private readonly BusinessHostApis _host;
+    private readonly Func<string, BusinessHostApis, Task<FrameworkElement?>> _openRoute;
     private readonly NavigationShell _shell = new();
     private readonly Dictionary<string, FrameworkElement> _pages = [];
 
-    public BusinessMode(BusinessEnv env, RepositoryVoiceHost voice, AdminMode mode, Func<string, Task<FrameworkElement?>> openRoute,
+    public BusinessMode(BusinessEnv env, RepositoryVoiceHost voice, AdminMode mode, Func<string, BusinessHostApis, Task<FrameworkElement?>> openRoute,
         AuthServices auth, AppDataLayout layout)
     {
         _env = env;
         _voice = voice;
         _auth = auth;
         _root = Path.Combine(layout.Root, "business");
+        _host = new BusinessHostApis(env);
         _openRoute = openRoute;
         foreach (var (id, label) in Tabs) _shell.Items.Add(new NavItem(id, label, id));
         var own = mode switch { AdminMode.Salon => "salon", AdminMode.Shop => "shop", _ => "reservations" };
@@ -105,7 +108,7 @@ internal sealed class BusinessMode : ContentControl, IDisposable
         if (!_pages.TryGetValue(id, out var page))
             _pages[id] = page = id switch
             {
-                "menu" => new MenuTab(_env, _voice, Path.Combine(_root, "photo-enhance"), _http),
+                "menu" => new MenuTab(_env, _voice, _host, _root, _http),
                 "labels" => new LabelsTab(_env),
                 "codes" => new CodesTab(_env),
                 "locations" => new LocationsTab(_env, _voice),
@@ -126,7 +129,7 @@ internal sealed class BusinessMode : ContentControl, IDisposable
             if (_shell.Select(route)) return;
             _shell.SelectedItem = null;
         }
-        var page = await _openRoute(route);
+        var page = await _openRoute(route, _host);
         _shell.Content = page ?? new TextBlock { Text = Routes.First(r => r.Id == route).Label, Margin = new Thickness(16) };
     }
 

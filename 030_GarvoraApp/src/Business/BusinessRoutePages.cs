@@ -17,6 +17,7 @@ using Garvora.Business.Shop;
 using Garvora.Business.Staff;
 using Garvora.Core.Platform;
 using Garvora.Orders.Hall;
+using Garvora.Orders.Shift;
 using Garvora.Orders.Signals;
 using Garvora.UI.Localization;
 
@@ -25,7 +26,7 @@ namespace Garvora.App.Business;
 /// <summary>
 /// The pages of the back office's window routes (015 <c>AdminVoicePages.ForRoute</c>), each over the class
 /// that does its work, created over the back office's <see cref="BusinessEnv"/> with its files under the app's
-/// data folder. "mail", "mail-settings" and "tsd" open the app's own Mail and warehouse-terminal modes.
+/// data folder; the owner's snapshot databases are read through the back office's <see cref="BusinessHostApis"/>. "mail", "mail-settings" and "tsd" open the app's own Mail and warehouse-terminal modes.
 /// </summary>
 internal sealed class BusinessRoutePages(BusinessEnv env, AuthServices auth, AppDataLayout layout,
     Func<string, Task<FrameworkElement>> openMode)
@@ -34,17 +35,14 @@ internal sealed class BusinessRoutePages(BusinessEnv env, AuthServices auth, App
 
     private string Root => Path.Combine(layout.Root, "business");
 
-    /// <summary>The owner's snapshot databases, downloaded over the back office's transport.</summary>
-    private DbObjectReader Reader => (bucket, key, ct) => env.Transport.GetBytesAsync(bucket, key, ct);
-
     private HallRepository Hall => new(env.Storage, env.Sessions, env.Signals);
 
     /// <summary>The page of <paramref name="route"/>; null for a route that has none.</summary>
-    public async Task<FrameworkElement?> OpenAsync(string route) => route switch
+    public async Task<FrameworkElement?> OpenAsync(string route, BusinessHostApis host) => route switch
     {
-        "customers" => new CustomersPage(new CustomersController(new CustomersRepository(env, Reader, Root).LoadAsync)),
-        "staff" => new StaffPage(new StaffController(new StaffRepository(env), () => TimeZoneInfo.Local, env.NowMs)),
-        "analytics" => new AnalyticsPage(env, new FinanceRepository(env, Reader, Root)),
+        "customers" => new CustomersPage(new CustomersController(new CustomersRepository(env, host.DbReader, Root).LoadAsync)),
+        "staff" => new StaffPage(new StaffController(new StaffRepository(env), () => TimeZoneInfo.Local, env.NowMs), await MyShiftAsync()),
+        "analytics" => new AnalyticsPage(env, new FinanceRepository(env, host.DbReader, Root)),
         "shift-tasks" => new ShiftTasksPage(env, new ShiftTasksController(new ShiftTasksRepository(env),
             new FileShiftTasksStore(Path.Combine(Root, "shift-tasks")), env.Clock)),
         "guest-chat" => new GuestChatPage(env, _http),
@@ -67,6 +65,19 @@ internal sealed class BusinessRoutePages(BusinessEnv env, AuthServices auth, App
     private HallReservationsBackend Reservations() =>
         new(Hall, id => RoutePage.Locations.FirstOrDefault(l => l.Id == id)?.S3Prefix ?? id.ToUpperInvariant(),
             env.Storage, env.Brand.OrdersPublicBase, env.Clock);
+
+    /// <summary>The signed-in user's own rota and clock (026's <see cref="ShiftController"/>) over the staff API's
+    /// clock routes; the zone is the picked location's, the reminder's dismissal kept under the back office's folder.</summary>
+    private async Task<ShiftController> MyShiftAsync()
+    {
+        var sessions = auth.Sessions;
+        var me = new Garvora.Core.Models.StaffIdentity(await sessions.CurrentUserSubAsync() ?? "", await sessions.CurrentNameAsync() ?? "",
+            await sessions.CurrentRoleAsync() ?? "owner");
+        var api = new Garvora.Orders.Data.StaffApi(auth.Http, _ => Task.FromResult(env.Brand.ApiBase), async ct => await sessions.CurrentIdTokenAsync(ct) ?? "");
+        return new ShiftController(new ShiftApi(api), () => me, () => new Garvora.Orders.State.OrdersUi(),
+            (id, _) => Task.FromResult(RoutePage.Locations.FirstOrDefault(l => l.Id == id)?.Timezone ?? ""),
+            new FileShiftPrefs(Path.Combine(Root, "shift-reminder.txt")), time: env.Clock);
+    }
 
     private static TimeZoneInfo ZoneOf(string locationId) =>
         ReservationsBook.ZoneOf(RoutePage.Locations.FirstOrDefault(l => l.Id == locationId)?.Timezone, TimeZoneInfo.Local);

@@ -16,7 +16,10 @@ namespace Garvora.App.Business;
 /// The menu tab: the categories and dishes of <see cref="MenuRepository"/> at the selected venue, with the
 /// dish's quick price and stop (<see cref="MenuQuick"/>), the category's bulk price change (<see cref="MenuBulk"/>),
 /// its portion counter (<see cref="PortionsController"/>), its web channel (<see cref="ChannelController"/>), its
-/// photo (<see cref="ImageRepository"/>) and the photo's AI enhance (<see cref="PhotoEnhanceLayer"/>).
+/// photo (<see cref="ImageRepository"/>) and the photo's AI enhance (<see cref="PhotoEnhanceJobs"/>: priced, followed
+/// and applied when ready, resumed when the tab opens); through the back office's <see cref="BusinessHostApis"/> the
+/// dish's membership of the venue (<see cref="MembershipWriter"/>) and its options' stops (<see cref="OptionStopWriter"/>),
+/// each queued while offline (<see cref="MembershipOutbox"/>, <see cref="OptionStopOutbox"/>) and sent when the tab loads.
 /// </summary>
 internal sealed class MenuTab : DockPanel
 {
@@ -26,6 +29,13 @@ internal sealed class MenuTab : DockPanel
     private readonly PortionsController _portions;
     private readonly ChannelController _channels;
     private readonly PhotoEnhanceJobs _enhance;
+    private readonly BusinessEnv _env;
+    private readonly BusinessHostApis _host;
+    private readonly OfflineQueueStore<QueuedMembership> _memberships;
+    private readonly OfflineQueueStore<QueuedOptionStop> _optionStops;
+    private readonly HashSet<string> _enhancing = [];
+    private readonly ComboBox _options = new() { MinWidth = 140, DisplayMemberPath = nameof(OptionRef.Label) };
+    private IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> _stops = new Dictionary<string, IReadOnlyDictionary<string, string>>();
     private readonly ListBox _dishes = new();
     private readonly TextBox _price = new() { Width = 90 };
     private readonly TextBox _percent = new() { Width = 60 };
@@ -34,15 +44,20 @@ internal sealed class MenuTab : DockPanel
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
     private IReadOnlyList<CategorySummary> _categories = [];
 
-    public MenuTab(BusinessEnv env, RepositoryVoiceHost voice, string enhanceStore, HttpClient http)
+    public MenuTab(BusinessEnv env, RepositoryVoiceHost voice, BusinessHostApis host, string root, HttpClient http)
     {
+        _env = env;
+        _host = host;
         _menu = new MenuRepository(env);
         _voice = voice;
         _images = new ImageRepository(env);
         _portions = new PortionsController(new SessionPortionsStore(env));
         _channels = new ChannelController(new ChannelsRepository(env, new LocationsRepository(env)));
+        var enhanceStore = Path.Combine(root, "photo-enhance");
         Directory.CreateDirectory(enhanceStore);
         _enhance = PhotoEnhanceLayer.Create(env, Path.Combine(enhanceStore, "jobs.json"), http);
+        _memberships = new(Path.Combine(root, "menu", "membership-outbox.json"), MembershipOutbox.Encode, MembershipOutbox.Decode);
+        _optionStops = new(Path.Combine(root, "menu", "option-stop-outbox.json"), OptionStopOutbox.Encode, OptionStopOutbox.Decode);
         var actions = new WrapPanel { Margin = new Thickness(4) };
         actions.Children.Add(Action("Refresh", LoadAsync));
         actions.Children.Add(_price);
@@ -51,6 +66,9 @@ internal sealed class MenuTab : DockPanel
         actions.Children.Add(_count);
         actions.Children.Add(Action("Set portions", SetPortionsAsync));
         actions.Children.Add(Action("Hide / show on web", ToggleWebAsync));
+        actions.Children.Add(Action("In / out of venue", ToggleVenueAsync));
+        actions.Children.Add(_options);
+        actions.Children.Add(Action("Stop / restore option", ToggleOptionAsync));
         actions.Children.Add(Action("Photo…", UploadPhotoAsync));
         actions.Children.Add(Action("Enhance photo", EnhanceAsync));
         actions.Children.Add(Action("Delete dish", async () =>
@@ -83,7 +101,16 @@ internal sealed class MenuTab : DockPanel
         Children.Add(actions);
         Children.Add(_status);
         Children.Add(_dishes);
-        Loaded += async (_, _) => await LoadAsync();
+        _dishes.SelectionChanged += async (_, _) =>
+        {
+            try { await LoadOptionsAsync(); }
+            catch (Exception e) { _status.Text = e.Message; }
+        };
+        Loaded += async (_, _) =>
+        {
+            await LoadAsync();
+            await ResumeEnhanceAsync();
+        };
     }
 
     private string? LocationId => _voice.Selected?.Id;
@@ -104,6 +131,7 @@ internal sealed class MenuTab : DockPanel
 
     private async Task LoadAsync()
     {
+        await SendQueuedAsync();
         await _menu.LoadCategoriesAsync(s => Dispatcher.Invoke(() => Show(s.Value)));
         if (LocationId is { } loc)
         {
@@ -174,22 +202,182 @@ internal sealed class MenuTab : DockPanel
         _status.Text = $"Photo uploaded: {rel} (v{version})";
     }
 
-    /// <summary>The enhance dialog's steps: the photo's capabilities, the default draft's quote, the job, and its
-    /// latest result applied to the dish; the window's state as <see cref="PhotoEnhanceWindow"/> decides it.</summary>
+    /// <summary>The enhance dialog's steps: the photo as the service knows it (a job of its own still running is followed,
+    /// a ready one applied), else the default draft's quote, its price confirmed while the quote is usable, then the job
+    /// followed until it ends and its latest result applied to the dish. One run a photo at a time.</summary>
     private async Task EnhanceAsync()
     {
         if (Current is not { } cur) return;
         var photo = PhotoEnhanceWire.Photo(PhotoEnhanceContract.Subject.CatalogItem, cur.Dish.Id);
-        var caps = await _enhance.CapabilitiesAsync(photo, "food");
-        var draft = PhotoEnhanceDrafts.ForCapabilities(caps, null);
-        var job = await _enhance.StartAsync(photo, await _enhance.QuoteAsync(photo, draft, locale: _voice.Locale));
-        var view = PhotoEnhanceWindow.View(new PhotoEnhanceWindowInput { Capabilities = caps, Draft = draft, Job = job });
-        if (PhotoEnhanceJobFacts.LatestResult(job) is { } version)
+        var key = PhotoEnhanceKey.Of(photo);
+        if (!_enhancing.Add(key))
         {
-            await _enhance.ApplyAsync(photo, version.VersionId, caps.PhotoRevision);
-            view = PhotoEnhanceWindow.View(new PhotoEnhanceWindowInput { Capabilities = caps, Draft = draft });
+            _status.Text = "Photo enhance is already running for this dish";
+            return;
         }
-        _status.Text = $"Photo enhance: {view.State} ({view.Primary})";
+        try
+        {
+            var opened = await _enhance.OpenAsync(photo, "food");
+            if (opened.Problem is { } problem) { _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(problem).State}"; return; }
+            var caps = opened.Capabilities;
+            var job = opened.Job;
+            if (job is null || PhotoEnhanceJobFacts.IsTerminal(job.State) && PhotoEnhanceJobFacts.LatestResult(job) is null)
+            {
+                var draft = PhotoEnhanceDrafts.ForCapabilities(caps, null);
+                var view = PhotoEnhanceWindow.View(new PhotoEnhanceWindowInput { Capabilities = caps, Draft = draft });
+                if (view.State != "ready") { _status.Text = $"Photo enhance: {view.State}"; return; }
+                var quote = await _enhance.QuoteAsync(photo, draft, locale: _voice.Locale);
+                if (MessageBox.Show($"Enhance the photo of {cur.Dish.Name} for {PriceText(quote.Price.Charged)}?", "Photo enhance",
+                        MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+                if (!_enhance.QuoteUsable(quote)) { _status.Text = "The price quote expired: enhance again for a new one"; return; }
+                job = await _enhance.StartAsync(photo, quote);
+            }
+            await FollowAsync(photo, job, caps.PhotoRevision);
+        }
+        catch (PhotoEnhanceException e) { _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(e.Problem).State} ({e.Problem.Code})"; }
+        finally { _enhancing.Remove(key); }
+    }
+
+    /// <summary>Follows <paramref name="job"/> until it ends; a ready one's latest result is applied on the photo revision
+    /// the enhance began from.</summary>
+    private async Task FollowAsync(PhotoEnhancePhotoRef photo, PhotoEnhanceJob job, string photoRevision)
+    {
+        await foreach (var step in _enhance.WatchAsync(job.JobId, job))
+        {
+            switch (step)
+            {
+                case PhotoEnhanceWatch.Update u:
+                    job = u.Job;
+                    _status.Text = $"Photo enhance: {PhotoEnhanceJobFacts.Stage(job.State)}";
+                    break;
+                case PhotoEnhanceWatch.Offline { IsOffline: var offline }:
+                    _status.Text = offline ? "Photo enhance: offline, still waiting" : "Photo enhance: back online";
+                    break;
+                case PhotoEnhanceWatch.Problem p:
+                    _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(p.Value, "done").State} ({p.Value.Code})";
+                    return;
+            }
+        }
+        if (PhotoEnhanceJobFacts.LatestResult(job) is not { } version) return;
+        var applied = await _enhance.ApplyAsync(photo, version.VersionId, photoRevision);
+        _status.Text = $"Enhanced photo applied (revision {applied.PhotoRevision})";
+    }
+
+    /// <summary>When the tab opens: the starts and jobs left from before are resumed, each still running followed to
+    /// its result.</summary>
+    private async Task ResumeEnhanceAsync()
+    {
+        try
+        {
+            foreach (var job in await _enhance.ResumeAllAsync())
+            {
+                if (!_enhancing.Add(PhotoEnhanceKey.Of(job.Photo))) continue;
+                try { await FollowAsync(job.Photo, job, (await _enhance.CapabilitiesAsync(job.Photo, "food")).PhotoRevision); }
+                finally { _enhancing.Remove(PhotoEnhanceKey.Of(job.Photo)); }
+            }
+        }
+        catch (Exception e) { _status.Text = e.Message; }
+    }
+
+    private static string PriceText(PhotoEnhanceMoney? money) =>
+        money?.Display is { } d ? $"{d.AmountMinor / Math.Pow(10, d.Exponent):0.##} {d.Currency}"
+        : money is null ? "free" : $"{money.UsdMicros / 1_000_000.0:0.00} USD";
+
+    /// <summary>The selected dish's options and their stops, from its stored canon.</summary>
+    private async Task LoadOptionsAsync()
+    {
+        _options.ItemsSource = null;
+        if (Current is not { } cur) return;
+        var canon = await _host.LoadCanonAsync(cur.Dish.Id);
+        _stops = OptionStops.Parse(canon);
+        _options.ItemsSource = OptionStops.EntriesOf(canon, _voice.Locale);
+    }
+
+    /// <summary>The selected dish in or out of the venue's menu; queued while the canon can't be read.</summary>
+    private async Task ToggleVenueAsync()
+    {
+        if (Current is not { } cur || LocationId is not { } loc) return;
+        var member = MenuMembership.State(cur.Dish.LocationPrices, loc) == Membership.NotMember;
+        try
+        {
+            await MembershipWriter.WriteAsync(_host, cur.Dish.Id, cur.Category.Id, loc, member, restorePrice: null);
+            _status.Text = member ? "Now sold at this venue" : "No longer sold at this venue";
+        }
+        catch (MembershipWriteException e) when (e.Offline)
+        {
+            _memberships.Save(MembershipOutbox.Enqueue(_memberships.Load(), new QueuedMembership
+            {
+                ItemId = cur.Dish.Id, Owner = await _env.OwnerIdAsync() ?? "", Name = cur.Dish.Name, CategoryId = cur.Category.Id,
+                LocationId = loc, Member = member, WasMember = !member, QueuedAtMs = _env.NowMs(),
+            }));
+            _status.Text = "Offline: the venue change is queued";
+        }
+        await LoadAsync();
+    }
+
+    /// <summary>The picked option stopped at the venue until cancelled, or its stop lifted; queued while offline.</summary>
+    private async Task ToggleOptionAsync()
+    {
+        if (Current is not { } cur || LocationId is not { } loc || _options.SelectedItem is not OptionRef option) return;
+        var edit = OptionStops.StateOf(_stops, option.Key, loc, _env.Clock.GetUtcNow()) is null
+            ? OptionStops.StopEdit(_stops, option.Key, loc, StopScope.Here, MenuQuick.UntilFor(StopTerm.UntilCancel, null))
+            : OptionStops.RestoreEdit(_stops, option.Key, loc);
+        try
+        {
+            _stops = await OptionStopWriter.WriteAsync(_host, cur.Dish.Id, cur.Category.Id, edit);
+            _status.Text = $"{option.Label}: saved";
+        }
+        catch (OptionStopWriteException e) when (e.Offline)
+        {
+            _optionStops.Save(OptionStopOutbox.Enqueue(_optionStops.Load(), OptionStopOutbox.Of(cur.Dish.Id, await _env.OwnerIdAsync() ?? "",
+                cur.Dish.Name, option.Label, cur.Category.Id, edit, OptionStops.Inverse(_stops, edit), _env.NowMs())));
+            _stops = OptionStops.Apply(_stops, edit);
+            _status.Text = $"Offline: {option.Label} is queued";
+        }
+    }
+
+    /// <summary>The owner's queued venue and option changes, each sent when the canon still owes it and dropped when
+    /// it is already there, stale or disputed; the first still offline stops the round.</summary>
+    private async Task SendQueuedAsync()
+    {
+        var owner = await _env.OwnerIdAsync() ?? "";
+        var now = _env.NowMs();
+        await SendQueuedAsync(_memberships, q => q.Owner == owner, async q =>
+        {
+            var canon = await _host.LoadDishAsync(q.ItemId);
+            if (canon.CanonUnknown) return false;
+            if (MembershipOutbox.VerdictOf(q, canon.LocationPrices, now) == MenuOutbox.Verdict.Send)
+                await MembershipWriter.WriteAsync(_host, q.ItemId, q.CategoryId, q.LocationId, q.Member, q.RestorePrice);
+            return true;
+        });
+        await SendQueuedAsync(_optionStops, q => q.Owner == owner, async q =>
+        {
+            if (await _host.LoadCanonAsync(q.ItemId) is not { } canon) return true;
+            if (OptionStopOutbox.VerdictOf(q, OptionStops.Parse(canon), now) == MenuOutbox.Verdict.Send)
+                await OptionStopWriter.WriteAsync(_host, q.ItemId, q.CategoryId!, OptionStopOutbox.ToEdit(q));
+            return true;
+        });
+    }
+
+    private async Task SendQueuedAsync<T>(OfflineQueueStore<T> store, Func<T, bool> mine, Func<T, Task<bool>> send)
+    {
+        var left = store.Load().ToList();
+        foreach (var q in left.Where(mine).ToList())
+        {
+            try
+            {
+                if (!await send(q)) break;
+                left.Remove(q);
+            }
+            catch (Exception e) when (e is MembershipWriteException { Offline: true } or OptionStopWriteException { Offline: true }
+                || MenuOutbox.IsOfflineError(e)) { break; }
+            catch (IOException e)
+            {
+                left.Remove(q);
+                _status.Text = "A queued menu change was refused: " + e.Message;
+            }
+        }
+        store.Save(left);
     }
 
     private async Task BulkPriceAsync()

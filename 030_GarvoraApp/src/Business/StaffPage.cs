@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Business.Staff;
+using Garvora.Orders.Shift;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
 
@@ -8,12 +9,36 @@ namespace Garvora.App.Business;
 
 /// <summary>The staff route (<see cref="StaffController"/>): the employees, filtered and searched with those on
 /// shift first, the month's plan and fact per employee, adding one (checked before it is sent), and inviting,
-/// blocking, unblocking or deleting the one selected.</summary>
+/// blocking, unblocking or deleting the one selected; over them the signed-in user's own rota of today and clock
+/// (<see cref="ShiftController"/>): clock in and out, a break, and clocking out over open checks when asked.</summary>
 internal sealed class StaffPage : DockPanel
 {
-    public StaffPage(StaffController staff)
+    public StaffPage(StaffController staff, ShiftController shift)
     {
         Margin = new Thickness(16);
+        var clock = RoutePage.Label();
+        RoutePage.Bar(this, clock,
+            RoutePage.Act("Clock in", () => shift.RequestClockAsync(ClockAction.In)),
+            RoutePage.Act("Break", () => shift.RequestClockAsync(ClockAction.BreakStart)),
+            RoutePage.Act("End break", () => shift.RequestClockAsync(ClockAction.BreakEnd)),
+            RoutePage.Act("Clock out", () => shift.RequestClockAsync(ClockAction.Out)),
+            RoutePage.Act("Clock out anyway", shift.ConfirmClockOutAsync));
+        void RenderClock()
+        {
+            var ui = shift.Ui;
+            var state = ui.Status switch
+            {
+                ShiftStatus.OnBreak b => "On break since " + ShiftLogic.ClockTime(b.BreakSince, ui.Zone),
+                ShiftStatus.OnShift s => "On shift since " + ShiftLogic.ClockTime(s.Since, ui.Zone) + (s.Forgotten ? " (left open?)" : ""),
+                _ => ui.LoadFailed ? "Shift not loaded" : ui.Loaded ? "Not clocked in" : "…",
+            };
+            var planned = ui.PlannedToday.Count > 0
+                ? "today " + string.Join(", ", ui.PlannedToday.Select(p => p.PlannedStart + "–" + p.PlannedEnd)) : "no shift planned today";
+            clock.Text = $"{state} · {planned}" + (ui.Error is { } e ? " · refused: " + e.GetType().Name : "")
+                + (ui.Done is { } d ? $" · {d} recorded" : "");
+        }
+        shift.Changed += () => this.OnUi(RenderClock);
+        Loaded += async (_, _) => await shift.OnStaffChangedAsync();
         var filter = new ComboBox { ItemsSource = Enum.GetValues<StaffFilter>(), SelectedIndex = 0, Margin = new Thickness(0, 0, 8, 0) };
         var search = RoutePage.Field();
         var month = RoutePage.Label();
