@@ -8,7 +8,8 @@ namespace Garvora.App.Business;
 
 /// <summary>The analytics (finance) route: the owner's finance database (<see cref="FinanceRepository"/>) read by
 /// <see cref="AnalyticsController"/> for all locations, summed for the period and location picked as the KPI tiles,
-/// with today's comparison on the Today period.</summary>
+/// with today's comparison on the Today period, and beside them the summary's channels, payments, top dishes,
+/// staff, daily series and discounts.</summary>
 internal sealed class AnalyticsPage : DockPanel
 {
     private static readonly AnalyticsLabels Labels = new("Revenue", "Orders", "Average check", "Cancelled", "Refunds", "Tips",
@@ -49,6 +50,20 @@ internal sealed class AnalyticsPage : DockPanel
                 });
             if (analytics.TodayCompare(DateOnly.FromDateTime(now.DateTime), now.Hour, Currency) is { } today)
                 tiles.Children.Add(RoutePage.Label($"Until {today.CutoffHour}:00 vs a week ago: {today.VsWeekPct:0.#} %, vs a year ago: {today.VsYearPct:0.#} %"));
+            void Section(string title, IEnumerable<string> lines) => tiles.Children.Add(new GroupBox
+            {
+                Header = title, Margin = new Thickness(0, 0, 8, 8), MinWidth = 220,
+                Content = new TextBlock { Text = string.Join("\n", lines.DefaultIfEmpty("—")) },
+            });
+            string Share(string label, FinanceMath.Share s) => $"{label}: {FinanceFormat.Fmt(s.Value)} · {s.Count:0}";
+            Section("Channels", summary.Channels.Select(c => Share(FinanceFormat.ChannelLabel(c.Key, Labels), c)));
+            Section("Payments", summary.Payments.Select(p => Share(FinanceFormat.PaymentLabel(p.Key, Labels), p)));
+            Section("Top dishes", summary.TopDishes.Select(d => Share(d.Key, d)));
+            Section("Staff", summary.Staff.Select(s => $"{(s.Sub == FinanceMath.StaffNone ? "—" : s.Name)}: {s.Orders} · "
+                + $"{FinanceFormat.Fmt(s.Revenue)} · {Labels.AvgCheck} {FinanceFormat.Fmt(s.AvgCheck)}"));
+            Section("By period", summary.Series.Select(b => $"{b.Key}: {FinanceFormat.Fmt(b.Value)}"));
+            Section("Discounts", [$"{FinanceFormat.Money(summary.DiscountsByCurrency)} · {summary.DiscountedOrders} {Labels.Orders}"
+                + (summary.DiscountPct is { } pct ? $" · {FinanceFormat.Fmt(pct)} %" : "")]);
             body.Content = new ScrollViewer { Content = tiles };
         }
         analytics.Changed += () => this.OnUi(Render);
