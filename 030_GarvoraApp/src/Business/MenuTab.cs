@@ -21,7 +21,7 @@ namespace Garvora.App.Business;
 /// dish's membership of the venue (<see cref="MembershipWriter"/>) and its options' stops (<see cref="OptionStopWriter"/>),
 /// each queued while offline (<see cref="MembershipOutbox"/>, <see cref="OptionStopOutbox"/>) and sent when the tab loads.
 /// </summary>
-internal sealed class MenuTab : DockPanel
+internal sealed class MenuTab : DockPanel, IDisposable
 {
     private readonly MenuRepository _menu;
     private readonly RepositoryVoiceHost _voice;
@@ -34,6 +34,7 @@ internal sealed class MenuTab : DockPanel
     private readonly OfflineQueueStore<QueuedMembership> _memberships;
     private readonly OfflineQueueStore<QueuedOptionStop> _optionStops;
     private readonly HashSet<string> _enhancing = [];
+    private readonly CancellationTokenSource _closing = new();
     private readonly ComboBox _options = new() { MinWidth = 140, DisplayMemberPath = nameof(OptionRef.Label) };
     private IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> _stops = new Dictionary<string, IReadOnlyDictionary<string, string>>();
     private readonly ListBox _dishes = new();
@@ -242,7 +243,7 @@ internal sealed class MenuTab : DockPanel
     /// the enhance began from.</summary>
     private async Task FollowAsync(PhotoEnhancePhotoRef photo, PhotoEnhanceJob job, string photoRevision)
     {
-        await foreach (var step in _enhance.WatchAsync(job.JobId, job))
+        await foreach (var step in _enhance.WatchAsync(job.JobId, job, _closing.Token))
         {
             switch (step)
             {
@@ -269,12 +270,12 @@ internal sealed class MenuTab : DockPanel
     {
         try
         {
-            foreach (var job in await _enhance.ResumeAllAsync())
+            var live = (await _enhance.ResumeAllAsync(_closing.Token)).Where(j => _enhancing.Add(PhotoEnhanceKey.Of(j.Photo))).ToList();
+            await Task.WhenAll(live.Select(async job =>
             {
-                if (!_enhancing.Add(PhotoEnhanceKey.Of(job.Photo))) continue;
                 try { await FollowAsync(job.Photo, job, (await _enhance.CapabilitiesAsync(job.Photo, "food")).PhotoRevision); }
                 finally { _enhancing.Remove(PhotoEnhanceKey.Of(job.Photo)); }
-            }
+            }));
         }
         catch (Exception e) { _status.Text = e.Message; }
     }
@@ -390,6 +391,9 @@ internal sealed class MenuTab : DockPanel
         _status.Text = $"{MenuBulk.SignedPercent(percent)}%: {plan.Lines.Count} prices changed, {plan.SkippedNoPrice} without price, {plan.SkippedSame} unchanged";
         await LoadAsync();
     }
+
+    /// <summary>The back office closes: the photo jobs followed stop being watched (they resume when it opens again).</summary>
+    public void Dispose() => _closing.Cancel();
 
     private void Report(Garvora.Core.Models.SignalResult result) =>
         _status.Text = result.Success ? "Saved" : "Not saved: " + result;
