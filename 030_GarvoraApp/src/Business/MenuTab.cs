@@ -109,7 +109,8 @@ internal sealed class MenuTab : DockPanel, IDisposable
         };
         Loaded += async (_, _) =>
         {
-            await LoadAsync();
+            try { await LoadAsync(); }
+            catch (Exception e) { _status.Text = e.Message; }
             await ResumeEnhanceAsync();
         };
     }
