@@ -16,6 +16,8 @@ using Garvora.Business.Data;
 using Garvora.Business.Locations;
 using Garvora.Business.Menu;
 using Garvora.Business.Voice;
+using Garvora.Business.Yc;
+using Garvora.Core.Config;
 using Garvora.Core.Update;
 using Garvora.Core.Platform;
 using CourierVoiceContext = Garvora.Courier.Core.CourierVoiceContext;
@@ -146,7 +148,11 @@ public sealed class AppShell
     private async Task StartAssistantAsync()
     {
         if (_voice is not null) return;
-        _sync = new SyncRuntime("business", _layout, _auth.Storage, _auth.Sessions, http: _http);
+        // On the Yc circuit a dish-state signal is committed to the stored YC document (YcSignalApplier over the
+        // back office's host seams) instead of being uploaded.
+        var storage = new YcSignalStorage(_auth.Storage, () => _auth.Sessions.Brand.Circuit == BrandCircuit.Yc,
+            () => _auth.Sessions.Brand.DataBucket, () => new YcSignalApplier(new BusinessHostApis(_businessEnv!)));
+        _sync = new SyncRuntime("business", _layout, storage, _auth.Sessions, http: _http);
         await _sync.StartAsync();
         var env = new BusinessEnv(_auth.Sessions, _auth.Storage, _sync.Signals,
             new SessionBusinessTransport(_auth.Http, _auth.Sessions.Storage));
