@@ -50,8 +50,8 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
         Locations = s.Value;
         Selected = Selected is { } cur ? s.Value.FirstOrDefault(l => l.Id == cur.Id) ?? cur : s.Value.FirstOrDefault();
     });
-    // The account card is not part of this host's state.
-    public void RefreshAccount() { }
+    // What this host shows of the account is its venues: LocationsRepository builds them from the owner's profile.
+    public void RefreshAccount() => RefreshLocations();
     public void RefreshEditors(Garvora.Voice.VoiceMutationReceipt receipt)
     {
         RefreshMenu();

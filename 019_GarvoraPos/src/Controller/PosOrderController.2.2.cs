@@ -2,6 +2,7 @@
 using Garvora.Auth;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
+using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Print;
@@ -30,6 +31,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         string? lang, string saleKey, string lineName, ReceiptAudit? audit = null,
         JsonObject? terminal = null, CancellationToken ct = default)
     {
+        // The gate is checked before the card is issued, so a refused write leaves no card behind.
+        PosWriteGate.Current.Ensure(PosWritePoint.StoredValue, nameof(SellGiftCardAsync));
         string cur = CurrencyFor(locationId);
         // Cents are rounded once here and the same rounded amount feeds the card, the receipt and
         // the shift movement, so all three agree. For example, 12.3449 becomes 1234.49 cents,
@@ -115,6 +118,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     public async Task<CashShiftRecord> OpenShiftAsync(
         string locationId, double openingFloat, string? note = null, CancellationToken ct = default)
     {
+        PosWriteGate.Current.Ensure(PosWritePoint.Shift, nameof(OpenShiftAsync));
         if (_s.ShiftJournal?.Invoke() is not { } sj)
         {
             CashShiftRecord direct = await _shifts.OpenShiftAsync(locationId, openingFloat, note, CashierLabel(), ct);
@@ -354,6 +358,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         string? reason = null, string? opId = null, CancellationToken ct = default,
         SupplierPayout? payout = null)
     {
+        PosWriteGate.Current.Ensure(PosWritePoint.CashMovement, nameof(AddShiftMovementAsync));
         // A supplier payout rides along only for its own movement type.
         SupplierPayout? po = payout is { Category: { } category } && CashMovementCategories.ForType(type).Contains(category)
             ? payout : null;

@@ -203,12 +203,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
         string? note,
         CancellationToken ct = default)
     {
-        // The cached shift is reused only when it is the same shift; otherwise a provisional
-        // record is built, so another shift's data never leaks into this close.
-        var current = ((await CachedShiftAsync(locationId, ct)) is { } cached
-                       && cached.Id == shiftId
-            ? cached
-            : ProvisionalShift(shiftId, locationId))
+        // The shift as this device knows it (the ledger, then the cached copy, each only for the
+        // same shift); otherwise a provisional record, so another shift's data never leaks in.
+        var current = (await KnownShiftAsync(locationId, shiftId, ct) ?? ProvisionalShift(shiftId, locationId))
             with
         {
             Status = "closed",

@@ -99,6 +99,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
             if (t.GuestsChanged && t.Guests is { } guests) patch["guests"] = guests;
             if (t.TabNameChanged) patch["tabName"] = t.TabName?.Trim() ?? "";
             if (t.OrderTypeChanged) PutOrderTypeFields(patch, t);
+            if (t.GuestAllergyChanged) patch["guestAllergy"] = Garvora.Core.Orders.GuestAllergies.ToJson(t.GuestAllergy);
+            Garvora.Pos.OrderKitchen.PosKitchenRush.PutPatch(patch, t, NowIso());
             patch["updatedAt"] = NowIso();
             fieldsAccepted = (await _orders.Actions.UpdateOrderFieldsAsync(loc.S3Prefix!, target!.OrderId, patch, ct)).Success;
         }
@@ -117,6 +119,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
             SentTabName = send.AllSent && t.TabNameChanged && fieldsAccepted ? t.TabName : next.SentTabName,
             SentOrderType = send.AllSent && t.OrderTypeChanged && fieldsAccepted ? t.OrderType : next.SentOrderType,
             SentCustomOrderType = send.AllSent && t.OrderTypeChanged && fieldsAccepted ? t.CustomOrderType : next.SentCustomOrderType,
+            SentGuestAllergy = send.AllSent && t.GuestAllergyChanged && fieldsAccepted ? t.GuestAllergy : next.SentGuestAllergy,
+            SentKitchenRush = send.AllSent && t.KitchenRushChanged && fieldsAccepted ? t.KitchenRush : next.SentKitchenRush,
         };
         // Nothing left local and no fields dirty closes the cart and refreshes.
         if (updated.Lines.Count == 0 && !updated.FieldsChanged)

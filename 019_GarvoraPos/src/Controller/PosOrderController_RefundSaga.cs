@@ -1,6 +1,7 @@
 using System.Globalization;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Taking;
+using Garvora.Pos.Design.Session;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
@@ -62,6 +63,7 @@ namespace Garvora.Pos.Controller
             bool full, bool hadPriorRefunds, string? reason, ReceiptPayMethod method,
             bool? restock, ReceiptAudit? audit, CancellationToken ct)
         {
+            PosWriteGate.Current.Ensure(PosWritePoint.Refund, nameof(RefundSaleAsync));
             // Without a sale the amount is 0, and AmountMinor is 0 as well.
             var amount = sale is null ? 0d : ReceiptsMath.RefundTotal(sale, qtyByIdx, full, hadPriorRefunds);
             var saga = new RefundSaga

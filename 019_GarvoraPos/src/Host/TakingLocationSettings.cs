@@ -103,7 +103,8 @@ public sealed class TakingLocationSettings
             && bz.GetValueKind() == JsonValueKind.String
             && bz.GetValue<string>() is { Length: > 0 } bzs ? bzs : null;
         var paylink = s?["posPayLink"]?.DeepClone();
-        return new Entry(void_, reasons, loyalty, blind, denom, age, cntTol, egais, pay, netRet, storeCredit, freePrice, padjust, fbp, biz, paylink);
+        var debtLimit = CheckoutLogic.DebtLimitMinorOf(s?["debt"]);
+        return new Entry(void_, reasons, loyalty, blind, denom, age, cntTol, egais, pay, netRet, storeCredit, freePrice, padjust, fbp, biz, paylink, debtLimit);
     }
 
     public sealed record Entry(PosVoidPolicy VoidPolicy,
@@ -121,7 +122,8 @@ public sealed class TakingLocationSettings
         JsonNode? PaymentAdjust = null,
         JsonNode? FiscalFirst = null,
         string? BusinessType = null,
-        JsonNode? PayLink = null);
+        JsonNode? PayLink = null,
+        long? DebtLimitMinor = null);
 
     /// <summary>
     /// Whether fiscalization comes before payment at this location; false
@@ -182,6 +184,13 @@ public sealed class TakingLocationSettings
         => locationId is not null
            && _loaded.TryGetValue(locationId, out var cfg)
            && cfg.StoreCreditRefund;
+
+    /// <summary>
+    /// The debt limit of the location's settings (settings.debt.limitMinor); null when none is set
+    /// or the location is not loaded.
+    /// </summary>
+    public long? DebtLimitMinorOf(string? locationId)
+        => locationId is not null && _loaded.TryGetValue(locationId, out var cfg) ? cfg.DebtLimitMinor : null;
 
     public EgaisLocationSettings? EgaisOf(string? locationId)
         => locationId is not null && _loaded.TryGetValue(locationId, out var cfg)

@@ -54,8 +54,12 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
 
     public CheckoutActor Actor => new(till.Me.Sub, till.Me.Name, till.Me.Role);
 
-    /// <summary>No debt limit is kept anywhere the till reads.</summary>
-    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Task.FromResult<long?>(null);
+    /// <summary>The debt limit of the location's settings (its profile, as the till reads it); null where none is set.</summary>
+    public async Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct)
+    {
+        await till.Settings.WarmAsync(locationId, ct);
+        return till.Settings.DebtLimitMinorOf(locationId);
+    }
 
     public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
         await terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
