@@ -1,0 +1,113 @@
+using Garvora.Core.Models;
+using Garvora.Orders.Pay;
+using Garvora.Pos.Card;
+using Garvora.Pos.Design.Session;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.Service.Training;
+using Garvora.Tests.Auth;
+using Garvora.Tests.Orders;
+using Garvora.Tests.PosController;
+using Garvora.Tests.PosHost;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
+
+namespace Garvora.Tests.PosGate;
+
+/// <summary>The till's gates (019 Controller and Host): the design/training write gate in front of the money writes,
+/// and the debt limit the pay page reads from the location's settings on moto's S3.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    private static readonly Dictionary<string, string> NoOptions = [];
+
+    [Fact]
+    public async Task InTrainingModeAGiftCardSaleACashMovementAndARefundAreRefusedByTheWriteGate()
+    {
+        await using var till = await PosTill.OpenAsync(rig, "till-g1");
+        var c = till.Controller;
+        var shift = await c.OpenShiftAsync(OrdersRig.LocationId, 100, null, default);
+        var sale = await c.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = OrdersRig.LocationId, Items = [new ReceiptItemInput("soup", "Soup", "", 1, 6, 6)],
+            Subtotal = 6, Total = 6, Currency = "USD", PayMethod = ReceiptPayMethod.Cash, Type = ReceiptType.Sale,
+        });
+        var gate = new PosWriteGate();
+        using var scope = PosWriteGate.Use(gate);
+        var training = new PosTrainingMode(() => gate);
+        training.Bind(null!, OrdersRig.LocationId);
+        Assert.True(training.Enable(new PosTrainingBy("s1", "Nina")));
+
+        var card = await Assert.ThrowsAsync<PosWriteFrozenException>(() => c.SellGiftCardAsync(OrdersRig.LocationId, shift.Id, 20,
+            "cash", null, "en", "gcs-" + Guid.NewGuid().ToString("N"), "Gift card"));
+        var movement = await Assert.ThrowsAsync<PosWriteFrozenException>(() => c.AddShiftMovementAsync(OrdersRig.LocationId, shift.Id,
+            CashMovementType.PayIn, 10, "change"));
+        var refund = await Assert.ThrowsAsync<PosWriteFrozenException>(() => c.RefundSaleAsync(OrdersRig.LocationId, shift.Id, sale.Id,
+            sale, new Dictionary<int, double> { [0] = 1 }, false, false, "cold", ReceiptPayMethod.Cash, null, null, default));
+
+        Assert.Equal([PosWritePoint.StoredValue, PosWritePoint.CashMovement, PosWritePoint.Refund], [card.Point, movement.Point, refund.Point]);
+        Assert.Equal(3, gate.Journal.Count);
+        // Nothing reached the shift or the refund sagas.
+        Assert.Empty((await c.CurrentShiftAsync(OrdersRig.LocationId))!.Movements);
+        Assert.Empty(till.RefundSagas.All());
+    }
+
+    [Fact]
+    public async Task ADebtBeyondTheLocationsLimitAsksTheGatesQuestionAndRecordsNothing()
+    {
+        var storage = rig.Owner.Storage;
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
+            """{"name":"Nord","settings":{"debt":{"limitMinor":1000}}}""");
+        await using var seat = await PosSeat.OpenAsync(rig, "till-g2");
+        // The location's settings as the till reads them (PosMode), behind the pay page's ports.
+        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
+            async (key, ct) => await storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
+        using var checkout = new CheckoutHost(seat.Controller, new LimitPorts(seat, settings));
+        checkout.Start();
+        Assert.True(seat.Taking.NewTicket());
+        seat.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), NoOptions, [], 2);
+        await checkout.CheckoutAsync();
+        Assert.NotNull(checkout.State.Value.Paying);
+        await rig.Pipeline.DrainAsync();
+        var guest = new DebtGuest("+1 555 01" + Random.Shared.Next(10, 99), "Bo");
+
+        await checkout.DebtOpenAsync();
+        // The first try opens the order's detail when the pay page has no quote for it yet.
+        for (var tries = 0; tries < 100 && checkout.State.Value.Debt.Confirm is null; tries++)
+        {
+            await checkout.PayDebtAsync(0, null!, null!, guest, false);
+            if (checkout.State.Value.Debt.Confirm is null) await Task.Delay(100);
+        }
+
+        Assert.Equal(1000, checkout.State.Value.Debt.LimitMinor);
+        Assert.NotNull(checkout.State.Value.Debt.Confirm);
+        Assert.Equal(0, Debts.BalanceOf(await seat.Controller.LoadDebtLedgerAsync(OrdersRig.LocationId), guest.Phone));
+    }
+
+    /// <summary>The pay page's ports as the till's shell answers them: the seat's screen, the debt limit from the
+    /// location's settings, and an approval the teller may confirm (unknown rights).</summary>
+    private sealed class LimitPorts(PosSeat seat, TakingLocationSettings settings) : ICheckoutPorts
+    {
+        public void OpenDetail(OrderSummary order) => seat.OpenDetail(order);
+        public void CloseDetail() => seat.CloseDetail();
+        public LocationInfo Location(string locationId) => seat.Location(locationId);
+        public void Flash(string text) => seat.Flash(text);
+        public Task RefreshOrdersAsync() => seat.RefreshOrdersAsync();
+        public ReceiptAudit Audit(ReceiptApproval approval = null!) => seat.Audit(approval);
+        public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => seat.RequestApprovalAsync(kind, detail);
+        public bool? CanApprove => null;
+        public CheckoutActor Actor => seat.Actor;
+        public Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) => seat.ProbeTerminalAsync(locationId, ct);
+        public bool CardBusy => false;
+        public bool StartCardCharge(CardChargeRequest request) => false;
+        public void OfferTipAfter(TipAfterTarget target) { }
+        public void ClearTipAfter() { }
+        public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) { }
+
+        public async Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct)
+        {
+            await settings.WarmAsync(locationId, ct);
+            return settings.DebtLimitMinorOf(locationId);
+        }
+    }
+}
