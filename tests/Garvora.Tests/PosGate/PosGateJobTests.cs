@@ -72,11 +72,12 @@ public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var guest = new DebtGuest("+1 555 01" + Random.Shared.Next(10, 99), "Bo");
 
         await checkout.DebtOpenAsync();
-        // The first try opens the order's detail when the pay page has no quote for it yet.
-        for (var tries = 0; tries < 100 && checkout.State.Value.Debt.Confirm is null; tries++)
+        // The first try opens the order's detail when the pay page has no quote for it yet ("still loading").
+        for (var tries = 0; tries < 100; tries++)
         {
             await checkout.PayDebtAsync(0, null!, null!, guest, false);
-            if (checkout.State.Value.Debt.Confirm is null) await Task.Delay(100);
+            if (checkout.State.Value.Debt.Error is null) break;
+            await Task.Delay(100);
         }
 
         Assert.Equal(1000, checkout.State.Value.Debt.LimitMinor);
