@@ -16,6 +16,7 @@ public static class BackendHost
         app.MapMailEndpoints();
         app.MapTsdEndpoints();
         app.MapBridgeEndpoints();
+        app.MapBridgeInstallEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
         app.MapAuthEndpoints();

@@ -113,10 +113,10 @@ public static class PosServiceEndpoints
     private static string? Str(JsonObject? o, string key) =>
         o?[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length > 0 ? s : null;
 
-    private sealed record Account(string Sub, string Owner);
+    internal sealed record Account(string Sub, string Owner);
 
     /// <summary>The account a bearer JWT names: sub, and custom:ownerId (the sub when absent).</summary>
-    private static Account? Caller(HttpRequest req)
+    internal static Account? Caller(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
         if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;

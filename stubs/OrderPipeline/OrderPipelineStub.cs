@@ -7,7 +7,9 @@
 // (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, and is refused when
 // expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
-// reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket.
+// reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket. A
+// folio signal ({DOMAIN}/{folioId}.folio.update.json) and an order charged to a room are applied to the owner's
+// folios (FolioSignals.cs).
 // Items sent with changedLineIds are a line patch: those lines replaced or added, removedLineIds dropped.
 // For every order signal it keeps the owner's order list (users/{owner}/orders.user.json in the data
 // bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
@@ -79,7 +81,8 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             var id = m.Groups["id"].Value;
             var create = m.Groups["action"].Value == "create";
             string? refusal;
-            if (m.Groups["kind"].Value == "rsv")
+            if (m.Groups["kind"].Value == "folio") refusal = await FolioAsync(id, body);
+            else if (m.Groups["kind"].Value == "rsv")
             {
                 refusal = await ReservationAsync(id, body, create);
                 await PutAsync(ordersBucket, $"{m.Groups["dir"].Value.ToUpperInvariant()}/{id.ToUpperInvariant()}.rsv.result.json", new JsonObject
@@ -98,6 +101,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                     canon!["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
                     await PutAsync(ordersBucket, canonKey, canon, publicRead: true);
                     await ListAsync(id, canon);
+                    await RoomChargeAsync(id, canon);
                 }
             }
             if (refusal is not null) Refused.Add(m.Value + ": " + refusal);
@@ -358,6 +362,6 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
     private string Url(string bucket, string key) =>
         new Uri(s3, bucket + "/" + string.Join('/', key.Split('/').Select(Uri.EscapeDataString))).ToString().TrimEnd('/');
 
-    [GeneratedRegex(@"^(?<dir>.+)/(?<sid>\d+_[0-9A-Z]{5})\.(?<id>[^/]+?)\.(?<kind>order|rsv)\.(?<action>create|update)\.json$")]
+    [GeneratedRegex(@"^(?<dir>.+)/(?<sid>\d+_[0-9A-Z]{5})\.(?<id>[^/]+?)\.(?<kind>order|rsv|folio)\.(?<action>create|update)\.json$")]
     private static partial Regex SignalName();
 }
