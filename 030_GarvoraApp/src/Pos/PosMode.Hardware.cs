@@ -138,11 +138,7 @@ internal sealed partial class PosMode
     {
         // A till where the country's fiscal rules need devices asks for its fiscal register, any other for its printers.
         var trigger = BridgeNeed.CountryNeedsDevice(TillLocation?.Country) ? BridgeNeedTrigger.Fiscal : BridgeNeedTrigger.Print;
-        try
-        {
-            if (await DecideBridgeOfferAsync(trigger) != BridgeOfferReason.None) Show(new PosHardwarePage(this));
-        }
-        catch (Exception ex) when (ex is HttpRequestException or StaffApiException) { Ports.Flash(ex.Message); }
+        if (await DecideBridgeOfferAsync(trigger) != BridgeOfferReason.None) Show(new PosHardwarePage(this));
     }
 
     /// <summary>The bridge offer for <paramref name="trigger"/> from this PC's bridge, the LAN pairing and the account's
@@ -150,7 +146,9 @@ internal sealed partial class PosMode
     public async Task<BridgeOfferReason> DecideBridgeOfferAsync(BridgeNeedTrigger trigger, int? localPort = null)
     {
         var local = localPort ?? await BridgePorts.ProbeAsync(_life.Token);
-        var account = await BridgePorts.AccountBridgesAsync(_life.Token);
+        IReadOnlyList<BridgeAccountEntry>? account;
+        try { account = await BridgePorts.AccountBridgesAsync(_life.Token); }
+        catch (StaffApiException) { account = null; } // not loaded: decided as BridgeNeed decides without the roster
         var now = DateTimeOffset.UtcNow;
         var reason = BridgeNeed.Decide(new BridgeNeedInput(trigger, local is not null, LanLink.Value is not null, LocationId,
             TillLocation?.Country, account, Environment.MachineName, BridgeSnooze.IsSnoozed(LocationId, now), _bridgeOfferShown));
