@@ -275,6 +275,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         Taking.NewTicket();
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
         Content = Pages();
+        ComposeHardware(storage, sessions, staff, http, dir, terminal);
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)

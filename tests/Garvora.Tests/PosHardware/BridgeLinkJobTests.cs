@@ -1,5 +1,4 @@
-using System.Text;
-using System.Text.Json.Nodes;
+using Garvora.App.Pos;
 using Garvora.HardwareBridge.Stub;
 using Garvora.Orders.Data;
 using Garvora.Pos.Bridge;
@@ -10,14 +9,14 @@ using Garvora.Tests.Orders;
 namespace Garvora.Tests.PosHardware;
 
 /// <summary>The till's hardware window linking this PC's bridge: <see cref="BridgeInstallFlow"/> over the till's ports
-/// (the seat below, as 030's PosBridgeInstallPorts joins them) against the local bridge stand-in and the backend's.</summary>
+/// (030's PosBridgeInstallPorts, as the till joins them) against the local bridge stand-in and the backend's.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
     [Fact]
     public async Task NoLocalBridgeThenABridgeAnswersAndIsLinkedToTheLocation()
     {
-        var ports = new BridgeSeat(rig.Staff);
+        var ports = Ports();
         Assert.Null(await ports.ProbeAsync(default));
         Assert.Equal(new BridgeScreenState(BridgeScreenLocal.Missing, BridgeScreenLanNote.NoBridgeAnywhere, true),
             BridgeScreenState.Of(null, true, false));
@@ -34,20 +33,19 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
             await new HttpClient().GetStringAsync($"http://127.0.0.1:{bridge.Port}/v1/devices"))).Devices);
         Assert.Equal((BridgeDeviceRole.ReceiptPrinter, BridgeDeviceHealth.Ready), (device.Role, device.Health));
 
-        // The account's bridges now name it, serving the location, and a bridge already linked mints no new code.
+        // The account's bridges now name it, serving the location; a second run finds it linked.
         var account = Assert.Single(BridgeSetup.AccountBridges(await rig.Staff.GetAsync("/api/v1/account/summary")),
             b => b.BridgeId == bridge.BridgeId);
         Assert.True(account.Online && account.Serves(OrdersRig.LocationId));
         Assert.Equal(["printer"], account.DeviceKinds);
-        ports.Minted = 0;
         Assert.Equal(BridgeInstallStep.Linked, (await new BridgeInstallFlow(ports).RunAsync(OrdersRig.LocationId, "Nord", "POS-01", _ => { }, default)).Step);
-        Assert.Equal(0, ports.Minted);
+        Assert.Equal([OrdersRig.LocationId], bridge.Links);
     }
 
     [Fact]
     public async Task ACodeTheBackendDidNotMintOrOneUsedIsRefused()
     {
-        var ports = new BridgeSeat(rig.Staff);
+        var ports = Ports();
         await using var bridge = await LocalBridgeStub.StartAsync(rig.Auth.BackendUrl);
         var (status, body) = await ports.RedeemAsync(bridge.Port, "NOT-MINTED", "POS-01", default);
         Assert.Equal(BridgeSetup.RedeemResult.CodeRejected, BridgeSetup.ClassifyRedeem(status, body));
@@ -75,30 +73,6 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Null(BridgeSetup.ParseRelease(await http.GetStringAsync(BridgeSetup.ManifestUrl(cdn)), "https://cdn.elsewhere.example"));
     }
 
-    /// <summary>The till's bridge ports as 030 joins them, short of running a Windows installer.</summary>
-    private sealed class BridgeSeat(StaffApi staff) : IBridgeInstallPorts
-    {
-        private readonly HttpClient _http = new();
-        public int Minted;
-
-        public Task<int?> ProbeAsync(CancellationToken ct) => BridgePrintClient.FindLocalBridgeAsync(600, ct);
-        public Task<BridgeInstallerResult> InstallAsync(Action<BridgeInstallState> report, CancellationToken ct) =>
-            throw new NotSupportedException("running the installer is the Windows step");
-        public Task DelayAsync(TimeSpan delay, CancellationToken ct) => Task.Delay(delay, ct);
-        public async Task<string?> LinksAsync(int port, CancellationToken ct) => await _http.GetStringAsync($"http://127.0.0.1:{port}/local/info", ct);
-
-        public async Task<(PairCodeResult Result, string? Code)> MintCodeAsync(string locationId, string deviceName, CancellationToken ct)
-        {
-            Minted++;
-            try { return (PairCodeResult.Code, BridgeSetup.PairCode(await staff.PostAsync("/api/v1/bridge/pair-codes", BridgeInstallFlow.MintBody(locationId, deviceName), ct))); }
-            catch (StaffApiException e) { return (BridgeInstallFlow.ClassifyMintError(e.Status), null); }
-        }
-
-        public async Task<(int Status, string? Body)> RedeemAsync(int port, string code, string deviceName, CancellationToken ct)
-        {
-            using var reply = await _http.PostAsync($"http://127.0.0.1:{port}/local/pair", new StringContent(
-                new JsonObject { ["code"] = code, ["name"] = deviceName }.ToJsonString(), Encoding.UTF8, "application/json"), ct);
-            return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync(ct));
-        }
-    }
+    private PosBridgeInstallPorts Ports() => new(new HttpClient(), rig.Staff, () => rig.Brand.CdnBase, () => rig.Brand.Domain,
+        Directory.CreateTempSubdirectory("pos-bridge-").FullName);
 }
