@@ -1,5 +1,5 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
-// can't be had here. Cash movements on POST /cash-shift (action movement; the other actions go on to the
+// can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative) and the tax-free form (action taxFree, issue / void),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
@@ -74,6 +74,7 @@ public static class PosMoneyEndpoints
 
         IResult? CashShift(Account who, JsonObject body)
         {
+            if (Str(body, "action") == "x_report") return XReport(who, body);
             if (Str(body, "action") != "movement") return null;
             var key = who.Owner + "/" + Str(body, "shiftId");
             if (!shifts.TryGetValue(key, out var shift)) return Error(404, "shift_not_found");
@@ -92,6 +93,45 @@ public static class PosMoneyEndpoints
                 });
             shift["movements"] = moves.DeepClone();
             return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });
+        }
+
+        // The X report of the caller's open shift at the location: its float and movements, and the receipts
+        // recorded on it summed by tender (a split's parts each to its own).
+        IResult XReport(Account who, JsonObject body)
+        {
+            var mine = who.Owner + "/";
+            var shift = shifts.Where(kv => kv.Key.StartsWith(mine, StringComparison.Ordinal)).Select(kv => kv.Value)
+                .LastOrDefault(s => Str(s, "locationId") == Str(body, "locationId") && Str(s, "status") == "open"
+                    && Str(s["cashier"] as JsonObject, "sub") == who.Sub);
+            if (shift is null) return Error(404, "shift_not_found");
+            var id = Str(shift, "id");
+            var rows = receipts.Where(kv => kv.Key.StartsWith(mine, StringComparison.Ordinal)).Select(kv => kv.Value)
+                .Where(r => Str(r, "shiftId") == id).ToList();
+            var parts = rows.SelectMany(r => r["payments"] is JsonArray split
+                ? split.OfType<JsonObject>().Select(p => (Mode: Str(p, "mode"), Amount: Num(p["amount"]) ?? 0))
+                : [(Mode: Str(r, "payMethod"), Amount: Num(r["total"]) ?? 0)]).ToList();
+            JsonObject Agg(Func<string?, bool> of)
+            {
+                var mode = parts.Where(p => of(p.Mode)).ToList();
+                return new JsonObject { ["count"] = mode.Count, ["total"] = Math.Round(mode.Sum(p => p.Amount), 2) };
+            }
+            var moves = movements.TryGetValue(mine + id, out var m) ? m.OfType<JsonObject>().ToList() : [];
+            double Moved(string type) => Math.Round(moves.Where(x => Str(x, "type") == type).Sum(x => Num(x["amount"]) ?? 0), 2);
+            var cash = Agg(mode => mode == "cash");
+            var opening = Num(shift["openingFloat"]) ?? 0;
+            var sales = rows.Where(r => Str(r, "type") != "refund").ToList();
+            var report = new JsonObject
+            {
+                ["shiftId"] = id, ["locationId"] = Str(shift, "locationId"), ["cashier"] = shift["cashier"]?.DeepClone(),
+                ["openedAt"] = Str(shift, "openedAt"), ["generatedAt"] = Now(), ["openingFloat"] = opening,
+                ["cash"] = cash, ["card"] = Agg(mode => mode == "card"), ["other"] = Agg(mode => mode is not ("cash" or "card")),
+                ["grossSales"] = Math.Round(sales.Sum(r => Num(r["total"]) ?? 0), 2), ["ordersCount"] = sales.Count,
+                ["payIn"] = Moved("pay_in"), ["payOut"] = Moved("pay_out"), ["drops"] = Moved("drop"),
+                ["expectedCash"] = Math.Round(opening + (Num(cash["total"]) ?? 0) + Moved("pay_in") - Moved("pay_out") - Moved("drop"), 2),
+            };
+            var current = (JsonObject)shift.DeepClone();
+            current["movements"] = new JsonArray([.. moves.Select(x => x.DeepClone())]);
+            return Results.Json(new JsonObject { ["shift"] = current, ["report"] = report });
         }
 
         void Seen(Account who, JsonObject reply)

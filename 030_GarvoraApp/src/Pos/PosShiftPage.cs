@@ -8,17 +8,36 @@ namespace Garvora.App.Pos;
 /// <summary>
 /// The shift page: opens the cashier's shift with its float, closes it with the counted cash through
 /// <see cref="Garvora.Pos.Controller.PosOrderController"/> (the shift journal when there is one), and shows the
-/// closed shift's Z report from the till's <see cref="ShiftLedger"/>.
+/// closed shift's Z report from the till's <see cref="ShiftLedger"/>; the open shift's X report comes from the controller
+/// (<see cref="Garvora.Pos.Controller.PosOrderController.XReportAsync"/>: the staff backend's, or the ledger's while offline).
 /// </summary>
 internal sealed class PosShiftPage : PosPage
 {
     private readonly TextBox _amount = new() { MinWidth = 100, Margin = new Thickness(4) };
     private CashReport? _z;
+    private ShiftWithReport? _x;
 
-    public PosShiftPage(PosMode till) : base(till)
+    public PosShiftPage(PosMode till, bool xReport = false) : base(till)
     {
         Listen(till.OpenShift);
+        Listen(till.ShiftBusy);
         Draw();
+        if (xReport) _ = Busy(XReportAsync);
+    }
+
+    private async Task XReportAsync()
+    {
+        _x = await Till.Controller.XReportAsync(Till.OpenShift.Value?.LocationId ?? Till.LocationId);
+        Draw();
+    }
+
+    /// <summary>Runs a shift action with the till's shift marked busy; a failure shows as the till's flash.</summary>
+    private async Task Busy(Func<Task> action)
+    {
+        Till.ShiftBusy.Value = true;
+        try { await action(); }
+        catch (Exception ex) { Till.Ports.Flash(ex.Message); }
+        finally { Till.ShiftBusy.Value = false; }
     }
 
     protected override UIElement Render()
@@ -26,33 +45,39 @@ internal sealed class PosShiftPage : PosPage
         var page = PosViews.Column();
         if (Till.OpenShift.Value is not { } shift)
         {
-            page.Children.Add(PosViews.Row([PosViews.Text("Opening float"), _amount, PosViews.Button("Open shift", async () =>
+            page.Children.Add(PosViews.Row([PosViews.Text("Opening float"), _amount, PosViews.Button("Open shift", () => Busy(async () =>
             {
                 _z = null;
                 Till.OpenShift.Value = await Till.Controller.OpenShiftAsync(Till.LocationId, Amount(), null, CancellationToken.None);
-            }, Till, Till.LocationId != "")]));
+            }), Till, Till.LocationId != "" && !Till.ShiftBusy.Value)]));
         }
         else
         {
             page.Children.Add(PosViews.Text($"Shift open since {shift.OpenedAt} ({shift.Cashier.Name})"));
-            page.Children.Add(PosViews.Row([PosViews.Text("Counted cash"), _amount, PosViews.Button("Close shift", async () =>
+            page.Children.Add(PosViews.Button("X report", () => Busy(XReportAsync), Till, !Till.ShiftBusy.Value));
+            page.Children.Add(PosViews.Row([PosViews.Text("Counted cash"), _amount, PosViews.Button("Close shift", () => Busy(async () =>
             {
                 var counted = Amount();
                 var closed = await Till.Controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, null, CancellationToken.None, extras: null);
                 if (closed is null) return;
                 _z = ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                _x = null;
                 Till.OpenShift.Value = null;
-            }, Till)]));
+            }), Till, !Till.ShiftBusy.Value)]));
         }
-        if (_z is { } z)
-            page.Children.Add(PosViews.Text(string.Join(Environment.NewLine,
-                $"Z report, shift {z.ShiftId}: {z.OpenedAt} – {z.ClosedAt}",
-                $"Orders {z.OrdersCount}, gross sales {z.GrossSales:0.00}",
-                $"Cash {z.Cash.Total:0.00} ({z.Cash.Count}), card {z.Card.Total:0.00} ({z.Card.Count}), other {z.Other.Total:0.00}",
-                $"Float {z.OpeningFloat:0.00}, pay in {z.PayIn:0.00}, pay out {z.PayOut:0.00}, drops {z.Drops:0.00}",
-                $"Expected cash {z.ExpectedCash:0.00}, counted {z.CountedCash:0.00}")));
+        if (_x is { } x)
+            page.Children.Add(Report($"X report{(x.Provisional ? " (provisional)" : "")}", x.Report));
+        if (_z is { } z) page.Children.Add(Report("Z report", z));
         return page;
     }
+
+    private static UIElement Report(string title, CashReport z) =>
+        PosViews.Text(string.Join(Environment.NewLine,
+            $"{title}, shift {z.ShiftId}: {z.OpenedAt} – {z.ClosedAt}",
+            $"Orders {z.OrdersCount}, gross sales {z.GrossSales:0.00}",
+            $"Cash {z.Cash.Total:0.00} ({z.Cash.Count}), card {z.Card.Total:0.00} ({z.Card.Count}), other {z.Other.Total:0.00}",
+            $"Float {z.OpeningFloat:0.00}, pay in {z.PayIn:0.00}, pay out {z.PayOut:0.00}, drops {z.Drops:0.00}",
+            $"Expected cash {z.ExpectedCash:0.00}, counted {z.CountedCash:0.00}"));
 
     private double Amount() => double.TryParse(_amount.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var v) ? v : 0;
 }

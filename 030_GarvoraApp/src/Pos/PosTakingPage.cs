@@ -3,7 +3,22 @@ using System.Windows.Controls;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Hall;
 using Garvora.Pos.Host;
+using Garvora.Pos.Money.Advance;
+using Garvora.Pos.Money.FreePrice;
+using Garvora.Pos.Money.NetworkReturn;
+using Garvora.Pos.Money.PayLink;
+using Garvora.Pos.Money.PaymentAdjust;
+using Garvora.Pos.Money.StoreCredit;
+using Garvora.Pos.OrderLifecycle;
+using Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Service.FeatureCommands;
+using Garvora.Pos.Service.LastCaller;
+using Garvora.Pos.Service.Parcels;
+using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.School;
+using Garvora.Pos.TimeClock;
 
 namespace Garvora.App.Pos;
 
@@ -125,15 +140,27 @@ internal sealed partial class PosTakingPage : PosPage
     private UIElement Commands(TakingUi t)
     {
         var mode = t.View.PointServiceMode ?? (t.Table is null ? PosServiceMode.Counter : PosServiceMode.Table);
+        var canHallAdmin = HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role);
         var facts = PosScreenCommands.WithTicket(new PosCommandContext
         {
             Taking = true,
             Checkout = true,
             ShiftOpen = Till.OpenShift.Value is not null,
+            ShiftBusy = Till.ShiftBusy.Value,
+            CanHallAdmin = canHallAdmin,
             Online = Till.Network.IsOnline(),
             CanSubmit = TakingScreen.CanSubmit(t),
+            MoveLinesOption = TakingScreenOptions.Pos.MoveLines,
+            DiscardOption = TakingScreenOptions.Pos.DiscardTicket,
+            FastCheckout = t.View.ScreenFlags.Explicit("fastCheckout") == true,
+            HandoffCount = OmniOrders.HandoffQueue(Till.Monitor.Orders.Orders, Till.LocationId).Count,
+            TipAfterOpen = Till.Ports.TipAfter.Value is not null,
             OpenBillsCount = Till.Controller.OpenBills(Till.LocationId).Count,
-        }, t, mode);
+        }, t, mode)
+            .WithCount(PrintQueueCommand.Facts.Failed, Till.PrintFailures.Count)
+            .WithCount(PrintQueueCommand.Facts.Waiting, Till.PrintJobs.Value.Jobs.Count)
+            .WithCount(PosFeatureCommands.FiscalDebtsCount, Till.SaleSagas.All().Count);
+        facts = SettingsFacts(facts, t, canHallAdmin);
         facts = HardwareFacts(ServiceFacts(PaymentsFacts(KitchenFacts(TicketFacts(ShiftFacts(facts, t), t), t), t), t), t);
         var buttons = PosScreenCommands.Zones
             .SelectMany(zone => PosScreenCommands.Zone(t.View.Screen, zone, facts))
@@ -151,16 +178,52 @@ internal sealed partial class PosTakingPage : PosPage
         "parkTicket" => () => Till.Taking.ParkAsync(),
         "onlineOrdersOpen" or "openOrders" => () => Show(new PosOrdersPage(Till)),
         "reservationsOpen" => () => Show(new PosHallPage(Till)),
-        "xReport" or "closeCashShift" => () => Show(new PosShiftPage(Till)),
+        "xReport" => () => Show(new PosShiftPage(Till, xReport: true)),
+        "closeCashShift" => () => Show(new PosShiftPage(Till)),
         "mixedTender" or "fastCheckout" => async () =>
         {
             await Till.Checkout.CheckoutAsync();
             Till.Show(new PosPayPage(Till));
         },
-        "refreshPosData" => () => Till.Monitor.RefreshAsync(),
+        "refreshPosData" => async () =>
+        {
+            if (!await Till.Controller.RefreshDataAsync()) Till.Ports.Flash("The menu could not be loaded.");
+            await Till.Monitor.RefreshAsync();
+        },
         "offlineQueueStatus" => () => Till.Offline.RefreshAsync(),
         _ => RunShift(id) ?? RunTicket(id) ?? RunKitchen(id) ?? RunPayments(id) ?? RunService(id) ?? RunHardware(id),
     };
+
+    /// <summary>The groups' facts the till reads from the location's settings, its business type and country, and the
+    /// signed-in role; the features' own state is added by the command batches.</summary>
+    private PosCommandContext SettingsFacts(PosCommandContext c, TakingUi t, bool canHallAdmin)
+    {
+        var loc = t.Location?.Id ?? Till.LocationId;
+        var type = t.Location?.BusinessType;
+        var ru = string.Equals(t.Location?.Country, "RU", StringComparison.OrdinalIgnoreCase);
+        var freePrice = Till.Settings.FreePriceOf(loc);
+        return c
+            .With(PosLifecycleCommands.Facts.Manager, Till.Me.Role is "owner" or "manager")
+            .With(PosTimeClock.Facts.Hall, PosTimeClock.Route(canHallAdmin, Till.Me.Sub != "", Till.Me.Role) == PosClockRoute.HallDay)
+            .With(PosTimeClock.Facts.Self, PosTimeClock.Route(false, Till.Me.Sub != "", Till.Me.Role, forBreak: true) == PosClockRoute.Self)
+            .With(PosFeatureCommands.Facts.Ru, ru)
+            .With(PosAdvanceCommands.Facts.Ru, ru)
+            .With(PosFeatureCommands.Facts.Discounts, t.View.ScreenFlags.Explicit("showDiscounts") ?? PosScreenFlags.Defaults["showDiscounts"])
+            .With(PosFeatureCommands.Facts.GuestLangs, t.Location is { } l && Till.Controller.GuestLangOptions(l).Count > 1)
+            .With(PosNetworkReturn.Facts.Available, loc != "")
+            .With(PosNetworkReturn.Facts.Enabled, Till.Settings.NetworkReturnsOf(loc).Enabled)
+            .With(PosReturnCreditCommand.Facts.On, Till.Settings.StoreCreditRefundOf(loc))
+            .With(PosReturnCreditCommand.Facts.Enabled, c.Online)
+            .With(PosPayLinkCommands.Facts.On, Till.Settings.PayLinkOf(loc).Enabled)
+            .With(PosPaymentAdjustCommands.Facts.On, Till.Settings.PaymentAdjustOf(loc).Enabled)
+            .With(PosFreePriceCommands.Facts.OpenAmountOn, freePrice.OpenAmount)
+            .With(PosFreePriceCommands.Facts.PriceOverrideOn, freePrice.PriceOverride)
+            .With(PosParcelHandover.Facts.PickupPoint, PosParcelHandover.IsPickupPoint(type ?? ""))
+            .With(PosSchoolPay.Facts.School, PosSchoolPay.IsSchool(type))
+            .With(PosAppointmentCheckout.Facts.Vertical, PosAppointmentCheckout.IsAppointmentVertical(type))
+            .With(LastCallerCommand.Facts.HasLocation, loc != "")
+            .With(PrintQueueCommand.Facts.BridgeLinked, Till.PrintJobs.Value.Reachable);
+    }
 
     private Task Show(FrameworkElement page)
     {

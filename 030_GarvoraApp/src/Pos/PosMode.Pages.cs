@@ -1,0 +1,25 @@
+using System.IO;
+using Garvora.Device;
+using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Sync;
+
+namespace Garvora.App.Pos;
+
+/// <summary>The till's state its pages and the command facts read beside what <see cref="ComposeAsync"/> builds.</summary>
+internal sealed partial class PosMode
+{
+    private SaleSagaStore? _saleSagas;
+
+    /// <summary>True while a cash-shift action (open, close, X report) of the shift page runs.</summary>
+    public StateCell<bool> ShiftBusy { get; } = new(false);
+
+    /// <summary>The sales whose fiscal receipt is still owed: the sale sagas the controller keeps in the till's folder
+    /// (the same folder as the shift ledger).</summary>
+    public SaleSagaStore SaleSagas => _saleSagas ??= SaleSagaStore.CreateDefault(Path.GetDirectoryName(Ledger.Path) ?? "");
+
+    /// <summary>The slips that failed to print, kept for the print queue.</summary>
+    public PrintFailureLog PrintFailures { get; } = new();
+
+    /// <summary>The bridge's print jobs as last read for the print queue.</summary>
+    public StateCell<BridgeJobsRead> PrintJobs { get; } = new(BridgeJobsRead.NoBridge);
+}
