@@ -30,9 +30,13 @@ internal sealed class PosHallPage : PosPage
         if (hall.Message is { } message) page.Children.Add(PosViews.Text(message));
 
         page.Children.Add(PosViews.Text("Tables"));
+        var open = HallPanelLogic.OpenOrders(Till.Monitor.Orders.Orders, Till.LocationId);
         page.Children.Add(PosViews.Row(hall.TableCodes.Select(code => (UIElement)PosViews.Button(code.Name, () =>
         {
-            if (Till.Taking.StartOrderAt(TakingHost.TableFor(code.Id, hall.TableCodes, Till.LocationId, code.Name), Till.LocationId))
+            var order = open.FirstOrDefault(o => o.QrCode == code.Id);
+            if (order is not null
+                    ? Till.Taking.OpenOrder(order)
+                    : Till.Taking.StartOrderAt(TakingHost.TableFor(code.Id, hall.TableCodes, Till.LocationId, code.Name), Till.LocationId))
                 Till.Show(new PosTakingPage(Till));
         }))));
 

@@ -1,4 +1,5 @@
 using System.IO;
+using Garvora.Core.Models;
 using Garvora.Device;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Sync;
@@ -19,6 +20,11 @@ internal sealed partial class PosMode
 
     /// <summary>The slips that failed to print, kept for the print queue.</summary>
     public PrintFailureLog PrintFailures { get; } = new();
+
+    /// <summary>The owner's employees (<c>staff/employees.json</c>, through 026's <c>StaffRepository</c>), the couriers of
+    /// the orders page among them; none until the composition hands the repository's read on.</summary>
+    public Func<CancellationToken, Task<IReadOnlyList<EmployeeEntry>>> Employees { get; set; } =
+        _ => Task.FromResult<IReadOnlyList<EmployeeEntry>>([]);
 
     /// <summary>The bridge's print jobs as last read for the print queue.</summary>
     public StateCell<BridgeJobsRead> PrintJobs { get; } = new(BridgeJobsRead.NoBridge);

@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Orders.Pay;
+using Garvora.Pos;
+using Garvora.Pos.Card;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 
@@ -11,7 +13,9 @@ namespace Garvora.App.Pos;
 /// The pay page over <see cref="CheckoutHost.State"/>: the order being paid, the tenders <see cref="CheckoutPayOptions"/>
 /// offers for the location's pay options (cash with what was handed over, card on the bridge's terminal, the custom
 /// tenders, cash and card split), the payment's progress and result, a manager's PIN when an approval is asked, and
-/// the tip after payment the checkout offers.
+/// the tip after payment the checkout offers. Cash is confirmed only when enough is received
+/// (<see cref="CheckoutLogic.CanConfirm"/>); the card terminal's charge (<see cref="CardChargeFlow.State"/>) shows with
+/// the actions its state offers, and a charge given up cancels back to the tenders (<see cref="CheckoutHost.CardCancelled"/>).
 /// </summary>
 internal sealed class PosPayPage : PosPage
 {
@@ -26,6 +30,7 @@ internal sealed class PosPayPage : PosPage
         Listen(till.Checkout.State);
         Listen(till.Ports.TipAfter);
         Listen(till.OpenShift);
+        if (till.Ports.Card is { } card) Listen(card.State);
         till.Ports.AskPin = detail =>
         {
             _askedFor = detail;
@@ -80,9 +85,10 @@ internal sealed class PosPayPage : PosPage
             new(0, method, shift.Id, Till.Me.Sub, received, extras);
 
         page.Children.Add(PosViews.Row([PosViews.Text("Cash received"), _received,
-            PosViews.Button("Cash", () => Till.Checkout.ConfirmAsync(Choice("cash", Amount(_received.Text))), Till)]));
+            PosViews.Button("Cash", () => PayCashAsync(paying, Choice("cash", Amount(_received.Text))), Till)]));
         page.Children.Add(PosViews.Button("Card" + (s.Terminal is null ? " (no terminal)" : ""),
             () => Till.Checkout.ConfirmAsync(Choice("card")), Till, !Till.Ports.CardBusy));
+        if (Till.Ports.Card is { } charge) page.Children.Add(Card(charge));
         var context = new PayOptionsContext(Till.Settings.PayOptionsOf(order.LocationId),
             CheckoutPayOptions.ShownOf(Till.Controller.Taking.Value.View), "cash", paying.Offline,
             Till.Controller.CashRoundingHasPartials(order), Till.Controller.Taking.Value.Location?.Country ?? "", paying.Currency);
@@ -97,6 +103,49 @@ internal sealed class PosPayPage : PosPage
                 new PosMixedTender(Cash: order.TotalAmount - (Amount(_card.Text) ?? 0), Card: Amount(_card.Text) ?? 0)), Till)]));
         page.Children.Add(PosViews.Button("Back to the order", () => { Till.Checkout.Dismiss(); Till.Show(new PosTakingPage(Till)); }));
         return page;
+    }
+
+    /// <summary>Cash only when what was received covers the cash due (the cash quote, its discount and rounding); short,
+    /// the refusal says by how much.</summary>
+    private Task PayCashAsync(PayingState paying, PayChoice choice)
+    {
+        var order = paying.Order;
+        var due = CheckoutLogic.Figures((method, tip) => Till.Controller.PayQuote(order, method, tip, paying.CashDiscountPercent),
+            order.TotalAmount, paying.CashDiscountPercent, "cash", null, "").Payable;
+        var tender = CashTender.Resolve(choice.CashReceived, due);
+        if (CheckoutLogic.CanConfirm(false, false, "cash", tender)) return Till.Checkout.ConfirmAsync(choice);
+        Till.Ports.Flash(MoneyTexts.CashNotEnough(PosText.En, due - tender.Received, paying.Currency));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The terminal's charge as it stands, with what the operator may do in that state.</summary>
+    private UIElement Card(CardChargeFlow card)
+    {
+        void Cancelled() => Till.Checkout.CardCancelled();
+        return card.State.Value switch
+        {
+            CardChargeState.Charging c => PosViews.Text($"Charging {c.AmountMinor / 100.0:0.00} {c.Currency} on {c.TerminalName}…"),
+            CardChargeState.Reconciling r => PosViews.Text($"{r.TerminalName}: recording the approved payment…"),
+            CardChargeState.Declined d => PosViews.Row([PosViews.Text($"Declined on {d.TerminalName}: {d.Reason}"),
+                PosViews.Button("Retry", () => card.RetryAsync(), Till, d.CanRetry),
+                PosViews.Button("Cancel", () => { card.DismissDeclined(); Cancelled(); })]),
+            CardChargeState.Unknown or CardChargeState.Manual => PosViews.Row([
+                PosViews.Text("The terminal gave no answer: was the card paid?"),
+                PosViews.Button("Paid", () => card.OperatorResolves(true)),
+                PosViews.Button("Not paid", () => { card.OperatorResolves(false); Cancelled(); })]),
+            CardChargeState.Recovery { Stage: RecoveryStage.Checking } => PosViews.Text("Checking an earlier card payment with the terminal…"),
+            CardChargeState.Recovery { Stage: RecoveryStage.Unknown } rec => PosViews.Row([
+                PosViews.Text($"An earlier card payment of {rec.Entry.AmountMinor / 100.0:0.00} has no answer: was it paid?"),
+                PosViews.Button("Paid", card.RecoveryOperatorPaid),
+                PosViews.Button("Not paid", () => { card.RecoveryOperatorNotPaid(); Cancelled(); }),
+                PosViews.Button("Later", card.HideRecovery)]),
+            CardChargeState.Recovery rec => PosViews.Row([
+                PosViews.Text($"An earlier card payment of {rec.Entry.AmountMinor / 100.0:0.00} was approved."),
+                PosViews.Button("OK", card.RecoveryDismissApproved)]),
+            CardChargeState.JournalFault f => PosViews.Row([PosViews.Text($"The card journal failed ({f.Kind}) {f.Detail}"),
+                PosViews.Button("Set aside", () => card.SetAsideCorruptJournalAsync(), Till, f.Kind == JournalFaultKind.Corrupt)]),
+            _ => PosViews.Text(""),
+        };
     }
 
     /// <summary>The tip after payment the checkout offers: one button a preset, written to the paid order.</summary>
