@@ -5,6 +5,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Host;
+using Garvora.Pos.Money;
 using Garvora.Pos.Money.Advance;
 using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Money.NetworkReturn;
@@ -194,15 +195,19 @@ internal sealed partial class PosTakingPage : PosPage
         _ => RunShift(id) ?? RunTicket(id) ?? RunKitchen(id) ?? RunPayments(id) ?? RunService(id) ?? RunHardware(id),
     };
 
-    /// <summary>The groups' facts the till reads from the location's settings, its business type and country, and the
-    /// signed-in role; the features' own state is added by the command batches.</summary>
+    /// <summary>The groups' facts the till reads from the location's settings, its business type and country, the
+    /// signed-in role, the ticket and the bridge; the features' own state is added by the command batches.</summary>
     private PosCommandContext SettingsFacts(PosCommandContext c, TakingUi t, bool canHallAdmin)
     {
         var loc = t.Location?.Id ?? Till.LocationId;
         var type = t.Location?.BusinessType;
         var ru = string.Equals(t.Location?.Country, "RU", StringComparison.OrdinalIgnoreCase);
         var freePrice = Till.Settings.FreePriceOf(loc);
+        var due = t.TargetOrder is { } booked && !OmniOrders.IsPaid(booked) && booked.TotalAmount > 0;
         return c
+            .With(QrPayCommands.Facts.Due, due)
+            .With(PosPayLinkCommands.Facts.Due, due)
+            .With(PosFeatureCommands.Facts.CouponApplied, t.Coupon is not null)
             .With(PosLifecycleCommands.Facts.Manager, Till.Me.Role is "owner" or "manager")
             .With(PosTimeClock.Facts.Hall, PosTimeClock.Route(canHallAdmin, Till.Me.Sub != "", Till.Me.Role) == PosClockRoute.HallDay)
             .With(PosTimeClock.Facts.Self, PosTimeClock.Route(false, Till.Me.Sub != "", Till.Me.Role, forBreak: true) == PosClockRoute.Self)
