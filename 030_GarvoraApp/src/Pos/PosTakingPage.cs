@@ -19,6 +19,7 @@ using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.School;
+using Garvora.Pos.Taking;
 using Garvora.Pos.TimeClock;
 
 namespace Garvora.App.Pos;
@@ -208,6 +209,8 @@ internal sealed partial class PosTakingPage : PosPage
             .With(QrPayCommands.Facts.Due, due)
             .With(PosPayLinkCommands.Facts.Due, due)
             .With(PosFeatureCommands.Facts.CouponApplied, t.Coupon is not null)
+            .With(PosPcCommands.Facts.OrderType, TakingScreenOptions.Pos.OrderType && t.View.ShowOrderTypeToggle)
+            .With(PosPcCommands.Facts.OrderTypeLocked, PosPcCommands.DineInNext(t.OrderType) is null)
             .With(PosLifecycleCommands.Facts.Manager, Till.Me.Role is "owner" or "manager")
             .With(PosTimeClock.Facts.Hall, PosTimeClock.Route(canHallAdmin, Till.Me.Sub != "", Till.Me.Role) == PosClockRoute.HallDay)
             .With(PosTimeClock.Facts.Self, PosTimeClock.Route(false, Till.Me.Sub != "", Till.Me.Role, forBreak: true) == PosClockRoute.Self)
