@@ -40,6 +40,10 @@ public sealed class CommandJournal
         _jitter = jitter ?? SystemJitter.Instance;
     }
 
+    /// <summary>Signs a command's @2 intent as it is recorded (a provisioned till's station); none, or a null
+    /// answer, records the unsigned envelope.</summary>
+    public Autonomy.IStationCommandSigner? Signer { get; set; }
+
     /// <summary>Raised after every change of the journal, with the new status.</summary>
     public event Action<SyncStatus>? StatusChanged;
 
@@ -127,7 +131,7 @@ public sealed class CommandJournal
     private CommandRecord Insert(CommandRequest request, CommandActor? actor, long at, string? quarantine)
     {
         var operationId = request.OperationId.Length > 0 ? request.OperationId : Uuid7.Generate(at);
-        return Write(() => _store.InsertWithSeq(seq => new CommandRecord
+        return Write(() => _store.InsertWithSeq(seq => Signed(request, new CommandRecord
         {
             OperationId = operationId,
             Seq = seq,
@@ -145,8 +149,15 @@ public sealed class CommandJournal
             CreatedAtMs = at,
             UpdatedAtMs = at,
             Quarantine = quarantine,
-        }));
+        })));
     }
+
+    /// <summary>The record with its @2 intent signed by <see cref="Signer"/>: the signed wire is its envelope and
+    /// the signer its actor.</summary>
+    private CommandRecord Signed(CommandRequest request, CommandRecord record) =>
+        request.V2 is not null && Signer?.Sign(request, record.Seq, record.OperationId) is { } signed
+            ? record with { EnvelopeJson = signed.Wire, Actor = signed.Actor ?? record.Actor }
+            : record;
 
     /// <summary>Asks for another pass once the running one ends.</summary>
     public void RequestPass() => _passRequested = true;

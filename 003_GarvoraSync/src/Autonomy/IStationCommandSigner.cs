@@ -6,7 +6,8 @@ namespace Garvora.Sync.Autonomy;
 public interface IStationCommandSigner
 {
     /// <summary>
-    /// The per-command sequence and operation id are bound into the signature.
+    /// The per-command sequence and operation id are bound into the signature; null leaves the
+    /// command unsigned.
     /// </summary>
-    StationSigned Sign(CommandRequest request, long seq, string operationId);
+    StationSigned? Sign(CommandRequest request, long seq, string operationId);
 }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Garvora.Sync.Autonomy;
@@ -152,7 +153,8 @@ public sealed class PosStation
         Save(State with { Clock = State.Clock with { ServerTimeSec = serverTimeSec } });
 
     /// <summary>Installs a catalog bundle: each page must match the hash the manifest lists for it, and
-    /// every document on a page must verify under the station's trust. An older bundle is refused.</summary>
+    /// every document on a page must verify under the station's trust; each person's PIN package is kept with their
+    /// grant. An older bundle is refused.</summary>
     public PosInstallResult InstallBundle(string manifestJson, IReadOnlyList<byte[]> pages)
     {
         var s = State;
@@ -171,6 +173,7 @@ public sealed class PosStation
                 BundleSyncUntil = JsonFields.Num(manifest, "syncUntil"),
             };
             var people = new List<PosPersonGrant>();
+            var pins = new Dictionary<string, string>(StringComparer.Ordinal);
             var revs = new StationRevocations(s.Revocations, set, Ctx(s));
             for (int i = 0; i < pages.Count; i++)
             {
@@ -194,7 +197,10 @@ public sealed class PosStation
                 }
                 foreach (var r in (page.GetValueOrDefault("revocations") as IReadOnlyList<object?> ?? []).OfType<string>())
                     revs.Accept(r, set, Ctx(s));
+                foreach (var pin in (page.GetValueOrDefault("pins") as IReadOnlyList<object?> ?? []).OfType<string>())
+                    pins[Pin.VerifyPackage(pin, set, Ctx(s)).Person.Key] = pin;
             }
+            people = [.. people.Select(g => g with { Pin = pins.GetValueOrDefault(new Person(g.Kind, g.Id).Key, "") })];
             Save(next with { People = people, Revocations = revs.Tokens, RevocationsVersion = revs.MaxVersion });
             return new PosInstallResult(true, "", version);
         }
@@ -241,14 +247,82 @@ public sealed class PosStation
         }
     }
 
+    /// <summary>Signs an operator in with their PIN: their PIN package (a grant holder's, verified under the trust;
+    /// a local staff member's, under the delegation that issued it), the throttle kept in the state, then the PIN.
+    /// A right PIN opens <see cref="Session"/>.</summary>
+    public PosUnlockResult Unlock(Person person, string pin)
+    {
+        lock (_lock)
+        {
+            var s = State;
+            if (Binding is null) return new PosUnlockResult.Refused("not_provisioned");
+            PinPackage pkg;
+            PosOperatorSession session;
+            long nowMs = _clock.WallMs(), now = nowMs / 1000;
+            try
+            {
+                var set = TrustOf(s.Trust);
+                var ctx = Ctx(s);
+                if (s.People.FirstOrDefault(g => g.Kind == person.Kind && g.Id == person.Id) is { } held)
+                {
+                    if (held.Pin.Length == 0) return new PosUnlockResult.Refused("pin_not_set");
+                    AutonomyDocs.VerifyDoc("grant", held.Grant, set, ctx);
+                    var grant = CashierDocs.VerifyRootGrant(held.Grant, set, ctx);
+                    pkg = Pin.VerifyPackage(held.Pin, set, ctx);
+                    if (pkg.Person != person || pkg.Generation != grant.PersonGeneration)
+                        return new PosUnlockResult.Refused("pin_generation");
+                    var op = Operators().First(o => o.Person == person);
+                    session = new PosOperatorSession(person, op.Name, op.RoleId, new AuthorChain(held.Grant), grant, grant, nowMs);
+                }
+                else if (person.Kind == "localStaff" && s.LocalStaff.FirstOrDefault(k => k.LocalStaffId == person.Id) is { } kit)
+                {
+                    var root = CashierDocs.VerifyRootGrant(kit.AdminRoot, set, ctx);
+                    var child = JwsParser.Parse(kit.Child, JwsFamily.Delegated, ["garvora-pos-delegated-v2+jwt"]);
+                    var leaf = CashierDocs.GrantFields(child.Payload, true);
+                    leaf.Jws = child;
+                    if (root.Delegation is null) return new PosUnlockResult.Refused("delegation_not_granted");
+                    pkg = PosCommands.VerifyDelegatedPin(kit.Pin, root.Delegation, leaf);
+                    if (now >= leaf.Exp) return new PosUnlockResult.Refused("expired");
+                    session = new PosOperatorSession(person, kit.Name, kit.RoleId,
+                        new AuthorChain(kit.AdminRoot, PosWire.Decode(kit.Issuance), kit.Child), leaf, root, nowMs);
+                }
+                else return new PosUnlockResult.Refused("pin_not_set");
+            }
+            catch (AutonomyException e) { return new PosUnlockResult.Refused(e.Code); }
+            var counter = new PinCounter();
+            counter.Restore(s.PinCounter);
+            if (counter.Blocked(now, person.Key) is { } blocked)
+                return blocked.Result == PinCounter.ResLocked
+                    ? new PosUnlockResult.Locked(blocked.Until) : new PosUnlockResult.Delayed(blocked.Until);
+            if (!Pin.IsFormat(pin)) return new PosUnlockResult.Refused("pin_format");
+            bool ok;
+            try { Pin.Check(pkg, pin); ok = true; }
+            catch (AutonomyException) { ok = false; }
+            counter.Attempt(new PinAttempt(now, person.Key, ok));
+            Save(State with { PinCounter = counter.Snapshot() });
+            if (!ok) return new PosUnlockResult.Wrong(counter.NextAllowedOf(person.Key), counter.LockedUntilOf(person.Key));
+            Session = session;
+            return new PosUnlockResult.Ok(session);
+        }
+    }
+
+    /// <summary>Signs the operator out: the station is locked until the next PIN.</summary>
+    public void Lock() => Session = null;
+
     /// <summary>Signs a v2 command as the signed-in operator, on the trusted clock. A command
-    /// that is not a fact is refused while the clock is untrusted.</summary>
+    /// that is not a fact is refused while the clock is untrusted. A staff create intent is signed as
+    /// <c>staff.create</c> with the operator's delegation key; its committed effect keeps the new person's kit.</summary>
     public PosSignedCommand SignCommand(PosV2Request request, long seq, string operationId)
     {
         var b = Binding ?? throw new PosStationException("not_provisioned");
         var session = Session ?? throw new PosStationException("locked");
         var device = DeviceKey() ?? throw new PosStationException("key_lost");
-        if (request.Staff is not null) throw new PosStationException("staff_intent_unsupported");
+        var create = request.Staff as PosStaffIntent.Create;
+        if (request.Staff is not null && create is null) throw new PosStationException("staff_intent_unsupported");
+        var here = new DeviceRef(b.InstallationId, device.Jwk.Thumbprint(), b.DeviceEpoch);
+        var staff = create is null ? null : NewStaffOf(create, session, here);
+        var delegationKey = session.Delegation is null ? null : Keyring.DelegationKey(session.PersonKey);
+        if (staff is not null && delegationKey is null) throw new PosStationException("delegation_key_missing");
         var obs = Observe();
         var guard = State.Clock.Guard();
         var verdict = ClockGuard.Assess(guard, obs);
@@ -256,14 +330,48 @@ public sealed class PosStation
         if (!apply) throw new PosStationException(status);
         Save(State with { Clock = State.Clock.With(guard with { HwmMs = verdict.HwmMs }) with { Uncertain = ClockStatuses.Uncertain(verdict.Status) } });
         var s = State;
-        var spec = new V2CommandSpec(operationId, request.Type, request.TargetKind, request.TargetId, seq,
-            verdict.StampMs, (request.Body ?? new V2Body("")).ToMap(), request.Deps, request.BaseVersion, request.Fact);
+        var spec = staff is null
+            ? new V2CommandSpec(operationId, request.Type, request.TargetKind, request.TargetId, seq,
+                verdict.StampMs, (request.Body ?? new V2Body("")).ToMap(), request.Deps, request.BaseVersion, request.Fact)
+            : new V2CommandSpec(operationId, "staff.create", "localStaff", staff.LocalStaffId, seq, verdict.StampMs,
+                PosCommands.StaffCreatePayload(b.LocationId, staff), request.Deps, request.BaseVersion, request.Fact);
         var anchor = s.Clock.ServerTimeSec > 0 ? new TimeAnchor(s.Clock.ServerTimeSec, obs.BootId, obs.MonoMs) : null;
-        var delegationKey = session.Delegation is null ? null : Keyring.DelegationKey(session.PersonKey);
         var transport = PosCommands.Sign(device, b, session.Author,
             new Snapshots(s.RosterVersion, s.RevocationsVersion, s.PolicyVersion), anchor, spec, delegationKey);
-        return new PosSignedCommand(transport, PosWire.Encode(transport), verdict.StampMs, [], null, session,
+        Action? effect = null;
+        if (staff is not null)
+        {
+            var salt = RandomNumberGenerator.GetBytes(16);
+            const int iterations = 100_000;
+            var kit = new LocalStaffKit(staff.LocalStaffId, staff.Name, staff.Email, staff.Role.RoleId, staff.Role.RoleVersion,
+                staff.PersonGeneration, session.Author.Root, PosWire.Encode(transport),
+                PosCommands.Child(session.Author.Root, transport, delegationKey!, here, s.PolicyVersion, Guid.NewGuid().ToString()),
+                PosCommands.DelegatedPin(delegationKey!, b.Brand, b.OwnerId, staff.LocalStaffId, staff.PersonGeneration,
+                    staff.PinVersion, operationId, salt, iterations, Pin.Verifier(create!.Pin, salt, iterations),
+                    verdict.StampMs / 1000, Guid.NewGuid().ToString()),
+                b.InstallationId, verdict.StampMs);
+            effect = () => AcceptKit(kit);
+        }
+        return new PosSignedCommand(transport, PosWire.Encode(transport), verdict.StampMs, [], effect, session,
             verdict.Status);
+    }
+
+    /// <summary>The person a staff create intent adds: a position the operator's delegation may assign, at the
+    /// rights the roster gives it, on this till, for as long as the operator's own grant runs.</summary>
+    private NewStaff NewStaffOf(PosStaffIntent.Create c, PosOperatorSession session, DeviceRef here)
+    {
+        if (session.Delegation is not { } d || !d.Actions.Contains("staff.create"))
+            throw new PosStationException("delegation_not_granted");
+        if (!Pin.IsFormat(c.Pin)) throw new PosStationException("pin_format");
+        var s = State;
+        Roster roster;
+        try { roster = CashierDocs.VerifyRoster(s.Roster, TrustOf(s.Trust), Ctx(s)); }
+        catch (AutonomyException e) { throw new PosStationException(e.Code); }
+        if (!d.Roles.Contains(c.Role) || !roster.Roles.TryGetValue(Roster.RoleKey(c.Role.RoleId, c.Role.RoleVersion), out var rights))
+            throw new PosStationException("role_version_unknown");
+        if (!rights.Within(d.Ceiling)) throw new PosStationException("rights_widened");
+        return new NewStaff(Guid.NewGuid().ToString(), c.Name.Trim(), c.Email.Trim(), c.Role, rights.Raw,
+            c.Devices ?? [here], session.Root.Exp, session.Root.SyncUntil);
     }
 
     /// <summary>Can the station open, operate and close: provisioning, key, bundle, clock and device

@@ -1,0 +1,124 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Garvora.Backend;
+using Garvora.Core.Platform;
+using Garvora.Pos.Offline;
+using Garvora.Pos.Sync;
+using Garvora.Sync;
+using Garvora.Sync.Autonomy;
+using Garvora.Tests.Sync;
+
+namespace Garvora.Tests.PosStationOffline;
+
+/// <summary>The till's offline mode as the till's panel runs it: registration, staff passes, the operator's PIN
+/// sign-in and the journal's signed commands, against the backend stand-in.</summary>
+public sealed class PosStationOfflineTests
+{
+    private sealed class TestClock : IPosClock
+    {
+        public long Ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        public long WallMs() => Ms;
+        public long MonoMs() => Ms;
+        public string BootId() => "boot-1";
+    }
+
+    /// <summary>A till registered by the owner, the owner's and a cashier's PINs set in the back office, the
+    /// owner's delegation key registered, and the staff passes installed.</summary>
+    private static async Task<(IAsyncDisposable Host, PosStation Station, TestSessions Sessions, TestClock Clock)> RegisteredAsync()
+    {
+        var (app, baseUrl) = await BackendHost.StartAsync();
+        var sessions = new TestSessions(baseUrl, "owner-1");
+        using var http = new HttpClient { BaseAddress = baseUrl };
+        foreach (var (sub, pin) in new[] { ("owner-1", "1234"), ("cashier-7", "4321") })
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Put, "admin/staff/pin")
+            {
+                Content = new StringContent("{\"targetSub\":\"" + sub + "\",\"pin\":\"" + pin + "\"}", Encoding.UTF8, "application/json"),
+            };
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await sessions.CurrentIdTokenAsync());
+            (await http.SendAsync(req)).EnsureSuccessStatusCode();
+        }
+        var clock = new TestClock();
+        var station = new PosStation(new MemoryPosStationStore(), new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
+        var provisioner = new PosStationProvisioner(new PosStationCloudClient(new HttpClient(),
+            () => ValueTask.FromResult<string?>(baseUrl.ToString()), () => "garvora", () => sessions.CurrentIdTokenAsync()), station);
+        await provisioner.RegisterAsync("garvora:aws", "garvora", "L1", "inst-1", "Till 1");
+        await provisioner.RegisterDelegationAsync(new Person("staff", "owner-1").Key);
+        var installed = await provisioner.RefreshBundleAsync();
+        Assert.True(installed.Installed, installed.Code);
+        return (app, station, sessions, clock);
+    }
+
+    [Fact]
+    public async Task ARegisteredTillUnlocksForItsOperatorsPinOffline()
+    {
+        var (host, station, _, _) = await RegisteredAsync();
+        await using var _ = host;
+
+        var operators = station.Operators();
+        Assert.All(operators, o => Assert.True(o.PinReady));
+        Assert.True(PosStationMode.Usable(PosStationMode.Probe(station)!, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        var cashier = operators.Single(o => o.Person.Id == "cashier-7");
+
+        Assert.IsType<PosUnlockResult.Wrong>(station.Unlock(cashier.Person, "1111"));
+        Assert.Null(station.Session);
+        var ok = Assert.IsType<PosUnlockResult.Ok>(station.Unlock(cashier.Person, "4321"));
+        Assert.Equal("cashier", ok.Session.RoleId);
+        Assert.Same(ok.Session, station.Session);
+    }
+
+    [Fact]
+    public async Task TheThrottleDelaysThenLocksAfterItsLimitAndKeepsItsCountAcrossARestart()
+    {
+        var (host, station, _, clock) = await RegisteredAsync();
+        await using var _ = host;
+        var cashier = new Person("staff", "cashier-7");
+
+        for (var i = 1; i <= PinCounter.MaxFailures - 1; i++)
+        {
+            Assert.IsType<PosUnlockResult.Wrong>(station.Unlock(cashier, "0000"));
+            if (i >= 3) Assert.IsType<PosUnlockResult.Delayed>(station.Unlock(cashier, "4321"));
+            clock.Ms += 61_000;
+        }
+        var last = Assert.IsType<PosUnlockResult.Wrong>(station.Unlock(cashier, "0000"));
+        Assert.True(last.LockedUntilSec > clock.Ms / 1000);
+        Assert.IsType<PosUnlockResult.Locked>(station.Unlock(cashier, "4321"));
+        Assert.Null(station.Session);
+    }
+
+    [Fact]
+    public async Task AShiftOpenedOnTheUnlockedTillIsJournaledSignedByItsOperator()
+    {
+        var (host, station, sessions, _) = await RegisteredAsync();
+        await using var _ = host;
+        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234"));
+        using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions,
+            store: new InMemoryCommandStore());
+        sync.Journal!.Signer = new PosStationCommandSigner(() => station);
+
+        await new ShiftJournal(() => sync.Engine, _ => "", settleTimeoutMs: 50).OpenAsync("L1", 100, null);
+
+        var record = Assert.Single(sync.Store!.All());
+        Assert.True(V2Wire.LooksLike(record.EnvelopeJson));
+        Assert.Equal(("aws", "owner-1"), (record.Actor!.Cloud, record.Actor.Sub));
+        var cmd = JwsParser.PayloadOf(PosWire.Decode(record.EnvelopeJson)!.Cmd);
+        Assert.Equal("owner-1", JsonFields.Str(JsonFields.Obj(cmd, "actor"), "sub"));
+    }
+
+    [Fact]
+    public async Task AnOwnerAddsACashierOfflineWhoThenUnlocksWithTheirPin()
+    {
+        var (host, station, _, _) = await RegisteredAsync();
+        await using var _ = host;
+        var owner = Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234")).Session;
+        var role = Assert.Single(Garvora.Pos.Autonomy.AutonomyLogic.AssignableRoles(station.State, owner));
+
+        station.SignCommand(new PosV2Request("staff.create", "localStaff", "",
+            Staff: new PosStaffIntent.Create("Ann", "ann@example.com", role, "5678")), 1, Uuid7.Generate(0)).Committed();
+
+        var ann = station.Operators().Single(o => o.Local);
+        Assert.True(ann.PinReady);
+        Assert.IsType<PosUnlockResult.Wrong>(station.Unlock(ann.Person, "1234"));
+        Assert.Equal("Ann", Assert.IsType<PosUnlockResult.Ok>(station.Unlock(ann.Person, "5678")).Session.Name);
+    }
+}
