@@ -66,25 +66,26 @@ internal sealed partial class PosMode : ContentControl, IDisposable
 
     private PosMode() { }
 
-    /// <summary>The start decision and, for a cloud start, the till's classes; a station or sign-in start says so.</summary>
+    /// <summary>The start decision and, for a cloud start, the till's classes with its offline-mode panel; a station
+    /// start opens on the operator pick, a sign-in start says so.</summary>
     public static async Task<PosMode> OpenAsync(AuthServices auth, AppDataLayout layout, SyncRuntime sync, HttpClient http,
         UpdateController update)
     {
         var mode = new PosMode();
-        var sessions = auth.Sessions;
-        var station = PosStationMode.HasProvisionedStation(auth.Secrets)
-            ? new PosStation(new SecretPosStationStore(auth.Secrets), new PosKeyring(new CngStationKeys(), sync.InstallationId))
-            : null;
-        var start = PosStationMode.Decide(await sessions.IsSignedInAsync(), await PosStationMode.DormantAccountAsync(sessions),
-            PosStationMode.Probe(station), DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        if (start != PosStart.Cloud)
+        var (station, start) = await StartOf(auth, sync.InstallationId);
+        if (start == PosStart.Station)
         {
-            mode.Content = PosViews.Text(start == PosStart.Station
-                ? "This till is a provisioned station: sign in with the venue's account to open it here."
-                : "Sign in with the venue's account to open the till.");
+            await mode.OpenStationAsync(layout, sync, station!);
             return mode;
         }
+        if (start != PosStart.Cloud)
+        {
+            mode.Content = PosViews.Text("Sign in with the venue's account to open the till.");
+            return mode;
+        }
+        mode.UseStation(sync, station);
         await mode.ComposeAsync(auth, layout, sync, http, update, station);
+        mode.AddOfflinePanel(auth, sync, http);
         return mode;
     }
 
