@@ -33,11 +33,14 @@ internal sealed partial class PosMode
             PosStationMode.Probe(station), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
     }
 
-    /// <summary>The journal hands its @2 intents to the station, which signs them for the unlocked operator.</summary>
+    /// <summary>With a provisioned station, the journal hands its @2 intents to it, which signs them for the unlocked
+    /// operator.</summary>
     private void UseStation(SyncRuntime sync, PosStation? station)
     {
         Station = station;
-        if (sync.Journal is { } journal) journal.Signer = new PosStationCommandSigner(() => Station);
+        if (station?.Binding is null || sync.Journal is not { } journal) return;
+        journal.Signer = new PosStationCommandSigner(() => Station);
+        _stop.Add(() => journal.Signer = null);
     }
 
     /// <summary>The start's entry before sign-in: for a dormant account whose station is usable, the till opens on the
@@ -81,7 +84,7 @@ internal sealed partial class PosMode
         var cloud = new PosStationCloud(new PosStationProvisioner(new PosStationCloudClient(http,
                 () => ValueTask.FromResult<string?>(brand.ApiBase), () => brand.Domain, () => auth.Sessions.CurrentIdTokenAsync()), Station!),
             "garvora:" + SyncRuntime.CloudOf(brand), brand.Domain, () => LocationId, sync.InstallationId,
-            new Person("staff", Me.Sub));
+            new Person("staff", Me.Sub), () => UseStation(sync, Station));
         (Content as DockPanel)?.Children.OfType<WrapPanel>().FirstOrDefault()?.Children.Add(PosViews.Button("Offline mode",
             () => Show(new PosStationPanel(Station!, cloud, () => Outlook(Station!, true)))));
     }

@@ -7,9 +7,9 @@ using Garvora.Sync.Autonomy;
 namespace Garvora.App.Pos;
 
 /// <summary>What the offline-mode panel does with the cloud while the owner is signed in: registering this till,
-/// the signed-in person's delegation key and the staff passes.</summary>
+/// the signed-in person's delegation key and the staff passes; <c>Registered</c> hands the journals to the new station.</summary>
 internal sealed record PosStationCloud(PosStationProvisioner Provisioner, string Iss, string Brand, Func<string> LocationId,
-    string InstallationId, Person Me);
+    string InstallationId, Person Me, Action Registered);
 
 /// <summary>
 /// The till's offline mode (POS tile's autonomy dialogs, screens <c>autonomy-setup</c>, <c>autonomy-pick</c> and
@@ -60,8 +60,12 @@ internal sealed class PosStationPanel : ContentControl
             page.Children.Add(PosViews.Text((line.Tone >= AutonomyTone.Warn ? "! " : "") + line.Text));
         if (_cloud is { } cloud)
             page.Children.Add(PosViews.Row([
-                PosViews.Button("Register this till", () => Run(() => cloud.Provisioner.RegisterAsync(cloud.Iss, cloud.Brand,
-                    cloud.LocationId(), cloud.InstallationId, Environment.MachineName))),
+                PosViews.Button("Register this till", () => Run(async () =>
+                {
+                    await cloud.Provisioner.RegisterAsync(cloud.Iss, cloud.Brand, cloud.LocationId(), cloud.InstallationId,
+                        Environment.MachineName);
+                    cloud.Registered();
+                })),
                 PosViews.Button("Register my delegation key", () => Run(() => cloud.Provisioner.RegisterDelegationAsync(cloud.Me.Key)),
                     ready.Provisioned),
                 PosViews.Button("Update staff passes", () => Run(async () =>

@@ -24,7 +24,8 @@ public sealed class PosStationOfflineTests
 
     /// <summary>A till registered by the owner, the owner's and a cashier's PINs set in the back office, the
     /// owner's delegation key registered, and the staff passes installed.</summary>
-    private static async Task<(IAsyncDisposable Host, PosStation Station, TestSessions Sessions, TestClock Clock)> RegisteredAsync()
+    private static async Task<(IAsyncDisposable Host, PosStation Station, TestSessions Sessions, TestClock Clock,
+        MemoryPosStationStore Store)> RegisteredAsync()
     {
         var (app, baseUrl) = await BackendHost.StartAsync();
         var sessions = new TestSessions(baseUrl, "owner-1");
@@ -39,20 +40,21 @@ public sealed class PosStationOfflineTests
             (await http.SendAsync(req)).EnsureSuccessStatusCode();
         }
         var clock = new TestClock();
-        var station = new PosStation(new MemoryPosStationStore(), new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
+        var store = new MemoryPosStationStore();
+        var station = new PosStation(store, new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
         var provisioner = new PosStationProvisioner(new PosStationCloudClient(new HttpClient(),
             () => ValueTask.FromResult<string?>(baseUrl.ToString()), () => "garvora", () => sessions.CurrentIdTokenAsync()), station);
         await provisioner.RegisterAsync("garvora:aws", "garvora", "L1", "inst-1", "Till 1");
         await provisioner.RegisterDelegationAsync(new Person("staff", "owner-1").Key);
         var installed = await provisioner.RefreshBundleAsync();
         Assert.True(installed.Installed, installed.Code);
-        return (app, station, sessions, clock);
+        return (app, station, sessions, clock, store);
     }
 
     [Fact]
     public async Task ARegisteredTillUnlocksForItsOperatorsPinOffline()
     {
-        var (host, station, _, _) = await RegisteredAsync();
+        var (host, station, _, _, _) = await RegisteredAsync();
         await using var _ = host;
 
         var operators = station.Operators();
@@ -70,7 +72,7 @@ public sealed class PosStationOfflineTests
     [Fact]
     public async Task TheThrottleDelaysThenLocksAfterItsLimitAndKeepsItsCountAcrossARestart()
     {
-        var (host, station, _, clock) = await RegisteredAsync();
+        var (host, station, _, clock, store) = await RegisteredAsync();
         await using var _ = host;
         var cashier = new Person("staff", "cashier-7");
 
@@ -84,12 +86,14 @@ public sealed class PosStationOfflineTests
         Assert.True(last.LockedUntilSec > clock.Ms / 1000);
         Assert.IsType<PosUnlockResult.Locked>(station.Unlock(cashier, "4321"));
         Assert.Null(station.Session);
+        var restarted = new PosStation(store, station.Keyring, clock);
+        Assert.IsType<PosUnlockResult.Locked>(restarted.Unlock(cashier, "4321"));
     }
 
     [Fact]
     public async Task AShiftOpenedOnTheUnlockedTillIsJournaledSignedByItsOperator()
     {
-        var (host, station, sessions, _) = await RegisteredAsync();
+        var (host, station, sessions, _, _) = await RegisteredAsync();
         await using var _ = host;
         Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234"));
         using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions,
@@ -108,7 +112,7 @@ public sealed class PosStationOfflineTests
     [Fact]
     public async Task AnOwnerAddsACashierOfflineWhoThenUnlocksWithTheirPin()
     {
-        var (host, station, _, _) = await RegisteredAsync();
+        var (host, station, _, _, _) = await RegisteredAsync();
         await using var _ = host;
         var owner = Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234")).Session;
         var role = Assert.Single(Garvora.Pos.Autonomy.AutonomyLogic.AssignableRoles(station.State, owner));
