@@ -510,7 +510,8 @@ public sealed class CommandJournal
     private static T Write<T>(Func<T> write)
     {
         try { return write(); }
-        catch (Exception e) when (e is not (JournalWriteException or CommandInputException or OperationCanceledException))
+        catch (Exception e) when (e is not (JournalWriteException or CommandInputException or OperationCanceledException
+            or Autonomy.StationRefusedException))
         {
             throw new JournalWriteException("command journal write failed: " + e.Message, e);
         }

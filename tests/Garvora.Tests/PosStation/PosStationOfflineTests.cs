@@ -91,14 +91,23 @@ public sealed class PosStationOfflineTests
     }
 
     [Fact]
-    public async Task AShiftOpenedOnTheUnlockedTillIsJournaledSignedByItsOperator()
+    public async Task AShiftOpenedOnTheUnlockedTillIsJournaledSignedByItsOperatorAndARefundWhileLockedIsRefused()
     {
         var (host, station, sessions, _, _) = await RegisteredAsync();
         await using var _ = host;
-        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234"));
         using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions,
             store: new InMemoryCommandStore());
         sync.Journal!.Signer = new PosStationCommandSigner(() => station);
+
+        // A refund must be signed: the locked till refuses it and journals nothing.
+        var refund = await new ReceiptsJournal(() => sync.Engine, _ => "").RefundAsync(new System.Text.Json.Nodes.JsonObject
+        {
+            ["opId"] = "r-1", ["originalReceiptId"] = "rc-1", ["locationId"] = "L1",
+        }, 500, Uuid7.Generate(1));
+        Assert.Equal("v2_unavailable", Assert.IsType<ReceiptsJournal.Result.Refused>(refund).Code);
+        Assert.Empty(sync.Store!.All());
+
+        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234"));
 
         await new ShiftJournal(() => sync.Engine, _ => "", settleTimeoutMs: 50).OpenAsync("L1", 100, null);
 
