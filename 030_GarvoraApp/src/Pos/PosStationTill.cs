@@ -57,16 +57,15 @@ internal sealed class PosStationTill : ContentControl
     /// <summary>A shift command journaled (signed for the operator); an open's local shift id is kept for its close.</summary>
     private async void Journal(Task<ShiftJournal.Result> command, bool open)
     {
-        var result = await command;
-        _result = result switch
+        var (op, said) = await command switch
         {
-            ShiftJournal.Result.Failed f => "Refused: " + f.Code,
-            ShiftJournal.Result.Pending => "Journaled; it is sent when the cloud is back",
-            _ => "Done",
+            ShiftJournal.Result.Applied a => (a.OperationId, "Done"),
+            ShiftJournal.Result.Pending p => (p.OperationId, "Journaled; it is sent when the cloud is back"),
+            ShiftJournal.Result.Failed f => (null, "Refused: " + f.Code),
+            _ => (null, ""),
         };
-        if (result is ShiftJournal.Result.Pending or ShiftJournal.Result.Applied)
-            _shiftId = open ? ShiftJournal.LocalShiftId(result is ShiftJournal.Result.Pending p ? p.OperationId
-                : ((ShiftJournal.Result.Applied)result).OperationId) : null;
+        _result = said;
+        if (op is not null) _shiftId = open ? ShiftJournal.LocalShiftId(op) : null;
         await _offline.RefreshAsync();
         Draw();
     }
