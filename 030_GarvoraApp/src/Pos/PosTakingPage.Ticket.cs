@@ -21,8 +21,6 @@ internal sealed partial class PosTakingPage
         var line = PosLinePick.Newest(t);
         var sticky = ctl.Sticky.Value.Count;
         c = c
-            .With(PosPcCommands.Facts.OrderType, TakingScreenOptions.Pos.OrderType)
-            .With(PosPcCommands.Facts.OrderTypeLocked, t.OrderTypeLocked)
             .With(PosPcCommands.Facts.DishCard, t.Categories.Count > 0)
             .With(PosSkuPickCommands.Facts.Screen)
             .With(PosSkuPickCommands.Facts.Target, line is not null)
@@ -70,6 +68,7 @@ internal sealed partial class PosTakingPage
             return Task.CompletedTask;
         },
         "stickyVariant" => () => Show(new PosStickySheet(Till)),
+        "assignStaff" => () => Show(new PosStaffSheet(Till)),
         "openAmountItem" or "linePriceOverride" => () => Show(new PosFreePriceSheet(Till, openAmount: id == "openAmountItem")),
         _ => null,
     };
