@@ -1,6 +1,8 @@
+using Garvora.Core.Storage;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Service.QuickMenu;
 using Garvora.Pos.Taking;
 
 namespace Garvora.App.Pos;
@@ -32,4 +34,19 @@ internal sealed partial class PosMode
     /// <summary>Moving lines of the open bill onto another bill or a free table (<see cref="TakingMoveLines"/>).</summary>
     public TakingMoveLines MoveLines => _moveLines ??= TakingMoveLines.For(Controller, MoveLinesTexts.From(),
         () => (Controller.Texts ?? new()).FlashActionFailed, Ports.Flash);
+
+    /// <summary>The location's quick menu written back to its <c>pos-settings.json</c> (compare-and-swap on storage,
+    /// then the settings frame on the cloud socket); null until <see cref="ComposeTicket"/> has run.</summary>
+    public PosQuickMenuWriter? QuickMenu { get; private set; }
+
+    /// <summary>The owner whose settings files the quick menu writes.</summary>
+    public Func<CancellationToken, Task<string?>> OwnerId { get; private set; } = _ => Task.FromResult<string?>(null);
+
+    /// <summary>The ticket's parts that need the till's storage and socket, built by <see cref="ComposeAsync"/>.</summary>
+    private void ComposeTicket(IS3Storing storage, Func<string> bucket, Func<string, CancellationToken, Task<bool>> sendFrame,
+        Func<CancellationToken, Task<string?>> ownerId)
+    {
+        QuickMenu = new PosQuickMenuWriter(storage, bucket, sendFrame);
+        OwnerId = ownerId;
+    }
 }

@@ -1,10 +1,13 @@
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Hall.Timeline;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.OrderKitchen;
+using Garvora.Pos.Service.QuickMenu;
 using Garvora.Pos.Taking;
+using Garvora.Pos.Taking.LineStaff;
 
 namespace Garvora.App.Pos;
 
@@ -34,6 +37,12 @@ internal sealed partial class PosTakingPage
             .With(PosKitchenCommands.Facts.ComboTarget, PosComboConfigure.TargetLine(t, null, ctl.MenuItem) is { } combo
                 && PosComboConfigure.Editable(t, combo))
             .With(PosNumpadCommands.Facts.Screen)
+            .With(PosAssignStaffCommand.Facts.On, t.View.Screen.Shows(PosAssignStaffCommand.Id))
+            .With(PosHallTimelineCommands.Facts.Merge, t.View.Screen.Shows("merge"))
+            .With(PosQuickMenuCommands.Facts.Screen, t.View.ScreenFlags.Explicit("showQuickMenu") ?? PosScreenFlags.Defaults["showQuickMenu"])
+            .With(PosQuickMenuCommands.Facts.Shown, Till.QuickMenu is not null)
+            .With(PosQuickMenuCommands.Facts.Target, PosQuickTileSave.TargetLine(t.Lines, null) is not null)
+            .With(PosQuickMenuCommands.Facts.Weight, PosQuickTileSave.LineBlock(PosQuickTileSave.TargetLine(t.Lines, null)) == PosQuickTileLineBlock.Weight)
             .With(PosFreePriceCommands.Facts.Screen)
             .With(PosFreePriceCommands.Facts.Locked, ctl.FreePriceOrderState().Locked)
             .With(PosFreePriceCommands.Facts.Line, line is not null)
@@ -68,6 +77,7 @@ internal sealed partial class PosTakingPage
             return Task.CompletedTask;
         },
         "stickyVariant" => () => Show(new PosStickySheet(Till)),
+        "quickTileSave" => () => Show(new PosQuickTileSheet(Till)),
         "assignStaff" => () => Show(new PosStaffSheet(Till)),
         "openAmountItem" or "linePriceOverride" => () => Show(new PosFreePriceSheet(Till, openAmount: id == "openAmountItem")),
         _ => null,
