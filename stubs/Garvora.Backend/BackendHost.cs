@@ -30,6 +30,7 @@ public static class BackendHost
         app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
+        app.MapTicketEndpoints();
         return app;
     }
 
