@@ -102,7 +102,7 @@ public sealed class AppShell
         Window.Loaded += async (_, _) =>
         {
             if (await auth.Sessions.IsSignedInAsync()) await SignedInAsync();
-            else ShowSignIn();
+            else if (!await OpenStationTillAsync()) ShowSignIn();
         };
     }
 
@@ -220,8 +220,27 @@ public sealed class AppShell
         _mail = null;
         Window.Content = Detached();
         if (await _auth.Sessions.IsSignedInAsync()) await SignedInAsync();
-        else ShowSignIn();
+        else if (!await OpenStationTillAsync()) ShowSignIn();
     });
+
+    /// <summary>A dormant account whose till station is usable: the till opens from the start, on its operator pick
+    /// and PIN pad (<see cref="PosMode.OpenStationAsync"/>); signing in with the venue's account leaves it.</summary>
+    private async Task<bool> OpenStationTillAsync()
+    {
+        if (await PosMode.OpenStationAsync(_auth, _layout) is not { } till) return false;
+        _running = till;
+        var signIn = new Button { Content = "Sign in with the venue's account", HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(8) };
+        signIn.Click += (_, _) =>
+        {
+            _running?.Dispose();
+            _running = null;
+            ShowSignIn();
+        };
+        DockPanel.SetDock(signIn, Dock.Top);
+        _page.Content = new DockPanel { Children = { signIn, till } };
+        return true;
+    }
 
     private async Task CloseSessionAsync()
     {
