@@ -11,9 +11,9 @@ namespace Garvora.App.Pos;
 
 /// <summary>
 /// The till's side of the pay page (<see cref="ICheckoutPorts"/>): the order detail and flashes through the orders
-/// monitor, an approval by a manager's PIN (<see cref="StaffPinClient"/>), the card terminal of this PC's bridge
-/// charged through <see cref="CardChargeFlow"/>, the tip after payment as a cell the pay page shows, and the
-/// customer display of the bridge (<see cref="CustomerDisplayClient"/>).
+/// monitor, an approval by a manager's PIN (<see cref="StaffPinClient"/>), the till's card terminal (the paired
+/// bridge's, or this PC's) charged through <see cref="CardChargeFlow"/>, the tip after payment as a cell the pay page
+/// shows, and the customer display of the same bridge (<see cref="CustomerDisplayClient"/>).
 /// </summary>
 internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient terminal, StaffPinClient pins) : ICheckoutPorts
 {
@@ -30,8 +30,29 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     /// <summary>The manager's PIN an approval is asked with (the pay page's PIN prompt).</summary>
     public Func<string, Task<string?>> AskPin { get; set; } = _ => Task.FromResult<string?>(null);
 
-    public void OpenDetail(OrderSummary order) => till.Monitor.OpenOrder(order);
-    public void CloseDetail() => till.Monitor.CloseDetail();
+    /// <summary>Opens the order's detail once it can be read: a sale just written is stored by the pipeline a moment
+    /// later, and the monitor drops the miss of an order not stored yet, so the detail is opened again until it holds
+    /// the order (or another detail is opened, or the detail is closed).</summary>
+    public void OpenDetail(OrderSummary order) => _ = Task.Run(async () =>
+    {
+        var opening = Interlocked.Increment(ref _opening);
+        for (var attempt = 0; attempt < OpenAttempts && opening == Volatile.Read(ref _opening); attempt++)
+        {
+            till.Monitor.OpenOrder(order);
+            while (till.Monitor.Detail.Loading) await Task.Delay(50);
+            if (string.Equals(till.Monitor.Detail.Order?.OrderId, order.OrderId, StringComparison.OrdinalIgnoreCase)) return;
+            await Task.Delay(OpenRetryMs);
+        }
+    });
+
+    private const int OpenAttempts = 40, OpenRetryMs = 250;
+    private int _opening;
+
+    public void CloseDetail()
+    {
+        Interlocked.Increment(ref _opening);
+        till.Monitor.CloseDetail();
+    }
     public LocationInfo Location(string locationId) => till.Monitor.Orders.Locations.First(l => l.Id == locationId);
     public void Flash(string text) => Flashed.Value = text;
     public Task RefreshOrdersAsync() => till.Monitor.RefreshAsync();
@@ -72,10 +93,9 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     public void OfferTipAfter(TipAfterTarget target) => TipAfter.Value = target;
     public void ClearTipAfter() => TipAfter.Value = null;
 
-    /// <summary>The lines on the customer display of this PC's bridge, when one answers.</summary>
+    /// <summary>The lines on the customer display of the paired bridge, or of this PC's when one answers.</summary>
     public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) => _ = Task.Run(async () =>
     {
-        if (await BridgePrintClient.FindLocalBridgeAsync() is int port)
-            await _display.ShowAsync(new BridgeLink("127.0.0.1", port, ""), lines);
+        if (await till.BridgeAsync() is { } link) await _display.ShowAsync(link, lines);
     });
 }

@@ -52,7 +52,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
     public CheckoutHost Checkout { get; private set; } = null!;
     public HallPanelController Hall { get; private set; } = null!;
     public WaitlistController Waitlist { get; private set; } = null!;
-    public PosNetworkMonitor Network { get; } = new();
+    public PosNetworkMonitor Network { get; private set; } = null!;
     public OfflineOrderQueue Offline { get; private set; } = null!;
     public ShiftLedger Ledger { get; private set; } = null!;
     public StaffIdentity Me { get; private set; } = null!;
@@ -105,18 +105,31 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         var relay = new WsHardwareRelay(ws.SendTextAsync);
         ws.RawMessageReceived += relay.OnFrame;
         _stop.Add(() => _ = ws.DisposeAsync());
+        var online = new PosBackendSignals(ws);
+        _stop.Add(online.Dispose);
+        Network = new PosNetworkMonitor(online);
+
+        // The till's journal: shift and receipt commands go to the staff backend (rpc:<endpoint>:<action>, as 003
+        // routes them), order writes as signals; it drains whenever the backend is reachable again.
+        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
+            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), http),
+            ShiftJournal.Ids, http);
+        TillSync = new SyncRuntime("pos", new AppDataLayout(dir), storage, sessions, installationId: sync.InstallationId,
+            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: online, http: http);
+        _stop.Add(TillSync.Dispose);
+        await TillSync.StartAsync();
 
         var staff = new StaffApi(auth.Http, _ => Task.FromResult(brand.ApiBase),
             async ct => await sessions.CurrentIdTokenAsync(ct) ?? "");
         var post = MoneyApi.Of(staff);
 
         Monitor = new OrdersMonitorController(OrdersRepository.ForSession(auth), new LocationsRepository(storage, sessions),
-            new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket),
+            new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket, TillSync.Signals),
             new OrdersText(), new OrdersMonitorOptions(), new WebSocketLiveFeed(ws));
         Monitor.SetMySub(Me.Sub);
         await Monitor.StartAsync();
         _stop.Add(() => _ = Monitor.DisposeAsync());
-        LocationId = Monitor.Orders.Locations.FirstOrDefault()?.Id ?? "";
+        LocationId = await VenueAsync(auth.StaffScope, Monitor.Orders.Locations);
 
         // The LAN of the pos surface: peers on this venue's network, the ticket sync between tills.
         var lan = LanRuntime.For("pos", sync, layout, sessions,
@@ -125,15 +138,17 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         _stop.Add(lan.Dispose);
         if (LocationId != "") await lan.BindAsync(LocationId);
 
-        var takeResponse = (string op) => (sync.Transport as RpcHttpTransport)?.TakeResponse(op) ?? "";
-        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => sync.Engine, takeResponse));
-        var receiptsJournal = new ReceiptsJournal(() => sync.Engine, takeResponse);
+        var takeResponse = (string op) => rpc.TakeResponse(op) ?? "";
+        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => TillSync.Engine, takeResponse));
+        var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
         Ledger = ShiftLedger.CreateDefault(dir);
         _stop.Add(Ledger.Dispose);
         var viewSettings = new PosViewSettingsRepository(storage, sessions);
+        var viewSource = new ViewSettingsRepositorySource(viewSettings);
         var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
         var seq = new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt"));
-        Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix, seq);
+        var pending = new FilePendingOrderStore(Path.Combine(dir, "pending"));
+        Offline = new OfflineOrderQueue(pending, prefix, seq);
 
         // The location's till settings (void policy, return reasons, pay options) from its profile on S3.
         Settings = new TakingLocationSettings(async ct => await sessions.CurrentOwnerIdAsync(ct),
@@ -148,7 +163,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             Staff = () => Me,
             Menu = new MenuRepositorySource(new MenuRepository(storage, sessions)),
             Products = new ProductsRepositorySource(new ProductsRepository(storage, sessions)),
-            ViewSettings = new ViewSettingsRepositorySource(viewSettings),
+            ViewSettings = viewSource,
             Fiscal = new PosFiscalChannel(Cloud: relay),
             KdsDraft = new PosKdsDraftChannel
             {
@@ -185,12 +200,19 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         });
         _stop.Add(() => _ = Controller.DisposeAsync());
 
-        // The card terminal of this PC's bridge, its charge journal, and the pay page over the shell's ports.
-        var terminal = new LoopbackTerminalClient();
-        Ports = new PosCheckoutPorts(this, terminal, new StaffPinClient(post));
-        Checkout = new CheckoutHost(Controller, Ports);
-        Ports.Card = new CardChargeFlow(terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
-            (req, opId, payment, tip) => _ = Checkout.CardApprovedAsync(req, opId, payment, tip));
+        // The bridge (paired, or this PC's), its card terminal and charge journal, the printers, and the pay page over
+        // the shell's ports.
+        ComposeBridge(layout.Root, sync.InstallationId, relay, () => ws.State == WsState.Connected);
+        Ports = new PosCheckoutPorts(this, Terminal, new StaffPinClient(post));
+        Checkout = new CheckoutHost(Controller, Ports, new CheckoutOptions
+        {
+            ViewSettings = viewSource,
+            CashRoundingOf = loc => Settings.PayOptionsOf(loc).Rounding,
+            OnError = (ex, what) => Ports.Flash(what + ": " + ex.Message),
+            Life = _life.Token,
+        });
+        Ports.Card = new CardChargeFlow(Terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
+            (req, opId, payment, tip) => _ = CardApprovedAsync(req, opId, payment, tip));
         Checkout.Start();
         _stop.Add(Checkout.Dispose);
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
@@ -269,7 +291,14 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             _ = RegisterLoopAsync(sync.InstallationId, update, _life.Token);
         }
         _stop.Add(_life.Cancel);
+        // Orders the older offline queue still holds go into the journal, which sends them when the backend answers.
+        if (TillSync.Journal is { } journal) await LegacyQueueImport.RunAsync(pending, journal);
         await Offline.RefreshAsync();
+        if (LocationId != "") _ = Ports.Card.CheckPendingAsync(LocationId);
+        // The unfinished sales and accepted refunds, taken up now and each time the backend is reachable again.
+        var back = new NetworkTrigger(online);
+        back.Start(() => _ = ResumeAsync());
+        _stop.Add(back.Dispose);
 
         if (LocationId != "") OpenShift.Value = (await Checkout.LoadOpenShiftsAsync(LocationId)).FirstOrDefault();
         Taking.NewTicket();
