@@ -9,6 +9,7 @@
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
 // reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket.
 // Items sent with changedLineIds are a line patch: those lines replaced or added, removedLineIds dropped.
+// An order that names no location takes the one its signal's command scope names (_cmd.scope.locationId).
 // For every order signal it keeps the owner's order list (users/{owner}/orders.user.json in the data
 // bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
@@ -75,6 +76,8 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             var body = JsonNode.Parse(await TextAsync(Url(ordersBucket, m.Value)))!.AsObject();
             body.Remove("chainId");
             var operationId = (body["_cmd"] as JsonObject)?["operationId"]?.GetValue<string>();
+            // A journaled signal names its location in the command's scope; an order that names none takes it.
+            var location = ((body["_cmd"] as JsonObject)?["scope"] as JsonObject)?["locationId"]?.GetValue<string>();
             body.Remove("_cmd");
             var id = m.Groups["id"].Value;
             var create = m.Groups["action"].Value == "create";
@@ -93,6 +96,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 var canonKey = $"{m.Groups["dir"].Value}/{id}.order.json";
                 var canon = create ? new JsonObject { ["orderId"] = id } : await ReadAsync(ordersBucket, canonKey);
                 refusal = canon is null ? "order_not_found" : Apply(canon, body);
+                if (refusal is null && location is not null) canon!["locationId"] ??= location;
                 if (refusal is null)
                 {
                     canon!["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
