@@ -29,6 +29,7 @@ public static class BackendHost
         app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
+        app.MapRemoteDiagEndpoints();
         return app;
     }
 

@@ -2,12 +2,15 @@
 // monitor follows (GET /ws/orders?token=, the caller named by its JWT's claims, read not verified)
 // and the order-event fan-out behind it (POST /orders/events {type, data}, as the order pipeline
 // posts when it has applied a change): each event goes, as one {type, data} frame, to every socket
-// held open under the same owner, and to no other owner's.
+// held open under the same owner, and to no other owner's. The socket is also the hardware relay: a client's
+// "hardware.command" frame goes to the owner's venue bridge (the hardware bridge stand-in, with a receipt and a
+// kitchen printer and the fiscal register), and its "hardware.result" answer comes back on the same socket.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Garvora.HardwareBridge.Stub;
 
 namespace Garvora.Backend;
 
@@ -16,6 +19,7 @@ public static class OrdersMonitorEndpoints
     public static WebApplication MapOrdersMonitorEndpoints(this WebApplication app)
     {
         var sockets = new ConcurrentDictionary<WebSocket, (string Owner, SemaphoreSlim Send)>();
+        var bridges = new ConcurrentDictionary<string, HardwareBridgeStub>(StringComparer.Ordinal);
 
         app.Map("/ws/orders", async (HttpContext ctx) =>
         {
@@ -25,13 +29,30 @@ public static class OrdersMonitorEndpoints
                 return;
             }
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-            sockets[ws] = (owner, new SemaphoreSlim(1, 1));
+            var send = new SemaphoreSlim(1, 1);
+            sockets[ws] = (owner, send);
             var buffer = new byte[4096];
+            using var message = new MemoryStream();
             try
             {
-                // Client frames (pings) are read and dropped; the feed only pushes.
+                // A hardware command goes to the owner's bridge and its answer back on this socket; other client
+                // frames (pings) are dropped.
                 while (ws.State == WebSocketState.Open)
-                    if ((await ws.ReceiveAsync(buffer, ctx.RequestAborted)).MessageType == WebSocketMessageType.Close) break;
+                {
+                    var read = await ws.ReceiveAsync(buffer, ctx.RequestAborted);
+                    if (read.MessageType == WebSocketMessageType.Close) break;
+                    message.Write(buffer, 0, read.Count);
+                    if (!read.EndOfMessage) continue;
+                    var text = Encoding.UTF8.GetString(message.ToArray());
+                    message.SetLength(0);
+                    string? answer = null;
+                    try { bridges.GetOrAdd(owner, _ => new HardwareBridgeStub("receipt_printer", "kitchen-1")).Receive(text, a => answer = a); }
+                    catch (Exception e) when (e is JsonException or InvalidOperationException) { }
+                    if (answer is null) continue;
+                    await send.WaitAsync();
+                    try { await ws.SendAsync(Encoding.UTF8.GetBytes(answer), WebSocketMessageType.Text, true, CancellationToken.None); }
+                    finally { send.Release(); }
+                }
             }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
             sockets.TryRemove(ws, out _);
@@ -60,7 +81,7 @@ public static class OrdersMonitorEndpoints
     }
 
     /// <summary>The owner a JWT's claims name (custom:ownerId, else its sub).</summary>
-    private static string? OwnerOf(string token)
+    internal static string? OwnerOf(string token)
     {
         var parts = token.Split('.');
         if (parts.Length < 2) return null;
