@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net.Http;
-using System.Text.Json.Nodes;
 using Garvora.Core.Net;
 using Garvora.Core.Staff;
 using Garvora.Orders.Bill;

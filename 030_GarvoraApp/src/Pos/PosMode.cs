@@ -34,8 +34,10 @@ namespace Garvora.App.Pos;
 /// The till: decides how it starts (<see cref="PosStationMode.Decide"/>), then builds its real classes over the
 /// signed-in session — the cloud socket (orders feed, the hardware relay to the bridge, the KDS live draft, settings
 /// pushes), the staff backend (<see cref="MoneyApi"/> over <see cref="StaffApi"/>), the orders monitor and its
-/// <see cref="OrdersMonitorPosHost"/>, the menu and products over S3, the 003 journals for shifts, receipts and the
-/// sagas, the shift ledger under the app's data folder, the LAN runtime of the <c>pos</c> surface (ticket sync),
+/// <see cref="OrdersMonitorPosHost"/>, the menu and products over S3, the till's own 003 journal (shift and receipt
+/// commands to the staff backend, order writes as signals) and the sagas, the shift ledger under the app's data
+/// folder, the paired or local bridge (card terminal, printers, customer display), the LAN runtime of the <c>pos</c>
+/// surface (ticket sync),
 /// <see cref="PosOrderController"/>, <see cref="TakingHost"/> and <see cref="CheckoutHost"/> — and shows its pages.
 /// What runs in the background while the till is open (<see cref="PosSettingsLive"/>, <see cref="PosNetworkMonitor"/>,
 /// the LAN runtime, the socket) stops when Back leaves the mode.
