@@ -134,7 +134,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         LocationId = await VenueAsync(auth.StaffScope, Monitor.Orders.Locations);
 
         // The LAN of the pos surface: peers on this venue's network, the ticket sync between tills.
-        var lan = LanRuntime.For("pos", sync, layout, sessions,
+        var lan = LanRuntime.For("pos", TillSync, layout, sessions,
             OfflineGrantClient.ForSession(sessions, new SecretOfflineGrantStore(auth.Secrets), () => sync.InstallationId, http),
             LanRuntime.RegistryFor(sessions));
         _stop.Add(lan.Dispose);
