@@ -35,9 +35,6 @@ internal sealed partial class PosMode
 
     public FolioRepository Folios { get; private set; } = null!;
 
-    /// <summary>The till's card terminal, on which a bar tab's card is held.</summary>
-    public BridgeTerminalClient Terminal { get; private set; } = null!;
-
     /// <summary>The hold being placed, kept until the terminal answers (<see cref="BarPreauth.ReadPendingHold"/>).</summary>
     public IJournalStorage HoldJournal { get; private set; } = null!;
 
@@ -45,14 +42,15 @@ internal sealed partial class PosMode
 
     /// <summary>Joins the hardware window and the folios to the till, then decides the bridge offer of the till's
     /// opening: shown as the hardware page when one is due.</summary>
-    private void ComposeHardware(IS3Storing storage, ISessionProviding sessions, StaffApi staff, HttpClient http, string dir,
-        BridgeTerminalClient terminal)
+    private void ComposeHardware(IS3Storing storage, ISessionProviding sessions, StaffApi staff, HttpClient http, string dir)
     {
+        // The till's one pairing (print/setup.json): the page's PIN pairing and unpairing are kept there.
+        LanLink.Value = _printSetup.State.Bridge;
+        LanLink.Changed += link => _printSetup.Update(s => s with { Bridge = link });
         BridgePorts = new PosBridgeInstallPorts(http, staff, () => sessions.Brand.CdnBase, () => sessions.Brand.Domain,
             Path.Combine(dir, "bridge"));
         BridgeSnooze = new BridgeOfferSnooze(Path.Combine(dir, "bridge-offer.json"));
         Folios = new FolioRepository(storage, sessions);
-        Terminal = terminal;
         HoldJournal = new FileJournalStorage(Path.Combine(dir, "holds"));
         _ = CheckTerminalAsync();
         _ = OfferOnOpenAsync();
@@ -64,9 +62,10 @@ internal sealed partial class PosMode
     public async Task CheckTerminalAsync() =>
         TerminalReady.Value = await Terminal.StatusAsync(_life.Token) is TerminalAvailability.Available;
 
-    /// <summary>The slip printer of the till's printers and its paper texts; while the till has none, slips are not printed.</summary>
-    public TrackedSlipPrinter? SlipPrinter { get; set; }
-    public PrecheckText? PaperText { get; set; }
+    /// <summary>The texts of the till's paper slips and bills.</summary>
+    public PrecheckText PaperText { get; } = new("Bill", "Order", "Table", "Printed", "Subtotal", "Discount", "Service fee",
+        "Delivery fee", "Tip", "Total", "Not a fiscal document", "This venue has no paper printer",
+        "The register cannot print text", "The bridge is not installed on this PC", "The bridge is not running");
 
     /// <summary>The location's open folios (<see cref="FolioRepository.ReadAsync"/>).</summary>
     public async Task<IReadOnlyList<PosFolio>> OpenFoliosAsync() =>
@@ -84,8 +83,7 @@ internal sealed partial class PosMode
         var data = RoomChargeSlip.DataFor(new RoomChargeSlipInput(folio, folio.RoomId ?? folio.Label ?? folio.Id, t.Subtotal, currency, items)
             { HotelName = TillLocation?.DisplayName }, TillLocation?.Language ?? "en", BarPreauth.IsoNow(DateTimeOffset.UtcNow), TimeZoneInfo.Local.Id);
         var slip = RoomChargeSlipPaper.Build(data, new PrintDocApplied { Kind = RoomChargeSlipPaper.Kind });
-        if (SlipPrinter is null || PaperText is null) return "Charged; the slip was not printed: the till has no printer.";
-        var printed = await SlipPrinter.PrintAsync(LocationId, slip, "room_" + charged.OrderId, PaperText, _life.Token, RoomChargeSlipPaper.Kind);
+        var printed = await Slips.PrintAsync(LocationId, slip, "room_" + charged.OrderId, PaperText, _life.Token, RoomChargeSlipPaper.Kind);
         return printed is PrecheckOutcome.Failed f ? "Charged; the slip was not printed: " + f.Reason : null;
     }
 

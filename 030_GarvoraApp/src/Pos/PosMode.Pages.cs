@@ -9,17 +9,11 @@ namespace Garvora.App.Pos;
 /// <summary>The till's state its pages and the command facts read beside what <see cref="ComposeAsync"/> builds.</summary>
 internal sealed partial class PosMode
 {
-    private SaleSagaStore? _saleSagas;
-
     /// <summary>True while a cash-shift action (open, close, X report) of the shift page runs.</summary>
     public StateCell<bool> ShiftBusy { get; } = new(false);
 
-    /// <summary>The sales whose fiscal receipt is still owed: the sale sagas the controller keeps in the till's folder
-    /// (the same folder as the shift ledger).</summary>
-    public SaleSagaStore SaleSagas => _saleSagas ??= SaleSagaStore.CreateDefault(Path.GetDirectoryName(Ledger.Path) ?? "");
-
-    /// <summary>The slips that failed to print, kept for the print queue.</summary>
-    public PrintFailureLog PrintFailures { get; } = new();
+    /// <summary>The sales whose fiscal receipt is still owed: the sale sagas the controller keeps in the till's folder.</summary>
+    public SaleSagaStore SaleSagas { get; private set; } = null!;
 
     /// <summary>The owner's employees (<c>staff/employees.json</c>, through 026's <c>StaffRepository</c>), the couriers of
     /// the orders page among them; none until the composition hands the repository's read on.</summary>

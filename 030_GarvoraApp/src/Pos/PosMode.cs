@@ -85,9 +85,10 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             mode.Content = PosViews.Text("Sign in with the venue's account to open the till.");
             return mode;
         }
-        mode.UseStation(sync, station);
         await mode.ComposeAsync(auth, layout, sync, http, update, station);
-        mode.AddOfflinePanel(auth, sync, http);
+        // The station signs the @2 intents of the till's own journal (TillSync), where its shift and receipt commands go.
+        mode.Station = station;
+        mode.AddOfflinePanel(auth, mode.TillSync, http);
         return mode;
     }
 
@@ -130,6 +131,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket, TillSync.Signals),
             new OrdersText(), new OrdersMonitorOptions(), new WebSocketLiveFeed(ws));
         Monitor.SetMySub(Me.Sub);
+        Employees = new StaffRepository(storage, sessions).EmployeesAsync;
         await Monitor.StartAsync();
         _stop.Add(() => _ = Monitor.DisposeAsync());
         LocationId = await VenueAsync(auth.StaffScope, Monitor.Orders.Locations);
@@ -182,7 +184,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             ShiftJournal = () => shiftJournal,
             ReceiptsJournal = () => receiptsJournal,
             RefundSagas = new RefundSagaStore(Path.Combine(dir, "refund-sagas")),
-            SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
+            SaleSagas = this.SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
             ShiftLedger = Ledger,
             StationId = sync.InstallationId,
             StationName = Environment.MachineName,
@@ -307,7 +309,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         Taking.NewTicket();
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
         Content = Pages();
-        ComposeHardware(storage, sessions, staff, http, dir, terminal);
+        ComposeHardware(storage, sessions, staff, http, dir);
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)
