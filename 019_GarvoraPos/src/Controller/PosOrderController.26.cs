@@ -52,7 +52,7 @@ public sealed partial class PosOrderController
             SetTaking(s => s with
             {
                 Lines = s.Lines.Select(l => l.LineId != lineId ? l
-                    : l with { LineDiscount = mark is null ? null : cur.LineDiscount }).ToList()
+                    : l with { ItemPrice = price, PriceOverride = (JsonObject?)mark?.DeepClone(), LineDiscount = mark is null ? null : cur.LineDiscount }).ToList()
             });
             lock (_compApprovals)
             {

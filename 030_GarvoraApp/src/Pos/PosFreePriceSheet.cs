@@ -128,7 +128,7 @@ internal sealed class PosFreePriceSheet : PosPage
     }
 
     private FreePriceOperator Operator() =>
-        Till.Controller.FreePriceOperatorOf(PosPermissions.Of(Till.Me.Role, null), Till.Me.Sub);
+        Till.Controller.FreePriceOperatorOf(Till.Rights, Till.Controller.ActiveOperator.Value?.Sub ?? Till.Me.Sub);
 
     private void Done(string text)
     {

@@ -15,7 +15,7 @@ internal sealed partial class PosMode
 
     /// <summary>The void question of a sent line or a discarded ticket (reason, waste or return, a manager's PIN),
     /// joined to the controller's <see cref="Garvora.Pos.Controller.PosOrderController.VoidGate"/>; its ask shows the
-    /// void sheet.</summary>
+    /// void sheet. The void rules read the operator's role permissions.</summary>
     public TakingVoidGate VoidGate
     {
         get
@@ -23,6 +23,7 @@ internal sealed partial class PosMode
             if (_voidGate is not null) return _voidGate;
             _voidGate = new TakingVoidGate(async names => TakingApprovals.ToTaking(await Ports.RequestApprovalAsync(ApprovalKind.Void, names)));
             Controller.VoidGate = _voidGate.GateAsync;
+            Controller.VoidPermissions = () => Rights;
             _voidGate.Ask.Changed += ask =>
             {
                 if (ask is not null) Dispatcher.BeginInvoke(() => Show(new PosVoidSheet(this, ask)));
@@ -30,6 +31,9 @@ internal sealed partial class PosMode
             return _voidGate;
         }
     }
+
+    /// <summary>The role permissions of the operator at the till (the switched-in cashier, else the signed-in user).</summary>
+    public Garvora.Pos.Permissions.RolePermissions Rights => PosPermissions.Of(Controller.ActiveOperator.Value?.Role ?? Me.Role, null);
 
     /// <summary>Moving lines of the open bill onto another bill or a free table (<see cref="TakingMoveLines"/>).</summary>
     public TakingMoveLines MoveLines => _moveLines ??= TakingMoveLines.For(Controller, MoveLinesTexts.From(),
