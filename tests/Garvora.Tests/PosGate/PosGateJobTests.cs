@@ -23,7 +23,7 @@ public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task InTrainingModeAGiftCardSaleACashMovementAndARefundAreRefusedByTheWriteGate()
     {
-        await using var till = await PosTill.OpenAsync(rig, "till-g1");
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-g1");
         var c = till.Controller;
         var shift = await c.OpenShiftAsync(OrdersRig.LocationId, 100, null, default);
         var sale = await c.RecordBackfillReceiptAsync(new RecordReceiptInput
