@@ -191,6 +191,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             HomeLocationId = () => LocationId,
             VoidPolicyOf = Settings.PolicyOf,
             ReturnReasonsOf = Settings.ReasonsOf,
+            DataText = async (key, ct) => await storage.DownloadTextAsync(brand.DataBucket, key, ct) ?? "",
             // The location's receipts mirror (receipts.db on storage), cached under the till's folder; none yet is null.
             ReceiptsDb = async (loc, ct) =>
             {
@@ -308,6 +309,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         if (LocationId != "") OpenShift.Value = (await Checkout.LoadOpenShiftsAsync(LocationId)).FirstOrDefault();
         Taking.NewTicket();
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
+        ComposeTicket(storage, () => brand.DataBucket, ws.SendTextAsync, async ct => await sessions.CurrentOwnerIdAsync(ct));
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
     }
