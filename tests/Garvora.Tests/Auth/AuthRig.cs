@@ -75,6 +75,18 @@ public sealed class AuthRig : IAsyncDisposable
         return auth;
     }
 
+    /// <summary>Adds a user and signs them in on a device of their own name; returns its services.</summary>
+    public async Task<AuthServices> SignedInAsync(string email)
+    {
+        await AddUserAsync(email, Password);
+        var auth = Create(new MemorySecretStore(), email);
+        Assert.IsType<SignInOutcome.Success>(await auth.Gateway.SignInAsync(email, Password));
+        return auth;
+    }
+
+    /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does.</summary>
+    public Task StopBackendAsync() => _backend.StopAsync();
+
     public async Task AddUserAsync(string email, string password)
     {
         await AwsAsync("AWSCognitoIdentityProviderService.AdminCreateUser", "cognito-idp", new JsonObject

@@ -1,52 +1,35 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
-using Garvora.Backend;
 using Garvora.Chat;
 using Garvora.Chat.Guest;
-using Garvora.Core.Config;
-using Garvora.Core.Session;
-using Microsoft.AspNetCore.Builder;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Chat;
 
-/// <summary>The signed-in operator's session: a bearer token, and the brand whose API, socket and
-/// admin web bases point at the backend stand-in.</summary>
-internal sealed class ChatSession(string? token, string apiBase) : ISessionProviding
-{
-    public BrandInfo Brand { get; } = new("garvora.test", apiBase, apiBase.Replace("http://", "ws://") + "/ws",
-        BrandCircuit.Aws, "", "", "", "", "", "", apiBase, "");
-    public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(token is not null);
-    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult(token);
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult(token);
-    public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult(token);
-    public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("owner");
-    public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult(token);
-    public Task<string?> CurrentEmailAsync(CancellationToken ct = default) => Task.FromResult(token);
-}
-
-/// <summary>The backend stand-in on a free port and the operator inbox joined to it as the app
-/// joins it: controller → API → HTTP transport, and the guest-chat socket.</summary>
+/// <summary>The operator signed in on moto's Cognito with the backend stand-in (<see cref="AuthRig"/>), and the
+/// operator inbox joined as the app joins it: controller → API → HTTP transport, and the guest-chat socket
+/// (its address set to the stand-in on this machine).</summary>
 internal sealed class ChatRig : IAsyncDisposable
 {
     public const string Me = "anna@garvora.test";
     public static readonly GuestChatLocation Cafe = new("loc-cafe", "Cafe", "cafe");
     public static readonly GuestChatLocation Bar = new("loc-bar", "Bar", "bar");
 
-    public required WebApplication App { get; init; }
+    public required AuthRig Auth { get; init; }
     public required HttpClient Http { get; init; }
     public required GuestInboxController Inbox { get; init; }
     public required string ApiBase { get; init; }
 
-    public static async Task<ChatRig> StartAsync(string? token = "operator-token")
+    public static async Task<ChatRig> StartAsync(bool signedIn = true)
     {
-        var (app, baseUrl) = await BackendHost.StartAsync();
-        var apiBase = baseUrl.ToString().TrimEnd('/');
-        var session = new ChatSession(token, apiBase);
-        var http = new HttpClient();
+        var auth = await AuthRig.StartAsync();
+        var session = (signedIn ? await auth.OwnerAsync() : auth.Create()).Sessions;
+        var http = auth.Http();
         var inbox = new GuestInboxController(
             new GuestChatApi(new HttpGuestChatTransport(session, http)),
-            new GuestChatSocket(session, () => session.Brand.WsUrl, () => session.Brand.AdminWebBase));
-        return new ChatRig { App = app, Http = http, Inbox = inbox, ApiBase = apiBase };
+            new GuestChatSocket(session, () => new UriBuilder(auth.BackendUrl) { Scheme = "ws", Path = "/ws" }.ToString(),
+                () => session.Brand.AdminWebBase));
+        return new ChatRig { Auth = auth, Http = http, Inbox = inbox, ApiBase = session.Brand.ApiBase };
     }
 
     /// <summary>A visitor writes on the location's website; returns the conversation id.</summary>
@@ -77,7 +60,7 @@ internal sealed class ChatRig : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Inbox.DisposeAsync();
-        await App.DisposeAsync();
+        await Auth.DisposeAsync();
         Http.Dispose();
     }
 }

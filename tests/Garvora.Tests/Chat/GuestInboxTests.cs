@@ -1,7 +1,9 @@
 using Garvora.Chat.Guest;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Chat;
 
+[Collection(AuthCollection.Name)]
 public sealed class GuestInboxTests
 {
     [Fact]
@@ -172,7 +174,7 @@ public sealed class GuestInboxTests
             await rig.OpenAsync("no-such-conversation");
             Assert.Equal(GuestInboxNotice.NotFound, rig.Inbox.State.Notice);
         }
-        await using (var signedOut = await ChatRig.StartAsync(token: null))
+        await using (var signedOut = await ChatRig.StartAsync(signedIn: false))
         {
             await signedOut.Inbox.StartAsync(ChatRig.Me, [ChatRig.Cafe]);
             Assert.Equal("unauthorized", signedOut.Inbox.State.Notice);

@@ -4,9 +4,11 @@ using Garvora.Core.Platform;
 using Garvora.Mail.Api;
 using Garvora.Mail.Logic;
 using Garvora.Mail.Store;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Mail;
 
+[Collection(AuthCollection.Name)]
 public sealed class MailStoreTests
 {
     private const string Alice = "alice@garvora.test";
@@ -31,7 +33,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task Mailboxes_are_listed_and_the_own_one_selected()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var store = rig.StoreFor(Alice, new MemorySecretStore());
 
         await store.StartAsync(isAccountOwner: true);
@@ -45,7 +47,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task A_folder_is_listed_and_a_message_read()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var (alice, _) = await ExchangeAsync(rig, "Invoice 42", "Please find it below.");
 
         var row = Assert.Single(alice.State.Messages);
@@ -63,7 +65,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task A_sent_mail_lands_in_the_recipients_box_and_one_without_recipient_is_refused()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var (alice, bob) = await ExchangeAsync(rig, "Lunch?", "At noon.");
 
         var refused = await alice.SendAsync(Mail(alice, "", "Nobody", "lost"));
@@ -82,7 +84,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task A_draft_is_saved_and_resumed()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var store = rig.StoreFor(Alice, new MemorySecretStore());
         await store.StartAsync(isAccountOwner: true);
         var input = new MailDraftInput { MailboxId = store.State.MailboxId, To = [Bob], Subject = "Plan", Text = "First" };
@@ -105,7 +107,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task A_message_is_flagged_moved_and_deleted()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var (alice, _) = await ExchangeAsync(rig, "Contract", "Signed.");
         var id = alice.State.Messages[0].MessageId;
 
@@ -132,7 +134,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task Deleting_outside_the_trash_is_refused_and_rolled_back()
     {
-        await using var rig = await MailRig.StartAsync();
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
         var (alice, _) = await ExchangeAsync(rig, "Keep me", "Please.");
         var id = alice.State.Messages[0].MessageId;
 
@@ -145,7 +147,7 @@ public sealed class MailStoreTests
     [Fact]
     public async Task The_offline_cache_is_read_back_encrypted_after_a_restart_with_no_network()
     {
-        var rig = await MailRig.StartAsync();
+        var rig = await MailRig.StartAsync(Alice, Bob);
         await using var _ = rig;
         var secrets = new MemorySecretStore();
         var bob = rig.StoreFor(Bob, new MemorySecretStore());
@@ -155,7 +157,7 @@ public sealed class MailStoreTests
         await online.StartAsync(isAccountOwner: true);
         var id = online.State.Messages[0].MessageId;
         await online.OpenMessageAsync(id);
-        await rig.App.StopAsync();
+        await rig.Auth.StopBackendAsync();
 
         var restarted = rig.StoreFor(Alice, secrets);
         await restarted.StartAsync(isAccountOwner: true);
@@ -178,11 +180,11 @@ public sealed class MailStoreTests
     [Fact]
     public async Task A_send_with_no_network_is_kept_as_a_local_draft()
     {
-        var rig = await MailRig.StartAsync();
+        var rig = await MailRig.StartAsync(Alice, Bob);
         await using var _ = rig;
         var store = rig.StoreFor(Alice, new MemorySecretStore());
         await store.StartAsync(isAccountOwner: true);
-        await rig.App.StopAsync();
+        await rig.Auth.StopBackendAsync();
 
         var outcome = await store.SendAsync(Mail(store, Bob, "Later", "When online."));
 
