@@ -1,19 +1,19 @@
 using System.Text.Json.Nodes;
-using Garvora.Backend;
 using Garvora.Core.Platform;
 using Garvora.Core.Signal;
 using Garvora.Sync;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Sync;
 
+[Collection(AuthCollection.Name)]
 public sealed class LanRuntimeTests
 {
     [Fact]
     public async Task TwoDevicesPairOnTheVenueKeyAndShareAnOrderWhileTheCloudIsAway()
     {
-        var (app, baseUrl) = await BackendHost.StartAsync();
-        await using var _ = app;
-        var sessions = new TestSessions(baseUrl);
+        await using var auth = await AuthRig.StartAsync();
+        var sessions = (await auth.OwnerAsync()).Sessions;
         var discovery = new SharedLanDiscovery();
         // Orders go to a cloud storage that is not reached; the grants come from the backend.
         var noCloud = SyncTestNet.NoCloud();
@@ -21,7 +21,7 @@ public sealed class LanRuntimeTests
         (SyncRuntime Sync, LanRuntime Lan) Device(string surface, string installationId)
         {
             var sync = new SyncRuntime(surface, new AppDataLayout(SyncTestNet.TempDir()), noCloud, sessions, "1.0", installationId);
-            var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => installationId);
+            var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => installationId, auth.Http());
             var lan = new LanRuntime(surface, installationId, sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
                 makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),
                 timing: LanNode.Timing.Scaled(0.2));
@@ -53,14 +53,15 @@ public sealed class LanRuntimeTests
     [Fact]
     public async Task TheBridgesOrderDocumentReachesThePosAndAFrameUnderAnotherKeyIsRefused()
     {
-        var (app, baseUrl) = await BackendHost.StartAsync();
-        await using var _ = app;
+        await using var auth = await AuthRig.StartAsync();
+        var sessions = (await auth.OwnerAsync()).Sessions;
+        var owner = (await sessions.CurrentOwnerIdAsync())!;
         var discovery = new SharedLanDiscovery();
-        // The LAN bridge is a device: the test plays it, with a service grant from the backend.
-        var bridgeGrants = OfflineGrantClient.ForSession(new TestSessions(baseUrl, "bridge:1"), new InMemoryOfflineGrantStore(), () => "br-1");
+        // The LAN bridge is a device: the test plays it, with a service grant from the backend for the owner's venue.
+        var bridgeGrants = OfflineGrantClient.ForSession(new TestSessions(auth.BackendUrl, "bridge:1", owner), new InMemoryOfflineGrantStore(), () => "br-1");
         await bridgeGrants.FetchAsync("bridge", "L1");
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-        var ring = LanKeyRing.Of("L1", bridgeGrants.LanKeys("owner-1", "bridge:1", "L1")!.Keys.Select(k => new LanKey(k.Id, k.Day, k.Bytes)), today)!;
+        var ring = LanKeyRing.Of("L1", bridgeGrants.LanKeys(owner, "bridge:1", "L1")!.Keys.Select(k => new LanKey(k.Id, k.Day, k.Bytes)), today)!;
         var subscribed = new TaskCompletionSource<LanSecureLink>();
         var closed = new TaskCompletionSource();
         var bridgeNet = new TcpLanNetwork(() => "127.0.0.1");
@@ -78,9 +79,8 @@ public sealed class LanRuntimeTests
         discovery.Join().Advertise(new LanAdvert("br-1", ring.Primary.Tag, "127.0.0.1", at.Port,
             LanRank.Tier("bridge", true), 1, Leader: true, LogId: "log-br", Bridge: true, Feed: true));
 
-        var sessions = new TestSessions(baseUrl);
         var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions, "1.0", "inst-pos");
-        var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => "inst-pos");
+        var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => "inst-pos", auth.Http());
         using var pos = new LanRuntime("pos", "inst-pos", sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
             makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),
             timing: LanNode.Timing.Scaled(0.2));

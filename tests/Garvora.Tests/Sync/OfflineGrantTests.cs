@@ -1,35 +1,37 @@
 using System.Text;
-using Garvora.Backend;
 using Garvora.Sync;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Sync;
 
+[Collection(AuthCollection.Name)]
 public sealed class OfflineGrantTests
 {
     [Fact]
     public async Task AGrantIsIssuedThenCheckedOffline()
     {
-        var (app, baseUrl) = await BackendHost.StartAsync();
-        await using var _ = app;
+        await using var auth = await AuthRig.StartAsync();
+        var sessions = (await auth.OwnerAsync()).Sessions;
+        var (owner, sub) = ((await sessions.CurrentOwnerIdAsync())!, (await sessions.CurrentUserSubAsync())!);
         var store = new InMemoryOfflineGrantStore();
-        var grants = OfflineGrantClient.ForSession(new TestSessions(baseUrl), store, () => "inst-1");
+        var grants = OfflineGrantClient.ForSession(sessions, store, () => "inst-1", auth.Http());
 
         var claims = await grants.FetchAsync("pos", "L1");
 
         Assert.NotNull(claims);
-        Assert.Equal("owner-1", claims.OwnerId);
-        Assert.NotNull(grants.LanKeys("owner-1", "sub-1", "L1"));
-        await app.StopAsync();
+        Assert.Equal(owner, claims.OwnerId);
+        Assert.NotNull(grants.LanKeys(owner, sub, "L1"));
+        await auth.StopBackendAsync();
         // Offline: the stored grant alone answers, within its scope only.
         var orders = new OfflineGrant.Need(["orders"], Write: true, LocationId: "L1");
-        Assert.True(grants.CapabilityFor(orders, "owner-1", "sub-1").Allowed);
-        Assert.Equal("out_of_scope", grants.CapabilityFor(orders with { LocationId = "L2" }, "owner-1", "sub-1").Code);
-        Assert.Equal("no_grant", grants.CapabilityFor(orders, "owner-1", "someone-else").Code);
+        Assert.True(grants.CapabilityFor(orders, owner, sub).Allowed);
+        Assert.Equal("out_of_scope", grants.CapabilityFor(orders with { LocationId = "L2" }, owner, sub).Code);
+        Assert.Equal("no_grant", grants.CapabilityFor(orders, owner, "someone-else").Code);
 
         // A grant whose claims were altered no longer verifies.
         var token = grants.CurrentToken()!.Split('.');
         var claimsJson = Encoding.UTF8.GetString(Convert.FromBase64String(B64(token[1])));
-        var forged = token[0] + "." + Convert.ToBase64String(Encoding.UTF8.GetBytes(claimsJson.Replace("owner-1", "owner-2")))
+        var forged = token[0] + "." + Convert.ToBase64String(Encoding.UTF8.GetBytes(claimsJson.Replace(owner, "owner-2")))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_') + "." + token[2];
         Assert.Equal("bad_signature", Assert.IsType<OfflineGrant.VerifyResult.Rejected>(
             OfflineGrant.Verify(forged, grants.Keys(), new OfflineGrant.Expect())).Code);
