@@ -63,9 +63,10 @@ public sealed class AuthRig : IAsyncDisposable
         new AppDataLayout(Path.Combine(Root, device)), new SocialAppConfig("owner", "garvora"),
         url => { Opened.Add(url); return true; }, http: Http());
 
-    /// <summary>A client that reaches the code's own hosts on this machine, as the program's transport does here.</summary>
-    public HttpClient Http(bool redirects = true) =>
-        new(new Loopback(_moto.Url, BackendUrl, new HttpClientHandler { AllowAutoRedirect = redirects }));
+    /// <summary>A client that reaches the code's own hosts on this machine, as the program's transport does here
+    /// (over <paramref name="inner"/> when the test switches the network).</summary>
+    public HttpClient Http(bool redirects = true, HttpMessageHandler? inner = null) =>
+        new(new Loopback(_moto.Url, BackendUrl, inner ?? new HttpClientHandler { AllowAutoRedirect = redirects }));
 
     /// <summary>Signs the owner in through the gateway and returns its services.</summary>
     public async Task<AuthServices> OwnerAsync()

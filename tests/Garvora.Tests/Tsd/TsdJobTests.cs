@@ -1,4 +1,5 @@
 using Garvora.Sync;
+using Garvora.Tests.Auth;
 using Garvora.Tsd;
 using Garvora.Tsd.Batches;
 using Garvora.Tsd.Moves;
@@ -6,6 +7,7 @@ using Garvora.Tsd.Shell;
 
 namespace Garvora.Tests.Tsd;
 
+[Collection(AuthCollection.Name)]
 public sealed class TsdJobTests
 {
     [Fact]
@@ -78,12 +80,10 @@ public sealed class TsdJobTests
         var who = shell.Who!;
         // Offline: the network is down and the API cannot be reached.
         rig.Network.Set(false);
-        rig.Session.Brand = rig.Session.Brand with { ApiBase = "http://127.0.0.1:9" };
 
         var sid = await rig.Runtime.Client.OpenAsync(who, TsdOperationKind.Writeoff);
         Assert.NotEmpty(await rig.Runtime.Client.QueuedAsync(sid));
 
-        rig.Session.Brand = rig.Session.Brand with { ApiBase = rig.ApiBase };
         rig.Network.Set(true);
 
         TsdApiResult<TsdSessionSummary>? seen = null;

@@ -8,6 +8,7 @@ using Garvora.Print.Driver;
 using Garvora.Print.Render;
 using Garvora.Print.Transport;
 using Garvora.Sync;
+using Garvora.Tests.Auth;
 using Garvora.Tsd;
 using Garvora.Tsd.Cells;
 using Garvora.Tsd.Cutting;
@@ -26,6 +27,7 @@ using Garvora.Tsd.Tasks;
 namespace Garvora.Tests.Tsd;
 
 /// <summary>One job a test: each operation's controller, joined as its screen joins it, against the stand-in.</summary>
+[Collection(AuthCollection.Name)]
 public sealed class TsdOperationTests
 {
     private static StocktakeController Stocktake(TsdOperationContext ctx) =>
@@ -342,7 +344,7 @@ public sealed class TsdOperationTests
         var ctx = shell.Context(TsdOperationKind.Egais)!;
         // As the start joins it: the bridge API over the pairing, the offline grant of the signed-in user.
         var grants = new OfflineGrantEgaisSource(
-            OfflineGrantClient.ForSession(ctx.Runtime.Sessions, new SecretOfflineGrantStore(new MemorySecretStore(), "offline-grant"), () => ctx.Runtime.StationId),
+            OfflineGrantClient.ForSession(ctx.Runtime.Sessions, new SecretOfflineGrantStore(new MemorySecretStore(), "offline-grant"), () => ctx.Runtime.StationId, ctx.Runtime.Http),
             ctx.Who.OwnerId, ctx.Who.Sub, "work", () => ctx.Warehouse.LocationId);
         var egais = new EgaisController(new MemoryEgaisStore(), p => HttpEgaisBridgeApi.ForPairing(p, grants), new EgaisPairingClient(),
             ctx.Runtime.StationId, "test", feedback: ctx.Feedback);
@@ -415,7 +417,8 @@ public sealed class TsdOperationTests
         var milk = await rig.CreateProductAsync("Milk", "4600000000017");
         var shell = await rig.ShellAsync();
         var ctx = shell.Context(TsdOperationKind.Receipt)!;
-        var d = ReceivingDeps.For(ctx);
+        // The photo goes to the upload URL the backend signs, over the station's client (the brand's host is on this machine).
+        var d = ReceivingDeps.For(ctx) with { Backend = new TsdReceivingBackend(ctx.Api, ctx.Who, ctx.Locale, ctx.Runtime.Http) };
         Assert.True(Assert.IsType<TsdApiResult<ReceivingBases>.Ok>(await d.Backend.BasesAsync()).Value.InvoicePhotoAvailable);
         var recognition = new InvoiceRecognition(d.Backend, "rec-1");
         recognition.AddPage(new InvoicePhoto("Milk 3 pcs\nKefir 2 l"u8.ToArray()));
@@ -503,7 +506,7 @@ public sealed class TsdOperationTests
         await using var rig = await TsdRig.StartAsync();
         var milk = await rig.CreateProductAsync("Milk", "4600000000017", 89.9);
         var shell = await rig.ShellAsync();
-        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.Writeoff)!));
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.Writeoff)!, new Upload(rig.Runtime.Http!)));
         await moves.StartAsync();
         await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
 
@@ -560,5 +563,16 @@ public sealed class TsdOperationTests
         Assert.Equal(1, upd.Codes);
         var doc = Assert.IsType<TsdApiResult<UpdDoc>.Ok>(await marking.ChooseAsync(upd.UpdId)).Value;
         Assert.Equal([km], doc.Codes.Select(c => c.Cis));
+    }
+
+    /// <summary>The photo's PUT to the signed URL over the station's client (the brand's host is on this machine).</summary>
+    private sealed class Upload(HttpClient http) : IPhotoUploader
+    {
+        public async Task<bool> PutAsync(string url, byte[] bytes, string contentType)
+        {
+            using var content = new ByteArrayContent(bytes);
+            content.Headers.ContentType = new(contentType);
+            return (await http.PutAsync(url, content)).IsSuccessStatusCode;
+        }
     }
 }

@@ -1,51 +1,35 @@
 using System.Text.Json.Nodes;
-using Garvora.Backend;
-using Garvora.Core.Config;
 using Garvora.Core.Platform;
-using Garvora.Core.Session;
 using Garvora.Scan;
 using Garvora.Scan.Classify;
 using Garvora.Sync;
 using Garvora.Tsd;
 using Garvora.Tsd.Shell;
-using Microsoft.AspNetCore.Builder;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Tsd;
 
-/// <summary>A signed-in staff session; its brand's API base is where the terminal's calls go. Its ID
-/// token is an unsigned JWT naming the user's sub, which the backend stand-in reads.</summary>
-internal sealed class TsdTestSession(string apiBase) : ISessionProviding
+/// <summary>The network as the OS reports it, switched by the test; while it is down no request leaves the machine.</summary>
+internal sealed class TestNetwork : DelegatingHandler, INetworkSignals
 {
-    private static readonly string IdToken = string.Join('.', new[] { """{"alg":"none"}""", """{"sub":"sub-1","custom:ownerId":"owner-1"}""" }
-        .Select(s => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_'))) + ".";
-
-    public BrandInfo Brand { get; set; } = Brands.Default with { ApiBase = apiBase };
-    public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(true);
-    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>("sub-1");
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>(IdToken);
-    public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult<string?>("owner-1");
-    public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("storekeeper");
-    public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult<string?>("Test");
-    public Task<string?> CurrentEmailAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
-}
-
-/// <summary>The network as the OS reports it, switched by the test.</summary>
-internal sealed class TestNetwork : INetworkSignals
-{
+    public TestNetwork() : base(new HttpClientHandler()) { }
     public bool IsAvailable { get; private set; } = true;
     public event Action? Changed;
     public void Set(bool up) { IsAvailable = up; Changed?.Invoke(); }
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+        IsAvailable ? base.SendAsync(request, ct) : throw new HttpRequestException("network down");
 }
 
 /// <summary>
-/// The backend stand-in on a free port and the station joined as the start joins it: the runtime
-/// on a fresh data folder, the registry and the shell controller, with the warehouse "main" chosen.
+/// A staff member signed in on moto's Cognito with the backend stand-in (<see cref="AuthRig"/>) and the station
+/// joined as the start joins it: the runtime on a fresh data folder, the registry and the shell controller, with
+/// the warehouse "main" chosen.
 /// </summary>
 internal sealed class TsdRig : IAsyncDisposable
 {
-    public required WebApplication App { get; init; }
-    public required string ApiBase { get; init; }
-    public required TsdTestSession Session { get; init; }
+    public required AuthRig Auth { get; init; }
+    public required string OwnerId { get; init; }
     public required TsdRuntime Runtime { get; init; }
     public required TestNetwork Network { get; init; }
     public TsdShellController? Shell { get; private set; }
@@ -53,13 +37,12 @@ internal sealed class TsdRig : IAsyncDisposable
 
     public static async Task<TsdRig> StartAsync()
     {
-        var (app, url) = await BackendHost.StartAsync();
-        var apiBase = url.ToString().TrimEnd('/');
+        var auth = await AuthRig.StartAsync();
+        var session = (await auth.OwnerAsync()).Sessions;
         var root = Directory.CreateTempSubdirectory("garvora-tsd-").FullName;
-        var session = new TsdTestSession(apiBase);
         var network = new TestNetwork();
-        var runtime = new TsdRuntime("tsd", new AppDataLayout(root), session, () => "en", "1.0", network: network);
-        return new TsdRig { App = app, ApiBase = apiBase, Session = session, Runtime = runtime, Network = network, Root = root };
+        var runtime = new TsdRuntime("tsd", new AppDataLayout(root), session, () => "en", "1.0", http: auth.Http(inner: network), network: network);
+        return new TsdRig { Auth = auth, OwnerId = (await session.CurrentOwnerIdAsync())!, Runtime = runtime, Network = network, Root = root };
     }
 
     /// <summary>Starts the shell and enters the warehouse "main" (the snapshot is read on entry).</summary>
@@ -75,7 +58,7 @@ internal sealed class TsdRig : IAsyncDisposable
     public async Task<string> CreateProductAsync(string name, string barcode, double? price = null)
     {
         var r = await Runtime.Api.PostJsonAsync("catalog/create",
-            new JsonObject { ["userId"] = "owner-1", ["wh"] = "main", ["name"] = name, ["code"] = barcode, ["unit"] = "pcs", ["price"] = price },
+            new JsonObject { ["userId"] = OwnerId, ["wh"] = "main", ["name"] = name, ["code"] = barcode, ["unit"] = "pcs", ["price"] = price },
             o => (string)o["product"]!["id"]!);
         return ((TsdApiResult<string>.Ok)r).Value;
     }
@@ -99,7 +82,7 @@ internal sealed class TsdRig : IAsyncDisposable
     {
         Shell?.Dispose();
         Runtime.Dispose();
-        await App.DisposeAsync();
+        await Auth.DisposeAsync();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
