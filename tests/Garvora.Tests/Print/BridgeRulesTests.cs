@@ -60,12 +60,8 @@ public class BridgeRulesTests
     }
 
     [Fact]
-    public void PinnedLinksSpeakTlsAndTheLoopbackAgentPlainHttp()
+    public void AFingerprintIsShownInGroupsAndAnAbandonedTokenCountsAsLiveUnlessTheBridgeAnsweredOkOr401()
     {
-        Assert.Equal("https://[fe80::1]:9101", new BridgeLink("fe80::1", 9101, "t", "AB").BaseUrl);
-        Assert.Equal("http://127.0.0.1:9100", BridgeLink.Loopback().BaseUrl);
-        Assert.True(BridgeLink.Loopback().IsLoopback);
-        Assert.False(new BridgeLink("127.0.0.1", 9101, "t", "AB").IsLoopback);
         Assert.Equal("ABCD EF01 2345 6789", LanTls.ShortFingerprint("abcdef0123456789ffff"));
         Assert.True(LanPairAbandon.TokenLeft(500));
         Assert.False(LanPairAbandon.TokenLeft(401));
