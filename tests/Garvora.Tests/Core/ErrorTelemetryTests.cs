@@ -1,36 +1,37 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Config;
 using Garvora.Core.Telemetry;
+using Garvora.Tests.Support;
 
 namespace Garvora.Tests.Core;
 
 public sealed class ErrorTelemetryTests
 {
-    private static ErrorTelemetry Telemetry(string apiBase, ITelemetryTransport transport) => new(
+    private static ErrorTelemetry Telemetry(HttpClient http) => new(
         new ErrorTelemetryOptions
         {
             Product = "pos",
             Version = "1.9.0",
             Platform = "windows",
-            Brand = () => Brands.Default with { ApiBase = apiBase },
+            Brand = () => Brands.Default,
         },
-        transport,
+        new HttpTelemetryTransport(http),
         delay: (_, _) => Task.CompletedTask);
 
     [Fact]
     public async Task A_captured_error_is_scrubbed_and_posted_to_the_brands_telemetry_endpoint()
     {
-        using var server = new LoopbackServer(r => r.Method == "POST" ? (200, "{}") : (404, ""));
-        using var http = new HttpClient();
-        var telemetry = Telemetry(server.BaseUrl, new HttpTelemetryTransport(http));
+        await using var standIn = await StandIn.StartAsync();
+        using var http = standIn.Http();
+        var telemetry = Telemetry(http);
 
         Exception thrown;
         try { throw new InvalidOperationException("card for ann.lee@example.com declined"); }
         catch (Exception e) { thrown = e; }
         Assert.NotNull(telemetry.Capture(thrown, tags: new Dictionary<string, string> { ["token"] = "abc", ["where"] = "pay" }));
 
-        var post = await server.NextAsync(r => r.Method == "POST");
-        Assert.Equal("/telemetry/errors", post.Path);
+        var post = await standIn.NextAsync(c => c.Method == "POST");
+        Assert.Equal(("/telemetry/errors", 1), (post.Path, (int?)JsonNode.Parse(post.Reply)?["accepted"]));
         var batch = JsonNode.Parse(post.Body)!;
         Assert.Equal("garvora-win/1", (string?)batch["sdk"]);
         var ev = batch["events"]![0]!;
@@ -43,17 +44,13 @@ public sealed class ErrorTelemetryTests
         Assert.Equal(16, ((string?)ev["fp"])!.Length);
     }
 
-    /// <summary>Records what is posted; answers like an unreachable host.</summary>
-    private sealed class DownTransport : ITelemetryTransport
-    {
-        public Task<TelemetryResponse> PostAsync(string url, string body, CancellationToken ct) => Task.FromResult(new TelemetryResponse(0));
-        public Task<string?> GetAsync(string url, CancellationToken ct) => Task.FromResult<string?>(null);
-    }
-
     [Fact]
-    public void Repeats_of_one_fault_are_dropped_in_the_dedup_window_and_noise_statuses_never_count()
+    public async Task Repeats_of_one_fault_are_dropped_in_the_dedup_window_and_noise_statuses_never_count()
     {
-        var telemetry = Telemetry("http://127.0.0.1:9", new DownTransport());
+        await using var standIn = await StandIn.StartAsync();
+        await standIn.StopAsync();
+        using var http = standIn.Http();
+        var telemetry = Telemetry(http);
 
         var first = telemetry.CaptureHttp("GET", "https://api.example/orders/123?x=1", 500);
         Assert.NotNull(first);

@@ -1,36 +1,33 @@
+using Garvora.Core.Config;
 using Garvora.Core.Update;
+using Garvora.Tests.Support;
 
 namespace Garvora.Tests.Core;
 
 public sealed class UpdateControllerTests
 {
-    /// <summary>A channel that always reports one newer version (the host hands the real one in).</summary>
-    private sealed class OneVersionChannel(string version) : IUpdateChannel
-    {
-        public string Tag => "test";
-        public bool Checks => true;
-        public Task<UpdateCheckResult> CheckAsync(string currentVersion, CancellationToken ct) =>
-            Task.FromResult(new UpdateCheckResult(UpdateCheckOutcome.Newer, new UpdateFound(version, 1234)));
-        public Task<UpdateInstallResult> InstallAsync(UpdateFound found, IProgress<double> progress, CancellationToken ct) =>
-            Task.FromResult(new UpdateInstallResult(UpdateInstallOutcome.Installed));
-    }
+    private readonly string _downloads = Directory.CreateTempSubdirectory("garvora-update-").FullName;
 
-    private static (UpdateController Controller, Func<DateTimeOffset, DateTimeOffset> Set) Rig(string published)
+    /// <summary>The start's channel over the brand's CDN (the stand-in), <paramref name="published"/> on it; the clock is the test's.</summary>
+    private async Task<(UpdateController Controller, Func<DateTimeOffset, DateTimeOffset> Set)> RigAsync(StandIn cdn, string published)
     {
+        await cdn.PublishAsync("pos", published, "installer"u8.ToArray());
         var now = DateTimeOffset.Parse("2025-03-01T10:00:00Z");
-        var controller = new UpdateController(new OneVersionChannel(published), "v1.9.0.0", now: () => now);
+        var channel = new CdnUpdateChannel(cdn.Http(), () => Brands.Default.CdnBase, "pos", _downloads, _ => true);
+        var controller = new UpdateController(channel, "v1.9.0.0", now: () => now);
         return (controller, t => now = t);
     }
 
     [Fact]
     public async Task An_update_found_while_the_till_is_busy_waits_and_is_offered_once_it_is_free()
     {
-        var (update, set) = Rig("1.10.0");
+        await using var cdn = await StandIn.StartAsync();
+        var (update, set) = await RigAsync(cdn, "1.10.0");
         set(DateTimeOffset.Parse("2025-03-01T10:01:00Z")); // past the first-check delay
 
         await update.TickAsync(free: false);
         Assert.Equal("1.9.0", update.CurrentVersion);
-        Assert.Equal(new UpdateState(UpdateStage.Waiting, "1.10.0", 1234), update.State);
+        Assert.Equal(new UpdateState(UpdateStage.Waiting, "1.10.0"), update.State);
         Assert.Equal(UpdateRowStage.Available, update.Row.Stage);
 
         await update.TickAsync(free: true);
@@ -40,14 +37,17 @@ public sealed class UpdateControllerTests
         await update.InstallAsync(() => false);
         Assert.Equal(UpdateStage.Waiting, update.State.Stage);
 
+        var closing = false;
+        update.CloseRequested += () => closing = true;
         await update.InstallAsync(() => true);
-        Assert.Equal(new UpdateState(UpdateStage.Installed, "1.10.0"), update.State);
+        Assert.True(closing);
     }
 
     [Fact]
     public async Task Later_hides_the_offer_of_that_version_for_a_day()
     {
-        var (update, set) = Rig("2.0.0");
+        await using var cdn = await StandIn.StartAsync();
+        var (update, set) = await RigAsync(cdn, "2.0.0");
         set(DateTimeOffset.Parse("2025-03-01T10:01:00Z"));
         await update.TickAsync(free: true);
         Assert.Equal(UpdateStage.Offered, update.State.Stage);
