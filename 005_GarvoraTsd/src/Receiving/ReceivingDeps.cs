@@ -21,7 +21,7 @@ public sealed record ReceivingDeps(
     /// По умолчанию — нативный Api-вызов.
     /// </summary>
     public static System.Func<TsdOperationContext, IReceivingBackend> BackendFactory { get; set; }
-        = ctx => new TsdReceivingBackend(ctx.Api, ctx.Who, ctx.Locale);
+        = ctx => new TsdReceivingBackend(ctx.Api, ctx.Who, ctx.Locale, ctx.Runtime.Http);
 
     /// <summary>Классификатор модуля = тот же CodeResolver, что в Инвентаризации/BoxPack.</summary>
     public ScanClassifyOptions ClassifyOptions => CodeResolver.OptionsFor(Settings());

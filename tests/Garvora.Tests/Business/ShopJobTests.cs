@@ -52,5 +52,9 @@ public sealed class ShopJobTests : IAsyncLifetime
         var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket, data, owner);
         await pipeline.DrainAsync();
         Assert.Empty(pipeline.Refused);
+        // The pipeline stored the sale: one order in the owner's list, paid in cash, with its one line.
+        var list = JsonNode.Parse((await _rig.Owner.Storage.DownloadTextAsync(data, $"users/{owner}/orders.user.json"))!)!.AsObject();
+        var row = Assert.Single(list).Value!;
+        Assert.Equal(("cash", 1), ((string?)row["pm"], (int?)row["ic"]));
     }
 }

@@ -417,8 +417,7 @@ public sealed class TsdOperationTests
         var milk = await rig.CreateProductAsync("Milk", "4600000000017");
         var shell = await rig.ShellAsync();
         var ctx = shell.Context(TsdOperationKind.Receipt)!;
-        // The photo goes to the upload URL the backend signs, over the station's client (the brand's host is on this machine).
-        var d = ReceivingDeps.For(ctx) with { Backend = new TsdReceivingBackend(ctx.Api, ctx.Who, ctx.Locale, ctx.Runtime.Http) };
+        var d = ReceivingDeps.For(ctx);
         Assert.True(Assert.IsType<TsdApiResult<ReceivingBases>.Ok>(await d.Backend.BasesAsync()).Value.InvoicePhotoAvailable);
         var recognition = new InvoiceRecognition(d.Backend, "rec-1");
         recognition.AddPage(new InvoicePhoto("Milk 3 pcs\nKefir 2 l"u8.ToArray()));

@@ -1,3 +1,4 @@
+using Garvora.Tests.Auth;
 using Garvora.Tests.Tsd;
 using Garvora.Tsd;
 using Garvora.Tsd.Lookup;
@@ -5,6 +6,7 @@ using Garvora.Tsd.Lookup;
 namespace Garvora.Tests.TsdUI;
 
 /// <summary>The new-product form as the TSD's CreateProductView builds it for an unknown code.</summary>
+[Collection(AuthCollection.Name)]
 public sealed class CreateProductFormTests
 {
     [Fact]
@@ -25,5 +27,9 @@ public sealed class CreateProductFormTests
         Assert.Null(form.Error);
         Assert.Equal("Dairy Co Kefir", done!.Name);
         Assert.Equal(["4600000000091"], done.Barcodes);
+        // The photo reached the upload URL before the product was created: the stand-in's product carries its key.
+        var photoKey = await rig.Runtime.Api.GetJsonAsync("snapshot", [("userId", rig.OwnerId), ("wh", "main")], o =>
+            (string?)o["catalog"]!["products"]!.AsArray().Single(p => (string?)p!["id"] == done.ProductId)!["photoKey"]);
+        Assert.NotNull(Assert.IsType<TsdApiResult<string?>.Ok>(photoKey).Value);
     }
 }

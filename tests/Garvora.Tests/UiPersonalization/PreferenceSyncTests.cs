@@ -13,7 +13,7 @@ public sealed class PreferenceSyncTests : IDisposable
         => new(true, optedIn, id, confirmed, online, app);
 
     [Fact]
-    public void Changed_preference_is_stored_and_sent_once_the_gate_is_ready()
+    public void A_queued_patch_survives_a_reopen_is_picked_to_send_once_the_gate_is_ready_and_leaves_only_when_accepted()
     {
         var store = new PersonalizationStore(StorePath);
         var id = new PrefIdentity("garvora.app", "t1", "u42", "crm", store.DeviceId());
