@@ -34,11 +34,12 @@ public sealed class AccountTests
     }
 
     [Fact]
-    public async Task AnAccountDeletionIsRequestedOnlyAfterARecentReauthAndSignsOut()
+    public async Task AnAccountDeletionIsRequestedOnlyAfterARecentReauthSignsOutAndIsFollowedUntilDone()
     {
         await using var rig = await AuthRig.StartAsync();
         var owner = await rig.OwnerAsync();
-        var deletion = new AccountLifecycle(owner, rig.Secrets, () => owner.Gateway.SignOutAsync()).CreateDeletion(OwnerProducts.Business);
+        var lifecycle = new AccountLifecycle(owner, rig.Secrets, () => owner.Gateway.SignOutAsync());
+        var deletion = lifecycle.CreateDeletion(OwnerProducts.Business);
 
         await deletion.BeginAsync();
         Assert.Equal(DeletionStage.Consequences, deletion.Stage);
@@ -52,5 +53,13 @@ public sealed class AccountTests
         Assert.Equal(DeletionStage.Status, deletion.Stage);
         Assert.True(deletion.HasAcceptedRecord);
         Assert.False(await owner.Sessions.IsSignedInAsync());
+
+        // Signed out, the status secret follows the deletion until it is done.
+        var record = deletion.Record!;
+        var seen = new List<DeletionState>();
+        while (seen.Count < 5 && seen.LastOrDefault() != DeletionState.Completed)
+            seen.Add(Assert.IsType<DeletionReply<DeletionStatus>.Ok>(await lifecycle.Deletion.StatusAsync(record.ApiBase, record.Brand,
+                record.DeletionId!, new DeletionStatusAuth.StatusSecret(record.StatusSecret!))).Value.State);
+        Assert.Equal([DeletionState.Accepted, DeletionState.InProgress, DeletionState.InProgress, DeletionState.Completed], seen);
     }
 }
