@@ -5,7 +5,7 @@
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
 // office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
-// layaway hold (hold, consume, release) and the pay link (create, cancel, status). Each ledger is kept in
+// layaway hold (hold, consume, release; held against the stand-in's stock, PosStock) and the pay link (create, cancel, status). Each ledger is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified). A refused call
 // answers an error status with {"error": code} (the pay link: {"refusal": code} or {"field": name}).
 using System.Globalization;
@@ -31,6 +31,7 @@ public static class PosMoneyEndpoints
         var debts = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
         var pins = new Dictionary<string, string>(StringComparer.Ordinal);
         var holds = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var stock = PosStock.Of(app);
         var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
@@ -411,13 +412,18 @@ public static class PosMoneyEndpoints
                 {
                     case "hold":
                         if (body["items"] is not JsonArray { Count: > 0 } items) return Error(400, "no_items");
-                        if (Str(hold, "status") is "held") return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false });
+                        var lines = items.OfType<JsonObject>().Select(i => (Str(i, "itemId") ?? "", i["quantity"]?.GetValue<double>() ?? 0)).ToArray();
+                        var tracked = lines.Any(l => stock.Available(who.Owner, l.Item1) is not null);
+                        if (Str(hold, "status") is "held") return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = tracked });
+                        // Held against the stand-in's stock: beyond what is left of a tracked good, nothing is held.
+                        if (!stock.TryHold("layaway/" + key, who.Owner, lines)) return Results.Json(new JsonObject { ["reserved"] = false, ["tracked"] = true });
                         holds[key] = new JsonObject { ["items"] = items.DeepClone(), ["until"] = Str(body, "until"), ["status"] = "held" };
-                        // The stand-in keeps no stock counts, so a hold is untracked and always taken.
-                        return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false });
+                        return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = tracked });
                     case "consume" or "release":
                         if (Str(hold, "status") != "held") return Error(404, "hold_not_found");
                         hold!["status"] = Str(body, "action") == "consume" ? "consumed" : "released";
+                        // Collected goods stay out of the stock; released ones are free again.
+                        if (Str(body, "action") == "release") stock.Release("layaway/" + key);
                         return Results.Json(new JsonObject { ["ok"] = true });
                 }
                 return Error(400, "unknown_action");

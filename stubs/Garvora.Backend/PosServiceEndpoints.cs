@@ -1,9 +1,11 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Service),
 // which can't be had here. Stock reservations (POST /admin/inventory/pos-reserve: reserve, list,
-// release / fulfil / sent, check), the staff clock for a named employee on the one StaffClock
+// release / fulfil / sent, check), taken against the stand-in's stock (PosStock: the goods it tracks, on
+// hand, less what the reservations and the layaway holds keep; beyond that a hold is refused), the staff clock for a named employee on the one StaffClock
 // (POST /admin/staff/shifts/clock, GET /admin/staff/shifts?month=); the location's shift tasks are
 // the back office's board in BusinessEndpoints.cs. State is kept in memory per owner; the caller is
 // named by its bearer JWT's claims (read, not verified).
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -16,6 +18,7 @@ public static class PosServiceEndpoints
     {
         var gate = new object();
         var reservations = new List<(string Owner, JsonObject Row)>();
+        var stock = PosStock.Of(app);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
         IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
 
@@ -36,6 +39,8 @@ public static class PosServiceEndpoints
                         var id = Str(body, "reservationId") ?? "rsv-" + (reservations.Count + 1);
                         // A repeated reservation id is the same hold.
                         var row = mine.FirstOrDefault(r => Str(r, "id") == id);
+                        if (row is null && !stock.TryHold("rsv/" + who.Owner + "/" + id, who.Owner, [(itemId, item["quantity"]!.GetValue<double>())]))
+                            return Results.Json(new JsonObject { ["reserved"] = false, ["tracked"] = true, ["available"] = stock.Available(who.Owner, itemId) });
                         if (row is null)
                         {
                             row = new JsonObject
@@ -48,8 +53,11 @@ public static class PosServiceEndpoints
                             };
                             reservations.Add((who.Owner, row));
                         }
-                        // The stand-in keeps no stock counts, so a hold is untracked and always taken.
-                        return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = false, ["reservation"] = row.DeepClone() });
+                        return Results.Json(new JsonObject
+                        {
+                            ["reserved"] = true, ["tracked"] = stock.Available(who.Owner, itemId) is not null,
+                            ["available"] = stock.Available(who.Owner, itemId), ["reservation"] = row.DeepClone(),
+                        });
                     case "list":
                         var product = Str(body, "productId");
                         return Results.Json(new JsonObject
@@ -64,7 +72,11 @@ public static class PosServiceEndpoints
                         if (Str(body, "action") == "sent")
                             held["transfer"] = new JsonObject { ["status"] = "sent", ["sentAt"] = Now() };
                         else
+                        {
                             reservations.RemoveAll(r => ReferenceEquals(r.Row, held));
+                            // Fulfilled goods stay out of the stock; released ones are free again.
+                            if (Str(body, "action") == "release") stock.Release("rsv/" + who.Owner + "/" + Str(held, "id"));
+                        }
                         return Results.Json(new JsonObject { ["ok"] = true });
                     case "check":
                         var except = (body["exceptIds"] as JsonArray)?.Select(n => n?.GetValue<string>()).ToHashSet() ?? [];
@@ -130,5 +142,50 @@ public static class PosServiceEndpoints
             return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
         }
         catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+    }
+}
+
+/// <summary>
+/// The stand-in's stock of the till's goods: what it tracks, on hand per owner (every location draws on one
+/// count), and the holds taken against it by key (a reservation, a layaway). Goods it does not track take any hold.
+/// </summary>
+public sealed class PosStock
+{
+    private static readonly ConditionalWeakTable<WebApplication, PosStock> Stocks = new();
+
+    /// <summary>The goods the stand-in tracks, on hand for each owner at the start.</summary>
+    private static readonly IReadOnlyDictionary<string, double> OnHand = new Dictionary<string, double>(StringComparer.Ordinal)
+    {
+        ["item-jacket"] = 2, ["it-coat"] = 1, ["item-boots"] = 3,
+    };
+
+    private readonly Dictionary<string, (string Owner, (string Item, double Qty)[] Lines)> _holds = new(StringComparer.Ordinal);
+
+    /// <summary>The one stock of a running stand-in, shared by the endpoints that hold goods.</summary>
+    public static PosStock Of(WebApplication app) => Stocks.GetValue(app, _ => new PosStock());
+
+    /// <summary>What is left of a tracked good after the holds; null for a good the stand-in does not track.</summary>
+    public double? Available(string owner, string item)
+    {
+        lock (_holds)
+            return OnHand.TryGetValue(item, out var onHand)
+                ? onHand - _holds.Values.Where(h => h.Owner == owner).SelectMany(h => h.Lines).Where(l => l.Item == item).Sum(l => l.Qty)
+                : null;
+    }
+
+    /// <summary>Takes a hold of all the lines, or none when a tracked good has less left than asked.</summary>
+    public bool TryHold(string key, string owner, (string Item, double Qty)[] lines)
+    {
+        lock (_holds)
+        {
+            if (lines.GroupBy(l => l.Item).Any(g => Available(owner, g.Key) is { } left && left < g.Sum(l => l.Qty))) return false;
+            _holds[key] = (owner, lines);
+            return true;
+        }
+    }
+
+    public void Release(string key)
+    {
+        lock (_holds) _holds.Remove(key);
     }
 }

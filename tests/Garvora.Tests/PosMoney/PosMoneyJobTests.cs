@@ -163,6 +163,10 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var held = await Post(LayawayHoldWire.Route, LayawayHoldWire.HoldBody(owner, LocationId, orderId,
             [new LayawayHoldItem("it-coat", null, 1)], until), default);
         Assert.Equal(LayawayHold.Held, LayawayHoldWire.Outcome(held));
+        // The one coat in stock is held: another order's layaway of it comes up short.
+        var other = await Post(LayawayHoldWire.Route, LayawayHoldWire.HoldBody(owner, LocationId, Id("ord-"),
+            [new LayawayHoldItem("it-coat", null, 1)], until), default);
+        Assert.Equal(LayawayHold.Short, LayawayHoldWire.Outcome(other));
 
         var layaway = PosLayaways.New(until, "Ann", "+1555", null, "cashier", DateTime.UtcNow.ToString("O"));
         var posPayment = GarvoraJson.Deserialize<OrderPosPayment>(new JsonObject

@@ -179,9 +179,15 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
         var listed = Assert.Single(await client.ListAsync(owner, LocationId));
         Assert.Equal(("rsv-jacket", "item-jacket", 1.0), (listed.Id, listed.ItemId, listed.Qty));
+        // Two jackets in stock, one held: a hold of two is refused with what is left.
+        PosReserveInput Two(string id) => new(owner, LocationId, id, null, "item-jacket", null, "Jacket",
+            2, "Olga", null, "2026-12-20", null, false, "Ana");
+        var refused = await client.ReserveAsync(Two("rsv-two"));
+        Assert.Equal((false, true, 1.0), (refused.Reserved, refused.Tracked, refused.Available));
 
         await client.ActionAsync(owner, LocationId, "rsv-jacket", null, "release");
         Assert.Empty(await client.ListAsync(owner, LocationId));
+        Assert.True((await client.ReserveAsync(Two("rsv-two"))).Reserved);
     }
 
     [Fact]
