@@ -156,7 +156,7 @@ public sealed class PosStock
     /// <summary>The goods the stand-in tracks, on hand for each owner at the start.</summary>
     private static readonly IReadOnlyDictionary<string, double> OnHand = new Dictionary<string, double>(StringComparer.Ordinal)
     {
-        ["item-jacket"] = 2, ["it-coat"] = 1, ["item-boots"] = 3,
+        ["item-jacket"] = 2, ["it-coat"] = 1,
     };
 
     private readonly Dictionary<string, (string Owner, (string Item, double Qty)[] Lines)> _holds = new(StringComparer.Ordinal);
