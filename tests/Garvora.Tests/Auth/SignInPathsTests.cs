@@ -1,8 +1,9 @@
-using System.Text.Json.Nodes;
 using Garvora.Auth.Account;
 using Garvora.Auth.Login;
 using Garvora.Auth.Screens;
 using Garvora.Auth.Social;
+using Garvora.Business.Data;
+using Garvora.Business.Devices;
 using Garvora.Core.Config;
 using Garvora.Core.Platform;
 
@@ -46,10 +47,10 @@ public sealed class SignInPathsTests
         var pairing = flow.StartDeviceCodeAsync("en");
         while (flow.Pairing is null) await Task.Delay(20);
         Assert.Equal(DeviceCodeState.WaitingForApproval, flow.DeviceCode);
-        var approved = await owner.Http.PostJsonAsync(Brands.Default.ApiBase + "/auth/device-code/approve",
-            new JsonObject { ["userCode"] = flow.Pairing.UserCodeDisplay, ["as"] = SignInOptions.Device },
-            await owner.Sessions.CurrentIdTokenAsync());
-        Assert.True(approved.IsSuccess, approved.Text);
+        // The owner scans the code in the back office's codes tab and approves it as a till.
+        var approval = new DeviceApproval(new ConnectApi(new SessionBusinessTransport(owner.Http, owner.Sessions.Storage),
+            () => owner.Sessions.Brand, owner.Sessions.CurrentIdTokenAsync));
+        Assert.Equal(DeviceApproval.AsDevice, (await approval.ApproveAsync(flow.Pairing.UserCodeDisplay, DeviceApproval.AsDevice, null)).As);
         await pairing;
 
         var e = await signedIn.Task;
