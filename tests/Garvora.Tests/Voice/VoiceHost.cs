@@ -1,19 +1,30 @@
+using Garvora.Auth;
+using Garvora.Tests.Auth;
 using Garvora.Voice;
 
 namespace Garvora.Tests.Voice;
 
-/// <summary>What the host app hands the session: its menu and page, its action handler, and its
-/// sign-in; the backend stand-in answers. Typed input only, so the recognizer hears nothing.</summary>
-internal sealed class VoiceHost : IVoiceContextProvider, IVoiceActionHandler, IVoiceAuth, IVoiceSpeechEngine
+/// <summary>What the host app hands the session: its menu and page and its action handler; the sign-in is
+/// the owner's session on moto's Cognito (<see cref="AuthRig"/>, through <see cref="SessionVoiceAuth"/>) and the
+/// backend stand-in answers. Typed input only, so the recognizer (a device) hears nothing.</summary>
+internal sealed class VoiceHost : IVoiceContextProvider, IVoiceActionHandler, IVoiceSpeechEngine, IAsyncDisposable
 {
-    private readonly Uri _api;
+    private AuthRig _rig = null!;
+    private AuthServices _owner = null!;
     public readonly List<VoiceCommand> Presented = [];
     public readonly List<VoiceCommand> Handled = [];
 
-    public VoiceHost(Uri api) => _api = api;
+    public static async Task<VoiceHost> StartAsync()
+    {
+        var host = new VoiceHost { _rig = await AuthRig.StartAsync() };
+        host._owner = await host._rig.OwnerAsync();
+        return host;
+    }
 
     public VoiceSession Session(out VoiceRepository repo) =>
-        new(this, this, repo = new VoiceRepository(this, new HttpClient()), this, new NoOpVoiceSpeaker());
+        new(this, this, repo = new VoiceRepository(new SessionVoiceAuth(_owner.Sessions), _rig.Http()), this, new NoOpVoiceSpeaker());
+
+    public ValueTask DisposeAsync() => _rig.DisposeAsync();
 
     public string Locale() => "en";
     public IReadOnlyList<CategoryCompact> MenuData() =>
@@ -35,9 +46,6 @@ internal sealed class VoiceHost : IVoiceContextProvider, IVoiceActionHandler, IV
         Handled.Add(command);
         return Task.FromResult<VoiceOutcome>(new VoiceOutcome.Navigated());
     }
-
-    public Task<string> ApiBaseAsync(CancellationToken ct = default) => Task.FromResult(_api.ToString());
-    public Task<string> IdTokenAsync(CancellationToken ct = default) => Task.FromResult("test-id-token");
 
     public bool IsRecognitionAvailable() => false;
     public Task StartAsync(string locale, bool preferCloud, IVoiceSpeechListener listener) => Task.CompletedTask;
