@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth.Canon;
 using Garvora.Core.Models;
+using Garvora.LanBridge.Stub;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Data;
@@ -12,6 +13,7 @@ using Garvora.Orders.Pay;
 using Garvora.Orders.Shift;
 using Garvora.Orders.Signals;
 using Garvora.Orders.State;
+using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Orders;
@@ -74,9 +76,16 @@ public sealed class OrdersJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var canon = await rig.Orders.FetchOrderDetailsAsync(Domain, order);
         var bill = BillBuilder.Build(canon, new BillHeader("Nord", "Table 1", 12, "Ann"), "USD", MenuNames.Empty);
         var paper = PrecheckDocument.Build(bill, Texts, "14.12.2026 19:00");
-        // No LAN bridge answers on this machine, so the precheck goes through the relay.
-        var printer = new PrecheckPrinter((_, _) => Task.FromResult<LanPrintOutcome>(new LanPrintOutcome.Unreachable("no bridge")),
-            rig.Relay, () => true);
+        // The paired LAN bridge prints the precheck; once it stops answering, the next one goes through the relay.
+        var lan = await LanBridgeStub.StartAsync("4321");
+        var client = new BridgePrintClient();
+        var link = Assert.IsType<LanPairOutcome<BridgeLink>.Success>(
+            await client.PairAsync(lan.Host, lan.Port, "4321", lan.Fingerprint, "pos-1", "Till")).Pair;
+        var printer = new PrecheckPrinter(async (body, ct) => await client.PostPrintAsync(link, body, ct) is BridgeHttpReply.Answered a
+            ? LanPrintOutcome.FromHttp(a.Status, a.Body) : new LanPrintOutcome.Unreachable("bridge"), rig.Relay, () => true);
+        Assert.IsType<PrecheckOutcome.Printed>(await printer.PrintAsync(LocationId, paper, "lan-" + order, Texts));
+        Assert.DoesNotContain(rig.Bridge.Printed, p => p.OpId == "lan-" + order);
+        await lan.DisposeAsync();
         Assert.IsType<PrecheckOutcome.Printed>(await printer.PrintAsync(LocationId, paper, "pre-" + order, Texts));
 
         var lines = canon.Items.Select(i => new KitchenTicketLine { LineId = i.LineId, Name = i.ItemName ?? "", Qty = i.Quantity }).ToList();
