@@ -9,6 +9,7 @@ using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Tests.Auth;
+using Garvora.Tests.PosController;
 using Garvora.Tests.Orders;
 
 namespace Garvora.Tests.PosMoney;
@@ -211,17 +212,15 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task APayLinkIsSentAndCancelledOnce()
     {
-        var owner = await OwnerAsync();
+        await using var till = await PosTill.OpenAsync(rig, "pos-1");
         var orderId = Id("ord-");
+        var order = (await till.ListAsync((orderId, "new", 20)))[0];
         var url = PosPayLink.OrderUrl("https://cafe-nord.example/pay", orderId);
-        var created = PosPayLink.Parse(await Post(PosPayLink.Path, PosPayLink.CreateBody(owner, LocationId, OrdersRig.Domain, orderId,
-            "email", "guest@example.com", "", "en-AU", url, PosPayLink.NewOpId()), default));
-        var link = Assert.IsType<PayLinkCall.Ok>(created);
+        var link = Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCreateAsync(order, "email", "guest@example.com", "", "en-AU",
+            url, PosPayLink.NewOpId()));
         Assert.Equal((PosPayLink.Active, "email", url), (link.View!.State, link.View.Channel, link.View.Url));
 
-        var cancel = PosPayLink.ActionBody("cancel", owner, LocationId, OrdersRig.Domain, orderId);
-        Assert.Equal(PosPayLink.Cancelled, Assert.IsType<PayLinkCall.Ok>(PosPayLink.Parse(await Post(PosPayLink.Path, cancel, default))).View!.State);
-        var refused = await Assert.ThrowsAsync<StaffApiException>(() => Post(PosPayLink.Path, cancel, default));
-        Assert.Equal("paylink.state", PosPayLink.RefusalOf(refused.Status, refused.Body!).Code);
+        Assert.Equal(PosPayLink.Cancelled, Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCancelAsync(order)).View!.State);
+        Assert.Equal("paylink.state", Assert.IsType<PayLinkCall.Refused>(await till.Controller.PayLinkCancelAsync(order)).Code);
     }
 }
