@@ -212,7 +212,7 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task APayLinkIsSentAndCancelledOnce()
     {
-        await using var till = await PosTill.OpenAsync(rig, "pos-1");
+        await using var till = await PosController.PosTill.OpenAsync(rig, "pos-1");
         var orderId = Id("ord-");
         var order = (await till.ListAsync((orderId, "new", 20)))[0];
         var url = PosPayLink.OrderUrl("https://cafe-nord.example/pay", orderId);
