@@ -35,7 +35,7 @@ public static class RemoteDiagEndpoints
             return new JsonObject
             {
                 ["state"] = diag["state"]?.DeepClone(), ["uploadTicket"] = diag["ticket"]?.DeepClone(),
-                ["uploadBase"] = $"{req.Scheme}://{req.Host}/remote/diag/upload/{diag["id"]}",
+                ["uploadBase"] = $"{req.Scheme}://{req.Host}/remote/diag/{diag["id"]}",
                 ["uploadExpiresAt"] = DateTimeOffset.UtcNow.AddMinutes(20).ToString("O"),
             };
         }
@@ -100,7 +100,7 @@ public static class RemoteDiagEndpoints
                 return Results.Json(reply);
             }
         });
-        app.MapPut("/remote/diag/upload/{id}/part/{part}", async (HttpRequest req, string id, string part) =>
+        app.MapPut("/remote/diag/{id}/part/{part}", async (HttpRequest req, string id, string part) =>
         {
             var text = await new StreamReader(req.Body).ReadToEndAsync();
             lock (gate)
@@ -110,7 +110,7 @@ public static class RemoteDiagEndpoints
                 return Results.Json(new JsonObject { ["ok"] = true });
             }
         });
-        app.MapPost("/remote/diag/upload/{id}/complete", async (HttpRequest req, string id) =>
+        app.MapPost("/remote/diag/{id}/complete", async (HttpRequest req, string id) =>
         {
             var body = await JsonNode.ParseAsync(req.Body) as JsonObject ?? [];
             lock (gate)

@@ -1,52 +1,57 @@
+using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
+using Garvora.Auth;
 using Garvora.Core.SupportDiag;
+using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Core;
 
+[Collection(AuthCollection.Name)]
 public sealed class DiagSendFlowTests
 {
     private const string Id = "dg_self0001";
 
-    private static DiagSendFlow Flow(string apiBase, HttpClient http) =>
-        new(new DiagHttpApi(_ => Task.FromResult<DiagAuth?>(new DiagAuth(apiBase, "tok")), http), "pos-windows");
+    /// <summary>The flow as the till composes it: the diag API over the signed-in session's id token and transport.</summary>
+    private static DiagSendFlow Flow(AuthServices owner, HttpClient http) => new(new DiagHttpApi(async ct =>
+        new DiagAuth(owner.Sessions.Brand.ApiBase, await owner.Sessions.CurrentIdTokenAsync(ct)), http), "pos-windows");
 
     [Fact]
     public async Task A_self_send_registers_uploads_the_pos_part_and_completes()
     {
-        using var server = new LoopbackServer(r => r.Path switch
-        {
-            "/remote/diag/self" => (200, $$"""{"id":"{{Id}}","ref":"R-77","uploadTicket":"t1"}"""),
-            _ => (200, "{}"),
-        });
-        using var http = new HttpClient();
+        await using var rig = await AuthRig.StartAsync();
+        var owner = await rig.OwnerAsync();
+        using var http = rig.Http();
+        var api = owner.Sessions.Brand.ApiBase;
+        string? id = null;
 
-        var outcome = await Flow(server.BaseUrl, http).SelfAsync("printer jams", withBridge: false,
-            new DiagDevice("pos-windows", "Till 1"), server.BaseUrl, id => $$"""{"for":"{{id}}"}""", bridge: null);
+        var outcome = await Flow(owner, http).SelfAsync("printer jams", withBridge: false,
+            new DiagDevice("pos-windows", "Till 1"), api, i => $$"""{"for":"{{id = i}}"}""", bridge: null);
 
-        Assert.Equal(new DiagResult.SelfSent("R-77", null), DiagResult.Of(outcome));
-        var self = await server.NextAsync(r => r.Path == "/remote/diag/self");
-        Assert.Equal("Bearer tok", self.Authorization);
-        Assert.Equal("printer jams", (string?)JsonNode.Parse(self.Body)!["note"]);
-        var part = await server.NextAsync(r => r.Method == "PUT");
-        Assert.Equal($"/remote/diag/{Id}/part/pos", part.Path);
-        Assert.Equal($$"""{"for":"{{Id}}"}""", part.Body);
-        var complete = await server.NextAsync(r => r.Path.EndsWith("/complete"));
-        Assert.Equal("sent", (string?)JsonNode.Parse(complete.Body)!["parts"]!["pos"]);
+        Assert.Equal(new DiagResult.SelfSent("R-1", null), DiagResult.Of(outcome));
+        using var get = new HttpRequestMessage(HttpMethod.Get, $"{api}/remote/diag/{id}");
+        get.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await owner.Sessions.CurrentIdTokenAsync());
+        var arrived = JsonNode.Parse(await (await http.SendAsync(get)).EnsureSuccessStatusCode().Content.ReadAsStringAsync())!;
+        Assert.Equal("printer jams", (string?)arrived["note"]);
+        Assert.Equal("Till 1", (string?)arrived["device"]!["name"]);
+        Assert.Equal($$"""{"for":"{{id}}"}""", (string?)arrived["uploads"]!["pos"]);
+        Assert.Equal(("done", "sent"), ((string?)arrived["state"], (string?)arrived["partStatus"]!["pos"]));
     }
 
     [Fact]
-    public async Task A_refused_self_send_fails_with_the_servers_code_and_status()
+    public async Task A_self_send_with_the_service_down_fails_as_unreachable_naming_the_api_host()
     {
-        using var server = new LoopbackServer(_ => (429, """{"error":"Rate Limited","retryAfterSec":30}"""));
-        using var http = new HttpClient();
+        await using var rig = await AuthRig.StartAsync();
+        var owner = await rig.OwnerAsync();
+        await rig.StopBackendAsync();
+        using var http = rig.Http();
+        var api = owner.Sessions.Brand.ApiBase;
 
-        var outcome = await Flow(server.BaseUrl, http).SelfAsync(null, false, new DiagDevice("pos-windows"),
-            server.BaseUrl, _ => "{}", null);
+        var outcome = await Flow(owner, http).SelfAsync(null, false, new DiagDevice("pos-windows"), api, _ => "{}", null);
 
-        Assert.Equal(new DiagSendOutcome.Failed("rate_limited", 429, 30), outcome);
-        var row = DiagSelfReport.Of(outcome, bridgeRequested: false, server.BaseUrl, DateTimeOffset.UnixEpoch);
-        Assert.Equal(DiagReasonKind.RateLimited, row.FailureKind);
-        Assert.Equal("127.0.0.1", row.ApiHost);
+        Assert.Equal(new DiagSendOutcome.Failed("network", 0, null), outcome);
+        var row = DiagSelfReport.Of(outcome, bridgeRequested: false, api, DateTimeOffset.UnixEpoch);
+        Assert.Equal(DiagReasonKind.Network, row.FailureKind);
+        Assert.Equal(new Uri(api).Host, row.ApiHost);
     }
 
     [Fact]
