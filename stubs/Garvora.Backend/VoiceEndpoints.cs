@@ -2,9 +2,10 @@
 // (POST /admin/kb/ask, /admin/kb/collections/list), which can't be had here. No language model and
 // no speech engine: a typed command is parsed by a few English patterns into the action the client
 // runs, menu price changes are staged behind a confirm code and applied to the stand-in's own price
-// table when that code is said back, a new item is asked for with an input form, and a question is
-// answered from a small knowledge base held in memory, ranked by the words it shares with the
-// question. Spoken answers come as silent MP3 frames as long as the text would take to say.
+// table when that code is said back, a new item is asked for with an input form, a dish named to add
+// comes back as the create action, and a question is answered from a small knowledge base held in
+// memory, ranked by the words it shares with the question. Spoken answers come as silent MP3 frames
+// as long as the text would take to say.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -121,6 +122,12 @@ public static class VoiceEndpoints
                     forms[requestId] = form;
                     return Results.Json(new JsonObject { ["action"] = "explain", ["answer"] = "Fill in the new item.", ["inputRequest"] = Request(requestId, form) });
                 }
+                // A dish named to add: the client creates it, asking for the category when the command names none.
+                if (Match(@"^(?:add|create)\s+(?:a\s+)?(?:dish\s+)?(.+)$", text) is { } dish)
+                    return Results.Json(new JsonObject
+                    {
+                        ["action"] = "create_menu_item", ["newItemName"] = dish[1], ["confirmation"] = $"Add {dish[1]}?",
+                    });
                 if (Match(@"^open\s+(?:the\s+)?orders$", text) is not null)
                     return Results.Json(new JsonObject { ["action"] = "open_orders", ["confirmation"] = "Opening orders." });
                 return Results.Json(new JsonObject { ["action"] = "unknown", ["error"] = "I can't do that yet." });

@@ -2,6 +2,7 @@ using Garvora.Business.Locations;
 using Garvora.Business.Menu;
 using Garvora.Business.Voice;
 using Garvora.Tests.Auth;
+using Garvora.Tests.Voice;
 using Garvora.Voice;
 
 namespace Garvora.Tests.Business;
@@ -42,17 +43,11 @@ public sealed class VoiceJobTests : IAsyncLifetime
     [Fact]
     public async Task A_new_dish_with_no_category_asks_which_one_and_lands_in_the_one_picked()
     {
-        var owner = await _rig.OwnerIdAsync();
-        await _rig.Owner.Storage.UploadTextAsync(_rig.Brand.DataBucket, MenuRepository.ProfileKey(owner),
-            """{"menu-items":{"c1":{"type":"group","id":"c1","name":"Soups"},"c2":{"type":"group","id":"c2","name":"Mains"}}}""");
-        var host = new RepositoryVoiceHost(new MenuRepository(_rig.Env), new LocationsRepository(_rig.Env), "en");
-        host.RefreshMenu();
-        for (var i = 0; host.Categories.Count < 2 && i < 250; i++) await Task.Delay(20);
-        var cloud = new OneReply(new VoiceCommand { Action = "create_menu_item", NewItemName = "Kharcho", Confirmation = "Add Kharcho?" });
-        var session = new VoiceSession(new AdminVoiceContext(host), new AdminVoiceHandler(host, _ => Task.CompletedTask), cloud, cloud,
-            new NoOpVoiceSpeaker());
+        var host = new VoiceHost(_rig);
+        await host.MenuAsync("""{"menu-items":{"c1":{"type":"group","id":"c1","name":"Soups"},"c2":{"type":"group","id":"c2","name":"Mains"}}}""");
+        var session = host.Session(out _);
 
-        await session.SubmitTextAsync("add kharcho");
+        await session.SubmitTextAsync("add Kharcho");
         await session.ConfirmAsync();
         Assert.Equal((VoicePhase.Confirming, "Which category?"), (session.State.Phase, session.State.Message));
         var picks = session.State.Command!.Candidates!;
@@ -60,20 +55,7 @@ public sealed class VoiceJobTests : IAsyncLifetime
 
         await session.PickCandidateAsync(picks[1].ItemId);
         await session.ConfirmAsync();
-        var created = Assert.Single(await _rig.SignalsAsync($"users/{owner}/menu-items/")).Body;
+        var created = Assert.Single(await _rig.SignalsAsync($"users/{await _rig.OwnerIdAsync()}/menu-items/")).Body;
         Assert.Equal(("c2", "Kharcho"), (created["categoryId"]!.GetValue<string>(), created["menuItem"]!["name"]!.GetValue<string>()));
-    }
-
-    /// <summary>The cloud's answer to the phrase typed, and a recognizer that hears nothing.</summary>
-    private sealed class OneReply(VoiceCommand reply) : IVoiceRepository, IVoiceSpeechEngine
-    {
-        public Task<VoiceCommand> SendTextAsync(string transcript, IVoiceContextProvider ctx,
-            IReadOnlyList<ConversationTurn> history, CancellationToken ct = default) => Task.FromResult(reply);
-        public Task<VoiceCommand> SendAudioAsync(string audioBase64, string mimeType, IVoiceContextProvider ctx,
-            IReadOnlyList<ConversationTurn> history, CancellationToken ct = default) => Task.FromResult(reply);
-        public bool IsRecognitionAvailable() => false;
-        public Task StartAsync(string locale, bool preferCloud, IVoiceSpeechListener listener) => Task.CompletedTask;
-        public Task StopAsync() => Task.CompletedTask;
-        public Task CancelAsync() => Task.CompletedTask;
     }
 }

@@ -1,51 +1,31 @@
-using Garvora.Auth;
-using Garvora.Tests.Auth;
+using Garvora.Business.Locations;
+using Garvora.Business.Menu;
+using Garvora.Business.Voice;
+using Garvora.Tests.Business;
 using Garvora.Voice;
 
 namespace Garvora.Tests.Voice;
 
-/// <summary>What the host app hands the session: its menu and page and its action handler; the sign-in is
-/// the owner's session on moto's Cognito (<see cref="AuthRig"/>, through <see cref="SessionVoiceAuth"/>) and the
-/// backend stand-in answers. Typed input only, so the recognizer (a device) hears nothing.</summary>
-internal sealed class VoiceHost : IVoiceContextProvider, IVoiceActionHandler, IVoiceSpeechEngine, IAsyncDisposable
+/// <summary>The assistant as the start composes it (AppShell's StartAssistantAsync): the back office's menu and
+/// venues (<see cref="RepositoryVoiceHost"/> over the business rig's env, its owner signed in on moto's Cognito),
+/// <see cref="AdminVoiceContext"/> and <see cref="AdminVoiceHandler"/> over them, and <see cref="VoiceRepository"/>
+/// through <see cref="SessionVoiceAuth"/> to the backend stand-in. Typed input only, so the recognizer (a device)
+/// hears nothing.</summary>
+internal sealed class VoiceHost(BusinessRig rig) : IVoiceSpeechEngine
 {
-    private AuthRig _rig = null!;
-    private AuthServices _owner = null!;
-    public readonly List<VoiceCommand> Presented = [];
-    public readonly List<VoiceCommand> Handled = [];
+    public RepositoryVoiceHost Admin { get; } = new(new MenuRepository(rig.Env), new LocationsRepository(rig.Env), "en");
 
-    public static async Task<VoiceHost> StartAsync()
+    /// <summary>Stores <paramref name="menu"/> as the owner's menu and waits until the host has loaded it.</summary>
+    public async Task MenuAsync(string menu)
     {
-        var host = new VoiceHost { _rig = await AuthRig.StartAsync() };
-        host._owner = await host._rig.OwnerAsync();
-        return host;
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, MenuRepository.ProfileKey(await rig.OwnerIdAsync()), menu);
+        Admin.RefreshMenu();
+        for (var i = 0; Admin.Categories.Count == 0 && i < 250; i++) await Task.Delay(20);
     }
 
     public VoiceSession Session(out VoiceRepository repo) =>
-        new(this, this, repo = new VoiceRepository(new SessionVoiceAuth(_owner.Sessions), _rig.Http()), this, new NoOpVoiceSpeaker());
-
-    public ValueTask DisposeAsync() => _rig.DisposeAsync();
-
-    public string Locale() => "en";
-    public IReadOnlyList<CategoryCompact> MenuData() =>
-    [
-        new() { Id = "cat-mains", Name = "Mains", Items = [new() { Id = "item-burger", Name = "Burger", Price = 10 }, new() { Id = "item-soup", Name = "Soup", Price = 6 }] },
-    ];
-    public IReadOnlyList<LocationCompact> Locations() => [];
-    public string CurrentPage() => "menu";
-    public string AppContext() => "page=menu";
-
-    public VoiceCommand Present(VoiceCommand command)
-    {
-        Presented.Add(command);
-        return command;
-    }
-
-    public Task<VoiceOutcome> HandleAsync(VoiceCommand command, CancellationToken ct = default)
-    {
-        Handled.Add(command);
-        return Task.FromResult<VoiceOutcome>(new VoiceOutcome.Navigated());
-    }
+        new(new AdminVoiceContext(Admin), new AdminVoiceHandler(Admin, _ => Task.CompletedTask),
+            repo = new VoiceRepository(new SessionVoiceAuth(rig.Owner.Sessions), rig.Auth.Http()), this, new NoOpVoiceSpeaker());
 
     public bool IsRecognitionAvailable() => false;
     public Task StartAsync(string locale, bool preferCloud, IVoiceSpeechListener listener) => Task.CompletedTask;

@@ -1,16 +1,24 @@
+using Garvora.Business.Voice;
 using Garvora.Tests.Auth;
+using Garvora.Tests.Business;
 using Garvora.UiPersonalization;
 using Garvora.Voice;
 
 namespace Garvora.Tests.Voice;
 
 [Collection(AuthCollection.Name)]
-public sealed class VoiceSessionTests
+public sealed class VoiceSessionTests : IAsyncLifetime
 {
+    private const string Menu = """{"menu-items":{"cat-mains":{"type":"group","id":"cat-mains","name":"Mains"},"item-burger":{"type":"item","id":"item-burger","name":"Burger","categoryId":"cat-mains","price":10},"item-soup":{"type":"item","id":"item-soup","name":"Soup","categoryId":"cat-mains","price":6}}}""";
+    private readonly BusinessRig _rig = new();
+    public Task InitializeAsync() => _rig.InitializeAsync();
+    public Task DisposeAsync() => _rig.DisposeAsync();
+
     [Fact]
     public async Task TypedCommandIsPreviewedThenAppliedOnlyWithItsCode()
     {
-        await using var host = await VoiceHost.StartAsync();
+        var host = new VoiceHost(_rig);
+        await host.MenuAsync(Menu);
         var session = host.Session(out _);
 
         await session.SubmitTextAsync("set the price of Burger to 12");
@@ -22,12 +30,10 @@ public sealed class VoiceSessionTests
 
         await session.SubmitTextAsync(AssistantConfirmCode.ConfirmCommand("0123456789AB")!);
         Assert.True(session.State.IsError);
-        Assert.DoesNotContain(host.Presented, c => c.MutationReceipt is not null);
 
         await session.SubmitTextAsync(AssistantConfirmCode.ConfirmCommand(preview.ConfirmCode)!);
-        var receipt = Assert.Single(host.Presented, c => c.MutationReceipt is not null).MutationReceipt!;
-        Assert.Equal(("applied", "item-burger"), (receipt.State, receipt.TargetId));
-        Assert.False(session.State.IsError);
+        // The admin adapter shows the applied receipt.
+        Assert.Equal((false, $"Applied\nOperation code: {preview.ConfirmCode}\nChanges: 1"), (session.State.IsError, session.State.Message));
         Assert.Equal(VoicePhase.Idle, session.State.Phase);
 
         // The code is spent, and the next preview starts from the applied price.
@@ -40,10 +46,12 @@ public sealed class VoiceSessionTests
     [Fact]
     public async Task NonDestructiveCommandRunsThroughTheHandlerWithoutConfirmation()
     {
-        await using var host = await VoiceHost.StartAsync();
+        var host = new VoiceHost(_rig);
+        VoiceTab? shown = null;
+        host.Admin.Navigated += t => shown = t;
         var session = host.Session(out _);
         await session.SubmitTextAsync("open orders");
-        Assert.Equal("open_orders", Assert.Single(host.Handled).Action);
+        Assert.Equal(VoiceTab.Orders, shown);
         Assert.Equal(VoicePhase.Idle, session.State.Phase);
         Assert.Equal("Opening orders.", session.State.Message);
     }
@@ -51,8 +59,7 @@ public sealed class VoiceSessionTests
     [Fact]
     public async Task InputFormAskedForIsRefusedWithIssuesThenAcceptedWhenFilledRight()
     {
-        await using var host = await VoiceHost.StartAsync();
-        var session = host.Session(out var repo);
+        var session = new VoiceHost(_rig).Session(out var repo);
         session.InputFormsEnabled = true;
         Assert.Equal(1, repo.InputForms);
 
@@ -73,7 +80,7 @@ public sealed class VoiceSessionTests
         var accepted = await session.SubmitInputReplyAsync(InputForms.BuildReply(refused.Again, draft));
         Assert.Equal(InputSubmitKind.Accepted, accepted.Kind);
         Assert.Null(session.State.InputForm);
-        Assert.Equal("Added Pasta at 12.5.", session.State.Message);
+        Assert.Matches(@"^Applied\nOperation code: item-\w+\nChanges: 1$", session.State.Message);
 
         // A reply to a form no longer shown is not sent.
         Assert.Equal(InputSubmitKind.Ignored, (await session.SubmitInputReplyAsync(InputForms.BuildReply(form, draft))).Kind);
