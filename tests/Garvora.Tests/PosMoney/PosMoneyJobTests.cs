@@ -3,6 +3,7 @@ using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Data;
 using Garvora.Orders.Pay;
+using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.Layaway;
@@ -152,24 +153,52 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task ALayawayIsHeldAndCollected()
+    public async Task ALayawayDepositHoldsTheGoodsInStockAndItsCancelRefundsTheDepositAndFreesThem()
     {
-        var owner = await OwnerAsync();
-        var orderId = Id("ord-");
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var until = DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd");
         Assert.Equal(LayawayError.DepositTooMuch, PosLayaways.ValidateDraft("Ann", until, 10000, 10000, today));
         Assert.Equal(LayawayError.None, PosLayaways.ValidateDraft("Ann", until, 3000, 10000, today));
+        await using var till = await PosController.PosTill.OpenAsync(rig, "pos-lay");
+        var c = till.Controller;
+        var shift = await new CashShiftClient(Post).OpenShiftAsync(LocationId, 100);
+        // The stand-in keeps two jackets: one on the first layaway, two asked by the second.
+        var oneId = await rig.PlaceAsync("new", ("jacket", "Jacket", 100, false));
+        var twoId = await rig.PlaceAsync("new", ("jacket", "Jacket", 100, false), ("jacket", "Jacket", 100, false));
+        var orders = await till.ListAsync((oneId, "new", 100), (twoId, "new", 200));
+        async Task<LayawayState> StateAsync(OrderSummary o)
+        {
+            await rig.Pipeline.DrainAsync();
+            var prepared = await c.PrepareLayawayAsync(o, ru: false);
+            Assert.Equal(LayawayBlock.None, prepared.Block);
+            return prepared.State!;
+        }
+        async Task<LayawayDepositResult> DepositAsync(OrderSummary o) => await c.LayawayDepositAsync("cash", 3000, await StateAsync(o),
+            Id("lay-"), "Layaway deposit", shift.Id, null, null, PosLayaways.New(until, "Ann", "+1555", null, "cashier",
+                DateTime.UtcNow.ToString("O")), "Layaway deposit", created: true);
 
-        var held = await Post(LayawayHoldWire.Route, LayawayHoldWire.HoldBody(owner, LocationId, orderId,
-            [new LayawayHoldItem("it-coat", null, 1)], until), default);
-        Assert.Equal(LayawayHold.Held, LayawayHoldWire.Outcome(held));
-        // The one coat in stock is held: another order's layaway of it comes up short.
-        var other = await Post(LayawayHoldWire.Route, LayawayHoldWire.HoldBody(owner, LocationId, Id("ord-"),
-            [new LayawayHoldItem("it-coat", null, 1)], until), default);
-        Assert.Equal(LayawayHold.Short, LayawayHoldWire.Outcome(other));
+        var one = await DepositAsync(orders[0]);
+        Assert.Equal((true, LayawayHold.Held, 30d), (one.Signalled, one.Layaway!.Hold, one.Advance!.Amount));
+        Assert.NotNull(one.Advance.ReceiptId);
+        Assert.Equal(LayawayHold.Short, (await DepositAsync(orders[1])).Layaway!.Hold);
 
-        var layaway = PosLayaways.New(until, "Ann", "+1555", null, "cashier", DateTime.UtcNow.ToString("O"));
+        var held = await StateAsync(orders[0]);
+        Assert.Equal((LayawayStatus.Active, 30d), (held.Active!.Status, Assert.Single(held.Advances).Amount));
+        var cancel = await c.LayawayCancelAsync(held, shift.Id, "changed mind", "Layaway deposit", "layaway cancelled", null, null);
+        Assert.Equal((true, 3000L, 3000L, 0), (cancel.Cancelled, cancel.RefundedMinor, cancel.CashMinor, cancel.RegistryMissing));
+        // The freed jacket lets the second layaway's renewed hold take both.
+        var second = await StateAsync(orders[1]);
+        var renewed = LayawayHold.Short;
+        for (var i = 0; renewed != LayawayHold.Held && i < 40; i++, await Task.Delay(50))
+            renewed = (await c.LayawayChangeUntilAsync(second, until)).Layaway.Hold;
+        Assert.Equal(LayawayHold.Held, renewed);
+    }
+
+    [Fact]
+    public void ACollectedLayawayCountsItsDepositsAsTenderAndCloses()
+    {
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var layaway = PosLayaways.New(DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd"), "Ann", "+1555", null, "cashier", DateTime.UtcNow.ToString("O"));
         var posPayment = GarvoraJson.Deserialize<OrderPosPayment>(new JsonObject
         {
             ["layaway"] = layaway.Json(), ["advances"] = new JsonArray(new JsonObject { ["amount"] = 30.0, ["method"] = "cash", ["paidAt"] = today, ["opId"] = "adv-1" }),
@@ -178,10 +207,6 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
             posPayment, "EUR", DateTime.UtcNow.ToString("O"));
         Assert.Equal(new PaymentShare(PosLayaways.Tender, 30), settle.Tender!.OrderPayments![0]);
         Assert.Equal(LayawayStatus.Completed, settle.Tender.PosPaymentExtra!["layaway"]!["status"]!.GetValue<string>());
-
-        await Post(LayawayHoldWire.Route, LayawayHoldWire.FinishBody(owner, LocationId, orderId, "consume"), default);
-        var again = await Assert.ThrowsAsync<StaffApiException>(() => Post(LayawayHoldWire.Route, LayawayHoldWire.FinishBody(owner, LocationId, orderId, "consume"), default));
-        Assert.Equal("hold_not_found", again.ErrorCode);
     }
 
     [Fact]
