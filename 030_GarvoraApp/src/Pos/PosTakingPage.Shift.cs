@@ -1,5 +1,6 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money;
 
 namespace Garvora.App.Pos;
 
@@ -10,6 +11,15 @@ internal sealed partial class PosTakingPage
 
     private Func<Task>? RunShift(string id) => id switch
     {
+        "cashIn" => () => Show(new PosCashSheet(Till, CashMovementType.PayIn)),
+        "cashOut" => () => Show(new PosCashSheet(Till, CashMovementType.PayOut)),
+        "cashDrop" => () => Show(new PosCashSheet(Till, CashMovementType.Drop)),
+        "switchCashier" => () => Show(new PosOperatorSheet(Till)),
+        "lockScreen" => () =>
+        {
+            Till.Lock();
+            return Task.CompletedTask;
+        },
         _ => null,
     };
 }
