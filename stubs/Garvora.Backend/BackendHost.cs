@@ -26,6 +26,7 @@ public static class BackendHost
         app.MapPosMoneyEndpoints();
         app.MapPosCatalogEndpoints();
         app.MapPosServiceEndpoints(clock);
+        app.MapShiftEndpoints(clock);
         app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();

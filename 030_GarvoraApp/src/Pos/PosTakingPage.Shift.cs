@@ -1,6 +1,8 @@
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Hall;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
+using Garvora.Pos.TimeClock;
 
 namespace Garvora.App.Pos;
 
@@ -20,6 +22,14 @@ internal sealed partial class PosTakingPage
             Till.Lock();
             return Task.CompletedTask;
         },
+        "staffTimeClock" => () => Show(new PosTimeClockSheet(Till,
+            PosTimeClock.Route(HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role), Till.Me.Sub != "", Till.Me.Role) ?? PosClockRoute.Self, People)),
+        "staffBreak" => () => Show(new PosTimeClockSheet(Till, PosClockRoute.Self, People)),
+        "tipsDeclare" => () => Show(new PosTipsSheet(Till)),
         _ => null,
     };
+
+    /// <summary>The people on the clock's roster: the signed-in person.</summary>
+    private Task<IReadOnlyList<ClockPerson>> People(CancellationToken ct) =>
+        Task.FromResult<IReadOnlyList<ClockPerson>>([new ClockPerson(Till.Me.Sub, Till.Me.Name, Till.Me.Role)]);
 }
