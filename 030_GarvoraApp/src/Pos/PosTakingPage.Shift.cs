@@ -26,6 +26,9 @@ internal sealed partial class PosTakingPage
             PosTimeClock.Route(HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role), Till.Me.Sub != "", Till.Me.Role) ?? PosClockRoute.Self, People)),
         "staffBreak" => () => Show(new PosTimeClockSheet(Till, PosClockRoute.Self, People)),
         "tipsDeclare" => () => Show(new PosTipsSheet(Till)),
+        "receiptsHistory" => () => Show(new PosReceiptsSheet(Till)),
+        "lastReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
+        "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         _ => null,
     };
 
