@@ -28,6 +28,7 @@ internal sealed partial class PosTakingPage
         "tipsDeclare" => () => Show(new PosTipsSheet(Till)),
         "receiptsHistory" => () => Show(new PosReceiptsSheet(Till)),
         "lastReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
+        "refundQuick" => () => Show(new PosRefundSheet(Till)),
         "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         _ => null,
     };
