@@ -1,18 +1,27 @@
+using Garvora.Auth;
 using Garvora.Orders.Data;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.TimeClock;
 
 namespace Garvora.App.Pos;
 
-/// <summary>The clients the shift, cash, staff and receipt commands run over: each built once, over the staff backend
-/// <see cref="ComposeAsync"/> hands on.</summary>
+/// <summary>The clients the shift, cash, staff and receipt commands run over: each built once, over the signed-in
+/// services <see cref="ComposeAsync"/> hands on.</summary>
 internal sealed partial class PosMode
 {
     private SupplierPayablesClient? _suppliers;
     private PosTimeClockClient? _clock;
+    private StaffApi? _staffBackend;
+    private Task<TaxFreeSettings>? _taxFree;
+    private readonly Dictionary<string, IReadOnlyList<Receipt>> _dayReceipts = [];
 
-    /// <summary>The staff backend (<see cref="StaffApi"/>) the till's money calls go through.</summary>
-    public StaffApi StaffBackend { get; set; } = null!;
+    /// <summary>The signed-in session's services (storage, the backend's http, the brand).</summary>
+    public AuthServices Auth { get; set; } = null!;
+
+    /// <summary>The staff backend the till's money calls go through, as <see cref="ComposeAsync"/> reaches it.</summary>
+    public StaffApi StaffBackend => _staffBackend ??= new StaffApi(Auth.Http, _ => Task.FromResult(Auth.Sessions.Brand.ApiBase),
+        async ct => await Auth.Sessions.CurrentIdTokenAsync(ct) ?? "");
 
     public MoneyPost Post => MoneyApi.Of(StaffBackend);
 
@@ -21,6 +30,32 @@ internal sealed partial class PosMode
 
     /// <summary>The staff clock's shifts and clock action.</summary>
     public PosTimeClockClient Clock => _clock ??= new PosTimeClockClient(Post, (path, ct) => StaffBackend.GetAsync(path, ct));
+
+    /// <summary>The location's tax-free settings once read, else null.</summary>
+    public TaxFreeSettings? TaxFree => _taxFree is { IsCompletedSuccessfully: true } read ? read.Result : null;
+
+    /// <summary>Reads the location's tax-free settings once (again after a failed read).</summary>
+    public Task<TaxFreeSettings> TaxFreeSettingsAsync()
+    {
+        if (_taxFree is null || _taxFree.IsFaulted)
+            _taxFree = new PosTaxFreeSettingsRepository(Auth.Storage, Auth.Sessions).ReadAsync(LocationId,
+                Ports.Location(LocationId).Country ?? "");
+        return _taxFree;
+    }
+
+    /// <summary>The location's receipts from its mirror; the copy read is kept for when the till is offline.</summary>
+    public async Task<IReadOnlyList<Receipt>> DayReceiptsAsync(string locationId, CancellationToken ct)
+    {
+        var receipts = await Controller.LoadReceiptsAsync(locationId, ct);
+        lock (_dayReceipts) _dayReceipts[locationId] = receipts;
+        return receipts;
+    }
+
+    /// <summary>The location's receipts as last read, or null when none were read yet.</summary>
+    public Task<IReadOnlyList<Receipt>> LastDayReceiptsAsync(string locationId, CancellationToken ct)
+    {
+        lock (_dayReceipts) return Task.FromResult(_dayReceipts.GetValueOrDefault(locationId)!);
+    }
 
     /// <summary>Covers the till with the lock until a staff PIN opens it; the pages come back as they were.</summary>
     public void Lock()

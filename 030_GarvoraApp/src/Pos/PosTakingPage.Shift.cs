@@ -1,7 +1,13 @@
+using System.Diagnostics;
+using System.Globalization;
+using Garvora.Core.Config;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Controller;
+using Garvora.Pos.DaySummary;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.TaxFree;
+using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.TimeClock;
 
 namespace Garvora.App.Pos;
@@ -9,7 +15,27 @@ namespace Garvora.App.Pos;
 /// <summary>The till's commands of A: shift, cash, staff and receipts: their facts and what each runs.</summary>
 internal sealed partial class PosTakingPage
 {
-    private PosCommandContext ShiftFacts(PosCommandContext c, TakingUi t) => c;
+    /// <summary>The facts of this batch's groups: the day summary's window is the location's today, the taking page is the
+    /// order screen the lifecycle commands read, and the tax-free sheet is available where the location's settings turn it on.</summary>
+    private PosCommandContext ShiftFacts(PosCommandContext c, TakingUi t)
+    {
+        if (Till.TaxFree is null && Till.LocationId != "" && !_taxFreeAsked) _ = TaxFreeSettingsAsync();
+        return c
+            .With(DaySummaryCommands.Facts.Window, Till.LocationId != "")
+            .With(PosLifecycleCommands.Facts.Screen)
+            .With(PosTaxFree.Facts.Available, Till.TaxFree?.Enabled == true);
+    }
+
+    private bool _taxFreeAsked;
+
+    /// <summary>The location's tax-free settings read once for this page; the page is drawn again with them.</summary>
+    private async Task TaxFreeSettingsAsync()
+    {
+        _taxFreeAsked = true;
+        try { await Till.TaxFreeSettingsAsync(); }
+        catch (Exception ex) { Till.Ports.Flash(ex.Message); }
+        await Dispatcher.InvokeAsync(Draw);
+    }
 
     private Func<Task>? RunShift(string id) => id switch
     {
@@ -30,6 +56,14 @@ internal sealed partial class PosTakingPage
         "lastReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         "refundQuick" => () => Show(new PosRefundSheet(Till)),
         "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
+        "taxFree" => () => Show(new PosTaxFreeSheet(Till)),
+        "daySummary" => () => Show(new PosDaySummarySheet(Till)),
+        "fiscalDebts" => async () => Till.Ports.Flash($"{await Till.Controller.ResumeSalesAsync()} sales' receipts issued"),
+        "riskHistory" => async () =>
+        {
+            if (await Till.Controller.RiskHistoryUrlAsync(SessionBrand.Shared.Current.AdminWebBase, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) is { } url)
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        },
         _ => null,
     };
 
