@@ -16,6 +16,8 @@ using Garvora.Business.Data;
 using Garvora.Business.Locations;
 using Garvora.Business.Menu;
 using Garvora.Business.Voice;
+using Garvora.Business.Yc;
+using Garvora.Core.Config;
 using Garvora.Core.Update;
 using Garvora.Core.Platform;
 using CourierVoiceContext = Garvora.Courier.Core.CourierVoiceContext;
@@ -100,7 +102,7 @@ public sealed class AppShell
         Window.Loaded += async (_, _) =>
         {
             if (await auth.Sessions.IsSignedInAsync()) await SignedInAsync();
-            else ShowSignIn();
+            else if (!await OpenStationTillAsync()) ShowSignIn();
         };
     }
 
@@ -146,7 +148,11 @@ public sealed class AppShell
     private async Task StartAssistantAsync()
     {
         if (_voice is not null) return;
-        _sync = new SyncRuntime("business", _layout, _auth.Storage, _auth.Sessions, http: _http);
+        // On the Yc circuit a dish-state signal is committed to the stored YC document (YcSignalApplier over the
+        // back office's host seams) instead of being uploaded.
+        var storage = new YcSignalStorage(_auth.Storage, () => _auth.Sessions.Brand.Circuit == BrandCircuit.Yc,
+            () => _auth.Sessions.Brand.DataBucket, () => new YcSignalApplier(new BusinessHostApis(_businessEnv!)));
+        _sync = new SyncRuntime("business", _layout, storage, _auth.Sessions, http: _http);
         await _sync.StartAsync();
         var env = new BusinessEnv(_auth.Sessions, _auth.Storage, _sync.Signals,
             new SessionBusinessTransport(_auth.Http, _auth.Sessions.Storage));
@@ -214,8 +220,27 @@ public sealed class AppShell
         _mail = null;
         Window.Content = Detached();
         if (await _auth.Sessions.IsSignedInAsync()) await SignedInAsync();
-        else ShowSignIn();
+        else if (!await OpenStationTillAsync()) ShowSignIn();
     });
+
+    /// <summary>A dormant account whose till station is usable: the till opens from the start, on its operator pick
+    /// and PIN pad (<see cref="PosMode.OpenStationAsync"/>); signing in with the venue's account leaves it.</summary>
+    private async Task<bool> OpenStationTillAsync()
+    {
+        if (await PosMode.OpenStationAsync(_auth, _layout) is not { } till) return false;
+        _running = till;
+        var signIn = new Button { Content = "Sign in with the venue's account", HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(8) };
+        signIn.Click += (_, _) =>
+        {
+            _running?.Dispose();
+            _running = null;
+            ShowSignIn();
+        };
+        DockPanel.SetDock(signIn, Dock.Top);
+        _page.Content = new DockPanel { Children = { signIn, till } };
+        return true;
+    }
 
     private async Task CloseSessionAsync()
     {
