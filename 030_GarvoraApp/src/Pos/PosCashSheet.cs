@@ -24,6 +24,7 @@ internal sealed class PosCashSheet : PosPage
     {
         _type = type;
         Listen(till.OpenShift);
+        Listen(till.ShiftBusy);
         Draw();
     }
 
@@ -51,7 +52,7 @@ internal sealed class PosCashSheet : PosPage
                 Draw();
             }))));
         }
-        page.Children.Add(PosViews.Button("Record", () => RecordAsync(shift), Till));
+        page.Children.Add(PosViews.Button("Record", () => RecordAsync(shift), Till, !Till.ShiftBusy.Value));
         if (_result is { } r) page.Children.Add(PosViews.Text(r));
         return page;
     }
@@ -67,8 +68,14 @@ internal sealed class PosCashSheet : PosPage
         }
         var reason = _reason.Text.Trim() is { Length: > 0 } text ? text : null;
         var payout = _supplier is { } s ? new SupplierPayout(s.Name, SupplierId: s.Id) : null;
-        var moved = await Till.Controller.AddShiftMovementAsync(shift.LocationId, shift.Id, _type, amount, reason,
-            Guid.NewGuid().ToString(), CancellationToken.None, payout);
+        CashShiftRecord moved;
+        Till.ShiftBusy.Value = true;
+        try
+        {
+            moved = await Till.Controller.AddShiftMovementAsync(shift.LocationId, shift.Id, _type, amount, reason,
+                Guid.NewGuid().ToString(), CancellationToken.None, payout);
+        }
+        finally { Till.ShiftBusy.Value = false; }
         Till.OpenShift.Value = moved;
         _result = $"{amount:0.00} recorded.";
         // The supplier's payment claim rides on the movement just recorded.

@@ -62,7 +62,8 @@ internal sealed class PosRefundSheet : PosPage
     {
         var t = _flow.T;
         var ui = _flow.State.Value;
-        var page = PosViews.Column(PosViews.Text(t.Title));
+        var page = PosViews.Column(PosViews.Row([PosViews.Text(t.Title),
+            PosViews.Button("By receipt", () => Till.Show(new PosReceiptsSheet(Till)))]));
         if (ui.Done is { } done) page.Children.Add(PosViews.Text(done));
         if (ui.Warning is { } warning) page.Children.Add(PosViews.Text(warning));
         if (ui.Form is not { } f) return page;

@@ -48,9 +48,9 @@ internal sealed partial class PosTakingPage
             Till.Lock();
             return Task.CompletedTask;
         },
-        "staffTimeClock" => () => Show(new PosTimeClockSheet(Till,
-            PosTimeClock.Route(HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role), Till.Me.Sub != "", Till.Me.Role) ?? PosClockRoute.Self, People)),
-        "staffBreak" => () => Show(new PosTimeClockSheet(Till, PosClockRoute.Self, People)),
+        "staffTimeClock" => () => Clock(PosTimeClock.Route(HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role),
+            Till.Me.Sub != "", Till.Me.Role) ?? PosClockRoute.Self),
+        "staffBreak" => () => Clock(PosClockRoute.Self),
         "tipsDeclare" => () => Show(new PosTipsSheet(Till)),
         "receiptsHistory" => () => Show(new PosReceiptsSheet(Till)),
         "lastReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
@@ -58,7 +58,7 @@ internal sealed partial class PosTakingPage
         "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         "taxFree" => () => Show(new PosTaxFreeSheet(Till)),
         "daySummary" => () => Show(new PosDaySummarySheet(Till)),
-        "fiscalDebts" => async () => Till.Ports.Flash($"{await Till.Controller.ResumeSalesAsync()} sales' receipts issued"),
+        "fiscalDebts" => () => Show(new PosFiscalDebtsSheet(Till)),
         "riskHistory" => async () =>
         {
             if (await Till.Controller.RiskHistoryUrlAsync(SessionBrand.Shared.Current.AdminWebBase, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) is { } url)
@@ -67,7 +67,8 @@ internal sealed partial class PosTakingPage
         _ => null,
     };
 
-    /// <summary>The people on the clock's roster: the signed-in person.</summary>
-    private Task<IReadOnlyList<ClockPerson>> People(CancellationToken ct) =>
-        Task.FromResult<IReadOnlyList<ClockPerson>>([new ClockPerson(Till.Me.Sub, Till.Me.Name, Till.Me.Role)]);
+    /// <summary>The staff clock on its route: the day board lists the owner's employees, one's own shift oneself.</summary>
+    private Task Clock(PosClockRoute route) => Show(new PosTimeClockSheet(Till, route, async ct => route == PosClockRoute.HallDay
+        ? [.. (await Till.Employees(ct)).Select(e => new ClockPerson(e.Sub, e.Name, e.Role))]
+        : [new ClockPerson(Till.Me.Sub, Till.Me.Name, Till.Me.Role)]));
 }
