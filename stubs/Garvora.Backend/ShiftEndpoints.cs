@@ -26,12 +26,12 @@ public static class ShiftEndpoints
         {
             if (Caller(req) is not { } who) return Error(401, "no_session");
             var body = await BodyAsync(req);
-            if (Str(body, "name") is not { } name) return Error(400, "invalid_name");
+            if (Str(body, "displayName") is not { } name) return Error(400, "invalid_name");
             lock (gate)
             {
                 var card = new JsonObject
                 {
-                    ["id"] = Str(body, "id") ?? "cp-" + (counterparties.Count + 1), ["name"] = name,
+                    ["id"] = Str(body, "id") ?? "cp-" + (counterparties.Count + 1), ["displayName"] = name,
                     ["roles"] = new JsonArray(((body["roles"] as JsonArray)?.Select(r => (JsonNode?)r?.GetValue<string>()) ?? []).ToArray()),
                 };
                 counterparties.RemoveAll(c => c.Owner == who.Owner && Str(c.Card, "id") == Str(card, "id"));
@@ -51,7 +51,7 @@ public static class ShiftEndpoints
                 return Results.Json(new JsonObject
                 {
                     ["items"] = new JsonArray(counterparties
-                        .Where(c => c.Owner == who.Owner && Str(c.Card, "name")!.Contains(search, StringComparison.OrdinalIgnoreCase)
+                        .Where(c => c.Owner == who.Owner && Str(c.Card, "displayName")!.Contains(search, StringComparison.OrdinalIgnoreCase)
                             && (role is null || HasRole(c.Card, role)))
                         .Take(limit).Select(c => (JsonNode?)c.Card.DeepClone()).ToArray()),
                 });

@@ -1,0 +1,102 @@
+using System.Text.Json.Nodes;
+using Garvora.Orders.Data;
+using Garvora.Orders.Pay;
+using Garvora.Orders.Shift;
+using Garvora.Pos.Money;
+using Garvora.Pos.TimeClock;
+using Garvora.Tests.Auth;
+using Garvora.Tests.Orders;
+using Garvora.Tests.PosController;
+
+namespace Garvora.Tests.PosShift;
+
+/// <summary>The till's shift, cash, staff and receipt commands as their sheets run them: the controller of
+/// <see cref="PosTill"/> and the part's clients over the owner's signed staff calls to the backend stand-in.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    private const string LocationId = OrdersRig.LocationId;
+
+    private MoneyPost Post => rig.Staff.PostAsync;
+
+    private async Task<string> SupplierAsync(string name, params string[] roles) =>
+        (string)(await Post("/admin/crm/counterparties/save",
+            new JsonObject { ["displayName"] = name, ["roles"] = new JsonArray([.. roles.Select(r => (JsonNode?)r)]) }, default))["item"]!["id"]!;
+
+    [Fact]
+    public async Task ACashPayOutToASupplierIsRecordedOnTheShiftAndItsPaymentClaimedOnce()
+    {
+        await using var till = await PosTill.OpenAsync(rig, "till-s1");
+        var shift = await till.Controller.OpenShiftAsync(LocationId, 100, count: null);
+        await SupplierAsync("Dairy Farm", "supplier");
+        var suppliers = new SupplierPayablesClient(Post);
+        var card = Assert.Single(await suppliers.SearchAsync(LocationId, "dairy"));
+
+        var payout = new SupplierPayout(card.Name, SupplierId: card.Id);
+        var moved = await till.Controller.AddShiftMovementAsync(LocationId, shift.Id, CashMovementType.PayOut, 40, "milk",
+            "op-milk", default, payout);
+        var movement = Assert.Single(moved.Movements);
+        Assert.Equal(("pay_out", 40d), (movement.Type, movement.Amount));
+        var payment = SupplierPayables.PaymentFor(payout.ApplyTo(movement), "milk")!;
+        Assert.Equal((card.Id, 4000L), (payment.CounterpartyId, payment.AmountMinor));
+        Assert.Equal(PayableOutcome.Posted, await suppliers.PostPaymentAsync(LocationId, payment));
+        Assert.Equal(PayableOutcome.Duplicate, await suppliers.PostPaymentAsync(LocationId, payment));
+
+        // A counterparty that is no supplier is refused its claim.
+        var bank = await SupplierAsync("City Bank", "bank");
+        Assert.Equal(PayableOutcome.NotSupplier, await suppliers.PostPaymentAsync(LocationId, payment with { CounterpartyId = bank, PaymentRef = "POS x" }));
+    }
+
+    [Fact]
+    public async Task AStaffPinMakesItsHolderTheActiveCashier()
+    {
+        await using var till = await PosTill.OpenAsync(rig, "till-s2");
+        await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-lena", ["pin"] = "4821" });
+
+        Assert.Null(await till.Controller.VerifyPinAsync("1111"));
+        var op = await till.Controller.VerifyPinAsync("4821");
+        till.Controller.SetActiveOperator(op);
+        Assert.Equal("emp-lena", till.Controller.ActiveOperator.Value?.Sub);
+    }
+
+    [Fact]
+    public async Task CashTipsAreDeclaredOnTheOwnStaffShiftOnly()
+    {
+        var me = (await rig.Owner.Sessions.CurrentUserSubAsync())!;
+        var clock = new PosTimeClockClient(Post, rig.Staff.GetAsync);
+        var today = DateTimeOffset.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        Assert.True((await clock.ClockAsync(ClockAction.In, today)).Ok);
+
+        var shift = await ShiftTips.FindShiftAsync(rig.Staff, LocationId, me, DateTimeOffset.Now);
+        Assert.NotNull(shift);
+        var declared = await ShiftTips.DeclareAsync(rig.Staff, shift, ShiftTips.ParseMinor("12,50")!.Value);
+        Assert.Equal(1250, declared!.DeclaredCashMinor);
+
+        // A colleague's shift is not the operator's to declare.
+        Assert.True((await clock.ClockAsync(ClockAction.In, today, employeeSub: "emp-tom")).Ok);
+        var theirs = (await ShiftTips.FindShiftAsync(rig.Staff, LocationId, "emp-tom", DateTimeOffset.Now))!;
+        var refused = await Assert.ThrowsAsync<StaffApiException>(() => ShiftTips.DeclareAsync(rig.Staff, theirs, 500));
+        Assert.Equal(TipDeclareFailure.Forbidden, ShiftTips.FailureOf(refused.Status, refused.ErrorCode));
+    }
+
+    [Fact]
+    public async Task AReceiptCopyIsSentByEmailAndTextUpToTheChannelsLimit()
+    {
+        var sale = await new ReceiptsClient(Post).RecordReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = LocationId, OrderId = "ord-send", Currency = "EUR", PayMethod = ReceiptPayMethod.Cash,
+            Items = [new ReceiptItemInput("it-tea", "Tea", "", 1, 3, 3)], Subtotal = 3, Total = 3, Received = 3,
+        });
+        var send = new ReceiptSendClient(Post);
+
+        var mailed = await send.SendAsync(LocationId, sale.Id, ReceiptSendChannel.Email, "ana@mail.com", "en", "op-mail");
+        Assert.Equal(("a***@mail.com", 1, false), (mailed.ToMasked, mailed.Sent, mailed.Replay));
+        Assert.True((await send.SendAsync(LocationId, sale.Id, ReceiptSendChannel.Email, "ana@mail.com", "en", "op-mail")).Replay);
+
+        for (var i = 0; i < ReceiptSendRules.SendMax(ReceiptSendChannel.Sms); i++)
+            await send.SendAsync(LocationId, sale.Id, ReceiptSendChannel.Sms, "+995555010203", "en", "op-sms" + i);
+        var limit = await Assert.ThrowsAsync<ReceiptSendFailure>(() =>
+            send.SendAsync(LocationId, sale.Id, ReceiptSendChannel.Sms, "+995555010203", "en", "op-sms-last"));
+        Assert.Equal(ReceiptSendError.SendLimit, limit.Reason);
+    }
+}
