@@ -3,7 +3,9 @@
 // them, searched by the till's supplier picker) and the payment claims against a supplier (one per paymentRef, a
 // replay answered as a duplicate); a staff shift's declared cash tips (on the shared StaffClock); a receipt's copy
 // sent by e-mail, SMS or link (POST /receipts, action send; the other actions go on), counted per receipt and channel
-// up to the channel's limit, a repeated opId answered as a replay. State is kept in memory per owner; the caller is
+// up to the channel's limit, a repeated opId answered as a replay; the location's work chat, whose roster is the owner's
+// people who opened it (the owner as owner, others in their token's role; on shift while the StaffClock has their shift
+// open), and the messages posted to a channel with their mentions. State is kept in memory per owner; the caller is
 // named by its bearer JWT's claims (read, not verified).
 using System.Text;
 using System.Text.Json;
@@ -20,6 +22,8 @@ public static class ShiftEndpoints
         var payments = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var sends = new Dictionary<string, int>(StringComparer.Ordinal);
         var sendOps = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var members = new Dictionary<string, Account>(StringComparer.Ordinal);
+        var messages = new Dictionary<string, JsonArray>(StringComparer.Ordinal);
 
         // ---- the crm's counterparties: saved by the back office, searched by the till
         app.MapPost("/admin/crm/counterparties/save", async (HttpRequest req) =>
@@ -88,6 +92,44 @@ public static class ShiftEndpoints
             var body = await BodyAsync(req);
             if (body["cashMinor"] is not JsonValue c || !c.TryGetValue(out long cash) || cash < 0) return Error(400, "invalid_amount");
             return clock.DeclareTips(who.Owner, who.Sub, id, cash);
+        });
+
+        // ---- the work chat: who is in it and on shift, and a message to a channel
+        JsonObject Member(Account a) => new()
+        {
+            ["sub"] = a.Sub, ["name"] = a.Name, ["role"] = a.Sub == a.Owner ? "owner" : a.Role, ["onShift"] = clock.OnShift(a.Owner, a.Sub),
+        };
+        app.MapGet("/admin/work-chat/bootstrap", (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            lock (gate)
+            {
+                members[who.Owner + "/" + who.Sub] = who;
+                return Results.Json(new JsonObject
+                {
+                    ["me"] = Member(who),
+                    ["roster"] = new JsonArray([.. members.Values.Where(m => m.Owner == who.Owner).Select(m => (JsonNode?)Member(m))]),
+                });
+            }
+        });
+        app.MapPost("/admin/work-chat/channels/{channel}/messages", async (HttpRequest req, string channel) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            if (Str(body, "text") is not { } text) return Error(400, "invalid_text");
+            lock (gate)
+            {
+                var posted = messages.TryGetValue(who.Owner + "/" + channel, out var list) ? list : messages[who.Owner + "/" + channel] = [];
+                if (posted.OfType<JsonObject>().FirstOrDefault(m => Str(body, "clientMsgId") is { } id && Str(m, "clientMsgId") == id) is { } same)
+                    return Results.Json(new JsonObject { ["message"] = same.DeepClone() });
+                var message = new JsonObject
+                {
+                    ["id"] = "msg-" + (posted.Count + 1), ["channelId"] = channel, ["text"] = text, ["by"] = who.Sub,
+                    ["clientMsgId"] = Str(body, "clientMsgId"), ["mentions"] = body["mentions"]?.DeepClone() ?? new JsonArray(),
+                };
+                posted.Add(message);
+                return Results.Json(new JsonObject { ["message"] = message.DeepClone() });
+            }
         });
 
         // ---- a receipt's copy sent (POST /receipts, action send); the other actions go on
@@ -163,9 +205,9 @@ public static class ShiftEndpoints
     private static string? Str(JsonObject? o, string key) =>
         o?[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length > 0 ? s : null;
 
-    private sealed record Account(string Sub, string Owner);
+    private sealed record Account(string Sub, string Owner, string Name, string Role);
 
-    /// <summary>The account a bearer JWT names: sub, and custom:ownerId (the sub when absent).</summary>
+    /// <summary>The account a bearer JWT names: sub, custom:ownerId (the sub when absent), name and custom:role.</summary>
     private static Account? Caller(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
@@ -176,7 +218,8 @@ public static class ShiftEndpoints
             var b64 = parts[1].Replace('-', '+').Replace('_', '/');
             var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
             if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
-            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
+            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub,
+                c["name"]?.GetValue<string>() ?? c["email"]?.GetValue<string>() ?? "", c["custom:role"]?.GetValue<string>() ?? "");
         }
         catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
     }

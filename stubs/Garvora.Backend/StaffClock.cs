@@ -78,4 +78,11 @@ public sealed class StaffClock
             return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });
         }
     }
+
+    /// <summary>Whether <paramref name="sub"/> has a shift open now.</summary>
+    public bool OnShift(string owner, string sub)
+    {
+        lock (_shifts)
+            return _shifts.Any(s => s.Owner == owner && (string?)s.Shift["employeeSub"] == sub && s.Shift["actualEnd"] is null);
+    }
 }

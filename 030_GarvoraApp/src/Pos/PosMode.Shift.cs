@@ -1,5 +1,6 @@
 using Garvora.Auth;
 using Garvora.Orders.Data;
+using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.TimeClock;
@@ -13,6 +14,7 @@ internal sealed partial class PosMode
     private SupplierPayablesClient? _suppliers;
     private PosTimeClockClient? _clock;
     private StaffApi? _staffBackend;
+    private ManagerAssistClient? _assist;
     private Task<TaxFreeSettings>? _taxFree;
     private readonly Dictionary<string, IReadOnlyList<Receipt>> _dayReceipts = [];
 
@@ -27,6 +29,10 @@ internal sealed partial class PosMode
 
     /// <summary>Suppliers of the crm and the payment claim of a supplier payout.</summary>
     public SupplierPayablesClient Suppliers => _suppliers ??= new SupplierPayablesClient(Post);
+
+    /// <summary>The call for a manager through the location's work chat.</summary>
+    public ManagerAssistClient Assist => _assist ??= new ManagerAssistClient(new AssistPorts(StaffBackend.GetAsync, StaffBackend.PostAsync),
+        Network.IsOnline);
 
     /// <summary>The staff clock's shifts and clock action.</summary>
     public PosTimeClockClient Clock => _clock ??= new PosTimeClockClient(Post, (path, ct) => StaffBackend.GetAsync(path, ct));

@@ -5,6 +5,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Controller;
 using Garvora.Pos.DaySummary;
+using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.OrderLifecycle;
@@ -16,14 +17,17 @@ namespace Garvora.App.Pos;
 internal sealed partial class PosTakingPage
 {
     /// <summary>The facts of this batch's groups: the day summary's window is the location's today, the taking page is the
-    /// order screen the lifecycle commands read, and the tax-free sheet is available where the location's settings turn it on.</summary>
+    /// order screen the lifecycle commands read, the tax-free sheet is available where the location's settings turn it on,
+    /// and a manager can be called in the location's work chat, once a minute.</summary>
     private PosCommandContext ShiftFacts(PosCommandContext c, TakingUi t)
     {
         if (Till.TaxFree is null && Till.LocationId != "" && !_taxFreeAsked) _ = TaxFreeSettingsAsync();
         return c
             .With(DaySummaryCommands.Facts.Window, Till.LocationId != "")
             .With(PosLifecycleCommands.Facts.Screen)
-            .With(PosTaxFree.Facts.Available, Till.TaxFree?.Enabled == true);
+            .With(PosTaxFree.Facts.Available, Till.TaxFree?.Enabled == true)
+            .With(ManagerAssistCommands.Facts.Ready, Till.LocationId != "")
+            .With(ManagerAssistCommands.Facts.Cooling, Till.Assist.CoolingDown);
     }
 
     private bool _taxFreeAsked;
@@ -57,6 +61,7 @@ internal sealed partial class PosTakingPage
         "refundQuick" => () => Show(new PosRefundSheet(Till)),
         "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         "taxFree" => () => Show(new PosTaxFreeSheet(Till)),
+        "managerAssist" => () => Show(new PosAssistSheet(Till)),
         "daySummary" => () => Show(new PosDaySummarySheet(Till)),
         "fiscalDebts" => () => Show(new PosFiscalDebtsSheet(Till)),
         "riskHistory" => async () =>

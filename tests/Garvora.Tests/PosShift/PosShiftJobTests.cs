@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Garvora.Orders.Data;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Shift;
+using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
 using Garvora.Pos.TimeClock;
 using Garvora.Tests.Auth;
@@ -98,5 +99,24 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var limit = await Assert.ThrowsAsync<ReceiptSendFailure>(() =>
             send.SendAsync(LocationId, sale.Id, ReceiptSendChannel.Sms, "+995555010203", "en", "op-sms-last"));
         Assert.Equal(ReceiptSendError.SendLimit, limit.Reason);
+    }
+
+    [Fact]
+    public async Task ACashierCallsTheManagerInTheWorkChatOnceAMinute()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var ownerAssist = new ManagerAssistClient(new AssistPorts(rig.Staff.GetAsync, rig.Staff.PostAsync), () => true);
+        // Alone in the work chat, the owner has nobody to call.
+        Assert.Equal(AssistOutcomeKind.Nobody, (await ownerAssist.CallAsync(LocationId, "Till 1", null, "{name} at {place}")).Kind);
+
+        // A cashier of the owner's (the stand-in reads the token's claims unverified).
+        var claims = new JsonObject { ["sub"] = "emp-kim", ["custom:ownerId"] = owner, ["custom:role"] = "cashier", ["name"] = "Kim" };
+        var token = "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(claims.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".x";
+        var cashier = new StaffApi(rig.Owner.Http, _ => Task.FromResult(rig.Brand.ApiBase), _ => Task.FromResult(token));
+        var assist = new ManagerAssistClient(new AssistPorts(cashier.GetAsync, cashier.PostAsync), () => true);
+
+        var called = await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}");
+        Assert.Equal((AssistOutcomeKind.Sent, 1), (called.Kind, called.Called));
+        Assert.Equal(AssistOutcomeKind.Cooldown, (await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}")).Kind);
     }
 }
