@@ -34,8 +34,10 @@ namespace Garvora.App.Pos;
 /// The till: decides how it starts (<see cref="PosStationMode.Decide"/>), then builds its real classes over the
 /// signed-in session — the cloud socket (orders feed, the hardware relay to the bridge, the KDS live draft, settings
 /// pushes), the staff backend (<see cref="MoneyApi"/> over <see cref="StaffApi"/>), the orders monitor and its
-/// <see cref="OrdersMonitorPosHost"/>, the menu and products over S3, the 003 journals for shifts, receipts and the
-/// sagas, the shift ledger under the app's data folder, the LAN runtime of the <c>pos</c> surface (ticket sync),
+/// <see cref="OrdersMonitorPosHost"/>, the menu and products over S3, the till's own 003 journal (shift and receipt
+/// commands to the staff backend, order writes as signals) and the sagas, the shift ledger under the app's data
+/// folder, the paired or local bridge (card terminal, printers, customer display), the LAN runtime of the <c>pos</c>
+/// surface (ticket sync),
 /// <see cref="PosOrderController"/>, <see cref="TakingHost"/> and <see cref="CheckoutHost"/> — and shows its pages.
 /// What runs in the background while the till is open (<see cref="PosSettingsLive"/>, <see cref="PosNetworkMonitor"/>,
 /// the LAN runtime, the socket) stops when Back leaves the mode.
@@ -52,7 +54,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
     public CheckoutHost Checkout { get; private set; } = null!;
     public HallPanelController Hall { get; private set; } = null!;
     public WaitlistController Waitlist { get; private set; } = null!;
-    public PosNetworkMonitor Network { get; } = new();
+    public PosNetworkMonitor Network { get; private set; } = null!;
     public OfflineOrderQueue Offline { get; private set; } = null!;
     public ShiftLedger Ledger { get; private set; } = null!;
     public StaffIdentity Me { get; private set; } = null!;
@@ -83,9 +85,10 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             mode.Content = PosViews.Text("Sign in with the venue's account to open the till.");
             return mode;
         }
-        mode.UseStation(sync, station);
         await mode.ComposeAsync(auth, layout, sync, http, update, station);
-        mode.AddOfflinePanel(auth, sync, http);
+        // The station signs the @2 intents of the till's own journal (TillSync), where its shift and receipt commands go.
+        mode.Station = station;
+        mode.AddOfflinePanel(auth, mode.TillSync, http);
         return mode;
     }
 
@@ -106,35 +109,51 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         var relay = new WsHardwareRelay(ws.SendTextAsync);
         ws.RawMessageReceived += relay.OnFrame;
         _stop.Add(() => _ = ws.DisposeAsync());
+        var online = new PosBackendSignals(ws);
+        _stop.Add(online.Dispose);
+        Network = new PosNetworkMonitor(online);
+
+        // The till's journal: shift and receipt commands go to the staff backend (rpc:<endpoint>:<action>, as 003
+        // routes them), order writes as signals; it drains whenever the backend is reachable again.
+        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
+            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), http),
+            ShiftJournal.Ids, http);
+        TillSync = new SyncRuntime("pos", new AppDataLayout(dir), storage, sessions, installationId: sync.InstallationId,
+            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: online, http: http);
+        _stop.Add(TillSync.Dispose);
+        await TillSync.StartAsync();
 
         var staff = new StaffApi(auth.Http, _ => Task.FromResult(brand.ApiBase),
             async ct => await sessions.CurrentIdTokenAsync(ct) ?? "");
         var post = MoneyApi.Of(staff);
 
         Monitor = new OrdersMonitorController(OrdersRepository.ForSession(auth), new LocationsRepository(storage, sessions),
-            new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket),
+            new MenuNamesRepository(storage, sessions), new OrderActionsRepository(storage, () => brand.OrdersBucket, TillSync.Signals),
             new OrdersText(), new OrdersMonitorOptions(), new WebSocketLiveFeed(ws));
         Monitor.SetMySub(Me.Sub);
+        Employees = new StaffRepository(storage, sessions).EmployeesAsync;
         await Monitor.StartAsync();
         _stop.Add(() => _ = Monitor.DisposeAsync());
-        LocationId = Monitor.Orders.Locations.FirstOrDefault()?.Id ?? "";
+        LocationId = await VenueAsync(auth.StaffScope, Monitor.Orders.Locations);
 
         // The LAN of the pos surface: peers on this venue's network, the ticket sync between tills.
-        var lan = LanRuntime.For("pos", sync, layout, sessions,
+        var lan = LanRuntime.For("pos", TillSync, layout, sessions,
             OfflineGrantClient.ForSession(sessions, new SecretOfflineGrantStore(auth.Secrets), () => sync.InstallationId, http),
             LanRuntime.RegistryFor(sessions));
         _stop.Add(lan.Dispose);
         if (LocationId != "") await lan.BindAsync(LocationId);
 
-        var takeResponse = (string op) => (sync.Transport as RpcHttpTransport)?.TakeResponse(op) ?? "";
-        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => sync.Engine, takeResponse));
-        var receiptsJournal = new ReceiptsJournal(() => sync.Engine, takeResponse);
+        var takeResponse = (string op) => rpc.TakeResponse(op) ?? "";
+        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => TillSync.Engine, takeResponse));
+        var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
         Ledger = ShiftLedger.CreateDefault(dir);
         _stop.Add(Ledger.Dispose);
         var viewSettings = new PosViewSettingsRepository(storage, sessions);
+        var viewSource = new ViewSettingsRepositorySource(viewSettings);
         var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
         var seq = new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt"));
-        Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix, seq);
+        var pending = new FilePendingOrderStore(Path.Combine(dir, "pending"));
+        Offline = new OfflineOrderQueue(pending, prefix, seq);
 
         // The location's till settings (void policy, return reasons, pay options) from its profile on S3.
         Settings = new TakingLocationSettings(async ct => await sessions.CurrentOwnerIdAsync(ct),
@@ -149,7 +168,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             Staff = () => Me,
             Menu = new MenuRepositorySource(new MenuRepository(storage, sessions)),
             Products = new ProductsRepositorySource(new ProductsRepository(storage, sessions)),
-            ViewSettings = new ViewSettingsRepositorySource(viewSettings),
+            ViewSettings = viewSource,
             Fiscal = new PosFiscalChannel(Cloud: relay),
             KdsDraft = new PosKdsDraftChannel
             {
@@ -165,7 +184,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             ShiftJournal = () => shiftJournal,
             ReceiptsJournal = () => receiptsJournal,
             RefundSagas = new RefundSagaStore(Path.Combine(dir, "refund-sagas")),
-            SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
+            SaleSagas = this.SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
             ShiftLedger = Ledger,
             StationId = sync.InstallationId,
             StationName = Environment.MachineName,
@@ -186,12 +205,19 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         });
         _stop.Add(() => _ = Controller.DisposeAsync());
 
-        // The card terminal of this PC's bridge, its charge journal, and the pay page over the shell's ports.
-        var terminal = new LoopbackTerminalClient();
-        Ports = new PosCheckoutPorts(this, terminal, new StaffPinClient(post));
-        Checkout = new CheckoutHost(Controller, Ports);
-        Ports.Card = new CardChargeFlow(terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
-            (req, opId, payment, tip) => _ = Checkout.CardApprovedAsync(req, opId, payment, tip));
+        // The bridge (paired, or this PC's), its card terminal and charge journal, the printers, and the pay page over
+        // the shell's ports.
+        ComposeBridge(layout.Root, sync.InstallationId, relay, () => ws.State == WsState.Connected);
+        Ports = new PosCheckoutPorts(this, Terminal, new StaffPinClient(post));
+        Checkout = new CheckoutHost(Controller, Ports, new CheckoutOptions
+        {
+            ViewSettings = viewSource,
+            CashRoundingOf = loc => Settings.PayOptionsOf(loc).Rounding,
+            OnError = (ex, what) => Ports.Flash(what + ": " + ex.Message),
+            Life = _life.Token,
+        });
+        Ports.Card = new CardChargeFlow(Terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
+            (req, opId, payment, tip) => _ = CardApprovedAsync(req, opId, payment, tip));
         Checkout.Start();
         _stop.Add(Checkout.Dispose);
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
@@ -270,13 +296,20 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             _ = RegisterLoopAsync(sync.InstallationId, update, _life.Token);
         }
         _stop.Add(_life.Cancel);
+        // Orders the older offline queue still holds go into the journal, which sends them when the backend answers.
+        if (TillSync.Journal is { } journal) await LegacyQueueImport.RunAsync(pending, journal);
         await Offline.RefreshAsync();
+        if (LocationId != "") _ = Ports.Card.CheckPendingAsync(LocationId);
+        // The unfinished sales and accepted refunds, taken up now and each time the backend is reachable again.
+        var back = new NetworkTrigger(online);
+        back.Start(() => _ = ResumeAsync());
+        _stop.Add(back.Dispose);
 
         if (LocationId != "") OpenShift.Value = (await Checkout.LoadOpenShiftsAsync(LocationId)).FirstOrDefault();
         Taking.NewTicket();
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
         Content = Pages();
-        ComposeHardware(storage, sessions, staff, http, dir, terminal);
+        ComposeHardware(storage, sessions, staff, http, dir);
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)
