@@ -1,6 +1,8 @@
 using Garvora.Auth;
 using Garvora.Orders.Data;
+using Garvora.Orders.Bill;
 using Garvora.Pos.ManagerAssist;
+using Garvora.Pos.Money.GiftReceipt;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.TimeClock;
@@ -62,6 +64,25 @@ internal sealed partial class PosMode
     {
         lock (_dayReceipts) return Task.FromResult(_dayReceipts.GetValueOrDefault(locationId)!);
     }
+
+    /// <summary>The labels of a receipt's printed copy.</summary>
+    public ReceiptCopyLabels CopyLabels { get; } = new("Receipt copy", "Receipt", "Order", "Date", "Subtotal", "Service fee", "Tip",
+        "Discount", "Total", "Refund total", "Refund", "Reason", "Payment", "Cash", "Card", "Other", "Change", "Not a fiscal document");
+
+    /// <summary>The labels of a gift or exchange receipt.</summary>
+    public GiftReceiptPrintLabels GiftLabels { get; } = new("Gift receipt", "Exchange receipt", "Receipt", "Date", "Exchange until",
+        "Code", "Prices are not shown", "Show this code to exchange");
+
+    /// <summary>A slip printed on the till's printer, the refusal when it did not print.</summary>
+    public async Task<string> PrintSlipAsync(PrintDocument document, string opId, string intent)
+    {
+        var outcome = await Slips.PrintAsync(LocationId, document, opId, PaperText, _life.Token, intent);
+        return outcome is PrecheckOutcome.Failed f ? "Not printed: " + f.Reason : "Printed.";
+    }
+
+    /// <summary>A receipt's copy printed (<see cref="ReceiptCopy.Build"/>).</summary>
+    public Task<string> PrintCopyAsync(Receipt rc) => PrintSlipAsync(ReceiptCopy.Build(rc, TillLocation?.DisplayName ?? "", CopyLabels,
+        rc.Currency ?? TillLocation?.Currency ?? "", rc.IssuedAt), ReceiptCopy.NewOpId(rc.Id), ReceiptCopy.KindOf(rc));
 
     /// <summary>Covers the till with the lock until a staff PIN opens it; the pages come back as they were.</summary>
     public void Lock()

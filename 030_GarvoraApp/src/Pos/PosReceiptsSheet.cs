@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.GiftReceipt;
 
 namespace Garvora.App.Pos;
 
@@ -17,6 +18,8 @@ internal sealed class PosReceiptsSheet : PosPage
     private readonly TextBox _query = new() { MinWidth = 200, Margin = new Thickness(4) };
     private readonly TextBox _reason = new() { MinWidth = 200, Margin = new Thickness(4) };
     private readonly TextBox _contact = new() { MinWidth = 200, Margin = new Thickness(4) };
+    private readonly TextBox _days = new() { MinWidth = 50, Margin = new Thickness(4) };
+    private GiftReceiptKind _gift = GiftReceiptKind.Gift;
     private readonly Dictionary<int, TextBox> _qty = [];
     private readonly ReceiptSendTexts _send = ReceiptSendTexts.ForLocale(CultureInfo.CurrentUICulture.Name);
     private ReceiptsHistory? _history;
@@ -94,6 +97,13 @@ internal sealed class PosReceiptsSheet : PosPage
                     (UIElement)PosViews.Button((m == _method ? "✓ " : "") + m, () => { _method = m; Draw(); })),
                 PosViews.Button("Refund", () => RefundAsync(rc), Till)]));
         }
+        panel.Children.Add(PosViews.Button("Print copy", async () => { _result = await Till.PrintCopyAsync(rc); Draw(); }, Till));
+        if (PosGiftReceipt.Allowed(rc))
+            panel.Children.Add(PosViews.Row([
+                .. new[] { (GiftReceiptKind.Gift, Till.GiftLabels.TitleGift), (GiftReceiptKind.Exchange, Till.GiftLabels.TitleExchange) }.Select(k =>
+                    (UIElement)PosViews.Button((_gift == k.Item1 ? "✓ " : "") + k.Item2, () => { _gift = k.Item1; Draw(); })),
+                .. _gift == GiftReceiptKind.Exchange ? [PosViews.Text("Days to exchange"), _days] : Array.Empty<UIElement>(),
+                PosViews.Button("Print", () => GiftAsync(rc), Till)]));
         panel.Children.Add(PosViews.Row([PosViews.Text(_send.ContactLabel), _contact,
             PosViews.Button(_send.SendEmail, () => SendAsync(rc, ReceiptSendChannel.Email), Till),
             PosViews.Button(_send.SendSms, () => SendAsync(rc, ReceiptSendChannel.Sms), Till),
@@ -118,6 +128,21 @@ internal sealed class PosReceiptsSheet : PosPage
         _result = $"Refunded {Math.Abs(outcome.Refund.Total):0.00} {sale.Currency}" + (outcome.Fiscal.Ok ? "" : $" (fiscal register: {outcome.Fiscal.Error})");
         _reason.Clear();
         Open(_history.Details(sale.Id), _send.PickNotFound);
+        Draw();
+    }
+
+    /// <summary>The sale's gift or exchange receipt (<see cref="PosGiftReceipt.Document"/>): the lines still held, or those whose
+    /// quantity is typed, with the exchange window where it is one.</summary>
+    private async Task GiftAsync(Receipt sale)
+    {
+        var lines = PosGiftReceipt.Lines(sale, ReceiptsMath.RemainingByLine(sale, _history!.RefundContext(sale.Id)?.Linked ?? []));
+        var picked = _qty.Where(q => ReceiptsMath.ParseRefundQty(q.Value.Text) > 0).ToDictionary(q => q.Key, q => ReceiptsMath.ParseRefundQty(q.Value.Text));
+        if (picked.Count > 0) lines = PosGiftReceipt.Pick(lines, picked);
+        var days = _gift == GiftReceiptKind.Exchange ? PosGiftReceipt.DaysOf(_days.Text) : null;
+        _result = PosGiftReceipt.Document(new GiftReceiptPrintData(_gift, Till.TillLocation?.DisplayName ?? "", sale, lines, days, Till.GiftLabels,
+            sale.IssuedAt)) is { } doc
+            ? await Till.PrintSlipAsync(doc, PosGiftReceipt.NewOpId(sale.Id), PosGiftReceipt.DocKind)
+            : "Nothing on this receipt can go on a gift receipt.";
         Draw();
     }
 

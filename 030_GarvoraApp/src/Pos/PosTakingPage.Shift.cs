@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using Garvora.Core.Config;
+using Garvora.Orders.Bill;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Controller;
@@ -59,7 +60,8 @@ internal sealed partial class PosTakingPage
         "receiptsHistory" => () => Show(new PosReceiptsSheet(Till)),
         "lastReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         "refundQuick" => () => Show(new PosRefundSheet(Till)),
-        "receiptSend" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
+        "receiptSend" or "giftReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
+        "printReceipt" => PrintReceiptAsync,
         "taxFree" => () => Show(new PosTaxFreeSheet(Till)),
         "managerAssist" => () => Show(new PosAssistSheet(Till)),
         "daySummary" => () => Show(new PosDaySummarySheet(Till)),
@@ -71,6 +73,23 @@ internal sealed partial class PosTakingPage
         },
         _ => null,
     };
+
+    /// <summary>The ticket's order printed as its bill; without one, the open shift's last receipt printed as its copy.</summary>
+    private async Task PrintReceiptAsync()
+    {
+        var ctl = Till.Controller;
+        if (ctl.Taking.Value.TargetOrder is { } order)
+        {
+            Till.Ports.Flash(await ctl.TableBillAsync(order) is { } bill
+                ? await Till.PrintSlipAsync(PrecheckDocument.Build(bill, Till.PaperText, DateTimeOffset.Now.ToString("g", CultureInfo.CurrentCulture)),
+                    "bill_" + order.OrderId + "_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), "precheck")
+                : "The order's bill could not be read.");
+            return;
+        }
+        using var history = await ctl.OpenReceiptsHistoryAsync(Till.LocationId);
+        Till.Ports.Flash(Till.OpenShift.Value is { } shift && history?.LastOfShift(shift.Id) is { } last
+            ? await Till.PrintCopyAsync(last) : "No receipt in the open shift yet.");
+    }
 
     /// <summary>The staff clock on its route: the day board lists the owner's employees, one's own shift oneself.</summary>
     private Task Clock(PosClockRoute route) => Show(new PosTimeClockSheet(Till, route, async ct => route == PosClockRoute.HallDay
