@@ -1,7 +1,8 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
-// refunds (of a recorded sale, or without a receipt; their rows and total negative) and the tax-free form (action taxFree, issue / void),
+// refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
+// and the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
 // office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
@@ -165,6 +166,26 @@ public static class PosMoneyEndpoints
         {
             switch (Str(body, "action"))
             {
+                case "networkLookup":
+                    // The owner's sales at the searched locations whose number, id or order number is the query, each with
+                    // what is left to refund by line and the refunds made of it.
+                    var query = (Str(body, "query") ?? "").Trim();
+                    var searched = ((body["searchLocationIds"] as JsonArray)?.Select(n => n is JsonValue v && v.TryGetValue(out string? id) ? id : null)
+                        .OfType<string>() ?? []).ToHashSet(StringComparer.Ordinal);
+                    if (query.Length == 0) return Error(400, "invalid_query");
+                    var matches = new JsonArray();
+                    foreach (var (key, r) in receipts)
+                        if (key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && Str(r, "type") == "sale" && searched.Contains(Str(r, "locationId") ?? "")
+                            && (Str(r, "id") == query || Str(r, "orderNumber") == query || Num(r["number"]) is { } n && n.ToString(CultureInfo.InvariantCulture) == query))
+                            matches.Add(new JsonObject
+                            {
+                                ["locationId"] = Str(r, "locationId"), ["receipt"] = r.DeepClone(),
+                                ["remaining"] = new JsonObject(Remaining(who.Owner, r).Select(kv =>
+                                    KeyValuePair.Create(kv.Key.ToString(CultureInfo.InvariantCulture), (JsonNode?)kv.Value))),
+                                ["refunds"] = new JsonArray([.. refundOps.Where(x => x.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal)
+                                    && Str(x.Value, "originalReceiptId") == Str(r, "id")).Select(x => (JsonNode?)x.Value.DeepClone())]),
+                            });
+                    return Results.Json(new JsonObject { ["matches"] = matches, ["searched"] = searched.Count, ["failed"] = new JsonArray(), ["truncated"] = false });
                 case "refund":
                     if (Str(body, "opId") is not { } opId || Str(body, "locationId") is not { } location) return Error(400, "invalid_request");
                     if (refundOps.TryGetValue(who.Owner + "/" + opId, out var done)) return Results.Json(new JsonObject { ["receipt"] = done.DeepClone() });

@@ -62,6 +62,7 @@ internal sealed partial class PosTakingPage
         "refundQuick" => () => Show(new PosRefundSheet(Till)),
         "receiptSend" or "giftReceipt" => () => Show(new PosReceiptsSheet(Till, lastOfShift: true)),
         "printReceipt" => PrintReceiptAsync,
+        "returnNetwork" => () => Show(new PosNetworkReturnSheet(Till)),
         "taxFree" => () => Show(new PosTaxFreeSheet(Till)),
         "managerAssist" => () => Show(new PosAssistSheet(Till)),
         "daySummary" => () => Show(new PosDaySummarySheet(Till)),

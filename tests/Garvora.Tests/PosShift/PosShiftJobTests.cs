@@ -4,15 +4,15 @@ using Garvora.Orders.Pay;
 using Garvora.Orders.Shift;
 using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Pos.TimeClock;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
-using Garvora.Tests.PosController;
 
 namespace Garvora.Tests.PosShift;
 
 /// <summary>The till's shift, cash, staff and receipt commands as their sheets run them: the controller of
-/// <see cref="PosTill"/> and the part's clients over the owner's signed staff calls to the backend stand-in.</summary>
+/// <see cref="PosController.PosTill"/> and the part's clients over the owner's signed staff calls to the backend stand-in.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -27,7 +27,7 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task ACashPayOutToASupplierIsRecordedOnTheShiftAndItsPaymentClaimedOnce()
     {
-        await using var till = await PosTill.OpenAsync(rig, "till-s1");
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-s1");
         var shift = await till.Controller.OpenShiftAsync(LocationId, 100, count: null);
         await SupplierAsync("Dairy Farm", "supplier");
         var suppliers = new SupplierPayablesClient(Post);
@@ -51,7 +51,7 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task AStaffPinMakesItsHolderTheActiveCashier()
     {
-        await using var till = await PosTill.OpenAsync(rig, "till-s2");
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-s2");
         await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-lena", ["pin"] = "4821" });
 
         Assert.Null(await till.Controller.VerifyPinAsync("1111"));
@@ -118,5 +118,32 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var called = await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}");
         Assert.Equal((AssistOutcomeKind.Sent, 1), (called.Kind, called.Called));
         Assert.Equal(AssistOutcomeKind.Cooldown, (await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}")).Kind);
+    }
+
+    [Fact]
+    public async Task APurchaseAtAnotherLocationIsFoundByItsNumberAndRefundedHere()
+    {
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-s3");
+        var sale = await new ReceiptsClient(Post).RecordReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-2", OrderId = "ord-net", Currency = "EUR", PayMethod = ReceiptPayMethod.Cash,
+            Items = [new ReceiptItemInput("it-mug", "Mug", "", 2, 8, 16)], Subtotal = 16, Total = 16, Received = 16,
+        });
+        var number = sale.Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        var match = Assert.Single((await till.Controller.NetworkLookupAsync(LocationId, number, ["loc-2"], true)).Matches);
+        Assert.Equal(("loc-2", sale.Id, 2d), (match.LocationId, match.Receipt.Id, match.Remaining[0]));
+        Assert.Null(PosNetworkReturn.Block(true, match.Receipt, ReceiptPayMethod.Cash, "EUR"));
+        var outcome = await till.Controller.RefundSaleAsync(LocationId, null, sale.Id, match.Receipt, new Dictionary<int, double> { [0] = 1 },
+            false, false, "chipped", ReceiptPayMethod.Cash, null, null, default);
+        Assert.Equal(8, Math.Abs(outcome.Refund.Total));
+
+        match = Assert.Single((await till.Controller.NetworkLookupAsync(LocationId, number, ["loc-2"], true)).Matches);
+        Assert.Equal(1d, match.Remaining[0]);
+        Assert.Single(match.Refunds);
+        // This location's own sales are not searched, and the lookup needs a connection.
+        Assert.Empty((await till.Controller.NetworkLookupAsync(LocationId, number, ["loc-3"], true)).Matches);
+        Assert.Equal(NetworkLookupError.Offline, (await Assert.ThrowsAsync<NetworkLookupFailure>(() =>
+            till.Controller.NetworkLookupAsync(LocationId, number, ["loc-2"], false))).Reason);
     }
 }
