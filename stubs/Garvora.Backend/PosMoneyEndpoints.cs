@@ -5,7 +5,7 @@
 // and the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
-// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
+// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs and badges (set, verify), the
 // layaway hold (hold, consume, release) and the pay link (create, cancel, status). Each ledger is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified). A refused call
 // answers an error status with {"error": code} (the pay link: {"refusal": code} or {"field": name}).
@@ -31,6 +31,7 @@ public static class PosMoneyEndpoints
         var redeemed = new HashSet<string>(StringComparer.Ordinal);
         var debts = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
         var pins = new Dictionary<string, string>(StringComparer.Ordinal);
+        var badges = new Dictionary<string, string>(StringComparer.Ordinal);
         var holds = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
@@ -447,13 +448,29 @@ public static class PosMoneyEndpoints
             }
             return Results.Json(new JsonObject { ["ok"] = true });
         });
+        app.MapPut("/admin/staff/pin/badge", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            if (Str(body, "targetSub") is not { } target || Str(body, "badge") is not { } badge) return Error(400, "badge_invalid");
+            lock (gate)
+            {
+                if (badges.Any(b => b.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && b.Value == badge && b.Key != who.Owner + "/" + target))
+                    return Error(409, "badge_taken");
+                badges[who.Owner + "/" + target] = badge;
+            }
+            return Results.Json(new JsonObject { ["ok"] = true });
+        });
+        // A PIN or a badge ({pin} or {badge}) names the staff member it was set for.
         app.MapPost("/admin/staff/pin/verify", async (HttpRequest req) =>
         {
             if (Caller(req) is not { } who) return Error(401, "no_session");
-            var pin = Str(await BodyAsync(req), "pin");
+            var body = await BodyAsync(req);
+            var pin = Str(body, "pin");
+            var badge = Str(body, "badge");
             lock (gate)
             {
-                var match = pins.FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == pin);
+                var match = (badge is null ? pins : badges).FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == (badge ?? pin));
                 return Results.Json(match.Key is null ? new JsonObject { ["ok"] = false }
                     : new JsonObject { ["ok"] = true, ["operator"] = new JsonObject { ["sub"] = match.Key[(who.Owner.Length + 1)..] } });
             }

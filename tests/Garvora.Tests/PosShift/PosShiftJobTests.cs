@@ -49,7 +49,7 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task AStaffPinMakesItsHolderTheActiveCashier()
+    public async Task AStaffPinOrBadgeMakesItsHolderTheActiveCashier()
     {
         await using var till = await PosController.PosTill.OpenAsync(rig, "till-s2");
         await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-lena", ["pin"] = "4821" });
@@ -58,6 +58,11 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var op = await till.Controller.VerifyPinAsync("4821");
         till.Controller.SetActiveOperator(op);
         Assert.Equal("emp-lena", till.Controller.ActiveOperator.Value?.Sub);
+
+        // A badge set for a colleague opens the till as them.
+        await rig.Staff.PutAsync("/admin/staff/pin/badge", new JsonObject { ["targetSub"] = "emp-omar", ["badge"] = "B-0042" });
+        till.Controller.SetActiveOperator(await till.Controller.VerifyBadgeAsync("B-0042"));
+        Assert.Equal("emp-omar", till.Controller.ActiveOperator.Value?.Sub);
     }
 
     [Fact]
