@@ -32,6 +32,7 @@ public static class BackendHost
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
         app.MapRemoteDiagEndpoints();
+        app.MapTicketEndpoints();
         return app;
     }
 
