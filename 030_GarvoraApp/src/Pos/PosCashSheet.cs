@@ -8,7 +8,8 @@ namespace Garvora.App.Pos;
 /// <summary>
 /// A cash movement of the open shift (pay in, pay out, drop) through <see cref="Garvora.Pos.Controller.PosOrderController.AddShiftMovementAsync"/>
 /// (the shift journal when there is one): the amount and reason; a pay out may name a supplier found through
-/// <see cref="SupplierPayablesClient"/>, whose payment claim is posted once the movement is recorded.
+/// <see cref="SupplierPayablesClient"/>, whose payment claim is posted once the movement is recorded; the movement's slip
+/// (<see cref="CashSlips.Movement"/>) is printed.
 /// </summary>
 internal sealed class PosCashSheet : PosPage
 {
@@ -78,10 +79,16 @@ internal sealed class PosCashSheet : PosPage
         finally { Till.ShiftBusy.Value = false; }
         Till.OpenShift.Value = moved;
         _result = $"{amount:0.00} recorded.";
-        // The supplier's payment claim rides on the movement just recorded.
-        if (payout is not null && moved.Movements.LastOrDefault() is { } last
-            && SupplierPayables.PaymentFor(payout.ApplyTo(last), reason) is { } payment)
-            _result += " Supplier payment: " + await Till.Suppliers.PostPaymentAsync(shift.LocationId, payment);
+        if (moved.Movements.LastOrDefault() is { } last)
+        {
+            var m = payout?.ApplyTo(last) ?? last;
+            // The movement's slip, signed by who gave and who got the cash.
+            _result += " " + await Till.PrintSlipAsync(CashSlips.Movement(Till.TillLocation?.DisplayName ?? "", m, Till.MovementLabels,
+                Till.TillLocation?.Currency ?? "", m.By?.Name ?? Till.Me.Name, m.At), "mv_" + m.Id, CashSlips.MovementPrintDoc(m.Type));
+            // The supplier's payment claim rides on the movement just recorded.
+            if (SupplierPayables.PaymentFor(m, reason) is { } payment)
+                _result += " Supplier payment: " + await Till.Suppliers.PostPaymentAsync(shift.LocationId, payment);
+        }
         _amount.Text = "";
         _reason.Text = "";
         _supplier = null;

@@ -73,6 +73,12 @@ internal sealed partial class PosMode
     public GiftReceiptPrintLabels GiftLabels { get; } = new("Gift receipt", "Exchange receipt", "Receipt", "Date", "Exchange until",
         "Code", "Prices are not shown", "Show this code to exchange");
 
+    /// <summary>The labels of a cash movement's slip.</summary>
+    public MovementSlipLabels MovementLabels { get; } = new("Cash movement", "Type", "Category", "Paid to", "Supplier invoice",
+        "Deposit slip", "Amount", "Comment", "Cashier", "Date", "Given by", "Received by",
+        new Dictionary<CashMovementType, string> { [CashMovementType.PayIn] = "Pay in", [CashMovementType.PayOut] = "Pay out", [CashMovementType.Drop] = "Cash drop" },
+        new Dictionary<string, string> { [CashMovementCategories.SupplierPayment] = "Supplier payment", [CashMovementCategories.BankDeposit] = "Bank deposit" });
+
     /// <summary>A slip printed on the till's printer, the refusal when it did not print.</summary>
     public async Task<string> PrintSlipAsync(PrintDocument document, string opId, string intent)
     {
