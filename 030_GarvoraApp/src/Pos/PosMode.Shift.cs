@@ -1,9 +1,9 @@
 using Garvora.Auth;
-using Garvora.Orders.Data;
 using Garvora.Orders.Bill;
+using Garvora.Orders.Data;
 using Garvora.Pos.ManagerAssist;
-using Garvora.Pos.Money.GiftReceipt;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.GiftReceipt;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.TimeClock;
 
@@ -15,17 +15,22 @@ internal sealed partial class PosMode
 {
     private SupplierPayablesClient? _suppliers;
     private PosTimeClockClient? _clock;
-    private StaffApi? _staffBackend;
     private ManagerAssistClient? _assist;
     private Task<TaxFreeSettings>? _taxFree;
     private readonly Dictionary<string, IReadOnlyList<Receipt>> _dayReceipts = [];
 
-    /// <summary>The signed-in session's services (storage, the backend's http, the brand).</summary>
-    public AuthServices Auth { get; set; } = null!;
+    /// <summary>The signed-in session's services (its storage and session).</summary>
+    public AuthServices Auth { get; private set; } = null!;
 
-    /// <summary>The staff backend the till's money calls go through, as <see cref="ComposeAsync"/> reaches it.</summary>
-    public StaffApi StaffBackend => _staffBackend ??= new StaffApi(Auth.Http, _ => Task.FromResult(Auth.Sessions.Brand.ApiBase),
-        async ct => await Auth.Sessions.CurrentIdTokenAsync(ct) ?? "");
+    /// <summary>The staff backend the till's money calls go through.</summary>
+    public StaffApi StaffBackend { get; private set; } = null!;
+
+    /// <summary>Hands on what <see cref="ComposeAsync"/> built that these commands' clients go over.</summary>
+    private void ComposeShift(AuthServices auth, StaffApi staff)
+    {
+        Auth = auth;
+        StaffBackend = staff;
+    }
 
     public MoneyPost Post => MoneyApi.Of(StaffBackend);
 
