@@ -32,14 +32,15 @@ internal sealed partial class PosMode
         StaffBackend = staff;
     }
 
+    /// <summary>The staff backend's signed POST (<see cref="MoneyApi.Of"/>).</summary>
     public MoneyPost Post => MoneyApi.Of(StaffBackend);
 
     /// <summary>Suppliers of the crm and the payment claim of a supplier payout.</summary>
     public SupplierPayablesClient Suppliers => _suppliers ??= new SupplierPayablesClient(Post);
 
     /// <summary>The call for a manager through the location's work chat.</summary>
-    public ManagerAssistClient Assist => _assist ??= new ManagerAssistClient(new AssistPorts(StaffBackend.GetAsync, StaffBackend.PostAsync),
-        Network.IsOnline);
+    public ManagerAssistClient Assist => _assist ??= new ManagerAssistClient(new AssistPorts(
+        (path, ct) => StaffBackend.GetAsync(path, ct), (path, body, ct) => StaffBackend.PostAsync(path, body, ct)), Network.IsOnline);
 
     /// <summary>The staff clock's shifts and clock action.</summary>
     public PosTimeClockClient Clock => _clock ??= new PosTimeClockClient(Post, (path, ct) => StaffBackend.GetAsync(path, ct));
