@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Logic;
+using Garvora.Pos;
 using Garvora.Pos.Card;
 using Garvora.Pos.Money;
 

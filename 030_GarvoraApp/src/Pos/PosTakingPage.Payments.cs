@@ -1,15 +1,33 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money.GiftCardLoad;
+using Garvora.Pos.Service.FeatureCommands;
 
 namespace Garvora.App.Pos;
 
 /// <summary>The till's commands of D: payments, tenders and stored value: their facts and what each runs.</summary>
 internal sealed partial class PosTakingPage
 {
-    private PosCommandContext PaymentsFacts(PosCommandContext c, TakingUi t) => c;
+    /// <summary>The stored-value features are on for a till with a location (its gift cards and debts live there).</summary>
+    private PosCommandContext PaymentsFacts(PosCommandContext c, TakingUi t)
+    {
+        var located = t.Location is not null;
+        return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located);
+    }
 
     private Func<Task>? RunPayments(string id) => id switch
     {
+        "payCash" or "payCard" => () => Pay(() => new PosPayPage(Till)),
+        "giftCardRedeem" or "corporateTender" or "debtTender" => () => Pay(() => new PosTenderSheet(Till, id)),
+        "giftCardSale" or "giftCardLoad" or PosFeatureCommands.GiftCardBalance or "debtRepay" => () => Show(new PosStoredValueSheet(Till, id)),
+        "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
+
+    /// <summary>The ticket's checkout opened, then the pay page or a tender of it.</summary>
+    private async Task Pay(Func<PosPage> page)
+    {
+        await Till.Checkout.CheckoutAsync();
+        Till.Show(page());
+    }
 }
