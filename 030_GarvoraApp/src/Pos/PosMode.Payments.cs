@@ -15,6 +15,20 @@ namespace Garvora.App.Pos;
 /// </summary>
 internal sealed partial class PosMode
 {
+    /// <summary>The staff backend's post the payments commands' own clients go through (the promo code check, the
+    /// memberships); null until <see cref="ComposePayments"/> has run.</summary>
+    public MoneyPost? Post { get; private set; }
+
+    /// <summary>The brand's domain a promo code is checked for.</summary>
+    public Func<string> BrandDomain { get; private set; } = () => "";
+
+    /// <summary>Joins the payments commands to the till: called by the composition once the controller is built.</summary>
+    private void ComposePayments(MoneyPost post, Func<string> domain)
+    {
+        Post = post;
+        BrandDomain = domain;
+    }
+
     public string Lang => TillLocation?.Language ?? "en";
 
     public string Currency => TillLocation?.Currency ?? "";

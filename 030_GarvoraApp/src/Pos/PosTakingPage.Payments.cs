@@ -20,6 +20,7 @@ internal sealed partial class PosTakingPage
         "payCash" or "payCard" => () => Pay(() => new PosPayPage(Till)),
         "giftCardRedeem" or "corporateTender" or "debtTender" => () => Pay(() => new PosTenderSheet(Till, id)),
         "giftCardSale" or "giftCardLoad" or PosFeatureCommands.GiftCardBalance or "debtRepay" => () => Show(new PosStoredValueSheet(Till, id)),
+        "discount" or PosFeatureCommands.PromoCode => () => Show(new PosDiscountSheet(Till, id)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
