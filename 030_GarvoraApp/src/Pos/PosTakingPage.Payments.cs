@@ -21,6 +21,7 @@ internal sealed partial class PosTakingPage
         "giftCardRedeem" or "corporateTender" or "debtTender" => () => Pay(() => new PosTenderSheet(Till, id)),
         "giftCardSale" or "giftCardLoad" or PosFeatureCommands.GiftCardBalance or "debtRepay" => () => Show(new PosStoredValueSheet(Till, id)),
         "discount" or PosFeatureCommands.PromoCode => () => Show(new PosDiscountSheet(Till, id)),
+        "splitBill" or "equalSplit" => () => Show(new PosSplitSheet(Till, equal: id == "equalSplit")),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
