@@ -5,6 +5,7 @@ using Garvora.Orders.Logic;
 using Garvora.Pos;
 using Garvora.Pos.Card;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.PayLink;
 
 namespace Garvora.App.Pos;
 
@@ -21,6 +22,9 @@ internal sealed partial class PosMode
 
     /// <summary>The brand's domain a promo code is checked for.</summary>
     public Func<string> BrandDomain { get; private set; } = () => "";
+
+    /// <summary>The payment links the till last heard of, by order id (<see cref="PosPayLinkSheet"/>).</summary>
+    public Dictionary<string, PayLinkView> PayLinks { get; } = [];
 
     /// <summary>Joins the payments commands to the till: called by the composition once the controller is built.</summary>
     private void ComposePayments(MoneyPost post, Func<string> domain)

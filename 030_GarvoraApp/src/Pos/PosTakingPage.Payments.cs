@@ -1,6 +1,8 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money;
 using Garvora.Pos.Money.GiftCardLoad;
+using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Service.FeatureCommands;
 
 namespace Garvora.App.Pos;
@@ -12,7 +14,11 @@ internal sealed partial class PosTakingPage
     private PosCommandContext PaymentsFacts(PosCommandContext c, TakingUi t)
     {
         var located = t.Location is not null;
-        return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located);
+        var link = t.TargetOrder is { } o ? Till.PayLinks.GetValueOrDefault(o.OrderId) : null;
+        return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located)
+            .With(EqualSplitCommands.Facts.Ready, located)
+            .With(PosPayLinkCommands.Facts.Screen)
+            .With(PosPayLinkCommands.Facts.Waiting, link?.EffectiveState(DateTimeOffset.UtcNow) == PosPayLink.Active);
     }
 
     private Func<Task>? RunPayments(string id) => id switch
@@ -22,6 +28,7 @@ internal sealed partial class PosTakingPage
         "giftCardSale" or "giftCardLoad" or PosFeatureCommands.GiftCardBalance or "debtRepay" => () => Show(new PosStoredValueSheet(Till, id)),
         "discount" or PosFeatureCommands.PromoCode => () => Show(new PosDiscountSheet(Till, id)),
         "splitBill" or "equalSplit" => () => Show(new PosSplitSheet(Till, equal: id == "equalSplit")),
+        "payLinkSend" => () => Show(new PosPayLinkSheet(Till)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
