@@ -1,6 +1,7 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Service.FeatureCommands;
@@ -18,6 +19,8 @@ internal sealed partial class PosTakingPage
         return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located)
             .With(EqualSplitCommands.Facts.Ready, located)
             .With(PosPayLinkCommands.Facts.Screen)
+            .With(PosFiscalFirstCommands.Facts.Screen)
+            .With(PosFiscalFirstCommands.Facts.Awaiting, Till.Controller.FiscalFirstAwaiting(Till.LocationId).Count > 0)
             .With(PosPayLinkCommands.Facts.Waiting, link?.EffectiveState(DateTimeOffset.UtcNow) == PosPayLink.Active);
     }
 
@@ -29,6 +32,7 @@ internal sealed partial class PosTakingPage
         "discount" or PosFeatureCommands.PromoCode => () => Show(new PosDiscountSheet(Till, id)),
         "splitBill" or "equalSplit" => () => Show(new PosSplitSheet(Till, equal: id == "equalSplit")),
         "payLinkSend" => () => Show(new PosPayLinkSheet(Till)),
+        PosFiscalFirstCommands.Command => () => Show(new PosFiscalFirstSheet(Till)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
