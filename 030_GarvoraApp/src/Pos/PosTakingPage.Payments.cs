@@ -33,6 +33,7 @@ internal sealed partial class PosTakingPage
         "splitBill" or "equalSplit" => () => Show(new PosSplitSheet(Till, equal: id == "equalSplit")),
         "payLinkSend" => () => Show(new PosPayLinkSheet(Till)),
         PosFiscalFirstCommands.Command => () => Show(new PosFiscalFirstSheet(Till)),
+        "advance" or "layaway" => () => Show(new PosDepositSheet(Till, layaway: id == "layaway")),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
