@@ -34,6 +34,7 @@ internal sealed partial class PosTakingPage
         "payLinkSend" => () => Show(new PosPayLinkSheet(Till)),
         PosFiscalFirstCommands.Command => () => Show(new PosFiscalFirstSheet(Till)),
         "advance" or "layaway" => () => Show(new PosDepositSheet(Till, layaway: id == "layaway")),
+        "membershipSale" => () => Show(new PosMembershipSheet(Till)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };
