@@ -1,6 +1,7 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.PayLink;
@@ -15,9 +16,12 @@ internal sealed partial class PosTakingPage
     private PosCommandContext PaymentsFacts(PosCommandContext c, TakingUi t)
     {
         var located = t.Location is not null;
+        var lines = t.Lines.Concat(t.SentLines).Where(PosLineComp.Eligible).ToList();
         var link = t.TargetOrder is { } o ? Till.PayLinks.GetValueOrDefault(o.OrderId) : null;
         return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located)
             .With(EqualSplitCommands.Facts.Ready, located)
+            .With(PosFeatureCommands.Facts.LineDiscountAdd, lines.Any(l => l.LineDiscount is null))
+            .With(PosFeatureCommands.Facts.LineDiscountRemove, lines.Any(l => l.LineDiscount is not null))
             .With(PosPayLinkCommands.Facts.Screen)
             .With(PosFiscalFirstCommands.Facts.Screen)
             .With(PosFiscalFirstCommands.Facts.Awaiting, Till.Controller.FiscalFirstAwaiting(Till.LocationId).Count > 0)
@@ -35,6 +39,7 @@ internal sealed partial class PosTakingPage
         PosFiscalFirstCommands.Command => () => Show(new PosFiscalFirstSheet(Till)),
         "advance" or "layaway" => () => Show(new PosDepositSheet(Till, layaway: id == "layaway")),
         "membershipSale" => () => Show(new PosMembershipSheet(Till)),
+        PosFeatureCommands.LineDiscount => () => Show(new PosLineDiscountSheet(Till)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
     };

@@ -1,0 +1,85 @@
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using Garvora.Orders.Taking;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
+using Garvora.Pos.Service.FeatureCommands;
+using Garvora.Pos.Taking;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// <c>lineDiscount</c>: a discount in percent or an amount on one line of the ticket, or a line's discount taken off.
+/// The rule is drafted as the check discount's (<see cref="PosCheckDiscount.Draft"/>, written by
+/// <see cref="PosLineMore.Rule"/>, a manager's PIN where the role's cap asks for one). A line not yet sent carries it
+/// on the ticket; a sent line's order has its items rewritten (<see cref="PosLineComp.RewriteItems"/>) and sent as an
+/// order signal. Texts of <see cref="PosFeatureCommandsTexts"/> and <see cref="PosSaleTexts"/>.
+/// </summary>
+internal sealed class PosLineDiscountSheet : PosPage
+{
+    private readonly PosFeatureCommandsTexts _t;
+    private readonly PosSaleTexts _s;
+    private readonly TextBox _value = new() { MinWidth = 100, Margin = new Thickness(4) };
+    private string _type = PosCheckDiscount.Pct;
+    private string? _line;
+    private string? _note;
+
+    public PosLineDiscountSheet(PosMode till) : base(till)
+    {
+        _t = PosFeatureCommandsTexts.ForLocale(till.Lang);
+        _s = PosSaleTexts.ForLocale(till.Lang);
+        Listen(till.Controller.Taking);
+        Draw();
+    }
+
+    protected override UIElement Render()
+    {
+        var t = Till.Controller.Taking.Value;
+        var page = PosViews.Column(PosViews.Text(_t.LineDiscount));
+        if (_note is { } note) page.Children.Add(PosViews.Text(note));
+        page.Children.Add(PosViews.Text(_t.PickLine));
+        foreach (var line in t.Lines.Concat(t.SentLines).Where(PosLineComp.Eligible))
+            page.Children.Add(PosViews.Row([
+                PosViews.Button($"{(_line == line.LineId ? "✓ " : "")}{line.Name}  {Till.Price(line.LineTotal)}", () => { _line = line.LineId; Draw(); }),
+                line.LineDiscount is null ? PosViews.Text("") : PosViews.Button(_t.LineDiscountRemove, () => ApplyAsync(line, null), Till),
+            ]));
+        page.Children.Add(PosViews.Row([
+            PosViews.Button((_type == PosCheckDiscount.Pct ? "✓ " : "") + _s.DiscountPercent, () => { _type = PosCheckDiscount.Pct; Draw(); }),
+            PosViews.Button((_type == PosCheckDiscount.Amount ? "✓ " : "") + _s.DiscountAmount, () => { _type = PosCheckDiscount.Amount; Draw(); }),
+            _value,
+            PosViews.Button(_t.Apply, () => t.Lines.Concat(t.SentLines).FirstOrDefault(l => l.LineId == _line) is { } picked
+                ? DraftAsync(picked) : Task.CompletedTask, Till, _line is not null),
+        ]));
+        page.Children.Add(PosViews.Button(_t.Close, () => Till.Show(new PosTakingPage(Till))));
+        return page;
+    }
+
+    private async Task DraftAsync(TicketLine line)
+    {
+        if (PosCheckDiscount.Draft(_type, _value.Text, null) is not { } draft) { _note = _s.DiscountTitle + ": " + _value.Text + "?"; Draw(); return; }
+        if (PosLineMore.NeedsApproval(Till.Controller.VoidPermissions(), draft, line.GrossTotal)
+            && await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency)) is null) return;
+        await ApplyAsync(line, PosLineMore.Rule(draft));
+    }
+
+    /// <summary>The rule (null: none) on the line: on the ticket for a line not yet sent, else on its order's items.</summary>
+    private async Task ApplyAsync(TicketLine line, JsonObject? rule)
+    {
+        var t = Till.Controller.Taking.Value;
+        if (t.Lines.Any(l => l.LineId == line.LineId) && (t.TargetOrder is null || t.DraftMode))
+            Till.Controller.Taking.Update(x => x with { Lines = [.. x.Lines.Select(l => l.LineId == line.LineId ? l with { LineDiscount = rule } : l)] });
+        // The order's canon as stored (the controller's canon read, the one the payment adjustment reads too).
+        else if (t.TargetOrder is { } order
+            && await Till.Controller.PaymentAdjustOrderAsync(order.LocationId, order.OrderId) is { } canon
+            && PosLineComp.RewriteItems(canon, line.LineId, rule) is { } items)
+        {
+            var sent = await Till.Monitor.Actions.UpdateOrderFieldsAsync(Till.Monitor.OrderFolder(order.LocationId), order.OrderId,
+                new JsonObject { ["items"] = items });
+            _note = sent.Success ? null : sent.Error;
+            await Till.Monitor.RefreshAsync();
+        }
+        else _note = _t.PickLine;
+        Draw();
+    }
+}
