@@ -22,12 +22,14 @@ internal sealed class PosDiscountSheet : PosPage
     private string _type = PosCheckDiscount.Pct;
     private string? _reason;
     private string? _note;
+    private readonly PosPinPrompt _pin;
 
     public PosDiscountSheet(PosMode till, string command) : base(till)
     {
         _command = command;
         _t = PosSaleTexts.ForLocale(till.Lang);
         _coupon = PosCouponTexts.ForLocale(till.Lang);
+        _pin = new PosPinPrompt(till, Draw);
         Listen(till.Controller.Taking);
         Draw();
     }
@@ -35,7 +37,7 @@ internal sealed class PosDiscountSheet : PosPage
     protected override UIElement Render()
     {
         var t = Till.Controller.Taking.Value;
-        var page = PosViews.Column();
+        var page = PosViews.Column(_pin.Render());
         if (_note is { } note) page.Children.Add(PosViews.Text(note));
         if (_command == PosFeatureCommands.PromoCode)
         {
@@ -73,7 +75,7 @@ internal sealed class PosDiscountSheet : PosPage
             Draw();
             return;
         }
-        if (Till.Controller.VoidPermissions() is { } perm && PosCheckDiscount.NeedsApproval(perm, rule, t.CheckDiscountBase))
+        if (PosCheckDiscount.NeedsApproval(Till.Rights, rule, t.CheckDiscountBase))
         {
             var approval = await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosCheckDiscount.Detail(rule, Till.Currency));
             if (approval is null) return;

@@ -24,11 +24,13 @@ internal sealed class PosLineDiscountSheet : PosPage
     private string _type = PosCheckDiscount.Pct;
     private string? _line;
     private string? _note;
+    private readonly PosPinPrompt _pin;
 
     public PosLineDiscountSheet(PosMode till) : base(till)
     {
         _t = PosFeatureCommandsTexts.ForLocale(till.Lang);
         _s = PosSaleTexts.ForLocale(till.Lang);
+        _pin = new PosPinPrompt(till, Draw);
         Listen(till.Controller.Taking);
         Draw();
     }
@@ -36,7 +38,7 @@ internal sealed class PosLineDiscountSheet : PosPage
     protected override UIElement Render()
     {
         var t = Till.Controller.Taking.Value;
-        var page = PosViews.Column(PosViews.Text(_t.LineDiscount));
+        var page = PosViews.Column(_pin.Render(), PosViews.Text(_t.LineDiscount));
         if (_note is { } note) page.Children.Add(PosViews.Text(note));
         page.Children.Add(PosViews.Text(_t.PickLine));
         foreach (var line in t.Lines.Concat(t.SentLines).Where(PosLineComp.Eligible))
@@ -58,7 +60,7 @@ internal sealed class PosLineDiscountSheet : PosPage
     private async Task DraftAsync(TicketLine line)
     {
         if (PosCheckDiscount.Draft(_type, _value.Text, null) is not { } draft) { _note = _s.DiscountTitle + ": " + _value.Text + "?"; Draw(); return; }
-        if (PosLineMore.NeedsApproval(Till.Controller.VoidPermissions(), draft, line.GrossTotal)
+        if (PosLineMore.NeedsApproval(Till.Rights, draft, line.GrossTotal)
             && await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency)) is null) return;
         await ApplyAsync(line, PosLineMore.Rule(draft));
     }
