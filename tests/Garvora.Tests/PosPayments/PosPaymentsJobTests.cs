@@ -6,6 +6,7 @@ using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.Membership;
 using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Service.FeatureCommands;
+using Garvora.Pos.Taking;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosTill;
 
@@ -108,19 +109,41 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         await using var pipeline = rig.Pipeline.Start();
         await using var till = await TillRig.OpenAsync(rig, "till-link");
         var orderId = await rig.PlaceAsync("pending", ("l1", "Soup", 12, false));
-        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
-        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", new JsonObject
-        {
-            [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = "pending", ["t"] = 12 },
-        }.ToJsonString());
-        await till.Monitor.RefreshAsync();
-        var order = till.Monitor.Orders.Orders.Single(o => o.OrderId == orderId);
+        var order = await ListedAsync(till, orderId, 12);
 
         var created = Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCreateAsync(order, "email", "ann@example.com", "", "en",
             "https://shop.example/o/" + orderId, "pl-" + Guid.NewGuid().ToString("N")));
         Assert.Equal(PosPayLink.Active, created.View.State);
         Assert.Equal(PosPayLink.Active, Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkStatusAsync(order)).View.State);
         Assert.Equal("cancelled", Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCancelAsync(order)).View.State);
+    }
+
+    [Fact]
+    public async Task ASavedBillIsPaidInEqualPartsUntilTheLastPartIsTheRest()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-eq");
+        var shift = await ShiftAsync(till);
+        var order = await ListedAsync(till, await rig.PlaceAsync("pending", ("e1", "Steak", 20, false), ("e2", "Wine", 10, false)), 30);
+
+        var first = Assert.IsType<EqualPartQuote.Ready>(await till.Controller.EqualPartQuoteAsync(order, 2, "This part"));
+        Assert.Equal(15, first.Plan.Total);
+        var paid = await till.Controller.PayEqualPartAsync(order, first, "cash", "p1", shift.Id, till.Actor.Sub, new ReceiptAudit());
+        Assert.Equal(15, Assert.IsType<GuestPartOutcome.Done>(paid).Plan.Total);
+        await rig.Pipeline.DrainAsync();
+        Assert.IsType<EqualPartQuote.WholeRemainder>(await till.Controller.EqualPartQuoteAsync(order, 2, "This part"));
+    }
+
+    /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>
+    private async Task<Garvora.Core.Models.OrderSummary> ListedAsync(TillRig till, string orderId, double total)
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", new JsonObject
+        {
+            [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = "pending", ["t"] = total },
+        }.ToJsonString());
+        await till.Monitor.RefreshAsync();
+        return till.Monitor.Orders.Orders.Single(o => o.OrderId == orderId);
     }
 
     /// <summary>The location's open shift (the class's tests share the owner's one), opened when there is none.</summary>
