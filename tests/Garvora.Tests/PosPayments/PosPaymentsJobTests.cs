@@ -3,6 +3,7 @@ using Garvora.Orders.Pay;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.GiftCardLoad;
+using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Money.Membership;
 using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Service.FeatureCommands;
@@ -132,6 +133,31 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         Assert.Equal(15, Assert.IsType<GuestPartOutcome.Done>(paid).Plan.Total);
         await rig.Pipeline.DrainAsync();
         Assert.IsType<EqualPartQuote.WholeRemainder>(await till.Controller.EqualPartQuoteAsync(order, 2, "This part"));
+    }
+
+    [Fact]
+    public async Task ABillPutOnLayawayTakesDepositsUntilItIsCancelledWithThemRefunded()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-lay");
+        var shift = await ShiftAsync(till);
+        var order = await ListedAsync(till, await rig.PlaceAsync("pending", ("y1", "Lamp", 40, false)), 40);
+        var today = PosLayaways.LocalDay(DateTimeOffset.Now);
+        var state = (await till.Controller.PrepareLayawayAsync(order, ru: false)).State!;
+        Assert.Equal(LayawayError.DepositTooMuch, PosLayaways.ValidateDraft("Ann", PosLayaways.AddDays(today, 7), 4000, state.Money.TotalMinor, today));
+
+        var layaway = PosLayaways.New(PosLayaways.AddDays(today, 7), "Ann", null, null, "Nina", DateTimeOffset.UtcNow.ToString("o"));
+        var first = await till.Controller.LayawayDepositAsync("cash", 1000, state, PosLayaways.NewOpId(order.OrderId, 1), "Deposit",
+            shift.Id, new ReceiptAudit(), null, layaway, "Layaway deposit", created: true);
+        Assert.True(first.Signalled, first.Error);
+        await rig.Pipeline.DrainAsync();
+
+        state = (await till.Controller.PrepareLayawayAsync(order, ru: false)).State!;
+        Assert.Equal(1000, state.Money.PaidMinor);
+        var cancelled = await till.Controller.LayawayCancelAsync(state, shift.Id, "changed mind", "Deposit", "Layaway cancelled",
+            new ReceiptAudit(), null);
+        Assert.True(cancelled.Cancelled);
+        Assert.Equal(1000, cancelled.CashMinor);
     }
 
     /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>
