@@ -18,7 +18,8 @@ internal sealed partial class PosTakingPage
         var located = t.Location is not null;
         var lines = t.Lines.Concat(t.SentLines).Where(PosLineComp.Eligible).ToList();
         var link = t.TargetOrder is { } o ? Till.PayLinks.GetValueOrDefault(o.OrderId) : null;
-        return c.With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located)
+        return (c with { FastCheckout = c.FastCheckout || FastCheckoutOn(t.View.AppearanceJson) })
+            .With(PosFeatureCommands.Facts.On, located).With(PosGiftCardLoadCommand.Facts.On, located)
             .With(EqualSplitCommands.Facts.Ready, located)
             .With(PosFeatureCommands.Facts.LineDiscountAdd, lines.Any(l => l.LineDiscount is null))
             .With(PosFeatureCommands.Facts.LineDiscountRemove, lines.Any(l => l.LineDiscount is not null))
@@ -26,6 +27,22 @@ internal sealed partial class PosTakingPage
             .With(PosFiscalFirstCommands.Facts.Screen)
             .With(PosFiscalFirstCommands.Facts.Awaiting, Till.Controller.FiscalFirstAwaiting(Till.LocationId).Count > 0)
             .With(PosPayLinkCommands.Facts.Waiting, link?.EffectiveState(DateTimeOffset.UtcNow) == PosPayLink.Active);
+    }
+
+    private (string? Text, bool On) _fastCheckout;
+
+    /// <summary>The location's fast-checkout switch as its appearance stores it (<c>fastCheckout: true</c>); the screen
+    /// flags keep only the flags of the layout's elements, and no element carries this one.</summary>
+    private bool FastCheckoutOn(string? appearance)
+    {
+        if (appearance != _fastCheckout.Text)
+        {
+            bool on;
+            try { on = System.Text.Json.Nodes.JsonNode.Parse(appearance ?? "null")?["fastCheckout"]?.GetValueKind() == System.Text.Json.JsonValueKind.True; }
+            catch (System.Text.Json.JsonException) { on = false; }
+            _fastCheckout = (appearance, on);
+        }
+        return _fastCheckout.On;
     }
 
     private Func<Task>? RunPayments(string id) => id switch
