@@ -10,14 +10,15 @@ using Garvora.Pos.Money.PayLink;
 namespace Garvora.App.Pos;
 
 /// <summary>
-/// The till's side of the payments batch: the language its sheets speak (the location's), the open shift a sale
-/// books on, and the card tender of a sale outside an order (a gift card, a debt repayment, a deposit) charged on
-/// the till's terminal, whose approved payment the receipt carries.
+/// The till's side of the payments batch: the language and currency its sheets speak (the location's), the staff
+/// backend's post for the promo code check, the payment links it last heard of, and the card tender of a sale outside
+/// the checkout (a gift card, a debt repayment, a deposit, a bill's part) charged on the till's terminal, whose
+/// approved payment the receipt carries.
 /// </summary>
 internal sealed partial class PosMode
 {
-    /// <summary>The staff backend's post the payments commands' own clients go through (the promo code check, the
-    /// memberships); null until <see cref="ComposePayments"/> has run.</summary>
+    /// <summary>The staff backend's post the promo code check goes through; null until <see cref="ComposePayments"/>
+    /// has run.</summary>
     public MoneyPost? Post { get; private set; }
 
     /// <summary>The brand's domain a promo code is checked for.</summary>
