@@ -6,20 +6,20 @@ using Garvora.Pos;
 using Garvora.Pos.Card;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.PayLink;
+using Garvora.Pos.Taking;
 
 namespace Garvora.App.Pos;
 
 /// <summary>
 /// The till's side of the payments batch: the language and currency its sheets speak (the location's), the staff
-/// backend's post for the promo code check, the payment links it last heard of, and the card tender of a sale outside
+/// backend's promo code check, the payment links it last heard of, and the card tender of a sale outside
 /// the checkout (a gift card, a debt repayment, a deposit, a bill's part) charged on the till's terminal, whose
 /// approved payment the receipt carries.
 /// </summary>
 internal sealed partial class PosMode
 {
-    /// <summary>The staff backend's post the promo code check goes through; null until <see cref="ComposePayments"/>
-    /// has run.</summary>
-    public MoneyPost? Post { get; private set; }
+    /// <summary>The promo code check on the staff backend; null until <see cref="ComposePayments"/> has run.</summary>
+    public PosCouponClient? Coupons { get; private set; }
 
     /// <summary>The brand's domain a promo code is checked for.</summary>
     public Func<string> BrandDomain { get; private set; } = () => "";
@@ -30,7 +30,7 @@ internal sealed partial class PosMode
     /// <summary>Joins the payments commands to the till: called by the composition once the controller is built.</summary>
     private void ComposePayments(MoneyPost post, Func<string> domain)
     {
-        Post = post;
+        Coupons = new PosCouponClient(post);
         BrandDomain = domain;
     }
 
