@@ -97,14 +97,14 @@ internal sealed class PosDiscountSheet : PosPage
     {
         var t = Till.Controller.Taking.Value;
         if (PosCoupon.Normalize(_value.Text) is not { } code) return;
-        if (Till.Coupons is not { } coupons || t.TargetOrder is not null)
+        if (t.TargetOrder is not null)
         {
             _note = _coupon.Unavailable;
             Draw();
             return;
         }
         var checkedFor = PosCoupon.ContextKey(t.OrderType, t.Customer?.Phone ?? "");
-        var result = await coupons.ValidateAsync(PosCoupon.RequestBody(Till.BrandDomain(), code, t.Lines,
+        var result = await Till.Coupons.ValidateAsync(PosCoupon.RequestBody(Till.BrandDomain, code, t.Lines,
             t.Currency, t.OrderType, t.Customer?.Phone), code, t.Currency, checkedFor);
         _note = result switch
         {

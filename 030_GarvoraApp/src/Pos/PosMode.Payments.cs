@@ -18,21 +18,16 @@ namespace Garvora.App.Pos;
 /// </summary>
 internal sealed partial class PosMode
 {
-    /// <summary>The promo code check on the staff backend; null until <see cref="ComposePayments"/> has run.</summary>
-    public PosCouponClient? Coupons { get; private set; }
+    private PosCouponClient? _coupons;
+
+    /// <summary>The promo code check on the staff backend.</summary>
+    public PosCouponClient Coupons => _coupons ??= new PosCouponClient(Post);
 
     /// <summary>The brand's domain a promo code is checked for.</summary>
-    public Func<string> BrandDomain { get; private set; } = () => "";
+    public string BrandDomain => Auth.Sessions.Brand.Domain;
 
     /// <summary>The payment links the till last heard of, by order id (<see cref="PosPayLinkSheet"/>).</summary>
     public Dictionary<string, PayLinkView> PayLinks { get; } = [];
-
-    /// <summary>Joins the payments commands to the till: called by the composition once the controller is built.</summary>
-    private void ComposePayments(MoneyPost post, Func<string> domain)
-    {
-        Coupons = new PosCouponClient(post);
-        BrandDomain = domain;
-    }
 
     public string Lang => TillLocation?.Language ?? "en";
 
