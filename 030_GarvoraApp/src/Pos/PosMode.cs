@@ -23,6 +23,7 @@ using Garvora.Pos.Hall;
 using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
@@ -186,6 +187,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             RefundSagas = new RefundSagaStore(Path.Combine(dir, "refund-sagas")),
             SaleSagas = this.SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
             ShiftLedger = Ledger,
+            FiscalFirst = new FiscalFirstStore(Path.Combine(dir, "fiscal-first")),
             StationId = sync.InstallationId,
             StationName = Environment.MachineName,
             HomeLocationId = () => LocationId,
@@ -214,6 +216,8 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         {
             ViewSettings = viewSource,
             CashRoundingOf = loc => Settings.PayOptionsOf(loc).Rounding,
+            FiscalFirstOf = (loc, _) => Task.FromResult(Settings.FiscalFirstActive(loc,
+                Monitor.Orders.Locations.FirstOrDefault(l => l.Id == loc)?.Country ?? "")),
             OnError = (ex, what) => Ports.Flash(what + ": " + ex.Message),
             Life = _life.Token,
         });
