@@ -83,6 +83,9 @@ public sealed class TsdJobTests
 
         var sid = await rig.Runtime.Client.OpenAsync(who, TsdOperationKind.Writeoff);
         Assert.NotEmpty(await rig.Runtime.Client.QueuedAsync(sid));
+        // Its first send has failed offline before the network comes back.
+        for (var i = 0; i < 100 && (await rig.Runtime.Client.QueuedAsync(sid)).All(r => r.Attempts == 0); i++)
+            await Task.Delay(50);
 
         rig.Network.Set(true);
 

@@ -18,7 +18,7 @@ internal sealed class TestNetwork : DelegatingHandler, INetworkSignals
     public void Set(bool up) { IsAvailable = up; Changed?.Invoke(); }
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        IsAvailable ? base.SendAsync(request, ct) : throw new HttpRequestException("network down");
+        IsAvailable ? base.SendAsync(request, ct) : throw new HttpRequestException(HttpRequestError.ConnectionError, "network down");
 }
 
 /// <summary>
