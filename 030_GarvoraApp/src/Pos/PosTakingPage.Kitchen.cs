@@ -1,15 +1,73 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Hall.Timeline;
+using Garvora.Pos.Hall.Waitlist;
+using Garvora.Pos.Money.Comp;
+using Garvora.Pos.OrderKitchen;
+using Garvora.Pos.OrderLifecycle;
+using Garvora.Pos.Service.KitchenPause;
 
 namespace Garvora.App.Pos;
 
 /// <summary>The till's commands of C: kitchen, hall and the order's lifecycle: their facts and what each runs.</summary>
 internal sealed partial class PosTakingPage
 {
-    private PosCommandContext KitchenFacts(PosCommandContext c, TakingUi t) => c;
+    private bool _kitchenHeard;
+
+    /// <summary>The kitchen, comp and lifecycle groups on this taking screen with their own facts (the owner's kitchen
+    /// setup, a line that may go on the house, the orders that may be reopened); the kitchen pause where the location is
+    /// known and the staff backend joined; the waitlist and the table timeline wherever the layout places them.</summary>
+    private PosCommandContext KitchenFacts(PosCommandContext c, TakingUi t)
+    {
+        if (!_kitchenHeard)
+        {
+            _kitchenHeard = true;
+            Listen(Till.KitchenSetup);
+        }
+        c = PosKitchenCommands.WithFacts(c.With(PosKitchenCommands.Facts.Screen), t, Till.KitchenSetup.Value,
+            c.Has(PosKitchenCommands.Facts.ComboTarget));
+        c = PosCompCommands.WithFacts(c.With(PosCompCommands.Facts.Screen), t,
+            t.Lines.Concat(t.SavedLines).FirstOrDefault(PosLineComp.Eligible)!);
+        c = PosLifecycleCommands.WithFacts(c.With(PosLifecycleCommands.Facts.Screen), t, Till.Controller.ReopenCandidates().Count,
+            PosLifecycleCommands.IsManagerRole(Till.Me.Role));
+        return c.With(KitchenPauseCommand.Facts.On, Till.LocationId != "" && Till.KitchenPause is not null)
+            .With(WaitlistCommands.Facts.Window).With(PosHallTimelineCommands.Facts.Timeline);
+    }
 
     private Func<Task>? RunKitchen(string id) => id switch
     {
+        "fireCourse" => async () =>
+        {
+            if (PosFireCourse.Next(PosFireCourse.OrderLines(Till.Controller.Taking.Value)) is { } next
+                && await Till.Controller.FireCourseAsync(next) is { Success: false } r)
+                Till.Ports.Flash(r.Error ?? "The course was not fired.");
+        },
+        "rush" => () =>
+        {
+            Till.Controller.ToggleKitchenRush();
+            return Task.CompletedTask;
+        },
+        "kitchenReprint" => async () =>
+        {
+            var texts = PosKitchenTexts.ForLocale("en");
+            var r = await Till.Controller.RepeatTicketToKitchenAsync();
+            Till.Ports.Flash(r.Ok ? texts.ReprintDone : r.Detail ?? texts.ReprintFailed);
+        },
+        "kitchenMsg" => () => Show(new PosKitchenMsgSheet(Till)),
+        "kitchenPause" => () => Show(new PosKitchenPauseSheet(Till)),
+        "precheck" => () => PrintBill(qr: false, lang: null),
+        "billQr" => () => PrintBill(qr: true, lang: null),
+        "precheckLang" => () => Show(new PosPrecheckLangSheet(Till)),
+        "cancelOrder" or "reopen" or "completeNoPayment" => () => Show(new PosLifecycleSheet(Till, id)),
+        "staffMealOrder" => () => Show(new PosCompSheet(Till)),
+        "readyQueue" => () => Show(new PosReadyQueueSheet(Till)),
+        "waitlistOpen" => () => Show(new PosWaitlistSheet(Till)),
+        "tableTimeline" => () => Show(new PosTimelineSheet(Till)),
         _ => null,
     };
+
+    private async Task PrintBill(bool qr, string? lang)
+    {
+        if (await Till.PrintBillAsync(qr, lang) is { } error) Till.Ports.Flash(error);
+    }
 }

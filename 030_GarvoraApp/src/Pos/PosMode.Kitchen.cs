@@ -1,0 +1,67 @@
+using System.Globalization;
+using Garvora.Core.Session;
+using Garvora.Core.Storage;
+using Garvora.Device;
+using Garvora.Orders.Bill;
+using Garvora.Orders.Data;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.OrderKitchen;
+using Garvora.Pos.Service.KitchenPause;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The till's kitchen side for the commands of batch C: the owner's kitchen setup (its KDS stations and station
+/// printers, <see cref="PosKitchenSetup"/>) that rush and the kitchen reprint read, and the location's order-intake
+/// pause on the staff backend (<see cref="KitchenPauseClient"/>).
+/// </summary>
+internal sealed partial class PosMode
+{
+    /// <summary>The owner's kitchen setup as last read; none until it is read.</summary>
+    public StateCell<PosKitchenSetup> KitchenSetup { get; } = new(PosKitchenSetup.None);
+
+    /// <summary>The order-intake pause of the location's delivery channels; null until the kitchen is composed.</summary>
+    public KitchenPauseClient? KitchenPause { get; private set; }
+
+    /// <summary>Joins the kitchen pause to the staff backend and reads the owner's kitchen setup from storage.</summary>
+    private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff)
+    {
+        KitchenPause = KitchenPauseClient.Of(staff);
+        _ = ReadKitchenSetupAsync(storage, sessions);
+    }
+
+    private async Task ReadKitchenSetupAsync(IS3Storing storage, ISessionProviding sessions)
+    {
+        try
+        {
+            var owner = await sessions.CurrentOwnerIdAsync(_life.Token) ?? "";
+            KitchenSetup.Value = PosKitchenSetup.Parse(
+                await storage.DownloadTextAsync(sessions.Brand.DataBucket, PosViewSettingsRepository.KdsPath(owner), _life.Token));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException) { Ports.Flash(ex.Message); }
+    }
+
+    /// <summary>The open order's bill printed as a precheck (<see cref="PosOrderController.TableBillAsync"/>), with the
+    /// bill's scan code (<see cref="PosBillQr"/>) when asked, in the guest's second language when one is picked; the
+    /// precheck is noted on the ticket. The error when nothing was printed.</summary>
+    public async Task<string?> PrintBillAsync(bool qr, string? lang)
+    {
+        if (Controller.Taking.Value.TargetOrder is not { } order) return "Save the order first.";
+        var loc = TillLocation;
+        var bill = lang is null || loc is null
+            ? await Controller.TableBillAsync(order, _life.Token)
+            : await Controller.TableBillAsync(order, _life.Token, new ReceiptLang.Langs(Controller.GuestLangPrimary(loc), lang),
+                Controller.GuestLangPrimary(loc));
+        if (bill is null) return "The order could not be read.";
+        if (SlipPrinter is null || PaperText is null) return "The bill was not printed: the till has no printer.";
+        var now = DateTimeOffset.UtcNow;
+        var code = qr && PosBillQr.Payload(order.OrderId) is { } data
+            ? new BillCodeLine(data, PosBillQr.Number(order.OrderNumber > 0 ? order.OrderNumber : null, order.OrderId)) : null;
+        var doc = PrecheckDocument.Build(bill, PaperText, now.ToLocalTime().ToString("g", CultureInfo.CurrentCulture), billCode: code);
+        var printed = await SlipPrinter.PrintAsync(LocationId, doc, PrecheckPrinter.NewOpId(), PaperText, _life.Token);
+        if (printed is PrecheckOutcome.Failed f) return "The bill was not printed: " + f.Reason;
+        Controller.NotePrecheck(order.OrderId, now.UtcDateTime.ToString("O", CultureInfo.InvariantCulture));
+        return null;
+    }
+}
