@@ -6,8 +6,10 @@ using Garvora.Orders.Bill;
 using Garvora.Orders.Data;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Taking;
 
 namespace Garvora.App.Pos;
 
@@ -24,10 +26,19 @@ internal sealed partial class PosMode
     /// <summary>The order-intake pause of the location's delivery channels; null until the kitchen is composed.</summary>
     public KitchenPauseClient? KitchenPause { get; private set; }
 
-    /// <summary>Joins the kitchen pause to the staff backend and reads the owner's kitchen setup from storage.</summary>
+    /// <summary>The ticket's items written off the stock (<see cref="PosWriteoff"/>); null until the kitchen is composed.</summary>
+    public PosWriteoffClient? Writeoffs { get; private set; }
+
+    /// <summary>The account owner's id, which the write-off names.</summary>
+    public Func<CancellationToken, Task<string?>> OwnerIdAsync { get; private set; } = _ => Task.FromResult<string?>(null);
+
+    /// <summary>Joins the kitchen pause and the write-off to the staff backend and reads the owner's kitchen setup from
+    /// storage.</summary>
     private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff)
     {
         KitchenPause = KitchenPauseClient.Of(staff);
+        Writeoffs = new PosWriteoffClient(MoneyApi.Of(staff));
+        OwnerIdAsync = ct => sessions.CurrentOwnerIdAsync(ct);
         _ = ReadKitchenSetupAsync(storage, sessions);
     }
 
