@@ -29,16 +29,21 @@ internal sealed partial class PosMode
     /// <summary>The ticket's items written off the stock (<see cref="PosWriteoff"/>); null until the kitchen is composed.</summary>
     public PosWriteoffClient? Writeoffs { get; private set; }
 
+    /// <summary>An item stopped or returned on the location's menu (the stop list's signal on storage).</summary>
+    public PosItemStopWriter? StopList { get; private set; }
+
     /// <summary>The account owner's id, which the write-off names.</summary>
     public Func<CancellationToken, Task<string?>> OwnerIdAsync { get; private set; } = _ => Task.FromResult<string?>(null);
 
-    /// <summary>Joins the kitchen pause and the write-off to the staff backend and reads the owner's kitchen setup from
+    /// <summary>Joins the kitchen pause and the write-off to the staff backend, the stop list to storage, and reads the owner's kitchen setup from
     /// storage.</summary>
     private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff)
     {
         KitchenPause = KitchenPauseClient.Of(staff);
         Writeoffs = new PosWriteoffClient(MoneyApi.Of(staff));
         OwnerIdAsync = ct => sessions.CurrentOwnerIdAsync(ct);
+        StopList = new PosItemStopWriter(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "",
+            Network.IsOnline);
         _ = ReadKitchenSetupAsync(storage, sessions);
     }
 

@@ -56,6 +56,7 @@ internal sealed partial class PosTakingPage
         "kitchenMsg" => () => Show(new PosKitchenMsgSheet(Till)),
         "kitchenPause" => () => Show(new PosKitchenPauseSheet(Till)),
         "posWriteoff" => () => Show(new PosWriteoffSheet(Till)),
+        "stopList" => () => Show(new PosStopListSheet(Till)),
         "precheck" => () => PrintBill(qr: false, lang: null),
         "billQr" => () => PrintBill(qr: true, lang: null),
         "precheckLang" => () => Show(new PosPrecheckLangSheet(Till)),
