@@ -70,12 +70,11 @@ internal sealed partial class PosMode
             : await Controller.TableBillAsync(order, _life.Token, new ReceiptLang.Langs(Controller.GuestLangPrimary(loc), lang),
                 Controller.GuestLangPrimary(loc));
         if (bill is null) return "The order could not be read.";
-        if (SlipPrinter is null || PaperText is null) return "The bill was not printed: the till has no printer.";
         var now = DateTimeOffset.UtcNow;
         var code = qr && PosBillQr.Payload(order.OrderId) is { } data
             ? new BillCodeLine(data, PosBillQr.Number(order.OrderNumber > 0 ? order.OrderNumber : null, order.OrderId)) : null;
         var doc = PrecheckDocument.Build(bill, PaperText, now.ToLocalTime().ToString("g", CultureInfo.CurrentCulture), billCode: code);
-        var printed = await SlipPrinter.PrintAsync(LocationId, doc, PrecheckPrinter.NewOpId(), PaperText, _life.Token);
+        var printed = await Slips.PrintAsync(LocationId, doc, PrecheckPrinter.NewOpId(), PaperText, _life.Token);
         if (printed is PrecheckOutcome.Failed f) return "The bill was not printed: " + f.Reason;
         Controller.NotePrecheck(order.OrderId, now.UtcDateTime.ToString("O", CultureInfo.InvariantCulture));
         return null;

@@ -60,8 +60,7 @@ internal sealed class PosWriteoffSheet : PosPage
         }
         string? printed = null;
         if (draft.Print)
-            printed = Till.SlipPrinter is null || Till.PaperText is null ? "The slip was not printed: the till has no printer."
-                : await Till.SlipPrinter.PrintAsync(Till.LocationId, PosWriteoff.Blank(Till.TillLocation?.DisplayName ?? "", id, items,
+            printed = await Till.Slips.PrintAsync(Till.LocationId, PosWriteoff.Blank(Till.TillLocation?.DisplayName ?? "", id, items,
                     _reason, Labels, DateTime.Now.ToString("g", CultureInfo.CurrentCulture), draft.Note, Till.Me.Name),
                     PosWriteoff.BlankOpId(id), Till.PaperText) is Garvora.Orders.Bill.PrecheckOutcome.Failed pf
                     ? "The slip was not printed: " + pf.Reason : null;
