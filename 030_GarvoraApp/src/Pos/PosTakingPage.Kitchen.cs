@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Hall.Timeline;
@@ -23,6 +25,8 @@ internal sealed partial class PosTakingPage
         {
             _kitchenHeard = true;
             Listen(Till.KitchenSetup);
+            Listen(Till.Controller.PendingDraft);
+            _ = Till.Controller.CheckPendingDraftAsync();
         }
         c = PosKitchenCommands.WithFacts(c.With(PosKitchenCommands.Facts.Screen), t, Till.KitchenSetup.Value,
             c.Has(PosKitchenCommands.Facts.ComboTarget));
@@ -67,6 +71,41 @@ internal sealed partial class PosTakingPage
         "tableTimeline" => () => Show(new PosTimelineSheet(Till)),
         _ => null,
     };
+
+    /// <summary>The ticket's header: the saved ticket offered back (<see cref="PosOrderController.PendingDraft"/>), the
+    /// ticket's table, and the slots the layout shows — the guest count, the order's note and each line's note.</summary>
+    private UIElement TicketHeader(TakingUi t)
+    {
+        var ctl = Till.Controller;
+        var header = PosViews.Column();
+        if (ctl.PendingDraft.Value is { } draft)
+            header.Children.Add(PosViews.Row([
+                PosViews.Text($"A ticket was left open{(draft.TableName is { } table ? " at " + table : "")}."),
+                PosViews.Button("Resume", ctl.ResumeDraft),
+                PosViews.Button("Discard", ctl.DiscardDraft),
+            ]));
+        if (t.Table is { } at) header.Children.Add(PosViews.Text("Table " + at.Name));
+        var screen = t.View.Screen;
+        if (screen.Shows("guestCount"))
+            header.Children.Add(PosViews.Row([
+                PosViews.Text($"Guests {t.Guests}"),
+                PosViews.Button("−", () => ctl.SetGuests((t.Guests ?? 0) - 1)),
+                PosViews.Button("+", () => ctl.SetGuests((t.Guests ?? 0) + 1)),
+            ]));
+        if (screen.Shows("orderNote"))
+            header.Children.Add(PosViews.Row([PosViews.Text("Note"), Note(t.OrderNotes, ctl.SetOrderNotes)]));
+        if (screen.Shows("lineNotes"))
+            foreach (var line in t.Lines)
+                header.Children.Add(PosViews.Row([PosViews.Text(line.Name), Note(line.Note, note => ctl.SetLineNote(line.LineId, note))]));
+        return header;
+    }
+
+    private static TextBox Note(string? text, Action<string> set)
+    {
+        var box = new TextBox { Text = text ?? "", MinWidth = 200, Margin = new Thickness(4) };
+        box.LostFocus += (_, _) => { if (box.Text != (text ?? "")) set(box.Text); };
+        return box;
+    }
 
     private async Task PrintBill(bool qr, string? lang)
     {
