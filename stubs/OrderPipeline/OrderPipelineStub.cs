@@ -4,7 +4,8 @@
 // was written, then deletes it; Start runs it on its own.
 // An order create stores the canon {DOMAIN}/{ID}.order.json; an order update sets the order's fields (an
 // object key by key), changes lines by lineId (itemChanges; removed drops the line), appends lines
-// (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, and is refused when
+// (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, keeps a message to the kitchen
+// (kitchenMsgOp, KitchenMsgSignals.cs) in kitchenMsgs, and is refused when
 // expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
 // reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket. A
@@ -161,6 +162,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                     foreach (var item in value!.AsArray()) items.Add(item?.DeepClone());
                     break;
                 case "kitchenPrintOp": ClaimKitchenPrint(canon, value!.AsObject()); break;
+                case "kitchenMsgOp": KitchenMsg(canon, value!.AsObject()); break;
                 // The courier's action token tells take from give-back; it is not an order field.
                 case "courierAction": break;
                 // A till's payment settles the order: the cloud marks its payment paid.

@@ -1,0 +1,158 @@
+using Garvora.Orders.Data;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Hall;
+using Garvora.Pos.Hall.Waitlist;
+using Garvora.Pos.Money;
+using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Taking;
+using Garvora.Tests.Auth;
+using Garvora.Tests.Orders;
+using Garvora.Tests.PosHost;
+using Garvora.Tests.PosTill;
+
+namespace Garvora.Tests.PosKitchen;
+
+/// <summary>The till's commands of batch C (kitchen, hall and the order's lifecycle) through the till as 030's
+/// <c>PosMode</c> composes it (<see cref="TillRig"/>): order writes through its journal to the order pipeline
+/// stand-in, the staff backend stand-in for the intake pause and the write-off, the hall's waitlist on moto's S3.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    /// <summary>Places an order at the venue and opens it on the till's ticket.</summary>
+    private async Task<string> OpenPlacedAsync(TillRig till)
+    {
+        var orderId = await rig.PlaceAsync("new", ("a1", "Soup", 6, false), ("a2", "Cake", 4, true));
+        await till.Monitor.RefreshAsync();
+        var order = till.Monitor.Orders.Orders.Single(o => string.Equals(o.OrderId, orderId, StringComparison.OrdinalIgnoreCase));
+        Assert.True(till.Taking.OpenOrder(order));
+        await PosSeat.UntilAsync(() => till.Controller.Taking.Value.SavedLines.Count == 2);
+        return orderId;
+    }
+
+    private async Task SentAsync(TillRig till)
+    {
+        await PosSeat.UntilAsync(() => till.TillSync.Status.Waiting == 0);
+        await rig.Pipeline.DrainAsync();
+    }
+
+    [Fact]
+    public async Task AKitchenMessageOnTheOpenOrderIsReadBackAndAnEmptyOneIsRefused()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k1");
+        await OpenPlacedAsync(till);
+
+        Assert.Null(await till.Controller.SendKitchenMsgAsync("   "));
+        var sent = await till.Controller.SendKitchenMsgAsync("No nuts for table 1");
+        Assert.NotNull(sent);
+        await SentAsync(till);
+
+        var read = await till.Controller.KitchenMsgsAsync();
+        Assert.Equal("No nuts for table 1", Assert.Single(read).Text);
+    }
+
+    [Fact]
+    public async Task TheHeldCourseIsFiredOnTheOpenOrder()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k2");
+        var orderId = await OpenPlacedAsync(till);
+
+        var next = PosFireCourse.Next(PosFireCourse.OrderLines(till.Controller.Taking.Value));
+        Assert.NotNull(next);
+        var fired = await till.Controller.FireCourseAsync(next);
+        Assert.True(fired!.Success, fired.Error);
+        await SentAsync(till);
+
+        var canon = (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!;
+        Assert.DoesNotContain(canon.Items, i => i.Held == true);
+    }
+
+    [Fact]
+    public async Task AnOrderCancelledWithItsReasonIsReopened()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k3");
+        var orderId = await OpenPlacedAsync(till);
+
+        var cancelled = await till.Controller.CancelTicketOrderAsync("Guest declined", null);
+        Assert.True(cancelled.Ok, cancelled.Detail);
+        await SentAsync(till);
+        Assert.Equal("cancelled", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Status);
+
+        await till.Monitor.RefreshAsync();
+        var closed = Assert.Single(till.Controller.ReopenCandidates(), o => string.Equals(o.OrderId, orderId, StringComparison.OrdinalIgnoreCase));
+        var (planned, plan) = await till.Controller.PlanReopenAsync(closed);
+        Assert.True(planned.Ok, planned.Detail);
+        var reopened = await till.Controller.ReopenAsync(plan!, null);
+        Assert.True(reopened.Ok, reopened.Detail);
+        await SentAsync(till);
+        Assert.NotEqual("cancelled", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Status);
+    }
+
+    [Fact]
+    public async Task TheVenuesOrderIntakeIsPausedAndResumedOnTheStaffBackend()
+    {
+        var pause = KitchenPauseClient.Of(rig.Staff);
+        var now = DateTimeOffset.Now;
+
+        await pause.SetAsync(KitchenPauseLogic.Body(OrdersRig.LocationId, KitchenPauseLogic.Preset.Pause30, now), now);
+        var read = Assert.IsType<PauseOutcome.Done>(await pause.ReadAsync(OrdersRig.LocationId, now));
+        Assert.Equal(KitchenPauseLogic.Look.Paused, KitchenPauseLogic.LookOf(read.State, now));
+
+        await pause.SetAsync(KitchenPauseLogic.Body(OrdersRig.LocationId, KitchenPauseLogic.Preset.Resume, now), now);
+        read = Assert.IsType<PauseOutcome.Done>(await pause.ReadAsync(OrdersRig.LocationId, now));
+        Assert.Equal(KitchenPauseLogic.Look.Open, KitchenPauseLogic.LookOf(read.State, now));
+    }
+
+    [Fact]
+    public async Task TheNewTicketsItemsAreWrittenOffAndAnUnknownReasonIsRefused()
+    {
+        await using var till = await TillRig.OpenAsync(rig, "till-k4");
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), new Dictionary<string, string>(), [], 2);
+        var t = till.Controller.Taking.Value;
+        Assert.Null(PosWriteoff.Block(t.TargetOrder is not null, t.Lines));
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var client = new PosWriteoffClient(MoneyApi.Of(rig.Staff));
+
+        var done = await client.SubmitAsync(PosWriteoff.RequestBody(owner, OrdersRig.Domain, PosWriteoff.NewId(),
+            PosWriteoff.Items(t.Lines), new PosWriteoffDraft("spoilage", "dropped", false)));
+        Assert.IsType<PosWriteoffOutcome.Queued>(done);
+
+        var refused = await client.SubmitAsync(PosWriteoff.RequestBody(owner, OrdersRig.Domain, PosWriteoff.NewId(),
+            PosWriteoff.Items(t.Lines), new PosWriteoffDraft("lost-in-space", "", false)));
+        Assert.Equal("bad_reason", Assert.IsType<PosWriteoffOutcome.Failed>(refused).Code);
+    }
+
+    [Fact]
+    public async Task AGuestAddedToTheWaitlistIsKeptAndOneWithoutANameIsRefused()
+    {
+        await using var till = await TillRig.OpenAsync(rig, "till-k5");
+        var storage = rig.Owner.Storage;
+        var sessions = rig.Owner.Sessions;
+        WaitlistController Open(out HallPanelController hall)
+        {
+            hall = HallPanelController.For(till.Monitor, new HallPanelData(new TablesRepository(storage, sessions),
+                new FloorPlanRepository(storage, sessions), new ReservationsRepository(storage, sessions),
+                new TableStatusRepository(storage, sessions)));
+            return WaitlistController.ForHall(new WaitlistRepository(storage, sessions), hall,
+                new ReservationsRepository(storage, sessions).FetchReservationsAsync, till.Network.IsOnline);
+        }
+        var waitlist = Open(out var hall);
+        await hall.OpenAsync(OrdersRig.LocationId);
+        await waitlist.OpenAsync(OrdersRig.LocationId);
+
+        Assert.False(await waitlist.AddAsync(waitlist.NewDraft() with { Name = " " }));
+        Assert.Equal(WaitlistError.NameRequired, waitlist.State.Value.Error);
+        Assert.True(await waitlist.AddAsync(waitlist.NewDraft() with { Name = "Ivo", PartySize = 3, Phone = "+3851234" }));
+
+        var again = Open(out var hall2);
+        await hall2.OpenAsync(OrdersRig.LocationId);
+        await again.OpenAsync(OrdersRig.LocationId);
+        var entry = Assert.Single(again.State.Value.File.Entries, e => e.Name == "Ivo");
+        Assert.Equal(3, entry.PartySize);
+    }
+}
