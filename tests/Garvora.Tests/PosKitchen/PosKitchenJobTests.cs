@@ -5,6 +5,7 @@ using Garvora.Pos.Data;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Service.KitchenPause;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
@@ -90,6 +91,22 @@ public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.True(reopened.Ok, reopened.Detail);
         await SentAsync(till);
         Assert.NotEqual("cancelled", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Status);
+    }
+
+    [Fact]
+    public async Task TheOpenOrderIsClosedAsAStaffMealAndAGuestMealWithoutANoteIsRefused()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k6");
+        var orderId = await OpenPlacedAsync(till);
+
+        var refused = await till.Controller.CloseAsStaffMealAsync(new StaffMealDraft("guest"), "Hospitality", null!);
+        Assert.Equal(CompOutcome.Nothing, refused.Outcome);
+        var closed = await till.Controller.CloseAsStaffMealAsync(new StaffMealDraft("staff", till.Actor.Sub, till.Actor.Name), "Staff meal", null!);
+        Assert.True(closed.Ok, closed.Detail);
+        await SentAsync(till);
+
+        Assert.Equal("completed", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Status);
     }
 
     [Fact]
