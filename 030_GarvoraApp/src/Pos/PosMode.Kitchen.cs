@@ -58,18 +58,18 @@ internal sealed partial class PosMode
         catch (Exception ex) when (ex is not OperationCanceledException) { Ports.Flash(ex.Message); }
     }
 
-    /// <summary>The open order's bill printed as a precheck (<see cref="PosOrderController.TableBillAsync"/>), with the
-    /// bill's scan code (<see cref="PosBillQr"/>) when asked, in the guest's second language when one is picked; the
-    /// precheck is noted on the ticket. The error when nothing was printed.</summary>
-    public async Task<string?> PrintBillAsync(bool qr, string? lang)
+    /// <summary>The open order's bill printed as a precheck (<see cref="PosOrderController.TableBillAsync"/>), or one
+    /// guest's part of it (<see cref="PosOrderController.GuestPrecheckBillAsync"/>), with the bill's scan code
+    /// (<see cref="PosBillQr"/>) when asked, in the guest's second language when one is picked; the precheck is noted
+    /// on the ticket. The error when nothing was printed.</summary>
+    public async Task<string?> PrintBillAsync(bool qr, string? lang, int guest = 0)
     {
         if (Controller.Taking.Value.TargetOrder is not { } order) return "Save the order first.";
-        var loc = TillLocation;
-        var bill = lang is null || loc is null
-            ? await Controller.TableBillAsync(order, _life.Token)
-            : await Controller.TableBillAsync(order, _life.Token, new ReceiptLang.Langs(Controller.GuestLangPrimary(loc), lang),
-                Controller.GuestLangPrimary(loc));
-        if (bill is null) return "The order could not be read.";
+        var langs = lang is not null && TillLocation is { } loc ? new ReceiptLang.Langs(Controller.GuestLangPrimary(loc), lang) : null;
+        var bill = guest > 0
+            ? await Controller.GuestPrecheckBillAsync(order, guest, "Guest " + guest, _life.Token, langs, langs?.Primary)
+            : await Controller.TableBillAsync(order, _life.Token, langs, langs?.Primary);
+        if (bill is null) return guest > 0 ? "This guest has nothing on the bill." : "The order could not be read.";
         var now = DateTimeOffset.UtcNow;
         var code = qr && PosBillQr.Payload(order.OrderId) is { } data
             ? new BillCodeLine(data, PosBillQr.Number(order.OrderNumber > 0 ? order.OrderNumber : null, order.OrderId)) : null;

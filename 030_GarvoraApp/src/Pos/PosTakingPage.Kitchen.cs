@@ -61,9 +61,11 @@ internal sealed partial class PosTakingPage
         "kitchenPause" => () => Show(new PosKitchenPauseSheet(Till)),
         "posWriteoff" => () => Show(new PosWriteoffSheet(Till)),
         "stopList" => () => Show(new PosStopListSheet(Till)),
-        "precheck" => () => PrintBill(qr: false, lang: null),
-        "billQr" => () => PrintBill(qr: true, lang: null),
-        "precheckLang" => () => Show(new PosPrecheckLangSheet(Till)),
+        "precheck" or "precheckLang" => () => Show(new PosPrecheckSheet(Till)),
+        "billQr" => async () =>
+        {
+            if (await Till.PrintBillAsync(qr: true, lang: null) is { } error) Till.Ports.Flash(error);
+        },
         "cancelOrder" or "reopen" or "completeNoPayment" => () => Show(new PosLifecycleSheet(Till, id)),
         "staffMealOrder" => () => Show(new PosCompSheet(Till)),
         "readyQueue" => () => Show(new PosReadyQueueSheet(Till)),
@@ -105,10 +107,5 @@ internal sealed partial class PosTakingPage
         var box = new TextBox { Text = text ?? "", MinWidth = 200, Margin = new Thickness(4) };
         box.LostFocus += (_, _) => { if (box.Text != (text ?? "")) set(box.Text); };
         return box;
-    }
-
-    private async Task PrintBill(bool qr, string? lang)
-    {
-        if (await Till.PrintBillAsync(qr, lang) is { } error) Till.Ports.Flash(error);
     }
 }
