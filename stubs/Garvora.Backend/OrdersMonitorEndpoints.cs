@@ -4,7 +4,9 @@
 // posts when it has applied a change): each event goes, as one {type, data} frame, to every socket
 // held open under the same owner, and to no other owner's. The socket is also the hardware relay: a client's
 // "hardware.command" frame goes to the owner's venue bridge (the hardware bridge stand-in, with a receipt and a
-// kitchen printer and the fiscal register), and its "hardware.result" answer comes back on the same socket.
+// kitchen printer and the fiscal register), and its "hardware.result" answer comes back on the same socket. A
+// "queue.call" frame (an order number called for the pickup board) goes as a {type: "queue.call", data} frame to every
+// socket of the same owner, the boards among them.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
@@ -45,6 +47,11 @@ public static class OrdersMonitorEndpoints
                     if (!read.EndOfMessage) continue;
                     var text = Encoding.UTF8.GetString(message.ToArray());
                     message.SetLength(0);
+                    if (QueueCall(text) is { } call)
+                    {
+                        await ToOwnerAsync(owner, Encoding.UTF8.GetBytes(new JsonObject { ["type"] = "queue.call", ["data"] = call }.ToJsonString()));
+                        continue;
+                    }
                     string? answer = null;
                     try { bridges.GetOrAdd(owner, _ => new HardwareBridgeStub("receipt_printer", "kitchen-1")).Receive(text, a => answer = a); }
                     catch (Exception e) when (e is JsonException or InvalidOperationException) { }
@@ -66,6 +73,12 @@ public static class OrdersMonitorEndpoints
             if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || body["type"]?.GetValue<string>() is not { Length: > 0 } type)
                 return Results.Json(new JsonObject { ["error"] = "invalid_event" }, statusCode: 400);
             var frame = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = type, ["data"] = body["data"]?.DeepClone() }.ToJsonString());
+            return Results.Json(new JsonObject { ["delivered"] = await ToOwnerAsync(owner, frame) });
+        });
+        return app;
+
+        async Task<int> ToOwnerAsync(string owner, byte[] frame)
+        {
             var sent = 0;
             foreach (var (ws, (to, send)) in sockets)
             {
@@ -75,9 +88,16 @@ public static class OrdersMonitorEndpoints
                 catch (WebSocketException) { }
                 finally { send.Release(); }
             }
-            return Results.Json(new JsonObject { ["delivered"] = sent });
-        });
-        return app;
+            return sent;
+        }
+    }
+
+    /// <summary>A till's call of an order number for the pickup board ({action: "queue.call", domain, orderNumber}), or
+    /// null for any other frame.</summary>
+    private static JsonObject? QueueCall(string text)
+    {
+        try { return JsonNode.Parse(text) is JsonObject o && o["action"]?.GetValue<string>() == "queue.call" ? o : null; }
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { return null; }
     }
 
     /// <summary>The owner a JWT's claims name (custom:ownerId, else its sub).</summary>

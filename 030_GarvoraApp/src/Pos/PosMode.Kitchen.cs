@@ -15,8 +15,9 @@ namespace Garvora.App.Pos;
 
 /// <summary>
 /// The till's kitchen side for the commands of batch C: the owner's kitchen setup (its KDS stations and station
-/// printers, <see cref="PosKitchenSetup"/>) that rush and the kitchen reprint read, and the location's order-intake
-/// pause on the staff backend (<see cref="KitchenPauseClient"/>).
+/// printers, <see cref="PosKitchenSetup"/>) that rush and the kitchen reprint read, the location's order-intake
+/// pause on the staff backend (<see cref="KitchenPauseClient"/>), the write-off, the stop list, the order number called
+/// on the pickup board, and the bill printed as a precheck.
 /// </summary>
 internal sealed partial class PosMode
 {
@@ -32,16 +33,19 @@ internal sealed partial class PosMode
     /// <summary>An item stopped or returned on the location's menu (the stop list's signal on storage).</summary>
     public PosItemStopWriter? StopList { get; private set; }
 
-    /// <summary>The account owner's id, which the write-off names.</summary>
-    public Func<CancellationToken, Task<string?>> OwnerIdAsync { get; private set; } = _ => Task.FromResult<string?>(null);
+    /// <summary>A frame sent on the till's cloud socket (an order number called on the pickup board); false while it is
+    /// not connected.</summary>
+    public Func<string, CancellationToken, Task<bool>> SendFrame { get; private set; } = (_, _) => Task.FromResult(false);
 
-    /// <summary>Joins the kitchen pause and the write-off to the staff backend, the stop list to storage, and reads the owner's kitchen setup from
+    /// <summary>Joins the kitchen pause and the write-off to the staff backend, the stop list to storage, the order
+    /// number's call to the cloud socket, and reads the owner's kitchen setup from
     /// storage.</summary>
-    private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff)
+    private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff,
+        Func<string, CancellationToken, Task<bool>> sendFrame)
     {
+        SendFrame = sendFrame;
         KitchenPause = KitchenPauseClient.Of(staff);
         Writeoffs = new PosWriteoffClient(MoneyApi.Of(staff));
-        OwnerIdAsync = ct => sessions.CurrentOwnerIdAsync(ct);
         StopList = new PosItemStopWriter(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "",
             Network.IsOnline);
         _ = ReadKitchenSetupAsync(storage, sessions);

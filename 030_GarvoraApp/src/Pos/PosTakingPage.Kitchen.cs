@@ -8,6 +8,7 @@ using Garvora.Pos.Money.Comp;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Service.OrderReady;
 
 namespace Garvora.App.Pos;
 
@@ -18,7 +19,8 @@ internal sealed partial class PosTakingPage
 
     /// <summary>The kitchen, comp and lifecycle groups on this taking screen with their own facts (the owner's kitchen
     /// setup, a line that may go on the house, the orders that may be reopened); the kitchen pause where the location is
-    /// known and the staff backend joined; the waitlist and the table timeline wherever the layout places them.</summary>
+    /// known and the staff backend joined; the waitlist, the table timeline and the order-ready call wherever the layout
+    /// places them.</summary>
     private PosCommandContext KitchenFacts(PosCommandContext c, TakingUi t)
     {
         if (!_kitchenHeard)
@@ -35,7 +37,7 @@ internal sealed partial class PosTakingPage
         c = PosLifecycleCommands.WithFacts(c.With(PosLifecycleCommands.Facts.Screen), t, Till.Controller.ReopenCandidates().Count,
             PosLifecycleCommands.IsManagerRole(Till.Me.Role));
         return c.With(KitchenPauseCommand.Facts.On, Till.LocationId != "" && Till.KitchenPause is not null)
-            .With(WaitlistCommands.Facts.Window).With(PosHallTimelineCommands.Facts.Timeline);
+            .With(WaitlistCommands.Facts.Window).With(PosHallTimelineCommands.Facts.Timeline).With(PosOrderReadyCommand.Facts.On);
     }
 
     private Func<Task>? RunKitchen(string id) => id switch
@@ -69,6 +71,7 @@ internal sealed partial class PosTakingPage
         "cancelOrder" or "reopen" or "completeNoPayment" => () => Show(new PosLifecycleSheet(Till, id)),
         "staffMealOrder" => () => Show(new PosCompSheet(Till)),
         "readyQueue" => () => Show(new PosReadyQueueSheet(Till)),
+        "orderReadyCall" => () => Show(new PosOrderReadySheet(Till)),
         "waitlistOpen" => () => Show(new PosWaitlistSheet(Till)),
         "tableTimeline" => () => Show(new PosTimelineSheet(Till)),
         _ => null,

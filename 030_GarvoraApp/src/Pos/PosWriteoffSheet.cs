@@ -47,7 +47,7 @@ internal sealed class PosWriteoffSheet : PosPage
         var items = PosWriteoff.Items(t.Lines);
         var id = PosWriteoff.NewId();
         var draft = new PosWriteoffDraft(_reason, _note.Text, _print);
-        var outcome = await Till.Writeoffs!.SubmitAsync(PosWriteoff.RequestBody(await Till.OwnerIdAsync(default) ?? "",
+        var outcome = await Till.Writeoffs!.SubmitAsync(PosWriteoff.RequestBody(await Till.OwnerId(default) ?? "",
             Till.TillLocation?.S3Prefix ?? "", id, items, draft, operatorName: Till.Me.Name));
         switch (outcome)
         {

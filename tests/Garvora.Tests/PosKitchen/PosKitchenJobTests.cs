@@ -1,3 +1,4 @@
+using Garvora.Core.Net;
 using Garvora.Orders.Data;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
@@ -7,6 +8,7 @@ using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
@@ -17,7 +19,8 @@ namespace Garvora.Tests.PosKitchen;
 
 /// <summary>The till's commands of batch C (kitchen, hall and the order's lifecycle) through the till as 030's
 /// <c>PosMode</c> composes it (<see cref="TillRig"/>): order writes through its journal to the order pipeline
-/// stand-in, the staff backend stand-in for the intake pause and the write-off, the hall's waitlist on moto's S3.</summary>
+/// stand-in, the staff backend stand-in for the intake pause, the write-off and the pickup board's call on the cloud
+/// socket, the hall's waitlist on moto's S3.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -107,6 +110,27 @@ public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await SentAsync(till);
 
         Assert.Equal("completed", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Status);
+    }
+
+    [Fact]
+    public async Task AnOrderNumberCalledOnTheTillsSocketReachesTheVenuesBoard()
+    {
+        GarvoraWebSocketClient Socket() => new(rig.Owner.Sessions,
+            () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
+        await using var till = Socket();
+        await using var board = Socket();
+        var calls = new List<WsMessage>();
+        board.MessageReceived += m => { lock (calls) calls.Add(m); };
+        till.Connect();
+        board.Connect();
+        await PosSeat.UntilAsync(() => till.State == WsState.Connected && board.State == WsState.Connected);
+
+        Assert.Null(PosOrderReady.CallFrame(OrdersRig.Domain, "12 3"));
+        Assert.True(await till.SendTextAsync(PosOrderReady.CallFrame(OrdersRig.Domain.ToLowerInvariant(), "#12")!));
+
+        await PosSeat.UntilAsync(() => { lock (calls) return calls.Any(m => m.Type == "queue.call"); });
+        var call = calls.First(m => m.Type == "queue.call").Data;
+        Assert.Equal(("12", OrdersRig.Domain), ((string?)call["orderNumber"], (string?)call["domain"]));
     }
 
     [Fact]
