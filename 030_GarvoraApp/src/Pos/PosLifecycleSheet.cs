@@ -11,8 +11,7 @@ namespace Garvora.App.Pos;
 /// An order that went wrong (<see cref="PosLifecycleCommands"/>): cancelled with a reason
 /// (<see cref="PosOrderController.CancelTicketOrderAsync"/>), one of the closed orders reopened
 /// (<see cref="PosOrderController.ReopenCandidates"/>, <see cref="PosOrderController.PlanReopenAsync"/>,
-/// <see cref="PosOrderController.ReopenAsync"/>), or completed without payment after a confirm
-/// (<see cref="PosOrderController.CompleteNoPaymentAsync"/>). A manager's PIN approves where the rules ask for one.
+/// <see cref="PosOrderController.ReopenAsync"/>). A manager's PIN approves where the rules ask for one.
 /// </summary>
 internal sealed class PosLifecycleSheet : PosPage
 {
@@ -54,17 +53,12 @@ internal sealed class PosLifecycleSheet : PosPage
                     Done(await Till.Controller.ReopenAsync(plan, approval), _t.Reopened);
                 }, Till));
                 break;
-            case "reopen":
+            default:
                 var candidates = Till.Controller.ReopenCandidates();
                 page.Children.Add(PosViews.Text(candidates.Count == 0 ? _t.ReopenNone : _t.ReopenPick));
                 foreach (var o in candidates)
                     page.Children.Add(PosViews.Button($"#{o.OrderNumber}  {o.QrCodeName}  {o.Status}  {o.TotalAmount:0.00}",
                         () => PlanAsync(o), Till));
-                break;
-            default:
-                page.Children.Add(PosViews.Text(_t.CompleteNoPayment + "?"));
-                page.Children.Add(PosViews.Button(_t.CompleteNoPayment,
-                    async () => Done(await Till.Controller.CompleteNoPaymentAsync(), _t.Completed), Till));
                 break;
         }
         page.Children.Add(PosViews.Button(_t.Back, () => Till.Show(new PosTakingPage(Till))));

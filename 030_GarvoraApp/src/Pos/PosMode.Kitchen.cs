@@ -62,6 +62,14 @@ internal sealed partial class PosMode
         catch (Exception ex) when (ex is not OperationCanceledException) { Ports.Flash(ex.Message); }
     }
 
+    /// <summary>The open order's kitchen ticket repeated to the kitchen, its outcome flashed.</summary>
+    public async Task RepeatToKitchenAsync()
+    {
+        var texts = PosKitchenTexts.ForLocale("en");
+        var r = await Controller.RepeatTicketToKitchenAsync(_life.Token);
+        Ports.Flash(r.Ok ? texts.ReprintDone : r.Detail ?? texts.ReprintFailed);
+    }
+
     /// <summary>The open order's bill printed as a precheck (<see cref="PosOrderController.TableBillAsync"/>), or one
     /// guest's part of it (<see cref="PosOrderController.GuestPrecheckBillAsync"/>), with the bill's scan code
     /// (<see cref="PosBillQr"/>) when asked, in the guest's second language when one is picked; the precheck is noted

@@ -53,12 +53,8 @@ internal sealed partial class PosTakingPage
             Till.Controller.ToggleKitchenRush();
             return Task.CompletedTask;
         },
-        "kitchenReprint" => async () =>
-        {
-            var texts = PosKitchenTexts.ForLocale("en");
-            var r = await Till.Controller.RepeatTicketToKitchenAsync();
-            Till.Ports.Flash(r.Ok ? texts.ReprintDone : r.Detail ?? texts.ReprintFailed);
-        },
+        "kitchenReprint" => () => PosKitchenReprint.NeedsPin(Till.Rights.ReprintNeedsApproval)
+            ? Show(new PosReprintSheet(Till)) : Till.RepeatToKitchenAsync(),
         "kitchenMsg" => () => Show(new PosKitchenMsgSheet(Till)),
         "kitchenPause" => () => Show(new PosKitchenPauseSheet(Till)),
         "posWriteoff" => () => Show(new PosWriteoffSheet(Till)),
@@ -68,7 +64,14 @@ internal sealed partial class PosTakingPage
         {
             if (await Till.PrintBillAsync(qr: true, lang: null) is { } error) Till.Ports.Flash(error);
         },
-        "cancelOrder" or "reopen" or "completeNoPayment" => () => Show(new PosLifecycleSheet(Till, id)),
+        "cancelOrder" or "reopen" => () => Show(new PosLifecycleSheet(Till, id)),
+        "completeNoPayment" => () => Show(new PosConfirmSheet(Till, PosLifecycleTexts.ForLocale("en").CompleteNoPayment + "?", async () =>
+        {
+            var texts = PosLifecycleTexts.ForLocale("en");
+            var r = await Till.Controller.CompleteNoPaymentAsync();
+            Till.Ports.Flash(r.Ok ? texts.Completed : r.Outcome == LifecycleOutcome.Offline ? texts.NeedsNetwork : r.Detail ?? texts.SaveError);
+            Till.Show(new PosTakingPage(Till));
+        })),
         "staffMealOrder" => () => Show(new PosCompSheet(Till)),
         "readyQueue" => () => Show(new PosReadyQueueSheet(Till)),
         "orderReadyCall" => () => Show(new PosOrderReadySheet(Till)),
