@@ -47,6 +47,9 @@ internal sealed class PosStopListSheet : PosPage
         Draw();
         var (result, until) = await Till.StopList!.SetAsync(r.Item.Id, r.CategoryId, Till.LocationId, mode,
             Till.TillLocation?.PointRules?.Timezone ?? TimeZoneInfo.Local.Id);
+        // The menu on the till shows the stop at once (PosItemStop.PatchMenu); the signal reaches the menu itself later.
+        if (result is PosStopWrite.Accepted or PosStopWrite.Unpublished)
+            Till.Controller.Taking.Value = PosItemStop.PatchMenu(Till.Controller.Taking.Value, r.Item.Id, mode != PosStopMode.Return);
         (_ui, var emit) = _ui.Finished(result switch
         {
             PosStopWrite.Accepted => $"{r.Item.Name}: {mode} {until}",

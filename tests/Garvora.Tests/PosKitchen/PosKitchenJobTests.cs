@@ -4,6 +4,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Hall;
+using Garvora.Pos.Hall.Timeline;
 using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
@@ -195,5 +196,42 @@ public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await again.OpenAsync(OrdersRig.LocationId);
         var entry = Assert.Single(again.State.Value.File.Entries, e => e.Name == "Ivo");
         Assert.Equal(3, entry.PartySize);
+    }
+
+    [Fact]
+    public async Task AnItemIsStoppedForTheVenueAsASignalOnTheMenuAndNotWhileOffline()
+    {
+        var storage = rig.Owner.Storage;
+        var sessions = rig.Owner.Sessions;
+        var online = true;
+        var writer = new PosItemStopWriter(storage, () => rig.Brand.DataBucket, async ct => (await sessions.CurrentOwnerIdAsync(ct))!,
+            () => online, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
+        var (stopped, until) = await writer.SetAsync("soup", "mains", OrdersRig.LocationId, PosStopMode.StopToday, "UTC");
+        Assert.Equal(PosStopWrite.Accepted, stopped);
+        Assert.NotNull(until);
+
+        online = false;
+        Assert.Equal(PosStopWrite.Unsupported, (await writer.SetAsync("soup", "mains", OrdersRig.LocationId, PosStopMode.Return, "UTC")).Result);
+    }
+
+    [Fact]
+    public async Task ATableIsBookedOnTheTimelineAndTheSameSlotAgainIsRefused()
+    {
+        await using var till = await TillRig.OpenAsync(rig, "till-k7");
+        var storage = rig.Owner.Storage;
+        var sessions = rig.Owner.Sessions;
+        var hall = HallPanelController.For(till.Monitor, new HallPanelData(new TablesRepository(storage, sessions),
+            new FloorPlanRepository(storage, sessions), new ReservationsRepository(storage, sessions),
+            new TableStatusRepository(storage, sessions)));
+        await hall.OpenAsync(OrdersRig.LocationId);
+        var day = ReservationTimeline.Today(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), TimeZoneInfo.Utc);
+        var draft = new TimelineDraft("t-7", "Table 7", ReservationTimeline.VenueLocalToUtc(day, 20, 0, TimeZoneInfo.Utc), 90, 4, "Mara");
+
+        Assert.Equal(TimelineDraftError.None, TimelineBooking.Validate(draft, hall.State.Value.Reservations));
+        var made = await hall.CreateReservationAsync(TimelineBooking.Input(draft));
+        Assert.NotNull(made);
+
+        Assert.Equal(TimelineDraftError.Overlap, TimelineBooking.Validate(draft with { Name = "Jon" }, hall.State.Value.Reservations));
     }
 }

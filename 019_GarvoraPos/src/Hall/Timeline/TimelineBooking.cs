@@ -79,7 +79,7 @@ public static class TimelineBooking
 		Name: d.Name.Trim(),
 		Phone: Blank(d.Phone),
 		Comment: Blank(d.Comment),
-		TableId: string.IsNullOrEmpty(d.TableId) ? null : d.TableId,
+		CodeId: string.IsNullOrEmpty(d.TableId) ? null : d.TableId,
 		TableLabel: string.IsNullOrEmpty(d.TableId) ? null : d.TableName
 	);
 
