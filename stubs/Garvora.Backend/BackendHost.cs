@@ -32,6 +32,7 @@ public static class BackendHost
         app.MapBusinessTabsEndpoints();
         app.MapRemoteDiagEndpoints();
         app.MapTicketEndpoints();
+        app.MapKitchenEndpoints();
         return app;
     }
 

@@ -9,6 +9,7 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Taking;
 
 namespace Garvora.App.Pos;
@@ -17,7 +18,7 @@ namespace Garvora.App.Pos;
 /// The till's kitchen side for the commands of batch C: the owner's kitchen setup (its KDS stations and station
 /// printers, <see cref="PosKitchenSetup"/>) that rush and the kitchen reprint read, the location's order-intake
 /// pause on the staff backend (<see cref="KitchenPauseClient"/>), the write-off, the stop list, the order number called
-/// on the pickup board, and the bill printed as a precheck.
+/// on the pickup board, the venue's last callers and the call an order came from, and the bill printed as a precheck.
 /// </summary>
 internal sealed partial class PosMode
 {
@@ -33,22 +34,61 @@ internal sealed partial class PosMode
     /// <summary>An item stopped or returned on the location's menu (the stop list's signal on storage).</summary>
     public PosItemStopWriter? StopList { get; private set; }
 
+    /// <summary>The call center's journal of the venue's calls (<see cref="LastCallerClient"/>); null until composed.</summary>
+    public LastCallerClient? LastCaller { get; private set; }
+
+    /// <summary>True once the call journal refused this staff session (403/404).</summary>
+    public StateCell<bool> CallerJournalRefused { get; } = new(false);
+
     /// <summary>A frame sent on the till's cloud socket (an order number called on the pickup board); false while it is
     /// not connected.</summary>
     public Func<string, CancellationToken, Task<bool>> SendFrame { get; private set; } = (_, _) => Task.FromResult(false);
 
-    /// <summary>Joins the kitchen pause and the write-off to the staff backend, the stop list to storage, the order
-    /// number's call to the cloud socket, and reads the owner's kitchen setup from
+    /// <summary>Joins the kitchen pause, the write-off and the call journal to the staff backend, the stop list to
+    /// storage, the order number's call to the cloud socket, follows the ticket for the call it came from, and reads the owner's kitchen setup from
     /// storage.</summary>
     private void ComposeKitchen(IS3Storing storage, ISessionProviding sessions, StaffApi staff,
         Func<string, CancellationToken, Task<bool>> sendFrame)
     {
         SendFrame = sendFrame;
+        LastCaller = LastCallerClient.Of(staff, storage, sessions);
+        Controller.Taking.Changed += OnCallerTicket;
         KitchenPause = KitchenPauseClient.Of(staff);
         Writeoffs = new PosWriteoffClient(MoneyApi.Of(staff));
         StopList = new PosItemStopWriter(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "",
             Network.IsOnline);
         _ = ReadKitchenSetupAsync(storage, sessions);
+    }
+
+    /// <summary>The venue's calls as the call journal answers them now; a refusal is remembered for the command.</summary>
+    public async Task<CallerLiveOutcome> CallsAsync()
+    {
+        var outcome = await LastCaller!.LiveAsync(await OwnerId(_life.Token) ?? "", LocationId, _life.Token);
+        CallerJournalRefused.Value = outcome is CallerLiveOutcome.NoJournal;
+        return outcome;
+    }
+
+    /// <summary>The call linked to the ticket (<see cref="CallerLinks"/>): once the order it started is created, the
+    /// call's outcome is that order; a ticket moved to another order drops the link.</summary>
+    private void OnCallerTicket(TakingUi t)
+    {
+        var links = CallerLinks.Of(Controller);
+        if (links.Current is not { } link) return;
+        switch (PosCaller.LinkStep(link, t.TargetOrder?.OrderId))
+        {
+            case CallerLinkStep.Outcome:
+                links.ClearIf(link);
+                _ = Task.Run(async () =>
+                {
+                    if (!await LastCaller!.OutcomeAsync(await OwnerId(_life.Token) ?? "", link.LocationId ?? LocationId, link.CallId,
+                            link.OrderId!, _life.Token))
+                        Ports.Flash("The call was not marked as ordered.");
+                });
+                break;
+            case CallerLinkStep.Drop:
+                links.ClearIf(link);
+                break;
+        }
     }
 
     private async Task ReadKitchenSetupAsync(IS3Storing storage, ISessionProviding sessions)

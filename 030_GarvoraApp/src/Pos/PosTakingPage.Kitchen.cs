@@ -8,6 +8,7 @@ using Garvora.Pos.Money.Comp;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Service.OrderReady;
 
 namespace Garvora.App.Pos;
@@ -19,8 +20,8 @@ internal sealed partial class PosTakingPage
 
     /// <summary>The kitchen, comp and lifecycle groups on this taking screen with their own facts (the owner's kitchen
     /// setup, a line that may go on the house, the orders that may be reopened); the kitchen pause where the location is
-    /// known and the staff backend joined; the waitlist, the table timeline and the order-ready call wherever the layout
-    /// places them.</summary>
+    /// known and the staff backend joined; the waitlist, the table timeline, the order-ready call and the last caller
+    /// (refused where the call journal refused the session) wherever the layout places them.</summary>
     private PosCommandContext KitchenFacts(PosCommandContext c, TakingUi t)
     {
         if (!_kitchenHeard)
@@ -28,6 +29,7 @@ internal sealed partial class PosTakingPage
             _kitchenHeard = true;
             Listen(Till.KitchenSetup);
             Listen(Till.Controller.PendingDraft);
+            Listen(Till.CallerJournalRefused);
             _ = Till.Controller.CheckPendingDraftAsync();
         }
         c = PosKitchenCommands.WithFacts(c.With(PosKitchenCommands.Facts.Screen), t, Till.KitchenSetup.Value,
@@ -37,7 +39,8 @@ internal sealed partial class PosTakingPage
         c = PosLifecycleCommands.WithFacts(c.With(PosLifecycleCommands.Facts.Screen), t, Till.Controller.ReopenCandidates().Count,
             PosLifecycleCommands.IsManagerRole(Till.Me.Role));
         return c.With(KitchenPauseCommand.Facts.On, Till.LocationId != "" && Till.KitchenPause is not null)
-            .With(WaitlistCommands.Facts.Window).With(PosHallTimelineCommands.Facts.Timeline).With(PosOrderReadyCommand.Facts.On);
+            .With(WaitlistCommands.Facts.Window).With(PosHallTimelineCommands.Facts.Timeline).With(PosOrderReadyCommand.Facts.On)
+            .With(LastCallerCommand.Facts.On, Till.LastCaller is not null).With(LastCallerCommand.Facts.NoJournal, Till.CallerJournalRefused.Value);
     }
 
     private Func<Task>? RunKitchen(string id) => id switch
@@ -77,6 +80,7 @@ internal sealed partial class PosTakingPage
         "orderReadyCall" => () => Show(new PosOrderReadySheet(Till)),
         "waitlistOpen" => () => Show(new PosWaitlistSheet(Till)),
         "tableTimeline" => () => Show(new PosTimelineSheet(Till)),
+        "lastCaller" => () => Show(new PosLastCallerSheet(Till)),
         _ => null,
     };
 

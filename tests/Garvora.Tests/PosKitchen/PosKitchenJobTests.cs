@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Garvora.Core.Net;
 using Garvora.Orders.Data;
 using Garvora.Pos.Catalog;
@@ -9,6 +10,7 @@ using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Service.KitchenPause;
+using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
@@ -233,5 +235,38 @@ public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.NotNull(made);
 
         Assert.Equal(TimelineDraftError.Overlap, TimelineBooking.Validate(draft with { Name = "Jon" }, hall.State.Value.Reservations));
+    }
+
+    [Fact]
+    public async Task ACallersTicketBecomesTheCallsOrderAndAnUnknownCallIsRefused()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k8");
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var callers = LastCallerClient.Of(rig.Staff, rig.Owner.Storage, rig.Owner.Sessions);
+        // The venue's telephony reports a call to the call center's journal.
+        await rig.Staff.PostAsync(LastCallerClient.Path, new JsonObject
+        {
+            ["action"] = "call", ["locationId"] = OrdersRig.LocationId, ["callerE164"] = "+385 91 555 0100", ["line"] = "1",
+        });
+        var live = Assert.IsType<CallerLiveOutcome.Done>(await callers.LiveAsync(owner, OrdersRig.LocationId));
+        var call = Assert.Single(PosCaller.Candidates(live.Calls, DateTimeOffset.UtcNow));
+        Assert.Equal("+385915550100", call.Phone);
+
+        // The caller's ticket, linked to the call as the last-caller sheet starts it, is parked as an order.
+        Assert.True(till.Taking.NewTicket());
+        var links = CallerLinks.Of(till.Controller);
+        links.Start(call.CallId, OrdersRig.LocationId);
+        till.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), new Dictionary<string, string>(), [], 1);
+        var parked = await till.Taking.ParkAsync();
+        var link = links.Current!;
+        Assert.Equal(parked.OrderId, link.OrderId);
+        Assert.True(await callers.OutcomeAsync(owner, OrdersRig.LocationId, link.CallId, link.OrderId!));
+
+        live = Assert.IsType<CallerLiveOutcome.Done>(await callers.LiveAsync(owner, OrdersRig.LocationId));
+        Assert.True(Assert.Single(PosCaller.Candidates(live.Calls, DateTimeOffset.UtcNow)).Ordered);
+        await SentAsync(till);
+        Assert.Equal(call.CallId, (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, parked.OrderId!))!.CallId);
+        Assert.False(await callers.OutcomeAsync(owner, OrdersRig.LocationId, "call-none", parked.OrderId!));
     }
 }
