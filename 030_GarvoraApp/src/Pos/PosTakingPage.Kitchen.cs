@@ -76,6 +76,7 @@ internal sealed partial class PosTakingPage
             Till.Show(new PosTakingPage(Till));
         })),
         "staffMealOrder" => () => Show(new PosCompSheet(Till)),
+        "compItem" => () => Show(new PosLineCompSheet(Till)),
         "readyQueue" => () => Show(new PosReadyQueueSheet(Till)),
         "orderReadyCall" => () => Show(new PosOrderReadySheet(Till)),
         "waitlistOpen" => () => Show(new PosWaitlistSheet(Till)),

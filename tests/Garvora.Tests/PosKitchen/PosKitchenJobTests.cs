@@ -100,6 +100,23 @@ public sealed class PosKitchenJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task ASavedLineIsPutOnTheHouseInTheStoredOrderAndAnUnknownLineIsRefused()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-k9");
+        var orderId = await OpenPlacedAsync(till);
+
+        Assert.Equal(CompOutcome.Nothing, (await till.Controller.SetLineCompAsync("zz", PosLineComp.Rule("birthday"), null)).Outcome);
+        var comped = await till.Controller.SetLineCompAsync("a1", PosLineComp.Rule("birthday"), null);
+        Assert.True(comped.Ok, comped.Detail);
+        await SentAsync(till);
+
+        var line = (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId))!.Items.Single(i => i.LineId == "a1");
+        Assert.Equal(0, line.TotalPrice);
+        Assert.True(PosLineComp.IsComped(till.Controller.Taking.Value.SavedLines.Single(l => l.LineId == "a1")));
+    }
+
+    [Fact]
     public async Task TheOpenOrderIsClosedAsAStaffMealAndAGuestMealWithoutANoteIsRefused()
     {
         await using var pipeline = rig.Pipeline.Start();
