@@ -27,11 +27,13 @@ public static class BackendHost
         app.MapPosMoneyEndpoints();
         app.MapPosCatalogEndpoints();
         app.MapPosServiceEndpoints(clock);
+        app.MapShiftEndpoints(clock);
         app.MapPosHostEndpoints();
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
         app.MapRemoteDiagEndpoints();
         app.MapTicketEndpoints();
+        app.MapPaymentsEndpoints();
         app.MapKitchenEndpoints();
         return app;
     }

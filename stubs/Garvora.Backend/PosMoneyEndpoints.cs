@@ -1,10 +1,11 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
-// refunds (of a recorded sale, or without a receipt; their rows and total negative) and the tax-free form (action taxFree, issue / void),
+// refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
+// and the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
-// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs (set, verify), the
+// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs and badges (set, verify), the
 // layaway hold (hold, consume, release; held against the stand-in's stock, PosStock) and the pay link (create, cancel, status). Each ledger is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified). A refused call
 // answers an error status with {"error": code} (the pay link: {"refusal": code} or {"field": name}).
@@ -30,6 +31,7 @@ public static class PosMoneyEndpoints
         var redeemed = new HashSet<string>(StringComparer.Ordinal);
         var debts = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
         var pins = new Dictionary<string, string>(StringComparer.Ordinal);
+        var badges = new Dictionary<string, string>(StringComparer.Ordinal);
         var holds = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var stock = PosStock.Of(app);
         var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
@@ -166,6 +168,26 @@ public static class PosMoneyEndpoints
         {
             switch (Str(body, "action"))
             {
+                case "networkLookup":
+                    // The owner's sales at the searched locations whose number, id or order number is the query, each with
+                    // what is left to refund by line and the refunds made of it.
+                    var query = (Str(body, "query") ?? "").Trim();
+                    var searched = ((body["searchLocationIds"] as JsonArray)?.Select(n => n is JsonValue v && v.TryGetValue(out string? id) ? id : null)
+                        .OfType<string>() ?? []).ToHashSet(StringComparer.Ordinal);
+                    if (query.Length == 0) return Error(400, "invalid_query");
+                    var matches = new JsonArray();
+                    foreach (var (key, r) in receipts)
+                        if (key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && Str(r, "type") == "sale" && searched.Contains(Str(r, "locationId") ?? "")
+                            && (Str(r, "id") == query || Str(r, "orderNumber") == query || Num(r["number"]) is { } n && n.ToString(CultureInfo.InvariantCulture) == query))
+                            matches.Add(new JsonObject
+                            {
+                                ["locationId"] = Str(r, "locationId"), ["receipt"] = r.DeepClone(),
+                                ["remaining"] = new JsonObject(Remaining(who.Owner, r).Select(kv =>
+                                    KeyValuePair.Create(kv.Key.ToString(CultureInfo.InvariantCulture), (JsonNode?)kv.Value))),
+                                ["refunds"] = new JsonArray([.. refundOps.Where(x => x.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal)
+                                    && Str(x.Value, "originalReceiptId") == Str(r, "id")).Select(x => (JsonNode?)x.Value.DeepClone())]),
+                            });
+                    return Results.Json(new JsonObject { ["matches"] = matches, ["searched"] = searched.Count, ["failed"] = new JsonArray(), ["truncated"] = false });
                 case "refund":
                     if (Str(body, "opId") is not { } opId || Str(body, "locationId") is not { } location) return Error(400, "invalid_request");
                     if (refundOps.TryGetValue(who.Owner + "/" + opId, out var done)) return Results.Json(new JsonObject { ["receipt"] = done.DeepClone() });
@@ -427,13 +449,29 @@ public static class PosMoneyEndpoints
             }
             return Results.Json(new JsonObject { ["ok"] = true });
         });
+        app.MapPut("/admin/staff/pin/badge", async (HttpRequest req) =>
+        {
+            if (Caller(req) is not { } who) return Error(401, "no_session");
+            var body = await BodyAsync(req);
+            if (Str(body, "targetSub") is not { } target || Str(body, "badge") is not { } badge) return Error(400, "badge_invalid");
+            lock (gate)
+            {
+                if (badges.Any(b => b.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && b.Value == badge && b.Key != who.Owner + "/" + target))
+                    return Error(409, "badge_taken");
+                badges[who.Owner + "/" + target] = badge;
+            }
+            return Results.Json(new JsonObject { ["ok"] = true });
+        });
+        // A PIN or a badge ({pin} or {badge}) names the staff member it was set for.
         app.MapPost("/admin/staff/pin/verify", async (HttpRequest req) =>
         {
             if (Caller(req) is not { } who) return Error(401, "no_session");
-            var pin = Str(await BodyAsync(req), "pin");
+            var body = await BodyAsync(req);
+            var pin = Str(body, "pin");
+            var badge = Str(body, "badge");
             lock (gate)
             {
-                var match = pins.FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == pin);
+                var match = (badge is null ? pins : badges).FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == (badge ?? pin));
                 return Results.Json(match.Key is null ? new JsonObject { ["ok"] = false }
                     : new JsonObject { ["ok"] = true, ["operator"] = new JsonObject { ["sub"] = match.Key[(who.Owner.Length + 1)..] } });
             }
