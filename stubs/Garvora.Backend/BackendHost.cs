@@ -34,6 +34,7 @@ public static class BackendHost
         app.MapRemoteDiagEndpoints();
         app.MapTicketEndpoints();
         app.MapPaymentsEndpoints();
+        app.MapKitchenEndpoints();
         return app;
     }
 
