@@ -15,6 +15,7 @@ using Garvora.Orders.Logic;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Signals;
 using Garvora.Orders.State;
+using Garvora.Orders.Taking;
 using Garvora.Pos.Card;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
@@ -191,6 +192,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             StationId = sync.InstallationId,
             StationName = Environment.MachineName,
             HomeLocationId = () => LocationId,
+            Drafts = new TicketDraftStore(Path.Combine(dir, "drafts"), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
             VoidPolicyOf = Settings.PolicyOf,
             ReturnReasonsOf = Settings.ReasonsOf,
             DataText = async (key, ct) => await storage.DownloadTextAsync(brand.DataBucket, key, ct) ?? "",
@@ -314,6 +316,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         Taking.NewTicket();
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
         ComposeTicket(storage, () => brand.DataBucket, ws.SendTextAsync, async ct => await sessions.CurrentOwnerIdAsync(ct));
+        ComposeKitchen(storage, sessions, staff, ws.SendTextAsync);
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
         ComposeShift(auth, staff);

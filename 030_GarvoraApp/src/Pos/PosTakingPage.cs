@@ -62,6 +62,7 @@ internal sealed partial class PosTakingPage : PosPage
         if (t.Editing is { } editing) menu = Options(editing);
 
         var ticket = PosViews.Column(PosViews.Text(t.TargetOrder is { } o ? $"Order {o.OrderNumber}" : "New ticket"));
+        ticket.Children.Add(TicketHeader(t));
         foreach (var line in t.SentLines)
             ticket.Children.Add(PosViews.Text($"{line.Quantity:0.##} × {line.Name}  {line.LineTotal:0.00}  (sent)"));
         foreach (var line in t.Lines)
