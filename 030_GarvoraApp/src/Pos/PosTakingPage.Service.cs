@@ -1,15 +1,45 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Service.Parcels;
+using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.StockReserve;
+using Garvora.Pos.Service.StockTools;
+using Garvora.Pos.Service.Training;
+using Garvora.Pos.Service.WebLinks;
 
 namespace Garvora.App.Pos;
 
 /// <summary>The till's commands of E: service features and the till's settings: their facts and what each runs.</summary>
 internal sealed partial class PosTakingPage
 {
-    private PosCommandContext ServiceFacts(PosCommandContext c, TakingUi t) => c;
+    /// <summary>The features' own state: the print path (a printer, a paired bridge or slips that failed), the
+    /// service features joined, training running, the ticket's last line picked for the stock, a visit open.</summary>
+    private PosCommandContext ServiceFacts(PosCommandContext c, TakingUi t) => c
+        .With(PrintQueueCommand.Facts.On, Till.SlipPrinter is not null || Till.LanLink.Value is not null || Till.PrintFailures.Count > 0)
+        .With(WebLinksCommand.Facts.On, Till.ServiceReady)
+        .With(PosStockToolsCommand.Facts.On, Till.ServiceReady && Till.AdminWeb != "")
+        .With(PosStockReserve.Facts.On, Till.ServiceReady)
+        .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
+        .With(PosTrainingCommand.Facts.On, Till.Training.Active)
+        .With(PosAppointmentCheckout.Facts.Visit, Till.Controller.AppointmentVisit is not null);
 
     private Func<Task>? RunService(string id) => id switch
     {
+        PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
+        PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
+        PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
+        PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
+        PosAppointmentCheckout.BookVisitId => async () =>
+        {
+            if (await Till.Controller.BookVisitUrlAsync(Till.AdminWeb, Till.Locale) is { } url) Till.OpenWeb(url);
+        },
         _ => null,
     };
+
+    private Task Web(string url)
+    {
+        Till.OpenWeb(url);
+        return Task.CompletedTask;
+    }
 }

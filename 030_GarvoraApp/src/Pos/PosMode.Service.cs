@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using System.IO;
+using Garvora.Core.Session;
+using Garvora.Core.Storage;
+using Garvora.Orders.Data;
+using Garvora.Pos.Offline;
+using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.StockReserve;
+using Garvora.Pos.Service.Training;
+using Garvora.Pos.Service.WebLinks;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The till's service features: the location's staff links (<see cref="PosWebLinksRepository"/>), the stock
+/// reservations over the staff backend (<see cref="PosStockReserveClient"/> under <see cref="PosStockReserveGuard"/>),
+/// training mode kept under the till's folder (<see cref="PosTrainingMode"/>), the bridge's print jobs
+/// (<see cref="BridgeJobsClient"/>), the offline queue's drain, and the admin web pages the web commands open.
+/// </summary>
+internal sealed partial class PosMode
+{
+    private Func<string> _adminWeb = () => "";
+    private string _trainingDir = "";
+    private BridgeJobsClient? _printJobsClient;
+
+    public PosWebLinksRepository WebLinks { get; private set; } = null!;
+    public PosStockReserveGuard StockReserve { get; private set; } = null!;
+
+    /// <summary>Training mode of this till (the process-wide one the checkout and the write gate read), bound to the
+    /// till's location.</summary>
+    public PosTrainingMode Training => PosTrainingMode.Shared;
+
+    /// <summary>The location's language for the feature texts.</summary>
+    public string Locale => TillLocation?.Language ?? "en";
+
+    /// <summary>Joins the service features to the till; called by <see cref="ComposeAsync"/> beside the hardware.</summary>
+    private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir)
+    {
+        _adminWeb = () => sessions.Brand.AdminWebBase;
+        WebLinks = new PosWebLinksRepository(storage, sessions);
+        StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync),
+            async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "", (what, ex) => Ports.Flash(what + ": " + ex.Message));
+        _trainingDir = Path.Combine(dir, "training");
+        Training.Bind(_trainingDir, LocationId == "" ? null! : LocationId);
+    }
+
+    /// <summary>True once the service features are joined (the facts of their commands read it).</summary>
+    public bool ServiceReady => WebLinks is not null;
+
+    /// <summary>Opens an admin web page of the location in the browser, as the app opens its links.</summary>
+    public void OpenWeb(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+
+    /// <summary>The admin web's base address of the signed-in brand.</summary>
+    public string AdminWeb => _adminWeb();
+
+    /// <summary>The jobs the paired bridge holds (<c>GET /jobs</c>), read into <see cref="PrintJobs"/>.</summary>
+    public BridgeJobsClient PrintJobsClient => _printJobsClient ??=
+        new BridgeJobsClient(new BridgeLinkJobsTransport(_ => Task.FromResult(LanLink.Value)));
+
+    public async Task RefreshPrintJobsAsync() => PrintJobs.Value = await PrintJobsClient.ListAsync(_life.Token);
+
+    /// <summary>Sends the orders the offline queue holds as order signals (create, then the payment as an update).</summary>
+    public Task<DrainResult> DrainOfflineAsync() => OfflineOrderSync.DrainAsync(Offline,
+        (folder, id, payload) => Monitor.Actions.CreateOrderAsync(folder, id, payload),
+        (folder, id, payload) => Monitor.Actions.UpdateOrderFieldsAsync(folder, id, payload));
+}
