@@ -20,6 +20,7 @@ namespace Garvora.App.Pos;
 internal sealed partial class PosMode
 {
     private Func<string> _adminWeb = () => "";
+    private Func<CancellationToken, Task<string>> _owner = _ => Task.FromResult("");
     private string _trainingDir = "";
     private BridgeJobsClient? _printJobsClient;
 
@@ -38,11 +39,15 @@ internal sealed partial class PosMode
     {
         _adminWeb = () => sessions.Brand.AdminWebBase;
         WebLinks = new PosWebLinksRepository(storage, sessions);
-        StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync),
-            async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "", (what, ex) => Ports.Flash(what + ": " + ex.Message));
+        _owner = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "";
+        StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), _owner,
+            (what, ex) => Ports.Flash(what + ": " + ex.Message));
         _trainingDir = Path.Combine(dir, "training");
         Training.Bind(_trainingDir, LocationId == "" ? null! : LocationId);
     }
+
+    /// <summary>The signed-in owner, whose folders and reservations the features address.</summary>
+    public Task<string> OwnerIdAsync() => _owner(_life.Token);
 
     /// <summary>True once the service features are joined (the facts of their commands read it).</summary>
     public bool ServiceReady => WebLinks is not null;

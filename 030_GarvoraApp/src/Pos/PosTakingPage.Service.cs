@@ -1,5 +1,6 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Hall;
 using Garvora.Pos.Service.Appointments;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
@@ -28,6 +29,9 @@ internal sealed partial class PosTakingPage
     {
         PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
         PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
+        WebLinksCommand.Id => () => Show(new PosWebLinksSheet(Till,
+            HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role))),
+        PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
         PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
         PosAppointmentCheckout.BookVisitId => async () =>
