@@ -58,9 +58,9 @@ internal sealed partial class PosMode
     /// <summary>The admin web's base address of the signed-in brand.</summary>
     public string AdminWeb => _adminWeb();
 
-    /// <summary>The jobs the paired bridge holds (<c>GET /jobs</c>), read into <see cref="PrintJobs"/>.</summary>
+    /// <summary>The jobs the paired bridge (or this PC's) holds (<c>GET /jobs</c>), read into <see cref="PrintJobs"/>.</summary>
     public BridgeJobsClient PrintJobsClient => _printJobsClient ??=
-        new BridgeJobsClient(new BridgeLinkJobsTransport(_ => Task.FromResult(LanLink.Value)));
+        new BridgeJobsClient(new BridgeLinkJobsTransport(BridgeAsync));
 
     public async Task RefreshPrintJobsAsync() => PrintJobs.Value = await PrintJobsClient.ListAsync(_life.Token);
 

@@ -14,10 +14,10 @@ namespace Garvora.App.Pos;
 /// <summary>The till's commands of E: service features and the till's settings: their facts and what each runs.</summary>
 internal sealed partial class PosTakingPage
 {
-    /// <summary>The features' own state: the print path (a printer, a paired bridge or slips that failed), the
+    /// <summary>The features' own state: the till's tracked slip printer (whose failures the queue shows), the
     /// service features joined, training running, the ticket's last line picked for the stock, a visit open.</summary>
     private PosCommandContext ServiceFacts(PosCommandContext c, TakingUi t) => c
-        .With(PrintQueueCommand.Facts.On, Till.SlipPrinter is not null || Till.LanLink.Value is not null || Till.PrintFailures.Count > 0)
+        .With(PrintQueueCommand.Facts.On, Till.Slips is not null)
         .With(WebLinksCommand.Facts.On, Till.ServiceReady)
         .With(PosStockToolsCommand.Facts.On, Till.ServiceReady && Till.AdminWeb != "")
         .With(PosStockReserve.Facts.On, Till.ServiceReady)
@@ -34,6 +34,7 @@ internal sealed partial class PosTakingPage
         PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
         PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
+        PosAppointmentCheckout.CommandId => () => Show(new PosAppointmentSheet(Till)),
         PosAppointmentCheckout.BookVisitId => async () =>
         {
             if (await Till.Controller.BookVisitUrlAsync(Till.AdminWeb, Till.Locale) is { } url) Till.OpenWeb(url);
