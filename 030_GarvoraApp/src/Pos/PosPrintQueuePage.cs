@@ -60,7 +60,7 @@ internal sealed class PosPrintQueuePage : PosPage
         foreach (var f in failed)
             page.Children.Add(PosViews.Row([
                 PosViews.Text($"{Kind(f.Kind)}: {f.Caption ?? f.OpId} · {f.Reason}" + (f.RetrySafe ? "" : " · " + _t.MayHavePrinted)),
-                PosViews.Button(_t.Retry, () => RetryAsync(f.OpId), Till, Till.PaperText is not null),
+                PosViews.Button(_t.Retry, () => RetryAsync(f.OpId), Till),
                 PosViews.Button(_t.Dismiss, () => Till.PrintFailures.Dismiss(f.OpId)),
             ]));
 
@@ -93,7 +93,7 @@ internal sealed class PosPrintQueuePage : PosPage
 
     private async Task RetryAsync(string opId)
     {
-        _note = await Till.Slips.RetryAsync(opId, Till.PaperText!) switch
+        _note = await Till.Slips.RetryAsync(opId, Till.PaperText) switch
         {
             PrecheckOutcome.Queued => _t.RetryQueued,
             PrecheckOutcome.Failed f => PrintQueueTexts.Fill(_t.RetryFailed, "reason", f.Reason),
