@@ -4,6 +4,7 @@ using Garvora.Core.Session;
 using Garvora.Core.Storage;
 using Garvora.Orders.Data;
 using Garvora.Pos.Offline;
+using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.StockReserve;
 using Garvora.Pos.Service.Training;
@@ -21,11 +22,13 @@ internal sealed partial class PosMode
 {
     private Func<string> _adminWeb = () => "";
     private Func<CancellationToken, Task<string>> _owner = _ => Task.FromResult("");
-    private string _trainingDir = "";
     private BridgeJobsClient? _printJobsClient;
 
     public PosWebLinksRepository WebLinks { get; private set; } = null!;
     public PosStockReserveGuard StockReserve { get; private set; } = null!;
+
+    /// <summary>The account's label settings and products (<c>label</c> documents on the data bucket).</summary>
+    public PosLabelStore Labels { get; private set; } = null!;
 
     /// <summary>Training mode of this till (the process-wide one the checkout and the write gate read), bound to the
     /// till's location.</summary>
@@ -42,8 +45,8 @@ internal sealed partial class PosMode
         _owner = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "";
         StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), _owner,
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
-        _trainingDir = Path.Combine(dir, "training");
-        Training.Bind(_trainingDir, LocationId == "" ? null! : LocationId);
+        Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct));
+        Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);
     }
 
     /// <summary>The signed-in owner, whose folders and reservations the features address.</summary>

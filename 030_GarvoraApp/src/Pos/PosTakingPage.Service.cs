@@ -2,6 +2,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.StockReserve;
@@ -21,6 +22,7 @@ internal sealed partial class PosTakingPage
         .With(WebLinksCommand.Facts.On, Till.ServiceReady)
         .With(PosStockToolsCommand.Facts.On, Till.ServiceReady && Till.AdminWeb != "")
         .With(PosStockReserve.Facts.On, Till.ServiceReady)
+        .With(PosLabelPrintCommand.Facts.On, Till.ServiceReady)
         .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosTrainingCommand.Facts.On, Till.Training.Active)
         .With(PosAppointmentCheckout.Facts.Visit, Till.Controller.AppointmentVisit is not null);
@@ -31,6 +33,7 @@ internal sealed partial class PosTakingPage
         PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
         WebLinksCommand.Id => () => Show(new PosWebLinksSheet(Till,
             HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role))),
+        PosLabelPrintCommand.Id => () => Show(new PosLabelPrintSheet(Till)),
         PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
         PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
