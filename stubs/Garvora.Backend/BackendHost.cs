@@ -31,6 +31,7 @@ public static class BackendHost
         app.MapTelemetryEndpoints(cdnFolder);
         app.MapBusinessTabsEndpoints();
         app.MapRemoteDiagEndpoints();
+        app.MapServiceFeatureEndpoints();
         return app;
     }
 

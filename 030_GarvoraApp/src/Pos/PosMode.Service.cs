@@ -4,6 +4,7 @@ using Garvora.Core.Session;
 using Garvora.Core.Storage;
 using Garvora.Orders.Data;
 using Garvora.Pos.Offline;
+using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.StockReserve;
@@ -27,6 +28,9 @@ internal sealed partial class PosMode
     public PosWebLinksRepository WebLinks { get; private set; } = null!;
     public PosStockReserveGuard StockReserve { get; private set; } = null!;
 
+    /// <summary>The location's ad screens: read from its profile, changed through the staff backend's <c>/signage/ops</c>.</summary>
+    public AdScreenClient AdScreen { get; private set; } = null!;
+
     /// <summary>The account's label settings and products (<c>label</c> documents on the data bucket).</summary>
     public PosLabelStore Labels { get; private set; } = null!;
 
@@ -45,6 +49,7 @@ internal sealed partial class PosMode
         _owner = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "";
         StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), _owner,
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
+        AdScreen = AdScreenClient.Of(storage, sessions, staff);
         Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct));
         Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);
     }

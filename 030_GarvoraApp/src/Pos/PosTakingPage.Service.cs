@@ -1,6 +1,7 @@
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Hall;
+using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.Appointments;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
@@ -23,6 +24,8 @@ internal sealed partial class PosTakingPage
         .With(PosStockToolsCommand.Facts.On, Till.ServiceReady && Till.AdminWeb != "")
         .With(PosStockReserve.Facts.On, Till.ServiceReady)
         .With(PosLabelPrintCommand.Facts.On, Till.ServiceReady)
+        .With(AdScreenCommand.Facts.On, Till.ServiceReady)
+        .With(AdScreenCommand.Facts.Forbidden, !c.CanHallAdmin)
         .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosTrainingCommand.Facts.On, Till.Training.Active)
         .With(PosAppointmentCheckout.Facts.Visit, Till.Controller.AppointmentVisit is not null);
@@ -33,6 +36,7 @@ internal sealed partial class PosTakingPage
         PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
         WebLinksCommand.Id => () => Show(new PosWebLinksSheet(Till,
             HallPanelLogic.CanHallAdmin(Till.Me.Role, Till.Controller.ActiveOperator.Value?.Role))),
+        AdScreenCommand.Id => () => Show(new PosAdScreenSheet(Till)),
         PosLabelPrintCommand.Id => () => Show(new PosLabelPrintSheet(Till)),
         PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
