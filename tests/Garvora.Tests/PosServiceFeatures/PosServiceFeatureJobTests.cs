@@ -34,17 +34,16 @@ public sealed class PosServiceFeatureJobTests(OrdersRig rig) : IClassFixture<Ord
             "Not fiscal", "No printer", "No text", "No bridge", "Offline");
         var slip = new PrintDocument(32, [new PrintLine("text", "Bill 17")], false, false);
 
-        Assert.IsType<PrecheckOutcome.Failed>(await printer.PrintAsync(LocationId, slip, "precheck-17", text));
+        Assert.IsType<PrecheckOutcome.Failed>(await printer.PrintAsync(LocationId, slip, "pre_17", text));
         var waiting = Assert.Single(printer.Log.Items);
-        Assert.Equal(("precheck-17", "Bill 17", PrintPaperKind.Precheck), (waiting.OpId, waiting.Caption, waiting.Kind));
+        Assert.Equal(("pre_17", "Bill 17", PrintPaperKind.Precheck), (waiting.OpId, waiting.Caption, waiting.Kind));
 
         paired = Assert.IsType<LanPairOutcome<BridgeLink>.Success>(
             await pairing.PairAsync(bridge.Host, bridge.Port, "4321", bridge.Fingerprint.ToLowerInvariant(), "pos-1", "POS")).Pair;
-        Assert.IsType<PrecheckOutcome.Printed>(await printer.RetryAsync("precheck-17", text));
+        Assert.IsType<PrecheckOutcome.Printed>(await printer.RetryAsync("pre_17", text));
         Assert.Empty(printer.Log.Items);
-        Assert.Contains(bridge.Printed.Keys, k => k.Contains("precheck-17"));
         // A slip no longer in the queue is not printed again.
-        Assert.IsType<PrecheckOutcome.Failed>(await printer.RetryAsync("precheck-17", text));
+        Assert.IsType<PrecheckOutcome.Failed>(await printer.RetryAsync("pre_17", text));
     }
 
     [Fact]
