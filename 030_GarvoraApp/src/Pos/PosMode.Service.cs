@@ -2,7 +2,13 @@ using System.Diagnostics;
 using System.IO;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
+using System.Text.Json.Nodes;
+using Garvora.Auth.Storage;
 using Garvora.Orders.Data;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Design.Model;
+using Garvora.Pos.Design.Session;
+using Garvora.Pos.Design.Write;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.LabelPrint;
@@ -24,6 +30,10 @@ internal sealed partial class PosMode
     private Func<string> _adminWeb = () => "";
     private Func<CancellationToken, Task<string>> _owner = _ => Task.FromResult("");
     private BridgeJobsClient? _printJobsClient;
+    private PosViewSettingsRepository _viewSettings = null!;
+    private PosDesignWriter _design = null!;
+    private Func<CancellationToken, Task<(string Key, string? Text)>> _settingsFile = _ => Task.FromResult(("", (string?)null));
+    private string _deviceId = "";
 
     public PosWebLinksRepository WebLinks { get; private set; } = null!;
     public PosStockReserveGuard StockReserve { get; private set; } = null!;
@@ -42,8 +52,20 @@ internal sealed partial class PosMode
     public string Locale => TillLocation?.Language ?? "en";
 
     /// <summary>Joins the service features to the till; called by <see cref="ComposeAsync"/> beside the hardware.</summary>
-    private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir)
+    private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir, string deviceId)
     {
+        _deviceId = deviceId;
+        _viewSettings = new PosViewSettingsRepository(storage, sessions);
+        _design = new PosDesignWriter(storage, () => sessions.Brand.DataBucket);
+        // The location's own settings file, else the owner's (the one the till's layout is read from).
+        _settingsFile = async ct =>
+        {
+            var owner = await sessions.CurrentOwnerIdAsync(ct) ?? "";
+            foreach (var key in new[] { PosViewSettingsRepository.LocationPath(owner, LocationId), PosViewSettingsRepository.OwnerPath(owner) })
+                try { return (key, await storage.DownloadTextAsync(sessions.Brand.DataBucket, key, ct)); }
+                catch (Exception ex) when (StorageErrors.IsNotFound(ex)) { }
+            return (PosViewSettingsRepository.LocationPath(owner, LocationId), null);
+        };
         _adminWeb = () => sessions.Brand.AdminWebBase;
         WebLinks = new PosWebLinksRepository(storage, sessions);
         _owner = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "";
@@ -72,8 +94,47 @@ internal sealed partial class PosMode
 
     public async Task RefreshPrintJobsAsync() => PrintJobs.Value = await PrintJobsClient.ListAsync(_life.Token);
 
+    /// <summary>A design session on this register's workspace of the settings file, with the live settings it previews
+    /// over; no session when the entry is refused or the file has no workspace.</summary>
+    public async Task<(PosDesignSession? Session, PosDesignPreview? Open)> OpenDesignAsync(PosDesignEntryState entry)
+    {
+        var block = PosDesignSession.CheckEntry(entry);
+        var (key, text) = await _settingsFile(_life.Token);
+        var live = await _viewSettings.FetchAsync(LocationId, _life.Token);
+        if (block != PosDesignEntryBlock.None || text is null || live is null || JsonNode.Parse(text) is not JsonObject file)
+            return (null, new PosDesignPreview(key, DesignContext(), live!, block));
+        var workspaces = PosDesignSave.WorkspacesRaw(file);
+        if ((PosDesignSave.DeviceProfileId(file, _deviceId) ?? PosDesignSave.MirrorWorkspaceId(file)) is not { } workspace)
+            return (null, new PosDesignPreview(key, DesignContext(), live, block));
+        var open = new PosDesignPreview(key, DesignContext(), live, block);
+        var start = new PosDesignStart(file, workspace, PosDesignSession.PartFor(workspaces?[workspace] as JsonObject, "desktop"), open.Context,
+            LocationId);
+        return (PosDesignSession.Open(start, entry), open);
+    }
+
+    /// <summary>Writes a design session's ops to the settings file, then applies the settings as saved.</summary>
+    public async Task<PosDesignWrite> SaveDesignAsync(PosDesignPreview open, PosDesignSaveRequest request)
+    {
+        var saved = await _design.SaveAsync(open.Key, LocationId, request, open.Context,
+            new PosDesignActor(Me.Sub, Me.Name, Me.Role), _life.Token);
+        if (saved.Kind == PosDesignSaveKind.Saved && await _viewSettings.FetchAsync(LocationId, _life.Token) is { } now)
+            Controller.ApplyLiveViewSettings(LocationId, now);
+        return saved;
+    }
+
+    private PosDesignContext DesignContext() => new()
+    {
+        Platform = "maui", DeviceId = _deviceId, DeviceKind = "maui", FormFactor = "desktop", DeviceName = Environment.MachineName,
+        Now = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss"), NewId = Guid.NewGuid().ToString("N")[..12],
+        NewButtonId = Guid.NewGuid().ToString("N")[..12],
+    };
+
     /// <summary>Sends the orders the offline queue holds as order signals (create, then the payment as an update).</summary>
     public Task<DrainResult> DrainOfflineAsync() => OfflineOrderSync.DrainAsync(Offline,
         (folder, id, payload) => Monitor.Actions.CreateOrderAsync(folder, id, payload),
         (folder, id, payload) => Monitor.Actions.UpdateOrderFieldsAsync(folder, id, payload));
 }
+
+/// <summary>An open screen setup: the settings file's key, the design context, the live settings it previews over and
+/// the entry's refusal.</summary>
+internal sealed record PosDesignPreview(string Key, PosDesignContext Context, PosViewSettings Live, PosDesignEntryBlock Refusal);

@@ -32,6 +32,7 @@ internal sealed partial class PosTakingPage
 
     private Func<Task>? RunService(string id) => id switch
     {
+        "designMode" => () => Show(new PosDesignPage(Till)),
         PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
         PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
         WebLinksCommand.Id => () => Show(new PosWebLinksSheet(Till,
