@@ -104,8 +104,8 @@ internal sealed class PosDesignPage : PosPage
 
     private async Task SaveAsync()
     {
-        // The session's freeze is released by its exit, before the write.
-        var exit = _session!.Exit(PosDesignExitKind.Save);
+        // The session's freeze is released by its exit, before the write; the workspace the till draws from is saved.
+        var exit = _session!.Exit(PosDesignExitKind.Save, "workspace");
         var saved = await Till.SaveDesignAsync(_open!, exit.Save!);
         _note = saved.Kind switch
         {

@@ -11,6 +11,7 @@ using Garvora.Pos.Design.Session;
 using Garvora.Pos.Design.Write;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Service.AdScreen;
+using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.StockReserve;
@@ -40,6 +41,9 @@ internal sealed partial class PosMode
 
     /// <summary>The location's ad screens: read from its profile, changed through the staff backend's <c>/signage/ops</c>.</summary>
     public AdScreenClient AdScreen { get; private set; } = null!;
+
+    /// <summary>This till's keypad bindings, kept under its folder.</summary>
+    public PosKeypadStore Keypad { get; private set; } = null!;
 
     /// <summary>The account's label settings and products (<c>label</c> documents on the data bucket).</summary>
     public PosLabelStore Labels { get; private set; } = null!;
@@ -72,6 +76,7 @@ internal sealed partial class PosMode
         StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), _owner,
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
         AdScreen = AdScreenClient.Of(storage, sessions, staff);
+        Keypad = new PosKeypadStore(Path.Combine(dir, PosKeypad.FileName));
         Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct));
         Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);
     }

@@ -3,6 +3,7 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
@@ -28,10 +29,12 @@ internal sealed partial class PosTakingPage
         .With(AdScreenCommand.Facts.Forbidden, !c.CanHallAdmin)
         .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosTrainingCommand.Facts.On, Till.Training.Active)
+        .With(PosKeypadCommands.Facts.Screen, Till.ServiceReady)
         .With(PosAppointmentCheckout.Facts.Visit, Till.Controller.AppointmentVisit is not null);
 
     private Func<Task>? RunService(string id) => id switch
     {
+        "keypad" => () => Show(new PosKeypadSheet(Till)),
         "designMode" => () => Show(new PosDesignPage(Till)),
         PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
         PosTrainingCommand.Id => () => Show(new PosTrainingSheet(Till)),
