@@ -29,7 +29,6 @@ namespace Garvora.App.Pos;
 internal sealed partial class PosMode
 {
     private Func<string> _adminWeb = () => "";
-    private Func<CancellationToken, Task<string>> _owner = _ => Task.FromResult("");
     private BridgeJobsClient? _printJobsClient;
     private PosViewSettingsRepository _viewSettings = null!;
     private PosDesignWriter _design = null!;
@@ -72,8 +71,7 @@ internal sealed partial class PosMode
         };
         _adminWeb = () => sessions.Brand.AdminWebBase;
         WebLinks = new PosWebLinksRepository(storage, sessions);
-        _owner = async ct => await sessions.CurrentOwnerIdAsync(ct) ?? "";
-        StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), _owner,
+        StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), async ct => await OwnerId(ct) ?? "",
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
         AdScreen = AdScreenClient.Of(storage, sessions, staff);
         Keypad = new PosKeypadStore(Path.Combine(dir, PosKeypad.FileName));
@@ -82,7 +80,7 @@ internal sealed partial class PosMode
     }
 
     /// <summary>The signed-in owner, whose folders and reservations the features address.</summary>
-    public Task<string> OwnerIdAsync() => _owner(_life.Token);
+    public async Task<string> OwnerIdAsync() => await OwnerId(_life.Token) ?? "";
 
     /// <summary>True once the service features are joined (the facts of their commands read it).</summary>
     public bool ServiceReady => WebLinks is not null;

@@ -7,6 +7,7 @@ using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.QuickMenu;
 using Garvora.Pos.Service.StockReserve;
 using Garvora.Pos.Service.StockTools;
 using Garvora.Pos.Service.Training;
@@ -34,6 +35,7 @@ internal sealed partial class PosTakingPage
 
     private Func<Task>? RunService(string id) => id switch
     {
+        PosQuickMenuTabs.CommandId => () => Show(new PosQuickMenuSheet(Till)),
         "keypad" => () => Show(new PosKeypadSheet(Till)),
         "designMode" => () => Show(new PosDesignPage(Till)),
         PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
