@@ -11,6 +11,7 @@ using Garvora.Pos.Design.Session;
 using Garvora.Pos.Design.Write;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Service.AdScreen;
+using Garvora.Pos.Service.Arrange;
 using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.PrintQueue;
@@ -41,6 +42,12 @@ internal sealed partial class PosMode
     /// <summary>The location's ad screens: read from its profile, changed through the staff backend's <c>/signage/ops</c>.</summary>
     public AdScreenClient AdScreen { get; private set; } = null!;
 
+    /// <summary>The menu's tile and category order written to the location's settings (then the settings frame).</summary>
+    public (PosTileOrderWriter Tiles, PosCategoryOrderWriter Categories) Arrange { get; private set; }
+
+    /// <summary>The location's settings file the till's layout and menu order are written to.</summary>
+    public async Task<string> SettingsKeyAsync() => PosViewSettingsRepository.LocationPath(await OwnerIdAsync(), LocationId);
+
     /// <summary>This till's keypad bindings, kept under its folder.</summary>
     public PosKeypadStore Keypad { get; private set; } = null!;
 
@@ -55,11 +62,14 @@ internal sealed partial class PosMode
     public string Locale => TillLocation?.Language ?? "en";
 
     /// <summary>Joins the service features to the till; called by <see cref="ComposeAsync"/> beside the hardware.</summary>
-    private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir, string deviceId)
+    private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir, string deviceId,
+        Func<string, CancellationToken, Task<bool>> sendFrame)
     {
         _deviceId = deviceId;
         _viewSettings = new PosViewSettingsRepository(storage, sessions);
-        _design = new PosDesignWriter(storage, () => sessions.Brand.DataBucket);
+        _design = new PosDesignWriter(storage, () => sessions.Brand.DataBucket, sendFrame);
+        Arrange = (new PosTileOrderWriter(storage, () => sessions.Brand.DataBucket, sendFrame),
+            new PosCategoryOrderWriter(storage, () => sessions.Brand.DataBucket, sendFrame));
         // The location's own settings file, else the owner's (the one the till's layout is read from).
         _settingsFile = async ct =>
         {

@@ -58,8 +58,7 @@ internal sealed class PosQuickMenuSheet : PosPage
 
     private async Task SaveAsync()
     {
-        var owner = await Till.OwnerIdAsync();
-        var save = await Till.QuickMenu!.SaveAsync(PosViewSettingsRepository.LocationPath(owner, Till.LocationId), Till.LocationId,
+        var save = await Till.QuickMenu!.SaveAsync(await Till.SettingsKeyAsync(), Till.LocationId,
             (tabs, tiles) => new QuickMenuEdit(Tabs(tabs), tiles));
         if (save.Kind == QuickMenuSaveKind.Ok)
         {

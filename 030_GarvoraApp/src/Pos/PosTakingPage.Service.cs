@@ -3,6 +3,7 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.Appointments;
+using Garvora.Pos.Service.Arrange;
 using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
@@ -31,11 +32,14 @@ internal sealed partial class PosTakingPage
         .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosTrainingCommand.Facts.On, Till.Training.Active)
         .With(PosKeypadCommands.Facts.Screen, Till.ServiceReady)
+        .With(PosArrangeCommands.Facts.Screen, Till.ServiceReady)
+        .With(PosArrangeCommands.Facts.Tiles, t.View.CatalogView == PosLayout.Tiles && t.Categories.Count > 0)
         .With(PosAppointmentCheckout.Facts.Visit, Till.Controller.AppointmentVisit is not null);
 
     private Func<Task>? RunService(string id) => id switch
     {
         PosQuickMenuTabs.CommandId => () => Show(new PosQuickMenuSheet(Till)),
+        "arrange" => () => Show(new PosArrangeSheet(Till)),
         "keypad" => () => Show(new PosKeypadSheet(Till)),
         "designMode" => () => Show(new PosDesignPage(Till)),
         PrintQueueCommand.Id => () => Show(new PosPrintQueuePage(Till)),
