@@ -1,6 +1,10 @@
 using System.Text.Json.Nodes;
 using Garvora.LanBridge.Stub;
 using Garvora.Orders.Bill;
+using Garvora.Orders.Hall;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Service.Arrange;
+using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.Training;
@@ -112,5 +116,55 @@ public sealed class PosServiceFeatureJobTests(OrdersRig rig) : IClassFixture<Ord
         var (refused, kept) = await other.RunAsync(LocationId, before, [AdScreenLogic.ResumeOp("tv-1")]);
         Assert.Equal("version_conflict", Assert.IsType<AdOpsOutcome.Rejected>(refused).Code);
         Assert.Equal(before, kept);
+    }
+
+    [Fact]
+    public void AHardwareMacroIsLearnedBoundAndFoundAgainAfterARestart()
+    {
+        var store = new PosKeypadStore(Path.Combine(Directory.CreateTempSubdirectory("garvora-keypad").FullName, PosKeypad.FileName));
+        // The POS keyboard's key sends its characters in one burst; a slower character would start a new one.
+        var capture = new PosKeypadCapture();
+        Assert.Equal(KeypadCaptureStep.Pass, capture.OnKey(new KeypadStroke("KeyA"), 0));
+        capture.OnChar("A7", 0);
+        capture.OnChar("!", 20);
+        var macro = Assert.IsType<KeypadMacro>(capture.Settle());
+        Assert.Equal("A7!", macro.Text);
+
+        var f5 = new PosKeypadCapture().OnKey(new KeypadStroke("F5"), 0).Trigger!;
+        var bindings = PosKeypad.Put([], new KeypadBinding("k1", macro, "payment.open"));
+        bindings = PosKeypad.Put(bindings, new KeypadBinding("k2", f5, "search.focus"));
+        // The same macro bound again replaces the first binding.
+        bindings = PosKeypad.Put(bindings, new KeypadBinding("k3", new KeypadMacro("A7!"), "order.save"));
+        Assert.True(store.Save(bindings));
+
+        var matcher = new PosKeypadMatcher(store.Load());
+        Assert.Equal("order.save", matcher.Macro("A7!", 20)!.ActionId);
+        Assert.Null(matcher.Macro("A7!", 300));
+        Assert.Equal("search.focus", matcher.Key(new KeypadStroke("F5")).ActionId);
+    }
+
+    [Fact]
+    public async Task AMovedTileAndReorderedCategoriesAreSavedToTheLocationsSettings()
+    {
+        var key = PosViewSettingsRepository.LocationPath((await rig.Owner.Sessions.CurrentOwnerIdAsync())!, LocationId);
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, key, """{"updatedAt":"2026-12-14T09:00:00.000Z"}""");
+        var categories = new List<CdnCategory>
+        {
+            new() { Id = "hot", Name = "Hot", Items = [new() { Id = "soup", Name = "Soup" }, new() { Id = "tea", Name = "Tea" }] },
+            new() { Id = "cold", Name = "Cold", Items = [new() { Id = "juice", Name = "Juice" }] },
+        };
+        var order = PosTileOrder.OrderedAll(categories, []);
+        var moved = PosTileOrder.Move(order, "juice", "soup")!;
+        Assert.Equal(["juice", "soup", "tea"], moved);
+
+        var tiles = new PosTileOrderWriter(rig.Owner.Storage, () => rig.Brand.DataBucket);
+        Assert.Equal(TileOrderSaveKind.Saved, (await tiles.SaveAsync(key, LocationId, moved)).Kind);
+        var cats = new PosCategoryOrderWriter(rig.Owner.Storage, () => rig.Brand.DataBucket);
+        Assert.True((await cats.SaveAsync(key, LocationId, [CategoryOrderChange.Set(PosCategoryOrder.Root, ["cold", "hot"])])).Done);
+
+        var file = JsonNode.Parse(await rig.Owner.Storage.DownloadTextAsync(rig.Brand.DataBucket, key))!;
+        Assert.Equal(moved, PosTileOrder.Read(file["tileOrder"]));
+        Assert.Contains("cold", file.ToJsonString());
+        Assert.Equal(["juice", "soup", "tea"], PosTileOrder.OrderedAll(categories, PosTileOrder.Read(file["tileOrder"])));
     }
 }
