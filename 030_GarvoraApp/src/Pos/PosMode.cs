@@ -312,6 +312,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         ComposeTicket(storage, () => brand.DataBucket, ws.SendTextAsync, async ct => await sessions.CurrentOwnerIdAsync(ct));
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
+        ComposeShift(auth, staff);
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)
