@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.IO;
-using Garvora.Core.Session;
-using Garvora.Core.Storage;
 using System.Text.Json.Nodes;
 using Garvora.Auth.Storage;
+using Garvora.Core.Session;
+using Garvora.Core.Storage;
 using Garvora.Orders.Data;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Model;
@@ -22,9 +22,11 @@ using Garvora.Pos.Service.WebLinks;
 namespace Garvora.App.Pos;
 
 /// <summary>
-/// The till's service features: the location's staff links (<see cref="PosWebLinksRepository"/>), the stock
-/// reservations over the staff backend (<see cref="PosStockReserveClient"/> under <see cref="PosStockReserveGuard"/>),
-/// training mode kept under the till's folder (<see cref="PosTrainingMode"/>), the bridge's print jobs
+/// The till's service features and settings: the location's staff links (<see cref="PosWebLinksRepository"/>), the
+/// stock reservations over the staff backend (<see cref="PosStockReserveClient"/> under
+/// <see cref="PosStockReserveGuard"/>), the ad screens (<see cref="AdScreenClient"/>), labels (<see cref="PosLabelStore"/>),
+/// training mode and keypad bindings kept under the till's folder, the screen setup (<see cref="PosDesignSession"/>,
+/// <see cref="PosDesignWriter"/>) and the menu's order written to the location's settings, the bridge's print jobs
 /// (<see cref="BridgeJobsClient"/>), the offline queue's drain, and the admin web pages the web commands open.
 /// </summary>
 internal sealed partial class PosMode
@@ -61,7 +63,7 @@ internal sealed partial class PosMode
     /// <summary>The location's language for the feature texts.</summary>
     public string Locale => TillLocation?.Language ?? "en";
 
-    /// <summary>Joins the service features to the till; called by <see cref="ComposeAsync"/> beside the hardware.</summary>
+    /// <summary>Joins the service features to the till; called by <see cref="ComposeAsync"/> after the ticket's parts.</summary>
     private void ComposeService(IS3Storing storage, ISessionProviding sessions, StaffApi staff, string dir, string deviceId,
         Func<string, CancellationToken, Task<bool>> sendFrame)
     {
@@ -73,7 +75,7 @@ internal sealed partial class PosMode
         // The location's own settings file, else the owner's (the one the till's layout is read from).
         _settingsFile = async ct =>
         {
-            var owner = await sessions.CurrentOwnerIdAsync(ct) ?? "";
+            var owner = await OwnerId(ct) ?? "";
             foreach (var key in new[] { PosViewSettingsRepository.LocationPath(owner, LocationId), PosViewSettingsRepository.OwnerPath(owner) })
                 try { return (key, await storage.DownloadTextAsync(sessions.Brand.DataBucket, key, ct)); }
                 catch (Exception ex) when (StorageErrors.IsNotFound(ex)) { }
@@ -85,7 +87,7 @@ internal sealed partial class PosMode
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
         AdScreen = AdScreenClient.Of(storage, sessions, staff);
         Keypad = new PosKeypadStore(Path.Combine(dir, PosKeypad.FileName));
-        Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, async ct => await sessions.CurrentOwnerIdAsync(ct));
+        Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, ct => OwnerId(ct));
         Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);
     }
 

@@ -20,7 +20,8 @@ namespace Garvora.App.Pos;
 internal sealed partial class PosTakingPage
 {
     /// <summary>The features' own state: the till's tracked slip printer (whose failures the queue shows), the
-    /// service features joined, training running, the ticket's last line picked for the stock, a visit open.</summary>
+    /// service features joined, the ad screens' change kept to hall admins, training running, the menu shown as tiles,
+    /// a visit open.</summary>
     private PosCommandContext ServiceFacts(PosCommandContext c, TakingUi t) => c
         .With(PrintQueueCommand.Facts.On, Till.Slips is not null)
         .With(WebLinksCommand.Facts.On, Till.ServiceReady)
@@ -29,7 +30,6 @@ internal sealed partial class PosTakingPage
         .With(PosLabelPrintCommand.Facts.On, Till.ServiceReady)
         .With(AdScreenCommand.Facts.On, Till.ServiceReady)
         .With(AdScreenCommand.Facts.Forbidden, !c.CanHallAdmin)
-        .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosTrainingCommand.Facts.On, Till.Training.Active)
         .With(PosKeypadCommands.Facts.Screen, Till.ServiceReady)
         .With(PosArrangeCommands.Facts.Screen, Till.ServiceReady)
