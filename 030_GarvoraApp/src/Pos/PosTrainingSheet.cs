@@ -5,8 +5,8 @@ namespace Garvora.App.Pos;
 
 /// <summary>
 /// Training mode's confirm (<see cref="PosTrainingTexts"/>): turns the till's <see cref="PosTrainingMode"/> on or off
-/// once the ticket, a saved bill and the payment form are clear (<see cref="PosTrainingRules.Blocker"/>); off, it tells
-/// the training sales that are thrown away.
+/// (on once the ticket, a saved bill and the payment form are clear, <see cref="PosTrainingRules.Blocker"/>); off, it
+/// tells the training sales that are thrown away and clears the training ticket.
 /// </summary>
 internal sealed class PosTrainingSheet : PosPage
 {
@@ -36,7 +36,9 @@ internal sealed class PosTrainingSheet : PosPage
             sheet.Children.Add(PosViews.Text(_t.EnableTitle));
             sheet.Children.Add(PosViews.Text(_t.EnableBody));
         }
-        var blocker = PosTrainingRules.Blocker(Till.Checkout.IsPaying, t.TargetOrder is not null, t.Lines.Count > 0);
+        // Turning training off is never blocked; turning it on needs an empty ticket and no payment.
+        var blocker = training.Active ? PosTrainingBlocker.None
+            : PosTrainingRules.Blocker(Till.Checkout.IsPaying, t.TargetOrder is not null, t.Lines.Count > 0);
         if (_note is null && blocker != PosTrainingBlocker.None) sheet.Children.Add(PosViews.Text(PosTrainingRules.BlockerText(_t, blocker)));
         sheet.Children.Add(PosViews.Row([
             PosViews.Button(training.Active ? _t.DisableOk : _t.EnableOk, Toggle, _note is null && blocker == PosTrainingBlocker.None),
@@ -48,8 +50,13 @@ internal sealed class PosTrainingSheet : PosPage
     private void Toggle()
     {
         var training = Till.Training;
-        if (training.Active) _note = training.Disable() is { } ended
-            ? _t.Disabled + " · " + PosTrainingRules.FillSales(_t.BannerSales, ended, m => m.ToString("0.00")) : _t.Disabled;
+        if (training.Active)
+        {
+            _note = training.Disable() is { } ended
+                ? _t.Disabled + " · " + PosTrainingRules.FillSales(_t.BannerSales, ended, m => m.ToString("0.00")) : _t.Disabled;
+            // The training ticket on screen is cleared: the next sale is real.
+            Till.Controller.DiscardTicket();
+        }
         else _note = training.Enable(new PosTrainingBy(Till.Me.Sub, Till.Me.Name)) ? _t.Enabled : _t.Blocked;
         Draw();
     }
