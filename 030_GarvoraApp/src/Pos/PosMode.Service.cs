@@ -5,6 +5,7 @@ using Garvora.Auth.Storage;
 using Garvora.Core.Session;
 using Garvora.Core.Storage;
 using Garvora.Orders.Data;
+using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Model;
 using Garvora.Pos.Design.Session;
@@ -85,10 +86,44 @@ internal sealed partial class PosMode
         WebLinks = new PosWebLinksRepository(storage, sessions);
         StockReserve = new PosStockReserveGuard(new PosStockReserveClient(staff.PostAsync), async ct => await OwnerId(ct) ?? "",
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
+        FulfilReservationsOnPay();
         AdScreen = AdScreenClient.Of(storage, sessions, staff);
         Keypad = new PosKeypadStore(Path.Combine(dir, PosKeypad.FileName));
         Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, ct => OwnerId(ct));
         Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);
+    }
+
+    /// <summary>A sale paid (not a training one) fulfils the reservations handed over into its ticket
+    /// (<see cref="PosStockReserveGuard.OnPaidAsync"/>), by the SKUs of the ticket's lines.</summary>
+    private void FulfilReservationsOnPay()
+    {
+        var sold = new HashSet<string>();
+        var paid = false;
+        // The lines of the ticket last on screen: the one the sale pays (the ticket is emptied once it is handed over).
+        Controller.Taking.Changed += t =>
+        {
+            if (t.Lines.Count == 0) return;
+            lock (sold)
+            {
+                sold.Clear();
+                sold.UnionWith(t.Lines.Select(l => PosStockReserve.LineSku(l.ItemId, l.VariantId)));
+            }
+        };
+        Checkout.State.Changed += ui =>
+        {
+            var done = ui.Progress is PaymentProgress.Done && !ui.ResultTraining;
+            if (done && !paid)
+            {
+                string[] skus;
+                lock (sold)
+                {
+                    skus = [.. sold];
+                    sold.Clear();
+                }
+                if (StockReserve.Links.Count > 0) _ = StockReserve.OnPaidAsync(LocationId, skus, _life.Token);
+            }
+            paid = done;
+        };
     }
 
     /// <summary>The signed-in owner, whose folders and reservations the features address.</summary>

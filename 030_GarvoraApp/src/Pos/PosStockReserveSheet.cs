@@ -105,7 +105,7 @@ internal sealed class PosStockReserveSheet : PosPage
     {
         if (await Till.Controller.AddReservedLineAsync(r.ItemId, r.VariantId, r.Qty))
         {
-            Till.StockReserve.Link(new PosReserveLink(r.Id, r.AtLocationId, r.Sku, r.CustomerName));
+            Till.StockReserve.Link(new PosReserveLink(r.Id, r.AtLocationId, PosStockReserve.LineSku(r.ItemId, r.VariantId), r.CustomerName));
             Till.Show(new PosTakingPage(Till));
         }
         else
