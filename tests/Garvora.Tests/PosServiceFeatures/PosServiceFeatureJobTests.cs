@@ -7,6 +7,7 @@ using Garvora.Pos.Service.Arrange;
 using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.StockReserve;
 using Garvora.Pos.Service.Training;
 using Garvora.Pos.Service.WebLinks;
 using Garvora.Print.Bridge;
@@ -166,5 +167,23 @@ public sealed class PosServiceFeatureJobTests(OrdersRig rig) : IClassFixture<Ord
         Assert.Equal(moved, PosTileOrder.Read(file["tileOrder"]));
         Assert.Contains("cold", file.ToJsonString());
         Assert.Equal(["juice", "soup", "tea"], PosTileOrder.OrderedAll(categories, PosTileOrder.Read(file["tileOrder"])));
+    }
+
+    [Fact]
+    public async Task AReservationHandedOverIsFulfilledWhenItsSaleIsPaidAndAnUnsoldOneIsKept()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var guard = new PosStockReserveGuard(new PosStockReserveClient(rig.Staff.PostAsync), _ => Task.FromResult(owner));
+        foreach (var (id, item) in new[] { ("rsv-coat", "item-coat"), ("rsv-hat", "item-hat") })
+            Assert.True((await guard.Client.ReserveAsync(new PosReserveInput(owner, LocationId, id, null, item, null, item, 1,
+                "Ivan Petrov", null, "2026-12-20", null, false, "Ana"))).Reserved);
+
+        // Both are handed over into the ticket; only the coat is sold.
+        guard.Link(new PosReserveLink("rsv-coat", LocationId, PosStockReserve.LineSku("item-coat", null), "Ivan Petrov"));
+        guard.Link(new PosReserveLink("rsv-hat", LocationId, PosStockReserve.LineSku("item-hat", null), "Ivan Petrov"));
+        Assert.True(await guard.OnPaidAsync(LocationId, ["item-coat", "item-tea"]));
+
+        Assert.Empty(guard.Links);
+        Assert.Equal(["rsv-hat"], (await guard.Client.ListAsync(owner, LocationId)).Select(r => r.Id).Where(id => id is "rsv-coat" or "rsv-hat"));
     }
 }
