@@ -33,6 +33,7 @@ public static class BackendHost
         app.MapBusinessTabsEndpoints();
         app.MapRemoteDiagEndpoints();
         app.MapTicketEndpoints();
+        app.MapPaymentsEndpoints();
         app.MapServiceFeatureEndpoints();
         return app;
     }
