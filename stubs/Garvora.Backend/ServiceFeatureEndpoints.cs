@@ -1,7 +1,10 @@
-// Stand-in for the product's own HTTP backend: the till's ad-screen control (019 Pos, Service/AdScreen), which can't
-// be had here. POST /signage/ops takes a batch of operator ops for one location's screens ({userId, locationId, ops,
-// clientVersion}), checks each op, keeps the ops applied and the location's version in memory per owner, and answers
-// the new version; a batch sent over a version older than the one kept is refused as a conflict.
+// Stand-in for the product's own HTTP backend: the till's ad-screen control (019 Pos, Service/AdScreen) and the
+// network stock of one product (Service/StockReserve), which can't be had here. POST /signage/ops takes a batch of
+// operator ops for one location's screens ({userId, locationId, ops, clientVersion}), checks each op, keeps the ops
+// applied and the location's version in memory per owner, and answers the new version; a batch sent over a version
+// older than the one kept is refused as a conflict. POST /admin/inventory/stock-matrix answers a product's stock from
+// the stand-in's PosStock (one count for every location of the owner, the holds already taken off); a good it does
+// not track is answered as untracked.
 using System.Text.Json.Nodes;
 
 namespace Garvora.Backend;
@@ -40,6 +43,22 @@ public static class ServiceFeatureEndpoints
                 screens[key] = (version + 1, applied);
                 return Results.Json(new JsonObject { ["version"] = version + 1, ["applied"] = applied.Count });
             }
+        });
+
+        var stock = PosStock.Of(app);
+        app.MapPost("/admin/inventory/stock-matrix", async (HttpRequest req) =>
+        {
+            if (PosServiceEndpoints.Caller(req) is not { } who) return Error(401, "no_session");
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || Str(body, "productId") is not { } product)
+                return Error(400, "invalid_request");
+            var left = stock.Available(who.Owner, product);
+            return Results.Json(new JsonObject
+            {
+                ["productId"] = product, ["tracked"] = left is not null,
+                ["locations"] = left is { } qty
+                    ? new JsonArray(new JsonObject { ["locationId"] = "", ["locationName"] = "", ["qty"] = qty, ["reserved"] = 0 })
+                    : new JsonArray(),
+            });
         });
         return app;
     }

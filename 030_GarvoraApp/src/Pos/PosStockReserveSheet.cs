@@ -6,8 +6,10 @@ using Garvora.Pos.Service.StockReserve;
 namespace Garvora.App.Pos;
 
 /// <summary>
-/// Stock reservations (<see cref="PosStockReserveClient"/>, <see cref="PosStockReserveTexts"/>): the ticket's last line
-/// is put aside here for a customer (quantity, name, days, checked by <see cref="PosStockReserve.Validate"/>); the
+/// Stock reservations (<see cref="PosStockReserveClient"/>, <see cref="PosStockReserveTexts"/>): for the network stock,
+/// the ticket's last line's stock across the locations (<see cref="PosStockReserveClient.AvailabilityAsync"/>); the
+/// line is put aside here for a customer (quantity, name, days, checked by <see cref="PosStockReserve.Validate"/>
+/// against what can be reserved); the
 /// reservations waiting here are listed, each added to the ticket (<c>AddReservedLineAsync</c>, linked on the
 /// <see cref="PosStockReserveGuard"/> so the sale fulfils it) or released.
 /// </summary>
@@ -18,16 +20,22 @@ internal sealed class PosStockReserveSheet : PosPage
     private readonly TextBox _qty = new() { MinWidth = 60, Margin = new Thickness(4), Text = "1" };
     private readonly TextBox _name = new() { MinWidth = 180, Margin = new Thickness(4) };
     private readonly TextBox _days = new() { MinWidth = 60, Margin = new Thickness(4), Text = PosStockReserve.DefaultDays.ToString() };
+    private readonly bool _network;
     private IReadOnlyList<PosReservation>? _here;
+    private PosProductAvailability? _stock;
     private string? _note;
 
-    public PosStockReserveSheet(PosMode till) : base(till)
+    public PosStockReserveSheet(PosMode till, bool network = false) : base(till)
     {
         _t = PosStockReserveTexts.ForLocale(till.Locale);
         _line = till.Controller.Taking.Value.Lines.LastOrDefault();
+        _network = network;
         Draw();
         _ = LoadAsync();
     }
+
+    /// <summary>What can be reserved of the line's product over the locations; null when its stock is not known.</summary>
+    private double? Available => _stock is { Tracked: true } s ? s.Locations.Sum(PosStockReserve.AvailableQty) : null;
 
     private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
 
@@ -35,7 +43,9 @@ internal sealed class PosStockReserveSheet : PosPage
     {
         try
         {
-            var all = await Till.StockReserve.Client.ListAsync(await Till.OwnerIdAsync(), Till.LocationId);
+            var owner = await Till.OwnerIdAsync();
+            if (_network && _line is not null) _stock = await Till.StockReserve.Client.AvailabilityAsync(owner, _line.ItemId);
+            var all = await Till.StockReserve.Client.ListAsync(owner, Till.LocationId);
             _here = PosStockReserve.Group(all, Till.LocationId).Here;
         }
         catch (Exception ex) { _note = PosStockReserveClient.IsUnavailable(ex) ? _t.Unavailable : _t.LoadError; }
@@ -46,6 +56,16 @@ internal sealed class PosStockReserveSheet : PosPage
     {
         var sheet = PosViews.Column();
         if (_note is { } note) sheet.Children.Add(PosViews.Text(note));
+        if (_network)
+        {
+            sheet.Children.Add(PosViews.Text(_t.TitleStock));
+            if (_stock is not { } stock) sheet.Children.Add(PosViews.Text(_line is null ? _t.HintNoLine : _t.Loading));
+            else if (!stock.Tracked) sheet.Children.Add(PosViews.Text(_t.Untracked));
+            else if (Available is 0) sheet.Children.Add(PosViews.Text(_t.Nowhere));
+            foreach (var at in _stock?.Locations ?? [])
+                sheet.Children.Add(PosViews.Text($"{(at.LocationName is { Length: > 0 } n ? n : _t.Here)}: {_t.ColStock} {at.Qty:0.##} · "
+                    + $"{_t.ColReserved} {at.Reserved:0.##} · {_t.ColAvailable} {PosStockReserve.AvailableQty(at):0.##}"));
+        }
         sheet.Children.Add(PosViews.Text(_t.TitleReserve));
         if (_line is null) sheet.Children.Add(PosViews.Text(_t.HintNoLine));
         else
@@ -75,7 +95,7 @@ internal sealed class PosStockReserveSheet : PosPage
     {
         var qty = PosStockReserve.ParseQty(_qty.Text);
         var until = int.TryParse(_days.Text.Trim(), out var days) ? PosStockReserve.AddDaysIso(Today, days) : "";
-        var error = PosStockReserve.Validate(new PosReserveDraft(Till.LocationId, qty, _name.Text, until), Today, null);
+        var error = PosStockReserve.Validate(new PosReserveDraft(Till.LocationId, qty, _name.Text, until), Today, Available);
         if (error is null)
         {
             var made = await Till.StockReserve.Client.ReserveAsync(new PosReserveInput(await Till.OwnerIdAsync(), Till.LocationId,

@@ -20,13 +20,14 @@ namespace Garvora.App.Pos;
 internal sealed partial class PosTakingPage
 {
     /// <summary>The features' own state: the till's tracked slip printer (whose failures the queue shows), the
-    /// service features joined, the ad screens' change kept to hall admins, training running, the menu shown as tiles,
-    /// a visit open.</summary>
+    /// service features joined, the ticket's last line for the network stock, the ad screens' change kept to hall
+    /// admins, training running, the menu shown as tiles, a visit open.</summary>
     private PosCommandContext ServiceFacts(PosCommandContext c, TakingUi t) => c
         .With(PrintQueueCommand.Facts.On, Till.Slips is not null)
         .With(WebLinksCommand.Facts.On, Till.ServiceReady)
         .With(PosStockToolsCommand.Facts.On, Till.ServiceReady && Till.AdminWeb != "")
         .With(PosStockReserve.Facts.On, Till.ServiceReady)
+        .With(PosStockReserve.Facts.SelectedLine, t.Lines.Count > 0)
         .With(PosLabelPrintCommand.Facts.On, Till.ServiceReady)
         .With(AdScreenCommand.Facts.On, Till.ServiceReady)
         .With(AdScreenCommand.Facts.Forbidden, !c.CanHallAdmin)
@@ -49,6 +50,7 @@ internal sealed partial class PosTakingPage
         AdScreenCommand.Id => () => Show(new PosAdScreenSheet(Till)),
         PosLabelPrintCommand.Id => () => Show(new PosLabelPrintSheet(Till)),
         PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
+        PosStockReserve.NetworkStockId => () => Show(new PosStockReserveSheet(Till, network: true)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
         PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
         PosAppointmentCheckout.CommandId => () => Show(new PosAppointmentSheet(Till)),

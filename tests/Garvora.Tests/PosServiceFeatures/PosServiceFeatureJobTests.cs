@@ -186,4 +186,23 @@ public sealed class PosServiceFeatureJobTests(OrdersRig rig) : IClassFixture<Ord
         Assert.Empty(guard.Links);
         Assert.Equal(["rsv-hat"], (await guard.Client.ListAsync(owner, LocationId)).Select(r => r.Id).Where(id => id is "rsv-coat" or "rsv-hat"));
     }
+
+    [Fact]
+    public async Task TheNetworkStockOfALineLimitsWhatCanBeReservedOfIt()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var client = new PosStockReserveClient(rig.Staff.PostAsync);
+        double Left(PosProductAvailability a) => a.Locations.Sum(PosStockReserve.AvailableQty);
+
+        var jacket = await client.AvailabilityAsync(owner, "item-jacket");
+        Assert.True(jacket.Tracked);
+        Assert.True((await client.ReserveAsync(new PosReserveInput(owner, LocationId, "rsv-net", null, "item-jacket", null, "Jacket", 1,
+            "Olga", null, "2026-12-20", null, false, "Ana"))).Reserved);
+        var after = await client.AvailabilityAsync(owner, "item-jacket");
+        Assert.Equal(Left(jacket) - 1, Left(after));
+        // More than is left is refused before anything is sent.
+        Assert.Equal(PosReserveDraftError.QtyTooMuch,
+            PosStockReserve.Validate(new PosReserveDraft(LocationId, Left(after) + 1, "Olga", "2026-12-20"), "2026-12-15", Left(after)));
+        Assert.False((await client.AvailabilityAsync(owner, "item-soup")).Tracked);
+    }
 }
