@@ -35,6 +35,7 @@ public static class BackendHost
         app.MapTicketEndpoints();
         app.MapPaymentsEndpoints();
         app.MapKitchenEndpoints();
+        app.MapServiceFeatureEndpoints();
         return app;
     }
 
