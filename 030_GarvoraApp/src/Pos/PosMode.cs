@@ -317,6 +317,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         if (LocationId != "") _ = Hall.OpenAsync(LocationId);
         ComposeTicket(storage, () => brand.DataBucket, ws.SendTextAsync, async ct => await sessions.CurrentOwnerIdAsync(ct));
         ComposeKitchen(storage, sessions, staff, ws.SendTextAsync);
+        ComposeService(storage, sessions, staff, dir, sync.InstallationId, ws.SendTextAsync);
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
         ComposeShift(auth, staff);

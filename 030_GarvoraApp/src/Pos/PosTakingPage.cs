@@ -193,7 +193,7 @@ internal sealed partial class PosTakingPage : PosPage
             if (!await Till.Controller.RefreshDataAsync()) Till.Ports.Flash("The menu could not be loaded.");
             await Till.Monitor.RefreshAsync();
         },
-        "offlineQueueStatus" => () => Till.Offline.RefreshAsync(),
+        "offlineQueueStatus" => () => Show(new PosOfflineQueuePage(Till)),
         _ => RunShift(id) ?? RunTicket(id) ?? RunKitchen(id) ?? RunPayments(id) ?? RunService(id) ?? RunHardware(id),
     };
 
