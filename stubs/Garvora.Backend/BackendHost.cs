@@ -36,6 +36,7 @@ public static class BackendHost
         app.MapPaymentsEndpoints();
         app.MapKitchenEndpoints();
         app.MapServiceFeatureEndpoints();
+        app.MapSchoolEndpoints();
         return app;
     }
 
