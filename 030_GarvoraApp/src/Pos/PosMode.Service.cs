@@ -16,6 +16,7 @@ using Garvora.Pos.Service.Arrange;
 using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.PrintQueue;
+using Garvora.Pos.Service.School;
 using Garvora.Pos.Service.StockReserve;
 using Garvora.Pos.Service.Training;
 using Garvora.Pos.Service.WebLinks;
@@ -61,6 +62,10 @@ internal sealed partial class PosMode
     /// till's location.</summary>
     public PosTrainingMode Training => PosTrainingMode.Shared;
 
+    /// <summary>The school's families, invoices and payments on the staff backend (<c>/admin/school/*</c>, names through
+    /// <c>/pii/resolve</c>).</summary>
+    public PosSchoolClient School { get; private set; } = null!;
+
     /// <summary>The location's language for the feature texts.</summary>
     public string Locale => TillLocation?.Language ?? "en";
 
@@ -88,6 +93,7 @@ internal sealed partial class PosMode
             (what, ex) => Ports.Flash(what + ": " + ex.Message));
         FulfilReservationsOnPay();
         AdScreen = AdScreenClient.Of(storage, sessions, staff);
+        School = new PosSchoolClient(staff.GetAsync, staff.PostAsync);
         Keypad = new PosKeypadStore(Path.Combine(dir, PosKeypad.FileName));
         Labels = new PosLabelStore(storage, () => sessions.Brand.DataBucket, ct => OwnerId(ct));
         Training.Bind(Path.Combine(dir, "training"), LocationId == "" ? null! : LocationId);

@@ -9,6 +9,7 @@ using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Pos.Service.QuickMenu;
+using Garvora.Pos.Service.School;
 using Garvora.Pos.Service.StockReserve;
 using Garvora.Pos.Service.StockTools;
 using Garvora.Pos.Service.Training;
@@ -51,6 +52,7 @@ internal sealed partial class PosTakingPage
         PosLabelPrintCommand.Id => () => Show(new PosLabelPrintSheet(Till)),
         PosStockReserve.StockReserveId => () => Show(new PosStockReserveSheet(Till)),
         PosStockReserve.NetworkStockId => () => Show(new PosStockReserveSheet(Till, network: true)),
+        PosSchoolPay.CommandId => () => Show(new PosSchoolSheet(Till)),
         PosParcelHandover.CommandId => () => Web(PosParcelHandover.HandoverUrl(Till.AdminWeb, Till.Locale)),
         PosStockToolsCommand.Id => () => Web(PosStockTools.Url(Till.AdminWeb, Till.Locale)),
         PosAppointmentCheckout.CommandId => () => Show(new PosAppointmentSheet(Till)),
