@@ -132,6 +132,29 @@ internal sealed partial class PosMode
         };
     }
 
+    /// <summary>Asked before the ticket becomes an order (the checkout's <c>ReadyToCreateOrder</c>): the ticket's lines
+    /// checked against the stock reserved elsewhere (<see cref="PosStockReserveGuard.GuardAsync"/>), the reservations
+    /// handed over when the operator says the buyer is their customer; false stops the sale.</summary>
+    public Task<bool> ReserveGuardAsync(string locationId, CancellationToken ct)
+    {
+        var ticket = Controller.Taking.Value;
+        var t = PosStockReserveTexts.ForLocale(Locale);
+        return StockReserve.GuardAsync(locationId,
+            [.. ticket.Lines.Select(l => new PosReserveGuardLine(l.ItemId, l.VariantId ?? "", l.Quantity, l.Name))],
+            ticket.TargetOrder?.OrderId,
+            new PosReserveGuardUi((title, text, yes, no) => AskAsync(title, text, yes, no), (title, text) => AskAsync(title, text, t.Close, null)),
+            t, q => q.ToString("0.##"), d => d, ct);
+    }
+
+    /// <summary>The guard's question shown in place of the order, on the window's thread.</summary>
+    private Task<bool> AskAsync(string title, string text, string yes, string? no) =>
+        Dispatcher.InvokeAsync(() =>
+        {
+            var sheet = new PosReserveGuardSheet(this, title, text, yes, no);
+            Show(sheet);
+            return sheet.Answer;
+        }).Task.Unwrap();
+
     /// <summary>The signed-in owner, whose folders and reservations the features address.</summary>
     public async Task<string> OwnerIdAsync() => await OwnerId(_life.Token) ?? "";
 
