@@ -8,6 +8,7 @@ using Garvora.Pos.Money.Membership;
 using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.Taking;
+using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosTill;
 
@@ -18,6 +19,7 @@ namespace Garvora.Tests.PosPayments;
 /// stored value sold and then tendered at the checkout, a guest's debt taken and repaid, a membership sold from the
 /// location's plans, and a bill sent as a payment link.
 /// </summary>
+[Collection(AuthCollection.Name)]
 public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
     [Fact]
