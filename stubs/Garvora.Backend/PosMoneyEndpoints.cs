@@ -2,7 +2,8 @@
 // can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
-// and the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund),
+// the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund)
+// and a sale's tender correction (action correction: a correction receipt once per opId, the move kept on the sale),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
 // office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs and badges (set, verify), the
@@ -257,6 +258,30 @@ public static class PosMoneyEndpoints
                         mark[k] = body[k]?.DeepClone();
                     receipt["taxFree"] = mark;
                     return Results.Json(new JsonObject { ["taxFree"] = mark.DeepClone() });
+                case "correction":
+                    // A sale's tender corrected after the fact: the correction receipt, once per opId, and the sale's
+                    // paymentAdjustments gaining the move, which the sale's readers fold into its tenders.
+                    if (Str(body, "opId") is not { } corOp || Str(body, "fromMethod") is not { } from || Str(body, "payMethod") is not { } to
+                        || Num(body["amount"]) is not { } amount || amount <= 0) return Error(400, "invalid_request");
+                    if (receipts.FirstOrDefault(x => x.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal)
+                        && Str(x.Value, "type") == "correction" && Str(x.Value, "opId") == corOp).Value is { } again)
+                        return Results.Json(new JsonObject { ["receipt"] = again.DeepClone() });
+                    if (!receipts.TryGetValue(who.Owner + "/" + Str(body, "originalReceiptId"), out var corrected)) return Error(404, "receipt_not_found");
+                    if (Str(corrected, "type") != "sale") return Error(409, "not_a_sale");
+                    if (amount > (Num(corrected["total"]) ?? 0) + 0.005) return Error(409, "correction_exceeds");
+                    var correction = new JsonObject
+                    {
+                        ["id"] = "cor-" + (receipts.Count + 1), ["number"] = receipts.Count + refundOps.Count + 1, ["type"] = "correction",
+                        ["opId"] = corOp, ["locationId"] = Str(body, "locationId"), ["originalReceiptId"] = Str(corrected, "id"),
+                        ["correctionKind"] = Str(body, "correctionKind"), ["shiftId"] = Str(body, "shiftId"),
+                        ["cashier"] = new JsonObject { ["sub"] = who.Sub, ["name"] = who.Name }, ["issuedAt"] = Now(),
+                        ["date"] = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["currency"] = Str(corrected, "currency"),
+                        ["fromMethod"] = from, ["payMethod"] = to, ["total"] = amount, ["reason"] = Str(body, "reason"),
+                    };
+                    receipts[who.Owner + "/" + Str(correction, "id")] = correction;
+                    if (corrected["paymentAdjustments"] is not JsonArray moves) corrected["paymentAdjustments"] = moves = [];
+                    moves.Add(new JsonObject { ["from"] = from, ["to"] = to, ["amount"] = amount, ["issuedAt"] = correction["issuedAt"]!.DeepClone(), ["reason"] = Str(body, "reason") });
+                    return Results.Json(new JsonObject { ["receipt"] = correction.DeepClone() });
             }
             return null;
         }

@@ -5,7 +5,8 @@
 // An order create stores the canon {DOMAIN}/{ID}.order.json; an order update sets the order's fields (an
 // object key by key), changes lines by lineId (itemChanges; removed drops the line), appends lines
 // (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, keeps a message to the kitchen
-// (kitchenMsgOp, KitchenMsgSignals.cs) in kitchenMsgs, and is refused when
+// (kitchenMsgOp, KitchenMsgSignals.cs) in kitchenMsgs, keeps a tender's adjustment (paymentAdjustOp,
+// PaymentAdjustSignals.cs) in posPayment.adjustments, and is refused when
 // expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
 // reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket. A
@@ -163,6 +164,8 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                     break;
                 case "kitchenPrintOp": ClaimKitchenPrint(canon, value!.AsObject()); break;
                 case "kitchenMsgOp": KitchenMsg(canon, value!.AsObject()); break;
+                case "paymentAdjustOp" when PaymentAdjust(canon, value!.AsObject()) is { } refused: return refused;
+                case "paymentAdjustOp": break;
                 // The courier's action token tells take from give-back; it is not an order field.
                 case "courierAction": break;
                 // A till's payment settles the order: the cloud marks its payment paid.
