@@ -5,6 +5,7 @@ using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.PayLink;
+using Garvora.Pos.Money.PaymentAdjust;
 using Garvora.Pos.Service.FeatureCommands;
 
 namespace Garvora.App.Pos;
@@ -24,6 +25,8 @@ internal sealed partial class PosTakingPage
             .With(PosFeatureCommands.Facts.LineDiscountAdd, lines.Any(l => l.LineDiscount is null))
             .With(PosFeatureCommands.Facts.LineDiscountRemove, lines.Any(l => l.LineDiscount is not null))
             .With(PosPayLinkCommands.Facts.Screen)
+            .With(PosPaymentAdjustCommands.Facts.Screen)
+            .With(PosPaymentAdjustCommands.Facts.On, located && PosPaymentAdjust.Visible(Till.Settings.PaymentAdjustOf(Till.LocationId), Till.TillLocation?.Country))
             .With(PosFiscalFirstCommands.Facts.Screen)
             .With(PosFiscalFirstCommands.Facts.Awaiting, Till.Controller.FiscalFirstAwaiting(Till.LocationId).Count > 0)
             .With(PosPayLinkCommands.Facts.Waiting, link?.EffectiveState(DateTimeOffset.UtcNow) == PosPayLink.Active);
@@ -56,6 +59,7 @@ internal sealed partial class PosTakingPage
         PosFiscalFirstCommands.Command => () => Show(new PosFiscalFirstSheet(Till)),
         "advance" or "layaway" => () => Show(new PosDepositSheet(Till, layaway: id == "layaway")),
         "membershipSale" => () => Show(new PosMembershipSheet(Till)),
+        PosPaymentAdjust.Command => () => Show(new PosPaymentAdjustSheet(Till)),
         PosFeatureCommands.LineDiscount => () => Show(new PosLineDiscountSheet(Till)),
         "tipAfter" => () => Show(new PosPayPage(Till)),
         _ => null,
