@@ -26,7 +26,6 @@ internal sealed partial class PosTakingPage
             .With(PosFeatureCommands.Facts.LineDiscountRemove, lines.Any(l => l.LineDiscount is not null))
             .With(PosPayLinkCommands.Facts.Screen)
             .With(PosPaymentAdjustCommands.Facts.Screen)
-            .With(PosPaymentAdjustCommands.Facts.On, located && PosPaymentAdjust.Visible(Till.Settings.PaymentAdjustOf(Till.LocationId), Till.TillLocation?.Country))
             .With(PosFiscalFirstCommands.Facts.Screen)
             .With(PosFiscalFirstCommands.Facts.Awaiting, Till.Controller.FiscalFirstAwaiting(Till.LocationId).Count > 0)
             .With(PosPayLinkCommands.Facts.Waiting, link?.EffectiveState(DateTimeOffset.UtcNow) == PosPayLink.Active);
