@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money.PaymentAdjust;
+using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosTill;
 
@@ -12,6 +13,7 @@ namespace Garvora.Tests.PosPayments;
 /// (<see cref="PosPaymentAdjustRun.RunAsync"/>: the op sent and confirmed on the order's re-read) and mirrored as the
 /// sale's correction receipt, as PosPaymentAdjustSheet runs it.
 /// </summary>
+[Collection(AuthCollection.Name)]
 public sealed class PaymentAdjustJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
     private static readonly JsonObject Settings = new() { ["enabled"] = true, ["pin"] = "withoutRight" };
