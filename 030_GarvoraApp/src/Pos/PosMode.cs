@@ -189,6 +189,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             SaleSagas = this.SaleSagas = new SaleSagaStore(Path.Combine(dir, "sale-sagas")),
             ShiftLedger = Ledger,
             FiscalFirst = new FiscalFirstStore(Path.Combine(dir, "fiscal-first")),
+            PaymentAdjustDebts = Garvora.Pos.Money.PaymentAdjust.PaymentAdjustDebtStore.CreateDefault(dir),
             StationId = sync.InstallationId,
             StationName = Environment.MachineName,
             HomeLocationId = () => LocationId,
@@ -218,6 +219,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         {
             ViewSettings = viewSource,
             CashRoundingOf = loc => Settings.PayOptionsOf(loc).Rounding,
+            ReadyToCreateOrder = ReserveGuardAsync,
             FiscalFirstOf = (loc, _) => Task.FromResult(Settings.FiscalFirstActive(loc,
                 Monitor.Orders.Locations.FirstOrDefault(l => l.Id == loc)?.Country ?? "")),
             OnError = (ex, what) => Ports.Flash(what + ": " + ex.Message),
