@@ -25,6 +25,7 @@ public static class BackendHost
         app.MapOrdersEndpoints(clock);
         app.MapOrdersMonitorEndpoints();
         app.MapPosMoneyEndpoints();
+        app.MapReceiptsMirrorEndpoints();
         app.MapPosCatalogEndpoints();
         app.MapPosServiceEndpoints(clock);
         app.MapShiftEndpoints(clock);

@@ -21,11 +21,12 @@ public static class PosMoneyEndpoints
 {
     public static WebApplication MapPosMoneyEndpoints(this WebApplication app)
     {
-        var gate = new object();
+        var book = PosReceiptsBook.Of(app);
+        var gate = book.Gate;
         var shifts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var movements = new Dictionary<string, JsonArray>(StringComparer.Ordinal);
-        var receipts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
-        var refundOps = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var receipts = book.Receipts;
+        var refundOps = book.Refunds;
         var cards = new List<(string Owner, JsonObject Card)>();
         var cardOps = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var accounts = new List<(string Owner, JsonObject Account)>();

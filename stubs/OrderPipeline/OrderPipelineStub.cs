@@ -119,6 +119,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 });
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
+        await MirrorReceiptsAsync();
     }
 
     private static string? Apply(JsonObject canon, JsonObject signal)
@@ -306,18 +307,20 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         });
     }
 
-    /// <summary>A call to the backend as the pipeline makes it, on the owner's behalf; nothing without an API base.</summary>
-    private async Task ApiAsync(HttpMethod method, string path, JsonObject body)
+    /// <summary>A call to the backend as the pipeline makes it, on the owner's behalf, and its answer; nothing without an
+    /// API base.</summary>
+    private async Task<JsonNode?> ApiAsync(HttpMethod method, string path, JsonObject? body)
     {
-        if (api is null) return;
+        if (api is null) return null;
         using var request = new HttpRequestMessage(method, new Uri(new Uri(api.ToString().TrimEnd('/') + "/"), path))
         {
-            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
+            Content = body is null ? null : new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
         };
         // The owner named by an unsigned token, as the backend stand-in reads its callers.
         request.Headers.TryAddWithoutValidation("Authorization", "Bearer e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(
             new JsonObject { ["sub"] = ownerId }.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".");
-        (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        using var reply = (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        return await reply.Content.ReadAsStringAsync() is { Length: > 0 } text ? JsonNode.Parse(text) : null;
     }
 
     private async Task<string?> ReservationAsync(string id, JsonObject body, bool create)

@@ -107,6 +107,16 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             ShiftLedger = Ledger,
             StationId = station,
             HomeLocationId = () => OrdersRig.LocationId,
+            // The location's receipts mirror as PosMode opens it; none yet is null.
+            ReceiptsDb = async (loc, ct) =>
+            {
+                try
+                {
+                    var bytes = await sessions.Storage().GetBytesAsync(SqliteReceiptsDb.DbBucket, SqliteReceiptsDb.KeyOf(owner, loc), ct);
+                    return SqliteReceiptsDb.FromBytes(bytes, Path.Combine(_dir, "receipts"), loc)!;
+                }
+                catch (Exception ex) when (Garvora.Auth.Storage.StorageErrors.IsNotFound(ex)) { return null!; }
+            },
         });
         Checkout = new CheckoutHost(Controller, this, new CheckoutOptions
         {
