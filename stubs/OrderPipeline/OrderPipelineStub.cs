@@ -18,7 +18,8 @@
 // bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
 // order list (PUT /admin/orders/aggregate/{owner}, served by /admin/orders/list) and posts each order
-// change to the owner's live sockets (POST /orders/events).
+// change to the owner's live sockets (POST /orders/events); after each drain it keeps the locations' receipts mirrors
+// from the receipts the backend recorded (ReceiptsMirror.cs).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
