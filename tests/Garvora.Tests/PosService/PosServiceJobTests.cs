@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.LanBridge.Stub;
 using Garvora.Orders.Bill;
+using Garvora.Orders.Data;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Shift;
 using Garvora.Pos.Card;
@@ -9,6 +10,7 @@ using Garvora.Pos.DaySummary;
 using Garvora.Pos.Data;
 using Garvora.Pos.Hall;
 using Garvora.Pos.Hall.Waitlist;
+using Garvora.Pos.Host;
 using Garvora.Pos.Hotel;
 using Garvora.Pos.Money;
 using Garvora.Pos.Service.Appointments;
@@ -22,6 +24,7 @@ using Garvora.Pos.TimeClock;
 using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
+using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosService;
 
@@ -124,7 +127,13 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var folios = new FolioRepository(rig.Owner.Storage, rig.Owner.Sessions);
         var journal = new MemoryJournalStorage();
         var now = DateTimeOffset.Parse("2026-12-14T21:00:00Z");
-        FolioSettleDeps Deps(string tabId) => new(terminal, (plan, _) => Task.FromResult(new FolioReceiptOutcome(true, plan.ReceiptOpId)),
+        await using var till = await TillRig.OpenAsync(rig, "till-bar");
+        // The settlement's receipt is recorded by the till's controller, as PosMode settles a tab by card.
+        FolioSettleDeps Deps(string tabId) => new(terminal, async (plan, ct) =>
+            {
+                var r = await till.Controller.RecordFolioSettleReceiptAsync(LocationId, "shift-1", plan, tabId, ct: ct);
+                return new FolioReceiptOutcome(!r.Refused && (r.Receipt is not null || r.ReceiptPending), r.Receipt?.Id ?? r.ReceiptOpId, r.ReceiptPending);
+            },
             (signal, ct) => folios.WriteUpdateAsync(Domain, LocationId, tabId, signal, ct),
             (hold, ct) => folios.WriteHoldAsync(Domain, LocationId, tabId, hold, "Ana", ct), () => now, "shift-1", "EUR");
         async Task<PosFolio> HeldTabAsync(string tabId)
@@ -143,6 +152,9 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal(4200, Assert.IsType<CaptureHoldResult.Captured>(closed.Capture).AmountMinor);
         var onDevice = Assert.Single(device.Holds);
         Assert.Equal(("captured", 5000L, 4200L), ((string?)onDevice["status"], (long)onDevice["amountMinor"]!, (long)onDevice["capturedMinor"]!));
+        await rig.Pipeline.DrainAsync();
+        var receipt = Assert.Single(await till.Controller.LoadReceiptsAsync(LocationId), r => r.Id == closed.Receipt!.ReceiptId);
+        Assert.Equal(("card", 42.0), (receipt.PayMethod, receipt.Total));
 
         // A hold released in the tab's hold window can't pay it any more: the terminal refuses the capture and the tab stays open.
         var other = await HeldTabAsync("T-bar-2");
@@ -193,20 +205,25 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task TheDaySummaryAndShiftCloseCoverADayOfTwoReceipts()
     {
-        var at = DateTimeOffset.Parse("2026-12-14T15:00:00Z");
-        Receipt Sale(string id, double total, string itemName) => new()
-        {
-            Id = id, LocationId = LocationId, Cashier = new CashierRef("emp-1", "Ana"), IssuedAt = at.AddMinutes(-total).ToString("O"),
-            Date = "2026-12-14", Currency = "EUR", Subtotal = total, Total = total, PayMethod = "cash",
-            Items = [new ReceiptItem { ItemId = "i-" + itemName, Name = itemName, Qty = 1, UnitPrice = total, LineTotal = total }],
-        };
-        IReadOnlyList<Receipt> day = [Sale("r1", 12, "Soup"), Sale("r2", 30, "Steak")];
-        var source = new DaySummarySource((_, _) => Task.FromResult(day), (_, _) => Task.FromResult<IReadOnlyList<Receipt>>([]),
+        await using var till = await TillRig.OpenAsync(rig, "till-day");
+        var shift = await till.Controller.OpenShiftAsync(LocationId, 0, null, CancellationToken.None);
+        await using (rig.Pipeline.Start())
+            foreach (var (dish, price) in new[] { ("Soup", 12.0), ("Steak", 30.0) })
+            {
+                await till.RingUpAsync(dish, price);
+                await till.Checkout.ConfirmAsync(new PayChoice(0, "cash", shift.Id, till.Actor.Sub, CashReceived: price));
+                Assert.True((await till.PaidAsync()).ReceiptRecorded);
+                till.Checkout.CloseResult();
+            }
+        await rig.Pipeline.DrainAsync();
+        // The day's receipts from the location's mirror, as PosMode's day summary reads them.
+        var source = new DaySummarySource(till.Controller.LoadReceiptsAsync, (_, _) => Task.FromResult<IReadOnlyList<Receipt>>([]),
             () => true, _ => false);
         var load = await source.LoadAsync(LocationId);
         Assert.False(load.Failed);
 
-        var summary = DaySummaryCalc.Compute(new DaySummaryInput(load.Receipts!, "UTC", at, DaySummaryScope.Location));
+        var day = load.Receipts!.Where(r => r.ShiftId == shift.Id).ToList(); // the bar tab's settlement may share the day
+        var summary = DaySummaryCalc.Compute(new DaySummaryInput(day, "UTC", DateTimeOffset.UtcNow, DaySummaryScope.Location));
         Assert.Equal((2, 42.0), (summary.Sales.Count, summary.Sales.Total));
         Assert.Equal(42.0, summary.Net);
         Assert.Equal("Steak", summary.Top[0].Name);
@@ -221,8 +238,11 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task TheTimeClockClocksAPersonInAndOut()
     {
+        // The owner's staff index, read through the till's staff list as PosMode's hall day board reads it.
+        await PutOwnerFileAsync("staff/employees.json", """{"employees":[{"sub":"emp-ana","name":"Ana","role":"waiter"}]}""");
+        var staff = new StaffRepository(rig.Owner.Storage, rig.Owner.Sessions);
         var flow = new PosTimeClockFlow(new PosTimeClockClient(rig.Staff.PostAsync, rig.Staff.GetAsync),
-            _ => Task.FromResult<IReadOnlyList<ClockPerson>>([new ClockPerson("emp-ana", "Ana", "waiter")]),
+            async ct => [.. (await staff.EmployeesAsync(ct)).Select(e => new ClockPerson(e.Sub!, e.Name!, e.Role!))],
             () => true, () => TimeZoneInfo.Utc, () => false);
         await flow.OpenAsync(PosClockRoute.HallDay);
         var row = Assert.Single(flow.Ui.Rows);
