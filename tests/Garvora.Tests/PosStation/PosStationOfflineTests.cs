@@ -1,17 +1,19 @@
 using System.Net.Http.Headers;
 using System.Text;
-using Garvora.Backend;
+using Garvora.Core.Session;
 using Garvora.Core.Platform;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
 using Garvora.Sync.Autonomy;
+using Garvora.Tests.Auth;
 using Garvora.Tests.Sync;
 
 namespace Garvora.Tests.PosStationOffline;
 
 /// <summary>The till's offline mode as the till's panel runs it: registration, staff passes, the operator's PIN
 /// sign-in and the journal's signed commands, against the backend stand-in.</summary>
+[Collection(AuthCollection.Name)]
 public sealed class PosStationOfflineTests
 {
     private sealed class TestClock : IPosClock
@@ -22,15 +24,16 @@ public sealed class PosStationOfflineTests
         public string BootId() => "boot-1";
     }
 
-    /// <summary>A till registered by the owner, the owner's and a cashier's PINs set in the back office, the
-    /// owner's delegation key registered, and the staff passes installed.</summary>
-    private static async Task<(IAsyncDisposable Host, PosStation Station, TestSessions Sessions, TestClock Clock,
+    /// <summary>A till registered by the owner signed in on moto's Cognito, the owner's and a cashier's PINs set in the
+    /// back office, the owner's delegation key registered, and the staff passes installed.</summary>
+    private static async Task<(AuthRig Auth, PosStation Station, ISessionProviding Sessions, string Owner, TestClock Clock,
         MemoryPosStationStore Store)> RegisteredAsync()
     {
-        var (app, baseUrl) = await BackendHost.StartAsync();
-        var sessions = new TestSessions(baseUrl, "owner-1");
-        using var http = new HttpClient { BaseAddress = baseUrl };
-        foreach (var (sub, pin) in new[] { ("owner-1", "1234"), ("cashier-7", "4321") })
+        var auth = await AuthRig.StartAsync();
+        var sessions = (await auth.OwnerAsync()).Sessions;
+        var owner = (await sessions.CurrentUserSubAsync())!;
+        using var http = new HttpClient { BaseAddress = auth.BackendUrl };
+        foreach (var (sub, pin) in new[] { (owner, "1234"), ("cashier-7", "4321") })
         {
             using var req = new HttpRequestMessage(HttpMethod.Put, "admin/staff/pin")
             {
@@ -42,19 +45,19 @@ public sealed class PosStationOfflineTests
         var clock = new TestClock();
         var store = new MemoryPosStationStore();
         var station = new PosStation(store, new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
-        var provisioner = new PosStationProvisioner(new PosStationCloudClient(new HttpClient(),
-            () => ValueTask.FromResult<string?>(baseUrl.ToString()), () => "garvora", () => sessions.CurrentIdTokenAsync()), station);
+        var provisioner = new PosStationProvisioner(new PosStationCloudClient(auth.Http(),
+            () => ValueTask.FromResult<string?>(sessions.Brand.ApiBase), () => "garvora", () => sessions.CurrentIdTokenAsync()), station);
         await provisioner.RegisterAsync("garvora:aws", "garvora", "L1", "inst-1", "Till 1");
-        await provisioner.RegisterDelegationAsync(new Person("staff", "owner-1").Key);
+        await provisioner.RegisterDelegationAsync(new Person("staff", owner).Key);
         var installed = await provisioner.RefreshBundleAsync();
         Assert.True(installed.Installed, installed.Code);
-        return (app, station, sessions, clock, store);
+        return (auth, station, sessions, owner, clock, store);
     }
 
     [Fact]
     public async Task ARegisteredTillUnlocksForItsOperatorsPinOffline()
     {
-        var (host, station, _, _, _) = await RegisteredAsync();
+        var (host, station, _, _, _, _) = await RegisteredAsync();
         await using var _ = host;
 
         var operators = station.Operators();
@@ -72,7 +75,7 @@ public sealed class PosStationOfflineTests
     [Fact]
     public async Task TheThrottleDelaysThenLocksAfterItsLimitAndKeepsItsCountAcrossARestart()
     {
-        var (host, station, _, clock, store) = await RegisteredAsync();
+        var (host, station, _, _, clock, store) = await RegisteredAsync();
         await using var _ = host;
         var cashier = new Person("staff", "cashier-7");
 
@@ -93,7 +96,7 @@ public sealed class PosStationOfflineTests
     [Fact]
     public async Task AShiftOpenedOnTheUnlockedTillIsJournaledSignedByItsOperatorAndARefundWhileLockedIsRefused()
     {
-        var (host, station, sessions, _, _) = await RegisteredAsync();
+        var (host, station, sessions, owner, _, _) = await RegisteredAsync();
         await using var _ = host;
         using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions,
             store: new InMemoryCommandStore());
@@ -107,23 +110,23 @@ public sealed class PosStationOfflineTests
         Assert.Equal("v2_unavailable", Assert.IsType<ReceiptsJournal.Result.Refused>(refund).Code);
         Assert.Empty(sync.Store!.All());
 
-        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234"));
+        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", owner), "1234"));
 
         await new ShiftJournal(() => sync.Engine, _ => "", settleTimeoutMs: 50).OpenAsync("L1", 100, null);
 
         var record = Assert.Single(sync.Store!.All());
         Assert.True(V2Wire.LooksLike(record.EnvelopeJson));
-        Assert.Equal(("aws", "owner-1"), (record.Actor!.Cloud, record.Actor.Sub));
+        Assert.Equal(("aws", owner), (record.Actor!.Cloud, record.Actor.Sub));
         var cmd = JwsParser.PayloadOf(PosWire.Decode(record.EnvelopeJson)!.Cmd);
-        Assert.Equal("owner-1", JsonFields.Str(JsonFields.Obj(cmd, "actor"), "sub"));
+        Assert.Equal(owner, JsonFields.Str(JsonFields.Obj(cmd, "actor"), "sub"));
     }
 
     [Fact]
     public async Task AnOwnerAddsACashierOfflineWhoThenUnlocksWithTheirPin()
     {
-        var (host, station, _, _, _) = await RegisteredAsync();
+        var (host, station, _, ownerSub, _, _) = await RegisteredAsync();
         await using var _ = host;
-        var owner = Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", "owner-1"), "1234")).Session;
+        var owner = Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", ownerSub), "1234")).Session;
         var role = Assert.Single(Garvora.Pos.Autonomy.AutonomyLogic.AssignableRoles(station.State, owner));
 
         station.SignCommand(new PosV2Request("staff.create", "localStaff", "",
