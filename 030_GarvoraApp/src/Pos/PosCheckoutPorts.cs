@@ -30,29 +30,11 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     /// <summary>The manager's PIN an approval is asked with (the pay page's PIN prompt).</summary>
     public Func<string, Task<string?>> AskPin { get; set; } = _ => Task.FromResult<string?>(null);
 
-    /// <summary>Opens the order's detail once it can be read: a sale just written is stored by the pipeline a moment
-    /// later, and the monitor drops the miss of an order not stored yet, so the detail is opened again until it holds
-    /// the order (or another detail is opened, or the detail is closed).</summary>
-    public void OpenDetail(OrderSummary order) => _ = Task.Run(async () =>
-    {
-        var opening = Interlocked.Increment(ref _opening);
-        for (var attempt = 0; attempt < OpenAttempts && opening == Volatile.Read(ref _opening); attempt++)
-        {
-            till.Monitor.OpenOrder(order);
-            while (till.Monitor.Detail.Loading) await Task.Delay(50);
-            if (string.Equals(till.Monitor.Detail.Order?.OrderId, order.OrderId, StringComparison.OrdinalIgnoreCase)) return;
-            await Task.Delay(OpenRetryMs);
-        }
-    });
+    private readonly PosDetailOpener _detail = new(() => till.Monitor);
 
-    private const int OpenAttempts = 40, OpenRetryMs = 250;
-    private int _opening;
-
-    public void CloseDetail()
-    {
-        Interlocked.Increment(ref _opening);
-        till.Monitor.CloseDetail();
-    }
+    /// <summary>The order's detail, opened once it can be read (<see cref="PosDetailOpener"/>).</summary>
+    public void OpenDetail(OrderSummary order) => _detail.Open(order);
+    public void CloseDetail() => _detail.Close();
     public LocationInfo Location(string locationId) => till.Monitor.Orders.Locations.First(l => l.Id == locationId);
     public void Flash(string text) => Flashed.Value = text;
     public Task RefreshOrdersAsync() => till.Monitor.RefreshAsync();

@@ -16,6 +16,7 @@ using Garvora.Pos.Sync;
 using Garvora.Print.Bridge;
 using Garvora.Sync;
 using Garvora.Tests.Orders;
+using Garvora.App.Pos;
 using Garvora.Tests.PosHost;
 using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
@@ -38,7 +39,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     private BridgeTerminalClient? _terminal;
     private CardChargeFlow? _card;
     private NetworkTrigger? _back;
-    private int _opening;
+    private readonly PosDetailOpener _detail;
 
     public BackendSignals Backend { get; } = new();
     public PosNetworkMonitor Network { get; private set; } = null!;
@@ -49,6 +50,8 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     public CheckoutHost Checkout { get; private set; } = null!;
     public ShiftLedger Ledger { get; private set; } = null!;
     public List<string> Flashes { get; } = [];
+
+    private TillRig() => _detail = new PosDetailOpener(() => Monitor);
 
     public static async Task<TillRig> OpenAsync(OrdersRig rig, string station, LanTerminalPair? pair = null)
     {
@@ -177,23 +180,8 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     }
 
     // ---- the screen's side of the checkout, as PosCheckoutPorts answers it
-    public void OpenDetail(OrderSummary order) => _ = Task.Run(async () =>
-    {
-        var opening = Interlocked.Increment(ref _opening);
-        for (var attempt = 0; attempt < 40 && opening == Volatile.Read(ref _opening); attempt++)
-        {
-            Monitor.OpenOrder(order);
-            while (Monitor.Detail.Loading) await Task.Delay(50);
-            if (string.Equals(Monitor.Detail.Order?.OrderId, order.OrderId, StringComparison.OrdinalIgnoreCase)) return;
-            await Task.Delay(250);
-        }
-    });
-
-    public void CloseDetail()
-    {
-        Interlocked.Increment(ref _opening);
-        Monitor.CloseDetail();
-    }
+    public void OpenDetail(OrderSummary order) => _detail.Open(order);
+    public void CloseDetail() => _detail.Close();
 
     public LocationInfo Location(string locationId) => Monitor.Orders.Locations.First(l => l.Id == locationId);
     public void Flash(string text) { lock (Flashes) Flashes.Add(text); }
