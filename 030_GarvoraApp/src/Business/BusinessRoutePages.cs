@@ -19,6 +19,7 @@ using Garvora.Core.Platform;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Shift;
 using Garvora.Orders.Signals;
+using Garvora.UI.Controls;
 using Garvora.UI.Localization;
 
 namespace Garvora.App.Business;
@@ -115,7 +116,8 @@ internal static class RoutePage
         return box;
     }
 
-    /// <summary>A button that runs <paramref name="run"/>, disabled while it runs.</summary>
+    /// <summary>A button that runs <paramref name="run"/>, disabled while it runs; a failure shows as the screen's status
+    /// notice (its toast).</summary>
     public static Button Act(string text, Func<Task> run)
     {
         var button = new Button { Content = text, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10, 4, 10, 4) };
@@ -123,6 +125,7 @@ internal static class RoutePage
         {
             button.IsEnabled = false;
             try { await run(); }
+            catch (Exception ex) { GarvoraToasts.Show(button, ex.Message); }
             finally { button.IsEnabled = true; }
         };
         return button;

@@ -54,7 +54,7 @@ internal sealed class OrdersTab : TabPage, IDisposable
         _poll.Tick += async (_, _) =>
         {
             if (_arrivals.OnTick(SoundMode, _env.NowMs())) Ring();
-            await LoadAsync();
+            await Run(LoadAsync);
         };
         _poll.Start();
     }

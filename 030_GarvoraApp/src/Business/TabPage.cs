@@ -44,7 +44,7 @@ internal abstract class TabPage : DockPanel
         Actions.Children.Add(button);
     }
 
-    private async Task Run(Func<Task> run)
+    protected async Task Run(Func<Task> run)
     {
         try { await run(); }
         catch (Exception e) { Status.Text = e.Message; }

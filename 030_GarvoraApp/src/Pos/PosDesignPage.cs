@@ -19,9 +19,16 @@ internal sealed class PosDesignPage : PosPage
     private PosDesignSession? _session;
     private PosDesignPreview? _open;
     private string? _note;
+    private bool _left;
 
     public PosDesignPage(PosMode till) : base(till)
     {
+        // The till's page bar may replace the page: leaving it ends the session as Cancel does.
+        OnStop(() =>
+        {
+            _left = true;
+            Leave();
+        });
         Draw();
         _ = OpenAsync();
     }
@@ -34,6 +41,11 @@ internal sealed class PosDesignPage : PosPage
             var entry = new PosDesignEntryState(t.Lines.Count > 0 && t.TargetOrder is null ? PosDesignTicketState.Unsaved
                 : PosDesignTicketState.Empty, Till.Checkout.IsPaying, false, CanPublish: true);
             (_session, _open) = await Till.OpenDesignAsync(entry);
+            if (_left)
+            {
+                Leave();
+                return;
+            }
             if (_session is null) _note = _open?.Refusal switch
             {
                 PosDesignEntryBlock.PaymentOpen => _t.EntryBlockedPayment,
@@ -97,9 +109,16 @@ internal sealed class PosDesignPage : PosPage
 
     private void Cancel()
     {
-        _session!.Exit(PosDesignExitKind.Cancel);
-        Till.Controller.ApplyLiveViewSettings(Till.LocationId, _open!.Live);
+        Leave();
         Till.Show(new PosTakingPage(Till));
+    }
+
+    /// <summary>The open session ended as Cancel ends it: its freeze of the till's writes released, the live layout back.</summary>
+    private void Leave()
+    {
+        if (_session is not { Closed: false } s) return;
+        s.Exit(PosDesignExitKind.Cancel);
+        Till.Controller.ApplyLiveViewSettings(Till.LocationId, _open!.Live);
     }
 
     private async Task SaveAsync()

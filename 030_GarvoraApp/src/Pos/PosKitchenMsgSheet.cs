@@ -29,7 +29,7 @@ internal sealed class PosKitchenMsgSheet : PosPage
         var page = PosViews.Column(PosViews.Text("Messages to the kitchen"));
         foreach (var m in _msgs)
             page.Children.Add(PosViews.Text($"{m.At}  {m.ByName}  {m.Text}{(m.ReadAt is null ? "" : "  ✓")}"));
-        page.Children.Add(_text);
+        page.Children.Add(PosViews.Detached(_text));
         page.Children.Add(PosViews.Row([
             PosViews.Button("Send", async () =>
             {

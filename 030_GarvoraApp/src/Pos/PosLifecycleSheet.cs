@@ -39,7 +39,7 @@ internal sealed class PosLifecycleSheet : PosPage
                 page.Children.Add(PosViews.Text(_t.ReasonLabel));
                 page.Children.Add(PosViews.Row(PosOrderLifecycle.CancelReasonChips(_t)
                     .Select(r => (UIElement)PosViews.Button(r, () => _reason.Text = r))));
-                page.Children.Add(_reason);
+                page.Children.Add(PosViews.Detached(_reason));
                 if (PosOrderLifecycle.CancelNeedsPin(Till.Controller.CanVoidNow)) page.Children.Add(Pin());
                 page.Children.Add(PosViews.Button(_t.CancelOrder, CancelAsync, Till));
                 break;

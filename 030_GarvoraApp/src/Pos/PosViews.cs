@@ -26,15 +26,22 @@ internal static class PosViews
     public static StackPanel Column(params UIElement[] children)
     {
         var panel = new StackPanel { Margin = new Thickness(8) };
-        foreach (var child in children) panel.Children.Add(child);
+        foreach (var child in children) panel.Children.Add(Detached(child));
         return panel;
     }
 
     public static WrapPanel Row(IEnumerable<UIElement> children)
     {
         var panel = new WrapPanel();
-        foreach (var child in children) panel.Children.Add(child);
+        foreach (var child in children) panel.Children.Add(Detached(child));
         return panel;
+    }
+
+    /// <summary>A field a sheet keeps across draws, out of the panel of the last draw: an element has one parent.</summary>
+    public static UIElement Detached(UIElement child)
+    {
+        if (child is FrameworkElement { Parent: Panel old }) old.Children.Remove(child);
+        return child;
     }
 }
 
