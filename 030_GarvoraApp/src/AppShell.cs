@@ -148,11 +148,22 @@ public sealed class AppShell
     private async Task StartAssistantAsync()
     {
         if (_voice is not null) return;
+        var host = await StartModesAsync();
+        _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
+        _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
+        ShowAssistant(_voice);
+    }
+
+    /// <summary>What the courier, the till and the back office run over: the sync runtime, the back office's
+    /// BusinessEnv and voice host. Made by the assistant's start; a card makes them when that start failed before.</summary>
+    private async Task<RepositoryVoiceHost> StartModesAsync()
+    {
+        if (_voiceHost is { } made) return made;
         // On the Yc circuit a dish-state signal is committed to the stored YC document (YcSignalApplier over the
         // back office's host seams) instead of being uploaded.
         var storage = new YcSignalStorage(_auth.Storage, () => _auth.Sessions.Brand.Circuit == BrandCircuit.Yc,
             () => _auth.Sessions.Brand.DataBucket, () => new YcSignalApplier(new BusinessHostApis(_businessEnv!)));
-        _sync = new SyncRuntime("business", _layout, storage, _auth.Sessions, http: _http);
+        _sync ??= new SyncRuntime("business", _layout, storage, _auth.Sessions, http: _http);
         await _sync.StartAsync();
         var env = new BusinessEnv(_auth.Sessions, _auth.Storage, _sync.Signals,
             new SessionBusinessTransport(_auth.Http, _auth.Sessions.Storage));
@@ -161,10 +172,7 @@ public sealed class AppShell
         host.RefreshLocations();
         host.Navigated += tab => Window.Dispatcher.BeginInvoke(async () => await NavigatedAsync(tab));
         _businessEnv = env;
-        _voiceHost = host;
-        _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
-        _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
-        ShowAssistant(_voice);
+        return _voiceHost = host;
     }
 
     /// <summary>The assistant's overlay and hotkeys over <paramref name="voice"/>.</summary>
@@ -306,15 +314,16 @@ public sealed class AppShell
     /// GPS; a session that is not a staff login signs in as staff first. A pending courier link
     /// goes to it; Back takes the courier offline and stops it.
     /// </summary>
-    private Task<FrameworkElement> OpenCourierAsync()
+    private async Task<FrameworkElement> OpenCourierAsync()
     {
-        var courier = new CourierConsoleView(_auth, _sync ?? throw new InvalidOperationException("no sync runtime yet"), _layout,
+        await StartModesAsync();
+        var courier = new CourierConsoleView(_auth, _sync!, _layout,
             typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0");
         if (_courierLink is { } link) courier.OnLaunchArgs(link);
         _courierLink = null;
         _running = _courier = courier;
         UseCourierVoice(courier);
-        return Task.FromResult<FrameworkElement>(courier);
+        return courier;
     }
 
     /// <summary>A courier link opens the courier mode in place of the page shown.</summary>
@@ -332,17 +341,18 @@ public sealed class AppShell
     /// </summary>
     private async Task<FrameworkElement> OpenPosAsync()
     {
-        var pos = await PosMode.OpenAsync(_auth, _layout, _sync ?? throw new InvalidOperationException("no sync runtime yet"),
-            _http, _update);
+        await StartModesAsync();
+        var pos = await PosMode.OpenAsync(_auth, _layout, _sync!, _http, _update);
         _running = pos;
         return pos;
     }
 
     /// <summary>The back office over the assistant's BusinessEnv and voice host, its window routes opened by
     /// BusinessRoutePages ("mail" and "tsd" open those modes); Back closes it.</summary>
-    private Task<FrameworkElement> OpenBusinessAsync()
+    private async Task<FrameworkElement> OpenBusinessAsync()
     {
-        var env = _businessEnv ?? throw new InvalidOperationException("no back office yet");
+        await StartModesAsync();
+        var env = _businessEnv!;
         BusinessMode? business = null;
         IDisposable? terminalRun = null;
         var routes = new BusinessRoutePages(env, _auth, _layout, async id =>
@@ -354,14 +364,23 @@ public sealed class AppShell
             if (id != "tsd") return await OpenMailAsync(id == "mail-settings");
             // The terminal opened inside the back office stops with it.
             var terminal = await OpenTsdAsync();
-            terminalRun = _running!;
-            _running = new Both(business!, terminalRun);
+            var run = terminalRun = _running!;
+            var both = new Both(business!, run);
+            _running = both;
+            // Another route or tab in its place stops it too (unless the back office closed with it).
+            terminal.Unloaded += (_, _) =>
+            {
+                if (_running != both) return;
+                run.Dispose();
+                terminalRun = null;
+                _running = business;
+            };
             return terminal;
         });
         business = new BusinessMode(env, _voiceHost!, AccountSetup.ModeFor(_voiceHost!.Selected?.BusinessType) ?? AdminMode.Restaurant,
             routes.OpenAsync, _auth, _layout);
         _running = business;
-        return Task.FromResult<FrameworkElement>(business);
+        return business;
     }
 
     /// <summary>The camera, recording or viewing, over the signed-in session; stopped by Back.</summary>
@@ -438,7 +457,9 @@ public sealed class AppShell
             {
                 // The modes that run over the assistant's sync runtime and back office wait for its start.
                 if (_assistant is { } starting) await Task.WhenAny(starting);
-                Show(mode.Title, await open());
+                // A mode that can't open says why in its place.
+                try { Show(mode.Title, await open()); }
+                catch (Exception ex) { Show(mode.Title, new ErrorBox { Message = ex.Message }); }
             };
             cards.Children.Add(card);
         }
