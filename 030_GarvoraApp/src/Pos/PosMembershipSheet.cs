@@ -79,9 +79,9 @@ internal sealed class PosMembershipSheet : PosPage
             Draw();
             return;
         }
-        await Till.Controller.RecordMembershipSaleAsync(draft, issued, PosMembershipSale.LineName(_t.ReceiptLine, plan.Name),
+        var sale = await Till.Controller.RecordMembershipSaleAsync(draft, issued, PosMembershipSale.LineName(_t.ReceiptLine, plan.Name),
             Till.LocationId, shift.Id, Till.Ports.Audit(), terminal!, CancellationToken.None);
-        _note = $"{_t.IssuedToast}. {_t.CodeLabel}: {issued.Code}";
+        _note = $"{_t.IssuedToast}. {_t.CodeLabel}: {issued.Code}" + (PosMode.SaleTrouble(sale) is { } trouble ? " " + trouble : "");
         _plan = null;
         Draw();
     }

@@ -226,7 +226,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             Life = _life.Token,
         });
         Ports.Card = new CardChargeFlow(Terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
-            (req, opId, payment, tip) => _ = CardApprovedAsync(req, opId, payment, tip));
+            (req, opId, payment, tip) => _ = CardApprovedAsync(req, opId, payment, tip), CardDecided);
         Checkout.Start();
         _stop.Add(Checkout.Dispose);
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,

@@ -10,8 +10,9 @@ namespace Garvora.App.Pos;
 /// <summary>
 /// The orders list of <see cref="OrdersMonitorController"/> (the till's orders host): the monitor's filters (a status
 /// preset, mine only), its notices of actions the cloud did not confirm with their retry and dismiss, and each visible
-/// order with the monitor's actions — open it on the order page, accept, reject, send to the kitchen, ready for pickup,
-/// paid, completed, cancel, move to another table of the hall, and a delivery's courier — and the detail's flash.
+/// order with the monitor's actions — open it on the order page, accept, send to the kitchen, ready for pickup, paid,
+/// completed, move to another table of the hall, and a delivery's courier; reject and cancel through the till's cancel
+/// sheet (<see cref="PosLifecycleSheet"/>) — and the detail's flash.
 /// </summary>
 internal sealed class PosOrdersPage : PosPage
 {
@@ -73,12 +74,12 @@ internal sealed class PosOrdersPage : PosPage
                 PosViews.Text($"#{o.OrderNumber}  {o.QrCodeName ?? o.QrCode}  {o.Status}  {o.TotalAmount:0.00}"),
                 PosViews.Button("Open", () => Open(o)),
                 PosViews.Button("Accept", () => monitor.AcceptOrderAsync(o), Till),
-                PosViews.Button("Reject", () => monitor.RejectOrderAsync(o), Till),
+                PosViews.Button("Reject", () => Cancel(o)),
                 PosViews.Button("To kitchen", () => monitor.SendToKitchenAsync(o), Till),
                 PosViews.Button("Ready", () => monitor.MarkAwaitingPickupAsync(o), Till),
                 PosViews.Button("Paid", () => monitor.MarkPaidAsync(o), Till),
                 PosViews.Button("Completed", () => monitor.MarkCompletedAsync(o), Till),
-                PosViews.Button("Cancel", () => monitor.CancelOrderAsync(o), Till),
+                PosViews.Button("Cancel", () => Cancel(o)),
                 PosViews.Button("Move to table", () => MoveAsync(o), Till),
             ]));
             if (o.OrderType == "delivery" && _couriers.Count > 0)
@@ -107,5 +108,12 @@ internal sealed class PosOrdersPage : PosPage
     private void Open(OrderSummary o)
     {
         if (Till.Taking.OpenOrder(o)) Till.Show(new PosTakingPage(Till));
+    }
+
+    /// <summary>Rejecting or cancelling an order goes through the till's cancel (a reason, a manager's PIN where the
+    /// operator can't void, its risk event): the order is opened on the ticket and the cancel sheet asks.</summary>
+    private void Cancel(OrderSummary o)
+    {
+        if (Till.Taking.OpenOrder(o)) Till.Show(new PosLifecycleSheet(Till, "cancelOrder"));
     }
 }

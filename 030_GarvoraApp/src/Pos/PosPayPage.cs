@@ -24,6 +24,7 @@ internal sealed class PosPayPage : PosPage
     private readonly PasswordBox _pin = new() { MinWidth = 100, Margin = new Thickness(4) };
     private TaskCompletionSource<string?>? _asked;
     private string? _askedFor;
+    private string? _tipMethod;
 
     public PosPayPage(PosMode till) : base(till)
     {
@@ -140,26 +141,39 @@ internal sealed class PosPayPage : PosPage
                 PosViews.Button("Not paid", () => { card.RecoveryOperatorNotPaid(); Cancelled(); }),
                 PosViews.Button("Later", card.HideRecovery)]),
             CardChargeState.Recovery rec => PosViews.Row([
-                PosViews.Text($"An earlier card payment of {rec.Entry.AmountMinor / 100.0:0.00} was approved."),
-                PosViews.Button("OK", card.RecoveryDismissApproved)]),
+                PosViews.Text(PosText.Fill(CardChargeTexts.RecoveryApproved(Till.Text),
+                    ("amount", $"{rec.Entry.ChargedMinor / 100.0:0.00} {rec.Entry.Currency}"), ("order", "#" + (rec.Entry.OrderNumber ?? rec.Entry.OrderId)))),
+                PosViews.Text(CardChargeTexts.RecoveryDismissHint(Till.Text)),
+                PosViews.Button(CardChargeTexts.RecoveryDismiss(Till.Text), card.RecoveryDismissApproved)]),
             CardChargeState.JournalFault f => PosViews.Row([PosViews.Text($"The card journal failed ({f.Kind}) {f.Detail}"),
                 PosViews.Button("Set aside", () => card.SetAsideCorruptJournalAsync(), Till, f.Kind == JournalFaultKind.Corrupt)]),
             _ => PosViews.Text(""),
         };
     }
 
-    /// <summary>The tip after payment the checkout offers: one button a preset, written to the paid order.</summary>
+    /// <summary>The tip after payment the checkout offers: how it is paid (one of the offered methods), one button a
+    /// preset, written to the paid order; a tip added says so and ends the offer, a refusal (not paid here, another
+    /// shift's bill, refunded) or a failed write is shown.</summary>
     private UIElement TipAfter()
     {
         if (Till.Ports.TipAfter.Value is not { } target) return PosViews.Text("");
-        var method = target.Methods.FirstOrDefault() ?? "cash";
-        return PosViews.Row([PosViews.Text("Tip"), .. target.Presets.Select(p =>
+        var method = target.Methods.Contains(_tipMethod ?? "") ? _tipMethod! : target.Methods.FirstOrDefault() ?? "cash";
+        return PosViews.Column(PosViews.Row([PosViews.Text(MoneyTexts.TipAfterMethod(Till.Text)), .. target.Methods.Select(m =>
+                (UIElement)PosViews.Button((m == method ? "✓ " : "") + m, () => { _tipMethod = m; Draw(); }))]),
+            PosViews.Row([PosViews.Text("Tip"), .. target.Presets.Select(p =>
             (UIElement)PosViews.Button($"{p}%", async () =>
             {
-                await Till.Controller.TipAfterPaymentAsync(target.LocationId, target.OrderId,
-                    TipAfterPayment.TipFromPercent(target.Subtotal, p), method, target.ShiftId, TipAfterPayment.NewId());
-                Till.Ports.ClearTipAfter();
-            }, Till)), PosViews.Button("No tip", Till.Ports.ClearTipAfter)]);
+                var amount = TipAfterPayment.TipFromPercent(target.Subtotal, p);
+                TipAfterPlan plan;
+                try { plan = await Till.Controller.TipAfterPaymentAsync(target.LocationId, target.OrderId, amount, method, target.ShiftId, TipAfterPayment.NewId()); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { plan = new TipAfterPlan.Rejected(null!); }
+                if (plan is TipAfterPlan.Ok ok)
+                {
+                    Till.Ports.Flash(MoneyTexts.TipAfterDone(Till.Text, ok.Amount, target.Currency));
+                    Till.Ports.ClearTipAfter();
+                }
+                else if (plan is TipAfterPlan.Rejected r) Till.Ports.Flash(MoneyTexts.TipAfterRefusal(Till.Text, r.Reason));
+            }, Till)), PosViews.Button("No tip", Till.Ports.ClearTipAfter)]));
     }
 
     private void Answer(TaskCompletionSource<string?> asked, string? pin)

@@ -122,10 +122,11 @@ internal sealed class PosStoredValueSheet : PosPage
         if (_note is not null) return;
         try
         {
-            var (card, _) = await Till.Controller.SellGiftCardAsync(Till.LocationId, ready.Shift, ready.Amount, method,
+            var (card, sale) = await Till.Controller.SellGiftCardAsync(Till.LocationId, ready.Shift, ready.Amount, method,
                 _email.Text.Trim() is { Length: > 0 } email ? email : null, Till.Lang, key,
                 MoneyTexts.GiftCardSaleReceiptLine(Till.Text), terminal: terminal);
-            _note = $"{MoneyTexts.GiftCardSaleReceiptLine(Till.Text)} ••{card.Last4}: {card.Code}  {Till.Price(card.BalanceMinor / 100d)}";
+            _note = $"{MoneyTexts.GiftCardSaleReceiptLine(Till.Text)} ••{card.Last4}: {card.Code}  {Till.Price(card.BalanceMinor / 100d)}"
+                + (PosMode.SaleTrouble(sale) is { } trouble ? " " + trouble : "");
         }
         catch (GiftCardException ex) { _note = MoneyTexts.GiftCardError(Till.Text, ex.Reason); }
     }
@@ -172,7 +173,8 @@ internal sealed class PosStoredValueSheet : PosPage
                 key, last4 => PosGiftCardLoadTexts.Fill(kind == "load" ? _t.ReceiptLoad : _t.ReceiptActivate, "last4", last4),
                 terminal: terminal);
             _note = done.Card.Duplicate ? _t.DoneDuplicate : PosGiftCardLoadTexts.Fill(PosGiftCardLoadTexts.Fill(
-                kind == "load" ? _t.DoneLoad : _t.DoneActivate, "last4", done.Card.Last4), "balance", Till.Price(done.Card.BalanceMinor / 100d));
+                kind == "load" ? _t.DoneLoad : _t.DoneActivate, "last4", done.Card.Last4), "balance", Till.Price(done.Card.BalanceMinor / 100d))
+                + (PosMode.SaleTrouble(done.Sale) is { } trouble ? " " + trouble : "");
             _mode = null;
         }
         catch (GiftCardLoadException ex)
@@ -199,6 +201,6 @@ internal sealed class PosStoredValueSheet : PosPage
             ready.Amount, method, MoneyTexts.DebtRepayReceiptLine(Till.Text), opId, null, terminal, _ledger, CancellationToken.None);
         _ledger = sale.Ledger;
         _guest = null;
-        _note = MoneyTexts.DebtRepayDone(Till.Text, ready.Amount, Till.Currency);
+        _note = MoneyTexts.DebtRepayDone(Till.Text, ready.Amount, Till.Currency) + (PosMode.SaleTrouble(sale) is { } trouble ? " " + trouble : "");
     }
 }

@@ -168,7 +168,7 @@ internal sealed partial class PosTakingPage : PosPage
         var buttons = PosScreenCommands.Zones
             .SelectMany(zone => PosScreenCommands.Zone(t.View.Screen, zone, facts))
             .Select(c => Run(c.Id) is { } run
-                ? (UIElement)PosViews.Button(c.Badge > 0 ? $"{c.Id} ({c.Badge})" : c.Id, run, Till, c.Enabled)
+                ? (UIElement)PosViews.Button(c.Badge > 0 ? $"{c.Id} ({c.Badge})" : c.Id, Till.SavedFirst(c.Id, facts, run), Till, c.Enabled)
                 : null)
             .OfType<UIElement>();
         return PosViews.Row(buttons);
