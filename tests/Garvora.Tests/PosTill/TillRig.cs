@@ -51,6 +51,9 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     public ShiftLedger Ledger { get; private set; } = null!;
     public List<string> Flashes { get; } = [];
 
+    /// <summary>The card flow on the paired terminal, whose state the pay page shows and answers; null unpaired.</summary>
+    public CardChargeFlow? Card => _card;
+
     private TillRig() => _detail = new PosDetailOpener(() => Monitor);
 
     public static async Task<TillRig> OpenAsync(OrdersRig rig, string station, LanTerminalPair? pair = null)
