@@ -2,19 +2,22 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Orders.Taking;
+using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.Taking;
+using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.App.Pos;
 
 /// <summary>
 /// <c>lineDiscount</c>: a discount in percent or an amount on one line of the ticket, or a line's discount taken off.
 /// The rule is drafted as the check discount's (<see cref="PosCheckDiscount.Draft"/>, written by
-/// <see cref="PosLineMore.Rule"/>, a manager's PIN where the role's cap asks for one). A line not yet sent carries it
-/// on the ticket; a sent line's order has its items rewritten (<see cref="PosLineComp.RewriteItems"/>) and sent as an
-/// order signal. Texts of <see cref="PosFeatureCommandsTexts"/> and <see cref="PosSaleTexts"/>.
+/// <see cref="PosLineMore.Rule"/>, a manager's PIN where the role's cap asks for one) and set with its approval by
+/// <see cref="Garvora.Pos.Controller.PosOrderController.SetLineCompAsync"/>: a line not yet sent carries it on the
+/// ticket, a sent line's order has its items rewritten. The refusal is shown. Texts of
+/// <see cref="PosFeatureCommandsTexts"/> and <see cref="PosSaleTexts"/>.
 /// </summary>
 internal sealed class PosLineDiscountSheet : PosPage
 {
@@ -60,28 +63,23 @@ internal sealed class PosLineDiscountSheet : PosPage
     private async Task DraftAsync(TicketLine line)
     {
         if (PosCheckDiscount.Draft(_type, _value.Text, null) is not { } draft) { _note = _s.DiscountTitle + ": " + _value.Text + "?"; Draw(); return; }
+        ReceiptApproval? approval = null;
         if (PosLineMore.NeedsApproval(Till.Rights, draft, line.GrossTotal)
-            && await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency)) is null) return;
-        await ApplyAsync(line, PosLineMore.Rule(draft));
+            && (approval = await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency))) is null) return;
+        await ApplyAsync(line, PosLineMore.Rule(draft), approval);
     }
 
-    /// <summary>The rule (null: none) on the line: on the ticket for a line not yet sent, else on its order's items.</summary>
-    private async Task ApplyAsync(TicketLine line, JsonObject? rule)
+    /// <summary>The rule (null: none) on the line with its approver, by the controller: on the ticket for a line not
+    /// yet sent, else on its order's items.</summary>
+    private async Task ApplyAsync(TicketLine line, JsonObject? rule, ReceiptApproval? approval = null)
     {
-        var t = Till.Controller.Taking.Value;
-        if (t.Lines.Any(l => l.LineId == line.LineId) && (t.TargetOrder is null || t.DraftMode))
-            Till.Controller.Taking.Update(x => x with { Lines = [.. x.Lines.Select(l => l.LineId == line.LineId ? l with { LineDiscount = rule } : l)] });
-        // The order's canon as stored (the controller's canon read, the one the payment adjustment reads too).
-        else if (t.TargetOrder is { } order
-            && await Till.Controller.PaymentAdjustOrderAsync(order.LocationId, order.OrderId) is { } canon
-            && PosLineComp.RewriteItems(canon, line.LineId, rule) is { } items)
+        var r = await Till.Controller.SetLineCompAsync(line.LineId, rule, approval);
+        _note = r.Ok ? null : r.Outcome switch
         {
-            var sent = await Till.Monitor.Actions.UpdateOrderFieldsAsync(Till.Monitor.OrderFolder(order.LocationId), order.OrderId,
-                new JsonObject { ["items"] = items });
-            _note = sent.Success ? null : sent.Error;
-            await Till.Monitor.RefreshAsync();
-        }
-        else _note = _t.PickLine;
+            CompOutcome.Offline => "Needs a connection.",
+            CompOutcome.Gone or CompOutcome.Nothing => _t.PickLine,
+            _ => r.Detail ?? MoneyTexts.SaveError(Till.Text),
+        };
         Draw();
     }
 }
