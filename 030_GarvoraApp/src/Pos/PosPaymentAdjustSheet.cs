@@ -12,8 +12,9 @@ namespace Garvora.App.Pos;
 /// (<see cref="Garvora.Pos.Controller.PosOrderController.PaymentAdjustOrderAsync"/>), part of one of its payments moved to
 /// another method with a reason (<see cref="PosPaymentAdjust.Evaluate"/>, a senior PIN where it asks for one), then run
 /// (<see cref="PosPaymentAdjustRun.RunAsync"/>: the op sent on the order and confirmed on its re-read) and mirrored as the
-/// sale's correction receipt; an unconfirmed run is kept as the location's adjustment debt. Texts of
-/// <see cref="PosPaymentAdjustTexts"/>.
+/// sale's correction receipt; an unconfirmed run or an unposted correction receipt is kept as the location's adjustment
+/// debt, listed here (<see cref="Garvora.Pos.Controller.PosOrderController.PaymentAdjustDebts"/>) to be run again, or
+/// dropped where nothing was issued and it failed for good. Texts of <see cref="PosPaymentAdjustTexts"/>.
 /// </summary>
 internal sealed class PosPaymentAdjustSheet : PosPage
 {
@@ -52,6 +53,12 @@ internal sealed class PosPaymentAdjustSheet : PosPage
         if (_note is { } note) page.Children.Add(PosViews.Text(note));
         if (_sale is null || _order is null)
         {
+            foreach (var debt in Till.Controller.PaymentAdjustDebts(Till.LocationId))
+                page.Children.Add(PosViews.Row([
+                    PosViews.Text($"#{debt.ReceiptNumber}: {_t.MethodLabel(debt.Verdict.FromMethod ?? "")} → {_t.MethodLabel(debt.Verdict.ToMethod ?? "")} {Till.Price(debt.Verdict.Amount)} · {debt.Error ?? _t.NotApplied}"),
+                    PosViews.Button(_t.Apply, () => SettleAsync(debt.ToAttempt(), debt), Till),
+                    debt.Droppable ? PosViews.Button(_t.Cancel, () => { Till.Controller.RemovePaymentAdjustDebt(debt.OpId); Draw(); }) : PosViews.Text(""),
+                ]));
             page.Children.Add(PosViews.Text(_t.Intro));
             foreach (var r in _sales ?? [])
                 page.Children.Add(PosViews.Button($"#{r.Number} · {r.IssuedAt} · {Till.Price(r.Total)}", () => PickAsync(r), Till));
@@ -125,26 +132,36 @@ internal sealed class PosPaymentAdjustSheet : PosPage
         var opId = "adj-" + Guid.NewGuid().ToString("N");
         var attempt = new PaymentAdjustAttempt(opId, sale.OrderId!, verdict, _reasonText.Text, verdict.Shift?.Target ?? "original",
             _voided, new AdjustPair([], 0, "no fiscal pair"));
-        var loc = Till.LocationId;
+        await SettleAsync(attempt, new PaymentAdjustDebt
+        {
+            OpId = opId, LocationId = Till.LocationId, OrderId = sale.OrderId!, ReceiptId = sale.Id, ReceiptNumber = sale.Number,
+            OrderNumber = sale.OrderNumber, Verdict = verdict, Reason = _reasonText.Text, CountIn = attempt.CountIn,
+            TerminalVoided = _voided, Pair = attempt.Pair,
+            CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
+        });
+    }
+
+    /// <summary>The adjustment run (again, for a debt) and its correction receipt posted; once both are through the
+    /// debt is closed, else it is kept with this try and what failed is shown.</summary>
+    private async Task SettleAsync(PaymentAdjustAttempt attempt, PaymentAdjustDebt debt)
+    {
+        var loc = debt.LocationId;
         var stage = await PosPaymentAdjustRun.RunAsync(attempt, new PaymentAdjustPorts(
             async (id, ct) => (await Till.Controller.PaymentAdjustOrderAsync(loc, id, ct))!,
             (id, op, ct) => Till.Controller.PaymentAdjustSendAsync(loc, id, op, ct)));
-        if (stage == PaymentAdjustStage.Done)
+        if (stage == PaymentAdjustStage.Done && !await Till.Controller.PaymentAdjustMirrorAsync(
+                PosPaymentAdjust.ReceiptMirrorBody(loc, debt.OpId, debt.ReceiptId, debt.Verdict)))
+            attempt.Error = "The correction receipt was not recorded.";
+        if (stage == PaymentAdjustStage.Done && attempt.Error is null)
         {
-            await Till.Controller.PaymentAdjustMirrorAsync(PosPaymentAdjust.ReceiptMirrorBody(loc, opId, sale.Id, verdict));
+            Till.Controller.RemovePaymentAdjustDebt(debt.OpId);
             (_sale, _order) = (null, null);
             await LoadAsync();
             _note = _t.Done;
         }
         else
         {
-            Till.Controller.SavePaymentAdjustDebt(new PaymentAdjustDebt
-            {
-                OpId = opId, LocationId = loc, OrderId = sale.OrderId!, ReceiptId = sale.Id, ReceiptNumber = sale.Number,
-                OrderNumber = sale.OrderNumber, Verdict = verdict, Reason = _reasonText.Text, CountIn = attempt.CountIn,
-                TerminalVoided = _voided, Pair = attempt.Pair,
-                CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
-            }.With(attempt, DateTimeOffset.UtcNow, tried: true));
+            Till.Controller.SavePaymentAdjustDebt(debt.With(attempt, DateTimeOffset.UtcNow, tried: true));
             _note = attempt.Error ?? _t.NotApplied;
         }
         Draw();
