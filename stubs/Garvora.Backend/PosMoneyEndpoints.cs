@@ -1,6 +1,6 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
-// endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
+// endpoint that maps /cash-shift, and the shifts it answers carry their movements, a closed one its Z report); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
 // the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund)
 // and a sale's tender correction (action correction: a correction receipt once per opId, the move kept on the sale),
@@ -100,8 +100,7 @@ public static class PosMoneyEndpoints
             return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });
         }
 
-        // The X report of the caller's open shift at the location: its float and movements, and the receipts
-        // recorded on it summed by tender (a split's parts each to its own).
+        // The X report of the caller's open shift at the location.
         IResult XReport(Account who, JsonObject body)
         {
             var mine = who.Owner + "/";
@@ -109,6 +108,16 @@ public static class PosMoneyEndpoints
                 .LastOrDefault(s => Str(s, "locationId") == Str(body, "locationId") && Str(s, "status") == "open"
                     && Str(s["cashier"] as JsonObject, "sub") == who.Sub);
             if (shift is null) return Error(404, "shift_not_found");
+            var moves = movements.TryGetValue(mine + Str(shift, "id"), out var m) ? m.OfType<JsonObject>().ToList() : [];
+            var current = (JsonObject)shift.DeepClone();
+            current["movements"] = new JsonArray([.. moves.Select(x => x.DeepClone())]);
+            return Results.Json(new JsonObject { ["shift"] = current, ["report"] = ReportOf(mine, shift) });
+        }
+
+        // A shift's report: its float and movements, and the receipts recorded on it summed by tender (a split's parts
+        // each to its own); a closed shift's (its Z) with its close time and counted cash.
+        JsonObject ReportOf(string mine, JsonObject shift)
+        {
             var id = Str(shift, "id");
             var rows = receipts.Where(kv => kv.Key.StartsWith(mine, StringComparison.Ordinal)).Select(kv => kv.Value)
                 .Where(r => Str(r, "shiftId") == id).ToList();
@@ -134,15 +143,22 @@ public static class PosMoneyEndpoints
                 ["payIn"] = Moved("pay_in"), ["payOut"] = Moved("pay_out"), ["drops"] = Moved("drop"),
                 ["expectedCash"] = Math.Round(opening + (Num(cash["total"]) ?? 0) + Moved("pay_in") - Moved("pay_out") - Moved("drop"), 2),
             };
-            var current = (JsonObject)shift.DeepClone();
-            current["movements"] = new JsonArray([.. moves.Select(x => x.DeepClone())]);
-            return Results.Json(new JsonObject { ["shift"] = current, ["report"] = report });
+            if (Num(shift["countedCash"]) is { } counted)
+            {
+                report["closedAt"] = Str(shift, "closedAt");
+                report["countedCash"] = counted;
+                report["discrepancy"] = Math.Round(counted - (Num(report["expectedCash"]) ?? 0), 2);
+            }
+            return report;
         }
 
         void Seen(Account who, JsonObject reply)
         {
             var listed = (reply["shifts"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
             if (reply["shift"] is JsonObject one) listed.Add(one);
+            // A close is answered with the shift's Z report.
+            if (reply["shift"] is JsonObject closed && Str(closed, "status") == "closed")
+                reply["report"] = ReportOf(who.Owner + "/", closed);
             foreach (var shift in listed)
             {
                 if (Str(shift, "id") is not { } id) continue;

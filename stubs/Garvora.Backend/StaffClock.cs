@@ -2,7 +2,8 @@
 // closed by clock events (in, out, break-start, break-end) that refuse what the employee's state does not allow.
 // Both clock routes use it, the caller clocking itself (POST /staff/clock, OrdersEndpoints.cs) and the till
 // clocking a named employee (POST /admin/staff/shifts/clock, PosServiceEndpoints.cs), so a shift clocked on one
-// is the same shift on the other; an employee declares the cash tips of a shift they worked (ShiftEndpoints.cs).
+// is the same shift on the other; an employee declares the cash tips of a shift they worked, or the owner's session
+// (the venue's till, for the cashier its PIN switched in) does for them (ShiftEndpoints.cs).
 // State is kept in memory.
 using System.Text.Json.Nodes;
 
@@ -64,15 +65,16 @@ public sealed class StaffClock
         }
     }
 
-    /// <summary>The cash tips <paramref name="sub"/> declares on their shift <paramref name="id"/>: answers <c>{shift}</c>
-    /// with <c>declaredTips.cashMinor</c> set; another's shift is refused (403), one never clocked in too (409).</summary>
+    /// <summary>The cash tips <paramref name="sub"/> declares on their shift <paramref name="id"/>, or the owner on any of
+    /// their staff's: answers <c>{shift}</c> with <c>declaredTips.cashMinor</c> set; another's shift is refused (403), one
+    /// never clocked in too (409).</summary>
     public IResult DeclareTips(string owner, string sub, string id, long cashMinor)
     {
         lock (_shifts)
         {
             var shift = _shifts.FirstOrDefault(s => s.Owner == owner && (string?)s.Shift["id"] == id).Shift;
             if (shift is null) return Results.Json(new JsonObject { ["error"] = "shift_not_found" }, statusCode: 404);
-            if ((string?)shift["employeeSub"] != sub) return Results.Json(new JsonObject { ["error"] = "forbidden" }, statusCode: 403);
+            if ((string?)shift["employeeSub"] != sub && sub != owner) return Results.Json(new JsonObject { ["error"] = "forbidden" }, statusCode: 403);
             if (shift["actualStart"] is null) return Results.Json(new JsonObject { ["error"] = "shift_not_worked" }, statusCode: 409);
             shift["declaredTips"] = new JsonObject { ["cashMinor"] = cashMinor };
             return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });

@@ -15,7 +15,7 @@ namespace Garvora.App.Pos;
 /// bridge's, or this PC's) charged through <see cref="CardChargeFlow"/>, the tip after payment as a cell the pay page
 /// shows, and the customer display of the same bridge (<see cref="CustomerDisplayClient"/>).
 /// </summary>
-internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient terminal, StaffPinClient pins) : ICheckoutPorts
+internal sealed class PosCheckoutPorts(PosMode till, StaffPinClient pins) : ICheckoutPorts
 {
     private readonly CustomerDisplayClient _display = new();
 
@@ -65,7 +65,7 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     }
 
     public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
-        await terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
+        await till.Terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
 
     public bool CardBusy => Card?.Busy ?? false;
 

@@ -22,7 +22,8 @@ internal sealed partial class PosMode
     private PrintSetupStore _printSetup = null!;
     private readonly BridgePrintClient _bridge = new();
 
-    /// <summary>The card terminal: the paired bridge's when one is paired, else the bridge on this PC.</summary>
+    /// <summary>The card terminal: the paired bridge's when one is paired, else the bridge on this PC (chosen again with
+    /// the pairing, <see cref="FollowBridge"/>).</summary>
     public BridgeTerminalClient Terminal { get; private set; } = null!;
 
     /// <summary>Pairs the till with a LAN bridge by its PIN (027's flow); the pairing is kept in the print setup.</summary>
@@ -55,13 +56,8 @@ internal sealed partial class PosMode
             link => _printSetup.Update(s => s with { Bridge = link }),
             (host, port, pin, fp) => _bridge.PairAsync(host, port, pin, fp, deviceId, Environment.MachineName));
         _stop.Add(Pairing.Dispose);
-        Terminal = _printSetup.State.Bridge is not null
-            ? new LanTerminalClient(() => PairOf(_printSetup.State.Bridge))
-            : new LoopbackTerminalClient();
-        Precheck = new PrecheckPrinter(async (body, ct) => await BridgeAsync(ct) is { } link
-                && await _bridge.PostPrintAsync(link, body, ct) is BridgeHttpReply.Answered a
-                ? LanPrintOutcome.FromHttp(a.Status, a.Body) : new LanPrintOutcome.Unreachable("bridge"),
-            relay, relayConnected);
+        Terminal = TerminalOf(_printSetup.State.Bridge);
+        Precheck = new PrecheckPrinter(PrintOnBridgeAsync, relay, relayConnected);
         Slips = new TrackedSlipPrinter(Precheck, PrintFailures);
     }
 

@@ -44,33 +44,34 @@ internal sealed partial class PosMode
     }
 
     /// <summary>The start's entry before sign-in: for a dormant account whose station is usable, the till opens on the
-    /// operator pick and PIN pad, over a sync runtime of its own that lets the dormant session journal; null when the
-    /// start is not a station start.</summary>
+    /// operator pick and PIN pad, over the till's own journal; null when the start is not a station start.</summary>
     public static async Task<PosMode?> OpenStationAsync(AuthServices auth, AppDataLayout layout)
     {
         var installationId = SyncRuntime.LoadInstallationId(layout);
         var (station, start) = await StartOf(auth, installationId);
         if (start != PosStart.Station) return null;
-        var sync = new SyncRuntime("pos", layout, auth.Storage, new PosSessionView(auth.Sessions, () => true),
-            installationId: installationId);
-        await sync.StartAsync();
         var mode = new PosMode();
-        mode._stop.Add(sync.Dispose);
-        await mode.OpenStationAsync(layout, sync, station!);
+        await mode.OpenStationAsync(auth, layout, installationId, station!, null);
         return mode;
     }
 
-    /// <summary>The station start: the panel's operator pick and PIN pad, then the station's till for the operator.</summary>
-    private async Task OpenStationAsync(AppDataLayout layout, SyncRuntime sync, PosStation station)
+    /// <summary>The station start: the till's own journal (<see cref="TillJournal"/>) over a session view that lets the
+    /// dormant session journal, the panel's operator pick and PIN pad, then the station's till for the operator.</summary>
+    private async Task OpenStationAsync(AuthServices auth, AppDataLayout layout, string installationId, PosStation station,
+        HttpClient? http)
     {
-        UseStation(sync, station);
         var dir = Path.Combine(layout.Root, "pos");
         Directory.CreateDirectory(dir);
+        var (sync, rpc) = TillJournal(dir, auth.Storage, new PosSessionView(auth.Sessions, () => true), installationId, null, http);
+        TillSync = sync;
+        _stop.Add(sync.Dispose);
+        await sync.StartAsync();
+        UseStation(sync, station);
         var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
         Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix,
             new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt")));
         await Offline.RefreshAsync();
-        var shifts = new ShiftJournal(() => sync.Engine, op => (sync.Transport as RpcHttpTransport)?.TakeResponse(op) ?? "");
+        var shifts = new ShiftJournal(() => sync.Engine, op => rpc.TakeResponse(op) ?? "");
         void Pick() => Content = new PosStationPanel(station, null, () => Outlook(station, false),
             _ => Content = new PosStationTill(station, sync, shifts, Offline, Pick));
         Pick();

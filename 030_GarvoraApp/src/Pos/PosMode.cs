@@ -79,7 +79,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         var (station, start) = await StartOf(auth, sync.InstallationId);
         if (start == PosStart.Station)
         {
-            await mode.OpenStationAsync(layout, sync, station!);
+            await mode.OpenStationAsync(auth, layout, sync.InstallationId, station!, http);
             return mode;
         }
         if (start != PosStart.Cloud)
@@ -117,11 +117,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
 
         // The till's journal: shift and receipt commands go to the staff backend (rpc:<endpoint>:<action>, as 003
         // routes them), order writes as signals; it drains whenever the backend is reachable again.
-        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
-            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), http),
-            ShiftJournal.Ids, http);
-        TillSync = new SyncRuntime("pos", new AppDataLayout(dir), storage, sessions, installationId: sync.InstallationId,
-            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: online, http: http);
+        (TillSync, var rpc) = TillJournal(dir, storage, sessions, sync.InstallationId, online, http);
         _stop.Add(TillSync.Dispose);
         await TillSync.StartAsync();
 
@@ -150,6 +146,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
         Ledger = ShiftLedger.CreateDefault(dir);
         _stop.Add(Ledger.Dispose);
+        Monitor.Actions.Sink = new PosLedgerSink(TillSync.Signals, Ledger);
         var viewSettings = new PosViewSettingsRepository(storage, sessions);
         var viewSource = new ViewSettingsRepositorySource(viewSettings);
         var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
@@ -197,6 +194,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             VoidPolicyOf = Settings.PolicyOf,
             ReturnReasonsOf = Settings.ReasonsOf,
             DataText = async (key, ct) => await storage.DownloadTextAsync(brand.DataBucket, key, ct) ?? "",
+            Guests = PosGuestDirectory.For(sessions, post, dir),
             // The location's receipts mirror (receipts.db on storage), cached under the till's folder; none yet is null.
             ReceiptsDb = async (loc, ct) =>
             {
@@ -214,7 +212,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         // The bridge (paired, or this PC's), its card terminal and charge journal, the printers, and the pay page over
         // the shell's ports.
         ComposeBridge(layout.Root, sync.InstallationId, relay, () => ws.State == WsState.Connected);
-        Ports = new PosCheckoutPorts(this, Terminal, new StaffPinClient(post));
+        Ports = new PosCheckoutPorts(this, new StaffPinClient(post));
         Checkout = new CheckoutHost(Controller, Ports, new CheckoutOptions
         {
             ViewSettings = viewSource,
@@ -225,8 +223,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             OnError = (ex, what) => Ports.Flash(what + ": " + ex.Message),
             Life = _life.Token,
         });
-        Ports.Card = new CardChargeFlow(Terminal, new FileJournalStorage(Path.Combine(dir, "card-journal")),
-            (req, opId, payment, tip) => _ = CardApprovedAsync(req, opId, payment, tip));
+        Ports.Card = CardFlow(Path.Combine(dir, "card-journal"));
         Checkout.Start();
         _stop.Add(Checkout.Dispose);
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
@@ -322,6 +319,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         ComposeService(storage, sessions, staff, dir, sync.InstallationId, ws.SendTextAsync);
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
+        FollowBridge();
         ComposeShift(auth, staff);
     }
 

@@ -8,7 +8,8 @@ namespace Garvora.App.Pos;
 /// <summary>
 /// The shift page: opens the cashier's shift with its float, closes it with the counted cash through
 /// <see cref="Garvora.Pos.Controller.PosOrderController"/> (the shift journal when there is one), and shows the
-/// closed shift's Z report from the till's <see cref="ShiftLedger"/>; the open shift's X report comes from the controller
+/// closed shift's Z report the close answers (the staff backend's, or for a close made offline the till's
+/// <see cref="ShiftLedger"/>, which the till's payments feed); the open shift's X report comes from the controller
 /// (<see cref="Garvora.Pos.Controller.PosOrderController.XReportAsync"/>: the staff backend's, or the ledger's while offline).
 /// </summary>
 internal sealed class PosShiftPage : PosPage
@@ -60,7 +61,7 @@ internal sealed class PosShiftPage : PosPage
                 var counted = Amount();
                 var closed = await Till.Controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, null, CancellationToken.None, extras: null);
                 if (closed is null) return;
-                _z = ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                _z = closed.Report ?? ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 _x = null;
                 Till.OpenShift.Value = null;
             }), Till, !Till.ShiftBusy.Value)]));

@@ -16,6 +16,7 @@ internal sealed partial class PosTakingPage
         {
             _terminalHeard = true;
             Listen(Till.TerminalReady);
+            Listen(Till.PrintJobs);
         }
         var folios = BarPreauth.HasFolios(Till.TillLocation?.BusinessType);
         return c.With(RoomCharge.Facts.Folios, folios).With(BarPreauth.Facts.Folios, folios)

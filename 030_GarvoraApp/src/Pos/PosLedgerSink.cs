@@ -1,0 +1,20 @@
+using Garvora.Core.Models;
+using Garvora.Core.Signal;
+using Garvora.Pos.Money;
+
+namespace Garvora.App.Pos;
+
+/// <summary>
+/// The till's order writes with its shift ledger beside them: an order write the journal admits (online or not) that
+/// carries <c>posPayment</c> is recorded in the <see cref="ShiftLedger"/> (<see cref="ShiftLedger.RecordPayment"/>),
+/// so the shift's local reports, the offline close's Z among them, count its sales.
+/// </summary>
+internal sealed class PosLedgerSink(ISignalCommandSink inner, ShiftLedger ledger) : ISignalCommandSink
+{
+    public async Task<SignalResult> SubmitAsync(SignalCommand command, CancellationToken ct = default)
+    {
+        var result = await inner.SubmitAsync(command, ct);
+        if (result.Success && command.Target is SignalTarget.Order order) ledger.RecordPayment(order.OrderId, command.Payload);
+        return result;
+    }
+}
