@@ -1,6 +1,8 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
-// endpoint that maps /cash-shift, and the shifts it answers carry their movements, a closed one its Z report); on POST /receipts the
+// endpoint that maps /cash-shift, and the shifts it answers carry their movements, a closed one its Z report; a till
+// station's signed command, wire v 2, is taken as the command its payload's doc carries, a shift the station opened
+// named by its open's operation until the station knows its id); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
 // the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund)
 // and a sale's tender correction (action correction: a correction receipt once per opId, the move kept on the sale),
@@ -24,6 +26,7 @@ public static class PosMoneyEndpoints
         var book = PosReceiptsBook.Of(app);
         var gate = book.Gate;
         var shifts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var stationOpens = new Dictionary<string, string>(StringComparer.Ordinal);
         var movements = new Dictionary<string, JsonArray>(StringComparer.Ordinal);
         var receipts = book.Receipts;
         var refundOps = book.Refunds;
@@ -54,6 +57,19 @@ public static class PosMoneyEndpoints
             try { body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject ?? []; }
             catch (JsonException) { body = []; }
             ctx.Request.Body.Position = 0;
+            // A station's signed command (wire v 2) is the command its payload's doc carries, and the shift it opened
+            // is named by its open's operation (local-<operationId>) until it knows the shift's id.
+            var operation = ctx.Request.Headers["Idempotency-Key"].ToString();
+            if (body["v"] is JsonValue v && v.TryGetValue(out int version) && version == 2
+                && ParseObject(Str(body, "payloadText") ?? "") is { } payload && ParseObject(Str(payload, "doc") ?? "") is { } doc)
+            {
+                lock (gate)
+                    if (Str(doc, "shiftId") is { } local && local.StartsWith("local-", StringComparison.Ordinal)
+                        && stationOpens.TryGetValue(who.Owner + "/" + local[6..], out var opened))
+                        doc["shiftId"] = opened;
+                body = doc;
+                ctx.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(doc.ToJsonString()));
+            }
             IResult? answer;
             lock (gate)
                 answer = path == "/cash-shift" ? CashShift(who, body) : Receipt(who, body);
@@ -70,7 +86,12 @@ public static class PosMoneyEndpoints
             var text = Encoding.UTF8.GetString(buffer.ToArray());
             if (ctx.Response.StatusCode == 200 && ParseObject(text) is { } reply)
             {
-                lock (gate) Seen(who, reply);
+                lock (gate)
+                {
+                    Seen(who, reply);
+                    if (Str(body, "action") == "open" && operation.Length > 0 && Str(reply["shift"] as JsonObject, "id") is { } shiftId)
+                        stationOpens[who.Owner + "/" + operation] = shiftId;
+                }
                 text = reply.ToJsonString();
                 ctx.Response.ContentLength = null;
             }

@@ -66,22 +66,27 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task CashTipsAreDeclaredOnTheOwnStaffShiftOnly()
+    public async Task TheCashierSwitchedInByPinDeclaresTheCashTipsOfTheirOwnShiftAtTheTill()
     {
-        var me = (await rig.Owner.Sessions.CurrentUserSubAsync())!;
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-s4");
+        await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-mia", ["pin"] = "7315" });
         var clock = new PosTimeClockClient(Post, rig.Staff.GetAsync);
         var today = DateTimeOffset.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-        Assert.True((await clock.ClockAsync(ClockAction.In, today)).Ok);
+        Assert.True((await clock.ClockAsync(ClockAction.In, today, employeeSub: "emp-mia")).Ok);
+        till.Controller.SetActiveOperator(await till.Controller.VerifyPinAsync("7315"));
 
-        var shift = await ShiftTips.FindShiftAsync(rig.Staff, LocationId, me, DateTimeOffset.Now);
+        // As the tips sheet declares: the shift of the operator the PIN switched in, sent with the till's session.
+        var shift = await ShiftTips.FindShiftAsync(rig.Staff, LocationId, till.Controller.ActiveOperator.Value!.Sub, DateTimeOffset.Now);
         Assert.NotNull(shift);
         var declared = await ShiftTips.DeclareAsync(rig.Staff, shift, ShiftTips.ParseMinor("12,50")!.Value);
         Assert.Equal(1250, declared!.DeclaredCashMinor);
 
-        // A colleague's shift is not the operator's to declare.
-        Assert.True((await clock.ClockAsync(ClockAction.In, today, employeeSub: "emp-tom")).Ok);
-        var theirs = (await ShiftTips.FindShiftAsync(rig.Staff, LocationId, "emp-tom", DateTimeOffset.Now))!;
-        var refused = await Assert.ThrowsAsync<StaffApiException>(() => ShiftTips.DeclareAsync(rig.Staff, theirs, 500));
+        // A colleague's own session may not declare it.
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var claims = new JsonObject { ["sub"] = "emp-tom", ["custom:ownerId"] = owner, ["custom:role"] = "cashier" };
+        var token = "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(claims.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".x";
+        var colleague = new StaffApi(rig.Owner.Http, _ => Task.FromResult(rig.Brand.ApiBase), _ => Task.FromResult(token));
+        var refused = await Assert.ThrowsAsync<StaffApiException>(() => ShiftTips.DeclareAsync(colleague, shift, 500));
         Assert.Equal(TipDeclareFailure.Forbidden, ShiftTips.FailureOf(refused.Status, refused.ErrorCode));
     }
 

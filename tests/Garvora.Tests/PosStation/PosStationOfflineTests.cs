@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Garvora.Auth.Session;
 using Garvora.Core.Session;
 using Garvora.Core.Platform;
 using Garvora.Pos.Offline;
@@ -46,8 +47,8 @@ public sealed class PosStationOfflineTests
         var store = new MemoryPosStationStore();
         var station = new PosStation(store, new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
         var provisioner = new PosStationProvisioner(new PosStationCloudClient(auth.Http(),
-            () => ValueTask.FromResult<string?>(sessions.Brand.ApiBase), () => "garvora", () => sessions.CurrentIdTokenAsync()), station);
-        await provisioner.RegisterAsync("garvora:aws", "garvora", "L1", "inst-1", "Till 1");
+            () => ValueTask.FromResult<string?>(sessions.Brand.ApiBase), () => sessions.Brand.Domain, () => sessions.CurrentIdTokenAsync()), station);
+        await provisioner.RegisterAsync("garvora:aws", sessions.Brand.Domain, "L1", "inst-1", "Till 1");
         await provisioner.RegisterDelegationAsync(new Person("staff", owner).Key);
         var installed = await provisioner.RefreshBundleAsync();
         Assert.True(installed.Installed, installed.Code);
@@ -119,6 +120,42 @@ public sealed class PosStationOfflineTests
         Assert.Equal(("aws", owner), (record.Actor!.Cloud, record.Actor.Sub));
         var cmd = JwsParser.PayloadOf(PosWire.Decode(record.EnvelopeJson)!.Cmd);
         Assert.Equal(owner, JsonFields.Str(JsonFields.Obj(cmd, "actor"), "sub"));
+    }
+
+    [Fact]
+    public async Task AShiftOpenedAndClosedOnTheStationTillReachesTheBackendsCashShifts()
+    {
+        var (host, station, sessions, owner, _, _) = await RegisteredAsync();
+        await using var _ = host;
+        using var http = host.Http();
+        // The till's own journal as PosMode composes it for the station, over the dormant session's view.
+        var view = new PosSessionView((SessionManager)sessions, () => true);
+        var rpc = new RpcHttpTransport(endpoint => $"{view.Brand.ApiBase.TrimEnd('/')}/{endpoint}", async () => await view.CurrentIdTokenAsync(),
+            new OpsReceiptHttp(new SessionReceiptAuth(view), http), ShiftJournal.Ids, http);
+        using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), view, installationId: "inst-1",
+            extraTransports: [(RpcCommands.RouteMatch, rpc)], http: http);
+        await sync.StartAsync();
+        sync.Journal!.Signer = new PosStationCommandSigner(() => station);
+        var shifts = new ShiftJournal(() => sync.Engine, op => rpc.TakeResponse(op) ?? "");
+        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(new Person("staff", owner), "1234"));
+
+        var opened = await shifts.OpenAsync("L1", 100, null);
+        var op = Assert.IsType<ShiftJournal.Result.Applied>(opened).OperationId;
+        Assert.Equal("open", (string?)(await CashShiftsAsync(http, sessions)).Single()!["status"]);
+        Assert.IsType<ShiftJournal.Result.Applied>(await shifts.CloseAsync("L1", ShiftJournal.LocalShiftId(op), 100, null));
+        Assert.Equal("closed", (string?)(await CashShiftsAsync(http, sessions)).Single()!["status"]);
+    }
+
+    /// <summary>The owner's cash shifts at L1 as the backend lists them.</summary>
+    private static async Task<System.Text.Json.Nodes.JsonArray> CashShiftsAsync(HttpClient http, ISessionProviding sessions)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(sessions.Brand.ApiBase.TrimEnd('/') + "/cash-shift"))
+        {
+            Content = new StringContent("{\"action\":\"list\",\"locationId\":\"L1\"}", Encoding.UTF8, "application/json"),
+        };
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await sessions.CurrentIdTokenAsync());
+        using var res = await http.SendAsync(req);
+        return (System.Text.Json.Nodes.JsonNode.Parse(await res.Content.ReadAsStringAsync())!["shifts"] as System.Text.Json.Nodes.JsonArray)!;
     }
 
     [Fact]

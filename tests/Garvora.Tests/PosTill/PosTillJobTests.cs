@@ -15,21 +15,72 @@ namespace Garvora.Tests.PosTill;
 public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
     [Fact]
-    public async Task AShiftIsOpenedAndClosedThroughTheJournalAndItsZReportIsMade()
+    public async Task AShiftIsOpenedAndClosedThroughTheJournalAndItsZReportHoldsItsSales()
     {
-        await using var till = await TillRig.OpenAsync(rig, "till-z");
+        await using var pipeline = rig.Pipeline.Start();
+        await using var bridge = await LanBridgeStub.StartAsync("1357");
+        await using var till = await TillRig.OpenAsync(rig, "till-z", await TillRig.PairAsync(bridge, "1357"));
+        // One shift is open per cashier: one another test left open is closed first.
+        foreach (var left in await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId))
+            await till.Controller.CloseShiftAsync(OrdersRig.LocationId, left.Id, 0, null, CancellationToken.None, extras: null);
 
         var opened = await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 100, null, CancellationToken.None);
         // The backend answered the open: the shift carries the id it gave, not the journal's local one.
         Assert.StartsWith("cs", opened.Id);
         Assert.False(opened.Pending);
+        await SellAsync(till, opened.Id, ("Soup", 6, "cash"), ("Tea", 4, "card"));
+        // The till's ledger, which an offline close reports from, holds the shift's sales.
+        var local = till.Ledger.Report(opened);
+        Assert.Equal((2, 600L, 400L), (local.OrdersCount, local.Cash.TotalMinor, local.Card.TotalMinor));
 
-        var closed = (await till.Controller.CloseShiftAsync(OrdersRig.LocationId, opened.Id, 100, null, CancellationToken.None, extras: null))!;
+        var closed = (await till.Controller.CloseShiftAsync(OrdersRig.LocationId, opened.Id, 106, null, CancellationToken.None, extras: null))!;
         Assert.Equal("closed", closed.Status);
-        var z = ShiftLedger.CashReportOf(closed, till.Ledger.Report(closed, 100), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Assert.Equal(opened.Id, z.ShiftId);
-        Assert.Equal(100, z.ExpectedCash);
+        // The Z report the shift page shows is the close's answer.
+        var z = closed.Report!;
+        Assert.Equal((opened.Id, 2, 10d), (z.ShiftId, z.OrdersCount, z.GrossSales));
+        Assert.Equal((6d, 4d, 106d), (z.Cash.Total, z.Card.Total, z.ExpectedCash));
         Assert.True(till.TillSync.Status.IsIdle);
+    }
+
+    /// <summary>Counter sales paid at the till on the shift, each by its method.</summary>
+    private static async Task SellAsync(TillRig till, string shiftId, params (string Dish, double Price, string Method)[] sales)
+    {
+        foreach (var (dish, price, method) in sales)
+        {
+            await till.RingUpAsync(dish, price);
+            await till.Checkout.ConfirmAsync(new PayChoice(0, method, shiftId, till.Actor.Sub, CashReceived: method == "cash" ? price : null));
+            Assert.Equal(method, (await till.PaidAsync()).Method);
+            till.Checkout.CloseResult();
+        }
+    }
+
+    [Fact]
+    public async Task ACustomerIsFoundByNameInTheOwnersGuestDirectory()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={file};Pooling=False"))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE customer (customer_id TEXT, display_name TEXT, last_order_at TEXT);
+                CREATE TABLE alias (customer_id TEXT, kind TEXT, alias_key TEXT);
+                INSERT INTO customer VALUES ('c1','Nino Beridze','2030-03-10'), ('c2','Giorgi','2030-03-01');
+                INSERT INTO alias VALUES ('c1','phone','phone:+995555123456'), ('c2','phone','phone:+995599000111');
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        await rig.Auth.CreateBucketAsync(Garvora.Pos.Money.GuestDirectory.DbBucket);
+        await rig.Owner.Sessions.Storage().PutBytesAsync(Garvora.Pos.Money.GuestDirectory.DbBucket,
+            $"users/{owner}/customers/customers.db", await File.ReadAllBytesAsync(file), "application/octet-stream");
+        await using var till = await TillRig.OpenAsync(rig, "till-g");
+
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.OpenCustomer();
+        await PosSeat.UntilAsync(() => till.Controller.CustomerUi.Value is { LoadingSources: false, Directory.Count: > 0 });
+        var found = Assert.Single(till.Controller.CustomerCandidates("beridze"));
+        Assert.Equal(("Nino Beridze", "995555123456"), (found.Name, found.Phone));
     }
 
     [Fact]

@@ -91,6 +91,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => TillSync.Engine, takeResponse));
         var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
         Ledger = ShiftLedger.CreateDefault(_dir);
+        Monitor.Actions.Sink = new PosLedgerSink(TillSync.Signals, Ledger);
         var seq = new FileOfflineSeqCounter(Path.Combine(_dir, "offline-seq.txt"));
         Controller = new PosOrderController(new PosControllerServices
         {
@@ -110,6 +111,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             ShiftLedger = Ledger,
             StationId = station,
             HomeLocationId = () => OrdersRig.LocationId,
+            Guests = PosGuestDirectory.For(sessions, MoneyApi.Of(rig.Staff), _dir),
             // The location's receipts mirror as PosMode opens it; none yet is null.
             ReceiptsDb = async (loc, ct) =>
             {
