@@ -14,7 +14,10 @@ internal sealed class PosLedgerSink(ISignalCommandSink inner, ShiftLedger ledger
     public async Task<SignalResult> SubmitAsync(SignalCommand command, CancellationToken ct = default)
     {
         var result = await inner.SubmitAsync(command, ct);
-        if (result.Success && command.Target is SignalTarget.Order order) ledger.RecordPayment(order.OrderId, command.Payload);
+        // The write stands once admitted; a ledger that cannot read its disk keeps its Fault, as the controller's own
+        // ledger writes leave it.
+        try { if (result.Success && command.Target is SignalTarget.Order order) ledger.RecordPayment(order.OrderId, command.Payload); }
+        catch (ShiftLedgerException) { }
         return result;
     }
 }
