@@ -323,6 +323,8 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         Content = Pages();
         ComposeHardware(storage, sessions, staff, http, dir);
         ComposeShift(auth, staff);
+        ComposeKitchenPrint(relay, sync.InstallationId);
+        ComposeWeigh();
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)

@@ -77,7 +77,7 @@ internal sealed partial class PosTakingPage : PosPage
         if (Till.Offline.Count.Value > 0) ticket.Children.Add(PosViews.Text($"{Till.Offline.Count.Value} orders wait to be sent"));
         ticket.Children.Add(PosViews.Row([
             PosViews.Button("New", () => Till.Taking.NewTicket()),
-            PosViews.Button("Send to kitchen", () => ctl.SubmitTicketAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
+            PosViews.Button("Send to kitchen", () => Till.SendToKitchenAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Park", () => Till.Taking.ParkAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Pay", async () =>
             {

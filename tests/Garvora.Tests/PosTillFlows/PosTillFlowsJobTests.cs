@@ -1,0 +1,79 @@
+using System.Text.Json.Nodes;
+using Garvora.App.Pos;
+using Garvora.LanBridge.Stub;
+using Garvora.Orders.Hall;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Service.PrintQueue;
+using Garvora.Print.Bridge;
+using Garvora.Tests.Auth;
+using Garvora.Tests.Orders;
+using Garvora.Tests.PosHost;
+using Garvora.Tests.PosTill;
+
+namespace Garvora.Tests.PosTillFlows;
+
+/// <summary>The till's flows that reach into 019 parts, through the till as 030's <c>PosMode</c> composes it
+/// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay, a weighed item read from the LAN
+/// bridge's scale.</summary>
+[Collection(AuthCollection.Name)]
+public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
+{
+    [Fact]
+    public async Task ASendPrintsTheKitchenTicketOfTheStationTheTillPrintsFor()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-kp");
+        var storage = rig.Owner.Storage;
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        // The grill's paper is the till's to print; the bar's goes to its screen.
+        await storage.UploadTextAsync(rig.Brand.DataBucket, PosViewSettingsRepository.KdsPath(owner), new JsonObject
+        {
+            ["stations"] = new JsonArray(new JsonObject { ["id"] = "grill", ["name"] = "Grill" }, new JsonObject { ["id"] = "bar", ["name"] = "Bar" }),
+            ["stationPrinters"] = new JsonArray(
+                new JsonObject { ["stationId"] = "grill", ["source"] = "pos", ["deviceId"] = "kitchen-1" },
+                new JsonObject { ["stationId"] = "bar", ["source"] = "kds", ["deviceId"] = "kitchen-1" }),
+        }.ToJsonString());
+        var prints = new PosKitchenPrints(till.Controller, till.Monitor, rig.Relay,
+            ct => storage.DownloadTextAsync(rig.Brand.DataBucket, PosViewSettingsRepository.KdsPath(owner), ct), "till-kp");
+
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.AddLine(PosSeat.Dish("steak", "Steak", 20), new Dictionary<string, string>(), [], 2);
+        var (sent, printed) = await prints.SendAsync();
+
+        Assert.NotNull(sent.OrderId);
+        Assert.Equal(["printed"], await printed);
+        var ticket = Assert.Single(rig.Bridge.Printed, p => p.OpId.StartsWith(sent.OrderId + ":", StringComparison.Ordinal));
+        Assert.Equal("kitchen-1", ticket.Printer);
+        Assert.Contains("Steak", ticket.Document.ToJsonString());
+    }
+
+    [Fact]
+    public async Task AnItemSoldByWeightGoesOnTheTicketWithTheStableWeightOfTheBridgesScale()
+    {
+        await using var lan = await LanBridgeStub.StartAsync("4321");
+        var link = Assert.IsType<LanPairOutcome<BridgeLink>.Success>(
+            await new BridgePrintClient().PairAsync(lan.Host, lan.Port, "4321", lan.Fingerprint, "till-w", "Till")).Pair;
+        await using var till = await TillRig.OpenAsync(rig, "till-w");
+        // The till's weigh screen, as PosMode attaches it.
+        PosScaleWeigh? weigh = null;
+        till.Controller.WeighRequested += r => weigh = new PosScaleWeigh(till.Controller,
+            new BridgeLinkJobsTransport(_ => Task.FromResult<BridgeLink?>(link)), r);
+        using var attached = till.Controller.AttachWeighScreen();
+
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.OpenItemOptions(new CdnMenuItem { Id = "cheese", Name = "Cheese", Price = 30, SoldByWeight = true });
+        await PosSeat.UntilAsync(() => weigh is not null);
+        Assert.Empty(till.Controller.Taking.Value.Lines);
+
+        var scale = PosDevices.For(lan.Port).Scale;
+        scale.Place(1250, stable: false);
+        await weigh!.ReadAsync();
+        Assert.False(weigh.ConfirmScale());
+        scale.Place(1250);
+        await weigh.ReadAsync();
+        Assert.True(weigh.ConfirmScale());
+        var line = Assert.Single(till.Controller.Taking.Value.Lines);
+        Assert.Equal(1.25, line.Quantity);
+        Assert.Equal(37.5, line.LineTotal);
+    }
+}
