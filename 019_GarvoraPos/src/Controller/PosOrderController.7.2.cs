@@ -75,6 +75,10 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var sv = Money.StoredValueSettlement.Settle(
             file.PosPayment?.Partials, giftParts, q, method, r.Debtor,
             NowIso(), corporate: file.Corporate, corporateFiscalMode: CorporateFiscalModeFor(o.LocationId));
+        // An active layaway closes with this payment: its deposits offset the sale and it is stored as completed.
+        if (file.PosPayment is { } layawayPay && Money.Layaway.PosLayaways.Of(layawayPay) is { Active: true })
+            sv = Money.Layaway.PosLayaways.WithClose(sv with { Tender = sv.Tender ?? new StoredValueTender { Payments = [new(sv.Method, q.Due, null, null)] } },
+                layawayPay, CurrencyFor(o.LocationId), NowIso());
         // A balanced cash + card split settles as two shares.
         if (r.Mixed is { } mixed && PosMixed.Settle(sv, q, mixed) is { } split) sv = split;
         // Custom tenders, foreign cash and a donation fold into the tender.
@@ -129,6 +133,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                         _ => new PayStage.Receipt(false),
                     }), ct);
                     onSuccess?.Invoke();
+                    LayawayConsumeAfterPay(o, file.PosPayment);
                     var text = Receipts.FiscalText(result.Fiscal, Texts.FiscalPrinted, Texts.FiscalViaLanSuffix,
                         Texts.FiscalSkipped, Texts.FiscalFailed);
                     onStage?.Invoke(new PayStage.Fiscal(result.Fiscal, text));

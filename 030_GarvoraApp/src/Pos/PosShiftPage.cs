@@ -16,6 +16,7 @@ internal sealed class PosShiftPage : PosPage
     private readonly TextBox _amount = new() { MinWidth = 100, Margin = new Thickness(4) };
     private CashReport? _z;
     private ShiftWithReport? _x;
+    private string? _diff;
 
     public PosShiftPage(PosMode till, bool xReport = false) : base(till)
     {
@@ -55,15 +56,24 @@ internal sealed class PosShiftPage : PosPage
         {
             page.Children.Add(PosViews.Text($"Shift open since {shift.OpenedAt} ({shift.Cashier.Name})"));
             page.Children.Add(PosViews.Button("X report", () => Busy(XReportAsync), Till, !Till.ShiftBusy.Value));
-            page.Children.Add(PosViews.Row([PosViews.Text("Counted cash"), _amount, PosViews.Button("Close shift", () => Busy(async () =>
+            foreach (var line in Till.ShiftClose.Checklist(shift.LocationId)) page.Children.Add(PosViews.Text(line));
+            // A counted cash further from the expected than the location allows is closed only once confirmed.
+            Func<Task> close(bool confirmed) => () => Busy(async () =>
             {
                 var counted = Amount();
-                var closed = await Till.Controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, null, CancellationToken.None, extras: null);
-                if (closed is null) return;
+                _diff = confirmed ? null : await Till.ShiftClose.DiffAsync(shift.LocationId, counted);
+                if (_diff is not null) { Draw(); return; }
+                var closed = await Till.ShiftClose.CloseAsync(shift, counted, Till.Ports.Location(shift.LocationId).Currency ?? "");
                 _z = ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 _x = null;
                 Till.OpenShift.Value = null;
-            }), Till, !Till.ShiftBusy.Value)]));
+            });
+            page.Children.Add(PosViews.Row([PosViews.Text("Counted cash"), _amount,
+                PosViews.Button("Close shift", close(false), Till, !Till.ShiftBusy.Value)]));
+            if (_diff is { } d)
+                page.Children.Add(PosViews.Column(PosViews.Text(Till.ShiftClose.Texts.DiffTitle), PosViews.Text(d), PosViews.Row([
+                    PosViews.Button(Till.ShiftClose.Texts.DiffOk, close(true), Till, !Till.ShiftBusy.Value),
+                    PosViews.Button(Till.ShiftClose.Texts.DiffBack, () => { _diff = null; Draw(); })])));
         }
         if (_x is { } x)
             page.Children.Add(Report($"X report{(x.Provisional ? " (provisional)" : "")}", x.Report));
