@@ -17,7 +17,8 @@ namespace Garvora.App.Pos;
 /// </summary>
 internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient terminal, StaffPinClient pins) : ICheckoutPorts
 {
-    private readonly CustomerDisplayClient _display = new();
+    /// <summary>The customer display's sender: the latest ticket wins, a failed send is tried again.</summary>
+    private readonly CustomerDisplayPusher _display = new(() => till.BridgeAsync().GetAwaiter().GetResult(), new CustomerDisplayClient());
 
     public CardChargeFlow? Card { get; set; }
 
@@ -80,8 +81,5 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     public void ClearTipAfter() => TipAfter.Value = null;
 
     /// <summary>The lines on the customer display of the paired bridge, or of this PC's when one answers.</summary>
-    public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) => _ = Task.Run(async () =>
-    {
-        if (await till.BridgeAsync() is { } link) await _display.ShowAsync(link, lines);
-    });
+    public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) => _display.Update(lines);
 }
