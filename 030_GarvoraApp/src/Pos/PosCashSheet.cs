@@ -84,7 +84,8 @@ internal sealed class PosCashSheet : PosPage
             var m = payout?.ApplyTo(last) ?? last;
             // The movement's slip, signed by who gave and who got the cash.
             _result += " " + await Till.PrintSlipAsync(CashSlips.Movement(Till.TillLocation?.DisplayName ?? "", m, Till.MovementLabels,
-                Till.TillLocation?.Currency ?? "", m.By?.Name ?? Till.Me.Name, m.At), "mv_" + m.Id, CashSlips.MovementPrintDoc(m.Type));
+                Till.TillLocation?.Currency ?? "", m.By?.Name ?? Till.Me.Name, m.At, ap: Till.PrintDoc(CashSlips.MovementPrintDoc(m.Type))),
+                "mv_" + m.Id, CashSlips.MovementPrintDoc(m.Type));
             // The supplier's payment claim rides on the movement just recorded.
             if (SupplierPayables.PaymentFor(m, reason) is { } payment)
                 _result += " Supplier payment: " + await Till.Suppliers.PostPaymentAsync(shift.LocationId, payment);

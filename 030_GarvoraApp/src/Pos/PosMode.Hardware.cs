@@ -82,8 +82,10 @@ internal sealed partial class PosMode
         if (!charged.Ok) return charged.Error ?? "The charge did not go through.";
         var data = RoomChargeSlip.DataFor(new RoomChargeSlipInput(folio, folio.RoomId ?? folio.Label ?? folio.Id, t.Subtotal, currency, items)
             { HotelName = TillLocation?.DisplayName }, TillLocation?.Language ?? "en", BarPreauth.IsoNow(DateTimeOffset.UtcNow), TimeZoneInfo.Local.Id);
-        var slip = RoomChargeSlipPaper.Build(data, new PrintDocApplied { Kind = RoomChargeSlipPaper.Kind });
-        var printed = await Slips.PrintAsync(LocationId, slip, "room_" + charged.OrderId, PaperText, _life.Token, RoomChargeSlipPaper.Kind);
+        var ap = PrintDoc(RoomChargeSlipPaper.Kind);
+        var slip = RoomChargeSlipPaper.Build(data, ap);
+        var printed = await PrintDocPaper.PrintCopiesAsync(ap, "room_" + charged.OrderId,
+            copy => Slips.PrintAsync(LocationId, slip, copy, PaperText, _life.Token, RoomChargeSlipPaper.Kind));
         return printed is PrecheckOutcome.Failed f ? "Charged; the slip was not printed: " + f.Reason : null;
     }
 

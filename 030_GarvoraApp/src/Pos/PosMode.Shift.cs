@@ -88,7 +88,8 @@ internal sealed partial class PosMode
     /// <summary>A slip printed on the till's printer, the refusal when it did not print.</summary>
     public async Task<string> PrintSlipAsync(PrintDocument document, string opId, string intent)
     {
-        var outcome = await Slips.PrintAsync(LocationId, document, opId, PaperText, _life.Token, intent);
+        var outcome = await PrintDocPaper.PrintCopiesAsync(PrintDoc(intent), opId,
+            copy => Slips.PrintAsync(LocationId, document, copy, PaperText, _life.Token, intent));
         return outcome is PrecheckOutcome.Failed f ? "Not printed: " + f.Reason : "Printed.";
     }
 
