@@ -55,9 +55,12 @@ internal sealed class PosDepositSheet : PosPage
         }
         else
         {
-            var prepared = await Till.Controller.PrepareAdvanceAsync(order);
-            _quote = prepared.Quote;
-            _note = prepared.Block switch
+            // The checks made before the bill is read: its lines, the backend reachable, a shift open.
+            var t = Till.Controller.Taking.Value;
+            var pre = PosAdvances.PreBlock(t.Lines.Count > 0 || t.SavedLines.Count > 0, true, Till.Network.IsOnline(), Till.OpenShift.Value is not null);
+            var prepared = pre == AdvanceBlock.None ? await Till.Controller.PrepareAdvanceAsync(order) : null;
+            _quote = prepared?.Quote;
+            _note = (prepared?.Block ?? pre) switch
             {
                 AdvanceBlock.None => null,
                 AdvanceBlock.NoLines => _a.NoLines,
