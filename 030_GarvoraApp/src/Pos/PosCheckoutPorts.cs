@@ -44,13 +44,28 @@ internal sealed class PosCheckoutPorts(PosMode till, BridgeTerminalClient termin
     /// <summary>A manager approves with their PIN, checked by the staff backend; a wrong or no PIN is no approval.</summary>
     public async Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail)
     {
-        if (await AskPin(detail) is not { Length: > 0 } pin || await pins.VerifyPinAsync(pin) is not { } op) return null!;
+        var pin = await AskPin(detail);
+        if (pin == AskRemote) return await RemoteApprovalAsync(kind, detail) ?? null!;
+        if (pin is not { Length: > 0 } || await pins.VerifyPinAsync(pin) is not { } op) return null!;
         return new ReceiptApproval
         {
             BySub = op.Sub, ByName = op.Name, ByRole = op.Role, Kind = kind.Wire(), Detail = detail, Ticket = op.Ticket,
             At = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture),
             Via = "pin",
         };
+    }
+
+    /// <summary>What the PIN prompt answers when the cashier asks a manager on another device instead.</summary>
+    public const string AskRemote = "\u0001remote";
+
+    /// <summary>A manager on another device approves (<see cref="PosRemoteApproval"/>); the wait and its end are flashed.</summary>
+    private async Task<ReceiptApproval?> RemoteApprovalAsync(ApprovalKind kind, string detail)
+    {
+        Flash(till.RemoteApproval.Texts.WaitingTitle);
+        var approval = await till.RemoteApproval.AskAsync(till.LocationId, kind, detail);
+        Flash(approval is null ? till.RemoteApproval.Outcome ?? till.RemoteApproval.Texts.Cancelled
+            : till.RemoteApproval.Texts.ApprovedApplying.Replace("{name}", approval.ByName ?? approval.BySub));
+        return approval;
     }
 
     /// <summary>Unknown: the pay page asks for a PIN whenever the rules need one.</summary>

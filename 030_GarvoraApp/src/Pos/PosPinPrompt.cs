@@ -12,8 +12,11 @@ internal sealed class PosPinPrompt
     private TaskCompletionSource<string?>? _asked;
     private string? _detail;
 
+    private readonly PosMode _till;
+
     public PosPinPrompt(PosMode till, Action draw)
     {
+        _till = till;
         _draw = draw;
         till.Ports.AskPin = Ask;
     }
@@ -27,10 +30,17 @@ internal sealed class PosPinPrompt
         return _asked.Task;
     }
 
+    /// <summary>The PIN, or a manager asked on another device while the till is online; a request waited on can be
+    /// cancelled.</summary>
     public UIElement Render() => _asked is not { } asked
-        ? PosViews.Text("")
+        ? _till.RemoteApproval.Flow.Active
+            ? PosViews.Row([PosViews.Text(_till.RemoteApproval.Texts.WaitingHint),
+                PosViews.Button(_till.RemoteApproval.Texts.CancelRequest, _till.RemoteApproval.Flow.Cancel)])
+            : PosViews.Text("")
         : PosViews.Row([PosViews.Text($"A manager's PIN approves: {_detail}"), _pin,
-            PosViews.Button("Approve", () => Answer(asked, _pin.Password)), PosViews.Button("Cancel", () => Answer(asked, null))]);
+            PosViews.Button("Approve", () => Answer(asked, _pin.Password)),
+            PosViews.Button(_till.RemoteApproval.Texts.AskAdmin, () => Answer(asked, PosCheckoutPorts.AskRemote), _till.Network.IsOnline()),
+            PosViews.Button("Cancel", () => Answer(asked, null))]);
 
     private void Answer(TaskCompletionSource<string?> asked, string? pin)
     {

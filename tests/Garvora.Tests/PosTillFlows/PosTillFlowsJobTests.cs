@@ -19,7 +19,7 @@ namespace Garvora.Tests.PosTillFlows;
 
 /// <summary>The till's flows that reach into 019 parts, through the till as 030's <c>PosMode</c> composes it
 /// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay, a weighed item read from the LAN
-/// bridge's scale, the shift closed with its cash count, a layaway paid in full.</summary>
+/// bridge's scale, the shift closed with its cash count, a layaway paid in full, an approval given from another device.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -138,6 +138,29 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
         Assert.Equal(LayawayStatus.Completed, (string?)canon["posPayment"]?["layaway"]?["status"]);
         Assert.Contains(((System.Text.Json.Nodes.JsonArray)canon["posPayment"]!["payments"]!).OfType<JsonObject>(),
             p => (string?)p["mode"] == PosLayaways.Tender && (double)p["amount"]! == 10);
+    }
+
+    [Fact]
+    public async Task AManagerOnAnotherDeviceApprovesAndTheTillConsumesTheApprovalOnce()
+    {
+        await using var till = await TillRig.OpenAsync(rig, "till-remote");
+        var remote = new PosRemoteApproval(till.Controller, new RemoteApprovalApi(MoneyApi.Of(rig.Staff), (path, ct) => rig.Staff.GetAsync(path, ct)));
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.AddLine(PosSeat.Dish("wine", "Wine", 9), new Dictionary<string, string>(), [], 1);
+
+        var asked = remote.AskAsync(OrdersRig.LocationId, ApprovalKind.Discount, "10% off", "regular guest");
+        await PosSeat.UntilAsync(() => remote.Flow.Current is RemoteApprovalFlow.Phase.Waiting);
+        // The manager's device lists the request and approves it.
+        var waiting = Assert.Single((await rig.Staff.GetAsync(RemoteApprovalApi.Path + "?locationId=" + OrdersRig.LocationId))["requests"]!
+            .AsArray().OfType<JsonObject>(), r => (string?)r["detail"] == "10% off");
+        Assert.Equal("regular guest", (string?)waiting["note"]);
+        await rig.Staff.PostAsync($"{RemoteApprovalApi.Path}/{waiting["id"]}/decide", new JsonObject { ["decision"] = "approve" });
+
+        var approval = await asked;
+        Assert.NotNull(approval);
+        Assert.Equal(RemoteApprovalFlow.ViaRemote, approval.Via);
+        Assert.Equal((string?)waiting["id"], approval.RequestId);
+        Assert.False(string.IsNullOrEmpty(approval.Ticket));
     }
 
     /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>
