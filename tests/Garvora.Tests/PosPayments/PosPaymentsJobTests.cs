@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Garvora.Orders.Pay;
+using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.GiftCardLoad;
@@ -10,6 +11,7 @@ using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
+using Garvora.Tests.PosHost;
 using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosPayments;
@@ -160,6 +162,37 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
             new ReceiptAudit(), null);
         Assert.True(cancelled.Cancelled);
         Assert.Equal(1000, cancelled.CashMinor);
+    }
+
+    [Fact]
+    public async Task ALayawayPaidInFullIsClosedWithItsDepositOffset()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-lay-pay");
+        var shift = await ShiftAsync(till);
+        var orderId = await rig.PlaceAsync("pending", ("y1", "Lamp", 40, false));
+        var order = await ListedAsync(till, orderId, 40);
+        var state = (await till.Controller.PrepareLayawayAsync(order, ru: false)).State!;
+        var layaway = PosLayaways.New(PosLayaways.AddDays(PosLayaways.LocalDay(DateTimeOffset.Now), 7), "Ann", null, null, "Nina",
+            DateTimeOffset.UtcNow.ToString("o"));
+        var deposit = await till.Controller.LayawayDepositAsync("cash", 1000, state, PosLayaways.NewOpId(orderId, 1), "Deposit",
+            shift.Id, new ReceiptAudit(), null, layaway, "Layaway deposit", created: true);
+        Assert.True(deposit.Signalled, deposit.Error);
+        await rig.Pipeline.DrainAsync();
+
+        till.OpenDetail(order);
+        await PosSeat.UntilAsync(() => string.Equals(till.Monitor.Detail.Order?.OrderId, orderId, StringComparison.OrdinalIgnoreCase)
+            && till.Monitor.Detail.Order?.PosPayment is { } paid && PosLayaways.Of(paid) is { Active: true });
+        var stages = new List<PayStage>();
+        await till.Controller.PayOrderAsync(new PosPayRequest(order, 0, "cash", shift.Id, till.Actor.Sub, new ReceiptAudit(), CashReceived: 30),
+            stages.Add);
+        Assert.Contains(new PayStage.Receipt(true), stages);
+        await rig.Pipeline.DrainAsync();
+
+        var canon = await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, orderId);
+        Assert.Equal(LayawayStatus.Completed, (string?)canon["posPayment"]?["layaway"]?["status"]);
+        Assert.Contains(((JsonArray)canon["posPayment"]!["payments"]!).OfType<JsonObject>(),
+            p => (string?)p["mode"] == PosLayaways.Tender && (double)p["amount"]! == 10);
     }
 
     /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>

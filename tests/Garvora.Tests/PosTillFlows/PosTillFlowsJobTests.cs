@@ -2,12 +2,9 @@ using System.Text.Json.Nodes;
 using Garvora.App.Pos;
 using Garvora.LanBridge.Stub;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
-using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
@@ -19,7 +16,7 @@ namespace Garvora.Tests.PosTillFlows;
 
 /// <summary>The till's flows that reach into 019 parts, through the till as 030's <c>PosMode</c> composes it
 /// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay, a weighed item read from the LAN
-/// bridge's scale, the shift closed with its cash count, a layaway paid in full, an approval given from another device.</summary>
+/// bridge's scale, the shift closed with its cash count, an approval given from another device.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -94,7 +91,8 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
             (key, ct) => storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
         await settings.WarmAsync(OrdersRig.LocationId);
         var close = new PosShiftClose(till.Controller, settings, () => 0, () => 1);
-        var shift = await ShiftAsync(till);
+        var shift = (await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId)).FirstOrDefault()
+            ?? await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 0, null, CancellationToken.None);
         var expected = (await till.Controller.XReportAsync(OrdersRig.LocationId)).Report.ExpectedCash;
 
         Assert.Equal(["Sales without a fiscal receipt: 1"], close.Checklist(OrdersRig.LocationId));
@@ -107,37 +105,6 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
         Assert.Equal(shift.Id, closed.Id);
         Assert.Equal(expected - 5, closed.CountedCash);
         Assert.Empty(await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId));
-    }
-
-    [Fact]
-    public async Task ALayawayPaidInFullIsClosedWithItsDepositOffset()
-    {
-        await using var pipeline = rig.Pipeline.Start();
-        await using var till = await TillRig.OpenAsync(rig, "till-lay-pay");
-        var shift = await ShiftAsync(till);
-        var orderId = await rig.PlaceAsync("pending", ("y1", "Lamp", 40, false));
-        var order = await ListedAsync(till, orderId, 40);
-        var state = (await till.Controller.PrepareLayawayAsync(order, ru: false)).State!;
-        var layaway = PosLayaways.New(PosLayaways.AddDays(PosLayaways.LocalDay(DateTimeOffset.Now), 7), "Ann", null, null, "Nina",
-            DateTimeOffset.UtcNow.ToString("o"));
-        var deposit = await till.Controller.LayawayDepositAsync("cash", 1000, state, PosLayaways.NewOpId(orderId, 1), "Deposit",
-            shift.Id, new ReceiptAudit(), null, layaway, "Layaway deposit", created: true);
-        Assert.True(deposit.Signalled, deposit.Error);
-        await rig.Pipeline.DrainAsync();
-
-        till.OpenDetail(order);
-        await PosSeat.UntilAsync(() => string.Equals(till.Monitor.Detail.Order?.OrderId, orderId, StringComparison.OrdinalIgnoreCase)
-            && till.Monitor.Detail.Order?.PosPayment is { } paid && PosLayaways.Of(paid) is { Active: true });
-        var stages = new List<PayStage>();
-        await till.Controller.PayOrderAsync(new PosPayRequest(order, 0, "cash", shift.Id, till.Actor.Sub, new ReceiptAudit(), CashReceived: 30),
-            stages.Add);
-        Assert.Contains(new PayStage.Receipt(true), stages);
-        await rig.Pipeline.DrainAsync();
-
-        var canon = await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, orderId);
-        Assert.Equal(LayawayStatus.Completed, (string?)canon["posPayment"]?["layaway"]?["status"]);
-        Assert.Contains(((System.Text.Json.Nodes.JsonArray)canon["posPayment"]!["payments"]!).OfType<JsonObject>(),
-            p => (string?)p["mode"] == PosLayaways.Tender && (double)p["amount"]! == 10);
     }
 
     [Fact]
@@ -162,21 +129,4 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
         Assert.Equal((string?)waiting["id"], approval.RequestId);
         Assert.False(string.IsNullOrEmpty(approval.Ticket));
     }
-
-    /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>
-    private async Task<Garvora.Core.Models.OrderSummary> ListedAsync(TillRig till, string orderId, double total)
-    {
-        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
-        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", new JsonObject
-        {
-            [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = "pending", ["t"] = total },
-        }.ToJsonString());
-        await till.Monitor.RefreshAsync();
-        return till.Monitor.Orders.Orders.Single(o => o.OrderId == orderId);
-    }
-
-    /// <summary>The location's open shift, opened when there is none.</summary>
-    private static async Task<CashShiftRecord> ShiftAsync(TillRig till) =>
-        (await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId)).FirstOrDefault()
-        ?? await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 0, null, CancellationToken.None);
 }
