@@ -28,7 +28,7 @@ internal sealed class PosKitchenPrints(PosOrderController controller, OrdersMoni
         var sent = await controller.SubmitTicketAsync(ct);
         if (sent.OrderId is not { } orderId || sent.Offline || t.Location is not { } loc)
             return (sent, Task.FromResult<IReadOnlyList<string>>([]));
-        return (sent, PrintAsync(loc.Id, orderId, number is > 0 ? number.Value.ToString() : orderId[^4..], lines, ct));
+        return (sent, PrintAsync(loc.Id, orderId, number is > 0 ? number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : orderId[^4..], lines, ct));
     }
 
     /// <summary>The order's lines printed at each station the till prints for; the outcome word of each.</summary>
