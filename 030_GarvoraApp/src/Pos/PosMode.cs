@@ -321,6 +321,8 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         ComposeHardware(storage, sessions, staff, http, dir);
         FollowBridge();
         ComposeShift(auth, staff);
+        ComposeKitchenPrint(relay, sync.InstallationId);
+        ComposeWeigh();
     }
 
     private async Task RegisterLoopAsync(string deviceId, UpdateController update, CancellationToken ct)
