@@ -14,7 +14,7 @@ public static class BusinessEndpoints
 {
     public static WebApplication MapBusinessEndpoints(this WebApplication app)
     {
-        var gate = new object();
+        var gate = StaffBook.Of(app).Gate;
         var pauses = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
 
         // ---- store pause: one state per owner and location
@@ -68,7 +68,7 @@ public static class BusinessEndpoints
         });
 
         // ---- staff: the owner's employees; an invite hands out a one-time login
-        var staff = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
+        var staff = StaffBook.Of(app).Staff;
         app.MapGet("/admin/staff", (HttpRequest req) =>
         {
             if (Owner(req) is not { } owner) return Error(401, "auth_required");

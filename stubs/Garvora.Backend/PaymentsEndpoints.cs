@@ -2,7 +2,9 @@
 // (019 Pos, Money/Membership). POST /admin/commerce/memberships/plans lists an owner's plans at a location
 // (op "list") or saves one as the back office does (op "upsert"); POST /admin/commerce/memberships/issue
 // issues a membership of a plan to a guest (a code, its last four digits, the expiry its plan's validity
-// gives), once per operationId (a repeat answers the same membership with duplicate true). State is kept in
+// gives), once per operationId (a repeat answers the same membership with duplicate true); POST
+// /admin/commerce/memberships/list lists the memberships issued at a location with their guest, plan, visits or balance
+// left and status (active until the expiry). State is kept in
 // memory per owner (the body's userId); a refused call answers an error status with {"error": code}.
 using System.Globalization;
 using System.Security.Cryptography;
@@ -69,7 +71,8 @@ public static class PaymentsEndpoints
                 var code = string.Concat(Enumerable.Range(0, 12).Select(_ => (char)('0' + RandomNumberGenerator.GetInt32(10))));
                 var membership = new JsonObject
                 {
-                    ["planId"] = Str(plan["id"]), ["kind"] = Str(plan["kind"]), ["last4"] = code[^4..],
+                    ["planId"] = Str(plan["id"]), ["planName"] = Str(plan["name"]), ["kind"] = Str(plan["kind"]),
+                    ["currency"] = Str(plan["currency"]), ["locationId"] = Str(body["locationId"]), ["last4"] = code[^4..],
                     ["priceMinor"] = Long(body["priceMinor"]), ["customerName"] = Str(body["customerName"]),
                     ["customerPhone"] = Str(body["customerPhone"]), ["visitsLeft"] = Long(plan["visitsTotal"]),
                     ["balanceMinor"] = Str(plan["kind"]) == "balance" ? Long(plan["grantBalanceMinor"]) ?? Long(plan["priceMinor"]) : null,
@@ -83,6 +86,29 @@ public static class PaymentsEndpoints
                 issued[owner + "|" + operation] = answer;
                 return Results.Json(answer.DeepClone());
             }
+        });
+        // The guest memberships issued at a location (or issued with none named), each active until its expiry.
+        app.MapPost("/admin/commerce/memberships/list", async (HttpRequest req) =>
+        {
+            if (!Authorized(req)) return Error(401, "unauthorized");
+            if (await JsonNode.ParseAsync(req.Body) is not JsonObject body || Str(body["userId"]) is not { Length: > 0 } owner)
+                return Error(400, "bad_request");
+            var location = Str(body["locationId"]);
+            var now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["memberships"] = new JsonArray([.. issued.Where(kv => kv.Key.StartsWith(owner + "|", StringComparison.Ordinal))
+                        .Select(kv => kv.Value).Where(a => Str(a["membership"]?["locationId"]) is var at && (at == "" || at == location))
+                        .Select(a =>
+                        {
+                            var m = (JsonObject)a["membership"]!.DeepClone();
+                            m["id"] = Str(a["membershipId"]);
+                            m["visitsRemaining"] = m["visitsLeft"]?.DeepClone();
+                            m["status"] = Str(m["expiresAt"]) is { Length: > 0 } until && string.CompareOrdinal(until, now) <= 0 ? "expired" : "active";
+                            return (JsonNode)m;
+                        })]),
+                });
         });
         return app;
     }

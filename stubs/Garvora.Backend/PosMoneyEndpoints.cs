@@ -1,12 +1,12 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
-// can't be had here. Cash movements and the open shift's X report on POST /cash-shift (actions movement, x_report; the other actions go on to the
+// can't be had here. Cash movements, a refund paid back by card or cash, and the open shift's X report on POST /cash-shift (actions movement, refund, x_report; the other actions go on to the
 // endpoint that maps /cash-shift, and the shifts it answers carry their movements); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
 // the network lookup of the owner's sales at other locations (action networkLookup, with what each has left to refund)
 // and a sale's tender correction (action correction: a correction receipt once per opId, the move kept on the sale),
 // with sale recording going on to the endpoint that maps /receipts and its receipts stamped with the
 // cashier and time; gift cards (issue, lookup, redeem, load), corporate accounts (created as the back
-// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs and badges (set, verify), the
+// office posts them, lookup, redeem), the debt ledger (list, add, credit), staff PINs and badges (set; verify answers the person the staff index holds, StaffBook), the
 // layaway hold (hold, consume, release; held against the stand-in's stock, PosStock) and the pay link (create, cancel, status). Each ledger is kept in
 // memory per owner; the caller is named by its bearer JWT's claims (read, not verified). A refused call
 // answers an error status with {"error": code} (the pay link: {"refusal": code} or {"field": name}).
@@ -36,6 +36,7 @@ public static class PosMoneyEndpoints
         var badges = new Dictionary<string, string>(StringComparer.Ordinal);
         var holds = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var stock = PosStock.Of(app);
+        var staffIndex = StaffBook.Of(app);
         var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
@@ -80,22 +81,29 @@ public static class PosMoneyEndpoints
         IResult? CashShift(Account who, JsonObject body)
         {
             if (Str(body, "action") == "x_report") return XReport(who, body);
-            if (Str(body, "action") != "movement") return null;
+            // A refund paid back by card (a school payment's shift leg) is kept on the shift beside the cash movements.
+            var refund = Str(body, "action") == "refund";
+            if (!refund && Str(body, "action") != "movement") return null;
             var key = who.Owner + "/" + Str(body, "shiftId");
             if (!shifts.TryGetValue(key, out var shift)) return Error(404, "shift_not_found");
             if (Str(shift, "status") != "open") return Error(409, "shift_closed");
-            var type = Str(body, "type");
+            var type = refund ? "refund" : Str(body, "type");
             var amount = Num(body["amount"]);
-            if (type is not ("pay_in" or "pay_out" or "drop")) return Error(400, "invalid_type");
+            if (refund ? Str(body, "method") is not ("card" or "cash") : type is not ("pay_in" or "pay_out" or "drop")) return Error(400, "invalid_type");
             if (amount is not > 0) return Error(400, "invalid_amount");
             var moves = movements.TryGetValue(key, out var m) ? m : movements[key] = [];
             // A repeated opId is the same movement.
             if (Str(body, "opId") is not { } opId || moves.OfType<JsonObject>().All(x => Str(x, "opId") != opId))
-                moves.Add(new JsonObject
+            {
+                var move = new JsonObject
                 {
                     ["id"] = "mv-" + (moves.Count + 1), ["type"] = type, ["amount"] = amount, ["reason"] = Str(body, "reason"),
                     ["at"] = Now(), ["opId"] = Str(body, "opId"), ["by"] = new JsonObject { ["sub"] = who.Sub, ["name"] = who.Name },
-                });
+                };
+                if (refund)
+                    foreach (var field in new[] { "method", "receiptId", "number" }) move[field] = body[field]?.DeepClone();
+                moves.Add(move);
+            }
             shift["movements"] = moves.DeepClone();
             return Results.Json(new JsonObject { ["shift"] = shift.DeepClone() });
         }
@@ -498,8 +506,16 @@ public static class PosMoneyEndpoints
             lock (gate)
             {
                 var match = (badge is null ? pins : badges).FirstOrDefault(p => p.Key.StartsWith(who.Owner + "/", StringComparison.Ordinal) && p.Value == (badge ?? pin));
-                return Results.Json(match.Key is null ? new JsonObject { ["ok"] = false }
-                    : new JsonObject { ["ok"] = true, ["operator"] = new JsonObject { ["sub"] = match.Key[(who.Owner.Length + 1)..] } });
+                if (match.Key is null) return Results.Json(new JsonObject { ["ok"] = false });
+                // The person the owner's staff index holds under that sub: the owner, or one of the employees.
+                var sub = match.Key[(who.Owner.Length + 1)..];
+                JsonObject? person;
+                lock (staffIndex.Gate) person = staffIndex.Person(who.Owner, sub)?.DeepClone() as JsonObject;
+                return Results.Json(new JsonObject { ["ok"] = true, ["operator"] = new JsonObject
+                {
+                    ["sub"] = sub, ["name"] = person is null ? (sub == who.Sub ? who.Name : null) : Str(person, "name"),
+                    ["role"] = sub == who.Owner ? "owner" : person is null ? null : Str(person, "role"),
+                } });
             }
         });
 

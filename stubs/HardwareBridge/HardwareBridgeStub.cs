@@ -2,7 +2,8 @@
 // fiscal register), which can't be had here. It takes the relay's "hardware.command" frames and answers
 // each with a "hardware.result" frame: "print" keeps the document as printed on the addressed printer
 // (by deviceId, else by role), "fiscal.sale" numbers the sale and keeps it, refusing one whose
-// payments do not add up to its lines. It prints and fiscalizes
+// payments do not add up to its lines; "fiscal.status" answers the register's state (its receipts count, the
+// last number, what its sale takes). It prints and fiscalizes
 // nothing; an unknown printer or command is answered with an error.
 using System.Text.Json.Nodes;
 
@@ -46,6 +47,20 @@ public sealed class HardwareBridgeStub(params string[] printers)
                     Sales.Add(sale);
                     result["ok"] = true;
                     result["data"] = new JsonObject { ["fiscalReceiptNo"] = Sales.Count };
+                    break;
+                case "fiscal.status":
+                    // The register's state: the receipts it numbered, and what its sale takes (it keeps each sale's
+                    // payment kinds and signs as sent, and a refund is a sale of its own).
+                    result["ok"] = true;
+                    result["data"] = new JsonObject
+                    {
+                        ["receiptsCount"] = Sales.Count,
+                        ["lastReceiptNo"] = Sales.Count == 0 ? null : Sales.Count,
+                        ["capabilities"] = new JsonObject
+                        {
+                            ["paymentKinds"] = true, ["paymentMethodSign"] = true, ["subjectSign"] = true, ["explicitRefund"] = true,
+                        },
+                    };
                     break;
                 default:
                     result["ok"] = false;

@@ -3,11 +3,14 @@
 // the locations it is linked to at GET /local/info ({links: [{locationId, hasCloud}]}, from its own state) and its
 // devices at GET /v1/devices (snake_case rows with a status). POST /local/pair {code, name} redeems a pairing code
 // with the backend it is given (POST /api/v1/bridge/pair-redeem): a code the backend minted links that location,
-// once; a code it refuses is a 400; a backend that does not answer is a 503 "offline". It drives no device.
+// once; a code it refuses is a 400; a backend that does not answer is a 503 "offline". The till's devices (the card
+// terminal's /terminal/* routes, the customer display, the scale) are the LAN bridge stand-in's PosDeviceEndpoints,
+// served here without a token (PosDevices.For(Port) holds them). It drives no device.
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Garvora.LanBridge.Stub;
 
 namespace Garvora.HardwareBridge.Stub;
 
@@ -55,6 +58,8 @@ public sealed class LocalBridgeStub : IAsyncDisposable
                 });
         });
         _app.MapPost("/local/pair", Pair);
+        // The till on this PC reaches the devices over loopback without a pairing token.
+        _app.MapPosDeviceEndpoints(_ => true);
     }
 
     /// <summary>Starts the bridge on the first free port of 9100–9109, redeeming codes with <paramref name="backend"/>.</summary>
