@@ -39,6 +39,8 @@ public static class BackendHost
         app.MapServiceFeatureEndpoints();
         app.MapSchoolEndpoints();
         app.MapStaffIndexEndpoints();
+        app.MapAnalyticsSyncEndpoints();
+        app.MapCourierEndpoints();
         return app;
     }
 

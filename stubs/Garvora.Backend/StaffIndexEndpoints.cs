@@ -76,7 +76,7 @@ public static class StaffIndexEndpoints
 
     /// <summary>The caller's sub and the owner it acts for (its custom:ownerId claim, else its sub), read from its
     /// bearer JWT, not verified.</summary>
-    private static (string Sub, string Owner)? Claims(HttpRequest req)
+    internal static (string Sub, string Owner)? Claims(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
         var parts = (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..] : auth).Trim().Split('.');

@@ -19,7 +19,9 @@
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
 // order list (PUT /admin/orders/aggregate/{owner}, served by /admin/orders/list) and posts each order
 // change to the owner's live sockets (POST /orders/events); after each drain it keeps the locations' receipts mirrors
-// from the receipts the backend recorded (ReceiptsMirror.cs).
+// from the receipts the backend recorded (ReceiptsMirror.cs), builds the analytics the back office asked (AnalyticsMirror.cs),
+// hands over the couriers' presence, tracks and proofs (CourierMirror.cs) and, on each reservation change, the owner's
+// reservations (PUT /admin/reservations/aggregate/{owner}).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -121,6 +123,8 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
         await MirrorReceiptsAsync();
+        await BuildAnalyticsAsync();
+        await MirrorCouriersAsync();
     }
 
     private static string? Apply(JsonObject canon, JsonObject signal)
@@ -340,6 +344,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         else foreach (var (k, v) in body) current[k] = v?.DeepClone();
         file["updatedAt"] = DateTime.UtcNow.ToString("O");
         await PutAsync(dataBucket, key, file);
+        await ApiAsync(HttpMethod.Put, "admin/reservations/aggregate/" + Uri.EscapeDataString(ownerId), file);
         return null;
     }
 
