@@ -1,5 +1,8 @@
+using System.Text.Json.Nodes;
 using Garvora.Business.Analytics;
 using Garvora.Business.Customers;
+using Garvora.OrderPipeline.Stub;
+using Garvora.Orders.Signals;
 using Garvora.Tests.Auth;
 using Microsoft.Data.Sqlite;
 
@@ -83,5 +86,35 @@ public sealed class AnalyticsJobTests : IAsyncLifetime
         Assert.Equal("Giorgi", Assert.Single(customers.Shown!).DisplayName);
         customers.SetQuery("nobody");
         Assert.Empty(customers.Shown!);
+    }
+
+    [Fact]
+    public async Task The_customers_and_finance_syncs_build_the_owners_databases_from_the_orders()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        var venue = new OrderActionsRepository(_rig.Owner.Storage, () => _rig.Brand.OrdersBucket);
+        async Task PlaceAsync(string id, string status, string phone, string name, double price) => Assert.True((await venue.CreateOrderAsync("CAFE",
+            id, new JsonObject
+            {
+                ["locationId"] = "loc-1", ["status"] = status, ["orderType"] = "dine_in", ["paymentMethod"] = "card",
+                ["createdAt"] = "2030-03-12T09:30:00Z", ["customer"] = new JsonObject { ["name"] = name, ["phone"] = phone },
+                ["items"] = new JsonArray(new JsonObject { ["itemId"] = "soup", ["itemName"] = "Soup", ["quantity"] = 2, ["totalPrice"] = price }),
+            }, "loc-1")).Success);
+        await PlaceAsync("o1", "completed", "+995 555 10", "Nino", 30);
+        await PlaceAsync("o2", "cancelled", "+995 555 10", "Nino B.", 12);
+        await PlaceAsync("o3", "completed", "+995 555 20", "Levan", 8);
+        await using var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, owner, new Uri(_rig.Brand.ApiBase)).Start();
+
+        var customers = await new CustomersRepository(_rig.Env, Reader, _rig.Root).LoadAsync();
+        var nino = Assert.Single(customers!, c => c.Phone == "+99555510");
+        Assert.Equal(("Nino B.", 1, 2, 1, 30d), (nino.DisplayName, nino.CompletedCount, nino.TotalCount, nino.CancelledCount, nino.LifetimeSpent));
+        Assert.Equal(2, customers!.Count);
+
+        var facts = await new FinanceRepository(_rig.Env, Reader, _rig.Root).LoadAsync(["loc-1"]);
+        Assert.Equal(3, facts!.Orders.Count);
+        var summary = FinanceMath.Summarize(facts, FinanceMath.PeriodRange(FinanceMath.Period.D7, new DateOnly(2030, 3, 12)),
+            _ => "GEL", "loc-1");
+        Assert.Equal((2, 1, 38d), (summary.Orders, summary.CancelledCount, summary.RevenueByCurrency["GEL"]));
     }
 }
