@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Garvora.Business.Data;
+using Garvora.Business.Delivery;
 using Garvora.Core.Net;
 using Garvora.Courier.Core;
 using Garvora.Delivery.Format;
@@ -144,6 +146,36 @@ public sealed class CourierControllerTests
         var presence = JsonNode.Parse(await storage.GetTextAsync(bucket, TrackingRepository.PresenceKey(owner!, ui.MySub!)))!;
         Assert.Equal(44.8, (double)presence["lng"]!, 6);
         Assert.True((bool)presence["online"]!);
+    }
+
+    [Fact]
+    public async Task TheDispatcherSeesTheCourierItsTrackAndItsProofOfDelivery()
+    {
+        await using var rig = await CourierRig.StartAsync();
+        await rig.PlaceOrderAsync("A1", 41.7151, 44.8271);
+        await rig.ListedAsync("A1");
+        var ui = await rig.InHandAsync("A1", pickedUp: true);
+        rig.Gps.Move(41.7000, 44.8000);
+        await rig.UntilAsync(s => s.PublishState.Status == TrackPublishStatus.Ok && s.LastLocation is not null);
+        // The back office's locations tab over the same owner, as BusinessMode builds its environment.
+        var env = new BusinessEnv(rig.Services.Sessions, rig.Services.Storage, rig.Sync.Signals,
+            new SessionBusinessTransport(rig.Services.Http, rig.Services.Sessions.Storage));
+        var couriers = CouriersRepository.Of(env);
+        var progress = DeliveryProgressRepository.Of(env);
+
+        CouriersRead read = new(null, null);
+        for (var i = 0; i < 50 && read.Snapshot?.Couriers.Count is not 1; i++, await Task.Delay(100)) read = await couriers.ReadAsync("loc1");
+        var rider = Assert.Single(read.Snapshot!.Couriers);
+        Assert.Equal((ui.MySub, true, 1), (rider.Sub, rider.Online, rider.ActiveOrders));
+        Assert.Equal("A1", Assert.Single(rider.Orders).OrderId);
+        var track = Assert.IsType<DeliveryTrackLoad.Ok>(await progress.TrackAsync(CourierRig.Domain, "A1"));
+        Assert.Equal((41.7, ui.MySub), (track.Point.Lat, track.Point.AssignmentSub));
+        Assert.IsType<DeliveryPodLink.Missing>(await progress.PodLinkAsync(CourierRig.Domain, "A1"));
+
+        Assert.True(await rig.Controller.CompleteDeliveryAsync(rig.Controller.Ui.OrderById("A1")!, [0xFF, 0xD8, 0xFF, 0xD9], "Nino", false, null, null));
+        DeliveryPodLink pod = new DeliveryPodLink.Missing();
+        for (var i = 0; i < 50 && pod is DeliveryPodLink.Missing; i++, await Task.Delay(100)) pod = await progress.PodLinkAsync(CourierRig.Domain, "A1");
+        Assert.EndsWith("/LOC1/pod/A1.jpg", Assert.IsType<DeliveryPodLink.Url>(pod).Value);
     }
 
     [Fact]
