@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Advance;
 using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.Layaway;
 using Garvora.Pos.Money.Membership;
@@ -10,6 +11,7 @@ using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
+using Garvora.Tests.PosHost;
 using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosPayments;
@@ -90,7 +92,7 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         }, CancellationToken.None);
 
         var plan = Assert.Single(await till.Controller.LoadMembershipPlansAsync(OrdersRig.LocationId));
-        var draft = new MembershipSaleDraft(plan.Id, plan.Name, 8000, plan.PriceMinor, "Ann", "", MembershipSaleTender.Cash);
+        var draft = new MembershipSaleDraft(plan.Id, plan.Name, 8000, plan.PriceMinor, "Ann", "+1 555 0177", MembershipSaleTender.Cash);
         var issued = await till.Controller.IssueMembershipAsync(OrdersRig.LocationId, draft, PosMembershipSale.Fingerprint(draft));
         Assert.Equal(issued.Code[^4..], issued.Last4);
         var sale = await till.Controller.RecordMembershipSaleAsync(draft, issued, "Membership: Ten visits", OrdersRig.LocationId,
@@ -104,6 +106,13 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         var unknown = await Assert.ThrowsAsync<MembershipApiException>(() => till.Controller.IssueMembershipAsync(OrdersRig.LocationId,
             draft with { PlanId = "gone" }, "other"));
         Assert.Equal("plan_not_found", unknown.Code);
+
+        // The guest's membership shows in the customer sheet's lookup, from what the issue made.
+        Assert.True(till.Taking.NewTicket());
+        till.Controller.OpenCustomer();
+        await PosSeat.UntilAsync(() => till.Controller.CustomerUi.Value is { LoadingSources: false, Memberships.Count: > 0 });
+        var held = Assert.Single(PosCustomer.MembershipsOf(till.Controller.CustomerUi.Value.Memberships, "15550177"));
+        Assert.Equal((issued.MembershipId, "Ten visits", issued.Last4, 10), (held.Id, held.PlanName, held.Last4, held.VisitsRemaining));
     }
 
     [Fact]
@@ -119,6 +128,19 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         Assert.Equal(PosPayLink.Active, created.View.State);
         Assert.Equal(PosPayLink.Active, Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkStatusAsync(order)).View.State);
         Assert.Equal("cancelled", Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCancelAsync(order)).View.State);
+    }
+
+    [Fact]
+    public async Task APrepaymentIsQuotedWithTheFiscalRegistersPaymentSigns()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-adv");
+        var order = await ListedAsync(till, await rig.PlaceAsync("pending", ("a1", "Cake", 25, false)), 25);
+
+        // The caps come from the register's fiscal.status over the cloud relay.
+        var prepared = await till.Controller.PrepareAdvanceAsync(order);
+        Assert.Equal(AdvanceBlock.None, prepared.Block);
+        Assert.Equal((25d, true), (prepared.Quote!.Remaining, prepared.Quote.Caps!.PaymentMethodSign));
     }
 
     [Fact]

@@ -27,7 +27,8 @@ public sealed class SchoolPayJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var family = found.Account!;
         var invoice = family.Invoices.Single(i => i.Id == family.MatchedInvoiceId);
         Assert.Equal(12000, invoice.RemainingMinor);
-        var deps = till.Controller.SchoolRunDeps(school, LocationId, shift.Id, family.Id, null, _ => { });
+        Garvora.Pos.Money.CashShiftRecord? onShift = null;
+        var deps = till.Controller.SchoolRunDeps(school, LocationId, shift.Id, family.Id, null, s => onShift = s);
 
         var opId = PosSchoolPay.NewOpId(PosSchoolPay.Sign(invoice.Ref, 5000));
         var paid = await till.Controller.SchoolPayAsync(deps, new SchoolPosDraft(family.Id, family.Label, invoice.Ref, 5000,
@@ -53,5 +54,11 @@ public sealed class SchoolPayJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var last = (await school.LookupAsync(LocationId, null, family.Id)).Single();
         Assert.Equal(9000, last.Invoices.Single(i => i.Id == invoice.Id).RemainingMinor);
         Assert.Equal(3000, Assert.Single(last.Payments).RefundableMinor);
+
+        // Paid back by card, the refund's shift leg is kept on the shift.
+        var byCard = await till.Controller.SchoolRefundAsync(deps, new SchoolPosRefundDraft(family.Id, family.Label,
+            Assert.Single(last.Payments).Target, 1000, "card"), PosSchoolPay.NewRefundOpId(), "School payment", "", new ReceiptAudit());
+        Assert.Equal((true, false), (byCard.Ok, byCard.MovementFailed));
+        Assert.Equal(("refund", 10d), (onShift!.Movements[^1].Type, onShift.Movements[^1].Amount));
     }
 }
