@@ -24,12 +24,16 @@ public sealed class SalonJobTests : IAsyncLifetime
 
         // The cloud's pipeline files the signal into the owner's reservations; a fresh board reads it.
         await new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
-            _rig.Brand.DataBucket, await _rig.OwnerIdAsync()).DrainAsync();
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase)).DrainAsync();
         await using var board = new SalonController(repo, (_, _) => Task.CompletedTask, null);
         await board.StartAsync("loc-1", "spa");
         var visit = Assert.Single(board.Ui.Reservations.Values);
         Assert.Equal("Ana", visit.Name);
         Assert.Equal("confirmed", visit.Status);
         Assert.Equal(60, visit.DurationMinutes);
+
+        // The doctor schedule a staff session reads holds the same visit; the owner's access is full.
+        var schedule = Assert.IsType<DoctorScheduleResult.Ok>(await repo.FetchDoctorScheduleAsync("loc-1", "day"));
+        Assert.Equal(("full", "Ana"), (schedule.Access, Assert.Single(schedule.Locations["loc-1"].Values).Name));
     }
 }

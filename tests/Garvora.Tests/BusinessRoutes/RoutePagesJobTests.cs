@@ -40,6 +40,13 @@ public sealed class RoutePagesJobTests : IAsyncLifetime
         Assert.Equal("nino@example.com", Assert.Single(staff.Shown(StaffFilter.All, "beridze", onShift, e => e.Role)).Email);
         Assert.Empty(staff.Shown(StaffFilter.Blocked, "", onShift, e => e.Role));
         Assert.Equal(StaffErrorKind.InvalidEmail, StaffController.ValidateInvite(true, "nino", "Secret-pass-1", false));
+
+        // An employee given a staff role (as the staff API takes it) brings that role into the page's roles.
+        var made = await _rig.Env.ApiAsync(HttpMethod.Post, "/admin/staff",
+            StaffCodec.CreateBody("Mia", "mia@example.com", "manager", "Secret-pass-1", true, roleId: "role-floor"));
+        Assert.True(made.Ok);
+        await staff.RefreshAsync(force: true);
+        Assert.Equal("manager", staff.Roles["role-floor"].Kind);
     }
 
     [Fact]

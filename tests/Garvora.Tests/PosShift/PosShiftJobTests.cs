@@ -66,6 +66,22 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task AStaffPinNamesItsHolderAndTheRoleTheStaffIndexHolds()
+    {
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-s5");
+        var lena = (string)(await Post("/admin/staff", new JsonObject
+        {
+            ["name"] = "Lena", ["email"] = "lena@example.com", ["role"] = "manager", ["hasLogin"] = false,
+        }, default))["employee"]!["sub"]!;
+        await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = lena, ["pin"] = "5931" });
+
+        var op = (await till.Controller.VerifyPinAsync("5931"))!;
+        Assert.Equal((lena, "Lena", "manager"), (op.Sub, op.Name, op.Role));
+        // The manager's rights let the PIN approve what the free-price gate asks a senior for.
+        Assert.True(PosPermissions.Of(op.Role, null).CanApprove);
+    }
+
+    [Fact]
     public async Task CashTipsAreDeclaredOnTheOwnStaffShiftOnly()
     {
         var me = (await rig.Owner.Sessions.CurrentUserSubAsync())!;
