@@ -1,6 +1,8 @@
 using Garvora.App.Pos;
 using Garvora.HardwareBridge.Stub;
+using Garvora.LanBridge.Stub;
 using Garvora.Orders.Data;
+using Garvora.Pos.Card;
 using Garvora.Pos.Bridge;
 using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
@@ -58,6 +60,21 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var again = await ports.RedeemAsync(bridge.Port, code!, "POS-01", default);
         Assert.Equal(BridgeSetup.RedeemResult.CodeRejected, BridgeSetup.ClassifyRedeem(again.Status, again.Body));
         Assert.Equal(["loc-2"], bridge.Links);
+    }
+
+    [Fact]
+    public async Task WithNoLanPairingACardIsChargedOnThisPcsBridge()
+    {
+        await using var bridge = await LocalBridgeStub.StartAsync(rig.Auth.BackendUrl);
+        // The till's terminal when no LAN bridge is paired, finding this PC's bridge as it does.
+        var terminal = new LoopbackTerminalClient();
+        Assert.IsType<TerminalAvailability.Available>(await terminal.StatusAsync());
+
+        var charge = await terminal.ChargeAsync(new TerminalChargeRequest("op-lb-1", 1250, "GEL"));
+        Assert.Equal((true, "approved"), (charge.Ok, charge.Result!.Outcome));
+        var seen = (await terminal.ReconcileAsync("op-lb-1", null)).Result!;
+        Assert.Equal((true, charge.Result.TransactionId), (seen.Found, seen.TransactionId));
+        Assert.Equal(1250, (long)Assert.Single(PosDevices.For(bridge.Port).Terminal.Charges)["amountMinor"]!);
     }
 
     [Fact]
