@@ -1,5 +1,5 @@
 // Stand-in for the product's own HTTP backend, which can't be had here: the back office's analytics syncs. POST
-// /customers-sync and POST /finance-sync count an ask for the caller's owner and wait (up to ten seconds) until the
+// /customers-sync and POST /finance-sync count an ask for the caller's owner and wait (up to five seconds) until the
 // order pipeline stand-in, which reads the asks at GET /admin/analytics/sync/{owner}, has built that owner's
 // customers.db or finance.db from the orders and receipts and reported it at PUT /admin/analytics/sync/{owner};
 // the answer says whether the build caught up ({synced, ask}).
@@ -24,7 +24,7 @@ public static class AnalyticsSyncEndpoints
                 long ask;
                 lock (gate) ask = asked[owner + "/" + kind] = asked.GetValueOrDefault(owner + "/" + kind) + 1;
                 var synced = false;
-                for (var i = 0; i < 200 && !synced; i++)
+                for (var i = 0; i < 100 && !synced; i++)
                 {
                     lock (gate) synced = built.GetValueOrDefault(owner + "/" + kind) >= ask;
                     if (!synced) await Task.Delay(50, ct);
