@@ -38,6 +38,9 @@ public static class BackendHost
         app.MapKitchenEndpoints();
         app.MapServiceFeatureEndpoints();
         app.MapSchoolEndpoints();
+        app.MapStaffIndexEndpoints();
+        app.MapAnalyticsSyncEndpoints();
+        app.MapCourierEndpoints();
         return app;
     }
 
