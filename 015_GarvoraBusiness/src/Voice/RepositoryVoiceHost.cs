@@ -52,10 +52,14 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
     });
     // What this host shows of the account is its venues: LocationsRepository builds them from the owner's profile.
     public void RefreshAccount() => RefreshLocations();
+    /// <summary>Raised after a voice change has the lists reloaded: the open tabs, which read their own repositories, reload too.</summary>
+    public event Action? EditorsRefreshed;
+
     public void RefreshEditors(Garvora.Voice.VoiceMutationReceipt receipt)
     {
         RefreshMenu();
         RefreshLocations();
+        EditorsRefreshed?.Invoke();
     }
     public void LoadProducts() => _ = menu.LoadProductsAsync(s => Products = s.Value);
 

@@ -6,8 +6,9 @@ namespace Garvora.App.Business;
 
 /// <summary>
 /// The codes tab: the venue's client (table) codes of <see cref="ClientCodesRepository"/> and the owner's login codes
-/// of <see cref="LoginCodesRepository"/>, each added and removed; this PC's sign-in code for another device
-/// (<see cref="LinkCodeSession"/>) and a device's code approved or denied (<see cref="DeviceApproval"/>).
+/// of <see cref="LoginCodesRepository"/> (admin and device codes), each added and removed; this PC's sign-in code for
+/// another device (<see cref="LinkCodeSession"/>) and a device's code looked up and approved as its card offers
+/// (<see cref="DeviceApprovalRules"/>), or denied (<see cref="DeviceApproval"/>).
 /// </summary>
 internal sealed class CodesTab : TabPage, IDisposable
 {
@@ -50,6 +51,18 @@ internal sealed class CodesTab : TabPage, IDisposable
             Report((await _loginCodes.CreateAdminAsync(name.Text.Trim(), pin.Text, _logins.Select(l => l.Id).ToHashSet())).Result);
             await LoadAsync();
         });
+        var target = new System.Windows.Controls.ComboBox { ItemsSource = DeviceTarget.All, DisplayMemberPath = nameof(DeviceTarget.Wire),
+            SelectedIndex = 0, Margin = new System.Windows.Thickness(2) };
+        Actions.Children.Add(target);
+        Action("Add device login code", async () =>
+        {
+            if (pin.Text.Length > 0 && !LoginCodesCodec.ValidDevicePin(pin.Text)) { Status.Text = "The PIN is 4 to 10 digits"; return; }
+            var device = (DeviceTarget)target.SelectedItem;
+            var code = new NewDeviceCode(name.Text.Trim(), device, location.Text.Trim() is { Length: > 0 } l ? [l] : [], null!,
+                pin.Text.Length > 0 ? pin.Text : null, device.DefaultOn);
+            Report((await _loginCodes.CreateDeviceAsync(code, _logins.Select(c => c.Id).ToHashSet())).Result);
+            await LoadAsync();
+        });
         Action("Remove", async () =>
         {
             if (Selected<ClientCode>() is { } code) Report(await _clientCodes.DeleteCodeAsync(code.Id));
@@ -66,8 +79,23 @@ internal sealed class CodesTab : TabPage, IDisposable
         Action("Approve device", async () =>
         {
             if (DeviceApprovalRules.CodeFromInput(userCode.Text) is not { } code) return;
-            var (@as, loc) = await _approval.ApproveAsync(code, DeviceApproval.AsSelf, null);
-            Status.Text = $"Approved as {@as} {loc}";
+            var card = await _approval.LookupAsync(code);
+            if (DeviceApprovalRules.DefaultAs(card) is not { } pick)
+            {
+                Status.Text = $"{card.DeviceName} can't be approved: {card.SelfBlockedReason ?? card.DeviceBlockedReason ?? card.State}";
+                return;
+            }
+            // A till approval aims at the card's one venue, else at the venue typed in the location field.
+            var at = pick == DeviceApproval.AsDevice
+                ? DeviceApprovalRules.DefaultLocation(card) ?? card.Locations.FirstOrDefault(l => l.Id == location.Text.Trim())?.Id
+                : null;
+            if (pick == DeviceApproval.AsDevice && at is null)
+            {
+                Status.Text = "Type the venue for the till: " + string.Join(", ", card.Locations.Select(l => $"{l.Id} ({l.Name})"));
+                return;
+            }
+            var (@as, loc) = await _approval.ApproveAsync(code, pick, at);
+            Status.Text = $"{card.DeviceName} approved as {@as} {loc}";
         });
         Action("Deny device", async () =>
         {

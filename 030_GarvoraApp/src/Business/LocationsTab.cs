@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Windows;
 using System.Windows.Controls;
 using Garvora.Business.Data;
 using Garvora.Business.Delivery;
@@ -10,7 +11,7 @@ namespace Garvora.App.Business;
 /// <summary>
 /// The locations tab: the owner's venues of <see cref="LocationsRepository"/> (the one picked is the back office's
 /// selected venue), a venue added or archived, its delivery settings (auto-dispatch and courier offers, through
-/// <see cref="DeliveryConfigCodec"/>), its couriers (<see cref="CouriersRepository"/>) and an order's delivery
+/// <see cref="DeliveryConfigCodec"/>) and a delivery zone switched on or off (<see cref="DeliveryZoneToggle"/>), its couriers (<see cref="CouriersRepository"/>) and an order's delivery
 /// progress (<see cref="DeliveryProgressRepository"/>).
 /// </summary>
 internal sealed class LocationsTab : TabPage
@@ -26,6 +27,9 @@ internal sealed class LocationsTab : TabPage
         _couriers = CouriersRepository.Of(env);
         _progress = DeliveryProgressRepository.Of(env);
         _voice = voice;
+        // A change made by voice shows here while the tab is open.
+        Loaded += (_, _) => _voice.EditorsRefreshed += Reload;
+        Unloaded += (_, _) => _voice.EditorsRefreshed -= Reload;
         List.SelectionChanged += (_, _) =>
         {
             if (Selected<LocationInfo>() is { } loc) _voice.Selected = loc;
@@ -52,6 +56,8 @@ internal sealed class LocationsTab : TabPage
         });
         Action("Auto-dispatch on / off", () => EditDeliveryAsync(d => d with { AutoDispatch = !d.AutoDispatch }));
         Action("Courier offers on / off", () => EditDeliveryAsync(d => d with { OfferMode = !d.OfferMode }));
+        var zone = Field(90);
+        Action("Zone on / off (id or name)", () => ToggleZoneAsync(zone.Text.Trim()));
         Action("Couriers", async () =>
         {
             if (_voice.Selected is not { } loc) return;
@@ -71,6 +77,12 @@ internal sealed class LocationsTab : TabPage
         });
     }
 
+    private void Reload() => Dispatcher.BeginInvoke(async () =>
+    {
+        try { await LoadAsync(); }
+        catch (Exception e) { Status.Text = e.Message; }
+    });
+
     protected override Task LoadAsync() => _locations.LoadLocationsAsync(s => Dispatcher.Invoke(() =>
     {
         Show(s.Value, l => $"{l.DisplayName} ({l.Currency})" + (l.Id == _voice.Selected?.Id ? "  ✓" : ""));
@@ -89,5 +101,27 @@ internal sealed class LocationsTab : TabPage
         if (DeliveryConfigCodec.Patch(old, changed) is not { } patch) { Status.Text = string.Join(", ", DeliveryConfigCodec.Errors(changed)); return; }
         Report(await _locations.SaveLocationAsync(loc.Id, patch));
         Status.Text += $" — auto-dispatch {(changed.AutoDispatch ? "on" : "off")}, courier offers {(changed.OfferMode ? "on" : "off")}";
+    }
+
+    /// <summary>The selected venue's zone named <paramref name="zoneText"/> switched, planned over the freshly read profile;
+    /// switching off the last zone on asks first, with the tariff that then applies.</summary>
+    private async Task ToggleZoneAsync(string zoneText)
+    {
+        if (_voice.Selected is not { } loc || zoneText.Length == 0) return;
+        JsonObject? raw = null;
+        await _locations.LoadProfileRawAsync(loc.Id, s => raw = s.Value);
+        if (raw is null) return;
+        var view = DeliveryConfigCodec.FromProfile(raw);
+        if (view.Zones.FirstOrDefault(z => z.Id == zoneText || z.Name == zoneText) is not { } zone) { Status.Text = "No such zone"; return; }
+        var enabled = zone.Disabled;
+        var plan = DeliveryZoneToggle.PlanFor(raw, zone, enabled);
+        var text = ZoneToggleText.ForLocale(_voice.Locale);
+        if (DeliveryZoneToggle.NeedsLastZoneConfirm(plan, enabled) && MessageBox.Show(
+                DeliveryZoneToggle.LastZoneOffMessage(text, DeliveryZoneToggle.FallbackTariffOf(view.Tariff), m => $"{m:0.##} {loc.Currency}"),
+                text.LastOffTitle, MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+        if (plan is not DeliveryZoneToggle.Plan.Write write) { Status.Text = $"{zone.Name}: {plan.GetType().Name}"; return; }
+        var result = await _locations.SaveLocationAsync(loc.Id, write.Patch);
+        Report(result);
+        if (result.Success) Status.Text = ZoneToggleText.Fill(enabled ? text.TurnedOn : text.TurnedOff, ("name", zone.Name));
     }
 }

@@ -16,8 +16,9 @@ namespace Garvora.App.Business;
 /// The menu tab: the categories and dishes of <see cref="MenuRepository"/> at the selected venue, with the
 /// dish's quick price and stop (<see cref="MenuQuick"/>), the category's bulk price change (<see cref="MenuBulk"/>),
 /// its portion counter (<see cref="PortionsController"/>), its web channel (<see cref="ChannelController"/>), its
-/// photo (<see cref="ImageRepository"/>) and the photo's AI enhance (<see cref="PhotoEnhanceJobs"/>: priced, followed
-/// and applied when ready, resumed when the tab opens); through the back office's <see cref="BusinessHostApis"/> the
+/// photo (<see cref="ImageRepository"/>, written to the dish) and the photo's AI enhance (<see cref="PhotoEnhanceSession"/>:
+/// priced and confirmed, followed, cancelled while it may be, applied and reverted; starts left from before resent when
+/// the tab opens); through the back office's <see cref="BusinessHostApis"/> the
 /// dish's membership of the venue (<see cref="MembershipWriter"/>) and its options' stops (<see cref="OptionStopWriter"/>),
 /// each queued while offline (<see cref="MembershipOutbox"/>, <see cref="OptionStopOutbox"/>) and sent when the tab loads.
 /// </summary>
@@ -33,8 +34,8 @@ internal sealed class MenuTab : DockPanel, IDisposable
     private readonly BusinessHostApis _host;
     private readonly OfflineQueueStore<QueuedMembership> _memberships;
     private readonly OfflineQueueStore<QueuedOptionStop> _optionStops;
-    private readonly HashSet<string> _enhancing = [];
     private readonly CancellationTokenSource _closing = new();
+    private PhotoEnhanceSession? _session;
     private readonly ComboBox _options = new() { MinWidth = 140, DisplayMemberPath = nameof(OptionRef.Label) };
     private IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> _stops = new Dictionary<string, IReadOnlyDictionary<string, string>>();
     private readonly ListBox _dishes = new();
@@ -72,6 +73,9 @@ internal sealed class MenuTab : DockPanel, IDisposable
         actions.Children.Add(Action("Stop / restore option", ToggleOptionAsync));
         actions.Children.Add(Action("Photo…", UploadPhotoAsync));
         actions.Children.Add(Action("Enhance photo", EnhanceAsync));
+        actions.Children.Add(Action("Cancel enhance", () => _session?.CancelAsync() ?? Task.CompletedTask));
+        actions.Children.Add(Action("Apply enhanced", () => _session?.ApplyAsync() ?? Task.CompletedTask));
+        actions.Children.Add(Action("Revert photo", () => _session?.UndoApplyAsync() ?? Task.CompletedTask));
         actions.Children.Add(Action("Delete dish", async () =>
         {
             if (Current is { } cur) Report(await _menu.DeleteDishAsync(cur.Category.Id, cur.Dish.Id));
@@ -107,6 +111,9 @@ internal sealed class MenuTab : DockPanel, IDisposable
             try { await LoadOptionsAsync(); }
             catch (Exception e) { _status.Text = e.Message; }
         };
+        // A price or stop changed by voice shows here while the tab is open.
+        Loaded += (_, _) => _voice.EditorsRefreshed += Reload;
+        Unloaded += (_, _) => _voice.EditorsRefreshed -= Reload;
         Loaded += async (_, _) =>
         {
             try { await LoadAsync(); }
@@ -142,6 +149,12 @@ internal sealed class MenuTab : DockPanel, IDisposable
             Show(_categories);
         }
     }
+
+    private void Reload() => Dispatcher.BeginInvoke(async () =>
+    {
+        try { await LoadAsync(); }
+        catch (Exception e) { _status.Text = e.Message; }
+    });
 
     private void Show(IReadOnlyList<CategorySummary> categories)
     {
@@ -199,84 +212,48 @@ internal sealed class MenuTab : DockPanel, IDisposable
         if (Current is not { } cur) return;
         var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
         if (pick.ShowDialog() != true) return;
-        var (rel, version) = await _images.UploadDishOriginalAsync(cur.Dish.Id, await File.ReadAllBytesAsync(pick.FileName),
-            Path.GetExtension(pick.FileName));
-        _status.Text = $"Photo uploaded: {rel} (v{version})";
+        Report(await MenuDishJobs.UploadPhotoAsync(_images, _menu, cur.Category.Id, cur.Dish,
+            await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
+        await LoadAsync();
     }
 
-    /// <summary>The enhance dialog's steps: the photo as the service knows it (a job of its own still running is followed,
-    /// a ready one applied), else the default draft's quote, its price confirmed while the quote is usable, then the job
-    /// followed until it ends and its latest result applied to the dish. One run a photo at a time.</summary>
+    /// <summary>The enhance dialog's steps over the dish's <see cref="PhotoEnhanceSession"/>: the photo opened as the
+    /// service knows it (a job still running is followed), else the draft's quote, its price confirmed, then the job
+    /// started and followed; its result applied, cancelled or reverted by the buttons beside.</summary>
     private async Task EnhanceAsync()
     {
         if (Current is not { } cur) return;
         var photo = PhotoEnhanceWire.Photo(PhotoEnhanceContract.Subject.CatalogItem, cur.Dish.Id);
-        var key = PhotoEnhanceKey.Of(photo);
-        if (!_enhancing.Add(key))
+        if (_session is null || PhotoEnhanceKey.Of(_session.Photo) != PhotoEnhanceKey.Of(photo))
         {
-            _status.Text = "Photo enhance is already running for this dish";
-            return;
+            _session?.Close();
+            var session = _session = new PhotoEnhanceSession(_enhance, photo, _voice.Locale, "food", quoteDebounce: TimeSpan.Zero,
+                onApplied: r => Dispatcher.BeginInvoke(() => _status.Text = $"Photo {r.VersionId} in the card (revision {r.PhotoRevision})"));
+            session.Changed += ui => Dispatcher.BeginInvoke(() => _status.Text = EnhanceText(ui));
+            await session.OpenAsync();
         }
-        try
-        {
-            var opened = await _enhance.OpenAsync(photo, "food");
-            if (opened.Problem is { } problem) { _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(problem).State}"; return; }
-            var caps = opened.Capabilities;
-            var job = opened.Job;
-            if (job is null || PhotoEnhanceJobFacts.IsTerminal(job.State) && PhotoEnhanceJobFacts.LatestResult(job) is null)
-            {
-                var draft = PhotoEnhanceDrafts.ForCapabilities(caps, null);
-                var view = PhotoEnhanceWindow.View(new PhotoEnhanceWindowInput { Capabilities = caps, Draft = draft });
-                if (view.State != "ready") { _status.Text = $"Photo enhance: {view.State}"; return; }
-                var quote = await _enhance.QuoteAsync(photo, draft, locale: _voice.Locale);
-                if (MessageBox.Show($"Enhance the photo of {cur.Dish.Name} for {PriceText(quote.Price.Charged)}?", "Photo enhance",
-                        MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-                if (!_enhance.QuoteUsable(quote)) { _status.Text = "The price quote expired: enhance again for a new one"; return; }
-                job = await _enhance.StartAsync(photo, quote);
-            }
-            await FollowAsync(photo, job, caps.PhotoRevision);
-        }
-        catch (PhotoEnhanceException e) { _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(e.Problem).State} ({e.Problem.Code})"; }
-        finally { _enhancing.Remove(key); }
+        if (_session.Ui.Running || _session.Ui.Caps is null) return;
+        await _session.RequoteAsync(true);
+        if (_session.Ui.Quote is not { } quote) return;
+        if (MessageBox.Show($"Enhance the photo of {cur.Dish.Name} for {PriceText(quote.Price.Charged)}?", "Photo enhance",
+                MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+        await _session.RunAsync();
     }
 
-    /// <summary>Follows <paramref name="job"/> until it ends; a ready one's latest result is applied on the photo revision
-    /// the enhance began from.</summary>
-    private async Task FollowAsync(PhotoEnhancePhotoRef photo, PhotoEnhanceJob job, string photoRevision)
-    {
-        await foreach (var step in _enhance.WatchAsync(job.JobId, job, _closing.Token))
-        {
-            switch (step)
-            {
-                case PhotoEnhanceWatch.Update u:
-                    job = u.Job;
-                    _status.Text = $"Photo enhance: {PhotoEnhanceJobFacts.Stage(job.State)}";
-                    break;
-                case PhotoEnhanceWatch.Offline { IsOffline: var offline }:
-                    _status.Text = offline ? "Photo enhance: offline, still waiting" : "Photo enhance: back online";
-                    break;
-                case PhotoEnhanceWatch.Problem p:
-                    _status.Text = $"Photo enhance: {PhotoEnhanceWindow.ProblemView(p.Value, "done").State} ({p.Value.Code})";
-                    return;
-            }
-        }
-        if (PhotoEnhanceJobFacts.LatestResult(job) is not { } version) return;
-        var applied = await _enhance.ApplyAsync(photo, version.VersionId, photoRevision);
-        _status.Text = $"Enhanced photo applied (revision {applied.PhotoRevision})";
-    }
+    private string EnhanceText(PhotoEnhanceUi ui) =>
+        (ui.ApplyProblem ?? ui.Problem) is { } p ? $"Photo enhance: {PhotoEnhanceWindow.ProblemView(p).State} ({p.Code})"
+        : ui.Offline ? "Photo enhance: offline, still waiting"
+        : ui.Job is { } job ? $"Photo enhance: {PhotoEnhanceJobFacts.Stage(job.State)}" + (ui.AppliedVersionId is { } v ? $", {v} applied" : "")
+        : ui.Quote is { } q ? $"Photo enhance: {PriceText(q.Price.Charged)}"
+        : $"Photo enhance: {ui.View(_env.NowMs()).State}";
 
-    /// <summary>When the tab opens: the starts and jobs left from before are resumed, each still running followed to
-    /// its result.</summary>
+    /// <summary>When the tab opens: starts left from before are resent; a job still running is followed when its dish's
+    /// photo is opened again.</summary>
     private async Task ResumeEnhanceAsync()
     {
         try
         {
-            var live = (await _enhance.ResumeAllAsync(_closing.Token)).Where(j => _enhancing.Add(PhotoEnhanceKey.Of(j.Photo))).ToList();
-            await Task.WhenAll(live.Select(async job =>
-            {
-                try { await FollowAsync(job.Photo, job, (await _enhance.CapabilitiesAsync(job.Photo, "food")).PhotoRevision); }
-                finally { _enhancing.Remove(PhotoEnhanceKey.Of(job.Photo)); }
-            }));
+            if ((await _enhance.ResumeAllAsync(_closing.Token)).Count is > 0 and var n) _status.Text = $"Photo enhance: {n} still running";
         }
         catch (Exception e) { _status.Text = e.Message; }
     }
@@ -302,8 +279,9 @@ internal sealed class MenuTab : DockPanel, IDisposable
         var member = MenuMembership.State(cur.Dish.LocationPrices, loc) == Membership.NotMember;
         try
         {
-            await MembershipWriter.WriteAsync(_host, cur.Dish.Id, cur.Category.Id, loc, member, restorePrice: null);
-            _status.Text = member ? "Now sold at this venue" : "No longer sold at this venue";
+            _status.Text = await MenuDishJobs.ToggleVenueAsync(_host, cur.Dish.Id, cur.Category.Id, cur.Dish.LocationPrices, loc,
+                () => MessageBox.Show($"This is the last venue {cur.Dish.Name} is sold at: taken out, it is sold at every venue. Take it out?",
+                    "Venue", MessageBoxButton.OKCancel) == MessageBoxResult.OK);
         }
         catch (MembershipWriteException e) when (e.Offline)
         {
@@ -394,7 +372,11 @@ internal sealed class MenuTab : DockPanel, IDisposable
     }
 
     /// <summary>The back office closes: the photo jobs followed stop being watched (they resume when it opens again).</summary>
-    public void Dispose() => _closing.Cancel();
+    public void Dispose()
+    {
+        _closing.Cancel();
+        _session?.Close();
+    }
 
     private void Report(Garvora.Core.Models.SignalResult result) =>
         _status.Text = result.Success ? "Saved" : "Not saved: " + result;
