@@ -38,6 +38,7 @@ public static class BackendHost
         app.MapKitchenEndpoints();
         app.MapServiceFeatureEndpoints();
         app.MapSchoolEndpoints();
+        app.MapPushEndpoints();
         return app;
     }
 

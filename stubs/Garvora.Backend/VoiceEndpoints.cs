@@ -4,7 +4,8 @@
 // runs, menu price changes are staged behind a confirm code and applied to the stand-in's own price
 // table when that code is said back, a new item is asked for with an input form, a dish named to add
 // comes back as the create action, and a question is answered from a small knowledge base held in
-// memory, ranked by the words it shares with the question. Spoken answers come as silent MP3 frames
+// memory, ranked by the words it shares with the question; the assistant's answer from it carries the
+// entry's in-app link as a [label](app://…) marker. Spoken answers come as silent MP3 frames
 // as long as the text would take to say.
 using System.Globalization;
 using System.Security.Cryptography;
@@ -17,14 +18,14 @@ public static class VoiceEndpoints
 {
     private sealed record Staged(string ItemId, string ItemName, double? Before, double After, DateTimeOffset Expires);
     private sealed record FormAsked(string SchemaHash, string Revision, DateTimeOffset Expires);
-    private sealed record Article(string Collection, string DocId, string FileName, string Text);
+    private sealed record Article(string Collection, string DocId, string FileName, string Text, string LinkLabel, string Link);
 
     private static readonly Article[] Knowledge =
     [
-        new("main", "kb-shift", "shifts.md", "To close a shift, open the cash register, press Close shift and print the Z report. The shift total is sent to the office."),
-        new("main", "kb-refund", "refunds.md", "A refund is made from the paid order: open the order, press Refund, choose the items and confirm with the manager code."),
-        new("main", "kb-stop", "stop-list.md", "A dish that ran out goes on the stop list: open the dish in the menu and switch on Stop list. Guests no longer see it."),
-        new("hardware", "kb-printer", "printer.md", "If the receipt printer does not print, check the paper roll and the cover, then restart the LAN bridge and print a test page."),
+        new("main", "kb-shift", "shifts.md", "To close a shift, open the cash register, press Close shift and print the Z report. The shift total is sent to the office.", "Shifts", "app://page/shifts"),
+        new("main", "kb-refund", "refunds.md", "A refund is made from the paid order: open the order, press Refund, choose the items and confirm with the manager code.", "Orders", "app://page/orders"),
+        new("main", "kb-stop", "stop-list.md", "A dish that ran out goes on the stop list: open the dish in the menu and switch on Stop list. Guests no longer see it.", "Menu", "app://page/menu"),
+        new("hardware", "kb-printer", "printer.md", "If the receipt printer does not print, check the paper roll and the cover, then restart the LAN bridge and print a test page.", "Venue settings", "app://location-settings/general"),
     ];
 
     private static readonly HashSet<string> StopWords = new(StringComparer.OrdinalIgnoreCase)
@@ -130,6 +131,9 @@ public static class VoiceEndpoints
                     });
                 if (Match(@"^open\s+(?:the\s+)?orders$", text) is not null)
                     return Results.Json(new JsonObject { ["action"] = "open_orders", ["confirmation"] = "Opening orders." });
+                // A question the knowledge base answers: its text, with the entry's link.
+                if (Best(Knowledge, text) is { } known)
+                    return Results.Json(new JsonObject { ["action"] = "explain", ["answer"] = $"{known.Text} [{known.LinkLabel}]({known.Link})" });
                 return Results.Json(new JsonObject { ["action"] = "unknown", ["error"] = "I can't do that yet." });
             }
 
@@ -192,9 +196,7 @@ public static class VoiceEndpoints
             if (question.Length == 0) return Results.Json(new JsonObject { ["error"] = "question_required" }, statusCode: 400);
             var collection = (string?)body["collectionId"] ?? "main";
             var words = Words(question);
-            var best = Knowledge.Where(a => a.Collection == collection)
-                .Select(a => (Article: a, Score: Words(a.Text).Intersect(words).Count()))
-                .Where(x => x.Score > 0).OrderByDescending(x => x.Score).FirstOrDefault();
+            var best = Ranked(Knowledge.Where(a => a.Collection == collection), words).FirstOrDefault();
             var answer = best.Article?.Text ?? "I couldn't find that in the knowledge base.";
             var result = new JsonObject
             {
@@ -243,6 +245,14 @@ public static class VoiceEndpoints
             : null;
 
     private static string Num(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+
+    // The entries sharing words with the question, the most shared first.
+    private static IEnumerable<(Article Article, int Score)> Ranked(IEnumerable<Article> articles, HashSet<string> words) =>
+        articles.Select(a => (Article: a, Score: Words(a.Text).Intersect(words).Count()))
+            .Where(x => x.Score > 0).OrderByDescending(x => x.Score);
+
+    private static Article? Best(IEnumerable<Article> articles, string question) =>
+        Ranked(articles, Words(question)).Select(x => x.Article).FirstOrDefault();
 
     private static HashSet<string> Words(string text) =>
         new(Regex.Split(text.ToLowerInvariant(), @"[^\p{L}\p{Nd}]+").Where(w => w.Length > 1 && !StopWords.Contains(w)));

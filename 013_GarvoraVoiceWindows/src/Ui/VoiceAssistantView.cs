@@ -30,11 +30,14 @@ public sealed class VoiceAssistantView : Grid
     private InputRequestFormView? _form;
     private bool _micAvailable = true;
     private bool _micDocked;
+    private readonly Action<AnswerLinkItem>? _openLink;
 
+    /// <param name="openLink">Opens an in-app link of an answer; without it an answer's links stay plain text.</param>
     public VoiceAssistantView(VoiceSession session, UIElement content,
-        Thickness? micMargin = null, HorizontalAlignment side = HorizontalAlignment.Right)
+        Thickness? micMargin = null, HorizontalAlignment side = HorizontalAlignment.Right, Action<AnswerLinkItem>? openLink = null)
     {
         _session = session;
+        _openLink = openLink;
         Children.Add(content);
 
         // The default puts the mic 20 px in from the chosen side and 20 px up from the bottom.
@@ -261,7 +264,7 @@ public sealed class VoiceAssistantView : Grid
                 ConfirmBlock(cmd);
                 break;
             default:
-                if (s.Message is { } m) _body.Children.Add(Message(m, s.IsError));
+                if (s.Message is { } m) AnswerWithLinks(m, s.IsError);
                 if (s.NeedMicPermission)
                 {
                     var settings = Button(UiStrings.Settings, primary: false, Garvora.Voice.Windows.Speech.WindowsMicAuthorizer.OpenPrivacySettings);
@@ -294,6 +297,21 @@ public sealed class VoiceAssistantView : Grid
                 type.Margin = new Thickness(0, 10, 0, 0);
                 _body.Children.Add(type);
             }
+        }
+    }
+
+    /// <summary>The answer's text, its in-app link markers shown by their labels and each link as a button that opens
+    /// it (<see cref="AssistantLinks"/>).</summary>
+    private void AnswerWithLinks(string message, bool error)
+    {
+        var links = _openLink is null ? [] : AssistantLinks.CollectLinks(message, null, null);
+        _body.Children.Add(Message(links.Count > 0 ? AssistantLinks.StripMarkdownLinks(message) : message, error));
+        for (var i = 0; i < links.Count; i++)
+        {
+            var link = links[i];
+            var button = Choice(link.Label, () => _openLink!(link));
+            AutomationProperties.SetAutomationId(button, AssistantUiIds.AnswerLinkPrefix + i);
+            _body.Children.Add(button);
         }
     }
 
