@@ -12,7 +12,7 @@ namespace Garvora.App;
 /// The desktop's notifications, made at the start once signed in: one <see cref="NotificationCenter"/> that shows what
 /// arrives through the presenter it is given, each delivery counted once by <see cref="PushInstallations"/> (this
 /// installation registered at the backend's <c>/push/installations</c> with the push provider given), and the session's
-/// socket bridged to it (<see cref="WsNotificationBridge"/>): an order, reservation or lead event becomes the business
+/// socket, when it has one, bridged to it (<see cref="WsNotificationBridge"/>) and connected: an order, reservation or lead event becomes the business
 /// notification <see cref="PushPresenter"/> words, a mail arrival what <paramref name="mail"/> makes of it.
 /// </summary>
 internal sealed class AppNotifications : IAsyncDisposable
@@ -27,9 +27,10 @@ internal sealed class AppNotifications : IAsyncDisposable
     /// <param name="provider">The push channel, made over the center its pushes are posted to.</param>
     /// <param name="mail">A mail arrival's notification (null: none), from the frame's data.</param>
     /// <param name="toastSurface">The surface whose protocol a toast launches.</param>
+    /// <param name="socket">The session's socket, closed with the notifications.</param>
     public AppNotifications(SessionManager sessions, INotificationPresenter presenter, Func<NotificationCenter, IPushProvider> provider,
         string root, HttpClient http, string appVersion, Func<IReadOnlyDictionary<string, string>, AppNotification?> mail,
-        string toastSurface)
+        string toastSurface, GarvoraWebSocketClient? socket)
     {
         IPushProvider? push = null;
         Directory.CreateDirectory(Path.Combine(root, "push"));
@@ -43,10 +44,10 @@ internal sealed class AppNotifications : IAsyncDisposable
             () => InstallationId(Path.Combine(root, "push", "installation-id")), BusinessPush.Surface, "garvora-windows", appVersion);
         Center = new NotificationCenter(toastSurface, presenter, Installations);
         push = _push = provider(Center);
-        if (!sessions.CloudWsEnabled) return;
-        _ws = new GarvoraWebSocketClient(sessions, () => sessions.WsUrl);
-        _bridge = new WsNotificationBridge(_ws, Center, m => Of(m, mail));
-        _ws.Connect();
+        if (socket is null) return;
+        _ws = socket;
+        _bridge = new WsNotificationBridge(socket, Center, m => Of(m, mail));
+        socket.Connect();
     }
 
     /// <summary>This installation registered for push (or its registration kept up to date).</summary>

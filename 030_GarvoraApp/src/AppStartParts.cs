@@ -1,5 +1,6 @@
 using System.Net.Http;
 using Garvora.Auth;
+using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Mail.Api;
 using Garvora.Mail.Store;
@@ -29,7 +30,8 @@ internal static class AppStartParts
         Func<MailStore> mail)
     {
         var notifications = new AppNotifications(auth.Sessions, new WindowsToastPresenter(Aumid, "Garvora"), center => new WnsPushProvider(center),
-            layout.Root, http, appVersion, data => MailNotification(data, mail().State.Notify), ToastSurface);
+            layout.Root, http, appVersion, data => MailNotification(data, mail().State.Notify), ToastSurface,
+            auth.Sessions.CloudWsEnabled ? new GarvoraWebSocketClient(auth.Sessions, () => auth.Sessions.WsUrl) : null);
         _ = notifications.RegisterAsync();
         _ = mail().LoadNotifyAsync();
         return notifications;

@@ -3,7 +3,9 @@
 // shifts (open, close, current, list, open_shifts) beside the shift task board on /cash-shift, the
 // leads the storefront leaves (site forms, popups, contact messages, posted as the guest's page posts
 // them at /commerce/{forms|engagement|contact}) and their in-work claims, and the photo-enhance
-// service, each kept per owner in memory and doing the work the calls ask for. A caller is named by
+// service (a job queued for the render time GARVORA_STANDIN_ENHANCE_RENDER_MS names, at once without it,
+// cancelled while queued; an applied version reverted to the one in the card before it), each kept per
+// owner in memory and doing the work the calls ask for. A caller is named by
 // its id token's claims (read, not verified), sent raw or as a bearer.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -301,11 +303,29 @@ public static class BusinessEndpoints
             }
         });
 
-        // ---- photo enhance: the quote fixes the plan and its price, a job renders at once into one new
-        // version, and applying a version puts it in the card under a new photo revision
+        // ---- photo enhance: the quote fixes the plan and its price, a job renders (queued for the render time)
+        // into one new version, and applying a version puts it in the card under a new photo revision
         var quotes = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var jobs = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         var revisions = new Dictionary<string, string>(StringComparer.Ordinal);
+        // Job id → when its render is done; photo → the version in its card; apply id → the photo and the version before it.
+        var rendering = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        var inCard = new Dictionary<string, string>(StringComparer.Ordinal);
+        var applies = new Dictionary<string, (string Key, JsonNode? Photo, string Before)>(StringComparer.Ordinal);
+        // A queued job whose render time has passed is ready with its one version.
+        JsonObject Settled(JsonObject job)
+        {
+            var id = Str(job, "jobId")!;
+            if (!rendering.TryGetValue(id, out var done) || done > DateTimeOffset.UtcNow) return job;
+            rendering.Remove(id);
+            var now = DateTimeOffset.UtcNow.ToString("O");
+            job["state"] = "ready";
+            job["stage"] = "done";
+            job["updatedAt"] = now;
+            job["completedAt"] = now;
+            job["results"] = new JsonArray(new JsonObject { ["versionId"] = "v-" + id, ["quality"] = "ok" });
+            return job;
+        }
         string PhotoKey(string owner, JsonNode? p) =>
             $"{owner}/{p?["subjectKind"]}:{p?["subjectId"]}:{p?["photoId"]}:{p?["locationId"]}";
         IResult PeError(int status, string code) =>
@@ -351,7 +371,7 @@ public static class BusinessEndpoints
             lock (gate)
             {
                 if (jobs.Values.FirstOrDefault(j => Str(j, "owner") == owner && Str(j, "requestId") == Str(body, "requestId")) is { } same)
-                    return Results.Json(Public(same));
+                    return Results.Json(Public(Settled(same)));
                 if (!quotes.TryGetValue(owner + "/" + Str(body, "quoteId"), out var held)) return PeError(404, "quote_expired");
                 var quote = held["quote"]!;
                 if (Str(quote.AsObject(), "bodyHash") != Str(body, "bodyHash")) return PeError(409, "idempotency_conflict");
@@ -361,12 +381,15 @@ public static class BusinessEndpoints
                 var jobId = "j" + Guid.NewGuid().ToString("N")[..12];
                 var job = new JsonObject
                 {
-                    ["owner"] = owner, ["jobId"] = jobId, ["requestId"] = Str(body, "requestId"), ["kind"] = "enhance", ["state"] = "ready",
-                    ["stage"] = "done", ["photo"] = request["photo"]?.DeepClone(), ["photoKind"] = request["photoKind"]?.DeepClone(),
-                    ["operations"] = request["operations"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now, ["completedAt"] = now,
-                    ["price"] = quote["price"]!.DeepClone(), ["results"] = new JsonArray(new JsonObject { ["versionId"] = "v-" + jobId, ["quality"] = "ok" }),
+                    ["owner"] = owner, ["jobId"] = jobId, ["requestId"] = Str(body, "requestId"), ["kind"] = "enhance", ["state"] = "queued",
+                    ["stage"] = "queued", ["photo"] = request["photo"]?.DeepClone(), ["photoKind"] = request["photoKind"]?.DeepClone(),
+                    ["operations"] = request["operations"]?.DeepClone(), ["createdAt"] = now, ["updatedAt"] = now,
+                    ["price"] = quote["price"]!.DeepClone(), ["results"] = new JsonArray(),
                 };
                 jobs[jobId] = job;
+                rendering[jobId] = DateTimeOffset.UtcNow.AddMilliseconds(
+                    int.TryParse(Environment.GetEnvironmentVariable("GARVORA_STANDIN_ENHANCE_RENDER_MS"), out var renderMs) ? renderMs : 0);
+                Settled(job);
                 quotes.Remove(owner + "/" + Str(body, "quoteId"));
                 return Results.Json(Public(job));
             }
@@ -375,7 +398,23 @@ public static class BusinessEndpoints
         {
             if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
             lock (gate)
-                return jobs.TryGetValue(jobId, out var job) && Str(job, "owner") == owner ? Results.Json(Public(job)) : PeError(404, "photo_not_found");
+                return jobs.TryGetValue(jobId, out var job) && Str(job, "owner") == owner ? Results.Json(Public(Settled(job))) : PeError(404, "photo_not_found");
+        });
+        app.MapPost("/photo-enhance/jobs/{jobId}/cancel", (HttpRequest req, string jobId) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            lock (gate)
+            {
+                if (!jobs.TryGetValue(jobId, out var job) || Str(job, "owner") != owner) return PeError(404, "photo_not_found");
+                if (Str(Settled(job), "state") != "queued") return PeError(409, "cancel_window_passed");
+                rendering.Remove(jobId);
+                var at = DateTimeOffset.UtcNow.ToString("O");
+                job["state"] = "canceled";
+                job["stage"] = "canceled";
+                job["updatedAt"] = at;
+                job["completedAt"] = at;
+                return Results.Json(Public(job));
+            }
         });
         app.MapGet("/photo-enhance/jobs", (HttpRequest req) =>
         {
@@ -384,7 +423,7 @@ public static class BusinessEndpoints
             lock (gate)
                 return Results.Json(new JsonObject { ["jobs"] = new JsonArray([.. jobs.Values
                     .Where(j => Str(j, "owner") == owner && (subject.Length == 0 || j["photo"]?["subjectId"]?.GetValue<string>() == subject))
-                    .Select(Public)]) });
+                    .Select(j => Public(Settled(j)))]) });
         });
         app.MapGet("/photo-enhance/history", (HttpRequest req) =>
         {
@@ -393,7 +432,7 @@ public static class BusinessEndpoints
             lock (gate)
             {
                 var versions = jobs.Values.Where(j => Str(j, "owner") == owner && j["photo"]?["subjectId"]?.GetValue<string>() == subject)
-                    .SelectMany(j => j["results"]!.AsArray()).Select(v => v!.DeepClone());
+                    .SelectMany(j => Settled(j)["results"]!.AsArray()).Select(v => v!.DeepClone());
                 return Results.Json(new JsonObject { ["versions"] = new JsonArray([.. versions]) });
             }
         });
@@ -412,9 +451,31 @@ public static class BusinessEndpoints
                     return PeError(404, "photo_not_found");
                 var next = "r" + (int.Parse(current[1..]) + 1);
                 revisions[key] = next;
+                applies[owner + "/" + Str(body, "applyId")] = (key, body["photo"]?.DeepClone(), inCard.GetValueOrDefault(key, "original"));
+                inCard[key] = versionId!;
                 return Results.Json(new JsonObject
                 {
                     ["applyId"] = Str(body, "applyId"), ["photo"] = body["photo"]?.DeepClone(), ["versionId"] = versionId,
+                    ["photoRevision"] = next, ["appliedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                });
+            }
+        });
+        app.MapPost("/photo-enhance/revert", async (HttpRequest req) =>
+        {
+            if (Owner(req) is not { } owner) return PeError(401, "unauthorized");
+            var body = await BodyAsync(req);
+            lock (gate)
+            {
+                if (!applies.TryGetValue(owner + "/" + Str(body, "applyId"), out var applied)) return PeError(404, "photo_not_found");
+                var current = revisions.GetValueOrDefault(applied.Key, "r0");
+                if (Str(body, "expectedPhotoRevision") != current) return PeError(409, "photo_changed_elsewhere");
+                var next = "r" + (int.Parse(current[1..]) + 1);
+                revisions[applied.Key] = next;
+                inCard[applied.Key] = applied.Before;
+                applies.Remove(owner + "/" + Str(body, "applyId"));
+                return Results.Json(new JsonObject
+                {
+                    ["applyId"] = Str(body, "revertId"), ["photo"] = applied.Photo?.DeepClone(), ["versionId"] = applied.Before,
                     ["photoRevision"] = next, ["appliedAt"] = DateTimeOffset.UtcNow.ToString("O"),
                 });
             }

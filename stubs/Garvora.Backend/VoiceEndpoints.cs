@@ -132,8 +132,8 @@ public static class VoiceEndpoints
                 if (Match(@"^open\s+(?:the\s+)?orders$", text) is not null)
                     return Results.Json(new JsonObject { ["action"] = "open_orders", ["confirmation"] = "Opening orders." });
                 // A question the knowledge base answers: its text, with the entry's link.
-                if (Best(Knowledge, text) is { } known)
-                    return Results.Json(new JsonObject { ["action"] = "explain", ["answer"] = $"{known.Text} [{known.LinkLabel}]({known.Link})" });
+                if (Best(Knowledge, text) is { } article)
+                    return Results.Json(new JsonObject { ["action"] = "explain", ["answer"] = $"{article.Text} [{article.LinkLabel}]({article.Link})" });
                 return Results.Json(new JsonObject { ["action"] = "unknown", ["error"] = "I can't do that yet." });
             }
 

@@ -73,7 +73,11 @@ internal sealed class MenuTab : DockPanel, IDisposable
         actions.Children.Add(Action("Stop / restore option", ToggleOptionAsync));
         actions.Children.Add(Action("Photo…", UploadPhotoAsync));
         actions.Children.Add(Action("Enhance photo", EnhanceAsync));
-        actions.Children.Add(Action("Cancel enhance", () => _session?.CancelAsync() ?? Task.CompletedTask));
+        actions.Children.Add(Action("Cancel enhance", async () =>
+        {
+            if (_session?.CanCancel() == true) await _session.CancelAsync();
+            else _status.Text = "Photo enhance: nothing to cancel now";
+        }));
         actions.Children.Add(Action("Apply enhanced", () => _session?.ApplyAsync() ?? Task.CompletedTask));
         actions.Children.Add(Action("Revert photo", () => _session?.UndoApplyAsync() ?? Task.CompletedTask));
         actions.Children.Add(Action("Delete dish", async () =>
