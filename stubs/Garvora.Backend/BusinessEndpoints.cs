@@ -317,13 +317,18 @@ public static class BusinessEndpoints
         {
             var id = Str(job, "jobId")!;
             if (!rendering.TryGetValue(id, out var done) || done > DateTimeOffset.UtcNow) return job;
-            rendering.Remove(id);
-            var now = DateTimeOffset.UtcNow.ToString("O");
-            job["state"] = "ready";
-            job["stage"] = "done";
-            job["updatedAt"] = now;
-            job["completedAt"] = now;
             job["results"] = new JsonArray(new JsonObject { ["versionId"] = "v-" + id, ["quality"] = "ok" });
+            return Ended(job, "ready", "done");
+        }
+        // The job's render over, in the state it ended.
+        JsonObject Ended(JsonObject job, string state, string stage)
+        {
+            rendering.Remove(Str(job, "jobId")!);
+            var at = DateTimeOffset.UtcNow.ToString("O");
+            job["state"] = state;
+            job["stage"] = stage;
+            job["updatedAt"] = at;
+            job["completedAt"] = at;
             return job;
         }
         string PhotoKey(string owner, JsonNode? p) =>
@@ -407,13 +412,7 @@ public static class BusinessEndpoints
             {
                 if (!jobs.TryGetValue(jobId, out var job) || Str(job, "owner") != owner) return PeError(404, "photo_not_found");
                 if (Str(Settled(job), "state") != "queued") return PeError(409, "cancel_window_passed");
-                rendering.Remove(jobId);
-                var at = DateTimeOffset.UtcNow.ToString("O");
-                job["state"] = "canceled";
-                job["stage"] = "canceled";
-                job["updatedAt"] = at;
-                job["completedAt"] = at;
-                return Results.Json(Public(job));
+                return Results.Json(Public(Ended(job, "canceled", "canceled")));
             }
         });
         app.MapGet("/photo-enhance/jobs", (HttpRequest req) =>
