@@ -36,6 +36,8 @@ public sealed class PhotoEnhanceSessionJobTests : IAsyncLifetime
         var rendering = session.Ui.Job!;
         Assert.True(session.CanCancel());
         await session.CancelAsync();
+        // The job's watch may show the queued job once more before the cancelled one.
+        for (var until = DateTime.UtcNow.AddSeconds(10); session.Ui.Job!.State != "canceled" && DateTime.UtcNow < until;) await Task.Delay(50);
         Assert.Equal(("canceled", rendering.JobId), (session.Ui.Job!.State, session.Ui.CanceledJobId));
 
         Environment.SetEnvironmentVariable(RenderMs, null);
