@@ -37,9 +37,9 @@ internal sealed class AppNotifications : IAsyncDisposable
         Installations = new PushInstallations(new JsonFilePushStateStore(Path.Combine(root, "push", "state.json")),
             new PushApi(async ct => (await sessions.BrandAsync(ct)).ApiBase, sessions.CurrentIdTokenAsync, http),
             _ => Task.FromResult<IReadOnlyList<IPushProvider>>(push is null ? [] : [push]),
-            async ct => await sessions.IsSignedInAsync(ct)
-                ? PushIdentity.Of(sessions.CurrentCircuit.ToString(), sessions.Brand.Domain, await sessions.CurrentOwnerIdAsync(ct),
-                    await sessions.CurrentUserSubAsync(ct))
+            async ct => await sessions.IsSignedInAsync(ct) && await sessions.CurrentOwnerIdAsync(ct) is { } owner
+                && await sessions.CurrentUserSubAsync(ct) is { } sub
+                ? PushIdentity.Of(sessions.CurrentCircuit.ToString(), sessions.Brand.Domain, owner, sub)
                 : null,
             () => InstallationId(Path.Combine(root, "push", "installation-id")), BusinessPush.Surface, "garvora-windows", appVersion);
         Center = new NotificationCenter(toastSurface, presenter, Installations);
