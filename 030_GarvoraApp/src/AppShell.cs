@@ -76,6 +76,8 @@ public sealed class AppShell
     private RepositoryVoiceHost? _voiceHost;
     private CourierConsoleView? _courier;
     private List<string>? _courierLink;
+    private AppNotifications? _notifications;
+    private Action<Garvora.Voice.AnswerLinkItem>? _answerLinks;
 
     public Window Window { get; } = new() { Title = AppName, Width = 1100, Height = 760 };
 
@@ -149,9 +151,13 @@ public sealed class AppShell
     {
         if (_voice is not null) return;
         var host = await StartModesAsync();
-        _voice = WindowsVoice.Create(new AdminVoiceContext(host), new AdminVoiceHandler(host), _auth.Sessions, _http);
+        var context = new AdminVoiceContext(host);
+        _voice = WindowsVoice.Create(context, new AdminVoiceHandler(host), _auth.Sessions, _http);
         _voice.InputFormsEnabled = WindowsVoice.InputFormsFlag();
+        _answerLinks = context.AnswerLinks()
+            ? AppStartParts.AnswerLinkOpener(() => context.BrandAdminWebBase() ?? _auth.Sessions.Brand.AdminWebBase, context.Locale) : null;
         ShowAssistant(_voice);
+        _notifications = AppStartParts.Notifications(_auth, _layout, _http, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0", () => _mail ??= NewMailStore());
     }
 
     /// <summary>What the courier, the till and the back office run over: the sync runtime, the back office's
@@ -179,7 +185,7 @@ public sealed class AppShell
     private void ShowAssistant(VoiceSession voice)
     {
         _hotkeys?.Dispose();
-        Window.Content = new VoiceAssistantView(voice, Detached());
+        Window.Content = new VoiceAssistantView(voice, Detached(), openLink: voice == _voice ? _answerLinks : null);
         _hotkeys = new VoiceHotkeys(Window, voice, () => VoiceKeyBindings.Defaults, () => true,
             priority: MediaButtonArbiter.PriorityConversation);
     }
@@ -262,6 +268,8 @@ public sealed class AppShell
         if (_voice is not null) await _voice.DisposeAsync();
         _voice = null;
         _assistant = null;
+        if (_notifications is not null) await _notifications.DisposeAsync();
+        _notifications = null;
         _businessEnv = null;
         _voiceHost = null;
         _sync?.Dispose();

@@ -41,6 +41,7 @@ public static class BackendHost
         app.MapStaffIndexEndpoints();
         app.MapAnalyticsSyncEndpoints();
         app.MapCourierEndpoints();
+        app.MapPushEndpoints();
         return app;
     }
 
