@@ -5,8 +5,9 @@ namespace Garvora.Backend;
 public static class BackendHost
 {
     /// <summary>Builds the stand-in; <paramref name="url"/> with port 0 takes a free loopback port;
-    /// <paramref name="cdnFolder"/> holds the update CDN's files.</summary>
-    public static WebApplication Build(string url = "http://127.0.0.1:0", string? cdnFolder = null)
+    /// <paramref name="cdnFolder"/> holds the update CDN's files; <paramref name="s3"/> is the S3 endpoint of the menu canon
+    /// (CanonEndpoints.cs).</summary>
+    public static WebApplication Build(string url = "http://127.0.0.1:0", string? cdnFolder = null, Uri? s3 = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
@@ -19,7 +20,7 @@ public static class BackendHost
         app.MapBridgeInstallEndpoints();
         app.MapSyncEndpoints();
         app.MapVoiceEndpoints();
-        app.MapAuthEndpoints();
+        app.MapAuthEndpoints(s3);
         app.MapBusinessEndpoints();
         var clock = new StaffClock();
         app.MapOrdersEndpoints(clock);
@@ -38,17 +39,19 @@ public static class BackendHost
         app.MapKitchenEndpoints();
         app.MapServiceFeatureEndpoints();
         app.MapSchoolEndpoints();
+        app.MapCanonEndpoints(s3);
         return app;
     }
 
     /// <summary>Starts the stand-in and returns it with the base URL it listens on.</summary>
-    public static async Task<(WebApplication App, Uri BaseUrl)> StartAsync(string? cdnFolder = null)
+    public static async Task<(WebApplication App, Uri BaseUrl)> StartAsync(string? cdnFolder = null, Uri? s3 = null)
     {
-        var app = Build(cdnFolder: cdnFolder);
+        var app = Build(cdnFolder: cdnFolder, s3: s3);
         await app.StartAsync();
         return (app, new Uri(app.Urls.First().TrimEnd('/') + "/"));
     }
 
     public static Task Main(string[] args) =>
-        Build(args.FirstOrDefault() ?? "http://127.0.0.1:5080", args.ElementAtOrDefault(1)).RunAsync();
+        Build(args.FirstOrDefault() ?? "http://127.0.0.1:5080", args.ElementAtOrDefault(1),
+            args.ElementAtOrDefault(2) is { } s3 ? new Uri(s3) : null).RunAsync();
 }

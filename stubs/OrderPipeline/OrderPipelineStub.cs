@@ -19,7 +19,8 @@
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
 // order list (PUT /admin/orders/aggregate/{owner}, served by /admin/orders/list) and posts each order
 // change to the owner's live sockets (POST /orders/events); after each drain it keeps the locations' receipts mirrors
-// from the receipts the backend recorded (ReceiptsMirror.cs).
+// from the receipts the backend recorded (ReceiptsMirror.cs). The row carries the order's handedOver as ho. After the
+// orders it applies the owner's menu and venue signals and publishes each venue's menu (MenuCanon.cs).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -112,15 +113,22 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 }
             }
             if (refusal is not null) Refused.Add(m.Value + ": " + refusal);
-            if (operationId is not null)
-                await ApiAsync(HttpMethod.Put, "admin/storage/ops/" + Uri.EscapeDataString(operationId), new JsonObject
-                {
-                    ["state"] = refusal is null ? "applied" : "rejected",
-                    ["result"] = refusal is null ? new JsonObject() : new JsonObject { ["code"] = refusal },
-                });
+            await ReceiptAsync(operationId, refusal);
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
+        await DrainCanonAsync();
         await MirrorReceiptsAsync();
+    }
+
+    /// <summary>A signal's verdict as its operation's receipt; nothing for a signal that names no operation.</summary>
+    private async Task ReceiptAsync(string? operationId, string? refusal)
+    {
+        if (operationId is not null)
+            await ApiAsync(HttpMethod.Put, "admin/storage/ops/" + Uri.EscapeDataString(operationId), new JsonObject
+            {
+                ["state"] = refusal is null ? "applied" : "rejected",
+                ["result"] = refusal is null ? new JsonObject() : new JsonObject { ["code"] = refusal },
+            });
     }
 
     private static string? Apply(JsonObject canon, JsonObject signal)
@@ -294,7 +302,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             ["t"] = canon["totalAmount"]?.DeepClone() ?? (canon["items"] as JsonArray)?.Sum(i => i?["totalPrice"] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0),
             ["v"] = canon["updatedAt"]?.DeepClone(), ["ot"] = canon["orderType"]?.DeepClone(), ["q"] = canon["qrCode"]?.DeepClone(),
             ["qn"] = canon["qrCodeName"]?.DeepClone(), ["pm"] = canon["paymentMethod"]?.DeepClone(), ["ps"] = canon["paymentStatus"]?.DeepClone(),
-            ["ic"] = (canon["items"] as JsonArray)?.Count,
+            ["ic"] = (canon["items"] as JsonArray)?.Count, ["ho"] = canon["handedOver"]?.DeepClone(),
         };
         // The courier's list reads the same row under its long names.
         var row = list[id]!.AsObject();

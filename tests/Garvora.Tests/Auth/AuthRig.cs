@@ -38,7 +38,7 @@ public sealed class AuthRig : IAsyncDisposable
     public static async Task<AuthRig> StartAsync()
     {
         var moto = await Moto.StartAsync();
-        var (backend, url) = await BackendHost.StartAsync();
+        var (backend, url) = await BackendHost.StartAsync(s3: moto.Url);
         var rig = new AuthRig(moto, backend, url);
         rig.PoolId = (string)(await rig.AwsAsync("AWSCognitoIdentityProviderService.CreateUserPool", "cognito-idp",
             new JsonObject { ["PoolName"] = "owners", ["UsernameAttributes"] = new JsonArray("email") }))["UserPool"]!["Id"]!;
