@@ -17,11 +17,12 @@ public static class CanonEndpoints
 
     public static WebApplication MapCanonEndpoints(this WebApplication app, Uri? s3)
     {
-        app.MapGet("/{domain}/{file:regex(^[[A-Za-z_-]]+\\.json$)}", async (HttpRequest req, string domain, string file) =>
+        app.MapGet("/{domain}/{file}", async (HttpRequest req, string domain, string file) =>
         {
-            if (s3 is null || !req.Host.Host.StartsWith("cdn.", StringComparison.Ordinal) || Brands.ByHost(req.Host.Host) is not { } brand)
+            if (s3 is null || !file.EndsWith(".json", StringComparison.Ordinal) || !req.Host.Host.StartsWith("cdn.", StringComparison.Ordinal)
+                || Brands.ByHost(req.Host.Host) is not { } brand)
                 return Results.NotFound();
-            using var reply = await Http.GetAsync(new Uri(s3, $"{brand.OrdersBucket}/{Uri.EscapeDataString(domain)}/{file}"));
+            using var reply = await Http.GetAsync(new Uri(s3, $"{brand.OrdersBucket}/{Uri.EscapeDataString(domain)}/{Uri.EscapeDataString(file)}"));
             return reply.IsSuccessStatusCode ? Results.Text(await reply.Content.ReadAsStringAsync(), "application/json") : Results.NotFound();
         });
         app.MapPost("/admin/tsd/catalog/item-patch", async (HttpRequest req) =>

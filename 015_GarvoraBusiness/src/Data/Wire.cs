@@ -130,10 +130,10 @@ internal static class Wire
     public static IEnumerable<JsonObject> Objects(JsonNode? n) =>
         n is JsonArray a ? a.OfType<JsonObject>() : [];
 
-    public static JsonObject MapJson(IReadOnlyDictionary<string, string> m)
+    public static JsonObject MapJson(IReadOnlyDictionary<string, string>? m)
     {
         var o = new JsonObject();
-        foreach (var (k, v) in m) o[k] = (JsonNode)v;
+        foreach (var (k, v) in m ?? new Dictionary<string, string>()) o[k] = (JsonNode)v;
         return o;
     }
 
