@@ -66,8 +66,8 @@ public sealed partial class OrderPipelineStub
         await PublishMenusAsync();
     }
 
-    /// <summary>A venue made (its profile names its id) or changed, and its row in the owner's profile; a profile made
-    /// here starts from <paramref name="owner"/>.</summary>
+    /// <summary>A venue made (its profile names its id) or changed, and its row in the owner's profile, which takes the
+    /// fields of <paramref name="owner"/> it lacks.</summary>
     private async Task<string?> VenueAsync(string id, JsonObject body, JsonObject? owner = null)
     {
         var venue = await ReadAsync(dataBucket, VenueKey(id));
@@ -75,7 +75,9 @@ public sealed partial class OrderPipelineStub
         venue ??= [];
         foreach (var (k, v) in body) Merge(venue, k, v);
         await PutAsync(dataBucket, VenueKey(id), venue);
-        var profile = await ReadAsync(dataBucket, ProfileKey) ?? owner ?? [];
+        var profile = await ReadAsync(dataBucket, ProfileKey) ?? [];
+        foreach (var (k, v) in owner ?? [])
+            if (profile[k] is null) profile[k] = v?.DeepClone();
         if (profile["locations"] is not JsonObject rows) profile["locations"] = rows = [];
         if (rows[id] is not JsonObject row) rows[id] = row = [];
         foreach (var k in new[] { "name", "domainName", "active", "status" })
