@@ -1,9 +1,16 @@
 using System.Text.Json.Nodes;
+using Garvora.Auth;
 using Garvora.Auth.Account;
+using Garvora.Auth.Login;
+using Garvora.Auth.Screens;
+using Garvora.Auth.Social;
 using Garvora.Business.Data;
 using Garvora.Business.Locations;
+using Garvora.Core.Config;
+using Garvora.Core.Platform;
 using Garvora.OrderPipeline.Stub;
 using Garvora.Pos.Taking;
+using Garvora.Sync;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Business;
 using BackOfficeMenu = Garvora.Business.Menu.MenuRepository;
@@ -62,5 +69,35 @@ public sealed class MenuCanonJobTests : IAsyncLifetime
         await pipeline.DrainAsync();
         Assert.True((await BorschtAt(venue)).Stoplist);
         Assert.False((await BorschtAt(first)).Stoplist);
+    }
+
+    [Fact]
+    public async Task OnTheYandexCloudCircuitADishsNewPriceReachesTheTillsMenu()
+    {
+        // An owner signed in with Yandex on the Yandex Cloud brand, whose company has its first venue.
+        var yc = _rig.Auth.Create(new MemorySecretStore(), "yc-owner");
+        var flow = new SignInFlow(new AuthServicesSignInBackend(yc), SignInOptions.Owner);
+        await flow.SelectBrandAsync(Brands.GarvoraRu.Domain);
+        await flow.StartSocialAsync(new SocialMethod(SocialProvider.Yandex, SocialMode.Web));
+        using (var browser = _rig.Auth.Http(redirects: false))
+            await flow.CompleteSocialAsync((await browser.GetAsync(_rig.Auth.Opened.Last() + "&email=yc.owner@example.com")).Headers.Location!.ToString());
+        foreach (var bucket in new[] { Brands.GarvoraRu.DataBucket, Brands.GarvoraRu.OrdersBucket }) await _rig.Auth.CreateBucketAsync(bucket);
+        var signup = await new AccountBootstrapClient(yc.Http).StartAsync(Brands.GarvoraRu, (await yc.Sessions.CurrentIdTokenAsync())!,
+            new BootstrapInput("Pelmennaya", "RU", "cafe", "ru-RU", "Europe/Moscow", OwnerProducts.Business), "signup-yc");
+        var venue = (signup as BootstrapReply.Completed ?? throw new Xunit.Sdk.XunitException(signup.ToString())).LocationId;
+        // A dish of the canon (on this circuit dishes are made in the admin web).
+        var owner = (await yc.Sessions.CurrentOwnerIdAsync())!;
+        using (var s3 = _rig.Auth.Http())
+            (await s3.PutAsync($"https://s3.amazonaws.com/{Brands.GarvoraRu.DataBucket}/users/{owner}/menu-items/pelmeni.menu-item.json",
+                new StringContent("""{"id":"pelmeni","name":"Pelmeni","price":300}"""))).EnsureSuccessStatusCode();
+
+        using var sync = new SyncRuntime("business", new AppDataLayout(Path.Combine(_rig.Root, "yc")), yc.Storage, yc.Sessions, http: _rig.Auth.Http());
+        var menu = new BackOfficeMenu(new BusinessEnv(yc.Sessions, yc.Storage, sync.Signals, new SessionBusinessTransport(yc.Http, yc.Sessions.Storage)));
+        var priced = await menu.SetPriceAsync(null, "pelmeni", 350);
+        Assert.True(priced.Success, priced.Error);
+
+        // The venue's domain is its id.
+        var published = await new TillMenu(yc.Storage, yc.Sessions).FetchMenuOrNullAsync(venue.ToUpperInvariant(), "ru");
+        Assert.Equal(350, Assert.Single(published!.Uncategorized).Price);
     }
 }
