@@ -21,7 +21,8 @@
 // change to the owner's live sockets (POST /orders/events); after each drain it keeps the locations' receipts mirrors
 // from the receipts the backend recorded (ReceiptsMirror.cs), builds the analytics the back office asked (AnalyticsMirror.cs),
 // hands over the couriers' presence, tracks and proofs (CourierMirror.cs) and, on each reservation change, the owner's
-// reservations (PUT /admin/reservations/aggregate/{owner}).
+// reservations (PUT /admin/reservations/aggregate/{owner}). The row carries the order's handedOver as ho. After the
+// orders it applies the owner's menu and venue signals and publishes each venue's menu (MenuCanon.cs).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -114,17 +115,24 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 }
             }
             if (refusal is not null) Refused.Add(m.Value + ": " + refusal);
-            if (operationId is not null)
-                await ApiAsync(HttpMethod.Put, "admin/storage/ops/" + Uri.EscapeDataString(operationId), new JsonObject
-                {
-                    ["state"] = refusal is null ? "applied" : "rejected",
-                    ["result"] = refusal is null ? new JsonObject() : new JsonObject { ["code"] = refusal },
-                });
+            await ReceiptAsync(operationId, refusal);
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
+        await DrainCanonAsync();
         await MirrorReceiptsAsync();
         await BuildAnalyticsAsync();
         await MirrorCouriersAsync();
+    }
+
+    /// <summary>A signal's verdict as its operation's receipt; nothing for a signal that names no operation.</summary>
+    private async Task ReceiptAsync(string? operationId, string? refusal)
+    {
+        if (operationId is not null)
+            await ApiAsync(HttpMethod.Put, "admin/storage/ops/" + Uri.EscapeDataString(operationId), new JsonObject
+            {
+                ["state"] = refusal is null ? "applied" : "rejected",
+                ["result"] = refusal is null ? new JsonObject() : new JsonObject { ["code"] = refusal },
+            });
     }
 
     private static string? Apply(JsonObject canon, JsonObject signal)
@@ -298,7 +306,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             ["t"] = canon["totalAmount"]?.DeepClone() ?? (canon["items"] as JsonArray)?.Sum(i => i?["totalPrice"] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0),
             ["v"] = canon["updatedAt"]?.DeepClone(), ["ot"] = canon["orderType"]?.DeepClone(), ["q"] = canon["qrCode"]?.DeepClone(),
             ["qn"] = canon["qrCodeName"]?.DeepClone(), ["pm"] = canon["paymentMethod"]?.DeepClone(), ["ps"] = canon["paymentStatus"]?.DeepClone(),
-            ["ic"] = (canon["items"] as JsonArray)?.Count,
+            ["ic"] = (canon["items"] as JsonArray)?.Count, ["ho"] = canon["handedOver"]?.DeepClone(),
         };
         // The courier's list reads the same row under its long names.
         var row = list[id]!.AsObject();
