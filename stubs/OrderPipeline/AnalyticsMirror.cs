@@ -94,7 +94,7 @@ public sealed partial class OrderPipelineStub
         {
             var at = DateTimeOffset.TryParse(At(o), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var t) ? t.ToUniversalTime() : DateTimeOffset.UtcNow;
             var items = (o["items"] as JsonArray ?? []).OfType<JsonObject>().ToList();
-            var gross = items.Sum(i => Num(i["totalPrice"]));
+            var gross = items.Sum(i => (Num(i["totalPrice"]) ?? 0));
             var waiter = o["waiter"] as JsonObject;
             Exec(tx, Insert("orders", ["order_id", "location_id", "date", "hour", "dow", "cancelled", "order_type", "source", "payment", "total",
                 "gross_total", "delivery_fee", "tip", "service_charge", "discount_check", "discount_coupon", "discount_lines", "waiter_sub", "waiter_name"]),
@@ -102,15 +102,15 @@ public sealed partial class OrderPipelineStub
                 Str(o["orderId"]), Str(o["locationId"]), at.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), at.Hour, (int)at.DayOfWeek,
                 Cancelled(o) ? 1 : 0, Str(o["orderType"]), Str(o["source"]),
                 Str(o["paymentMethod"]) is { Length: > 0 } pay ? pay : Str(o["posPayment"]?["method"]), Total(o), gross,
-                Num(o["delivery"]?["fee"]), Num(o["tipAmount"]), ServiceCharge(o["serviceFee"] as JsonObject, gross),
-                Math.Max(0, Num(o["discountAmount"]) - Num(o["couponDiscount"])), Num(o["couponDiscount"]), 0, Str(waiter?["sub"]), Str(waiter?["name"]),
+                (Num(o["delivery"]?["fee"]) ?? 0), (Num(o["tipAmount"]) ?? 0), ServiceCharge(o["serviceFee"] as JsonObject, gross),
+                Math.Max(0, (Num(o["discountAmount"]) ?? 0) - (Num(o["couponDiscount"]) ?? 0)), (Num(o["couponDiscount"]) ?? 0), 0, Str(waiter?["sub"]), Str(waiter?["name"]),
             ]);
             foreach (var i in items)
                 Exec(tx, Insert("order_items", ["order_id", "item_id", "name", "qty", "total"]),
-                    [Str(o["orderId"]), Str(i["itemId"]), Str(i["itemName"]) is { Length: > 0 } n ? n : Str(i["name"]), Num(i["quantity"]), Num(i["totalPrice"])]);
+                    [Str(o["orderId"]), Str(i["itemId"]), Str(i["itemName"]) is { Length: > 0 } n ? n : Str(i["name"]), (Num(i["quantity"]) ?? 0), (Num(i["totalPrice"]) ?? 0)]);
         }
         foreach (var r in receipts.Where(r => Str(r["type"]) == "refund"))
-            Exec(tx, Insert("refunds", ["location_id", "date", "amount"]), [Str(r["locationId"]), Str(r["date"]), Math.Abs(Num(r["total"]))]);
+            Exec(tx, Insert("refunds", ["location_id", "date", "amount"]), [Str(r["locationId"]), Str(r["date"]), Math.Abs((Num(r["total"]) ?? 0))]);
     });
 
     /// <summary>A new SQLite file built by <paramref name="fill"/> in one transaction, as its bytes.</summary>
@@ -134,7 +134,7 @@ public sealed partial class OrderPipelineStub
     /// <summary>The order's service fee when switched on: a percentage of the lines, else its amount.</summary>
     private static double ServiceCharge(JsonObject? fee, double gross) =>
         fee?["enabled"] is JsonValue on && on.TryGetValue<bool>(out var enabled) && enabled
-            ? Str(fee["type"]) is "" or "percentage" ? Math.Round(gross * Num(fee["value"]) / 100, 2) : Num(fee["value"])
+            ? Str(fee["type"]) is "" or "percentage" ? Math.Round(gross * (Num(fee["value"]) ?? 0) / 100, 2) : (Num(fee["value"]) ?? 0)
             : 0;
 
     private static string Digits(JsonObject o) => string.Concat(Str(o["customer"]?["phone"]).Where(char.IsAsciiDigit));
@@ -148,9 +148,8 @@ public sealed partial class OrderPipelineStub
         !Cancelled(o) && (Str(o["status"]) is "completed" or "delivered" || Str(o["paymentStatus"]) == "paid");
 
     private static double Total(JsonObject o) =>
-        o["totalAmount"] is JsonValue ? Num(o["totalAmount"]) : (o["items"] as JsonArray ?? []).Sum(i => Num(i?["totalPrice"]));
+        o["totalAmount"] is JsonValue ? (Num(o["totalAmount"]) ?? 0) : (o["items"] as JsonArray ?? []).Sum(i => (Num(i?["totalPrice"]) ?? 0));
 
-    private static double Num(JsonNode? n) => n is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0;
 
     [GeneratedRegex(@"^[^/]+/(?<id>[^/]+)\.order\.json$")]
     private static partial Regex CanonName();
