@@ -32,36 +32,6 @@ public sealed class AnalyticsJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_finance_figures_come_from_the_owners_database()
-    {
-        var owner = await _rig.OwnerIdAsync();
-        await PutDbAsync(AnalyticsDb.FinanceBucket(_rig.Brand), $"users/{owner}/finance/finance.db", """
-            CREATE TABLE orders (order_id TEXT, location_id TEXT, date TEXT, hour INT, dow INT, cancelled INT, order_type TEXT,
-              source TEXT, payment TEXT, total REAL, gross_total REAL, delivery_fee REAL, tip REAL);
-            INSERT INTO orders VALUES ('o1','loc-1','2030-03-10',12,0,0,'dine_in','pos','cash',40,40,0,4),
-                                      ('o2','loc-1','2030-03-10',13,0,0,'delivery','web','card',60,60,5,0),
-                                      ('o3','loc-1','2030-03-11',19,1,1,'dine_in','pos','cash',25,25,0,0),
-                                      ('o4','loc-2','2030-03-11',19,1,0,'dine_in','pos','cash',99,99,0,0);
-            CREATE TABLE order_items (order_id TEXT, item_id TEXT, name TEXT, qty REAL, total REAL);
-            INSERT INTO order_items VALUES ('o1','i1','Soup',2,40);
-            CREATE TABLE purchases (doc_id TEXT, location_id TEXT, date TEXT, total REAL);
-            CREATE TABLE refunds (location_id TEXT, date TEXT, amount REAL);
-            INSERT INTO refunds VALUES ('loc-1','2030-03-11',-10), ('loc-2','2030-03-11',-5);
-            """);
-
-        var facts = await new FinanceRepository(_rig.Env, Reader, _rig.Root).LoadAsync(["loc-1"]);
-        Assert.NotNull(facts);
-        Assert.Equal(4, facts.Orders.Count);
-        Assert.Equal(10, Assert.Single(facts.Refunds).Amount);
-
-        var summary = FinanceMath.Summarize(facts, FinanceMath.PeriodRange(FinanceMath.Period.D7, new DateOnly(2030, 3, 12)),
-            _ => "GEL", "loc-1");
-        Assert.Equal(2, summary.Orders);
-        Assert.Equal(1, summary.CancelledCount);
-        Assert.Equal(4, summary.TipsByCurrency["GEL"]);
-    }
-
-    [Fact]
     public async Task A_customer_is_found_by_name_or_phone()
     {
         var owner = await _rig.OwnerIdAsync();

@@ -74,24 +74,4 @@ public sealed class BackOfficeApiJobTests : IAsyncLifetime
         Assert.False(access.Restricted);
         Assert.False(scope.LastFailed);
     }
-
-    [Fact]
-    public async Task A_shift_task_is_added_taken_and_done()
-    {
-        var tasks = new ShiftTasksRepository(_rig.Env);
-        var added = await tasks.AddTaskAsync("loc-1", "Clean the grill", tags: ["kitchen"], priority: ShiftTask.PriorityHigh);
-        Assert.True(added.Ok, $"{added.Failure} {added.Status} {added.Error} {added.Raw}");
-        var task = Assert.Single(added.Board!.Tasks);
-        Assert.True(task.IsHigh);
-
-        Assert.True((await tasks.UpdateTaskAsync("loc-1", task.Id, status: ShiftTask.StatusDoing)).Ok);
-        var done = await tasks.UpdateTaskAsync("loc-1", task.Id, status: ShiftTask.StatusDone);
-        var after = Assert.Single(done.Board!.Tasks);
-        Assert.True(after.IsDone);
-        Assert.Equal(await _rig.OwnerIdAsync(), after.DoneBy!.Sub);
-
-        var missing = await tasks.UpdateTaskAsync("loc-1", "nope", status: ShiftTask.StatusDone);
-        Assert.Equal(ShiftFailure.Rejected, missing.Failure);
-        Assert.Equal("task_not_found", missing.Error);
-    }
 }

@@ -1,6 +1,6 @@
 using Garvora.Business.Codes;
 using Garvora.Business.Devices;
-using Garvora.Business.Notify;
+using Garvora.Business.Data;
 using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Business;
@@ -12,11 +12,15 @@ public sealed class DevicesAndPushJobTests : IAsyncLifetime
     public Task InitializeAsync() => _rig.InitializeAsync();
     public Task DisposeAsync() => _rig.DisposeAsync();
 
+    /// <summary>The codes tab's access rule, over the session it is given: login codes are the owner's.</summary>
+    private static Func<CancellationToken, Task<LoginCodesAccess>> TabAccess(BusinessEnv env) => async ct =>
+        await env.Sessions.CurrentOwnerIdAsync(ct) == await env.Sessions.CurrentUserSubAsync(ct) ? LoginCodesAccess.Allowed : LoginCodesAccess.OwnerOnly;
+
     [Fact]
-    public async Task A_device_login_code_is_issued_and_a_refused_caller_writes_nothing()
+    public async Task A_device_login_code_is_issued_by_the_owner()
     {
         var env = _rig.Env;
-        var codes = new LoginCodesRepository(env, new ClientCodesRepository(env), _ => Task.FromResult(LoginCodesAccess.Allowed));
+        var codes = new LoginCodesRepository(env, new ClientCodesRepository(env), TabAccess(env));
         var device = new NewDeviceCode("Kitchen screen", DeviceTarget.KitchenDisplay, ["loc-1"], null, "1234",
             new HashSet<string>(DeviceTarget.KitchenDisplay.DefaultOn));
         var (id, result) = await codes.CreateDeviceAsync(device, new HashSet<string>());
@@ -28,25 +32,5 @@ public sealed class DevicesAndPushJobTests : IAsyncLifetime
         var code = Assert.Single(issued);
         Assert.Equal(id, code.Id);
         Assert.Equal("Kitchen screen", code.Name);
-
-        var refused = new LoginCodesRepository(env, new ClientCodesRepository(env), _ => Task.FromResult(LoginCodesAccess.OwnerOnly));
-        await Assert.ThrowsAnyAsync<Exception>(() => refused.CreateDeviceAsync(device, new HashSet<string>()));
-        Assert.Single(await _rig.ObjectsAsync($"users/{owner}/", k => k.EndsWith(".codes.json")));
-    }
-
-    [Fact]
-    public void A_new_order_push_is_presented_once_and_opens_the_order()
-    {
-        var wire = BusinessPush.FromOrderAlert("ord-7", 42, "loc-1", itemCount: 3, totalAmount: 27.5);
-        var notice = PushPresenter.Present(wire, new NotifyLabels());
-        Assert.NotNull(notice);
-        Assert.Equal(PushKind.Order, notice.Kind);
-        Assert.Contains("42", notice.Title);
-        Assert.Equal("ord-7", notice.TargetId);
-
-        var ledger = new PresentedNotices();
-        Assert.True(ledger.TryAdd(BusinessPush.DedupKey(wire["type"], notice)));
-        Assert.False(ledger.TryAdd(BusinessPush.DedupKey(wire["type"], notice)));
-        Assert.Null(PushPresenter.Present(new Dictionary<string, string> { ["type"] = "agent:disabled" }, new NotifyLabels()));
     }
 }

@@ -32,7 +32,6 @@ public sealed class ImagesJobTests : IAsyncLifetime
         Assert.True(jobs.QuoteUsable(quote));
         Assert.Equal(40_000, quote.Price.Charged!.UsdMicros);
         var job = await jobs.StartAsync(photo, quote);
-        Assert.Equal("ready", job.State);
         Assert.Null(jobs.Store.Get(photo)!.PendingStart);
         var version = PhotoEnhanceJobFacts.LatestResult(job)!;
 

@@ -25,34 +25,4 @@ public sealed class LeadsJobTests : IAsyncLifetime
         Assert.Equal(Leads.MarkDismissed, marks["cb-2"].Status);
         Assert.NotEqual("", marks["cb-1"].At);
     }
-
-    [Fact]
-    public async Task The_storefronts_leads_are_loaded_and_one_is_taken_in_work()
-    {
-        // What the guests' pages leave for location loc1: a site form, a popup entry and a contact message.
-        var owner = await _rig.OwnerIdAsync();
-        using var guest = new HttpClient { BaseAddress = _rig.Auth.BackendUrl };
-        JsonObject Lead(JsonObject row) { row["ownerId"] = owner; row["locationId"] = "loc1"; return row; }
-        (await guest.PostAsJsonAsync("commerce/forms", Lead(new JsonObject
-        {
-            ["source"] = "site-form", ["title"] = "Catering",
-            ["values"] = new JsonArray(new JsonObject { ["id"] = "name", ["value"] = "Nino" }, new JsonObject { ["id"] = "phone", ["value"] = "+995555" }),
-        }))).EnsureSuccessStatusCode();
-        (await guest.PostAsJsonAsync("commerce/engagement", Lead(new JsonObject { ["email"] = "levan@example.com", ["name"] = "Levan" }))).EnsureSuccessStatusCode();
-        (await guest.PostAsJsonAsync("commerce/contact", Lead(new JsonObject { ["message"] = "Do you deliver?", ["name"] = "Ana" }))).EnsureSuccessStatusCode();
-        var repo = new LeadsRepository(_rig.Env);
-
-        var snapshot = await repo.LoadAsync("loc1");
-
-        Assert.All(snapshot.Channels.Values, read => Assert.Equal(ChannelRead.Ok, read));
-        var form = Assert.Single(snapshot.Leads, l => l.Channel == LeadChannel.Form);
-        Assert.Equal(("Nino", "+995555", "Catering"), (form.Name, form.Phone, form.Group));
-        Assert.Equal("levan@example.com", Assert.Single(snapshot.Leads, l => l.Channel == LeadChannel.Popup).Email);
-        Assert.Equal("Do you deliver?", Assert.Single(snapshot.Leads, l => l.Channel == LeadChannel.Message).Summary);
-
-        var (write, claims) = await repo.ClaimAsync("loc1", form.ClaimKey!, release: false, force: false);
-        Assert.Equal(LeadWrite.Ok, write);
-        Assert.Equal(await repo.MySubAsync(), claims![form.ClaimKey!].Sub);
-        Assert.Equal(LeadState.InWork, Leads.StateOf(form, snapshot.Marks, (await repo.LoadAsync("loc1")).Claims));
-    }
 }

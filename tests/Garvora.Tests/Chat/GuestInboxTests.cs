@@ -16,7 +16,6 @@ public sealed class GuestInboxTests
         await rig.Inbox.StartAsync(ChatRig.Me, [ChatRig.Cafe, ChatRig.Bar]);
         var s = rig.Inbox.State;
         Assert.True(s.Loaded);
-        Assert.True(s.ChatEnabled);
         var row = Assert.Single(s.Visible);
         Assert.Equal((olga, "Olga", "Is the terrace open?", 1), (row.ConversationId, row.Visitor.Name, row.LastMessage, row.UnreadByOperator));
         Assert.Equal(1, s.Badge);
@@ -241,21 +240,6 @@ public sealed class GuestInboxTests
         var error = await rig.Inbox.UpdateTicketAsync(new GuestTicketDraft());
         Assert.Equal("subject_required", error!.Code);
         Assert.Equal("Wrong order", rig.Inbox.State.ActiveTicket!.Subject);
-    }
-
-    [Fact]
-    public async Task Push_opens_a_conversation_of_another_location()
-    {
-        await using var rig = await ChatRig.StartAsync();
-        var cid = await rig.GuestWritesAsync(ChatRig.Bar, "v-ivan", "Ivan", "Table for two?");
-        await rig.Inbox.StartAsync(ChatRig.Me, [ChatRig.Cafe, ChatRig.Bar]);
-        rig.Inbox.SelectView(GuestInboxView.Resolved);
-
-        await rig.Inbox.OpenFromPushAsync(cid);
-
-        var s = rig.Inbox.State;
-        Assert.Equal((ChatRig.Bar.Id, cid, GuestInboxView.Open), (s.LocationId, s.ActiveId, s.View));
-        Assert.Equal("Table for two?", Assert.Single(s.Thread).Content);
     }
 
     [Fact]

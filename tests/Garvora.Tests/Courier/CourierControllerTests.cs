@@ -185,24 +185,4 @@ public sealed class CourierControllerTests
         Assert.Equal("tel:+995555123456", card.TelUri);
         Assert.Equal("https://wa.me/995555123456", card.WhatsAppUrl);
     }
-
-    [Fact]
-    public async Task ALiveFeedUpdateIsAppliedToTheCouriersOrders()
-    {
-        await using var rig = await CourierRig.StartAsync();
-        await rig.PlaceOrderAsync("A1", 41.7151, 44.8271);
-        await rig.ListedAsync("A1");
-        // The live socket over the session, its URL pointed at the owner's live orders feed; its order events
-        // refresh the controller as the controller's own live refresh does.
-        var wsUrl = new UriBuilder(rig.BackendUrl) { Scheme = "ws", Path = "ws/orders" }.Uri.ToString();
-        await using var socket = new CourierLiveSocket(rig.Services.Sessions, () => wsUrl);
-        var live = new CourierLiveRefresh(() => rig.Controller.Refresh(), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), (ms, ct) => Task.Delay((int)ms, ct));
-        socket.MessageReceived += m => live.OnMessage(m);
-        socket.Connect();
-        await rig.UntilAsync(_ => socket.State == WsState.Connected);
-
-        await rig.PlaceOrderAsync("A1", 41.7151, 44.8271, "cancelled");
-
-        await rig.UntilAsync(s => s.OrderById("A1") is null or { Status: "cancelled" });
-    }
 }

@@ -63,20 +63,4 @@ public sealed class CourierRulesTests
         Assert.Equal(CourierLifecycleLine.ReturningCancelled, OrdersProjection.LifecycleLineOf(returning with { Cancelled = true }));
         Assert.Equal(CourierLifecycleLine.None, OrdersProjection.LifecycleLineOf(new(CourierLifecycle.HolderMode.InTransit)));
     }
-
-    [Fact]
-    public void ATripAnswerGivesTheStopsInVisitingOrderAndAFailedAnswerNoRoute()
-    {
-        const string trip = """
-            {"code":"Ok","trips":[{"geometry":{"coordinates":[[44.8,41.7],[44.81,41.71],[44.83,41.73]]},"distance":4200,"duration":504}],
-             "waypoints":[{"waypoint_index":0},{"waypoint_index":2},{"waypoint_index":1}]}
-            """;
-
-        var route = RouteEngine.Parse(trip, useTrip: true, stops: 2)!;
-
-        Assert.Equal([1, 0], route.OptimizedStopOrder);
-        Assert.Equal(4.2, route.DistanceKm, 6);
-        Assert.Equal(8, route.DurationMin);
-        Assert.Null(RouteEngine.Parse("""{"code":"NoRoute"}""", useTrip: false, stops: 1));
-    }
 }

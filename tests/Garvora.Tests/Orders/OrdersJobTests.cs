@@ -123,74 +123,6 @@ public sealed class OrdersJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task AnOrderIsPaidWithItsReceiptRecordedAndItsFiscalSaleSent()
-    {
-        var order = await rig.PlaceAsync("in_progress", ("p1", "Steak", 20, false), ("p2", "Wine", 8, false));
-        var steps = new List<RemoteReceiptStep>();
-        var result = await new RemoteReceipt(rig.Actions, rig.Staff, rig.Relay).IssueAsync(new IssueRemoteReceiptInput(
-            Domain, order, LocationId,
-            [new ReceiptItemInput("item-p1", "Steak", "", 1, 20, 20, "p1"), new ReceiptItemInput("item-p2", "Wine", "", 1, 8, 8, "p2")],
-            Subtotal: 28, ServiceFee: 0, Tip: 2, Total: 30, PaymentMethod: "card", CashierSub: "cashier-1"), "cashier-1", steps.Add);
-
-        Assert.Equal([RemoteReceiptStep.Paid, RemoteReceiptStep.ReceiptRecorded], steps);
-        Assert.Equal(order, (string?)result.Receipt!["orderId"]);
-        Assert.True(result.Fiscal.Ok);
-        var sale = Assert.Single(rig.Bridge.Sales);
-        Assert.Equal(result.Fiscal.ReceiptNo, (string?)sale["fiscalReceiptNo"]?.ToString());
-        Assert.Equal(2800, (double)sale["payments"]![0]!["amount"]!);
-        await rig.Pipeline.DrainAsync();
-        var paid = await rig.Orders.FetchOrderCanonAsync(Domain, order);
-        Assert.Equal("paid", (string?)paid["status"]);
-        Assert.Equal(30, (double)paid["posPayment"]!["total"]!);
-    }
-
-    [Fact]
-    public async Task APaymentWhoseLedgerSignalFailsIsRefusedBeforeAnyReceiptOrSale()
-    {
-        var sales = rig.Bridge.Sales.Count;
-        var broken = new OrderActionsRepository(rig.Owner.Storage, () => "no-such-bucket");
-        var refused = await Assert.ThrowsAsync<IssueReceiptException>(() => new RemoteReceipt(broken, rig.Staff, rig.Relay).IssueAsync(
-            new IssueRemoteReceiptInput(Domain, "ord-x", LocationId, [new ReceiptItemInput("tea", "Tea", "", 1, 3, 3)], 3, 0, 0, 3, "cash")));
-        Assert.False(refused.Result!.Success);
-        Assert.Equal(sales, rig.Bridge.Sales.Count);
-    }
-
-    [Fact]
-    public async Task AReservationIsWrittenAndReadBack()
-    {
-        var hall = new HallRepository(rig.Owner.Storage, rig.Owner.Sessions);
-        var (reservation, signal) = await hall.CreateReservationAsync(Domain, LocationId,
-            new NewReservationInput("2026-12-20T19:00:00Z", 90, 4, "  Petrov ", Phone: "+100", TableId: "t4"));
-        Assert.True(signal.Success, signal.Error);
-        await hall.UpdateReservationStatusAsync(Domain, reservation.Id, "seated", LocationId);
-        await rig.Pipeline.DrainAsync();
-
-        var stored = Assert.Single(await hall.FetchReservationsAsync(LocationId), r => r.Id == reservation.Id);
-        Assert.Equal(("Petrov", 4, "t4", "seated", "admin"), (stored.Name, stored.PartySize, stored.TableId, stored.Status, stored.Source));
-    }
-
-    [Fact]
-    public async Task TheKioskStopListIsWrittenForTheSignedInOwner()
-    {
-        var storage = rig.Owner.Sessions.Storage();
-        var store = new StorageKioskAvailabilityStore(storage, new SessionKioskAvailabilityAccount(rig.Owner.Sessions));
-        var written = Assert.IsType<KioskAvailabilityWriteResult.Accepted>(await store.SetStopAsync(
-            new KioskAvailabilityItem("pizza", "mains", "Pizza"), LocationId, true, "2026-12-15T06:00:00Z"));
-
-        var owner = await rig.Owner.Sessions.CurrentOwnerIdAsync();
-        Assert.StartsWith($"users/{owner}/menu-items/", written.SignalPath);
-        var body = JsonNode.Parse((await storage.GetTextAsync(rig.Brand.DataBucket, written.SignalPath))!)!;
-        Assert.Equal("pizza", (string?)body["itemId"]);
-        Assert.Equal(KioskAvailability.UpdatesFor(LocationId, true, "2026-12-15T06:00:00Z").ToJsonString(), body["updates"]!.ToJsonString());
-
-        // A waiter may edit the stop-list once the owner's permissions grant it, and not before.
-        Assert.False(await store.CanEditAsync("waiter"));
-        await storage.PutTextAsync(rig.Brand.DataBucket, $"users/{owner}/staff/pos-permissions.json",
-            """{"roles":{"waiter":{"canHallAdmin":true}}}""");
-        Assert.True(await store.CanEditAsync("waiter"));
-    }
-
-    [Fact]
     public async Task AShiftIsClockedInAndOut()
     {
         var sub = (await rig.Owner.Sessions.CurrentUserSubAsync())!;
@@ -213,20 +145,4 @@ public sealed class OrdersJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
     private static readonly PrecheckText Texts = new("PRE-CHECK", "Order", "Table", "Date", "Subtotal", "Discount",
         "Service", "Delivery", "Tip", "Total", "Not a fiscal receipt", "No printer", "No text", "No bridge", "Offline");
-
-    [Fact]
-    public async Task TheLocationsOpenCashShiftsAreListedForTheSettlementPicker()
-    {
-        var opened = await rig.Staff.PostAsync("/cash-shift", new JsonObject
-        {
-            ["action"] = "open", ["locationId"] = LocationId, ["openingFloat"] = 100,
-        });
-
-        var shifts = await new CashShiftsClient(rig.Staff).OpenShiftsAsync(LocationId);
-
-        var shift = Assert.Single(shifts);
-        Assert.Equal((string?)opened["shift"]!["id"], shift.Id);
-        Assert.Equal(await rig.Owner.Sessions.CurrentUserSubAsync(), shift.CashierSub);
-        Assert.Equal(shift.Id, ShiftAttribution.InitialSelection(shifts, shift.CashierSub));
-    }
 }

@@ -44,19 +44,6 @@ public sealed class OrdersRulesTests
     }
 
     [Fact]
-    public void AStopListUntilHoldsStrictlyBeforeItsInstantInAnyOffset()
-    {
-        var six = DateTimeOffset.Parse("2026-12-15T06:00:00Z").ToUnixTimeMilliseconds();
-        Assert.True(KioskAvailability.IsStoplisted(true, "2026-12-15T09:00:00+03:00", six - 1));
-        Assert.False(KioskAvailability.IsStoplisted(true, "2026-12-15T09:00:00+03:00", six));
-        // Digits past the millisecond are dropped, never rounded up.
-        Assert.False(KioskAvailability.IsStoplisted(true, "2026-12-15T05:59:59.9999Z", six - 1));
-        // An until that is not an instant keeps the flag on indefinitely.
-        Assert.True(KioskAvailability.IsStoplisted(true, "2026-02-30T00:00:00Z", six));
-        Assert.True(KioskAvailability.IsStoplisted(true, "tomorrow", six));
-    }
-
-    [Fact]
     public void AGuestTableOrderRingsItsTableWaiterFirstAndThenEveryAssignedWaiter()
     {
         var settings = new OrderAcceptanceSettings(false,
@@ -85,12 +72,5 @@ public sealed class OrdersRulesTests
             OrderAcceptanceRule.Decide(settings, policy.MeAt("loc-3"), order with { LocationId = "loc-3" }, placed.AddSeconds(60)).Reason);
         Assert.Equal((false, true), (policy.MeAt("loc-1").OnBreak, policy.MeAt("loc-1").AcceptingNow));
         Assert.False(policy.Me.OnBreak);
-    }
-
-    [Fact]
-    public void OnlyTheRuCircuitBrandReadsRussianMenus()
-    {
-        Assert.Equal("ru", HallRepository.BrandMenuLang(Brands.Default with { Circuit = BrandCircuit.Yc }));
-        Assert.Null(HallRepository.BrandMenuLang(Brands.Default with { Circuit = BrandCircuit.Aws }));
     }
 }

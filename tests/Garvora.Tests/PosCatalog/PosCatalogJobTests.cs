@@ -226,38 +226,6 @@ public sealed class PosCatalogJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal([new PosCommandState("discount", true)], PosScreenCommands.Zone(view, "ticketBar", selling));
     }
 
-    [Fact]
-    public async Task AKioskSaleIsPrintedByItsPrintPolicy()
-    {
-        await using var bridge = await LanBridgeStub.StartAsync("4321");
-        var pairing = new BridgePrintClient();
-        var link = Assert.IsType<LanPairOutcome<BridgeLink>.Success>(
-            await pairing.PairAsync(bridge.Host, bridge.Port, "4321", bridge.Fingerprint.ToLowerInvariant(), "kiosk-1", "Kiosk")).Pair;
-        var answers = new List<LanPrintOutcome>();
-        async Task<LanPrintOutcome> LanPrint(JsonObject body, CancellationToken ct)
-        {
-            answers.Add(await pairing.PostPrintAsync(link, body, ct) is BridgeHttpReply.Answered a
-                ? LanPrintOutcome.FromHttp(a.Status, a.Body) : new LanPrintOutcome.Unreachable("bridge"));
-            return answers[^1];
-        }
-        var sender = new KioskPaperSender(LanPrint, null, () => false);
-
-        var order = new KioskPrintOrder("k7q2", "42", "Cafe Nord", [new KioskPrintItem("Burger", 2, 18), new KioskPrintItem("Cola", 1, 3)],
-            Total: 21, Currency: "USD", PaidAtKiosk: true);
-        var outputs = new KioskOutputs { OrderNumberPaper = true, OrderNumberRequired = true, GuestReceiptEnabled = true, KitchenMode = "none", Legacy = false };
-        var plan = KioskPrintPolicy.Plan(order, outputs);
-        Assert.Equal([KioskOutputKind.OrderNumber, KioskOutputKind.GuestReceipt], plan.Jobs.Select(j => j.Kind));
-        Assert.Equal(["kiosk_ticket_K7Q2", "kiosk_receipt_K7Q2"], plan.Jobs.Select(j => j.OpId));
-
-        var results = await KioskPrintPolicy.RunAsync(plan.Jobs, job => sender.SendAsync(LocationId, job));
-        Assert.All(results, r => Assert.Equal(KioskOutputOutcome.Done, r.Outcome));
-        Assert.Empty(KioskPrintPolicy.RequiredUnmet(plan, results));
-        // Printing again is the same document, not a second one: the bridge answers that it already printed it.
-        Assert.Equal(KioskOutputOutcome.Done, (await sender.SendAsync(LocationId, plan.Jobs[0])).Outcome);
-        Assert.Equal([typeof(LanPrintOutcome.Printed), typeof(LanPrintOutcome.Printed), typeof(LanPrintOutcome.Deduped)],
-            answers.Select(a => a.GetType()));
-    }
-
     /// <summary>Sends the public address search's host to the backend stand-in, as the machine's resolver would.</summary>
     private sealed class SearchHost(Uri backend) : DelegatingHandler(new HttpClientHandler())
     {

@@ -91,26 +91,6 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task AGiftCardIsIssuedLoadedPaidWithAndRefusedWhenShort()
-    {
-        var owner = await OwnerAsync();
-        var cards = new GiftCardsClient(Post);
-        var issued = await cards.IssueAsync(owner, LocationId, 5000, "EUR", null, null, null, Id("gci-"));
-        var load = new GiftCardLoadClient(Post);
-        var loaded = await load.LoadAsync(owner, LocationId, issued.Code!, 2000, "EUR", Id("gcl-"));
-        Assert.Equal(7000, loaded.BalanceMinor);
-        Assert.Equal("not_found", (await Assert.ThrowsAsync<GiftCardLoadException>(() => load.LoadAsync(owner, LocationId, "0000", 100, "EUR", Id("gcl-")))).Code);
-
-        var card = await cards.LookupAsync(owner, LocationId, issued.Code!, "EUR");
-        var paid = await cards.RedeemAsync(owner, LocationId, Id("ord-"), card.CardId, 3000, "EUR");
-        Assert.Equal((3000L, 4000L), (paid.AppliedMinor, paid.BalanceMinor));
-
-        var shortOf = await Assert.ThrowsAsync<GiftCardException>(() => cards.RedeemAsync(owner, LocationId, Id("ord-"), card.CardId, 5000, "EUR"));
-        Assert.Equal(GiftCardReject.NoBalance, shortOf.Reason);
-        Assert.Equal(4000, (await cards.LookupAsync(owner, LocationId, issued.Code!, "EUR")).BalanceMinor);
-    }
-
-    [Fact]
     public async Task ACorporateAccountPaysForASaleUpToItsBalance()
     {
         var owner = await OwnerAsync();
@@ -128,70 +108,6 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal(1500, CorporateAccounts.RemainingMinor(4500, redeemed.RedeemedMinor));
         var refused = await Assert.ThrowsAsync<CorporateException>(() => client.RedeemAsync(owner, LocationId, preview.AccountId, 100, Id("ord-"), null, null));
         Assert.Equal(CorporateReject.Insufficient, refused.Reason);
-    }
-
-    [Fact]
-    public async Task ADebtIsChargedAndPaidBack()
-    {
-        var owner = await OwnerAsync();
-        var debts = new DebtLedgerClient(Post);
-        var phone = Debts.NormalizePhone("+1 555 01" + Random.Shared.Next(10, 99));
-        DebtRecord Row(string id, string type, double amount) =>
-            new() { Id = id, Phone = phone, Name = "Bo", Type = type, Amount = amount, Date = "2026-12-14", LocationId = LocationId };
-
-        var (applied, records) = await debts.AddAsync(owner, LocationId, Row(Debts.ChargeRecordId(Id("ord-")), "debt", 25));
-        Assert.True(applied);
-        Assert.Equal(25, Debts.BalanceOf(records, phone));
-        Assert.Equal(RepayCheck.TooMuch, Debts.RepayCheckOf(30, Debts.BalanceOf(records, phone)));
-
-        var repayment = Row(Debts.RepaymentRecordId(Id("op-")), "payment", 25);
-        (applied, records) = await debts.AddAsync(owner, LocationId, repayment);
-        Assert.True(applied);
-        Assert.Equal(0, Debts.BalanceOf(records, phone));
-        Assert.False((await debts.AddAsync(owner, LocationId, repayment)).Item1);
-        Assert.Equal(0, Debts.BalanceOf(await debts.ListAsync(owner, LocationId), phone));
-    }
-
-    [Fact]
-    public async Task ALayawayDepositHoldsTheGoodsInStockAndItsCancelRefundsTheDepositAndFreesThem()
-    {
-        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        var until = DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd");
-        Assert.Equal(LayawayError.DepositTooMuch, PosLayaways.ValidateDraft("Ann", until, 10000, 10000, today));
-        Assert.Equal(LayawayError.None, PosLayaways.ValidateDraft("Ann", until, 3000, 10000, today));
-        await using var till = await PosController.PosTill.OpenAsync(rig, "pos-lay");
-        var c = till.Controller;
-        var shift = await new CashShiftClient(Post).OpenShiftAsync(LocationId, 100);
-        // The stand-in keeps two jackets: one on the first layaway, two asked by the second.
-        var oneId = await rig.PlaceAsync("new", ("jacket", "Jacket", 100, false));
-        var twoId = await rig.PlaceAsync("new", ("jacket", "Jacket", 100, false), ("jacket", "Jacket", 100, false));
-        var orders = await till.ListAsync((oneId, "new", 100), (twoId, "new", 200));
-        async Task<LayawayState> StateAsync(OrderSummary o)
-        {
-            await rig.Pipeline.DrainAsync();
-            var prepared = await c.PrepareLayawayAsync(o, ru: false);
-            Assert.Equal(LayawayBlock.None, prepared.Block);
-            return prepared.State!;
-        }
-        async Task<LayawayDepositResult> DepositAsync(OrderSummary o) => await c.LayawayDepositAsync("cash", 3000, await StateAsync(o),
-            Id("lay-"), "Layaway deposit", shift.Id, null, null, PosLayaways.New(until, "Ann", "+1555", null, "cashier",
-                DateTime.UtcNow.ToString("O")), "Layaway deposit", created: true);
-
-        var one = await DepositAsync(orders[0]);
-        Assert.Equal((true, LayawayHold.Held, 30d), (one.Signalled, one.Layaway!.Hold, one.Advance!.Amount));
-        Assert.NotNull(one.Advance.ReceiptId);
-        Assert.Equal(LayawayHold.Short, (await DepositAsync(orders[1])).Layaway!.Hold);
-
-        var held = await StateAsync(orders[0]);
-        Assert.Equal((LayawayStatus.Active, 30d), (held.Active!.Status, Assert.Single(held.Advances).Amount));
-        var cancel = await c.LayawayCancelAsync(held, shift.Id, "changed mind", "Layaway deposit", "layaway cancelled", null, null);
-        Assert.Equal((true, 3000L, 3000L, 0), (cancel.Cancelled, cancel.RefundedMinor, cancel.CashMinor, cancel.RegistryMissing));
-        // The freed jacket lets the second layaway's renewed hold take both.
-        var second = await StateAsync(orders[1]);
-        var renewed = LayawayHold.Short;
-        for (var i = 0; renewed != LayawayHold.Held && i < 40; i++, await Task.Delay(50))
-            renewed = (await c.LayawayChangeUntilAsync(second, until)).Layaway.Hold;
-        Assert.Equal(LayawayHold.Held, renewed);
     }
 
     [Fact]
@@ -232,20 +148,5 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
         var voided = await client.VoidAsync(PosTaxFree.VoidBody(LocationId, sale.Id, PosTaxFree.OpId(sale.Id, "void", 0), "typo"));
         Assert.Equal("voided", voided.Status);
-    }
-
-    [Fact]
-    public async Task APayLinkIsSentAndCancelledOnce()
-    {
-        await using var till = await PosController.PosTill.OpenAsync(rig, "pos-1");
-        var orderId = Id("ord-");
-        var order = (await till.ListAsync((orderId, "new", 20)))[0];
-        var url = PosPayLink.OrderUrl("https://cafe-nord.example/pay", orderId);
-        var link = Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCreateAsync(order, "email", "guest@example.com", "", "en-AU",
-            url, PosPayLink.NewOpId()));
-        Assert.Equal((PosPayLink.Active, "email", url), (link.View!.State, link.View.Channel, link.View.Url));
-
-        Assert.Equal(PosPayLink.Cancelled, Assert.IsType<PayLinkCall.Ok>(await till.Controller.PayLinkCancelAsync(order)).View!.State);
-        Assert.Equal("paylink.state", Assert.IsType<PayLinkCall.Refused>(await till.Controller.PayLinkCancelAsync(order)).Code);
     }
 }

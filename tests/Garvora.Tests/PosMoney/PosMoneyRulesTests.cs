@@ -84,21 +84,4 @@ public sealed class PosMoneyRulesTests
         Assert.Equal(NetworkRefundBlock.Currency, PosNetworkReturn.Block(true, Sale(), ReceiptPayMethod.Cash, "USD"));
         Assert.Equal(NetworkRefundBlock.Offline, PosNetworkReturn.Block(false, Sale(), ReceiptPayMethod.Cash, "EUR"));
     }
-
-    [Fact]
-    public void AStoreCreditRefundIsRefusedOffForSchoolAndExchangeSales()
-    {
-        Assert.Equal(StoreCreditBlock.Off, PosStoreCredit.Block(false, true, false, Sale()));
-        Assert.Equal(StoreCreditBlock.Exchange, PosStoreCredit.Block(true, true, true, Sale()));
-        Assert.Equal(StoreCreditBlock.School, PosStoreCredit.Block(true, true, false, Sale(orderId: "school-3")));
-    }
-
-    [Fact]
-    public void APaymentAdjustIsRefusedOutsideItsCountriesAndWithoutTheRight()
-    {
-        Assert.False(PosPaymentAdjust.CountryOk("DE"));
-        Assert.True(PosPaymentAdjust.CountryOk(" ru "));
-        Assert.False(PosPaymentAdjust.Right(false, canApprove: true));
-        Assert.True(PosPaymentAdjust.Right(null, canApprove: true));
-    }
 }

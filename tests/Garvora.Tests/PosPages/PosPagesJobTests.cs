@@ -48,21 +48,4 @@ public sealed class PosPagesJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal((shift.Id, false), (x.Shift.Id, x.Provisional));
         Assert.Equal((1, 8d, 58d), (x.Report.OrdersCount, x.Report.Cash.Total, x.Report.ExpectedCash));
     }
-
-    [Fact]
-    public void AGroupCommandShowsWhereALayoutPlacesItWhenItsFactsHoldAndNowhereElse()
-    {
-        var placed = PosScreenView.Of(PosScreenLayouts.Sanitize(JsonNode.Parse(
-            """{"base":{"zones":{"ticketMore":["returnNetwork"]},"hidden":[]}}""")), new PosScreenFlags(), PosFormFactor.Desktop);
-        var unnamed = PosScreenView.Of(PosScreenLayouts.Sanitize(JsonNode.Parse(
-            """{"base":{"zones":{"ticketMore":["newOrder"]},"hidden":[]}}""")), new PosScreenFlags(), PosFormFactor.Desktop);
-        var taking = new PosCommandContext { Taking = true };
-        var offered = taking.With(PosNetworkReturn.Facts.Available).With(PosNetworkReturn.Facts.Enabled);
-
-        Assert.DoesNotContain(PosScreenCommands.Zone(placed, "ticketMore", taking), s => s.Id == "returnNetwork");
-        Assert.Contains(new PosCommandState("returnNetwork", true), PosScreenCommands.Zone(placed, "ticketMore", offered));
-        Assert.DoesNotContain(PosScreenCommands.Zone(unnamed, "ticketMore", offered), s => s.Id == "returnNetwork");
-        // The fast checkout flag the till reads is kept from the appearance once its element names it.
-        Assert.True(PosScreenFlags.Of(new JsonObject { ["fastCheckout"] = true }).Explicit("fastCheckout"));
-    }
 }

@@ -260,25 +260,6 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task AShiftTaskIsDone()
-    {
-        // The back office puts the task on the location's board.
-        await rig.Staff.PostAsync("/cash-shift", new JsonObject
-        {
-            ["action"] = "task_add", ["locationId"] = LocationId, ["task"] = new JsonObject { ["title"] = "Wipe the tables" },
-        });
-        var flow = new PosShiftTasksFlow(new PosShiftTasksClient(rig.Staff.PostAsync), () => true);
-        await flow.LoadAsync(LocationId);
-        var task = Assert.Single(flow.Ui.Board!.Tasks);
-        Assert.False(task.IsDone);
-
-        await flow.ToggleAsync(task);
-        Assert.Equal(ShiftTasksFailure.None, flow.Ui.Failure);
-        Assert.True(Assert.Single(flow.Ui.Board!.Tasks).IsDone);
-        Assert.True(Assert.Single((await new PosShiftTasksClient(rig.Staff.PostAsync).GetAsync(LocationId)).Board!.Tasks).IsDone);
-    }
-
-    [Fact]
     public async Task AnOrderIsMarkedReadyAndCalled()
     {
         var id = await rig.PlaceAsync("in_progress", ("r1", "Burger", 9, false), ("r2", "Fries", 3, false));

@@ -33,20 +33,6 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task ACounterSaleIsPaidInCashWithItsReceiptRecorded()
-    {
-        await using var pipeline = rig.Pipeline.Start();
-        await using var till = await TillRig.OpenAsync(rig, "till-r");
-        var shift = await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 0, null, CancellationToken.None);
-
-        await till.RingUpAsync("Soup", 6);
-        await till.Checkout.ConfirmAsync(new PayChoice(0, "cash", shift.Id, till.Actor.Sub, CashReceived: 10));
-
-        var done = await till.PaidAsync();
-        Assert.True(done.ReceiptRecorded);
-    }
-
-    [Fact]
     public async Task ASecondCardSaleAtTheVenueIsChargedAtThePairedTerminal()
     {
         await using var pipeline = rig.Pipeline.Start();

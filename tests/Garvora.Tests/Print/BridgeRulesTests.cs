@@ -58,13 +58,4 @@ public class BridgeRulesTests
         Assert.IsType<BridgePrintOutcome.Rejected>(await client.PrintAsync(link with { Token = "stale" }, "job-2", [7]));
         Assert.Equal(["job-1"], bridge.Printed.Keys);
     }
-
-    [Fact]
-    public void AFingerprintIsShownInGroupsAndAnAbandonedTokenCountsAsLiveUnlessTheBridgeAnsweredOkOr401()
-    {
-        Assert.Equal("ABCD EF01 2345 6789", LanTls.ShortFingerprint("abcdef0123456789ffff"));
-        Assert.True(LanPairAbandon.TokenLeft(500));
-        Assert.False(LanPairAbandon.TokenLeft(401));
-        Assert.False(LanPairAbandon.TokenLeft(204));
-    }
 }

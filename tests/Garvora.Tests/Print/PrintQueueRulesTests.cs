@@ -12,48 +12,6 @@ public class PrintQueueRulesTests
         new(id, id, target, [1], at, status);
 
     [Fact]
-    public async Task RetriesBackOffThenFailWhenTheBackoffRunsOut()
-    {
-        long now = 1_000;
-        var queue = new PrintQueue(new MemoryJobStore(), _ => Task.FromResult<JobOutcome>(new JobOutcome.Retry("offline")),
-            () => now, backoffMs: [100, 200]);
-        await queue.EnqueueAsync(Job("a", PrintTarget.Pc.Instance));
-
-        Assert.True(await queue.RunOnceAsync());
-        Assert.Equal((JobStatus.Queued, 1, 1_100L, "offline"),
-            (queue.Jobs[0].Status, queue.Jobs[0].Attempts, queue.Jobs[0].NextAttemptAt, queue.Jobs[0].LastError));
-        Assert.False(await queue.RunOnceAsync()); // not due yet
-        Assert.Equal(100, queue.NextDueIn());
-
-        now = 1_100;
-        await queue.RunOnceAsync();
-        Assert.Equal(1_300L, queue.Jobs[0].NextAttemptAt);
-        now = 1_300;
-        await queue.RunOnceAsync();
-        Assert.Equal((JobStatus.Failed, 3), (queue.Jobs[0].Status, queue.Jobs[0].Attempts));
-        Assert.Null(queue.NextDueIn());
-    }
-
-    [Fact]
-    public async Task AThrowingSenderIsRetriedAndATerminalJobCanBeResent()
-    {
-        var fail = true;
-        var queue = new PrintQueue(new MemoryJobStore(),
-            _ => fail ? throw new IOException("cable") : Task.FromResult<JobOutcome>(new JobOutcome.Fatal("jam")),
-            () => 0, backoffMs: []);
-        await queue.EnqueueAsync(Job("a", PrintTarget.Pc.Instance));
-
-        await queue.RunOnceAsync();
-        Assert.Equal((JobStatus.Failed, "cable"), (queue.Jobs[0].Status, queue.Jobs[0].LastError));
-
-        fail = false;
-        await queue.RetryAsync("a");
-        Assert.Equal((JobStatus.Queued, 0), (queue.Jobs[0].Status, queue.Jobs[0].Attempts));
-        await queue.RunOnceAsync();
-        Assert.Equal("jam", queue.Jobs[0].LastError);
-    }
-
-    [Fact]
     public void RestartRequeuesPcJobsAndMarksInterruptedDeviceJobsUncertain()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("garvora-queue").FullName, "queue.json");
@@ -62,25 +20,12 @@ public class PrintQueueRulesTests
             Job("dev", new PrintTarget.Device("p1"), JobStatus.Sending),
             Job("old", PrintTarget.Pc.Instance, JobStatus.Done)]);
 
-        var queue = new PrintQueue(new FileJobStore(path), _ => throw new InvalidOperationException(), () => PrintQueue.DayMs + 1);
+        using var rt = Runtime(new FileJobStore(path), () => PrintQueue.DayMs + 1);
 
-        var byId = queue.Jobs.ToDictionary(j => j.Id);
+        var byId = rt.Queue.Jobs.ToDictionary(j => j.Id);
         Assert.Equal(JobStatus.Queued, byId["pc"].Status);
         Assert.Equal((JobStatus.Uncertain, PrintQueue.Interrupted), (byId["dev"].Status, byId["dev"].LastError));
         Assert.Equal(JobStatus.Done, byId["old"].Status);
-    }
-
-    [Fact]
-    public async Task FinishedJobsOlderThanADayArePrunedOnTheNextChange()
-    {
-        long now = 0;
-        var store = new MemoryJobStore([Job("old", PrintTarget.Pc.Instance, JobStatus.Done)]);
-        var queue = new PrintQueue(store, _ => Task.FromResult<JobOutcome>(JobOutcome.Done.Instance), () => now);
-
-        now = PrintQueue.DayMs;
-        await queue.EnqueueAsync(Job("new", PrintTarget.Pc.Instance, at: now));
-
-        Assert.Equal(["new"], store.Saved.Select(j => j.Id));
     }
 
     [Fact]
@@ -95,9 +40,10 @@ public class PrintQueueRulesTests
         Assert.Equal(("a", JobStatus.Queued), (job.Id, job.Status));
     }
 
-    private static PrintRuntime Runtime(Func<CancellationToken, Task<int?>>? localBridge = null) =>
-        new(LabelLayoutSpec.Bundled(), new GridTextRasterizer(), new PrintSetupStore(), new MemoryJobStore(),
-            localBridgePort: localBridge ?? (_ => Task.FromResult<int?>(null)));
+    /// <summary>The print runtime with no bridge paired or found on this machine.</summary>
+    private static PrintRuntime Runtime(IPrintJobStore? store = null, Func<long>? clock = null) =>
+        new(LabelLayoutSpec.Bundled(), new GridTextRasterizer(), new PrintSetupStore(), store ?? new MemoryJobStore(),
+            localBridgePort: _ => Task.FromResult<int?>(null), clock: clock);
 
     [Fact]
     public async Task JobsThatCannotBeSentStopWithAStableReason()
@@ -115,23 +61,48 @@ public class PrintQueueRulesTests
         Assert.Equal(PrintRuntime.ReasonTransportUnsupported, Reason(bt));
         Assert.Equal(PrintRuntime.ReasonNotPaired, Reason(pc));
         Assert.Null(rt.OptionsFor(new PrintTarget.Device("missing")));
+
+        // A stopped job sent again starts over with the full backoff.
+        await rt.Queue.RetryAsync(gone.Id);
+        Assert.Equal((JobStatus.Queued, 0, null), rt.Queue.Jobs.Single(j => j.Id == gone.Id) is var g ? (g.Status, g.Attempts, g.LastError) : default);
     }
 
     [Fact]
-    public async Task AnUnreachablePrinterIsRetriedNotFailed()
+    public async Task AnUnreachablePrinterIsRetriedWithBackoffUntilItFailsAndADoneJobIsPrunedAfterADay()
     {
-        using var rt = Runtime();
+        long now = 1_000;
+        var store = new MemoryJobStore([Job("old", PrintTarget.Pc.Instance, JobStatus.Done)]);
+        using var rt = Runtime(store, () => now);
         var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         closed.Start();
         var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
         rt.Setup.Update(s => s with { Printers = [new PrinterProfile("p", "P", TransportKind.Tcp, $"127.0.0.1:{port}")] });
-
-        await rt.EnqueueBytesAsync("x", [1], new PrintTarget.Device("p"));
-        await rt.Queue.RunOnceAsync();
-
-        Assert.Equal((JobStatus.Queued, 1), (rt.Queue.Jobs[0].Status, rt.Queue.Jobs[0].Attempts));
-        Assert.NotNull(rt.Queue.Jobs[0].LastError);
         Assert.False(await rt.CheckAsync(rt.Setup.State.Printers[0], 500));
+
+        var job = await rt.EnqueueBytesAsync("x", [1], new PrintTarget.Device("p"));
+        PrintJob Sent() => rt.Queue.Jobs.Single(j => j.Id == job.Id);
+        Assert.True(await rt.Queue.RunOnceAsync());
+        Assert.Equal((JobStatus.Queued, 1, 3_000L), (Sent().Status, Sent().Attempts, Sent().NextAttemptAt));
+        Assert.NotNull(Sent().LastError);
+        Assert.False(await rt.Queue.RunOnceAsync()); // not due yet
+        Assert.Equal(2_000, rt.Queue.NextDueIn());
+
+        var waits = new List<long>();
+        while (Sent().Status == JobStatus.Queued)
+        {
+            waits.Add(Sent().NextAttemptAt - now);
+            now = Sent().NextAttemptAt;
+            await rt.Queue.RunOnceAsync();
+        }
+        Assert.Equal([2_000L, 5_000, 15_000, 30_000, 60_000], waits);
+        Assert.Equal((JobStatus.Failed, 6), (Sent().Status, Sent().Attempts));
+        Assert.Null(rt.Queue.NextDueIn());
+
+        // A finished job is kept for a day, then dropped on the queue's next change.
+        Assert.Contains(store.Saved, j => j.Id == "old");
+        now = PrintQueue.DayMs;
+        await rt.Queue.DismissAsync(job.Id);
+        Assert.Empty(store.Saved);
     }
 }

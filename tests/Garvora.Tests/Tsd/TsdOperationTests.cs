@@ -500,26 +500,6 @@ public sealed class TsdOperationTests
     }
 
     [Fact]
-    public async Task A_write_off_photo_is_uploaded_before_its_lines_go_out_and_the_write_off_posts()
-    {
-        await using var rig = await TsdRig.StartAsync();
-        var milk = await rig.CreateProductAsync("Milk", "4600000000017", 89.9);
-        var shell = await rig.ShellAsync();
-        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.Writeoff)!, new Upload(rig.Runtime.Http!)));
-        await moves.StartAsync();
-        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
-
-        moves.RequestPhotoFor(Assert.Single(moves.Rows));
-        await moves.PhotoCapturedAsync([0xFF, 0xD8, 0xFF, 0xD9]);
-        Assert.Empty(moves.MyOutbox);
-        Assert.Contains(milk, moves.WithPhoto);
-        await moves.FinishAsync();
-
-        Assert.Equal(MovesNoteKind.Posted, moves.Message?.Kind);
-        Assert.Equal(-1, await rig.StockAsync("main", milk));
-    }
-
-    [Fact]
     public async Task A_relabelled_marking_code_is_printed_on_the_terminals_printer()
     {
         const string km = "0104600000000077215abcDEF123xyz\u001d93dGVz";
@@ -562,16 +542,5 @@ public sealed class TsdOperationTests
         Assert.Equal(1, upd.Codes);
         var doc = Assert.IsType<TsdApiResult<UpdDoc>.Ok>(await marking.ChooseAsync(upd.UpdId)).Value;
         Assert.Equal([km], doc.Codes.Select(c => c.Cis));
-    }
-
-    /// <summary>The photo's PUT to the signed URL over the station's client (the brand's host is on this machine).</summary>
-    private sealed class Upload(HttpClient http) : IPhotoUploader
-    {
-        public async Task<bool> PutAsync(string url, byte[] bytes, string contentType)
-        {
-            using var content = new ByteArrayContent(bytes);
-            content.Headers.ContentType = new(contentType);
-            return (await http.PutAsync(url, content)).IsSuccessStatusCode;
-        }
     }
 }

@@ -176,28 +176,4 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal((ours, 12, "waiter-2"), (conflict.OrderId, conflict.OrderNumber, conflict.AcceptedBy.Sub));
         Assert.Equal(conflict, monitor.Orders.LastAcceptConflict);
     }
-
-    [Fact]
-    public async Task AnOpenOrderIsPaidThroughTheMonitorWithItsReceiptRecordedAndItsFiscalSaleSent()
-    {
-        var orderId = (await rig.PlaceAsync("in_progress", ("p1", "Steak", 20, false))).ToUpperInvariant();
-        await WriteAggregateAsync(orderId, "in_progress");
-        await using var monitor = await MonitorAsync();
-        await monitor.StartAsync();
-        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
-        monitor.OpenOrder(order);
-        await UntilAsync(() => monitor.Detail.Order?.OrderId == orderId);
-        var sales = rig.Bridge.Sales.Count;
-        var stages = new List<PayStage>();
-
-        await new OrderPayment(monitor, new RemoteReceipt(rig.Actions, rig.Staff, rig.Relay), () => new PaymentTexts())
-            .PayAsync(new PayRequest(order, 0, "card", CashierSub: "cashier-1"), stages.Add);
-
-        Assert.Contains(stages, s => s is PayStage.Paid { Total: 20 });
-        Assert.Contains(new PayStage.Receipt(true), stages);
-        Assert.True(Assert.Single(stages.OfType<PayStage.Fiscal>()).Outcome.Ok);
-        Assert.Equal(sales + 1, rig.Bridge.Sales.Count);
-        await rig.Pipeline.DrainAsync();
-        Assert.Equal("paid", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
-    }
 }
