@@ -95,11 +95,13 @@ public static class BusinessEndpoints
             }
         });
         // The caller as the staff API sees it: an employee of some owner, with its role and locations, or an owner.
+        // An employee signed in on the user pool is known by its record's sub or, having its own there, by its email.
         app.MapGet("/admin/staff/me", (HttpRequest req) =>
         {
             if (Claim(req, "sub") is not { } sub) return Error(401, "auth_required");
+            var email = Claim(req, "email");
             lock (gate)
-                return Results.Json(staff.Values.SelectMany(l => l).FirstOrDefault(e => Str(e, "sub") == sub) is { } me
+                return Results.Json(staff.Values.SelectMany(l => l).FirstOrDefault(e => Str(e, "sub") == sub || email is not null && Str(e, "email") == email) is { } me
                     ? new JsonObject
                     {
                         ["isEmployee"] = true, ["role"] = Str(me, "role"), ["roleId"] = me["roleId"]?.DeepClone(),

@@ -85,15 +85,26 @@ public sealed class AuthRig : IAsyncDisposable
         return auth;
     }
 
+    /// <summary>Adds one of <paramref name="ownerId"/>'s staff (or devices) to the pool, its owner and role in the
+    /// pool's custom attributes as the id token carries them, and signs it in on a device of its own name.</summary>
+    public async Task<AuthServices> StaffAsync(string email, string ownerId, string role)
+    {
+        await AddUserAsync(email, Password, new JsonObject { ["custom:ownerId"] = ownerId, ["custom:role"] = role });
+        var auth = Create(new MemorySecretStore(), email);
+        Assert.IsType<SignInOutcome.Success>(await auth.Gateway.SignInAsync(email, Password));
+        return auth;
+    }
+
     /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does.</summary>
     public Task StopBackendAsync() => _backend.StopAsync();
 
-    public async Task AddUserAsync(string email, string password)
+    public async Task AddUserAsync(string email, string password, JsonObject? attributes = null)
     {
         await AwsAsync("AWSCognitoIdentityProviderService.AdminCreateUser", "cognito-idp", new JsonObject
         {
             ["UserPoolId"] = PoolId, ["Username"] = email, ["MessageAction"] = "SUPPRESS",
-            ["UserAttributes"] = new JsonArray(new JsonObject { ["Name"] = "email", ["Value"] = email }),
+            ["UserAttributes"] = new JsonArray([new JsonObject { ["Name"] = "email", ["Value"] = email },
+                .. (attributes ?? []).Select(a => (JsonNode)new JsonObject { ["Name"] = a.Key, ["Value"] = a.Value!.DeepClone() })]),
         });
         await AwsAsync("AWSCognitoIdentityProviderService.AdminSetUserPassword", "cognito-idp", new JsonObject
         {

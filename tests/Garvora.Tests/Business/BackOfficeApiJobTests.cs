@@ -3,7 +3,6 @@ using Garvora.Business.ShiftTasks;
 using Garvora.Business.Staff;
 using Garvora.Core.Staff;
 using Garvora.Tests.Auth;
-using Garvora.Tests.Sync;
 
 namespace Garvora.Tests.Business;
 
@@ -59,14 +58,11 @@ public sealed class BackOfficeApiJobTests : IAsyncLifetime
     [Fact]
     public async Task A_staff_members_session_resolves_its_location_scope()
     {
-        var employee = Assert.IsType<StaffResult<StaffEmployee>.Ok>(await new StaffRepository(_rig.Env)
-            .CreateAsync("Levan", "levan@example.com", "waiter", "Secret-pass-1", hasLogin: true)).Value;
-        // The employee's own session (not the owner's), reading its scope over the session's transport.
-        var scope = new StaffLocationScope(new TestSessions(new Uri(_rig.Brand.ApiBase), employee.Sub), async (url, bearer, ct) =>
-        {
-            var reply = await _rig.Owner.Http.GetAsync(url, bearer, ct);
-            return (reply.Status, reply.Text);
-        });
+        Assert.IsType<StaffResult<StaffEmployee>.Ok>(await new StaffRepository(_rig.Env)
+            .CreateAsync("Levan", "levan@example.com", "waiter", "Secret-pass-1", hasLogin: true));
+        // The employee's own session (not the owner's), signed in on the user pool, and its services' scope.
+        var levan = await _rig.Auth.StaffAsync("levan@example.com", await _rig.OwnerIdAsync(), "waiter");
+        var scope = levan.StaffScope;
 
         var access = await scope.ResolveAsync();
 

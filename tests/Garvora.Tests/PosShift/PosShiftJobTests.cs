@@ -114,10 +114,9 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         // Alone in the work chat, the owner has nobody to call.
         Assert.Equal(AssistOutcomeKind.Nobody, (await ownerAssist.CallAsync(LocationId, "Till 1", null, "{name} at {place}")).Kind);
 
-        // A cashier of the owner's (the stand-in reads the token's claims unverified).
-        var claims = new JsonObject { ["sub"] = "emp-kim", ["custom:ownerId"] = owner, ["custom:role"] = "cashier", ["name"] = "Kim" };
-        var token = "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(claims.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".x";
-        var cashier = new StaffApi(rig.Owner.Http, _ => Task.FromResult(rig.Brand.ApiBase), _ => Task.FromResult(token));
+        // A cashier of the owner's, signed in on the user pool on a till of its own.
+        var kim = await rig.Auth.StaffAsync("kim@example.com", owner, "cashier");
+        var cashier = new StaffApi(kim.Http, _ => Task.FromResult(rig.Brand.ApiBase), async ct => await kim.Sessions.CurrentIdTokenAsync(ct) ?? "");
         var assist = new ManagerAssistClient(new AssistPorts(cashier.GetAsync, cashier.PostAsync), () => true);
 
         var called = await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}");

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Platform;
 using Garvora.Core.Signal;
+using Garvora.LanBridge.Stub;
 using Garvora.Sync;
 using Garvora.Tests.Auth;
 
@@ -57,59 +58,37 @@ public sealed class LanRuntimeTests
         var sessions = (await auth.OwnerAsync()).Sessions;
         var owner = (await sessions.CurrentOwnerIdAsync())!;
         var discovery = new SharedLanDiscovery();
-        // The LAN bridge is a device: the test plays it, with a service grant from the backend for the owner's venue.
-        var bridgeGrants = OfflineGrantClient.ForSession(new TestSessions(auth.BackendUrl, "bridge:1", owner), new InMemoryOfflineGrantStore(), () => "br-1");
-        await bridgeGrants.FetchAsync("bridge", "L1");
-        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-        var ring = LanKeyRing.Of("L1", bridgeGrants.LanKeys(owner, "bridge:1", "L1")!.Keys.Select(k => new LanKey(k.Id, k.Day, k.Bytes)), today)!;
-        var subscribed = new TaskCompletionSource<LanSecureLink>();
-        var closed = new TaskCompletionSource();
-        var bridgeNet = new TcpLanNetwork(() => "127.0.0.1");
-        var at = await bridgeNet.ListenAsync(async link =>
-        {
-            if (await LanHandshake.ServerAsync(link, ring) is not LanHandshakeResult.Ok ok) return;
-            var secure = ok.Link;
-            await secure.ReceiveAsync(); // the POS's ident
-            await secure.SendAsync(new LanIdent("br-1", "bridge", LanRank.Tier("bridge", true), 1, true, "log-br",
-                bridgeGrants.CurrentToken(), LanCaps.Default).ToJson());
-            while (await secure.ReceiveAsync() is { } frame)
-                if (JsonText.Str(frame, "t") == "doc.sub") subscribed.TrySetResult(secure);
-            closed.TrySetResult();
-        });
-        discovery.Join().Advertise(new LanAdvert("br-1", ring.Primary.Tag, "127.0.0.1", at.Port,
-            LanRank.Tier("bridge", true), 1, Leader: true, LogId: "log-br", Bridge: true, Feed: true));
+        // The LAN bridge is a device: its stand-in takes the bridge's grant for the owner's venue and advertises itself.
+        await using var bridge = await LanBridgeNode.StartAsync(auth.BackendUrl.ToString(), owner, "L1");
+        discovery.Join().Advertise(bridge.Advert);
 
         var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), sessions, "1.0", "inst-pos");
         var grants = OfflineGrantClient.ForSession(sessions, new InMemoryOfflineGrantStore(), () => "inst-pos", auth.Http());
         using var pos = new LanRuntime("pos", "inst-pos", sync.Journal!, sync.Transport, sessions, grants, SyncTestNet.TempDir(),
             makeNetwork: () => new LanTransportPair(new TcpLanNetwork(() => "127.0.0.1"), discovery.Join()),
             timing: LanNode.Timing.Scaled(0.2));
-        try
+        await pos.BindAsync("L1");
+        var link = await bridge.Subscribed.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("br-1", pos.Status().LeaderId);
+
+        static JsonObject Doc(string orderId, string tag) => new()
         {
-            await pos.BindAsync("L1");
-            var link = await subscribed.Task.WaitAsync(TimeSpan.FromSeconds(20));
-            Assert.Equal("br-1", pos.Status().LeaderId);
+            ["t"] = "doc", ["orderId"] = orderId, ["tag"] = tag,
+            ["meta"] = new JsonObject { ["source"] = "bridge", ["bridgeId"] = "br-1", ["rev"] = 1, ["current"] = true },
+            ["data"] = new JsonObject { ["orderId"] = orderId, ["status"] = "new", ["items"] = new JsonArray("Tea") },
+        };
+        await link.SendAsync(Doc("A1", "tag-1"));
+        var reader = new LanOrderDocReader(pos.OrderDocs);
+        await Until(() => pos.OrderDocs().ContainsKey("A1"));
+        var (orderId, doc) = Assert.Single(reader.Fresh(["a1"], onBridge: true));
+        Assert.Equal(("a1", "tag-1"), (orderId, doc.Tag));
+        Assert.Contains("Tea", doc.Data.ToJsonString());
 
-            static JsonObject Doc(string orderId, string tag) => new()
-            {
-                ["t"] = "doc", ["orderId"] = orderId, ["tag"] = tag,
-                ["meta"] = new JsonObject { ["source"] = "bridge", ["bridgeId"] = "br-1", ["rev"] = 1, ["current"] = true },
-                ["data"] = new JsonObject { ["orderId"] = orderId, ["status"] = "new", ["items"] = new JsonArray("Tea") },
-            };
-            await link.SendAsync(Doc("A1", "tag-1"));
-            var reader = new LanOrderDocReader(pos.OrderDocs);
-            await Until(() => pos.OrderDocs().ContainsKey("A1"));
-            var (orderId, doc) = Assert.Single(reader.Fresh(["a1"], onBridge: true));
-            Assert.Equal(("a1", "tag-1"), (orderId, doc.Tag));
-            Assert.Contains("Tea", doc.Data.ToJsonString());
-
-            // A frame sealed under another session key is refused: the POS drops the link.
-            var foreign = new LanFrameCipher(Enumerable.Repeat((byte)9, 32).ToArray(), LanCrypto.Utf8("garvora-lan/v1 s2c"));
-            await link.Link.SendAsync(foreign.Seal(LanCrypto.Utf8(Doc("B2", "tag-2").ToJsonString()))!);
-            await closed.Task.WaitAsync(TimeSpan.FromSeconds(20));
-            Assert.False(pos.OrderDocs().ContainsKey("B2"));
-        }
-        finally { bridgeNet.Close(); }
+        // A frame sealed under another session key is refused: the POS drops the link.
+        var foreign = new LanFrameCipher(Enumerable.Repeat((byte)9, 32).ToArray(), LanCrypto.Utf8("garvora-lan/v1 s2c"));
+        await link.Link.SendAsync(foreign.Seal(LanCrypto.Utf8(Doc("B2", "tag-2").ToJsonString()))!);
+        await bridge.Closed.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.False(pos.OrderDocs().ContainsKey("B2"));
     }
 
     private static async Task Until(Func<bool> done, int timeoutMs = 20_000)

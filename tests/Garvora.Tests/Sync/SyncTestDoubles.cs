@@ -12,23 +12,6 @@ using Garvora.Sync.Autonomy;
 
 namespace Garvora.Tests.Sync;
 
-/// <summary>A service session of a device the test plays (the LAN bridge, a staff member's terminal), its brand's
-/// API base the backend stand-in; the product's own clients sign in on moto's Cognito (AuthRig) instead.</summary>
-internal sealed class TestSessions(Uri apiBase, string sub = "sub-1", string owner = "owner-1") : ISessionProviding
-{
-    public BrandInfo Brand { get; } = Brands.Default with { ApiBase = apiBase.ToString().TrimEnd('/') };
-    public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(true);
-    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>(sub);
-    /// <summary>An unsigned id token naming the account, as the sign-in stand-in issues them.</summary>
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>(
-        "eyJhbGciOiJub25lIn0." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
-            "{\"sub\":\"" + sub + "\",\"custom:ownerId\":\"" + owner + "\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".");
-    public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult<string?>(owner);
-    public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("cashier");
-    public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult<string?>("Test");
-    public Task<string?> CurrentEmailAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
-}
-
 internal static class SyncTestNet
 {
     public static int FreePort()
