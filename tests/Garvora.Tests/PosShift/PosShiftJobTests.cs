@@ -52,7 +52,9 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     public async Task AStaffPinOrBadgeMakesItsHolderTheActiveCashier()
     {
         await using var till = await PosController.PosTill.OpenAsync(rig, "till-s2");
-        await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-lena", ["pin"] = "4821" });
+        // The back office sets a colleague's PIN and another's badge over the staff PIN client.
+        var pins = new StaffPinClient(rig.Staff.PostAsync, rig.Staff.PutAsync);
+        await pins.SetPinAsync("emp-lena", "4821", null);
 
         Assert.Null(await till.Controller.VerifyPinAsync("1111"));
         var op = await till.Controller.VerifyPinAsync("4821");
@@ -60,7 +62,7 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal("emp-lena", till.Controller.ActiveOperator.Value?.Sub);
 
         // A badge set for a colleague opens the till as them.
-        await rig.Staff.PutAsync("/admin/staff/pin/badge", new JsonObject { ["targetSub"] = "emp-omar", ["badge"] = "B-0042" });
+        await pins.SetBadgeAsync("emp-omar", "B-0042", null);
         till.Controller.SetActiveOperator(await till.Controller.VerifyBadgeAsync("B-0042"));
         Assert.Equal("emp-omar", till.Controller.ActiveOperator.Value?.Sub);
     }

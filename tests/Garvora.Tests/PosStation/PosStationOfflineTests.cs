@@ -1,7 +1,7 @@
-using System.Net.Http.Headers;
-using System.Text;
 using Garvora.Core.Session;
 using Garvora.Core.Platform;
+using Garvora.Orders.Data;
+using Garvora.Pos.Money;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
@@ -30,18 +30,13 @@ public sealed class PosStationOfflineTests
         MemoryPosStationStore Store)> RegisteredAsync()
     {
         var auth = await AuthRig.StartAsync();
-        var sessions = (await auth.OwnerAsync()).Sessions;
+        var signedIn = await auth.OwnerAsync();
+        var sessions = signedIn.Sessions;
         var owner = (await sessions.CurrentUserSubAsync())!;
-        using var http = new HttpClient { BaseAddress = auth.BackendUrl };
+        var staff = new StaffApi(signedIn.Http, _ => Task.FromResult(sessions.Brand.ApiBase), async ct => await sessions.CurrentIdTokenAsync(ct) ?? "");
+        var pins = new StaffPinClient(staff.PostAsync, staff.PutAsync);
         foreach (var (sub, pin) in new[] { (owner, "1234"), ("cashier-7", "4321") })
-        {
-            using var req = new HttpRequestMessage(HttpMethod.Put, "admin/staff/pin")
-            {
-                Content = new StringContent("{\"targetSub\":\"" + sub + "\",\"pin\":\"" + pin + "\"}", Encoding.UTF8, "application/json"),
-            };
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await sessions.CurrentIdTokenAsync());
-            (await http.SendAsync(req)).EnsureSuccessStatusCode();
-        }
+            await pins.SetPinAsync(sub, pin, null);
         var clock = new TestClock();
         var store = new MemoryPosStationStore();
         var station = new PosStation(store, new PosKeyring(new MemoryStationKeys(), "inst-1"), clock);
