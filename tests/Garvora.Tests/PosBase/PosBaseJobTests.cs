@@ -15,6 +15,7 @@ using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosHost;
+using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosBase;
 
@@ -95,7 +96,7 @@ public sealed class PosDeviceJobTests
     public async Task ACardChargeWhoseAnswerWasLostIsRecoveredFromItsJournalAfterTheTillRestarts()
     {
         await using var bridge = await LanBridgeStub.StartAsync(Pin);
-        var pair = await PairTerminalAsync(bridge);
+        var pair = await TillRig.PairAsync(bridge, Pin);
         var terminal = PosDevices.For(bridge.Port).Terminal;
         var dir = Directory.CreateTempSubdirectory("garvora-card").FullName;
         var approved = new List<CardTerminalPayment>();
@@ -218,17 +219,4 @@ public sealed class PosDeviceJobTests
     private static async Task<BridgeLink> PairAsync(LanBridgeStub bridge) =>
         Assert.IsType<Garvora.Print.Bridge.LanPairOutcome<BridgeLink>.Success>(
             await new BridgePrintClient().PairAsync(bridge.Host, bridge.Port, Pin, bridge.Fingerprint, "pos-1", "POS")).Pair;
-
-    /// <summary>The terminal pairing: the bridge's pair reply and the scopes it grants (a reply naming none is a
-    /// protocol-v1 bridge, whose token grants every scope).</summary>
-    private static async Task<LanTerminalPair> PairTerminalAsync(LanBridgeStub bridge)
-    {
-        using var http = new HttpClient(LanHttp.Handler(bridge.Fingerprint));
-        var reply = await http.PostAsync(LanHttp.BaseUrl(bridge.Host, bridge.Port, bridge.Fingerprint) + "/pair",
-            new StringContent(new JsonObject { ["pin"] = Pin }.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
-        var body = (JsonObject)JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
-        Assert.True(reply.IsSuccessStatusCode, body.ToJsonString());
-        IReadOnlySet<string> scopes = body["scopes"] is JsonArray a ? a.Select(s => (string)s!).ToHashSet() : new HashSet<string> { LanTerminalPair.TerminalScope };
-        return new LanTerminalPair(bridge.Host, bridge.Port, (string)body["token"]!, (string?)body["fingerprint"], scopes);
-    }
 }

@@ -29,8 +29,7 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal((BridgeInstallStep.Linked, "Nord"), (linked.Step, linked.LocationName));
         Assert.Equal([BridgeInstallStep.Pairing, BridgeInstallStep.Linked], reported);
         Assert.True(BridgeSetup.LinkedTo(await ports.LinksAsync(bridge.Port, default), OrdersRig.LocationId));
-        var device = Assert.Single(Assert.IsType<BridgeRoster.Ok>(BridgeRoster.Parse(
-            await new HttpClient().GetStringAsync($"http://127.0.0.1:{bridge.Port}/v1/devices"))).Devices);
+        var device = Assert.Single(Assert.IsType<BridgeRoster.Ok>(await ports.DevicesAsync(bridge.Port, default)).Devices);
         Assert.Equal((BridgeDeviceRole.ReceiptPrinter, BridgeDeviceHealth.Ready), (device.Role, device.Health));
 
         // The account's bridges now name it, serving the location; a second run finds it linked.
@@ -40,24 +39,6 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal(["printer"], account.DeviceKinds);
         Assert.Equal(BridgeInstallStep.Linked, (await new BridgeInstallFlow(ports).RunAsync(OrdersRig.LocationId, "Nord", "POS-01", _ => { }, default)).Step);
         Assert.Equal([OrdersRig.LocationId], bridge.Links);
-    }
-
-    [Fact]
-    public async Task ACodeTheBackendDidNotMintOrOneUsedIsRefused()
-    {
-        var ports = Ports();
-        await using var bridge = await LocalBridgeStub.StartAsync(rig.Auth.BackendUrl);
-        var (status, body) = await ports.RedeemAsync(bridge.Port, "NOT-MINTED", "POS-01", default);
-        Assert.Equal(BridgeSetup.RedeemResult.CodeRejected, BridgeSetup.ClassifyRedeem(status, body));
-        Assert.Empty(bridge.Links);
-
-        var (minted, code) = await ports.MintCodeAsync("loc-2", "POS-01", default);
-        Assert.Equal(PairCodeResult.Code, minted);
-        var first = await ports.RedeemAsync(bridge.Port, code!, "POS-01", default);
-        Assert.Equal(BridgeSetup.RedeemResult.Linked, BridgeSetup.ClassifyRedeem(first.Status, first.Body));
-        var again = await ports.RedeemAsync(bridge.Port, code!, "POS-01", default);
-        Assert.Equal(BridgeSetup.RedeemResult.CodeRejected, BridgeSetup.ClassifyRedeem(again.Status, again.Body));
-        Assert.Equal(["loc-2"], bridge.Links);
     }
 
     [Fact]

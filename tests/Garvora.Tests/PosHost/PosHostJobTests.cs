@@ -10,6 +10,7 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
+using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosHost;
 
@@ -51,7 +52,7 @@ public sealed class PosHostJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     public async Task ASplitTenderOnThePayPageChargesTheCardPartAtTheBridgeTerminalAndTakesTheRestInCash()
     {
         await using var bridge = await LanBridgeStub.StartAsync("4321");
-        var pair = await PairAsync(bridge, "4321");
+        var pair = await TillRig.PairAsync(bridge, "4321");
         await using var seat = await PosSeat.OpenAsync(rig, "till-3", terminal: new LanTerminalClient(() => pair));
         Assert.True(seat.Taking.NewTicket());
         seat.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), NoOptions, [], 2);
@@ -114,18 +115,5 @@ public sealed class PosHostJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await PosSeat.UntilAsync(() => seat.Controller.Taking.Value.Lines.All(l => l.LineId != "l1"));
         Assert.Contains(seat.Controller.Taking.Value.Lines, l => l.LineId == "l2");
         Assert.IsType<RemoteApprovalFlow.Phase.Idle>(approvals.Current);
-    }
-
-    /// <summary>Pairs with the bridge by its PIN over the product's pinned LAN transport, as the pairing screen does.</summary>
-    private static async Task<LanTerminalPair> PairAsync(LanBridgeStub bridge, string pin)
-    {
-        using var http = new HttpClient(LanHttp.Handler(bridge.Fingerprint));
-        var reply = await http.PostAsync(LanHttp.BaseUrl(bridge.Host, bridge.Port, bridge.Fingerprint) + "/pair",
-            new StringContent(new JsonObject { ["pin"] = pin }.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
-        var body = (JsonObject)JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
-        Assert.True(reply.IsSuccessStatusCode, body.ToJsonString());
-        // A reply naming no scopes is a protocol-v1 bridge, whose token grants every scope.
-        IReadOnlySet<string> scopes = body["scopes"] is JsonArray a ? a.Select(s => (string)s!).ToHashSet() : new HashSet<string> { LanTerminalPair.TerminalScope };
-        return new LanTerminalPair(bridge.Host, bridge.Port, (string)body["token"]!, (string?)body["fingerprint"], scopes);
     }
 }
