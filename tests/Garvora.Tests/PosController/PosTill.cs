@@ -10,19 +10,22 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosHost;
+using Garvora.Tests.PosTill;
 
 namespace Garvora.Tests.PosController;
 
 /// <summary>
 /// One till's <see cref="PosOrderController"/> as the program builds it from <see cref="PosControllerServices"/>:
 /// the orders monitor over the signed-in owner of <see cref="OrdersRig"/> (moto's S3), the backend stand-in through
-/// <see cref="MoneyApi"/>, the fiscal register of the hardware bridge stand-in behind the cloud relay, and a refund
-/// saga store in a folder of its own.
+/// <see cref="MoneyApi"/>, the fiscal register of the hardware bridge stand-in behind the cloud relay, the till's shift
+/// and receipt journals as <c>PosMode</c> gives them (<see cref="TillJournals"/>), and a refund saga store, in a folder
+/// of its own.
 /// </summary>
 internal sealed class PosTill : IAsyncDisposable
 {
     private readonly OrdersRig _rig;
     private readonly string _sagas;
+    private readonly TillJournals _journals;
 
     public OrdersMonitorController Monitor { get; }
     public OrdersMonitorPosHost Host { get; }
@@ -30,10 +33,11 @@ internal sealed class PosTill : IAsyncDisposable
     public PosOrderController Controller { get; }
 
     private PosTill(OrdersRig rig, OrdersMonitorController monitor, OrdersMonitorPosHost host, string sagas,
-        PosControllerServices services)
+        PosControllerServices services, TillJournals journals)
     {
         _rig = rig;
         _sagas = sagas;
+        _journals = journals;
         Monitor = monitor;
         Host = host;
         RefundSagas = services.RefundSagas!;
@@ -56,6 +60,7 @@ internal sealed class PosTill : IAsyncDisposable
         var host = new OrdersMonitorPosHost(monitor);
         var sagas = Path.Combine(Path.GetTempPath(), "pos-till-" + Guid.NewGuid().ToString("N"));
         var me = new StaffIdentity(owner, "Nina", "cashier");
+        var journals = await TillJournals.StartAsync(rig, sagas + "-journal", station, rig.Auth.Http());
         return new PosTill(rig, monitor, host, sagas, new PosControllerServices
         {
             Orders = host,
@@ -66,9 +71,12 @@ internal sealed class PosTill : IAsyncDisposable
             Products = new ProductsRepositorySource(new ProductsRepository(storage, sessions)),
             Fiscal = new PosFiscalChannel(Cloud: rig.Relay),
             RefundSagas = new RefundSagaStore(sagas),
+            ShiftJournal = () => journals.Shifts,
+            ReceiptsJournal = () => journals.Receipts,
+            ShiftLedger = journals.Ledger,
             StationId = station,
             HomeLocationId = () => OrdersRig.LocationId,
-        });
+        }, journals);
     }
 
     /// <summary>The owner's order aggregate as the cloud keeps it (each order with its status and total), then a
@@ -95,6 +103,8 @@ internal sealed class PosTill : IAsyncDisposable
     {
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
+        _journals.Dispose();
         if (Directory.Exists(_sagas)) Directory.Delete(_sagas, true);
+        try { Directory.Delete(_sagas + "-journal", true); } catch (IOException) { }
     }
 }

@@ -1,6 +1,4 @@
-using Garvora.Core.Models;
 using Garvora.Orders.Pay;
-using Garvora.Pos.Card;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
@@ -9,12 +7,12 @@ using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosController;
 using Garvora.Tests.PosHost;
-using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Tests.PosGate;
 
 /// <summary>The till's gates (019 Controller and Host): the design/training write gate in front of the money writes,
-/// and the debt limit the pay page reads from the location's settings on moto's S3.</summary>
+/// and the debt limit the pay page reads from the location's settings on moto's S3 (as the till's shell answers it,
+/// <see cref="Garvora.Tests.PosTill.TillAnswers"/>).</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -59,11 +57,7 @@ public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
             """{"name":"Nord","settings":{"debt":{"limitMinor":1000}}}""");
         await using var seat = await PosSeat.OpenAsync(rig, "till-g2");
-        // The location's settings as the till reads them (PosMode), behind the pay page's ports.
-        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
-            async (key, ct) => await storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
-        using var checkout = new CheckoutHost(seat.Controller, new LimitPorts(seat, settings));
-        checkout.Start();
+        var checkout = seat.Checkout;
         Assert.True(seat.Taking.NewTicket());
         seat.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), NoOptions, [], 2);
         await checkout.CheckoutAsync();
@@ -83,32 +77,5 @@ public sealed class PosGateJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal(1000, checkout.State.Value.Debt.LimitMinor);
         Assert.NotNull(checkout.State.Value.Debt.Confirm);
         Assert.Equal(0, Debts.BalanceOf(await seat.Controller.LoadDebtLedgerAsync(OrdersRig.LocationId), guest.Phone));
-    }
-
-    /// <summary>The pay page's ports as the till's shell answers them: the seat's screen, the debt limit from the
-    /// location's settings, and an approval the teller may confirm (unknown rights).</summary>
-    private sealed class LimitPorts(PosSeat seat, TakingLocationSettings settings) : ICheckoutPorts
-    {
-        public void OpenDetail(OrderSummary order) => seat.OpenDetail(order);
-        public void CloseDetail() => seat.CloseDetail();
-        public LocationInfo Location(string locationId) => seat.Location(locationId);
-        public void Flash(string text) => seat.Flash(text);
-        public Task RefreshOrdersAsync() => seat.RefreshOrdersAsync();
-        public ReceiptAudit Audit(ReceiptApproval approval = null!) => seat.Audit(approval);
-        public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => seat.RequestApprovalAsync(kind, detail);
-        public bool? CanApprove => null;
-        public CheckoutActor Actor => seat.Actor;
-        public Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) => seat.ProbeTerminalAsync(locationId, ct);
-        public bool CardBusy => false;
-        public bool StartCardCharge(CardChargeRequest request) => false;
-        public void OfferTipAfter(TipAfterTarget target) { }
-        public void ClearTipAfter() { }
-        public void ShowOnCustomerDisplay(IReadOnlyList<string> lines) { }
-
-        public async Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct)
-        {
-            await settings.WarmAsync(locationId, ct);
-            return settings.DebtLimitMinorOf(locationId);
-        }
     }
 }

@@ -12,6 +12,7 @@ using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Tests.Orders;
+using Garvora.Tests.PosTill;
 using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 
 namespace Garvora.Tests.PosHost;
@@ -20,8 +21,9 @@ namespace Garvora.Tests.PosHost;
 /// One till as the program joins it over the signed-in owner of <see cref="OrdersRig"/>: the orders monitor on
 /// moto's S3, <see cref="PosOrderController"/> from <see cref="PosControllerServices"/> over the real clients and
 /// the backend stand-in, and its <see cref="TakingHost"/> and <see cref="CheckoutHost"/>. The seat stands in for
-/// the till's screen: it is the checkout's ports, and its card terminal is the bridge's, charged through
-/// <see cref="CardChargeFlow"/>.
+/// the till's screen: it is the checkout's ports (its approvals and limits answered as the till's by
+/// <see cref="TillAnswers"/>), and its card terminal is the bridge's, charged through <see cref="CardChargeFlow"/>.
+/// The controller has the till's shift and receipt journals (<see cref="TillJournals"/>), as <c>PosMode</c> gives them.
 /// </summary>
 internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
 {
@@ -32,18 +34,24 @@ internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
     private readonly BridgeTerminalClient? _terminal;
     private readonly CardChargeFlow? _card;
     private readonly StaffIdentity _me;
+    private readonly TillJournals _journals;
+    private readonly string _dir;
 
     public OrdersMonitorController Monitor { get; }
     public PosOrderController Controller { get; }
     public TakingHost Taking { get; }
     public CheckoutHost Checkout { get; }
     public List<string> Flashes { get; } = [];
+    public TillAnswers Answers { get; }
 
     private PosSeat(OrdersRig rig, OrdersMonitorController monitor, StaffIdentity me, PosControllerServices services,
-        PosControllerOptions? options, BridgeTerminalClient? terminal)
+        PosControllerOptions? options, BridgeTerminalClient? terminal, TillJournals journals, string dir)
     {
         _rig = rig;
         _me = me;
+        _journals = journals;
+        _dir = dir;
+        Answers = new TillAnswers(rig);
         Monitor = monitor;
         Controller = new PosOrderController(services, options);
         Checkout = new CheckoutHost(Controller, this);
@@ -71,6 +79,8 @@ internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
             new OrdersMonitorOptions(PollWhenNoLiveFeed: false), null);
         await monitor.StartAsync();
         var me = new StaffIdentity(owner, "Nina", "waiter");
+        var dir = Directory.CreateTempSubdirectory("pos-seat-").FullName;
+        var journals = await TillJournals.StartAsync(rig, dir, station, rig.Auth.Http());
         return new PosSeat(rig, monitor, me, new PosControllerServices
         {
             Orders = new OrdersMonitorPosHost(monitor),
@@ -80,9 +90,12 @@ internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
             Menu = new MenuRepositorySource(new MenuRepository(storage, sessions)),
             Products = new ProductsRepositorySource(new ProductsRepository(storage, sessions)),
             VoidPolicyOf = voidPolicy,
+            ShiftJournal = () => journals.Shifts,
+            ReceiptsJournal = () => journals.Receipts,
+            ShiftLedger = journals.Ledger,
             StationId = station,
             HomeLocationId = () => OrdersRig.LocationId,
-        }, options, terminal);
+        }, options, terminal, journals, dir);
     }
 
     /// <summary>The owner's order aggregate as the cloud keeps it, then a fresh read of the feed.</summary>
@@ -115,10 +128,10 @@ internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
     public void Flash(string text) { lock (Flashes) Flashes.Add(text); }
     public Task RefreshOrdersAsync() => Monitor.RefreshAsync();
     public ReceiptAudit Audit(ReceiptApproval approval = null!) => new() { Approval = approval };
-    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => Task.FromResult<ReceiptApproval>(null!);
-    public bool? CanApprove => false;
+    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => Answers.RequestApprovalAsync(kind, detail);
+    public bool? CanApprove => Answers.CanApprove;
     public CheckoutActor Actor => new(_me.Sub, _me.Name, _me.Role);
-    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Task.FromResult<long?>(null);
+    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Answers.DebtLimitMinorAsync(locationId, ct);
 
     public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
         _terminal is not null && await _terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
@@ -141,5 +154,7 @@ internal sealed class PosSeat : ICheckoutPorts, IAsyncDisposable
         Checkout.Dispose();
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
+        _journals.Dispose();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 }

@@ -40,16 +40,20 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     private CardChargeFlow? _card;
     private NetworkTrigger? _back;
     private readonly PosDetailOpener _detail;
+    private TillJournals _journals = null!;
+    private TillAnswers _answers = null!;
 
     public BackendSignals Backend { get; } = new();
     public PosNetworkMonitor Network { get; private set; } = null!;
-    public SyncRuntime TillSync { get; private set; } = null!;
+    public SyncRuntime TillSync => _journals.TillSync;
     public OrdersMonitorController Monitor { get; private set; } = null!;
     public PosOrderController Controller { get; private set; } = null!;
     public TakingHost Taking { get; private set; } = null!;
     public CheckoutHost Checkout { get; private set; } = null!;
-    public ShiftLedger Ledger { get; private set; } = null!;
+    public ShiftLedger Ledger => _journals.Ledger;
     public List<string> Flashes { get; } = [];
+    /// <summary>The shell's approvals and the location's limits, as the pay page asks them.</summary>
+    public TillAnswers Answers => _answers;
 
     private TillRig() => _detail = new PosDetailOpener(() => Monitor);
 
@@ -72,12 +76,8 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         _http = rig.Auth.Http();
         Network = new PosNetworkMonitor(Backend);
 
-        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
-            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), _http),
-            ShiftJournal.Ids, _http);
-        TillSync = new SyncRuntime("pos", new AppDataLayout(_dir), storage, sessions, installationId: station,
-            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: Backend, http: _http);
-        await TillSync.StartAsync();
+        _journals = await TillJournals.StartAsync(rig, _dir, station, _http, Backend);
+        _answers = new TillAnswers(rig);
 
         var orders = new OrdersRepository(storage, sessions,
             async ct => await storage.DownloadTextAsync(brand.DataBucket, $"users/{owner}/orders.user.json", ct) ?? "{}",
@@ -87,10 +87,6 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), null);
         await Monitor.StartAsync();
 
-        var takeResponse = (string op) => rpc.TakeResponse(op) ?? "";
-        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => TillSync.Engine, takeResponse));
-        var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
-        Ledger = ShiftLedger.CreateDefault(_dir);
         var seq = new FileOfflineSeqCounter(Path.Combine(_dir, "offline-seq.txt"));
         Controller = new PosOrderController(new PosControllerServices
         {
@@ -103,8 +99,8 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             Fiscal = new PosFiscalChannel(Cloud: rig.Relay),
             OfflineRefs = new OfflineRefIssuer("P" + station[..Math.Min(4, station.Length)], seq),
             IsOnline = Network.IsOnline,
-            ShiftJournal = () => shiftJournal,
-            ReceiptsJournal = () => receiptsJournal,
+            ShiftJournal = () => _journals.Shifts,
+            ReceiptsJournal = () => _journals.Receipts,
             RefundSagas = new RefundSagaStore(Path.Combine(_dir, "refund-sagas")),
             SaleSagas = new SaleSagaStore(Path.Combine(_dir, "sale-sagas")),
             ShiftLedger = Ledger,
@@ -179,7 +175,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         return Assert.IsType<PaymentProgress.Done>(Checkout.State.Value.Progress);
     }
 
-    // ---- the screen's side of the checkout, as PosCheckoutPorts answers it
+    // ---- the screen's side of the checkout, as PosCheckoutPorts answers it (its approvals and limits: TillAnswers)
     public void OpenDetail(OrderSummary order) => _detail.Open(order);
     public void CloseDetail() => _detail.Close();
 
@@ -187,10 +183,10 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     public void Flash(string text) { lock (Flashes) Flashes.Add(text); }
     public Task RefreshOrdersAsync() => Monitor.RefreshAsync();
     public ReceiptAudit Audit(ReceiptApproval approval = null!) => new() { Approval = approval };
-    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => Task.FromResult<ReceiptApproval>(null!);
-    public bool? CanApprove => false;
+    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => _answers.RequestApprovalAsync(kind, detail);
+    public bool? CanApprove => _answers.CanApprove;
     public CheckoutActor Actor => new(_me.Sub, _me.Name, _me.Role);
-    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Task.FromResult<long?>(null);
+    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => _answers.DebtLimitMinorAsync(locationId, ct);
 
     public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
         _terminal is not null && await _terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
@@ -216,8 +212,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         Checkout.Dispose();
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
-        TillSync.Dispose();
-        Ledger.Dispose();
+        _journals.Dispose();
         _http.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
