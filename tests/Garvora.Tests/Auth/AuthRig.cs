@@ -25,7 +25,7 @@ public sealed class AuthRig : IAsyncDisposable
     private static readonly IReadOnlyDictionary<string, BrandPoolFacts> Original = Brands.PoolFacts;
 
     private readonly Moto _moto;
-    private readonly WebApplication _backend;
+    private WebApplication _backend;
     public Uri BackendUrl { get; }
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "garvora-auth-" + Guid.NewGuid().ToString("N"));
     public MemorySecretStore Secrets { get; } = new();
@@ -95,8 +95,22 @@ public sealed class AuthRig : IAsyncDisposable
         return auth;
     }
 
-    /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does.</summary>
-    public Task StopBackendAsync() => _backend.StopAsync();
+    /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does: open sockets are
+    /// cut, not waited for.</summary>
+    public async Task StopBackendAsync()
+    {
+        using var cut = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await _backend.StopAsync(cut.Token);
+    }
+
+    /// <summary>Brings a stopped backend stand-in back at the same address, as a backend that restarted: what it kept
+    /// in memory is gone.</summary>
+    public async Task StartBackendAsync()
+    {
+        await _backend.DisposeAsync();
+        _backend = BackendHost.Build(BackendUrl.ToString().TrimEnd('/'));
+        await _backend.StartAsync();
+    }
 
     public async Task AddUserAsync(string email, string password, JsonObject? attributes = null)
     {

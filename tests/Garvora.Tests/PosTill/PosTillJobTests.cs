@@ -54,14 +54,14 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     public async Task AnOrderWrittenWhileTheBackendIsDownArrivesWithItsVenueWhenItIsBack()
     {
         await using var till = await TillRig.OpenAsync(rig, "till-o");
-        till.Backend.Set(false);
+        await till.BackendDownAsync();
         Assert.True(till.Taking.NewTicket());
         till.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), new Dictionary<string, string>(), [], 2);
 
         var parked = await till.Taking.ParkAsync();
         Assert.NotNull(parked.OrderId);
 
-        till.Backend.Set(true);
+        await till.BackendUpAsync();
         await using (rig.Pipeline.Start())
             await PosSeat.UntilAsync(() => till.TillSync.Status.Waiting == 0);
         await till.Monitor.RefreshAsync();

@@ -1,4 +1,5 @@
 using Garvora.Core.Models;
+using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;
@@ -28,7 +29,8 @@ namespace Garvora.Tests.PosTill;
 /// stand-in, order signals to moto's S3), the orders monitor writing through that journal's signal sink, the shift
 /// and receipt journals, the controller, checkout and the card flow on the bridge the till paired with (the LAN
 /// bridge stand-in), a card approval settling its charge record, and the resumes when the backend is back. The
-/// backend's reachability is <see cref="Backend"/>, the signals the till's network monitor and journal read.
+/// backend's reachability is the till's own <see cref="PosBackendSignals"/> over its cloud socket (pointed at the
+/// backend stand-in), which the network monitor and journal read; the stand-in stopped is the backend down.
 /// </summary>
 internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
 {
@@ -43,7 +45,10 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     private TillJournals _journals = null!;
     private TillAnswers _answers = null!;
 
-    public BackendSignals Backend { get; } = new();
+    private OrdersRig _rig = null!;
+    private GarvoraWebSocketClient _ws = null!;
+    private PosBackendSignals _signals = null!;
+
     public PosNetworkMonitor Network { get; private set; } = null!;
     public SyncRuntime TillSync => _journals.TillSync;
     public OrdersMonitorController Monitor { get; private set; } = null!;
@@ -74,9 +79,15 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         _me = new StaffIdentity((await sessions.CurrentUserSubAsync())!, "Nina", "owner");
         Directory.CreateDirectory(_dir);
         _http = rig.Auth.Http();
-        Network = new PosNetworkMonitor(Backend);
+        _rig = rig;
+        // The cloud socket and the till's network state over it, as PosMode composes them.
+        _ws = new GarvoraWebSocketClient(sessions, () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
+        _signals = new PosBackendSignals(_ws);
+        _ws.Connect();
+        await PosSeat.UntilAsync(() => _signals.IsAvailable);
+        Network = new PosNetworkMonitor(_signals);
 
-        _journals = await TillJournals.StartAsync(rig, _dir, station, _http, Backend);
+        _journals = await TillJournals.StartAsync(rig, _dir, station, _http, _signals);
         _answers = new TillAnswers(rig);
 
         var orders = new OrdersRepository(storage, sessions,
@@ -133,9 +144,19 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
             Checkout.HandOverAfterPay);
         Network.Start();
-        _back = new NetworkTrigger(Backend);
+        _back = new NetworkTrigger(_signals);
         _back.Start(() => _ = ResumeAsync());
     }
+
+    /// <summary>The backend stand-in stopped, and the till's socket seen to lose it.</summary>
+    public async Task BackendDownAsync()
+    {
+        await _rig.Auth.StopBackendAsync();
+        await PosSeat.UntilAsync(() => !_signals.IsAvailable);
+    }
+
+    /// <summary>The backend stand-in back at its address; the till's socket reconnects on its own.</summary>
+    public Task BackendUpAsync() => _rig.Auth.StartBackendAsync();
 
     private async Task CardApprovedAsync(CardChargeRequest req, string opId, CardTerminalPayment payment, ReaderTip tip)
     {
@@ -209,27 +230,13 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         await _life.CancelAsync();
         _back?.Dispose();
         Network.Stop();
+        _signals.Dispose();
+        await _ws.DisposeAsync();
         Checkout.Dispose();
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
         _journals.Dispose();
         _http.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    /// <summary>Whether the backend answers, as the till's socket tells it (the OS's network being up).</summary>
-    public sealed class BackendSignals : INetworkSignals
-    {
-        private volatile bool _up = true;
-
-        public bool IsAvailable => _up;
-
-        public event Action? Changed;
-
-        public void Set(bool up)
-        {
-            _up = up;
-            Changed?.Invoke();
-        }
     }
 }

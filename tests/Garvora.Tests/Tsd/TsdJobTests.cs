@@ -78,8 +78,8 @@ public sealed class TsdJobTests
         await using var rig = await TsdRig.StartAsync();
         var shell = await rig.ShellAsync();
         var who = shell.Who!;
-        // Offline: the network is down and the API cannot be reached.
-        rig.Network.Set(false);
+        // Offline: the backend stand-in is off the network and the API cannot be reached.
+        await rig.Auth.StopBackendAsync();
 
         var sid = await rig.Runtime.Client.OpenAsync(who, TsdOperationKind.Writeoff);
         Assert.NotEmpty(await rig.Runtime.Client.QueuedAsync(sid));
@@ -87,7 +87,7 @@ public sealed class TsdJobTests
         for (var i = 0; i < 100 && (await rig.Runtime.Client.QueuedAsync(sid)).All(r => r.Attempts == 0); i++)
             await Task.Delay(50);
 
-        rig.Network.Set(true);
+        await rig.Auth.StartBackendAsync();
 
         TsdApiResult<TsdSessionSummary>? seen = null;
         for (var i = 0; i < 100 && seen is not TsdApiResult<TsdSessionSummary>.Ok; i++)

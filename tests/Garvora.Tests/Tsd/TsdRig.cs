@@ -9,18 +9,6 @@ using Garvora.Tests.Auth;
 
 namespace Garvora.Tests.Tsd;
 
-/// <summary>The network as the OS reports it, switched by the test; while it is down no request leaves the machine.</summary>
-internal sealed class TestNetwork : DelegatingHandler, INetworkSignals
-{
-    public TestNetwork() : base(new HttpClientHandler()) { }
-    public bool IsAvailable { get; private set; } = true;
-    public event Action? Changed;
-    public void Set(bool up) { IsAvailable = up; Changed?.Invoke(); }
-
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        IsAvailable ? base.SendAsync(request, ct) : throw new HttpRequestException(HttpRequestError.ConnectionError, "network down");
-}
-
 /// <summary>
 /// A staff member signed in on moto's Cognito with the backend stand-in (<see cref="AuthRig"/>) and the station
 /// joined as the start joins it: the runtime on a fresh data folder, the registry and the shell controller, with
@@ -31,7 +19,6 @@ internal sealed class TsdRig : IAsyncDisposable
     public required AuthRig Auth { get; init; }
     public required string OwnerId { get; init; }
     public required TsdRuntime Runtime { get; init; }
-    public required TestNetwork Network { get; init; }
     public TsdShellController? Shell { get; private set; }
     private string Root { get; init; } = "";
 
@@ -40,9 +27,8 @@ internal sealed class TsdRig : IAsyncDisposable
         var auth = await AuthRig.StartAsync();
         var session = (await auth.OwnerAsync()).Sessions;
         var root = Directory.CreateTempSubdirectory("garvora-tsd-").FullName;
-        var network = new TestNetwork();
-        var runtime = new TsdRuntime("tsd", new AppDataLayout(root), session, () => "en", "1.0", http: auth.Http(inner: network), network: network);
-        return new TsdRig { Auth = auth, OwnerId = (await session.CurrentOwnerIdAsync())!, Runtime = runtime, Network = network, Root = root };
+        var runtime = new TsdRuntime("tsd", new AppDataLayout(root), session, () => "en", "1.0", http: auth.Http());
+        return new TsdRig { Auth = auth, OwnerId = (await session.CurrentOwnerIdAsync())!, Runtime = runtime, Root = root };
     }
 
     /// <summary>Starts the shell and enters the warehouse "main" (the snapshot is read on entry).</summary>
