@@ -8,6 +8,7 @@ using Garvora.Delivery.Tracking;
 using Garvora.OrderPipeline.Stub;
 using Garvora.Orders.Signals;
 using Garvora.Osrm.Stub;
+using Garvora.Platform.Stub;
 using Garvora.Sync;
 using Garvora.Tests.Auth;
 using Microsoft.AspNetCore.Builder;
@@ -18,7 +19,7 @@ namespace Garvora.Tests.Courier;
 /// A signed-in courier as the program composes one: the auth rig (moto's Cognito and S3, the
 /// backend stand-in), the shared sync runtime over the session's storage and transport, the order
 /// pipeline stand-in running on the orders bucket, and <see cref="CourierControllerFactory.Create"/>
-/// with a GPS source the test moves and the OSRM stand-in. The venue places and changes orders as
+/// with the GPS stand-in the test moves and the OSRM stand-in. The venue places and changes orders as
 /// order signals through 026's <see cref="OrderActionsRepository"/>, as its own apps write them.
 /// </summary>
 public sealed class CourierRig : IAsyncDisposable
@@ -33,13 +34,13 @@ public sealed class CourierRig : IAsyncDisposable
     public AuthServices Services { get; }
     public SyncRuntime Sync { get; }
     public CourierComposition Composition { get; }
-    public TestGps Gps { get; }
+    public GpsStub Gps { get; }
     public Uri BackendUrl => _auth.BackendUrl;
     public CourierController Controller => Composition.Controller;
     public OrderPipelineStub Pipeline { get; }
 
     private CourierRig(AuthRig auth, WebApplication osrm, AuthServices services, SyncRuntime sync,
-        CourierComposition composition, TestGps gps, OrderPipelineStub pipeline)
+        CourierComposition composition, GpsStub gps, OrderPipelineStub pipeline)
     {
         (_auth, _osrm, Services, Sync, Composition, Gps, Pipeline) = (auth, osrm, services, sync, composition, gps, pipeline);
         _pipeline = pipeline.Start();
@@ -62,7 +63,7 @@ public sealed class CourierRig : IAsyncDisposable
             var pipeline = new OrderPipelineStub(auth.Http(), new Uri("https://s3.amazonaws.com/"), brand.OrdersBucket, brand.DataBucket,
                 (await services.Sessions.CurrentOwnerIdAsync())!, new Uri(brand.ApiBase));
             var (osrm, osrmUrl) = await OsrmStub.StartAsync();
-            var gps = new TestGps();
+            var gps = new GpsStub();
             var composition = CourierControllerFactory.Create(services, sync, new CourierPlatform
             {
                 Location = gps,
@@ -155,26 +156,4 @@ public sealed class CourierRig : IAsyncDisposable
             return base.SendAsync(request, ct);
         }
     }
-}
-
-/// <summary>The platform's GPS as the tracker sees it: started on request, fixes pushed by the test.</summary>
-public sealed class TestGps : ILocationSource
-{
-    public event Action<LocationFix>? PositionChanged;
-    public bool Started { get; private set; }
-
-    public Task<LocationStartResult> StartAsync(LocationRequest request, CancellationToken ct = default)
-    {
-        Started = true;
-        return Task.FromResult(LocationStartResult.Started);
-    }
-
-    public Task StopAsync()
-    {
-        Started = false;
-        return Task.CompletedTask;
-    }
-
-    public void Move(double lat, double lng) =>
-        PositionChanged?.Invoke(new LocationFix(new(lat, lng), 8, 90, 5, DateTimeOffset.UtcNow));
 }

@@ -1,6 +1,7 @@
 using Garvora.Core.Session;
 using Garvora.Core.Platform;
 using Garvora.Orders.Data;
+using Garvora.Platform.Stub;
 using Garvora.Pos.Money;
 using Garvora.Pos.Offline;
 using Garvora.Pos.Sync;

@@ -1,3 +1,4 @@
+using Garvora.Platform.Stub;
 using Garvora.Sync.Autonomy;
 using Garvora.Tests.Auth;
 

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using Garvora.Auth;
 using Garvora.Auth.Social;
 using Garvora.Core.Config;
@@ -60,23 +59,5 @@ internal sealed class SharedLanDiscovery
         public IReadOnlyList<LanAdvert> Adverts { get { lock (venue._adverts) return [.. venue._adverts]; } }
 
         public void Close() => Advertise(null);
-    }
-}
-
-/// <summary>Software P-256 keys in memory, in place of the OS key provider (CNG/TPM).</summary>
-internal sealed class MemoryStationKeys : IStationKeyStore
-{
-    private readonly Dictionary<string, IStationKey> _keys = new(StringComparer.Ordinal);
-
-    public IStationKey Open(string name) => _keys.GetValueOrDefault(name)!;
-    public IStationKey Create(string name) => _keys[name] = new Key(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-    public void Delete(string name) => _keys.Remove(name);
-
-    private sealed class Key(ECDsa ec) : IStationKey
-    {
-        public EcJwk Jwk { get; } = EcJwk.Of(ec.ExportParameters(false).Q);
-        public string Level => "software";
-        public byte[] SignEs256(byte[] data) =>
-            ec.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

@@ -1,6 +1,7 @@
 using Garvora.Business.Locations;
 using Garvora.Business.Menu;
 using Garvora.Business.Voice;
+using Garvora.Platform.Stub;
 using Garvora.Tests.Business;
 using Garvora.Voice;
 
@@ -9,9 +10,9 @@ namespace Garvora.Tests.Voice;
 /// <summary>The assistant as the start composes it (AppShell's StartAssistantAsync): the back office's menu and
 /// venues (<see cref="RepositoryVoiceHost"/> over the business rig's env, its owner signed in on moto's Cognito),
 /// <see cref="AdminVoiceContext"/> and <see cref="AdminVoiceHandler"/> over them, and <see cref="VoiceRepository"/>
-/// through <see cref="SessionVoiceAuth"/> to the backend stand-in. Typed input only, so the recognizer (a device)
-/// hears nothing.</summary>
-internal sealed class VoiceHost(BusinessRig rig) : IVoiceSpeechEngine
+/// through <see cref="SessionVoiceAuth"/> to the backend stand-in, with the speech recognizer's stand-in (typed input
+/// only).</summary>
+internal sealed class VoiceHost(BusinessRig rig)
 {
     public RepositoryVoiceHost Admin { get; } = new(new MenuRepository(rig.Env), new LocationsRepository(rig.Env), "en");
 
@@ -25,10 +26,5 @@ internal sealed class VoiceHost(BusinessRig rig) : IVoiceSpeechEngine
 
     public VoiceSession Session(out VoiceRepository repo) =>
         new(new AdminVoiceContext(Admin), new AdminVoiceHandler(Admin, _ => Task.CompletedTask),
-            repo = new VoiceRepository(new SessionVoiceAuth(rig.Owner.Sessions), rig.Auth.Http()), this, new NoOpVoiceSpeaker());
-
-    public bool IsRecognitionAvailable() => false;
-    public Task StartAsync(string locale, bool preferCloud, IVoiceSpeechListener listener) => Task.CompletedTask;
-    public Task StopAsync() => Task.CompletedTask;
-    public Task CancelAsync() => Task.CompletedTask;
+            repo = new VoiceRepository(new SessionVoiceAuth(rig.Owner.Sessions), rig.Auth.Http()), new SpeechEngineStub(), new NoOpVoiceSpeaker());
 }
