@@ -7,7 +7,9 @@
 // (appendItems), settles a kitchen print claim (kitchenPrintOp) into kitchenPrints, keeps a message to the kitchen
 // (kitchenMsgOp, KitchenMsgSignals.cs) in kitchenMsgs, keeps a tender's adjustment (paymentAdjustOp,
 // PaymentAdjustSignals.cs) in posPayment.adjustments, and is refused when
-// expectStatus differs from the canon's status; a courier lifecycle command (courierLifecycleCmd) is
+// expectStatus differs from the canon's status; an accept (the order put in progress, its lines accepted, naming
+// who accepts) of an order another already accepted (acceptedBy) is refused, and the owner's live sockets are told who holds it
+// (order:accept_conflict); a courier lifecycle command (courierLifecycleCmd) is
 // judged against the order's courier and its courierLifecycle block and applied there or refused. A
 // reservation create or update lands in the owner's users/{owner}/reservations.json in the data bucket. A
 // folio signal ({DOMAIN}/{folioId}.folio.update.json) and an order charged to a room are applied to the owner's
@@ -101,7 +103,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             {
                 var canonKey = $"{m.Groups["dir"].Value}/{id}.order.json";
                 var canon = create ? new JsonObject { ["orderId"] = id } : await ReadAsync(ordersBucket, canonKey);
-                refusal = canon is null ? "order_not_found" : Apply(canon, body);
+                refusal = canon is null ? "order_not_found" : await AcceptLostAsync(id, canon, body) ?? Apply(canon, body);
                 if (refusal is null && location is not null) canon!["locationId"] ??= location;
                 if (refusal is null)
                 {
@@ -121,6 +123,19 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
         await MirrorReceiptsAsync();
+    }
+
+    /// <summary>An accept of an order another already holds loses the race: the owner's sockets hear who holds it.</summary>
+    private async Task<string?> AcceptLostAsync(string id, JsonObject canon, JsonObject signal)
+    {
+        var accept = Str(signal["status"]) == "in_progress" && signal["acceptedBy"] is JsonObject by
+            && (signal["itemChanges"] as JsonArray ?? []).All(l => Str(l?["workflowStatus"]) == "accepted");
+        if (!accept || canon["acceptedBy"] is not JsonObject holder || Str(holder["sub"]) == Str(signal["acceptedBy"]?["sub"])) return null;
+        await ApiAsync(HttpMethod.Post, "orders/events", new JsonObject
+        {
+            ["type"] = "order:accept_conflict", ["data"] = new JsonObject { ["orderId"] = id, ["acceptedBy"] = holder.DeepClone() },
+        });
+        return "accept_conflict";
     }
 
     private static string? Apply(JsonObject canon, JsonObject signal)

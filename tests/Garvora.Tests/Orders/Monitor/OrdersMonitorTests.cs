@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Auth.Canon;
 using Garvora.Core.Models;
@@ -44,21 +42,6 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
     private GarvoraWebSocketClient Socket(Garvora.Auth.Session.SessionManager? sessions = null) => new(sessions ?? rig.Owner.Sessions,
         () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
-
-    /// <summary>An order event as the pipeline posts it to the owner's open feeds.</summary>
-    private async Task PushAsync(string type, JsonObject data)
-    {
-        using var http = new HttpClient { BaseAddress = rig.Auth.BackendUrl };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await rig.Owner.Sessions.CurrentIdTokenAsync());
-        for (var tries = 0; ; tries++)
-        {
-            var reply = await http.PostAsync("/orders/events", new StringContent(
-                new JsonObject { ["type"] = type, ["data"] = data.DeepClone() }.ToJsonString(), Encoding.UTF8, "application/json"));
-            if ((int)JsonNode.Parse(await reply.Content.ReadAsStringAsync())!["delivered"]! > 0) return;
-            Assert.True(tries < 100, "the feed never registered");
-            await Task.Delay(50);
-        }
-    }
 
     private static async Task UntilAsync(Func<bool> done, int ms = 10_000)
     {
@@ -165,11 +148,17 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await monitor.StartAsync();
         await UntilAsync(() => socket.State == WsState.Connected);
         var order = monitor.Orders.Orders.Concat(monitor.Orders.AwaitingAcceptance).Single(o => o.OrderId == ours);
+        var bo = new AcceptedBy("waiter-2", "Bo", "waiter");
 
-        // Another device lost a race over an order this one never accepted: silence.
-        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = "ORD-ELSEWHERE", ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2" } });
+        // Two other waiters race over an order this monitor never accepted: the loser's conflict is not ours.
+        var elsewhere = (await rig.PlaceAsync("new", ("l1", "Tea", 3, false))).ToUpperInvariant();
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, elsewhere, ["l1"], acceptedBy: bo);
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, elsewhere, ["l1"], acceptedBy: new AcceptedBy("waiter-3", "Al", "waiter"));
+        // Another waiter's device accepts ours first; this monitor's accept then loses at the pipeline.
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, ours, ["l1"], acceptedBy: bo);
+        await rig.Pipeline.DrainAsync();
         await monitor.AcceptOrderAsync(order);
-        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = ours, ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2", ["name"] = "Bo" } });
+        await rig.Pipeline.DrainAsync();
 
         await UntilAsync(() => conflicts.Count > 0);
         var conflict = Assert.Single(conflicts);
