@@ -1,9 +1,6 @@
-using Garvora.Core.Config;
 using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;
-using Garvora.Orders.Hall;
-using Garvora.Orders.Kiosk;
 using Garvora.Orders.Logic;
 using Garvora.Orders.RuSale;
 

@@ -1,19 +1,15 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
-using Garvora.LanBridge.Stub;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
-using Garvora.Orders.Kiosk;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Model;
 using Garvora.Pos.Design.Session;
 using Garvora.Pos.Design.Write;
-using Garvora.Pos.Kiosk;
 using Garvora.Pos.Money;
 using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
-using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 

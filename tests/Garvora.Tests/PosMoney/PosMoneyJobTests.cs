@@ -3,14 +3,10 @@ using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Data;
 using Garvora.Orders.Pay;
-using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
-using Garvora.Pos.Money.GiftCardLoad;
 using Garvora.Pos.Money.Layaway;
-using Garvora.Pos.Money.PayLink;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Tests.Auth;
-using Garvora.Tests.PosController;
 using Garvora.Tests.Orders;
 
 namespace Garvora.Tests.PosMoney;

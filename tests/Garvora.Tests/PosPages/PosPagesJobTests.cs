@@ -1,8 +1,6 @@
-using System.Text.Json.Nodes;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Host;
-using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosHost;

@@ -5,7 +5,6 @@ using Garvora.Core.Net;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Pay;
 using Garvora.Orders.State;
 using Garvora.Tests.Auth;
 
