@@ -25,7 +25,7 @@ public sealed class AuthRig : IAsyncDisposable
     private static readonly IReadOnlyDictionary<string, BrandPoolFacts> Original = Brands.PoolFacts;
 
     private readonly Moto _moto;
-    private readonly WebApplication _backend;
+    private WebApplication _backend;
     public Uri BackendUrl { get; }
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "garvora-auth-" + Guid.NewGuid().ToString("N"));
     public MemorySecretStore Secrets { get; } = new();
@@ -85,15 +85,40 @@ public sealed class AuthRig : IAsyncDisposable
         return auth;
     }
 
-    /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does.</summary>
-    public Task StopBackendAsync() => _backend.StopAsync();
+    /// <summary>Adds one of <paramref name="ownerId"/>'s staff (or devices) to the pool, its owner and role in the
+    /// pool's custom attributes as the id token carries them, and signs it in on a device of its own name.</summary>
+    public async Task<AuthServices> StaffAsync(string email, string ownerId, string role)
+    {
+        await AddUserAsync(email, Password, new JsonObject { ["custom:ownerId"] = ownerId, ["custom:role"] = role });
+        var auth = Create(new MemorySecretStore(), email);
+        Assert.IsType<SignInOutcome.Success>(await auth.Gateway.SignInAsync(email, Password));
+        return auth;
+    }
 
-    public async Task AddUserAsync(string email, string password)
+    /// <summary>Takes the backend stand-in off the network (moto stays), as a lost connection does: open sockets are
+    /// cut, not waited for.</summary>
+    public async Task StopBackendAsync()
+    {
+        using var cut = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await _backend.StopAsync(cut.Token);
+    }
+
+    /// <summary>Brings a stopped backend stand-in back at the same address, as a backend that restarted: what it kept
+    /// in memory is gone.</summary>
+    public async Task StartBackendAsync()
+    {
+        await _backend.DisposeAsync();
+        _backend = BackendHost.Build(BackendUrl.ToString().TrimEnd('/'));
+        await _backend.StartAsync();
+    }
+
+    public async Task AddUserAsync(string email, string password, JsonObject? attributes = null)
     {
         await AwsAsync("AWSCognitoIdentityProviderService.AdminCreateUser", "cognito-idp", new JsonObject
         {
             ["UserPoolId"] = PoolId, ["Username"] = email, ["MessageAction"] = "SUPPRESS",
-            ["UserAttributes"] = new JsonArray(new JsonObject { ["Name"] = "email", ["Value"] = email }),
+            ["UserAttributes"] = new JsonArray([new JsonObject { ["Name"] = "email", ["Value"] = email },
+                .. (attributes ?? []).Select(a => (JsonNode)new JsonObject { ["Name"] = a.Key, ["Value"] = a.Value!.DeepClone() })]),
         });
         await AwsAsync("AWSCognitoIdentityProviderService.AdminSetUserPassword", "cognito-idp", new JsonObject
         {

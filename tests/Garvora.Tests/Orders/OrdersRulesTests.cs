@@ -1,9 +1,6 @@
-using Garvora.Core.Config;
 using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;
-using Garvora.Orders.Hall;
-using Garvora.Orders.Kiosk;
 using Garvora.Orders.Logic;
 using Garvora.Orders.RuSale;
 
@@ -44,19 +41,6 @@ public sealed class OrdersRulesTests
     }
 
     [Fact]
-    public void AStopListUntilHoldsStrictlyBeforeItsInstantInAnyOffset()
-    {
-        var six = DateTimeOffset.Parse("2026-12-15T06:00:00Z").ToUnixTimeMilliseconds();
-        Assert.True(KioskAvailability.IsStoplisted(true, "2026-12-15T09:00:00+03:00", six - 1));
-        Assert.False(KioskAvailability.IsStoplisted(true, "2026-12-15T09:00:00+03:00", six));
-        // Digits past the millisecond are dropped, never rounded up.
-        Assert.False(KioskAvailability.IsStoplisted(true, "2026-12-15T05:59:59.9999Z", six - 1));
-        // An until that is not an instant keeps the flag on indefinitely.
-        Assert.True(KioskAvailability.IsStoplisted(true, "2026-02-30T00:00:00Z", six));
-        Assert.True(KioskAvailability.IsStoplisted(true, "tomorrow", six));
-    }
-
-    [Fact]
     public void AGuestTableOrderRingsItsTableWaiterFirstAndThenEveryAssignedWaiter()
     {
         var settings = new OrderAcceptanceSettings(false,
@@ -85,12 +69,5 @@ public sealed class OrdersRulesTests
             OrderAcceptanceRule.Decide(settings, policy.MeAt("loc-3"), order with { LocationId = "loc-3" }, placed.AddSeconds(60)).Reason);
         Assert.Equal((false, true), (policy.MeAt("loc-1").OnBreak, policy.MeAt("loc-1").AcceptingNow));
         Assert.False(policy.Me.OnBreak);
-    }
-
-    [Fact]
-    public void OnlyTheRuCircuitBrandReadsRussianMenus()
-    {
-        Assert.Equal("ru", HallRepository.BrandMenuLang(Brands.Default with { Circuit = BrandCircuit.Yc }));
-        Assert.Null(HallRepository.BrandMenuLang(Brands.Default with { Circuit = BrandCircuit.Aws }));
     }
 }

@@ -52,7 +52,9 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     public async Task AStaffPinOrBadgeMakesItsHolderTheActiveCashier()
     {
         await using var till = await PosController.PosTill.OpenAsync(rig, "till-s2");
-        await rig.Staff.PutAsync("/admin/staff/pin", new JsonObject { ["targetSub"] = "emp-lena", ["pin"] = "4821" });
+        // The back office sets a colleague's PIN and another's badge over the staff PIN client.
+        var pins = new StaffPinClient(rig.Staff.PostAsync, rig.Staff.PutAsync);
+        await pins.SetPinAsync("emp-lena", "4821", null);
 
         Assert.Null(await till.Controller.VerifyPinAsync("1111"));
         var op = await till.Controller.VerifyPinAsync("4821");
@@ -60,7 +62,7 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal("emp-lena", till.Controller.ActiveOperator.Value?.Sub);
 
         // A badge set for a colleague opens the till as them.
-        await rig.Staff.PutAsync("/admin/staff/pin/badge", new JsonObject { ["targetSub"] = "emp-omar", ["badge"] = "B-0042" });
+        await pins.SetBadgeAsync("emp-omar", "B-0042", null);
         till.Controller.SetActiveOperator(await till.Controller.VerifyBadgeAsync("B-0042"));
         Assert.Equal("emp-omar", till.Controller.ActiveOperator.Value?.Sub);
     }
@@ -135,10 +137,9 @@ public sealed class PosShiftJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         // Alone in the work chat, the owner has nobody to call.
         Assert.Equal(AssistOutcomeKind.Nobody, (await ownerAssist.CallAsync(LocationId, "Till 1", null, "{name} at {place}")).Kind);
 
-        // A cashier of the owner's (the stand-in reads the token's claims unverified).
-        var claims = new JsonObject { ["sub"] = "emp-kim", ["custom:ownerId"] = owner, ["custom:role"] = "cashier", ["name"] = "Kim" };
-        var token = "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(claims.ToJsonString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".x";
-        var cashier = new StaffApi(rig.Owner.Http, _ => Task.FromResult(rig.Brand.ApiBase), _ => Task.FromResult(token));
+        // A cashier of the owner's, signed in on the user pool on a till of its own.
+        var kim = await rig.Auth.StaffAsync("kim@example.com", owner, "cashier");
+        var cashier = new StaffApi(kim.Http, _ => Task.FromResult(rig.Brand.ApiBase), async ct => await kim.Sessions.CurrentIdTokenAsync(ct) ?? "");
         var assist = new ManagerAssistClient(new AssistPorts(cashier.GetAsync, cashier.PostAsync), () => true);
 
         var called = await assist.CallAsync(LocationId, "Till 1", null, "{name} at {place}");

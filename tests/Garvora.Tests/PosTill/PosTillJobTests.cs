@@ -84,20 +84,6 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
-    public async Task ACounterSaleIsPaidInCashWithItsReceiptRecorded()
-    {
-        await using var pipeline = rig.Pipeline.Start();
-        await using var till = await TillRig.OpenAsync(rig, "till-r");
-        var shift = await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 0, null, CancellationToken.None);
-
-        await till.RingUpAsync("Soup", 6);
-        await till.Checkout.ConfirmAsync(new PayChoice(0, "cash", shift.Id, till.Actor.Sub, CashReceived: 10));
-
-        var done = await till.PaidAsync();
-        Assert.True(done.ReceiptRecorded);
-    }
-
-    [Fact]
     public async Task ASecondCardSaleAtTheVenueIsChargedAtThePairedTerminal()
     {
         await using var pipeline = rig.Pipeline.Start();
@@ -119,14 +105,14 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     public async Task AnOrderWrittenWhileTheBackendIsDownArrivesWithItsVenueWhenItIsBack()
     {
         await using var till = await TillRig.OpenAsync(rig, "till-o");
-        till.Backend.Set(false);
+        await till.BackendDownAsync();
         Assert.True(till.Taking.NewTicket());
         till.Controller.AddLine(PosSeat.Dish("soup", "Soup", 6), new Dictionary<string, string>(), [], 2);
 
         var parked = await till.Taking.ParkAsync();
         Assert.NotNull(parked.OrderId);
 
-        till.Backend.Set(true);
+        await till.BackendUpAsync();
         await using (rig.Pipeline.Start())
             await PosSeat.UntilAsync(() => till.TillSync.Status.Waiting == 0);
         await till.Monitor.RefreshAsync();

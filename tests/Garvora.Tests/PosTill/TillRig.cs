@@ -1,4 +1,5 @@
 using Garvora.Core.Models;
+using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;
@@ -28,7 +29,8 @@ namespace Garvora.Tests.PosTill;
 /// stand-in, order signals to moto's S3), the orders monitor writing through that journal's signal sink, the shift
 /// and receipt journals, the controller, checkout and the card flow on the bridge the till paired with (the LAN
 /// bridge stand-in), a card approval settling its charge record, and the resumes when the backend is back. The
-/// backend's reachability is <see cref="Backend"/>, the signals the till's network monitor and journal read.
+/// backend's reachability is the till's own <see cref="PosBackendSignals"/> over its cloud socket (pointed at the
+/// backend stand-in), which the network monitor and journal read; the stand-in stopped is the backend down.
 /// </summary>
 internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
 {
@@ -40,16 +42,23 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     private CardChargeFlow? _card;
     private NetworkTrigger? _back;
     private readonly PosDetailOpener _detail;
+    private TillJournals _journals = null!;
+    private TillAnswers _answers = null!;
 
-    public BackendSignals Backend { get; } = new();
+    private OrdersRig _rig = null!;
+    private GarvoraWebSocketClient _ws = null!;
+    private PosBackendSignals _signals = null!;
+
     public PosNetworkMonitor Network { get; private set; } = null!;
-    public SyncRuntime TillSync { get; private set; } = null!;
+    public SyncRuntime TillSync => _journals.TillSync;
     public OrdersMonitorController Monitor { get; private set; } = null!;
     public PosOrderController Controller { get; private set; } = null!;
     public TakingHost Taking { get; private set; } = null!;
     public CheckoutHost Checkout { get; private set; } = null!;
-    public ShiftLedger Ledger { get; private set; } = null!;
+    public ShiftLedger Ledger => _journals.Ledger;
     public List<string> Flashes { get; } = [];
+    /// <summary>The shell's approvals and the location's limits, as the pay page asks them.</summary>
+    public TillAnswers Answers => _answers;
 
     /// <summary>The card flow on the paired terminal, whose state the pay page shows and answers; null unpaired.</summary>
     public CardChargeFlow? Card => _card;
@@ -73,14 +82,16 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         _me = new StaffIdentity((await sessions.CurrentUserSubAsync())!, "Nina", "owner");
         Directory.CreateDirectory(_dir);
         _http = rig.Auth.Http();
-        Network = new PosNetworkMonitor(Backend);
+        _rig = rig;
+        // The cloud socket and the till's network state over it, as PosMode composes them.
+        _ws = new GarvoraWebSocketClient(sessions, () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
+        _signals = new PosBackendSignals(_ws);
+        _ws.Connect();
+        await PosSeat.UntilAsync(() => _signals.IsAvailable);
+        Network = new PosNetworkMonitor(_signals);
 
-        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
-            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), _http),
-            ShiftJournal.Ids, _http);
-        TillSync = new SyncRuntime("pos", new AppDataLayout(_dir), storage, sessions, installationId: station,
-            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: Backend, http: _http);
-        await TillSync.StartAsync();
+        _journals = await TillJournals.StartAsync(rig, _dir, station, _http, _signals);
+        _answers = new TillAnswers(rig);
 
         var orders = new OrdersRepository(storage, sessions,
             async ct => await storage.DownloadTextAsync(brand.DataBucket, $"users/{owner}/orders.user.json", ct) ?? "{}",
@@ -90,10 +101,6 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), null);
         await Monitor.StartAsync();
 
-        var takeResponse = (string op) => rpc.TakeResponse(op) ?? "";
-        var shiftJournal = new ShiftJournalCommands(new ShiftJournal(() => TillSync.Engine, takeResponse));
-        var receiptsJournal = new ReceiptsJournal(() => TillSync.Engine, takeResponse);
-        Ledger = ShiftLedger.CreateDefault(_dir);
         Monitor.Actions.Sink = new PosLedgerSink(TillSync.Signals, Ledger);
         var seq = new FileOfflineSeqCounter(Path.Combine(_dir, "offline-seq.txt"));
         Controller = new PosOrderController(new PosControllerServices
@@ -107,8 +114,8 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
             Fiscal = new PosFiscalChannel(Cloud: rig.Relay),
             OfflineRefs = new OfflineRefIssuer("P" + station[..Math.Min(4, station.Length)], seq),
             IsOnline = Network.IsOnline,
-            ShiftJournal = () => shiftJournal,
-            ReceiptsJournal = () => receiptsJournal,
+            ShiftJournal = () => _journals.Shifts,
+            ReceiptsJournal = () => _journals.Receipts,
             RefundSagas = new RefundSagaStore(Path.Combine(_dir, "refund-sagas")),
             SaleSagas = new SaleSagaStore(Path.Combine(_dir, "sale-sagas")),
             ShiftLedger = Ledger,
@@ -142,9 +149,19 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         Taking = new TakingHost(Controller, () => Checkout.IsPaying, () => Monitor.Orders.Orders, Monitor.OrderFolder,
             Checkout.HandOverAfterPay);
         Network.Start();
-        _back = new NetworkTrigger(Backend);
+        _back = new NetworkTrigger(_signals);
         _back.Start(() => _ = ResumeAsync());
     }
+
+    /// <summary>The backend stand-in stopped, and the till's socket seen to lose it.</summary>
+    public async Task BackendDownAsync()
+    {
+        await _rig.Auth.StopBackendAsync();
+        await PosSeat.UntilAsync(() => !_signals.IsAvailable);
+    }
+
+    /// <summary>The backend stand-in back at its address; the till's socket reconnects on its own.</summary>
+    public Task BackendUpAsync() => _rig.Auth.StartBackendAsync();
 
     private async Task CardApprovedAsync(CardChargeRequest req, string opId, CardTerminalPayment payment, ReaderTip tip)
     {
@@ -184,7 +201,7 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         return Assert.IsType<PaymentProgress.Done>(Checkout.State.Value.Progress);
     }
 
-    // ---- the screen's side of the checkout, as PosCheckoutPorts answers it
+    // ---- the screen's side of the checkout, as PosCheckoutPorts answers it (its approvals and limits: TillAnswers)
     public void OpenDetail(OrderSummary order) => _detail.Open(order);
     public void CloseDetail() => _detail.Close();
 
@@ -192,10 +209,10 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
     public void Flash(string text) { lock (Flashes) Flashes.Add(text); }
     public Task RefreshOrdersAsync() => Monitor.RefreshAsync();
     public ReceiptAudit Audit(ReceiptApproval approval = null!) => new() { Approval = approval };
-    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => Task.FromResult<ReceiptApproval>(null!);
-    public bool? CanApprove => false;
+    public Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) => _answers.RequestApprovalAsync(kind, detail);
+    public bool? CanApprove => _answers.CanApprove;
     public CheckoutActor Actor => new(_me.Sub, _me.Name, _me.Role);
-    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => Task.FromResult<long?>(null);
+    public Task<long?> DebtLimitMinorAsync(string locationId, CancellationToken ct) => _answers.DebtLimitMinorAsync(locationId, ct);
 
     public async Task<TerminalInfo> ProbeTerminalAsync(string locationId, CancellationToken ct) =>
         _terminal is not null && await _terminal.StatusAsync(ct) is TerminalAvailability.Available a ? a.Info : null!;
@@ -218,28 +235,13 @@ internal sealed class TillRig : ICheckoutPorts, IAsyncDisposable
         await _life.CancelAsync();
         _back?.Dispose();
         Network.Stop();
+        _signals.Dispose();
+        await _ws.DisposeAsync();
         Checkout.Dispose();
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
-        TillSync.Dispose();
-        Ledger.Dispose();
+        _journals.Dispose();
         _http.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    /// <summary>Whether the backend answers, as the till's socket tells it (the OS's network being up).</summary>
-    public sealed class BackendSignals : INetworkSignals
-    {
-        private volatile bool _up = true;
-
-        public bool IsAvailable => _up;
-
-        public event Action? Changed;
-
-        public void Set(bool up)
-        {
-            _up = up;
-            Changed?.Invoke();
-        }
     }
 }

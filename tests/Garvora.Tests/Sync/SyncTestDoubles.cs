@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using Garvora.Auth;
 using Garvora.Auth.Social;
 using Garvora.Core.Config;
@@ -11,23 +10,6 @@ using Garvora.Sync;
 using Garvora.Sync.Autonomy;
 
 namespace Garvora.Tests.Sync;
-
-/// <summary>A service session of a device the test plays (the LAN bridge, a staff member's terminal), its brand's
-/// API base the backend stand-in; the product's own clients sign in on moto's Cognito (AuthRig) instead.</summary>
-internal sealed class TestSessions(Uri apiBase, string sub = "sub-1", string owner = "owner-1") : ISessionProviding
-{
-    public BrandInfo Brand { get; } = Brands.Default with { ApiBase = apiBase.ToString().TrimEnd('/') };
-    public Task<bool> IsSignedInAsync(CancellationToken ct = default) => Task.FromResult(true);
-    public Task<string?> CurrentUserSubAsync(CancellationToken ct = default) => Task.FromResult<string?>(sub);
-    /// <summary>An unsigned id token naming the account, as the sign-in stand-in issues them.</summary>
-    public Task<string?> CurrentIdTokenAsync(CancellationToken ct = default) => Task.FromResult<string?>(
-        "eyJhbGciOiJub25lIn0." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
-            "{\"sub\":\"" + sub + "\",\"custom:ownerId\":\"" + owner + "\"}")).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".");
-    public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default) => Task.FromResult<string?>(owner);
-    public Task<string?> CurrentRoleAsync(CancellationToken ct = default) => Task.FromResult<string?>("cashier");
-    public Task<string?> CurrentNameAsync(CancellationToken ct = default) => Task.FromResult<string?>("Test");
-    public Task<string?> CurrentEmailAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
-}
 
 internal static class SyncTestNet
 {
@@ -77,23 +59,5 @@ internal sealed class SharedLanDiscovery
         public IReadOnlyList<LanAdvert> Adverts { get { lock (venue._adverts) return [.. venue._adverts]; } }
 
         public void Close() => Advertise(null);
-    }
-}
-
-/// <summary>Software P-256 keys in memory, in place of the OS key provider (CNG/TPM).</summary>
-internal sealed class MemoryStationKeys : IStationKeyStore
-{
-    private readonly Dictionary<string, IStationKey> _keys = new(StringComparer.Ordinal);
-
-    public IStationKey Open(string name) => _keys.GetValueOrDefault(name)!;
-    public IStationKey Create(string name) => _keys[name] = new Key(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-    public void Delete(string name) => _keys.Remove(name);
-
-    private sealed class Key(ECDsa ec) : IStationKey
-    {
-        public EcJwk Jwk { get; } = EcJwk.Of(ec.ExportParameters(false).Q);
-        public string Level => "software";
-        public byte[] SignEs256(byte[] data) =>
-            ec.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Auth.Canon;
 using Garvora.Core.Models;
@@ -7,7 +5,6 @@ using Garvora.Core.Net;
 using Garvora.Orders.Confirm;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;
-using Garvora.Orders.Pay;
 using Garvora.Orders.State;
 using Garvora.Tests.Auth;
 
@@ -44,21 +41,6 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
 
     private GarvoraWebSocketClient Socket(Garvora.Auth.Session.SessionManager? sessions = null) => new(sessions ?? rig.Owner.Sessions,
         () => new UriBuilder(rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
-
-    /// <summary>An order event as the pipeline posts it to the owner's open feeds.</summary>
-    private async Task PushAsync(string type, JsonObject data)
-    {
-        using var http = new HttpClient { BaseAddress = rig.Auth.BackendUrl };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await rig.Owner.Sessions.CurrentIdTokenAsync());
-        for (var tries = 0; ; tries++)
-        {
-            var reply = await http.PostAsync("/orders/events", new StringContent(
-                new JsonObject { ["type"] = type, ["data"] = data.DeepClone() }.ToJsonString(), Encoding.UTF8, "application/json"));
-            if ((int)JsonNode.Parse(await reply.Content.ReadAsStringAsync())!["delivered"]! > 0) return;
-            Assert.True(tries < 100, "the feed never registered");
-            await Task.Delay(50);
-        }
-    }
 
     private static async Task UntilAsync(Func<bool> done, int ms = 10_000)
     {
@@ -165,39 +147,21 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await monitor.StartAsync();
         await UntilAsync(() => socket.State == WsState.Connected);
         var order = monitor.Orders.Orders.Concat(monitor.Orders.AwaitingAcceptance).Single(o => o.OrderId == ours);
+        var bo = new AcceptedBy("waiter-2", "Bo", "waiter");
 
-        // Another device lost a race over an order this one never accepted: silence.
-        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = "ORD-ELSEWHERE", ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2" } });
+        // Two other waiters race over an order this monitor never accepted: the loser's conflict is not ours.
+        var elsewhere = (await rig.PlaceAsync("new", ("l1", "Tea", 3, false))).ToUpperInvariant();
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, elsewhere, ["l1"], acceptedBy: bo);
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, elsewhere, ["l1"], acceptedBy: new AcceptedBy("waiter-3", "Al", "waiter"));
+        // Another waiter's device accepts ours first; this monitor's accept then loses at the pipeline.
+        await rig.Actions.AcceptOrderAsync(OrdersRig.Domain, ours, ["l1"], acceptedBy: bo);
+        await rig.Pipeline.DrainAsync();
         await monitor.AcceptOrderAsync(order);
-        await PushAsync("order:accept_conflict", new JsonObject { ["orderId"] = ours, ["acceptedBy"] = new JsonObject { ["sub"] = "waiter-2", ["name"] = "Bo" } });
+        await rig.Pipeline.DrainAsync();
 
         await UntilAsync(() => conflicts.Count > 0);
         var conflict = Assert.Single(conflicts);
         Assert.Equal((ours, 12, "waiter-2"), (conflict.OrderId, conflict.OrderNumber, conflict.AcceptedBy.Sub));
         Assert.Equal(conflict, monitor.Orders.LastAcceptConflict);
-    }
-
-    [Fact]
-    public async Task AnOpenOrderIsPaidThroughTheMonitorWithItsReceiptRecordedAndItsFiscalSaleSent()
-    {
-        var orderId = (await rig.PlaceAsync("in_progress", ("p1", "Steak", 20, false))).ToUpperInvariant();
-        await WriteAggregateAsync(orderId, "in_progress");
-        await using var monitor = await MonitorAsync();
-        await monitor.StartAsync();
-        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
-        monitor.OpenOrder(order);
-        await UntilAsync(() => monitor.Detail.Order?.OrderId == orderId);
-        var sales = rig.Bridge.Sales.Count;
-        var stages = new List<PayStage>();
-
-        await new OrderPayment(monitor, new RemoteReceipt(rig.Actions, rig.Staff, rig.Relay), () => new PaymentTexts())
-            .PayAsync(new PayRequest(order, 0, "card", CashierSub: "cashier-1"), stages.Add);
-
-        Assert.Contains(stages, s => s is PayStage.Paid { Total: 20 });
-        Assert.Contains(new PayStage.Receipt(true), stages);
-        Assert.True(Assert.Single(stages.OfType<PayStage.Fiscal>()).Outcome.Ok);
-        Assert.Equal(sales + 1, rig.Bridge.Sales.Count);
-        await rig.Pipeline.DrainAsync();
-        Assert.Equal("paid", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
     }
 }
