@@ -1,4 +1,3 @@
-using System.Globalization;
 using Garvora.Core.Models;
 using Garvora.Device;
 using Garvora.Pos.Card;
@@ -46,13 +45,7 @@ internal sealed class PosCheckoutPorts(PosMode till, StaffPinClient pins) : IChe
     {
         var pin = await AskPin(detail);
         if (pin == AskRemote) return await RemoteApprovalAsync(kind, detail) ?? null!;
-        if (pin is not { Length: > 0 } || await pins.VerifyPinAsync(pin) is not { } op) return null!;
-        return new ReceiptApproval
-        {
-            BySub = op.Sub, ByName = op.Name, ByRole = op.Role, Kind = kind.Wire(), Detail = detail, Ticket = op.Ticket,
-            At = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture),
-            Via = "pin",
-        };
+        return await PosPinApproval.OfAsync(pins, pin, kind, detail) ?? null!;
     }
 
     /// <summary>What the PIN prompt answers when the cashier asks a manager on another device instead.</summary>

@@ -1,4 +1,4 @@
-using System.Globalization;
+using Garvora.App.Pos;
 using Garvora.Core.Platform;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
@@ -63,16 +63,8 @@ internal sealed class TillAnswers(OrdersRig rig)
     /// <summary>The manager's PIN an approval is asked with (the pay page's PIN prompt); none by default.</summary>
     public Func<string, Task<string?>> AskPin { get; set; } = _ => Task.FromResult<string?>(null);
 
-    public async Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail)
-    {
-        if (await AskPin(detail) is not { Length: > 0 } pin || await _pins.VerifyPinAsync(pin) is not { } op) return null!;
-        return new ReceiptApproval
-        {
-            BySub = op.Sub, ByName = op.Name, ByRole = op.Role, Kind = kind.Wire(), Detail = detail, Ticket = op.Ticket,
-            At = DateTimeOffset.UtcNow.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture),
-            Via = "pin",
-        };
-    }
+    public async Task<ReceiptApproval> RequestApprovalAsync(ApprovalKind kind, string detail) =>
+        await PosPinApproval.OfAsync(_pins, await AskPin(detail), kind, detail) ?? null!;
 
     public bool? CanApprove => null;
 
