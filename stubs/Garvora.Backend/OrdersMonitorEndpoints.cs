@@ -101,17 +101,5 @@ public static class OrdersMonitorEndpoints
     }
 
     /// <summary>The owner a JWT's claims name (custom:ownerId, else its sub).</summary>
-    internal static string? OwnerOf(string token)
-    {
-        var parts = token.Split('.');
-        if (parts.Length < 2) return null;
-        try
-        {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
-            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
-            return c["custom:ownerId"]?.GetValue<string>() ?? sub;
-        }
-        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
-    }
+    internal static string? OwnerOf(string token) => PosServiceEndpoints.AccountOf(token)?.Owner;
 }

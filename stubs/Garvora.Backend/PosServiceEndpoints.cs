@@ -131,8 +131,13 @@ public static class PosServiceEndpoints
     internal static Account? Caller(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
-        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-        var parts = auth["Bearer ".Length..].Split('.');
+        return auth.StartsWith("Bearer ", StringComparison.Ordinal) ? AccountOf(auth["Bearer ".Length..]) : null;
+    }
+
+    /// <summary>The account a JWT names: sub, and custom:ownerId (the sub when absent).</summary>
+    internal static Account? AccountOf(string token)
+    {
+        var parts = token.Split('.');
         if (parts.Length < 2) return null;
         try
         {

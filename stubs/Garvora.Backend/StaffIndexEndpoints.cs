@@ -75,20 +75,11 @@ public static class StaffIndexEndpoints
     private static string Str(JsonNode? n) => n is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : "";
 
     /// <summary>The caller's sub and the owner it acts for (its custom:ownerId claim, else its sub), read from its
-    /// bearer JWT, not verified.</summary>
-    internal static (string Sub, string Owner)? Claims(HttpRequest req)
+    /// bearer JWT (the Authorization header, "Bearer " or bare), not verified.</summary>
+    internal static PosServiceEndpoints.Account? Claims(HttpRequest req)
     {
         var auth = req.Headers.Authorization.ToString();
-        var parts = (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..] : auth).Trim().Split('.');
-        if (parts.Length < 2) return null;
-        try
-        {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='))));
-            var sub = Str(claims?["sub"]);
-            return sub.Length == 0 ? null : (sub, Str(claims?["custom:ownerId"]) is { Length: > 0 } owner ? owner : sub);
-        }
-        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException) { return null; }
+        return PosServiceEndpoints.AccountOf((auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..] : auth).Trim());
     }
 }
 

@@ -113,24 +113,6 @@ public sealed partial class OrderPipelineStub
             Exec(tx, Insert("refunds", ["location_id", "date", "amount"]), [Str(r["locationId"]), Str(r["date"]), Math.Abs((Num(r["total"]) ?? 0))]);
     });
 
-    /// <summary>A new SQLite file built by <paramref name="fill"/> in one transaction, as its bytes.</summary>
-    private static byte[] Sqlite(Action<SqliteTransaction> fill)
-    {
-        var path = Path.Combine(Path.GetTempPath(), "analytics-" + Guid.NewGuid().ToString("N") + ".db");
-        try
-        {
-            using (var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
-            {
-                db.Open();
-                using var tx = db.BeginTransaction();
-                fill(tx);
-                tx.Commit();
-            }
-            return File.ReadAllBytes(path);
-        }
-        finally { File.Delete(path); }
-    }
-
     /// <summary>The order's service fee when switched on: a percentage of the lines, else its amount.</summary>
     private static double ServiceCharge(JsonObject? fee, double gross) =>
         fee?["enabled"] is JsonValue on && on.TryGetValue<bool>(out var enabled) && enabled

@@ -46,45 +46,51 @@ public sealed partial class OrderPipelineStub
     }
 
     /// <summary>One location's receipts as a SQLite file's bytes.</summary>
-    private static byte[] ReceiptsDb(IEnumerable<JsonObject> receipts)
+    private static byte[] ReceiptsDb(IEnumerable<JsonObject> receipts) => Sqlite(tx =>
     {
-        var path = Path.Combine(Path.GetTempPath(), "receipts-" + Guid.NewGuid().ToString("N") + ".db");
+        Exec(tx, "CREATE TABLE receipts (id TEXT PRIMARY KEY, number INTEGER, type TEXT, location_id TEXT, order_id TEXT, "
+            + "order_number TEXT, shift_id TEXT, cashier_sub TEXT, cashier_name TEXT, issued_at TEXT, date TEXT, currency TEXT, "
+            + "subtotal REAL, service_fee REAL, tip REAL, total REAL, pay_method TEXT, received REAL, change REAL, "
+            + "original_receipt_id TEXT, reason TEXT, audit TEXT, client_key TEXT, discount TEXT, terminal TEXT, payments TEXT, "
+            + "table_label TEXT, void TEXT, correction_kind TEXT)", []);
+        Exec(tx, "CREATE TABLE receipt_items (receipt_id TEXT, idx INTEGER, item_id TEXT, name TEXT, options TEXT, qty REAL, "
+            + "unit_price REAL, line_total REAL, ref_idx INTEGER, snapshot TEXT)", []);
+        foreach (var r in receipts)
+        {
+            var cashier = r["cashier"] as JsonObject;
+            Exec(tx, Insert("receipts", ReceiptColumns),
+            [
+                r["id"], r["number"], r["type"], r["locationId"], r["orderId"], r["orderNumber"], r["shiftId"], cashier?["sub"],
+                cashier?["name"], r["issuedAt"], r["date"], r["currency"], r["subtotal"], r["serviceFee"], r["tip"], r["total"],
+                r["payMethod"], r["received"], r["change"], r["originalReceiptId"], r["reason"], r["audit"], r["clientKey"],
+                r["discount"], r["terminal"], r["payments"], r["tableLabel"], r["void"], r["correctionKind"],
+            ]);
+            var items = (r["items"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+            for (var i = 0; i < items.Count; i++)
+            {
+                var line = items[i];
+                var snapshot = new JsonObject(SnapshotKeys.Where(k => line[k] is not null).Select(k =>
+                    KeyValuePair.Create(k, line[k]!.DeepClone())));
+                Exec(tx, Insert("receipt_items", ItemColumns),
+                [
+                    r["id"], line["idx"] ?? JsonValue.Create(i), line["itemId"], line["name"], line["options"], line["qty"], line["unitPrice"],
+                    line["lineTotal"], line["refIdx"], snapshot.Count > 0 ? snapshot : null,
+                ]);
+            }
+        }
+    });
+
+    /// <summary>A new SQLite file built by <paramref name="fill"/> in one transaction, as its bytes.</summary>
+    private static byte[] Sqlite(Action<SqliteTransaction> fill)
+    {
+        var path = Path.Combine(Path.GetTempPath(), "pipeline-" + Guid.NewGuid().ToString("N") + ".db");
         try
         {
             using (var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
             {
                 db.Open();
                 using var tx = db.BeginTransaction();
-                Exec(tx, "CREATE TABLE receipts (id TEXT PRIMARY KEY, number INTEGER, type TEXT, location_id TEXT, order_id TEXT, "
-                    + "order_number TEXT, shift_id TEXT, cashier_sub TEXT, cashier_name TEXT, issued_at TEXT, date TEXT, currency TEXT, "
-                    + "subtotal REAL, service_fee REAL, tip REAL, total REAL, pay_method TEXT, received REAL, change REAL, "
-                    + "original_receipt_id TEXT, reason TEXT, audit TEXT, client_key TEXT, discount TEXT, terminal TEXT, payments TEXT, "
-                    + "table_label TEXT, void TEXT, correction_kind TEXT)", []);
-                Exec(tx, "CREATE TABLE receipt_items (receipt_id TEXT, idx INTEGER, item_id TEXT, name TEXT, options TEXT, qty REAL, "
-                    + "unit_price REAL, line_total REAL, ref_idx INTEGER, snapshot TEXT)", []);
-                foreach (var r in receipts)
-                {
-                    var cashier = r["cashier"] as JsonObject;
-                    Exec(tx, Insert("receipts", ReceiptColumns),
-                    [
-                        r["id"], r["number"], r["type"], r["locationId"], r["orderId"], r["orderNumber"], r["shiftId"], cashier?["sub"],
-                        cashier?["name"], r["issuedAt"], r["date"], r["currency"], r["subtotal"], r["serviceFee"], r["tip"], r["total"],
-                        r["payMethod"], r["received"], r["change"], r["originalReceiptId"], r["reason"], r["audit"], r["clientKey"],
-                        r["discount"], r["terminal"], r["payments"], r["tableLabel"], r["void"], r["correctionKind"],
-                    ]);
-                    var items = (r["items"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
-                    for (var i = 0; i < items.Count; i++)
-                    {
-                        var line = items[i];
-                        var snapshot = new JsonObject(SnapshotKeys.Where(k => line[k] is not null).Select(k =>
-                            KeyValuePair.Create(k, line[k]!.DeepClone())));
-                        Exec(tx, Insert("receipt_items", ItemColumns),
-                        [
-                            r["id"], line["idx"] ?? JsonValue.Create(i), line["itemId"], line["name"], line["options"], line["qty"], line["unitPrice"],
-                            line["lineTotal"], line["refIdx"], snapshot.Count > 0 ? snapshot : null,
-                        ]);
-                    }
-                }
+                fill(tx);
                 tx.Commit();
             }
             return File.ReadAllBytes(path);
