@@ -55,14 +55,14 @@ internal sealed partial class PosMode
         return mode;
     }
 
-    /// <summary>The station start: the till's own journal (<see cref="TillJournal"/>) over a session view that lets the
+    /// <summary>The station start: the till's own journal (<see cref="PosTillJournal"/>) over a session view that lets the
     /// dormant session journal, the panel's operator pick and PIN pad, then the station's till for the operator.</summary>
     private async Task OpenStationAsync(AuthServices auth, AppDataLayout layout, string installationId, PosStation station,
         HttpClient? http)
     {
         var dir = Path.Combine(layout.Root, "pos");
         Directory.CreateDirectory(dir);
-        var (sync, rpc) = TillJournal(dir, auth.Storage, new PosSessionView(auth.Sessions, () => true), installationId, null, http);
+        var (sync, rpc) = PosTillJournal.Compose(dir, auth.Storage, new PosSessionView(auth.Sessions, () => true), installationId, null, http);
         TillSync = sync;
         _stop.Add(sync.Dispose);
         await sync.StartAsync();

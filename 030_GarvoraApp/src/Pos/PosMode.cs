@@ -117,7 +117,7 @@ internal sealed partial class PosMode : ContentControl, IDisposable
 
         // The till's journal: shift and receipt commands go to the staff backend (rpc:<endpoint>:<action>, as 003
         // routes them), order writes as signals; it drains whenever the backend is reachable again.
-        (TillSync, var rpc) = TillJournal(dir, storage, sessions, sync.InstallationId, online, http);
+        (TillSync, var rpc) = PosTillJournal.Compose(dir, storage, sessions, sync.InstallationId, online, http);
         _stop.Add(TillSync.Dispose);
         await TillSync.StartAsync();
 

@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
+using Garvora.App.Pos;
 using Garvora.Auth.Session;
 using Garvora.Core.Session;
 using Garvora.Core.Platform;
@@ -128,10 +129,8 @@ public sealed class PosStationOfflineTests
         using var http = host.Http();
         // The till's own journal as PosMode composes it for the station, over the dormant session's view.
         var view = new PosSessionView((SessionManager)sessions, () => true);
-        var rpc = new RpcHttpTransport(endpoint => $"{view.Brand.ApiBase.TrimEnd('/')}/{endpoint}", async () => await view.CurrentIdTokenAsync(),
-            new OpsReceiptHttp(new SessionReceiptAuth(view), http), ShiftJournal.Ids, http);
-        using var sync = new SyncRuntime("pos", new AppDataLayout(SyncTestNet.TempDir()), SyncTestNet.NoCloud(), view, installationId: "inst-1",
-            extraTransports: [(RpcCommands.RouteMatch, rpc)], http: http);
+        var (journal, rpc) = PosTillJournal.Compose(SyncTestNet.TempDir(), SyncTestNet.NoCloud(), view, "inst-1", null, http);
+        using var sync = journal;
         await sync.StartAsync();
         sync.Journal!.Signer = new PosStationCommandSigner(() => station);
         var shifts = new ShiftJournal(() => sync.Engine, op => rpc.TakeResponse(op) ?? "");

@@ -11,7 +11,7 @@ using ReceiptApproval = Garvora.Pos.Money.ReceiptApproval;
 namespace Garvora.Tests.PosTill;
 
 /// <summary>
-/// The till's journals as 030's <c>PosMode</c> composes them over the signed-in owner of <see cref="OrdersRig"/>: its
+/// The till's journals as 030's <c>PosMode</c> composes them (<see cref="PosTillJournal"/>) over the signed-in owner of <see cref="OrdersRig"/>: its
 /// own <see cref="SyncRuntime"/> routing <c>rpc:</c> commands to <see cref="RpcHttpTransport"/> on the backend
 /// stand-in and order signals to moto's S3, draining whenever <paramref name="network"/> says the backend is
 /// reachable; the shift and receipt journals over it, and the shift ledger.
@@ -29,13 +29,7 @@ internal sealed class TillJournals : IDisposable
     public static async Task<TillJournals> StartAsync(OrdersRig rig, string dir, string station, HttpClient http,
         INetworkSignals? network = null)
     {
-        var sessions = rig.Owner.Sessions;
-        var brand = rig.Brand;
-        var rpc = new RpcHttpTransport(endpoint => $"{brand.ApiBase.TrimEnd('/')}/{endpoint}",
-            async () => await sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(sessions), http),
-            ShiftJournal.Ids, http);
-        var sync = new SyncRuntime("pos", new AppDataLayout(dir), rig.Owner.Storage, sessions, installationId: station,
-            extraTransports: [(RpcCommands.RouteMatch, rpc)], networkSignals: network, http: http);
+        var (sync, rpc) = PosTillJournal.Compose(dir, rig.Owner.Storage, rig.Owner.Sessions, station, network, http);
         await sync.StartAsync();
         var takeResponse = (string op) => rpc.TakeResponse(op) ?? "";
         return new TillJournals(sync, new ShiftJournalCommands(new ShiftJournal(() => sync.Engine, takeResponse)),

@@ -14,9 +14,9 @@ namespace Garvora.App.Pos;
 /// (<c>rpc:&lt;endpoint&gt;:&lt;action&gt;</c>, as 003 routes them) by <see cref="RpcHttpTransport"/>, order writes as signals;
 /// it drains whenever the backend is reachable again.
 /// </summary>
-internal sealed partial class PosMode
+internal static class PosTillJournal
 {
-    private static (SyncRuntime Sync, RpcHttpTransport Rpc) TillJournal(string dir, IS3Storing storage, ISessionProviding sessions,
+    public static (SyncRuntime Sync, RpcHttpTransport Rpc) Compose(string dir, IS3Storing storage, ISessionProviding sessions,
         string installationId, INetworkSignals? online, HttpClient? http)
     {
         var brand = sessions.Brand;
