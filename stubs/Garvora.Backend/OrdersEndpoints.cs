@@ -83,15 +83,12 @@ public static class OrdersEndpoints
     {
         var auth = req.Headers.Authorization.ToString();
         if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-        var parts = auth["Bearer ".Length..].Split('.');
-        if (parts.Length < 2) return null;
+        var token = auth["Bearer ".Length..];
         try
         {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
-            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            if (PosServiceEndpoints.ClaimsOf(token) is not { } c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
             return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
         }
-        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+        catch (InvalidOperationException) { return null; }
     }
 }

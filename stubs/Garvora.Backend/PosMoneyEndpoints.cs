@@ -664,16 +664,12 @@ public static class PosMoneyEndpoints
     {
         var auth = req.Headers.Authorization.ToString();
         var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : auth.Trim();
-        var parts = token.Split('.');
-        if (parts.Length < 2) return null;
         try
         {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
-            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            if (PosServiceEndpoints.ClaimsOf(token) is not { } c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
             return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub,
                 c["name"]?.GetValue<string>() ?? c["email"]?.GetValue<string>());
         }
-        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+        catch (InvalidOperationException) { return null; }
     }
 }

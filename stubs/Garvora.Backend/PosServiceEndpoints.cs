@@ -137,16 +137,25 @@ public static class PosServiceEndpoints
     /// <summary>The account a JWT names: sub, and custom:ownerId (the sub when absent).</summary>
     internal static Account? AccountOf(string token)
     {
+        try
+        {
+            if (ClaimsOf(token) is not { } c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
+            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
+        }
+        catch (InvalidOperationException) { return null; }
+    }
+
+    /// <summary>The claims of a JWT's payload, not verified; null when it has no payload or it doesn't parse.</summary>
+    internal static JsonObject? ClaimsOf(string token)
+    {
         var parts = token.Split('.');
         if (parts.Length < 2) return null;
         try
         {
             var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
-            if (JsonNode.Parse(json) is not JsonObject c || c["sub"]?.GetValue<string>() is not { Length: > 0 } sub) return null;
-            return new Account(sub, c["custom:ownerId"]?.GetValue<string>() ?? sub);
+            return JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
         }
-        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException) { return null; }
+        catch (Exception e) when (e is JsonException or FormatException) { return null; }
     }
 }
 
