@@ -43,7 +43,10 @@ public sealed class PhotoEnhanceSessionJobTests : IAsyncLifetime
         Environment.SetEnvironmentVariable(RenderMs, null);
         await session.RequoteAsync(true);
         await session.RunAsync();
+        // The cancelled job's watch may still show it queued once before the new job's watch shows that one.
+        for (var until = DateTime.UtcNow.AddSeconds(10); session.Ui.Job!.State != "ready" && DateTime.UtcNow < until;) await Task.Delay(50);
         Assert.Equal("ready", session.Ui.Job!.State);
+        Assert.NotEqual(rendering.JobId, session.Ui.Job!.JobId);
         await session.ApplyAsync();
         var version = Assert.Single(applied).VersionId;
         Assert.Equal(version, session.Ui.AppliedVersionId);
