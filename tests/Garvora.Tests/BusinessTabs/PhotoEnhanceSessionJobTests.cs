@@ -42,8 +42,10 @@ public sealed class PhotoEnhanceSessionJobTests : IAsyncLifetime
 
         Environment.SetEnvironmentVariable(RenderMs, null);
         await session.RequoteAsync(true);
-        await session.RunAsync();
-        // The cancelled job's watch may still show it queued once before the new job's watch shows that one.
+        // The cancelled job's watch may show it queued once more after the cancel, and a run is refused while a job
+        // runs: the run is pressed again until the new job has started, then its watch shows it ready.
+        for (var until = DateTime.UtcNow.AddSeconds(10); session.Ui.Job!.JobId == rendering.JobId && DateTime.UtcNow < until; await Task.Delay(50))
+            await session.RunAsync();
         for (var until = DateTime.UtcNow.AddSeconds(10); session.Ui.Job!.State != "ready" && DateTime.UtcNow < until;) await Task.Delay(50);
         Assert.Equal("ready", session.Ui.Job!.State);
         Assert.NotEqual(rendering.JobId, session.Ui.Job!.JobId);
