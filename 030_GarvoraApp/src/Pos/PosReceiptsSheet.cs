@@ -86,7 +86,7 @@ internal sealed class PosReceiptsSheet : PosPage
         {
             var item = rc.Items[i];
             var line = PosViews.Row([PosViews.Text($"{item.Qty:0.##} × {item.Name}  {item.LineTotal:0.00}")]);
-            if (sale) line.Children.Add(_qty.TryGetValue(i, out var box) ? box : _qty[i] = new TextBox { MinWidth = 50, Margin = new Thickness(4) });
+            if (sale) line.Children.Add(PosViews.Detached(_qty.TryGetValue(i, out var box) ? box : _qty[i] = new TextBox { MinWidth = 50, Margin = new Thickness(4) }));
             panel.Children.Add(line);
         }
         panel.Children.Add(PosViews.Text($"Total {rc.Total:0.00} {rc.Currency}"));
