@@ -69,7 +69,7 @@ internal sealed class CodesTab : TabPage, IDisposable
             else if (Selected<LoginCodeItem>() is { } login) Report(await _loginCodes.DeleteAsync(login.Id));
             await LoadAsync();
         });
-        _tick.Tick += async (_, _) => await _link.TickAsync(hidden: !IsVisible);
+        _tick.Tick += async (_, _) => await Run(() => _link.TickAsync(hidden: !IsVisible));
         Action("Sign in another device", async () =>
         {
             await _link.StartAsync();
