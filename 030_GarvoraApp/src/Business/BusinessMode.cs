@@ -129,8 +129,9 @@ internal sealed class BusinessMode : ContentControl, IDisposable
             if (_shell.Select(route)) return;
             _shell.SelectedItem = null;
         }
-        var page = await _openRoute(route, _host);
-        _shell.Content = page ?? new TextBlock { Text = Routes.First(r => r.Id == route).Label, Margin = new Thickness(16) };
+        // A route that can't open says why in its place.
+        try { _shell.Content = await _openRoute(route, _host) ?? new TextBlock { Text = Routes.First(r => r.Id == route).Label, Margin = new Thickness(16) }; }
+        catch (Exception ex) { _shell.Content = new ErrorBox { Message = ex.Message }; }
     }
 
     public void Dispose()
