@@ -125,6 +125,8 @@ internal sealed class PosDesignPage : PosPage
     {
         // The session's freeze is released by its exit, before the write; the workspace the till draws from is saved.
         var exit = _session!.Exit(PosDesignExitKind.Save, "workspace");
+        // The closed session's buttons go while the save runs, as Cancel's do.
+        Draw();
         var saved = await Till.SaveDesignAsync(_open!, exit.Save!);
         _note = saved.Kind switch
         {
