@@ -41,9 +41,13 @@ internal sealed class PosPaymentAdjustSheet : PosPage
 
     private async Task LoadAsync()
     {
-        _sales = (await Till.Controller.LoadReceiptsAsync(Till.LocationId))
-            .Where(r => r.Type == "sale" && r.OrderId is not null).OrderByDescending(r => r.Number).Take(20).ToList();
-        _note = null;
+        try
+        {
+            _sales = (await Till.Controller.LoadReceiptsAsync(Till.LocationId))
+                .Where(r => r.Type == "sale" && r.OrderId is not null).OrderByDescending(r => r.Number).Take(20).ToList();
+            _note = null;
+        }
+        catch (Exception ex) { _note = ex.Message; }
         Draw();
     }
 
@@ -115,12 +119,9 @@ internal sealed class PosPaymentAdjustSheet : PosPage
         };
         var input = new AdjustInput(_from!, _to!, PosPaymentAdjust.ParseAmount(_amount.Text), _reason!, _reasonText.Text, _voided);
         var verdict = PosPaymentAdjust.Evaluate(given, input);
-        if (verdict.NeedsPin)
-        {
-            var op = await _pin.Ask(_t.PinNote) is { Length: > 0 } pin ? await Till.Controller.VerifyPinAsync(pin) : null;
-            verdict = op is null ? verdict
-                : PosPaymentAdjust.Evaluate(given, input with { Approver = new(op.Sub, PosPermissions.Of(op.Role, null).CanApprove) });
-        }
+        // The approval as the till's checkout takes it: a manager's PIN, or a manager asked on another device.
+        if (verdict.NeedsPin && await Till.Ports.RequestApprovalAsync(ApprovalKind.Refund, _t.PinNote) is { } approval)
+            verdict = PosPaymentAdjust.Evaluate(given, input with { Approver = new(approval.BySub, PosPermissions.Of(approval.ByRole, null).CanApprove) });
         if (!verdict.Ok)
         {
             _note = _t.RefusalText(verdict.Refusal ?? "") is { } refusal
