@@ -87,10 +87,19 @@ internal sealed partial class PosMode : ContentControl, IDisposable
             mode.Content = PosViews.Text("Sign in with the venue's account to open the till.");
             return mode;
         }
-        await mode.ComposeAsync(auth, layout, sync, http, update, station);
-        // The station signs the @2 intents of the till's own journal (TillSync), where its shift and receipt commands go.
-        mode.Station = station;
-        mode.AddOfflinePanel(auth, mode.TillSync, http);
+        try
+        {
+            await mode.ComposeAsync(auth, layout, sync, http, update, station);
+            // The station signs the @2 intents of the till's own journal (TillSync), where its shift and receipt commands go.
+            mode.Station = station;
+            mode.AddOfflinePanel(auth, mode.TillSync, http);
+        }
+        catch
+        {
+            // A till that fails to open stops what it started (its journal, LAN, ledger, socket) over the pos folder.
+            mode.Dispose();
+            throw;
+        }
         return mode;
     }
 
