@@ -206,22 +206,29 @@ internal sealed class CameraMode : ContentControl, IDisposable
         }
         else (_livePicture!.Parent as Panel)?.Children.Remove(_livePicture);
         var player = new MediaElement { LoadedBehavior = MediaState.Manual, Height = 360 };
+        var failed = Text("");
         var panel = Column(Button("Back to the cameras", () => _model.SelectedCamera.Value = null),
-            Text(camera.Name.Length > 0 ? camera.Name : camera.CameraId), _livePicture, Text("Recordings"), player);
+            Text(camera.Name.Length > 0 ? camera.Name : camera.CameraId), _livePicture, Text("Recordings"), player, failed);
         foreach (var segment in _model.Recordings.Value)
             panel.Children.Add(Button($"{DateTimeOffset.FromUnixTimeMilliseconds(segment.StartMs).LocalDateTime:g} · {segment.DurMs / 1000} s",
                 async () =>
                 {
                     if (_model.Bridge.Value is not { } bridge || _model.SegmentUrl(camera.CameraId, segment.File) is not { } url) return;
-                    using var request = new HttpRequestMessage(HttpMethod.Get, url);
-                    request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bridge.Token);
-                    using var http = bridge.Client(TimeSpan.FromMinutes(2), _model.Watch);
-                    using var response = await http.SendAsync(request);
-                    if (!response.IsSuccessStatusCode) return;
-                    var file = Path.Combine(Path.GetTempPath(), "garvora-" + segment.File);
-                    await File.WriteAllBytesAsync(file, await response.Content.ReadAsByteArrayAsync());
-                    player.Source = new Uri(file);
-                    player.Play();
+                    failed.Text = "";
+                    // A bridge that doesn't answer or refuses the recording says so under the player.
+                    try
+                    {
+                        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bridge.Token);
+                        using var http = bridge.Client(TimeSpan.FromMinutes(2), _model.Watch);
+                        using var response = await http.SendAsync(request);
+                        response.EnsureSuccessStatusCode();
+                        var file = Path.Combine(Path.GetTempPath(), "garvora-" + segment.File);
+                        await File.WriteAllBytesAsync(file, await response.Content.ReadAsByteArrayAsync());
+                        player.Source = new Uri(file);
+                        player.Play();
+                    }
+                    catch (Exception e) { failed.Text = "The recording could not be fetched: " + e.Message; }
                 }));
         return panel;
     }
