@@ -340,7 +340,9 @@ public sealed class AppShell
         _running?.Dispose();
         _running = null;
         UseCourierVoice(null);
-        Show("Courier", await OpenCourierAsync());
+        // A courier that can't open (a failed start) says why in its place, as a mode card does.
+        try { Show("Courier", await OpenCourierAsync()); }
+        catch (Exception ex) { Show("Courier", new ErrorBox { Message = ex.Message }); }
     }
 
     /// <summary>
