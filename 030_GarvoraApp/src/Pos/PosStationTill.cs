@@ -36,7 +36,6 @@ internal sealed class PosStationTill : ContentControl
     private void Draw()
     {
         var location = _station.State.LocationId;
-        var amount = double.TryParse(_amount.Text, out var a) ? a : 0;
         var status = _sync.Status;
         Content = PosViews.Column(
             PosViews.Text($"Operator: {_station.Session?.Name} · location {location}"),
@@ -47,12 +46,15 @@ internal sealed class PosStationTill : ContentControl
             }),
             PosViews.Row([PosViews.Text(_shiftId is null ? "Opening float" : "Counted cash"), _amount,
                 _shiftId is null
-                    ? PosViews.Button("Open shift", () => Journal(_shifts.OpenAsync(location, amount, null), open: true))
-                    : PosViews.Button("Close shift", () => Journal(_shifts.CloseAsync(location, _shiftId, amount, null), open: false))]),
+                    ? PosViews.Button("Open shift", () => Journal(_shifts.OpenAsync(location, Amount(), null), open: true))
+                    : PosViews.Button("Close shift", () => Journal(_shifts.CloseAsync(location, _shiftId, Amount(), null), open: false))]),
             PosViews.Text($"Waiting to be sent: {status.Waiting} commands, {_offline.Count.Value} offline orders"),
             PosViews.Text(_result ?? ""),
             PosViews.Text("Orders, the menu, the hall, card payments and the reports need the cloud: sign in with the venue's account to open them."));
     }
+
+    /// <summary>The amount as typed when the button is pressed.</summary>
+    private double Amount() => double.TryParse(_amount.Text, out var a) ? a : 0;
 
     /// <summary>A shift command journaled (signed for the operator); an open's local shift id is kept for its close.</summary>
     private async void Journal(Task<ShiftJournal.Result> command, bool open)
