@@ -44,7 +44,7 @@ internal sealed class PosOrderReadySheet : PosPage
     {
         var file = await Till.Controller.FetchCanonAsync(c.Order);
         var patch = file is null ? null : PosOrderReady.ReadySignal(file.Status, file.Items);
-        if (patch is not null && !(await Till.Monitor.Actions.UpdateOrderFieldsAsync(Till.Monitor.OrderFolder(c.Order.LocationId),
+        if (file is null || patch is not null && !(await Till.Monitor.Actions.UpdateOrderFieldsAsync(Till.Monitor.OrderFolder(c.Order.LocationId),
                 c.Order.OrderId, patch)).Success)
         {
             Say(PosOrderReadyTexts.Fill(_t.ReadyFailed, "n", c.Number));
