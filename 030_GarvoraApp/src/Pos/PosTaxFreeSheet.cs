@@ -22,6 +22,7 @@ internal sealed class PosTaxFreeSheet : PosPage
     private TaxFreeReceipt? _sale;
     private int _attempt;
     private string? _result;
+    private string? _loadError;
 
     public PosTaxFreeSheet(PosMode till) : base(till)
     {
@@ -32,8 +33,12 @@ internal sealed class PosTaxFreeSheet : PosPage
 
     private async Task LoadAsync()
     {
-        _settings = await Till.TaxFreeSettingsAsync();
-        _receipts = await Till.Controller.TaxFreeReceiptsAsync(Till.LocationId);
+        try
+        {
+            _settings = await Till.TaxFreeSettingsAsync();
+            _receipts = await Till.Controller.TaxFreeReceiptsAsync(Till.LocationId);
+        }
+        catch (Exception ex) { _result = _loadError = ex.Message; }
         await Dispatcher.InvokeAsync(Draw);
     }
 
@@ -44,7 +49,7 @@ internal sealed class PosTaxFreeSheet : PosPage
         var page = PosViews.Column(PosViews.Text(_t.Title));
         if (_settings is not { } settings)
         {
-            page.Children.Add(PosViews.Text(_t.Loading));
+            page.Children.Add(PosViews.Text(_loadError ?? _t.Loading));
             return page;
         }
         if (!settings.Enabled)
@@ -56,7 +61,7 @@ internal sealed class PosTaxFreeSheet : PosPage
         {
             _sale = _receipts.FirstOrDefault(r => r.Number.ToString(CultureInfo.InvariantCulture) == _number.Text.Trim());
             _attempt = 0;
-            _result = _sale is null ? _t.PickNotFound : null;
+            _result = _sale is null ? _loadError ?? _t.PickNotFound : null;
             Draw();
         })]));
         if (_sale is { } sale)
