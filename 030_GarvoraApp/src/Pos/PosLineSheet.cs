@@ -20,6 +20,7 @@ internal sealed class PosLineSheet : PosPage
     private string? _lineId;
     private string? _result;
     private PosSkuPickData? _sku;
+    private bool _noSku;
 
     public PosLineSheet(PosMode till, string command) : base(till)
     {
@@ -49,13 +50,14 @@ internal sealed class PosLineSheet : PosPage
         _lineId = lineId;
         _result = null;
         _sku = null;
+        _noSku = false;
         _combo.Clear();
         var line = Till.Controller.Taking.Value.Lines.FirstOrDefault(l => l.LineId == lineId);
         if (_command == "skuPick" && line is not null)
             _ = Task.Run(async () =>
             {
                 var data = await Till.Controller.GetSkuPickAsync(line.ItemId);
-                await Dispatcher.InvokeAsync(() => { _sku = data; Draw(); });
+                await Dispatcher.InvokeAsync(() => { _sku = data; _noSku = data is null; Draw(); });
             });
         if (_command == "comboConfigure" && line is not null)
             foreach (var (slot, item) in PosComboConfigure.Defaults(Till.Controller.MenuItem(line.ItemId)?.ComboSlots, line.ComboSelections))
@@ -74,7 +76,7 @@ internal sealed class PosLineSheet : PosPage
                 ? PosRepeatLine.BlockText(new PosTemplateCommandTexts(), blocked) : $"{line.Name} repeated";
             Draw();
         }),
-        "skuPick" => _sku is null ? PosViews.Text("Loading the variants…") : PosViews.Row(_sku.Choices.Select(c =>
+        "skuPick" => _sku is null ? PosViews.Text(_noSku ? "This line has no variants." : "Loading the variants…") : PosViews.Row(_sku.Choices.Select(c =>
             (UIElement)PosViews.Button($"{c.Label}  {c.Price:0.00}", async () =>
             {
                 var r = await Till.Controller.ChangeLineSkuAsync(line.LineId, c);
