@@ -12,6 +12,8 @@ namespace Garvora.App.Pos;
 /// </summary>
 internal sealed class PosHallPage : PosPage
 {
+    private readonly WaitlistTexts _t = WaitlistTexts.ForLocale("en");
+
     public PosHallPage(PosMode till) : base(till)
     {
         Listen(till.Hall.State);
@@ -27,6 +29,7 @@ internal sealed class PosHallPage : PosPage
         var page = PosViews.Column();
         if (hall.Loading) page.Children.Add(PosViews.Text("Loading the hall…"));
         if (hall.Error is { } error) page.Children.Add(PosViews.Text(error));
+        if (hall.LoadFailed) page.Children.Add(PosViews.Text("The hall could not be loaded."));
         if (hall.Message is { } message) page.Children.Add(PosViews.Text(message));
 
         page.Children.Add(PosViews.Text("Tables"));
@@ -38,6 +41,7 @@ internal sealed class PosHallPage : PosPage
                     ? Till.Taking.OpenOrder(order)
                     : Till.Taking.StartOrderAt(TakingHost.TableFor(code.Id, hall.TableCodes, Till.LocationId, code.Name), Till.LocationId))
                 Till.Show(new PosTakingPage(Till));
+            else Till.Ports.Flash("Finish the payment first.");
         }))));
 
         page.Children.Add(PosViews.Text("Reservations"));
@@ -53,6 +57,9 @@ internal sealed class PosHallPage : PosPage
         }
 
         page.Children.Add(PosViews.Text($"Waitlist{(Till.Waitlist.Online ? "" : " (offline)")}"));
+        if (wait.LoadFailed) page.Children.Add(PosViews.Text("The waitlist could not be loaded."));
+        if (wait.Error is { } waitError && waitError != WaitlistError.None)
+            page.Children.Add(PosViews.Text(waitError == WaitlistError.NameRequired ? _t.NameRequired : _t.SaveError));
         foreach (var e in wait.File.Entries.Where(e => e.ClosedAt is null))
         {
             var busy = wait.BusyIds.Contains(e.Id) || !Till.Waitlist.CanWrite;
