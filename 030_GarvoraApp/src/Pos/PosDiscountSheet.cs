@@ -78,7 +78,12 @@ internal sealed class PosDiscountSheet : PosPage
         if (PosCheckDiscount.NeedsApproval(Till.Rights, rule, t.CheckDiscountBase))
         {
             var approval = await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosCheckDiscount.Detail(rule, Till.Currency));
-            if (approval is null) return;
+            if (approval is null)
+            {
+                _note = "The PIN was not accepted.";
+                Draw();
+                return;
+            }
             rule = rule with { ApprovalBySub = approval.BySub, ApprovalTicket = approval.Ticket, ApprovedByName = approval.ByName };
         }
         await ApplyAsync(rule);

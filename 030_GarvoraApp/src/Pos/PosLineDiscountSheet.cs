@@ -65,7 +65,12 @@ internal sealed class PosLineDiscountSheet : PosPage
         if (PosCheckDiscount.Draft(_type, _value.Text, null) is not { } draft) { _note = _s.DiscountTitle + ": " + _value.Text + "?"; Draw(); return; }
         ReceiptApproval? approval = null;
         if (PosLineMore.NeedsApproval(Till.Rights, draft, line.GrossTotal)
-            && (approval = await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency))) is null) return;
+            && (approval = await Till.Ports.RequestApprovalAsync(ApprovalKind.Discount, PosLineMore.Detail(line.Name, draft, Till.Currency))) is null)
+        {
+            _note = "The PIN was not accepted.";
+            Draw();
+            return;
+        }
         await ApplyAsync(line, PosLineMore.Rule(draft), approval);
     }
 
