@@ -76,7 +76,7 @@ internal sealed partial class PosTakingPage : PosPage
         if (t.Error is { } error) ticket.Children.Add(PosViews.Text(error));
         if (Till.Offline.Count.Value > 0) ticket.Children.Add(PosViews.Text($"{Till.Offline.Count.Value} orders wait to be sent"));
         ticket.Children.Add(PosViews.Row([
-            PosViews.Button("New", () => Till.Taking.NewTicket()),
+            PosViews.Button("New", () => { if (!Till.Taking.NewTicket()) Till.Ports.Flash("Finish the payment first."); }),
             PosViews.Button("Send to kitchen", () => Till.SendToKitchenAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Park", () => Till.Taking.ParkAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Pay", async () =>
