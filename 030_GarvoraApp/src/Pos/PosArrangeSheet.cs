@@ -57,7 +57,7 @@ internal sealed class PosArrangeSheet : PosPage
         _picked = null;
         var saved = await Till.Arrange.Tiles.SaveAsync(await Till.SettingsKeyAsync(), Till.LocationId, next);
         _note = saved.Kind == TileOrderSaveKind.Saved ? null : $"{saved.Kind}";
-        if (saved.Kind == TileOrderSaveKind.Saved) await Till.Controller.RefreshDataAsync();
+        if (saved.Kind == TileOrderSaveKind.Saved && !await Till.Controller.RefreshDataAsync()) _note = "The menu could not be loaded.";
         Draw();
     }
 
@@ -68,7 +68,7 @@ internal sealed class PosArrangeSheet : PosPage
         var saved = await Till.Arrange.Categories.SaveAsync(await Till.SettingsKeyAsync(), Till.LocationId,
             [CategoryOrderChange.Set(PosCategoryOrder.Root, ids)]);
         _note = saved.Done ? null : $"{saved.Kind}";
-        if (saved.Done) await Till.Controller.RefreshDataAsync();
+        if (saved.Done && !await Till.Controller.RefreshDataAsync()) _note = "The menu could not be loaded.";
         Draw();
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Garvora.Orders.Bill;
+using Garvora.Pos.Money;
 using Garvora.Pos.Service.LabelPrint;
 using LabelSheet = Garvora.Pos.Service.LabelPrint.PosLabelSheet;
 
@@ -82,8 +83,9 @@ internal sealed class PosLabelPrintSheet : PosPage
         for (var i = 0; i < labels.Count; i++)
             if (await Till.Slips.PrintAsync(Till.LocationId, LabelSheet.ThermalDocument(labels[i], settings), LabelSheet.OpId(batch, i),
                     Till.PaperText, intent: "label") is PrecheckOutcome.Failed) failed++;
-        await Till.Labels.SaveAsync(settings);
-        _note = $"{_t.PrintedLabels}: {labels.Count - failed}" + (failed > 0 ? $" · {failed} {_t.Failed}" : "");
+        var saved = await Till.Labels.SaveAsync(settings);
+        _note = $"{_t.PrintedLabels}: {labels.Count - failed}" + (failed > 0 ? $" · {failed} {_t.Failed}" : "")
+            + (saved ? "" : " · " + MoneyTexts.SaveError(Till.Text));
         Draw();
     }
 }
