@@ -28,6 +28,7 @@ internal sealed class OrdersTab : TabPage, IDisposable
     private readonly DispatcherTimer _poll = new() { Interval = TimeSpan.FromMilliseconds(OrderArrivalTracker.RepeatIntervalMs) };
     private readonly ComboBox _range = new() { ItemsSource = Enum.GetValues<HistoryRange>(), SelectedIndex = 0 };
     private readonly ComboBox _sound = new() { ItemsSource = ArrivalSoundModes.All, SelectedItem = ArrivalSoundModes.Default };
+    private readonly Label _venue = new();
     private string? _owner;
 
     public OrdersTab(BusinessEnv env, AuthServices auth, RepositoryVoiceHost voice)
@@ -48,6 +49,7 @@ internal sealed class OrdersTab : TabPage, IDisposable
         Action("Pause venue 30 min", () => Venue(loc => _pause.ApplyAsync(StorePauseCodec.RequestFor(loc, PauseMode.Closed,
             new PauseTerm.CustomTerm(30), new HashSet<PauseChannel>(), 0, reason.Text, DateTimeOffset.Now))));
         Action("Resume venue", () => Venue(loc => _pause.ResumeAsync(loc)));
+        Actions.Children.Add(_venue);
         Actions.Children.Add(new Label { Content = "New order sound" });
         Actions.Children.Add(_sound);
         _sound.SelectionChanged += (_, _) => _arrivals.OnModeChanged(SoundMode);
@@ -68,11 +70,13 @@ internal sealed class OrdersTab : TabPage, IDisposable
         _owner ??= await _env.OwnerIdAsync() is { } o && o == await _env.Sessions.CurrentUserSubAsync() ? o : null;
         var page = (await _history.LoadAsync(Query, _history.WindowFor(Query), null)).Page;
         if (_voice.Selected is { } loc) await _pause.RefreshAsync([loc.Id]);
-        var paused = _voice.Selected is { } l && _pause.Entries.GetValueOrDefault(l.Id)?.State.Paused == true;
+        var pause = _voice.Selected is { } l ? _pause.Entries.GetValueOrDefault(l.Id) : null;
         Show(page.Rows, r => $"#{r.OrderNumber}  {r.Status}  {r.Source}  {r.Total:0.00}  {r.CreatedAt}"
             + (_refunds.StateOf(r.OrderId) is { } s ? "  " + s : "")
             + (_aggregator.StateOf(r.OrderId) is { } a ? $"  {a.AppliedStatus ?? a.Failure?.ToString()}" : ""));
-        Status.Text = paused ? "The venue is paused" : Status.Text;
+        var said = StorePauseText.ForLocale(_voice.Locale);
+        _venue.Content = (pause?.State.Paused == true ? "The venue is paused" : "")
+            + (pause?.Failure is { } f ? "  " + StorePauseText.Fill(said.Failed, ("what", said.Action(pause.FailedAction))) + " — " + said.Failure(f) : "");
         Announce(page.Rows);
     }
 
