@@ -52,6 +52,7 @@ internal sealed class StaffPage : DockPanel
             {
                 StaffResult<T>.Err err => $"Failed: {StaffErrors.Kind(err.Code)} ({err.Code})",
                 StaffResult<T>.Ok { Value: StaffInvite i } => i.IsManual ? $"Login {i.Login}, password {i.TempPassword}" : $"Invite sent to {i.SentTo}",
+                StaffResult<T>.Ok { Value: StaffUpdate { UnreturnedProperty.Count: > 0 } u } => "Done; still holds: " + string.Join(", ", u.UnreturnedProperty),
                 _ => "Done",
             };
         }
