@@ -177,7 +177,11 @@ internal sealed partial class PosTakingPage : PosPage
     /// <summary>What a command runs on this till; null for one whose page the till has not.</summary>
     private Func<Task>? Run(string id) => id switch
     {
-        "newOrder" => () => Task.FromResult(Till.Taking.NewTicket()),
+        "newOrder" => () =>
+        {
+            if (!Till.Taking.NewTicket()) Till.Ports.Flash("Finish the payment first.");
+            return Task.CompletedTask;
+        },
         "parkTicket" => () => Till.Taking.ParkAsync(),
         "onlineOrdersOpen" or "openOrders" => () => Show(new PosOrdersPage(Till)),
         "reservationsOpen" => () => Show(new PosHallPage(Till)),
