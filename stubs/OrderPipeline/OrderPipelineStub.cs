@@ -20,7 +20,7 @@
 // bucket, one shorthand row per order). Given the backend's API base, it writes every signal's verdict
 // there as its operation's receipt (PUT /admin/storage/ops/{id}, read back at GET), hands it the owner's
 // order list (PUT /admin/orders/aggregate/{owner}, served by /admin/orders/list) and posts each order
-// change to the owner's live sockets (POST /orders/events); after each drain it keeps the locations' receipts mirrors
+// change to the owner's live sockets (POST /orders/events: order:new for a new order, else order:updated); after each drain it keeps the locations' receipts mirrors
 // from the receipts the backend recorded (ReceiptsMirror.cs), builds the analytics the back office asked (AnalyticsMirror.cs),
 // hands over the couriers' presence, tracks and proofs (CourierMirror.cs) and, on each reservation change, the owner's
 // reservations (PUT /admin/reservations/aggregate/{owner}). The row carries the order's handedOver as ho. After the
@@ -112,7 +112,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
                 {
                     canon!["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
                     await PutAsync(ordersBucket, canonKey, canon, publicRead: true);
-                    await ListAsync(id, canon);
+                    await ListAsync(id, canon, create);
                     await RoomChargeAsync(id, canon);
                 }
             }
@@ -310,8 +310,9 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
     }
 
     /// <summary>The order's shorthand row in the owner's order list, the list handed to the backend, and the
-    /// change posted to the owner's live sockets.</summary>
-    private async Task ListAsync(string id, JsonObject canon)
+    /// change posted to the owner's live sockets: a new order as <c>order:new</c> with its number, location, item count
+    /// and total (015's <c>BusinessPush.FromOrderAlert</c>), any other change as <c>order:updated</c>.</summary>
+    private async Task ListAsync(string id, JsonObject canon, bool create)
     {
         var key = $"users/{ownerId}/orders.user.json";
         var list = await ReadAsync(dataBucket, key) ?? [];
@@ -329,10 +330,11 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             row[name] = row[compact]?.DeepClone();
         await PutAsync(dataBucket, key, list);
         await ApiAsync(HttpMethod.Put, "admin/orders/aggregate/" + Uri.EscapeDataString(ownerId), list);
-        await ApiAsync(HttpMethod.Post, "orders/events", new JsonObject
-        {
-            ["type"] = "order:updated", ["data"] = new JsonObject { ["orderId"] = id, ["status"] = canon["status"]?.DeepClone() },
-        });
+        var data = new JsonObject { ["orderId"] = id, ["status"] = canon["status"]?.DeepClone() };
+        if (create)
+            foreach (var (name, compact) in new[] { ("orderNumber", "o"), ("locationId", "lo"), ("itemCount", "ic"), ("totalAmount", "t") })
+                data[name] = row[compact]?.DeepClone();
+        await ApiAsync(HttpMethod.Post, "orders/events", new JsonObject { ["type"] = create ? "order:new" : "order:updated", ["data"] = data });
     }
 
     /// <summary>A call to the backend as the pipeline makes it, on the owner's behalf, and its answer; nothing without an

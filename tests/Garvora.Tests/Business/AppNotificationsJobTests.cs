@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using Garvora.App;
 using Garvora.Business.Notify;
 using Garvora.Core.Net;
+using Garvora.OrderPipeline.Stub;
+using Garvora.Orders.Signals;
 using Garvora.Platform.Notifications;
 using Garvora.Tests.Auth;
 
@@ -67,5 +69,34 @@ public sealed class AppNotificationsJobTests : IAsyncLifetime
         Assert.Equal(("order:ord-7", "live:order:new:ord-7"), (signals[0].CollapseKey, signals[0].EventId));
         var toast = Assert.Single(toasts.Shown);
         Assert.Contains("#42", toast);
+    }
+
+    [Fact]
+    public async Task A_new_order_the_pipeline_stores_is_shown_as_a_new_order()
+    {
+        var sessions = _rig.Owner.Sessions;
+        var toasts = new Toasts();
+        var socket = new GarvoraWebSocketClient(sessions,
+            () => new UriBuilder(_rig.Auth.BackendUrl) { Scheme = "ws", Path = "/ws/orders" }.Uri.ToString());
+        await using var notifications = new AppNotifications(sessions, toasts, _ => new NoWns(), _rig.Root, _rig.Auth.Http(), "1",
+            _ => null, "app", socket);
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (socket.State != WsState.Connected && DateTime.UtcNow < until) await Task.Delay(50);
+
+        // A guest's order placed as the orders part places one, and the cloud's pipeline storing it.
+        var created = await new OrderActionsRepository(_rig.Owner.Storage, () => _rig.Brand.OrdersBucket).CreateOrderAsync("CAFE", "ord-9",
+            new JsonObject
+            {
+                ["orderNumber"] = 57, ["locationId"] = "loc-1", ["status"] = "new", ["totalAmount"] = 18.5,
+                ["items"] = new JsonArray(new JsonObject { ["lineId"] = "l1", ["itemName"] = "Soup", ["quantity"] = 1, ["totalPrice"] = 18.5 }),
+            }, "loc-1");
+        Assert.True(created.Success, created.Error);
+        await new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket, _rig.Brand.DataBucket,
+            await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase)).DrainAsync();
+        while (DateTime.UtcNow < until && toasts.Shown.Count == 0) await Task.Delay(50);
+
+        var toast = Assert.Single(toasts.Shown);
+        Assert.Contains("#57", toast);
+        Assert.Contains("18.5", toast);
     }
 }
