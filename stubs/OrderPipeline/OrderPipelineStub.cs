@@ -24,7 +24,8 @@
 // from the receipts the backend recorded (ReceiptsMirror.cs), builds the analytics the back office asked (AnalyticsMirror.cs),
 // hands over the couriers' presence, tracks and proofs (CourierMirror.cs) and, on each reservation change, the owner's
 // reservations (PUT /admin/reservations/aggregate/{owner}). The row carries the order's handedOver as ho. After the
-// orders it applies the owner's menu and venue signals and publishes each venue's menu (MenuCanon.cs).
+// orders it applies the owner's menu and venue signals and publishes each venue's menu (MenuCanon.cs), and applies the
+// owner's codes signals to its codes.json (CodesSignals.cs).
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -121,6 +122,7 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
         await DrainCanonAsync();
+        await DrainCodesAsync();
         await MirrorReceiptsAsync();
         await BuildAnalyticsAsync();
         await MirrorCouriersAsync();
