@@ -39,7 +39,7 @@ public static class BackendHost
         app.MapKitchenEndpoints();
         app.MapServiceFeatureEndpoints();
         app.MapSchoolEndpoints();
-        app.MapStaffIndexEndpoints();
+        app.MapStaffIndexEndpoints(s3);
         app.MapAnalyticsSyncEndpoints();
         app.MapCourierEndpoints();
         app.MapPushEndpoints();

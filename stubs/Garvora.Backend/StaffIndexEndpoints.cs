@@ -4,19 +4,57 @@
 // {roles: [{id, kind, name, disabled}]}, one per roleId, its kind the employee's role), and the salon's doctor schedule
 // (POST /pms/guests/list, action doctor-schedule: the owner's reservations as the order pipeline stand-in hands them
 // over at PUT /admin/reservations/aggregate/{owner}, with the caller's access — full for the owner or a manager, else
-// doctor, where a visit of another resource is marked busy).
+// doctor, where a visit of another resource is marked busy). A staff call that changes the owner's employees is followed,
+// at the S3 endpoint the stand-in is given, by the owner's staff index in the brand's data bucket
+// (users/{owner}/staff/employees.json: {employees: [...]}, each employee as /admin/staff keeps it), which the till's time
+// clock and offline passes and the courier part read (026's and 012's StaffRepository).
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
+using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
 public static class StaffIndexEndpoints
 {
-    public static WebApplication MapStaffIndexEndpoints(this WebApplication app)
+    private static readonly HttpClient Http = new();
+
+    public static WebApplication MapStaffIndexEndpoints(this WebApplication app, Uri? s3)
     {
         var book = StaffBook.Of(app);
         var reservations = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+
+        var writing = new SemaphoreSlim(1, 1);
+        app.Use(async (ctx, next) =>
+        {
+            if (s3 is null || HttpMethods.IsGet(ctx.Request.Method) || !ctx.Request.Path.StartsWithSegments("/admin/staff")
+                || Claims(ctx.Request) is not { } c
+                || (Brands.ByDomain(ctx.Request.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(ctx.Request.Host.Host)) is not { } brand)
+            {
+                await next();
+                return;
+            }
+            string Index()
+            {
+                lock (book.Gate) return new JsonObject { ["employees"] = new JsonArray([.. book.EmployeesOf(c.Owner).Select(e => e.DeepClone())]) }.ToJsonString();
+            }
+            var before = Index();
+            await next();
+            await writing.WaitAsync();
+            try
+            {
+                if (Index() is var index && index == before) return;
+                using var put = new HttpRequestMessage(HttpMethod.Put, new Uri(s3, $"{brand.DataBucket}/users/{Uri.EscapeDataString(c.Owner)}/staff/employees.json"))
+                {
+                    Content = new StringContent(index, Encoding.UTF8, "application/json"),
+                };
+                // The cloud writes with the account's own rights (moto takes the credential as given).
+                put.Headers.TryAddWithoutValidation("Authorization",
+                    "AWS4-HMAC-SHA256 Credential=backend/20240101/us-east-1/s3/aws4_request, SignedHeaders=host, Signature=0");
+                (await Http.SendAsync(put)).EnsureSuccessStatusCode().Dispose();
+            }
+            finally { writing.Release(); }
+        });
 
         app.MapGet("/admin/staff/roles", (HttpRequest req) =>
         {

@@ -1,14 +1,18 @@
 using Garvora.Business.Codes;
 using Garvora.Business.Data;
 using Garvora.Business.Devices;
+using Garvora.Business.Staff;
+using Garvora.Courier.Core;
 using Garvora.OrderPipeline.Stub;
 using Garvora.Pos.Data;
 using Garvora.Tests.Auth;
+using TillStaff = Garvora.Orders.Data.StaffRepository;
+using CourierStaff = Garvora.Courier.Core.StaffRepository;
 
 namespace Garvora.Tests.Business;
 
 /// <summary>What the back office writes and the till and the courier part read back from the owner's files: the codes
-/// tab's codes (applied by the order pipeline stand-in to <c>codes.json</c>).</summary>
+/// tab's codes (applied by the order pipeline stand-in to <c>codes.json</c>) and the staff index.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class OwnerFilesJobTests : IAsyncLifetime
 {
@@ -40,5 +44,17 @@ public sealed class OwnerFilesJobTests : IAsyncLifetime
         Assert.True((await tables.DeleteCodeAsync(table)).Success);
         await pipeline.DrainAsync();
         Assert.Empty(await hall.FetchTableCodesAsync("loc-1"));
+    }
+
+    [Fact]
+    public async Task A_person_added_in_the_back_office_is_in_the_staff_index_the_till_and_the_courier_part_read()
+    {
+        var added = Assert.IsType<StaffResult<StaffEmployee>.Ok>(
+            await new Garvora.Business.Staff.StaffRepository(_rig.Env).CreateAsync("Mari", "mari@example.com", "cashier", null, hasLogin: false)).Value;
+
+        var person = Assert.Single(await new TillStaff(_rig.Owner.Storage, _rig.Owner.Sessions).EmployeesAsync());
+        Assert.Equal((added.Sub, "Mari", "cashier"), (person.Sub, person.Name, person.Role));
+        Assert.Equal("Mari", await new CourierStaff(_rig.Owner.Storage, CourierAccount.Of(_rig.Owner.Sessions))
+            .ResolveDisplayNameAsync(added.Sub, null));
     }
 }
