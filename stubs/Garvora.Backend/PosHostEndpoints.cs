@@ -1,6 +1,8 @@
 // Stand-in for the product's own HTTP backend: the till's remote approvals (019 Pos, Host), which can't be had
 // here. A cashier's request waits, per owner, until a manager decides it from another device; the till then
-// consumes an approved request once, bound to the check it was asked for (its params and content hashes).
+// consumes an approved request once, bound to the check it was asked for (its params and content hashes). The decider
+// is recorded with their role, as the staff PIN verify answers it: the owner's, else what the owner's staff index
+// (StaffBook) holds for them, found by their sub or, signed in on the user pool, their email.
 // A caller is named by its id token's claims (read, not verified), sent raw or as a bearer.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -15,6 +17,7 @@ public static class PosHostEndpoints
     public static WebApplication MapPosHostEndpoints(this WebApplication app)
     {
         var gate = new object();
+        var staff = StaffBook.Of(app);
         var requests = new Dictionary<string, JsonObject>(StringComparer.Ordinal);   // owner/id → request
 
         JsonObject? Find(string owner, string id)
@@ -72,12 +75,18 @@ public static class PosHostEndpoints
         {
             if (Claims(req) is not { } who) return Error(401, "auth_required");
             var body = await BodyAsync(req);
+            string? role;
+            lock (staff.Gate)
+                role = who.Sub == who.Owner ? "owner" : staff.EmployeesOf(who.Owner)
+                    .FirstOrDefault(e => Str(e, "sub") == who.Sub || who.Email is not null && Str(e, "email") == who.Email) is { } person
+                    ? Str(person, "role") : null;
             lock (gate)
             {
                 if (Find(who.Owner, id) is not { } r) return Error(404, "not_found");
                 if (Str(r, "status") != "pending") return Refused("not_pending", r);
                 r["status"] = Str(body, "decision") == "approve" ? "approved" : "denied";
                 r["decidedBy"] = Person(who);
+                r["decidedBy"]!["role"] = role;
                 r["decisionNote"] = Str(body, "note");
                 return Results.Json(new JsonObject { ["request"] = r.DeepClone() });
             }
@@ -116,7 +125,7 @@ public static class PosHostEndpoints
         return app;
     }
 
-    private sealed record Caller(string Owner, string Sub, string? Name);
+    private sealed record Caller(string Owner, string Sub, string? Name, string? Email);
 
     private static JsonObject Person(Caller who) => new() { ["sub"] = who.Sub, ["name"] = who.Name };
 
@@ -130,7 +139,7 @@ public static class PosHostEndpoints
 
     private static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
 
-    /// <summary>The caller: the owner it acts for (its ownerId claim, else its own sub), its sub and name.</summary>
+    /// <summary>The caller: the owner it acts for (its ownerId claim, else its own sub), its sub, name and email.</summary>
     private static Caller? Claims(HttpRequest req)
     {
         var header = req.Headers.Authorization.ToString();
@@ -143,7 +152,7 @@ public static class PosHostEndpoints
             var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
             if (claims?["sub"]?.GetValue<string>() is not { } sub) return null;
             return new Caller(claims["custom:ownerId"]?.GetValue<string>() ?? sub, sub,
-                claims["name"]?.GetValue<string>() ?? claims["email"]?.GetValue<string>());
+                claims["name"]?.GetValue<string>() ?? claims["email"]?.GetValue<string>(), claims["email"]?.GetValue<string>());
         }
         catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException) { return null; }
     }

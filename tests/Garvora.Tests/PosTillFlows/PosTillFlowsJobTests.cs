@@ -1,10 +1,12 @@
 using System.Text.Json.Nodes;
 using Garvora.App.Pos;
 using Garvora.LanBridge.Stub;
+using Garvora.Orders.Data;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Print.Bridge;
 using Garvora.Tests.Auth;
@@ -128,5 +130,34 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
         Assert.Equal(RemoteApprovalFlow.ViaRemote, approval.Via);
         Assert.Equal((string?)waiting["id"], approval.RequestId);
         Assert.False(string.IsNullOrEmpty(approval.Ticket));
+    }
+
+    [Fact]
+    public async Task AnOpenAmountAManagerApprovesFromTheirOwnDevicePassesTheFreePriceGate()
+    {
+        await using var till = await TillRig.OpenAsync(rig, "till-remote-fp");
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        // The owner's manager, in the staff index, signed in on a device of their own.
+        await rig.Staff.PostAsync("/admin/staff", new JsonObject { ["name"] = "Lena", ["email"] = "lena.fp@example.com", ["role"] = "manager" });
+        var lena = await rig.Auth.StaffAsync("lena.fp@example.com", owner, "manager");
+        var manager = new StaffApi(lena.Http, _ => Task.FromResult(rig.Brand.ApiBase), async ct => await lena.Sessions.CurrentIdTokenAsync(ct) ?? "");
+        var remote = new PosRemoteApproval(till.Controller, new RemoteApprovalApi(MoneyApi.Of(rig.Staff), (path, ct) => rig.Staff.GetAsync(path, ct)));
+        Assert.True(till.Taking.NewTicket());
+        // As the free-price sheet asks its gate: a waiter's open amount needs a senior, then the approver.
+        var settings = PosFreePrice.FromProfile("""{"settings":{"posFreePrice":{"openAmount":true,"reasonRequired":false}}}""");
+        FreePriceVerdict Gate(FreePriceApprover? approver) => PosFreePrice.EvaluateOpenAmountAdd(settings,
+            till.Controller.FreePriceOperatorOf(PosPermissions.Of("waiter", null), "waiter-1"), till.Controller.FreePriceOrderState(), null,
+            PosFreePrice.TaxProfileOf(settings), new OpenAmountInput(till.Controller.NewFreePriceLineId(), 7, 1, "Corkage", Approver: approver));
+        Assert.True(Gate(null).NeedsPin);
+
+        var asked = remote.AskAsync(OrdersRig.LocationId, ApprovalKind.Discount, "Corkage");
+        await PosSeat.UntilAsync(() => remote.Flow.Current is RemoteApprovalFlow.Phase.Waiting);
+        var waiting = Assert.Single((await manager.GetAsync(RemoteApprovalApi.Path + "?locationId=" + OrdersRig.LocationId))["requests"]!
+            .AsArray().OfType<JsonObject>(), r => (string?)r["detail"] == "Corkage");
+        await manager.PostAsync($"{RemoteApprovalApi.Path}/{waiting["id"]}/decide", new JsonObject { ["decision"] = "approve" });
+
+        var approval = (await asked)!;
+        Assert.Equal("manager", approval.ByRole);
+        Assert.True(Gate(new FreePriceApprover(approval.BySub, PosPermissions.Of(approval.ByRole, null).CanApprove)).Ok);
     }
 }
