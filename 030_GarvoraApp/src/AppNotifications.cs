@@ -53,6 +53,10 @@ internal sealed class AppNotifications : IAsyncDisposable
     /// <summary>This installation registered for push (or its registration kept up to date).</summary>
     public Task<PushSyncResult> RegisterAsync(CancellationToken ct = default) => Installations.SyncAsync(ct: ct);
 
+    /// <summary>Sign-out: this installation's registration at <c>/push/installations</c> removed and forgotten, then the
+    /// session cleared by <paramref name="clearSession"/> (whatever the removal did).</summary>
+    public Task SignOutAsync(Func<Task> clearSession) => Installations.SignOutAsync(clearSession);
+
     /// <summary>A socket frame as a notification: its data's plain values (its <c>type</c> the frame's where the data
     /// names none), a mail arrival through <paramref name="mail"/>, else a business event as <see cref="PushPresenter"/>
     /// words it, collapsed per target and counted once per event (<see cref="BusinessPush"/>); null for any other frame.</summary>

@@ -44,7 +44,14 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
         Ok(menu.RenameCategoryAsync(categoryId, name, nameTranslations));
     public Task<bool> SaveLocationAsync(string locationId, JsonObject updates) => Ok(locations.SaveLocationAsync(locationId, updates));
 
-    public void RefreshMenu() => _ = menu.LoadCategoriesAsync(s => Categories = s.Value);
+    /// <summary>The menu read again; once read, the open tabs reload too (<see cref="EditorsRefreshed"/>), as after every
+    /// applied edit.</summary>
+    public void RefreshMenu() => _ = RefreshMenuAsync();
+    private async Task RefreshMenuAsync()
+    {
+        await menu.LoadCategoriesAsync(s => Categories = s.Value).ConfigureAwait(false);
+        EditorsRefreshed?.Invoke();
+    }
     public void RefreshLocations() => _ = locations.LoadLocationsAsync(s =>
     {
         Locations = s.Value;
@@ -52,14 +59,13 @@ public sealed class RepositoryVoiceHost(MenuRepository menu, LocationsRepository
     });
     // What this host shows of the account is its venues: LocationsRepository builds them from the owner's profile.
     public void RefreshAccount() => RefreshLocations();
-    /// <summary>Raised after a voice change has the lists reloaded: the open tabs, which read their own repositories, reload too.</summary>
+    /// <summary>Raised after a voice change has the menu reloaded: the open tabs, which read their own repositories, reload too.</summary>
     public event Action? EditorsRefreshed;
 
     public void RefreshEditors(Garvora.Voice.VoiceMutationReceipt receipt)
     {
         RefreshMenu();
         RefreshLocations();
-        EditorsRefreshed?.Invoke();
     }
     public void LoadProducts() => _ = menu.LoadProductsAsync(s => Products = s.Value);
 

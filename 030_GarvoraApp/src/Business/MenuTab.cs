@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
@@ -20,7 +21,9 @@ namespace Garvora.App.Business;
 /// priced and confirmed, followed, cancelled while it may be, applied and reverted; starts left from before resent when
 /// the tab opens); through the back office's <see cref="BusinessHostApis"/> the
 /// dish's membership of the venue (<see cref="MembershipWriter"/>) and its options' stops (<see cref="OptionStopWriter"/>),
-/// each queued while offline (<see cref="MembershipOutbox"/>, <see cref="OptionStopOutbox"/>) and sent when the tab loads.
+/// each queued while offline (<see cref="MembershipOutbox"/>, <see cref="OptionStopOutbox"/>) and sent when the tab loads;
+/// the menu's other writes through <see cref="MenuDishJobs"/>: a dish made and edited, its stock fields, dishes and
+/// categories moved up, a category's photo, the custom menus.
 /// </summary>
 internal sealed class MenuTab : DockPanel, IDisposable
 {
@@ -43,6 +46,14 @@ internal sealed class MenuTab : DockPanel, IDisposable
     private readonly TextBox _percent = new() { Width = 60 };
     private readonly TextBox _count = new() { Width = 60 };
     private readonly TextBox _name = new() { Width = 120 };
+    private readonly TextBox _dishName = new() { Width = 120, ToolTip = "Dish name" };
+    private readonly TextBox _description = new() { Width = 160, ToolTip = "Description" };
+    private readonly TextBox _unit = new() { Width = 40, ToolTip = "Unit: " + string.Join(", ", DishProductAttrs.InventoryUnits) };
+    private readonly TextBox _barcode = new() { Width = 110, ToolTip = "Barcode" };
+    private readonly TextBox _minQty = new() { Width = 50, ToolTip = "Minimum" };
+    private readonly TextBox _par = new() { Width = 50, ToolTip = "Par level" };
+    private readonly TextBox _shelfLife = new() { Width = 40, ToolTip = "Shelf life, days" };
+    private readonly TextBox _customMenu = new() { Width = 100, ToolTip = "Custom menu" };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
     private IReadOnlyList<CategorySummary> _categories = [];
 
@@ -50,8 +61,8 @@ internal sealed class MenuTab : DockPanel, IDisposable
     {
         _env = env;
         _host = host;
-        _menu = new MenuRepository(env);
         _voice = voice;
+        _menu = new MenuRepository(env) { Locale = () => voice.Locale };
         _images = new ImageRepository(env);
         _portions = new PortionsController(new SessionPortionsStore(env));
         _channels = new ChannelController(new ChannelsRepository(env, new LocationsRepository(env)));
@@ -105,6 +116,44 @@ internal sealed class MenuTab : DockPanel, IDisposable
         }));
         actions.Children.Add(_percent);
         actions.Children.Add(Action("Category price %", BulkPriceAsync));
+        actions.Children.Add(_dishName);
+        actions.Children.Add(_description);
+        actions.Children.Add(Action("Add dish", async () =>
+        {
+            if (Current is not { } cur) return;
+            Report(await MenuDishJobs.CreateDishAsync(_menu, cur.Category, _dishName.Text, MenuQuick.ParsePrice(_price.Text), _env.NowIso(), _voice.Locale));
+            await LoadAsync();
+        }));
+        actions.Children.Add(Action("Save dish", async () =>
+        {
+            if (Current is not { } cur) return;
+            Report(await MenuDishJobs.EditDishAsync(_menu, cur.Category.Id, cur.Dish, _dishName.Text, _description.Text,
+                MenuQuick.ParsePrice(_price.Text), _env.NowIso(), _voice.Locale));
+            await LoadAsync();
+        }));
+        foreach (var box in new[] { _unit, _barcode, _minQty, _par, _shelfLife }) actions.Children.Add(box);
+        actions.Children.Add(Action("Save stock", async () =>
+        {
+            if (Current is not { } cur) return;
+            Report(await MenuDishJobs.SaveStockAsync(_menu, cur.Dish, new DishProductAttrs(_unit.Text.Trim(), Number(_minQty), Number(_par),
+                _barcode.Text, (int?)Number(_shelfLife), null)));
+        }));
+        actions.Children.Add(Action("Dish up", async () =>
+        {
+            if (Current is { } cur && await MenuDishJobs.DishUpAsync(_menu, cur.Category, cur.Dish) is { } moved) Report(moved);
+            await LoadAsync();
+        }));
+        actions.Children.Add(Action("Category up", async () =>
+        {
+            if (Current is { } cur && await MenuDishJobs.CategoryUpAsync(_menu, _categories, cur.Category) is { } moved) Report(moved);
+            await LoadAsync();
+        }));
+        actions.Children.Add(Action("Category photo…", UploadCategoryPhotoAsync));
+        actions.Children.Add(_customMenu);
+        actions.Children.Add(Action("In / out of custom menu", async () =>
+        {
+            if (Current is { } cur) _status.Text = await MenuDishJobs.ToggleCustomMenuAsync(_menu, _customMenu.Text, cur.Dish.Id, _voice.Locale);
+        }));
         SetDock(actions, Dock.Top);
         SetDock(_status, Dock.Bottom);
         Children.Add(actions);
@@ -112,7 +161,11 @@ internal sealed class MenuTab : DockPanel, IDisposable
         Children.Add(_dishes);
         _dishes.SelectionChanged += async (_, _) =>
         {
-            try { await LoadOptionsAsync(); }
+            try
+            {
+                await LoadOptionsAsync();
+                await ShowDishAsync();
+            }
             catch (Exception e) { _status.Text = e.Message; }
         };
         // A price or stop changed by voice shows here while the tab is open.
@@ -208,7 +261,10 @@ internal sealed class MenuTab : DockPanel, IDisposable
         var web = _channels.EntryOf(loc).Data.WebMenu;
         var hidden = web?[ChannelController.Key(SalesChannel.Web, cur.Dish.Id, null)] is not null;
         await _channels.SetAsync(loc, SalesChannel.Web, cur.Dish.Id, null, new ChannelState(Hidden: !hidden));
-        _status.Text = hidden ? "Shown on the web menu" : "Hidden from the web menu";
+        var text = ChannelText.ForLocale(_voice.Locale);
+        _status.Text = _channels.EntryOf(loc).WritesMap.GetValueOrDefault(ChannelController.Key(SalesChannel.Web, cur.Dish.Id, null))?.Failure is { } failure
+            ? ChannelText.Fill(text.NotSaved, ("channel", text.ChannelName(SalesChannel.Web))) + ": " + text.Failure(failure)
+            : hidden ? "Shown on the web menu" : "Hidden from the web menu";
     }
 
     private async Task UploadPhotoAsync()
@@ -220,6 +276,30 @@ internal sealed class MenuTab : DockPanel, IDisposable
             await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
         await LoadAsync();
     }
+
+    private async Task UploadCategoryPhotoAsync()
+    {
+        if (Current is not { } cur || cur.Category.Id == MenuRepository.Uncategorized) return;
+        var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
+        if (pick.ShowDialog() != true) return;
+        Report(await MenuDishJobs.UploadCategoryPhotoAsync(_images, _menu, cur.Category.Id,
+            await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
+        await LoadAsync();
+    }
+
+    /// <summary>The selected dish's stored record and stock fields in the dish's boxes.</summary>
+    private async Task ShowDishAsync()
+    {
+        if (Current is not { } cur) return;
+        var dish = await _menu.LoadDishAsync(cur.Dish.Id, cur.Dish);
+        (_dishName.Text, _description.Text) = (dish.Name, dish.Description);
+        var stock = await _menu.LoadDishProductAttrsAsync(cur.Dish.Id) ?? new DishProductAttrs();
+        (_unit.Text, _barcode.Text, _minQty.Text, _par.Text, _shelfLife.Text) = (stock.Unit, stock.Barcode ?? "",
+            $"{stock.MinQty}", $"{stock.ParLevel}", $"{stock.ShelfLifeDays}");
+    }
+
+    private static double? Number(TextBox box) =>
+        double.TryParse(box.Text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : null;
 
     /// <summary>The enhance dialog's steps over the dish's <see cref="PhotoEnhanceSession"/>: the photo opened as the
     /// service knows it (a job still running is followed), else the draft's quote, its price confirmed, then the job
@@ -370,8 +450,11 @@ internal sealed class MenuTab : DockPanel, IDisposable
         var dishes = cur.Category.Items;
         var rounding = MenuBulk.DefaultRounding(dishes.Select(d => d.Price).OfType<double>().ToList());
         var plan = MenuBulk.PricePlan(dishes, loc, percent, rounding);
-        foreach (var line in plan.Lines) await _menu.SetPriceAsync(cur.Category.Id, line.Dish.Id, line.New);
-        _status.Text = $"{MenuBulk.SignedPercent(percent)}%: {plan.Lines.Count} prices changed, {plan.SkippedNoPrice} without price, {plan.SkippedSame} unchanged";
+        var refused = new List<string>();
+        foreach (var line in plan.Lines)
+            if (await _menu.SetPriceAsync(cur.Category.Id, line.Dish.Id, line.New) is { Success: false } r) refused.Add($"{line.Dish.Name}: {r.Error ?? r.DeliveryStatus}");
+        _status.Text = $"{MenuBulk.SignedPercent(percent)}%: {plan.Lines.Count - refused.Count} prices changed, {plan.SkippedNoPrice} without price, {plan.SkippedSame} unchanged"
+            + (refused.Count > 0 ? "; not changed: " + string.Join("; ", refused) : "");
         await LoadAsync();
     }
 
@@ -383,5 +466,5 @@ internal sealed class MenuTab : DockPanel, IDisposable
     }
 
     private void Report(Garvora.Core.Models.SignalResult result) =>
-        _status.Text = result.Success ? "Saved" : "Not saved: " + result;
+        _status.Text = result.Success ? "Saved" : "Not saved: " + (result.Error ?? result.DeliveryStatus);
 }

@@ -35,6 +35,41 @@ public sealed class AppNotificationsJobTests : IAsyncLifetime
         public Task<bool> RotateAsync(CancellationToken ct = default) => Task.FromResult(false);
     }
 
+    /// <summary>Windows' push service (WNS), which can't be had here: a channel with its token.</summary>
+    private sealed class Wns : IPushProvider
+    {
+        public string Id => PushContract.ProviderWns;
+        public Task<bool> IsAvailableAsync(CancellationToken ct = default) => Task.FromResult(true);
+        public Task<string?> TokenAsync(CancellationToken ct = default) => Task.FromResult<string?>("https://wns.example/channel-1");
+        public Task<bool> RotateAsync(CancellationToken ct = default) => Task.FromResult(true);
+    }
+
+    /// <summary>What the backend stand-in answered each call to <c>/push/installations</c>.</summary>
+    private sealed class PushAnswers() : DelegatingHandler(new HttpClientHandler())
+    {
+        public readonly List<string> Seen = [];
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            if (request.RequestUri!.AbsolutePath.StartsWith("/push/installations/", StringComparison.Ordinal))
+                Seen.Add($"{request.Method} {await response.Content.ReadAsStringAsync(ct)}");
+            return response;
+        }
+    }
+
+    [Fact]
+    public async Task Sign_out_removes_this_installation_from_push_then_clears_the_session()
+    {
+        var answers = new PushAnswers();
+        await using var notifications = new AppNotifications(_rig.Owner.Sessions, new Toasts(), _ => new Wns(), _rig.Root,
+            _rig.Auth.Http(inner: answers), "1", _ => null, "app", null);
+        Assert.Equal(PushSyncResult.Registered, await notifications.RegisterAsync());
+
+        await notifications.SignOutAsync(() => _rig.Owner.Gateway.SignOutAsync());
+        Assert.Equal(["PUT {\"ok\":true}", "DELETE {\"ok\":true,\"removed\":true}"], answers.Seen);
+        Assert.False(await _rig.Owner.Sessions.IsSignedInAsync());
+    }
+
     [Fact]
     public async Task A_new_order_event_on_the_sessions_socket_is_shown_once()
     {

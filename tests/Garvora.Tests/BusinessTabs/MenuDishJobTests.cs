@@ -4,6 +4,7 @@ using Garvora.App.Business;
 using Garvora.Business.Data;
 using Garvora.Business.Images;
 using Garvora.Business.Menu;
+using Garvora.OrderPipeline.Stub;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Business;
 
@@ -11,7 +12,8 @@ namespace Garvora.Tests.BusinessTabs;
 
 /// <summary>The menu tab's dish jobs (<see cref="MenuDishJobs"/>) over the back office's host seams and repositories: a
 /// dish in or out of a venue by 015's membership rules, read from the stored canon and written as dish-update signals,
-/// and a photo uploaded and written to the dish.</summary>
+/// a photo uploaded and written to the dish, and a dish made, edited and given its stock fields, read back through
+/// <see cref="MenuRepository"/> once the order pipeline stand-in has applied the signals.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class MenuDishJobTests : IAsyncLifetime
 {
@@ -65,5 +67,39 @@ public sealed class MenuDishJobTests : IAsyncLifetime
         Assert.Equal("menu-photos/dish-1/original.jpg", updates["imagePath"]!.GetValue<string>());
         Assert.True(updates["imageVersion"]!.GetValue<long>() > 0);
         Assert.Equal(1, updates["imageCount"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task A_dish_is_made_edited_and_given_a_unit_and_a_barcode_and_read_back()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        Assert.True((await menu.CreateCategoryAsync("soups", "Soups", null, 0)).Success);
+        await pipeline.DrainAsync();
+        async Task<CategorySummary> SoupsAsync()
+        {
+            await pipeline.DrainAsync();
+            Assert.Empty(pipeline.Refused);
+            var read = new List<Snapshot<IReadOnlyList<CategorySummary>>>();
+            await menu.LoadCategoriesAsync(read.Add);
+            return read.Last().Value.Single(c => c.Id == "soups");
+        }
+
+        Assert.Equal("Enter a name", (await MenuDishJobs.CreateDishAsync(menu, await SoupsAsync(), " ", 5, _rig.Env.NowIso(), "en")).Error);
+        Assert.True((await MenuDishJobs.CreateDishAsync(menu, await SoupsAsync(), "Borscht", 12.5, _rig.Env.NowIso(), "en")).Success);
+        var made = Assert.Single((await SoupsAsync()).Items);
+        Assert.Equal(("Borscht", 12.5), (made.Name, made.Price));
+
+        Assert.True((await MenuDishJobs.EditDishAsync(menu, "soups", made, "Red borscht", "Beet soup", 13, _rig.Env.NowIso(), "en")).Success);
+        await SoupsAsync();
+        var edited = await menu.LoadDishAsync(made.Id, null);
+        Assert.Equal(("Red borscht", "Beet soup", 13.0, "soups"), (edited.Name, edited.Description, edited.Price, edited.CategoryId));
+        Assert.Equal("No changes", (await MenuDishJobs.EditDishAsync(menu, "soups", made, "Red borscht", "Beet soup", null, _rig.Env.NowIso(), "en")).Error);
+
+        Assert.Equal("Unit: one of g, kg, ml, l, pcs", (await MenuDishJobs.SaveStockAsync(menu, made, new DishProductAttrs("box"))).Error);
+        Assert.Null(await menu.LoadDishProductAttrsAsync(made.Id));
+        Assert.True((await MenuDishJobs.SaveStockAsync(menu, made, new DishProductAttrs("kg", MinQty: 2, Barcode: "4600000000017"))).Success);
+        Assert.Equal(new DishProductAttrs("kg", 2, null, "4600000000017"), await menu.LoadDishProductAttrsAsync(made.Id));
     }
 }

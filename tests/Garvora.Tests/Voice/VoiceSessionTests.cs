@@ -44,6 +44,25 @@ public sealed class VoiceSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnEditConfirmedWithTheButtonReloadsTheOpenTabs()
+    {
+        var host = new VoiceHost(_rig);
+        await host.MenuAsync(Menu);
+        var session = host.Session(out _);
+        await session.SubmitTextAsync("set the price of Burger to 12");
+        Assert.Equal(VoicePhase.Confirming, session.State.Phase);
+        // The open tabs (the menu tab's reload) are told once the confirmed edit is written and the menu read again.
+        var armed = false;
+        var reloaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Admin.EditorsRefreshed += () => { if (Volatile.Read(ref armed)) reloaded.TrySetResult(); };
+        Volatile.Write(ref armed, true);
+
+        await session.ConfirmAsync();
+        Assert.False(session.State.IsError, session.State.Message);
+        await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public async Task NonDestructiveCommandRunsThroughTheHandlerWithoutConfirmation()
     {
         var host = new VoiceHost(_rig);
