@@ -102,4 +102,34 @@ public sealed class MenuDishJobTests : IAsyncLifetime
         Assert.True((await MenuDishJobs.SaveStockAsync(menu, made, new DishProductAttrs("kg", MinQty: 2, Barcode: "4600000000017"))).Success);
         Assert.Equal(new DishProductAttrs("kg", 2, null, "4600000000017"), await menu.LoadDishProductAttrsAsync(made.Id));
     }
+
+    [Fact]
+    public async Task A_dish_and_a_category_moved_up_read_back_in_their_new_order()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        Assert.True((await menu.CreateCategoryAsync("soups", "Soups", null, 0)).Success);
+        Assert.True((await menu.CreateCategoryAsync("mains", "Mains", null, 1)).Success);
+        Assert.True((await menu.CreateDishAsync("soups", "Soups", new JsonObject { ["id"] = "borscht", ["name"] = "Borscht" })).Success);
+        Assert.True((await menu.CreateDishAsync("soups", "Soups", new JsonObject { ["id"] = "kharcho", ["name"] = "Kharcho" })).Success);
+        async Task<IReadOnlyList<CategorySummary>> MenuAsync()
+        {
+            await pipeline.DrainAsync();
+            Assert.Empty(pipeline.Refused);
+            var read = new List<Snapshot<IReadOnlyList<CategorySummary>>>();
+            await menu.LoadCategoriesAsync(read.Add);
+            return read.Last().Value;
+        }
+        var before = await MenuAsync();
+        Assert.Equal(["Borscht", "Kharcho"], before[0].Items.Select(d => d.Name));
+
+        // The first of its list stays; the second moves up, the list numbered in its new order.
+        Assert.Null(await MenuDishJobs.DishUpAsync(menu, before[0], before[0].Items[0]));
+        Assert.True((await MenuDishJobs.DishUpAsync(menu, before[0], before[0].Items[1]))!.Success);
+        Assert.True((await MenuDishJobs.CategoryUpAsync(menu, before, before[1]))!.Success);
+        var after = await MenuAsync();
+        Assert.Equal(["Mains", "Soups"], after.Select(c => c.Name));
+        Assert.Equal(["Kharcho", "Borscht"], after[1].Items.Select(d => d.Name));
+    }
 }
