@@ -105,13 +105,13 @@ internal sealed class MenuTab : DockPanel, IDisposable
         }));
         actions.Children.Add(Action("Rename category", async () =>
         {
-            if (Current is not { } cur || string.IsNullOrWhiteSpace(_name.Text)) return;
-            Report(await _menu.RenameCategoryAsync(cur.Category.Id, _name.Text.Trim(), cur.Category.NameTranslations));
+            if (CurrentCategory is not { } cat || string.IsNullOrWhiteSpace(_name.Text)) return;
+            Report(await _menu.RenameCategoryAsync(cat.Id, _name.Text.Trim(), cat.NameTranslations));
             await LoadAsync();
         }));
         actions.Children.Add(Action("Delete category", async () =>
         {
-            if (Current is { } cur) Report(await _menu.DeleteCategoryAsync(cur.Category.Id));
+            if (CurrentCategory is { } cat) Report(await _menu.DeleteCategoryAsync(cat.Id));
             await LoadAsync();
         }));
         actions.Children.Add(_percent);
@@ -120,8 +120,8 @@ internal sealed class MenuTab : DockPanel, IDisposable
         actions.Children.Add(_description);
         actions.Children.Add(Action("Add dish", async () =>
         {
-            if (Current is not { } cur) return;
-            Report(await MenuDishJobs.CreateDishAsync(_menu, cur.Category, _dishName.Text, MenuQuick.ParsePrice(_price.Text), _env.NowIso(), _voice.Locale));
+            if (CurrentCategory is not { } cat) return;
+            Report(await MenuDishJobs.CreateDishAsync(_menu, cat, _dishName.Text, MenuQuick.ParsePrice(_price.Text), _env.NowIso(), _voice.Locale));
             await LoadAsync();
         }));
         actions.Children.Add(Action("Save dish", async () =>
@@ -145,7 +145,7 @@ internal sealed class MenuTab : DockPanel, IDisposable
         }));
         actions.Children.Add(Action("Category up", async () =>
         {
-            if (Current is { } cur && await MenuDishJobs.CategoryUpAsync(_menu, _categories, cur.Category) is { } moved) Report(moved);
+            if (CurrentCategory is { } cat && await MenuDishJobs.CategoryUpAsync(_menu, _categories, cat) is { } moved) Report(moved);
             await LoadAsync();
         }));
         actions.Children.Add(Action("Category photo…", UploadCategoryPhotoAsync));
@@ -184,6 +184,9 @@ internal sealed class MenuTab : DockPanel, IDisposable
     private (CategorySummary Category, DishSummary Dish)? Current =>
         _dishes.SelectedItem is ListBoxItem { Tag: (CategorySummary c, DishSummary d) } ? (c, d) : null;
 
+    /// <summary>The selected category's row, else the selected dish's category.</summary>
+    private CategorySummary? CurrentCategory => _dishes.SelectedItem is ListBoxItem { Tag: CategorySummary c } ? c : Current?.Category;
+
     private Button Action(string text, Func<Task> run)
     {
         var button = new Button { Content = text, Margin = new Thickness(2) };
@@ -220,7 +223,7 @@ internal sealed class MenuTab : DockPanel, IDisposable
         var counters = LocationId is { } loc ? _portions.EntryOf(loc).Counters : null;
         foreach (var c in categories)
         {
-            _dishes.Items.Add(new ListBoxItem { Content = c.Name, IsEnabled = false, FontWeight = FontWeights.Bold });
+            _dishes.Items.Add(new ListBoxItem { Content = c.Name, FontWeight = FontWeights.Bold, Tag = c });
             foreach (var d in c.Items)
             {
                 var price = MenuQuick.EffectivePrice(d, LocationId) is { } p ? MenuQuick.FormatNumber(p) : "—";
@@ -279,10 +282,10 @@ internal sealed class MenuTab : DockPanel, IDisposable
 
     private async Task UploadCategoryPhotoAsync()
     {
-        if (Current is not { } cur || cur.Category.Id == MenuRepository.Uncategorized) return;
+        if (CurrentCategory is not { } cat || cat.Id == MenuRepository.Uncategorized) return;
         var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
         if (pick.ShowDialog() != true) return;
-        Report(await MenuDishJobs.UploadCategoryPhotoAsync(_images, _menu, cur.Category.Id,
+        Report(await MenuDishJobs.UploadCategoryPhotoAsync(_images, _menu, cat.Id,
             await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
         await LoadAsync();
     }
@@ -446,13 +449,13 @@ internal sealed class MenuTab : DockPanel, IDisposable
 
     private async Task BulkPriceAsync()
     {
-        if (Current is not { } cur || LocationId is not { } loc || MenuBulk.ParsePercent(_percent.Text) is not { } percent) return;
-        var dishes = cur.Category.Items;
+        if (CurrentCategory is not { } cat || LocationId is not { } loc || MenuBulk.ParsePercent(_percent.Text) is not { } percent) return;
+        var dishes = cat.Items;
         var rounding = MenuBulk.DefaultRounding(dishes.Select(d => d.Price).OfType<double>().ToList());
         var plan = MenuBulk.PricePlan(dishes, loc, percent, rounding);
         var refused = new List<string>();
         foreach (var line in plan.Lines)
-            if (await _menu.SetPriceAsync(cur.Category.Id, line.Dish.Id, line.New) is { Success: false } r) refused.Add($"{line.Dish.Name}: {r.Error ?? r.DeliveryStatus}");
+            if (await _menu.SetPriceAsync(cat.Id, line.Dish.Id, line.New) is { Success: false } r) refused.Add($"{line.Dish.Name}: {r.Error ?? r.DeliveryStatus}");
         _status.Text = $"{MenuBulk.SignedPercent(percent)}%: {plan.Lines.Count - refused.Count} prices changed, {plan.SkippedNoPrice} without price, {plan.SkippedSame} unchanged"
             + (refused.Count > 0 ? "; not changed: " + string.Join("; ", refused) : "");
         await LoadAsync();
