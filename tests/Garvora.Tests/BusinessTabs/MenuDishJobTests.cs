@@ -4,6 +4,7 @@ using Garvora.App.Business;
 using Garvora.Business.Data;
 using Garvora.Business.Images;
 using Garvora.Business.Menu;
+using Garvora.OrderPipeline.Stub;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Business;
 
@@ -11,7 +12,8 @@ namespace Garvora.Tests.BusinessTabs;
 
 /// <summary>The menu tab's dish jobs (<see cref="MenuDishJobs"/>) over the back office's host seams and repositories: a
 /// dish in or out of a venue by 015's membership rules, read from the stored canon and written as dish-update signals,
-/// and a photo uploaded and written to the dish.</summary>
+/// a photo uploaded and written to the dish, and a dish made, edited and given its stock fields, read back through
+/// <see cref="MenuRepository"/> once the order pipeline stand-in has applied the signals.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class MenuDishJobTests : IAsyncLifetime
 {
@@ -65,5 +67,69 @@ public sealed class MenuDishJobTests : IAsyncLifetime
         Assert.Equal("menu-photos/dish-1/original.jpg", updates["imagePath"]!.GetValue<string>());
         Assert.True(updates["imageVersion"]!.GetValue<long>() > 0);
         Assert.Equal(1, updates["imageCount"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task A_dish_is_made_edited_and_given_a_unit_and_a_barcode_and_read_back()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        Assert.True((await menu.CreateCategoryAsync("soups", "Soups", null, 0)).Success);
+        await pipeline.DrainAsync();
+        async Task<CategorySummary> SoupsAsync()
+        {
+            await pipeline.DrainAsync();
+            Assert.Empty(pipeline.Refused);
+            var read = new List<Snapshot<IReadOnlyList<CategorySummary>>>();
+            await menu.LoadCategoriesAsync(read.Add);
+            return read.Last().Value.Single(c => c.Id == "soups");
+        }
+
+        Assert.Equal("Enter a name", (await MenuDishJobs.CreateDishAsync(menu, await SoupsAsync(), " ", 5, _rig.Env.NowIso(), "en")).Error);
+        Assert.True((await MenuDishJobs.CreateDishAsync(menu, await SoupsAsync(), "Borscht", 12.5, _rig.Env.NowIso(), "en")).Success);
+        var made = Assert.Single((await SoupsAsync()).Items);
+        Assert.Equal(("Borscht", 12.5), (made.Name, made.Price));
+
+        Assert.True((await MenuDishJobs.EditDishAsync(menu, "soups", made, "Red borscht", "Beet soup", 13, _rig.Env.NowIso(), "en")).Success);
+        await SoupsAsync();
+        var edited = await menu.LoadDishAsync(made.Id, null);
+        Assert.Equal(("Red borscht", "Beet soup", 13.0, "soups"), (edited.Name, edited.Description, edited.Price, edited.CategoryId));
+        Assert.Equal("No changes", (await MenuDishJobs.EditDishAsync(menu, "soups", made, "Red borscht", "Beet soup", null, _rig.Env.NowIso(), "en")).Error);
+
+        Assert.Equal("Unit: one of g, kg, ml, l, pcs", (await MenuDishJobs.SaveStockAsync(menu, made, new DishProductAttrs("box"))).Error);
+        Assert.Null(await menu.LoadDishProductAttrsAsync(made.Id));
+        Assert.True((await MenuDishJobs.SaveStockAsync(menu, made, new DishProductAttrs("kg", MinQty: 2, Barcode: "4600000000017"))).Success);
+        Assert.Equal(new DishProductAttrs("kg", 2, null, "4600000000017"), await menu.LoadDishProductAttrsAsync(made.Id));
+    }
+
+    [Fact]
+    public async Task A_dish_and_a_category_moved_up_read_back_in_their_new_order()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        Assert.True((await menu.CreateCategoryAsync("soups", "Soups", null, 0)).Success);
+        Assert.True((await menu.CreateCategoryAsync("mains", "Mains", null, 1)).Success);
+        Assert.True((await menu.CreateDishAsync("soups", "Soups", new JsonObject { ["id"] = "borscht", ["name"] = "Borscht" })).Success);
+        Assert.True((await menu.CreateDishAsync("soups", "Soups", new JsonObject { ["id"] = "kharcho", ["name"] = "Kharcho" })).Success);
+        async Task<IReadOnlyList<CategorySummary>> MenuAsync()
+        {
+            await pipeline.DrainAsync();
+            Assert.Empty(pipeline.Refused);
+            var read = new List<Snapshot<IReadOnlyList<CategorySummary>>>();
+            await menu.LoadCategoriesAsync(read.Add);
+            return read.Last().Value;
+        }
+        var before = await MenuAsync();
+        Assert.Equal(["Borscht", "Kharcho"], before[0].Items.Select(d => d.Name));
+
+        // The first of its list stays; the second moves up, the list numbered in its new order.
+        Assert.Null(await MenuDishJobs.DishUpAsync(menu, before[0], before[0].Items[0]));
+        Assert.True((await MenuDishJobs.DishUpAsync(menu, before[0], before[0].Items[1]))!.Success);
+        Assert.True((await MenuDishJobs.CategoryUpAsync(menu, before, before[1]))!.Success);
+        var after = await MenuAsync();
+        Assert.Equal(["Mains", "Soups"], after.Select(c => c.Name));
+        Assert.Equal(["Kharcho", "Borscht"], after[1].Items.Select(d => d.Name));
     }
 }
