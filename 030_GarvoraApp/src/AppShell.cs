@@ -140,6 +140,8 @@ public sealed class AppShell
         // A failed start leaves the modes open without the assistant (their cards wait for this start).
         try { await _assistant; }
         catch (Exception ex) { System.Diagnostics.Trace.WriteLine("assistant: " + ex.Message); }
+        // The notifications are composed whatever the assistant's start did.
+        _notifications ??= AppStartParts.Notifications(_auth, _layout, _http, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0", () => _mail ??= NewMailStore());
         if (_courierLink is not null) await OpenCourierLinkAsync();
     }
 
@@ -157,7 +159,6 @@ public sealed class AppShell
         _answerLinks = context.AnswerLinks()
             ? AppStartParts.AnswerLinkOpener(() => context.BrandAdminWebBase() ?? _auth.Sessions.Brand.AdminWebBase, context.Locale) : null;
         ShowAssistant(_voice);
-        _notifications = AppStartParts.Notifications(_auth, _layout, _http, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0", () => _mail ??= NewMailStore());
     }
 
     /// <summary>What the courier, the till and the back office run over: the sync runtime, the back office's
@@ -473,18 +474,21 @@ public sealed class AppShell
             };
             cards.Children.Add(card);
         }
-        var account = new AccountDeletionSection(_lifecycle, "app", () => _auth.Gateway.SignOutAsync())
+        var account = new AccountDeletionSection(_lifecycle, "app", SignOutAsync)
             { Margin = new Thickness(32, 0, 32, 24) };
         // Signing out clears the session, which starts the window over (SessionChanged).
         var signOut = new Button { Content = SignInStrings.SignOut, Margin = new Thickness(32, 0, 32, 24), HorizontalAlignment = HorizontalAlignment.Left }
             .TestId("sign-out");
-        signOut.Click += async (_, _) => await _auth.Gateway.SignOutAsync();
+        signOut.Click += async (_, _) => await SignOutAsync();
         _page.Content = new ModePickerScaffold
         {
             Brand = AppName,
             Content = new StackPanel { Children = { cards, account, signOut } },
         };
     }
+
+    /// <summary>Sign-out through the notifications, which remove this PC's push registration first.</summary>
+    private Task SignOutAsync() => _notifications is { } n ? n.SignOutAsync(() => _auth.Gateway.SignOutAsync()) : _auth.Gateway.SignOutAsync();
 
     /// <summary>Two running modes stopped together.</summary>
     private sealed class Both(IDisposable outer, IDisposable inner) : IDisposable
