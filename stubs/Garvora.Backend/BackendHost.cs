@@ -19,7 +19,7 @@ public static class BackendHost
         app.MapBridgeEndpoints();
         app.MapBridgeInstallEndpoints();
         app.MapSyncEndpoints();
-        app.MapVoiceEndpoints();
+        app.MapVoiceEndpoints(s3);
         app.MapAuthEndpoints(s3);
         app.MapBusinessEndpoints();
         var clock = new StaffClock();

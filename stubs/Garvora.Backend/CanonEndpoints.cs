@@ -67,7 +67,7 @@ public static class CanonEndpoints
         });
     }
 
-    private static OrderPipelineStub Canon(Uri s3, BrandInfo brand, string owner) =>
+    internal static OrderPipelineStub Canon(Uri s3, BrandInfo brand, string owner) =>
         new(Http, s3, brand.OrdersBucket, brand.DataBucket, owner);
 
     private static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);

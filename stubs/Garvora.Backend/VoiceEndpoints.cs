@@ -1,8 +1,10 @@
 // Stand-in for the product's voice assistant (POST /voice-assistant) and knowledge-base consultant
 // (POST /admin/kb/ask, /admin/kb/collections/list), which can't be had here. No language model and
 // no speech engine: a typed command is parsed by a few English patterns into the action the client
-// runs, menu price changes are staged behind a confirm code and applied to the stand-in's own price
-// table when that code is said back, a new item is asked for with an input form, a dish named to add
+// runs, menu price changes are staged behind a confirm code and, when that code is said back, applied
+// to the owner's menu canon (given the S3 endpoint: the order pipeline stand-in's MenuCanon.cs, the
+// menus published again, as CanonEndpoints' item patch does) and the stand-in's own price table,
+// a new item is asked for with an input form, a dish named to add
 // comes back as the create action, and a question is answered from a small knowledge base held in
 // memory, ranked by the words it shares with the question; the assistant's answer from it carries the
 // entry's in-app link as a [label](app://…) marker. Spoken answers come as silent MP3 frames
@@ -11,6 +13,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
@@ -33,7 +36,8 @@ public static class VoiceEndpoints
         "a", "an", "the", "to", "do", "does", "i", "how", "what", "is", "of", "on", "in", "my", "can", "and", "it", "we", "you",
     };
 
-    public static WebApplication MapVoiceEndpoints(this WebApplication app)
+    /// <summary>Maps the routes; <paramref name="s3"/> holds the menu canon a confirmed change is applied to (CanonEndpoints.cs).</summary>
+    public static WebApplication MapVoiceEndpoints(this WebApplication app, Uri? s3 = null)
     {
         var gate = new object();
         var staged = new Dictionary<string, Staged>(StringComparer.Ordinal);
@@ -44,9 +48,33 @@ public static class VoiceEndpoints
         static bool SignedIn(HttpRequest req) =>
             req.Headers.Authorization.ToString() is { Length: > 7 } a && a.StartsWith("Bearer ", StringComparison.Ordinal);
 
-        app.MapPost("/voice-assistant", (HttpRequest req, JsonObject body) =>
+        app.MapPost("/voice-assistant", async (HttpRequest req, JsonObject body) =>
         {
             if (!SignedIn(req)) return Results.StatusCode(401);
+            // A change said back with its code is applied to the owner's menu canon, which the back office and the
+            // till read (the menus published again), then to the price table here.
+            if (body["inputReply"] is null && Match(@"^(?:confirm|подтверждаю)\s+([A-F0-9]{12})$", ((string?)body["transcript"])?.Trim() ?? "") is { } confirm)
+            {
+                Staged? s;
+                lock (gate)
+                    if (!staged.Remove(confirm[1], out s) || DateTimeOffset.UtcNow >= s.Expires)
+                        return Results.Json(new JsonObject { ["action"] = "error", ["error"] = "That confirmation code is unknown or expired." });
+                var token = req.Headers.Authorization.ToString()[7..].Trim();
+                if (s3 is not null && Brands.ByHost(req.Host.Host) is { } brand && OrdersMonitorEndpoints.OwnerOf(token) is { } owner
+                    && await CanonEndpoints.Canon(s3, brand, owner).PatchItemAsync(s.ItemId, new JsonObject { ["price"] = s.After }) is { } refused)
+                    return Results.Json(new JsonObject { ["action"] = "error", ["error"] = $"The change was not applied ({refused})." });
+                lock (gate) prices[s.ItemId] = s.After;
+                return Results.Json(new JsonObject
+                {
+                    ["action"] = "explain",
+                    ["answer"] = $"The price of {s.ItemName} is now {Num(s.After)}.",
+                    ["mutationReceipt"] = new JsonObject
+                    {
+                        ["id"] = confirm[1], ["state"] = "applied", ["entity"] = "menu", ["targetId"] = s.ItemId,
+                        ["changed"] = 1, ["changes"] = new JsonArray(Change(s.Before, s.After)),
+                    },
+                });
+            }
             lock (gate)
             {
                 var now = DateTimeOffset.UtcNow;
@@ -55,22 +83,6 @@ public static class VoiceEndpoints
                 if (text.Length == 0)
                     return Results.Json(new JsonObject { ["action"] = "empty_input", ["error"] = "I didn't hear a command." });
 
-                if (Match(@"^(?:confirm|подтверждаю)\s+([A-F0-9]{12})$", text) is { } confirm)
-                {
-                    if (!staged.Remove(confirm[1], out var s) || now >= s.Expires)
-                        return Results.Json(new JsonObject { ["action"] = "error", ["error"] = "That confirmation code is unknown or expired." });
-                    prices[s.ItemId] = s.After;
-                    return Results.Json(new JsonObject
-                    {
-                        ["action"] = "explain",
-                        ["answer"] = $"The price of {s.ItemName} is now {Num(s.After)}.",
-                        ["mutationReceipt"] = new JsonObject
-                        {
-                            ["id"] = confirm[1], ["state"] = "applied", ["entity"] = "menu", ["targetId"] = s.ItemId,
-                            ["changed"] = 1, ["changes"] = new JsonArray(Change(s.Before, s.After)),
-                        },
-                    });
-                }
                 if (Match(@"^(?:cancel|отмена)\s+([A-F0-9]{12})$", text) is { } cancel)
                 {
                     var known = staged.Remove(cancel[1]);

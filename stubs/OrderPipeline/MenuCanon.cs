@@ -6,7 +6,8 @@
 // - users/{owner}/menu-items/….menu-item.update.json (015's MenuRepository and MembershipWriter, the option stops,
 //   019's till stop): create, fullUpdate, moveToCategory, or a delta (updates: each key set, null removes it; the
 //   stop pockets stoplistByLocation and optionStops, sent as patches, merged entry by entry), and
-//   users/{owner}/….menuitem.delete.json; each dish is kept in users/{owner}/menu-items/{id}.menu-item.json and in
+//   users/{owner}/….menuitem.delete.json; a create without an id is given one; each dish is kept in
+//   users/{owner}/menu-items/{id}.menu-item.json (a dish the dictionary lists without one starts from its entry) and in
 //   the profile's menu-items dictionary (type "item");
 // - users/{owner}/signals/group-items/….group-item.create.json, users/{owner}/….category.update.json and
 //   ….category.delete.json: the categories, as the dictionary's type "group" entries.
@@ -14,7 +15,9 @@
 // CdnMenu, camelCase) is published to the orders bucket at {DOMAIN}/menu_{lang}.json (DOMAIN: the venue's
 // domainName, else its id, upper-cased), for English, the venue's default language and the languages the names are
 // translated to: the dishes sold there (an empty locationPrices means every venue) at their price there, their stops
-// and options' stops, hasImage, the categories. The backend stand-in serves these at the brand's CDN host and applies
+// and options' stops, hasImage, soldByWeight for a dish whose unit in the inventory mirror
+// (users/{owner}/inventory/products.json, 015's SaveDishProductAsync) is kg or g, the categories; a change of that file
+// alone publishes them too. The backend stand-in serves these at the brand's CDN host and applies
 // the Yandex Cloud circuit's item patch and the signup's first venue through the same members.
 using System.Globalization;
 using System.Net;
@@ -29,16 +32,22 @@ public sealed partial class OrderPipelineStub
     private string ProfileKey => $"users/{ownerId}/userprofile.json";
     private string DishKey(string id) => $"users/{ownerId}/menu-items/{id}.menu-item.json";
     private string VenueKey(string id) => $"users/{ownerId}/locations/{id}/profile.location.json";
+    private string ProductsKey => $"users/{ownerId}/inventory/products.json";
+    private string? _productsTag;
 
     /// <summary>Applies the owner's waiting menu and venue signals, then publishes the venues' menus.</summary>
     private async Task DrainCanonAsync()
     {
         using var listed = await SendAsync(HttpMethod.Get, Url(dataBucket, "") + "?list-type=2&prefix=" + Uri.EscapeDataString($"users/{ownerId}/"));
         if (listed.StatusCode == HttpStatusCode.NotFound) return;
-        var signals = XDocument.Parse(await listed.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Descendants()
-            .Where(e => e.Name.LocalName == "Key").Select(e => CanonSignalName().Match(e.Value)).Where(m => m.Success)
+        var keys = XDocument.Parse(await listed.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Descendants()
+            .Where(e => e.Name.LocalName == "Key").ToList();
+        var signals = keys.Select(e => CanonSignalName().Match(e.Value)).Where(m => m.Success)
             .OrderBy(m => m.Groups["sid"].Value, StringComparer.Ordinal).ToList();
-        if (signals.Count == 0) return;
+        // The dishes' units (015's inventory mirror, written in place) change the menus too.
+        var productsTag = keys.FirstOrDefault(e => e.Value == ProductsKey)?.Parent?.Elements().FirstOrDefault(e => e.Name.LocalName == "ETag")?.Value;
+        if (signals.Count == 0 && productsTag == _productsTag) return;
+        _productsTag = productsTag;
         foreach (var m in signals)
         {
             var body = JsonNode.Parse(await TextAsync(Url(dataBucket, m.Value)))!.AsObject();
@@ -91,10 +100,14 @@ public sealed partial class OrderPipelineStub
     {
         var action = Str(signal["action"]);
         var id = action == "create" ? Str(signal["menuItem"]?["id"]) : Str(signal["itemId"]);
+        // A dish made without an id (015's voice assistant sends it so) is given one here.
+        if (id.Length == 0 && action == "create") id = "item-" + Guid.NewGuid().ToString("N")[..12];
         if (id.Length == 0) return "item_id_missing";
         var profile = await ReadAsync(dataBucket, ProfileKey) ?? [];
         if (profile["menu-items"] is not JsonObject entries) profile["menu-items"] = entries = [];
-        var dish = await ReadAsync(dataBucket, DishKey(id));
+        // A dish the profile lists without a document of its own is its entry there.
+        var dish = await ReadAsync(dataBucket, DishKey(id)) ?? (entries[id] as JsonObject)?.DeepClone().AsObject();
+        dish?.Remove("type");
         switch (action)
         {
             case "delete":
@@ -189,18 +202,21 @@ public sealed partial class OrderPipelineStub
         var groups = entries.Where(e => Str(e["type"]) == "group").ToList();
         var dishes = entries.Where(e => Str(e["type"]) == "item").ToList();
         var translated = entries.SelectMany(e => (e["nameTranslations"] as JsonObject ?? []).Select(t => t.Key));
+        // A dish whose inventory unit is a weight is sold by weight.
+        var weighed = ((await ReadAsync(dataBucket, ProductsKey))?["products"] as JsonObject ?? [])
+            .Where(p => Str(p.Value?["unit"]) is "kg" or "g" && !Flag(p.Value?["archived"])).Select(p => p.Key).ToHashSet();
         foreach (var (id, row) in venues)
         {
             var venue = await ReadAsync(dataBucket, VenueKey(id)) ?? [];
             var domain = (Str(venue["domainName"]) is { Length: > 0 } d ? d : Str(row?["domainName"]) is { Length: > 0 } r ? r : id)
                 .ToUpperInvariant();
             foreach (var lang in new[] { "en", Str(venue["settings"]?["defaultLanguage"]) }.Concat(translated).Where(l => l.Length > 0).Distinct())
-                await PutAsync(ordersBucket, $"{domain}/menu_{lang}.json", Menu(id, lang, groups, dishes), publicRead: true);
+                await PutAsync(ordersBucket, $"{domain}/menu_{lang}.json", Menu(id, lang, groups, dishes, weighed), publicRead: true);
         }
     }
 
     /// <summary>One venue's menu in one language.</summary>
-    private static JsonObject Menu(string locationId, string lang, List<JsonObject> groups, List<JsonObject> dishes)
+    private static JsonObject Menu(string locationId, string lang, List<JsonObject> groups, List<JsonObject> dishes, HashSet<string> weighed)
     {
         string Named(JsonObject o, string key = "name") =>
             Str((o[key + "Translations"] as JsonObject)?[lang]) is { Length: > 0 } t ? t : Str(o[key]);
@@ -227,6 +243,7 @@ public sealed partial class OrderPipelineStub
                 ["sortOrder"] = dish["sortOrder"]?.DeepClone() ?? 0,
             };
             if (Named(dish, "description") is { Length: > 0 } description) item["description"] = description;
+            if (weighed.Contains(Str(dish["id"]))) item["soldByWeight"] = true;
             foreach (var k in new[] { "status", "calories", "proteins", "fats", "carbs", "cookingTime" })
                 if (dish[k] is { } v) item[k] = v.DeepClone();
             if (dish["variantGroups"] is JsonArray variantGroups)
