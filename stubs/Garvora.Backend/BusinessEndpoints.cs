@@ -1,5 +1,6 @@
 // Stand-in for the back-office admin API the owner's Business part calls, which can't be had here:
-// the store pause switch, refunds, staff (and the caller's own staff record, /admin/staff/me), cash
+// the store pause switch, refunds (handed to the order pipeline stand-in's finance build), staff (and the caller's own
+// staff record, /admin/staff/me), cash
 // shifts (open, close, current, list, open_shifts) beside the shift task board on /cash-shift, the
 // leads the storefront leaves (site forms, popups, contact messages, posted as the guest's page posts
 // them at /commerce/{forms|engagement|contact}) and their in-work claims, and the photo-enhance
@@ -63,10 +64,21 @@ public static class BusinessEndpoints
                 {
                     ["opId"] = Str(body, "opId"), ["amountMinor"] = amount, ["status"] = "completed",
                     ["reason"] = body["reason"]?.DeepClone(), ["refundedMinor"] = ledger.Sum(r => r["amountMinor"]!.GetValue<long>()) + amount,
+                    ["locationId"] = Str(body, "locationId"), ["date"] = DateTime.UtcNow.ToString("yyyy-MM-dd"),
                 };
                 ledger.Add(refund);
                 return Results.Json(new JsonObject { ["refund"] = refund.DeepClone() });
             }
+        });
+        // The owner's refunds, handed to the order pipeline stand-in for the finance analytics (AnalyticsMirror.cs).
+        app.MapGet("/admin/payments/refunds/{owner}", (string owner) =>
+        {
+            lock (gate)
+                return Results.Json(new JsonObject
+                {
+                    ["refunds"] = new JsonArray([.. refunds.Where(kv => kv.Key.StartsWith(owner + "/", StringComparison.Ordinal))
+                        .SelectMany(kv => kv.Value).Select(r => (JsonNode?)r.DeepClone())]),
+                });
         });
 
         // ---- staff: the owner's employees; an invite hands out a one-time login

@@ -6,7 +6,8 @@
 //   cancelled, what the completed ones came to and the last order's time; table alias: the phone as "phone:+…"), to
 //   db.storage.example at users/{owner}/customers/customers.db, as 015's CustomersRepository reads it;
 // - finance.db (orders with their day, hour, weekday, type, source, payment, totals, tip, service charge, discount (the
-//   check's apart from the coupon's) and waiter; order_items; purchases, none here; refunds, from the refund receipts), to db.analytics-data.example at
+//   check's apart from the coupon's) and waiter; order_items; purchases, none here; refunds, from the refund receipts and the back
+//   office's refunds, GET /admin/payments/refunds/{owner}), to db.analytics-data.example at
 //   users/{owner}/finance/finance.db, as 015's FinanceRepository reads it;
 // then reports the ask built (PUT /admin/analytics/sync/{owner}). Buckets are made on first use.
 using System.Globalization;
@@ -36,7 +37,8 @@ public sealed partial class OrderPipelineStub
         if (due.ContainsKey("finance"))
         {
             var receipts = (await ApiAsync(HttpMethod.Get, "admin/receipts/mirror/" + Uri.EscapeDataString(ownerId), null))?["receipts"] as JsonArray ?? [];
-            await PutDbAsync(FinanceBucket, $"users/{ownerId}/finance/finance.db", FinanceDb(orders, receipts.OfType<JsonObject>()));
+            var refunds = (await ApiAsync(HttpMethod.Get, "admin/payments/refunds/" + Uri.EscapeDataString(ownerId), null))?["refunds"] as JsonArray ?? [];
+            await PutDbAsync(FinanceBucket, $"users/{ownerId}/finance/finance.db", FinanceDb(orders, receipts.OfType<JsonObject>(), refunds.OfType<JsonObject>()));
         }
         foreach (var (kind, ask) in due) _built[kind] = ask;
         await ApiAsync(HttpMethod.Put, "admin/analytics/sync/" + Uri.EscapeDataString(ownerId),
@@ -44,15 +46,20 @@ public sealed partial class OrderPipelineStub
     }
 
     /// <summary>The stored canons of the orders in the owner's order list.</summary>
-    private async Task<List<JsonObject>> OwnerOrdersAsync()
+    private async Task<List<JsonObject>> OwnerOrdersAsync() => [.. (await StoredOrdersAsync()).Select(o => o.Value!.AsObject())];
+
+    /// <summary>The stored canons of the orders in the owner's order list, by "{DOMAIN}/{id}" (the backend's orders
+    /// history lists them).</summary>
+    public async Task<JsonObject> StoredOrdersAsync()
     {
         var listed = await ReadAsync(dataBucket, $"users/{ownerId}/orders.user.json") ?? [];
+        if (listed.Count == 0) return [];
         var keys = XDocument.Parse(await TextAsync(Url(ordersBucket, "") + "?list-type=2")).Descendants()
             .Where(e => e.Name.LocalName == "Key").Select(e => CanonName().Match(e.Value))
             .Where(m => m.Success && listed.ContainsKey(m.Groups["id"].Value)).Select(m => m.Value).ToList();
-        var orders = new List<JsonObject>();
+        var orders = new JsonObject();
         foreach (var key in keys)
-            if (await ReadAsync(ordersBucket, key) is { } canon) orders.Add(canon);
+            if (await ReadAsync(ordersBucket, key) is { } canon) orders[key[..^".order.json".Length]] = canon;
         return orders;
     }
 
@@ -82,7 +89,7 @@ public sealed partial class OrderPipelineStub
         }
     });
 
-    private static byte[] FinanceDb(List<JsonObject> orders, IEnumerable<JsonObject> receipts) => Sqlite(tx =>
+    private static byte[] FinanceDb(List<JsonObject> orders, IEnumerable<JsonObject> receipts, IEnumerable<JsonObject> refunds) => Sqlite(tx =>
     {
         Exec(tx, "CREATE TABLE orders (order_id TEXT, location_id TEXT, date TEXT, hour INTEGER, dow INTEGER, cancelled INTEGER, "
             + "order_type TEXT, source TEXT, payment TEXT, total REAL, gross_total REAL, delivery_fee REAL, tip REAL, service_charge REAL, "
@@ -111,6 +118,9 @@ public sealed partial class OrderPipelineStub
         }
         foreach (var r in receipts.Where(r => Str(r["type"]) == "refund"))
             Exec(tx, Insert("refunds", ["location_id", "date", "amount"]), [Str(r["locationId"]), Str(r["date"]), Math.Abs((Num(r["total"]) ?? 0))]);
+        // The back office's refunds, in hundredths (as the signup's currencies count them).
+        foreach (var r in refunds)
+            Exec(tx, Insert("refunds", ["location_id", "date", "amount"]), [Str(r["locationId"]), Str(r["date"]), (Num(r["amountMinor"]) ?? 0) / 100]);
     });
 
     /// <summary>The order's service fee when switched on: a percentage of the lines, else its amount.</summary>
