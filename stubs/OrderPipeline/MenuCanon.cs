@@ -10,7 +10,8 @@
 //   users/{owner}/menu-items/{id}.menu-item.json (a dish the dictionary lists without one starts from its entry) and in
 //   the profile's menu-items dictionary (type "item");
 // - users/{owner}/signals/group-items/….group-item.create.json, users/{owner}/….category.update.json and
-//   ….category.delete.json: the categories, as the dictionary's type "group" entries.
+//   ….category.delete.json: the categories, as the dictionary's type "group" entries;
+// - users/{owner}/….userprofile.update.json (015's custom menus): each key it names set whole in userprofile.json.
 // Each signal's operation receipt is written as for orders. When the canon changed, each venue's public menu (026's
 // CdnMenu, camelCase) is published to the orders bucket at {DOMAIN}/menu_{lang}.json (DOMAIN: the venue's
 // domainName, else its id, upper-cased), for English, the venue's default language and the languages the names are
@@ -58,6 +59,7 @@ public sealed partial class OrderPipelineStub
             {
                 "profile.location.update" => await VenueAsync(m.Groups["loc"].Value, body),
                 "menu-item.update" or "menuitem.delete" => await DishAsync(body),
+                "userprofile.update" => await ProfileAsync(body),
                 _ => await GroupAsync(m.Groups["kind"].Value, body),
             };
             if (refusal is not null) Refused.Add(m.Value + ": " + refusal);
@@ -193,6 +195,15 @@ public sealed partial class OrderPipelineStub
         return null;
     }
 
+    /// <summary>A profile update (the custom menus): each key it names set whole in the owner's profile.</summary>
+    private async Task<string?> ProfileAsync(JsonObject signal)
+    {
+        var profile = await ReadAsync(dataBucket, ProfileKey) ?? [];
+        foreach (var (k, v) in signal) profile[k] = v?.DeepClone();
+        await PutAsync(dataBucket, ProfileKey, profile);
+        return null;
+    }
+
     /// <summary>Each venue's public menu, per language, from the canon.</summary>
     private async Task PublishMenusAsync()
     {
@@ -289,6 +300,6 @@ public sealed partial class OrderPipelineStub
 
     private static double? Num(JsonNode? n) => n is JsonValue v && v.TryGetValue<double>(out var d) ? d : null;
 
-    [GeneratedRegex(@"^users/[^/]+/(?:locations/(?<loc>[^/]+)/|menu-items/|signals/group-items/)?(?<sid>\d+_[0-9A-Z]{5})\.(?<kind>profile\.location\.update|menu-item\.update|menuitem\.delete|group-item\.create|category\.update|category\.delete)\.json$")]
+    [GeneratedRegex(@"^users/[^/]+/(?:locations/(?<loc>[^/]+)/|menu-items/|signals/group-items/)?(?<sid>\d+_[0-9A-Z]{5})\.(?<kind>profile\.location\.update|menu-item\.update|menuitem\.delete|group-item\.create|category\.update|category\.delete|userprofile\.update)\.json$")]
     private static partial Regex CanonSignalName();
 }

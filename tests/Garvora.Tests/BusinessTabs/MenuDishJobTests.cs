@@ -132,4 +132,26 @@ public sealed class MenuDishJobTests : IAsyncLifetime
         Assert.Equal(["Mains", "Soups"], after.Select(c => c.Name));
         Assert.Equal(["Kharcho", "Borscht"], after[1].Items.Select(d => d.Name));
     }
+
+    [Fact]
+    public async Task A_dish_put_in_a_custom_menu_reads_back_in_it_and_is_taken_out_again()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        async Task<IReadOnlyList<CustomMenu>> MenusAsync()
+        {
+            await pipeline.DrainAsync();
+            Assert.Empty(pipeline.Refused);
+            var read = new List<Snapshot<IReadOnlyList<CustomMenu>>>();
+            await menu.LoadCustomMenusAsync(read.Add);
+            return read.Last().Value;
+        }
+        await _rig.Owner.Storage.UploadTextAsync(_rig.Brand.DataBucket, MenuRepository.ProfileKey(await _rig.OwnerIdAsync()), "{}");
+
+        Assert.Equal("In Lunch", await MenuDishJobs.ToggleCustomMenuAsync(menu, "Lunch", "borscht", "en"));
+        Assert.Equal(["borscht"], Assert.Single(await MenusAsync(), m => m.Name == "Lunch").ItemIds);
+        Assert.Equal("Taken out of Lunch", await MenuDishJobs.ToggleCustomMenuAsync(menu, "Lunch", "borscht", "en"));
+        Assert.Empty(Assert.Single(await MenusAsync()).ItemIds);
+    }
 }
