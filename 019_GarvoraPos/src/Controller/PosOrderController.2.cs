@@ -127,7 +127,10 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 (e, m) => _o.OnError?.Invoke(e, m),
                 null);
         }
-        _issuer = new PosReceiptIssuer(_orders.Actions, _receipts, services.Fiscal, _time, services.ReceiptsJournal, services.SaleSagas);
+        _issuer = new PosReceiptIssuer(_orders.Actions, _receipts, services.Fiscal, _time, services.ReceiptsJournal, services.SaleSagas)
+        {
+            Ledger = services.ShiftLedger,
+        };
         _offlineSale = RestoreOfflineSale();
         if (services.TicketSync is { } sync)
             sync.Delta += OnRemoteTicketDelta;

@@ -29,6 +29,7 @@ public sealed partial class PosReceiptIssuer
                 // terminal involved, its financial outcome governs and the flow continues.
                 return new PosReceiptResult(null, new FiscalOutcome(false, false, rec.Code, null, null), false, null, rec.Code, Refused: true);
             }
+            if (rec.Receipt != null || rec.Pending) Book(record, input.ReceiptOpId);
             var outcome = await StandaloneFiscalSafeAsync(input, ct).ConfigureAwait(false);
             return new PosReceiptResult(rec.Receipt, outcome, rec.Pending, rec.OpId, rec.Code);
         }
@@ -36,7 +37,25 @@ public sealed partial class PosReceiptIssuer
         // status preserved.
         var directFiscal = await StandaloneFiscalSafeAsync(input, ct).ConfigureAwait(false);
         var direct = await RecordAsync(record, httpFallback: true, ct).ConfigureAwait(false);
+        if (direct.Receipt != null) Book(record, input.ReceiptOpId);
         return new PosReceiptResult(direct.Receipt, directFiscal, false, null, direct.Code);
+    }
+
+    /// <summary>The till's shift ledger, which the shift's local reports (an offline close's Z among them) count from.</summary>
+    public ShiftLedger Ledger { get; init; }
+
+    /// <summary>A standalone sale recorded (or queued) on its shift goes into the shift ledger as the receipt
+    /// counts it on the shift's X report: its whole total in its one method.</summary>
+    private void Book(RecordReceiptInput record, string opId)
+    {
+        try
+        {
+            Ledger?.RecordPayment(opId, new JsonObject { ["posPayment"] = new JsonObject
+            {
+                ["method"] = ReceiptWire.Wire(record.PayMethod), ["total"] = record.Total, ["shiftId"] = record.ShiftId,
+            } });
+        }
+        catch (ShiftLedgerException) { }
     }
 
     private async System.Threading.Tasks.Task<FiscalOutcome> StandaloneFiscalSafeAsync(

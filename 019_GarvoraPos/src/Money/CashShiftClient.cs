@@ -131,6 +131,8 @@ public sealed class CashShiftClient(MoneyPost post,
         var data = await post(Path, CloseBody(locationId, shiftId, countedCash, note, close), ct).ConfigureAwait(false);
         var shift = MoneyApi.Decode<CashShiftRecord>(data["shift"])
                     ?? throw new InvalidOperationException("no shift in /cash-shift close response");
+        // The close answers the shift's Z report beside it, kept as ParseShiftResponse keeps it.
+        if (shift.Report is null && MoneyApi.Decode<CashReport>(data["report"]) is { } report) shift = shift with { Report = report };
         // If the mirror is cancelled, this method throws even though the server has already closed
         // the shift.
         await MirrorCloseDayAsync(cashierLabel, ct).ConfigureAwait(false);

@@ -2,6 +2,8 @@ using Garvora.LanBridge.Stub;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Layaway;
+using Garvora.App.Pos;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosHost;
@@ -40,6 +42,43 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal((opened.Id, 2, 10d), (z.ShiftId, z.OrdersCount, z.GrossSales));
         Assert.Equal((6d, 4d, 106d), (z.Cash.Total, z.Card.Total, z.ExpectedCash));
         Assert.True(till.TillSync.Status.IsIdle);
+    }
+
+    [Fact]
+    public async Task AShiftClosedUnderTheCountPolicyAnswersTheZReportTheXReportCounted()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var bridge = await LanBridgeStub.StartAsync("9753");
+        await using var till = await TillRig.OpenAsync(rig, "till-zp", await TillRig.PairAsync(bridge, "9753"));
+        foreach (var left in await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId))
+            await till.Controller.CloseShiftAsync(OrdersRig.LocationId, left.Id, 0, null, CancellationToken.None, extras: null);
+        var storage = rig.Owner.Storage;
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
+            """{"settings":{"cashCountPolicy":{"tolerance":1}}}""");
+        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
+            (key, ct) => storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
+        await settings.WarmAsync(OrdersRig.LocationId);
+        var opened = await till.Controller.OpenShiftAsync(OrdersRig.LocationId, 100, null, CancellationToken.None);
+
+        // A cash sale, a card sale, a gift card sold for cash and a layaway's cash deposit.
+        await SellAsync(till, opened.Id, ("Soup", 6, "cash"), ("Tea", 4, "card"));
+        await till.Controller.SellGiftCardAsync(OrdersRig.LocationId, opened.Id, 5, "cash", null, "en", "gcs-" + Guid.NewGuid().ToString("N"), "Gift card");
+        var lamp = await till.RingUpAsync("Lamp", 40);
+        var state = (await till.Controller.PrepareLayawayAsync(lamp.Order, ru: false)).State!;
+        var layaway = PosLayaways.New(PosLayaways.AddDays(PosLayaways.LocalDay(DateTimeOffset.Now), 7), "Ann", null, null, "Nina",
+            DateTimeOffset.UtcNow.ToString("o"));
+        Assert.True((await till.Controller.LayawayDepositAsync("cash", 1200, state, PosLayaways.NewOpId(lamp.Order.OrderId, 1), "Deposit",
+            opened.Id, new ReceiptAudit(), null, layaway, "Layaway deposit", created: true)).Signalled);
+
+        var (current, x, _) = await till.Controller.XReportAsync(OrdersRig.LocationId);
+        // The till's ledger, which a close without the backend's report reports from, counts what the X report counts.
+        var local = till.Ledger.Report(current);
+        Assert.Equal((x.Cash.Total, x.Card.Total, x.ExpectedCash), (ShiftLedger.Major(local.Cash.TotalMinor),
+            ShiftLedger.Major(local.Card.TotalMinor), ShiftLedger.Major(local.ExpectedCashMinor)));
+        var closed = (await new PosShiftClose(till.Controller, settings, () => 0, () => 0).CloseAsync(opened, x.ExpectedCash, "USD"))!;
+        var z = closed.Report!;
+        Assert.Equal((x.Cash.Total, x.Card.Total, x.Other.Total, x.ExpectedCash), (z.Cash.Total, z.Card.Total, z.Other.Total, z.ExpectedCash));
     }
 
     /// <summary>Counter sales paid at the till on the shift, each by its method.</summary>
