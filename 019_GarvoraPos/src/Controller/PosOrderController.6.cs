@@ -454,8 +454,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         OrderFile? file = DetailOf(o);
         return file is null
             ? null
-            : PosCashRounding.Apply(PayCalc.Quote(file, CurrencyFor(o.LocationId), method, extraTip, cashDiscountPercent),
-                method, rounding, PosCashRounding.HasPartials(file));
+            : PosCashRounding.Apply(Money.Layaway.PosLayaways.Remaining(PayCalc.Quote(file, CurrencyFor(o.LocationId), method, extraTip,
+                cashDiscountPercent), file.PosPayment, CurrencyFor(o.LocationId)), method, rounding, PosCashRounding.HasPartials(file));
     }
 
     /// <summary>The total the card terminal charges (bill + tip); falls back to the order's own total when its

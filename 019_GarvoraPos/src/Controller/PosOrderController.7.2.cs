@@ -63,9 +63,9 @@ public sealed partial class PosOrderController : IAsyncDisposable
             ActiveItems(file), id => optionNames.TryGetValue(id, out var n) ? n : id, _o.Locale);
         // Extras may price the bill at another method; the cash rounding rule applies to cash only.
         var extras = r.Extras is { IsEmpty: false } ex ? ex : null;
-        var q = PosCashRounding.Apply(
+        var q = PosCashRounding.Apply(Money.Layaway.PosLayaways.Remaining(
             Garvora.Orders.Bill.PayCalc.Quote(file, CurrencyFor(o.LocationId), PosPayExtras.PriceMethod(method, extras), r.Tip, discount),
-            method, r.Rounding, PosCashRounding.HasPartials(file));
+            file.PosPayment, CurrencyFor(o.LocationId)), method, r.Rounding, PosCashRounding.HasPartials(file));
         // Cash tender is resolved only for cash with an amount received; for every other method
         // the received amount stays null.
         var cashTender = method == "cash" && r.CashReceived is { } rc

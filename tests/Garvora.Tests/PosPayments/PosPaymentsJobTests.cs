@@ -204,6 +204,8 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
         till.OpenDetail(order);
         await PosSeat.UntilAsync(() => string.Equals(till.Monitor.Detail.Order?.OrderId, orderId, StringComparison.OrdinalIgnoreCase)
             && till.Monitor.Detail.Order?.PosPayment is { } paid && PosLayaways.Of(paid) is { Active: true });
+        // The pay page asks what remains after the deposit.
+        Assert.Equal(30, till.Controller.PayQuote(order, "cash", 0)!.Due);
         var stages = new List<PayStage>();
         await till.Controller.PayOrderAsync(new PosPayRequest(order, 0, "cash", shift.Id, till.Actor.Sub, new ReceiptAudit(), CashReceived: 30),
             stages.Add);
@@ -212,8 +214,9 @@ public sealed class PosPaymentsJobTests(OrdersRig rig) : IClassFixture<OrdersRig
 
         var canon = await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, orderId);
         Assert.Equal(LayawayStatus.Completed, (string?)canon["posPayment"]?["layaway"]?["status"]);
-        Assert.Contains(((JsonArray)canon["posPayment"]!["payments"]!).OfType<JsonObject>(),
-            p => (string?)p["mode"] == PosLayaways.Tender && (double)p["amount"]! == 10);
+        // The deposit and the cash paid at the close make up the order's total.
+        Assert.Equal([(PosLayaways.Tender, 10d), ("cash", 30d)], ((JsonArray)canon["posPayment"]!["payments"]!).OfType<JsonObject>()
+            .Select(p => ((string?)p["mode"], (double)p["amount"]!)));
     }
 
     /// <summary>The owner's order aggregate listing the order (as the cloud keeps it), read by the till's monitor.</summary>

@@ -342,6 +342,21 @@ public static class PosLayaways
     public static string? Badge(PosLayawayTexts t, string? until, string locale) =>
         IsDay(until) ? PosLayawayTexts.Fill(t.Badge, "date", FormatDay(until!, locale)) : null;
 
+    /// <summary>The quote of an order on an active layaway: its deposits count as paid, so the guest pays what remains
+    /// after them (what <see cref="WithClose"/> then offsets them against).</summary>
+    public static PayQuote Remaining(PayQuote q, OrderPosPayment? posPayment, string currency)
+    {
+        long advanceMinor = posPayment is not null && Of(posPayment) is { Active: true } ? OrderAdvances.ActiveMinor(posPayment, currency) : 0;
+        if (advanceMinor <= 0) return q;
+        long paidMinor = BillMoney.ToMinor(q.Paid, currency) + advanceMinor;
+        return q with
+        {
+            Paid = BillMoney.FromMinor(paidMinor, currency),
+            Due = BillMoney.FromMinor(Math.Max(0, BillMoney.ToMinor(q.Due, currency) - advanceMinor), currency),
+            FullyCovered = paidMinor + 1 >= BillMoney.ToMinor(q.BillTotal, currency),
+        };
+    }
+
     /// <summary>
     /// Closes an active layaway in the settlement. Settlements without an active reservation
     /// are returned unchanged.
