@@ -25,7 +25,7 @@ public static class BackendHost
         var clock = new StaffClock();
         app.MapOrdersEndpoints(clock);
         app.MapOrdersMonitorEndpoints();
-        app.MapPosMoneyEndpoints();
+        app.MapPosMoneyEndpoints(s3);
         app.MapReceiptsMirrorEndpoints();
         app.MapPosCatalogEndpoints();
         app.MapPosServiceEndpoints(clock);

@@ -1,6 +1,10 @@
 // Stand-in for the product's own HTTP backend: the staff-backend calls of the till (019 Pos, Money), which
 // can't be had here. Cash movements, a refund paid back by card or cash, and the open shift's X report on POST /cash-shift (actions movement, refund, x_report; the other actions go on to the
-// endpoint that maps /cash-shift, and the shifts it answers carry their movements, a closed one its Z report; a till
+// endpoint that maps /cash-shift, and the shifts it answers carry their movements, a closed one its Z report; a close
+// under the location's count policy (countPolicy set; the tolerance and reasons of the profile's cashCountPolicy, read
+// from the brand's data bucket on the S3 endpoint the stand-in is given) whose count is further from the expected cash
+// than the tolerance is refused 409 shift_recount_required the first time, the attempt then shown on the shift as its
+// closeAttempt, and after it shift_reason_required with the reasons until a note comes with it; a till
 // station's signed command, wire v 2, is taken as the command its payload's doc carries, a shift the station opened
 // named by its open's operation until the station knows its id); on POST /receipts the
 // refunds (of a recorded sale, or without a receipt; their rows and total negative), the tax-free form (action taxFree, issue / void)
@@ -16,12 +20,15 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
 public static class PosMoneyEndpoints
 {
-    public static WebApplication MapPosMoneyEndpoints(this WebApplication app)
+    private static readonly HttpClient Http = new();
+
+    public static WebApplication MapPosMoneyEndpoints(this WebApplication app, Uri? s3 = null)
     {
         var book = PosReceiptsBook.Of(app);
         var gate = book.Gate;
@@ -41,6 +48,7 @@ public static class PosMoneyEndpoints
         var stock = PosStock.Of(app);
         var staffIndex = StaffBook.Of(app);
         var links = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        var closeAttempts = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
         // ---- /cash-shift and /receipts: this file's actions are answered here, the rest go on and their
@@ -71,9 +79,11 @@ public static class PosMoneyEndpoints
                 body = doc;
                 ctx.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(doc.ToJsonString()));
             }
+            var policy = path == "/cash-shift" && Str(body, "action") == "close" && body["countPolicy"] is JsonValue on
+                && on.TryGetValue(out bool counted) && counted ? await CountPolicyAsync(ctx.Request, who.Owner, Str(body, "locationId")) : null;
             IResult? answer;
             lock (gate)
-                answer = path == "/cash-shift" ? CashShift(who, body) : Receipt(who, body);
+                answer = path == "/cash-shift" ? CashShift(who, body, policy) : Receipt(who, body);
             if (answer is not null)
             {
                 await answer.ExecuteAsync(ctx);
@@ -99,8 +109,45 @@ public static class PosMoneyEndpoints
             await ctx.Response.WriteAsync(text);
         });
 
-        IResult? CashShift(Account who, JsonObject body)
+        // The location's cash count policy, its profile's cashCountPolicy; null without one.
+        async Task<JsonObject?> CountPolicyAsync(HttpRequest req, string owner, string? location)
         {
+            if (s3 is null || location is null
+                || (Brands.ByDomain(req.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(req.Host.Host)) is not { } brand) return null;
+            // Read with the account's own rights, as the pipeline stand-in reads (moto takes the credential as given).
+            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(s3,
+                $"{brand.DataBucket}/users/{Uri.EscapeDataString(owner)}/locations/{Uri.EscapeDataString(location)}/profile.location.json"));
+            request.Headers.TryAddWithoutValidation("Authorization",
+                "AWS4-HMAC-SHA256 Credential=pipeline/20240101/us-east-1/s3/aws4_request, SignedHeaders=host, Signature=0");
+            using var reply = await Http.SendAsync(request);
+            return reply.IsSuccessStatusCode && ParseObject(await reply.Content.ReadAsStringAsync()) is { } profile
+                ? profile["settings"]?["cashCountPolicy"] as JsonObject : null;
+        }
+
+        // A close under the count policy whose count is off by more than the tolerance: a recount first, then a reason.
+        IResult? CountRefusal(Account who, JsonObject body, JsonObject policy)
+        {
+            var key = who.Owner + "/" + Str(body, "shiftId");
+            if (Num(policy["tolerance"]) is not { } tolerance || !shifts.TryGetValue(key, out var shift) || Str(shift, "status") != "open") return null;
+            var expected = Num(ReportOf(who.Owner + "/", shift)["expectedCash"]) ?? 0;
+            var counted = Num(body["countedCash"]) ?? 0;
+            var discrepancy = Math.Round(counted - expected, 2);
+            if (Math.Abs(discrepancy) <= tolerance + 0.005) return null;
+            var recounted = closeAttempts.ContainsKey(key);
+            if (recounted && Str(body, "note") is not null) return null;
+            closeAttempts[key] = new JsonObject { ["counted"] = counted, ["expected"] = expected, ["discrepancy"] = discrepancy, ["at"] = Now() };
+            return Results.Json(recounted
+                ? new JsonObject
+                {
+                    ["error"] = "shift_reason_required", ["discrepancy"] = discrepancy,
+                    ["reasons"] = (policy["reasons"] as JsonArray)?.DeepClone() ?? new JsonArray(),
+                }
+                : new JsonObject { ["error"] = "shift_recount_required", ["tolerance"] = tolerance, ["discrepancy"] = discrepancy }, statusCode: 409);
+        }
+
+        IResult? CashShift(Account who, JsonObject body, JsonObject? policy)
+        {
+            if (Str(body, "action") == "close") return policy is null ? null : CountRefusal(who, body, policy);
             if (Str(body, "action") == "x_report") return XReport(who, body);
             // A refund paid back by card (a school payment's shift leg) is kept on the shift beside the cash movements.
             var refund = Str(body, "action") == "refund";
@@ -193,6 +240,7 @@ public static class PosMoneyEndpoints
                 if (Str(shift, "id") is not { } id) continue;
                 var key = who.Owner + "/" + id;
                 if (movements.TryGetValue(key, out var moves)) shift["movements"] = moves.DeepClone();
+                if (Str(shift, "status") == "open" && closeAttempts.TryGetValue(key, out var attempt)) shift["closeAttempt"] = attempt.DeepClone();
                 shifts[key] = (JsonObject)shift.DeepClone();
             }
             if (reply["receipt"] is JsonObject receipt && Str(receipt, "id") is { } rid)
