@@ -36,9 +36,12 @@ internal sealed class PosShiftClose(PosOrderController controller, TakingLocatio
             ("kind", counted < expected ? "Short" : "Over"), ("diff", M(Math.Abs(counted - expected))), ("tolerance", M(tolerance.Value)));
     }
 
-    /// <summary>Closes the shift with the counted cash as its count, under the location's count policy when it has one.</summary>
-    public Task<CashShiftRecord?> CloseAsync(CashShiftRecord shift, double counted, string currency, CancellationToken ct = default) =>
-        controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, null, ct, new CloseExtras(
+    /// <summary>Closes the shift with the counted cash as its count, under the location's count policy when it has one;
+    /// a close the policy refuses (<see cref="CloseCountRefusedException"/>: a recount, then a reason) is made again with
+    /// the recount, or with the chosen reason as its <paramref name="note"/>.</summary>
+    public Task<CashShiftRecord?> CloseAsync(CashShiftRecord shift, double counted, string currency, string? note = null,
+        CancellationToken ct = default) =>
+        controller.CloseShiftAsync(shift.LocationId, shift.Id, counted, note, ct, new CloseExtras(
             new CashCount { Currency = currency, Rest = counted, Total = counted },
             CountPolicy: settings.CountToleranceOf(shift.LocationId) is not null));
 }

@@ -18,6 +18,8 @@ internal sealed class PosShiftPage : PosPage
     private CashReport? _z;
     private ShiftWithReport? _x;
     private string? _diff;
+    private CloseCountRefusal? _refused;
+    private readonly TextBox _note = new() { MinWidth = 160, Margin = new Thickness(4) };
 
     public PosShiftPage(PosMode till, bool xReport = false) : base(till)
     {
@@ -59,12 +61,21 @@ internal sealed class PosShiftPage : PosPage
             page.Children.Add(PosViews.Button("X report", () => Busy(XReportAsync), Till, !Till.ShiftBusy.Value));
             foreach (var line in Till.ShiftClose.Checklist(shift.LocationId)) page.Children.Add(PosViews.Text(line));
             // A counted cash further from the expected than the location allows is closed only once confirmed.
-            Func<Task> close(bool confirmed) => () => Busy(async () =>
+            // A close the count policy refuses asks for a recount, then for one of the reasons it gives, sent as the note.
+            Func<Task> close(bool confirmed, string? note = null) => () => Busy(async () =>
             {
                 var counted = Amount();
-                _diff = confirmed ? null : await Till.ShiftClose.DiffAsync(shift.LocationId, counted);
+                _diff = confirmed || _refused is not null ? null : await Till.ShiftClose.DiffAsync(shift.LocationId, counted);
                 if (_diff is not null) { Draw(); return; }
-                var closed = await Till.ShiftClose.CloseAsync(shift, counted, Till.Ports.Location(shift.LocationId).Currency ?? "");
+                CashShiftRecord? closed;
+                try { closed = await Till.ShiftClose.CloseAsync(shift, counted, Till.Ports.Location(shift.LocationId).Currency ?? "", note); }
+                catch (CloseCountRefusedException refused)
+                {
+                    _refused = refused.Refusal;
+                    Draw();
+                    return;
+                }
+                _refused = null;
                 if (closed is null) return;
                 _z = closed.Report ?? ShiftLedger.CashReportOf(closed, Till.Ledger.Report(closed, counted), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 _x = null;
@@ -76,6 +87,18 @@ internal sealed class PosShiftPage : PosPage
                 page.Children.Add(PosViews.Column(PosViews.Text(Till.ShiftClose.Texts.DiffTitle), PosViews.Text(d), PosViews.Row([
                     PosViews.Button(Till.ShiftClose.Texts.DiffOk, close(true), Till, !Till.ShiftBusy.Value),
                     PosViews.Button(Till.ShiftClose.Texts.DiffBack, () => { _diff = null; Draw(); })])));
+            string M(double? v) => v is { } m ? m.ToString("0.00", CultureInfo.CurrentCulture) : "?";
+            if (_refused is CloseCountRefusal.RecountRequired recount)
+                page.Children.Add(PosViews.Text($"Count the drawer again: the count is {M(recount.Discrepancy)} off, beyond the "
+                    + $"tolerance of {M(recount.Tolerance)}. Enter the recounted cash and close the shift."));
+            if (_refused is CloseCountRefusal.ReasonRequired reason)
+            {
+                page.Children.Add(PosViews.Text($"The count is {M(reason.Discrepancy)} off. Pick the reason to close the shift with:"));
+                page.Children.Add(reason.Reasons.Count > 0
+                    ? PosViews.Row([.. reason.Reasons.Select(r => PosViews.Button(r, close(true, r), Till, !Till.ShiftBusy.Value))])
+                    : PosViews.Row([PosViews.Text("Reason"), _note, PosViews.Button("Close with this reason",
+                        () => _note.Text.Trim() is { Length: > 0 } n ? close(true, n)() : Task.CompletedTask, Till, !Till.ShiftBusy.Value)]));
+            }
         }
         if (_x is { } x)
             page.Children.Add(Report($"X report{(x.Provisional ? " (provisional)" : "")}", x.Report));

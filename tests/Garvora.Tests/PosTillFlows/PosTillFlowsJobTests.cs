@@ -16,7 +16,7 @@ namespace Garvora.Tests.PosTillFlows;
 
 /// <summary>The till's flows that reach into 019 parts, through the till as 030's <c>PosMode</c> composes it
 /// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay, a weighed item read from the LAN
-/// bridge's scale, the shift closed with its cash count, an approval given from another device.</summary>
+/// bridge's scale, the shift closed with its cash count once recounted and given a reason, an approval given from another device.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
@@ -80,13 +80,13 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
     }
 
     [Fact]
-    public async Task AShiftClosesWithItsCashCountOnceADifferenceBeyondTheToleranceIsConfirmed()
+    public async Task AShiftCloseRefusedForItsCountIsRecountedThenClosedWithAReason()
     {
         await using var till = await TillRig.OpenAsync(rig, "till-close");
         var storage = rig.Owner.Storage;
         var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
         await storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
-            """{"settings":{"cashCountPolicy":{"tolerance":1}}}""");
+            """{"settings":{"cashCountPolicy":{"tolerance":1,"reasons":["Change given wrong","Float miscounted"]}}}""");
         var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
             (key, ct) => storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
         await settings.WarmAsync(OrdersRig.LocationId);
@@ -97,13 +97,16 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
 
         Assert.Equal(["Sales without a fiscal receipt: 1"], close.Checklist(OrdersRig.LocationId));
         Assert.Null(await close.DiffAsync(OrdersRig.LocationId, expected + 0.5));
-        var diff = await close.DiffAsync(OrdersRig.LocationId, expected - 5);
-        Assert.NotNull(diff);
-        Assert.Contains("Short 5.00", diff);
+        Assert.Contains("Short 5.00", await close.DiffAsync(OrdersRig.LocationId, expected - 5));
 
-        var closed = await close.CloseAsync(shift, expected - 5, "USD");
-        Assert.Equal(shift.Id, closed.Id);
-        Assert.Equal(expected - 5, closed.CountedCash);
+        // The backend asks for a recount first, then for a reason, and closes the shift with the reason picked.
+        var recount = await Assert.ThrowsAsync<CloseCountRefusedException>(() => close.CloseAsync(shift, expected - 5, "USD"));
+        Assert.Equal(new CloseCountRefusal.RecountRequired(1, -5), recount.Refusal);
+        var refused = await Assert.ThrowsAsync<CloseCountRefusedException>(() => close.CloseAsync(shift, expected - 5, "USD"));
+        var reasons = Assert.IsType<CloseCountRefusal.ReasonRequired>(refused.Refusal).Reasons;
+        Assert.Equal(["Change given wrong", "Float miscounted"], reasons);
+        var closed = (await close.CloseAsync(shift, expected - 5, "USD", reasons[0]))!;
+        Assert.Equal((shift.Id, expected - 5, "Change given wrong"), (closed.Id, closed.CountedCash, closed.CloseNote));
         Assert.Empty(await till.Checkout.LoadOpenShiftsAsync(OrdersRig.LocationId));
     }
 
