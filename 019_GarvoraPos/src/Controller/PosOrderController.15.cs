@@ -118,7 +118,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // A cash movement is recorded only for a cash sale whose receipt was not refused;
         // otherwise it is null.
         var movement = method == "cash" && !res.Refused ? await MovementBestEffortAsync(locationId, shiftId, amount, line, movementOpId, ct) : null;
-        return new GiftCardLoadResult(done, new StandaloneSaleResult(res.Receipt, res.Fiscal, movement, null));
+        return new GiftCardLoadResult(done, new StandaloneSaleResult(res.Receipt, res.Fiscal, movement, null, res.ReceiptPending));
     }
 
     /// <summary>

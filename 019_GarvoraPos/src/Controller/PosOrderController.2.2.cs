@@ -50,7 +50,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         CashShiftRecord? shift = method == "cash" && !res.Refused
             ? await MovementBestEffortAsync(locationId, shiftId, amount,
                 lineName + " ••" + card.Last4, "mv_gcs_" + card.CardId, ct) : null;
-        return (card, new StandaloneSaleResult(res.Receipt, res.Fiscal, shift, []));
+        return (card, new StandaloneSaleResult(res.Receipt, res.Fiscal, shift, [], res.ReceiptPending));
     }
 
     /// <summary>The card rides a cash sale; a soft-failing movement must never strand

@@ -141,6 +141,6 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 string.IsNullOrEmpty(issued.Last4) ? lineName : lineName + " ••" + issued.Last4,
                 PosMembershipSale.MovementOpId(issued.MembershipId), ct)
             : null;
-        return new StandaloneSaleResult(result.Receipt, result.Fiscal, drawer, null);
+        return new StandaloneSaleResult(result.Receipt, result.Fiscal, drawer, null, result.ReceiptPending);
     }
 }

@@ -85,6 +85,6 @@ public sealed partial class PosOrderController : IAsyncDisposable
         CashShiftRecord? movement = method == "cash" && !result.Refused
             ? await MovementBestEffortAsync(locationId, shiftId, amount, lineName + " " + guest.Phone, "mv_debtr_" + opId, ct)
             : null;
-        return new StandaloneSaleResult(result.Receipt, result.Fiscal, movement, records);
+        return new StandaloneSaleResult(result.Receipt, result.Fiscal, movement, records, result.ReceiptPending);
     }
 }

@@ -147,8 +147,11 @@ public static class StoredValueSettlement
     }
 }
 
+/// <summary>A sale outside an order: its receipt (null when none was recorded; <paramref name="ReceiptPending"/> when it
+/// waits in the till's journal), its fiscal receipt, the shift its cash was booked on, and the debt ledger it changed.</summary>
 public sealed record StandaloneSaleResult(
     Receipt Receipt,
     global::Garvora.Orders.Pay.FiscalOutcome Fiscal,
     CashShiftRecord? Shift,
-    IReadOnlyList<DebtRecord> Ledger);
+    IReadOnlyList<DebtRecord> Ledger,
+    bool ReceiptPending = false);

@@ -23,11 +23,14 @@ internal sealed partial class PosMode
             (paid ? "paid · " : "not_paid · ") + how, entry.OrderId, entry.OrderNumber,
             tipAmount: BillMoney.FromMinor(Math.Max(0, entry.TipMinor), entry.Currency));
 
-    /// <summary>What a sale outside an order left undone, said after its done text: a receipt refused or a fiscal
-    /// receipt that failed, with the reason; null when both went through (or the receipt waits in the journal).</summary>
-    public static string? SaleTrouble(StandaloneSaleResult? sale) => sale?.Fiscal is not { Ok: false, Skipped: false } f ? null
-        : sale.Receipt is null ? "The receipt was not issued: " + (f.Error ?? "error") + "."
-        : "The fiscal receipt failed: " + (f.Error ?? "error") + ".";
+    /// <summary>What a sale outside an order left undone, said after its done text: a receipt neither recorded nor queued
+    /// in the journal (a card sale still gets its fiscal receipt after it) or a fiscal receipt that failed, with the
+    /// reason; null when both went through (or the receipt waits in the journal).</summary>
+    public static string? SaleTrouble(StandaloneSaleResult? sale) => sale is null ? null
+        : sale.Receipt is null && !sale.ReceiptPending
+            ? "The receipt was not recorded" + (sale.Fiscal is { Ok: false, Skipped: false } f ? ": " + (f.Error ?? "error") : "") + "."
+        : sale.Fiscal is { Ok: false, Skipped: false } g ? "The fiscal receipt failed: " + (g.Error ?? "error") + "."
+        : null;
 
     /// <summary>A bill command on an unsaved ticket (<see cref="PosBillAutoSave.Needs"/>) saves the ticket first, kept
     /// open on this till, then runs; a save that fails, is queued or lost to other work says so and nothing runs.</summary>
