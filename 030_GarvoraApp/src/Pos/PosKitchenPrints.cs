@@ -1,3 +1,4 @@
+using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Orders.KitchenPaper;
 using Garvora.Orders.Pay;
@@ -12,7 +13,8 @@ namespace Garvora.App.Pos;
 /// each live station of the location whose printer the till prints for (<see cref="KitchenStationPrinter.PosPrints"/>,
 /// from the owner's kitchen setup) gets its slice of the order printed by 026's <see cref="KitchenPrintFlow"/>: the
 /// claim is the order's <c>kitchenPrintOp</c> signal, the ticket goes over the hardware relay
-/// (<see cref="SignalKitchenPrintIo"/>). What this till printed is kept in its <see cref="KitchenPrintLedger"/>.
+/// (<see cref="SignalKitchenPrintIo"/>). An order sent from the orders page prints the same way. What this till printed
+/// is kept in its <see cref="KitchenPrintLedger"/>.
 /// </summary>
 internal sealed class PosKitchenPrints(PosOrderController controller, OrdersMonitorController monitor, IHardwareCommands relay,
     Func<CancellationToken, Task<string?>> kitchenSetup, string screenId)
@@ -29,6 +31,17 @@ internal sealed class PosKitchenPrints(PosOrderController controller, OrdersMoni
         if (sent.OrderId is not { } orderId || sent.Offline || t.Location is not { } loc)
             return (sent, Task.FromResult<IReadOnlyList<string>>([]));
         return (sent, PrintAsync(loc.Id, orderId, number is > 0 ? number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : orderId[^4..], lines, ct));
+    }
+
+    /// <summary>The orders page's "To kitchen": the monitor sends the order, then its lines print as a send from the
+    /// ticket prints them; nothing prints for an order the send left unsent or whose details could not be read.</summary>
+    public async Task<IReadOnlyList<string>> SendOrderAsync(OrderSummary o, CancellationToken ct = default)
+    {
+        await monitor.SendToKitchenAsync(o);
+        if (monitor.Orders.Orders.FirstOrDefault(x => x.OrderId == o.OrderId)?.Status != "in_progress"
+            || await controller.FetchCanonAsync(o, ct) is not { } file) return [];
+        return await PrintAsync(o.LocationId, o.OrderId, o.OrderNumber > 0 ? o.OrderNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            : o.OrderId[^4..], Lines(Ticket.FromOrder(file), controller.Taking.Value.Categories), ct);
     }
 
     /// <summary>The order's lines printed at each station the till prints for; the outcome word of each.</summary>

@@ -1,3 +1,4 @@
+using Garvora.Core.Models;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
@@ -24,5 +25,12 @@ internal sealed partial class PosMode
             else if (p.IsCompletedSuccessfully && p.Result.Contains("failed")) Ports.Flash("A kitchen ticket was not printed.");
         }, TaskScheduler.Default);
         return sent;
+    }
+
+    /// <summary>The orders page's "To kitchen": the order is sent and its kitchen tickets printed, as a send from the ticket;
+    /// a station ticket that did not print is flashed.</summary>
+    public async Task SendOrderToKitchenAsync(OrderSummary o)
+    {
+        if ((await KitchenPrints.SendOrderAsync(o, _life.Token)).Contains("failed")) Ports.Flash("A kitchen ticket was not printed.");
     }
 }

@@ -75,7 +75,7 @@ internal sealed class PosOrdersPage : PosPage
                 PosViews.Button("Open", () => Open(o)),
                 PosViews.Button("Accept", () => monitor.AcceptOrderAsync(o), Till),
                 PosViews.Button("Reject", () => Cancel(o)),
-                PosViews.Button("To kitchen", () => monitor.SendToKitchenAsync(o), Till),
+                PosViews.Button("To kitchen", () => Till.SendOrderToKitchenAsync(o), Till),
                 PosViews.Button("Ready", () => monitor.MarkAwaitingPickupAsync(o), Till),
                 PosViews.Button("Paid", () => monitor.MarkPaidAsync(o), Till),
                 PosViews.Button("Completed", () => monitor.MarkCompletedAsync(o), Till),

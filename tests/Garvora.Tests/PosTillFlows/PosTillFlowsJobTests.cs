@@ -15,7 +15,7 @@ using Garvora.Tests.PosTill;
 namespace Garvora.Tests.PosTillFlows;
 
 /// <summary>The till's flows that reach into 019 parts, through the till as 030's <c>PosMode</c> composes it
-/// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay, a weighed item read from the LAN
+/// (<see cref="TillRig"/>): the kitchen's paper after a send over the hardware relay (from the ticket or the orders page), a weighed item read from the LAN
 /// bridge's scale, the shift closed with its cash count once recounted and given a reason, an approval given from another device.</summary>
 [Collection(AuthCollection.Name)]
 public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
@@ -47,6 +47,33 @@ public sealed class PosTillFlowsJobTests(OrdersRig rig) : IClassFixture<OrdersRi
         var ticket = Assert.Single(rig.Bridge.Printed, p => p.OpId.StartsWith(sent.OrderId + ":", StringComparison.Ordinal));
         Assert.Equal("kitchen-1", ticket.Printer);
         Assert.Contains("Steak", ticket.Document.ToJsonString());
+    }
+
+    [Fact]
+    public async Task AnOrderSentToTheKitchenFromTheOrdersPagePrintsItsKitchenTicket()
+    {
+        await using var pipeline = rig.Pipeline.Start();
+        await using var till = await TillRig.OpenAsync(rig, "till-ko");
+        var storage = rig.Owner.Storage;
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await storage.UploadTextAsync(rig.Brand.DataBucket, PosViewSettingsRepository.KdsPath(owner), new JsonObject
+        {
+            ["stations"] = new JsonArray(new JsonObject { ["id"] = "grill", ["name"] = "Grill" }),
+            ["stationPrinters"] = new JsonArray(new JsonObject { ["stationId"] = "grill", ["source"] = "pos", ["deviceId"] = "kitchen-1" }),
+        }.ToJsonString());
+        var prints = new PosKitchenPrints(till.Controller, till.Monitor, rig.Relay,
+            ct => storage.DownloadTextAsync(rig.Brand.DataBucket, PosViewSettingsRepository.KdsPath(owner), ct), "till-ko");
+        var orderId = await rig.PlaceAsync("accepted", ("k1", "Burger", 12, false));
+        await storage.UploadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", new JsonObject
+        {
+            [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = "accepted", ["t"] = 12 },
+        }.ToJsonString());
+        await till.Monitor.RefreshAsync();
+
+        Assert.Equal(["printed"], await prints.SendOrderAsync(till.Monitor.Orders.Orders.Single(o => o.OrderId == orderId)));
+        var ticket = Assert.Single(rig.Bridge.Printed, p => p.OpId.StartsWith(orderId + ":", StringComparison.Ordinal));
+        Assert.Equal("kitchen-1", ticket.Printer);
+        Assert.Contains("Burger", ticket.Document.ToJsonString());
     }
 
     [Fact]
