@@ -7,7 +7,8 @@ namespace Garvora.App.Pos;
 
 /// <summary>
 /// The shift page: opens the cashier's shift with its float, closes it with the counted cash through
-/// <see cref="Garvora.Pos.Controller.PosOrderController"/> (the shift journal when there is one), and shows the
+/// <see cref="Garvora.Pos.Controller.PosOrderController"/> (the shift journal when there is one; a close the location's
+/// count policy refuses asks for a recount, then for one of the reasons the refusal holds, sent as its note), and shows the
 /// closed shift's Z report the close answers (the staff backend's, or for a close made offline the till's
 /// <see cref="ShiftLedger"/>, which the till's payments feed); the open shift's X report comes from the controller
 /// (<see cref="Garvora.Pos.Controller.PosOrderController.XReportAsync"/>: the staff backend's, or the ledger's while offline).
