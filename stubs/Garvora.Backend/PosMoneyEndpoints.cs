@@ -197,15 +197,18 @@ public static class PosMoneyEndpoints
             var id = Str(shift, "id");
             var rows = receipts.Where(kv => kv.Key.StartsWith(mine, StringComparison.Ordinal)).Select(kv => kv.Value)
                 .Where(r => Str(r, "shiftId") == id).ToList();
-            var parts = rows.SelectMany(r => r["payments"] is JsonArray split
+            var moves = movements.TryGetValue(mine + id, out var m) ? m.OfType<JsonObject>().ToList() : [];
+            // A standalone sale's cash is the pay-in the till books for it ("mv_" + the receipt's opId): counted once, there.
+            var paidIn = moves.Where(x => Str(x, "type") == "pay_in").Select(x => Str(x, "opId")).ToHashSet();
+            var parts = rows.SelectMany(r => (r["payments"] is JsonArray split
                 ? split.OfType<JsonObject>().Select(p => (Mode: Str(p, "mode"), Amount: Num(p["amount"]) ?? 0))
-                : [(Mode: Str(r, "payMethod"), Amount: Num(r["total"]) ?? 0)]).ToList();
+                : [(Mode: Str(r, "payMethod"), Amount: Num(r["total"]) ?? 0)])
+                .Where(p => p.Mode != "cash" || !paidIn.Contains("mv_" + Str(r, "opId")))).ToList();
             JsonObject Agg(Func<string?, bool> of)
             {
                 var mode = parts.Where(p => of(p.Mode)).ToList();
                 return new JsonObject { ["count"] = mode.Count, ["total"] = Math.Round(mode.Sum(p => p.Amount), 2) };
             }
-            var moves = movements.TryGetValue(mine + id, out var m) ? m.OfType<JsonObject>().ToList() : [];
             double Moved(string type) => Math.Round(moves.Where(x => Str(x, "type") == type).Sum(x => Num(x["amount"]) ?? 0), 2);
             var cash = Agg(mode => mode == "cash");
             var opening = Num(shift["openingFloat"]) ?? 0;

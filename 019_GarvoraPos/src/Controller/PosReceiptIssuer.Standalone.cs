@@ -45,9 +45,11 @@ public sealed partial class PosReceiptIssuer
     public ShiftLedger Ledger { get; init; }
 
     /// <summary>A standalone sale recorded (or queued) on its shift goes into the shift ledger as the receipt
-    /// counts it on the shift's X report: its whole total in its one method.</summary>
+    /// counts it on the shift's X report: its whole total in its one method. A cash sale's cash is the pay-in its
+    /// caller books on the shift, which the ledger counts as a movement.</summary>
     private void Book(RecordReceiptInput record, string opId)
     {
+        if (record.PayMethod == ReceiptPayMethod.Cash) return;
         try
         {
             Ledger?.RecordPayment(opId, new JsonObject { ["posPayment"] = new JsonObject

@@ -72,6 +72,8 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
             opened.Id, new ReceiptAudit(), null, layaway, "Layaway deposit", created: true)).Signalled);
 
         var (current, x, _) = await till.Controller.XReportAsync(OrdersRig.LocationId);
+        // The drawer: the float, the cash sale, and the gift card's and the deposit's cash paid in, each once.
+        Assert.Equal(123, x.ExpectedCash);
         // The till's ledger, which a close without the backend's report reports from, counts what the X report counts.
         var local = till.Ledger.Report(current);
         Assert.Equal((x.Cash.Total, x.Card.Total, x.ExpectedCash), (ShiftLedger.Major(local.Cash.TotalMinor),
