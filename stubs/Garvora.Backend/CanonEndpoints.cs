@@ -48,7 +48,7 @@ public static class CanonEndpoints
     internal static async Task FirstVenueAsync(Uri? s3, HttpRequest req, string owner, string email, string locationId,
         JsonObject company, string? currency)
     {
-        if (s3 is null || (Brands.ByDomain(req.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(req.Host.Host)) is not { } brand) return;
+        if (s3 is null || BrandOf(req) is not { } brand) return;
         (await Http.PutAsync(new Uri(s3, brand.DataBucket), null)).Dispose();
         var now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
         await Canon(s3, brand, owner).FirstVenueAsync(locationId, new JsonObject
@@ -66,6 +66,10 @@ public static class CanonEndpoints
             ["email"] = email, ["name"] = company["companyName"]?.DeepClone(), ["businessType"] = company["businessType"]?.DeepClone(),
         });
     }
+
+    /// <summary>The brand a request names (its X-Garvora-Brand header), else the one its host serves.</summary>
+    internal static BrandInfo? BrandOf(HttpRequest req) =>
+        Brands.ByDomain(req.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(req.Host.Host);
 
     internal static OrderPipelineStub Canon(Uri s3, BrandInfo brand, string owner) =>
         new(Http, s3, brand.OrdersBucket, brand.DataBucket, owner);

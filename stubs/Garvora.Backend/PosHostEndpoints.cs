@@ -77,9 +77,7 @@ public static class PosHostEndpoints
             var body = await BodyAsync(req);
             string? role;
             lock (staff.Gate)
-                role = who.Sub == who.Owner ? "owner" : staff.EmployeesOf(who.Owner)
-                    .FirstOrDefault(e => Str(e, "sub") == who.Sub || who.Email is not null && Str(e, "email") == who.Email) is { } person
-                    ? Str(person, "role") : null;
+                role = staff.RoleOf(who.Owner, who.Sub, who.Email);
             lock (gate)
             {
                 if (Find(who.Owner, id) is not { } r) return Error(404, "not_found");

@@ -20,14 +20,11 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
 public static class PosMoneyEndpoints
 {
-    private static readonly HttpClient Http = new();
-
     public static WebApplication MapPosMoneyEndpoints(this WebApplication app, Uri? s3 = null)
     {
         var book = PosReceiptsBook.Of(app);
@@ -110,19 +107,10 @@ public static class PosMoneyEndpoints
         });
 
         // The location's cash count policy, its profile's cashCountPolicy; null without one.
-        async Task<JsonObject?> CountPolicyAsync(HttpRequest req, string owner, string? location)
-        {
-            if (s3 is null || location is null
-                || (Brands.ByDomain(req.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(req.Host.Host)) is not { } brand) return null;
-            // Read with the account's own rights, as the pipeline stand-in reads (moto takes the credential as given).
-            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(s3,
-                $"{brand.DataBucket}/users/{Uri.EscapeDataString(owner)}/locations/{Uri.EscapeDataString(location)}/profile.location.json"));
-            request.Headers.TryAddWithoutValidation("Authorization",
-                "AWS4-HMAC-SHA256 Credential=pipeline/20240101/us-east-1/s3/aws4_request, SignedHeaders=host, Signature=0");
-            using var reply = await Http.SendAsync(request);
-            return reply.IsSuccessStatusCode && ParseObject(await reply.Content.ReadAsStringAsync()) is { } profile
-                ? profile["settings"]?["cashCountPolicy"] as JsonObject : null;
-        }
+        async Task<JsonObject?> CountPolicyAsync(HttpRequest req, string owner, string? location) =>
+            s3 is null || location is null || CanonEndpoints.BrandOf(req) is not { } brand ? null
+                : (await CanonEndpoints.Canon(s3, brand, owner).ReadDataAsync($"users/{owner}/locations/{location}/profile.location.json"))
+                    ?["settings"]?["cashCountPolicy"] as JsonObject;
 
         // A close under the count policy whose count is off by more than the tolerance: a recount first, then a reason.
         IResult? CountRefusal(Account who, JsonObject body, JsonObject policy)
@@ -598,11 +586,12 @@ public static class PosMoneyEndpoints
                 // The person the owner's staff index holds under that sub: the owner, or one of the employees.
                 var sub = match.Key[(who.Owner.Length + 1)..];
                 JsonObject? person;
-                lock (staffIndex.Gate) person = staffIndex.Person(who.Owner, sub)?.DeepClone() as JsonObject;
+                string? role;
+                lock (staffIndex.Gate) (person, role) = (staffIndex.Person(who.Owner, sub)?.DeepClone() as JsonObject, staffIndex.RoleOf(who.Owner, sub));
                 return Results.Json(new JsonObject { ["ok"] = true, ["operator"] = new JsonObject
                 {
                     ["sub"] = sub, ["name"] = person is null ? (sub == who.Sub ? who.Name : null) : Str(person, "name"),
-                    ["role"] = sub == who.Owner ? "owner" : person is null ? null : Str(person, "role"),
+                    ["role"] = role,
                 } });
             }
         });

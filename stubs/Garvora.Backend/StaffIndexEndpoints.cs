@@ -11,14 +11,11 @@
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
-using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
 public static class StaffIndexEndpoints
 {
-    private static readonly HttpClient Http = new();
-
     public static WebApplication MapStaffIndexEndpoints(this WebApplication app, Uri? s3)
     {
         var book = StaffBook.Of(app);
@@ -29,29 +26,22 @@ public static class StaffIndexEndpoints
         {
             if (s3 is null || HttpMethods.IsGet(ctx.Request.Method) || !ctx.Request.Path.StartsWithSegments("/admin/staff")
                 || Claims(ctx.Request) is not { } c
-                || (Brands.ByDomain(ctx.Request.Headers["X-Garvora-Brand"].ToString()) ?? Brands.ByHost(ctx.Request.Host.Host)) is not { } brand)
+                || CanonEndpoints.BrandOf(ctx.Request) is not { } brand)
             {
                 await next();
                 return;
             }
-            string Index()
+            JsonObject Index()
             {
-                lock (book.Gate) return new JsonObject { ["employees"] = new JsonArray([.. book.EmployeesOf(c.Owner).Select(e => e.DeepClone())]) }.ToJsonString();
+                lock (book.Gate) return new JsonObject { ["employees"] = new JsonArray([.. book.EmployeesOf(c.Owner).Select(e => e.DeepClone())]) };
             }
-            var before = Index();
+            var before = Index().ToJsonString();
             await next();
             await writing.WaitAsync();
             try
             {
-                if (Index() is var index && index == before) return;
-                using var put = new HttpRequestMessage(HttpMethod.Put, new Uri(s3, $"{brand.DataBucket}/users/{Uri.EscapeDataString(c.Owner)}/staff/employees.json"))
-                {
-                    Content = new StringContent(index, Encoding.UTF8, "application/json"),
-                };
-                // The cloud writes with the account's own rights (moto takes the credential as given).
-                put.Headers.TryAddWithoutValidation("Authorization",
-                    "AWS4-HMAC-SHA256 Credential=backend/20240101/us-east-1/s3/aws4_request, SignedHeaders=host, Signature=0");
-                (await Http.SendAsync(put)).EnsureSuccessStatusCode().Dispose();
+                if (Index() is var index && index.ToJsonString() == before) return;
+                await CanonEndpoints.Canon(s3, brand, c.Owner).PutDataAsync($"users/{c.Owner}/staff/employees.json", index);
             }
             finally { writing.Release(); }
         });
@@ -86,7 +76,7 @@ public static class StaffIndexEndpoints
             var location = Str(body["locationId"]);
             lock (book.Gate)
             {
-                var role = c.Sub == c.Owner ? "owner" : Str(book.Person(c.Owner, c.Sub)?["role"]);
+                var role = book.RoleOf(c.Owner, c.Sub);
                 var full = role is "owner" or "manager";
                 var locations = new JsonObject();
                 var canon = reservations.GetValueOrDefault(c.Owner)?["locations"] as JsonObject ?? [];
@@ -136,4 +126,11 @@ public sealed class StaffBook
     /// <summary>The owner's employee <paramref name="sub"/>, or null; the caller holds <see cref="Gate"/>.</summary>
     public JsonObject? Person(string owner, string sub) =>
         EmployeesOf(owner).FirstOrDefault(e => e["sub"] is JsonValue v && v.TryGetValue<string>(out var s) && s == sub);
+
+    /// <summary>The role <paramref name="sub"/> acts in for the owner: "owner" for the owner, else the employee's, found by
+    /// sub or, for one signed in on the user pool, by <paramref name="email"/>; null for neither. The caller holds
+    /// <see cref="Gate"/>.</summary>
+    public string? RoleOf(string owner, string sub, string? email = null) => sub == owner ? "owner"
+        : (Person(owner, sub) ?? EmployeesOf(owner).FirstOrDefault(e => email is not null && e["email"] is JsonValue v
+            && v.TryGetValue<string>(out var m) && m == email))?["role"] is JsonValue r && r.TryGetValue<string>(out var role) ? role : null;
 }

@@ -375,6 +375,12 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
         return null;
     }
 
+    /// <summary>A document of the owner's data bucket, as the backend stand-in reads it; null when there is none.</summary>
+    public Task<JsonObject?> ReadDataAsync(string key) => ReadAsync(dataBucket, key);
+
+    /// <summary>A document written whole to the owner's data bucket, as the backend stand-in writes it.</summary>
+    public Task PutDataAsync(string key, JsonObject doc) => PutAsync(dataBucket, key, doc);
+
     private async Task<JsonObject?> ReadAsync(string bucket, string key)
     {
         using var reply = await SendAsync(HttpMethod.Get, Url(bucket, key));

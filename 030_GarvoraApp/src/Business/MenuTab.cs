@@ -272,22 +272,23 @@ internal sealed class MenuTab : DockPanel, IDisposable
 
     private async Task UploadPhotoAsync()
     {
-        if (Current is not { } cur) return;
-        var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
-        if (pick.ShowDialog() != true) return;
-        Report(await MenuDishJobs.UploadPhotoAsync(_images, _menu, cur.Category.Id, cur.Dish,
-            await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
+        if (Current is not { } cur || await PickImageAsync() is not { } image) return;
+        Report(await MenuDishJobs.UploadPhotoAsync(_images, _menu, cur.Category.Id, cur.Dish, image.Bytes, image.Ext));
         await LoadAsync();
     }
 
     private async Task UploadCategoryPhotoAsync()
     {
-        if (CurrentCategory is not { } cat || cat.Id == MenuRepository.Uncategorized) return;
-        var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
-        if (pick.ShowDialog() != true) return;
-        Report(await MenuDishJobs.UploadCategoryPhotoAsync(_images, _menu, cat.Id,
-            await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)));
+        if (CurrentCategory is not { } cat || cat.Id == MenuRepository.Uncategorized || await PickImageAsync() is not { } image) return;
+        Report(await MenuDishJobs.UploadCategoryPhotoAsync(_images, _menu, cat.Id, image.Bytes, image.Ext));
         await LoadAsync();
+    }
+
+    /// <summary>An image picked from disk, its bytes and extension; null when none was picked.</summary>
+    private static async Task<(byte[] Bytes, string Ext)?> PickImageAsync()
+    {
+        var pick = new OpenFileDialog { Filter = "Images|*.jpg;*.jpeg;*.png;*.webp" };
+        return pick.ShowDialog() == true ? (await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)) : null;
     }
 
     /// <summary>The selected dish's stored record and stock fields in the dish's boxes.</summary>

@@ -30,7 +30,7 @@ internal sealed class PosKitchenPrints(PosOrderController controller, OrdersMoni
         var sent = await controller.SubmitTicketAsync(ct);
         if (sent.OrderId is not { } orderId || sent.Offline || t.Location is not { } loc)
             return (sent, Task.FromResult<IReadOnlyList<string>>([]));
-        return (sent, PrintAsync(loc.Id, orderId, number is > 0 ? number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : orderId[^4..], lines, ct));
+        return (sent, PrintAsync(loc.Id, orderId, NumberOf(number, orderId), lines, ct));
     }
 
     /// <summary>The orders page's "To kitchen": the monitor sends the order, then its lines print as a send from the
@@ -40,9 +40,13 @@ internal sealed class PosKitchenPrints(PosOrderController controller, OrdersMoni
         await monitor.SendToKitchenAsync(o);
         if (monitor.Orders.Orders.FirstOrDefault(x => x.OrderId == o.OrderId)?.Status != "in_progress"
             || await controller.FetchCanonAsync(o, ct) is not { } file) return [];
-        return await PrintAsync(o.LocationId, o.OrderId, o.OrderNumber > 0 ? o.OrderNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)
-            : o.OrderId[^4..], Lines(Ticket.FromOrder(file), controller.Taking.Value.Categories), ct);
+        return await PrintAsync(o.LocationId, o.OrderId, NumberOf(o.OrderNumber, o.OrderId),
+            Lines(Ticket.FromOrder(file), controller.Taking.Value.Categories), ct);
     }
+
+    /// <summary>The number a kitchen ticket shows: the order's number, else its id's last four characters.</summary>
+    private static string NumberOf(int? number, string orderId) =>
+        number is > 0 ? number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : orderId[^4..];
 
     /// <summary>The order's lines printed at each station the till prints for; the outcome word of each.</summary>
     public async Task<IReadOnlyList<string>> PrintAsync(string locationId, string orderId, string orderNumber,
