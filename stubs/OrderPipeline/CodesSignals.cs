@@ -3,7 +3,6 @@
 // LoginCodesRepository (device and admin login codes) put them, oldest first, to users/{owner}/codes.json, and deletes
 // them: each entry of "changes" is set whole under its code id, each id of "deletions" removed; the file's other
 // entries stay. The till's hall (019's TablesRepository) and the codes tab read that file.
-using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -13,12 +12,9 @@ namespace Garvora.OrderPipeline.Stub;
 public sealed partial class OrderPipelineStub
 {
     /// <summary>Applies the owner's waiting codes signals to its codes.json.</summary>
-    private async Task DrainCodesAsync()
+    private async Task DrainCodesAsync(List<XElement> keys)
     {
-        using var listed = await SendAsync(HttpMethod.Get, Url(dataBucket, "") + "?list-type=2&prefix=" + Uri.EscapeDataString($"users/{ownerId}/"));
-        if (listed.StatusCode == HttpStatusCode.NotFound) return;
-        var signals = XDocument.Parse(await listed.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Descendants()
-            .Where(e => e.Name.LocalName == "Key").Select(e => CodesSignalName().Match(e.Value)).Where(m => m.Success)
+        var signals = keys.Select(e => CodesSignalName().Match(e.Value)).Where(m => m.Success)
             .OrderBy(m => long.Parse(m.Groups["ms"].Value)).ThenBy(m => m.Value, StringComparer.Ordinal).ToList();
         if (signals.Count == 0) return;
         var key = $"users/{ownerId}/codes.json";

@@ -36,13 +36,18 @@ public sealed partial class OrderPipelineStub
     private string ProductsKey => $"users/{ownerId}/inventory/products.json";
     private string? _productsTag;
 
-    /// <summary>Applies the owner's waiting menu and venue signals, then publishes the venues' menus.</summary>
-    private async Task DrainCanonAsync()
+    /// <summary>The Key elements of the owner's files in the data bucket; none before the bucket is made.</summary>
+    private async Task<List<XElement>> OwnerDataKeysAsync()
     {
         using var listed = await SendAsync(HttpMethod.Get, Url(dataBucket, "") + "?list-type=2&prefix=" + Uri.EscapeDataString($"users/{ownerId}/"));
-        if (listed.StatusCode == HttpStatusCode.NotFound) return;
-        var keys = XDocument.Parse(await listed.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Descendants()
+        if (listed.StatusCode == HttpStatusCode.NotFound) return [];
+        return XDocument.Parse(await listed.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Descendants()
             .Where(e => e.Name.LocalName == "Key").ToList();
+    }
+
+    /// <summary>Applies the owner's waiting menu and venue signals, then publishes the venues' menus.</summary>
+    private async Task DrainCanonAsync(List<XElement> keys)
+    {
         var signals = keys.Select(e => CanonSignalName().Match(e.Value)).Where(m => m.Success)
             .OrderBy(m => m.Groups["sid"].Value, StringComparer.Ordinal).ToList();
         // The dishes' units (015's inventory mirror, written in place) change the menus too.

@@ -121,8 +121,10 @@ public sealed partial class OrderPipelineStub(HttpClient http, Uri s3, string or
             await ReceiptAsync(operationId, refusal);
             (await SendAsync(HttpMethod.Delete, Url(ordersBucket, m.Value))).EnsureSuccessStatusCode();
         }
-        await DrainCanonAsync();
-        await DrainCodesAsync();
+        // The owner's data-bucket files, listed once for the menu and venue signals and the codes signals.
+        var owned = await OwnerDataKeysAsync();
+        await DrainCanonAsync(owned);
+        await DrainCodesAsync(owned);
         await MirrorReceiptsAsync();
         await BuildAnalyticsAsync();
         await MirrorCouriersAsync();
