@@ -4,7 +4,6 @@
 // is recorded with their role, as the staff PIN verify answers it: the owner's, else what the owner's staff index
 // (StaffBook) holds for them, found by their sub or, signed in on the user pool, their email.
 // A caller is named by its id token's claims (read, not verified), sent raw or as a bearer.
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Garvora.Backend;
@@ -142,16 +141,13 @@ public static class PosHostEndpoints
     {
         var header = req.Headers.Authorization.ToString();
         var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : header.Trim();
-        var parts = token.Split('.');
-        if (parts.Length != 3) return null;
+        if (token.Split('.').Length != 3 || PosServiceEndpoints.ClaimsOf(token) is not { } claims) return null;
         try
         {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
-            if (claims?["sub"]?.GetValue<string>() is not { } sub) return null;
+            if (claims["sub"]?.GetValue<string>() is not { } sub) return null;
             return new Caller(claims["custom:ownerId"]?.GetValue<string>() ?? sub, sub,
                 claims["name"]?.GetValue<string>() ?? claims["email"]?.GetValue<string>(), claims["email"]?.GetValue<string>());
         }
-        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException) { return null; }
+        catch (InvalidOperationException) { return null; }
     }
 }
