@@ -17,13 +17,9 @@ public static class BridgeEndpoints
         static string? Sub(HttpRequest req)
         {
             var auth = req.Headers.Authorization.ToString();
-            if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || auth["Bearer ".Length..].Split('.') is not [_, var payload, ..]) return null;
-            try
-            {
-                var b64 = payload.Replace('-', '+').Replace('_', '/');
-                return (string?)JsonNode.Parse(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))?["sub"];
-            }
-            catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException) { return null; }
+            if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
+            try { return (string?)PosServiceEndpoints.ClaimsOf(auth["Bearer ".Length..])?["sub"]; }
+            catch (InvalidOperationException) { return null; }
         }
 
         app.MapPost("/bridge/lan-endpoints", async (HttpRequest req) =>

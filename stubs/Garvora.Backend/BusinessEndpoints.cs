@@ -522,14 +522,7 @@ public static class BusinessEndpoints
     {
         var header = req.Headers.Authorization.ToString();
         var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : header.Trim();
-        var parts = token.Split('.');
-        if (parts.Length != 3) return null;
-        try
-        {
-            var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-            var claims = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')))) as JsonObject;
-            return claims?[name] is JsonValue v && v.TryGetValue(out string? value) ? value : null;
-        }
-        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException) { return null; }
+        return token.Split('.').Length == 3 && PosServiceEndpoints.ClaimsOf(token)?[name] is JsonValue v && v.TryGetValue(out string? value)
+            ? value : null;
     }
 }

@@ -94,14 +94,8 @@ public static class TsdEndpoints
         static IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
         static string CallerSub(HttpRequest req)
         {
-            var parts = req.Headers.Authorization.ToString()["Bearer ".Length..].Split('.');
-            try
-            {
-                var b64 = parts[1].Replace('-', '+').Replace('_', '/');
-                var claims = JsonNode.Parse(Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=')));
-                return (string?)claims?["sub"] ?? "";
-            }
-            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or InvalidOperationException or System.Text.Json.JsonException) { return ""; }
+            try { return (string?)PosServiceEndpoints.ClaimsOf(req.Headers.Authorization.ToString()["Bearer ".Length..])?["sub"] ?? ""; }
+            catch (InvalidOperationException) { return ""; }
         }
         // One reply per Idempotency-Key: a retried command that went through gets the first answer and
         // does nothing again; a refused one did nothing, so its retry is judged afresh.
