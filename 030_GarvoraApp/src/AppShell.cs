@@ -125,12 +125,19 @@ public sealed class AppShell
         if (_sync is not null) _ = OpenCourierLinkAsync();
     }
 
-    private void ShowSignIn()
+    private void ShowSignIn(string? why = null)
     {
         _signIn = new SignInFlow(new AuthServicesSignInBackend(_auth), SignInOptions.Owner);
         var view = new OwnerSignInView(_signIn, _lifecycle.CreateOwnerSignup(OwnerProducts.Business, "windows"), AppName);
         view.Ready += async (_, _) => await SignedInAsync();
-        _page.Content = view;
+        if (why is null)
+        {
+            _page.Content = view;
+            return;
+        }
+        var error = new ErrorBox { Message = why };
+        DockPanel.SetDock(error, Dock.Top);
+        _page.Content = new DockPanel { Children = { error, view } };
     }
 
     private async Task SignedInAsync()
@@ -140,8 +147,9 @@ public sealed class AppShell
         // A failed start leaves the modes open without the assistant (their cards wait for this start).
         try { await _assistant; }
         catch (Exception ex) { System.Diagnostics.Trace.WriteLine("assistant: " + ex.Message); }
-        // The notifications are composed whatever the assistant's start did.
-        _notifications ??= AppStartParts.Notifications(_auth, _layout, _http, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0", () => _mail ??= NewMailStore());
+        // The notifications are composed whatever the assistant's start did; a failed start leaves the modes open without them.
+        try { _notifications ??= AppStartParts.Notifications(_auth, _layout, _http, typeof(AppShell).Assembly.GetName().Version?.ToString() ?? "0", () => _mail ??= NewMailStore()); }
+        catch (Exception ex) { System.Diagnostics.Trace.WriteLine("notifications: " + ex.Message); }
         if (_courierLink is not null) await OpenCourierLinkAsync();
     }
 
@@ -205,7 +213,13 @@ public sealed class AppShell
     {
         if (_running is BusinessMode or Both || _voiceHost is null) return;
         ShowPicker();
-        Show("Back office", await OpenBusinessAsync());
+        // A back office that can't open says why in its place, as its card does.
+        try { Show("Back office", await OpenBusinessAsync()); }
+        catch (Exception ex)
+        {
+            Show("Back office", new ErrorBox { Message = ex.Message });
+            return;
+        }
         _voiceHost.Navigate(tab);
     }
 
@@ -242,7 +256,15 @@ public sealed class AppShell
     /// and PIN pad (<see cref="PosMode.OpenStationAsync"/>); signing in with the venue's account leaves it.</summary>
     private async Task<bool> OpenStationTillAsync()
     {
-        if (await PosMode.OpenStationAsync(_auth, _layout) is not { } till) return false;
+        PosMode? till;
+        // A station whose till can't start says why above the sign-in.
+        try { till = await PosMode.OpenStationAsync(_auth, _layout); }
+        catch (Exception ex)
+        {
+            ShowSignIn(ex.Message);
+            return true;
+        }
+        if (till is null) return false;
         _running = till;
         var signIn = new Button { Content = "Sign in with the venue's account", HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(8) };
