@@ -68,15 +68,15 @@ internal sealed class OrdersTab : TabPage, IDisposable
     protected override async Task LoadAsync()
     {
         _owner ??= await _env.OwnerIdAsync() is { } o && o == await _env.Sessions.CurrentUserSubAsync() ? o : null;
-        var page = (await _history.LoadAsync(Query, _history.WindowFor(Query), null)).Page;
         if (_voice.Selected is { } loc) await _pause.RefreshAsync([loc.Id]);
         var pause = _voice.Selected is { } l ? _pause.Entries.GetValueOrDefault(l.Id) : null;
-        Show(page.Rows, r => $"#{r.OrderNumber}  {r.Status}  {r.Source}  {r.Total:0.00}  {r.CreatedAt}"
-            + (_refunds.StateOf(r.OrderId) is { } s ? "  " + s : "")
-            + (_aggregator.StateOf(r.OrderId) is { } a ? $"  {a.AppliedStatus ?? a.Failure?.ToString()}" : ""));
         var said = StorePauseText.ForLocale(_voice.Locale);
         _venue.Content = (pause?.State.Paused == true ? "The venue is paused" : "")
             + (pause?.Failure is { } f ? "  " + StorePauseText.Fill(said.Failed, ("what", said.Action(pause.FailedAction))) + " — " + said.Failure(f) : "");
+        var page = (await _history.LoadAsync(Query, _history.WindowFor(Query), null)).Page;
+        Show(page.Rows, r => $"#{r.OrderNumber}  {r.Status}  {r.Source}  {r.Total:0.00}  {r.CreatedAt}"
+            + (_refunds.StateOf(r.OrderId) is { } s ? "  " + s : "")
+            + (_aggregator.StateOf(r.OrderId) is { } a ? $"  {a.AppliedStatus ?? a.Failure?.ToString()}" : ""));
         Announce(page.Rows);
     }
 

@@ -20,7 +20,7 @@ internal sealed class PosLineSheet : PosPage
     private string? _lineId;
     private string? _result;
     private PosSkuPickData? _sku;
-    private bool _noSku;
+    private string? _skuNote;
 
     public PosLineSheet(PosMode till, string command) : base(till)
     {
@@ -50,14 +50,17 @@ internal sealed class PosLineSheet : PosPage
         _lineId = lineId;
         _result = null;
         _sku = null;
-        _noSku = false;
+        _skuNote = null;
         _combo.Clear();
         var line = Till.Controller.Taking.Value.Lines.FirstOrDefault(l => l.LineId == lineId);
         if (_command == "skuPick" && line is not null)
             _ = Task.Run(async () =>
             {
-                var data = await Till.Controller.GetSkuPickAsync(line.ItemId);
-                await Dispatcher.InvokeAsync(() => { _sku = data; _noSku = data is null; Draw(); });
+                PosSkuPickData? data = null;
+                var note = "This line has no variants.";
+                try { data = await Till.Controller.GetSkuPickAsync(line.ItemId); }
+                catch (Exception ex) { note = "The variants could not be loaded: " + ex.Message; }
+                await Dispatcher.InvokeAsync(() => { _sku = data is { Choices.Count: > 0 } ? data : null; _skuNote = note; Draw(); });
             });
         if (_command == "comboConfigure" && line is not null)
             foreach (var (slot, item) in PosComboConfigure.Defaults(Till.Controller.MenuItem(line.ItemId)?.ComboSlots, line.ComboSelections))
@@ -76,7 +79,7 @@ internal sealed class PosLineSheet : PosPage
                 ? PosRepeatLine.BlockText(new PosTemplateCommandTexts(), blocked) : $"{line.Name} repeated";
             Draw();
         }),
-        "skuPick" => _sku is null ? PosViews.Text(_noSku ? "This line has no variants." : "Loading the variants…") : PosViews.Row(_sku.Choices.Select(c =>
+        "skuPick" => _sku is null ? PosViews.Text(_skuNote ?? "Loading the variants…") : PosViews.Row(_sku.Choices.Select(c =>
             (UIElement)PosViews.Button($"{c.Label}  {c.Price:0.00}", async () =>
             {
                 var r = await Till.Controller.ChangeLineSkuAsync(line.LineId, c);
