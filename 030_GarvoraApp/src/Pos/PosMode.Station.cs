@@ -60,21 +60,30 @@ internal sealed partial class PosMode
     private async Task OpenStationAsync(AuthServices auth, AppDataLayout layout, string installationId, PosStation station,
         HttpClient? http)
     {
-        var dir = Path.Combine(layout.Root, "pos");
-        Directory.CreateDirectory(dir);
-        var (sync, rpc) = PosTillJournal.Compose(dir, auth.Storage, new PosSessionView(auth.Sessions, () => true), installationId, null, http);
-        TillSync = sync;
-        _stop.Add(sync.Dispose);
-        await sync.StartAsync();
-        UseStation(sync, station);
-        var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
-        Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix,
-            new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt")));
-        await Offline.RefreshAsync();
-        var shifts = new ShiftJournal(() => sync.Engine, op => rpc.TakeResponse(op) ?? "");
-        void Pick() => Content = new PosStationPanel(station, null, () => Outlook(station, false),
-            _ => Content = new PosStationTill(station, sync, shifts, Offline, Pick));
-        Pick();
+        try
+        {
+            var dir = Path.Combine(layout.Root, "pos");
+            Directory.CreateDirectory(dir);
+            var (sync, rpc) = PosTillJournal.Compose(dir, auth.Storage, new PosSessionView(auth.Sessions, () => true), installationId, null, http);
+            TillSync = sync;
+            _stop.Add(sync.Dispose);
+            await sync.StartAsync();
+            UseStation(sync, station);
+            var prefix = "P" + sync.InstallationId[..Math.Min(4, sync.InstallationId.Length)];
+            Offline = new OfflineOrderQueue(new FilePendingOrderStore(Path.Combine(dir, "pending")), prefix,
+                new FileOfflineSeqCounter(Path.Combine(dir, "offline-seq.txt")));
+            await Offline.RefreshAsync();
+            var shifts = new ShiftJournal(() => sync.Engine, op => rpc.TakeResponse(op) ?? "");
+            void Pick() => Content = new PosStationPanel(station, null, () => Outlook(station, false),
+                _ => Content = new PosStationTill(station, sync, shifts, Offline, Pick));
+            Pick();
+        }
+        catch
+        {
+            // A station till that fails to open stops what it started (its journal, the station's signer) over the pos folder.
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>The till's "Offline mode" page beside its others: the panel over the signed-in session.</summary>
