@@ -62,7 +62,8 @@ internal static class MenuDishJobs
     }
 
     /// <summary>The dish's name, description and price written over its stored record (<see cref="MenuRepository.LoadDishAsync(string, DishSummary?, CancellationToken)"/>),
-    /// only the changed keys (<see cref="DishCodec.Delta"/>); refused without a name or without a change.</summary>
+    /// only the changed keys (<see cref="DishCodec.Delta"/>); refused without a name or without a change. A dish in the
+    /// synthetic <see cref="MenuRepository.Uncategorized"/> is sent with no category, as <see cref="CreateDishAsync"/> sends it.</summary>
     public static async Task<SignalResult> EditDishAsync(MenuRepository menu, string categoryId, DishSummary summary, string name,
         string description, double? price, string nowIso, string locale)
     {
@@ -71,7 +72,8 @@ internal static class MenuDishJobs
         var original = await menu.LoadDishAsync(summary.Id, summary);
         var edited = original with { Name = name.Trim(), Description = description.Trim(), Price = price ?? original.Price };
         if (DishCodec.Delta(original, edited).Count == 0) return Refused(labels.NoChanges);
-        return await menu.UpdateDishFullAsync(categoryId, summary.Id, DishCodec.ToMenuItemJson(edited, nowIso, original));
+        return await menu.UpdateDishFullAsync(categoryId == MenuRepository.Uncategorized ? null : categoryId, summary.Id,
+            DishCodec.ToMenuItemJson(edited, nowIso, original));
     }
 
     /// <summary>The dish's stock fields (unit, barcode, minimum, par level, shelf life) written to the inventory mirror,
@@ -132,7 +134,7 @@ internal static class MenuDishJobs
         if (at < 0) menus.Add(new CustomMenu { Id = Guid.NewGuid().ToString("N")[..12], Name = name, ItemIds = [itemId], SortOrder = menus.Count });
         else menus[at] = menus[at] with { ItemIds = member ? menus[at].ItemIds.Where(i => i != itemId).ToList() : [.. menus[at].ItemIds, itemId] };
         var saved = await menu.SaveCustomMenusAsync(menus);
-        return !saved.Success ? "Not saved: " + saved.Error : member ? $"Taken out of {name}" : $"In {name}";
+        return !saved.Success ? "Not saved: " + (saved.Error ?? saved.DeliveryStatus) : member ? $"Taken out of {name}" : $"In {name}";
     }
 
     /// <summary>A write refused before it is sent, with the words that say why.</summary>

@@ -56,6 +56,8 @@ internal sealed class MenuTab : DockPanel, IDisposable
     private readonly TextBox _customMenu = new() { Width = 100, ToolTip = "Custom menu" };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) };
     private IReadOnlyList<CategorySummary> _categories = [];
+    /// <summary>The stock record read for a dish (null when none was read); Save stock keeps the fields the tab doesn't show.</summary>
+    private (string DishId, DishProductAttrs? Attrs) _stock;
 
     public MenuTab(BusinessEnv env, RepositoryVoiceHost voice, BusinessHostApis host, string root, HttpClient http)
     {
@@ -135,8 +137,15 @@ internal sealed class MenuTab : DockPanel, IDisposable
         actions.Children.Add(Action("Save stock", async () =>
         {
             if (Current is not { } cur) return;
-            Report(await MenuDishJobs.SaveStockAsync(_menu, cur.Dish, new DishProductAttrs(_unit.Text.Trim(), Number(_minQty), Number(_par),
-                _barcode.Text, (int?)Number(_shelfLife), null)));
+            // With no record read, the boxes hold defaults: they are written only while there is still none stored.
+            var loaded = _stock.DishId == cur.Dish.Id ? _stock.Attrs : null;
+            if (loaded is null && await _menu.LoadDishProductAttrsAsync(cur.Dish.Id) is not null)
+            {
+                _status.Text = "Stock not saved: it couldn't be read; select the dish again";
+                return;
+            }
+            Report(await MenuDishJobs.SaveStockAsync(_menu, cur.Dish, (loaded ?? new DishProductAttrs()) with { Unit = _unit.Text.Trim(),
+                MinQty = Number(_minQty), ParLevel = Number(_par), Barcode = _barcode.Text, ShelfLifeDays = (int?)Number(_shelfLife) }));
         }));
         actions.Children.Add(Action("Dish up", async () =>
         {
@@ -291,13 +300,19 @@ internal sealed class MenuTab : DockPanel, IDisposable
         return pick.ShowDialog() == true ? (await File.ReadAllBytesAsync(pick.FileName), Path.GetExtension(pick.FileName)) : null;
     }
 
-    /// <summary>The selected dish's stored record and stock fields in the dish's boxes.</summary>
+    /// <summary>The selected dish's stored record, price and stock fields in the dish's boxes; a read that ends after
+    /// another dish was selected is dropped.</summary>
     private async Task ShowDishAsync()
     {
         if (Current is not { } cur) return;
         var dish = await _menu.LoadDishAsync(cur.Dish.Id, cur.Dish);
-        (_dishName.Text, _description.Text) = (dish.Name, dish.Description);
-        var stock = await _menu.LoadDishProductAttrsAsync(cur.Dish.Id) ?? new DishProductAttrs();
+        if (Current?.Dish.Id != cur.Dish.Id) return;
+        (_dishName.Text, _description.Text, _price.Text) = (dish.Name, dish.Description, dish.Price is { } p ? MenuQuick.FormatNumber(p) : "");
+        var stock = await _menu.LoadDishProductAttrsAsync(cur.Dish.Id);
+        if (Current?.Dish.Id != cur.Dish.Id) return;
+        _stock = (cur.Dish.Id, stock);
+        if (stock is null) _status.Text = "Stock: none read for this dish (not tracked yet, or the read failed)";
+        stock ??= new DishProductAttrs();
         (_unit.Text, _barcode.Text, _minQty.Text, _par.Text, _shelfLife.Text) = (stock.Unit, stock.Barcode ?? "",
             $"{stock.MinQty}", $"{stock.ParLevel}", $"{stock.ShelfLifeDays}");
     }

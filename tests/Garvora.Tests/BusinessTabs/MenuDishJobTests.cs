@@ -104,6 +104,25 @@ public sealed class MenuDishJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_dish_saved_while_uncategorised_stays_uncategorised()
+    {
+        var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
+            _rig.Brand.DataBucket, await _rig.OwnerIdAsync(), new Uri(_rig.Brand.ApiBase));
+        var menu = new MenuRepository(_rig.Env);
+        Assert.True((await menu.CreateDishAsync(null, null, new JsonObject { ["id"] = "borscht", ["name"] = "Borscht" })).Success);
+        await pipeline.DrainAsync();
+        var read = new List<Snapshot<IReadOnlyList<CategorySummary>>>();
+        await menu.LoadCategoriesAsync(read.Add);
+        var bucket = Assert.Single(read.Last().Value);
+
+        Assert.True((await MenuDishJobs.EditDishAsync(menu, bucket.Id, bucket.Items[0], "Red borscht", "", null, _rig.Env.NowIso(), "en")).Success);
+        await pipeline.DrainAsync();
+        Assert.Empty(pipeline.Refused);
+        var saved = await menu.LoadDishAsync("borscht", null);
+        Assert.Equal(("Red borscht", null), (saved.Name, saved.CategoryId));
+    }
+
+    [Fact]
     public async Task A_dish_and_a_category_moved_up_read_back_in_their_new_order()
     {
         var pipeline = new OrderPipelineStub(_rig.Auth.Http(), new Uri("https://s3.amazonaws.com/"), _rig.Brand.OrdersBucket,
