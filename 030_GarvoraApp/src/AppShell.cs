@@ -214,13 +214,7 @@ public sealed class AppShell
         if (_running is BusinessMode or Both || _voiceHost is null) return;
         ShowPicker();
         // A back office that can't open says why in its place, as its card does.
-        try { Show("Back office", await OpenBusinessAsync()); }
-        catch (Exception ex)
-        {
-            Show("Back office", new ErrorBox { Message = ex.Message });
-            return;
-        }
-        _voiceHost.Navigate(tab);
+        if (await ShowModeAsync("Back office", OpenBusinessAsync)) _voiceHost.Navigate(tab);
     }
 
     /// <summary>The courier's own voice (its context and handler over the open console's controller) answers while
@@ -364,8 +358,7 @@ public sealed class AppShell
         _running = null;
         UseCourierVoice(null);
         // A courier that can't open (a failed start) says why in its place, as a mode card does.
-        try { Show("Courier", await OpenCourierAsync()); }
-        catch (Exception ex) { Show("Courier", new ErrorBox { Message = ex.Message }); }
+        await ShowModeAsync("Courier", OpenCourierAsync);
     }
 
     /// <summary>
@@ -490,9 +483,7 @@ public sealed class AppShell
             {
                 // The modes that run over the assistant's sync runtime and back office wait for its start.
                 if (_assistant is { } starting) await Task.WhenAny(starting);
-                // A mode that can't open says why in its place.
-                try { Show(mode.Title, await open()); }
-                catch (Exception ex) { Show(mode.Title, new ErrorBox { Message = ex.Message }); }
+                await ShowModeAsync(mode.Title, open);
             };
             cards.Children.Add(card);
         }
@@ -520,6 +511,18 @@ public sealed class AppShell
             inner.Dispose();
             outer.Dispose();
         }
+    }
+
+    /// <summary>A mode opened and shown in its place; one that can't open says why there instead (false).</summary>
+    private async Task<bool> ShowModeAsync(string title, Func<Task<FrameworkElement>> open)
+    {
+        try { Show(title, await open()); }
+        catch (Exception ex)
+        {
+            Show(title, new ErrorBox { Message = ex.Message });
+            return false;
+        }
+        return true;
     }
 
     private void Show(string title, FrameworkElement view) =>
