@@ -144,8 +144,11 @@ internal sealed class MenuTab : DockPanel, IDisposable
                 _status.Text = "Stock not saved: it couldn't be read; select the dish again";
                 return;
             }
-            Report(await MenuDishJobs.SaveStockAsync(_menu, cur.Dish, (loaded ?? new DishProductAttrs()) with { Unit = _unit.Text.Trim(),
-                MinQty = Number(_minQty), ParLevel = Number(_par), Barcode = _barcode.Text, ShelfLifeDays = (int?)Number(_shelfLife) }));
+            var attrs = (loaded ?? new DishProductAttrs()) with { Unit = _unit.Text.Trim(),
+                MinQty = Number(_minQty), ParLevel = Number(_par), Barcode = _barcode.Text, ShelfLifeDays = (int?)Number(_shelfLife) };
+            var saved = await MenuDishJobs.SaveStockAsync(_menu, cur.Dish, attrs);
+            if (saved.Success) _stock = (cur.Dish.Id, attrs);
+            Report(saved);
         }));
         actions.Children.Add(Action("Dish up", async () =>
         {
@@ -170,6 +173,9 @@ internal sealed class MenuTab : DockPanel, IDisposable
         Children.Add(_dishes);
         _dishes.SelectionChanged += async (_, _) =>
         {
+            // A dish's boxes are emptied first, so a failed read leaves none of the dish selected before.
+            if (Current is not null)
+                _dishName.Text = _description.Text = _price.Text = _unit.Text = _barcode.Text = _minQty.Text = _par.Text = _shelfLife.Text = "";
             try
             {
                 await LoadOptionsAsync();
@@ -365,12 +371,14 @@ internal sealed class MenuTab : DockPanel, IDisposable
         money?.Display is { } d ? $"{d.AmountMinor / Math.Pow(10, d.Exponent):0.##} {d.Currency}"
         : money is null ? "free" : $"{money.UsdMicros / 1_000_000.0:0.00} USD";
 
-    /// <summary>The selected dish's options and their stops, from its stored canon.</summary>
+    /// <summary>The selected dish's options and their stops, from its stored canon; a read that ends after another dish
+    /// was selected is dropped.</summary>
     private async Task LoadOptionsAsync()
     {
         _options.ItemsSource = null;
         if (Current is not { } cur) return;
         var canon = await _host.LoadCanonAsync(cur.Dish.Id);
+        if (Current?.Dish.Id != cur.Dish.Id) return;
         _stops = OptionStops.Parse(canon);
         _options.ItemsSource = OptionStops.EntriesOf(canon, _voice.Locale);
     }

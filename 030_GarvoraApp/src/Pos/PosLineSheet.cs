@@ -60,7 +60,13 @@ internal sealed class PosLineSheet : PosPage
                 var note = "This line has no variants.";
                 try { data = await Till.Controller.GetSkuPickAsync(line.ItemId); }
                 catch (Exception ex) { note = "The variants could not be loaded: " + ex.Message; }
-                await Dispatcher.InvokeAsync(() => { _sku = data is { Choices.Count: > 0 } ? data : null; _skuNote = note; Draw(); });
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    if (_lineId != line.LineId) return;
+                    _sku = data is { Choices.Count: > 0 } ? data : null;
+                    _skuNote = note;
+                    Draw();
+                });
             });
         if (_command == "comboConfigure" && line is not null)
             foreach (var (slot, item) in PosComboConfigure.Defaults(Till.Controller.MenuItem(line.ItemId)?.ComboSlots, line.ComboSelections))
