@@ -41,7 +41,7 @@ internal sealed class PosHallPage : PosPage
                     ? Till.Taking.OpenOrder(order)
                     : Till.Taking.StartOrderAt(TakingHost.TableFor(code.Id, hall.TableCodes, Till.LocationId, code.Name), Till.LocationId))
                 Till.Show(new PosTakingPage(Till));
-            else Till.Ports.Flash("Finish the payment first.");
+            else Till.FlashPaymentFirst();
         }))));
 
         page.Children.Add(PosViews.Text("Reservations"));

@@ -380,6 +380,10 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         _page.Content = page;
     }
 
+    /// <summary>Said when a ticket can't be started or opened because a payment is in flight (<see cref="TakingHost"/>
+    /// answers false).</summary>
+    public void FlashPaymentFirst() => Ports.Flash("Finish the payment first.");
+
     public void Dispose()
     {
         (_page.Content as IDisposable)?.Dispose();

@@ -108,7 +108,7 @@ internal sealed class PosOrdersPage : PosPage
     private void Open(OrderSummary o)
     {
         if (Till.Taking.OpenOrder(o)) Till.Show(new PosTakingPage(Till));
-        else Till.Ports.Flash("Finish the payment first.");
+        else Till.FlashPaymentFirst();
     }
 
     /// <summary>Rejecting or cancelling an order goes through the till's cancel (a reason, a manager's PIN where the
@@ -116,6 +116,6 @@ internal sealed class PosOrdersPage : PosPage
     private void Cancel(OrderSummary o)
     {
         if (Till.Taking.OpenOrder(o)) Till.Show(new PosLifecycleSheet(Till, "cancelOrder"));
-        else Till.Ports.Flash("Finish the payment first.");
+        else Till.FlashPaymentFirst();
     }
 }

@@ -76,7 +76,7 @@ internal sealed partial class PosTakingPage : PosPage
         if (t.Error is { } error) ticket.Children.Add(PosViews.Text(error));
         if (Till.Offline.Count.Value > 0) ticket.Children.Add(PosViews.Text($"{Till.Offline.Count.Value} orders wait to be sent"));
         ticket.Children.Add(PosViews.Row([
-            PosViews.Button("New", () => { if (!Till.Taking.NewTicket()) Till.Ports.Flash("Finish the payment first."); }),
+            PosViews.Button("New", NewTicket),
             PosViews.Button("Send to kitchen", () => Till.SendToKitchenAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Park", () => Till.Taking.ParkAsync(), Till, TakingScreen.CanSubmit(t) && !t.Submitting),
             PosViews.Button("Pay", async () =>
@@ -179,7 +179,7 @@ internal sealed partial class PosTakingPage : PosPage
     {
         "newOrder" => () =>
         {
-            if (!Till.Taking.NewTicket()) Till.Ports.Flash("Finish the payment first.");
+            NewTicket();
             return Task.CompletedTask;
         },
         "parkTicket" => () => Till.Taking.ParkAsync(),
@@ -236,6 +236,12 @@ internal sealed partial class PosTakingPage : PosPage
             .With(PosAppointmentCheckout.Facts.Vertical, PosAppointmentCheckout.IsAppointmentVertical(type))
             .With(LastCallerCommand.Facts.HasLocation, loc != "")
             .With(PrintQueueCommand.Facts.BridgeLinked, Till.PrintJobs.Value.Reachable);
+    }
+
+    /// <summary>A new ticket, or why none starts.</summary>
+    private void NewTicket()
+    {
+        if (!Till.Taking.NewTicket()) Till.FlashPaymentFirst();
     }
 
     private Task Show(FrameworkElement page)
