@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Garvora.Core.Config;
 
 namespace Garvora.Backend;
 
@@ -60,7 +59,7 @@ public static class VoiceEndpoints
                     if (!staged.Remove(confirm[1], out s) || DateTimeOffset.UtcNow >= s.Expires)
                         return Results.Json(new JsonObject { ["action"] = "error", ["error"] = "That confirmation code is unknown or expired." });
                 var token = req.Headers.Authorization.ToString()[7..].Trim();
-                if (s3 is not null && Brands.ByHost(req.Host.Host) is { } brand && OrdersMonitorEndpoints.OwnerOf(token) is { } owner
+                if (s3 is not null && CanonEndpoints.BrandOf(req) is { } brand && OrdersMonitorEndpoints.OwnerOf(token) is { } owner
                     && await CanonEndpoints.Canon(s3, brand, owner).PatchItemAsync(s.ItemId, new JsonObject { ["price"] = s.After }) is { } refused)
                     return Results.Json(new JsonObject { ["action"] = "error", ["error"] = $"The change was not applied ({refused})." });
                 lock (gate) prices[s.ItemId] = s.After;
