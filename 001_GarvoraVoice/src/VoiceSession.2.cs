@@ -48,6 +48,9 @@ public sealed class VoiceSession
     /// <summary>Объявление, которое сейчас озвучивается. <see cref="InterruptAnnouncement" /> возвращает его в начало очереди.</summary>
     string? _currentAnnouncement;
 
+    /// <summary>Номер запуска озвучки объявления; отличает текущее озвучивание от более раннего с тем же текстом.</summary>
+    int _announceSeq;
+
     /// <summary>Номер хода: увеличивается при каждом действии, которое делает более поздние результаты ненужными.
     /// Сетевой ответ сравнивает свой номер хода с текущим, прежде чем что-либо делать.</summary>
     int _turn;
@@ -378,12 +381,13 @@ public sealed class VoiceSession
             var next = first.Value;
             _announceQueue.RemoveFirst();
             _currentAnnouncement = next;
+            var seq = ++_announceSeq;
             _focus.Request();
             _feedback.Done();
             await _speaker.SpeakAsync(next, _ctx.Locale(), _announcementVolume);
             // InterruptAnnouncement clears _currentAnnouncement, so a changed reference means it
             // was put back in the queue and a turn now owns the audio.
-            if (!ReferenceEquals(_currentAnnouncement, next)) return; // объявление прервано
+            if (!ReferenceEquals(_currentAnnouncement, next) || seq != _announceSeq) return; // объявление прервано
             _currentAnnouncement = null;
             _focus.Abandon();
         }
