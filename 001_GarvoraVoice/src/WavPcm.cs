@@ -39,7 +39,7 @@ public static class WavPcm
                 if (format != 1 || bits != 16 || rate is null or <= 0 || channels is null or <= 0) return null;
                 // A zero or overlong declared size, as left by truncated or streamed recordings,
                 // takes everything to the end of the buffer.
-                var len = size == 0 || body + size > wav.Length ? wav.Length - body : size;
+                var len = size == 0 || size > wav.Length - body ? wav.Length - body : size;
                 len -= len % (2 * channels.Value);   // align to whole frames
                 return (wav.Slice(body, len).ToArray(), rate.Value, channels.Value);
             }
