@@ -50,8 +50,9 @@ public static class PosWire
         if (o.GetValueOrDefault("cmd") is not string cmd || o.GetValueOrDefault("payloadText") is not string payload) return null;
         // A missing or non-string delegationSig decodes as empty, matching how Inner omits it.
         var sig = o.GetValueOrDefault("delegationSig") as string ?? "";
-        // Decoding requires a chain object, so a direct owner command encoded without one decodes
-        // to null.
+        // An absent chain decodes as a direct owner command; a chain that is present must be an
+        // object.
+        if (!o.ContainsKey("chain")) return new PosTransport(cmd, payload, sig);
         if (o.GetValueOrDefault("chain") is not Dictionary<string, object?> c) return null;
         PosTransport? issuance = null;
         if (c.GetValueOrDefault("issuance") is Dictionary<string, object?> ii)
