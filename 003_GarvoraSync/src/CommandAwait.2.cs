@@ -54,8 +54,8 @@ public static class CommandAwait
         // A caller-supplied clock replaces wall time, so the deadline arithmetic can be driven in
         // tests.
         var now = clock ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        // With timeoutMs zero or negative the first iteration still drains and reads once, then
-        // returns Pending at the deadline check.
+        // With timeoutMs zero or negative the first iteration still starts a drain and reads once,
+        // then returns Pending at the deadline check; a drain is never awaited past the deadline.
         var deadline = now() + timeoutMs;
         while (true)
         {
@@ -65,7 +65,7 @@ public static class CommandAwait
             DrainReport? report;
             // A throwing drain still gets a journal read, so a verdict already written is reported
             // instead of the error.
-            try { report = await engine.DrainOnceAsync(ct).ConfigureAwait(false); }
+            try { report = await engine.DrainOnceAsync(ct).WaitAsync(TimeSpan.FromMilliseconds(Math.Max(deadline - now(), 0)), ct).ConfigureAwait(false); }
             catch (Exception) { report = null; /* contention error surfaces via the re-read below */ }
 
             // Re-read the journal exactly once per iteration (v4 Part 3 B4 — one snapshot, all
