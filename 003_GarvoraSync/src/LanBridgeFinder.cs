@@ -161,8 +161,11 @@ public sealed partial class LanBridgeFinder : IDisposable {
             _mdnsConfirmedAt = now;
             var a = claims.OrderByDescending(LanRank.Of).First();
             string addr = a.Host + ":" + a.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            if ((await ProbeAsync(addr, ct).ConfigureAwait(false)).Result == BridgeProbeResult.Bridge)
+            var (res, adv) = await ProbeAsync(addr, ct).ConfigureAwait(false);
+            if (res == BridgeProbeResult.Bridge) {
+                if (adv != null) lock (_lock) _found = new Found(adv, addr, _clock());
                 Remember(addr, null);
+            }
             return;
         }
         if (found != null) {
