@@ -67,7 +67,7 @@ public static class LanFastChannel
 
         // Checked before any revision test, so a confirmed operation drops its overlay without
         // ever being reported as diverged.
-        if (entry.State == LanEntryState.Applied || canon.AppliedOperationIds.Contains(entry.Op))
+        if (canon.AppliedOperationIds.Contains(entry.Op))
             return new OrderOverlayDecision(ApplyOverlay: false, Diverged: false, Reason: "operation_id");
 
         // A newer canon that already shows the requested status means the cloud agrees. An empty
@@ -142,7 +142,7 @@ public static class LanFastChannel
         // Order ids compare case-insensitively, but winner subs compare ordinally, so case matters
         // there.
         var sameOrder = string.Equals(cloudEvent.OrderId, localClaim.OrderId, StringComparison.OrdinalIgnoreCase);
-        var otherWinner = !string.Equals(cloudEvent.AcceptedBySub, localClaim.WinnerSub, StringComparison.Ordinal);
+        var otherWinner = sameOrder && !string.Equals(cloudEvent.AcceptedBySub, localClaim.WinnerSub, StringComparison.Ordinal);
         return new ClaimConflictDecision(
             ClearClaim: sameOrder,
             Diverged: otherWinner,
