@@ -87,8 +87,6 @@ public sealed class LanFeedFallback
             }
         }
 
-        // Cancels only the linked cloud token; the caller's token stays live.
-        cloudCt.Cancel();
         // Observes the abandoned cloud task's exception so a later fault is never left unobserved.
         _ = cloudTask.ContinueWith(static t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         // Caller cancellation wins over any fallback, so no snapshot is used after the caller gave
@@ -99,9 +97,13 @@ public sealed class LanFeedFallback
         // success when no bridge is active; a missing AsOfMs falls back to ReceivedAtMs, as in
         // Candidate.
         if (snap2 != null && (_source.Bridge || !_cloudOkAt.HasValue || (snap2.Meta.AsOfMs ?? snap2.ReceivedAtMs) > _cloudOkAt.Value))
+        {
+            // Cancels only the linked cloud token; the caller's token stays live.
+            cloudCt.Cancel();
             return UseBridge(snap2);
-        // With no usable snapshot the slow cloud result is still awaited, even though its token
-        // was cancelled.
+        }
+        // With no usable snapshot the slow cloud result is still awaited, with its token left
+        // live.
         lock (_lock) _cloudOkAt = null;
         try { return await cloudTask.ConfigureAwait(false); }
         catch (Exception ex) { throw new OngoingHttpException(OngoingFeedMaps.AnyToken(OngoingFailures.CloudUnreachable, ex)); }
