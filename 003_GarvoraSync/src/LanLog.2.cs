@@ -267,10 +267,9 @@ public sealed class LanLog(ILanLogStore? store = null) : IDisposable
     /// </summary>
     public void Clear()
     {
-        Lseq = 0;
         // The error is cleared only when the clear itself succeeds; a failed clear leaves its own
         // error recorded.
-        if (Attempt(false, "clear", () => { _store.Clear(); return true; })) _lastError = null;
+        if (Attempt(false, "clear", () => { _store.Clear(); return true; })) { Lseq = 0; _lastError = null; }
     }
 
     /// <summary>
