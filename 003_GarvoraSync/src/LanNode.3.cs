@@ -655,6 +655,8 @@ public sealed class LanNode
             _role = LanRole.Follower;
             _leaderId = peer.NodeId;
             _upstream = up;
+            // The attempt is over once the link is taken; the follow session itself is not.
+            _connecting = false;
             logId = _followLogId;
             lseq = _followLseq;
         }
@@ -693,6 +695,8 @@ public sealed class LanNode
         var received = new HashSet<string>(StringComparer.Ordinal);
         var redirectedAway = false;
         var reading = true;
+        try
+        {
         while (reading)
         {
             var (_, msg) = await LanAsync.Within(t.DeadMs, secure.ReceiveAsync, secure.Close, null).ConfigureAwait(false);
@@ -794,6 +798,9 @@ public sealed class LanNode
                     break;
             }
         }
+        }
+        finally
+        {
         up.Close();
         lock (_lock)
         {
@@ -815,6 +822,7 @@ public sealed class LanNode
         }
         Advertise();
         _changes.Fire();
+        }
     }
 
     private async Task ServeAsync(ILanLink link)
