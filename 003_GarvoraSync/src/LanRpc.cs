@@ -60,8 +60,8 @@ public static readonly IReadOnlyDictionary<string, Route> Routes = new Dictionar
     /// <summary><see cref="Classify"/> of a parsed entry (its wire RPC fields + the V2 shape test).</summary>
     public static Verdict Classify(LanEntry e) => Classify(e.Route, e.Type, V2Wire.LooksLike(e.EnvelopeJson));
 
-    /// <summary>True iff <paramref name="e"/> is a native route whose classification is <see cref="Verdict.Bridge"/>.</summary>
-    public static bool CarriedByBridge(LanEntry e) => IsNative(e.Route) && Classify(e) == Verdict.Bridge;
+    /// <summary>True iff <paramref name="e"/>'s route maps to a native bridge route and its classification is <see cref="Verdict.Bridge"/>.</summary>
+    public static bool CarriedByBridge(LanEntry e) => Routes.TryGetValue(e.Route, out var r) && IsNative(r.BridgeRoute) && Classify(e) == Verdict.Bridge;
 
     /// <summary>
     /// True iff the SHA-256 digests of the two strings' UTF-8 bytes match.
