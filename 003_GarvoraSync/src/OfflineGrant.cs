@@ -400,7 +400,7 @@ public static class OfflineGrant
                 Str(o, "sub"),
                 Str(o, "roleId"),
                 sections,
-                pos!,
+                pos ?? new PosLimits(),
                 locs,
                 Str(o, "installationId"),
                 Str(o, "surface"),
