@@ -158,6 +158,9 @@ public sealed class PinnedCopyStore
             // manifest references a blob that is missing or fails its hash.
             var damaged = (File.Exists(Path.Combine(dir, Current)) && cur is null)
                 || (current?.Entries.Any(e => e.Blob is { } h && ReadBlob(h) is null) ?? false);
+            // A damaged set with no manifest still reports its damage; WorkingSetSummary drops the
+            // null manifest from dates and version.
+            if (current is null && !damaged) return null;
             return new WorkingSetStatus(current!, FromPrevious: cur is null && prev is not null, Damaged: damaged);
         }
     }
