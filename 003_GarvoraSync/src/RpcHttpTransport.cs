@@ -186,6 +186,8 @@ public sealed partial class RpcHttpTransport : ICommandTransport
                     : ReceiptRead.NotFoundValue;
             case 401:
                 return ReceiptRead.UnauthorizedValue;
+            case >= 500:
+                return new ReceiptRead.Failed($"HTTP {read.Status}", false);
             default:
                 return ReceiptRead.NotFoundValue;
         }
