@@ -172,7 +172,7 @@ public sealed class SignalTransport : ICommandTransport
         };
     }
 
-    // A missing or throwing gate is "trusted": a throwing gate must never wedge every order.
+    // A missing gate is "trusted"; a throwing gate counts as untrusted, so no order is written on it.
     private async ValueTask<bool> UntrustedAsync()
     {
         if (_writerTrusted is null)
@@ -186,7 +186,7 @@ public sealed class SignalTransport : ICommandTransport
         }
         catch (Exception)
         {
-            return false;
+            return true;
         }
     }
 
