@@ -49,7 +49,7 @@ public sealed record SyncStatus
     public long? OldestWaitingCreatedAtMs { get; init; }
 
     /// <summary>Rows still owed to the server — either not yet sent or sent but unconfirmed.</summary>
-    public int Waiting => Pending + Submitted + Uncertain;
+    public int Waiting => Pending + Submitted + Uncertain + UncertainFinancial;
 
     /// <summary>Rows that still need the user's attention (rejected, conflicted, or quarantined).</summary>
     public int Failed => Rejected + Conflict + Quarantined;
