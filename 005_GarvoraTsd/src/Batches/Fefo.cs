@@ -163,11 +163,11 @@ public static class Fefo
       var first = Next(kind, productId, candidates, nowMs, zone);
       if (first is not null && !sellable.Contains(first))
       {
-        // Only EffectiveAtMs is compared here. If the first lot has none, it counts as latest and
-        // no Earlier verdict is raised.
-        var a = first.EffectiveAtMs ?? long.MaxValue;
+        // EffectiveAtMs falls back to BestBeforeAtMs, as in Order. A lot with neither counts as
+        // latest and no Earlier verdict is raised.
+        var a = first.EffectiveAtMs ?? first.BestBeforeAtMs ?? long.MaxValue;
         // Selection was sorted by Order, so sellable[0] is the earliest-ordered sellable match.
-        var b = sellable[0].EffectiveAtMs ?? long.MaxValue;
+        var b = sellable[0].EffectiveAtMs ?? sellable[0].BestBeforeAtMs ?? long.MaxValue;
         if (a < b) return new FefoVerdict.Earlier(first, strict);
       }
       return FefoVerdict.NoneValue;
