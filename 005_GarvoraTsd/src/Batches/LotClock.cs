@@ -32,9 +32,9 @@ public static class LotClock
   /// a boundary at midnight ends the day before.
   /// </summary>
   public static string? LastDay(SnapLot l, TimeZoneInfo? zone = null)
-    => l.ExpiryDate ?? ((l.ExpiresAtMs ?? l.EffectiveAtMs) is { } at
+    => BoundaryMs(l, zone ?? TimeZoneInfo.Local) is { } at
       ? LotDates.Iso(LotDates.LocalDay(at - 1, zone ?? TimeZoneInfo.Local))
-      : null);
+      : l.ExpiryDate;
 
   /// <summary>Calendar days from today to the last day a lot sells; negative once expired. Null for a lot that has no expiry at all.</summary>
   public static int? DaysLeft(SnapLot l, long nowMs, TimeZoneInfo? zone = null)
