@@ -28,6 +28,8 @@ public sealed record CellLine(
         // Codes are written only when present, matching Parse, which treats an absent array as no
         // codes.
         if (CodeList.Count > 0) o["codes"] = new JsonArray(CodeList.Select(c => (JsonNode?)c).ToArray());
+        var dupCodes = CodeList.Where((c, i) => CodeList.Take(i).Contains(c)).ToList();
+        if (dupCodes.Count > 0) o["duplicateCodes"] = new JsonArray(dupCodes.Select(c => (JsonNode?)c).ToArray());
         return o;
     }
 
