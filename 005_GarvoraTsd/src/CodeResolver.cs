@@ -90,7 +90,15 @@ public static class CodeResolver
                     : null;
                 // When no PLU match is found, the scanned code is looked up as an ordinary
                 // barcode.
-                var hit = byPlu ?? store.ProductsByCodes(scope, BarcodeCandidates(scan.Code)).FirstOrDefault();
+                var byCode = byPlu is null
+                    ? store.ProductsByCodes(scope, BarcodeCandidates(scan.Code)).DistinctBy(x => x.Id).ToList()
+                    : new List<TsdProduct>();
+                if (byCode.Count > 1)
+                {
+                    return new CodeMatch.Ambiguous(byCode, scan);
+                }
+
+                var hit = byPlu ?? byCode.FirstOrDefault();
                 return hit is { } by ? new CodeMatch.Product(by, WeightQty(by, scan), null, scan) : new CodeMatch.Unknown(scan.Code, scan);
             }
             case ScanKind.Ean:
