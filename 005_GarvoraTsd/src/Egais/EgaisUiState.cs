@@ -50,9 +50,9 @@ public sealed record EgaisUiState
     public string? PendingMark { get; init; }
 
     // Остатки.
-    public IReadOnlyList<EgaisRest> Rests { get; init; }
+    public IReadOnlyList<EgaisRest> Rests { get; init; } = Array.Empty<EgaisRest>();
     /// <summary>
-    /// Rests has no initializer, so unlike the other lists it is null until assigned.
+    /// Rests has an initializer, so like the other lists it is empty until assigned.
     /// </summary>
     public bool RestsLoading { get; init; }
     public EgaisProblem? RestsProblem { get; init; }
