@@ -37,7 +37,8 @@ public sealed class TsdLookupBackend(TsdApi api, TsdSessionClient.Who who, strin
 
     /// <summary>전역 카탈로그 후발 확인(쿼리키 분리로 스테일 덮어씀 방지는 호출자 몫).</summary>
     public Task<TsdApiResult<GlobalHint>> GlobalAsync(string code)
-        => api.PostJsonAsync("/barcode-lookup", new JsonObject { ["code"] = code }, LookupResponse.ParseGlobalLookup);
+        => api.GetJsonAsync("lookup/global", [("userId", who.OwnerId), ("wh", who.WarehouseId), ("code", code)],
+            LookupResponse.ParseGlobalLookup);
 
     /// <summary>
     /// The operation ID also serves as the Idempotency-Key, so resending with the same opId should
