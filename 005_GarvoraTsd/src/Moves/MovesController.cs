@@ -31,6 +31,7 @@ public sealed class MovesController : System.IDisposable
     string _accountReasonId;
     PendingPhoto _pendingPhoto;
     bool _busy, _started;
+    Task<string> _opening;
 
     public MovesController(MovesDeps deps)
     {
@@ -439,6 +440,17 @@ public sealed class MovesController : System.IDisposable
     async Task<string> EnsureSessionAsync()
     {
         if (_sessionId != null) return _sessionId;
+        var t = _opening ??= OpenSessionAsync();
+        try { return await t.ConfigureAwait(false); }
+        catch
+        {
+            if (_opening == t) _opening = null;
+            throw;
+        }
+    }
+
+    async Task<string> OpenSessionAsync()
+    {
         var context = Kind == TsdOperationKind.Return && _setup.Supplier is { } s
             ? new JsonObject { ["type"] = "supplier", ["supplierId"] = s.Id, ["purchaseOrderId"] = _setup.Receipt?.PurchaseOrderId }
             : null;
