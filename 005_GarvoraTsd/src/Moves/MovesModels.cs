@@ -129,7 +129,9 @@ public sealed record MovesState(
         && SessionMap.Count == o.SessionMap.Count
         && SessionMap.All(kv => o.SessionMap.TryGetValue(kv.Key, out var m) && m.Equals(kv.Value))
         && IncomingMap.Count == o.IncomingMap.Count
-        && ReturnBasesMap.Count == o.ReturnBasesMap.Count;
+        && IncomingMap.All(kv => o.IncomingMap.TryGetValue(kv.Key, out var l) && l.SequenceEqual(kv.Value))
+        && ReturnBasesMap.Count == o.ReturnBasesMap.Count
+        && ReturnBasesMap.All(kv => o.ReturnBasesMap.TryGetValue(kv.Key, out var b) && Equals(b, kv.Value));
 
     /// <summary>
     /// Uses only counts, which stay equal whenever Equals holds.
