@@ -13,7 +13,7 @@ public sealed class PickingSync : IDisposable
   private readonly int _retryMs;
   private System.Threading.Timer? _retry;
 
-  private bool _armed, _running, _disposed;
+  private bool _armed, _running, _disposed, _again;
   private readonly object _lock = new();
 
   public PickingSync(INetworkSignals network, Func<Task<bool>> drain, int retryMs = RetryMs)
@@ -29,20 +29,21 @@ public sealed class PickingSync : IDisposable
   public bool Armed { get { lock (_lock) { return _armed; } } }
 
   /// An outbox item was added: try now if online, otherwise wait for the connectivity signal.
-  public void Schedule() { lock (_lock) { if (_disposed) return; _armed = true; } if (_network.IsAvailable) _ = RunAsync(); }
+  public void Schedule() { lock (_lock) { if (_disposed) return; _armed = true; if (_running) _again = true; } if (_network.IsAvailable) _ = RunAsync(); }
 
   /// <summary>
   /// Only an armed outbox is drained on reconnect; a signal without pending work does nothing.
   /// </summary>
   private void OnNetwork() { if (_network.IsAvailable && Armed) _ = RunAsync(); }
 
-  /// Reentrancy-guarded: one drain in flight at a time. A success clears Armed; a failed or throwing drain starts the retry timer while the network is available.
+  /// Reentrancy-guarded: one drain in flight at a time. A success clears Armed unless an item was scheduled during the drain; a failed or throwing drain starts the retry timer while the network is available.
   public async Task<bool> RunAsync()
   {
     // A second call while one drain runs returns false at once instead of queueing.
-    lock (_lock) { if (_running || _disposed) return false; _running = true; }
+    lock (_lock) { if (_running || _disposed) return false; _running = true; _again = false; }
 
     var ok = false;
+    var rerun = false;
 
     // The drain's result decides success; an exception leaves ok false and arms the retry like a
     // plain failure.
@@ -54,7 +55,7 @@ public sealed class PickingSync : IDisposable
       {
         _running = false;
 
-        if (ok) { _armed = false; }
+        if (ok) { _armed = _again; rerun = _again && !_disposed; }
         // Offline failures start no timer; the connectivity signal restarts the drain instead.
         if (!ok && !_disposed && _network.IsAvailable)
         {
@@ -65,6 +66,8 @@ public sealed class PickingSync : IDisposable
         }
       }
     }
+
+    if (rerun && _network.IsAvailable) _ = RunAsync();
 
     return ok;
   }

@@ -1,3 +1,4 @@
+using Garvora.Sync;
 using Garvora.Tsd;
 using Garvora.Tsd.Picking;
 
@@ -47,5 +48,33 @@ public sealed class PickingLogicTests
         var undo = PickingLogic.UndoLast(events, "sub-1", () => "e4", "2030-01-01T00:00:00Z")!;
         Assert.Equal((PickEventKind.Unpick, 1d), (undo.Kind, undo.QtyDelta));
         Assert.Null(PickingLogic.UndoLast([.. events, undo], "sub-1", () => "e5", "2030-01-01T00:00:00Z"));
+    }
+
+    [Fact]
+    public async Task An_item_scheduled_while_a_drain_runs_is_drained_once_that_drain_succeeds()
+    {
+        var first = new TaskCompletionSource<bool>();
+        var drains = 0;
+        var second = new TaskCompletionSource();
+        using var sync = new PickingSync(new Online(), () =>
+        {
+            if (++drains == 1) return first.Task;
+            second.TrySetResult();
+            return Task.FromResult(true);
+        });
+
+        var running = sync.RunAsync();
+        sync.Schedule();
+        first.SetResult(true);
+        Assert.True(await running);
+
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(2, drains);
+    }
+
+    private sealed class Online : INetworkSignals
+    {
+        public bool IsAvailable => true;
+        public event Action? Changed { add { } remove { } }
     }
 }
