@@ -158,8 +158,8 @@ public sealed class PricingController
         // catches the expected errors.
         if (id == null || Busy) return;
         Busy = true; Raise();
-        await Guard(async () => { var m = await _flow.ApplyAsync(id, Online, Items, PrintOnApply, Currency, Settings); if (m != null) Message = m; });
-        Busy = false; Raise();
+        try { await Guard(async () => { var m = await _flow.ApplyAsync(id, Online, Items, PrintOnApply, Currency, Settings); if (m != null) Message = m; }); }
+        finally { Busy = false; Raise(); }
     }
 
     /// <summary>Проверка ценника: цена на полке совпадает с карточкой / введена вручную.</summary>
@@ -194,8 +194,8 @@ public sealed class PricingController
         var id = SessionId;
         if (id == null || Busy) return;
         Busy = true; Raise();
-        await Guard(async () => { var m = await _flow.FinishAsync(id, Online, Wrong.Count); if (m != null) Message = m; });
-        Busy = false; Raise();
+        try { await Guard(async () => { var m = await _flow.FinishAsync(id, Online, Wrong.Count); if (m != null) Message = m; }); }
+        finally { Busy = false; Raise(); }
     }
 
     public async Task PrintMismatchesAsync(bool defer)
