@@ -284,7 +284,7 @@ public static partial class PriceMath
         if (trimmed.Length == 0 || !PriceRe().IsMatch(trimmed)) return null;
         if (!decimal.TryParse(trimmed, System.Globalization.NumberStyles.AllowDecimalPoint,
                               System.Globalization.CultureInfo.InvariantCulture, out decimal value)
-            || value < 0) return null;
+            || value < 0 || value > MaxMinor / 100m) return null;
         // For example, "3.9" gives 390 and ".5" gives 50. The regex caps decimals at two, so
         // rounding does not change the result here.
         long minor = (long)Math.Round(value * 100, 0, MidpointRounding.AwayFromZero);

@@ -277,6 +277,9 @@ public sealed class TsdOperationTests
         var pricing = PricingController.For(ctx, new RuntimePricingPrinter(print, u => u ?? ""));
 
         pricing.OnScan(TsdRig.Scan("4600000000017"));
+        pricing.PriceText = "99999999999999999999";
+        await pricing.SetPriceAsync();
+        Assert.Equal(PricingNoteKind.PriceInvalid, pricing.Message!.Notes.Single().Kind);
         pricing.PriceText = "99.90";
         await pricing.SetPriceAsync();
         await pricing.ApplyAsync();
