@@ -165,7 +165,7 @@ public sealed class InvoiceRecognition
       // Ключи загруженных на сервер фоток
       var keys = new List<string>();
 
-      foreach (var p in _pages)
+      foreach (var p in _pages.ToList())
       {
          var up = await _backend.UploadInvoicePhotoAsync(_id, p).ConfigureAwait(false);
          if (up is not TsdApiResult<string>.Ok ok)
