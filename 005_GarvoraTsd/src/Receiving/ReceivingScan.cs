@@ -54,6 +54,8 @@ public static class ReceivingScan
             if (box.Codes.Count == 0)
                 return new ReceivingDecision.BoxRejected(box.Sscc, box.Message,
                     box.Event == TsdScanEventClass.Ok ? TsdScanEventClass.Blocked : box.Event);
+            foreach (var c in box.Codes)
+                if (NetHasCode(input.LineList, c)) return new ReceivingDecision.DuplicateMarking();
             if (store.Product(scope, box.ProductId) is not { } bp)
                 return new ReceivingDecision.BoxUnknownProduct(box.Sscc);
             var n = box.Message is { } m ? new ReceivingNotice(m, box.Event) : null;
