@@ -435,11 +435,10 @@ public sealed class StocktakeController
         lock (_lock)
         {
             _serverEvents = serverEvents;
-            // An in-flight op is kept only while it was known before the fetch and the server has
-            // not returned it yet. Once the server lists it, it counts only through _serverEvents,
-            // so the same op is never counted twice.
+            // An in-flight op is dropped only when it was known before the fetch and the server
+            // has returned it. From then on it counts only through _serverEvents.
             _inFlight = _inFlight
-                .Where(kv => before.Contains(kv.Key) && !serverIds.Contains(kv.Key))
+                .Where(kv => !before.Contains(kv.Key) || !serverIds.Contains(kv.Key))
                 .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         }
 
