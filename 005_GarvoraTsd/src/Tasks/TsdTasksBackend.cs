@@ -39,13 +39,14 @@ public sealed class TsdTasksBackend : ITasksBackend
         if (owner is null)
             return new TsdApiResult<JsonObject>.Unauthorized();
 
-        // userId goes in first, so a userId key in the caller's body overwrites it when copied
-        // below.
+        // userId is set again after the copy below, so a userId key in the caller's body never
+        // replaces the session owner.
         var scoped = new JsonObject { ["userId"] = owner };
         // Nodes are deep-cloned because a JsonNode can belong to only one parent; moving them
         // would throw or strip the caller's body.
         foreach (var (key, node) in body)
             scoped[key] = node?.DeepClone();
+        scoped["userId"] = owner;
 
         // operationId is passed with the null-forgiving operator, so a retry only dedupes when the
         // caller supplies the same id.
