@@ -131,7 +131,7 @@ public sealed class TsdCommandTransport : ICommandTransport
         return read.Status switch
         {
             200 => OpsReceipt.Parse(read.Text, _clock()) is { } outcome &&
-                   outcome is ServerOutcome.Rejected or ServerOutcome.Conflict or ServerOutcome.Uncertain
+                   outcome is ServerOutcome.Applied or ServerOutcome.Rejected or ServerOutcome.Conflict
                 ? new ReceiptRead.Found(outcome)
                 : ReceiptRead.NotFoundValue,            // 200 but useless — uncertain, never "found" (TSD-14)
             401 => ReceiptRead.UnauthorizedValue,

@@ -100,6 +100,26 @@ public sealed class TsdJobTests
     }
 
     [Fact]
+    public async Task A_receipt_read_settles_an_applied_command_and_leaves_a_pending_one_unsettled()
+    {
+        var command = new OutgoingCommand(new CommandRecord
+        {
+            OperationId = "op-1", Seq = 1, Type = "tsd.line", Route = "tsd", EnvelopeJson = "{}", PayloadJson = "{}",
+            State = CommandState.Submitted, CreatedAtMs = 0, UpdatedAtMs = 0,
+        }, new Dictionary<string, string>());
+        Task<ReceiptRead> Read(string state) =>
+            new TsdCommandTransport(null!, new Receipt($$$"""{"state":"{{{state}}}","result":{}}""")).ReadReceiptAsync(command, default);
+
+        Assert.IsType<ServerOutcome.Applied>(Assert.IsType<ReceiptRead.Found>(await Read("applied")).Outcome);
+        Assert.Same(ReceiptRead.NotFoundValue, await Read("pending"));
+    }
+
+    private sealed class Receipt(string body) : IReceiptSource
+    {
+        public Task<(int, string)> ReadAsync(string operationId, CancellationToken ct) => Task.FromResult((200, body));
+    }
+
+    [Fact]
     public void The_fefo_guard_hints_the_earlier_lot_and_warns_only_when_a_lot_is_out_of_order()
     {
         var first = new SnapLot("l-1", "p-1", LotCode: "A1", ExpiryDate: "2030-01-10");
