@@ -153,8 +153,8 @@ public static partial class InputForms
     }
 
     /// <summary>Safe prefill by field name: the previous draft's safe values, else the served value.</summary>
-    public static Dictionary<string, string> InitialDraft(InputForm form) => form.Fields.ToDictionary(
-        f => f.Name, f => form.Keep.GetValueOrDefault(f.Name) ?? f.Value ?? "");
+    public static Dictionary<string, string> InitialDraft(InputForm form) => form.Fields.GroupBy(f => f.Name).ToDictionary(
+        g => g.Key, g => form.Keep.GetValueOrDefault(g.Key) ?? g.First().Value ?? "");
 
     /// <summary>
     /// Drops all whitespace and reads a comma as a decimal point, so " 1 234,5 " gives "1234.5".

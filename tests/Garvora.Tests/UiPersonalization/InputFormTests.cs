@@ -84,6 +84,14 @@ public sealed class InputFormTests
     }
 
     [Fact]
+    public void A_form_whose_fields_repeat_a_name_prefills_from_the_first()
+    {
+        var flow = new InputFormFlow(Form(
+            extraField: """,{"name":"venue","labelRef":"ui-operations.field.venue","control":"text","value":"Terrace"}"""));
+        Assert.Equal("Main hall", flow.Draft["venue"]);
+    }
+
+    [Fact]
     public void Expiry_rejection_and_network_failure_move_the_flow()
     {
         var expired = new InputFormFlow(Form(expiresAt: "2020-01-01T00:00:00Z"));
