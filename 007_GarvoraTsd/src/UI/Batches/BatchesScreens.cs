@@ -44,6 +44,6 @@ public static class BatchesScreens
     /// <summary>An ISO date in the device's own short form - the one the operator set in Windows.</summary>
     public static string ShortDate(string iso)
         => LotDates.ParseDate(iso) is { } d
-            ? d.ToString("d", System.Globalization.CultureInfo.CurrentUICulture)
+            ? d.ToString("d", System.Globalization.CultureInfo.CurrentCulture)
             : iso ?? "";
 }
