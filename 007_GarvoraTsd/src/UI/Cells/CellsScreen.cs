@@ -333,9 +333,9 @@ public sealed class CellsScreen : UserControl
     private async Task OnScanAsync(ScanEvent e)
     {
         var sc = e.Classify(_ctx.ClassifyOptions);
-        // Anything but the camera source counts as a scanner read, including manual entry via the
-        // hub; this flag feeds the cell-scan requirement.
-        var fromScanner = e.Source != ScanSource.CameraA4;
+        // Anything but the camera source or manual entry via the code field counts as a scanner
+        // read; this flag feeds the cell-scan requirement.
+        var fromScanner = e.Source is not (ScanSource.CameraA4 or ScanSource.Manual);
         try
         {
             // Поиск: скан — справка, движения не создаёт.
