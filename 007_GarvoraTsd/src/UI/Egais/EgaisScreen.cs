@@ -240,6 +240,9 @@ public sealed class EgaisScreen : UserControl
         // to be a field, such as _manual, _host, _pin and _camera, and is detached from its old
         // parent here.
         _body.Children.Clear();
+        Detach(_manual);
+        Detach(_host);
+        Detach(_pin);
 
         // Any bridge state other than these three falls through to the ready layout, and so do the
         // tabs, the scanning input and the panels below; an unpaired, checking or failed bridge
@@ -910,6 +913,14 @@ public sealed class EgaisScreen : UserControl
         }
 
         return chip;
+    }
+
+    private static void Detach(FrameworkElement e)
+    {
+        if (e.Parent is Panel p)
+        {
+            p.Children.Remove(e);
+        }
     }
 
     private static T Spaced<T>(T e) where T : FrameworkElement
