@@ -84,6 +84,7 @@ public abstract class LookupScreenBase : UserControl
                 if (!ReferenceEquals(sub, _shownSub))
                 {
                     _shownSub = sub;
+                    _overlay = null;
                     _host.Content = sub is LookupSub.Create create
                         ? new CreateProductView(Ctx, Env, create.Code, create.Hint,
                             Controller.CloseSub, done => Controller.OnCreatedAsync(create.Code, done))
