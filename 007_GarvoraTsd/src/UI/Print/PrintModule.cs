@@ -62,10 +62,11 @@ public static class TsdPrint
             {
                 // Building and starting both happen inside the lock, so no concurrent caller can
                 // see a runtime that is not yet started.
-                _rt = WindowsPrint.CreateRuntime(runtime.Layout.Root, runtime.StationId);
-                // If Start throws, _rt is already assigned, so later calls return this instance
-                // without retrying Start.
-                _rt.Start();
+                var rt = WindowsPrint.CreateRuntime(runtime.Layout.Root, runtime.StationId);
+                // If Start throws, _rt stays unassigned, so the next call builds and starts a
+                // new runtime.
+                rt.Start();
+                _rt = rt;
             }
             return _rt;
         }
