@@ -361,7 +361,8 @@ public sealed class PurchaseScreen : UserControl
 		_sending = true;
 		Render();
 		// The second argument is true for a real send and false for a server-side draft.
-		var result = await _backend.SendAsync(_draft, !asDraft);
+		PoDraft sent = _draft;
+		var result = await _backend.SendAsync(sent, !asDraft);
 		_sending = false;
 		(string code, string text, bool bad) = PurchaseText.Outcome(result, LookupStrings.NeedsNetwork);
 		string message = code switch
@@ -372,11 +373,19 @@ public sealed class PurchaseScreen : UserControl
 		};
 		if (!bad)
 		{
-			// On success the stored draft is removed and the in-memory one is reset. A failure
-			// keeps everything, so the order can be retried.
+			// On success the stored draft is removed and the in-memory one keeps only what was added
+			// or changed after the send began. A failure keeps everything, so the order can be retried.
 			_store.Clear(_ctx.Scope);
-			_draft = _draft.Cleared();
-			_note.Text = "";
+			PoDraft rest = _draft.Cleared();
+			foreach (PoLine l in _draft.Lines)
+			{
+				double extra = l.Qty - sent.Lines.Where(s => s.ProductId == l.ProductId).Sum(s => s.Qty);
+				if (extra > 0) rest = rest.Add(l.ProductId, l.Name, l.Unit, extra);
+			}
+			if (_draft.Note != sent.Note) rest = rest with { Note = _draft.Note };
+			_draft = rest;
+			_note.Text = rest.Note ?? "";
+			if (rest.Lines.Count > 0) _store.Save(_ctx.Scope, rest);
 			_ctx.Feedback(TsdScanEventClass.Ok);
 		}
 		else
