@@ -386,7 +386,8 @@ public sealed class ReceivingBasesScreen : UserControl
                     chips.Children.Add(TsdUx.Chip(p.Name, choice.ProductId == cand.ProductId,
                         $"tsd-invoice-pick-{line.Index}-{index}", () =>
                         {
-                            choices[line.Index] = InvoicePlan.Choose(line, captured.ProductId, choice);
+                            choices[line.Index] = InvoicePlan.Choose(line, captured.ProductId,
+                                choices.GetValueOrDefault(line.Index) ?? choice);
                             Render();
                         }));
                 }
@@ -457,10 +458,19 @@ public sealed class ReceivingBasesScreen : UserControl
         {
             _starting = true;
             Render();
-            var session = await ReceivingSession.OpenInvoiceAsync(
-                _deps, result, InvoicePlan.Plan(choices), inv.FirstKey, inv.RecognitionId).ConfigureAwait(true);
-            _starting = false;
-            ReceivingScreens.Open(_ctx, session);
+            try
+            {
+                var session = await ReceivingSession.OpenInvoiceAsync(
+                    _deps, result, InvoicePlan.Plan(choices), inv.FirstKey, inv.RecognitionId).ConfigureAwait(true);
+                _starting = false;
+                ReceivingScreens.Open(_ctx, session);
+            }
+            catch (JournalWriteException ex)
+            {
+                _starting = false;
+                _journalError = ex.Message;
+                Render();
+            }
         };
         panel.Children.Add(start);
         return panel;
