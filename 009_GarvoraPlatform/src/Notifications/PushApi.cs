@@ -131,6 +131,10 @@ public sealed class PushApi
             return PushCall<string>.Failed(0, "offline");
         }
         catch (UriFormatException) { return PushCall<string>.Failed(0, "bad_url"); }
+        catch (InvalidOperationException e) when (e is not ObjectDisposedException)
+        {
+            return PushCall<string>.Failed(0, root.Length == 0 ? "no_api_base" : "bad_url");
+        }
     }
 
     static PushCall<TOut> Map<TOut>(PushCall<string> r, Func<string, TOut> f)
