@@ -23,6 +23,7 @@ public static partial class KeepAwake
 	private static readonly Dictionary<long, string> Holders = [];
 	private static long _next;
 	private static SynchronizationContext? _owner;
+	private static ManualResetEventSlim? _awake;
 
 	/// <summary>Есть ли хоть одно удержание.</summary>
 	public static bool Active { get { lock (Lock) return Holders.Count > 0; } }
@@ -36,17 +37,20 @@ public static partial class KeepAwake
 	{
 		long id;
 		bool first;
+		ManualResetEventSlim? awake = null;
 		lock (Lock)
 		{
 			id = ++_next;
 			first = Holders.Count == 0;
 			Holders[id] = reason;
 			// Only the first holder's context is remembered. It is null off a synchronization
-			// context, and the clear then runs on whichever thread releases last.
+			// context, and the flags are then set and cleared on a dedicated thread.
 			if (first) _owner = SynchronizationContext.Current;
+			if (first && _owner is null) _awake = awake = new ManualResetEventSlim();
 		}
 		// Only the first holder sets the flags, and this happens outside the lock.
-		if (first) Set(EsContinuous | EsSystemRequired | EsDisplayRequired);
+		if (awake is not null) HoldOnThread(awake);
+		else if (first) Set(EsContinuous | EsSystemRequired | EsDisplayRequired);
 		return new Releaser(id);
 	}
 
@@ -54,14 +58,19 @@ public static partial class KeepAwake
 	{
 		// Снимать флаги нужно на потоке владельца: иначе SetThreadExecutionState сбросит не тот тред.
 		SynchronizationContext? owner;
+		ManualResetEventSlim? awake;
 		lock (Lock)
 		{
 			// An unknown id is ignored, and any remaining holder keeps the flags.
 			if (!Holders.Remove(id) || Holders.Count > 0) return;
 			owner = _owner;
 			_owner = null;
+			awake = _awake;
+			_awake = null;
 		}
-		if (owner is not null && !ReferenceEquals(owner, SynchronizationContext.Current))
+		if (awake is not null)
+			awake.Set();
+		else if (owner is not null && !ReferenceEquals(owner, SynchronizationContext.Current))
 			owner.Post(_ => ClearIfIdle(), null);
 		else
 			ClearIfIdle();
@@ -75,6 +84,16 @@ public static partial class KeepAwake
 	}
 
 	private static void Set(uint flags) => SetThreadExecutionState(flags);
+
+	private static void HoldOnThread(ManualResetEventSlim release)
+	{
+		new Thread(() =>
+		{
+			Set(EsContinuous | EsSystemRequired | EsDisplayRequired);
+			release.Wait();
+			Set(EsContinuous);
+		}) { IsBackground = true }.Start();
+	}
 
 	private sealed class Releaser(long id) : IDisposable
 	{
