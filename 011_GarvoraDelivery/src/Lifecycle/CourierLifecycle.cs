@@ -86,7 +86,9 @@ namespace Garvora.Delivery.Lifecycle
             public bool Equals(Block? other)
                 => other is not null && V == other.V && HolderSub == other.HolderSub && TakenAt == other.TakenAt
                     && Phase == other.Phase && object.Equals(Ret, other.Ret)
-                    && AttemptList.SequenceEqual(other.AttemptList) && HistoryList.SequenceEqual(other.HistoryList);
+                    && AttemptList.SequenceEqual(other.AttemptList) && HistoryList.Count == other.HistoryList.Count
+                    && HistoryList.Zip(other.HistoryList).All(p => p.First with { Attempts = null } == p.Second with { Attempts = null }
+                        && p.First.AttemptList.SequenceEqual(p.Second.AttemptList));
 
             /// <summary>
             /// The hash uses only list counts, which stays consistent with Equals because equal
