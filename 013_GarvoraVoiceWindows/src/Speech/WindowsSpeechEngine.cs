@@ -225,7 +225,7 @@ public sealed class WindowsSpeechEngine : IVoiceSpeechEngine
 
     private async Task FinishCloudAsync(int gen)
     {
-        if (gen != _generation || _finished) return;
+        if (gen != _generation || _finished || _clip is null) return;
         // Stops the pending 28 s timer so it cannot call this again after a manual stop.
         _clipLimit?.Cancel();
         var clip = _clip;
