@@ -243,6 +243,7 @@ public sealed class VoiceAssistantView : Grid
                 var row = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
                 DockPanel.SetDock(send, Dock.Right);
                 row.Children.Add(send);
+                (_draft.Parent as Panel)?.Children.Remove(_draft);
                 row.Children.Add(_draft);
                 _body.Children.Add(row);
                 // Focus is deferred because the textbox was just re-added to the tree and cannot
