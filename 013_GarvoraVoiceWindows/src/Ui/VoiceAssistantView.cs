@@ -282,6 +282,7 @@ public sealed class VoiceAssistantView : Grid
                 var row2 = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
                 DockPanel.SetDock(send, Dock.Right);
                 row2.Children.Add(send);
+                (_draft.Parent as Panel)?.Children.Remove(_draft);
                 row2.Children.Add(_draft);
                 _body.Children.Add(row2);
                 // Focus is deferred so it runs after the rebuilt row is in the visual tree; _draft
