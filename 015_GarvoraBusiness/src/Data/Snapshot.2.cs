@@ -9,5 +9,5 @@ public sealed record Snapshot<T>(T Value, ReadSource Source, StorageReadFailure?
 {
     /// <summary>True whenever the value isn't fresh; UI that must name the reason reads
     /// <see cref="Failure"/>.</summary>
-    public bool IsStale => Source != ReadSource.Fresh;
+    public bool IsStale => Source != ReadSource.Network;
 }
