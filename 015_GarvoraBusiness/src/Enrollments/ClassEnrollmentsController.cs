@@ -220,6 +220,11 @@ public sealed class ClassEnrollmentsController
         {
             // Baseline unavailable — any ack then counts.
         }
+        catch (OperationCanceledException)
+        {
+            Release(seat.Id);
+            throw;
+        }
 
         SignalResult r;
         try
@@ -236,6 +241,11 @@ public sealed class ClassEnrollmentsController
             });
             return;
         }
+        catch (OperationCanceledException)
+        {
+            Release(seat.Id);
+            throw;
+        }
 
         // Only an explicit failure without an operation id ends the action here. Any other reply
         // waits for an ack.
@@ -250,7 +260,16 @@ public sealed class ClassEnrollmentsController
             return;
         }
 
-        var ack = await AwaitAckAsync(loc, seat.Id, since, ct).ConfigureAwait(false);
+        ReservationAck? ack;
+        try
+        {
+            ack = await AwaitAckAsync(loc, seat.Id, since, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            Release(seat.Id);
+            throw;
+        }
         // Timeout keeps the override with an Unknown notice. A rejection removes it. Success keeps
         // it until a refresh confirms the state.
         Set(u => ack is null
@@ -299,6 +318,10 @@ public sealed class ClassEnrollmentsController
         }
         return null;
     }
+
+    /// <summary>Frees a seat whose action was cancelled: it leaves Busy and loses its override.</summary>
+    private void Release(string seatId) =>
+        Set(u => u with { Busy = Without(u.Busy, seatId), Overrides = Without(u.Overrides, seatId) });
 
     /// <summary>
     /// Copies, so snapshots already handed to Changed handlers are never mutated.

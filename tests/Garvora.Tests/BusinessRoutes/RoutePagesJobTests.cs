@@ -190,4 +190,22 @@ public sealed class RoutePagesJobTests : IAsyncLifetime
         var canon = JsonNode.Parse(await _rig.Owner.Storage.DownloadTextAsync(_rig.Brand.DataBucket, ClassEnrollments.UsersCanonKey(owner)))!;
         Assert.Equal("confirmed", canon["locations"]!["loc-1"]!["seat-1"]!["status"]!.GetValue<string>());
     }
+
+    [Fact]
+    public async Task A_class_seat_action_cancelled_on_its_way_leaves_the_seat_free()
+    {
+        var hall = new HallReservationsBackend(new HallRepository(_rig.Env.Storage, _rig.Env.Sessions, _rig.Env.Signals), _ => "CAFE",
+            _rig.Env.Storage, _rig.Brand.OrdersPublicBase);
+        var classes = new ClassEnrollmentsController(new StorageEnrollmentsBackend(_rig.Env, hall), _ => TimeZoneInfo.Utc,
+            delay: (_, _) => Task.CompletedTask);
+        await classes.SelectAsync("loc-1");
+        var day = DateTimeOffset.UtcNow.AddDays(1);
+        var session = new ClassSession("cls-1", "Yoga", day, 60, null, null, false, false, 10, 1, DateOnly.FromDateTime(day.UtcDateTime));
+        var seat = new ClassSeat("seat-1", "Ana", "+995555", "", "", 1, SeatState.Hold, 0, "", false, false, false, "");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => classes.ActAsync(session, seat, SeatAction.Confirm, ct: new CancellationToken(true)));
+        Assert.Empty(classes.Ui.Busy);
+        Assert.Empty(classes.Ui.Overrides);
+    }
 }
