@@ -151,7 +151,15 @@ public static class DispatchSettingsCodec
         }
         // Each node is cloned because a JsonNode can belong to only one parent.
         foreach (var (key, node) in dispatch.ToList())
-            deliveryConfig[key] = Wire.Clone(node);
+        {
+            if (node is JsonObject adDelta && deliveryConfig[key] is JsonObject adTarget)
+            {
+                foreach (var (k, n) in adDelta.ToList())
+                    adTarget[k] = Wire.Clone(n);
+            }
+            else
+                deliveryConfig[key] = Wire.Clone(node);
+        }
         return root;
     }
 }
