@@ -295,6 +295,7 @@ public static class LocationCodec
                 // neither branch and sends nothing.
                 settings["serviceCharge"] = null;
                 settings["serviceChargeEnabled"] = false;
+                settings["serviceFeePercent"] = null;
                 settings["serviceFeeEnabled"] = false;
             }
         }
