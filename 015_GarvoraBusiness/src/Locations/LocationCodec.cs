@@ -314,6 +314,7 @@ public static class LocationCodec
             {
                 s["serviceCharge"] = null;
                 s["serviceChargeEnabled"] = false;
+                s["serviceFeePercent"] = null;
                 s["serviceFeeEnabled"] = false;
             }
         }

@@ -47,4 +47,18 @@ public sealed class LocationJobTests : IAsyncLifetime
         Assert.True(DeliveryZoneToggle.IsDisabled(zones[1]!.AsObject()));
         Assert.False(DeliveryZoneToggle.IsDisabled(zones[0]!.AsObject()));
     }
+
+    [Fact]
+    public async Task A_cleared_service_charge_stays_cleared_after_the_save()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        var profile = new JsonObject { ["name"] = "Nord", ["settings"] = new JsonObject { ["serviceCharge"] = 10, ["serviceFeePercent"] = 10 } };
+        var draft = LocationCodec.FromProfile(profile);
+        var delta = LocationCodec.Diff(draft, draft with { ServiceCharge = "" });
+        Assert.True((await new LocationsRepository(_rig.Env).SaveLocationAsync("loc-1", delta)).Success);
+
+        // The saved change merged into the profile, as the server does: the charge doesn't come back.
+        var saved = Assert.Single(await _rig.SignalsAsync($"users/{owner}/locations/loc-1/")).Body;
+        Assert.Equal("", LocationCodec.FromProfile(DeliveryConfigCodec.DeepMerge(profile, saved)).ServiceCharge);
+    }
 }
