@@ -111,7 +111,8 @@ public sealed class ChannelController
         Edit(locationId, e => e with { Loading = true });
         var gate = Gate(locationId);
         // Taken outside the try, so a cancelled wait never releases a gate it does not hold.
-        await gate.WaitAsync(ct).ConfigureAwait(false);
+        try { await gate.WaitAsync(ct).ConfigureAwait(false); }
+        catch (OperationCanceledException) { Edit(locationId, e => e with { Loading = false }); throw; }
         try
         {
             var webKnown = false;
@@ -132,9 +133,12 @@ public sealed class ChannelController
                 var probes = await Task.WhenAll(
                     SalesChannels.PlatformsFor(api.IsYc).Select(async ch =>
                     {
-                        if (!await api.ConnectedAsync(ch, locationId, ct).ConfigureAwait(false))
-                            return ((SalesChannel, JsonObject?)?)null;
-                        try { return ((ch, (JsonObject?)await api.ReadOverridesAsync(ch, locationId, ct).ConfigureAwait(false))); }
+                        try
+                        {
+                            if (!await api.ConnectedAsync(ch, locationId, ct).ConfigureAwait(false))
+                                return ((SalesChannel, JsonObject?)?)null;
+                            return ((ch, (JsonObject?)await api.ReadOverridesAsync(ch, locationId, ct).ConfigureAwait(false)));
+                        }
                         catch (Exception ex) when (ex is not OperationCanceledException)
                         { return ((ch, (JsonObject?)null)); }
                     })).ConfigureAwait(false);
@@ -164,6 +168,7 @@ public sealed class ChannelController
                 return d;
             });
         }
+        catch { Edit(locationId, e => e with { Loading = false }); throw; }
         finally { gate.Release(); }
     }
 
