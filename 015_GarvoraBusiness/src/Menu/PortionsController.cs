@@ -118,7 +118,7 @@ public sealed class PortionsController
         var gate = Gate(locationId);
         try
         {
-            // Cancellation is not caught below, so it propagates out of SetAsync.
+            // Cancellation rolls back the shown value below and then propagates out of SetAsync.
             await gate.WaitAsync(ct).ConfigureAwait(false);
             (PortionCounter? counter, JsonObject landed) landed;
             try
@@ -139,6 +139,12 @@ public sealed class PortionsController
             // The write is no longer pending, so a refresh overwrites this item. The retry closure
             // calls SetAsync without a cancellation token.
             EditWrite(locationId, itemId, new PortionsWrite(false, FailureOf(err), () => SetAsync(locationId, itemId, count, by, onLanded)));
+        }
+        catch (OperationCanceledException)
+        {
+            Edit(locationId, e => e with { Counters = With(e.CountersMap, itemId, before) });
+            EditWrite(locationId, itemId, null);
+            throw;
         }
     }
 
