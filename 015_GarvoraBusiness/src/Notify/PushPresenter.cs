@@ -107,9 +107,9 @@ public static class PushPresenter
     {
         // A null payload is read as an empty type and blank title and body, so it falls through to
         // the null result below.
-        var type = d.GetValueOrDefault("type") ?? "";
-        var title = NonBlank(d.GetValueOrDefault("title"));
-        var body = NonBlank(d.GetValueOrDefault("body"));
+        var type = d?.GetValueOrDefault("type") ?? "";
+        var title = NonBlank(d?.GetValueOrDefault("title"));
+        var body = NonBlank(d?.GetValueOrDefault("body"));
 
         // Checked before the type switch because a lead can be flagged by "t" alone while "type"
         // names no mapped kind.
