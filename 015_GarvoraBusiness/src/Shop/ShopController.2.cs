@@ -207,14 +207,14 @@ public sealed class ShopController
         return new ScanOutcome.Added(hit.Name);
     }
 
-    /// <summary>Sets Submitting around the submit and clears the cart on success; the result is copied by the screen.</summary>
+    /// <summary>Sets Submitting around the submit and takes the submitted lines out of the cart on success; the result is copied by the screen.</summary>
     public async Task<SignalResult?> CheckoutAsync(
         string paymentMethod,
         CancellationToken ct = default
     )
     {
-        // The cart is snapshotted here; lines added during the await are cleared too on success,
-        // since the clear replaces the whole list.
+        // The cart is snapshotted here; on success only the submitted quantities leave the cart,
+        // so lines added during the await stay.
         var u = Ui;
         // Returns null without submitting on an empty cart, before StartAsync has set a domain, or
         // while a submit is in flight.
@@ -235,16 +235,23 @@ public sealed class ShopController
                 )
                 .ConfigureAwait(false);
         }
+        catch (OperationCanceledException)
+        {
+            Update(u2 => u2 with { Submitting = false });
+            throw;
+        }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {
             // A thrown failure becomes an unsuccessful result carrying the message, so Submitting
-            // is always reset; a cancellation skips the reset and leaves Submitting true.
+            // is always reset; a cancellation resets Submitting and then escapes.
             result = new SignalResult(false, "failed", null, ex.Message, null);
         }
         Update(u2 => u2 with
         {
             Submitting = false,
-            Lines = result is { Success: true } ? [] : u2.Lines,
+            Lines = result is { Success: true }
+                ? [.. u2.Lines.Select(l => l with { Qty = l.Qty - u.Lines.Where(s => s.ItemId == l.ItemId).Sum(s => s.Qty) }).Where(l => l.Qty > 0)]
+                : u2.Lines,
         });
         return result;
     }

@@ -57,4 +57,33 @@ public sealed class ShopJobTests : IAsyncLifetime
         var row = Assert.Single(list).Value!;
         Assert.Equal(("cash", 1), ((string?)row["pm"], (int?)row["ic"]));
     }
+
+    [Fact]
+    public async Task A_cancelled_sale_frees_the_till_and_a_sale_keeps_what_was_rung_up_meanwhile()
+    {
+        var owner = await _rig.OwnerIdAsync();
+        await _rig.Owner.Storage.UploadTextAsync(_rig.Brand.DataBucket, MenuRepository.ProfileKey(owner), new JsonObject
+        {
+            ["menu-items"] = new JsonObject
+            {
+                ["g1"] = new JsonObject { ["type"] = "group", ["id"] = "g1", ["name"] = "Drinks" },
+                ["d1"] = new JsonObject { ["type"] = "item", ["id"] = "d1", ["categoryId"] = "g1", ["name"] = "Water", ["price"] = 2.5 },
+            },
+        }.ToJsonString());
+        var menu = new MenuRepository(_rig.Env);
+        var shop = new ShopController(new OrderActionsRepository(_rig.Owner.Storage, () => _rig.Brand.OrdersBucket),
+            (_, _) => Task.CompletedTask, (emit, ct) => ShopCatalog.LoadItemsAsync(menu, emit, ct), () => "en");
+        await shop.StartAsync("loc-1", "cafe");
+        var water = Assert.Single(shop.Ui.Tiles);
+        shop.AddTile(water);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => shop.CheckoutAsync("cash", new CancellationToken(true)));
+        Assert.False(shop.Ui.Submitting);
+
+        // A second water is rung up while the sale is being sent: it stays in the cart.
+        var rung = false;
+        shop.Changed += ui => { if (ui.Submitting && !rung) { rung = true; shop.AddTile(water); } };
+        Assert.True((await shop.CheckoutAsync("cash"))!.Success);
+        Assert.Equal(1, Assert.Single(shop.Ui.Lines).Qty);
+    }
 }
