@@ -157,12 +157,17 @@ namespace Garvora.Business.Shop
                 // still reset below.
                 result = new SignalResult(false, "failed", null, UserFailures.Classify(e).ToString());
             }
+            catch (OperationCanceledException)
+            {
+                Update(x => x with { Submitting = false });
+                throw;
+            }
             Update(x =>
             {
                 ShopUi next = x with { Submitting = false };
-                // The cart is emptied only on success. After a failure, the lines stay for another
+                // The submitted quantities are removed only on success. After a failure, the lines stay for another
                 // attempt.
-                return next with { Lines = result.Success ? Array.Empty<CartLine>() : x.Lines };
+                return next with { Lines = result.Success ? x.Lines.Select(l => l with { Qty = l.Qty - u.Lines.Where(s => s.ItemId == l.ItemId).Sum(s => s.Qty) }).Where(l => l.Qty > 0).ToList() : x.Lines };
             });
             return result;
         }
