@@ -542,10 +542,11 @@ public static class YcCatalog
             if (!ItemTargetLocations(it, allLocationIds).Contains(locationId)) continue;
             var catId = NonEmptyStr(it["categoryId"]) ?? "";
             if (catId.Length == 0) continue;
-            // An item pointing at a group absent from the eligible set gets a bare group with
-            // order 0.
+            // An item pointing at a group missing from the dictionary gets a bare group with
+            // order 0. Items of archived or hidden groups are skipped.
             if (!byId.TryGetValue(catId, out var g))
             {
+                if (dict[catId] is JsonObject dg && W.Str(dg["type"]) == "group" && IsArchivedOrHidden(dg["status"])) continue;
                 g = new JsonObject { ["id"] = catId, ["status"] = "active", ["items"] = new JsonArray() };
                 byId[catId] = g; order[catId] = 0; ids.Add(catId);
             }
