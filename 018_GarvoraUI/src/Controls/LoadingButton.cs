@@ -36,9 +36,11 @@ public class LoadingButton : Button
     {
         // Coercion keeps the button disabled while IsLoading is true, whatever IsEnabled is set
         // to; Refresh re-runs it on each change.
+        var baseCoerce = IsEnabledProperty.GetMetadata(typeof(LoadingButton)).CoerceValueCallback;
         IsEnabledProperty.OverrideMetadata(
             typeof(LoadingButton),
-            new FrameworkPropertyMetadata(true, null, (d, v) => (bool)v && !((LoadingButton)d).IsLoading));
+            new FrameworkPropertyMetadata(true, null, (d, v) =>
+                (bool)(baseCoerce != null ? baseCoerce(d, v) : v) && !((LoadingButton)d).IsLoading));
     }
 
     public LoadingButton()
