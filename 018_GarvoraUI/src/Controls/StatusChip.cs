@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using Garvora.UI.Theme;
 
@@ -62,9 +63,9 @@ public class StatusChip : Control
 
     private void BindTone()
     {
-        // A locally set brush wins: tone changes then leave it alone. Only a brush value counts,
-        // so a local null still lets the tone apply.
-        if (ReadLocalValue(ToneBrushProperty) is Brush) return;
+        // A locally set brush wins: tone changes then leave it alone. Only a brush value or a
+        // binding counts, so a local null still lets the tone apply.
+        if (ReadLocalValue(ToneBrushProperty) is Brush or BindingExpressionBase) return;
         // Resource reference so the chip follows theme switches, e.g. the tone key plus ".Brush".
         SetResourceReference(ToneBrushProperty, $"{StatusToneKeys.Of(Tone)}.Brush");
     }
