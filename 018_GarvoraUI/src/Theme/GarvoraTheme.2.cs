@@ -75,7 +75,8 @@ public static class GarvoraTheme
         ApplyAliases(app);
         // In high contrast the system accent is kept as it is, so only the alias colours are
         // overridden.
-        if (!SystemParameters.HighContrast) ApplyAccent(app);
+        _highContrast = SystemParameters.HighContrast;
+        if (!_highContrast) ApplyAccent(app);
 
         ApplyDensity(app, DensityMetrics.For(preferences.Density));
         GarvoraLanguage.SetOverride(preferences.Language);
@@ -221,8 +222,8 @@ public static class GarvoraTheme
         _ = _app.Dispatcher.BeginInvoke(() =>
         {
             // Reapplies only when the resolved dark mode actually changed, or while high contrast
-            // is on.
-            if (ThemeResolver.IsDark(Preferences.Theme, SystemTheme.IsDark(), Palette) != IsDark || SystemParameters.HighContrast)
+            // is on or was on at the last Apply.
+            if (ThemeResolver.IsDark(Preferences.Theme, SystemTheme.IsDark(), Palette) != IsDark || SystemParameters.HighContrast || _highContrast)
                 Apply(Preferences);
         });
     }
@@ -252,4 +253,6 @@ public static class GarvoraTheme
     /// </summary>
     private static readonly HashSet<object> Owned = [];
     private static ResourceDictionary? _tokens;
+    /// <summary>High-contrast state seen by the last Apply.</summary>
+    private static bool _highContrast;
 }

@@ -26,6 +26,8 @@ public static class GarvoraTheme
 
     private static Application? _app;
     private static ResourceDictionary? _tokens;
+    /// <summary>High-contrast state seen by the last Apply.</summary>
+    private static bool _highContrast;
     /// <summary>
     /// Holds every resource key written by Set. Apply removes them all before writing again. A key
     /// that a later pass skips, such as the accent keys under high contrast, then falls back to
@@ -117,7 +119,8 @@ public static class GarvoraTheme
 
             ApplyAliases(app);
             // Under high contrast the accent keys stay unset, leaving the system accent in place.
-            if (!SystemParameters.HighContrast)
+            _highContrast = SystemParameters.HighContrast;
+            if (!_highContrast)
                 ApplyAccent(app);
             ApplyDensity(app, DensityMetrics.For(preferences.Density));
         }
@@ -359,13 +362,13 @@ public static class GarvoraTheme
         // Перезагружать палитру только при смене темы или контраста.
         _app.Dispatcher.BeginInvoke(() =>
         {
-            // Under high contrast every matching change reapplies; otherwise only a flip of the
-            // resolved light/dark state does.
+            // Under high contrast, and on leaving it, every matching change reapplies; otherwise
+            // only a flip of the resolved light/dark state does.
             if (ThemeResolver.IsDark(
                     Preferences.Theme,
                     SystemTheme.IsDark(),
                     Palette) != IsDark
-                || SystemParameters.HighContrast)
+                || SystemParameters.HighContrast || _highContrast)
                 Apply(Preferences);
         });
     }
