@@ -90,6 +90,7 @@ public abstract class BridgeTerminalClient : ITerminalTransport
         // No route is not proof of "not charged": the earlier charge may still have gone through,
         // so reconcile never claims NotChargedForSure.
         if (route == null) return new(Accepted: false, NotChargedForSure: false, null, why);
+        if (!route.CanChargeCard) return new(Accepted: false, NotChargedForSure: false, null, NeedsSecurePairing);
 
         var body = new JsonObject { ["opId"] = opId };
         if (!string.IsNullOrWhiteSpace(deviceId)) body["deviceId"] = deviceId;

@@ -137,6 +137,8 @@ public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalP
         // allows a void.
         if (route is null)
             return new TerminalOutcome<TerminalTransactionStatus>(false, false, null, reason);
+        if (!route.CanChargeCard)
+            return new TerminalOutcome<TerminalTransactionStatus>(false, false, null, NeedsSecurePairing);
 
         var body = new JsonObject { ["opId"] = opId };
         // A blank device id is left out, and the kiosk chooses the machine.
