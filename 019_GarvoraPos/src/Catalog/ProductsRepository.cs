@@ -76,7 +76,7 @@ public sealed class ProductsRepository
         await _mutex.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            if (owner is null) return _cached ?? InventoryIndex.Empty;
+            if (owner is null) return InventoryIndex.Empty;
             // The cache is fresh only if it belongs to this owner and was loaded from the network
             // less than maxAge ago; a disk-loaded copy has no load time and always refreshes.
             if (_cached is not null && _cachedOwner == owner && _loadedAt is { } at

@@ -74,6 +74,19 @@ public sealed class PosCatalogJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task ACatalogIsNotHandedOnOnceItsOwnerSignedOut()
+    {
+        var other = await rig.Auth.SignedInAsync("catalog.owner@example.com");
+        await other.Storage.UploadTextAsync(rig.Brand.DataBucket, ProductsRepository.ProductsKey((await other.Sessions.CurrentOwnerIdAsync())!),
+            """{"version":2,"products":{"p-tea":{"name":"Tea","menuItemId":"tea","barcodes":["4600000000048"]}}}""");
+        var repo = new ProductsRepository(other.Storage, other.Sessions);
+        Assert.True((await repo.InventoryIndexAsync()).ByBarcode.ContainsKey("4600000000048"));
+
+        await other.Gateway.SignOutAsync();
+        Assert.Empty((await repo.RefreshIfOlderThanAsync(TimeSpan.FromHours(1))).ByBarcode);
+    }
+
+    [Fact]
     public async Task AComboAndACouponAreAppliedToATicketAndACouponIsRefused()
     {
         var combo = new CdnMenuItem
