@@ -131,7 +131,7 @@ public sealed class PosKdsDraftSender
             // The pump is updated only after the debounce survives, so cancelled intermediate
             // states never reach the pump or the wire.
             lock (_lock) next = _pump.Next(draft);
-            if (next is not null) await _channel.Send(next, ct).ConfigureAwait(false);
+            if (next is not null) await TrySendAsync(next, ct).ConfigureAwait(false);
             // A null draft ends after one clear; a non-null draft repeats every Pulse until the
             // job is cancelled.
             while (draft is not null)
@@ -141,10 +141,16 @@ public sealed class PosKdsDraftSender
                 lock (_lock) cur = _pump.Current;
                 // The pump's current state is resent, not the local draft, so the value stays
                 // correct even if the pump has since moved on.
-                if (cur is not null) await _channel.Send(cur, ct).ConfigureAwait(false);
+                if (cur is not null) await TrySendAsync(cur, ct).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or HttpRequestException) { }
+    }
+
+    private async Task TrySendAsync(JsonObject obj, CancellationToken ct)
+    {
+        try { await _channel.Send(obj, ct).ConfigureAwait(false); }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or HttpRequestException) { }
     }
 }
