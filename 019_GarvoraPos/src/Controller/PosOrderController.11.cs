@@ -344,7 +344,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         foreach ((string id, TileEdit edit) in _tileEdits.ToList())
         {
             // The lookup uses the locale the edit was made in, not the current one.
-            string? fresh = DictItemName(names!, id, edit.Locale);
+            string? fresh = names is null ? null : DictItemName(names, id, edit.Locale);
             // Example: an edit to "Latte XL" made while the dictionary said "Latte". If the server
             // now reports "Latte XL", the edit is pruned. If the dictionary changes to "Café
             // Latte", the edit is also pruned. An edit without a recorded dictionary name is
@@ -562,7 +562,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         {
             // The dictionary name at edit time is stored, so a later dictionary change marks the
             // edit as superseded.
-            _tileEdits[itemId] = new TileEdit(trimmedName, locale, DictItemName(_orders.Orders.MenuNames, itemId, locale));
+            MenuNames? editNames = _orders.Orders.MenuNames;
+            _tileEdits[itemId] = new TileEdit(trimmedName, locale, editNames is null ? null : DictItemName(editNames, itemId, locale));
         }
 
         // The shown menu must be derived again with the new edit.
