@@ -567,6 +567,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
             _o.OnError?.Invoke(e, "staff meal failed");
             return new CompResult(CompOutcome.Failed, e.Message);
         }
+        catch (OperationCanceledException)
+        {
+            SetTaking(x => x with { Submitting = false });
+            throw;
+        }
 
         if (!outcome.Success)
         {
