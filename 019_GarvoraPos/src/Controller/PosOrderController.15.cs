@@ -348,11 +348,18 @@ public sealed partial class PosOrderController : IAsyncDisposable
             try
             {
                 var file = await FetchCanonAsync(o, ct);
-                // A failed or timed-out read leaves canon null, and KeyFor still runs on it.
+                // A failed or timed-out read leaves canon null; then only a locally stored key is used.
                 if (file is not null) canon = JsonSerializer.SerializeToNode(file, GarvoraJson.Options) as JsonObject;
             }
             catch (Exception x) when (x is not OperationCanceledException) { }
-            (key, isNew) = QrPay.KeyFor(canon, null);
+            if (canon is null)
+            {
+                var stored = LocalQrKey(o);
+                if (stored is null) return null;
+                key = stored;
+                isNew = false;
+            }
+            else (key, isNew) = QrPay.KeyFor(canon, null);
         }
         // A link is handed out only for a key already stored on the order. If the stamp fails,
         // null is returned rather than a link the order cannot match.
