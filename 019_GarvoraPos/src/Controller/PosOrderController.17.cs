@@ -175,7 +175,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Lines = [.. x.Lines.Select(l => l.LineId == line.LineId && l.AddedAt is null ? l with { AddedAt = stamp } : l)]
         });
         // Serialized before queuing, so later edits to the line do not change what is sent.
-        JsonObject itemJson = line.ToOrderItemJson();
+        JsonObject itemJson = (line.AddedAt is null ? line with { AddedAt = stamp } : line).ToOrderItemJson();
         _enqueueLive(async ct =>
         {
             SignalResult r = Garvora.Pos.Design.Session.PosWriteGate.Current.Refuses(Garvora.Pos.Design.Session.PosWritePoint.OrderSignal, "SyncAppendIfTargeting")
