@@ -82,8 +82,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
             }
         }
         var totals = await LocalTotalsForCloseAsync(journal, locationId, shiftId, ct);
-        // The count policy was already applied directly, so the journal copy goes out with it
-        // turned off.
+        // The journal copy goes out with the count policy turned off: only the direct path can
+        // answer a count refusal with a recount.
         var journalExtras = extras is null ? null : extras with { CountPolicy = false };
         switch (await journal.CloseWithExtrasAsync(locationId, shiftId, countedCash, note, totals, journalExtras, ct))
         {
