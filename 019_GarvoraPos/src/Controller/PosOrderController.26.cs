@@ -60,7 +60,7 @@ public sealed partial class PosOrderController
                 // (it described a mark that no longer exists).
                 if (mark is not null && approval?.BySub is { Length: > 0 })
                     _compApprovals[lineId] = approval;
-                else if (cur.LineDiscount is null) _compApprovals.Remove(lineId);
+                else if (mark is null || cur.LineDiscount is null) _compApprovals.Remove(lineId);
             }
             ScheduleDraftSave();
             return new CompResult(CompOutcome.Done);
