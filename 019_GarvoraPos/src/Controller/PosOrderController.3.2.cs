@@ -182,8 +182,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // An unreadable order starts a fresh log, so the update writes only the new entry.
-            prev = [];
+            // An unreadable order is not written, so the existing log is kept intact.
+            throw;
         }
         var stamped = new JsonObject
         {
