@@ -239,7 +239,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
     }
 
     /// <summary>Appends an entry to the order's P.O.S. log, stamped with time, source, operator and
-    /// station, and writes it together with the optional extra fields. An unreadable log starts empty.</summary>
+    /// station, and writes it together with the optional extra fields. An unreadable log fails the append.</summary>
     public async Task<SignalResult> AppendPosLogAsync(string domainFolder, string orderId, JsonObject entry,
         JsonObject? extra = null, CancellationToken ct = default)
     {
@@ -253,7 +253,11 @@ public sealed partial class PosOrderController : IAsyncDisposable
             // a new array.
             existing = [.. (details.PosLog ?? new JsonArray()).Select(n => n?.DeepClone())];
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { existing = []; }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _o.OnError?.Invoke(ex, "pos log read failed");
+            throw;
+        }
 
         // The stamped fields are set first, so a key of the same name in the entry overrides them.
         var row = new JsonObject { ["at"] = NowIso(), ["source"] = "pos" };
