@@ -142,7 +142,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 _voidMetas[key] = meta;
                 apply(meta);
             }
-            catch (OperationCanceledException) { apply(null); } // prompt abandoned
+            catch (OperationCanceledException) { return; } // prompt abandoned
         });
     }
 
