@@ -131,11 +131,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
                 // invariant culture so the backend always sees plain digits.
                 if (!string.IsNullOrEmpty(receiptId)) body["receiptId"] = receiptId;
                 if (number is { } n) body["number"] = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                if (onShift is not null)
-                {
-                    var shiftDoc = await SchoolShiftPostAsync(locationId, body, ct).ConfigureAwait(false);
-                    onShift(shiftDoc);
-                }
+                var shiftDoc = await SchoolShiftPostAsync(locationId, body, ct).ConfigureAwait(false);
+                onShift?.Invoke(shiftDoc);
             },
         };
     }
