@@ -312,7 +312,7 @@ namespace Garvora.Pos.Controller
             var deferred = result.Success && result.DeliveryStatus == "pending";
             // A deferred create takes the offline-sale path only for a plain ticket on a till with
             // an issuer. All other successes close as live creates.
-            if (result.Success && (completeNoPayment || t.IsDeliveryTicket || asBill || !deferred || _s.OfflineRefs is null))
+            if (result.Success && (completeNoPayment || t.IsDeliveryTicket || asBill || !deferred || _s.OfflineRefs is null || offlineRef is null))
             {
                 ExchangeForReceiptId.Value = null; // exchange goes stale on a fresh sale-order id
                 SetOfflineSale(null); // live create — no offline identity needed
