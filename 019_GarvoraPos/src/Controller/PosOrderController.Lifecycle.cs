@@ -76,7 +76,7 @@ public sealed partial class PosOrderController
             // Drop the cancelled order's lines locally too (OWL `OrderUi.cancelTicket`).
             SetTaking(x => x.TargetOrder?.OrderId != target.OrderId ? x
                 : x with { Lines = Array.Empty<TicketLine>(), SentLines = Array.Empty<TicketLine>() });
-            CloseTaking();
+            if (T.TargetOrder?.OrderId == target.OrderId) CloseTaking();
             LaunchRefresh(RefreshAfterAppend);
             // A signal that is accepted but not yet delivered is reported as Pending, not Done.
             return new(res.DeliveryStatus == "pending" ? LifecycleOutcome.Queued : LifecycleOutcome.Done);
