@@ -241,17 +241,18 @@ public sealed partial class PosOrderController
             : OfflineMoneyPatch(money, shiftId, cashierSub, audit?.Operator?.Sub, now, terminal);
 
         SignalResult res;
-        // A thrown write keeps the saga and asks for reconciliation. Only a reported failure drops
+        // A thrown write keeps the saga and asks for reconciliation. Only a reported refusal drops
         // the saga below.
         try { res = await _orders.Actions.UpdateOrderFieldsAsync(sale.DomainFolder, sale.OrderId, patch, ct); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         { _o.OnError?.Invoke(ex, "offline payment write failed"); return A.OfflinePayOutcome.Reconcile(Texts.FlashActionFailed); }
         if (!res.Success)
         {
+            var refused = OfflinePayFailure(res) == A.OfflinePayStatus.Refused;
             // Don't keep the saga from an order that was never queued (closed / replaced / not found).
-            _issuer.SaleDropped(saga);
+            if (refused) _issuer.SaleDropped(saga);
             var flashText = Texts.FlashActionFailed + (SyncErrorText(res.Error) is { } error ? ": " + error : "");
-            return OfflinePayFailure(res) == A.OfflinePayStatus.Refused
+            return refused
                 ? A.OfflinePayOutcome.Refused(flashText) : A.OfflinePayOutcome.Reconcile(flashText);
         }
         // The parked sale is cleared only after the order accepted the payment patch. SalePaid
