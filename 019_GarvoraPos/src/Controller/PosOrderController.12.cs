@@ -58,7 +58,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         // Simple add-to-bill: a plain line (no variants/addons/modifiers/combo) merges with an
         // equal existing one. Complex items and a forced new line keep the local branch below.
         if (variants.Count == 0 && addons.Count == 0 && chosenModifiers.Count == 0 && !forceNewLine
-            && combo is not { Count: > 0 })
+            && combo is not { Count: > 0 } && markingCode is null)
         {
             var p = T;
             // A null result means no equal line exists, and the add falls through to a new line.

@@ -106,9 +106,10 @@ public sealed partial class PosOrderController
         var t = T;
         var guestForLine = TicketService.GuestForNewLine(t.View.ShowGuestAssign, t.ActiveGuestNo, t.GuestBarCount);
         var lineCourse = t.View.Coursing.DefaultCourseFor(CategoryIdOf(item.Id));
-        // Only a plain line can merge with an existing one; any option, or forceNewLine, always
-        // creates a new line.
+        // Only a plain line can merge with an existing one; any option, a marking code, or
+        // forceNewLine always creates a new line.
         if (variants.Count == 0 && addons.Count == 0 && modifierOptions.Count == 0 && !forceNewLine
+            && markingCode is null
             && Ticket.MergeAdd(t.Lines, item.Id, quantity,
                 soldByWeight: soldByWeight, markingCode: null, guestNo: guestForLine, course: lineCourse,
                 productId: sku?.VariantId) is { } merged)
