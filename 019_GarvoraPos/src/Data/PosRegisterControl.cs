@@ -65,7 +65,7 @@ namespace Garvora.Pos.Data
             return string.IsNullOrWhiteSpace(s) ? null : s;
         }
 
-        private static JsonObject? Entry(JsonObject? doc, string? id) => (doc?["registers"] as JsonObject)?[id!] as JsonObject;
+        private static JsonObject? Entry(JsonObject? doc, string? id) => id == null ? null : (doc?["registers"] as JsonObject)?[id] as JsonObject;
 
         /// <summary>
         /// Ids in keep, and locked, retired or logged-in registers, are never chosen for eviction.
