@@ -91,20 +91,20 @@ public static class PosCommandRank
         IEnumerable<string>? sectionOrder = null, PosCommandRankDoc? doc = null)
     {
         var order = new List<string?>();
-        var groups = new Dictionary<string?, List<T>>(StringComparer.Ordinal);
+        var groups = new Dictionary<ValueTuple<string?>, List<T>>();
         // Seeding fixes the section order. TryAdd drops duplicate names in sectionOrder, and
         // seeded sections that get no items are filtered out below.
         foreach (var s in sectionOrder ?? [])
-            if (groups.TryAdd(s, new())) order.Add(s);
+            if (groups.TryAdd(ValueTuple.Create<string?>(s), new())) order.Add(s);
         foreach (var item in items)
         {
             var s = sectionOf(item);
             // Sections missing from sectionOrder are appended in order of first appearance.
-            if (!groups.TryGetValue(s, out var bucket)) { groups[s] = bucket = []; order.Add(s); }
+            if (!groups.TryGetValue(ValueTuple.Create(s), out var bucket)) { groups[ValueTuple.Create(s)] = bucket = []; order.Add(s); }
             bucket.Add(item);
         }
-        return order.Where(s => groups[s].Count > 0)
-            .Select(s => new PosRankSection<T>(s, Sort(groups[s], idOf, businessType, window, doc)))
+        return order.Where(s => groups[ValueTuple.Create(s)].Count > 0)
+            .Select(s => new PosRankSection<T>(s, Sort(groups[ValueTuple.Create(s)], idOf, businessType, window, doc)))
             .ToList();
     }
 
