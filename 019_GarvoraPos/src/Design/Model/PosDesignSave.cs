@@ -71,7 +71,7 @@ public static class PosDesignSave
         if (target == null || target is JsonValue v
             && v.GetValueKind() is System.Text.Json.JsonValueKind.False or System.Text.Json.JsonValueKind.Null)
             return "pos";
-        var kind = PosDesignJson.Str(target["kind"]);
+        var kind = PosDesignJson.Str((target as JsonObject)?["kind"]);
         return kind != null && Array.Exists(PosWorkspaces.DeviceKinds, k => k == kind)
             ? kind : "unknown";
     }
