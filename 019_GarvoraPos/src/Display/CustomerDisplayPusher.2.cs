@@ -67,10 +67,15 @@ public sealed class CustomerDisplayPusher : IDisposable
     /// </summary>
     private CancellationTokenSource? _debounceCts;
     /// <summary>
-    /// Cancelled when a newer frame starts sending, so at most one send stays live and a stale one
-    /// is abandoned.
+    /// Replaced for each send and cancelled on Dispose; sends are serialised by the gate below,
+    /// so at most one stays live.
     /// </summary>
     private CancellationTokenSource? _sendCts;
+    /// <summary>
+    /// Admits one delivery at a time, so a window that closes while a request is in flight is
+    /// held until that request completes.
+    /// </summary>
+    private readonly SemaphoreSlim _sendGate = new(1, 1);
     private Task _running = Task.CompletedTask;
     private bool _disposed;
 
@@ -161,49 +166,60 @@ public sealed class CustomerDisplayPusher : IDisposable
         try { await Task.Delay(_debounce, _time, debounceToken).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
 
-        CancellationToken sendToken;
-        IReadOnlyList<string> lines;
-        lock (_lock)
+        // Held, not fired, while another request is in flight; a newer window drops this one.
+        try { await _sendGate.WaitAsync(debounceToken).ConfigureAwait(false); }
+        catch (OperationCanceledException) { return; }
+
+        try
         {
-            // A window cancelled after its delay fired, or a pusher disposed meanwhile, must not
-            // send.
-            if (_disposed || debounceToken.IsCancellationRequested || _pending is null) return;
-            lines = _pending;
-            // An identical frame is dropped before it replaces the in-flight send, so a
-            // re-validation costs nothing.
-            if (_lastEmitted is not null && _lastEmitted.SequenceEqual(lines)) return;
-            // Recorded before sending, so a failed send is not retried for the same content; only
-            // a changed frame re-pushes.
-            _lastEmitted = lines;
-            // Cancelling the prior send lets the newest frame take over instead of queuing behind
-            // a stale one.
-            _sendCts?.Cancel();
-            _sendCts?.Dispose();
-            _sendCts = new CancellationTokenSource();
-            sendToken = _sendCts.Token;
+            CancellationToken sendToken;
+            IReadOnlyList<string> lines;
+            lock (_lock)
+            {
+                // A window cancelled after its delay fired, or a pusher disposed meanwhile, must not
+                // send.
+                if (_disposed || debounceToken.IsCancellationRequested || _pending is null) return;
+                lines = _pending;
+                // An identical frame is dropped before it replaces the in-flight send, so a
+                // re-validation costs nothing.
+                if (_lastEmitted is not null && _lastEmitted.SequenceEqual(lines)) return;
+                // Recorded before sending, so a failed send is not retried for the same content; only
+                // a changed frame re-pushes.
+                _lastEmitted = lines;
+                // The prior send has completed by now; its source is replaced so Dispose cancels
+                // the current one.
+                _sendCts?.Cancel();
+                _sendCts?.Dispose();
+                _sendCts = new CancellationTokenSource();
+                sendToken = _sendCts.Token;
+            }
+
+            BridgeLink? link;
+            // The bridge is read at delivery time, so a re-pairing applies to the very next push.
+            try { link = _bridge(); }
+            catch (Exception ex) { _log?.Invoke($"Экран покупателя: мост не прочитан: {ex.Message}"); return; }
+            if (link is null) return; // no bridge paired: nothing to push to, nothing to report
+
+            DisplayOutcome outcome;
+            // Only a cancellation caused by our own token is silent; any other exception is logged as
+            // a failure.
+            try { outcome = await _send(link, lines, sendToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (sendToken.IsCancellationRequested) { return; }
+            catch (Exception ex)
+            {
+                // An exception with an empty message falls back to its type name, so the log line is
+                // never blank.
+                outcome = new DisplayOutcome.Failed(string.IsNullOrEmpty(ex.Message) ? ex.GetType().Name : ex.Message);
+            }
+
+            // Logged, not thrown: a busy or absent display is not a fiscal condition, and
+            // the next change re-pushes a fresh frame anyway.
+            if (outcome is not DisplayOutcome.Shown) _log?.Invoke($"Экран покупателя: {outcome}");
         }
-
-        BridgeLink? link;
-        // The bridge is read at delivery time, so a re-pairing applies to the very next push.
-        try { link = _bridge(); }
-        catch (Exception ex) { _log?.Invoke($"Экран покупателя: мост не прочитан: {ex.Message}"); return; }
-        if (link is null) return; // no bridge paired: nothing to push to, nothing to report
-
-        DisplayOutcome outcome;
-        // Only a cancellation caused by our own token is silent; any other exception is logged as
-        // a failure.
-        try { outcome = await _send(link, lines, sendToken).ConfigureAwait(false); }
-        catch (OperationCanceledException) when (sendToken.IsCancellationRequested) { return; }
-        catch (Exception ex)
+        finally
         {
-            // An exception with an empty message falls back to its type name, so the log line is
-            // never blank.
-            outcome = new DisplayOutcome.Failed(string.IsNullOrEmpty(ex.Message) ? ex.GetType().Name : ex.Message);
+            _sendGate.Release();
         }
-
-        // Logged, not thrown: a busy or absent display is not a fiscal condition, and
-        // the next change re-pushes a fresh frame anyway.
-        if (outcome is not DisplayOutcome.Shown) _log?.Invoke($"Экран покупателя: {outcome}");
     }
 
     public void Dispose()
