@@ -158,8 +158,9 @@ public sealed class CustomerDisplayPusher : IDisposable
             // ends.
             if (_disposed || debounceToken.IsCancellationRequested || _pending is null) return;
             lines = _pending;
-            // Content equality: a snapshot already shown or already being sent is not sent again.
-            if (_lastShown is not null && _lastShown.Equals(lines)) return;
+            // Content equality: a snapshot already shown (and not since replaced by the cloud's) or
+            // already being sent is not sent again.
+            if (!_cloudActive && _lastShown is not null && _lastShown.Equals(lines)) return;
             if (_inFlight is not null && _inFlight.Equals(lines)) return;
             // A newer snapshot abandons the send of the previous one.
             _sendCts?.Cancel();

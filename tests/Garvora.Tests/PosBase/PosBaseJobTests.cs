@@ -176,6 +176,30 @@ public sealed class PosDeviceJobTests
     }
 
     [Fact]
+    public async Task ATicketShownBeforeTheDisplayWasLostIsShownAgainWhenTheDisplayIsBack()
+    {
+        var up = true;
+        var shown = new List<string>();
+        using var pusher = CustomerDisplayPusher.Frames(() => new BridgeLink("display", 1, "t"), (_, p, _) =>
+        {
+            if (!up) return Task.FromResult<DisplayOutcome>(new DisplayOutcome.Unreachable("off"));
+            shown.Add(p.Lines[0]);
+            return Task.FromResult<DisplayOutcome>(DisplayOutcome.Shown.Instance);
+        }, debounce: TimeSpan.Zero);
+        pusher.Cloud = (_, _) => Task.FromResult(true);
+        pusher.Update(["Soup"]);
+        await pusher.Idle;
+        // The display misses the next ticket, which goes to the cloud; then the first one comes back.
+        up = false;
+        pusher.Update(["Tea"]);
+        await pusher.Idle;
+        up = true;
+        pusher.Update(["Soup"]);
+        await pusher.Idle;
+        Assert.Equal(["Soup", "Soup"], shown);
+    }
+
+    [Fact]
     public async Task APrintDocumentIsResolvedFromTheSettingsAndPrintedOnTheBridge()
     {
         await using var bridge = await LanBridgeStub.StartAsync(Pin);
