@@ -84,10 +84,10 @@ public sealed class HallPanelController
 
 		// The four reads run one after another, and each Safe turns any failure except caller
 		// cancellation into a Failed copy, so a broken file leaves its field on the fallback.
-		var plan = await Safe(() => _data.ReadFloorPlanAsync(ct), ct).ConfigureAwait(false);
-		var codes = await Safe(() => _data.ReadTableCodesAsync(locationId, ct), ct).ConfigureAwait(false);
-		var waiters = await Safe(() => _data.ReadTableWaitersAsync(ct), ct).ConfigureAwait(false);
-		var reservations = await Safe(() => _data.ReadReservationsAsync(locationId, ct), ct).ConfigureAwait(false);
+		var plan = await ResetLoadingOnCancel(Safe(() => _data.ReadFloorPlanAsync(ct), ct), locationId, ct).ConfigureAwait(false);
+		var codes = await ResetLoadingOnCancel(Safe(() => _data.ReadTableCodesAsync(locationId, ct), ct), locationId, ct).ConfigureAwait(false);
+		var waiters = await ResetLoadingOnCancel(Safe(() => _data.ReadTableWaitersAsync(ct), ct), locationId, ct).ConfigureAwait(false);
+		var reservations = await ResetLoadingOnCancel(Safe(() => _data.ReadReservationsAsync(locationId, ct), ct), locationId, ct).ConfigureAwait(false);
 
 		bool anyFailed = plan.State == CopyState.Failed
 			|| codes.State == CopyState.Failed
@@ -189,6 +189,15 @@ public sealed class HallPanelController
 		try { saved = await _data.MarkTableAsync(loc, codeId, status, paidAt, ct).ConfigureAwait(false); }
 		catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
 		{ Log($"hall: отметка стола {codeId} не сохранилась: {ex.Message}"); }
+		catch (OperationCanceledException) when (ct.IsCancellationRequested)
+		{
+			Interlocked.Decrement(ref _writing);
+			State.Update(s => s.LocationId != loc ? s : s with
+			{
+				MarkingCodeIds = new HashSet<string>(s.MarkingCodeIds.Where(c => c != codeId)),
+			});
+			throw;
+		}
 
 		// Decremented before the outcome is applied; a reload finishing after this point may again
 		// replace the map.
@@ -231,6 +240,16 @@ public sealed class HallPanelController
 		try { return await read().ConfigureAwait(false); }
 		catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
 		catch (Exception ex) { return PosCanonRead.Failed<T>(ex); }
+	}
+
+	private async Task<T> ResetLoadingOnCancel<T>(Task<T> read, string locationId, CancellationToken ct)
+	{
+		try { return await read.ConfigureAwait(false); }
+		catch (OperationCanceledException) when (ct.IsCancellationRequested)
+		{
+			State.Update(s => s.LocationId != locationId ? s : s with { Loading = false });
+			throw;
+		}
 	}
 
 	/// <summary>Refresh the currently-open location (or no-op if none open).</summary>
