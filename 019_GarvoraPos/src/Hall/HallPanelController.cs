@@ -61,10 +61,23 @@ public sealed class HallPanelController
 
         // Each read goes through Safe, so one failing source gives a Failed copy and the other
         // reads still run. Only caller cancellation stops the load.
-        var plan = await Safe(() => data.ReadFloorPlanAsync(ct), ct).ConfigureAwait(false);
-        var codes = await Safe(() => data.ReadTableCodesAsync(locationId, ct), ct).ConfigureAwait(false);
-        var waiters = await Safe(() => data.ReadTableWaitersAsync(ct), ct).ConfigureAwait(false);
-        var reservations = await Safe(() => data.ReadReservationsAsync(locationId, ct), ct).ConfigureAwait(false);
+        CopyRead<FloorPlanFile> plan;
+        CopyRead<IReadOnlyList<TableCode>> codes;
+        CopyRead<TableWaitersFile> waiters;
+        CopyRead<IReadOnlyList<Reservation>> reservations;
+        try
+        {
+            plan = await Safe(() => data.ReadFloorPlanAsync(ct), ct).ConfigureAwait(false);
+            codes = await Safe(() => data.ReadTableCodesAsync(locationId, ct), ct).ConfigureAwait(false);
+            waiters = await Safe(() => data.ReadTableWaitersAsync(ct), ct).ConfigureAwait(false);
+            reservations = await Safe(() => data.ReadReservationsAsync(locationId, ct), ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // A cancelled load ends the loading state; what the panel already shows stays.
+            State.Update(s => s.LocationId != locationId ? s : s with { Loading = false });
+            throw;
+        }
 
         var anyFailed = plan.State == CopyState.Failed
             || codes.State == CopyState.Failed
@@ -158,9 +171,14 @@ public sealed class HallPanelController
         });
 
         TableStatusFile? saved = null;
+        var cancelled = false;
         try
         {
             saved = await data.MarkTableAsync(loc, codeId, status, paidAt, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            cancelled = true;
         }
         catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
@@ -203,6 +221,11 @@ public sealed class HallPanelController
                 TableStatusSaveFailed = true,
             };
         });
+
+        if (cancelled)
+        {
+            throw new OperationCanceledException(ct);
+        }
     }
 
     public void ClearTableStatusSaveFailed()
@@ -321,6 +344,7 @@ public sealed class HallPanelController
 
             if (!res.Success)
             {
+                OptimisticPatch(r.Id, x => x with { Status = r.Status });
                 Failed("reservation status update", res.Error);
             }
 

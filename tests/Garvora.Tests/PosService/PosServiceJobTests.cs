@@ -70,6 +70,19 @@ public sealed class PosServiceJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task ATableMarkWhoseSaveIsCancelledCanBeMadeAgain()
+    {
+        var panel = Panel();
+        await panel.OpenAsync(LocationId);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => panel.MarkTableAsync("T7", TableMarkStatus.Cleaning, null, new CancellationToken(true)));
+        Assert.DoesNotContain("T7", panel.State.Value.MarkingCodeIds);
+
+        await panel.MarkTableAsync("T7", TableMarkStatus.Cleaning, null);
+        Assert.Equal(TableMarkStatus.Cleaning, panel.State.Value.TableStatusDoc.Marks["T7"].Status);
+    }
+
+    [Fact]
     public async Task AGuestPutOnTheWaitlistIsCalled()
     {
         var panel = Panel();
