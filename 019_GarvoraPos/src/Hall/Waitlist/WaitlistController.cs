@@ -234,9 +234,14 @@ public sealed class WaitlistController
         };
         this.State.Update(s => s with { Adding = true });
         // Additions pass no busy id, so they are guarded only by the Adding flag.
-        var ok = await this.WriteAsync(null, WaitlistLogic.Add(entry, this.Now(), this.zone), ct).ConfigureAwait(false);
-        this.State.Update(s => s with { Adding = false });
-        return ok;
+        try
+        {
+            return await this.WriteAsync(null, WaitlistLogic.Add(entry, this.Now(), this.zone), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            this.State.Update(s => s with { Adding = false });
+        }
     }
 
     /// <summary>«Позвали»: waiting → called (сайтовый inviteEntry).</summary>
