@@ -729,8 +729,8 @@ public sealed class CheckoutHost : IDisposable
         try { records = await _ctl.LoadDebtLedgerAsync(paying.Order.LocationId, _o.Life); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _o.OnError?.Invoke(ex, "debt ledger load failed");
-            records = Array.Empty<DebtRecord>();
+            _o.OnError?.Invoke(ex, "debt ledger load failed");   // 取得不能は「読込中」のまま
+            return;
         }
         SetDebt(d => d with { Loading = false, Records = records });
     }
@@ -755,7 +755,13 @@ public sealed class CheckoutHost : IDisposable
         // Rounded to two places first, so a due amount that rounds to 0 creates no debt entry.
         if (amount <= 0) { SetDebt(d => d with { Busy = false, Error = MoneyTexts.DebtNothingDue(_o.Text) }); return; }  // 0 円のツケは作らない
 
-        var refusal = await _ctl.CardPrecheckAsync(paying.Order, _o.Life);
+        string? refusal;
+        try { refusal = await _ctl.CardPrecheckAsync(paying.Order, _o.Life); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _o.OnError?.Invoke(ex, "debt precheck failed");
+            refusal = _ctl.Texts.FlashActionFailed;
+        }
         if (refusal is not null) { SetDebt(d => d with { Busy = false, Error = refusal }); return; }
 
         // The limit is read again before the gate, because the limit check needs it and the sheet
@@ -766,7 +772,12 @@ public sealed class CheckoutHost : IDisposable
         if (ledger is null)
         {
             try { ledger = await _ctl.LoadDebtLedgerAsync(paying.Order.LocationId, _o.Life); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { ledger = Array.Empty<DebtRecord>(); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _o.OnError?.Invoke(ex, "debt ledger load failed");
+                SetDebt(d => d with { Busy = false, Error = MoneyTexts.DebtError(_o.Text) });
+                return;
+            }
         }
         SetDebt(d => d with { Records = ledger });
         // The balance for this guest's phone is taken from the ledger just read, so the limit
