@@ -1308,7 +1308,10 @@ public sealed class CheckoutHost : IDisposable
         // The debt amount is the due rounded to two decimals; a due of 0 or less is refused.
         double amount = DualPricing.Round2(due.Due);
         if (amount <= 0) { Fail(MoneyTexts.DebtNothingDue(_o.Text)); return; }
-        string msg = await _ctl.CardPrecheckAsync(paying.Order, _o.Life);
+        string msg;
+        try { msg = await _ctl.CardPrecheckAsync(paying.Order, _o.Life); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        { _o.OnError?.Invoke(ex, "debt precheck failed"); msg = _ctl.Texts.FlashActionFailed; }
         if (msg is not null) { Fail(msg); return; }
 
         // An unknown limit is read before the gate. It lands on the form only if this order is
@@ -1345,7 +1348,9 @@ public sealed class CheckoutHost : IDisposable
         }
         else if (gate == DebtLimitGate.Pin)
         {
-            approval = await _ports.RequestApprovalAsync(ApprovalKind.DebtLimit, factText);
+            try { approval = await _ports.RequestApprovalAsync(ApprovalKind.DebtLimit, factText); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            { _o.OnError?.Invoke(ex, "debt approval failed"); Fail(_ctl.Texts.FlashActionFailed); return; }
             // A null approval means the request was declined or dismissed. The busy flag is
             // cleared with no error.
             if (approval is null) { SetDebt(d => d with { Busy = false }); return; }
