@@ -267,13 +267,13 @@ public static class PosStaffMeal
             var key = m.Kind == "staff"
                 ? "staff:" + (m.StaffSub ?? m.StaffName ?? "?")
                 : "guest";
-            // The label comes from the first entry seen for a key: persisted name, then resolver,
+            // The label comes from the first entry seen for a key: resolver, then persisted name,
             // then sub, then "—".
             var r = bySub.GetValueOrDefault(key) ?? new StaffMealDayRow(key,
                 m.Kind != "staff"
                     ? guestLabel
-                    : NonBlank(m.StaffName) ??
-                      NonBlank(m.StaffSub is { Length: > 0 } sub ? nameOf?.Invoke(sub) : null) ??
+                    : NonBlank(m.StaffSub is { Length: > 0 } sub ? nameOf?.Invoke(sub) : null) ??
+                      NonBlank(m.StaffName) ??
                       m.StaffSub ?? "—",
                 m.Kind, 0, 0d);
             // Each row is re-rounded to cents per meal, while the footer is rounded once from the
