@@ -68,7 +68,7 @@ public sealed record EqualSplitTexts
         new(StringComparer.Ordinal)
         {
             ["en"]=En,
-            ["ab"]=new(){Tab="Еибыҭоуп",Title="Аҽеимда",Parts="Аҭаарацәа",PerPart="Аҭаарак ала",PartLine="Ахәҭаҷ",PayPart="Ахәҭаҷ аҭыԥҳаҵара",Remaining="Ианым аҭыԥҳаҵара",PartOf="ნაწილი {n} {total}-დან",Paid="Аҭыԥҳаҵара",Cash="Аҳақә",Card="Акарта"},
+            ["ab"]=new(){Tab="Еибыҭоуп",Title="Аҽеимда",Parts="Аҭаарацәа",PerPart="Аҭаарак ала",PartLine="Ахәҭаҷ",PayPart="Ахәҭаҷ аҭыԥҳаҵара",Remaining="Ианым аҭыԥҳаҵара",PartOf="Ахәҭаҷ {n} {total} аҟынтә",Paid="Аҭыԥҳаҵара",Cash="Аҳақә",Card="Акарта"},
             ["ar"]=new(){Command="تقسيم بالتساوي",Tab="بالتساوي",Title="تقسيم الفاتورة",Parts="الضيوف",PerPart="لكل ضيف",PartLine="هذا الجزء",PayPart="دفع الجزء",Remaining="المتبقي للدفع",PartOf="الجزء {n} من {total}",Paid="مدفوع",Cash="نقداً",Card="بطاقة"},
             ["az"]=new(){Command="Bərabər böl",Tab="Bərabər",Title="Hesabı böl",Parts="Qonaqlar",PerPart="Qonaq başına",PartLine="Bu hissə",PayPart="Hissəni ödə",Remaining="Ödəniləcək qalıq",PartOf="{total} hissədən {n} hissə",Paid="Ödənildi",Cash="Nağd",Card="Kart",LastPartHint="Bu hissə hesabın bütün qalığıdır — hesabı adi ödənişlə bağlayır.",PayRest="Qalığı ödə"},
             ["bg"]=new(){Command="Раздели поравно",Tab="По равно",Title="Раздели сметката",Parts="Гости",PerPart="На гост",PartLine="Тази част",PayPart="Плати част",Remaining="Остава за плащане",PartOf="Част {n} от {total}",Paid="Платено",Cash="В брой",Card="Карта"},
