@@ -58,8 +58,8 @@ namespace Garvora.Pos.Money.GiftCardLoad
         /// <summary>What the lookup LETS the operator do.</summary>
         public static GiftCardLoadMode Mode(GiftCardLookup l)
         {
-            // Either flag is enough to load; a missing or negative balance shows as 0.
-            if (l.Valid || l.Loadable)
+            // Both flags are needed to load; a missing or negative balance shows as 0.
+            if (l.Valid && l.Loadable)
                 return new GiftCardLoadMode.Load(Math.Max(0L, l.BalanceMinor ?? 0L), l.Last4 ?? "", l.Physical);
             // A card under these reasons that cannot be activated is blocked with a narrower
             // reason, not_found becoming not_in_pool.
