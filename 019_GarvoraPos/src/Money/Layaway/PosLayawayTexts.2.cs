@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Money.Layaway;
 
 /// <summary>The layaway surface's strings.</summary>
-public sealed record PosLayawayTexts
+public sealed partial record PosLayawayTexts
 {
    /// <summary>The command title.</summary>
    public string Command { get; init; } = "Layaway";
