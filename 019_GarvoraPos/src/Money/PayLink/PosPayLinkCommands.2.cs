@@ -205,7 +205,7 @@ public static partial class PosPayLink
             : new JsonArray();
         // Outside RU the lines are an empty array, not null.
         return new PayLinkOutcome("ok", null,
-            new JsonObject { ["paymentStatus"] = Paid, ["payLink"] = new JsonObject { ["state"] = Paid } },
+            new JsonObject { ["paymentStatus"] = Paid, ["payLink"] = new JsonObject { ["state"] = Paid, ["paymentId"] = i.PaymentId } },
             null, lines, false, false);
     }
 
