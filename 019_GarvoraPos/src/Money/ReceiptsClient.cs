@@ -56,7 +56,7 @@ public sealed class ReceiptsClient
         // An explicit op id wins. Otherwise the id comes from the order id, so resending the same
         // order always yields the same opId. A random id is used only when neither is given.
         var opId = !string.IsNullOrWhiteSpace(input.ReceiptOpId) ? input.ReceiptOpId!
-            : input.OrderId is { } o ? $"rcp_{o}"
+            : !string.IsNullOrWhiteSpace(input.OrderId) ? $"rcp_{input.OrderId}"
             : $"rcp_{_newId()}";
 
         var b = new JsonObject

@@ -87,6 +87,21 @@ public sealed class PosMoneyJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task TwoSalesRecordedWithAnEmptyOrderIdAreTwoReceipts()
+    {
+        var receipts = new ReceiptsClient(Post);
+        RecordReceiptInput Sale(double total) => new()
+        {
+            LocationId = LocationId, OrderId = "", Currency = "EUR", PayMethod = ReceiptPayMethod.Cash,
+            Items = [new ReceiptItemInput("it-Tea", "Tea", "", 1, total, total)], Subtotal = total, Total = total, Received = total,
+        };
+        var first = await receipts.RecordReceiptAsync(Sale(3));
+        var second = await receipts.RecordReceiptAsync(Sale(4));
+        Assert.NotEqual(first.Id, second.Id);
+        Assert.Equal(4d, second.Total);
+    }
+
+    [Fact]
     public async Task ACorporateAccountPaysForASaleUpToItsBalance()
     {
         var owner = await OwnerAsync();
