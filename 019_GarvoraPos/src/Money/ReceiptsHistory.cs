@@ -19,16 +19,18 @@ public sealed class ReceiptsHistory : IDisposable
     private const int FilterBatch = 500;
 
     private readonly IReceiptsDb _db;
+    private readonly bool _owns;
     private ReceiptSchema? _schema;
 
-    internal ReceiptsHistory(IReceiptsDb db, string locationId)
+    internal ReceiptsHistory(IReceiptsDb db, string locationId, bool owns = true)
     {
         _db = db;
+        _owns = owns;
         LocationId = locationId;
     }
 
     /// <summary>A read over an already opened source; the caller keeps owning (and closing) it.</summary>
-    public static ReceiptsHistory Over(IReceiptsDb db, string locationId) => new(db, locationId);
+    public static ReceiptsHistory Over(IReceiptsDb db, string locationId) => new(db, locationId, owns: false);
 
     /// <summary>The location stamped on every receipt read.</summary>
     public string LocationId { get; }
@@ -289,7 +291,8 @@ public sealed class ReceiptsHistory : IDisposable
         return ReceiptSearch.PayModes(seen.OrderByDescending(s => s.Number).ThenBy(s => s.Kind).Select(s => s.Sale), selected);
     }
 
-    public void Dispose() => _db.Dispose();
+    /// <summary>Closes the source this reader was handed to own; a source given to Over stays open.</summary>
+    public void Dispose() { if (_owns) _db.Dispose(); }
 
     /// <summary>How many rows a page read went through.</summary>
     private sealed class ScanState
