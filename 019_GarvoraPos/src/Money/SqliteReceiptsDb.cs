@@ -14,6 +14,8 @@ public sealed class SqliteReceiptsDb : IReceiptsDb, IDisposable
     private readonly string? _deleteOnDispose;
     /// <summary>Staging-file suffix; the sweep pattern matches it.</summary>
     private const string TempSuffix = ".tmp";
+    /// <summary>Serializes sweep, staging and move across callers in this process.</summary>
+    private static readonly object StagingLock = new();
     public const string DbBucket = "db.receipts-store.example";
     private SqliteReceiptsDb(global::Microsoft.Data.Sqlite.SqliteConnection db, string? deleteOnDispose = null)
     {
@@ -44,17 +46,20 @@ public sealed class SqliteReceiptsDb : IReceiptsDb, IDisposable
         var dir = Path.Combine(cacheDir, "receipts-db");
         Directory.CreateDirectory(dir);        // idempotent
         var path = Path.Combine(dir, locationId + ".db");
-        // The sweep runs before this caller creates its own staging file, so it can never delete
-        // that file.
-        SweepTemp(dir, locationId);
-        // Unique staging path per caller (12 hex chars of a Guid), so concurrent callers never share
-        // a staging file; only the Move lands on the shared cache path.
-        var staging = path + "." + Guid.NewGuid().ToString("N")[..12] + TempSuffix;
-        File.WriteAllBytes(staging, bytes);
-        // Replaces the cache file whole, so a reader never sees a half-written database.
-        try { File.Move(staging, path, overwrite: true); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return Open(staging, staging); }
-        return Open(path);
+        // The sweep, staging write, move and open run under one lock, so a sweep never deletes a
+        // staging file that another caller has not yet moved or opened.
+        lock (StagingLock)
+        {
+            SweepTemp(dir, locationId);
+            // Unique staging path per caller (12 hex chars of a Guid), so concurrent callers never share
+            // a staging file; only the Move lands on the shared cache path.
+            var staging = path + "." + Guid.NewGuid().ToString("N")[..12] + TempSuffix;
+            File.WriteAllBytes(staging, bytes);
+            // Replaces the cache file whole, so a reader never sees a half-written database.
+            try { File.Move(staging, path, overwrite: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return Open(staging, staging); }
+            return Open(path);
+        }
     }
     /// <summary>Removes stale staging files for this location; files held or already gone are
     /// skipped, and an unreadable directory skips the sweep.</summary>
