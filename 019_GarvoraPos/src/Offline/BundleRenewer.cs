@@ -92,7 +92,7 @@ public sealed class BundleRenewer : IAsyncDisposable
         {
             sessionLive = await _sessionLive().ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // A cancellation here must unwind the tick exactly like the ones
             // around the network send below — not die as a false liveness answer
