@@ -66,7 +66,15 @@ public sealed class OfflineOrderQueue
             // Repeating the same order id returns the stored record and draws no new sequence
             // number, so retries do not burn offline numbers.
             var existing = await _store.GetAsync(orderId).ConfigureAwait(false);
-            if (existing is not null) return existing;
+            if (existing is not null && existing.PayloadJson.Length > 0) return existing;
+            // A payment-pending placeholder keeps its offline reference and gains the create payload.
+            if (existing is not null)
+            {
+                var filled = existing with { PayloadJson = buildPayload(existing.OfflineRef), Revision = existing.Revision + 1 };
+                await _store.UpsertAsync(filled).ConfigureAwait(false);
+                await RecountAsync().ConfigureAwait(false);
+                return filled;
+            }
 
             // The ordinal is taken under the lock, so two concurrent enqueues never share an
             // offline reference.
@@ -149,7 +157,7 @@ public sealed class OfflineOrderQueue
                 if (stop) break;
                 // Quarantined records and ones this actor may not transport are skipped without
                 // counting as delivered or failed.
-                if (e.IsQuarantined || !JournalAccess.MayTransport(e, actor, _delegatedTransport)) continue;
+                if (e.IsQuarantined || e.PayloadJson.Length == 0 || !JournalAccess.MayTransport(e, actor, _delegatedTransport)) continue;
                 var order = e;
 
                 if (!order.CreateDelivered)
