@@ -31,7 +31,7 @@ public static class PosLifecycleCommands {
     public static Why WhyOff(string id, PosCommandContext c) => id switch {
         "cancelOrder" =>
             !c.TicketBusy
-                ? c.Has(Facts.CancelledOrder) ? Why.Closed
+                ? c.Has(Facts.Closed) || c.Has(Facts.CancelledOrder) ? Why.Closed
                 : c.HasOrderAny || c.HasLines ? Why.None
                 : Why.NoLines
             : Why.Busy,
