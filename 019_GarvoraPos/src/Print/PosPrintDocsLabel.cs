@@ -589,7 +589,7 @@ public static partial class PosPrintDocsLabel
         var lim = Lim;
         var perLine = (int)(Num(lim["perLine"]) ?? 99);
         var batch = (int)(Num(lim["batch"]) ?? 200);
-        var ccap = (int)Range(lim["copies"] as JsonObject).Max;
+        var ccap = (int)Math.Min(int.MaxValue, Range(lim["copies"] as JsonObject).Max);
         var count = PosPrintDocs.StrOf(((res["label"] as JsonObject)?["count"])) ?? "one";
         var copies = (int)(Num((res["effective"] as JsonObject)?["copies"]) ?? 1);
         var total = 0;
