@@ -185,6 +185,10 @@ public static class ScanDispatch
                     ? new ScanOutcome.MarkingRequired(product2)
                     : new ScanOutcome.NotFound(code);
             }
+            if (inMenu && gates.IsRetail && ruFlags.IsAlcohol && gates.AlcoholCurfewActive)
+            {
+                return new ScanOutcome.Refused(product2, RefuseReason.AlcoholCurfew);
+            }
             // РУ алкогольная вариация SKU
             if (gates.IsRuLocation && sku.VariantId is not null && ruFlags.IsAlcohol)
             {
