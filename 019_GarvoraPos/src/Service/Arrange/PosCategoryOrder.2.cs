@@ -244,9 +244,9 @@ public static class PosCategoryOrder
         System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<string>?> lists)
     {
         var order = menuIds;
-        // Each later list moves the ids it names to the front of the result so far. For those ids,
-        // the last list that names them sets their final order.
-        foreach (var layer in lists)
+        // Lists are applied from the last to the first, each moving the ids it names to the front
+        // of the result so far. For those ids, the first list that names them sets their final order.
+        foreach (var layer in lists.Reverse())
         {
             if (layer is not { Count: > 0 }) continue;
             var known = new System.Collections.Generic.HashSet<string>(order, System.StringComparer.Ordinal);
