@@ -254,11 +254,11 @@ public sealed class PosCategoryOrderWriter(IS3Storing storage, Func<string> buck
 
         try
         {
-            // Errors from the sender are swallowed, but an OperationCanceledException propagates
+            // Errors from the sender are swallowed, but cancellation of ct propagates
             // out of SaveAsync even though the upload has already landed.
             await sendFrame(Frame(locationId, rev, tileOrder), ct).ConfigureAwait(false);
         }
-        catch (Exception exc) when (exc is not OperationCanceledException)
+        catch (Exception exc) when (exc is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             // Best-effort only.
         }
