@@ -79,7 +79,8 @@ public sealed record LabelProduct
     {
         // Any node that is not a JSON object yields null, and callers skip it rather than getting
         // an empty product.
-        if (node is not JsonObject ent) return null;
+        if (node is not JsonObject env) return null;
+        var ent = env["data"] as JsonObject ?? env;
         var barcodes = new List<string>();
         if (ent["barcodes"] is JsonArray bcs) foreach (var b in bcs)
             if (b is JsonValue bv && bv.GetValueKind() == System.Text.Json.JsonValueKind.String)
