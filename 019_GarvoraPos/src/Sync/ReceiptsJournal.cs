@@ -74,9 +74,9 @@ public sealed class ReceiptsJournal(
         // Only a non-failed record command on this receipt's entity is reused; a failed one gets
         // no reuse, so re-ringing after a rejection mints a fresh opId.
         string? existing = receiptRecords.FirstOrDefault(r => r.Route == route && r.State != CommandState.Rejected)?.OperationId;
-        // The caller's operationId wins over the journal's, which wins over a new UUIDv7 taken
+        // The journal's opId wins over the caller's operationId, which wins over a new UUIDv7 taken
         // from the injected clock, so tests with a fixed clock get repeatable ids.
-        string op = operationId ?? existing ?? Uuid7.Generate(_clock());
+        string op = existing ?? operationId ?? Uuid7.Generate(_clock());
         // the order's own create/payment commands that have not failed ride
         // along as members of the payment command.
         IEnumerable<string?> fallbackRouteBatches = orderRecords
