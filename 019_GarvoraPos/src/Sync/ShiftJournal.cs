@@ -170,7 +170,7 @@ public sealed class ShiftJournal
                 return new Result.Failed(op, quarantined.Reason ?? "quarantined");
             case AwaitOutcome.PaymentUncertain:
                 // The intent is durable but its outcome was never observed.
-                return new Result.Failed(null, ShiftUncertain);
+                return new Result.Failed(op, ShiftUncertain);
             case AwaitOutcome.WriteFailed:
                 return new Result.Failed(null, "journal_write_failed");
             // This case must stay ahead of the general Invalid case, or refusals would keep their
