@@ -72,7 +72,8 @@ public static partial class MoveTargetsLogic
         IEnumerable<TableCode> tables)
     {
         var tableList = tables.ToList();
-        var candidates = orders.Where(o =>
+        var orderList = orders.ToList();
+        var candidates = orderList.Where(o =>
             !string.Equals(o.OrderId, source.OrderId, StringComparison.OrdinalIgnoreCase)
             && string.Equals(o.LocationId, source.LocationId, StringComparison.OrdinalIgnoreCase)
             && TableTransfer.IsOpen(o.Status)
@@ -101,7 +102,10 @@ public static partial class MoveTargetsLogic
 
         // Tables held by another bill are busy. The bill's own table is
         // not a target either.
-        var busy = candidates.Where(o => o.QrCode != null)
+        var busy = orderList.Where(o => o.QrCode != null
+                && !string.Equals(o.OrderId, source.OrderId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(o.LocationId, source.LocationId, StringComparison.OrdinalIgnoreCase)
+                && TableTransfer.IsOpen(o.Status))
             .Select(o => o.QrCode!.ToUpperInvariant()).ToHashSet();
 
         // Only tables at the source's location count. DistinctBy keeps the first of each id in
