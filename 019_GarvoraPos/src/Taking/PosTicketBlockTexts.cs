@@ -78,7 +78,7 @@ public sealed record PosTicketBlockTexts
             GuestShared = "Азеиԥш",
             GuestAdd = "Асас",
             GuestBarHint = "Апозициақәа асасцәа рыла еихшала — асчёт ласны еихшахоит",
-            SentLock = "Ашьапылампыл ахь инашьҭуп",
+            SentLock = "Already sent to the kitchen",
             Tip = "Ацхыраара",
             TipCustom = "Иарбан",
             Save = "Ишәарҭ",
