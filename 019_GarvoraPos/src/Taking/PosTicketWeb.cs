@@ -121,12 +121,13 @@ public static partial class PosTicketWeb
 		if (tableTimer) mid.Add("tableTimer");
 
 		var status = PosTicketBlocks.StatusRow(screen, head);
-		// serviceMode goes ahead of the status-row items, and the result is returned as the first
-		// tuple element (Status). It never enters the second element, which holds only the mid
+		// serviceMode goes ahead of the guests-row items, and the result is returned as the second
+		// tuple element (Guests). It never enters the first element, which holds only the head
 		// set.
+		var guestsRow = PosTicketBlocks.GuestsRow(screen, mid);
 		var guests = chips.Contains("serviceMode")
-			? new[] { "serviceMode" }.Concat(status) : status;
-		return (guests.ToArray(), PosTicketBlocks.GuestsRow(screen, mid));
+			? new[] { "serviceMode" }.Concat(guestsRow) : guestsRow;
+		return (status.ToArray(), guests.ToArray());
 	}
 
 	/// <summary>Guests chip label: the localized template (<see cref="PosTicketWebTexts.GuestChipLabel"/>)
@@ -283,8 +284,8 @@ public static partial class PosTicketWeb
 	/// (<see cref="PosLineTightView.Locked"/> the read-only <c>LineView.Locked</c> signal).</param>
 	public static PosLineTightView LineView(bool tight, bool selected, PosSentLineMark mark)
 		=> !tight ? PosLineTightView.Off
-			: selected ? PosLineTightView.Selected
 			: mark == PosSentLineMark.Locked ? PosLineTightView.Locked
+			: selected ? PosLineTightView.Selected
 			: PosLineTightView.Chip;
 
 	/// <summary>Tile quantity chip: the quantity with up to three decimals (invariant culture)
