@@ -130,6 +130,7 @@ public sealed class CameraService : IAsyncDisposable {
     // is scheduled ONLY once start succeeds.
     while (!ct.IsCancellationRequested) {
       try {
+        cfg = ReadConfig();
         await device.StartAsync(cfg, ct).ConfigureAwait(false);
         _rt.LastError.Value = null; _rt.RetryingInMs.Value = null;
         break;
