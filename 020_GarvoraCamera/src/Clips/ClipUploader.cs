@@ -52,9 +52,9 @@ public static class ClipUploader
         }
         catch (HttpRequestException e) { return new Result(false, 0, e.Message, true); }
 
-        // Only 200 counts as success, so 201 or 204 are reported as failures; 408 and any 5xx are
+        // Any 2xx counts as success; 408 and any 5xx are
         // marked retryable, other codes are not.
-        if (code != 200) return new Result(false, code, null, code == 408 || (code >= 500 && code <= 599));
+        if (code < 200 || code > 299) return new Result(false, code, null, code == 408 || (code >= 500 && code <= 599));
         return new Result(true, code);
     }
 
