@@ -104,8 +104,9 @@ public sealed class ClipWorker
                 catch (Exception) { ok = false; }
                 if (!ok)
                 {
-                    // The queue decides between retry and failed; protection and the file are
-                    // released only when it answers Failed.
+                    // The queue decides between retry and failed; protection is released only
+                    // when it answers Failed, and any partial output is removed either way.
+                    try { File.Delete(clipFile); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                     if (_queue.Fail(job.EventId, "cut failed", now) == ClipQueue.State.Failed)
                         Finish(job.EventId, clipFile);
                     continue;
