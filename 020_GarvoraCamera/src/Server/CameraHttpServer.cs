@@ -104,7 +104,12 @@ public sealed class CameraHttpServer : IAsyncDisposable
                 ssl.WriteTimeout = 30000;
                 // Null means the peer closed early, sent headers over 16 KiB, or sent a malformed
                 // request line; the connection just closes.
-                var req = await HttpRequestReader.ReadAsync(ssl, MaxHeaderBytes, MaxBodyBytes, _cts.Token).ConfigureAwait(false);
+                HttpRequestReader.Request? req;
+                using (var rd = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token))
+                {
+                    rd.CancelAfter(ssl.ReadTimeout);   // async reads don't honour ReadTimeout, so bound the request read
+                    req = await HttpRequestReader.ReadAsync(ssl, MaxHeaderBytes, MaxBodyBytes, rd.Token).ConfigureAwait(false);
+                }
                 if (req == null) return;
                 await Route(req, ssl).ConfigureAwait(false);
             }
