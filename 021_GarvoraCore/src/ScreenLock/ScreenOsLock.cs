@@ -33,7 +33,7 @@ namespace Garvora.Core.ScreenLock
             };
             // A valid mode word with a blank account still gives None, as does any account that
             // names a different user.
-            if (m == ScreenOsLockMode.None || string.IsNullOrWhiteSpace(account)) return ScreenOsLockMode.None;
+            if (m == ScreenOsLockMode.None || string.IsNullOrWhiteSpace(account) || currentUser is null) return ScreenOsLockMode.None;
             return !string.Equals(BareName(account), BareName(currentUser), StringComparison.OrdinalIgnoreCase)
                 ? ScreenOsLockMode.None
                 : m;
