@@ -175,6 +175,8 @@ public sealed class DeviceLogs : IDisposable
             if (r <= 0) break;
             total += r;
         }
+        // Only complete lines count: a line still being written is left for the next tick.
+        total = total > 0 ? Array.LastIndexOf(buffer, (byte)'\n', total - 1) + 1 : 0;
         length = start + total;
         var text = Encoding.UTF8.GetString(buffer, 0, total);
         // A cut start can land mid-line or mid-character, so everything up to the first newline is

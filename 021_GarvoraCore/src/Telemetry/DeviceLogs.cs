@@ -153,8 +153,10 @@ public sealed class DeviceLogs : IDisposable
             if (n <= 0) break;
             got += n;
         }
-        // The offset becomes the end actually read, so a short read leaves the rest for the next
-        // tick.
+        // The offset becomes the end of the last complete line read, so a short read or a line
+        // still being written leaves the rest for the next tick.
+        var end = got > 0 ? Array.LastIndexOf(buf, (byte)'\n', got - 1) : -1;
+        got = end + 1;
         length = start + got;
         var text = Encoding.UTF8.GetString(buf, 0, got);
         if (cut > 0)
