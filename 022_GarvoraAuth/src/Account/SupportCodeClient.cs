@@ -55,8 +55,8 @@ public sealed partial class SupportCodeClient(
         {
             lock (_lock)
             {
-                // The entry is copied before the freshness check below runs.
-                cached = _mem is { } m ? (m.Sc, m.Acct) : null;
+                // The entry is copied only while it is still fresh.
+                cached = _mem is { } m && Fresh(m.At, _now()) ? (m.Sc, m.Acct) : null;
                 if (_mem.HasValue && !Fresh(_mem.Value.At, _now())) ZeroStamp();
             }
 
