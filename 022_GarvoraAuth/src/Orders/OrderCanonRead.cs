@@ -128,7 +128,7 @@ public sealed partial class OrderCanonRead
         {
             var again = await FreshTokenAsync(ct).ConfigureAwait(false);
             if (again is not null)
-                reply = await PostAsync(apiBase, again, domain, orderId, known.Etag, ct).ConfigureAwait(false);
+                reply = await PostAsync(apiBase, token = again, domain, orderId, known.Etag, ct).ConfigureAwait(false);
         }
 
         if (!reply.IsSuccess)
