@@ -85,8 +85,9 @@ public sealed class YcAuthClient : IYcAuthApi {
     }
 
     public async Task<bool> ConfirmEmailAsync(string email, string code, CancellationToken ct = default) {
-        var obj = await PostAsync("/auth/confirm-email", new JsonObject { ["email"] = email, ["code"] = code }, null, ct).ConfigureAwait(false);
-        return JsonRead.Bool(obj, "alreadyVerified") ?? false;
+        // Any failure status throws in Ensure, so reaching here means the email is confirmed.
+        await PostAsync("/auth/confirm-email", new JsonObject { ["email"] = email, ["code"] = code }, null, ct).ConfigureAwait(false);
+        return true;
     }
 
     /// <summary>
