@@ -144,7 +144,7 @@ public static class MailViewerPolicy
     private static bool IsPrivateHost(Uri u)
     {
         // The brackets are removed so an IPv6 literal parses below.
-        var host = u.IdnHost.Trim('[', ']').ToLowerInvariant();
+        var host = u.IdnHost.Trim('[', ']').TrimEnd('.').ToLowerInvariant();
         if (host == "localhost" || host.EndsWith(".localhost", StringComparison.Ordinal)
             || host.EndsWith(".local", StringComparison.Ordinal)
             || host.EndsWith(".invalid", StringComparison.Ordinal)
@@ -162,6 +162,11 @@ public static class MailViewerPolicy
         if (IPAddress.IsLoopback(ip))
         {
             return true;
+        }
+
+        if (ip.IsIPv4MappedToIPv6)
+        {
+            ip = ip.MapToIPv4();
         }
 
         if (ip.AddressFamily == AddressFamily.InterNetworkV6)
