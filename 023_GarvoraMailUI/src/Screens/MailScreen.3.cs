@@ -140,11 +140,13 @@ public sealed partial class MailScreen : UserControl
         Loaded += OnLoaded;
         // Unloading drops the store subscription and stops autosave. OnLoaded restores the
         // subscription.
-        Unloaded += (_, _) => { _store.Changed -= OnChanged; _autosave.Stop(); };
-        // Forced, so every pane redraws its text in the new language regardless of change
-        // detection.
-        GarvoraLanguage.Changed += (_, _) => Dispatcher.BeginInvoke(() => Render(force: true));
+        Unloaded += (_, _) => { _store.Changed -= OnChanged; GarvoraLanguage.Changed -= OnLanguageChanged; _autosave.Stop(); };
     }
+
+    // Forced, so every pane redraws its text in the new language regardless of change
+    // detection.
+    private void OnLanguageChanged(object? sender, EventArgs e) =>
+        Dispatcher.BeginInvoke(() => Render(force: true));
 
     /// <summary>Lets the screen handle a back gesture; true when it did.</summary>
     public bool HandleBack() => Back();
@@ -159,6 +161,8 @@ public sealed partial class MailScreen : UserControl
         // Removing a handler that is not attached does nothing.
         _store.Changed -= OnChanged;
         _store.Changed += OnChanged;
+        GarvoraLanguage.Changed -= OnLanguageChanged;
+        GarvoraLanguage.Changed += OnLanguageChanged;
         // Changes made while unloaded were not observed, so the cached state is refreshed before
         // painting.
         _s = _store.State;
