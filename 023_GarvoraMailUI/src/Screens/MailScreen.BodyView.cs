@@ -208,6 +208,8 @@ public sealed class MailBodyView : Grid
             var env = await SharedEnvironmentAsync().ConfigureAwait(true);
             if (env is null) { _failed = true; return false; }
             await _web.EnsureCoreWebView2Async(env).ConfigureAwait(true);
+            // Another call may have finished initializing while this one waited.
+            if (_ready) return true;
             // Lock runs before _ready is set. ShowAsync therefore never navigates in an unlocked
             // viewer.
             Lock(_web.CoreWebView2);
