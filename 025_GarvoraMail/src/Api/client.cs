@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -133,7 +134,7 @@ public sealed class MailApi
             new JsonObject
             {
                 ["mailboxId"] = mailboxId,
-                ["until"] = until?.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") ?? string.Empty,
+                ["until"] = until?.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) ?? string.Empty,
             }, ct);
 
     // ---- message mutations ------------------------------------------------
