@@ -189,15 +189,23 @@ public static partial class MailBodyDocument
     {
         // Script blocks go with their contents; the later passes strip only tags and attributes,
         // not the text between them.
-        var outp = ScriptBlock().Replace(html, "");
-        // Only the tags are removed, so content between an opening and closing form or object tag
-        // stays as ordinary markup.
-        outp = DangerousTag().Replace(outp, "");
-        // A handler goes with its value, quoted or bare: ` onclick="x()"` is removed entirely.
-        outp = EventAttr().Replace(outp, "");
-        // Group 1 is the attribute name and its '=', kept so the replacement is a valid
-        // quoted value.
-        outp = JsUrl().Replace(outp, "$1\"about:blank\"");
+        // The passes repeat until nothing changes, so removing one tag cannot join the text
+        // around it into another.
+        var outp = html;
+        string prev;
+        do
+        {
+            prev = outp;
+            outp = ScriptBlock().Replace(outp, "");
+            // Only the tags are removed, so content between an opening and closing form or object tag
+            // stays as ordinary markup.
+            outp = DangerousTag().Replace(outp, "");
+            // A handler goes with its value, quoted or bare: ` onclick="x()"` is removed entirely.
+            outp = EventAttr().Replace(outp, "");
+            // Group 1 is the attribute name and its '=', kept so the replacement is a valid
+            // quoted value.
+            outp = JsUrl().Replace(outp, "$1\"about:blank\"");
+        } while (outp != prev);
         return outp;
     }
 
