@@ -49,7 +49,7 @@ public static partial class MailHtmlText
     private static partial Regex ListItem();
     [GeneratedRegex(@"<\s*/?\s*(p|div|tr|table|ul|ol|h[1-6]|section|article|header|footer|pre|hr)\b[^>]*>", RegexOptions.IgnoreCase)]
     private static partial Regex BlockOpenOrClose();
-    [GeneratedRegex(@"<\s*blockquote\b[^>]*>(.*?)<\s*/\s*blockquote\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    [GeneratedRegex(@"<\s*blockquote\b[^>]*>((?>(?!<\s*/?\s*blockquote\b).|<\s*blockquote\b[^>]*>(?<d>)|<\s*/\s*blockquote\s*>(?<-d>))*(?(d)(?!)))<\s*/\s*blockquote\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex QuoteBlock();
     [GeneratedRegex(@"<[^>]*>", RegexOptions.Singleline)]
     private static partial Regex AnyTag();

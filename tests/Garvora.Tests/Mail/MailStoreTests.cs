@@ -214,5 +214,10 @@ public sealed class MailStoreTests
         Assert.DoesNotContain("javascript:", shown);
         Assert.Contains("<b>Alice</b>", shown);
         Assert.Contains(MailBodyDocument.CspBlocked, shown);
+
+        // A reply chain: the quote inside the quote gets its second mark, the outer text keeps its first.
+        var chain = original with { Html = "<p>Thanks</p><blockquote>Is it ready?<blockquote>Order sent</blockquote>Please check</blockquote>" };
+        Assert.Equal("On 03/04/2025 10:30, Bob <" + Bob + "> wrote:\n> Thanks\n>\n> > Is it ready?\n> > > Order sent\n> > Please check",
+            MailQuote.PlainQuote(chain, "On {date}, {sender} wrote:", dates));
     }
 }
