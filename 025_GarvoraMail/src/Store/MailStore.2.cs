@@ -343,7 +343,7 @@ public sealed class MailStore
         }
         finally
         {
-            SetIf(gen, s => s with { LoadingMore = false });
+            Set(s => s with { LoadingMore = false });
         }
     }
 

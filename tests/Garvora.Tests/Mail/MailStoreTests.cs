@@ -82,6 +82,24 @@ public sealed class MailStoreTests
     }
 
     [Fact]
+    public async Task A_refresh_while_the_next_page_loads_leaves_paging_open()
+    {
+        await using var rig = await MailRig.StartAsync(Alice, Bob);
+        var (alice, bob) = await ExchangeAsync(rig, "Order 0", "Ready.");
+        for (var i = 1; i <= 50; i++)
+            Assert.Equal(MailSendStatus.Sent, (await bob.SendAsync(Mail(bob, Alice, "Order " + i, "Ready."))).Status);
+        await alice.RefreshAsync();
+        Assert.True(alice.State.CanLoadMore);
+
+        var more = alice.LoadMoreAsync();
+        await alice.RefreshAsync();
+        await more;
+
+        Assert.False(alice.State.LoadingMore);
+        Assert.True(alice.State.CanLoadMore);
+    }
+
+    [Fact]
     public async Task A_draft_is_saved_and_resumed()
     {
         await using var rig = await MailRig.StartAsync(Alice, Bob);
