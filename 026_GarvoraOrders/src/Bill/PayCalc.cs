@@ -169,8 +169,8 @@ public static class PayCalc
         // Due is measured against the charged total after the cash discount and never goes below
         // zero.
         var dueO          = BillMoney.FromMinor(Math.Max(0, chargedMinor - coveredMinor), currency);
-        // Fully-paid ⇔ covered ≥ billTotal − 1 minor (Web MoneyGuard.isFullyPaid).
-        var fullyCovered  = billTotalMinor > 0 && coveredMinor + 1 >= billTotalMinor;
+        // Fully-paid ⇔ covered ≥ charged total − 1 minor (Web MoneyGuard.isFullyPaid).
+        var fullyCovered  = billTotalMinor > 0 && coveredMinor + 1 >= chargedMinor;
         var taxO          = tax;
         var packagingO   = BillMoney.Round2(packagingAmount);
         // With no packaging line, a non-zero amount is shown as a single unit priced at the whole

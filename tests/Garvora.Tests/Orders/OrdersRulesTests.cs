@@ -26,6 +26,9 @@ public sealed class OrdersRulesTests
 
         var cash = PayCalc.Quote(order, "USD", "cash", cashDiscountPercent: 10);
         Assert.Equal((35.66, 3, 32.66, 32.66, false), (cash.BillTotal, cash.CashDiscount, cash.ChargedTotal, cash.Due, cash.FullyCovered));
+        // Cash collected at exactly the charged total settles the bill.
+        order.PaidAmountMinor = 3266;
+        Assert.True(PayCalc.Quote(order, "USD", "cash", cashDiscountPercent: 10).FullyCovered);
     }
 
     [Fact]

@@ -353,7 +353,7 @@ public static class PosLayaways
         {
             Paid = BillMoney.FromMinor(paidMinor, currency),
             Due = BillMoney.FromMinor(Math.Max(0, BillMoney.ToMinor(q.Due, currency) - advanceMinor), currency),
-            FullyCovered = paidMinor + 1 >= BillMoney.ToMinor(q.BillTotal, currency),
+            FullyCovered = paidMinor + 1 >= BillMoney.ToMinor(q.ChargedTotal, currency),
         };
     }
 
