@@ -94,6 +94,7 @@ public sealed class VenueLifecycleCommands
         OwnerLifecycle.Canon? read;
         try { read = await _fetchCanon(domain, orderId, ct); }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { read = null; }
+        catch (OperationCanceledException) { SettleLocal(e, "read", Outcome.Unknown); throw; }
         if (read is null) return SettleLocal(e, "read", Outcome.Unknown);
         // The order was re-read before writing; if the command no longer fits that state, nothing
         // is sent.
@@ -107,6 +108,7 @@ public sealed class VenueLifecycleCommands
         try { refusal = await _send(domain, orderId, cmd, ct); }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         { refusal = OwnerLifecycle.WriteRefusal(ex); }
+        catch (OperationCanceledException) { Settle(e, Outcome.Unknown); throw; }
         if (refusal is not null) return Settle(e, Outcome.Rejected, refusal);
 
         // If the entry was replaced or dismissed during the send, no confirmation polling happens.
@@ -160,7 +162,8 @@ public sealed class VenueLifecycleCommands
         // sleep.
         foreach (var at in delaysMs)
         {
-            if (at > elapsed) await _sleep(at - elapsed, ct);
+            try { if (at > elapsed) await _sleep(at - elapsed, ct); }
+            catch (OperationCanceledException) { Settle(e, anyRead ? Outcome.Unconfirmed : Outcome.Unknown); throw; }
             elapsed = Math.Max(elapsed, at);
             // Checked before every read, so a replaced or dismissed entry stops the polling.
             if (EntryFor(e.OrderId)?.Cmd.Id != e.Cmd.Id) return Outcome.Stale;
@@ -168,6 +171,7 @@ public sealed class VenueLifecycleCommands
             OwnerLifecycle.Canon? c;
             try { c = await _fetchCanon(e.Domain, e.OrderId, ct); }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { c = null; }
+            catch (OperationCanceledException) { Settle(e, anyRead ? Outcome.Unconfirmed : Outcome.Unknown); throw; }
             // A failed read is skipped and the remaining delays are still tried.
             if (c is null) continue;
             anyRead = true;
