@@ -303,7 +303,8 @@ public sealed class LocationsRepository
             TipPresets: TipPresetsOf(settings?.SuggestedTipPercentages),
             DualPricingPercent: settings?.DualPricingEnabled == true && settings.DualPricingPercent is { } pct && pct > 0
                 && double.IsFinite(pct) ? pct : 0,
-            PriceTaxInclusive: CommerceAddsTaxOnTop(settings?.Commerce),
+            PriceTaxInclusive: settings?.Commerce is JsonObject co && co["tax"] is JsonObject tax && tax["rates"] is JsonArray { Count: > 0 }
+                && tax["inclusive"] is JsonValue iv && iv.TryGetValue<bool>(out var ib) && ib,
             // The payment card shows the total as subtotal + THIS tax line. Inclusive or
             // unconfigured tax → null.
             AddOnTax: AddOnTaxRuleOf(settings),
