@@ -107,6 +107,11 @@ public sealed class TakingMoveLines
         {
             outcome = await _move(order, refs, target, ct).ConfigureAwait(false);
         }
+        catch (OperationCanceledException)
+        {
+            State.Update(s => s is null ? null : s with { Busy = false });
+            throw;
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _onError?.Invoke(ex);
