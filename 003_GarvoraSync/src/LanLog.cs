@@ -224,14 +224,17 @@ public sealed class LanLog : IDisposable
 
     public void Clear()
     {
-        // Reset even when the clear fails; LogId is left as it is.
-        Lseq = 0;
+        // Numbering resets only when the clear succeeds, so a failed clear never reuses stored
+        // numbers; LogId is left as it is.
         if (Attempt(false, "clear", () =>
             {
                 _store.Clear();
                 return true;
             }))
+        {
+            Lseq = 0;
             _lastError = null;
+        }
     }
 
     public void Dispose() => (_store as IDisposable)?.Dispose();
