@@ -793,6 +793,8 @@ public sealed class LanNode
             _role = LanRole.Follower;
             _leaderId = peer.NodeId;
             _upstream = up;
+            // The attempt is over once the link is taken; the follow session itself is not.
+            _connecting = false;
             // The cursor is read after the reset. Example: a node that followed log X up to lseq
             // 57 sends logId X and lseq 57 and gets only newer entries while the leader keeps X. A
             // former leader sends lseq 0 and no logId.
@@ -837,6 +839,8 @@ public sealed class LanNode
         bool full = false;
         HashSet<string> received = new(StringComparer.Ordinal);
         bool redirectedAway = false, reading = true;
+        try
+        {
         while (reading)
         {
             // Silence longer than DeadMs closes the link and ends the session.
@@ -974,6 +978,9 @@ public sealed class LanNode
                     break;
             }
         }
+        }
+        finally
+        {
         up.Close();
 
         lock (_lock)
@@ -1003,6 +1010,7 @@ public sealed class LanNode
         }
         Advertise();
         _changes.Fire();
+        }
     }
 
     // ── Сессия с последователем ────────────────────────────────────────────
