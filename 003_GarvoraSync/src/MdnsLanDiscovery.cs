@@ -523,7 +523,8 @@ public sealed partial class MdnsLanDiscovery : ILanDiscovery, IDisposable
                 // A response only goes out from the advert generation that built it.
                 if (version is not null && version != _adVersion) return;
                 bytes = msg.Encode();
-                ifaces = _ifaces.ToArray();
+                // With only the default-interface join, multicast goes out via the default interface.
+                ifaces = _ifaces.Count > 0 ? _ifaces.ToArray() : [IPAddress.Any];
             }
             if (to is not null)
             {
