@@ -30,6 +30,8 @@ public sealed class VoiceSession
 
     /// <summary>Объявление, которое сейчас произносится вне диалога; <see langword="null"/> — нет.</summary>
     private string? _currentAnnouncement;
+    /// <summary>Номер запуска озвучки объявления; отличает текущее озвучивание от более раннего с тем же текстом.</summary>
+    private int _announceSeq;
     /// <summary>
     /// Turn counter. Every entry point that starts or abandons work increments it, and async
     /// replies compare the value they captured, so results from a superseded turn are dropped.
@@ -504,11 +506,12 @@ public sealed class VoiceSession
             _announceQueue.RemoveFirst();
             // Set before awaiting so InterruptAnnouncement can return it to the queue.
             _currentAnnouncement = next;
+            var seq = ++_announceSeq;
             _focus.Request();
             _feedback.Done();
             await _speaker.SpeakAsync(next, _ctx.Locale(), _announcementVolume);
-            // Прервано: объявление уже вернулось в голову очереди.
-            if (!ReferenceEquals(_currentAnnouncement, next)) return;
+            // Прервано: объявление вернулось в голову очереди и, может быть, уже звучит заново.
+            if (!ReferenceEquals(_currentAnnouncement, next) || seq != _announceSeq) return;
             _currentAnnouncement = null;
             _focus.Abandon();
         }

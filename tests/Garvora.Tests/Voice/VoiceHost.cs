@@ -24,7 +24,7 @@ internal sealed class VoiceHost(BusinessRig rig)
         for (var i = 0; Admin.Categories.Count == 0 && i < 250; i++) await Task.Delay(20);
     }
 
-    public VoiceSession Session(out VoiceRepository repo) =>
+    public VoiceSession Session(out VoiceRepository repo, IVoiceSpeaker? speaker = null) =>
         new(new AdminVoiceContext(Admin), new AdminVoiceHandler(Admin, _ => Task.CompletedTask),
-            repo = new VoiceRepository(new SessionVoiceAuth(rig.Owner.Sessions), rig.Auth.Http()), new SpeechEngineStub(), new NoOpVoiceSpeaker());
+            repo = new VoiceRepository(new SessionVoiceAuth(rig.Owner.Sessions), rig.Auth.Http()), new SpeechEngineStub(), speaker ?? new NoOpVoiceSpeaker());
 }

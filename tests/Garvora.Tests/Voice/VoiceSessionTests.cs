@@ -104,4 +104,37 @@ public sealed class VoiceSessionTests : IAsyncLifetime
         // A reply to a form no longer shown is not sent.
         Assert.Equal(InputSubmitKind.Ignored, (await session.SubmitInputReplyAsync(InputForms.BuildReply(form, draft))).Kind);
     }
+
+    [Fact]
+    public async Task AnAnnouncementCancelledAndReplayedIsSpokenAloneUntilItEnds()
+    {
+        var speaker = new HeldSpeaker();
+        var session = new VoiceHost(_rig).Session(out _, speaker);
+        var first = session.AnnounceAsync("Order 12 is ready");
+        _ = session.AnnounceAsync("Order 13 is ready");
+
+        // Cancel stops the first speaking and replays it; the first loop then must not go on to the next one.
+        _ = session.CancelAsync();
+        await Task.WhenAny(first, Task.Delay(2000));
+        Assert.Equal(["Order 12 is ready", "Order 12 is ready"], speaker.Spoken);
+        speaker.Stop();
+    }
+
+    /// <summary>Speaks until stopped; what is being spoken ends shortly after Stop, as a real voice does.</summary>
+    private sealed class HeldSpeaker : IVoiceSpeaker
+    {
+        private readonly List<TaskCompletionSource> _speaking = [];
+        public List<string> Spoken { get; } = [];
+        public bool IsEnabled => true;
+        public void SetEnabled(bool enabled) { }
+        public Task SpeakAsync(string text, string locale, float volume = 1f)
+        {
+            Spoken.Add(text);
+            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            _speaking.Add(done);
+            return done.Task;
+        }
+        public void Stop() { foreach (var s in _speaking) _ = Task.Delay(50).ContinueWith(_ => s.TrySetResult()); _speaking.Clear(); }
+        public void Shutdown() => Stop();
+    }
 }
