@@ -124,14 +124,16 @@ public static class Fefo
   /// back to best-before, then by received instant, with the id as a stable tiebreaker.</summary>
   public static IComparer<SnapLot> Order { get; } = Comparer<SnapLot>.Create((a, b) =>
   {
-    // Lots with neither instant take long.MaxValue, so they sort after every dated lot.
-    var c = (a.EffectiveAtMs ?? a.BestBeforeAtMs ?? long.MaxValue)
-      .CompareTo(b.EffectiveAtMs ?? b.BestBeforeAtMs ?? long.MaxValue);
+    var c = DatedAt(a).CompareTo(DatedAt(b));
     if (c != 0) return c;
     c = (a.ReceivedAtMs ?? long.MaxValue).CompareTo(b.ReceivedAtMs ?? long.MaxValue);
     // The ordinal id comparison keeps the order total and stable when every instant ties.
     return c != 0 ? c : string.CompareOrdinal(a.Id, b.Id);
   });
+
+  /// <summary>The instant FEFO dates a lot by: effective, else best-before. Lots with neither take
+  /// long.MaxValue, so they sort after every dated lot.</summary>
+  private static long DatedAt(SnapLot l) => l.EffectiveAtMs ?? l.BestBeforeAtMs ?? long.MaxValue;
 
   /// <summary>
   /// The one FEFO decision for a picked lot code and expiry. It is silent for movements that
@@ -163,11 +165,11 @@ public static class Fefo
       var first = Next(kind, productId, candidates, nowMs, zone);
       if (first is not null && !sellable.Contains(first))
       {
-        // EffectiveAtMs falls back to BestBeforeAtMs, as in Order. A lot with neither counts as
-        // latest and no Earlier verdict is raised.
-        var a = first.EffectiveAtMs ?? first.BestBeforeAtMs ?? long.MaxValue;
+        // Both lots are dated as Order dates them. A lot with neither instant counts as latest
+        // and no Earlier verdict is raised.
+        var a = DatedAt(first);
         // Selection was sorted by Order, so sellable[0] is the earliest-ordered sellable match.
-        var b = sellable[0].EffectiveAtMs ?? sellable[0].BestBeforeAtMs ?? long.MaxValue;
+        var b = DatedAt(sellable[0]);
         if (a < b) return new FefoVerdict.Earlier(first, strict);
       }
       return FefoVerdict.NoneValue;

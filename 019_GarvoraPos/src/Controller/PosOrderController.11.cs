@@ -324,9 +324,10 @@ public sealed partial class PosOrderController : IAsyncDisposable
         return shown;
     }
 
-    /// <summary>The translated name of an item for a locale, else its base name.</summary>
-    private static string? DictItemName(MenuNames names, string itemId, string locale) =>
-        MenuNames.Translation(names.ItemTranslations.GetValueOrDefault(itemId), locale)
+    /// <summary>The translated name of an item for a locale, else its base name; null without a dictionary.</summary>
+    private static string? DictItemName(MenuNames? names, string itemId, string locale) =>
+        names is null ? null
+        : MenuNames.Translation(names.ItemTranslations.GetValueOrDefault(itemId), locale)
         ?? names.ItemBaseNames.GetValueOrDefault(itemId);
 
     /// <summary>The pending tile-name edits for <paramref name="locale"/>. An edit whose name the
@@ -344,7 +345,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         foreach ((string id, TileEdit edit) in _tileEdits.ToList())
         {
             // The lookup uses the locale the edit was made in, not the current one.
-            string? fresh = names is null ? null : DictItemName(names, id, edit.Locale);
+            string? fresh = DictItemName(names, id, edit.Locale);
             // Example: an edit to "Latte XL" made while the dictionary said "Latte". If the server
             // now reports "Latte XL", the edit is pruned. If the dictionary changes to "Café
             // Latte", the edit is also pruned. An edit without a recorded dictionary name is
@@ -562,8 +563,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         {
             // The dictionary name at edit time is stored, so a later dictionary change marks the
             // edit as superseded.
-            MenuNames? editNames = _orders.Orders.MenuNames;
-            _tileEdits[itemId] = new TileEdit(trimmedName, locale, editNames is null ? null : DictItemName(editNames, itemId, locale));
+            _tileEdits[itemId] = new TileEdit(trimmedName, locale, DictItemName(_orders.Orders.MenuNames, itemId, locale));
         }
 
         // The shown menu must be derived again with the new edit.

@@ -72,12 +72,13 @@ public static partial class MoveTargetsLogic
         IEnumerable<TableCode> tables)
     {
         var tableList = tables.ToList();
-        var orderList = orders.ToList();
-        var candidates = orderList.Where(o =>
+        // The other open bills at the source's location; those with a source are not targets,
+        // but they still hold their tables.
+        var otherOpen = orders.Where(o =>
             !string.Equals(o.OrderId, source.OrderId, StringComparison.OrdinalIgnoreCase)
             && string.Equals(o.LocationId, source.LocationId, StringComparison.OrdinalIgnoreCase)
-            && TableTransfer.IsOpen(o.Status)
-            && string.IsNullOrWhiteSpace(o.Source)).ToList();
+            && TableTransfer.IsOpen(o.Status)).ToList();
+        var candidates = otherOpen.Where(o => string.IsNullOrWhiteSpace(o.Source)).ToList();
 
         // Open sibling bills, labelled by number with their table name.
         var tableName = new Dictionary<string, string>();
@@ -102,10 +103,7 @@ public static partial class MoveTargetsLogic
 
         // Tables held by another bill are busy. The bill's own table is
         // not a target either.
-        var busy = orderList.Where(o => o.QrCode != null
-                && !string.Equals(o.OrderId, source.OrderId, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(o.LocationId, source.LocationId, StringComparison.OrdinalIgnoreCase)
-                && TableTransfer.IsOpen(o.Status))
+        var busy = otherOpen.Where(o => o.QrCode != null)
             .Select(o => o.QrCode!.ToUpperInvariant()).ToHashSet();
 
         // Only tables at the source's location count. DistinctBy keeps the first of each id in
