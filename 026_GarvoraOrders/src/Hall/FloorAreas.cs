@@ -154,11 +154,8 @@ public static class FloorAreas
     {
         if (!IsMultiArea(hall)) return FloorGeometry.ContentBounds(hall, bottomPlates);
 
-        // Zones holding at least one element are left out here. Only empty zones add their padded
-        // rectangle.
-        var owned = hall.Elements.Select(e => AreaOfElement(hall, e)?.Id).Where(id => id != null)
-            .ToHashSet();
-        var zones = AreasOf(hall).Where(a => !owned.Contains(a.Id)).Select(a => Padded(a.Rect))
+        // Every zone adds its padded rectangle, whether or not it holds elements.
+        var zones = AreasOf(hall).Select(a => Padded(a.Rect))
             .ToList();
         // Seeded with the content bounds when elements exist, because Aggregate without a seed
         // throws on an empty list.
