@@ -145,14 +145,14 @@ public static class TablesLogic
         _ => new TableTapAction.Choose(t.Orders),
     };
 
-    /// <summary>Sum of the guest counts the customers entered (each order carries the full headcount,
+    /// <summary>Largest of the guest counts the customers entered (each order carries the full headcount,
     /// not a split) — or null when none have.</summary>
     public static int? TableGuests(IEnumerable<OrderSummary> orders)
     {
-        // Only positive counts are summed, so zero or missing entries are ignored; two orders with
-        // 4 and 2 give 6, and orders with none give null rather than 0.
+        // Only positive counts are considered, so zero or missing entries are ignored; two orders with
+        // 4 and 2 give 4, and orders with none give null rather than 0.
         var counts = orders.Select(o => o.Guests).Where(g => g is > 0).Select(g => g!.Value).ToList();
-        return counts.Count == 0 ? null : counts.Sum();
+        return counts.Count == 0 ? null : counts.Max();
     }
 
     /// <summary>Client table codes, optionally limited to one location — name + uuid + charge config.</summary>
