@@ -73,9 +73,8 @@ public static class HallLogic
     {
         if (string.IsNullOrEmpty(tableId) && string.IsNullOrEmpty(codeId)) return false;
         if (ParseIsoMillis(startIso) is not { } start) return false;
-        // The candidate's own duration is used as given, with no 120-minute default, unlike the
-        // existing reservations below.
-        long end = start + durationMinutes * 60000L;
+        // The candidate gets the same 120-minute default as the existing reservations below.
+        long end = start + Dur(durationMinutes) * 60000L;
 
         foreach (var r in reservations)
         {

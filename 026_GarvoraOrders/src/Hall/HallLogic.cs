@@ -92,7 +92,7 @@ public static class HallLogic
         // With neither a table nor a code to bind to, nothing can conflict.
         if (string.IsNullOrEmpty(tableId) && string.IsNullOrEmpty(codeId)) return false;
         if (ParseIsoMillis(startIso) is not { } a) return false;
-        long b = a + durationMinutes * 60_000L;
+        long b = a + Dur(durationMinutes) * 60_000L;
         foreach (var r in reservations)
         {
             if (r.Id == excludeId) continue;

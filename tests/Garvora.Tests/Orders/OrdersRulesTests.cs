@@ -1,6 +1,7 @@
 using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;
+using Garvora.Orders.Hall;
 using Garvora.Orders.Logic;
 using Garvora.Orders.RuSale;
 
@@ -72,5 +73,13 @@ public sealed class OrdersRulesTests
             OrderAcceptanceRule.Decide(settings, policy.MeAt("loc-3"), order with { LocationId = "loc-3" }, placed.AddSeconds(60)).Reason);
         Assert.Equal((false, true), (policy.MeAt("loc-1").OnBreak, policy.MeAt("loc-1").AcceptingNow));
         Assert.False(policy.Me.OnBreak);
+    }
+
+    [Fact]
+    public void ABookingWithNoChosenLengthHoldsItsTableForTwoHours()
+    {
+        var later = new Reservation { Id = "r1", TableId = "t1", Start = "2026-12-14T20:00:00Z", DurationMinutes = 60, Status = ReservationStatus.Confirmed };
+        // A new 19:00 booking with no length chosen runs to 21:00, so the table is taken at 20:00.
+        Assert.True(HallLogic.TableOverlaps([later], "t1", null, "2026-12-14T19:00:00Z", 0));
     }
 }
