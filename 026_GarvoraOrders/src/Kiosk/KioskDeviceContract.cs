@@ -85,6 +85,11 @@ public static partial class KioskDeviceContract
         {
             if (ch == '"') sb.Append("\\\"");
             else if (ch == '\\') sb.Append("\\\\");
+            else if (ch == '\b') sb.Append("\\b");
+            else if (ch == '\t') sb.Append("\\t");
+            else if (ch == '\n') sb.Append("\\n");
+            else if (ch == '\f') sb.Append("\\f");
+            else if (ch == '\r') sb.Append("\\r");
             else if (ch < 0x20) sb.Append("\\u").Append(((int)ch).ToString("x4", CultureInfo.InvariantCulture));
             else sb.Append(ch);
         }
