@@ -130,9 +130,9 @@ public static partial class KioskPrintOutcomes
         // an already-issued document counts as done
         if (raw.Contains("fiscal_order_has_document", System.StringComparison.Ordinal))
             return R(KioskOutputOutcome.Done, "fiscal_order_has_document");
-        // With true, the generic fallback is Unknown. Error here only comes from a no-device
-        // match, and only that becomes "fiscal_rejected".
-        var ambiguous = ClassifyText(raw, true);
+        // With false, the generic fallback is Error. A plain rejection or a no-device match is
+        // Error here, and becomes "fiscal_rejected".
+        var ambiguous = ClassifyText(raw, false);
         // authoritative fiscal rejection is Error; ambiguous keeps its own code
         return R(ambiguous.outcome, ambiguous.outcome == KioskOutputOutcome.Error ? "fiscal_rejected" : ambiguous.code);
     }
