@@ -323,7 +323,7 @@ public static class KitchenStations
         var off = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (KitchenStation s in presets)
         {
-            if (!SameKitchen(s.LocationId, locationId)) mine.Add(s);
+            if (!SameKitchen(s.LocationId, locationId)) continue;
             else if (members is not null && !members.Contains(s.Id)) off[s.Id] = "set";
             else if (!ScheduleOpen(s.Schedule, localAt)) off[s.Id] = "schedule";
             else mine.Add(s);

@@ -2,6 +2,7 @@ using Garvora.Core.Json;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Hall;
+using Garvora.Orders.KitchenPaper;
 using Garvora.Orders.Logic;
 using Garvora.Orders.RuSale;
 
@@ -81,5 +82,17 @@ public sealed class OrdersRulesTests
         var later = new Reservation { Id = "r1", TableId = "t1", Start = "2026-12-14T20:00:00Z", DurationMinutes = 60, Status = ReservationStatus.Confirmed };
         // A new 19:00 booking with no length chosen runs to 21:00, so the table is taken at 20:00.
         Assert.True(HallLogic.TableOverlaps([later], "t1", null, "2026-12-14T19:00:00Z", 0));
+    }
+
+    [Fact]
+    public void AnotherKitchensStationIsNotLiveHereSoTheFallbackTakesItsCategory()
+    {
+        var grill = new KitchenStation("grill", "Grill", ["meat"], "loc-1");
+        var farBar = new KitchenStation("bar-2", "Bar", ["drinks"], "loc-2");
+        var fallback = new KitchenStation("any", "Pass", [], Fallback: true);
+        KitchenStation[] stations = [grill, farBar, fallback];
+        var activity = KitchenStations.Activity(stations, [], "loc-1", new DateTime(2026, 12, 14, 12, 0, 0));
+        Assert.Equal(["grill", "any"], activity.Active.Select(s => s.Id));
+        Assert.Equal(["drinks"], KitchenStations.PrintLines(fallback, stations, activity, new[] { "meat", "drinks" }, c => c));
     }
 }
