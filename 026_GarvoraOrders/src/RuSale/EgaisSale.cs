@@ -246,7 +246,7 @@ public static class EgaisSale
     /// <summary>Имена позиций, итог которых в копейках после скидки ниже МРЦ.</summary>
     public static IReadOnlyList<string> BelowMrcAfterDiscount(
         IEnumerable<(string Name, double? Mrc, double Price, long NetKop)> lines) =>
-        lines.Where(l => l.Mrc is > 0 && l.NetKop < (long)Math.Round(l.Mrc.Value * 100 * (l.Price > 0 ? l.Price : 1), MidpointRounding.AwayFromZero))
+        lines.Where(l => l.Mrc is > 0 && l.NetKop < (long)Math.Round(l.Mrc.Value * 100, MidpointRounding.AwayFromZero))
              .Select(l => l.Name).Distinct().ToList();
 
     /// <summary>Код блокировки по ответу фискализации: null при успехе,
