@@ -144,7 +144,8 @@ public sealed class RuSaleIndex
     public EgaisCard? EgaisCardOf(string itemId, string? variantId = null)
     {
         string? sku = variantId?.Trim();
-        if (!(!string.IsNullOrEmpty(sku) && _byId.TryGetValue(sku, out RuProduct? p)) && !_byId.TryGetValue(itemId, out p)) return null;
+        RuProduct? p = string.IsNullOrEmpty(sku) ? null : _skusByItem.GetValueOrDefault(itemId)?.LastOrDefault(r => r.CatalogRef().VariantId == sku);
+        if (p == null && !(!string.IsNullOrEmpty(sku) && _byId.TryGetValue(sku, out p)) && !_byId.TryGetValue(itemId, out p)) return null;
         return new EgaisCard(p.IsAlcohol, p.AlcoholCategory ?? "", p.RequiresMarking, p.MarkingRequired, p.MarkingKind ?? "",
             p.EgaisAlcCode ?? "", p.Barcodes ?? [], p.VolumeMl, p.Abv);
     }
@@ -160,7 +161,8 @@ public sealed class RuSaleIndex
         // A variant equal to the item id is treated as the whole item.
         if (!string.IsNullOrEmpty(sku) && sku != itemId)
         {
-            if (!_byId.TryGetValue(sku, out RuProduct? own))
+            RuProduct? own = group.LastOrDefault(p => p.CatalogRef().VariantId == sku);
+            if (own == null && !_byId.TryGetValue(sku, out own))
             {
                 // identity is left null here, so the keg exemption does not apply to an unknown
                 // variant.

@@ -46,6 +46,18 @@ public sealed class OrdersRulesTests
     }
 
     [Fact]
+    public void AVariantIsJudgedByItsOwnRowNotByItsSiblings()
+    {
+        var ru = RuSaleIndex.Build([
+            new RuProduct("p1", MenuItemId: "m1", VariantId: "juice"),
+            new RuProduct("p2", IsAlcohol: true, AlcoholCategory: "wine", MenuItemId: "m1", VariantId: "glass")]);
+
+        Assert.False(ru.SkuRuFlags("m1", "juice").IsAlcohol);
+        Assert.True(ru.SkuRuFlags("m1", "glass").RequiresEgaisFixation);
+        Assert.True(ru.EgaisCardOf("m1", "glass")?.IsAlcohol);
+    }
+
+    [Fact]
     public void AGuestTableOrderRingsItsTableWaiterFirstAndThenEveryAssignedWaiter()
     {
         var settings = new OrderAcceptanceSettings(false,
