@@ -206,7 +206,7 @@ public sealed class ShiftController(
             if (err is ClockError.AlreadyIn or ClockError.NotIn or ClockError.AlreadyOnBreak or ClockError.NotOnBreak)
                 await RefreshAsync().ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception)
         {
             Update(x => x with { Busy = null, Error = new ClockError.Network() });
         }
