@@ -173,7 +173,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             try { var l = await _orders.FetchOrdersAsync(ct); list = l; }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             { _log.Warn("orders", "poll: fetchOrders failed", e); return null; }
-            var visible = Present(list, Orders.Locations);
+            var visible = WithStatusOverrides(WithServedMarks(Present(list, Orders.Locations)));
 
             // First observation only seeds the dedup — the alert describes a change.
             var baseline = !_pollBaselined;
@@ -357,20 +357,25 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     public string OrderFolder(string locationId) =>
         Orders.Locations.FirstOrDefault(l => l.Id == locationId)?.S3Prefix ?? locationId;
 
+    private int _openGen;
+
     public void OpenOrder(OrderSummary order)
     {
+        var gen = Interlocked.Increment(ref _openGen);
         SetDetail(_ => new DetailUi { Loading = true });
         Launch(async ct =>
         {
             try
             {
                 var file = await _orders.FetchOrderDetailsAsync(OrderFolder(order.LocationId ?? ""), order.OrderId, ct);
+                if (gen != Volatile.Read(ref _openGen)) return;
                 SetDetail(d => d with { Order = file, ItemOverrides = OrdersStateLogic.PrunedOverrides(file, d.ItemOverrides, NowMs) });
                 LoadPhoneHistory(file);
             }
             catch (Exception e)
             {
                 if (e is OperationCanceledException) return;
+                if (gen != Volatile.Read(ref _openGen)) return;
                 SetDetail(d => d with { Error = ErrorText(e) });
             }
         });
