@@ -31,7 +31,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     public Task RejectOrderAsync(OrderSummary o, string? reason = null) =>
         CancelOrderAsync(o, reason);
 
-    public Task AcceptOrderAsync(OrderSummary o)
+    public async Task AcceptOrderAsync(OrderSummary o)
     {
         // Only the lines chosen by OrderAcceptance are marked accepted, and only when this order's
         // detail is open. The list view changes through the status override.
@@ -50,8 +50,17 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 },
             });
         }
-        return RunOrderActionAsync(o, "in_progress", false, async () =>
-            (await Actions.SetOrderStatusAsync(OrderFolder(o.LocationId), o.OrderId, "in_progress"), "Кухня получила заказ"));
+        var sent = false;
+        await RunOrderActionAsync(o, "in_progress", false, async () =>
+        {
+            var r = await Actions.SetOrderStatusAsync(OrderFolder(o.LocationId), o.OrderId, "in_progress");
+            sent = r.Success;
+            return (r, "Кухня получила заказ");
+        });
+        if (!sent && open is not null)
+            SetDetail(d => d.Order is { } cur && cur.OrderId == open.OrderId
+                ? d with { Order = cur with { Items = open.Items } }
+                : d);
     }
 
     // ==================================================================
@@ -177,6 +186,17 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         else
         {
             RevertItems(ids, previous, flash);
+            SetDetail(d => d.Order is { } cur && string.Equals(cur.OrderId, open.OrderId, StringComparison.OrdinalIgnoreCase)
+                ? d with
+                {
+                    Order = cur with
+                    {
+                        Items = cur.Items.Select(i => previous.TryGetValue(i.LineId, out var p)
+                            ? i with { Held = p.Held, PrepAhead = p.PrepAhead }
+                            : i).ToList(),
+                    },
+                }
+                : d);
         }
     }
 
@@ -268,7 +288,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             () => Actions.SetTableScheduleAsync(OrderFolder(o.LocationId), o.OrderId, iso));
     }
 
-    public Task TakeOrderAsync(OrderSummary o, string sub, string name)
+    public async Task TakeOrderAsync(OrderSummary o, string sub, string name)
     {
         var waiter = new OrderWaiter { Sub = sub, Name = name, Source = "orders" };
         var before = Orders.Orders.FirstOrDefault(x => x.OrderId == o.OrderId);
@@ -283,8 +303,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         });
         if (Detail.Order is { } open && open.OrderId == o.OrderId)
             SetDetail(d => d with { Order = d.Order with { Waiter = waiter } });
-        return RunOrderActionAsync(o, null, closeOnSuccess: false, async () =>
+        var ran = false;
+        await RunOrderActionAsync(o, null, closeOnSuccess: false, async () =>
         {
+            ran = true;
             var r = await Actions.TakeOrderAsync(OrderFolder(o.LocationId), o.OrderId, waiter);
             // The revert runs only if the stored override is still this exact waiter object. If a
             // later take replaced it, the later choice is kept.
@@ -296,6 +318,11 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             var msg = r.Success ? Strings["WaiterTakenOrder"] : HandleResult(r, "");
             return (r, msg);
         });
+        if (!ran &&
+            _waiterOverrides.TryGetValue(o.OrderId, out var pinned) && ReferenceEquals(pinned.Item1, waiter))
+        {
+            RevertWaiter(o.OrderId, before?.Waiter, beforeDetail);
+        }
     }
 
     // ==================================================================

@@ -448,7 +448,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         return CancelOrderAsync(o, reason, by, OrderAcceptanceInputs.ExpectStatusFor(o));
     }
 
-    public Task AcceptOrderAsync(OrderSummary o)
+    public async Task AcceptOrderAsync(OrderSummary o)
     {
         // Slice 3: open detail + every line (the reviewed envelope), stamping own subject
         OrderFile? open = Detail.Order is { OrderId: var id } && id == o.OrderId ? Detail.Order : null;
@@ -458,7 +458,11 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             var lineIds = OrderAcceptance.LineIdsToAccept(open.Items).ToHashSet();
             ApplyAcceptedLines(open, lineIds);
         }
-        return RunOrderActionAsync(o, "in_progress", false, () => AcceptOrderActionAsync(o, open));
+        var sent = false;
+        await RunOrderActionAsync(o, "in_progress", false, async () => { var r = await AcceptOrderActionAsync(o, open); sent = r.Item1.Success; return r; });
+        // A refused or unsent accept puts the open detail's status and lines back.
+        if (!sent && open is not null)
+            SetDetail(d => d.Order is { } cur && cur.OrderId == open.OrderId ? d with { Order = cur with { Status = open.Status, Items = open.Items } } : d);
     }
 
     /// <summary>Whole-order dismissal of a pending waiter call — verified

@@ -59,7 +59,14 @@ public sealed partial class OrdersMonitorController
         {
             SetDetail(d => d with { PendingItemActions = new HashSet<string>(d.PendingItemActions.Except(ids)), Flash = flash });
         }
-        else RevertItems(ids, previous, flash);
+        else
+        {
+            RevertItems(ids, previous, flash);
+            // The lines get their hold back too, so a retry finds them held again.
+            SetDetail(d => d.Order is { } cur && string.Equals(cur.OrderId, open.OrderId, StringComparison.OrdinalIgnoreCase)
+                ? d with { Order = cur with { Items = cur.Items.Select(i => previous.TryGetValue(i.LineId, out var p) ? i with { Held = p.Held, PrepAhead = p.PrepAhead } : i).ToList() } }
+                : d);
+        }
     }
 
     private async Task RunOrderPatchAsync(OrderSummary o, string successFlash,
@@ -143,7 +150,7 @@ public sealed partial class OrdersMonitorController
             call: () => Actions.SetTableScheduleAsync(OrderFolder(o.LocationId), o.OrderId, iso));
     }
 
-    public Task TakeOrderAsync(OrderSummary o, string sub, string name)
+    public async Task TakeOrderAsync(OrderSummary o, string sub, string name)
     {
         var waiter = new OrderWaiter { Sub = sub, Name = name, Source = "orders" };
         var before = Orders.Orders.FirstOrDefault(x => x.OrderId == o.OrderId);
@@ -156,12 +163,25 @@ public sealed partial class OrdersMonitorController
         if (open is not null && open.OrderId == o.OrderId)
             SetDetail(d => d with { Order = open with { Waiter = waiter } });
         // No new status, so no canon read-back and no close follow the take.
-        return RunOrderActionAsync(o, null, false,
+        var sent = false;
+        await RunOrderActionAsync(o, null, false,
             async () =>
             {
                 var res = await Actions.TakeOrderAsync(OrderFolder(o.LocationId), o.OrderId, sub, name);
+                sent = res.Success;
                 return (res, $"{o.OrderNumber} · {name}");
             });
+        // A refused or unsent take drops its override and shows the earlier waiter again, unless a
+        // later take replaced it.
+        if (sent) return;
+        lock (_lock)
+        {
+            if (!_waiterOverrides.TryGetValue(o.OrderId, out var pinned) || !ReferenceEquals(pinned.Waiter, waiter)) return;
+            _waiterOverrides.Remove(o.OrderId);
+        }
+        if (before is not null) SetOrders(u => u with { Orders = [.. u.Orders.Select(x => x.OrderId == o.OrderId ? x with { WaiterSub = before.WaiterSub, WaiterName = before.WaiterName } : x)] });
+        if (open is not null && open.OrderId == o.OrderId)
+            SetDetail(d => d.Order is { } f && f.OrderId == o.OrderId ? d with { Order = f with { Waiter = beforeDetail } } : d);
     }
 
     public async Task RunOrderActionAsync(OrderSummary o, string? newStatus, bool closeOnSuccess,

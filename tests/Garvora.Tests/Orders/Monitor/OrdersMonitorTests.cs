@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Garvora.Auth.Aws;
 using Garvora.Auth.Canon;
 using Garvora.Core.Models;
 using Garvora.Core.Net;
@@ -25,7 +26,8 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
                 [orderId] = new JsonObject { ["o"] = "12", ["lo"] = OrdersRig.LocationId, ["st"] = status, ["q"] = "T1", ["qn"] = "Table 1", ["t"] = 6 },
             }.ToJsonString());
 
-    private async Task<OrdersMonitorController> MonitorAsync(IOrdersLiveFeed? feed = null, OrdersRepository? list = null)
+    private async Task<OrdersMonitorController> MonitorAsync(IOrdersLiveFeed? feed = null, OrdersRepository? list = null,
+        Func<bool, CancellationToken, Task<WriterTrust>>? trust = null)
     {
         var storage = rig.Owner.Storage;
         var sessions = rig.Owner.Sessions;
@@ -36,7 +38,7 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
             async ct => await storage.DownloadTextAsync(rig.Brand.DataBucket, $"users/{owner}/orders.user.json", ct) ?? "{}",
             _ => Task.FromResult<(string, long)?>(null));
         return new OrdersMonitorController(list ?? orders, new LocationsRepository(storage, sessions), new MenuNamesRepository(storage, sessions),
-            rig.Actions, new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), feed);
+            rig.Actions, new OrdersText(), new OrdersMonitorOptions(PollWhenNoLiveFeed: false), feed, writerTrust: trust);
     }
 
     private GarvoraWebSocketClient Socket(Garvora.Auth.Session.SessionManager? sessions = null) => new(sessions ?? rig.Owner.Sessions,
@@ -163,5 +165,25 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var conflict = Assert.Single(conflicts);
         Assert.Equal((ours, 12, "waiter-2"), (conflict.OrderId, conflict.OrderNumber, conflict.AcceptedBy.Sub));
         Assert.Equal(conflict, monitor.Orders.LastAcceptConflict);
+    }
+
+    [Fact]
+    public async Task AnAcceptAndATakeNotSentForWantOfStaffAccessPutTheOrderBackAsItWas()
+    {
+        var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "new");
+        await using var monitor = await MonitorAsync(trust: (_, _) => Task.FromResult(WriterTrust.StaffUntrusted));
+        await monitor.StartAsync();
+        var order = monitor.Orders.Orders.Single(o => o.OrderId == orderId);
+        monitor.OpenOrder(order);
+        await UntilAsync(() => monitor.Detail.Order?.OrderId == orderId);
+        var shown = monitor.Detail.Order!;
+
+        await monitor.AcceptOrderAsync(order);
+        await monitor.TakeOrderAsync(order, "waiter-1", "Ann");
+
+        var detail = monitor.Detail.Order!;
+        Assert.Equal((shown.Status, shown.Items.Single().WorkflowStatus, shown.Waiter), (detail.Status, detail.Items.Single().WorkflowStatus, detail.Waiter));
+        Assert.Null(monitor.Orders.Orders.Single(o => o.OrderId == orderId).WaiterSub);
     }
 }
