@@ -334,8 +334,11 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         return loc?.S3Prefix ?? locationId;
     }
 
+    private string? _openingOrderId;
+
     public void OpenOrder(OrderSummary order)
     {
+        _openingOrderId = order.OrderId;
         SetDetail(_ => new DetailUi { Loading = true });
         Launch(async ct =>
         {
@@ -346,14 +349,14 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 var full = await _orders.FetchOrderDetailsAsync(folder, order.OrderId, ct);
                 // Closing the detail clears Loading, so a late result for a closed detail is
                 // dropped.
-                if (!Detail.Loading) { return; }
+                if (!Detail.Loading || _openingOrderId != order.OrderId) { return; }
                 var overrides = new Dictionary<string, ItemOverride>();
                 SetDetail(d => d with { Loading = false, Order = full, ItemOverrides = overrides, Flash = null });
                 LoadPhoneHistory(full);
             }
             catch
             {
-                if (Detail.Loading)
+                if (Detail.Loading && _openingOrderId == order.OrderId)
                 {
                     // The error text appears only while the list is still loading and does not
                     // contain this order; otherwise the detail resets empty with no message.

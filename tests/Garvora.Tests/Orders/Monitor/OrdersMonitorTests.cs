@@ -110,6 +110,36 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task AnOrderOpenedAfterAnotherIsTheOneTheDetailShowsWhenTheEarlierReadLandsFirst()
+    {
+        var first = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
+        var second = (await rig.PlaceAsync("new", ("l1", "Tea", 3, false))).ToUpperInvariant();
+        await WriteAggregateAsync(first, "new");
+        await using var monitor = await MonitorAsync();
+        await monitor.StartAsync();
+        var order = monitor.Orders.Orders.Single(o => o.OrderId == first);
+        // The second order's read is held until the first one's has landed.
+        var firstRead = new TaskCompletionSource();
+        var secondGate = new TaskCompletionSource();
+        monitor.OrdersRepository.DocReader = async (id, read, ct) =>
+        {
+            if (id == second) await secondGate.Task;
+            var text = await read(ct);
+            if (id == first) firstRead.TrySetResult();
+            return text;
+        };
+
+        monitor.OpenOrder(order);
+        monitor.OpenOrder(order with { OrderId = second });
+        await firstRead.Task;
+        await Task.Delay(300);
+        secondGate.SetResult();
+
+        await UntilAsync(() => monitor.Detail is { Loading: false, Order: not null });
+        Assert.Equal(second, monitor.Detail.Order!.OrderId);
+    }
+
+    [Fact]
     public async Task AStatusTheCanonNeverShowsIsRolledBackAndLeftAsANoticeWithItsRetry()
     {
         var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
