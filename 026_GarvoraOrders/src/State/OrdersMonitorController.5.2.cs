@@ -137,7 +137,6 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     /// </summary>
     public async Task DismissWaiterAsync(OrderSummary o)
     {
-        var callInfo = _ordersUi.WaiterCalls.GetValueOrDefault(o.OrderId);
         // The call is hidden before the request so the tap takes effect immediately; a refusal
         // removes it from the acknowledged set again.
         SetOrders(u => u with { AcknowledgedWaiterCalls = Plus(u.AcknowledgedWaiterCalls, o.OrderId) });
@@ -149,16 +148,14 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             return;
         }
 
-        // This callback re-activates the call and restores the saved call info, so the call
-        // reappears.
+        // This callback clears the call and drops its saved call info once the server confirms.
         WatchConfirmation(o, res, _ => SetOrders(u => u with
         {
             AcknowledgedWaiterCalls = Minus(u.AcknowledgedWaiterCalls, o.OrderId),
-            Orders = u.Orders.Select(x => x.OrderId == o.OrderId ? x with { WaiterCallActive = true } : x)
+            Orders = u.Orders.Select(x => x.OrderId == o.OrderId ? x with { WaiterCallActive = false } : x)
                 .ToList(),
-            WaiterCalls = callInfo != null
-                ? new Dictionary<string, WaiterCallInfo>(u.WaiterCalls) { [o.OrderId] = callInfo }
-                : u.WaiterCalls
+            WaiterCalls = u.WaiterCalls.Where(kv => kv.Key != o.OrderId)
+                .ToDictionary(kv => kv.Key, kv => kv.Value)
         }), () => DismissWaiterAsync(o));
 
         async Task ResolveRemoteAfterDelayAsync(CancellationToken ct)
@@ -217,10 +214,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         var flash = $"{label} ({ids.Count})";
         if (res.Code is not (ResultCode.Ok or ResultCode.Received))
         {
-            ShowUnconfirmed(o, res, () => ChangeItemsStatusAsync(o, ids, workflowStatus));
+            var rejected = ShowUnconfirmed(o, res, () => ChangeItemsStatusAsync(o, ids, workflowStatus));
             // Rollback re-reads the order file instead of using captured items, because the batch
             // kept no per-line copies.
-            await ChangeItemsStatusRollbackAsync(o, ids, flash);
+            await ChangeItemsStatusRollbackAsync(o, ids, rejected != null ? null : HandleResult(res, label));
             return;
         }
 
