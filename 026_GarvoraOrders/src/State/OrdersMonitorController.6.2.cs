@@ -137,11 +137,16 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             return;
         }
 
+        var current = open?.Status ?? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status);
+        var shouldTransitionOrder = (current is "new" or "pending" || string.IsNullOrWhiteSpace(current))
+            && workflowStatus is not ("new" or "cancelled" or "rejected");
         var res = await Actions.UpdateItemsStatusAsync(
-            OrderFolder(o.LocationId), o.OrderId, ids, workflowStatus, false);
+            OrderFolder(o.LocationId), o.OrderId, ids, workflowStatus, shouldTransitionOrder);
         var flash = HandleResult(res, $"{Strings["FlashItemPrefix"]}: {workflowStatus} × {ids.Count}");
         if (res.Success)
         {
+            if (shouldTransitionOrder)
+                OverrideStatus(o.OrderId, "in_progress");
             SetDetail(d => d with { Flash = flash });
             if (workflowStatus == "served")
                 NoteServed(o.OrderId, [.. previous.Values]);

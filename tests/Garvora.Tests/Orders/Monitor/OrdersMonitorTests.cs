@@ -110,6 +110,19 @@ public sealed class OrdersMonitorTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task SeveralItemsStartedAtOnceMoveTheNewOrderInProgress()
+    {
+        var orderId = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false), ("l2", "Tea", 3, false))).ToUpperInvariant();
+        await WriteAggregateAsync(orderId, "new");
+        await using var monitor = await MonitorAsync();
+        await monitor.StartAsync();
+
+        await monitor.ChangeItemsStatusAsync(monitor.Orders.Orders.Single(o => o.OrderId == orderId), ["l1", "l2"], "in_progress");
+        await rig.Pipeline.DrainAsync();
+        Assert.Equal("in_progress", (await rig.Orders.FetchOrderDetailsAsync(OrdersRig.Domain, orderId)).Status);
+    }
+
+    [Fact]
     public async Task AnOrderOpenedAfterAnotherIsTheOneTheDetailShowsWhenTheEarlierReadLandsFirst()
     {
         var first = (await rig.PlaceAsync("new", ("l1", "Soup", 6, false))).ToUpperInvariant();
