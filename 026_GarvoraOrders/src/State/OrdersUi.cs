@@ -80,6 +80,6 @@ public sealed record OrdersUi
             // data next to the error.
             return this with {Loading = false,Error = errorText(error??new InvalidOperationException())};
         }
-        return this with {Loading = false, Orders = presented(orders), Locations = locations, Error = null};
+        return this with {Loading = false, Orders = presented(orders), Locations = locations ?? Locations, Error = null};
     }
 }

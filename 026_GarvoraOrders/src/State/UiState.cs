@@ -97,7 +97,7 @@ public sealed record OrdersUi {
         Func<IReadOnlyList<OrderSummary>, IReadOnlyList<OrderSummary>> presented,
         Func<Exception, string> errorText) =>
         error is null && orders is not null
-            ? this with { Loading = false, Orders = presented(orders), Locations = locations!, Error = null }
+            ? this with { Loading = false, Orders = presented(orders), Locations = locations ?? Locations, Error = null }
             : this with { Loading = false, Error = errorText(error ?? new InvalidOperationException()) };
 }
 
