@@ -417,7 +417,7 @@ public sealed class TicketDraftStore(string dir, Func<long> nowMs)
         if (draft.IsEmpty())
         {
             Mark("draft-delete");
-            File.Delete(target);
+            TryDelete(target);
 
             return;
         }
