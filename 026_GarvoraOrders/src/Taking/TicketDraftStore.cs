@@ -46,7 +46,7 @@ public sealed class TicketDraftStore
             // Computed before the empty check because an empty draft deletes this same file.
             string target = FileFor(draft.OwnerId, draft.LocationId);
             // Boş taslak yokluğa denk: dosyayı sil.
-            if (draft.IsEmpty()) { File.Delete(target); return; }
+            if (draft.IsEmpty()) { if (System.IO.Directory.Exists(_dir)) File.Delete(target); return; }
             System.IO.Directory.CreateDirectory(_dir);
             // Önce geçici dosyaya yaz, sonra yerine taşı.
             string tmp = Path.Combine(_dir, $"tmp-{Guid.NewGuid():N}");
