@@ -221,7 +221,8 @@ public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalP
             // turn undelivered failures into Broken, and moving it later would let a
             // charged-then-dropped reply read as not delivered.
             sent = true;
-            var raw = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            // The client's timeout ends with the headers, so the body read gets its own.
+            var raw = await resp.Content.ReadAsStringAsync(ct).WaitAsync(timeout, ct).ConfigureAwait(false);
             return new Reply.Answered((int)resp.StatusCode, raw);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or IOException or TimeoutException)
@@ -381,7 +382,7 @@ public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalP
     /// A JSON body that remembers whether the stack has taken its bytes. A plain
     /// StringContent is in flight from the moment its headers are written, so a
     /// kiosk that dies mid-upload looks like one that read the request. This one
-    /// counts as sent only once its bytes are written and flushed.
+    /// counts as sent only once all its bytes are written.
     /// </summary>
     private sealed class TrackedJsonContent : HttpContent
     {
@@ -403,10 +404,10 @@ public abstract class BridgeTerminalClient : ITerminalTransport, IKioskTerminalP
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
         {
             await stream.WriteAsync(_bytes).ConfigureAwait(false);
-            await stream.FlushAsync().ConfigureAwait(false);
-            // Sent is set only after the flush returns. If the write or flush throws, it stays
-            // false and the failure can still be NotDelivered.
+            // Sent is set once the whole body is written, before the flush. If the write throws
+            // partway, it stays false and the failure can still be NotDelivered.
             Sent = true;
+            await stream.FlushAsync().ConfigureAwait(false);
         }
 
         protected override bool TryComputeLength(out long length)

@@ -156,9 +156,9 @@ public sealed class BridgePrintClient
             // An empty token sends no Authorization header at all.
             if (link.Token.Length > 0) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", link.Token);
 
-            // Returns once headers arrive; the body is then read separately, so the call timeout
+            // Returns once the whole body has been buffered, so the call timeout
             // also covers reading it.
-            using var r = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            using var r = await http.SendAsync(req, HttpCompletionOption.ResponseContentRead, ct).ConfigureAwait(false);
             var text = await r.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             return new BridgeHttpReply.Answered((int)r.StatusCode, text);
         }
@@ -170,7 +170,7 @@ public sealed class BridgePrintClient
             var reason = string.IsNullOrEmpty(ex.Message) ? "network error" : ex.Message;
             if (presented is not null) return new BridgeHttpReply.NotDelivered(reason, presented);
             // A certificate mismatch is checked first and always counts as not delivered;
-            // otherwise the reply is Broken only once the whole body has been written and flushed.
+            // otherwise the reply is Broken once writing the body has begun.
             return sendObs.Sent ? new BridgeHttpReply.Broken(reason) : new BridgeHttpReply.NotDelivered(reason);
         }
         // The response is disposed with the request above — never before the body is read.
@@ -184,11 +184,11 @@ public sealed class BridgePrintClient
         public bool Sent { get; private set; }
         protected override async Task SerializeToStreamAsync(System.IO.Stream stream, TransportContext? context)
         {
+            // Set before the write starts, so a failure partway through the body or during the
+            // flush leaves Sent true and reports Broken.
+            Sent = true;
             await stream.WriteAsync(_bytes, default).ConfigureAwait(false);
             await stream.FlushAsync().ConfigureAwait(false);
-            // Set only after the write and flush both finish, so a failure partway through the
-            // body leaves Sent false and reports NotDelivered.
-            Sent = true;
         }
         protected override bool TryComputeLength(out long length)
         {
