@@ -209,6 +209,6 @@ public sealed class PrintSetupStore : IPrintSetupStore
         // A file that changed between File.Exists and the read is simply a fresh slot; a file we
         // cannot read means this store could never persist. Every other failure is a real fault
         // and `Parse(null)` would turn it into an empty default that a later save overwrites.
-        catch (IOException) { return null; }
+        catch (IOException e) when (e is FileNotFoundException or DirectoryNotFoundException) { return null; }
     }
 }
