@@ -144,11 +144,15 @@ public sealed class RuSaleIndex
     public EgaisCard? EgaisCardOf(string itemId, string? variantId = null)
     {
         string? sku = variantId?.Trim();
-        RuProduct? p = string.IsNullOrEmpty(sku) ? null : _skusByItem.GetValueOrDefault(itemId)?.LastOrDefault(r => r.CatalogRef().VariantId == sku);
+        RuProduct? p = string.IsNullOrEmpty(sku) ? null : VariantRow(itemId, sku);
         if (p == null && !(!string.IsNullOrEmpty(sku) && _byId.TryGetValue(sku, out p)) && !_byId.TryGetValue(itemId, out p)) return null;
         return new EgaisCard(p.IsAlcohol, p.AlcoholCategory ?? "", p.RequiresMarking, p.MarkingRequired, p.MarkingKind ?? "",
             p.EgaisAlcCode ?? "", p.Barcodes ?? [], p.VolumeMl, p.Abv);
     }
+
+    /// <summary>The row of the item's group whose catalog variant is <paramref name="sku"/>.</summary>
+    private RuProduct? VariantRow(string itemId, string sku) =>
+        _skusByItem.GetValueOrDefault(itemId)?.LastOrDefault(p => p.CatalogRef().VariantId == sku);
 
     /// <summary>Флаги позиции с учётом её вариантов.</summary>
     /// <param name="variantId">Выбранный вариант; <c>null</c> = позиция целиком.</param>
@@ -161,7 +165,7 @@ public sealed class RuSaleIndex
         // A variant equal to the item id is treated as the whole item.
         if (!string.IsNullOrEmpty(sku) && sku != itemId)
         {
-            RuProduct? own = group.LastOrDefault(p => p.CatalogRef().VariantId == sku);
+            RuProduct? own = VariantRow(itemId, sku);
             if (own == null && !_byId.TryGetValue(sku, out own))
             {
                 // identity is left null here, so the keg exemption does not apply to an unknown

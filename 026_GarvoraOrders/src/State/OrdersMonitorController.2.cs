@@ -461,8 +461,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             var lineIds = OrderAcceptance.LineIdsToAccept(open.Items).ToHashSet();
             ApplyAcceptedLines(open, lineIds);
         }
-        var sent = false;
-        await RunOrderActionAsync(o, "in_progress", false, async () => { var r = await AcceptOrderActionAsync(o, open); sent = r.Item1.Success; return r; });
+        var sent = await RunOrderActionAsync(o, "in_progress", false, () => AcceptOrderActionAsync(o, open));
         // A refused or unsent accept puts the open detail's status and lines back.
         if (!sent && open is not null)
             SetDetail(d => d.Order is { } cur && cur.OrderId == open.OrderId ? d with { Order = cur with { Status = open.Status, Items = open.Items } } : d);

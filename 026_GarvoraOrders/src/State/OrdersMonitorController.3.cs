@@ -163,12 +163,10 @@ public sealed partial class OrdersMonitorController
         if (open is not null && open.OrderId == o.OrderId)
             SetDetail(d => d with { Order = open with { Waiter = waiter } });
         // No new status, so no canon read-back and no close follow the take.
-        var sent = false;
-        await RunOrderActionAsync(o, null, false,
+        var sent = await RunOrderActionAsync(o, null, false,
             async () =>
             {
                 var res = await Actions.TakeOrderAsync(OrderFolder(o.LocationId), o.OrderId, sub, name);
-                sent = res.Success;
                 return (res, $"{o.OrderNumber} · {name}");
             });
         // A refused or unsent take drops its override and shows the earlier waiter again, unless a
@@ -184,7 +182,8 @@ public sealed partial class OrdersMonitorController
             SetDetail(d => d.Order is { } f && f.OrderId == o.OrderId ? d with { Order = f with { Waiter = beforeDetail } } : d);
     }
 
-    public async Task RunOrderActionAsync(OrderSummary o, string? newStatus, bool closeOnSuccess,
+    /// <summary>True once the write was sent and succeeded.</summary>
+    public async Task<bool> RunOrderActionAsync(OrderSummary o, string? newStatus, bool closeOnSuccess,
         Func<Task<(SignalResult Res, string Message)>> block,
         Action<CanonOutcome>? onCanon = null, Action<string>? onNotSent = null)
     {
@@ -195,7 +194,7 @@ public sealed partial class OrdersMonitorController
             SetDetail(d => d with { PendingOrderAction = false });
             NoteNoStaffAccess(o, retry: () => _ = RunOrderActionAsync(o, newStatus, closeOnSuccess, block, onCanon, onNotSent));
             onNotSent?.Invoke(Strings["NoStaffAccess"]);
-            return;
+            return false;
         }
         // `before` is snapshotted before the (await) write lands — the user may
         // flip again meanwhile, and the canon revert must roll back what was
@@ -221,6 +220,7 @@ public sealed partial class OrdersMonitorController
         if (res.Success && newStatus is not null)
             ConfirmByCanon(o, new ConfirmTarget.OrderStatus(o.OrderId, before, newStatus), retry: () => _ = RunOrderActionAsync(o, newStatus, closeOnSuccess, block, onCanon, onNotSent),
                 rollback: fresh => RevertOrderStatus(o.OrderId, fresh?.Status ?? before), onOutcome: onCanon);
+        return res.Success;
     }
 
     // True when staff access may be attempted. With the option off, or when

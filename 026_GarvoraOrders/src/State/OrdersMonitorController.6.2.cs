@@ -20,17 +20,22 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             null, null);
     }
 
+    /// <summary>The order itself moves to in progress only when it is still new or pending and the
+    /// item moves forward; "new", "cancelled" and "rejected" never advance it.</summary>
+    private static bool AdvancesOrder(OrderFile? open, OrderSummary o, string workflowStatus)
+    {
+        // With no open detail, a blank list status counts as "new".
+        var current = open?.Status ?? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status);
+        var advancing = workflowStatus is not ("new" or "cancelled" or "rejected");
+        return (current is "new" or "pending" || string.IsNullOrWhiteSpace(current)) & advancing;
+    }
+
     /// <summary>Changes one item's workflow status optimistically, then writes it and either
     /// confirms against the canonical order or reports the rejection.</summary>
     public async Task ChangeItemStatusAsync(OrderSummary o, string lineId, string workflowStatus)
     {
         var open = Detail.Order;
-        // With no open detail, a blank list status counts as "new".
-        var current = open?.Status ?? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status);
-        var advancing = workflowStatus is not ("new" or "cancelled" or "rejected");
-        // The order itself moves to in progress only when it is still new or pending and the item
-        // moves forward; "new", "cancelled" and "rejected" never advance it.
-        var shouldTransitionOrder = (current is "new" or "pending" || string.IsNullOrWhiteSpace(current)) & advancing;
+        var shouldTransitionOrder = AdvancesOrder(open, o, workflowStatus);
         var locked = workflowStatus is not ("new" or "rejected" or "cancelled");
         var completed = workflowStatus is "served" or "paid";
         // The override expires after ItemOverrideTtlMs, so a lost confirmation cannot pin the item
@@ -137,9 +142,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             return;
         }
 
-        var current = open?.Status ?? (string.IsNullOrWhiteSpace(o.Status) ? "new" : o.Status);
-        var shouldTransitionOrder = (current is "new" or "pending" || string.IsNullOrWhiteSpace(current))
-            && workflowStatus is not ("new" or "cancelled" or "rejected");
+        var shouldTransitionOrder = AdvancesOrder(open, o, workflowStatus);
         var res = await Actions.UpdateItemsStatusAsync(
             OrderFolder(o.LocationId), o.OrderId, ids, workflowStatus, shouldTransitionOrder);
         var flash = HandleResult(res, $"{Strings["FlashItemPrefix"]}: {workflowStatus} × {ids.Count}");
