@@ -9,7 +9,7 @@ namespace Garvora.Pos.Catalog;
 /// <summary>What the TSD's owner gets back from a menu-period find.
 ///
 ///   A day gate is the manager's call, so his PIN carries it past the
-///   closed door (answer 660 of menu-period-ux-questions.md). That is
+///   closed door. That is
 ///   the same three-outcome shape the terminal limit uses: <c>PinRequired</c>
 ///   opens the keypad, <c>PinRejected</c> redraws it as a retry,
 ///   <c>Forbidden</c> settles it as a refusal. <c>Failed</c> is Melrozo

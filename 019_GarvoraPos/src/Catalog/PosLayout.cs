@@ -124,7 +124,7 @@ public static partial class PosScreenLayouts
         return result.Count > 0 ? result : null;
     }
 
-    /// <summary>Sanitize the per-row order (issue #106). null if empty/invalid.</summary>
+    /// <summary>Sanitize the per-row order. null if empty/invalid.</summary>
     public static IReadOnlyDictionary<string, IReadOnlyList<string>>? SanitizeRowOrder(JsonNode? raw)
     {
         if (raw is not JsonObject obj) return null;

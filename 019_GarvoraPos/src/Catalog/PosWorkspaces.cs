@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Garvora.Pos.Catalog;
 
 /// <summary>
-/// CEN-159/CEN-160 : registre de workspaces POS, leur routage (appareil → rôle → cible → défaut)
+/// Registre de workspaces POS, leur routage (appareil → rôle → cible → défaut)
 /// et les patchs d'apparence production. Pendant C# de <c>deploy/keycloak/ui/pos-catalog.ts
 /// </c> (workspaces · active · workspaceActive), orienté vers le reste du code .NET : le choix
 /// effectif n'est pas normatif, la preview lit le standard jusqu'à la prochaine fenêtre de
@@ -26,7 +26,7 @@ public static partial class PosWorkspaces
     private static readonly string[] PanelStyles = ["light", "warm", "dark", "navy"];
 
     /// <summary>
-    /// CEN-160 : l'identité de patch d'apparence (ordinaux sans I/O) vient du catalogue
+    /// L'identité de patch d'apparence (ordinaux sans I/O) vient du catalogue
     /// <c>screen-styles.json</c> embarqué dans l'assemblage (cf. ClientThemes) — une seule source .NET.
     /// </summary>
     private static readonly Lazy<HashSet<string>> PatchKeys = new(() =>
@@ -54,10 +54,10 @@ public static partial class PosWorkspaces
     public const int NameMax = 40;
     /// <summary>Identifiant de l'espace unique reconstruit depuis le legacy <c>screenLayout</c>.</summary>
     public const string LegacyId = "default";
-    // CEN-171 : table de routage bornée — miroir exact du cap TS MAX_BINDINGS/MAX_BY_TARGET (pos-catalog.ts)
+    // Table de routage bornée — miroir exact du cap TS MAX_BINDINGS/MAX_BY_TARGET (pos-catalog.ts)
     private const int MaxBindings = 200;
     private const int MaxByTarget = 12;
-    /// <summary>CEN-171 : design bloc porté par l'espace, au plus 64 Kio (miroir DESIGN_MAX_BYTES).</summary>
+    /// <summary>Design bloc porté par l'espace, au plus 64 Kio (miroir DESIGN_MAX_BYTES).</summary>
     public const int DesignMaxBytes = 65536;
 
     /// <summary>
@@ -176,7 +176,7 @@ public static partial class PosWorkspaces
             AppearancePatch: SanitizeAppearancePatch(o["appearancePatch"]),
             Target: SanitizeTarget(o["target"]))
         {
-            // CEN-171 : design porté + avant-plan explicite + re-pointage par espace
+            // Design porté + avant-plan explicite + re-pointage par espace
             Design = SanitizeDesign(o["design"]),
             DeviceProfile = SanitizeDeviceProfile(o["deviceProfile"]),
             BasedOn = SanitizeBasedOn(o["basedOn"]),
@@ -185,7 +185,7 @@ public static partial class PosWorkspaces
     }
 
     /// <summary>
-    /// CEN-171 : design bloc porté par l'espace. L'arbre est déjà prédurci côté TS
+    /// Design bloc porté par l'espace. L'arbre est déjà prédurci côté TS
     /// (<c>sanitizeDesignBloc</c>) ; .NET revalide la borne de taille (64 Kio) et stocke un clone
     /// — l'objet d'entrée n'est jamais modifié.
     /// </summary>
@@ -200,7 +200,7 @@ public static partial class PosWorkspaces
     }
 
     /// <summary>
-    /// CEN-171 : signature appareil vue sur CET espace (<c>{deviceId,…,at?}</c>). Sans deviceId
+    /// Signature appareil vue sur CET espace (<c>{deviceId,…,at?}</c>). Sans deviceId
     /// conforme : null. Un <c>at</c> illisible est retiré.
     /// </summary>
     public static JsonObject? SanitizeDeviceProfile(JsonNode? raw)
@@ -221,7 +221,7 @@ public static partial class PosWorkspaces
     }
 
     /// <summary>
-    /// CEN-171 : mention de déclaration <c>{workspaceId,rev,template?}</c>. Un workspaceId ou une
+    /// Mention de déclaration <c>{workspaceId,rev,template?}</c>. Un workspaceId ou une
     /// rev invalide → null (strictement non-appliquant, évite une mention fantôme en base).
     /// </summary>
     public static JsonObject? SanitizeBasedOn(JsonNode? raw)
@@ -355,7 +355,7 @@ public static partial class PosWorkspaces
     /// <summary>
     /// Lit les espaces du <c>admin_settings</c> du magasin tels que le POS desktop les récupère
     /// (<c>GET /api/v1/stores/{id}/client-settings</c>). <c>null</c> : ni espaces valides ni legacy
-    /// (l'appelant garde son canvas courant — invariant CEN-160 §4.4).
+    /// (l'appelant garde son canvas courant).
     /// </summary>
     public static PosWorkspaceSet? Read(JsonObject? root)
     {

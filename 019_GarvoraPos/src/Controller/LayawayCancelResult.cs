@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Controller;
 
 /// <summary>
-/// Résultat de l'annulation d'un Acompte/Layaway (SRS §12.4). Voir
+/// Résultat de l'annulation d'un Acompte/Layaway. Voir
 /// InMemoryPosController.LayawayCancel. Il indique si l'annulation a eu lieu
 /// et donne les montants remboursés : total, part espèces et part carte.
 /// Il donne aussi les compteurs d'échecs (registre manquant, fiscal, mouvement)

@@ -97,7 +97,7 @@ public static class PosPrecheckFiscalRu
         fiscalFirstPunch ? baseOpId : receiptOpId;
 
     /// <summary>
-    /// opId ресторанного чека другого метода на смене (P2.1.4): каждый следующий чек
+    /// opId ресторанного чека другого метода на смене: каждый следующий чек
     /// получает <c>{incomeOpId}-ffo{switchNo}</c>.
     /// </summary>
     public static string OtherMethodOpId(string incomeOpId, int switchNo) =>
@@ -108,7 +108,7 @@ public static class PosPrecheckFiscalRu
 }
 
 /// <summary>
-/// Результат переключения метода в фоне (P2.1.4).
+/// Результат переключения метода в фоне.
 /// </summary>
 public sealed record FiscalFirstOtherResult(FiscalFirstPending Pending, string Refusal,
                                             bool FirstDone = false);

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Controller;
 
 /// <summary>
-/// Émission d'avoir refusée (SRS §7.1, T-161) : <see cref="Reason"/> porte la raison
+/// Émission d'avoir refusée : <see cref="Reason"/> porte la raison
 /// (formulaire invalide, TTL hors bornes).
 /// </summary>
 public sealed class StoreCreditIssueException : System.Exception

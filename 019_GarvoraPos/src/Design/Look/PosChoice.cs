@@ -254,8 +254,8 @@ public static class PosChoiceStyles
             return Old("notSupported");
         }
 
-        // Fußpolster meldet, daß die gewählte Fassung hier nicht paßt (ADR-017,
-        // runtime-contracts §5.1): nur einspringen, was paßt; sonst Normalform
+        // Fußpolster meldet, daß die gewählte Fassung hier nicht paßt (runtime-contracts
+        // §5.1): nur einspringen, was paßt; sonst Normalform
         // mit noRoom.
         var (style, reason) = (requested, (string?)null);
         // Only an explicit false from the footer triggers the fallback. A null means no report,

@@ -12,7 +12,7 @@ public static class PosDesignOps
     public static readonly string[] Ops = { "add", "hide", "move", "resize", "setIcon", "setLabel", "padAssign", "setPadSpan", "setPad", "setListView", "setCatalogLook", "setGeometry", "addButton", "editButton", "removeButton", "setCustomerScreen" };
     public static readonly string[] CategoryOps = { "setCategoryOrder" };
     public static readonly string[] ChoiceOps = { "setChoiceStyle" };
-    // Krok 4 (#1174): bledy opcji wariantow. Stale katalogi obok Ops/ErrorCodes — NIE rozszerzaja ich.
+    // Bledy opcji wariantow. Stale katalogi obok Ops/ErrorCodes — NIE rozszerzaja ich.
     public static readonly string[] ChoiceErrorCodes = { "notChoice", "unsupportedStyle" };
     public static readonly string[] AllOps = Ops.Concat(CategoryOps).Concat(ChoiceOps).ToArray();
     public static readonly string[] ErrorCodes = { "unknownElement", "zoneNotAllowed", "alreadyPlaced", "required", "fixedOrder", "pinned", "notResizable", "money", "onPad", "notOnPad", "icon", "label", "list", "catalog", "geometry", "buttonKind", "ref", "limit", "notSupported" };
@@ -41,7 +41,7 @@ public static class PosDesignOps
     private static readonly string[] PartFields = { "zones", "hidden", "pad", "rowOrder", "catalog", "sizes" };
 
     /// <summary>
-    /// Lustrzany widok kolejnosci kategorii projektu (#1131 krok 5) dla serwerowego stosu widoku/porzadkowania.
+    /// Lustrzany widok kolejnosci kategorii projektu dla serwerowego stosu widoku/porzadkowania.
     /// </summary>
     public static IReadOnlyDictionary<string, IReadOnlyList<string>> WorkspaceCategoryOrder(JsonNode? workspace)
         => Garvora.Pos.Service.Arrange.PosCategoryOrder.ReadPlace(workspace);
@@ -702,7 +702,7 @@ public static class PosDesignOps
     }
 
     /// <summary>
-    /// Semantyka operacji <c>setCategoryOrder</c> (#1131 krok 5): pusta lista przywraca kolejnosc katalogu; <c>ids == null</c>
+    /// Semantyka operacji <c>setCategoryOrder</c>: pusta lista przywraca kolejnosc katalogu; <c>ids == null</c>
     /// usuwa regule (tylko z <c>design.categoryOrder</c> &mdash; regula rodzica <c>categories.json</c> NIE jest rekordem
     /// workspace). Nie zmienia przypisania produktow ani POS-only.
     /// </summary>
@@ -718,7 +718,7 @@ public static class PosDesignOps
         if (parent is null && !remove) Fail("unknownElement");
         if (w.Ctx.Refs?.Of("category") is { } cats && idsNode is JsonArray arr)
         {
-            // podmioty musza istniec, jesli lista znamionowa jest dostepna (#1163)
+            // podmioty musza istniec, jesli lista znamionowa jest dostepna
             var set = new HashSet<string>(cats, StringComparer.Ordinal);
             if ((parent is { Length: > 0 } && !set.Contains(parent))
                 || arr.Any(n => PosDesignJson.Str(n) is { Length: > 0 } s && !set.Contains(s)))
@@ -742,7 +742,7 @@ public static class PosDesignOps
     }
 
     /// <summary>
-    /// Semantyka operacji <c>setChoiceStyle</c> (#1174 krok 4): ustawia/czysci preferencje wariantu znanego elementu.
+    /// Semantyka operacji <c>setChoiceStyle</c>: ustawia/czysci preferencje wariantu znanego elementu.
     /// Walidacja w kolejnosci: element nieznany -> notChoice -> unsupportedStyle -> zapis.
     /// Opcje preferencji daje konfiguracja wariantu elementu (<see cref="PosDesignElement.Choice"/>).
     /// </summary>
@@ -756,7 +756,7 @@ public static class PosDesignOps
         var clearStyle = hasStyle && PosDesignJson.IsNull(styleNode);
         var style = PosDesignJson.Str(styleNode);
         if (hasStyle && !clearStyle && (style is null || !cfg.Styles.Contains(style))) Fail("unsupportedStyle");
-        // Krok 2b (#1175): styl musi byc na liscie stylow wspieranych, gdy ja podano.
+        // Styl musi byc na liscie stylow wspieranych, gdy ja podano.
         if (hasStyle && !clearStyle && w.Ctx.SupportedChoiceStyles is { } sTable
                 && (sTable.GetValueOrDefault(id!) is not { } sOk || !sOk.Contains(style!))) Fail("unsupportedStyle");
         var hasRemember = o.TryGetPropertyValue("remember", out var rememberNode);
@@ -765,7 +765,7 @@ public static class PosDesignOps
         var clearRemember = !hasRemember || PosDesignJson.IsNull(rememberNode);
         var remember = PosDesignJson.Str(rememberNode);
         if (!clearRemember && (remember is not ("shift" or "off") || cfg.Memory != "shift")) Fail("unsupportedStyle");    // shift tylko dla pamieci shift
-        // Krok 2b (#1175): sekwencja wariantu pinned — pole jawne.
+        // Sekwencja wariantu pinned — pole jawne.
         var hasPinned = o.TryGetPropertyValue("pinned", out var pinnedNode);
         var clearPinned = !hasPinned || PosDesignJson.IsNull(pinnedNode);
         // pinned needs style pinned in this same op, so pinned without style fails.

@@ -3,8 +3,8 @@ using Garvora.Pos.Design.Model;
 
 namespace Garvora.Pos.Design.Session;
 
-/// <summary>The on-disk crash-recovery envelope (ADR-0028 §6), written by <see cref="PosDesignDraftFile"/>
-/// — distinct from ADR-0026's <see cref="DesignWorkspaceFile"/>. Fields mirror the workspace metadata;
+/// <summary>The on-disk crash-recovery envelope, written by <see cref="PosDesignDraftFile"/>
+/// — distinct from the <see cref="DesignWorkspaceFile"/>. Fields mirror the workspace metadata;
 /// <see cref="Ops"/> is the patch the UI replays through <see cref="PosDesignOps.Replay"/>, which rebuilds
 /// the edit tree from the base document.</summary>
 public sealed record PosDesignDraft(string LocationId, string DeviceId, string Workspace, string Part,
