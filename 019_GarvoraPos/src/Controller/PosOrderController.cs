@@ -204,7 +204,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Locked = taking.OrderTypeLocked,
         };
 
-        var (next, action) = PosChoiceStep2.AutoTableStep(state, "table", table?.Id, opts);
+        var (next, action) = PosChoiceButtons.AutoTableStep(state, "table", table?.Id, opts);
         if (action != PosChoiceAutoTableAction.Apply)
             return;
         // OrderTypeAutoFrom is recorded only when the switch really applied. UndoAutoTable then

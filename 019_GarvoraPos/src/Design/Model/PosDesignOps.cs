@@ -769,7 +769,7 @@ public static class PosDesignOps
         var hasPinned = o.TryGetPropertyValue("pinned", out var pinnedNode);
         var clearPinned = !hasPinned || PosDesignJson.IsNull(pinnedNode);
         // pinned needs style pinned in this same op, so pinned without style fails.
-        if (!clearPinned && (style != "pinned" || !Garvora.Pos.Design.Look.PosChoiceStep2.PinnedArgValid(pinnedNode)))
+        if (!clearPinned && (style != "pinned" || !Garvora.Pos.Design.Look.PosChoiceButtons.PinnedArgValid(pinnedNode)))
             Fail("unsupportedStyle");
         var hasAuto = o.TryGetPropertyValue("autoTable", out var autoNode);
         var clearAuto = !hasAuto || PosDesignJson.IsNull(autoNode);

@@ -6,7 +6,7 @@ using Garvora.Pos.Design.Model;
 
 /// <summary>Per-choice pinned buttons (at most two) with the rest behind «⋮», plus the
 ///  optional automatic switch to the table choice on the first table line.</summary>
-public static partial class PosChoiceStep2
+public static partial class PosChoiceButtons
 {
     public const int PinnedMax = 2;
 
