@@ -138,10 +138,10 @@ public static class PosQuickTiles
         if (Str(o["itemId"]) is not { } itemId) return null;
         var modifiers = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
         if (o["modifiers"] is JsonObject obj)
-            foreach (var (k, raw2) in obj)
+            foreach (var (k, groupRaw) in obj)
             {
                 if (!IsKey(k)) continue;
-                var ids = StringList(raw2);
+                var ids = StringList(groupRaw);
                 // A group whose list ends up empty is left out rather than kept as an empty
                 // selection.
                 if (ids.Count > 0) modifiers[k] = ids;

@@ -214,13 +214,13 @@ public static class PosSettingsStatus {
         // A node with a parent cannot be added to a second object, so the array is copied.
         if (s["overrides"] as JsonArray is { } ov) v["overrides"] = ov.DeepClone();
         if (s["unknown"] as JsonArray is { } un) v["unknown"] = un.DeepClone();
-        var rev2 = Str(ap?["rev"]);
-        var rcr = Str(rc?["rev"]);
+        var appliedRev = Str(ap?["rev"]);
+        var receivedRev = Str(rc?["rev"]);
         // An applied match wins even when offline. Example: applied r1, received r2, desired r2,
         // state deferred gives "deferred". Offline is checked only when neither rev matches.
         v["status"] = desiredRev == null ? "unknown"
-            : rev2 == desiredRev ? "applied"
-            : rcr == desiredRev ? (state == "deferred" ? "deferred" : state == "error" ? "error" : "applying")
+            : appliedRev == desiredRev ? "applied"
+            : receivedRev == desiredRev ? (state == "deferred" ? "deferred" : state == "error" ? "error" : "applying")
             : offline ? "offline"
             : state == "error" ? "error" : "waiting";
         if (s["workspace"] as JsonObject is { } ws)

@@ -289,7 +289,7 @@ public sealed partial class PosOrderController
         // marked.
         if (Garvora.Pos.Design.Session.PosWriteGate.Current.Refuses(Garvora.Pos.Design.Session.PosWritePoint.Fiscal, "FiscalFirstRefundAsync"))
             return DesignFrozenText;
-        var xx = FiscalFirstT;
+        var t = FiscalFirstT;
         // The stored awaiting row is preferred over the passed one. When the other half settled,
         // no refund receipt is punched.
         if (FiscalFirstOtherHalf(FiscalFirstAwaitingOf(p.LocationId, p.OrderId) ?? p) is not null)
@@ -300,7 +300,7 @@ public sealed partial class PosOrderController
         }
         var items = (p.Sale?["items"] as JsonArray) ?? new JsonArray();
         // Without items, nothing is punched or marked.
-        if (items.Count == 0) return xx.NoRefund;
+        if (items.Count == 0) return t.NoRefund;
         // Refund punch with a fresh op id derived from the sale's.
         var body = new JsonObject { ["opId"] = Garvora.Pos.Money.FiscalFirst.PosFiscalFirst.RefundOpId(p.OpId), ["kind"] = "refund", ["confirm"] = true, ["items"] = items.DeepClone() };
         // Sale can't be null here, because a null Sale yields no items and returns above. The
@@ -309,7 +309,7 @@ public sealed partial class PosOrderController
         var sign = p.Sale?["paymentMethodSign"]; if (sign is not null) body["paymentMethodSign"] = sign.DeepClone();
         var res = await _issuer.SendFiscalBodyAsync(p.LocationId, body, 20000, ct);
         // A failed punch leaves the row unmarked, so the refund can be retried.
-        if (!res.Ok) return $"{xx.RefundFailed}{(res.Error is { Length: > 0 } ? $" ({res.Error})" : "")}";
+        if (!res.Ok) return $"{t.RefundFailed}{(res.Error is { Length: > 0 } ? $" ({res.Error})" : "")}";
         // The row is marked only after the refund receipt went through.
         FiscalFirstMarkRefunded(p);
         RecordRisk("refund", p.LocationId, p.Amount, "fiscal_first · refund_income", p.OrderId, p.OrderNumber, null, null, 0, null, "fiscal_first.declined");

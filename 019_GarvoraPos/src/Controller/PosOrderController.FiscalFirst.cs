@@ -94,13 +94,13 @@ public sealed partial class PosOrderController : IAsyncDisposable
         }
         // Once both legs succeed, the single new payment replaces the old ones and the half is
         // cleared, so the next switch takes the next number.
-        var nextSale2 = (JsonObject)awaiting.Sale.DeepClone();
-        nextSale2["payments"] = one.DeepClone();
-        nextSale2[OtherSwitchesKey] = sw;
-        nextSale2.Remove(OtherHalfKey);
-        var nextPending2 = awaiting with { Method = to, Sale = nextSale2 };
-        FiscalFirstSaveSafe(nextPending2, "fiscal-first: other-method not saved");
-        return new FiscalFirstOtherResult(nextPending2, null);
+        var switchedSale = (JsonObject)awaiting.Sale.DeepClone();
+        switchedSale["payments"] = one.DeepClone();
+        switchedSale[OtherSwitchesKey] = sw;
+        switchedSale.Remove(OtherHalfKey);
+        var switchedPending = awaiting with { Method = to, Sale = switchedSale };
+        FiscalFirstSaveSafe(switchedPending, "fiscal-first: other-method not saved");
+        return new FiscalFirstOtherResult(switchedPending, null);
     }
 
     /// <summary>

@@ -136,7 +136,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             TableCode? table = codes.FirstOrDefault(c => string.Equals(c.Id, ((MoveTarget.Table)target).Id, StringComparison.OrdinalIgnoreCase));
             TableCode? fee = table is { ServiceFeeEnabled: true } ? table : null;
             MoveTarget.Table tgt = (MoveTarget.Table)target;
-            JsonObject src2 = new()
+            JsonObject newOrder = new()
             {
                 ["orderId"] = targetOrderId,
                 ["items"] = new JsonArray([.. plan.Moved.Select(m => (JsonNode?)m.DeepClone())]),
@@ -152,12 +152,12 @@ public sealed partial class PosOrderController : IAsyncDisposable
             };
             if (fee is not null)
             {
-                src2["serviceFee"] = new JsonObject { ["enabled"] = true, ["type"] = fee.ServiceFeeType, ["value"] = fee.ServiceFeeValue };
+                newOrder["serviceFee"] = new JsonObject { ["enabled"] = true, ["type"] = fee.ServiceFeeType, ["value"] = fee.ServiceFeeValue };
             }
             // Moved lines carry their tax rate; the new bill keeps the source's tax settings.
-            if (src?["tax"] is JsonObject tax) src2["tax"] = tax.DeepClone();
-            if (posActor is not null) src2["posActor"] = posActor.DeepClone();
-            SignalResult cr = await _orders.Actions.CreateOrderAsync(domain, targetOrderId, src2, loc.Id, ct);
+            if (src?["tax"] is JsonObject tax) newOrder["tax"] = tax.DeepClone();
+            if (posActor is not null) newOrder["posActor"] = posActor.DeepClone();
+            SignalResult cr = await _orders.Actions.CreateOrderAsync(domain, targetOrderId, newOrder, loc.Id, ct);
             // A success-looking retry/offline state is not a confirmed new bill: archive nothing until the canonical
             // target create has actually finished confirmation.
             if (!cr.Success || cr.DeliveryStatus == "pending") return new MoveLinesOutcome.Failed();

@@ -66,9 +66,9 @@ public static class PosScreenDiag
 
         // Longer suffixes go first. Removing "in" before "inches" would leave "ches" in "15
         // inches". Matches are removed anywhere in the text, not only at the end.
-        foreach (var hvost in new[] { "″", "\"", "”", "inches", "inch", "in" })
+        foreach (var suffix in new[] { "″", "\"", "”", "inches", "inch", "in" })
         {
-            t = t.Replace(hvost, "", StringComparison.OrdinalIgnoreCase);
+            t = t.Replace(suffix, "", StringComparison.OrdinalIgnoreCase);
         }
 
         // Inner spaces are dropped as well, so "15 . 6" still parses.

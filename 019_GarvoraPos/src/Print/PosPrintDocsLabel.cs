@@ -576,8 +576,8 @@ public static partial class PosPrintDocsLabel
         if (cur is not null)
             return new JsonObject { ["route"] = "tape", ["target"] = Tgt(cur), ["substituted"] = true, ["reason"] = "device_not_label_printer", ["tapeChars"] = TapeChars(cur) };
         if (auto) return new JsonObject { ["route"] = "none", ["reason"] = "no_label_printer" };
-        var sheet2 = DefaultSheetLayout(w, h);
-        var choices = new JsonArray(new JsonObject { ["output"] = "sheet", ["name"] = SheetName(sheet2) });
+        var defaultSheet = DefaultSheetLayout(w, h);
+        var choices = new JsonArray(new JsonObject { ["output"] = "sheet", ["name"] = SheetName(defaultSheet) });
         if (rcpt is not null) choices.Add(new JsonObject { ["output"] = "tape", ["name"] = rcpt["name"]?.DeepClone() });
         return new JsonObject { ["route"] = "ask", ["reason"] = "no_label_printer", ["choices"] = choices };
     }

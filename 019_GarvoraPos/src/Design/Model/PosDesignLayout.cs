@@ -136,13 +136,13 @@ public static class PosDesignLayout
         var seen = new HashSet<string>(StringComparer.Ordinal); // one zone per id
         if (o["zones"] is JsonObject zraw)
         {
-            int zc = 0;
+            int zoneCount = 0;
             foreach (var (zone, value) in zraw)
             {
                 // Invalid zone ids skip without using up the cap. Valid zones past MaxZones are
                 // skipped.
-                if (!PosDesignJson.IsId(zone) || zc >= MaxZones) continue;
-                zc++;
+                if (!PosDesignJson.IsId(zone) || zoneCount >= MaxZones) continue;
+                zoneCount++;
                 // An id already claimed by an earlier zone is dropped from later zones, so the
                 // first zone in object order wins. The hidden filter below reads the same seen
                 // set, so this pass must run first.

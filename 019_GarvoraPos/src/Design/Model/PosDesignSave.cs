@@ -346,34 +346,34 @@ public static class PosDesignSave
             fork = req.Workspace;
         }
         var tw = (JsonObject)ws[targetId]!;
-        var wff = ctx.FormFactor;
+        var formFactor = ctx.FormFactor;
         var until = (JsonObject)tw.DeepClone();
-        var wkey = PartKeyFor(until, wff);
+        var partKey = PartKeyFor(until, formFactor);
         // An empty op list never counts as category-only.
         var canHere = req.Ops.Count > 0 && req.Ops.All(o =>
             PosDesignJson.Str(o["op"]) is string t && Array.Exists(PosDesignOps.CategoryOps, c => c == t));
         // With a form factor that would edit the shared base, the base, and the design part when
-        // present, is first copied into forms[wff]. The edit then only overrides this form. Other
+        // present, is first copied into forms[formFactor]. The edit then only overrides this form. Other
         // forms already present are kept. Ops that are all category ops skip this, and so does an
         // empty op list.
-        if (wff != null && wkey == "base" && !canHere
+        if (formFactor != null && partKey == "base" && !canHere
             && until["layout"] is JsonObject plainLay)
         {
             var forms = new JsonObject();
             if (plainLay["forms"] is JsonObject fs)
                 foreach (var (k, v) in fs) forms[k] = v?.DeepClone();
-            forms[wff] = plainLay["base"]?.DeepClone();
+            forms[formFactor] = plainLay["base"]?.DeepClone();
             plainLay["forms"] = forms;
             if (until["design"]?["parts"] is JsonObject parts
                 && parts["base"] is JsonObject pBase)
-                parts[wff] = pBase.DeepClone();
-            wkey = wff;
+                parts[formFactor] = pBase.DeepClone();
+            partKey = formFactor;
         }
         // The edit goes into a clone, so `tw` keeps the pre-edit layout for the mirror comparison
         // below.
-        var op1 = PosDesignOps.Apply(until, wkey, req.Ops, appearance, ctx);
-        if (op1.Error is { } e1) return OpError(e1);
-        until = op1.Workspace!;
+        var applied = PosDesignOps.Apply(until, partKey, req.Ops, appearance, ctx);
+        if (applied.Error is { } e1) return OpError(e1);
+        until = applied.Workspace!;
         until["rev"] = (targetId == req.Workspace ? revSeed : RevOf(tw)) + 1;
         until["updatedAt"] = now;
         StampCatalog(until);

@@ -79,13 +79,13 @@ public static class PosDesignMetrics
 			if (dpmm is not null && !(dpmm <= 0))
 			{
 				var f = dpmm.Value;
-				var wmm = Math.Round(t.WidthDip / f, 1);
-				var hmm = Math.Round(t.HeightDip / f, 1);
+				var widthMm = Math.Round(t.WidthDip / f, 1);
+				var heightMm = Math.Round(t.HeightDip / f, 1);
 				// Sizes are rounded to 0.1 mm, and the 1e-9 slack lets a size that rounds exactly
 				// to the minimum pass. At 4 dip per mm, a 36 dip button gives 9.0 mm and meets the
 				// 9 mm touch minimum.
-				var ok = min is null || (wmm + 1e-9 >= min.Value && hmm + 1e-9 >= min.Value);
-				return new PosDesignTargetCheck(t.Id, wmm, hmm, min, money, ok, false);
+				var ok = min is null || (widthMm + 1e-9 >= min.Value && heightMm + 1e-9 >= min.Value);
+				return new PosDesignTargetCheck(t.Id, widthMm, heightMm, min, money, ok, false);
 			}
 
 			return new PosDesignTargetCheck(
