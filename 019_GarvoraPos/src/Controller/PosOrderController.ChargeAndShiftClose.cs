@@ -222,8 +222,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         };
         // The report is built from the already-closed record so it sees the final status and
         // counted cash.
-        var closed = current with { Report = LocalReport(current, countedCash) };
-        return closed;
+        return current with { Report = LocalReport(current, countedCash) };
     }
 
     public async Task<ShiftOps.LocalTotals?> LocalTotalsForCloseAsync(

@@ -199,32 +199,32 @@ public static class PosDesignSave
         if (all.Count >= 20) return null;
         var id = FreshId(file, ctx);
         var now = ctx.NowIso;
-        JsonNode dev = new JsonObject
+        JsonObject dev = new JsonObject
         {
             ["id"] = id,
             ["name"] = ProfileName(useOverride ? nameOverride : source["name"], source["id"], ctx.DeviceName),
             ["rev"] = 1,
             ["layout"] = source["layout"]?.DeepClone(),
         };
-        if (source["design"] is JsonObject src) ((JsonObject)dev)["design"] = src.DeepClone();
+        if (source["design"] is JsonObject src) dev["design"] = src.DeepClone();
         // An unrecognised form factor is stored as "any".
         var form = ctx.FormFactor is { } ff && Array.Exists(FormFactors, x => x == ff) ? ff : "any";
-        ((JsonObject)dev)["target"] = new JsonObject
+        dev["target"] = new JsonObject
         {
             ["kind"] = ctx.DeviceKind ?? "pos",
             ["form"] = form,
         };
-        ((JsonObject)dev)["deviceProfile"] = new JsonObject
+        dev["deviceProfile"] = new JsonObject
         {
             ["deviceId"] = ctx.DeviceId,
             ["at"] = now,
         };
-        ((JsonObject)dev)["basedOn"] = new JsonObject
+        dev["basedOn"] = new JsonObject
         {
             ["workspaceId"] = IdText(source["id"]),
             ["rev"] = RevOf(source),
         };
-        ((JsonObject)dev)["updatedAt"] = now;
+        dev["updatedAt"] = now;
         all[id] = dev;
         var routing = RoutingRaw(file);
         if (routing["byDevice"] is not JsonObject byDevice)
