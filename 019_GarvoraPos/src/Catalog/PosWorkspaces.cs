@@ -91,11 +91,11 @@ public static partial class PosWorkspaces
             sb.Append(ch is <= '\x1F' or '\x7F' or '\u2028' or '\u2029' ? ' ' : ch);
         var t = Spaces().Replace(sb.ToString(), " ").Trim();
         var outs = new System.Text.StringBuilder();
-        var uc = 0;
+        var runeCount = 0;
         // Truncation counts runes, not UTF-16 chars, so a surrogate pair is never split.
         foreach (var r in t.EnumerateRunes())
         {
-            if (uc++ >= max) break;
+            if (runeCount++ >= max) break;
             outs.Append(r.ToString());
         }
         // Trims again because the cut can end on a space. For example, "Bar main" with max 4 gives

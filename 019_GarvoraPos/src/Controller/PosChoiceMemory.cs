@@ -86,7 +86,7 @@ public sealed record PosChoiceMemory(PosChoiceScope Scope, string? ShiftId, IRea
     /// Null and empty ids both become "-". A '|' becomes '_' so an id cannot add key segments,
     /// which means "a|b" and "a_b" share a key.
     /// </summary>
-    private static string M(string? v) => string.IsNullOrEmpty(v) ? "-" : v.Replace('|', '_');
+    private static string KeySegment(string? v) => string.IsNullOrEmpty(v) ? "-" : v.Replace('|', '_');
 
     /// <summary>
     /// The shift is not part of the key; Recall checks it. Example: account "a", location "l",
@@ -94,8 +94,8 @@ public sealed record PosChoiceMemory(PosChoiceScope Scope, string? ShiftId, IRea
     /// "pos.choice.v1|a|l|i|-|o|orderType".
     /// </summary>
     public static string Key(PosChoiceScope scope, string group) =>
-        string.Join('|', Prefix, M(scope.AccountId), M(scope.LocationId), M(scope.InstallationId),
-            M(scope.WorkspaceId), M(scope.OperatorId), M(group));
+        string.Join('|', Prefix, KeySegment(scope.AccountId), KeySegment(scope.LocationId), KeySegment(scope.InstallationId),
+            KeySegment(scope.WorkspaceId), KeySegment(scope.OperatorId), KeySegment(group));
 
     private PosChoiceMemory Cleared() => this with { Records = new Dictionary<string, PosChoiceMemoryRecord>(StringComparer.Ordinal) };
 

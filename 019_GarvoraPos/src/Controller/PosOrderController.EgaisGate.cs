@@ -200,11 +200,11 @@ public sealed partial class PosOrderController
         // A finite, non-negative LineTotal is used as is. Otherwise unit price times quantity is
         // used, with a quantity of 0 or less counted as 1.
         var targets = items.Select(it =>
-            double.IsFinite(it.LineTotal) && it.LineTotal >= 0 ? mon(it.LineTotal)
-            : BillMoney.RoundLong(mon(it.UnitPrice) * (it.Qty > 0 ? it.Qty : 1))).ToList();
+            double.IsFinite(it.LineTotal) && it.LineTotal >= 0 ? MinorOf(it.LineTotal)
+            : BillMoney.RoundLong(MinorOf(it.UnitPrice) * (it.Qty > 0 ? it.Qty : 1))).ToList();
         // The floor covers the whole line, unit floor times quantity, so 300 × 2 gives 600 before
         // the minor-unit conversion.
-        var floors = items.Select(it => it.MinUnitPrice is { } mp && mp > 0 ? mon(mp * (it.Qty > 0 ? it.Qty : 1)) : 0L).ToList();
+        var floors = items.Select(it => it.MinUnitPrice is { } mp && mp > 0 ? MinorOf(mp * (it.Qty > 0 ? it.Qty : 1)) : 0L).ToList();
         var shares = RestSale.AllocateCheckDiscount(targets, checkDiscountMinor, floors);
         // A line is refused when its total minus its allocated share drops below its floor. Names
         // are de-duplicated.

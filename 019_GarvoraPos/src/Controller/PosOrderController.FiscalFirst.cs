@@ -72,7 +72,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         var one = new JsonArray(new JsonObject { ["mode"] = to, ["amount"] = amount });
         // On a resume the refund is sent again with the same operation id.
         var refund = await CorrectionOrFailAsync(correction,
-            Mop(refundOp, "income_refund", oldPays, items, amount), ct);
+            CorrectionBody(refundOp, "income_refund", oldPays, items, amount), ct);
         if (!refund.Ok)
         { return new FiscalFirstOtherResult(null, t.OtherFailed + (string.IsNullOrEmpty(refund.Error) ? "" : " (" + refund.Error + ")")); }
         if (half is null)
@@ -85,7 +85,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             awaiting = awaiting with { Sale = nextSale };
             FiscalFirstSaveSafe(awaiting, "fiscal-first: other-method half not saved");
         }
-        var move = await CorrectionOrFailAsync(correction, Mop(incomeOp, "income", one, items, amount), ct);
+        var move = await CorrectionOrFailAsync(correction, CorrectionBody(incomeOp, "income", one, items, amount), ct);
         if (!move.Ok)
         {
             // The refund exists, the income does not: the pending keeps its half for a retry.

@@ -134,10 +134,10 @@ public sealed partial class PosOrderController
     // ---------------- fiscal corrections ----------------
 
     /// <summary>A major-unit amount in minor units (kopecks), rounded half away from zero.</summary>
-    private static long mon(double major) => KotlinMath.RoundToLong(major * 100d);
+    private static long MinorOf(double major) => KotlinMath.RoundToLong(major * 100d);
 
     /// <summary>One correction receipt body: the kind, the payments and the items of the sale.</summary>
-    private static JsonObject Mop(string opId, string kind, JsonArray payments, JsonArray items, long amount) => new()
+    private static JsonObject CorrectionBody(string opId, string kind, JsonArray payments, JsonArray items, long amount) => new()
     {
         ["opId"] = opId,
         ["correctionKind"] = kind,

@@ -98,7 +98,7 @@ public static class PosDesignOps
 
     private static JsonObject TypedPart(Work w, string? k = null)
     {
-        k ??= w.K;
+        k ??= w.Part;
         var layout = PosDesignLayout.SanitizeLayout(RawLayout(w));
         return layout is null ? PosDesignLayout.EmptyPart() : (JsonObject)PosDesignLayout.PartOf(layout, k).DeepClone();
     }
@@ -110,7 +110,7 @@ public static class PosDesignOps
     /// </summary>
     private static void WritePart(Work w, JsonObject next, string? k = null)
     {
-        k ??= w.K;
+        k ??= w.Part;
         var prev = TypedPart(w, k);
         var layout = RawLayout(w);
         var raw = RawPart(w, k);
@@ -160,7 +160,7 @@ public static class PosDesignOps
 
     private static JsonObject? RawDesignPart(Work w, bool create, string? k = null)
     {
-        k ??= w.K;
+        k ??= w.Part;
         var design = RawDesign(w, create);
         if (design is null) return null;
         if (design["parts"] is not JsonObject parts)
@@ -933,11 +933,11 @@ public static class PosDesignOps
         public string Code { get; }
     }
 
-    private sealed class Work(JsonObject ws, bool hadDesign, string k, JsonObject? fallback, PosDesignContext ctx)
+    private sealed class Work(JsonObject ws, bool hadDesign, string part, JsonObject? fallback, PosDesignContext ctx)
     {
         public JsonObject Ws { get; } = ws;
         public bool HadDesign { get; } = hadDesign;
-        public string K { get; } = k;
+        public string Part { get; } = part;
         public JsonObject? Fallback { get; } = fallback;
         public PosDesignContext Ctx { get; } = ctx;
     }
