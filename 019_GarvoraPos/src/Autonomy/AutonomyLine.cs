@@ -2,5 +2,5 @@ using Garvora.Sync.Autonomy;
 
 namespace Garvora.Pos.Autonomy;
 
-/// <summary>One line of authority-exchange outcome copy, paired with its tone. POS.md §A.5.2.5.</summary>
+/// <summary>One line of authority-exchange outcome copy, paired with its tone.</summary>
 public sealed record AutonomyLine(string Text, AutonomyTone Tone);

@@ -1,12 +1,12 @@
 namespace Garvora.Pos.Card;
 
 /// <summary>
-/// Card-charge state model per plan §15.16.
+/// Card-charge state model.
 ///
 /// Charge identity is always <c>(CashierSessionId, LocalChargeSequence)</c>.
 /// A checkout order cannot complete while this charge is unresolved.
 ///
-/// Transitions (plan §15.16.2):
+/// Transitions:
 ///
 ///   Idle ──begin-charge──► Charging ──SUCCESS──► Idle/Reconciling
 ///                               │
@@ -37,7 +37,7 @@ public abstract record CardChargeState
 
     // ----- Reconciling: standalone terminal records approved sale; net pending upload -----
     /// <summary>Standalone terminal recorded the approved sale; server upload
-    /// pending. Checkout remains BLOCKED until the server confirms (plan §15.16.5).</summary>
+    /// pending. Checkout remains BLOCKED until the server confirms.</summary>
     public sealed record Reconciling(
         string TerminalName) : CardChargeState;
 
@@ -60,8 +60,7 @@ public abstract record CardChargeState
 
     // ----- Manual: operator-entered fallback; unauthorized until attendant approval -----
     /// <summary>Operator-entered manual fallback; unauthorized until attendant approval.
-    /// Counted as SEPARATE manual evidence, NOT as approved external-terminal evidence
-    /// (plan §15.16.7 DEC-F-S.7).</summary>
+    /// Counted as SEPARATE manual evidence, NOT as approved external-terminal evidence.</summary>
     public sealed record Manual(
         string TerminalName,
         long AmountMinor,

@@ -4,7 +4,7 @@ using System.Net.Http;
 namespace Garvora.Pos.Card;
 
 /// <summary>
-/// LAN 配對刷卡：經同區網 bridge 的 HTTPS + API key（設計 §2.5）。`pair` 回傳目前配對（null = 未配對）：
+/// LAN 配對刷卡：經同區網 bridge 的 HTTPS + API key。`pair` 回傳目前配對（null = 未配對）：
 /// 每次都重新取得配對，讓 IP 變動與憑證輪替得以吸收。
 /// </summary>
 public sealed class LanTerminalClient : BridgeTerminalClient

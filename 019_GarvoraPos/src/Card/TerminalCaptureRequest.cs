@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Garvora.Pos.Card;
 
 /// <summary>
-/// 請款請求（設計 §2.4 — 二段式）：必須 `confirm:true` 才收錢。`opId` 不可與同訂單另一次 capture 相同（ER — replay protection）；
+/// 請款請求（二段式）：必須 `confirm:true` 才收錢。`opId` 不可與同訂單另一次 capture 相同（ER — replay protection）；
 /// 「已請過又重送」由歸約端的 `AlreadyCaptured` 擋掉。
 /// </summary>
 public sealed record TerminalCaptureRequest(
@@ -29,7 +29,7 @@ public sealed record TerminalCaptureRequest(
 
 /// <summary>請款端點的歸約結果。</summary>
 /// <param name="Captured">對 gateway 真的完成了請款（含「replay — 早就請好了」，兩者皆代表這 <c>opId</c> 已收錢）。</param>
-/// <param name="Unknown">`outcome_unknown` — 請款可能發生，呼叫端**不可重送**（設計 §5：重送會拒絕；標記後續）。</param>
+/// <param name="Unknown">`outcome_unknown` — 請款可能發生，呼叫端**不可重送**（重送會拒絕；標記後續）。</param>
 /// <param name="AmountMinor">本次請款金額（整最小單位）— 防禦式：呼叫端拿來比對結帳金額，不一致就撤銷付款。</param>
 public sealed record TerminalCaptureResult(bool Captured, bool Unknown = false, long AmountMinor = 0, string? TransactionId = null, string? Error = null)
 {

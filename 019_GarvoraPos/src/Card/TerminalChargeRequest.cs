@@ -10,9 +10,9 @@ using System.Text.Json.Nodes;
 /// </summary>
 /// <param name="OpId">
 /// A host-minted operation id. It is the <c>opId</c> the terminal echoes
-/// inside the signed cancel token (CEN-440), so an abort aimed at *this*
+/// inside the signed cancel token, so an abort aimed at *this*
 /// charge can never land on the one that follows it — and it is the
-/// Operator Service <c>transactionId</c> (CEN-468).
+/// Operator Service <c>transactionId</c>.
 /// </param>
 /// <param name="AmountMinor">
 /// Integer minor units, strictly positive. The lifecycle machine refuses a
@@ -27,8 +27,8 @@ using System.Text.Json.Nodes;
 /// </param>
 /// <param name="Tip">
 /// The tip posture. Defaults to <see cref="ReaderTipRequest.VendorDefault"/>
-/// — no <c>tipping</c> block, so the vendor's own setting decides. This is
-/// what CEN-383 is after: an offline charge taps through with no tip screen.
+/// — no <c>tipping</c> block, so the vendor's own setting decides, and
+/// an offline charge taps through with no tip screen.
 /// </param>
 public sealed record TerminalChargeRequest(
     string OpId,

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Garvora.Pos.Card;
 
 /// <summary>
-/// How the cashier picks a tip on the terminal itself — ours or the device's own. POS.md §CA.2/§CA.3/§9.3.
+/// How the cashier picks a tip on the terminal itself — ours or the device's own.
 /// </summary>
 public enum TerminalTippingMode
 {
@@ -17,7 +17,7 @@ public enum TerminalTippingMode
     Off
 }
 
-/// <summary>Reads a carved <c>terminal.tipping</c> value; missing or unrecognised reads as the vendor's word. POS.md §CA.3.</summary>
+/// <summary>Reads a carved <c>terminal.tipping</c> value; missing or unrecognised reads as the vendor's word.</summary>
 public static class TerminalTippingModes
 {
     public static TerminalTippingMode Of(JsonNode? raw) => raw is JsonValue v
@@ -35,7 +35,7 @@ public static class TerminalTippingModes
         : TerminalTippingMode.Auto;
 }
 
-/// <summary>The department's tipping arrangement — the MODE and the CUSTOM-AMOUNT switch. POS.md §CA.3/§9.3.</summary>
+/// <summary>The department's tipping arrangement — the MODE and the CUSTOM-AMOUNT switch.</summary>
 /// <remarks>
 /// <para>Percentages and Eligible aren't settings: the first is a preset list, the second is the day's own due.</para>
 /// </remarks>
@@ -43,7 +43,7 @@ public sealed record ReaderTipSettings(
     TerminalTippingMode Mode = TerminalTippingMode.Auto,
     bool CustomAmount = false);
 
-/// <summary>The tipping prompt a capture carries. <see cref="Percentages"/> empty is "use the device's own" — absent, not removed. POS.md §CA.3/§9.3.</summary>
+/// <summary>The tipping prompt a capture carries. <see cref="Percentages"/> empty is "use the device's own" — absent, not removed.</summary>
 public sealed record TerminalTipPrompt(
     IReadOnlyList<int>? Percentages = null,
     long EligibleMinor = 0,
@@ -73,7 +73,7 @@ public sealed record TerminalTipPrompt(
         return h.ToHashCode();
     }
 
-    /// <summary>The wire object — array order stays the caller's word; the device sorts. POS.md §CA.3.</summary>
+    /// <summary>The wire object — array order stays the caller's word; the device sorts.</summary>
     public JsonObject ToJson()
     {
         var o = new JsonObject();
@@ -85,7 +85,7 @@ public sealed record TerminalTipPrompt(
     }
 }
 
-/// <summary>What the prompt turn (B-4) tells the device; absence everywhere is the vendor's word. POS.md §CA.3/§11.6.2.</summary>
+/// <summary>What the prompt turn tells the device; absence everywhere is the vendor's word.</summary>
 public sealed record ReaderTipRequest(TerminalTipPrompt? Tipping = null, bool NoTipping = false)
 {
     /// <summary>The device's own tip gesture.</summary>
@@ -101,8 +101,7 @@ public sealed record ReaderTipRequest(TerminalTipPrompt? Tipping = null, bool No
     /// The tip request for a card capture, from the department's settings, the ticket's tip and the amounts due.
     /// </summary>
     /// <remarks>
-    /// <para>The eligible amount goes out only when the subtotal is above zero and below the whole due. <see cref="PosCardCharge.JavaRound"/> rounds HALF_UP at .5
-    /// (§CA.3, DECIMAL.md Appendix D).</para>
+    /// <para>The eligible amount goes out only when the subtotal is above zero and below the whole due. <see cref="PosCardCharge.JavaRound"/> rounds HALF_UP at .5.</para>
     /// </remarks>
     public static ReaderTipRequest For(ReaderTipSettings settings, IReadOnlyList<int> presets, double subtotal, double due, double ticketTip)
     {

@@ -12,7 +12,7 @@ public sealed record CashRoundingReportRow(string Label, string Value, bool Fund
 
 /// <summary>
 /// Builds the optional round-up rows for the X / Z reports from a <see cref="CashReport"/>
-/// snapshot (ADR-0117) — single source for the teller printout AND the headless exports so the
+/// snapshot — single source for the teller printout AND the headless exports so the
 /// three outputs can't drift. A section with zero rounds on the shift is omitted (no empty
 /// clutter on the common day); the donation count also rides free (the same int the cash
 /// Received block reads). The per-fund breakdown (trader asked: "breakdown per round up charity,

@@ -5,7 +5,7 @@ namespace Garvora.Pos.Money;
 /// <summary>
 /// The one decision the lost uncertain-close answer turns on, and the one reading of a
 /// shift node's closeAttempt that answers it. Lives in the library, not in the sale-page
-/// script, so it can be a unit test rather than a live drawer counted in a browser (§3.5).
+/// script, so it can be a unit test rather than a live drawer counted in a browser.
 /// </summary>
 public static class CloseLostAnswer
 {
@@ -13,7 +13,7 @@ public static class CloseLostAnswer
 
     /// <summary>
     /// The read is the whole verdict: the second step in the spec's at-least-once order
-    /// is "read <c>GET /shifts/current</c>" (§3.5.4). There is deliberately no "the
+    /// is "read <c>GET /shifts/current</c>". There is deliberately no "the
     /// earlier drawer state was open" input.
     /// </summary>
     public static Decision Decide(CurrentShiftRead? now, string? shiftId,

@@ -4,37 +4,37 @@ using Garvora.Core.Models;
 namespace Garvora.Pos.Money;
 
 /// <summary>
-/// The corporate-account rules for the device (R24): the pure rules, so every one of them
+/// The corporate-account rules for the device: the pure rules, so every one of them
 /// is a test rather than a live corporate member in the middle of a sale.
 ///
 /// <list type="bullet">
 /// <item>The idempotency key, the redeem patch, the cap and coverage arithmetic and the
-///   apply gate (spec section 3.6.4).</item>
+///   apply gate.</item>
 /// </list>
 /// </summary>
 public static class CorporateAccounts
 {
     /// <summary>
-    /// One <c>redeemRef</c> per order across re-settlement, attempts and devices
-    /// (§3.6.4 step 5): the device writes nothing but this string.
+    /// One <c>redeemRef</c> per order across re-settlement, attempts and devices:
+    /// the device writes nothing but this string.
     /// </summary>
     public static string RedeemRef(string orderId) => "pos_" + orderId;
 
     /// <summary>
-    /// The step-3 cap (§3.6.4), identical on the server. Minor units stay integral; the
+    /// The cap, identical on the server. Minor units stay integral; the
     /// cap is halala-exact: <c>max(0, min(total, budget))</c>.
     /// </summary>
     public static long CapMinor(long amountDueMinor, long spendableMinor)
         => Math.Max(0L, Math.Min(amountDueMinor, spendableMinor));
 
     /// <summary>
-    /// Revised step 8 (§7.2): the order's REMAINING after the redeem, never below zero.
+    /// The order's REMAINING after the redeem, never below zero.
     /// </summary>
     public static long RemainingMinor(long amountDueMinor, long redeemedMinor)
         => Math.Max(0L, amountDueMinor - redeemedMinor);
 
     /// <summary>
-    /// Revised step 8's coverage test: a redeem one minor unit under the amount due still
+    /// The coverage test: a redeem one minor unit under the amount due still
     /// covers FULL, tolerating a device that rounded down.
     /// </summary>
     public static bool CoversFull(long amountDueMinor, long redeemedMinor)
@@ -67,7 +67,7 @@ public static class CorporateAccounts
     }
 
     /// <summary>
-    /// The 3.6.4 step 8 rule: a partial payment and corporate cannot BOTH be present.
+    /// The rule: a partial payment and corporate cannot BOTH be present.
     /// Corporate OUTRANKS a gift-card partial (it is the paying method); stale gift-card
     /// partials are replaced, not stacked.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Money;
 
 /// <summary>
-/// What a staff code resolved to (spec 3.6.4 step 3): the ACTIVE account only, already
+/// What a staff code resolved to: the ACTIVE account only, already
 /// valid and spendable. Preview, gates, progress and receipt all read THIS record.
 /// </summary>
 public sealed record CorporatePreview(string AccountId, string EmployeeName,

@@ -4,7 +4,7 @@ using Garvora.Orders.Data;
 namespace Garvora.Pos.Money;
 
 /// <summary>
-/// LIVE code-to-reason mapping (spec 3.6.4 step 3): the preview explains the refusal.
+/// LIVE code-to-reason mapping: the preview explains the refusal.
 /// A refusal strands nothing, so every code is checkout-side and recoverable.
 /// </summary>
 public static class CorporateRejects
@@ -26,7 +26,7 @@ public static class CorporateRejects
     };
 }
 
-/// <summary>Anything the endpoint refused or the wire lost (§3.6.4).</summary>
+/// <summary>Anything the endpoint refused or the wire lost.</summary>
 public sealed class CorporateException : Exception
 {
     public CorporateReject Reason { get; }

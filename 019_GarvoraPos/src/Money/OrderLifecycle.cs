@@ -94,10 +94,10 @@ public static class StoredValueWire
                     return pp;
                 })]);
             }
-            // plans/20 §9.1(С5) — пожертвование: отдельный ключ, не путать с tip. plans/23 §6.5 — `link` НЕ пишем.
+            // Пожертвование: отдельный ключ, не путать с tip. `link` НЕ пишем.
             if (storedValue.Donation is { } donation && donation.Amount > 0)
                 body["donation"] = donation.ToJson();
-            // plans/25.1 §3.2 — округление наличных: знаковая разница, пишется только при ненулевом значении.
+            // Округление наличных: знаковая разница, пишется только при ненулевом значении.
             if (storedValue.CashRounding != 0)
                 body["cashRounding"] = KotlinMath.Round2Up(storedValue.CashRounding);
             // Extra keys replace keys written above with the same name. The gift card and debt
@@ -108,7 +108,7 @@ public static class StoredValueWire
                 body["giftCardMinor"] = storedValue.GiftCardMinor;
             if (storedValue.GiftCardParts.Count > 0)
                 body["partials"] = new JsonArray([.. storedValue.GiftCardParts.Select(p => p.DeepClone())]);
-            // plans/13 §5.3 — заказ с непогашенным остатком долга: сумма долга и должник.
+            // Заказ с непогашенным остатком долга: сумма долга и должник.
             if (storedValue is { DebtMinor: > 0L, Debtor: { } debtor })
             {
                 body["debtMinor"] = storedValue.DebtMinor;
@@ -120,7 +120,7 @@ public static class StoredValueWire
         return body;
     }
 
-    /// <summary>Фискальные способности ККТ из статуса демона (§5.1): null = в статусе нет `capabilities`.</summary>
+    /// <summary>Фискальные способности ККТ из статуса демона: null = в статусе нет `capabilities`.</summary>
     public static FiscalPayCaps? FiscalPayCapsOf(JsonNode? status)
     {
         var caps = (status as JsonObject)?["capabilities"] as JsonObject;
@@ -137,11 +137,11 @@ public static class StoredValueWire
     }
 
     /// <summary>Способный к признаку фискальный тип для оплаты подарочным депозитом; без способности — `other`
-    /// (покрытие чека без расщепления, плательщик/карты — в metadata, §1.1).</summary>
+    /// (покрытие чека без расщепления, плательщик/карты — в metadata).</summary>
     public static string GiftCardFiscalPayMode(FiscalPayCaps? caps) =>
         caps?.PaymentKinds == true ? "prepaid" : "other";
 
-    /// <summary>Фискальный тип долговой части (plans/20 §7): `credit` при способности, иначе `other`.</summary>
+    /// <summary>Фискальный тип долговой части: `credit` при способности, иначе `other`.</summary>
     public static string DebtFiscalPayMode(FiscalPayCaps? caps) =>
         caps?.PaymentKinds == true ? "credit" : "other";
 
@@ -151,7 +151,7 @@ public static class StoredValueWire
         caps?.PaymentMethodSign != true ? null
             : hasOtherPayments ? "partial_payment_credit" : "credit";
 
-    /// <summary>Расщепление чека на фискальные оплаты (§7.2): депозит + авансы + корп. + онлайн-часть;
+    /// <summary>Расщепление чека на фискальные оплаты: депозит + авансы + корп. + онлайн-часть;
     /// остаток по способу, долг — последним.</summary>
     public static IReadOnlyList<(string Mode, int Minor)> FiscalSalePayments(
         int fiscalMinor,
@@ -252,7 +252,7 @@ public static class StoredValueWire
             : null;
 
     /// <summary>Чек пропускается только в режиме `exclude`, когда корпор. часть покрывает весь фискальный
-    /// итог одной оплатой, без авансов и без алкоголя/маркировки (§6.5).</summary>
+    /// итог одной оплатой, без авансов и без алкоголя/маркировки.</summary>
     public static bool CorporateReceiptSkipped(
         string mode,
         long corporateFiscalMinor,
@@ -263,7 +263,7 @@ public static class StoredValueWire
     {
         if (mode != "exclude") return false;
         if (corporateFiscalMinor <= 0 || fiscalMinor <= 0 || corporateFiscalMinor < fiscalMinor) return false;
-        // plans/23 §3 — продажа с авансом НЕ покрыта.
+        // Продажа с авансом НЕ покрыта.
         if (hasAdvances) return false;
         // The skip also needs the split to be exactly one payment equal to the corporate amount,
         // so any mixed payment prints the receipt.
@@ -271,7 +271,7 @@ public static class StoredValueWire
         return !hasAlcoholOrMarking;
     }
 
-    /// <summary>plans/21 §5.4 — признак способа расчёта для отдельных чеков: погашение долга — `credit_payment`,
+    /// <summary>Признак способа расчёта для отдельных чеков: погашение долга — `credit_payment`,
     /// продажа подарочной карты/абонемента — `advance`. Null без способности.</summary>
     public static string? StandaloneReceiptSign(StandaloneReceiptKind kind, FiscalPayCaps? caps) =>
         caps?.PaymentMethodSign != true ? null
@@ -321,7 +321,7 @@ public static class StoredValueWire
     }
 }
 
-/// <summary>План постфактум-заявки чаевых (§5.5): ровно два варианта, конструктор закрыт.</summary>
+/// <summary>План постфактум-заявки чаевых: ровно два варианта, конструктор закрыт.</summary>
 public abstract record TipAfterPlan
 {
     /// <summary>

@@ -24,7 +24,7 @@ namespace Garvora.Pos.Money;
 /// tweede seed.
 /// </para>
 /// <para>
-/// AP-18: de server is de admin-write-autoriteit; dit is uitsluitend client-acceptatie
+/// De server is de admin-write-autoriteit; dit is uitsluitend client-acceptatie
 /// van de opgeslagen staat — schrijven loopt NOOIT via deze sanitizer.
 /// </para>
 /// </summary>
@@ -86,7 +86,7 @@ public static class PosPermissions
     }
 
     /// <summary>Port van NodePosPermissions.sanitize — schoont de OPGESLAGEN JSON.
-    /// AP-18: autoriseert nooit iets; schrijven loopt NOOIT hierlangs.</summary>
+    /// Autoriseert nooit iets; schrijven loopt NOOIT hierlangs.</summary>
     public static PosPermissionsConfig Sanitize(JsonObject? raw)
     {
         // A missing or non-object "roles" gives an empty config, so every role resolves to its
@@ -121,7 +121,7 @@ public static class PosPermissions
 
     /// <summary>Port van NodePosPermissions.of: owner krijgt altijd de owner-default.
     /// Verder gebruikt de staff de sanitized config waar aanwezig, anders de
-    /// roldefault. AP-18: de ware lock zit server-side; dit is UX-spiegel.</summary>
+    /// roldefault. De ware lock zit server-side; dit is UX-spiegel.</summary>
     public static RolePermissions Of(string? role, PosPermissionsConfig? config)
     {
         // " Waiter " matches "waiter". A null role becomes "", which has no default and gets
@@ -161,7 +161,7 @@ public static class PosPermissions
 /// Shared PIN verification against the server.
 /// <para>
 /// <c>POST /admin/staff/pin/verify</c> with PIN or badge
-/// → <c>{ ok:true, operator }</c> or <c>{ ok:false }</c>. AP-18: server is authority,
+/// → <c>{ ok:true, operator }</c> or <c>{ ok:false }</c>. Server is authority,
 /// exactly what <see cref="PosPermissions.Of"/>/<see cref="PosPermissions.ForOperator"/>
 /// mirrors and never weakens.
 /// </para>

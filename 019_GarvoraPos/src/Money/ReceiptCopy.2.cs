@@ -28,7 +28,7 @@ public sealed record ReceiptItem
 }
 
 /// <summary>The operator stamped into the receipt — `Ticket` is the INTID (the staff card) resolved
-/// from the JWT email claim (GARVORA §10), masked + last-4 when printed.</summary>
+/// from the JWT email claim, masked + last-4 when printed.</summary>
 public sealed record ReceiptOperator
 {
     public required string Sub { get; init; }

@@ -1,9 +1,9 @@
 // ReceiptDelivery — the terminal outcome of the after‑sale receipt‑media
-// lifecycle (contracts §6), pure and client‑free.  OFD needs no request: the
+// lifecycle, pure and client‑free.  OFD needs no request: the
 // fiscal ticket carries the customer, so `Ofd` is terminal the moment the
 // entry is routed through it.  Sent / Failed belong to the paperless media
 // path (FiscalMode.Sms · Email); SmsUnavailable is a Garvora fiscal
-// pre‑condition (R8), not an FR 303 code.  A gate refusal is NOT an outcome —
+// pre‑condition, not an FR 303 code.  A gate refusal is NOT an outcome —
 // the after‑sale call then returns no delivery at all.
 
 
@@ -29,6 +29,6 @@ public abstract record ReceiptDelivery
    /// <summary>Sent — receipt delivered; To is the MASKED contact (it surfaces on the wire).</summary>
    public sealed record Sent(string To) : ReceiptDelivery;
 
-   /// <summary>Failed — the folded client reason (contracts R7).</summary>
+   /// <summary>Failed — the folded client reason.</summary>
    public sealed record Failed(ReceiptSendError Reason) : ReceiptDelivery;
 }

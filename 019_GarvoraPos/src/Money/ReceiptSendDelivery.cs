@@ -16,7 +16,7 @@ public static class ReceiptSendDelivery
 
    public static readonly TimeSpan FindDelay = TimeSpan.FromSeconds(1.5);
 
-   /// <summary>The after‑sale lifecycle (contracts §6): contact in → terminal outcome out.</summary>
+   /// <summary>The after‑sale lifecycle: contact in → terminal outcome out.</summary>
    public static async Task<ReceiptDelivery?> AfterSaleAsync(ReceiptContact contact, bool ofdDelivered,
       bool smsAvailable, Func<CancellationToken, Task<Receipt?>> findReceipt, ReceiptSendClient client,
       string? lang, Func<TimeSpan, CancellationToken, Task>? delay = null,

@@ -1,7 +1,7 @@
 // ReceiptSendStamp — Garvora's fiscal‑contact stamp.  It rides a SALE the caller
 // already built: the POS knows the buyer's contact only at the pay sheet, so
 // {SellPayload} cannot carry it — this carries it onto that POS's outbox payload
-// instead (contracts §2).
+// instead.
 //
 // It is armed ONLY when the venue fiscal is FR (the caller supplies `isRu`).
 // A non‑FR cash desk: isRu == false ⇒ nothing armed, a true no‑op pass‑through.

@@ -37,8 +37,7 @@ public static class PosCheckDiscount
     /// `amount`.</summary>
     public const string Amount = "amount";
     /// <summary>Fallback reason code for a discount without a catalog code —
-    /// "Скидка (ручная)", a valid catalog entry per `POS_AUTH.md` §2.6's
-    /// reason catalog.</summary>
+    /// "Скидка (ручная)", a valid entry of the reason catalog.</summary>
     public const string ManualCode = "discount.manual";
 
     /// <summary>The preset percentage caps the discount sheet's quick buttons
@@ -47,7 +46,7 @@ public static class PosCheckDiscount
     public static IReadOnlyList<int> Presets { get; } = [5, 10, 15, 20];
 
     /// <summary>Tight reason codes offered as quick-chips by the «Скидка на
-    /// чек» sheet (`docs/bill-adjustments-script.md` sc1's «Причина» row). The
+    /// чек» sheet's «Причина» row. The
     /// key is the chip's i18n key, the value the catalog code stamped onto
     /// <c>discount.reasonCode</c> (see <see cref="Draft"
     /// />). Codes outside this list are still honored via <see cref="ReasonCode"
@@ -84,7 +83,7 @@ public static class PosCheckDiscount
     /// the rule it would commit, or null when <paramref name="raw"/> isn't a
     /// usable positive number. <paramref name="type"/> is <c>"pct"</c> or
     /// <c>"amount"</c>; for <c>"pct"</c> the value is capped at 100 (the UI's
-    /// live-clamp, `docs/bill-adjustments-script.md` sc1's "Свой %" row);
+    /// live-clamp in the "Свой %" row);
     /// <c>"amount"</c> has no cap here — clamping to the subtotal happens
     /// downstream in <see cref="AmountMinor" />.
     /// <paramref name="labels"/> (the shell's active locale strings) lets a
@@ -109,7 +108,7 @@ public static class PosCheckDiscount
     }
 
     /// <summary>Resolves a free-form reason to its stable catalog id
-    /// (`POS_AUTH.md` §2.6's reason catalog): a chip's key maps to its code;
+    /// in the reason catalog: a chip's key maps to its code;
     /// the legacy "loyalty" default maps to <c>discount.loyalty</c>; a
     /// label-matched reason maps back to the same catalog entry's code when one
     /// resolves; anything else — or no reason at all — is
@@ -163,13 +162,12 @@ public static class PosCheckDiscount
             : (subtotal > 0 ? rule.Value / subtotal * 100 : 0);
 
     /// <summary>True when applying this rule to the given subtotal needs a
-    /// PIN approval under the active role's cap (`docs/bill-adjustments-script.md`
-    /// sc1's gold «Ставка» row); false without a role.</summary>
+    /// PIN approval under the active role's cap; false without a role.</summary>
     public static bool NeedsApproval(RolePermissions perm, PosCheckDiscountRule rule, double subtotal)
         => perm is not null && PosPermissions.DiscountNeedsApproval(perm, PercentOf(rule, subtotal));
 
     /// <summary>The rule's discount AMOUNT in the reference currency's MINOR
-    /// units — floats never carry money (`orders.md` §0.1). Clamped to the
+    /// units — floats never carry money. Clamped to the
     /// subtotal: a fixed amount covers at most the whole check. 0 when the
     /// rule is null (no discount applied).</summary>
     public static long AmountMinor(PosCheckDiscountRule? rule, double subtotal, string currency)
@@ -177,7 +175,7 @@ public static class PosCheckDiscount
             new MergeCheckRule(rule.Type, rule.Value, null, null), MergeMoney.ToMinorUnits(subtotal, currency), currency);
 
     /// <summary>The discount's MAJOR-unit money — <see cref="AmountMinor" />
-    /// converted back to major units (`orders.md` §0.1).</summary>
+    /// converted back to major units.</summary>
     public static double AmountOf(PosCheckDiscountRule? rule, double subtotal, string currency)
         => MergeMoney.ToMajorUnits(AmountMinor(rule, subtotal, currency), currency);
 
@@ -198,8 +196,7 @@ public static class PosCheckDiscount
 
     /// <summary>The display label for the applied chip's detail line —
     /// `"12%"` or `"300 ₸"` (an amount reads in the menu's own currency
-    /// symbol), plus the reason appended when given
-    /// (`docs/bill-adjustments-script.md` sc1's chip text).</summary>
+    /// symbol), plus the reason appended when given.</summary>
     public static string Detail(PosCheckDiscountRule rule, string currencySymbol)
     {
         string value = ValueLabel(rule, currencySymbol);

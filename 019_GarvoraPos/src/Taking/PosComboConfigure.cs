@@ -6,14 +6,13 @@ using Garvora.Pos.Money;
 
 namespace Garvora.Pos.Taking;
 
-/// <summary>Pure state behind the combo configure sheet (<c>docs/combos-script.md</c>
-/// §4 + §5). No toolkit here: this is the single authority over slot
+/// <summary>Pure state behind the combo configure sheet. No toolkit here: this is the single authority over slot
 /// filtering, default choices, required-slot validity, the configure-sheet
 /// surcharge and the blocked rows.</summary>
 public static class PosComboConfigure
 {
     /// <summary>True when the pick asks this sheet — an item with combo
-    /// slots (<c>docs/combos-script.md</c> §1.1).</summary>
+    /// slots.</summary>
     public static bool HasSlots(CdnMenuItem? item)
         => item is not null && PosComboSuggest.SlotsOf(item.ComboSlots).Count > 0;
 
@@ -86,8 +85,7 @@ public static class PosComboConfigure
 
     /// <summary>Slots the draft leaves invalid — a chosen option no longer on
     /// the slot, a blocked option, or no choice on a required slot — the sheet
-    /// lights red and Add stays disabled while any remain (<c>docs/
-    /// combos-script.md</c> §4.1).</summary>
+    /// lights red and Add stays disabled while any remain.</summary>
     public static IReadOnlyList<string> Missing(
         IReadOnlyList<CdnComboSlot>? slots,
         IReadOnlyDictionary<string, string>? draft,
@@ -117,8 +115,7 @@ public static class PosComboConfigure
         return missing;
     }
 
-    /// <summary>The configure sheet's surcharge math (<c>combos-script.md</c>
-    /// §1.1) — the summed <see cref="PosComboSuggest.ChoiceDelta" /> of the
+    /// <summary>The configure sheet's surcharge math — the summed <see cref="PosComboSuggest.ChoiceDelta" /> of the
     /// draft, rounded HALF-UP to cents.</summary>
     public static double DraftSurcharge(
         IReadOnlyList<CdnComboSlot>? slots,
@@ -148,8 +145,7 @@ public static class PosComboConfigure
         : isRu && ruMarking ? PosComboBlock.RuMarking
         : null;
 
-    /// <summary>The one «is this a combo line» test (<c>docs/combos-script.md</c>
-    /// §1, §7): combo identity — a configured selection OR a parent that
+    /// <summary>The one «is this a combo line» test: combo identity — a configured selection OR a parent that
     /// carries slots — and NEVER a companion's face.
     /// <paramref name="menuItem"/> is the menu index lookup; returning null
     /// for an id is allowed (a line whose item is gone still counts when it
@@ -168,7 +164,7 @@ public static class PosComboConfigure
 
     /// <summary>The line «⚙ Состав» edits, if any: the selected line when
     /// live and combo; else the newest such line, saved tab first then the
-    /// unsaved one (<c>docs/combos-script.md</c> §6).</summary>
+    /// unsaved one.</summary>
     public static TicketLine? TargetLine(TakingUi t, string? selectedLineId, Func<string, CdnMenuItem?> menuItem)
     {
         // On a posted order the unsaved draft tab is not searched.

@@ -6,7 +6,7 @@ using Garvora.Orders.Logic;
 
 namespace Garvora.Pos.Taking;
 
-/// <summary>The POS “Open orders” search modal logic (POS-PARITY-EXPECTATIONS §5.6). Pure — no UI refs.</summary>
+/// <summary>The POS “Open orders” search modal logic. Pure — no UI refs.</summary>
 public static class PosOpenBills
 {
     /// <summary>Rows <see cref="SearchMin"/> or fewer → no search control (platform).</summary>

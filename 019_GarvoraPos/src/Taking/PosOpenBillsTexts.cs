@@ -2,11 +2,11 @@ namespace Garvora.Pos.Taking;
 
 /// <summary>
 /// The fixed, localisable words around <see cref="PosOpenBillsComposer"/>'s
-/// tiles — its find-a-seated-table bar (013.md §12) and every tile chrome word
-/// that shared the take screen's <c>PosBuildUi</c> through PB-4 until PB-7. They
+/// tiles — its find-a-seated-table bar and every tile chrome word
+/// that shared the take screen's <c>PosBuildUi</c>. They
 /// are here, not in <c>PosBuildUi</c>, only because <c>Garvora.Pos</c> cannot
 /// reference an App project; <c>PosBuildUi</c> mirrors each by an
-/// AOT-verifiable sentinel (constitution 8). Translated into every
+/// AOT-verifiable sentinel. Translated into every
 /// curated-shell locale; anything else — a cashier's own tongue — reads as
 /// English, the universal fallback.
 /// </summary>
@@ -38,7 +38,7 @@ public sealed record PosOpenBillsTexts
     /// <summary>"{seated} · {idle} since the last order" — the last order taken.</summary>
     public string DescribeOrder { get; init; } = "Seated {seated} · {idle} since the last order";
 
-    /// <summary>"{seated} · {idle} since the last dish was served" — the kitchen's latest mark, when it is the later one (PB-7).</summary>
+    /// <summary>"{seated} · {idle} since the last dish was served" — the kitchen's latest mark, when it is the later one.</summary>
     public string DescribeServed { get; init; } = "Seated {seated} · {idle} since the last dish was served";
 
     /// <summary>Appended to an inattentive meta line; begins disambiguated ("— table needs attention").</summary>

@@ -137,11 +137,11 @@ public static partial class PosTicketWeb
 		t.GuestChipLabel.Replace("{n}",
 			guests is { } n ? n.ToString(CultureInfo.InvariantCulture) : "—", StringComparison.Ordinal);
 
-	/// <summary>The guest stepper draft's localStorage values in brace notation (card 0620):
+	/// <summary>The guest stepper draft's localStorage values in brace notation:
 	/// minus lands on max(1, n−1), plus on min(99, n+1) and commit stores max(1, min(99, n)) — the
 	/// SwiftUI mirror rejects a too-large typed number outright (minus falls back to 1, plus to 99),
 	/// but the web commit STORE silently clamps typed numbers (guests are head counts, never an
-	/// error). 0 is the unset sentinel (item 26d: the device fills guests only after it closes —
+	/// error). 0 is the unset sentinel (the device fills guests only after it closes —
 	/// never a guessed most-common party size).</summary>
 	public static int GuestDraftMinus(int? draft) =>
 		Math.Max(1, (draft is > 0 ? draft.Value : 1) - 1);
@@ -165,8 +165,7 @@ public static partial class PosTicketWeb
 	/// same convention</b> "pos_guests_sites.json" carries for members), and it makes a row ON
 	/// its own — at the settings "정상" tune (online orders off) the site must read
 	/// exactly like today (an empty row n later absent) while guests exist. Folded to
-	/// the row's "···" trailing when rich elements are configured into it (floor correction
-	/// item 25: members row "Richer than the chip"); guests alone keep the corrected compact
+	/// the row's "···" trailing when rich elements are configured into it; guests alone keep the corrected compact
 	/// placement also inline with the table timer.</summary>
 	public static bool OnlineOrdersInRow(PosViewSettings view, bool guestsInline, bool moreOpen) =>
 		OpenOrdersOn(view) && (guestsInline || moreOpen);
@@ -174,20 +173,20 @@ public static partial class PosTicketWeb
 	/// <summary>The upsell fold-row plate: 💡 with the AVAILABLE-offer count (the corrected
 	/// indicator, 2026-05-20 — includes offers CONDITIONALLY hidden for the open ticket; the order's
 	/// own choices are counted separately by the dock). Calm, not pulsing, per the
-	/// selling-chrome rule (item 25: "stays silent unless something is
+	/// selling-chrome rule ("stays silent unless something is
 	/// actionable").</summary>
 	public static string UpsellFoldLabel(int count) => "💡 " + count.ToString(CultureInfo.InvariantCulture);
 
 	/// <summary>Header fold/unfold toggle (SwiftUI <c>header_toggle_on/off</c>): rich = compact
 	/// (unfold), compact = rich (fold).
-	/// Z axis (card 0620): UNFOLD renders ONLY on the compact custom-stack site (everything
-	/// rich when folded — Swift parity 4-O3); FOLD on every rich header site.</summary>
+	/// Z axis: UNFOLD renders ONLY on the compact custom-stack site (everything
+	/// rich when folded — Swift parity); FOLD on every rich header site.</summary>
 	public static bool HeaderToggle(PosTicketHeaderMode mode) => mode == PosTicketHeaderMode.Compact;
 
 	/// <summary>The "···" more-segment on the always-minimal Glanceable-Cached header — closing
 	/// the rich rows, or a setting parked somewhere rich would never render (the collapsed
 	/// mode is a ViewState overlay: the stored sites JSON's collapse keys have no writer, so the
-	/// web folds WITHIN the rich rows — 4-O5 item 19(i)). Headerless presentations keep it
+	/// web folds WITHIN the rich rows). Headerless presentations keep it
 	/// whereever the floor parked it.</summary>
 	public static bool HeaderMoreShown(PosTicketHeaderMode mode, bool toggled) => mode == PosTicketHeaderMode.Expanded || toggled;
 
@@ -211,7 +210,7 @@ public static partial class PosTicketWeb
 	/// a picker sheet). Taking-surface layout — serviceModeTakingView() picker
 	/// visibility: the tab name REPLACES the routine /
 	/// "Table" label whenever the service modal — the 정상 value for the move tools;
-	/// the old hidden-by-default mis-anchor restored 2026-05-20, 장부 A11). SwiftUI condition
+	/// the old hidden-by-default mis-anchor restored 2026-05-20). SwiftUI condition
 	/// parity: table service && picker on && table routine && table chosen.</summary>
 	public static bool TabNameInHeader(TakingUi ui, PosServiceMode mode) =>
 		mode == PosServiceMode.Table && Flag(ui.View, "showTablePicker")
@@ -220,7 +219,7 @@ public static partial class PosTicketWeb
 	/// <summary>Open-orders control enabled (SwiftUI show_open_orders).</summary>
 	/// <summary>Whether THIS presentation's stored site ships the open-orders control — the
 	/// tablet site's OFF is the "정상" tune (online orders handled elsewhere at this shop), and
-	/// the site then must read exactly like today (floor correction item 25) until someone
+	/// the site then must read exactly like today until someone
 	/// turns it on through the toolbar.</summary>
 	public static bool OpenOrdersOn(PosViewSettings view) => Flag(view, "showOpenOrders");
 
@@ -354,7 +353,7 @@ public static partial class PosTicketWeb
 		return string.Join(" · ", placeholders);
 	}
 
-	/// <summary>Sticky-dock supply (card 0620): ONE display-only Total from the already-loaded ticket
+	/// <summary>Sticky-dock supply: ONE display-only Total from the already-loaded ticket
 	/// (service fee + delivery lines included) — the value the charging surface's Total row reads,
 	/// composed from the same keys <c>PosTicketWeb.wireTab</c> sums for the redirect-time amount.
 	/// Local numbers, so no online lock; no money written from it (承认: supply, not intent).</summary>

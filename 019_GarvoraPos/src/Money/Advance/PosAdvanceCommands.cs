@@ -3,7 +3,7 @@ using Garvora.Pos.Catalog;
 namespace Garvora.Pos.Money.Advance;
 
 /// <summary>
-///     AD-297 Avans: the advance command rule, gated on a location fact.
+///     Avans: the advance command rule, gated on a location fact.
 /// </summary>
 public static class PosAdvanceCommands
 {

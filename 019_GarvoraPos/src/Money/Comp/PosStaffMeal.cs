@@ -11,8 +11,8 @@ using Garvora.Pos.Money.Staff;
 namespace Garvora.Pos.Money.Comp;
 
 /// <summary>
-///     AD-297 one-time 100% comp staff/guest meal. Pure (no store/UI);
-///     uses the AD-034 canonical-order message shape and the existing
+///     One-time 100% comp staff/guest meal. Pure (no store/UI);
+///     uses the canonical-order message shape and the existing
 ///     manager comp-approval dialog.
 /// </summary>
 public static class PosStaffMeal
@@ -21,7 +21,7 @@ public static class PosStaffMeal
     public const string SettingsKey = "staffMeal";
     public const int NoteMax = 200;
 
-    /// <summary>Spec §5.5 fixed audit reasonCode per kind.</summary>
+    /// <summary>The fixed audit reasonCode per kind.</summary>
     public static string ReasonCode(string kind)
     {
         // Any kind other than "guest", including null, maps to the staff code.
@@ -233,7 +233,7 @@ public static class PosStaffMeal
     }
 
     /// <summary>
-    ///     Şirket Yemeği day dialog — AD-306. The operator's saved meals for
+    ///     Şirket Yemeği day dialog. The operator's saved meals for
     ///     one day grouped into one row per person with an aggregate amount
     ///     and a today-total footer, reported through the SAME
     ///     <see cref="StaffMealEntry"/> source + <see cref="OfDay"/> day-key
@@ -246,7 +246,7 @@ public static class PosStaffMeal
     }
 
     /// <summary>
-    ///     Day summary with a wire-name resolver (AD-306 follow-up): a
+    ///     Day summary with a wire-name resolver: a
     ///     <c>staff</c> meal's persisted <c>staffName</c> may hold the raw
     ///     login wire name (legacy / non-roster attribution). When given,
     ///     <paramref name="nameOf"/> resolves the registry display name the
@@ -299,7 +299,7 @@ public static class PosStaffMeal
     ///     Client-side input problem (bridge still has the final word):
     ///     a staff meal needs the picked person; a guest meal needs a
     ///     non-blank note (the endpoint's note is its verification
-    ///     reference, 222f / AD-297). Else <see cref="StaffMealProblem.None"/>.
+    ///     reference). Else <see cref="StaffMealProblem.None"/>.
     /// </summary>
     public static StaffMealProblem Problem(StaffMealDraft d)
     {
@@ -350,7 +350,7 @@ public static class PosStaffMeal
 
     /// <summary>
     ///     Canonical order patch: the full %100 check discount (no
-    ///     itemDiscount — decision end of §5.3; AD-170) + the persisted
+    ///     itemDiscount) + the persisted
     ///     <c>staffMeal</c> record. <paramref name="by"/>/<paramref name="approvedBy"/>
     ///     are the cashier (current login) and the manager who authorized.
     /// </summary>
@@ -431,7 +431,7 @@ public static class PosStaffMeal
             subtotal > 0 ? Math.Round(subtotal * 100d, MidpointRounding.AwayFromZero) / 100d : 0d);
 
     /// <summary>
-    ///     Picker catalog (spec §5.7): registry entries with a login and a
+    ///     Picker catalog: registry entries with a login and a
     ///     display name, not marked <c>active == false</c>, that serve at
     ///     this location (no or empty <c>locationIds</c> = all), sorted by
     ///     name.

@@ -16,7 +16,7 @@ public sealed record PayLinkView(string Id, string State, string Channel, double
         : State;
 }
 
-/// <summary>The outcome of a write, as the cinema decides it (§10.3.4): a created link the tile now holds, or a server
+/// <summary>The outcome of a write, as the cinema decides it: a created link the tile now holds, or a server
 /// refusal carrying its <c>error_code</c> — drawn as the server's own words, never re-derived.</summary>
 public abstract record PayLinkCall
 {
@@ -38,7 +38,7 @@ public sealed record PayLinkGiven
     /// <summary>The business country, to read the rule artifact for; empty when the business did not say.</summary>
     public string Country { get; init; } = "";
 
-    /// <summary>Whether this terminal has a network at all (Rule 2; "web" in §10.3.2).</summary>
+    /// <summary>Whether this terminal has a network at all.</summary>
     public bool Online { get; init; } = true;
 
     /// <summary>Whether the payments service itself is reachable — pay links ride it.</summary>
@@ -56,7 +56,7 @@ public sealed record PayLinkGiven
     /// <summary>The business's current settings.</summary>
     public JsonNode? Settings { get; init; }
 
-    /// <summary>Whether the enabled KKT reports internet settlements — the only device that can take the call (§10.3.2).</summary>
+    /// <summary>Whether the enabled KKT reports internet settlements — the only device that can take the call.</summary>
     public bool KktInternetSettlements { get; init; }
 
     /// <summary>Whether the business country's ecommerce payment rules could be read. A KKT proves the KIND of taker; the
