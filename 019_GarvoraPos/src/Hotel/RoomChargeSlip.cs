@@ -178,14 +178,14 @@ public static partial class RoomChargeSlipPaper
         var room = (d.RoomLabel ?? "").Trim();
         // Room text is capped at 40 characters. With no room the row is still the bare room label,
         // so the meta row always has at least that.
-        var proom = (B["room"] + " " + (room.Length > 40 ? room[..40] : room)).Trim();
+        var roomLine = (B["room"] + " " + (room.Length > 40 ? room[..40] : room)).Trim();
         var ts = DateText(d.At, d.TimeZone);
         var order = !string.IsNullOrEmpty(d.OrderNumber) ? PaperNum.Fill(L["order"], ("n", d.OrderNumber)) : "";
         var sub = new List<string> { L["roomChargeTitle"] };
         var name = (d.GuestName ?? "").Trim();
         // The guest name is shown only when its block is on and the name is non-blank, capped at
         // 60, e.g. "Room 111 · John".
-        var meta = string.Join(" · ", new[] { proom, o.GuestName && name.Length > 0 ? (name.Length > 60 ? name[..60] : name) : null }.Where(x => x is { Length: > 0 }));
+        var meta = string.Join(" · ", new[] { roomLine, o.GuestName && name.Length > 0 ? (name.Length > 60 ? name[..60] : name) : null }.Where(x => x is { Length: > 0 }));
         if (meta.Length > 0) sub.Add(meta);
         // Order and time are each optional, and the row is omitted when both are empty.
         var ot = string.Join(" · ", new[] { order, ts }.Where(x => x is { Length: > 0 }));
@@ -205,7 +205,7 @@ public static partial class RoomChargeSlipPaper
             // The stub repeats room, order and amount so the cashier keeps them after the slip is
             // torn off.
             foot.AddRange(new[] { "", L["cutHere"], L["stubTitle"],
-                string.Join(" · ", new[] { proom, order }.Where(x => x is { Length: > 0 })),
+                string.Join(" · ", new[] { roomLine, order }.Where(x => x is { Length: > 0 })),
                 L["amount"] + ": " + Money(d.Amount, d.Currency) });
             if (ts.Length > 0) foot.Add(ts);   // the slip time under the tear line
         }

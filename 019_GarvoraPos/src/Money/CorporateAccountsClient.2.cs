@@ -9,13 +9,13 @@ namespace Garvora.Pos.Money;
 /// who/what/balance WITHOUT touching the balance; redeem is the single counter write.
 /// </summary>
 public sealed class CorporateAccountsClient {
-    private readonly MoneyPost awa;
+    private readonly MoneyPost _post;
 
     /// <summary>The base path of the corporate-account endpoints.</summary>
     public const string BasePath = "/admin/commerce/corporate-accounts";
 
     public CorporateAccountsClient(MoneyPost post) {
-        awa = post;
+        _post = post;
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class CorporateAccountsClient {
 
     private async Task<JsonObject> CallAsync(string path, JsonObject body, CancellationToken ct) {
         try {
-            return await awa(BasePath + path, body, ct).ConfigureAwait(false);
+            return await _post(BasePath + path, body, ct).ConfigureAwait(false);
         } catch (StaffApiException e) when (e.Status == 0) {
             throw new CorporateException(CorporateReject.Unavailable);
         } catch (StaffApiException e) {
@@ -111,11 +111,11 @@ public sealed record CorporateUiState {
 /// <summary>The in-checkout guest type-ahead's directory — the brand's customers.db, pulled
 /// from the DB bucket and read locally.</summary>
 public sealed class GuestDirectory {
-    private readonly Func<CancellationToken, Task<bool>> awm;
-    private readonly Func<CancellationToken, Task<string?>> awn;
-    private readonly Func<string, string, CancellationToken, Task<byte[]>> awo;
-    private readonly MoneyPost awp;
-    private readonly string awq;
+    private readonly Func<CancellationToken, Task<bool>> _available;
+    private readonly Func<CancellationToken, Task<string?>> _ownerId;
+    private readonly Func<string, string, CancellationToken, Task<byte[]>> _getBytes;
+    private readonly MoneyPost _post;
+    private readonly string _cacheDir;
 
     /// <summary>The brand's DB bucket.</summary>
     public const string DbBucket = "db.storage.example";
@@ -131,11 +131,11 @@ public sealed class GuestDirectory {
         Func<string, string, CancellationToken, Task<byte[]>> getBytes,
         MoneyPost post,
         string cacheDir) {
-        awm = available;
-        awn = ownerId;
-        awo = getBytes;
-        awp = post;
-        awq = cacheDir;
+        _available = available;
+        _ownerId = ownerId;
+        _getBytes = getBytes;
+        _post = post;
+        _cacheDir = cacheDir;
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed class GuestDirectory {
         if (!await SafeAvailable(ct).ConfigureAwait(false)) return [];
         string? owner;
         try {
-            owner = await awn(ct).ConfigureAwait(false);
+            owner = await _ownerId(ct).ConfigureAwait(false);
         } catch (Exception e) when (e is not OperationCanceledException) {
             owner = null;
         }
@@ -157,12 +157,12 @@ public sealed class GuestDirectory {
 
         byte[] bytes;
         try {
-            bytes = await awo(DbBucket, $"users/{owner}/customers/customers.db", ct).ConfigureAwait(false);
+            bytes = await _getBytes(DbBucket, $"users/{owner}/customers/customers.db", ct).ConfigureAwait(false);
         } catch (Exception e) when (e is not OperationCanceledException) {
             return [];
         }
         try {
-            string dir = Path.Combine(awq, "customers-db");
+            string dir = Path.Combine(_cacheDir, "customers-db");
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "customers.db");
             // Each load overwrites the cached file, so the directory always reflects the latest
@@ -188,7 +188,7 @@ public sealed class GuestDirectory {
             if (displayName is { Length: > 0 }) {
                 body["displayName"] = displayName;
             }
-            await awp("/customers/manual", body, ct).ConfigureAwait(false);
+            await _post("/customers/manual", body, ct).ConfigureAwait(false);
             return true;
         } catch (Exception e) when (e is not OperationCanceledException) {
             return false;
@@ -199,7 +199,7 @@ public sealed class GuestDirectory {
     /// A throwing availability check counts as off, except cancellation, which propagates.
     /// </summary>
     private async Task<bool> SafeAvailable(CancellationToken ct) {
-        try { return await awm(ct).ConfigureAwait(false); }
+        try { return await _available(ct).ConfigureAwait(false); }
         catch (Exception e) when (e is not OperationCanceledException) { return false; }
     }
 

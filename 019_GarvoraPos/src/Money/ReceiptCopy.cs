@@ -106,7 +106,7 @@ public static class ReceiptCopy
 
         // A currency stored on the receipt overrides the one passed in.
         string cy = string.IsNullOrWhiteSpace(rc.Currency) ? currency : rc.Currency;
-        string smi(double n) => CashSlips.Money(n, cy);
+        string money(double n) => CashSlips.Money(n, cy);
         bool isRefund = rc.Type == "refund";
         brand ??= ReceiptBrandingLines.None;
         var head = new List<string> { l.CopyTitle };
@@ -132,28 +132,28 @@ public static class ReceiptCopy
             lines.Add(new PrintLine("cols", Left: qt, Right: Amount(it.LineTotal, cy)));
         }
         lines.Add(new PrintLine("rule"));
-        lines.Add(new PrintLine("cols", Left: l.Subtotal, Right: smi(rc.Subtotal)));
-        if (rc.ServiceFee != 0) lines.Add(new PrintLine("cols", Left: l.ServiceFee, Right: smi(rc.ServiceFee)));
-        if (rc.Tip != 0) lines.Add(new PrintLine("cols", Left: l.Tip, Right: smi(rc.Tip)));
+        lines.Add(new PrintLine("cols", Left: l.Subtotal, Right: money(rc.Subtotal)));
+        if (rc.ServiceFee != 0) lines.Add(new PrintLine("cols", Left: l.ServiceFee, Right: money(rc.ServiceFee)));
+        if (rc.Tip != 0) lines.Add(new PrintLine("cols", Left: l.Tip, Right: money(rc.Tip)));
         if (rc.Discount is { Amount: > 0 } rd)
         {
             string? dt = string.IsNullOrWhiteSpace(rd.Label) ? l.Discount : rd.Label;
             string dl = rd.Percent is double dp ? dt + " (−" + QtyText(dp) + "%)" : dt;
-            lines.Add(new PrintLine("cols", Left: dl, Right: "−" + smi(rd.Amount)));
+            lines.Add(new PrintLine("cols", Left: dl, Right: "−" + money(rd.Amount)));
         }
         // Donation and rounding lines never appear on refunds, and they are skipped when their
         // label is empty.
         if (!isRefund && rc.PaperDonation is { Amount: > 0 } dn && l.Donation.Length > 0)
             lines.Add(new PrintLine("cols",
-                Left: l.Donation.Replace("{fund}", dn.FundName, StringComparison.Ordinal), Right: smi(dn.Amount)));
+                Left: l.Donation.Replace("{fund}", dn.FundName, StringComparison.Ordinal), Right: money(dn.Amount)));
         if (!isRefund && rc.PaperRounding != 0 && l.Rounding.Length > 0)
             lines.Add(new PrintLine("cols", Left: l.Rounding,
-                Right: PosCashRounding.Signed(rc.PaperRounding, smi)));
+                Right: PosCashRounding.Signed(rc.PaperRounding, money)));
         {
             string totalLabel = isRefund ? l.RefundTotal : l.Total;
             lines.Add(bigTotal
-                ? new PrintLine(Text: totalLabel + " " + smi(rc.Total), Align: "center", Bold: true, Size: 2)
-                : new PrintLine("cols", Left: totalLabel, Right: smi(rc.Total), Bold: true));
+                ? new PrintLine(Text: totalLabel + " " + money(rc.Total), Align: "center", Bold: true, Size: 2)
+                : new PrintLine("cols", Left: totalLabel, Right: money(rc.Total), Bold: true));
         }
         lines.Add(new PrintLine("cols", Left: l.Payment, Right: PayLabel(rc.PayMethod, l)));
         // Change prints only for non-refund cash payments with a positive change amount, and it
@@ -161,8 +161,8 @@ public static class ReceiptCopy
         if (!isRefund && string.Equals(rc.PayMethod, "cash", StringComparison.OrdinalIgnoreCase)
             && rc.Change is double ch && ch > 0)
             lines.Add(bigTotal
-                ? new PrintLine(Text: l.Change + " " + smi(rc.Change ?? 0), Align: "center", Bold: true, Size: 2)
-                : new PrintLine("cols", Left: l.Change, Right: smi(rc.Change ?? 0)));
+                ? new PrintLine(Text: l.Change + " " + money(rc.Change ?? 0), Align: "center", Bold: true, Size: 2)
+                : new PrintLine("cols", Left: l.Change, Right: money(rc.Change ?? 0)));
         if (isRefund && !string.IsNullOrWhiteSpace(rc.Reason))
             lines.Add(new PrintLine("cols", Left: l.RefundReason, Right: rc.Reason!));
         // The not-fiscal notice always closes the footer text, after any branding footer lines.
@@ -170,14 +170,14 @@ public static class ReceiptCopy
         // The footer code prints only on sale receipts and only when there is no claim QR, so the
         // claim QR wins and at most one of the two appears. The claim QR below still prints on
         // refunds.
-        if (footerCode is { Data: { } goqd } && !string.IsNullOrWhiteSpace(goqd) && !isRefund)
+        if (footerCode is { Data: { } footerData } && !string.IsNullOrWhiteSpace(footerData) && !isRefund)
         {
             if (string.IsNullOrWhiteSpace(claimQr?.Data))
             {
                 lines.Add(new PrintLine("feed", Count: 1));
                 lines.Add(footerCode.Kind == "code128"
-                    ? new PrintLine("barcode", Align: "center", Code: goqd)
-                    : new PrintLine("qr", Align: "center", Code: goqd, Module: 5));
+                    ? new PrintLine("barcode", Align: "center", Code: footerData)
+                    : new PrintLine("qr", Align: "center", Code: footerData, Module: 5));
                 if (!string.IsNullOrWhiteSpace(footerCode.Caption))
                     lines.Add(new PrintLine(Text: footerCode.Caption, Align: "center"));
             }

@@ -115,12 +115,12 @@ internal sealed class ReceiptSchema
             // The first negative leg is the removed tender and the first positive leg the added
             // one.
             var refund = payments.FirstOrDefault(p => p.Amount < 0);
-            var refund2 = payments.FirstOrDefault(p => p.Amount > 0);
+            var addedLeg = payments.FirstOrDefault(p => p.Amount > 0);
             // A tender switch is one removed and one added leg; without an added leg the new mode
             // falls back to the row's pay_method and the amount to the removed leg's.
-            var newMode = refund2?.Mode ?? StrOrNull(row, 2);
+            var newMode = addedLeg?.Mode ?? StrOrNull(row, 2);
             // Example: a lone removed leg of -12.5 with pay_method "card" gives card for 12.5.
-            var addedAmount = refund2?.Amount ?? (refund == null ? 0 : -refund.Amount);
+            var addedAmount = addedLeg?.Amount ?? (refund == null ? 0 : -refund.Amount);
             // Rows with no sale id, no removed leg, no new mode or a non-positive amount are
             // skipped.
             if (saleId.Length > 0 && refund != null && newMode != null && addedAmount > 0)

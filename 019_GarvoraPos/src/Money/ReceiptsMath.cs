@@ -12,14 +12,14 @@ public static class ReceiptsMath
     public static IReadOnlyDictionary<int, double> RemainingByLine(Receipt sale, IEnumerable<Receipt> allReceipts)
     {
         var refunded = new Dictionary<int, double>();
-        foreach (var rfd in allReceipts)
+        foreach (var receipt in allReceipts)
         {
             // Counts only refund receipts tied to this sale; other sales' refunds never reduce its
             // lines.
-            if (rfd.Type != "refund" || rfd.OriginalReceiptId != sale.Id) continue;
-            foreach (var i in rfd.Items)
-                if (i.RefIdx is int sj)
-                    refunded[sj] = (refunded.GetValueOrDefault(sj)) + (-i.Qty); // refund qtys are ≤ 0
+            if (receipt.Type != "refund" || receipt.OriginalReceiptId != sale.Id) continue;
+            foreach (var i in receipt.Items)
+                if (i.RefIdx is int refIdx)
+                    refunded[refIdx] = (refunded.GetValueOrDefault(refIdx)) + (-i.Qty); // refund qtys are ≤ 0
         }
         var remaining = new Dictionary<int, double>();
         foreach (var i in sale.Items)

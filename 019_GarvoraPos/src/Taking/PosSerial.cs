@@ -611,21 +611,21 @@ public static class PosSerial
         IReadOnlyList<SerialReceipt> all)
     {
         var refunded = new Dictionary<int, double>();
-        foreach (var rfn in all)
+        foreach (var receipt in all)
         {
-            if (rfn.Type != "refund" || rfn.OriginalReceiptId != sale.Id)
+            if (receipt.Type != "refund" || receipt.OriginalReceiptId != sale.Id)
             {
                 continue;
             }
 
             // Refund items without a refIdx mapping to a sale item are ignored.
-            if (rfn.RefIdx is { } refIdx)
+            if (receipt.RefIdx is { } refIdx)
             {
-                foreach (var rit in rfn.Items)
+                foreach (var refundItem in receipt.Items)
                 {
-                    if (refIdx.TryGetValue(rit.Idx, out var orig))
+                    if (refIdx.TryGetValue(refundItem.Idx, out var orig))
                     {
-                        refunded[orig] = refunded.GetValueOrDefault(orig) - rit.Qty;
+                        refunded[orig] = refunded.GetValueOrDefault(orig) - refundItem.Qty;
                     }
                 }
             }

@@ -221,16 +221,16 @@ public static class PosFiscalFirst
         {
             return new FiscalFirstVerdict { Refusal = "adjust.no_correction" };
         }
-        var m2 = method ?? "cash";
+        var incomeMethod = method ?? "cash";
         return new FiscalFirstVerdict
         {
             Fiscal = new[]
             {
                 new FiscalFirstDoc("correction_refund_income", state.Method, state.Amount, null, null, null, 0, null),
-                new FiscalFirstDoc("correction_income", m2, state.Amount, null, null, null, 0, null),
+                new FiscalFirstDoc("correction_income", incomeMethod, state.Amount, null, null, null, 0, null),
             },
             PaymentStatus = "unpaid",
-            State = new FiscalFirstOrderState("awaiting", m2, state.Amount),
+            State = new FiscalFirstOrderState("awaiting", incomeMethod, state.Amount),
         };
     }
 

@@ -39,15 +39,15 @@ public static class PosGiftReceipt
         }
         // This reduces the hash to 0..46655, so exactly three base-36 digits follow.
         h %= 36 * 36 * 36;
-        Span<char> crk = stackalloc char[3];
+        Span<char> check = stackalloc char[3];
         // Digits are filled from the right, most significant first. For example, h = 100 gives 100
         // % 36 = 28 ('S') with 2 left, then '2', then '0', so the check is "02S".
         for (int i = 2; i >= 0; i--)
         {
-            crk[i] = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[(int)(h % 36)];
+            check[i] = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[(int)(h % 36)];
             h /= 36;
         }
-        return new string(crk);
+        return new string(check);
     }
 
     /// <summary>A receipt that may be printed as a gift coupon.</summary>

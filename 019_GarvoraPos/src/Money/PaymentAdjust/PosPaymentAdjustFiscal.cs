@@ -57,14 +57,14 @@ public static class PosPaymentAdjustFiscal
             ?? (regObj?["value"] as JsonObject)?["ffdVersion"];
         var ffd = NormalizeFfd(ffdNode);
         var shift = ops is JsonObject op ? op : root["ops"] as JsonObject;
-        bool sopen = (shift?["shift"] as JsonObject)?["state"] is JsonValue s
+        bool shiftOpen = (shift?["shift"] as JsonObject)?["state"] is JsonValue s
             && s.TryGetValue<string>(out var st) && st == "open";
         // Correction is enabled only with both capabilities and a known format; capabilities
         // without a format report ffd_unknown instead.
         var corrKkt = Cap("correction") && Cap("correctionItems");
 
         return new AdjustKktProbe(
-            new AdjustKkt(ffd, sopen, corrKkt && ffd != null),
+            new AdjustKkt(ffd, shiftOpen, corrKkt && ffd != null),
             Reachable: true,
             Note: corrKkt && ffd == null ? "ffd_unknown" : null,
             SubjectSign: Cap("subjectSign"));
