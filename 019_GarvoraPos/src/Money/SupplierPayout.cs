@@ -98,8 +98,7 @@ public sealed record SupplierPayout(string? SupplierName = null, string? DocNumb
         var dn = DocNumber?.Trim();
         // The document number uses the same rule as WriteTo, so the local copy matches what the
         // server is sent.
-        CashMovement withCat = m with { Category = Category, Counterparty = Counterparty, DocNumber = dn is { Length: > 0 } ? dn : null };
-        return withCat;
+        return m with { Category = Category, Counterparty = Counterparty, DocNumber = dn is { Length: > 0 } ? dn : null };
     }
 
     /// <summary>Whitespace-collapsed, no-newline, length-clamped. Returns `null` for empty input.</summary>
