@@ -119,7 +119,7 @@ public static partial class PosCardCharge
         // the separator in every locale.
         long tip = e.ChargedMinor - e.AmountMinor;
         var tipPart = tip > 0
-            ? " · tip=" + ((decimal)tip / 100m).ToString("0.00", CultureInfo.InvariantCulture)
+            ? " · tip=" + (tip / 100m).ToString("0.00", CultureInfo.InvariantCulture)
             : (e.TipUnknown ? " · tip=unknown" : "");
         // The tip field passes the raw difference, while the note only shows it when it is
         // positive.

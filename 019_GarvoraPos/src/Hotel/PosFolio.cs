@@ -43,7 +43,7 @@ public sealed record PosFolio(
             RoomId: FolioJson.Str(o, "roomId"),
             OpenedAt: FolioJson.Str(o, "openedAt"),
             NoPost: o["noPost"] is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.True,
-            ChargeLimitMinor: double.IsNaN(limit) ? (double?)null : limit,
+            ChargeLimitMinor: double.IsNaN(limit) ? null : limit,
             LastRejection: rej,
             Holds: o["holds"] is JsonArray holds ? holds.Select(PosFolioHold.FromJson).OfType<PosFolioHold>().ToList() : null,
             ReservationId: FolioJson.Str(o, "reservationId"),

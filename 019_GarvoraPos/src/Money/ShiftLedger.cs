@@ -365,7 +365,7 @@ public sealed class ShiftLedger : IDisposable
         lock (_lock)
         {
             // The count covers saved rows only; unsaved payments are not included.
-            return Reading(() => (int)(long)SqliteDb.Scalar(_db, null, "SELECT COUNT(*) FROM ledger_payments"), "count");
+            return Reading(() => (int)SqliteDb.Scalar(_db, null, "SELECT COUNT(*) FROM ledger_payments"), "count");
         }
     }
 
@@ -582,7 +582,7 @@ public sealed class ShiftLedger : IDisposable
                 if (!m.ContainsKey(k)) order.Add(k);
                 m[k] = p;
             }
-            @out["partials"] = new JsonArray(order.Select(k => (JsonNode)m[k].DeepClone()).ToArray());
+            @out["partials"] = new JsonArray(order.Select(k => m[k].DeepClone()).ToArray());
         }
         return @out;
     }
@@ -688,7 +688,7 @@ public sealed class ShiftLedger : IDisposable
     /// Converts back through decimal so 1235 yields exactly 12.35 rather than a value drifted by
     /// binary division.
     /// </summary>
-    public static double Major(long minor) => (double)((decimal)minor / 100m);
+    public static double Major(long minor) => (double)(minor / 100m);
 
     public static CashReport CashReportOf(CashShiftRecord shift, ShiftOps.Report r, long generatedAtMs)
     {

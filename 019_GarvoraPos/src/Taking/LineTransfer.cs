@@ -235,7 +235,7 @@ public static class LineTransfer
     {
         var tgt = new JsonObject();
         if (moneyFields != null) foreach (var (k, v) in moneyFields) tgt[k] = v?.DeepClone();
-        tgt["items"] = new JsonArray(plan.Moved.Select(m => (JsonNode)m.DeepClone()).ToArray());
+        tgt["items"] = new JsonArray(plan.Moved.Select(m => m.DeepClone()).ToArray());
         tgt["removedLineIds"] = new JsonArray();
         // Every moved line is reported as changed on the target; nothing is removed there.
         tgt["changedLineIds"] = new JsonArray(plan.Moved.Select(m => (JsonNode)(m.Str("lineId") ?? "")).ToArray());
@@ -263,7 +263,7 @@ public static class LineTransfer
         };
         return new JsonObject
         {
-            ["items"] = new JsonArray(plan.Remaining.Select(r => (JsonNode)r.DeepClone()).ToArray()),
+            ["items"] = new JsonArray(plan.Remaining.Select(r => r.DeepClone()).ToArray()),
             ["removedLineIds"] = new JsonArray(plan.RemovedLineIds.Select(s => (JsonNode)s).ToArray()),
             ["changedLineIds"] = new JsonArray(plan.ChangedLineIds.Select(s => (JsonNode)s).ToArray()),
             ["voidLineIds"] = new JsonArray(plan.VoidLineIds.Select(s => (JsonNode)s).ToArray()),

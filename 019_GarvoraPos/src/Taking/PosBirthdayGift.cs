@@ -340,7 +340,7 @@ public static class PosBirthdayGift
         n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.Number &&
         double.TryParse(v.ToJsonString(), System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var d) && double.IsFinite(d)
-            ? d : (double?)null;
+            ? d : null;
 
     private static int? Int(JsonNode? n) => Num(n) is { } v ? (int)Math.Round(v) : null;
 }

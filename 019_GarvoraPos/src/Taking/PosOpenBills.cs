@@ -29,7 +29,7 @@ public static class PosOpenBills
 
     /// <summary>The kind the list filters by: the chip still present, else none (never hides sole‑kind bills).</summary>
     public static OpenBillKind? EffectiveKind(IEnumerable<OrderSummary> bills, OpenBillKind? kind) =>
-        kind is { } k && bills.Any(o => KindOf(o) == k) ? k : (OpenBillKind?)null;
+        kind is { } k && bills.Any(o => KindOf(o) == k) ? k : null;
 
     /// <summary>Rows after the effective filter, oldest‑elapsed first (session‑start asc, unparseable last).</summary>
     public static IReadOnlyList<OrderSummary> Rows(IReadOnlyList<OrderSummary> bills, OpenBillKind? kind)
@@ -92,10 +92,10 @@ public static class PosOpenBills
                       {
                           JsonValueKind.String => double.TryParse(tv.GetValue<string>().Trim(),
                               NumberStyles.Float, CultureInfo.InvariantCulture, out double d)
-                              ? d : (double?)null,
+                              ? d : null,
                           JsonValueKind.Number => double.TryParse(tv.ToJsonString(),
                               NumberStyles.Float, CultureInfo.InvariantCulture, out double n)
-                              ? n : (double?)null,
+                              ? n : null,
                           _ => null,
                       }
                       : null;

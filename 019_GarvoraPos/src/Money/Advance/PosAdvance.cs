@@ -158,7 +158,7 @@ public static class PosAdvances
             OpId: Str(o, "opId"),
             ShiftId: Str(o, "shiftId"),
             Fiscalized: o["fiscalized"] is JsonValue fv &&
-                        fv.TryGetValue<bool>(out var f) ? f : (bool?)null,
+                        fv.TryGetValue<bool>(out var f) ? f : null,
             RefundedBy: Str(o, "refundedBy"));
     }
 

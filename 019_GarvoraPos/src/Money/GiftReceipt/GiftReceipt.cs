@@ -149,7 +149,7 @@ public static class PosGiftReceipt
             && int.TryParse(t, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var n)
             && n > 0 && n <= MaxDays
             ? n
-            : (int?)null;
+            : null;
     }
 
     /// <summary>Calendar exchange deadline: the receipt's issue date plus

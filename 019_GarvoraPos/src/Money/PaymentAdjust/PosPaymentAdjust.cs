@@ -387,7 +387,7 @@ public static class PosPaymentAdjust
                 ["mode"] = "correctionPair", ["state"] = "done",
                 ["docs"] = new JsonArray(
                     (fiscalDocs ?? Array.Empty<JsonObject>())
-                    .Select(d => (JsonNode)d.DeepClone()).ToArray()),
+                    .Select(d => d.DeepClone()).ToArray()),
             }
             : new JsonObject { ["mode"] = "none", ["state"] = "done" };
         return rec;
