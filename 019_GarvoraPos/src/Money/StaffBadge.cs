@@ -59,7 +59,7 @@ public static partial class StaffBadge
         if (PinPrefix().IsMatch(card)) return card;  // PIN: ne obrezaem
         // The cap is the badge maximum of 64 plus two characters, leaving room for a leading % or
         // ; and a trailing ? that Normalize strips.
-        return card.Length <= 64 + 2 ? card : card[..(64 + 2)];
+        return card.Length <= MaxLen + 2 ? card : card[..(MaxLen + 2)];
     }
 
     /// <summary>

@@ -252,7 +252,7 @@ public static partial class AgeCheckRules
 /// The owner's age-check settings.
 public sealed record AgeCheckSettings(
     bool Enabled = false,
-    int MinAge = 18,
+    int MinAge = AgeCheckRules.DefaultMinAge,
     IReadOnlyList<string>? CategoryIds = null,
     bool ByTags = true)
 {
