@@ -6,7 +6,8 @@ using Garvora.Pos.Money;
 
 namespace Garvora.Pos.Taking;
 
-/// <summary>Pure state behind the combo configure sheet. No toolkit here: this is the single authority over slot
+/// <summary>Pure state behind the combo configure sheet.
+/// No toolkit here: this is the single authority over slot
 /// filtering, default choices, required-slot validity, the configure-sheet
 /// surcharge and the blocked rows.</summary>
 public static class PosComboConfigure
@@ -115,7 +116,8 @@ public static class PosComboConfigure
         return missing;
     }
 
-    /// <summary>The configure sheet's surcharge math — the summed <see cref="PosComboSuggest.ChoiceDelta" /> of the
+    /// <summary>The configure sheet's surcharge math —
+    /// the summed <see cref="PosComboSuggest.ChoiceDelta" /> of the
     /// draft, rounded HALF-UP to cents.</summary>
     public static double DraftSurcharge(
         IReadOnlyList<CdnComboSlot>? slots,
@@ -145,7 +147,8 @@ public static class PosComboConfigure
         : isRu && ruMarking ? PosComboBlock.RuMarking
         : null;
 
-    /// <summary>The one «is this a combo line» test: combo identity — a configured selection OR a parent that
+    /// <summary>The one «is this a combo line» test:
+    /// combo identity — a configured selection OR a parent that
     /// carries slots — and NEVER a companion's face.
     /// <paramref name="menuItem"/> is the menu index lookup; returning null
     /// for an id is allowed (a line whose item is gone still counts when it

@@ -237,7 +237,7 @@ public static partial class PosTicketWeb
 
 	/// <summary>Expanded-mode chip rows (SwiftUI <c>ticketDetailRows</c> parity —
 	/// the old vertical stack, one tile per detail): order/table/guests/status,
-	/// local值 (the ticket-header format — no English labels per decision 9e7ca8e).
+	/// local值 (the ticket-header format — no English labels).
 	/// Empty gaps show "—".</summary>
 	public static IReadOnlyList<(string Label, string Value)> Details(TakingUi ui, PosTicketWebTexts t, Func<string, string> statusLabel)
 	{
@@ -276,9 +276,9 @@ public static partial class PosTicketWeb
 	/// <c>isPersistedLine</c>, none sends another POST), else the in-session <paramref name="alreadySentAnyPost"/>
 	/// watermark (index ≤ last PATCH/POST success: the session fallback —
 	/// e.g. an estimated timestamp — and the line_POST_all_rows_incoming pass, which adds sent
-	/// lines without a server touch). The pre-PATCH count snapshot per line (watermark since
-	/// 77dabb8) let a cross-device +1: an unchanged line read as new and one more PATCH
-	/// slipped through (invariant 2, PATCH all of them).</summary>
+	/// lines without a server touch). The pre-PATCH count snapshot per line let a
+	/// cross-device +1: an unchanged line read as new and one more PATCH
+	/// slipped through (PATCH all of them).</summary>
 	/// <param name="mark">The line's intent-keyed badge
 	/// (<see cref="PosLineTightView.Locked"/> the read-only <c>LineView.Locked</c> signal).</param>
 	public static PosLineTightView LineView(bool tight, bool selected, PosSentLineMark mark)
