@@ -521,9 +521,9 @@ public sealed class TsdShellView : UserControl
         }
 
         host.Children.Add(SectionTitle(TsdShellStrings.Operations));
-        var grid = new UniformGrid2(2);
-        foreach (var item in _shell.Menu) grid.Add(OperationTile(item));
-        host.Children.Add(grid.Panel);
+        var grid = new UniformGrid { Columns = 2 };
+        foreach (var item in _shell.Menu) grid.Children.Add(OperationTile(item));
+        host.Children.Add(grid);
 
         host.Children.Add(SectionTitle(TsdShellStrings.Sessions));
         var sessions = new StackPanel();
@@ -787,21 +787,5 @@ public sealed class TsdShellView : UserControl
         // The camera is stopped after the dialog closes, whether it closed by a scan or by the
         // Back button.
         await camera.StopAsync();
-    }
-
-    /// <summary>
-    /// Thin wrapper that adds tiles to a fixed-column UniformGrid. The home uses two columns, and
-    /// tiles fill row by row.
-    /// </summary>
-    private sealed class UniformGrid2
-    {
-        public UniformGrid2(int columns)
-        {
-            Panel = new UniformGrid { Columns = columns };
-        }
-
-        public UniformGrid Panel { get; }
-
-        public void Add(UIElement e) => Panel.Children.Add(e);
     }
 }
