@@ -9,9 +9,9 @@ namespace Garvora.Tsd;
 /// The command path (garvora-tsd §4–§5, api.md "Command contract"): POST one queued command to
 /// <c>POST /v1/ops/{namespace}/commands/{command}</c>; read the verdict back.
 /// Garvora.Sync owns durability, retry timing and idempotency-key generation; this type never
-/// regenerates a key (TSD-10) and never rewrites bytes (Core.md §1.3).
+/// regenerates a key and never rewrites bytes (Core.md §1.3).
 ///
-/// Classification is deliberately strict (phase-15-testplan.md TSD-14): a timeout, 408/429/5xx,
+/// Classification is deliberately strict: a timeout, 408/429/5xx,
 /// broken TLS, a corrupt body after an accepted status or a cancelled session is never "definitely
 /// rejected" — Garvora.Sync then asks <see cref="ReadReceiptAsync"/> for the durable verdict.
 /// </summary>
@@ -25,7 +25,7 @@ public sealed class TsdCommandTransport : ICommandTransport
 
     /// <summary>Invoked when the server answered with a durable business verdict (applied /
     /// rejected / conflict), from the queue-worker thread. The app uses it for "needs supervisor
-    /// attention" lines (mk-08 §5; orchestration.md Phase 15 B4). Exceptions are contained.</summary>
+    /// attention" lines. Exceptions are contained.</summary>
     private readonly Func<OutgoingCommand, ServerOutcome, Task>? _onAnswer;
 
     private readonly HttpClient _http;
@@ -43,7 +43,7 @@ public sealed class TsdCommandTransport : ICommandTransport
     }
 
     /// <summary>
-    /// ONE http client for the whole process (phase-15-testplan.md TSD-17): reuses sockets and, more
+    /// ONE http client for the whole process: reuses sockets and, more
     /// importantly, TLS sessions — a brand-new <c>HttpClient</c> every few seconds re-handshakes in a
     /// loop and, behind the load-balancer mTLS, that's what each timeout in the TSD session looked like.
     /// Bounded connect + overall timeouts instead of the 100 s default, so a dead route is a clean
@@ -83,7 +83,7 @@ public sealed class TsdCommandTransport : ICommandTransport
         };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", id);
         // The SAME key re-sent verbatim (core-api.md §1.2); the type suffix lets the worker sanity-check
-        // which queued row answered (Envelope.Header, phase-21-testplan.md §2.1 gap 3).
+        // which queued row answered (Envelope.Header).
         req.Headers.TryAddWithoutValidation(IdempotencyHeader, command.OperationId);
         req.Headers.TryAddWithoutValidation(CommandHeader, Envelope.Header(command.EnvelopeJson));
 
@@ -105,7 +105,7 @@ public sealed class TsdCommandTransport : ICommandTransport
         SendResult result = Classify(code, text, retryAfter);
 
         // A business answer (applied / rejected / conflict) is fed back so a rejected command can say
-        // so and the supervisor can retry/cancel it (orchestration.md Phase 15 B4). Exceptions are
+        // so and the supervisor can retry/cancel it. Exceptions are
         // contained — the callback must never block the queue worker.
         if (result is SendResult.Answered ans && ans.Outcome is not ServerOutcome.Uncertain && _onAnswer is not null)
         {
@@ -141,7 +141,7 @@ public sealed class TsdCommandTransport : ICommandTransport
 
     /// <summary>Classify a <b>definite</b> verdict — the status AND a readable body. Anything else
     /// (transport trouble, a 5xx, an unreadable body after an accepted status) is answered by
-    /// <see cref="ReadReceiptAsync"/>, never guessed here (phase-15-testplan.md TSD-14).</summary>
+    /// <see cref="ReadReceiptAsync"/>, never guessed here.</summary>
     public static SendResult Classify(int code, string? text, string? retryAfter = null)
     {
         var body = TsdJson.ParseObject(text);
@@ -187,7 +187,7 @@ public sealed class TsdCommandTransport : ICommandTransport
         // to sign in again.
         if (code == 403) return new SendResult.Answered(new ServerOutcome.Rejected(code_ ?? "forbidden", text));
 
-        // 4xx other than auth: a definite refusal of this very command (never retried, orchestration.md).
+        // 4xx other than auth: a definite refusal of this very command (never retried).
         return new SendResult.Answered(new ServerOutcome.Rejected(code_ ?? $"http_{code}", text));
     }
 

@@ -46,7 +46,7 @@ namespace Garvora.Sync.Autonomy
             if (Text(o, "shiftId") is { } shiftId
                 && shiftId.StartsWith("local-", StringComparison.Ordinal))
             {
-                return null; // phase 1: no local-shift backlog
+                return null; // no local-shift backlog
             }
             // A prepayment is free-total with a zero discount by
             // construction (POS RECEIPT_V2_CANONICAL_SCHEMA §4).

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace Garvora.Sync.Autonomy;
 
 /// <summary>
-/// ADR 0016 M2 admin HTTP client for the four autonomy cloud endpoints —
+/// Admin HTTP client for the four autonomy cloud endpoints —
 /// the transport sibling of the shared <see cref="IStationCloud"/> seam.
 /// The <see cref="HttpClient"/> must carry the hardened pinned
 /// certificate-validation callback (ADR 0007) — validation is NOT
@@ -15,7 +15,7 @@ namespace Garvora.Sync.Autonomy;
 /// the ID token delegate supplies the Firebase ID token for
 /// <see cref="RegisterChallengeAsync"/> / <see cref="RegisterAsync"/> (Bearer), or null when signed out
 /// (authenticated calls then fail with <c>401 no_session</c>). <see cref="ServerTimeSec"/>
-/// tracks the <c>Date</c> header of every response. Device lean (F18): the
+/// tracks the <c>Date</c> header of every response. Device lean: the
 /// <see cref="RegisterAsync"/> and <see cref="StationRefreshAsync"/> bodies
 /// carry the native <see cref="StationClientInfo"/> snapshot when one is
 /// available; <see cref="RegisterChallengeAsync"/> carries none.

@@ -14,7 +14,7 @@ namespace Garvora.Sync.Autonomy;
 public sealed record RevocationInput(string Token, long? DurablePos = null);
 
 /// <summary>
-/// ADR 0008 step-3 command context handed to StationLifecycle.VerifyCommand
+/// Command context handed to StationLifecycle.VerifyCommand
 /// by StationInbox for signed real commands (receivedAtMs mirrors the
 /// committed receivedAt as epoch ms; trust = the bundle's CRDT-resolved
 /// trust set).

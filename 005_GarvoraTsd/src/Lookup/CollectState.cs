@@ -6,7 +6,7 @@ using Garvora.Sync;
 namespace Garvora.Tsd.Lookup;
 
 /// <summary>
-/// 수집 모드 (Phase B) — 여러 바코드를 수량만큼 누적해 한 건의 입고/감사로 제출. "싼 슬라이스의
+/// 수집 모드 — 여러 바코드를 수량만큼 누적해 한 건의 입고/감사로 제출. "싼 슬라이스의
 /// 비싼 제출": 상태·스토어(가벼운 로컬 JSON) · 제출(검증된 make*+outbox 재사용)만 얹는다.
 /// </summary>
 public sealed record CollectState
