@@ -2166,9 +2166,9 @@ public sealed class LanNode
 
             ILanAuth? auth = AuthFor(ad);
             if (auth is null) { link.Close(); return; }
-            LanHandshakeResult? hs2 = (await LanAsync.Within(t.HandshakeMs,
+            LanHandshakeResult? handshake = (await LanAsync.Within(t.HandshakeMs,
                 () => auth.ClientAsync(link, _rnd), link.Close, null).ConfigureAwait(false)).Item2;
-            LanSecureLink? secure = hs2?.SecureLink;
+            LanSecureLink? secure = handshake?.SecureLink;
             if (secure is null) { link.Close(); return; }
 
             JsonObject mine = MyIdent(auth, side: true);

@@ -60,18 +60,18 @@ public sealed partial class LanStatusReporter
 	/// <summary>True when the status is new, changed, or due for its periodic refresh.</summary>
 	public bool ShouldSend(LanStatus status, long? nowMs = null)
 	{
-		long num = nowMs ?? _clock();
-		string text = StateKey(status);
+		long now = nowMs ?? _clock();
+		string stateKey = StateKey(status);
 		lock (_lock)
 		{
-			long num2 = num - _lastSentAt;
-			if (num2 >= 300000L)
+			long elapsed = now - _lastSentAt;
+			if (elapsed >= 300000L)
 			{
 				return true;
 			}
 			// A changed state still waits until 15 seconds have passed since the last send. An
 			// unchanged state waits the full five minutes.
-			return text != _lastStateKey && num2 >= 15000L;
+			return stateKey != _lastStateKey && elapsed >= 15000L;
 		}
 	}
 	/// <summary>
@@ -97,11 +97,11 @@ public sealed partial class LanStatusReporter
 			["peers"] = ((jsonArray.Count == 0) ? null : jsonArray),
 			["device"] = new JsonObject { ["label"] = deviceLabel, ["appVersion"] = appVersion, ["caps"] = new JsonArray(caps.Select((c) => JsonValue.Create(c)).ToArray()) }
 		};
-		string text = await _apiBase().ConfigureAwait(continueOnCapturedContext: false);
+		string apiBase = await _apiBase().ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
 			string bearer = ((_idToken != null) ? (await _idToken().ConfigureAwait(continueOnCapturedContext: false)) : null);
-			var (statusCode, json2) = await PostOnceAsync(text, jsonObject, bearer, ct).ConfigureAwait(continueOnCapturedContext: false);
+			var (statusCode, json) = await PostOnceAsync(apiBase, jsonObject, bearer, ct).ConfigureAwait(continueOnCapturedContext: false);
 			if (!Images.IsResponsive(statusCode))
 			{
 				return null;
@@ -114,7 +114,7 @@ public sealed partial class LanStatusReporter
 				_lastSentAt = _clock();
 				_lastStateKey = StateKey(status);
 			}
-			return ParseReply(json2);
+			return ParseReply(json);
 		}
 		catch (Exception)
 		{
@@ -134,8 +134,8 @@ public sealed partial class LanStatusReporter
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
 			}
 			using HttpResponseMessage response = await _http.SendAsync(request, ct).ConfigureAwait(continueOnCapturedContext: false);
-			string? item = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
-			return (response.StatusCode, item);
+			string? body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+			return (response.StatusCode, body);
 		}
 		finally
 		{

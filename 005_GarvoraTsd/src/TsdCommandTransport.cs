@@ -146,13 +146,13 @@ public sealed class TsdCommandTransport : ICommandTransport
     {
         var body = TsdJson.ParseObject(text);
         // Stable wire code, with the bare short error kept for rows stored by an older build.
-        var code_ = TsdJson.Str(body, "code") ?? TsdJson.Str(body, "error");
+        var wireCode = TsdJson.Str(body, "code") ?? TsdJson.Str(body, "error");
 
         if (code == 401)
-            return new SendResult.Unauthorized(code_ ?? "HTTP 401");
+            return new SendResult.Unauthorized(wireCode ?? "HTTP 401");
 
         if (code is 408 or 429 || code >= 500)
-            return new SendResult.Retryable(code_ ?? $"HTTP {code}",
+            return new SendResult.Retryable(wireCode ?? $"HTTP {code}",
                 long.TryParse(retryAfter, NumberStyles.Integer, CultureInfo.InvariantCulture, out var s) ? s * 1000 : null);
 
         // Replay: the stored ops receipt rides along inside the replayed wrapper (api.md response shapes).
@@ -170,13 +170,13 @@ public sealed class TsdCommandTransport : ICommandTransport
             case "applied" or "replayed":
                 return new SendResult.Answered(new ServerOutcome.Applied(null, null, null, text));
             case "rejected":
-                return new SendResult.Answered(new ServerOutcome.Rejected(code_ ?? "rejected", text));
+                return new SendResult.Answered(new ServerOutcome.Rejected(wireCode ?? "rejected", text));
             case "conflict":
-                return new SendResult.Answered(new ServerOutcome.Conflict(code_ ?? "conflict", text));
+                return new SendResult.Answered(new ServerOutcome.Conflict(wireCode ?? "conflict", text));
             case "pending" or "uncertain":
                 // Still NOT a verdict: the queue waits and then asks the receipt endpoint for the
                 // durable truth, which may be applied/rejected/conflict (api.md "Async command" shapes).
-                return new SendResult.Answered(new ServerOutcome.Uncertain(code_ ?? "in_progress", null, text));
+                return new SendResult.Answered(new ServerOutcome.Uncertain(wireCode ?? "in_progress", null, text));
         }
 
         // A 202 with no recognised state is treated as still pending, and this check must come
@@ -185,10 +185,10 @@ public sealed class TsdCommandTransport : ICommandTransport
         if (code is >= 200 and <= 299) return new SendResult.Answered(new ServerOutcome.Applied(null, null, null, text));
         // 403 is a refusal of this command and is never retried, unlike 401, which asks the caller
         // to sign in again.
-        if (code == 403) return new SendResult.Answered(new ServerOutcome.Rejected(code_ ?? "forbidden", text));
+        if (code == 403) return new SendResult.Answered(new ServerOutcome.Rejected(wireCode ?? "forbidden", text));
 
         // 4xx other than auth: a definite refusal of this very command (never retried).
-        return new SendResult.Answered(new ServerOutcome.Rejected(code_ ?? $"http_{code}", text));
+        return new SendResult.Answered(new ServerOutcome.Rejected(wireCode ?? $"http_{code}", text));
     }
 
     /// <summary>Keep the observable land facts the inline body carried when the same verdict is

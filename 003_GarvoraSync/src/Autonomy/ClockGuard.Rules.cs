@@ -78,8 +78,8 @@ namespace Garvora.Sync.Autonomy
                 case "peer":
                 {
                     if (r.RefMs <= 0) return (s, "bad_ref");
-                    var status = r.RemoteStatus is "ok" or "ok_unanchored";
-                    if (!status) return (s, "reference_not_ok");
+                    var remoteOk = r.RemoteStatus is "ok" or "ok_unanchored";
+                    if (!remoteOk) return (s, "reference_not_ok");
                     // A peer or bridge cannot pull time back beyond the two-minute slack below the
                     // high-water mark.
                     if (r.RefMs < s.HwmMs - 120_000) return (s, "clock_conflict");

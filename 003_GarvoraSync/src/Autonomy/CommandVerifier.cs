@@ -62,10 +62,10 @@ public static class CommandVerifier
             if (nowMs >= g.Exp * 1000) throw AutonomyException.Of("expired");
         foreach (var rv in ctx.Revocations ?? Array.Empty<PosRevocationInput>())
         {
-            var rv2 = LoadRevocation(rv, ctx);
+            var revocation = LoadRevocation(rv, ctx);
             // A revocation token that fails verification loads as null and is skipped rather than
             // rejecting the chain.
-            if (rv2 is not null && rv2.Applies(station, actor, actor.LocationId, actor.InstallationId, actor.DeviceEpoch))
+            if (revocation is not null && revocation.Applies(station, actor, actor.LocationId, actor.InstallationId, actor.DeviceEpoch))
                 throw AutonomyException.Of("revoked");
         }
         return new ActorChain(station, actor);

@@ -191,7 +191,7 @@ namespace Garvora.Sync.Autonomy
                     // http_<status>. For example, a 503 with a plain body gives http_503.
                     throw new StationCloudException(
                         (int)status,
-                        LanJson.Parse(data) is { } err2 && JsonText.Str(err2, "error") is { } e3 ? e3 : ("http_" + (int)resp.StatusCode));
+                        LanJson.Parse(data) is { } err && JsonText.Str(err, "error") is { } code ? code : ("http_" + (int)resp.StatusCode));
                 }
                 return data;
             }
