@@ -102,7 +102,7 @@ public sealed partial class LanStatusReporter
 		{
 			string bearer = ((_idToken != null) ? (await _idToken().ConfigureAwait(continueOnCapturedContext: false)) : null);
 			var (statusCode, json) = await PostOnceAsync(apiBase, jsonObject, bearer, ct).ConfigureAwait(continueOnCapturedContext: false);
-			if (!Images.IsResponsive(statusCode))
+			if (!HttpReplies.IsResponsive(statusCode))
 			{
 				return null;
 			}

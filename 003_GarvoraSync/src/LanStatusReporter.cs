@@ -37,7 +37,7 @@ public sealed record LanRegistryPeer(string Id, string? Ip = null, int? Port = n
 }
 
 /// <summary>HTTP reply classes.</summary>
-static class Images
+static class HttpReplies
 {
 	/// <summary>The server answered the request itself: a success, or a 403 refusal that carries
 	/// its reason.</summary>
