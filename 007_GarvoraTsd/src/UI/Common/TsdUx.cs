@@ -180,8 +180,7 @@ public static class TsdUx
     private static Windows.Controls.ControlTemplate PlainTemplate()
     {
         // A new template is built for each card rather than shared.
-        var template = new Windows.Controls.ControlTemplate(typeof(Windows.Controls.Button)) { VisualTree = new Windows.FrameworkElementFactory(typeof(Windows.Controls.ContentPresenter)) };
-        return template;
+        return new Windows.Controls.ControlTemplate(typeof(Windows.Controls.Button)) { VisualTree = new Windows.FrameworkElementFactory(typeof(Windows.Controls.ContentPresenter)) };
     }
 
     /// <summary>

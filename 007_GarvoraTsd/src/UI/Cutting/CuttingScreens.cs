@@ -15,7 +15,7 @@ namespace Garvora.Tsd.UI.Cutting
             registry.Register(
                 TsdOperationKind.Cutting,
                 Owner,
-                ctx => (object)new CuttingScreen(ctx));
+                ctx => new CuttingScreen(ctx));
         }
     }
 }
