@@ -695,7 +695,7 @@ public sealed class LanRuntime : IDisposable
         // Without a replica directory the log lives only in memory and is lost on stop.
         ILanLogStore store = file is null ? new MemoryLanLogStore() : new FileLanLogStore(file);
         var secretKey = PiiSecretKey(key);
-        var store2 = new LanPiiStore(_piiSecrets, secretKey);
+        var piiStore = new LanPiiStore(_piiSecrets, secretKey);
         var registry = id is not null ? _registry : null;
         var finder = net.Probe is { } probe
             ? new LanBridgeFinder(_installationId, _surface, auths, net.Discovery, probe,
@@ -707,7 +707,7 @@ public sealed class LanRuntime : IDisposable
             : new ProbingLanDiscovery(net.Discovery, finder);
         var node = new LanNode(_installationId, _surface, auths, net.Network, discovery,
             new LanLog(store), _clock,
-            _timing, _charging, id is null, null, null, null, _feedKinds, store2);
+            _timing, _charging, id is null, null, null, null, _feedKinds, piiStore);
         var bridge = new LanJournalBridge(journal, node, _installationId, locationId, _wake);
         var relay = _transport is not null ? new LanRelay(
             node, _transport, _installationId) : null;
@@ -751,7 +751,7 @@ public sealed class LanRuntime : IDisposable
         lock (_state)
         {
             _scopeKey = key; _boundUtcDay = today;
-            _node = node; _piiStore = store2; _pair = net;
+            _node = node; _piiStore = piiStore; _pair = net;
             _bridge = bridge; _relay = relay; _finder = finder; _pipeCts = cts;
             _pipe = Task.WhenAll(pipe);
         }

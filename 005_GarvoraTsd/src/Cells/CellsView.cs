@@ -127,17 +127,17 @@ public sealed record CellsView
     /// </summary>
     public static CellsView FromSnapshot(string? cellsJson, IReadOnlyDictionary<string, double> stock, long? atMs = null)
     {
-        var stock0 = TsdJson.ParseObject(cellsJson);
+        var doc = TsdJson.ParseObject(cellsJson);
         // With no usable local document there is no layout and nothing is placed, so the whole
         // expected stock counts as free.
-        if (stock0 is null)
+        if (doc is null)
             return new CellsView
             {
                 Unplaced = stock.Where(e => e.Value > 1e-9).ToDictionary(e => e.Key, e => e.Value),
                 AtMs = atMs,
             };
         var placed = new Dictionary<string, Dictionary<string, double>>();
-        foreach (var row in TsdJson.Arr(stock0, "stock") ?? [])
+        foreach (var row in TsdJson.Arr(doc, "stock") ?? [])
         {
             if (row is not JsonObject ro) continue;
             var pid = TsdJson.Str(ro, "productId"); var code = TsdJson.Str(ro, "code");
@@ -148,8 +148,8 @@ public sealed record CellsView
         }
         return new CellsView
         {
-            Cells = Layout(stock0),
-            Zones = ZonesOf(stock0),
+            Cells = Layout(doc),
+            Zones = ZonesOf(doc),
             Placed = Freeze(placed),
             Unplaced = UnplacedOf(stock, placed),
             AtMs = atMs,

@@ -36,9 +36,9 @@ public static class MarkingRuntime
                     ctx.Who.WarehouseId));
             // The texts given at first creation stick; later calls for the same context ignore
             // their texts argument.
-            var shared2 = new MarkingController(ctx.Kind, backend, store, ctx.Snapshot, ctx.Scope, ctx.Online, texts);
-            ByCtx.Add(ctx, shared2);
-            return shared2;
+            var controller = new MarkingController(ctx.Kind, backend, store, ctx.Snapshot, ctx.Scope, ctx.Online, texts);
+            ByCtx.Add(ctx, controller);
+            return controller;
         }
     }
 }

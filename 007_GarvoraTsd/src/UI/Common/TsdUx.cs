@@ -77,7 +77,7 @@ public static class TsdUx
         if (testId != null) Windows.Automation.AutomationProperties.SetAutomationId(button, testId);
         // The UIA name is always set from the label, even when no test id is given.
         Windows.Automation.AutomationProperties.SetName(button, label);
-        button.Click += (_, _0) => onClick();
+        button.Click += (_, _) => onClick();
         return button;
     }
 
@@ -93,7 +93,7 @@ public static class TsdUx
         button.SetResourceReference(Windows.FrameworkElement.StyleProperty, "Garvora.Style.IconButton");
         if (testId != null) Windows.Automation.AutomationProperties.SetAutomationId(button, testId);
         Windows.Automation.AutomationProperties.SetName(button, name);
-        button.Click += (_, _0) => onClick();
+        button.Click += (_, _) => onClick();
         return button;
     }
 
@@ -172,7 +172,7 @@ public static class TsdUx
         };
         if (testId != null) Windows.Automation.AutomationProperties.SetAutomationId(button, testId);
         Windows.Automation.AutomationProperties.SetName(button, name);
-        button.Click += (_, _0) => onClick();
+        button.Click += (_, _) => onClick();
         return button;
     }
 
