@@ -127,11 +127,11 @@ public sealed class LanRelay {
                     else if (outcome is ReceiptRead.Failed) { waiting++; continue; }
                     else if (outcome is ReceiptRead.Unauthorized) return new Report(applied, rejected, waiting + 1, StoppedOffline: true);
                 }
-                SendResult outcome2;
-                try { outcome2 = await _transport.SendAsync(outgoing, ct).ConfigureAwait(false); }
+                SendResult sendResult;
+                try { sendResult = await _transport.SendAsync(outgoing, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { return new Report(applied, rejected, waiting); }
-                catch (Exception ex) { outcome2 = new SendResult.Lost(ex.Message); }
-                switch (outcome2)
+                catch (Exception ex) { sendResult = new SendResult.Lost(ex.Message); }
+                switch (sendResult)
                 {
                     case SendResult.Answered a:
                     {

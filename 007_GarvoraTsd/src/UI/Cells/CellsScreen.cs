@@ -940,12 +940,12 @@ public sealed class CellsScreen : UserControl
                 Add(Section(CellsStrings.InCellTitle(fromCell)));
                 if (content.Count == 0)
                     Add(Hint(CellsStrings.NothingInCell(fromCell), "tsd-cells-from-empty"));
-                foreach (var c0 in content)
+                foreach (var entry in content)
                 {
-                    var id = c0.ProductId;
-                    var c1 = c0.Qty;
-                    Add(ProductRow(NameOf(c0.ProductId), CellsMath.FmtQty(c0.Qty), $"tsd-cells-from-{c0.ProductId}",
-                        st.Closed ? null : () => PickProduct(id, c1)));
+                    var id = entry.ProductId;
+                    var qty = entry.Qty;
+                    Add(ProductRow(NameOf(entry.ProductId), CellsMath.FmtQty(entry.Qty), $"tsd-cells-from-{entry.ProductId}",
+                        st.Closed ? null : () => PickProduct(id, qty)));
                 }
             }
             else if (!byScan)
