@@ -52,7 +52,7 @@ namespace Garvora.Sync.Autonomy
             // Without a same-boot anchor, a stale anchor's offset is still applied; with no anchor
             // at all the raw wall clock is used.
             var cross = o.WallMs - (s.Anchor?.OffsetMs ?? 0);
-            return cross >= hwm - ClockParams.Skew0Ms
+            return cross >= hwm - 120_000
                 ? new ClockVerdict("ok_unanchored", Math.Max(hwm, cross), Math.Max(hwm, cross), cross, false)
                 : new ClockVerdict("clock_rollback", hwm, hwm, hwm, false);
         }
@@ -70,7 +70,7 @@ namespace Garvora.Sync.Autonomy
                     if (r.RefMs <= 0) return (s, "bad_ref");
                     // A high-water mark more than two minutes past the cloud reference is treated
                     // as poisoned and reset to the reference; otherwise it only moves forward.
-                    var cloudHwm = s.HwmMs > r.RefMs + ClockParams.Skew0Ms ? r.RefMs : Math.Max(s.HwmMs, r.RefMs);
+                    var cloudHwm = s.HwmMs > r.RefMs + 120_000 ? r.RefMs : Math.Max(s.HwmMs, r.RefMs);
                     // Offset is wall minus reference, so later calibration subtracts it to map the
                     // local wall clock onto the reference.
                     return (new ClockGuardState(cloudHwm, new ClockAnchor(r.RefMs, o.MonoMs, o.BootId, r.Source, o.WallMs - r.RefMs)), "");
@@ -78,11 +78,11 @@ namespace Garvora.Sync.Autonomy
                 case "peer":
                 {
                     if (r.RefMs <= 0) return (s, "bad_ref");
-                    var remoteOk = r.RemoteStatus is "ok" or "ok_unanchored";
-                    if (!remoteOk) return (s, "reference_not_ok");
+                    var status = r.RemoteStatus is "ok" or "ok_unanchored";
+                    if (!status) return (s, "reference_not_ok");
                     // A peer or bridge cannot pull time back beyond the two-minute slack below the
                     // high-water mark.
-                    if (r.RefMs < s.HwmMs - ClockParams.Skew0Ms) return (s, "clock_conflict");
+                    if (r.RefMs < s.HwmMs - 120_000) return (s, "clock_conflict");
                     return (new ClockGuardState(Math.Max(s.HwmMs, r.RefMs), new ClockAnchor(r.RefMs, o.MonoMs, o.BootId, r.Source, o.WallMs - r.RefMs)), "");
                 }
                 case "human":
