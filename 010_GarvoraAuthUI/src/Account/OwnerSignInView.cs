@@ -41,7 +41,7 @@ public sealed class OwnerSignInView:UserControl
 
 #endregion
 
-#region Connstructors
+#region Constructors
 
     /// <summary>
     /// Creates the view with the given sign-in flow, signup flow, and app title
