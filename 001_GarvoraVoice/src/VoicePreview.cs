@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Garvora.Voice;
 
-/// <summary>A single read-only field change (SVIX-3 / U-3351).</summary>
+/// <summary>A single read-only field change.</summary>
 public sealed record VoiceFieldChange
 {
     /// <summary>
@@ -27,7 +27,7 @@ public sealed record VoiceFieldChange
     public bool BeforeMissing { get; init; }
 
     /// <summary>
-    /// Proposed value; null means "clear it back to unset" (ADR U-3350 §4) — a genuine upstream
+    /// Proposed value; null means "clear it back to unset" — a genuine upstream
     /// null, not the same thing as a tombstone.
     /// </summary>
     public JsonElement? After { get; init; }
@@ -73,7 +73,7 @@ public sealed record VoiceFieldPreview
 
 /// <summary>
 /// Confirmation of an applied overlay write. Never used as a disable switch — confirm is always
-/// available (ADR U-3350 §8.1). Since SVIX-3 (U-3351) a write whose base has been replaced
+/// available. A write whose base has been replaced
 /// out-of-band by an operator overlay (<c>place_on_roster</c>) is mirrored DOWN into
 /// that overlay rather than rejected — <see cref="State" /> reports which path was taken.
 /// </summary>
@@ -86,7 +86,7 @@ public sealed record VoiceMutationReceipt
     public required string Id { get; init; }
     /// <summary>"Applied" (local/test overlay), "MirroredDown" (SVIX already overlaid — written
     /// straight through), "PendingUp" (queued for the worker's next flush tick), or "Pushed"
-    /// (ASYNC-1's draining fast path completed the Dataverse write inline — U-3383).</summary>
+    /// (the draining fast path completed the Dataverse write inline).</summary>
     public required string State { get; init; }
     /// <summary>
     /// Defaults to empty rather than null, so serialized receipts always carry the key.
@@ -98,23 +98,23 @@ public sealed record VoiceMutationReceipt
     /// </summary>
     public int Changed { get; init; }
     /// <summary>
-    /// Actual before/after deltas that changed an effective value (SVIX-3 U-3351 added
+    /// Actual before/after deltas that changed an effective value (with
     /// <c>BeforeMissing</c>). Read-only trace, not reversible — confirm is the only write path,
     /// and a stateless server can't revert.
     /// </summary>
     public List<VoiceFieldChange> Changes { get; init; } = new();
     /// <summary>
-    /// SVIX-3 / U-3362 (checker 22ℓ): the `SvixSyncState.SyncKind` this receipt was applied
+    /// The `SvixSyncState.SyncKind` this receipt was applied
     /// under — observability for optimistic concurrency. <c>"sync_base"</c> marks an
-    /// out-of-band BASE replacement (the place_on_roster path, §2.2 class 1);
-    /// <c>"external_operator_patch"</c> marks a §2.2 class-2 overlay edit. Null when the
+    /// out-of-band BASE replacement (the place_on_roster path, class 1);
+    /// <c>"external_operator_patch"</c> marks a class-2 overlay edit. Null when the
     /// change set itself is Garvora-authored (envelope apply) — <see cref="Changes" />
     /// already carries field-level before/after, so this is only the state LABEL.
     /// </summary>
     public string? SyncKind { get; init; }
     /// <summary>
-    /// The SVIX <c>_garvora_svix_etag</c> the applied write was made against — ADR-0009
-    /// exception 2's one-concern echo (U-3507): handing it back lets the caller see WHAT it
+    /// The SVIX <c>_garvora_svix_etag</c> the applied write was made against:
+    /// handing it back lets the caller see WHAT it
     /// wrote against without a re-read. Additive and nullable: only the builtin invite/test
     /// path pins tokens, so only its receipts carry this.
     /// </summary>

@@ -6,7 +6,7 @@ using Garvora.Platform;
 namespace Garvora.Auth.UI;
 
 /// <summary>
-/// ADR-0011-04: единственное, что кладётся на приложение, для auth-UI —
+/// Единственное, что кладётся на приложение, для auth-UI —
 /// <c>GarvoraAuthApp.Create(App.Name, SocialConfig)</c>. DPAPI-хранилище секретов
 /// приложения, открыватель — системный браузер.
 /// </summary>

@@ -5,7 +5,7 @@ namespace Garvora.Auth.UI;
 
 /// <summary>
 /// The system browser — the "operates via the system default browser; no embedded
-/// web view" leg of ADR-0001-04, for the desktop Garvora apps (<c>PosAuthClients</c>).
+/// web view" rule, for the desktop Garvora apps (<c>PosAuthClients</c>).
 /// <c>ProcessStartInfo.UseShellExecute = true</c> hands the URL to Windows' own
 /// <c>http://</c> handler (whatever the user has set as default). The caller has
 /// already bound the URL via <see cref="SocialIntent"/>.

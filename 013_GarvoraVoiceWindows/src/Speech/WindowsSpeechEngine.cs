@@ -11,7 +11,7 @@ using Garvora.Core.Support;
 namespace Garvora.Voice.Windows.Speech;
 
 /// <summary>
-/// Распознавание речи Windows (ADR-029): нативный локальный путь диктовки
+/// Распознавание речи Windows: нативный локальный путь диктовки
 /// (<c>ru-RU</c> через <c>SpeechRecognizer.SupportedTopicLanguages</c>) и
 /// облачный путь — клип с микрофона.
 /// </summary>

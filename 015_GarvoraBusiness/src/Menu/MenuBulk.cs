@@ -5,7 +5,7 @@ namespace Garvora.Business.Menu;
 
 /// <summary>Pricing math for a bulk price adjustment in the Menu Editor (spec §4): the percentage parser, the per-dish new
 /// price, the rounding default, and the plan of price changes — pure, so the clamp / rounding / unit behaviour is unit-tested
-/// without the app. The percentage may be negative (a discount) (#466); only a zero adjustment is meaningless.</summary>
+/// without the app. The percentage may be negative (a discount); only a zero adjustment is meaningless.</summary>
 public sealed record BulkPriceLine(DishSummary Dish, double Old, double New);
 
 /// <summary>The plan of price changes a bulk percentage applies across priced dishes, plus how many were skipped for having
@@ -14,12 +14,12 @@ public sealed record BulkPricePlan(IReadOnlyList<BulkPriceLine> Lines, int Skipp
 
 public static class MenuBulk
 {
-    public const int MinPercent = -90;   // #466 — allows a discount (a negative %); a bigger drop is a data error / bad intent
+    public const int MinPercent = -90;   // allows a discount (a negative %); a bigger drop is a data error / bad intent
     public const int MaxPercent = 300;
     public const int ConfirmPercent = 30;
 
     /// <summary>Parse a percentage an employee might type: an optional sign then 1–3 digits, a trailing "%" and surrounding
-    /// spaces tolerated; may be negative for a discount (#466). Anything else — letters, a bare sign, a fourth digit — is
+    /// spaces tolerated; may be negative for a discount. Anything else — letters, a bare sign, a fourth digit — is
     /// <see langword="null"/> (invalid; the dialog disables Apply). Zero and values outside the −90..300 % range are
     /// <see langword="null"/> too, so "350" is rejected here.</summary>
     public static int? ParsePercent(string? text)

@@ -3,7 +3,7 @@ namespace Garvora.Business.Menu;
 using System.Text.Json.Nodes;
 
 /// <summary>
-/// Location-scope membership as ONE pure transform (#73). locationPrices is
+/// Location-scope membership as ONE pure transform. locationPrices is
 /// the authority: empty = shared everywhere, non-empty = exactly the listed
 /// locations. The property editor derives its tri-state from exactly this
 /// state() rule -- no second state in the editor.

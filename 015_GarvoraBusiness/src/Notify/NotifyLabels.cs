@@ -59,8 +59,8 @@ public sealed record NotifyLabels
     /// </summary>
     public string ChannelLeadsDesc { get; init; } = "Requests from website widgets: callback requests and forms";
 
-    // Lead alert labels (the layered notification system's lead layer,
-    // PRD w7): callback requests and website-widget submissions.
+    // Lead alert labels (the layered notification system's lead layer):
+    // callback requests and website-widget submissions.
     public string NewLead { get; init; } = "New lead";
     /// <summary>
     /// Used only when the trimmed source equals "callback" exactly; any other source gets the

@@ -11,7 +11,7 @@ using Garvora.Orders.Logic;
 namespace Garvora.Business.Orders;
 
 /// <summary>
-/// Возвраты оплаты заказов (ADR-0167) — чистая логика: суммы в минорных
+/// Возвраты оплаты заказов — чистая логика: суммы в минорных
 /// единицах, вид возврата, право, тело запроса и разбор ответа.
 /// Каждый опознанный сбой — стабильный код.
 /// </summary>
@@ -33,7 +33,7 @@ public static class Refunds
     /// </summary>
     public const long DoneTtlMs = 5 * 60 * 1000;
 
-    /// <summary>Раздел app-permissions для онлайн-оплат (ADR-0091/0153).</summary>
+    /// <summary>Раздел app-permissions для онлайн-оплат.</summary>
     public const string Section = "online-payments";
 
     /// <summary>Валюты, у которых не 2 десятичных знака; остальные — 2.</summary>

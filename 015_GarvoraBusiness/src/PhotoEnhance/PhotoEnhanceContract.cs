@@ -407,7 +407,7 @@ public static class PhotoEnhanceContract
 }
 
 /// <summary>
-/// A text in two languages - English is the source of truth, Russian is the mirror (`WE-37`).
+/// A text in two languages - English is the source of truth, Russian is the mirror.
 /// When the consumer has the contract's own table, he passes `Key`.
 /// </summary>
 /// <param name="En">The English text - the fallback when the contract cannot be gone to.</param>

@@ -416,7 +416,7 @@ public sealed class MailStore
     // ================================================================= Письмо
 
     /// <summary>Открыть письмо: из кэша сразу (без спиннера по тем же правилам,
-    /// что и холодный старт), с сети потом, с обнулением непрочитанного (PLAN.md).</summary>
+    /// что и холодный старт), с сети потом, с обнулением непрочитанного.</summary>
     public async Task OpenMessageAsync(string messageId, string? folder = null, CancellationToken ct = default)
     {
         var s0 = State;
@@ -493,8 +493,8 @@ public sealed class MailStore
         return i >= 0 && j >= 0 && j < s.Messages.Count ? s.Messages[j].MessageId : null;
     }
 
-    /// <summary>Фоновое «прочитано» — промах не откатывает (не важно совсем,
-    /// правило PLAN.md), учётчик обнуляется оптимистично.</summary>
+    /// <summary>Фоновое «прочитано» — промах не откатывает (не важно совсем),
+    /// учётчик обнуляется оптимистично.</summary>
     private async Task MarkReadQuietAsync(string mailboxId, string messageId)
     {
         // The change is applied first and never rolled back. A failed call is only logged.
