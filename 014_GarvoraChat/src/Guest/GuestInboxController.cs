@@ -253,7 +253,7 @@ public sealed class GuestInboxController : IAsyncDisposable
         var same = conversationId == State.ActiveId;
         Update(s =>
         {
-            var next = s with
+            return s with
             {
                 ActiveId = conversationId,
                 Conversation = same ? s.Conversation : null,
@@ -264,7 +264,6 @@ public sealed class GuestInboxController : IAsyncDisposable
                     ? e with { UnreadByOperator = 0 }
                     : e)],
             };
-            return next;
         });
         Spawn(() => _api.MarkReadAsync(loc.Domain, loc.Id, conversationId, _life.Token));
         await ReloadConversationAsync();

@@ -160,12 +160,11 @@ public sealed class ChannelController
                 // when platforms were read, a channel the location no longer
                 // connects drops out.
                 var keepWeb = !webKnown && e.Data.WebKnown;
-                var d = e with { Loading = false, Partial = partial, Data = new LocationChannels(
+                return e with { Loading = false, Partial = partial, Data = new LocationChannels(
                     keepWeb ? e.Data.WebMenu : ChannelVisibility.WebMenuOf(profile),
                     webKnown || keepWeb,
                     platforms ? (IReadOnlyList<SalesChannel>)connected : e.Data.Connected,
                     platforms ? (IReadOnlyDictionary<SalesChannel, JsonObject?>)overrides : e.Data.Overrides) };
-                return d;
             });
         }
         catch { Edit(locationId, e => e with { Loading = false }); throw; }

@@ -84,7 +84,7 @@ public sealed record EditableDish
     {
         // Strings that are absent fall back to "" and status to "active", matching the property
         // defaults, so a decoded dish and a default-built one agree on empty input.
-        var d = new EditableDish
+        return new EditableDish
         {
             Id = itemId,
             CategoryId = Wire.Str(o, "categoryId"),
@@ -121,7 +121,6 @@ public sealed record EditableDish
             Raw = canonical ? o : null,
             Base = canonical ? null : o
         };
-        return d;
     }
 
     /// <summary>

@@ -237,8 +237,7 @@ public sealed partial class PhotoEnhanceJobs
             // Runs before the unchanged return, so backoff also grows on polls that emit nothing.
             step = changed ? 0 : Math.Min(step + 1, PollDelaysMs.Length - 1);
             if (!changed) return null;
-            var u = new PhotoEnhanceWatch.Update(job);
-            return u;
+            return new PhotoEnhanceWatch.Update(job);
         }
 
         // The caller's job is emitted without a fetch. A terminal one ends the stream, and
