@@ -242,7 +242,7 @@ public static class PhotoEnhanceMoneyFormat
 
         // The clamp keeps the divisor within 10^0..10^6, which stays exact as a decimal, and it
         // also caps the '#' digits in the format below.
-        var exponent = (int)Math.Clamp(c.Exponent, 0, 6);
+        var exponent = Math.Clamp(c.Exponent, 0, 6);
         // For example, AmountMinor 11000 with exponent 2 gives 110.00.
         var value = (decimal)c.AmountMinor / (decimal)Math.Pow(10, exponent);
         // The full locale is passed here rather than Lang(locale), because the region part (ru-RU,

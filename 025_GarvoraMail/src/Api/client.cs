@@ -248,8 +248,8 @@ public sealed class MailApi
         }
         catch (System.Text.Json.JsonException) { }
         // An empty `title` falls back to the flattened status.
-        return new MailApiException(string.IsNullOrEmpty(title) ? $"http_{(int)r.Status}" : title!,
-            (int)r.Status, body);
+        return new MailApiException(string.IsNullOrEmpty(title) ? $"http_{r.Status}" : title!,
+            r.Status, body);
     }
 
     internal static T Decode<T>(string body)
