@@ -61,24 +61,24 @@ public static class CourierClaimConfirm
     public static Resolution Resolve(string claimSub, OrderFile fresh)
     {
         // A blank courier sub means nobody holds the order yet, so checking continues.
-        string text = (fresh?.Courier?.Sub ?? "").Trim();
-        if (text.Length == 0)
+        string holderSub = (fresh?.Courier?.Sub ?? "").Trim();
+        if (holderSub.Length == 0)
         {
             return new Resolution.Pending();
         }
         // Trimmed, case-sensitive comparison.
-        if (text == claimSub.Trim())
+        if (holderSub == claimSub.Trim())
         {
             return new Resolution.Confirmed();
         }
-        string text2 = (fresh?.Status ?? "").ToLowerInvariant();
-        bool flag = !string.IsNullOrWhiteSpace(fresh?.Courier?.DeliveredAt);
+        string status = (fresh?.Status ?? "").ToLowerInvariant();
+        bool handedOver = !string.IsNullOrWhiteSpace(fresh?.Courier?.DeliveredAt);
         // Another courier counts as Lost only while the order is delivering and not yet handed
         // over. Any other state stays Pending, so the window can end Unconfirmed.
-        if (text2 == "delivering" && !flag)
+        if (status == "delivering" && !handedOver)
         {
             // A blank holder name becomes null, which LostMessage renders as "—".
-            return new Resolution.Lost(text, string.IsNullOrWhiteSpace(fresh?.Courier?.Name) ? null : fresh.Courier.Name.Trim());
+            return new Resolution.Lost(holderSub, string.IsNullOrWhiteSpace(fresh?.Courier?.Name) ? null : fresh.Courier.Name.Trim());
         }
         return new Resolution.Pending();
     }
@@ -97,8 +97,8 @@ public static class CourierClaimConfirm
             // Offsets are turned into waits: the default 5000, 15000, 40000 sleeps 5000, 10000,
             // 25000 ms, about 40 s in total. A repeated or smaller offset sleeps 0 rather than a
             // negative time.
-            long ms2 = Math.Max(0L, at - elapsed);
-            await sleep(ms2, ct).ConfigureAwait(continueOnCapturedContext: false);
+            long waitMs = Math.Max(0L, at - elapsed);
+            await sleep(waitMs, ct).ConfigureAwait(continueOnCapturedContext: false);
             elapsed = at;
             OrderFile orderFile;
             try
@@ -149,8 +149,8 @@ public static class CourierClaimConfirm
     /// <summary>Имя доставщика для строки реестра: только для заказов доставки и заказов агрегаторов.</summary>
     public static string RowCourierName(OrderSummary o)
     {
-        string text = (o.CourierName ?? "").Trim();
-        if (text.Length == 0)
+        string name = (o.CourierName ?? "").Trim();
+        if (name.Length == 0)
         {
             return null;
         }
@@ -159,7 +159,7 @@ public static class CourierClaimConfirm
         {
             return null;
         }
-        return text;
+        return name;
     }
 
     /// <summary>Устарел ли ростер: не загружен, старше TTL или время загрузки в будущем.</summary>
@@ -167,12 +167,12 @@ public static class CourierClaimConfirm
     {
         if (loadedAtMs.HasValue)
         {
-            long valueOrDefault = loadedAtMs.GetValueOrDefault();
+            long loadedAt = loadedAtMs.GetValueOrDefault();
             // A load time in the future gives a negative age, which passes this check; the next
             // line returns stale for it. An age of exactly ttlMs is stale.
-            if (nowMs - valueOrDefault < ttlMs)
+            if (nowMs - loadedAt < ttlMs)
             {
-                return nowMs < valueOrDefault;
+                return nowMs < loadedAt;
             }
         }
         return true;
@@ -183,10 +183,10 @@ public static class CourierClaimConfirm
     {
         // A prefix match covers tags such as "ru-RU" or "KA"; null or other locales fall back to
         // English.
-        string text = (locale ?? "").ToLowerInvariant();
-        if (!text.StartsWith("ru", StringComparison.Ordinal))
+        string localeLower = (locale ?? "").ToLowerInvariant();
+        if (!localeLower.StartsWith("ru", StringComparison.Ordinal))
         {
-            if (!text.StartsWith("ka", StringComparison.Ordinal))
+            if (!localeLower.StartsWith("ka", StringComparison.Ordinal))
             {
                 return LostEn;
             }
