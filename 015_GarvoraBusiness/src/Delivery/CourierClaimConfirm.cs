@@ -163,7 +163,7 @@ public static class CourierClaimConfirm
     }
 
     /// <summary>Устарел ли ростер: не загружен, старше TTL или время загрузки в будущем.</summary>
-    public static bool RosterStale(long? loadedAtMs, long nowMs, long ttlMs = 60000L)
+    public static bool RosterStale(long? loadedAtMs, long nowMs, long ttlMs = RosterTtlMs)
     {
         if (loadedAtMs.HasValue)
         {
