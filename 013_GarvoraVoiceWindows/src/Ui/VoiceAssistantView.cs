@@ -279,12 +279,12 @@ public sealed class VoiceAssistantView : Grid
             if (_typing)
             {
                 var send = IconButton("\uE724", VoiceStrings.Send, Send);
-                var row2 = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+                var draftRow = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
                 DockPanel.SetDock(send, Dock.Right);
-                row2.Children.Add(send);
+                draftRow.Children.Add(send);
                 (_draft.Parent as Panel)?.Children.Remove(_draft);
-                row2.Children.Add(_draft);
-                _body.Children.Add(row2);
+                draftRow.Children.Add(_draft);
+                _body.Children.Add(draftRow);
                 // Focus is deferred so it runs after the rebuilt row is in the visual tree; _draft
                 // is reused across renders, so its text survives.
                 Dispatcher.BeginInvoke(() => _draft.Focus());

@@ -249,16 +249,16 @@ public static class DeliveryConfigCodec
     public static JsonObject DeepMerge(JsonObject @base, JsonObject patch)
     {
         // Cloning leaves the caller's object untouched.
-        var base0 = (JsonObject)@base.DeepClone();
+        var merged = (JsonObject)@base.DeepClone();
         foreach ((string key, JsonNode? v) in patch) {
             if (v is null) {
-                base0.Remove(key);
+                merged.Remove(key);
                 continue;
             }
             // Values are cloned because a JsonNode can belong to only one parent. Arrays are
             // replaced whole, not merged.
-            base0[key] = v is JsonObject o && base0[key] is JsonObject inner ? DeepMerge(inner, o) : v.DeepClone();
+            merged[key] = v is JsonObject o && merged[key] is JsonObject inner ? DeepMerge(inner, o) : v.DeepClone();
         }
-        return base0;
+        return merged;
     }
 }

@@ -142,18 +142,18 @@ public static class DeliveryProgress
     {
         var c = order.Courier;
         var st = Clean(order.Status)?.ToLowerInvariant();
-        var done0 = Delivered(order);
+        var delivered = Delivered(order);
         // Delivery takes precedence over a terminal status, so a delivered order is never shown as
         // stopped.
-        var stopped = !done0 && st is not null && TerminalStopped.Contains(st);
-        var assigned = Clean(c?.Sub) is not null || Clean(c?.PickedUpAt) is not null || done0;
-        var picked = Clean(c?.PickedUpAt) is not null || done0;
+        var stopped = !delivered && st is not null && TerminalStopped.Contains(st);
+        var assigned = Clean(c?.Sub) is not null || Clean(c?.PickedUpAt) is not null || delivered;
+        var picked = Clean(c?.PickedUpAt) is not null || delivered;
         var done = new Dictionary<DeliveryStep, bool>
         {
             [DeliveryStep.Assigned] = assigned,
             [DeliveryStep.Picked] = picked,
-            [DeliveryStep.Onway] = done0,
-            [DeliveryStep.Delivered] = done0,
+            [DeliveryStep.Onway] = delivered,
+            [DeliveryStep.Delivered] = delivered,
         };
         var at = new Dictionary<DeliveryStep, long?>
         {

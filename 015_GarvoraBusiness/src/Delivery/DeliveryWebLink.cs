@@ -65,10 +65,10 @@ public static class DeliveryWebLink
     /// <summary>display בתבנית XXXX-XXXX, אחרת code בן 8 תווים עם מקף באמצע; userTag תקין מצורף. null אם התוצאה אינה תקינה.</summary>
     public static string? FormatSupportCode(string? code, string? display, string? userTag)
     {
-        string? fmt0 = display?.Trim().ToUpperInvariant();
+        string? trimmedDisplay = display?.Trim().ToUpperInvariant();
         // A 9-character display with a dash is taken as is. If it then fails the final pattern the
         // result is null, with no fallback to code.
-        string? fmt = fmt0 is { Length: 9 } && fmt0[4] == '-' ? fmt0 : null;
+        string? fmt = trimmedDisplay is { Length: 9 } && trimmedDisplay[4] == '-' ? trimmedDisplay : null;
         if (fmt == null) {
             string? codeOnly = code?.Trim().ToUpperInvariant().Replace("-", "", StringComparison.Ordinal);
             if (codeOnly is null || !CodeRe.IsMatch(codeOnly)) {

@@ -45,10 +45,10 @@ public static class MenuBulk
         var units = Math.Floor(old * (100 + percent) / 100.0 / step + 0.5 + 1e-9);   // +1e-9 so a value a hair under a unit from float error counts
         // A tiny price under a deep discount still costs one step. For example, 0.05 at −90 % on
         // the 1-unit step is 0 units, lifted to 1.00, which is above the old price.
-        var units2 = Math.Max(units, 1);
+        var unitsAtLeastOne = Math.Max(units, 1);
         // Units × step can carry float noise, such as 1099 × 0.01 = 10.990000000000002. Rounding
         // in cents snaps it back to 10.99.
-        return Math.Round(units2 * step * 100, MidpointRounding.AwayFromZero) / 100; // cent precision, no float noise
+        return Math.Round(unitsAtLeastOne * step * 100, MidpointRounding.AwayFromZero) / 100; // cent precision, no float noise
     }
 
     /// <summary>The rounding default for a set of old prices: whole-unit (1-unit) if they're all whole (so an employee's

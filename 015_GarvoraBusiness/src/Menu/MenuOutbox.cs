@@ -126,7 +126,7 @@ public static class MenuOutbox
         long now = Now(nowMs);
         // Age is checked first, so Stale wins over Conflict. Exactly 12 h is not yet stale.
         if (now - q.QueuedAtMs > MaxAgeMs) return Verdict.Stale;
-        var now2 = DateTimeOffset.FromUnixTimeMilliseconds(now);
+        var nowAt = DateTimeOffset.FromUnixTimeMilliseconds(now);
         bool take = false;
 
         // The location price is used only when PriceLoc is set and the server has a price for it.
@@ -145,7 +145,7 @@ public static class MenuOutbox
         }
         if (q.HasGlobalStop)
         {
-            bool canon = MenuAvailability.IsStoplisted(canonStoplist, canonStoplistUntil, now2);
+            bool canon = MenuAvailability.IsStoplisted(canonStoplist, canonStoplistUntil, nowAt);
             // Until matters only while stopped. Two unstopped states match whatever their until.
             if (canon != q.Stoplist || q.Stoplist && canonStoplistUntil != q.StoplistUntil) take = true;
         }
@@ -155,7 +155,7 @@ public static class MenuOutbox
             string? until;
             bool have = canonStopByLocation.TryGetValue(locId, out until);
             // A location missing from the server map counts as not stopped.
-            canon = have && MenuAvailability.IsStoplisted(true, until, now2);
+            canon = have && MenuAvailability.IsStoplisted(true, until, nowAt);
             if (canon != s.Stop || s.Stop && until != s.Until) take = true;
         }
         // Conflict can only come from the price. Stop differences always lead to Send.

@@ -213,13 +213,13 @@ public sealed class ShiftTasksController
         string status = null, string priority = null, string dueDate = null,
         CancellationToken ct = default)
     {
-        var title2 = title.Trim();
+        var trimmedTitle = title.Trim();
 
         // A blank title returns before Busy is set or the server is called.
-        if (title2.Length == 0) return Task.CompletedTask;
+        if (trimmedTitle.Length == 0) return Task.CompletedTask;
 
         return MutateAsync((loc, c) =>
-            _repo.AddTaskAsync(loc, title2, note, tags, status, priority, dueDate, c), ct);
+            _repo.AddTaskAsync(loc, trimmedTitle, note, tags, status, priority, dueDate, c), ct);
     }
 
     /// <summary>

@@ -76,15 +76,15 @@ public static class MailViewerPolicy
             return new(MailResourceAction.Block);
         }
 
-        if (!Uri.TryCreate(target, UriKind.Absolute, out var uri2)
-            || (uri2.Scheme != Uri.UriSchemeHttps && uri2.Scheme != Uri.UriSchemeHttp))
+        if (!Uri.TryCreate(target, UriKind.Absolute, out var targetUri)
+            || (targetUri.Scheme != Uri.UriSchemeHttps && targetUri.Scheme != Uri.UriSchemeHttp))
         {
             return new(MailResourceAction.Block);
         }
 
         // The private-host test runs last, so a public URI that passed every earlier check is the
         // only Allow.
-        return IsPrivateHost(uri2)
+        return IsPrivateHost(targetUri)
             ? new(MailResourceAction.Block)
             : new(MailResourceAction.Allow);
     }
