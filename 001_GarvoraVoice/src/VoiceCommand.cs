@@ -113,13 +113,13 @@ public sealed record VoiceCommand
     public string? DeviceCodeName { get; init; }
     public string? DeviceCodeTargetPage { get; init; }
 
-    // ── v1.1.0 preview + receipt ──
+    // ── preview + receipt ──
     public VoiceFieldPreview? Preview { get; init; }
     public VoiceMutationReceipt? MutationReceipt { get; init; }
     /// <summary>The server's multi-change plan or its result; null when the turn made none.</summary>
     public MultiChangeView? MultiChange { get; init; }
 
-    // ── v1.1.1 account lifecycle ──
+    // ── account lifecycle ──
     public string? AccountStatus { get; init; }
 
     // ── input forms: what the model asks the page to ask of the user ──

@@ -10,7 +10,7 @@ using Garvora.Orders.Courier;
 namespace Garvora.Business.Delivery;
 
 /// <summary>A stop's coordinates + human label — the Build-clock destination pin on the dispatcher's
-/// courier map (plan_20260723_dispatcher_own_delivery; the third pin onto one live map core).</summary>
+/// courier map (the third pin onto one live map core).</summary>
 /// <param name="OrderId">The order the pin is for.</param>
 /// <param name="OrderNumber">The number badge the map pin shows (`#14`); null → id-tail fallback.</param>
 /// <param name="Lat">Latitude (null = no wire coordinate). Finite [-90,90] & (0,0)→null, NEVER FABRICATED.</param>
@@ -28,7 +28,7 @@ public sealed record OrderDestination(
 }
 
 /// <summary>Decoder + pure selectors for cgi-courier /presence (docs/Courier/ENDPOINTS.md §2) — the
-/// dispatcher's live "where's my rider" read model (plan_20260722). Host-pure and PURE over bytes per
+/// dispatcher's live "where's my rider" read model. Host-pure and PURE over bytes per
 /// .arch/server-data-flow-standard.md; the map pins and the SOS banner are selectors over this snapshot,
 /// never network.</summary>
 public static class CouriersCodec
@@ -133,9 +133,9 @@ public static class CouriersCodec
             // When the wire sends `online` it always wins; only when it is absent is it derived
             // from state, and then Seen and Offline count as off duty.
             var online = wireOnline ?? state is CourierState.Live or CourierState.OnShift or CourierState.OnBreak;
-            // The HEADLINE collapse (2026-07-25 SMS): a 0-LIVE header beside a forming/offered row came
-            // from the pair-stage DERIVED FALLBACK — `offered`/`forming`/`pairing` sit past `event`
-            // (plan_20260722), so a server without the `available` field derived those rows offline even
+            // The HEADLINE collapse: a 0-LIVE header beside a forming/offered row came
+            // from the pair-stage DERIVED FALLBACK — `offered`/`forming`/`pairing` sit past `event`,
+            // so a server without the `available` field derived those rows offline even
             // online. Own the rule from the wire: `available` is server-computed (= state `free`, which is
             // only ever returned while online), so trust it when present, else derive from the ONE
             // vocabulary the server shares. Same wire-trust discipline as `online` above; locks the
@@ -259,7 +259,7 @@ public static class CouriersCodec
 
     /// <summary>Every map pin of a tick: venue (when set) · carrying riders at their last wire position ·
     /// droppoff pins for the shown stops — each adapter renders its own gallery vocabulary (iOS Map
-    /// elements, Android osmdroid markers; plan_20260723 — both retired WebViews share one Leaflet host
+    /// elements, Android osmdroid markers; both retired WebViews share one Leaflet host
     /// section, so no surface renders this list anymore).</summary>
     public static IReadOnlyList<CourierMapPoint> MapPoints(
         CouriersSnapshot? s,
