@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Windows.Media.Capture;
 using Windows.Media.MediaProperties;
 using Windows.Storage.Streams;
-using CapTypes = Windows.Media.Capture;
 
 namespace Garvora.Voice.Windows.Speech
 {
@@ -24,7 +23,7 @@ namespace Garvora.Voice.Windows.Speech
             await DisposeAsync();
             _capture = new MediaCapture();
             // Audio only, in the speech category.
-            var settings = new CapTypes.MediaCaptureInitializationSettings { StreamingCaptureMode = CapTypes.StreamingCaptureMode.Audio, MediaCategory = CapTypes.MediaCategory.Speech };
+            var settings = new MediaCaptureInitializationSettings { StreamingCaptureMode = StreamingCaptureMode.Audio, MediaCategory = MediaCategory.Speech };
             await _capture.InitializeAsync(settings);
             _stream = new InMemoryRandomAccessStream();
             var profile = MediaEncodingProfile.CreateWav(AudioEncodingQuality.Low);

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Garvora.Business.Data;
 using Garvora.Business.PhotoEnhance;
 using Garvora.Core.Config;
-using SendMethod = System.Net.Http.HttpMethod;
 
 namespace Garvora.Business.Images;
 
@@ -184,7 +183,7 @@ public sealed class ImageRepository
 			{
 				// Only a Job answer is recorded; Ready and Failed return at once and leave no
 				// entry behind.
-				ApiResponse start = await _env.ApiAsync(SendMethod.Post, "/generate-image", body, ct).ConfigureAwait(false);
+				ApiResponse start = await _env.ApiAsync(HttpMethod.Post, "/generate-image", body, ct).ConfigureAwait(false);
 				switch (AiImageContract.ParseGenerateStart(start.Status, start.Body))
 				{
 					case GenerateStart.Ready r:
@@ -209,7 +208,7 @@ public sealed class ImageRepository
 				ApiResponse poll;
 				try
 				{
-					poll = await _env.ApiAsync(SendMethod.Get, "/generate-image?jobId=" + Uri.EscapeDataString(jobId), null, ct).ConfigureAwait(false);
+					poll = await _env.ApiAsync(HttpMethod.Get, "/generate-image?jobId=" + Uri.EscapeDataString(jobId), null, ct).ConfigureAwait(false);
 				}
 				catch (Exception ex) when (ex is not OperationCanceledException)
 				{
