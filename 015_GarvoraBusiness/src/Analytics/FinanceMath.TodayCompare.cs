@@ -107,13 +107,13 @@ public static partial class FinanceMath
         var hours = new List<HourRow>();
         // Trim leading and trailing blank hours, keep real gaps in the middle, and run at
         // least up to the hour before the cutoff.
-        var firstActive = System.Linq.Enumerable.Range(0, 24).Where(h => t.ByHour[h] > 0 || w.ByHour[h] > 0).ToList();
-        if (firstActive.Count > 0)
+        var activeHours = System.Linq.Enumerable.Range(0, 24).Where(h => t.ByHour[h] > 0 || w.ByHour[h] > 0).ToList();
+        if (activeHours.Count > 0)
         {
             // The row list ends at the later of the last active hour and cutoff−1 (at most 23).
             // With activity at 9..14 and cutoff 18, rows run 9..17.
-            var last = System.Math.Max(System.Math.Max(firstActive[^1], System.Math.Min(cutoff - 1, 23)), firstActive[0]);
-            for (var h = firstActive[0]; h <= last; h++)
+            var last = System.Math.Max(System.Math.Max(activeHours[^1], System.Math.Min(cutoff - 1, 23)), activeHours[0]);
+            for (var h = activeHours[0]; h <= last; h++)
             {
                 hours.Add(new HourRow(h, t.ByHour[h], w.ByHour[h]));
             }
