@@ -5,7 +5,7 @@ namespace Garvora.Business.Menu;
 
 /// <summary>Pricing math for a bulk price adjustment in the Menu Editor (spec §4): the percentage parser, the per-dish new
 /// price, the rounding default, and the plan of price changes — pure, so the clamp / rounding / unit behaviour is unit-tested
-/// without the app. The percentage may be negative (a discount) (#466); only a zero adjustment is meaningless.</summary>
+/// without the app. The percentage may be negative (a discount); only a zero adjustment is meaningless.</summary>
 public sealed record BulkPriceLine(DishSummary Dish, double Old, double New);
 
 /// <summary>The plan of price changes a bulk percentage applies across priced dishes, plus how many were skipped for having
@@ -14,12 +14,12 @@ public sealed record BulkPricePlan(IReadOnlyList<BulkPriceLine> Lines, int Skipp
 
 public static class MenuBulk
 {
-    public const int MinPercent = -90;   // #466 — allows a discount (a negative %); a bigger drop is a data error / bad intent
+    public const int MinPercent = -90;   // allows a discount (a negative %); a bigger drop is a data error / bad intent
     public const int MaxPercent = 300;
     public const int ConfirmPercent = 30;
 
     /// <summary>Parse a percentage an employee might type: an optional sign then 1–3 digits, a trailing "%" and surrounding
-    /// spaces tolerated; may be negative for a discount (#466). Anything else — letters, a bare sign, a fourth digit — is
+    /// spaces tolerated; may be negative for a discount. Anything else — letters, a bare sign, a fourth digit — is
     /// <see langword="null"/> (invalid; the dialog disables Apply). Zero and values outside the −90..300 % range are
     /// <see langword="null"/> too, so "350" is rejected here.</summary>
     public static int? ParsePercent(string? text)
@@ -45,10 +45,10 @@ public static class MenuBulk
         var units = Math.Floor(old * (100 + percent) / 100.0 / step + 0.5 + 1e-9);   // +1e-9 so a value a hair under a unit from float error counts
         // A tiny price under a deep discount still costs one step. For example, 0.05 at −90 % on
         // the 1-unit step is 0 units, lifted to 1.00, which is above the old price.
-        var units2 = Math.Max(units, 1);
+        var unitsAtLeastOne = Math.Max(units, 1);
         // Units × step can carry float noise, such as 1099 × 0.01 = 10.990000000000002. Rounding
         // in cents snaps it back to 10.99.
-        return Math.Round(units2 * step * 100, MidpointRounding.AwayFromZero) / 100; // cent precision, no float noise
+        return Math.Round(unitsAtLeastOne * step * 100, MidpointRounding.AwayFromZero) / 100; // cent precision, no float noise
     }
 
     /// <summary>The rounding default for a set of old prices: whole-unit (1-unit) if they're all whole (so an employee's
