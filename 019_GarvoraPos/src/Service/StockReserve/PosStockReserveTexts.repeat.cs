@@ -1,6 +1,6 @@
 namespace Garvora.Pos.Service.StockReserve;
 
-// Repeat of the properties of PosStockReserveTexts.2.cs (same names, blank defaults); left out of the build.
+// Repeat of the properties of PosStockReserveTexts.Strings.cs (same names, blank defaults); left out of the build.
 public sealed partial record PosStockReserveTexts
 {
     /// <summary>
