@@ -5,8 +5,8 @@ using Garvora.Core.Config;
 
 namespace Garvora.Pos.Display;
 
-/// <summary>Namen, Werte und Grenzen des Kundenbildschirms. Klein bleibt klein
-/// (ADR-003), alles hier ist ein Wert, keine Logik.</summary>
+/// <summary>Namen, Werte und Grenzen des Kundenbildschirms. Klein bleibt klein,
+/// alles hier ist ein Wert, keine Logik.</summary>
 public static class CustomerScreenCatalog
 {
     // Fläche.

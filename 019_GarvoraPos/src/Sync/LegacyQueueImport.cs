@@ -186,7 +186,7 @@ public static class LegacyQueueImport
         return JsonText.Write(p);
     }
 
-    /// <summary>Vlastné UUIDv7 z 48-bit ms + deterministickej časti hashu (P4):
+    /// <summary>Vlastné UUIDv7 z 48-bit ms + deterministickej časti hashu:
     /// rovnaký záznam na ktoromkoľvek zariadení → rovnaké id → journal dedupe.</summary>
     public static string OperationId(string key, long atMs)
     {

@@ -11,7 +11,7 @@ using Garvora.Pos.Hall;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
 
-/// <summary>Контроллер листа ожидания ТОЧКИ (`memory/13 §7.2 I.2, шаг 79c`) — UI зовёт в main-thread, всё ввод-вывод сразу в фон.</summary>
+/// <summary>Контроллер листа ожидания ТОЧКИ — UI зовёт в main-thread, всё ввод-вывод сразу в фон.</summary>
 /// <remarks>
 /// <para>
 /// Состояние — <see cref="StateCell{TState}"/>, читалка-вью слушает
@@ -205,7 +205,7 @@ public sealed class WaitlistController
     /// <summary>Скрыть баннер ошибки (после ack/завершения операции).</summary>
     public void ClearError() => this.State.Update(s => s with { Error = WaitlistError.None, ErrorTable = null });
 
-    /// <summary>Скрыть баннер «{стол} забронирован» (`memory/13 §7.2 шаг 79c`).</summary>
+    /// <summary>Скрыть баннер «{стол} забронирован».</summary>
     public void ClearSeated() => this.State.Update(s => s with { SeatedTable = null });
 
     /// <summary>Пустой черновик новой записи (валидация — на стороне диалога).</summary>
@@ -416,7 +416,7 @@ public sealed class WaitlistController
         }
     }
 
-    /// <summary>Мутация с отражением результата в состоянии (`memory/13 §7.2 шаг 79b`, Д5).</summary>
+    /// <summary>Мутация с отражением результата в состоянии.</summary>
     private async Task<bool> WriteAsync(string? busyId, Func<IReadOnlyList<WaitlistEntry>, IReadOnlyList<WaitlistEntry>> op, CancellationToken ct)
     {
         var loc = this.State.Value.LocationId;
@@ -500,9 +500,9 @@ public sealed class WaitlistController
     private static string Clip(string s, int max) => s.Length <= max ? s : s[..max];
 }
 
-/// <summary>Бронь в пределах 60 мин, ещё не «посажена» (подсказка лобби, `memory/13 §7.2 шаг 79c`).</summary>
+/// <summary>Бронь в пределах 60 мин, ещё не «посажена» (подсказка лобби).</summary>
 public sealed record WaitlistSoonReserved(string RsvId, string Start, string Name, int PartySize, int MinutesUntil);
 
-/// <summary>Пустой по каноном правилам стол → диалог «Забронирован» (`memory/13 §7.2 шаг 79c`).</summary>
+/// <summary>Пустой по каноном правилам стол → диалог «Забронирован».</summary>
 /// <remarks>Столы без канона зала (`Hall` пуст) не предлагаются — нет подсказки, нет кнопки.</remarks>
 public sealed record WaitlistFreeTable(string CodeId, string TableId, string HallId, string Label, int Seats);

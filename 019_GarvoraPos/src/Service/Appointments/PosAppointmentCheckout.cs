@@ -531,7 +531,7 @@ public static class PosAppointmentCheckout
 		if ( cust.Count > 0 ) o["customer"] = cust;
 	}
 
-	/// <summary>Patient-first label (ORDERS.md §11.9p): the linked patient's name when present, else the booking's
+	/// <summary>Patient-first label: the linked patient's name when present, else the booking's
 	/// patron name.</summary>
 	public static string PatientLabel( Garvora.Orders.Hall.Reservation r )
 	{

@@ -11,7 +11,7 @@ namespace Garvora.Pos.Service.LabelPrint;
 /// <summary>
 /// The durable label-print surface the register reads: the signed-in account's shared
 /// label-settings document, and the article-level product lookup behind both a ticket line's
-/// expiry date and the Honor-Terminal's own-product query (WIRE.md §10). The screen holds no
+/// expiry date and the Honor-Terminal's own-product query. The screen holds no
 /// account name and no tenant bucket, so the store is handed both — one file, read and changed
 /// by this terminal and every other, under one conditional write.
 /// </summary>

@@ -3,7 +3,7 @@ using Garvora.Core;
 namespace Garvora.Pos.Service.StockReserve
 {
   /// <summary>
-  /// Localized strings of the stock/reservation dialog (§16.13) — the same instance is handed to
+  /// Localized strings of the stock/reservation dialog — the same instance is handed to
   /// the UI and to <see cref="SaleviewStockReserveBuilder"/> (the guard of the hold), so the
   /// labels and the error texts never drift apart.
   /// </summary>
@@ -33,14 +33,14 @@ namespace Garvora.Pos.Service.StockReserve
       "Reservations of this location: hand over, cancel, mark a transfer as sent.";
 
     // ----- Stav -----
-    /// <summary>The title of the shown view — the segment title. (§16.13.4)</summary>
+    /// <summary>The title of the shown view — the segment title.</summary>
     public string TitleStock { get; init; } = "Network stock";
-    /// <summary>The title of the hold view. (§16.13.4)</summary>
+    /// <summary>The title of the hold view.</summary>
     public string TitleReserve { get; init; } = "Reserve for a customer";
-    /// <summary>The title of the managing view. (§16.13.4)</summary>
+    /// <summary>The title of the managing view.</summary>
     public string TitleList { get; init; } = "Reservations";
 
-    /// <summary>The "Stock" segment of the view toggle (§16.13.1).</summary>
+    /// <summary>The "Stock" segment of the view toggle.</summary>
     public string TabStock { get; init; } = "Stock";
     /// <summary>The "Reserve" segment — the hold flow itself.</summary>
     public string TabReserve { get; init; } = "Reserve";
@@ -61,11 +61,11 @@ namespace Garvora.Pos.Service.StockReserve
 
     public string Retry { get; init; } = "Retry";
 
-    /// <summary>Shown as the notice of a gap instead of the grid — never a blank (§16.12.5.3).</summary>
+    /// <summary>Shown as the notice of a gap instead of the grid — never a blank.</summary>
     public string Unavailable { get; init; } =
       "Reservations are not available yet in this cloud — try later.";
 
-    /// <summary>Shown as the notice of an item without a tracked stock — the reserve has nothing to count (§16.13.4).</summary>
+    /// <summary>Shown as the notice of an item without a tracked stock — the reserve has nothing to count.</summary>
     public string Untracked { get; init; } =
       "Stock of this item is not tracked — there is nothing to reserve.";
 
@@ -99,7 +99,7 @@ namespace Garvora.Pos.Service.StockReserve
 
     public string Until { get; init; } = "Hold until";
 
-    /// <summary>The help under the date — the always-on counterpart of the 31-day rule (§16.13.3).</summary>
+    /// <summary>The help under the date — the always-on counterpart of the 31-day rule.</summary>
     public string UntilHint { get; init; } =
       "Up to 31 days; after the date the item is released by itself.";
 
@@ -111,11 +111,11 @@ namespace Garvora.Pos.Service.StockReserve
     /// </summary>
     public string Transfer { get; init; } = "Request a transfer here";
 
-    /// <summary>The hint under the switch, spelling out what it turns the hold into (§16.13.2).</summary>
+    /// <summary>The hint under the switch, spelling out what it turns the hold into.</summary>
     public string TransferHint { get; init; } =
       "{place} sends the item to this shop; it stays reserved for the customer.";
 
-    /// <summary>The hint with the switch off (§16.13.2).</summary>
+    /// <summary>The hint with the switch off.</summary>
     public string PickupThere { get; init; } = "The customer picks it up at {place}.";
 
     public string AvailableHint { get; init; } = "Can be reserved: {qty}";
@@ -145,7 +145,7 @@ namespace Garvora.Pos.Service.StockReserve
     /// <summary>No other shop to request the transfer from — the slot is empty.</summary>
     public string ErrPlace { get; init; } = "Choose the shop.";
 
-    /// <summary>A race: someone sold or reserved it between the preview and the save (§16.13.3).</summary>
+    /// <summary>A race: someone sold or reserved it between the preview and the save.</summary>
     public string ErrShort { get; init; } = "Someone has just taken it: only {qty} left to reserve.";
 
     /// <summary>A race or a stale catalogue: the item has no stock record there any more.</summary>
@@ -155,11 +155,11 @@ namespace Garvora.Pos.Service.StockReserve
     /// <summary>The server rejected the save without a known error.</summary>
     public string ErrSave { get; init; } = "The reservation was not saved. Try again.";
 
-    /// <summary>The active-reservation cap of the location was reached (§16.13.8).</summary>
+    /// <summary>The active-reservation cap of the location was reached.</summary>
     public string ErrTooMany { get; init; } =
       "Too many reservations at this shop — release the old ones first.";
 
-    /// <summary>Training runs on the seeded catalogue where the stock does not exist (§16.13.10).</summary>
+    /// <summary>Training runs on the seeded catalogue where the stock does not exist.</summary>
     public string ErrTraining { get; init; } = "Not available in training mode.";
 
     /// <summary>The toast after a saved reservation.</summary>
@@ -216,7 +216,7 @@ namespace Garvora.Pos.Service.StockReserve
 
     public string OpenTransfer { get; init; } = "Make the transfer";
 
-    /// <summary>The confirmation text — releasing puts the item back on sale (§16.13.7).</summary>
+    /// <summary>The confirmation text — releasing puts the item back on sale.</summary>
     public string ConfirmRelease { get; init; } =
       "Release the reservation of “{item}” for {name}? The item goes back on sale.";
 
@@ -242,7 +242,7 @@ namespace Garvora.Pos.Service.StockReserve
       "Could not add the item to the ticket — add it by hand.";
 
 
-    // ----- Stráž prodeje (§16.13.2) -----
+    // ----- Stráž prodeje -----
     /// <summary>The title of the "reserved" notice shown before selling a reserved item.</summary>
     public string GuardTitle { get; init; } = "The item is reserved";
     /// <summary>The line of the notice that says how many units can be sold now.</summary>
@@ -252,14 +252,14 @@ namespace Garvora.Pos.Service.StockReserve
     public string GuardHoldPos { get; init; } = "{qty} reserved for {name} until {date}";
     /// <summary>One breakdown line of the notice — a laid-away ticket holds the same stock.</summary>
     public string GuardHoldLayaway { get; init; } = "{qty} laid away for a customer";
-    /// <summary>One breakdown line of the notice — a Payment Link holds the stock too (§14.2.7.4a).</summary>
+    /// <summary>One breakdown line of the notice — a Payment Link holds the stock too.</summary>
     public string GuardHoldCheckout { get; init; } = "{qty} being paid online right now";
 
-    /// <summary>The closing line of the notice — reason first, then action (§16.13.2 v1.3.5).</summary>
+    /// <summary>The closing line of the notice — reason first, then action.</summary>
     public string GuardAsk { get; init; } =
       "If this is the customer of the reservation — hand it over. Otherwise remove the line or release the reservation in “Reserve”.";
 
-    /// <summary>The "proceed" button — the sale may be right; the reservation is closed separately (§16.13.2).</summary>
+    /// <summary>The "proceed" button — the sale may be right; the reservation is closed separately.</summary>
     public string GuardIsCustomer { get; init; } = "This is the customer — hand over";
     /// <summary>The "cancel" button — no sale; the selected line stays as it is.</summary>
     public string GuardCancel { get; init; } = "Do not sell";
@@ -267,7 +267,7 @@ namespace Garvora.Pos.Service.StockReserve
     public string GuardBlocked { get; init; } =
       "These units are promised to another order — they cannot be sold now.";
 
-    /// <summary>The tail of a failed hand-over — the item is sold, the reservation stays (§16.13.7, §6.7).</summary>
+    /// <summary>The tail of a failed hand-over — the item is sold, the reservation stays.</summary>
     public string FulfilFailed { get; init; } =
       "The reservation was not closed — release it in “Reserve”.";
   }

@@ -9,10 +9,10 @@ using Garvora.Pos.Controller;
 namespace Garvora.Pos.Service.Upsell;
 
 /// <summary>
-/// P6 — give-back upsell. The server picks the suggestions (related → crossSell →
+/// Give-back upsell. The server picks the suggestions (related → crossSell →
 /// copurchase → empty); the till only resolves them against its catalog. Display-only:
-/// like the P3 discount preview it has no authority over what is billed — that is always
-/// the server (<c>TAKING.md §15</c>). No confirmed sale touches this.
+/// like the discount preview it has no authority over what is billed — that is always
+/// the server. No confirmed sale touches this.
 /// </summary>
 public sealed record UpsellSuggestion(
     string ItemId,
@@ -114,7 +114,7 @@ public static class PosUpsell
         foreach (var id in crossSell)
             if (Take(id, SourceCrossSell)) return output;
 
-        // TAKING.md §15 copurchase walks best score first — highest-signal evidence wins.
+        // Copurchase walks best score first — highest-signal evidence wins.
         var tiered = copurchase?.GetValueOrDefault(itemId);
         if (tiered is not null)
             foreach (var entry in tiered.OrderByDescending(x => x.Score))
@@ -134,7 +134,7 @@ public static class PosUpsell
     /// branch A can never be claimed just because an unrelated branch B exists.</para>
     ///
     /// <para>This is <i>"never leave a stale upsell visible ... that points at a dead anchor"</i>: once no
-    /// anchor line survives, the ticket is a plain check-and-base one (§15), so no give-back is named but the
+    /// anchor line survives, the ticket is a plain check-and-base one, so no give-back is named but the
     /// check can go on taking orders. Then, anything now upsold for the check's own sake is dropped; an empty
     /// array and a null anchor are the same, and the screen treats an empty <c>GivenBack</c> as silence.</para>
     /// </summary>
