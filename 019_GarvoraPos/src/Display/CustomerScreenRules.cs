@@ -183,13 +183,13 @@ public static class CustomerScreenRules
     {
         var ws = activeWorkspaceId == null ? null
             : (settings?["workspaces"] as JsonObject)?[activeWorkspaceId] as JsonObject;
-        var ws1 = ws?["customerScreen"] as JsonObject;
+        var workspaceScreen = ws?["customerScreen"] as JsonObject;
         var point = settings?["customerScreen"] as JsonObject;
         JsonObject? picked;
         string src;
         // A workspace config present as an object wins even when it sets enabled to false. The
         // point's config is then not consulted.
-        if (ws1 != null) { picked = ws1; src = "workspace"; }
+        if (workspaceScreen != null) { picked = workspaceScreen; src = "workspace"; }
         else if (point != null) { picked = point; src = "point"; }
         else { picked = null; src = "none"; }
         var config = Sanitize(picked, hosts);

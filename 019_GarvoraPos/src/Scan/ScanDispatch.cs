@@ -139,10 +139,10 @@ public static class ScanDispatch
             return new ScanOutcome.NotFound(code);
         }
 
-        var product2 = index.ByBarcode.GetValueOrDefault(code);
-        if (product2?.Kind == "dish")
+        var barcodeProduct = index.ByBarcode.GetValueOrDefault(code);
+        if (barcodeProduct?.Kind == "dish")
         {
-            var sku = BarcodeIndex.CatalogRefOf(product2);
+            var sku = BarcodeIndex.CatalogRefOf(barcodeProduct);
             // На РУ-локации флаги берём из индекса. На иных локациях —
             // флаги пусты.
             var ruFlags = gates.IsRuLocation
@@ -158,14 +158,14 @@ public static class ScanDispatch
                 {
                     if (gates.IsRetail && gates.AlcoholCurfewActive)
                     {
-                        return new ScanOutcome.Refused(product2, RefuseReason.AlcoholCurfew);
+                        return new ScanOutcome.Refused(barcodeProduct, RefuseReason.AlcoholCurfew);
                     }
                     return gates.Availability(sku.ItemId) == MenuAvailability.Available
-                        ? new ScanOutcome.AddEgaisLine(product2, sku)
-                        : new ScanOutcome.Refused(product2, RefuseReason.Unavailable);
+                        ? new ScanOutcome.AddEgaisLine(barcodeProduct, sku)
+                        : new ScanOutcome.Refused(barcodeProduct, RefuseReason.Unavailable);
                 }
                 return inMenu
-                    ? new ScanOutcome.Refused(product2, RefuseReason.EgaisFixationRu)
+                    ? new ScanOutcome.Refused(barcodeProduct, RefuseReason.EgaisFixationRu)
                     : new ScanOutcome.NotFound(code);
             }
             // РУ маркировка Честный ЗНАК
@@ -175,31 +175,31 @@ public static class ScanDispatch
                 return !inMenu
                     ? new ScanOutcome.NotFound(code)
                     : gates.RuCzInReceipt
-                        ? new ScanOutcome.MarkingRequired(product2)
-                        : new ScanOutcome.Refused(product2, RefuseReason.MarkingRu);
+                        ? new ScanOutcome.MarkingRequired(barcodeProduct)
+                        : new ScanOutcome.Refused(barcodeProduct, RefuseReason.MarkingRu);
             }
             // Штучный код, требующий сканирования КМ
             if (gates.IsRuLocation && ruFlags.RequiresMarking)
             {
                 return inMenu
-                    ? new ScanOutcome.MarkingRequired(product2)
+                    ? new ScanOutcome.MarkingRequired(barcodeProduct)
                     : new ScanOutcome.NotFound(code);
             }
             if (inMenu && gates.IsRetail && ruFlags.IsAlcohol && gates.AlcoholCurfewActive)
             {
-                return new ScanOutcome.Refused(product2, RefuseReason.AlcoholCurfew);
+                return new ScanOutcome.Refused(barcodeProduct, RefuseReason.AlcoholCurfew);
             }
             // РУ алкогольная вариация SKU
             if (gates.IsRuLocation && sku.VariantId is not null && ruFlags.IsAlcohol)
             {
                 return inMenu
-                    ? new ScanOutcome.Refused(product2, RefuseReason.AlcoholSkuRu)
+                    ? new ScanOutcome.Refused(barcodeProduct, RefuseReason.AlcoholSkuRu)
                     : new ScanOutcome.NotFound(code);
             }
             return gates.Availability(sku.ItemId) switch
             {
-                MenuAvailability.Available => new ScanOutcome.AddOrMergeLine(product2, sku),
-                MenuAvailability.Unavailable => new ScanOutcome.Refused(product2, RefuseReason.Unavailable),
+                MenuAvailability.Available => new ScanOutcome.AddOrMergeLine(barcodeProduct, sku),
+                MenuAvailability.Unavailable => new ScanOutcome.Refused(barcodeProduct, RefuseReason.Unavailable),
                 _ => new ScanOutcome.NotFound(code),
             };
         }

@@ -27,8 +27,8 @@ public static class BillMergePick
         // Open bills whose id is not among the given orders are dropped.
         var bills = targets.OpenBills.Where(b => byId.ContainsKey(b.OrderId))
             .Select(b => { var o = byId[b.OrderId]; return new BillMergeBill(o, b.Label, o.ItemsCount, o.TotalAmount); }).ToList();
-        var free2 = targets.FreeTables.Select(t => new BillMergeTable(t.Id, t.Name)).ToList();
-        return new BillMergeOptions(current, Label(current, free), bills, free2);
+        var freeTables = targets.FreeTables.Select(t => new BillMergeTable(t.Id, t.Name)).ToList();
+        return new BillMergeOptions(current, Label(current, free), bills, freeTables);
     }
 
     /// <summary>

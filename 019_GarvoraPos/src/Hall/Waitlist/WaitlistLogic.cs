@@ -146,9 +146,9 @@ public static class WaitlistLogic
         {
             if (seats > 0)
             {
-                var bw = seats - e.PartySize;
-                var bb = seats - best.PartySize;
-                if (bw != bb) return bw < bb ? e : best;
+                var leftover = seats - e.PartySize;
+                var bestLeftover = seats - best.PartySize;
+                if (leftover != bestLeftover) return leftover < bestLeftover ? e : best;
             }
             // A missing CreatedAt counts as 0, so such an entry wins every time tie.
             return (WaitlistCodec.Ms(e.CreatedAt) ?? 0) < (WaitlistCodec.Ms(best.CreatedAt) ?? 0) ? e : best;

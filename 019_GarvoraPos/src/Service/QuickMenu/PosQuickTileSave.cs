@@ -203,8 +203,8 @@ public static class PosQuickTileSave
                 {
                     [id] = tile with { CreatedAt = cur.CreatedAt ?? tile.CreatedAt }  // replace in-place, keep createdAt
                 };
-                var frozen1 = Frozen();
-                return new PosQuickTilePlaced(true, frozen1, Gc(frozen1, upd), id, true, PosQuickTileSaveResult.Saved);
+                var frozen = Frozen();
+                return new PosQuickTilePlaced(true, frozen, Gc(frozen, upd), id, true, PosQuickTileSaveResult.Saved);
             }
         }
         // The tab-size check comes after the match search, so replacing never needs a free cell.
@@ -215,10 +215,10 @@ public static class PosQuickTileSave
         if (gc.Count >= 72) return new PosQuickTilePlaced(false, tabsIn, tiles, null, false, PosQuickTileSaveResult.Limit);
         // The new id only has to avoid ids that survive collection. An orphan id may be drawn
         // again, because that tile is dropped from the result anyway.
-        var id2 = (newId ?? (e => NewId(e)))(gc);
-        tab.Add(PosQuickTiles.RefOf(id2));
-        var upd2 = new Dictionary<string, PosQuickTile>(gc, StringComparer.Ordinal) { [id2] = tile };
-        return new PosQuickTilePlaced(true, Frozen(), upd2, id2, false, PosQuickTileSaveResult.Saved);
+        var addedId = (newId ?? (e => NewId(e)))(gc);
+        tab.Add(PosQuickTiles.RefOf(addedId));
+        var addedTiles = new Dictionary<string, PosQuickTile>(gc, StringComparer.Ordinal) { [addedId] = tile };
+        return new PosQuickTilePlaced(true, Frozen(), addedTiles, addedId, false, PosQuickTileSaveResult.Saved);
     }
 
     // ==========================================================

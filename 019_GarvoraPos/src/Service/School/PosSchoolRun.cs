@@ -212,7 +212,7 @@ public static class PosSchoolRun
         // Any method other than "card" is treated as cash.
         var refundCash = draft.Method != "card";
         var nameSource = orig?.Items.FirstOrDefault()?.Name?.Trim();
-        var lineName2 = nameSource is { Length: > 0 } n ? n : lineName;
+        var refundLineName = nameSource is { Length: > 0 } n ? n : lineName;
 
         // The sign may be null, and then the refund fiscal body omits both sign fields.
         var sign = PosSchoolPay.SignOfOpId(draft.Payment.OrderId);
@@ -222,7 +222,7 @@ public static class PosSchoolRun
         var skipFiscal = deps.Caps is { ExplicitRefund: false };
         if (!skipFiscal)
         {
-            try { fiscalOut = await deps.Fiscal(PosSchoolRun.RefundFiscalBody(opId, lineName2, draft.AmountMinor, refundCash ? "cash" : "card", sign, deps.Caps), ct).ConfigureAwait(false); }
+            try { fiscalOut = await deps.Fiscal(PosSchoolRun.RefundFiscalBody(opId, refundLineName, draft.AmountMinor, refundCash ? "cash" : "card", sign, deps.Caps), ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException) { fiscalOut = new FiscalOutcome(false, false, ex.Message, null); }
         }
 
@@ -248,7 +248,7 @@ public static class PosSchoolRun
         try
         {
             if (refundCash)
-                await deps.Movement(CashMovementType.PayOut, PosSchoolPay.Major(draft.AmountMinor), lineName2, PosSchoolPay.MovementOpId(opId), "receipt_refund", ct).ConfigureAwait(false);
+                await deps.Movement(CashMovementType.PayOut, PosSchoolPay.Major(draft.AmountMinor), refundLineName, PosSchoolPay.MovementOpId(opId), "receipt_refund", ct).ConfigureAwait(false);
             else
                 await deps.ShiftCardRefund(PosSchoolPay.MovementOpId(opId), PosSchoolPay.Major(draft.AmountMinor), refundReceipt?.Id, refundReceipt?.Number, ct).ConfigureAwait(false);
         }
