@@ -106,8 +106,8 @@ public sealed record PosShiftTasksTexts
         s.Replace("{" + name + "}", value, StringComparison.Ordinal);
 
     /// <summary>
-    /// Lists the keys of ByLocale: "en" plus every entry added by the initializer, AddMore1 and
-    /// AddMore2. Aliases such as "nb", "iw" and "in" are not keys, so they are not listed. Passing
+    /// Lists the keys of ByLocale: "en" plus every entry added by the initializer, AddLocalesArToKk and
+    /// AddLocalesKoToZh. Aliases such as "nb", "iw" and "in" are not keys, so they are not listed. Passing
     /// any listed key to ForLocale returns that key's own entry.
     /// </summary>
     public static IReadOnlyCollection<string> Locales => ByLocale.Keys;
@@ -122,8 +122,8 @@ public sealed record PosShiftTasksTexts
     /// <summary>
     /// Keys are compared ordinally and must be lowercase base codes with no region, because
     /// ForLocale normalizes to that form before the lookup. Both the index initializer here and the
-    /// d[...] assignments in AddMore1 and AddMore2 overwrite an existing key without throwing. If a
-    /// code appears twice, the later assignment wins: AddMore2 over AddMore1, and both over the
+    /// d[...] assignments in AddLocalesArToKk and AddLocalesKoToZh overwrite an existing key without throwing. If a
+    /// code appears twice, the later assignment wins: AddLocalesKoToZh over AddLocalesArToKk, and both over the
     /// entries in this initializer.
     /// </summary>
     private static readonly Dictionary<string, PosShiftTasksTexts> ByLocale = WithMore(new(StringComparer.Ordinal)
@@ -354,10 +354,10 @@ public sealed record PosShiftTasksTexts
     /// </summary>
     private static Dictionary<string, PosShiftTasksTexts> WithMore(Dictionary<string, PosShiftTasksTexts> d)
     {
-        // Runs before AddMore2. A code set in both would keep the AddMore2 value.
-        AddMore1(d);
+        // Runs before AddLocalesKoToZh. A code set in both would keep the AddLocalesKoToZh value.
+        AddLocalesArToKk(d);
         // Runs last, so its entries override any earlier entry with the same key.
-        AddMore2(d);
+        AddLocalesKoToZh(d);
         // Returns the dictionary it was given, not a copy. Only the returned object is stored in
         // ByLocale.
         return d;
@@ -367,7 +367,7 @@ public sealed record PosShiftTasksTexts
     /// Adds the locales from "ar" to "kk". Assigning through the indexer replaces an existing key
     /// instead of failing, so a duplicate code here goes unnoticed.
     /// </summary>
-    private static void AddMore1(Dictionary<string, PosShiftTasksTexts> d)
+    private static void AddLocalesArToKk(Dictionary<string, PosShiftTasksTexts> d)
     {
         d["ar"] = new()
         {
@@ -870,10 +870,10 @@ public sealed record PosShiftTasksTexts
     }
 
     /// <summary>
-    /// Adds the locales from "ko" to "zh". It runs after AddMore1, so any code also set there is
+    /// Adds the locales from "ko" to "zh". It runs after AddLocalesArToKk, so any code also set there is
     /// replaced by the entry here.
     /// </summary>
-    private static void AddMore2(Dictionary<string, PosShiftTasksTexts> d)
+    private static void AddLocalesKoToZh(Dictionary<string, PosShiftTasksTexts> d)
     {
         d["ko"] = new()
         {

@@ -126,7 +126,7 @@ public sealed record PosTimeClockTexts
     /// <summary>
     /// Keys are compared ordinally, so every key must be lower-case to match the lower-cased
     /// language code that ForLocale looks up. Both the bracketed initializer entries and the
-    /// `d[...] =` assignments in the AddMore methods go through the indexer setter. A repeated key
+    /// `d[...] =` assignments in the AddLocales methods go through the indexer setter. A repeated key
     /// therefore throws nothing, and the last assignment wins. WithMore runs after the inline
     /// entries, inside the same static initialization, and nothing in this type writes to the
     /// dictionary after that.
@@ -809,14 +809,14 @@ public sealed record PosTimeClockTexts
         // The call order decides which entry wins if two methods assign the same key, because each
         // assignment overwrites. The inline entries, including "en", would be replaced the same
         // way by a repeated key here.
-        AddMore1(d);
-        AddMore2(d);
-        AddMore3(d);
-        AddMore4(d);
+        AddLocalesArToFi(d);
+        AddLocalesHeToKk(d);
+        AddLocalesKoToRo(d);
+        AddLocalesSqToZh(d);
         return d;
     }
 
-    static void AddMore1(Dictionary<string, PosTimeClockTexts> d)
+    static void AddLocalesArToFi(Dictionary<string, PosTimeClockTexts> d)
     {
         // Assignments from here on use the indexer, so a key already present is replaced without
         // error. Each block starts from the English defaults like the inline entries.
@@ -1397,7 +1397,7 @@ public sealed record PosTimeClockTexts
         };
     }
 
-    static void AddMore2(Dictionary<string, PosTimeClockTexts> d)
+    static void AddLocalesHeToKk(Dictionary<string, PosTimeClockTexts> d)
     {
         // ForLocale also routes the legacy code "iw" to this entry.
         d["he"] = new()
@@ -1980,7 +1980,7 @@ public sealed record PosTimeClockTexts
         };
     }
 
-    static void AddMore3(Dictionary<string, PosTimeClockTexts> d)
+    static void AddLocalesKoToRo(Dictionary<string, PosTimeClockTexts> d)
     {
         d["ko"] = new()
         {
@@ -2560,7 +2560,7 @@ public sealed record PosTimeClockTexts
         };
     }
 
-    static void AddMore4(Dictionary<string, PosTimeClockTexts> d)
+    static void AddLocalesSqToZh(Dictionary<string, PosTimeClockTexts> d)
     {
         d["sq"] = new()
         {
