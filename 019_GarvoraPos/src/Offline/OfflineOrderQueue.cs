@@ -308,7 +308,6 @@ public static class OfflineOrderSync
                 ? await updateOrder(op.Order.DomainFolder, op.Order.OrderId, obj).ConfigureAwait(false)
                 : await createOrder(op.Order.DomainFolder, op.Order.OrderId, obj).ConfigureAwait(false);
             // Any failed import is treated as retryable; only parse failures quarantine.
-            var outcome = res.Success ? (SyncOutcome)SyncOutcome.Delivered.Instance : new SyncOutcome.Retry(res.Error ?? "sync failed");
-            return outcome;
+            return res.Success ? (SyncOutcome)SyncOutcome.Delivered.Instance : new SyncOutcome.Retry(res.Error ?? "sync failed");
         }, stopOn);
 }

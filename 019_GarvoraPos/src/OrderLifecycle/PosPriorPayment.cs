@@ -24,15 +24,14 @@ public static class PosPriorPayment
         double packagingMinor = 0,
         string? status = null)
     {
-        var pp = posPayment;
-        if (pp is null) return new PriorPaymentDecision.None();
+        if (posPayment is null) return new PriorPaymentDecision.None();
         // A cancelled order never yields a part.
         if (string.Equals((status ?? "").ToLowerInvariant(), "cancelled", StringComparison.Ordinal))
             return new PriorPaymentDecision.None();
         if (string.Equals((paymentStatus ?? "").ToLowerInvariant(), "refunded", StringComparison.Ordinal))
             return new PriorPaymentDecision.None();
-        var total = Num(pp["total"]);
-        var paidAt = Str(pp["paidAt"]) is { } a ? a : "";
+        var total = Num(posPayment["total"]);
+        var paidAt = Str(posPayment["paidAt"]) is { } a ? a : "";
         // A missing or unparseable total is NaN, and NaN > 0 is false, so it is rejected here
         // along with zero and negative totals.
         if (!(total > 0) || paidAt.Length == 0) return new PriorPaymentDecision.None();
@@ -43,13 +42,13 @@ public static class PosPriorPayment
         // The id comes only from paidAt, so a second call for the same payment finds its own
         // earlier part here and adds nothing; repeated calls book the payment once.
         if (partials.Any(p => Str(p["id"]) == id)) return new PriorPaymentDecision.None();
-        var complexKey = ComplexKeys.FirstOrDefault(k => Truthy(pp[k]));
-        var method = Str(pp["method"]) ?? "";
+        var complexKey = ComplexKeys.FirstOrDefault(k => Truthy(posPayment[k]));
+        var method = Str(posPayment["method"]) ?? "";
         if (complexKey is not null || ComplexMethods.Contains(method))
             return new PriorPaymentDecision.Blocked(complexKey ?? method);
         // Tip counted from the ROUNDED minor so the receipt part's amountMinor matches what the
         // ledger/cash-line/unified-receipt computed (which all round first).
-        var tipIn = Math.Max(0, JsRound(Or0(Num(pp["tip"])) * 100));
+        var tipIn = Math.Max(0, JsRound(Or0(Num(posPayment["tip"])) * 100));
         var coveredMinor = partials.Sum(p => Or0(Num(p["amountMinor"])));
         var coveredTip = partials.Sum(TipInOf);
         // Tip/amount halves judged from the ROUNDED totals — total may carry fractional units,
@@ -68,17 +67,17 @@ public static class PosPriorPayment
             .Select(l => (l.LineId, Qty: JsRound((Or0(l.Quantity) - covered.GetValueOrDefault(l.LineId)) * 1000) / 1000))
             .Where(r => r.Qty > 1e-9)
             .ToList();
-        var shiftId = Str(pp["shiftId"]);
+        var shiftId = Str(posPayment["shiftId"]);
         var shiftIdOrRoot = shiftId is { Length: > 0 } ? shiftId : "";
         // The recorded multi-method split is used only when no earlier part exists; otherwise the
         // remainder goes to a single tender.
-        var tenders = PriorTenders(pp, method, totalMinor, partials.Count == 0);
+        var tenders = PriorTenders(posPayment, method, totalMinor, partials.Count == 0);
         // The real KKM receipt carries the order's packaging as its own line, so the whole-order
         // part must book those minor too or the cash desk under-receives the printed sum.
         // Only what earlier parts have not booked yet is carried here.
         var orderPkgOverDesk = Math.Max(0, JsRound(Or0(packagingMinor)) - partials.Sum(p => Math.Max(0, JsRound(Or0(Num(p["packagingMinor"]))))));
         // The per-tender split places exactly the tip headroom of this part (tipInPart).
-        var prevTips = PriorTipsByTender(tenders, tipInPart, partials.Count == 0 ? PriorRowTips(pp) : null);
+        var prevTips = PriorTipsByTender(tenders, tipInPart, partials.Count == 0 ? PriorRowTips(posPayment) : null);
         var parts = new List<JsonObject>(tenders.Count);
         for (var k = 0; k < tenders.Count; k++)
         {

@@ -89,7 +89,7 @@ public static class PosLabelData
         }
         double? compareAt = null;
         int? per = null;
-        if (((WireModel)item).UnknownFields is { } unknown)
+        if (item.UnknownFields is { } unknown)
         {
             // Compare-at is read only for master rows, and only when it is numeric.
             if (string.IsNullOrEmpty(p.VariantId) && unknown.TryGetValue("compareAtPrice", out JsonElement ca) &&
