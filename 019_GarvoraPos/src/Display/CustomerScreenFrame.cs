@@ -38,7 +38,7 @@ public static class CustomerScreenFrame
             };
         var thanks = section["thanks"] as JsonObject;
         // Пустой текст спасибо заменяется текстом кассы.
-        var thanksText = CustomerScreenRules.CleanText(thanks?["text"], 60);
+        var thanksText = CustomerScreenRules.CleanText(thanks?["text"], CustomerScreenCatalog.ThanksTextMax);
 
         // Копия агрегата; имя и лого переписываются только непустыми.
         JsonObject Build(bool withImages)
@@ -88,13 +88,13 @@ public static class CustomerScreenFrame
         var full = Build(true);
         // The limit counts UTF-8 bytes of the compact JSON, so each Cyrillic letter costs two
         // bytes.
-        if (Bytes(full) <= 8192)
+        if (Bytes(full) <= CustomerScreenCatalog.ConfigBytes)
         {
             return full;
         }
 
         var noImages = Build(false);
-        return Bytes(noImages) <= 8192 ? noImages : null;
+        return Bytes(noImages) <= CustomerScreenCatalog.ConfigBytes ? noImages : null;
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ public static class CustomerScreenFrame
     /// чека; иначе оба null.
     /// </summary>
     public static (JsonObject? Screen, JsonObject? Ticket) Fit(
-        IReadOnlyList<string> lines, JsonObject? screen, JsonObject? ticket, int limit = 32768)
+        IReadOnlyList<string> lines, JsonObject? screen, JsonObject? ticket, int limit = CustomerScreenCatalog.FrameBytes)
     {
         // Every step is measured together with the lines, because they share the same limit.
         if (Bytes(Payload(lines, screen, ticket)) <= limit)

@@ -35,7 +35,7 @@ public sealed record CustomerScreenIdleSet(
         // de-duplication, so rejected or repeated URLs among the first six still use up slots, and
         // the list can end up with fewer than six.
         var images = idle?.Mode == "images"
-            ? idle.Images.Take(6)
+            ? idle.Images.Take(CustomerScreenCatalog.IdleImagesMax)
                 .Select(i => CustomerScreenRules.CleanImageUrl(i.Url, hosts)).OfType<string>().Distinct().ToList()
             : [];
 

@@ -211,6 +211,6 @@ public static class CustomerScreenPictures
             ? new JsonObject { ["phase"] = phase }
             : CustomerScreenFrame.Ticket(ticket, resolved.Config?.ItemImages ?? false);
         // The carrier fits lines, screen and ticket within the wire’s 32768 byte cap.
-        return CustomerScreenFrame.Fit(lines, screen, ticketObject, 32768);
+        return CustomerScreenFrame.Fit(lines, screen, ticketObject, CustomerScreenCatalog.FrameBytes);
     }
 }

@@ -83,7 +83,7 @@ public static class CustomerScreenRules
         side = side != null && CustomerScreenCatalog.Sides.Contains(side) ? side : "full";
 
         var io = o["idle"] as JsonObject;
-        var text = CleanText(io?["text"], 80);
+        var text = CleanText(io?["text"], CustomerScreenCatalog.IdleTextMax);
         var images = CleanImages(io?["images"], hosts);
         var mode = Str(io?["mode"]);
         mode = mode != null && CustomerScreenCatalog.IdleModes.Contains(mode) ? mode : "logo"; // absent → logo
@@ -97,14 +97,14 @@ public static class CustomerScreenRules
             mode,
             text,
             images,
-            ClampInt(io?["intervalSec"], 4, 60, 8),
+            ClampInt(io?["intervalSec"], CustomerScreenCatalog.IdleIntervalMin, CustomerScreenCatalog.IdleIntervalMax, CustomerScreenCatalog.IdleIntervalDefault),
             video);
 
         var to = o["thanks"] as JsonObject;
         var thanks = new CustomerScreenThanks(
             !hidden.Contains("thanks"),
-            CleanText(to?["text"], 60),
-            ClampInt(to?["seconds"], 2, 30, 5));
+            CleanText(to?["text"], CustomerScreenCatalog.ThanksTextMax),
+            ClampInt(to?["seconds"], CustomerScreenCatalog.ThanksSecondsMin, CustomerScreenCatalog.ThanksSecondsMax, CustomerScreenCatalog.ThanksSecondsDefault));
 
         var th = o["theme"] as JsonObject;
         var themeId = Str(th?["id"]);
@@ -420,7 +420,7 @@ public static class CustomerScreenRules
         {
             // The cap counts kept images only, so rejected or duplicate entries don't use up the
             // six slots.
-            if (outList.Count >= 6) break;
+            if (outList.Count >= CustomerScreenCatalog.IdleImagesMax) break;
             var obj = v as JsonObject;
             var url = obj != null ? Str(obj["url"]) : Str(v);
             if (url == null) continue;

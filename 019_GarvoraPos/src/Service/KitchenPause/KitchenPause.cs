@@ -75,7 +75,7 @@ public static class KitchenPauseLogic
     /// <c>POST /admin/integrations/pause</c> body for a preset. <c>scope:"all"</c> always. <c>busy</c> sets
     /// <c>busyExtra</c>; <c>endOfDay</c> pauses until 23:59 local; <c>resume</c> sends <c>mode:"open"</c>.
     /// </summary>
-    public static JsonObject Body(string locationId, Preset preset, DateTimeOffset nowLocal, int busyExtra = 15, string? reason = null)
+    public static JsonObject Body(string locationId, Preset preset, DateTimeOffset nowLocal, int busyExtra = BusyExtraDefault, string? reason = null)
     {
         var j = new JsonObject { ["locationId"] = locationId };
         switch (preset)
