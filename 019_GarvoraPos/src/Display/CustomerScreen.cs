@@ -261,12 +261,12 @@ public static class CustomerScreen
             var g = System.Text.RegularExpressions.Regex.Match(line, @"\b(\d+)mm x (\d+)mm\b");
             if (!g.Success)
                 continue;
-            var wmm = double.Parse(g.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            var hmm = double.Parse(g.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var widthMm = double.Parse(g.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var heightMm = double.Parse(g.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
             // A reported 0mm x 0mm size is dropped, like a missing one. If an output name repeats,
             // the later line wins.
-            if (wmm > 0 && hmm > 0)
-                mm[tokens[0]] = (wmm, hmm);
+            if (widthMm > 0 && heightMm > 0)
+                mm[tokens[0]] = (widthMm, heightMm);
         }
         return mm;
     }
