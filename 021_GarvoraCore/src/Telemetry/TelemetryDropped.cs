@@ -3,8 +3,8 @@ using System.Runtime.CompilerServices;
 namespace Garvora.Core.Telemetry;
 
 /// <summary>
-/// Payload for the optional <c>telemetry_dropped</c> SDK-health event
-/// (v1.9 Phase 0). Emitted periodically — at flush intervals or on
+/// Payload for the optional <c>telemetry_dropped</c> SDK-health event.
+/// Emitted periodically — at flush intervals or on
 /// explicit drain — when the SDK has any buffer-eviction activity to
 /// report.
 ///
@@ -16,17 +16,16 @@ namespace Garvora.Core.Telemetry;
 /// sanity-cap anomaly. Counters are NEVER reset; the server computes
 /// per-window deltas at query time.</para>
 ///
-/// <para>Phase 0.5 (v1.9.3.0) added five byte-layer fields populated
+/// <para>Five byte-layer fields are populated
 /// by <c>PhiStore.TelemetryCountersAsync</c> at the same drain site
 /// MasterChief uses for <see cref="TelemetryDroppedPayload"/>. All
-/// are nullable init-only properties so v1.9.1-era emission paths (and
+/// are nullable init-only properties so older emission paths (and
 /// any caller that builds <see cref="TelemetryDropped"/> directly, e.g.
 /// older tests) continue to serialize identically — null fields are
 /// omitted from the wire JSON via
 /// <c>System.Text.Json.JsonIgnoreCondition.WhenWritingNull</c> on the
-/// consumer side. v1.9.2 reads them for the v2 derived metrics
-/// computed at scheduler dispatch (HealingScheduler in CapCom);
-/// v1.9.1 never wrote or read any byte-layer value here.</para>
+/// consumer side. The v2 derived metrics computed at scheduler dispatch
+/// (HealingScheduler in CapCom) read them.</para>
 /// </summary>
 /// <param name="Dup">Cumulative duplicate-rejection count.</param>
 /// <param name="Rate">Cumulative rate-limit drop count.</param>

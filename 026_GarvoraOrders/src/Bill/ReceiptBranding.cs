@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 
 public sealed record ReceiptBranding(string? LogoPng = null, string? Header = null, string? Footer = null,
     IReadOnlyDictionary<string, ReceiptTextBlock>? ByChannel = null,
-    bool PrecheckBillCode = false,   // the one §51.4 dual-code receipt ✅
-    string? ReceiptSecondLanguage = null, // SPEC §21.5 row — allowlisted in ReceiptLang
-    bool MergeLines = false,         // PrecheckMergeLines (17/40)
-    bool BigTotal = false,           // BigTotalLine (17/40)
-    ReceiptFooterCode? FooterCode = null,  // ReceiptFooterCode (17/40) ✅
-    bool TipSuggestions = false,     // PrecheckTipSuggestions (15/40) ✅
-    bool QrOnPrecheck = false)       // QrOnPrecheck (16/40) ✅
+    bool PrecheckBillCode = false,   // the one dual-code receipt
+    string? ReceiptSecondLanguage = null, // allowlisted in ReceiptLang
+    bool MergeLines = false,         // PrecheckMergeLines
+    bool BigTotal = false,           // BigTotalLine
+    ReceiptFooterCode? FooterCode = null,  // ReceiptFooterCode
+    bool TipSuggestions = false,     // PrecheckTipSuggestions
+    bool QrOnPrecheck = false)       // QrOnPrecheck
 {
     public static readonly ReceiptBranding None = new();
 
@@ -27,7 +27,7 @@ public sealed record ReceiptBranding(string? LogoPng = null, string? Header = nu
         if (channel is not null) ByChannel?.TryGetValue(channel, out block);
         return new ReceiptBrandingLines(LogoPng, Lines(block?.Header ?? Header), Lines(block?.Footer ?? Footer));
     }
-} // Channels ✅ 49N §12.2 — delivery is its own route. Mirror: src/order/receiptBranding.ts
+} // Channels — delivery is its own route. Mirror: src/order/receiptBranding.ts
 
 public static partial class ReceiptBrandingParser
 {
@@ -48,7 +48,7 @@ public static partial class ReceiptBrandingParser
     }
 
     /// <summary>receiptTexts straight from an appearance object — for callers that already hold it
-    /// apart (the LocationConfig half, 49O). Same cleaning as `Parse`.</summary>
+    /// apart (the LocationConfig half). Same cleaning as `Parse`.</summary>
     public static ReceiptBranding ParseAppearance(string? appearanceJson)
     {
         if (string.IsNullOrWhiteSpace(appearanceJson)) return ReceiptBranding.None;

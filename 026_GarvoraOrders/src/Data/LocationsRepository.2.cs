@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 
 namespace Garvora.Orders.Data;
 
-/// Manager Portal locations slice (B3.3): userprofile + per-location
+/// Manager Portal locations slice: userprofile + per-location
 /// profile via IS3Storing; a location whose profile is missing still
 /// lists from userprofile (degraded row, the web shape).
 public sealed class LocationsRepository
@@ -93,7 +93,7 @@ public sealed class LocationsRepository
         return new(disclaimer, translations);
     }
 
-    /// C1.2: finite percentages strictly between 0 and 100 (numbers or
+    /// Finite percentages strictly between 0 and 100 (numbers or
     /// numeric strings), rounded, in the configured order.
     public static IReadOnlyList<int> TipPresetsOf(JsonNode? raw)
     {

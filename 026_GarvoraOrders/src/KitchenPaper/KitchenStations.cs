@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Garvora.Orders.KitchenPaper;
 
 /// <summary>
-/// Kitchen stations (U9.13.20b) — pure routing/normalize logic, no DB or I/O.
+/// Kitchen stations — pure routing/normalize logic, no DB or I/O.
 ///
 /// Routing is decided only by each line's category id.
 /// </summary>

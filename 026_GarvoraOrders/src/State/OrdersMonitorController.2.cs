@@ -12,7 +12,7 @@ namespace Garvora.Orders.State;
 
 public sealed partial class OrdersMonitorController : IAsyncDisposable
 {
-    // Order-fetch failures never reach the view raw (5.2.3): offline / sign-in-again get
+    // Order-fetch failures never reach the view raw: offline / sign-in-again get
     // friendly text; anything else keeps the generic order-update copy that was already shown.
     private string ErrorText(Exception e)
     {
@@ -155,7 +155,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                     {
                         var fresh = await _orders.FetchOrderDetailsAsync(OrderFolder(detailOrder.LocationId ?? ""), detailOrderId, ct);
                         var overrides = OrdersStateLogic.PrunedOverrides(fresh, Detail.ItemOverrides, NowMs);
-                        // Stale-drop only (issue 6): the item poll for an order we
+                        // Stale-drop only: the item poll for an order we
                         // already know is newer must not clobber the open detail.
                         var current = Detail.Order;
                         // Re-read after the await: the detail may have been closed or switched to
@@ -296,7 +296,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                 if (_locale != lang) { return; }
                 // Publish only a non-empty fresh read over a populated cache: a transient
                 // empty/failed fetch must not wipe option names the peek (or an earlier
-                // fresh read) already published (review issue 4). Deliberately NOT the
+                // fresh read) already published. Deliberately NOT the
                 // _menuNamesLoaded flag — that would block the refresh on any RTT blip.
                 if (fresh.Items.Count > 0 || fresh.Options.Count > 0 || Orders.MenuNames.Items.Count == 0)
                 {
@@ -430,7 +430,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             CancelOrderAsync(o, reason, cancelledBy, expectStatus: null);
 
     // expectStatus carries the capture-time workflow state from the accept probe's ack
-    // (T7.7 / H1-b) — NOT re-read from the current list, which may have advanced.
+    // — NOT re-read from the current list, which may have advanced.
     private Task CancelOrderAsync(OrderSummary o, string? reason, CancelledBy? cancelledBy, string? expectStatus)
     {
         var by = cancelledBy ?? ActingStaff;
