@@ -5,12 +5,12 @@ namespace Garvora.Orders.State;
 
 public sealed partial class OrdersMonitorController
 {
-    // ---- moved from OrdersMonitorController.2.cs: repeat of ChangeItemStatusAsync in OrdersMonitorController.6.2.cs (this form would call itself through ChangeItemsStatusAsync)
+    // ---- moved from OrdersMonitorController.PollingAndActions.cs: repeat of ChangeItemStatusAsync in OrdersMonitorController.ItemStatus.cs (this form would call itself through ChangeItemsStatusAsync)
 
     public async Task ChangeItemStatusAsync(OrderSummary o, string lineId, string workflowStatus)
         => await ChangeItemsStatusAsync(o, [lineId], workflowStatus);
 
-    // ---- moved from OrdersMonitorController.3.2.cs: repeats of RemoveNotice, DismissNotice, RetryNotice in OrdersMonitorController.3.cs
+    // ---- moved from OrdersMonitorController.LiveUpdatesAndTransfer.cs: repeats of RemoveNotice, DismissNotice, RetryNotice in OrdersMonitorController.DetailWrites.cs
     /// <summary>
     /// Returning early when the id is absent skips SetNotices, so no change is published for an
     /// unknown id.
@@ -43,7 +43,7 @@ public sealed partial class OrdersMonitorController
     }
 
 
-    // ---- moved from OrdersMonitorController.4.2.cs: repeat of PatchOpenCourier in OrdersMonitorController.5.cs
+    // ---- moved from OrdersMonitorController.CourierAndDetail.cs: repeat of PatchOpenCourier in OrdersMonitorController.WritesAndLoads.cs
     /// <summary>Sets status and courier on the open detail when it shows the given order.</summary>
     private void PatchOpenCourier(string orderId, string sub, string name, string status) =>
         SetDetail(d =>
@@ -63,7 +63,7 @@ public sealed partial class OrdersMonitorController
             };
         });
 
-    // ---- moved from OrdersMonitorController.4.2.cs: repeats of SendToKitchenAsync, MarkCompletedAsync, MarkPaidAsync, CancelOrderAsync in OrdersMonitorController.2.cs
+    // ---- moved from OrdersMonitorController.CourierAndDetail.cs: repeats of SendToKitchenAsync, MarkCompletedAsync, MarkPaidAsync, CancelOrderAsync in OrdersMonitorController.PollingAndActions.cs
     /// <summary>Sends the order to the kitchen and flashes the result.</summary>
     public Task SendToKitchenAsync(OrderSummary o) =>
         RunOrderActionAsync(o, "active", optimistic: false, async () =>
@@ -87,7 +87,7 @@ public sealed partial class OrdersMonitorController
             (await Actions.CancelOrderAsync(OrderFolder(o.LocationId), o.OrderId, reason, by), Strings["FlashOrderCancelled"]));
 
 
-    // ---- moved from OrdersMonitorController.9.cs: other version of FireCourseAsync in OrdersMonitorController.7.2.cs (on a DetailUi.Held model nothing declares)
+    // ---- moved from OrdersMonitorController.Options.cs: other version of FireCourseAsync in OrdersMonitorController.FireCourse.cs (on a DetailUi.Held model nothing declares)
     public async Task FireCourseAsync(OrderSummary o, IReadOnlyList<string> lineIds)
     {
         // Duplicate ids collapse; an empty selection returns before anything is marked or sent.
@@ -128,7 +128,7 @@ public sealed partial class OrdersMonitorController
         else RevertItems(ids, before, flash);
     }
 
-    // ---- moved from OrdersMonitorController.6.2.cs: other version of ReadAfterWsAsync in OrdersMonitorController.8.cs (on MessageEvent/WaiterCallRow/WaiterItemChange, which nothing declares)
+    // ---- moved from OrdersMonitorController.ItemStatus.cs: other version of ReadAfterWsAsync in OrdersMonitorController.WsReread.cs (on MessageEvent/WaiterCallRow/WaiterItemChange, which nothing declares)
     /// <summary>Follow-up to a realtime frame: re-reads the order list under the write-socket
     /// mutex, announces the order, refreshes an open detail for it, then either retries the
     /// frame later or schedules the trailing list read, and finally clears the highlight.</summary>
@@ -236,7 +236,7 @@ public sealed partial class OrdersMonitorController
     }
 
 
-    // ---- moved from OrdersMonitorController.6.cs: other version of the item-status commands of OrdersMonitorController.6.2.cs (role kinds, Emit, RunOptimisticTailAsync and an item-status write OrderActionsRepository does not have)
+    // ---- moved from OrdersMonitorController.AcceptAndWaiterCall.cs: other version of the item-status commands of OrdersMonitorController.ItemStatus.cs (role kinds, Emit, RunOptimisticTailAsync and an item-status write OrderActionsRepository does not have)
     // Заказ, раскрытый в карточке на экране.
     private OrderFile? _open;
 
