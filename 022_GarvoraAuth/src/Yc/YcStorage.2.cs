@@ -54,7 +54,7 @@ public sealed class YcStorage
         // S3WriteError carrying the error code parsed from the reply text.
         if (reply.IsSuccess) return reply.Body;
         if (reply.Status == 404) return null;
-        throw new S3WriteError(reply.Status, S3Client2.Code(reply.Text), $"YcStorage GET {path}");
+        throw new S3WriteError(reply.Status, S3ErrorXml.Code(reply.Text), $"YcStorage GET {path}");
     }
 
     public async Task<string?> GetTextAsync(string path, CancellationToken ct = default)
@@ -68,14 +68,14 @@ public sealed class YcStorage
         var url = await PresignAsync("put", path, contentType, ct: ct).ConfigureAwait(false);
         var reply = await _http.SendAsync(HttpMethod.Put, url, bytes, contentType, null, null, ct)
             .ConfigureAwait(false);
-        if (!reply.IsSuccess) throw new S3WriteError(reply.Status, S3Client2.Code(reply.Text), $"YcStorage PUT {path}");
+        if (!reply.IsSuccess) throw new S3WriteError(reply.Status, S3ErrorXml.Code(reply.Text), $"YcStorage PUT {path}");
     }
 
     public Task PutTextAsync(string path, string content, string contentType = "application/json",
         CancellationToken ct = default) => PutObjectAsync(path, Encoding.UTF8.GetBytes(content), contentType, ct);
 }
 
-internal static class S3Client2
+internal static class S3ErrorXml
 {
     /// <summary>
     /// Pulls the Code element out of an XML error body; may be null.

@@ -191,7 +191,7 @@ public sealed class YcStorage
         // Only a 404 maps to null. Every other failure, including 400/403 after the retry, throws
         // with the S3 XML <Code> from the body, which may be null.
         if (reply.Status == 404) return null;
-        throw new S3WriteError(reply.Status, S3Client2.Code(reply.Text), "YcStorage GET " + path);
+        throw new S3WriteError(reply.Status, S3ErrorXml.Code(reply.Text), "YcStorage GET " + path);
     }
 
     /// <summary>Текст объекта (UTF-8), <c>null</c> если ключ отсутствует.</summary>
@@ -211,7 +211,7 @@ public sealed class YcStorage
         // the upload must match.
         var url = await PresignAsync("put", path, contentType: contentType, ct: ct).ConfigureAwait(false);
         var reply = await _http.SendAsync(HttpMethod.Put, url, bytes, contentType, ct: ct).ConfigureAwait(false);
-        if (!reply.IsSuccess) throw new S3WriteError(reply.Status, S3Client2.Code(reply.Text), "YcStorage PUT " + path);
+        if (!reply.IsSuccess) throw new S3WriteError(reply.Status, S3ErrorXml.Code(reply.Text), "YcStorage PUT " + path);
     }
 
     public Task PutTextAsync(string path, string content,
@@ -225,7 +225,7 @@ public sealed class YcStorage
 }
 
 /// <summary>Разбор <c>&lt;Code&gt;</c> S3-XML-ошибки из тела ответа (ADR-035).</summary>
-internal static class S3Client2
+internal static class S3ErrorXml
 {
     public static string? Code(string? xml) => Garvora.Auth.Aws.S3Client.XmlElement("Code", xml);
 }
