@@ -107,12 +107,12 @@ public sealed class MenuNamesRepository
 
             // options are named by variant groups and their variants, by addons, and by the
             // modifiers with their options.
-            foreach (var node2 in o["variantGroups"] as JsonArray ?? new JsonArray())
+            foreach (var group in o["variantGroups"] as JsonArray ?? new JsonArray())
             {
                 // All items share one options map, so an option id repeated under two items keeps
                 // the name from the item read last.
-                Into(node2, locale, options, optionBase, optionTr);
-                foreach (var v in (node2 as JsonObject)?["variants"] as JsonArray ?? new JsonArray())
+                Into(group, locale, options, optionBase, optionTr);
+                foreach (var v in (group as JsonObject)?["variants"] as JsonArray ?? new JsonArray())
                     Into(v, locale, options, optionBase, optionTr);
             }
             foreach (var n in o["addons"] as JsonArray ?? new JsonArray())
@@ -142,9 +142,9 @@ public sealed class MenuNamesRepository
     {
         // Blank translations are dropped, and if none remain the result is null so no translation
         // entry is stored.
-        if (o["nameTranslations"] is not JsonObject o2) return null;
+        if (o["nameTranslations"] is not JsonObject nameTranslations) return null;
         var tr = new Dictionary<string, string>();
-        foreach (var (lang, node) in o2)
+        foreach (var (lang, node) in nameTranslations)
         {
             if (node is JsonValue v && v.TryGetValue<string>(out var text) && !string.IsNullOrWhiteSpace(text))
                 tr[lang] = text.Trim();

@@ -51,7 +51,7 @@ public static class CdnMenuLang
 
         var changed = false;
         // Name maps are id-keyed.
-        string Option(IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> translations,
+        string Localized(IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> translations,
             string id, string name)
         {
             // An empty id is never looked up.
@@ -66,30 +66,30 @@ public static class CdnMenuLang
 
         // Variant groups, variants, addons, modifier groups and options all share the option map;
         // only items and categories have their own maps.
-        string Option2(string id, string name) =>
-            Option(names.OptionTranslations, id, name);
+        string LocalizedOption(string id, string name) =>
+            Localized(names.OptionTranslations, id, name);
 
         CdnMenuItem ItemFn(CdnMenuItem it) => it with
         {
-            Name = Option(names.ItemTranslations, it.Id, it.Name),
+            Name = Localized(names.ItemTranslations, it.Id, it.Name),
             VariantGroups = it.VariantGroups.Select(g => g with
             {
-                Name = Option2(g.Id, g.Name),
-                Variants = g.Variants.Select(v => v with { Name = Option2(v.Id, v.Name) }).ToList(),
+                Name = LocalizedOption(g.Id, g.Name),
+                Variants = g.Variants.Select(v => v with { Name = LocalizedOption(v.Id, v.Name) }).ToList(),
             }).ToList(),
-            Addons = it.Addons.Select(a => a with { Name = Option2(a.Id, a.Name) }).ToList(),
+            Addons = it.Addons.Select(a => a with { Name = LocalizedOption(a.Id, a.Name) }).ToList(),
             Modifiers = it.Modifiers.Select(o => o with
             {
-                Name = Option2(o.Id, o.Name),
-                Options = o.Options.Select(s => s with { Name = Option2(s.Id, s.Name) }).ToList(),
+                Name = LocalizedOption(o.Id, o.Name),
+                Options = o.Options.Select(s => s with { Name = LocalizedOption(s.Id, s.Name) }).ToList(),
             }).ToList(),
         };
 
-        var menu2 = menu with
+        var overlaid = menu with
         {
             Categories = menu.Categories.Select(c => c with
             {
-                Name = Option(names.GroupTranslations, c.Id, c.Name),
+                Name = Localized(names.GroupTranslations, c.Id, c.Name),
                 Items = c.Items.Select(ItemFn).ToList(),
             }).ToList(),
             Uncategorized = menu.Uncategorized.Select(ItemFn).ToList(),
@@ -97,6 +97,6 @@ public static class CdnMenuLang
 
         // ToList runs every lambda before this check, so changed is final here. When no name
         // changed, the caller gets the original instance back.
-        return changed ? menu2 : menu;
+        return changed ? overlaid : menu;
     }
 }

@@ -53,13 +53,13 @@ public sealed class LabelRenderer(LabelLayoutSpec spec, ITextRasterizer text)
                     var parts = new List<string>();
                     foreach (string f in Spec.Meta.Fields)
                     {
-                        string? part2 = f switch
+                        string? value = f switch
                         {
                             "category" => fields.Category ? data.Category : null,
                             "storage"  => fields.Storage ? data.Storage : null,
                             _ => null
                         };
-                        if (!string.IsNullOrWhiteSpace(part2)) parts.Add(part2!);
+                        if (!string.IsNullOrWhiteSpace(value)) parts.Add(value!);
                     }
                     if (parts.Count == 0) break;
                     blocks.Add(LineBlock(string.Join(Spec.Meta.Join, parts),
@@ -95,7 +95,7 @@ public sealed class LabelRenderer(LabelLayoutSpec spec, ITextRasterizer text)
                     var foot = new List<string>();
                     foreach (string f in Spec.Foot.Fields)
                     {
-                        string? part2 = f switch
+                        string? value = f switch
                         {
                             "unit"       => fields.Unit ? data.Unit : null,
                             "expiry"     => fields.Expiry && !string.IsNullOrWhiteSpace(data.Expiry)
@@ -104,7 +104,7 @@ public sealed class LabelRenderer(LabelLayoutSpec spec, ITextRasterizer text)
                             "supplier"   => fields.Supplier ? data.Supplier : null,
                             _ => null
                         };
-                        if (!string.IsNullOrWhiteSpace(part2)) foot.Add(part2!);
+                        if (!string.IsNullOrWhiteSpace(value)) foot.Add(value!);
                     }
                     if (foot.Count == 0) break;
                     blocks.Add(LineBlock(string.Join(Spec.Foot.Join, foot),
