@@ -118,12 +118,12 @@ public sealed class PersonalizationStore
             foreach (var n in arr)
             {
                 if (n is not JsonObject o) continue;   // foreign corrupt entry: skip
-                var ik = Str2(o, "identityKey"); if (ik is null) continue;
-                var doc = Str2(o, "document"); if (doc is null) continue;
-                var mid = Str2(o, "mutationId");
+                var ik = Str(o, "identityKey"); if (ik is null) continue;
+                var doc = Str(o, "document"); if (doc is null) continue;
+                var mid = Str(o, "mutationId");
                 if (mid is null || !PrefKeys.IsMutationId(mid)) continue;
                 // A missing patch defaults to "{}" and a missing queuedAt defaults to "".
-                list.Add(new PendingPatch(ik, doc, mid, Str2(o, "patch") ?? "{}", Str2(o, "queuedAt") ?? ""));
+                list.Add(new PendingPatch(ik, doc, mid, Str(o, "patch") ?? "{}", Str(o, "queuedAt") ?? ""));
             }
             return list;
         }
@@ -166,7 +166,7 @@ public sealed class PersonalizationStore
             // the new array. This filter also drops entries that are not objects or have no string
             // mutationId.
             _doc["pending"] = new JsonArray(_doc["pending"]!.AsArray()
-                .Where(n => n is JsonObject o && Str2(o, "mutationId") is { } mid && mid != mutationId)
+                .Where(n => n is JsonObject o && Str(o, "mutationId") is { } mid && mid != mutationId)
                 .Select(n => n!.DeepClone()).ToArray());
             Save();
         }
@@ -224,7 +224,7 @@ public sealed class PersonalizationStore
             if (_doc["synced"] is JsonObject syn && syn.Remove(identityKey)) touched = true;
             if (_doc["pending"] is JsonArray arr)
             {
-                var kept = arr.Where(n => n is not JsonObject o || Str2(o, "identityKey") != identityKey).ToList();
+                var kept = arr.Where(n => n is not JsonObject o || Str(o, "identityKey") != identityKey).ToList();
                 if (kept.Count != arr.Count)
                 {
                     // The kept nodes still belong to the old array, so they are cloned. Entries
@@ -263,7 +263,7 @@ public sealed class PersonalizationStore
             if (_doc["synced"] is JsonObject syn) foreach (var kv in syn) Take(kv.Key);
             if (_doc["pending"] is JsonArray pend)
                 foreach (var n in pend)
-                    if (n is JsonObject o && Str2(o, "identityKey") is { } ik) Take(ik);
+                    if (n is JsonObject o && Str(o, "identityKey") is { } ik) Take(ik);
             if (_doc["device"] is JsonObject dev)
                 foreach (var kv in dev)
                     if (kv.Key.StartsWith("uiprefs:v1:", StringComparison.Ordinal))
@@ -329,5 +329,4 @@ public sealed class PersonalizationStore
     }
 
     static string? Str(JsonObject o, string k) => o[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
-    static string? Str2(JsonObject o, string k) => o[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 }

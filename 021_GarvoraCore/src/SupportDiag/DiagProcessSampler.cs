@@ -99,7 +99,7 @@ public sealed class DiagProcessSampler
         if (now.Alloc is { } a && prev.Alloc is { } pa && a >= pa) m["allocMiB"] = Math.Round((a - pa) / MiB, 2);
         for (var g = 0; g < 3; g++)
             if (now.Gc[g] is { } gn && prev.Gc[g] is { } gp && gn >= gp) m["gc" + g.ToString(CultureInfo.InvariantCulture)] = gn - gp;
-        if (now.Pause is { } pn && prev.Pause is { } ppz && pn >= ppz) m["gcPauseMs"] = Math.Round((pn - ppz).TotalMilliseconds, 1);
+        if (now.Pause is { } pn && prev.Pause is { } pp && pn >= pp) m["gcPauseMs"] = Math.Round((pn - pp).TotalMilliseconds, 1);
 #pragma warning restore IDE0019
     }
 }

@@ -78,8 +78,8 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             SetDetail(_ => new DetailUi { Order = file, WaiterCallReason = file.WaiterCall is { Active: true } wc ? wc.Reason : null });
             // Only an active waiter call is pushed here. An inactive one leaves any existing
             // waiter-call state untouched.
-            if (file.WaiterCall is { Active: true } wc2)
-                SetWaiterCall(order.OrderId, true, new WaiterCallInfo(wc2.Reason, wc2.Timestamp));
+            if (file.WaiterCall is { Active: true } call)
+                SetWaiterCall(order.OrderId, true, new WaiterCallInfo(call.Reason, call.Timestamp));
             LoadPhoneHistory(file);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
