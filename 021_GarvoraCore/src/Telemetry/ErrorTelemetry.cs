@@ -234,7 +234,7 @@ public sealed class ErrorTelemetry
             crumbs = _crumbs.ToList();
             seq = ++_seq;
         }
-        var ev = new TelemetryEvent
+        return new TelemetryEvent
         {
             Id = EventId(now), Ts = now.ToUnixTimeMilliseconds(),
             App = App, Brand = brand.Domain, Env = _options.Env, Release = _release,
@@ -250,7 +250,6 @@ public sealed class ErrorTelemetry
             Tags = ScrubTags(tags),
             Fp = TelemetryFingerprint.Fingerprint(fingerprint),
         };
-        return ev;
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ public sealed class ShiftController(
             var open = ShiftLogic.OpenShiftOf(all, me.Sub);
             Update(u =>
             {
-                var x = u with
+                return u with
                 {
                     Loaded = true, Loading = false, LoadFailed = false,
                     Status = ShiftLogic.StatusOf(open, Now),
@@ -97,7 +97,6 @@ public sealed class ShiftController(
                     RadiusM = policy?.ClockGateRadiusM ?? u.RadiusM,
                     Zone = zone, Today = today,
                 };
-                return x;
             });
             // Totals and the reminder depend on the status and day just written, so they are
             // recomputed after the update.

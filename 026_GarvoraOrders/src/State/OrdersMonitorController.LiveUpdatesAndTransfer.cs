@@ -116,8 +116,7 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
     {
         // A new dictionary is built, so the dictionary held by the current detail is never
         // mutated.
-        Dictionary<string, ItemOverride> next = new(d) { [k] = v };
-        return next;
+        return new Dictionary<string, ItemOverride>(d) { [k] = v };
     }
 
     private static IReadOnlyDictionary<string, ItemOverride> Without(IReadOnlyDictionary<string, ItemOverride> d, IEnumerable<string> keys)

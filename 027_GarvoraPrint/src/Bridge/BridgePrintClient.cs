@@ -220,11 +220,10 @@ public sealed class BridgePrintClient
         // "links" array. Entries that are not objects, or that have an empty or missing
         // locationId, are dropped.
         if (info?["links"] is not JsonArray a) return Array.Empty<string>();
-        var locations = a.OfType<JsonObject>()
+        return a.OfType<JsonObject>()
             .Select(l => Str(l, "locationId"))
             .Where(id => id is { Length: > 0 })
             .ToList();
-        return locations;
     }
 
     /// Whether a local bridge is already up and announcing itself on one of its ports.
