@@ -180,7 +180,7 @@ public sealed class PersonalizationStore
         {
             if (_doc["device"]?[PrefKeys.CacheKey(id)]?[nodeId] is not JsonObject o)
                 return new Dictionary<string, object?>();
-            return o.ToDictionary(kv => kv.Key, kv => (object?)PrefJson.From(kv.Value));
+            return o.ToDictionary(kv => kv.Key, kv => PrefJson.From(kv.Value));
         }
     }
 

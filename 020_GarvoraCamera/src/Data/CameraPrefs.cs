@@ -112,8 +112,8 @@ public sealed class CameraPrefs
 
     public event Action? BridgeChanged;
 
-    public bool PairSkipped { get => B("pair_skipped") ?? false; set => Put("pair_skipped", (bool)value); }
-    public bool SignInSkipped { get => B("sign_in_skipped") ?? false; set => Put("sign_in_skipped", (bool)value); }
+    public bool PairSkipped { get => B("pair_skipped") ?? false; set => Put("pair_skipped", value); }
+    public bool SignInSkipped { get => B("sign_in_skipped") ?? false; set => Put("sign_in_skipped", value); }
 
     // ─── settings ───────────────────────────────────────────────────────────
     public SegmentLength Segment { get => CameraSettingsWire.SegmentFromSeconds(I("segment_seconds") ?? 60); set { Put("segment_seconds", CameraSettingsWire.Seconds(value)); Changed(); } }

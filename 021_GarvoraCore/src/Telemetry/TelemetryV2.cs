@@ -643,11 +643,11 @@ public static class TelemetryV2
         }
         if (NonNegInt(obj["line"]) is { } line)
         {
-            p["line"] = (long)line;
+            p["line"] = line;
         }
         if (NonNegInt(obj["column"]) is { } column)
         {
-            p["column"] = (long)column;
+            p["column"] = column;
         }
         if (obj["inApp"] is JsonValue iv && iv.TryGetValue<bool>(out var inApp))
         {

@@ -68,7 +68,7 @@ public sealed record KioskSettings
         {
             // Drops non-strings, unknown types and repeats. Distinct keeps the first occurrence,
             // so the stored order survives: ["takeaway","x","takeaway"] gives ["takeaway"].
-            var list = arr.Select(n => KioskJson.RawString(n) as string).OfType<string>()
+            var list = arr.Select(n => KioskJson.RawString(n)).OfType<string>()
                 .Where(KnownTypes.Contains).Distinct().ToList();
             if (list.Count > 0) types = list;
         }

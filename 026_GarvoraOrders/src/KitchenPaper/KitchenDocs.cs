@@ -71,7 +71,7 @@ public static partial class KitchenDocs
             // first appearance. Order [Grill] with stations seen as Bar, Grill, Cold ranks Grill
             // 0, Bar 1, Cold 3.
             return i >= 0 ? i : stationOrder.Count + names.IndexOf(k);
-        }).Select(s => (s, (IReadOnlyList<KitchenExpoLine>)SortExpo(groups[s]))).ToList();
+        }).Select(s => (s, SortExpo(groups[s]))).ToList();
         // The unnamed group is always last, even if the order list contains an empty name.
         if (groups.TryGetValue("", out var other)) result.Add(("", SortExpo(other)));
         return result;

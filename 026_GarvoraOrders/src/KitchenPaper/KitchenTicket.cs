@@ -102,7 +102,7 @@ public static class KitchenTicket
     {
         // Null, zero, negative and 1 all count as course 1. Lines with courses 2, null, 1 come out
         // as null, 1, 2.
-        static int C(KitchenTicketLine l) => l.Course is > 1 and var c ? (int)c : 1;
+        static int C(KitchenTicketLine l) => l.Course is > 1 and var c ? c : 1;
         // Only a descent between neighbours forces a sort. An already ordered list is returned as
         // the same instance, with no copy.
         for (var i = 1; i < lines.Count; i++)

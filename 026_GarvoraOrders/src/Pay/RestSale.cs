@@ -272,7 +272,7 @@ public static class RestSale
             }, 0);
         }
         var unitMinor = SafeRound(targetMinor / q);
-        return ((IReadOnlyList<FiscalItemLine>)new[] { new FiscalItemLine(name, (int)unitMinor, q, null) },
+        return (new[] { new FiscalItemLine(name, (int)unitMinor, q, null) },
             targetMinor - SafeRound(unitMinor * q));
     }
 
