@@ -1,7 +1,7 @@
 namespace Garvora.UiPersonalization;
 
-/// <summary>The one rule that decides whether NativeSync applies to this app right now (§8
-/// DP-01). A pure function of the current signals, recomputed on every change of any of
+/// <summary>The one rule that decides whether NativeSync applies to this app right now.
+/// A pure function of the current signals, recomputed on every change of any of
 /// them and nothing cached, so a sign-out without a page navigation flips the gate as soon
 /// as the signal reaches here — if it did not, a second account would pick up the previous
 /// one's preferences, the exact defect the delivered signals above are in place to prevent.</summary>
@@ -14,7 +14,7 @@ public static class SyncGate
         bool IdentityConfirmed,
         bool Online,
         string App,
-        // DP-13: a page offering native sync passes true. Left out, the gate blocks on
+        // A page offering native sync passes true. Left out, the gate blocks on
         // not-served app — remote settings must not load behind a page with no on-change
         // refetch and no save point.
         bool NativeSync = false);
@@ -22,8 +22,8 @@ public static class SyncGate
     /// <summary>Precedence is fixed: a missing identity outranks a not-served app outranks
     /// offline. <paramref name="Identity"/> is the signal piece, never the cached session
     /// id, so a cached (possibly another account's) id cannot pass this gate, and even one
-    /// that passed would be refused as a remote id by the key itself (§15 S1, DP-13).
-    /// <c>IdentityConfirmed</c> makes this always-evaluate that DP-00 requires; without it
+    /// that passed would be refused as a remote id by the key itself.
+    /// <c>IdentityConfirmed</c> makes this evaluate every time; without it
     /// the id-equality short-circuit would reopen the gate between two OAuth period-2
     /// callbacks that carry the same id but a different binding.</summary>
     public static State Evaluate(Input i)

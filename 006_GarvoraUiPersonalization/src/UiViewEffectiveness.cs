@@ -1,7 +1,7 @@
 namespace Garvora.UiPersonalization;
 
 // =================================================================================
-// DP-09: the effective read
+// The effective read
 // =================================================================================
 //
 // One type per step of the order that fixed the portal's theme on first paint, made
@@ -20,7 +20,7 @@ public sealed record LegacyView(
     bool Stored);
 
 /// <summary>The effective read, from the cache or from the document.
-/// <see cref="Doc.Ignored"/> is the mechanism DP-11 names: version repair
+/// <see cref="Doc.Ignored"/> is how version repair
 /// <b>visibly overrides an orphaned choice and names it</b>.</summary>
 public abstract record EffectiveView(
     string Preset,

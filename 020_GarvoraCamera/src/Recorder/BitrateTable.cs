@@ -3,7 +3,7 @@ using Garvora.Camera.Data;
 namespace Garvora.Camera.Recorder;
 
 /// <summary>
-/// The frozen preset × mode × fps bitrate table (spec_camera §7 step 4). Bits/s; a change
+/// The frozen preset × mode × fps bitrate table. Bits/s; a change
 /// here needs an impact assessment — it changes bandwidth and archive lifetime.
 /// </summary>
 public static class BitrateTable

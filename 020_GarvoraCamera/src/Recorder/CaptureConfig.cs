@@ -3,7 +3,7 @@ using Garvora.Camera.Data;
 namespace Garvora.Camera.Recorder;
 
 /// <summary>One capture configuration — the lens, device, quality preset, frame rate,
-/// bitrate mode, and audio flag (spec_camera_functions §7 step 4). The coarse levers the
+/// bitrate mode, and audio flag. The coarse levers the
 /// household actually tunes; finer values are internal constants ("teach, don't enforce").
 /// Mutable in shape only: captures and tests build instances with object initializers.</summary>
 public sealed record CaptureConfig(
@@ -15,7 +15,7 @@ public sealed record CaptureConfig(
     bool AudioOn)
 {
     /// <summary>The bitrate this configuration amounts to — preset base × fps multiplier,
-    /// floored (spec_camera §7 step 4). The HUD and the health-page "currently recorded"
+    /// floored. The HUD and the health-page "currently recorded"
     /// row (spec_cameraPipeline §7.7) both read this so the drawn number and the advice sit
     /// over the same single source of truth the ffmpeg command line is built from.</summary>
     public int TargetBitrate => BitrateTable.TargetBitrate(Quality, Fps, BitrateMode);

@@ -5,7 +5,7 @@ using Garvora.Core.Platform;
 namespace Garvora.Auth.Account;
 
 /// <summary>
-/// AK-5 — host-owned owner-product account lifecycle: the one composition root
+/// Host-owned owner-product account lifecycle: the one composition root
 /// that turns <see cref="AuthServices"/> into the two wizards a host
 /// (Garvora.Business/POS/App) consumes:
 /// <list type="bullet">

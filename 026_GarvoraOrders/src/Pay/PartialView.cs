@@ -25,7 +25,7 @@ public sealed record PartialView(
     /// <summary>An online leg that registered a receipt of its own at the till.</summary>
     public bool OwnReceipt { get; init; }
 
-    // `partial` is a `WireModel` (#120): its UNKNOWN fields live in `UnknownFields`, not as `UnknownProperties`.
+    // `partial` is a `WireModel`: its UNKNOWN fields live in `UnknownFields`, not as `UnknownProperties`.
     public static PartialView Of(OrderPartialPayment p)
     {
         // Each settled line is kept in the order it appears on the wire, and duplicates are not

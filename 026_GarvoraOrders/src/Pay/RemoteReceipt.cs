@@ -107,7 +107,7 @@ public sealed class RemoteReceipt
             var items = Receipts.FiscalItemsOf(input);
             var payload = Receipts.FiscalSalePayload(input, items, Receipts.SumFiscalMinor(items));
 
-            // BO-FIRST (parent#78): the signal already settled the decision; BO++ decides whether this POS
+            // BO-FIRST: the signal already settled the decision; BO++ decides whether this POS
             // is LAN-fiscal; the cloud relay is the FALLBACK only. No chain wired (no BO concept — `pos.url`
             // empty) → straight to the cloud relay, nothing ever probed.
             if (_lanSale != null)
