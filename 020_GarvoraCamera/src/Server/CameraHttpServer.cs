@@ -43,7 +43,7 @@ public sealed class CameraHttpServer : IAsyncDisposable
 
     public static CameraHttpServer? StartOnFreePort(CameraTls.Identity tls, MjpegFrameBus bus, string segmentsDir,
         CameraServerHooks hooks, Action<string>? log = null, IPAddress? bind = null,
-        int portMin = 9210, int portMax = 9219)
+        int portMin = PortMin, int portMax = PortMax)
     {
         // Bind directly and walk ports on failure.
         for (int port = portMin; port <= portMax; port++)

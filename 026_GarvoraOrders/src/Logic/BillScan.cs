@@ -29,11 +29,11 @@ public static class BillScanCode
     private const int MaxIdLen = 40;
 
     /// <summary>
-    /// The length test uses the literal 7, which matches MinIdLen; keep both in step so decoding
-    /// accepts every encoded length.
+    /// The length test uses the same bounds as decoding, so decoding accepts every encoded
+    /// length.
     /// </summary>
     private static bool NumericEncodable(string id) =>
-        id.Length >= 7 && id.Length <= MaxIdLen && NumericIdRe.IsMatch(id);
+        id.Length >= MinIdLen && id.Length <= MaxIdLen && NumericIdRe.IsMatch(id);
 
     /// <summary>
     /// The code a quote encodes, or <c>null</c> when the order yields none. Numeric wherever the

@@ -42,7 +42,7 @@ public static class CourseHold {
         if (f < 0) return null;
         // The result is never negative here, so 0 passes through unchanged. RemindMin later reads
         // 0 as "no alert".
-        return (int)Math.Min(f, 240);
+        return (int)Math.Min(f, RemindMaxMin);
     }
 
     /// <summary>One order's held course and how long it has waited, or null when there is

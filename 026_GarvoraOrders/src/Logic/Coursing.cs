@@ -204,9 +204,8 @@ public static class Coursing
         // now+5min still passes after a few seconds of typing; e.g. now=0 → anything below 270000
         // ms is Past.
         if (atMs < nowMs + ScheduleMinLeadMin * 60_000L - 30_000L) return ScheduleCheck.Past;
-        // Sixty days in ms (5184000000); the literal repeats ScheduleMaxDays rather than reading
-        // it.
-        if (atMs > nowMs + 60L * 24 * 60 * 60 * 1000) return ScheduleCheck.Far;
+        // ScheduleMaxDays in ms (5184000000).
+        if (atMs > nowMs + ScheduleMaxDays * 24L * 60 * 60 * 1000) return ScheduleCheck.Far;
         return ScheduleCheck.Ok;
     }
 

@@ -23,5 +23,5 @@ public sealed record BridgeLink(string Host, int Port, string Token, string? Fin
     public bool IsLoopback => Fingerprint is null && Token.Length == 0 && Host is "127.0.0.1" or "localhost" or "::1";
 
     /// <summary>The agent this process sits next to, on a plain-HTTP loopback port.</summary>
-    public static BridgeLink Loopback(int port = 9100) => new("127.0.0.1", port, "");
+    public static BridgeLink Loopback(int port = LocalPort) => new("127.0.0.1", port, "");
 }
