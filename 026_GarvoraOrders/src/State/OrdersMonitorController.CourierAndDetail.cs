@@ -66,10 +66,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             var held = Detail.Order;
             // A held copy counts only when it is the same order (case-insensitive id). A held copy
             // of another order is treated as absent, so the fetched copy is then always shown.
-            var vs = held is not null && string.Equals(held.OrderId, file.OrderId, StringComparison.OrdinalIgnoreCase) ? held : null;
+            var sameOrder = held is not null && string.Equals(held.OrderId, file.OrderId, StringComparison.OrdinalIgnoreCase) ? held : null;
             // When the fetch is canonically older than the held copy, the held detail stays and
             // only the loading flag is cleared.
-            if (CanonIsOlder(file, vs))
+            if (CanonIsOlder(file, sameOrder))
             {
                 SetDetail(d => d with { Loading = false });
                 return;
