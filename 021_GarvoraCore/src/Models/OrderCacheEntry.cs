@@ -73,7 +73,7 @@ public sealed record ItemIdRef : WireModel
     [JsonPropertyName("s")] public string? S { get; set; }
 }
 
-/// <summary>the plugin's discount slice (6.7); absent = no check discount.</summary>
+/// <summary>the plugin's discount slice; absent = no check discount.</summary>
 public sealed record OrderCheckDiscount : WireModel
 {
     [JsonPropertyName("t")] public string? Type { get; set; }

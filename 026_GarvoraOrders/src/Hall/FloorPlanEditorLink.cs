@@ -12,7 +12,7 @@ public static partial class FloorPlanEditorLink
     [GeneratedRegex("^[A-Za-z0-9._:-]{1,128}$")]
     private static partial Regex IdRe();
 
-    /// <summary>Path-only канон v18.5.8: /{lang}/tables[?location=<raw uuid>] (ä1300).</summary>
+    /// <summary>Path-only канон: /{lang}/tables[?location=<raw uuid>].</summary>
     public static string Path(string? lang, string? locationId)
     {
         var l = (lang ?? "").Trim().ToLowerInvariant();
