@@ -104,9 +104,8 @@ public static class Receipts
             return null;
         }
 
-        // itemType is read from the unknown wire fields, so the cast to WireModel is needed. A
-        // non-string value counts as absent.
-        var itemType = ((WireModel)item).UnknownFields?.TryGetValue("itemType", out var t) == true
+        // itemType is read from the unknown wire fields. A non-string value counts as absent.
+        var itemType = item.UnknownFields?.TryGetValue("itemType", out var t) == true
                        && t.ValueKind == System.Text.Json.JsonValueKind.String
             ? t.GetString()
             : null;
