@@ -66,10 +66,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             var held = Detail.Order;
             // A held copy counts only when it is the same order (case-insensitive id). A held copy
             // of another order is treated as absent, so the fetched copy is then always shown.
-            var vs = held is not null && string.Equals(held.OrderId, file.OrderId, StringComparison.OrdinalIgnoreCase) ? held : null;
+            var sameOrder = held is not null && string.Equals(held.OrderId, file.OrderId, StringComparison.OrdinalIgnoreCase) ? held : null;
             // When the fetch is canonically older than the held copy, the held detail stays and
             // only the loading flag is cleared.
-            if (CanonIsOlder(file, vs))
+            if (CanonIsOlder(file, sameOrder))
             {
                 SetDetail(d => d with { Loading = false });
                 return;
@@ -78,8 +78,8 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             SetDetail(_ => new DetailUi { Order = file, WaiterCallReason = file.WaiterCall is { Active: true } wc ? wc.Reason : null });
             // Only an active waiter call is pushed here. An inactive one leaves any existing
             // waiter-call state untouched.
-            if (file.WaiterCall is { Active: true } wc2)
-                SetWaiterCall(order.OrderId, true, new WaiterCallInfo(wc2.Reason, wc2.Timestamp));
+            if (file.WaiterCall is { Active: true } call)
+                SetWaiterCall(order.OrderId, true, new WaiterCallInfo(call.Reason, call.Timestamp));
             LoadPhoneHistory(file);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
