@@ -132,7 +132,7 @@ public sealed class LanAuthV2 : ILanAuth
         if (deviceRevoked(cert.InstallationId, cert.DeviceEpoch))
             return new LanPeerCheck.Denied("revoked");
         return new LanPeerCheck.Ok(new LanPeerCert(cert.InstallationId,
-            cert.DeviceEpoch, cert.Jwk, cert.Jkt, cert.Pub, cert.Role));
+            cert.DeviceEpoch, cert.Jwk, cert.Jkt, cert.Pub, cert.Exp, cert.Role));
     }
 
     /// <summary>

@@ -4,7 +4,8 @@ using Garvora.Sync.Autonomy;
 namespace Garvora.Sync;
 
 /// <summary>
-/// Identity of a paired device: its installation, epoch, public key and role.
+/// Identity of a paired device: its installation, epoch, public key, certificate expiry (Unix
+/// seconds) and role.
 /// </summary>
 public sealed record LanPeerCert(
     string InstallationId,
@@ -12,4 +13,5 @@ public sealed record LanPeerCert(
     EcJwk Jwk,
     string Jkt,
     ECParameters PublicKey,
+    long Exp,
     string Role = "pos");

@@ -40,6 +40,10 @@ public sealed class StationLanIdentity(
         // different node id.
         if (peer.NodeId != cert.InstallationId)
             return new LanAdmission.Rejected("wrong_installation");
+        // A certificate is admitted only before its expiry, read on this identity's clock in
+        // whole seconds.
+        if (_nowMs() / 1000 >= cert.Exp)
+            return new LanAdmission.Rejected("expired");
         // The station owns revocation; a peer never answers for its own
         // certificate.
         if (station.IsDeviceRevoked(cert.InstallationId, cert.DeviceEpoch))
