@@ -30,8 +30,8 @@ public sealed class TsplDriver : ILabelDriver
         var bitmap = image.Bitmap;
         // The width is given in bytes per row, so 384 dots become 48.
         output.Write(Text($"BITMAP 0,0,{DriverText.I(bitmap.RowBytes)},{DriverText.I(bitmap.Height)},0,"));
-        // TSPL expects set bits to mean black, which is the reverse of the ZPL packing.
-        output.Write(bitmap.PackRows(invert: false));
+        // TSPL prints a dot for each clear bit, so the ink is packed inverted.
+        output.Write(bitmap.PackRows(invert: true));
         output.Write(Text("\r\n"));
         if (!image.CodesDrawn)
         {

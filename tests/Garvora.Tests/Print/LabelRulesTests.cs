@@ -74,6 +74,18 @@ public class LabelRulesTests
     }
 
     [Fact]
+    public void DriversPackAnInkDotAsTheirPrinterPrintsIt()
+    {
+        var bitmap = new MonoBitmap(8, 1);
+        bitmap[0, 0] = true;
+        var image = new LabelImage(bitmap, [], true, 203, 1, 1);
+
+        // TSPL prints a clear bit, so the one dot is the byte's only clear bit.
+        var tspl = LabelDrivers.ForLanguage(PrinterLanguage.Tspl).Encode(image, 1, new PrinterOptions());
+        Assert.Equal(0x7F, tspl[Encoding.ASCII.GetString(tspl).IndexOf("BITMAP 0,0,1,1,0,") + "BITMAP 0,0,1,1,0,".Length]);
+    }
+
+    [Fact]
     public void SetupSurvivesItsJsonAndToleratesBadInput()
     {
         var setup = new PrintSetup
