@@ -25,9 +25,9 @@ public sealed class InstallIdStore
             if (File.Exists(path) && Valid(File.ReadAllText(path).Trim()) is { } kept)
                 return kept;
             var id = New();
-            // Creating the directory is idempotent; a path with no directory part throws from
-            // here.
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // Creating the directory is idempotent; a path with no directory part names a file in
+            // the current directory, so there is none to create.
+            if (Path.GetDirectoryName(path) is { Length: > 0 } dir) Directory.CreateDirectory(dir);
             File.WriteAllText(path, id);
             return id;
         }

@@ -62,6 +62,14 @@ public sealed class SignInPathsTests
     }
 
     [Fact]
+    public void AnInstallIdKeptUnderABareFileNameIsWrittenAndReadBack()
+    {
+        var name = $"install-id-{Guid.NewGuid():N}";
+        try { Assert.Equal(new InstallIdStore(name).Get(), new InstallIdStore(name).Get()); }
+        finally { File.Delete(name); }
+    }
+
+    [Fact]
     public async Task ASocialSignInStartedInTheBrowserFinishesFromItsCallback()
     {
         await using var rig = await AuthRig.StartAsync();
