@@ -25,8 +25,8 @@ public sealed class ZplDriver : ILabelDriver
         // "06").
         sb.Append("~SD").Append(DriverText.I(Math.Clamp(opts.Density * 2, 0, 30)).PadLeft(2, '0')).Append("\r\n");
         sb.Append("^PR").Append(DriverText.I(Math.Clamp(opts.Speed, 1, 14))).Append("\r\n");
-        // ZPL expects set bits to mean white, which is the reverse of the TSPL packing.
-        var rows = bitmap.PackRows(invert: true);
+        // ZPL prints a dot for each set bit, which is the reverse of the TSPL packing.
+        var rows = bitmap.PackRows(invert: false);
         // Uncompressed hex data has the same byte count for total and field size, so rows.Length
         // appears twice.
         sb.Append("^FO0,0^GFA,").Append(DriverText.I(rows.Length)).Append(',').Append(DriverText.I(rows.Length)).Append(',').Append(DriverText.I(bitmap.RowBytes)).Append(',').Append(DriverText.Hex(rows)).Append("^FS\r\n");

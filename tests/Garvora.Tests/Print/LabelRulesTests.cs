@@ -83,6 +83,8 @@ public class LabelRulesTests
         // TSPL prints a clear bit, so the one dot is the byte's only clear bit.
         var tspl = LabelDrivers.ForLanguage(PrinterLanguage.Tspl).Encode(image, 1, new PrinterOptions());
         Assert.Equal(0x7F, tspl[Encoding.ASCII.GetString(tspl).IndexOf("BITMAP 0,0,1,1,0,") + "BITMAP 0,0,1,1,0,".Length]);
+        // ZPL prints a set bit, so the one dot is the byte's only set bit.
+        Assert.Contains("^GFA,1,1,1,80^FS", Encoding.ASCII.GetString(LabelDrivers.ForLanguage(PrinterLanguage.Zpl).Encode(image, 1, new PrinterOptions())));
     }
 
     [Fact]
