@@ -29,8 +29,8 @@ public abstract record MarkVerdict
 
     /// <summary>КМ найден в позиции накладной.</summary>
     public sealed record Accepted(EgaisPosition Position) : MarkVerdict;
-    /// <summary>КМ найден в позиции, но уже был отсканирован.</summary>
-    public sealed record Duplicate(EgaisPosition Position) : MarkVerdict;
+    /// <summary>КМ уже был отсканирован; Position — его позиция, null для КМ не из накладной.</summary>
+    public sealed record Duplicate(EgaisPosition? Position) : MarkVerdict;
     /// <summary>Лишний КМ — не из накладной.</summary>
     public sealed record Extra : MarkVerdict
     {
