@@ -332,7 +332,7 @@ internal sealed class PhotoCaptureView : UserControl
             image.EndInit();
             _onPhoto(PhotoCodec.Encode(image));
         }
-        catch (Exception e) when (e is IOException or NotSupportedException or UriFormatException or InvalidOperationException)
+        catch (Exception e) when (e is IOException or FileFormatException or NotSupportedException or UriFormatException or InvalidOperationException)
         {
             _error.Text = e.Message;
             _error.Visibility = Visibility.Visible;
