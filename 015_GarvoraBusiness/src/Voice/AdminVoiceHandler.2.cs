@@ -183,9 +183,11 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
         var settings = new JsonObject();
         if (command.ServiceFeeValue is { } value) settings["serviceCharge"] = value;
         if (command.ServiceFeeType is { } type) settings["serviceChargeType"] = type;
-        // An explicit flag wins; otherwise a positive value enables the fee.
+        // An explicit flag wins; otherwise a positive value enables the fee, and no value leaves
+        // the stored flag as it is.
         var enabled = command.ServiceFeeEnabled ?? command.ServiceFeeValue is > 0;
-        settings["serviceChargeEnabled"] = enabled;
+        if (command.ServiceFeeEnabled is not null || command.ServiceFeeValue is not null)
+            settings["serviceChargeEnabled"] = enabled;
         // Zero, not null, is the disable case here: a value of 0 nulls serviceCharge and, with no
         // explicit flag, also sets serviceChargeEnabled false, so "fee 0" turns the fee off.
         if (command.ServiceFeeEnabled == false || command.ServiceFeeValue == 0)

@@ -256,7 +256,7 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
                         : this.adminHost.SaveLocationAsync(locId, settings);
                 });
             case "update_service_fee":
-                // ServiceFeeUpdates always sets serviceChargeEnabled, so this body never yields
+                // ServiceFeeUpdates always returns a settings delta, so this body never yields
                 // null.
                 return await this.WithLocationAsync(command,
                     locId => this.adminHost.SaveLocationAsync(locId, ServiceFeeUpdates(command)));
@@ -291,9 +291,10 @@ public sealed class AdminVoiceHandler : IVoiceActionHandler
         JsonObject settings = new();
         if (c.ServiceFeeValue is { } value) settings["serviceCharge"] = value;
         if (c.ServiceFeeType is { } type) settings["serviceChargeType"] = type;
-        // With no explicit flag, a missing value compares as false. For example, value 5 gives
-        // enabled=true with charge 5. Value 0 gives enabled=false with charge null.
-        settings["serviceChargeEnabled"] = c.ServiceFeeEnabled ?? (c.ServiceFeeValue > 0);
+        // With no explicit flag the value decides: value 5 gives enabled=true with charge 5, value 0
+        // gives enabled=false with charge null, and no value leaves the stored flag as it is.
+        if (c.ServiceFeeEnabled is not null || c.ServiceFeeValue is not null)
+            settings["serviceChargeEnabled"] = c.ServiceFeeEnabled ?? (c.ServiceFeeValue > 0);
         // This overrides the value set above. Enabled=false with value 10 still sends charge null,
         // and enabled=true with value 0 sends enabled=true with charge null.
         if (c.ServiceFeeEnabled == false || c.ServiceFeeValue == 0) settings["serviceCharge"] = null;

@@ -41,6 +41,19 @@ public sealed class VoiceJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_spoken_service_fee_type_change_leaves_the_charge_switched_on()
+    {
+        var host = new RepositoryVoiceHost(new MenuRepository(_rig.Env), new LocationsRepository(_rig.Env), "en");
+        var voice = new AdminVoiceHandler(host, _ => Task.CompletedTask);
+
+        Assert.IsType<VoiceOutcome.Ok>(await voice.HandleAsync(new VoiceCommand { Action = "update_service_fee", LocationId = "loc-1", ServiceFeeType = "fixed" }));
+
+        var settings = Assert.Single(await _rig.SignalsAsync($"users/{await _rig.OwnerIdAsync()}/locations/loc-1/")).Body["settings"]!.AsObject();
+        Assert.Equal("fixed", settings["serviceChargeType"]!.GetValue<string>());
+        Assert.False(settings.ContainsKey("serviceChargeEnabled"));
+    }
+
+    [Fact]
     public async Task A_new_dish_with_no_category_asks_which_one_and_lands_in_the_one_picked()
     {
         var host = new VoiceHost(_rig);
