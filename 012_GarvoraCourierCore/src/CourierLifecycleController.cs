@@ -97,10 +97,15 @@ public sealed class CourierLifecycleController
     public async Task<Outcome> RunAsync(string orderId,
         IReadOnlyList<long>? delaysMs = null, CancellationToken ct = default)
     {
-        var e = EntryFor(orderId);
-        // Only an entry still Sending may send, so a second RunAsync for the same begin returns
-        // Stale instead of sending again.
-        if (e is null || e.State.Phase != CourierLifecycle.ActionPhase.Sending) return Outcome.Stale;
+        Entry? e;
+        lock (_lock)
+        {
+            e = EntryFor(orderId);
+            // Only an entry still Sending may send, and it is moved to Waiting before the send, so a
+            // second RunAsync for the same begin returns Stale instead of sending again.
+            if (e is null || e.State.Phase != CourierLifecycle.ActionPhase.Sending
+                || !Update(e, CourierLifecycle.ActionPhase.Waiting)) return Outcome.Stale;
+        }
 
         string? refusal;
         try
