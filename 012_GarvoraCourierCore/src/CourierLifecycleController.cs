@@ -305,9 +305,9 @@ public sealed class CourierLifecycleController
         lock (_lock)
         {
             var current = _entries.GetValueOrDefault(e.OrderId);
-            // A replaced or removed entry is never overwritten; the caller gets Stale and the
-            // outcome is discarded.
-            if (current?.Cmd.Id != e.Cmd.Id) return Outcome.Stale;
+            // A replaced or removed entry is never overwritten; the caller gets the outcome
+            // DropStaleWith retained for it, else Stale, and this outcome is discarded.
+            if (current?.Cmd.Id != e.Cmd.Id) return LostOwnership(e);
             var next = outcome switch
             {
                 Outcome.Confirmed => _entries.Remove(e.OrderId),
