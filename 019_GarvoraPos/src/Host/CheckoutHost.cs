@@ -914,7 +914,7 @@ public sealed class CheckoutHost : IDisposable
         // nothing and is not recorded twice.
         _cardCtx = null;
         // The reader's tip is combined with the tip chosen on the form before recording.
-        double tip = CheckoutLogic.TipWithReader(ctx.Tip, readerTip);
+        double tip = CheckoutLogic.TipWithReader(ctx.Tip, readerTip, ctx.Paying.Currency);
         PayChoice choice = new(tip, ctx.Mixed is not null ? "other" : "card", ctx.ShiftId,
             ctx.CashierSub, Extras: ctx.Extras);
         string name = req.OrderNumber;

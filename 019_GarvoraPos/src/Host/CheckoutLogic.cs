@@ -213,9 +213,9 @@ public static string TerminalLabel(TerminalInfo info)
     return label.Length > 0 ? label : "Terminal";
 }
 
-/// <summary>シートのチップに端末で入力されたチップ（minor 単位）を加える。</summary>
-public static double TipWithReader(double sheetTip, ReaderTip readerTip) =>
-    sheetTip + readerTip.Minor / 100d;
+/// <summary>シートのチップに端末で入力されたチップ（通貨の minor 単位）を加える。</summary>
+public static double TipWithReader(double sheetTip, ReaderTip readerTip, string currency) =>
+    sheetTip + FromMinor(readerTip.Minor, currency);
 
 /// <summary>カード見積りの支払額（minor 単位）。見積りなしは null。</summary>
 public static long? DueMinor(PayQuote? cardQuote) =>

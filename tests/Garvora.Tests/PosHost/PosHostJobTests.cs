@@ -73,6 +73,13 @@ public sealed class PosHostJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public void AReaderTipJoinsTheSheetTipInItsCurrencysOwnUnits()
+    {
+        Assert.Equal(7, CheckoutLogic.TipWithReader(2, ReaderTip.Of(500, false), "USD"));
+        Assert.Equal(502, CheckoutLogic.TipWithReader(2, ReaderTip.Of(500, false), "JPY"));
+    }
+
+    [Fact]
     public async Task ASentLineIsVoidedOnlyOnceAManagerApprovesItFromAnotherDevice()
     {
         var policy = new PosVoidPolicy(RequireReason: true, RequirePin: true, WasteChoice: true);
