@@ -471,7 +471,7 @@ public sealed class CheckoutHost : IDisposable
         // The context is cleared before proceeding, so a repeated approval for the same charge is
         // refused instead of paying twice.
         _cardCtx = null;
-        var c = new PayChoice(CheckoutLogic.TipWithReader(ctx.Tip, readerTip), "card", ctx.ShiftId, ctx.CashierSub);
+        var c = new PayChoice(CheckoutLogic.TipWithReader(ctx.Tip, readerTip, ctx.Paying.Currency), "card", ctx.ShiftId, ctx.CashierSub);
         return await ProceedAsync(ctx.Paying, c, terminal: payment.ToJson(),
             afterSuccess: () =>
             {

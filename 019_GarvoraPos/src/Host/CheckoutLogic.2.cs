@@ -121,7 +121,8 @@ public static class CheckoutLogic
             ? i : "Terminal";
 
     /// <summary>The sheet's tip with the reader's own gratuity along — one figure to the guest.</summary>
-    public static double TipWithReader(double sheetTip, ReaderTip readerTip) => sheetTip + readerTip.Minor / 100.0;
+    public static double TipWithReader(double sheetTip, ReaderTip readerTip, string currency) =>
+        sheetTip + BillMoney.FromMinor(readerTip.Minor, currency);
 
     /// <summary>The due in minor units, straight from the quote's figure.</summary>
     public static long? DueMinor(PayQuote? cardQuote) =>
