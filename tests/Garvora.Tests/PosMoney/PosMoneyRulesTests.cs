@@ -69,6 +69,16 @@ public sealed class PosMoneyRulesTests
     }
 
     [Fact]
+    public void APrintedGiftReceiptShowsHalfAUnitAsItsCouponPageDoes()
+    {
+        var sale = Sale() with { Items = [new ReceiptItem { Idx = 0, Name = "Cheese", Qty = 0.5 }] };
+        var labels = new GiftReceiptPrintLabels("Gift", "Exchange", "No.", "Date", "Until", "Code", "", "");
+        var data = new GiftReceiptPrintData(GiftReceiptKind.Gift, "", sale, PosGiftReceipt.Lines(sale, null), null, labels, "");
+        Assert.Contains("× 0.5", PosGiftReceipt.Html(data, null));
+        Assert.Contains(PosGiftReceipt.Document(data)!.Lines, l => l.Left == "0.5× Cheese");
+    }
+
+    [Fact]
     public void AMembershipSaleRefusesASplitThatIsNotPartCashAndAPlanInAnotherCurrency()
     {
         Assert.Null(PosMembershipSale.Split(MembershipSaleTender.Split(5000), 5000));

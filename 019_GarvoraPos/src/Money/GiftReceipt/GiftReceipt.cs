@@ -220,7 +220,7 @@ public static class PosGiftReceipt
         foreach (var l in d.Lines)
         {
             string name = string.IsNullOrEmpty(l.Options) ? l.Name : l.Name + " (" + l.Options + ")";
-            body.Add(new PrintLine(Type: "cols", Left: l.Qty > 1 ? QtyText(l.Qty) + "× " + name : name, Right: ""));
+            body.Add(new PrintLine(Type: "cols", Left: l.Qty != 1 ? QtyText(l.Qty) + "× " + name : name, Right: ""));
         }
         body.Add(new PrintLine(Type: "feed", Count: 1));
         body.Add(new PrintLine("qr", null, "center", false, null, null, null, null, code, 6, null));
