@@ -229,8 +229,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         TableFee? table;
         if (qr is not null)
         {
-            // Matched by exact, case-sensitive id.
-            TableCode? code = _codeCache.FirstOrDefault(c => c.Id == qr);
+            // Matched by id ignoring case, as tables are matched elsewhere.
+            TableCode? code = _codeCache.FirstOrDefault(c => string.Equals(c.Id, qr, StringComparison.OrdinalIgnoreCase));
             table = code is null ? null : new TableFee(code.ServiceFeeEnabled, code.ServiceFeeType, code.ServiceFeeValue, code.LocationId);
         }
         else

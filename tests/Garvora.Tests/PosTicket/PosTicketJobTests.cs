@@ -53,6 +53,24 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task ABillMergedOntoATableBillTakesTheTablesServiceFeeWhateverTheCaseOfItsCode()
+    {
+        var from = await rig.PlaceAsync("new", ("a1", "Soup", 6, false));
+        var to = await rig.PlaceAsync("new", ("b1", "Cake", 4, false));
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-mf");
+        var listed = await till.ListAsync((from, "new", 6), (to, "new", 4));
+        // The orders carry the table's code as "T1"; the table list holds it as "t1".
+        till.Controller.SetTableCodes([new TableCode("t1", "Table 1", OrdersRig.LocationId, true, "percentage", 10)]);
+
+        var options = till.Controller.MergeOptionsFor(listed[1]);
+        var pair = BillMergePick.MergePair(options, new BillMergeChoice(BillMergeKind.Pull, options.Bills.Single(b => b.Order.OrderId == from)))!.Value;
+        Assert.IsType<MoveLinesOutcome.Done>(await till.Controller.MergeBillsAsync(pair.Source, pair.Target, pair.TargetLabel));
+        await rig.Pipeline.DrainAsync();
+        var canon = (await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, to))!;
+        Assert.Equal(100, (long?)canon["serviceCharge"]?["amountMinor"]);
+    }
+
+    [Fact]
     public async Task ASerialGoesOnOneUnitOfALineAndIsThenTakenOnTheTicket()
     {
         await using var seat = await PosSeat.OpenAsync(rig, "till-sn");
