@@ -196,7 +196,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
         TableFee? table = null;
         if (qr != null)
         {
-            TableCode? code = _codeCache!.FirstOrDefault(c => c.Id == qr);
+            TableCode? code = _codeCache!.FirstOrDefault(c => string.Equals(c.Id, qr, StringComparison.OrdinalIgnoreCase));
             table = code == null
                 ? null
                 : new TableFee(code.ServiceFeeEnabled, code.ServiceFeeType, code.ServiceFeeValue, code.LocationId);
