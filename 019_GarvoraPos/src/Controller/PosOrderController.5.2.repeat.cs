@@ -310,7 +310,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Taking.Value = new() { Active = true, Error = Texts.ErrorNoLocation };
             return;
         }
-        var table = _codeCache.FirstOrDefault(c => c.Id == o.QrCode);
+        var table = _codeCache.FirstOrDefault(c => string.Equals(c.Id, o.QrCode, StringComparison.OrdinalIgnoreCase));
         // The mode is captured once here, so a change to AddItemsMode during the fetch does not
         // alter how the result is applied.
         bool draft = _o.AddItemsMode == AddItemsMode.Draft;

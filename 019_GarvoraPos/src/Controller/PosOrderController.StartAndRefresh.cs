@@ -169,7 +169,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             Taking.Value = new TakingUi { Active = true, Error = Texts.ErrorNoLocation };
             return;
         }
-        var table = _codeCache.FirstOrDefault(c => c.Id == o.QrCode);
+        var table = _codeCache.FirstOrDefault(c => string.Equals(c.Id, o.QrCode, StringComparison.OrdinalIgnoreCase));
         // && binds tighter than ||: draft when the mode says so, or for table orders when that
         // option is set.
         var draft = _o.AddItemsMode == AddItemsMode.Draft || _o.DraftForTableOrders && !string.IsNullOrEmpty(o.QrCode);

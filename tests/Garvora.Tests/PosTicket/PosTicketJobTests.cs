@@ -68,6 +68,10 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         await rig.Pipeline.DrainAsync();
         var canon = (await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, to))!;
         Assert.Equal(100, (long?)canon["serviceCharge"]?["amountMinor"]);
+
+        // Opened to add items, the bill sits at that table and takes its fee.
+        till.Controller.StartAddItems(listed[1] with { QrCode = "T1" });
+        Assert.Equal("t1", till.Controller.Taking.Value.Table?.Id);
     }
 
     [Fact]
