@@ -62,8 +62,9 @@ public static class ReceiptSendDelivery
          var r = await client.SendAsync(found!.LocationId, found.Id, channel, contact.Value, lang,
             ReceiptSendRules.OpId(found.Id, channel, contact.Value, 0),
             smsAvailable, ct).ConfigureAwait(false);
-         // Falls back to the locally masked contact when the client returns none.
-         return new ReceiptDelivery.Sent(r.ToMasked ?? to);
+         // Falls back to the locally masked contact when the client returns none. An explicit
+         // ok false from the server is a refused send.
+         return r.Ok ? new ReceiptDelivery.Sent(r.ToMasked ?? to) : new ReceiptDelivery.Failed(ReceiptSendError.Failed);
       }
       catch (ReceiptSendFailure f)
       {

@@ -164,7 +164,7 @@ internal sealed class PosReceiptsSheet : PosPage
         {
             var sent = await new ReceiptSendClient(Till.Post).SendAsync(rc.LocationId, rc.Id, channel, to,
                 CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, Guid.NewGuid().ToString());
-            _result = channel == ReceiptSendChannel.Link ? sent.Link
+            _result = !sent.Ok ? _send.Error(ReceiptSendError.Failed) : channel == ReceiptSendChannel.Link ? sent.Link
                 : ReceiptSendTexts.Fill(ReceiptSendTexts.Fill(ReceiptSendTexts.Fill(_send.SentTo, "to", sent.ToMasked ?? to!),
                     "n", sent.Sent.ToString(CultureInfo.InvariantCulture)), "max", ReceiptSendRules.SendMax(channel).ToString(CultureInfo.InvariantCulture));
         }
