@@ -51,11 +51,11 @@ public sealed class AgeCheckMenu
 
     /// <summary>The required age of one item: its own tags + its OWN category + the ancestors'
     /// tags up to the root, walked by the reconstructed parents. Null when the item is not on the
-    /// menu.</summary>
+    /// menu, or when there are no settings.</summary>
     public int? AgeOf(string itemId, AgeCheckSettings? st) =>
-        _items.TryGetValue(itemId, out var found)
+        st is not null && _items.TryGetValue(itemId, out var found)
             ? AgeCheckRules.AgeOf(
                 AgeCheckRules.TagsOf(found.Item), found.OwnCategory, st,
                 id => _parents.GetValueOrDefault(id))
-            : null;   // not on the menu: the caller falls back to the item's own tags
+            : null;   // no settings, or not on the menu: the caller falls back to the item's own tags
 }

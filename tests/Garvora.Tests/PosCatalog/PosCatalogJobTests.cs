@@ -138,6 +138,8 @@ public sealed class PosCatalogJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         var confirmed = await answer;
         Assert.Equal(18, confirmed!.CoversAge);
         Assert.Null(AgeCheckTicket.Prompt(lines, settings, menu, session.Confirmed(7), token: 7));
+        // Without the owner's settings an item on the menu needs no age.
+        Assert.Null(menu.AgeOf("beer", null));
     }
 
     [Fact]
