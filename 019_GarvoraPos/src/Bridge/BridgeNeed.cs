@@ -42,9 +42,8 @@ public static class BridgeNeed
     /// <summary>The card to offer, or None for "stay quiet".</summary>
     public static BridgeOfferReason Decide(BridgeNeedInput i)
     {
-        // Checked before the Settings trigger, so a running local bridge silences even the
-        // explicit request.
-        if (i.LocalBridge) return BridgeOfferReason.None;
+        // A running local bridge silences every trigger but the explicit Settings request.
+        if (i.LocalBridge && i.Trigger != BridgeNeedTrigger.Settings) return BridgeOfferReason.None;
 
         // Explicit request — the Settings gear always offers.
         if (i.Trigger == BridgeNeedTrigger.Settings) return BridgeOfferReason.Explicit;

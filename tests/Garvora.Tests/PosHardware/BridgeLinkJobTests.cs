@@ -41,6 +41,9 @@ public sealed class BridgeLinkJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
         Assert.Equal(["printer"], account.DeviceKinds);
         Assert.Equal(BridgeInstallStep.Linked, (await new BridgeInstallFlow(ports).RunAsync(OrdersRig.LocationId, "Nord", "POS-01", _ => { }, default)).Step);
         Assert.Equal([OrdersRig.LocationId], bridge.Links);
+        // Opened from Settings, the setup still offers itself while this PC's bridge answers.
+        Assert.Equal(BridgeOfferReason.Explicit, BridgeNeed.Decide(new BridgeNeedInput(BridgeNeedTrigger.Settings,
+            await ports.ProbeAsync(default) is not null, false, OrdersRig.LocationId, "GE", [account], "POS-01", false, false)));
     }
 
     [Fact]
