@@ -242,14 +242,24 @@ public sealed class RefundNoReceiptFlow
 
             if (RefundNoReceipt.Access(_ports.Permissions()) == NoReceiptAccess.Senior)
             {
-                // Busy is cleared while the approval prompt is open, so a cancelled approval
-                // returns with the form still editable and closable.
-                SetForm(Form! with { Busy = false });
+                // Busy stays set while the approval prompt is open, so the approved lines are the ones
+                // sent; a cancelled or failed approval clears it, so the form returns editable and closable.
                 var sum = RefundNoReceipt.Total(start.Lines, start.Currency);
-                // The sum uses invariant formatting, so 12.5 becomes "12.5" and 10 becomes "10".
-                // TrimEnd drops the trailing space when the currency is empty.
-                approval = await _ports.RequestApproval(
-                    $"{t.Title} · {sum.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {start.Currency}".TrimEnd());
+                try
+                {
+                    // The sum uses invariant formatting, so 12.5 becomes "12.5" and 10 becomes "10".
+                    // TrimEnd drops the trailing space when the currency is empty.
+                    approval = await _ports.RequestApproval(
+                        $"{t.Title} · {sum.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)} {start.Currency}".TrimEnd());
+                }
+                finally
+                {
+                    if (approval is null)
+                    {
+                        SetForm(Form! with { Busy = false });
+                    }
+                }
+
                 if (approval is null)
                 {
                     return;

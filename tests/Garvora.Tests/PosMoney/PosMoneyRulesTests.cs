@@ -9,6 +9,7 @@ using Garvora.Pos.Money.Membership;
 using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Pos.Money.PaymentAdjust;
 using Garvora.Pos.Money.StoreCredit;
+using Garvora.Pos.Scan;
 
 namespace Garvora.Tests.PosMoney;
 
@@ -93,5 +94,35 @@ public sealed class PosMoneyRulesTests
         Assert.Equal(NetworkRefundBlock.Terminal, PosNetworkReturn.Block(true, Sale(terminalTx: "tx-9"), ReceiptPayMethod.Card, "EUR"));
         Assert.Equal(NetworkRefundBlock.Currency, PosNetworkReturn.Block(true, Sale(), ReceiptPayMethod.Cash, "USD"));
         Assert.Equal(NetworkRefundBlock.Offline, PosNetworkReturn.Block(false, Sale(), ReceiptPayMethod.Cash, "EUR"));
+    }
+
+    [Fact]
+    public async Task ARefundWithoutAReceiptIsHeldWhileASeniorApprovesItAndFreedWhenTheyCancel()
+    {
+        var senior = new TaskCompletionSource<ReceiptApproval?>();
+        var asked = 0;
+        var flow = new RefundNoReceiptFlow(new RefundNoReceiptPorts
+        {
+            LocationId = () => "loc-1", Currency = () => "EUR", Locale = () => "en", StationMode = () => false, Online = () => true,
+            OpenShiftId = () => "cs-1", Permissions = () => PosPermissions.Of("waiter", null), PermissionsOfRole = role => PosPermissions.Of(role, null),
+            Country = () => "DE", Menu = () => [], Inventory = _ => Task.FromResult<InventoryIndex?>(null),
+            RequestApproval = _ => { asked++; return senior.Task; },
+            BuildAudit = approval => new ReceiptAudit { Approval = approval },
+            Submit = (_, _, _) => throw new InvalidOperationException("sent without an approval"),
+            NewOpBase = () => "op-1",
+        });
+        flow.Open();
+        flow.Edit(f => f with { Lines = [new NoReceiptLine("k1", "Scarf", "1", "7.5")], Reason = "no receipt kept" });
+
+        var submit = flow.SubmitAsync();
+        Assert.False(flow.Close());
+        flow.Edit(f => f with { Lines = [] });
+        var again = flow.SubmitAsync();
+        Assert.Equal((1, false), (asked, flow.CanSubmit));
+
+        senior.SetResult(null);
+        await Task.WhenAll(submit, again);
+        Assert.Single(flow.State.Value.Form!.Lines);
+        Assert.True(flow.Close());
     }
 }
