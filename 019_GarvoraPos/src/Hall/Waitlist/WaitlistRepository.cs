@@ -36,9 +36,10 @@ public sealed class WaitlistRepository(IS3Storing s3, ISessionProviding sessions
             var t = await s3.DownloadTextAsync(bucket, key, ct).ConfigureAwait(false);
             return (WaitlistCodec.Parse(t), null);
         }
-        catch (GarvoraCoreException ex) when (ex.Kind is CoreErrorKind.Http or CoreErrorKind.NotFound)
+        catch (GarvoraCoreException ex) when (StorageReadFailures.Classify(ex) == StorageReadFailure.NotFound)
         {
-            // A missing object (and any Http-kind error) is treated as a missing file: empty list and null etag.
+            // A missing object (NotFound, or an Http 404) is treated as a missing file: empty list and null etag.
+            // Any other failure propagates, so the mutation fails instead of overwriting the list.
             return (WaitlistFile.Empty, null); // первая запись очереди
         }
     }
