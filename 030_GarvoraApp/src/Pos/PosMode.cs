@@ -241,6 +241,8 @@ internal sealed partial class PosMode : ContentControl, IDisposable
         Hall = HallPanelController.For(Monitor, new HallPanelData(new TablesRepository(storage, sessions),
             new FloorPlanRepository(storage, sessions), new ReservationsRepository(storage, sessions),
             new TableStatusRepository(storage, sessions)));
+        // The ticket's table fee and name come from the tables the hall has read.
+        Hall.State.Changed += hall => Controller.SetTableCodes(hall.TableCodes);
         var reservations = new ReservationsRepository(storage, sessions);
         Waitlist = WaitlistController.ForHall(new WaitlistRepository(storage, sessions), Hall,
             reservations.FetchReservationsAsync, Network.IsOnline);
