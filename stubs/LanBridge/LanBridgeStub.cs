@@ -5,6 +5,8 @@
 // sides are in CameraEndpoints.cs and EgaisEndpoints.cs.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -41,6 +43,12 @@ public sealed class LanBridgeStub : IAsyncDisposable
     {
         var stub = new LanBridgeStub(pin);
         await stub._app.StartAsync();
+        // Ready once it has completed a TLS handshake: a process's first one is slow to set up, and
+        // on a busy machine that would eat into the pairing probe's own deadline.
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(stub.Host, stub.Port);
+        await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        await tls.AuthenticateAsClientAsync(stub.Host);
         return stub;
     }
 

@@ -33,7 +33,8 @@ public sealed class Moto : IAsyncDisposable
         process.BeginErrorReadLine();
         var moto = new Moto(process, new Uri($"http://127.0.0.1:{port}/"));
         using var http = new HttpClient();
-        for (var i = 0; i < 100; i++)
+        // Up to a minute: on a two-core machine, moto's start competes with the whole suite's.
+        for (var i = 0; i < 600; i++)
         {
             try
             {
