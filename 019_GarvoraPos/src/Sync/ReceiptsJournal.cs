@@ -123,9 +123,10 @@ public sealed class ReceiptsJournal(
         SyncEngine? e = engine();
         // With no engine there is no journal to read, so nothing is reported as pending.
         if (e is null) return false;
-        // Any journal record for the entity counts, whatever its state, so the sale screen treats
-        // it as in flight.
-        try { return (await e.Journal.EntityRecordsAsync(entity).ConfigureAwait(false)).Count > 0; }
+        // Only a record still on its way counts: an applied one has left the journal, and a rejected,
+        // conflicting or quarantined one stays only for the user and is a failure, not in flight.
+        try { return (await e.Journal.EntityRecordsAsync(entity).ConfigureAwait(false))
+            .Any(r => !r.IsQuarantined && r.State is CommandState.Pending or CommandState.Submitted or CommandState.Uncertain); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         { return true; }
     }

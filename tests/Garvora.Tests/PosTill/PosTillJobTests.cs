@@ -4,6 +4,8 @@ using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Layaway;
 using Garvora.App.Pos;
+using Garvora.Pos.Sync;
+using System.Text.Json.Nodes;
 using Garvora.Tests.Auth;
 using Garvora.Tests.Orders;
 using Garvora.Tests.PosHost;
@@ -93,6 +95,24 @@ public sealed class PosTillJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
             Assert.Equal(method, (await till.PaidAsync()).Method);
             till.Checkout.CloseResult();
         }
+    }
+
+    [Fact]
+    public async Task AReceiptTheBackendRejectedIsNotReportedAsStillPending()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "pos-till-" + Guid.NewGuid().ToString("N"));
+        using var http = rig.Auth.Http();
+        using var journals = await TillJournals.StartAsync(rig, dir, "till-rj", http);
+        var opId = Guid.NewGuid().ToString("N");
+
+        // A receipt without lines is refused by the backend: the record fails with the backend's code.
+        var recorded = await journals.Receipts.RecordAsync(new JsonObject
+        {
+            ["opId"] = opId, ["locationId"] = OrdersRig.LocationId, ["items"] = new JsonArray(), ["total"] = 0,
+        });
+        Assert.Equal("invalid_receipt", Assert.IsType<ReceiptsJournal.Result.Failed>(recorded).Code);
+        // Its rejected command stays in the journal for the user, but nothing is in flight for the receipt.
+        Assert.False(await journals.Receipts.HasPendingAsync(ReceiptsJournal.Entity(opId)));
     }
 
     [Fact]
