@@ -43,24 +43,24 @@ public static class CameraConfigCodec
         // A blank or whitespace name counts as absent, so a remote edit can never clear the name
         // to empty.
         var name = Json.Content(Json.Prim(o, "cameraName"));
-        // Integer keys go through IntOf and enum keys are only decoded when present, so a missing
-        // key stays null and is not turned into a default.
+        // Integer keys go through IntOf, and a key is only decoded when its value names a known
+        // option, so a missing or unknown value stays null and is not turned into a default.
         return new Partial(
-            Segment: Json.IntOf(o, "segmentSeconds") is { } s
+            Segment: Json.IntOf(o, "segmentSeconds") is { } s && Enum.IsDefined((SegmentLength)s)
                 ? CameraSettingsWire.SegmentFromSeconds(s) : null,
-            Quality: o.ContainsKey("quality")
-                ? CameraSettingsWire.QualityFromName(Json.Content(Json.Prim(o, "quality"))) : null,
-            Archive: Json.IntOf(o, "archiveGib") is { } g
+            Quality: Json.Content(Json.Prim(o, "quality")) is { } q && CameraSettingsWire.QualityFromName(q).Wire() == q
+                ? CameraSettingsWire.QualityFromName(q) : null,
+            Archive: Json.IntOf(o, "archiveGib") is { } g && Enum.IsDefined((ArchiveSize)g)
                 ? CameraSettingsWire.ArchiveFromGib(g) : null,
-            Lens: o.ContainsKey("lens")
-                ? CameraSettingsWire.LensFromName(Json.Content(Json.Prim(o, "lens"))) : null,
+            Lens: Json.Content(Json.Prim(o, "lens")) is { } l && CameraSettingsWire.LensFromName(l).Wire() == l
+                ? CameraSettingsWire.LensFromName(l) : null,
             Name: string.IsNullOrWhiteSpace(name) ? null : name,
             RecordingOn: Json.BoolOf(o, "recordingOn"),
-            Fps: Json.IntOf(o, "fps") is { } f ? CameraSettingsWire.FpsFromInt(f) : null,
-            BitrateMode: o.ContainsKey("bitrateMode")
-                ? CameraSettingsWire.BitrateFromName(Json.Content(Json.Prim(o, "bitrateMode"))) : null,
-            MotionMode: o.ContainsKey("motionMode")
-                ? CameraSettingsWire.MotionFromName(Json.Content(Json.Prim(o, "motionMode"))) : null,
+            Fps: Json.IntOf(o, "fps") is { } f && Enum.IsDefined((FpsChoice)f) ? CameraSettingsWire.FpsFromInt(f) : null,
+            BitrateMode: Json.Content(Json.Prim(o, "bitrateMode")) is { } b && CameraSettingsWire.BitrateFromName(b).Wire() == b
+                ? CameraSettingsWire.BitrateFromName(b) : null,
+            MotionMode: Json.Content(Json.Prim(o, "motionMode")) is { } m && CameraSettingsWire.MotionFromName(m).Wire() == m
+                ? CameraSettingsWire.MotionFromName(m) : null,
             AudioOn: Json.BoolOf(o, "audioOn"));
     }
 

@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Text;
 using Garvora.Camera.Clips;
 using Garvora.Camera.Data;
 using Garvora.Camera.Recorder;
+using Garvora.Camera.Server;
+using Garvora.Device.Bridge;
 using Garvora.Tests.Support;
 
 namespace Garvora.Tests.Camera;
@@ -51,6 +54,28 @@ public class CameraRulesTests
         Assert.Equal(["damaged"], protection.Active(100_000).Select(w => w.EventId));
         Assert.Empty(Directory.GetFiles(clips, "*.mp4"));
         Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task A_remote_edit_drops_values_that_name_no_known_option_and_keeps_those_settings()
+    {
+        await using var camera = await new CameraRig().StartAsync();
+        camera.Prefs.Archive = ArchiveSize.G8;
+        camera.Prefs.Lens = LensChoice.Front;
+        camera.Prefs.BitrateMode = BitrateMode.Eco;
+        camera.Prefs.MotionMode = MotionMode.Off;
+        var before = camera.Prefs.Settings();
+        using var pinned = LanHttp.Client(CameraTls.LoadOrCreate(camera.Secrets).Fingerprint);
+        using var post = CameraJobTests.Request(HttpMethod.Post, camera.BaseUrl + "/config", camera.Prefs.ProxyTokens().Current);
+        post.Content = new StringContent("""
+            {"segmentSeconds":45,"archiveGib":32,"fps":25,"quality":"UHD","lens":"WIDE",
+             "bitrateMode":"ULTRA","motionMode":"SMART","cameraName":"Gate"}
+            """, Encoding.UTF8, "application/json");
+
+        (await pinned.SendAsync(post)).EnsureSuccessStatusCode();
+
+        // Only the name is taken; the unknown numbers and names leave their settings as they were.
+        Assert.Equal(before with { Name = "Gate" }, camera.Prefs.Settings());
     }
 
     private static void Ffmpeg(params string[] args)
