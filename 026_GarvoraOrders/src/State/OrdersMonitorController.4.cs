@@ -142,9 +142,6 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
             {
                 if (orderId is not null)
                 {
-                    if (Orders.Orders.FirstOrDefault(o => o.OrderId == orderId) is { } entry)
-                        EmitOrderAlerts(entry, decision, wsCall.Reason);
-
                     // Starts as the frame's own statuses. It is replaced by fetched ones only for
                     // frames not sent by this instance, and stays as-is if the fetch fails.
                     IReadOnlyList<WsItem> itemsForTransitions = wsItems;
@@ -191,6 +188,10 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
                     catch (OperationCanceledException) { return; }
                     catch { }
 
+                    // Looked up after the fetch, so an order that this frame is the first to announce
+                    // is found.
+                    if (Orders.Orders.FirstOrDefault(o => o.OrderId == orderId) is { } entry)
+                        EmitOrderAlerts(entry, decision, wsCall.Reason);
                     EmitItemTransitions(orderId, itemsForTransitions, _ui.Orders.FirstOrDefault(o => o.OrderId == orderId));
                 }
             }
