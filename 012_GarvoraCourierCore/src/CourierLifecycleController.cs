@@ -112,7 +112,9 @@ public sealed class CourierLifecycleController
         {
             refusal = await _send(e.Domain, orderId, e.Cmd, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        // A cancelled send may still have landed: the entry is left Unknown, so it can be rechecked
+        // or dismissed instead of staying Waiting.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { Update(e, CourierLifecycle.ActionPhase.Unknown); throw; }
         catch (CourierLifecycle.InvalidCommandException) { return Settle(e, Outcome.Rejected, "invalid_command"); }
         catch (Exception ex) { refusal = CourierLifecycle.WriteRefusal(ex); }
 
@@ -255,7 +257,14 @@ public sealed class CourierLifecycleController
         {
             // Delays are absolute offsets: for 0 and 3000 it reads at once, then sleeps 3000 ms;
             // out-of-order offsets never sleep backwards.
-            if (at > elapsed) await _sleep(at - elapsed, ct).ConfigureAwait(false);
+            // A cancelled wait or read leaves the entry as an ended poll would, so it can be
+            // rechecked or dismissed instead of staying Waiting.
+            if (at > elapsed)
+            {
+                try { await _sleep(at - elapsed, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                { Update(e, anyRead ? CourierLifecycle.ActionPhase.Unconfirmed : CourierLifecycle.ActionPhase.Unknown); throw; }
+            }
             elapsed = Math.Max(elapsed, at);
 
             var current = EntryFor(e.OrderId);
@@ -267,7 +276,8 @@ public sealed class CourierLifecycleController
 
             OrderFile? file;
             try { file = await _fetchCanon(e.Domain, e.OrderId, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            { Update(e, anyRead ? CourierLifecycle.ActionPhase.Unconfirmed : CourierLifecycle.ActionPhase.Unknown); throw; }
             catch (Exception) { file = null; }
 
             if (file != null)
