@@ -15,7 +15,9 @@ public sealed class TsplDriver : ILabelDriver
     /// </summary>
     public byte[] Encode(LabelImage image, int copies, PrinterOptions opts)
     {
-        byte[] Text(string s) => Encoding.ASCII.GetBytes(s);
+        // Commands are ASCII, so UTF-8 changes only the bytes of a non-ASCII QR value, which the
+        // QR code then carries as UTF-8 like the drawn one.
+        byte[] Text(string s) => Encoding.UTF8.GetBytes(s);
         using var output = new MemoryStream();
         void Line(string s) => output.Write(Text(s + "\r\n"));
         // Sizes are rounded to 0.1 mm so that 50.04 becomes "50" and 50.06 becomes "50.1".

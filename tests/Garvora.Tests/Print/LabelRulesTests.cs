@@ -74,6 +74,16 @@ public class LabelRulesTests
     }
 
     [Fact]
+    public void TsplSendsANonAsciiQrValueWhole()
+    {
+        var settings = new LabelSettings(fields: new LabelFields { Qr = true });
+        var native = Renderer.Render(new LabelData("Tea", QrValue: "Café"), settings, nativeCodes: true);
+
+        var tspl = LabelDrivers.ForLanguage(PrinterLanguage.Tspl).Encode(native, 1, new PrinterOptions());
+        Assert.Contains("A,0,\"Café\"\r\n", Encoding.UTF8.GetString(tspl));
+    }
+
+    [Fact]
     public void DriversPackAnInkDotAsTheirPrinterPrintsIt()
     {
         var bitmap = new MonoBitmap(8, 1);
