@@ -226,10 +226,13 @@ public sealed class MovesController : System.IDisposable
 
     void Raise() => Changed?.Invoke();
 
+    /// Unsubscribes; a later StartAsync subscribes again, so a screen that is unloaded and loaded
+    /// again keeps following its session.
     public void Dispose()
     {
         _d.Client.Changed -= OnSessionChanged;
         _d.Store.Changed -= OnStoreChanged;
+        _started = false;
     }
 
     public IReadOnlyList<TsdWarehouse> Destinations => StoreState.WarehouseList.Where(w => w.Id != _d.Who.WarehouseId).ToList();

@@ -32,6 +32,28 @@ public sealed class TsdJobTests
     }
 
     [Fact]
+    public async Task A_transfer_out_unloaded_and_loaded_again_still_follows_its_session()
+    {
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000017");
+        var shell = await rig.ShellAsync();
+        using var moves = new MovesController(MovesDeps.From(shell.Context(TsdOperationKind.TransferOut)!));
+        await moves.StartAsync();
+        await moves.LoadWarehousesAsync();
+        moves.PickDestination(Assert.Single(moves.Destinations));
+        await moves.OnScanAsync(TsdRig.Scan("4600000000017"));
+
+        // As the screen's Unloaded and the next Loaded do.
+        moves.Dispose();
+        await moves.StartAsync();
+        var changes = 0;
+        moves.Changed += () => changes++;
+        await rig.Runtime.Client.AddLineAsync(shell.Who!, moves.SessionId, milk, null, 1, "Milk");
+
+        Assert.True(changes > 0);
+    }
+
+    [Fact]
     public async Task The_menu_of_an_RU_warehouse_opens_every_operation_but_VETIS_which_has_no_screen()
     {
         await using var rig = await TsdRig.StartAsync();
