@@ -90,7 +90,7 @@ public sealed partial class PosOrderController
         // The check discount is recomputed against the new subtotal; its
         // approvals stay out of the pushed fields.
         var tickets = t.Lines.Select(l => l.LineId == lineId
-                ? l with { LineDiscount = mark is null ? null : cur.LineDiscount }
+                ? l with { ItemPrice = price, LineDiscount = mark is null ? null : cur.LineDiscount }
                 : l).ToList();
         var mdOnLine = t.ManualDiscount;
         if (mdOnLine is not null)

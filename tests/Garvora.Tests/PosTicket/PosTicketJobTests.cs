@@ -140,6 +140,35 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     }
 
     [Fact]
+    public async Task ALinesNewPriceOnAnOpenOrderResetsItsCheckDiscountOnTheNewSubtotal()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
+            """{"settings":{"posFreePrice":{"openAmount":true,"priceOverride":true,"reasonRequired":false}}}""");
+        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
+            async (key, ct) => await rig.Owner.Storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
+        await settings.WarmAsync(OrdersRig.LocationId);
+        var free = settings.FreePriceOf(OrdersRig.LocationId);
+        var orderId = await rig.PlaceAsync("new", ("a1", "Soup", 6, false), ("a2", "Tea", 2, false));
+        await using var till = await PosController.PosTill.OpenAsync(rig, "till-fd");
+        var c = till.Controller;
+        c.StartAddItems((await till.ListAsync((orderId, "new", 8)))[0]);
+        await PosSeat.UntilAsync(() => c.Taking.Value.Lines.Count == 2);
+        Assert.Null(await c.ApplyCheckDiscountAsync(new PosCheckDiscountRule(PosCheckDiscount.Pct, 10)));
+        await rig.Pipeline.DrainAsync();
+
+        var soup = c.Taking.Value.Lines.Single(l => l.Name == "Soup");
+        var op = c.FreePriceOperatorOf(PosPermissions.Of("owner", null), owner);
+        var cheaper = PosFreePrice.EvaluatePriceOverrideSet(free, op, c.FreePriceOrderState(), PosOrderController.PriceLineOf(soup),
+            new PriceOverrideInput(soup.LineId, 4, "price_match"));
+        Assert.Equal(CompOutcome.Done, (await c.SetLinePriceAsync(cheaper)).Outcome);
+        await rig.Pipeline.DrainAsync();
+        // 10 % of the new subtotal 4 + 2, not of the old 6 + 2.
+        var canon = (await rig.Orders.FetchOrderCanonAsync(OrdersRig.Domain, orderId))!;
+        Assert.Equal(0.6, (double?)canon["discountAmount"]);
+    }
+
+    [Fact]
     public async Task ACustomerAttachedToTheTicketIsTheTillsLastCustomerAndABadPhoneIsRefused()
     {
         await using var seat = await PosSeat.OpenAsync(rig, "till-cu");
