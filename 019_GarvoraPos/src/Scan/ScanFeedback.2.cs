@@ -30,6 +30,8 @@ public sealed record ScanFeedback(string Text, ScanTone Tone, bool Added)
             ScanOutcome.AddMarkedLine m => new(Named("PosScanAddedMarked", "{name} added (marked unit)", m.Product), ScanTone.Ok, Added: true),
             ScanOutcome.AddWeighedLine w => new(Named("PosScanAddedWeighed", "{name} added ({qty})", w.Product)
                 .Replace("{qty}", QtyFormat.FormatLineQty(w.QuantityKg, trimTrailingZeros: true), StringComparison.Ordinal), ScanTone.Ok, Added: true),
+            ScanOutcome.AddEgaisLine e => new(Named("PosEgaisScanMark", "{name} — scan the excise stamp (PDF417)", e.Product), ScanTone.Ok, Added: true),
+            ScanOutcome.EgaisMarkScanned => Err(text["PosEgaisMarkNoTarget", "Add the bottle to the ticket first, then scan its excise stamp"]),
             ScanOutcome.MarkingRequired m => Err(Named("PosScanMarkingRequired", "{name} — scan the marking (DataMatrix) code", m.Product)),
             ScanOutcome.Refused r => Err(r.Reason switch
             {
