@@ -23,6 +23,19 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
 {
     private static readonly Dictionary<string, string> NoOptions = [];
 
+    /// The location's free-price gate with open amounts and price overrides allowed, as the till reads it.
+    private async Task<(string Owner, PosFreePriceSettings Free)> FreePriceGateAsync()
+    {
+        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
+        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
+            """{"settings":{"posFreePrice":{"openAmount":true,"priceOverride":true,"reasonRequired":false}}}""");
+        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
+            async (key, ct) => await rig.Owner.Storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
+        await settings.WarmAsync(OrdersRig.LocationId);
+        var free = settings.FreePriceOf(OrdersRig.LocationId);
+        return (owner, free);
+    }
+
     [Fact]
     public async Task ALineMovesOntoAnotherOpenBillAndTheRestOfItsBillIsMergedThere()
     {
@@ -111,13 +124,7 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task AnOpenAmountAndALinesOwnPriceGoThroughTheLocationsFreePriceGate()
     {
-        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
-        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
-            """{"settings":{"posFreePrice":{"openAmount":true,"priceOverride":true,"reasonRequired":false}}}""");
-        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
-            async (key, ct) => await rig.Owner.Storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
-        await settings.WarmAsync(OrdersRig.LocationId);
-        var free = settings.FreePriceOf(OrdersRig.LocationId);
+        var (owner, free) = await FreePriceGateAsync();
         await using var seat = await PosSeat.OpenAsync(rig, "till-fp");
         var c = seat.Controller;
         Assert.True(seat.Taking.NewTicket());
@@ -142,13 +149,7 @@ public sealed class PosTicketJobTests(OrdersRig rig) : IClassFixture<OrdersRig>
     [Fact]
     public async Task ALinesNewPriceOnAnOpenOrderResetsItsCheckDiscountOnTheNewSubtotal()
     {
-        var owner = (await rig.Owner.Sessions.CurrentOwnerIdAsync())!;
-        await rig.Owner.Storage.UploadTextAsync(rig.Brand.DataBucket, TakingLocationSettings.KeyOf(owner, OrdersRig.LocationId),
-            """{"settings":{"posFreePrice":{"openAmount":true,"priceOverride":true,"reasonRequired":false}}}""");
-        var settings = new TakingLocationSettings(async ct => await rig.Owner.Sessions.CurrentOwnerIdAsync(ct),
-            async (key, ct) => await rig.Owner.Storage.DownloadTextAsync(rig.Brand.DataBucket, key, ct));
-        await settings.WarmAsync(OrdersRig.LocationId);
-        var free = settings.FreePriceOf(OrdersRig.LocationId);
+        var (owner, free) = await FreePriceGateAsync();
         var orderId = await rig.PlaceAsync("new", ("a1", "Soup", 6, false), ("a2", "Tea", 2, false));
         await using var till = await PosController.PosTill.OpenAsync(rig, "till-fd");
         var c = till.Controller;
