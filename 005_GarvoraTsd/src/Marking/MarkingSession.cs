@@ -69,10 +69,18 @@ public sealed class MarkingSession
     public bool Closed => TsdSessionStatuses.IsClosed(Status);
     public bool Online => _online();
     /// <summary>
-    /// Counts net codes on lines stored under the current box, so codes that were later removed do
-    /// not count toward the box.
+    /// Counts net codes whose latest adding line is stored under the current box, so codes that were
+    /// later removed (an undo's reversal line is stored under no box) do not count toward the box.
     /// </summary>
-    public int BoxCount => Box is null ? 0 : MarkingRules.NetCodes(Lines.Where(l => _c.Store.LineBox(l.LineOpId) == Box)).Count;
+    public int BoxCount
+    {
+        get
+        {
+            var lines = Lines;
+            return Box is null ? 0 : MarkingRules.NetCodes(lines).Count(c =>
+                _c.Store.LineBox(lines.Where(l => l.QtyDelta > 0 && l.Codes.Contains(c)).MaxBy(l => l.AtMs)!.LineOpId) == Box);
+        }
+    }
     public string LineBox(string lineOpId) => _c.Store.LineBox(lineOpId);
 
     private void Set(MarkingMessage m, TsdScanEventClass? cls = null)

@@ -329,6 +329,30 @@ public sealed class TsdOperationTests
     }
 
     [Fact]
+    public async Task A_code_undone_in_a_marking_aggregate_no_longer_counts_toward_its_box()
+    {
+        const string km = "0104600000000077215abcDEF123xyz\u001d93dGVz";
+        await using var rig = await TsdRig.StartAsync();
+        var milk = await rig.CreateProductAsync("Milk", "4600000000077");
+        var shell = await rig.ShellAsync();
+        var (who, client) = (shell.Who!, rig.Runtime.Client);
+        var receipt = await client.OpenAsync(who, TsdOperationKind.Receipt);
+        await client.AddLineAsync(who, receipt, milk, null, 1, "Milk", "pcs", [km]);
+        await client.SubmitAsync(who, receipt);
+        await TsdRig.DrainedAsync(client, receipt);
+        Assert.IsType<AwaitOutcome.Applied>(await rig.Runtime.PostAsync(who, client.Session(who, receipt)!));
+
+        var ctx = shell.Context(TsdOperationKind.MarkingAggregate)!;
+        var session = MarkingSession.For(ctx);
+        await session.ScanAsync(TsdRig.Scan("00046000000000000015"), ctx.ClassifyOptions);
+        await session.ScanAsync(TsdRig.Scan(km), ctx.ClassifyOptions);
+        Assert.Equal(1, session.BoxCount);
+        await session.UndoAsync();
+
+        Assert.Equal(0, session.BoxCount);
+    }
+
+    [Fact]
     public async Task An_egais_waybill_is_reconciled_by_its_marks_accepted_through_the_bridge_and_written_off()
     {
         string Mark(char c) => new string(c, 20) + new string('7', 48);
