@@ -134,7 +134,7 @@ public static class WindowsResourceRules
         if (storage is null)
             return DiskKind.Unknown;
 
-        // Bus checks run before the seek penalty. SD and MMC count as removable, and virtual or
+        // Bus checks run before the seek penalty. SD and MMC count as eMMC, and virtual or
         // iSCSI buses hide the physical medium.
         if (storage.BusType is BusSd or BusMmc)
             return DiskKind.Emmc;

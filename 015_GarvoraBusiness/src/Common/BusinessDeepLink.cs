@@ -40,7 +40,7 @@ public static partial class BusinessDeepLink
         return new Target(kind.Value, id);
     }
 
-    /// <summary>Counterparties open on the web page; orders open in the app for no mode or the default mode, else on the web; bookings open in the app for salons, else on the web.</summary>
+    /// <summary>Counterparties open on the web page; orders open in the app for no mode or the shop mode, else on the web; bookings open in the app for salons, else on the web.</summary>
     public static Route RouteTo(Target target, AdminMode? mode, string lang)
     {
         // The id is escaped again before it enters a web query string.

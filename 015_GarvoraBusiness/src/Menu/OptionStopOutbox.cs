@@ -6,7 +6,7 @@ namespace Garvora.Business.Menu;
 public static class OptionStopOutbox
 {
 	/// <summary>
-	/// WasStopped per location comes from the inverse edit's Stop; a location missing from the
+	/// WasStopped per location comes from the inverse edit's On; a location missing from the
 	/// inverse counts as not stopped.
 	/// </summary>
 	public static QueuedOptionStop Of(
