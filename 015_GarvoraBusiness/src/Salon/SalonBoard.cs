@@ -53,14 +53,14 @@ public static class SalonBoard
         var day = DayReservations(ui, zone);
         var active = ui.Specialists.Where(s => s.IsActive).ToList();
         var cols = active.Select(s => new SalonColumn(s,
-            day.Where(r => r.ResourceId == s.Id).OrderBy(r => r.Start, StringComparer.Ordinal).ToList())).ToList();
+            day.Where(r => r.ResourceId == s.Id).OrderBy(r => LocalTime(r.Start, zone), StringComparer.Ordinal).ToList())).ToList();
         // A booking whose resource is blank, or names a specialist who is inactive or absent from
         // the list, goes here. This keeps every booking of the day in exactly one column.
         var orphans = day.Where(r => string.IsNullOrWhiteSpace(r.ResourceId) || active.All(s => s.Id != r.ResourceId)).ToList();
         // The neutral column is added only when there are orphans, or when no specialist is
         // active. In that second case it shows even when empty.
         if (orphans.Count > 0 || active.Count == 0)
-            cols.Add(new SalonColumn(null, orphans.OrderBy(r => r.Start, StringComparer.Ordinal).ToList()));
+            cols.Add(new SalonColumn(null, orphans.OrderBy(r => LocalTime(r.Start, zone), StringComparer.Ordinal).ToList()));
         return cols;
     }
 

@@ -36,4 +36,16 @@ public sealed class SalonJobTests : IAsyncLifetime
         var schedule = Assert.IsType<DoctorScheduleResult.Ok>(await repo.FetchDoctorScheduleAsync("loc-1", "day"));
         Assert.Equal(("full", "Ana"), (schedule.Access, Assert.Single(schedule.Locations["loc-1"].Values).Name));
     }
+
+    [Fact]
+    public void A_column_lists_its_visits_by_local_time_whatever_offset_each_start_carries()
+    {
+        var zone = TimeZoneInfo.CreateCustomTimeZone("+04", TimeSpan.FromHours(4), "+04", "+04");
+        var web = new Reservation { Id = "r1", Start = "2030-05-01T06:00:00.000Z", Name = "Ana" };
+        var board = new Reservation { Id = "r2", Start = SalonBoard.StartIso(new DateOnly(2030, 5, 1), "09:00", zone), Name = "Eka" };
+        var ui = new SalonUi { Day = new DateOnly(2030, 5, 1), Reservations = new Dictionary<string, Reservation> { ["r1"] = web, ["r2"] = board } };
+
+        var column = Assert.Single(SalonBoard.Columns(ui, zone));
+        Assert.Equal(["Eka", "Ana"], column.Reservations.Select(r => r.Name));
+    }
 }
