@@ -369,7 +369,7 @@ public static class GarvoraTheme
                     SystemTheme.IsDark(),
                     Palette) != IsDark
                 || SystemParameters.HighContrast || _highContrast)
-                Apply(Preferences);
+                Apply(Preferences with { Language = GarvoraLanguage.Override });
         });
     }
 

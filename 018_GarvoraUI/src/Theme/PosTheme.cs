@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using Garvora.UI.Localization;
 using Garvora.UI.Preferences;
 
 namespace Garvora.UI.Theme;
@@ -117,7 +118,7 @@ public static class PosTheme
         if (!GarvoraTheme.IsInstalled || GarvoraTheme.Palette == GarvoraPalette.Kitchen) return;
         var wanted = theme.IsDark ? ThemeChoice.Dark : ThemeChoice.Light;
         if (GarvoraTheme.Preferences.Theme != wanted)
-            GarvoraTheme.Apply(GarvoraTheme.Preferences with { Theme = wanted });
+            GarvoraTheme.Apply(GarvoraTheme.Preferences with { Theme = wanted, Language = GarvoraLanguage.Override });
     }
 
     private static void Put(Application app, PosResource r)
