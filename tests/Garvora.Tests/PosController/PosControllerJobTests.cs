@@ -42,7 +42,8 @@ public sealed class PosControllerJobTests(OrdersRig rig) : IClassFixture<OrdersR
         await c.PayOrderAsync(new PosPayRequest(order, 0, "cash", CashReceived: 20), stages.Add);
 
         Assert.Contains(new PayStage.Receipt(true), stages);
-        var fiscal = Assert.IsType<PayStage.Fiscal>(stages.Last());
+        // The canon confirmation runs in the background and may add its Paid stage after the fiscal one.
+        var fiscal = Assert.Single(stages.OfType<PayStage.Fiscal>());
         Assert.True(fiscal.Outcome.Ok, fiscal.Outcome.Error);
         var sale = rig.Bridge.Sales.Last();
         var payment = Assert.Single(((JsonArray)sale["payments"]!).OfType<JsonObject>());
